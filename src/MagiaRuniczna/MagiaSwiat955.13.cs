@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace MagiaRuniczna
+{
+    internal static partial class MagiaSwiat955
+    {
+    }
+}
