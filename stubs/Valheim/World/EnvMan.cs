@@ -1,0 +1,123 @@
+// The game's stand-in: EnvMan (the time of day from the net time, the current environment and wind)
+// and EnvSetup (one weather).
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+[Serializable]
+public class EnvSetup
+{
+    public string m_name = "";
+    public bool m_default;
+    public bool m_isWet, m_isFreezing, m_isFreezingAtNight, m_isCold, m_isColdAtNight = true, m_alwaysDark;
+    public Color m_ambColorNight = Color.black, m_ambColorDay = Color.white;
+    public float m_fogDensityNight = 0.01f, m_fogDensityMorning = 0.01f, m_fogDensityDay = 0.01f, m_fogDensityEvening = 0.01f;
+    public float m_lightIntensityDay = 1.2f, m_lightIntensityNight;
+    public float m_windMin, m_windMax = 1f;
+    public GameObject m_envObject;
+    public GameObject[] m_psystems = new GameObject[0];
+    public bool m_psystemsOutsideOnly;
+    public float m_rainCloudAlpha;
+    public AudioClip m_ambientLoop;
+    public float m_ambientVol = 0.3f;
+    public string m_ambientList = "";
+    public string m_musicMorning = "", m_musicEvening = "", m_musicDay = "", m_musicNight = "";
+    public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
+}
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public long m_dayLengthSec = 1800L;
+    public bool m_debugTimeOfDay;
+    [Range(0f, 1f)] public float m_debugTime = 0.5f;
+    public string m_debugEnv = "";
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    public Light m_dirLight;
+    public float m_windTransitionDuration = 5f;
+    private string m_forceEnv = "";
+    private EnvSetup m_currentEnv;
+    private float m_smoothDayFraction;
+    private Vector4 m_wind = new Vector4(0f, 0f, 1f, 0.5f);
+    private Vector3 m_targetWindDir = new Vector3(0f, 0f, 1f);
+    private float m_targetWindIntensity = 0.5f;
+    private bool m_timeSkipping;
+    private static readonly System.Random s_rng = new System.Random(7);
+
+    private void Awake()
+    {
+        instance = this;
+        if (m_environments.Count == 0)
+            m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true, m_windMin = 0.1f, m_windMax = 0.6f });
+    }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void Update()
+    {
+        m_smoothDayFraction = GetDayFraction();
+        UpdateEnvironment(ZNet.GetTimeSeconds(), Heightmap.FindBiome(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero));
+        UpdateWind(Time.deltaTime);
+    }
+    private void UpdateEnvironment(double sec, Heightmap.Biome biome)
+    {
+        string name = GetEnvironmentOverride();
+        if (string.IsNullOrEmpty(name)) name = m_forceEnv;
+        EnvSetup env = !string.IsNullOrEmpty(name) ? GetEnv(name) : null;
+        if (env == null)
+        {
+            // the weather changes every 666 seconds, chosen from the environments by the time
+            var rng = new System.Random((int)(sec / 666.0));
+            env = m_environments.Count > 0 ? m_environments[rng.Next(m_environments.Count)] : null;
+            foreach (var e in m_environments) if (e.m_default && rng.Next(2) == 0) env = e;
+        }
+        if (env != null && env != m_currentEnv) SetEnv(env, GetDayFraction(), false, false, false, Time.deltaTime);
+    }
+    private string GetEnvironmentOverride() => m_debugEnv;
+    private void SetEnv(EnvSetup env, float dayInt, bool isDay, bool isNight, bool isMorning, float dt)
+    {
+        m_currentEnv = env;
+        SetTargetWind(m_targetWindDir, Mathf.Lerp(env.m_windMin, env.m_windMax, (float)s_rng.NextDouble()));
+    }
+    private void SetTargetWind(Vector3 dir, float intensity) { m_targetWindDir = dir.normalized; m_targetWindIntensity = Mathf.Clamp01(intensity); }
+    private void UpdateWind(float dt)
+    {
+        float k = Mathf.Clamp01(dt / Mathf.Max(0.01f, m_windTransitionDuration));
+        Vector3 d = Vector3.Lerp(new Vector3(m_wind.x, m_wind.y, m_wind.z), m_targetWindDir, k).normalized;
+        m_wind = new Vector4(d.x, d.y, d.z, Mathf.Lerp(m_wind.w, m_targetWindIntensity, k));
+    }
+    public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; if (!string.IsNullOrEmpty(m_forceEnv)) { var e = GetEnv(m_forceEnv); if (e != null) SetEnv(e, GetDayFraction(), false, false, false, 0f); } }
+    public EnvSetup GetEnv(string name) { foreach (var e in m_environments) if (e.m_name == name) return e; return null; }
+    public EnvSetup GetDefaultEnv() { foreach (var e in m_environments) if (e.m_default) return e; return m_environments.Count > 0 ? m_environments[0] : null; }
+    public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv ?? GetDefaultEnv();
+    public string GetCurrentEnvironmentName() => GetCurrentEnvironment()?.m_name ?? "";
+
+    // the day: 0 midnight, 0.25 dawn, 0.5 noon, 0.75 dusk
+    public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : (float)(ZNet.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec);
+    public int GetDay() => GetDay(ZNet.GetTimeSeconds());
+    public int GetDay(double time) => (int)(time / m_dayLengthSec);
+    public int GetCurrentDay() => GetDay();
+    public double GetMorningStartSec(int day) => day * m_dayLengthSec + m_dayLengthSec * 0.15;
+    public bool IsTimeSkipping() => m_timeSkipping;
+    public void SkipToMorning()
+    {
+        double now = ZNet.GetTimeSeconds(); int day = GetDay(now);
+        double morning = GetMorningStartSec(day + 1);
+        ZNet.instance?.SetNetTime(morning);
+    }
+    public float GetWindIntensity() => m_wind.w;
+    public Vector3 GetWindDir() => new Vector3(m_wind.x, m_wind.y, m_wind.z);
+    public Vector3 GetWindForce() => GetWindDir() * m_wind.w;
+    public Vector4 GetWind() => m_wind;
+    public float GetSunFraction() => Mathf.Clamp01(Mathf.Sin((GetDayFraction() - 0.25f) * Mathf.PI * 2f));
+
+    public static bool IsDay() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f >= 0.25f && f <= 0.75f; }
+    public static bool IsNight() => !IsDay();
+    public static bool IsDaylight() => IsDay() && (instance?.GetCurrentEnvironment() == null || !instance.GetCurrentEnvironment().m_alwaysDark);
+    public static bool IsAfternoon() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f > 0.5f && f <= 0.75f; }
+    public static bool CanSleep() => IsNight() || IsAfternoon();
+    public static bool IsWet() => instance?.GetCurrentEnvironment()?.m_isWet == true;
+    public static bool IsFreezing() { var e = instance?.GetCurrentEnvironment(); return e != null && (e.m_isFreezing || e.m_isFreezingAtNight && IsNight()); }
+    public static bool IsCold() { var e = instance?.GetCurrentEnvironment(); return e != null && (e.m_isCold || e.m_isColdAtNight && IsNight()) && !IsFreezing(); }
+    public bool IsEnvironment(string name) => GetCurrentEnvironment()?.m_name == name;
+}

@@ -1,0 +1,303 @@
+// The game's stand-in: WorldGenerator (a plain deterministic terrain and biome map from the world's
+// seed), Heightmap (a zone's ground), TerrainOp, TerrainModifier, TerrainComp, ClutterSystem,
+// WaterVolume, Floating, LiquidType.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class WorldGenerator
+{
+    public static WorldGenerator instance;
+    private readonly World m_world;
+    private readonly int m_seed;
+    private readonly float m_offset0, m_offset1;
+
+    public WorldGenerator(World world)
+    {
+        m_world = world; m_seed = world != null ? world.m_seed : 0;
+        var rng = new System.Random(m_seed);
+        m_offset0 = rng.Next(-10000, 10000); m_offset1 = rng.Next(-10000, 10000);
+    }
+    public static void Initialize(World world) { instance = new WorldGenerator(world); }
+    public static void Deitialize() { instance = null; }
+    public int GetSeed() => m_seed;
+
+    // the biome by distance from the world's centre, broken up by noise
+    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    {
+        float dist = Mathf.Sqrt(wx * wx + wy * wy);
+        if (GetBaseHeight(wx, wy) < oceanLevel) return Heightmap.Biome.Ocean;
+        if (wy > 10000f) return Heightmap.Biome.DeepNorth;
+        if (wy < -10000f) return Heightmap.Biome.AshLands;
+        float n = Mathf.PerlinNoise((m_offset0 + wx) * 0.001f, (m_offset1 + wy) * 0.001f);
+        if (GetBaseHeight(wx, wy) > 0.4f) return Heightmap.Biome.Mountain;
+        if (dist < 1000f) return Heightmap.Biome.Meadows;
+        if (dist < 3000f) return n > 0.6f ? Heightmap.Biome.Swamp : Heightmap.Biome.BlackForest;
+        if (dist < 6000f) return n > 0.5f ? Heightmap.Biome.Plains : Heightmap.Biome.BlackForest;
+        return n > 0.5f ? Heightmap.Biome.Mistlands : Heightmap.Biome.Plains;
+    }
+    public Heightmap.BiomeArea GetBiomeArea(Vector3 point) => Heightmap.BiomeArea.Median;
+    // 0 is the sea's bottom edge, 1 the highest peaks
+    private float GetBaseHeight(float wx, float wy)
+    {
+        float dist = Mathf.Sqrt(wx * wx + wy * wy);
+        if (dist > 10500f) return -0.2f;
+        float h = Mathf.PerlinNoise((m_offset0 + wx) * 0.002f, (m_offset1 + wy) * 0.002f) * 0.5f
+                + Mathf.PerlinNoise((m_offset1 + wx) * 0.008f, (m_offset0 + wy) * 0.008f) * 0.15f;
+        return h - 0.1f;
+    }
+    public float GetHeight(float wx, float wy) => Mathf.Max(GetBaseHeight(wx, wy), -0.15f) * 200f + (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) - 4f;
+    public float GetHeight(float wx, float wy, out Color mask) { mask = Color.black; return GetHeight(wx, wy); }
+    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask) => GetHeight(wx, wy, out mask);
+    public static float GetForestFactor(Vector3 pos) => Mathf.PerlinNoise(pos.x * 0.01f, pos.z * 0.01f) * 1.5f;
+    public static float GetAshlandsOceanGradient(Vector3 pos) => Mathf.Clamp01((-pos.z - 10000f) / 500f);
+    public static bool IsAshlands(float x, float z) => z < -10000f;
+    public static bool IsDeepnorth(float x, float y) => y > 10000f;
+}
+
+public class Heightmap : MonoBehaviour
+{
+    [Flags]
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+    [Flags]
+    public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
+
+    private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
+    public int m_width = 64;
+    public float m_scale = 1f;
+    public bool m_isDistantLod;
+    private readonly Dictionary<long, float> m_levelDelta = new Dictionary<long, float>();
+    public const float c_maxLevelDepth = 8f;
+
+    private void Awake() { s_heightmaps.Add(this); }
+    private void OnDestroy() { s_heightmaps.Remove(this); }
+
+    public static Heightmap FindHeightmap(Vector3 point)
+    {
+        foreach (var h in s_heightmaps) if (h != null && h.IsPointInside(point)) return h;
+        return null;
+    }
+    public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps)
+    {
+        foreach (var h in s_heightmaps) if (h != null && h.IsPointInside(point, radius)) heightmaps.Add(h);
+    }
+    public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
+    public bool IsPointInside(Vector3 point, float radius = 0f)
+    {
+        float half = m_width * m_scale * 0.5f;
+        var p = transform.position;
+        return point.x + radius >= p.x - half && point.x - radius <= p.x + half && point.z + radius >= p.z - half && point.z - radius <= p.z + half;
+    }
+    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
+    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => FindBiome(point);
+    public bool HaveBiome(Biome biome) => (FindBiome(transform.position) & biome) != 0;
+    public static bool HaveQueuedRebuild(Vector3 point, float radius) => false;
+    // the ground under a point: the world's terrain plus what terrain tools have changed here
+    public static bool GetHeight(Vector3 point, out float height)
+    {
+        var h = FindHeightmap(point);
+        if (h == null) { height = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(point.x, point.z) : 0f; return false; }
+        return h.GetWorldHeight(point, out height);
+    }
+    public static float GetHeight(Vector3 point) { GetHeight(point, out float h); return h; }
+    public bool GetWorldHeight(Vector3 point, out float height)
+    {
+        height = (WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(point.x, point.z) : 0f) + GetLevelDelta(point);
+        return IsPointInside(point);
+    }
+    public float GetHeightOffset(Vector3 point) => GetLevelDelta(point);
+    private static long Cell(Vector3 p) => ((long)Mathf.FloorToInt(p.x) << 32) ^ (uint)Mathf.FloorToInt(p.z);
+    internal float GetLevelDelta(Vector3 p) => m_levelDelta.TryGetValue(Cell(p), out var d) ? d : 0f;
+    internal void AddLevelDelta(Vector3 center, float radius, float delta)
+    {
+        for (float x = center.x - radius; x <= center.x + radius; x += 1f)
+            for (float z = center.z - radius; z <= center.z + radius; z += 1f)
+            {
+                var p = new Vector3(x, 0f, z);
+                if (Utils.DistanceXZ(p, center) > radius) continue;
+                long c = Cell(p);
+                m_levelDelta[c] = Mathf.Clamp((m_levelDelta.TryGetValue(c, out var d) ? d : 0f) + delta, -c_maxLevelDepth, c_maxLevelDepth);
+            }
+    }
+    public static bool AtMaxLevelDepth(Vector3 point)
+    {
+        var h = FindHeightmap(point);
+        return h != null && h.GetLevelDelta(point) <= -c_maxLevelDepth;
+    }
+    public void Poke(bool delayed) { }
+    public void Regenerate() { }
+    public static void ForceGenerateAll() { }
+}
+
+// a change of the ground: raise, level, smooth, paint; applied to the heightmaps under it when placed
+public class TerrainOp : MonoBehaviour
+{
+    [Serializable]
+    public class Settings
+    {
+        public float m_levelOffset;
+        public bool m_level;
+        public float m_levelRadius = 2f;
+        public bool m_square = true;
+        public bool m_raise;
+        public float m_raiseRadius = 2f, m_raisePower, m_raiseDelta;
+        public bool m_smooth;
+        public float m_smoothRadius = 2f, m_smoothPower = 3f;
+        public bool m_paintCleared = true, m_paintHeightCheck;
+        public TerrainModifier.PaintType m_paintType;
+        public float m_paintRadius = 2f;
+        public float m_paintStrength = 1f;
+        public void Serialize(ZPackage pkg)
+        {
+            pkg.Write(m_levelOffset); pkg.Write(m_level); pkg.Write(m_levelRadius); pkg.Write(m_square);
+            pkg.Write(m_raise); pkg.Write(m_raiseRadius); pkg.Write(m_raisePower); pkg.Write(m_raiseDelta);
+            pkg.Write(m_smooth); pkg.Write(m_smoothRadius); pkg.Write(m_smoothPower);
+            pkg.Write(m_paintCleared); pkg.Write(m_paintHeightCheck); pkg.Write((int)m_paintType); pkg.Write(m_paintRadius); pkg.Write(m_paintStrength);
+        }
+        public void Deserialize(ZPackage pkg)
+        {
+            m_levelOffset = pkg.ReadSingle(); m_level = pkg.ReadBool(); m_levelRadius = pkg.ReadSingle(); m_square = pkg.ReadBool();
+            m_raise = pkg.ReadBool(); m_raiseRadius = pkg.ReadSingle(); m_raisePower = pkg.ReadSingle(); m_raiseDelta = pkg.ReadSingle();
+            m_smooth = pkg.ReadBool(); m_smoothRadius = pkg.ReadSingle(); m_smoothPower = pkg.ReadSingle();
+            m_paintCleared = pkg.ReadBool(); m_paintHeightCheck = pkg.ReadBool(); m_paintType = (TerrainModifier.PaintType)pkg.ReadInt(); m_paintRadius = pkg.ReadSingle(); m_paintStrength = pkg.ReadSingle();
+        }
+        public float GetRadius() => Mathf.Max(m_levelRadius, m_raiseRadius, m_smoothRadius, m_paintRadius);
+    }
+
+    public static bool m_forceDisableTerrainOps;
+    private static readonly System.Random s_rng = new System.Random(1);
+    public Settings m_settings = new Settings();
+    public EffectList m_onPlacedEffect = new EffectList();
+    public GameObject m_spawnOnPlaced;
+    public float m_chanceToSpawn = 1f;
+    public int m_maxSpawned = 1;
+    public bool m_spawnAtMaxLevelDepth = true;
+
+    private void Awake()
+    {
+        if (m_forceDisableTerrainOps) return;
+        var list = new List<Heightmap>();
+        Heightmap.FindHeightmap(transform.position, m_settings.GetRadius(), list);
+        foreach (var h in list)
+        {
+            var comp = TerrainComp.FindTerrainCompiler(transform.position) ?? h.GetComponent<TerrainComp>() ?? h.gameObject.AddComponent<TerrainComp>();
+            comp.ApplyOperation(this);
+        }
+        m_onPlacedEffect.Create(transform.position, Quaternion.identity);
+        if (m_spawnOnPlaced != null && s_rng.NextDouble() <= m_chanceToSpawn && (m_spawnAtMaxLevelDepth || !Heightmap.AtMaxLevelDepth(transform.position)))
+            for (int i = 0; i < m_maxSpawned; i++) Instantiate(m_spawnOnPlaced, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+        Destroy(gameObject);
+    }
+    public float GetRadius() => m_settings.GetRadius();
+}
+
+public class TerrainModifier : MonoBehaviour
+{
+    public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation, DeepSnow }
+    private static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();
+    public int m_sortOrder;
+    public bool m_level, m_smooth, m_paintCleared = true, m_paintHeightCheck;
+    public float m_levelRadius = 2f, m_levelOffset, m_smoothRadius = 2f, m_smoothPower = 3f;
+    public PaintType m_paintType;
+    public float m_paintRadius = 2f;
+    private void Awake() { s_instances.Add(this); }
+    private void OnDestroy() { s_instances.Remove(this); }
+    public static List<TerrainModifier> GetAllInstances() => s_instances;
+    public float GetRadius() => Mathf.Max(m_levelRadius, m_smoothRadius, m_paintRadius);
+}
+
+// a heightmap's record of the terrain operations done to it
+public class TerrainComp : MonoBehaviour
+{
+    private static readonly List<TerrainComp> s_instances = new List<TerrainComp>();
+    private Heightmap m_hmap;
+    private ZNetView m_nview;
+    public int m_operations;
+    public readonly Dictionary<Vector3, TerrainModifier.PaintType> m_paint = new Dictionary<Vector3, TerrainModifier.PaintType>();
+
+    private void Awake() { s_instances.Add(this); m_hmap = GetComponent<Heightmap>(); m_nview = GetComponent<ZNetView>(); }
+    private void OnDestroy() { s_instances.Remove(this); }
+    public static TerrainComp FindTerrainCompiler(Vector3 pos)
+    {
+        foreach (var c in s_instances) if (c != null && c.m_hmap != null && c.m_hmap.IsPointInside(pos)) return c;
+        return null;
+    }
+    public void ApplyOperation(TerrainOp modifier)
+    {
+        var s = modifier.m_settings; var p = modifier.transform.position;
+        if (m_hmap == null) m_hmap = GetComponent<Heightmap>();
+        if (m_hmap != null)
+        {
+            if (s.m_level) { m_hmap.GetWorldHeight(p, out float now); m_hmap.AddLevelDelta(p, s.m_levelRadius, p.y + s.m_levelOffset - now); }
+            if (s.m_raise) m_hmap.AddLevelDelta(p, s.m_raiseRadius, s.m_raiseDelta);
+        }
+        m_paint[new Vector3(Mathf.Round(p.x), 0f, Mathf.Round(p.z))] = s.m_paintType;
+        m_operations++;
+    }
+    public Heightmap GetHeightmap() => m_hmap;
+}
+
+public class ClutterSystem : MonoBehaviour
+{
+    [Serializable]
+    public class Clutter
+    {
+        public string m_name = "";
+        public bool m_enabled = true;
+        public Heightmap.Biome m_biome;
+        public GameObject m_prefab;
+        public int m_amount = 80;
+        public float m_scaleMin = 1f, m_scaleMax = 1f;
+        public bool m_onUncleared = true, m_onCleared;
+    }
+    public static ClutterSystem instance;
+    public List<Clutter> m_clutter = new List<Clutter>();
+    public float m_distance = 40f;
+    public int m_grassResets;
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public void ResetGrass(Vector3 center, float radius) { m_grassResets++; }
+    public void ClearAll() { }
+}
+
+[Flags]
+public enum LiquidType { Water = 0, Tar = 1, All = 10 }
+
+// a body of water: its surface with the waves
+public class WaterVolume : MonoBehaviour
+{
+    private static readonly List<WaterVolume> s_instances = new List<WaterVolume>();
+    public static List<WaterVolume> Instances => s_instances;
+    public float m_surfaceOffset;
+    public bool m_useGlobalWind = true;
+    public Heightmap m_heightmap;
+    private void Awake() { s_instances.Add(this); }
+    private void OnDestroy() { s_instances.Remove(this); }
+    public float GetWaterSurface(Vector3 point, float waveFactor = 1f)
+    {
+        float level = (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) + m_surfaceOffset;
+        float t = (float)ZNet.GetTimeSeconds();
+        float wind = EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0.5f;
+        return level + Mathf.Sin(point.x * 0.1f + t) * Mathf.Cos(point.z * 0.1f + t * 0.7f) * 0.5f * wind * waveFactor;
+    }
+    public LiquidType GetLiquidType() => LiquidType.Water;
+}
+
+// floats on the water; the static helpers answer the liquid level at a point
+public class Floating : MonoBehaviour
+{
+    public float m_waterLevelOffset;
+    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
+    {
+        if (type == LiquidType.Tar) return -10000f;
+        foreach (var w in WaterVolume.Instances) if (w != null) return w.GetWaterSurface(p, waveFactor);
+        return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+    }
+    public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut)
+    {
+        if (previousAndOut == null) foreach (var w in WaterVolume.Instances) if (w != null) { previousAndOut = w; break; }
+        return previousAndOut != null ? previousAndOut.GetWaterSurface(p) : GetLiquidLevel(p);
+    }
+    public bool IsInTar() => false;
+}

@@ -1,0 +1,277 @@
+// The game's stand-in: ZoneSystem (the world in 64 m zones made around the player: each zone gets its
+// Heightmap, and once its vegetation and locations; global keys; ground and water heights), the
+// location types, GlobalKeys.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum GlobalKeys
+{
+    PlayerDamage, EnemyDamage, ResourceRate, StaminaRate, MoveStaminaRate, StaminaRegenRate, SkillGainRate, SkillReductionRate,
+    EnemySpeedSize, EnemyLevelUpRate, PlayerEvents, Fire, DeathPenalty, WorldLevel, EventRate, NoBuildCost, NoCraftCost,
+    NoWorkbench, NoPortals, NoMap, AllPiecesUnlocked, AllRecipesUnlocked, Preset, NonServerOption, activeBosses, defeated_eikthyr,
+    defeated_gdking, defeated_bonemass, defeated_dragon, defeated_goblinking, defeated_queen, defeated_fader, Count
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public enum SpawnMode { Full, Client, Ghost }
+
+    [Serializable]
+    public class ZoneVegetation
+    {
+        public string m_name = "veg";
+        public GameObject m_prefab;
+        public bool m_enable = true;
+        public float m_min, m_max = 10f;
+        public bool m_forcePlacement;
+        public float m_scaleMin = 1f, m_scaleMax = 1f;
+        public float m_randTilt, m_chanceToUseGroundTilt;
+        public Heightmap.Biome m_biome;
+        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
+        public bool m_blockCheck = true, m_snapToStaticSolid;
+        public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
+        public float m_minOceanDepth, m_maxOceanDepth;
+        public float m_minTilt, m_maxTilt = 90f;
+        public float m_terrainDeltaRadius, m_maxTerrainDelta = 2f, m_minTerrainDelta;
+        public bool m_snapToWater, m_inForest;
+        public float m_forestTresholdMin, m_forestTresholdMax = 1f;
+        public float m_groundOffset;
+        public int m_groupSizeMin = 1, m_groupSizeMax = 1;
+        public float m_groupRadius;
+        public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
+    }
+
+    [Serializable]
+    public class ZoneLocation
+    {
+        public bool m_enable = true;
+        public string m_prefabName = "";
+        public GameObject m_prefab;
+        public int m_hash;
+        public Heightmap.Biome m_biome;
+        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
+        public int m_quantity;
+        public bool m_prioritized, m_centerFirst, m_unique;
+        public string m_group = "";
+        public float m_minDistanceFromSimilar, m_minDistance, m_maxDistance;
+        public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
+        public bool m_iconAlways, m_iconPlaced, m_randomRotation = true, m_slopeRotation, m_snapToWater, m_clearArea;
+        public float m_exteriorRadius = 10f, m_interiorRadius;
+        public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
+    }
+
+    public struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public class ClearArea
+    {
+        public Vector3 m_center;
+        public float m_radius;
+        public ClearArea(Vector3 p, float r) { m_center = p; m_radius = r; }
+    }
+
+    public static ZoneSystem instance;
+    public float m_zoneSize = 64f;
+    public int m_activeArea = 2;
+    public int m_activeDistantArea = 4;
+    public float m_waterLevel = 30f;
+    public GameObject m_zonePrefab;
+    public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+    public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
+    private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
+    private readonly Dictionary<Vector2s, GameObject> m_zones = new Dictionary<Vector2s, GameObject>();
+    private readonly Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
+    public HashSet<string> m_globalKeys = new HashSet<string>();
+    public HashSet<GlobalKeys> m_globalKeysEnums = new HashSet<GlobalKeys>();
+    private static int m_solidRayMask, m_blockRayMask, m_terrainRayMask;
+    public Action<Vector2s, GameObject> m_onZoneLoaded;
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    // zones come into being around the player
+    private void Update()
+    {
+        if (ZNet.instance == null) return;
+        var center = GetZone(ZNet.instance.GetReferencePosition());
+        for (int y = center.y - m_activeArea; y <= center.y + m_activeArea; y++)
+            for (int x = center.x - m_activeArea; x <= center.x + m_activeArea; x++)
+            {
+                var id = new Vector2s(x, y);
+                if (m_zones.ContainsKey(id)) continue;
+                SpawnZone(id, SpawnMode.Full, out _);
+            }
+    }
+    private bool SpawnZone(Vector2s zoneID, SpawnMode mode, out GameObject root)
+    {
+        Vector3 pos = GetZonePos(zoneID);
+        root = new GameObject("Zone " + zoneID.x + "," + zoneID.y);
+        root.transform.position = pos;
+        var hmap = root.AddComponent<Heightmap>();
+        hmap.m_width = (int)m_zoneSize;
+        m_zones[zoneID] = root;
+        if (!IsZoneGenerated(zoneID))
+        {
+            var spawned = new List<GameObject>();
+            var clear = new List<ClearArea>();
+            PlaceLocations(zoneID, pos, root.transform, hmap, clear, mode, spawned);
+            PlaceVegetation(zoneID, pos, hmap, clear, mode, spawned);
+            SetZoneGenerated(zoneID);
+        }
+        m_onZoneLoaded?.Invoke(zoneID, root);
+        return true;
+    }
+    private void PlaceLocations(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects)
+    {
+        if (!m_locationInstances.TryGetValue(zoneID, out var li) || li.m_placed || li.m_location?.m_prefab == null) return;
+        var p = li.m_position; p.y = GetGroundHeight(p);
+        spawnedObjects.Add(Instantiate(li.m_location.m_prefab, p, Quaternion.identity));
+        li.m_placed = true; m_locationInstances[zoneID] = li;
+        clearAreas.Add(new ClearArea(p, li.m_location.m_exteriorRadius));
+    }
+    // the zone's vegetation: each kind, as many as its count asks, at places the world's seed decides
+    private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects)
+    {
+        int seed = (WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0) ^ (zoneID.x * 4271 + zoneID.y * 9187);
+        var rng = new System.Random(seed);
+        foreach (var veg in m_vegetation)
+        {
+            if (!veg.m_enable || veg.m_prefab == null) continue;
+            int count = (int)Math.Floor(veg.m_min + rng.NextDouble() * (veg.m_max - veg.m_min));
+            for (int i = 0; i < count; i++)
+            {
+                float half = m_zoneSize / 2f;
+                var p = new Vector3(zoneCenterPos.x + (float)(rng.NextDouble() * 2 - 1) * half, 0f, zoneCenterPos.z + (float)(rng.NextDouble() * 2 - 1) * half);
+                if (veg.m_biome != Heightmap.Biome.None && (WorldGenerator.instance.GetBiome(p) & veg.m_biome) == 0) continue;
+                bool cleared = false; foreach (var c in clearAreas) if (Utils.DistanceXZ(c.m_center, p) < c.m_radius) cleared = true;
+                if (cleared) continue;
+                p.y = GetGroundHeight(p) + veg.m_groundOffset;
+                if (p.y < veg.m_minAltitude + m_waterLevel || p.y > veg.m_maxAltitude + m_waterLevel) continue;
+                var go = Instantiate(veg.m_prefab, p, Quaternion.Euler(0f, (float)rng.NextDouble() * 360f, 0f));
+                float s = veg.m_scaleMin + (float)rng.NextDouble() * (veg.m_scaleMax - veg.m_scaleMin);
+                go.transform.localScale = new Vector3(s, s, s);
+                spawnedObjects.Add(go);
+            }
+        }
+    }
+
+    public static Vector2s GetZone(Vector3 point)
+    {
+        float size = instance != null ? instance.m_zoneSize : 64f;
+        return new Vector2s(Mathf.FloorToInt((point.x + size / 2f) / size), Mathf.FloorToInt((point.z + size / 2f) / size));
+    }
+    public static Vector3 GetZonePos(Vector2s id)
+    {
+        float size = instance != null ? instance.m_zoneSize : 64f;
+        return new Vector3(id.x * size, 0f, id.y * size);
+    }
+    public bool IsZoneGenerated(Vector2s zoneID) => m_generatedZones.Contains(zoneID);
+    private void SetZoneGenerated(Vector2s zoneID) => m_generatedZones.Add(zoneID);
+    public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
+    public bool IsZoneLoaded(Vector2s zoneID) => m_zones.ContainsKey(zoneID);
+    public bool IsActiveAreaLoaded() => IsZoneLoaded(GetZone(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero));
+    public int SectorToIndex(Vector2s s) { int w = 2 * 500 + 1; return (s.y + 500) * w + s.x + 500; }
+
+    // heights: the terrain of the WorldGenerator, raised by whatever solid stands on it
+    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return IsZoneLoaded(p); }
+    public float GetSolidHeight(Vector3 p) { GetSolidHeight(p, out float h, 1000); return h; }
+    public bool GetSolidHeight(Vector3 p, out float height, int sourceLayer = 1000)
+    {
+        height = GetGroundHeight(p);
+        if (Physics.Raycast(new Vector3(p.x, height + 1000f, p.z), Vector3.down, out RaycastHit hit, 2000f) && hit.point.y > height) height = hit.point.y;
+        return true;
+    }
+    public bool GetSolidHeight(Vector3 p, float radius, out float height, Transform ignore) => GetSolidHeight(p, out height);
+    public bool FindFloor(Vector3 p, out float height)
+    {
+        height = GetGroundHeight(p);
+        if (Physics.Raycast(p + Vector3.up, Vector3.down, out RaycastHit hit, 1000f) && hit.point.y > height) height = hit.point.y;
+        return true;
+    }
+    public bool IsLava(Vector3 position, bool defaultTrue = false) => WorldGenerator.instance != null && WorldGenerator.instance.GetBiome(position) == Heightmap.Biome.AshLands && GetGroundHeight(position) > m_waterLevel + 40f;
+    public bool IsBlocked(Vector3 p) => false;
+
+    // global keys, with an optional value ("key value")
+    public void SetGlobalKey(string name)
+    {
+        string lower = name.ToLowerInvariant();
+        int sp = lower.IndexOf(' ');
+        string key = sp < 0 ? lower : lower.Substring(0, sp);
+        m_globalKeysValues[key] = sp < 0 ? "" : name.Substring(sp + 1);
+        m_globalKeys.Add(key);
+        if (Enum.TryParse(key, true, out GlobalKeys gk)) m_globalKeysEnums.Add(gk);
+    }
+    public void SetGlobalKey(GlobalKeys key, float value) => SetGlobalKey(key.ToString() + " " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
+    public bool GetGlobalKey(string name) => m_globalKeysValues.ContainsKey(name.ToLowerInvariant());
+    public bool GetGlobalKey(string name, out string value) => m_globalKeysValues.TryGetValue(name.ToLowerInvariant(), out value);
+    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
+    public bool GetGlobalKey(GlobalKeys key, out string value) => GetGlobalKey(key.ToString(), out value);
+    public bool GetGlobalKey(GlobalKeys key, out float value)
+    {
+        value = 0f;
+        return GetGlobalKey(key, out string s) && float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
+    }
+    public void RemoveGlobalKey(string name)
+    {
+        string key = name.ToLowerInvariant();
+        m_globalKeysValues.Remove(key); m_globalKeys.Remove(key);
+        if (Enum.TryParse(key, true, out GlobalKeys gk)) m_globalKeysEnums.Remove(gk);
+    }
+    public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
+    public void ResetGlobalKeys() { m_globalKeysValues.Clear(); m_globalKeys.Clear(); m_globalKeysEnums.Clear(); }
+    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
+
+    // locations
+    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
+    {
+        closest = default; float best = float.MaxValue; bool found = false;
+        foreach (var li in m_locationInstances.Values)
+        {
+            if (li.m_location == null || li.m_location.m_prefabName != name) continue;
+            float d = Vector3.Distance(li.m_position, point);
+            if (d < best) { best = d; closest = li; found = true; }
+        }
+        return found;
+    }
+    public ZoneLocation GetLocation(string name) { foreach (var l in m_locations) if (l.m_prefabName == name) return l; return null; }
+    public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
+    {
+        m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
+    }
+}
+
+// a place in the world: while it stands, nothing may be built inside it unless it allows
+public class Location : MonoBehaviour
+{
+    private static readonly List<Location> s_allLocations = new List<Location>();
+    public float m_exteriorRadius = 20f;
+    public float m_interiorRadius;
+    public bool m_noBuild = true;
+    public bool m_clearArea = true;
+    public bool m_hasInterior;
+    public GameObject m_interiorPrefab;
+
+    private void Awake() { s_allLocations.Add(this); }
+    private void OnDestroy() { s_allLocations.Remove(this); }
+    public static bool IsInsideNoBuildLocation(Vector3 point)
+    {
+        foreach (var l in s_allLocations) if (l.m_noBuild && l.IsInside(point, 0f)) return true;
+        return false;
+    }
+    public static Location GetLocation(Vector3 point, bool checkDungeons = true)
+    {
+        foreach (var l in s_allLocations) if (l.IsInside(point, 0f)) return l;
+        return null;
+    }
+    public static bool IsInsideLocation(Vector3 point, float distance) { foreach (var l in s_allLocations) if (l.IsInside(point, distance)) return true; return false; }
+    public bool IsInside(Vector3 point, float radius, bool buildCheck = false) => Utils.DistanceXZ(transform.position, point) < m_exteriorRadius + radius;
+    public float GetMaxRadius() => Mathf.Max(m_exteriorRadius, m_interiorRadius);
+}
