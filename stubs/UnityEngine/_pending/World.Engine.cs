@@ -9,6 +9,7 @@ namespace UnityEngine
     public class AudioClip : Object { }
     public class AudioSource : Behaviour { }
     public class AudioListener : Behaviour { }
+    public class MeshRenderer : Component { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
     public struct RaycastHit { public Vector3 point; }
     public static class Physics

@@ -52,6 +52,7 @@ public class ZSFX : MonoBehaviour
     public AudioClip[] m_audioClips = new AudioClip[0];
     public float m_minVol = 1f, m_maxVol = 1f, m_minPitch = 1f, m_maxPitch = 1f;
     public float m_maxConcurrentSources;
+    public float m_minDelay, m_maxDelay;
     public bool m_playOnAwake = true, m_closedCaptions;
     public string m_secondaryCaptionToken = "";
     public string m_name = "";

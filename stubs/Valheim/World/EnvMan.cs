@@ -2,6 +2,7 @@
 // and EnvSetup (one weather).
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 [Serializable]
@@ -55,9 +56,10 @@ public class EnvMan : MonoBehaviour
     private void Update()
     {
         m_smoothDayFraction = GetDayFraction();
-        UpdateEnvironment(ZNet.GetTimeSeconds(), Heightmap.FindBiome(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero));
+        UpdateEnvironment(ZNet.Now, Heightmap.FindBiome(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero));
         UpdateWind(Time.deltaTime);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateEnvironment(double sec, Heightmap.Biome biome)
     {
         string name = GetEnvironmentOverride();
@@ -72,12 +74,15 @@ public class EnvMan : MonoBehaviour
         }
         if (env != null && env != m_currentEnv) SetEnv(env, GetDayFraction(), false, false, false, Time.deltaTime);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private string GetEnvironmentOverride() => m_debugEnv;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetEnv(EnvSetup env, float dayInt, bool isDay, bool isNight, bool isMorning, float dt)
     {
         m_currentEnv = env;
         SetTargetWind(m_targetWindDir, Mathf.Lerp(env.m_windMin, env.m_windMax, (float)s_rng.NextDouble()));
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetTargetWind(Vector3 dir, float intensity) { m_targetWindDir = dir.normalized; m_targetWindIntensity = Mathf.Clamp01(intensity); }
     private void UpdateWind(float dt)
     {
@@ -93,15 +98,17 @@ public class EnvMan : MonoBehaviour
     public string GetCurrentEnvironmentName() => GetCurrentEnvironment()?.m_name ?? "";
 
     // the day: 0 midnight, 0.25 dawn, 0.5 noon, 0.75 dusk
-    public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : (float)(ZNet.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec);
-    public int GetDay() => GetDay(ZNet.GetTimeSeconds());
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : (float)(ZNet.Now % m_dayLengthSec / m_dayLengthSec);
+    public int GetDay() => GetDay(ZNet.Now);
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetCurrentDay() => GetDay();
     public double GetMorningStartSec(int day) => day * m_dayLengthSec + m_dayLengthSec * 0.15;
     public bool IsTimeSkipping() => m_timeSkipping;
     public void SkipToMorning()
     {
-        double now = ZNet.GetTimeSeconds(); int day = GetDay(now);
+        double now = ZNet.Now; int day = GetDay(now);
         double morning = GetMorningStartSec(day + 1);
         ZNet.instance?.SetNetTime(morning);
     }

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Game : MonoBehaviour
@@ -52,6 +53,7 @@ public class Game : MonoBehaviour
         SpawnPlayer(point);
     }
     // where the player comes back: the bed of the profile, else the world's start (the ground at 0,0)
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
         m_respawnWait += dt;
@@ -82,12 +84,15 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource) { s_profileFilename = filename; s_profileFileSource = fileSource; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SavePlayerProfile(bool setLogoutPoint)
     {
         if (setLogoutPoint && m_localPlayer != null) m_playerProfile.SetLogoutPoint(m_localPlayer.transform.position);
         m_playerProfile.Save();
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_SavePlayerProfile(long sender) => SavePlayerProfile(false);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
         if (save) { SavePlayerProfile(true); ZNet.instance?.SaveWorld(true); }
@@ -108,6 +113,7 @@ public class PlayerProfile
     private long m_playerID;
     public bool m_firstSpawn = true;
     private Vector3? m_customSpawn, m_logoutPoint, m_deathPoint;
+    private Vector3 m_homePoint;
     public byte[] m_playerData;
     public readonly Dictionary<string, float> m_playerStats = new Dictionary<string, float>();
     public readonly HashSet<string> m_knownWorlds = new HashSet<string>();
@@ -118,9 +124,9 @@ public class PlayerProfile
         m_fileSource = fileSource;
         m_playerID = ((long)m_filename.GetStableHashCode() & 0x7FFFFFFFL) + 1L;
     }
-    public static string GetCharacterFolderPath(FileHelpers.FileSource source = FileHelpers.FileSource.Local) => Path.Combine(Application.persistentDataPath, "characters_local");
+    public static string GetCharacterFolderPath(FileHelpers.FileSource source = FileHelpers.FileSource.Local) => SaveSystem.GetCharactersSaveRootPath(source);
     public string GetPath() => Path.Combine(GetCharacterFolderPath(m_fileSource), m_filename + ".fch");
-    public static bool HaveProfile(string name) => File.Exists(Path.Combine(GetCharacterFolderPath(), name + ".fch"));
+    public static bool HaveProfile(string name) => File.Exists(Path.Combine(GetCharacterFolderPath(FileHelpers.FileSource.Local), name + ".fch")) || File.Exists(Path.Combine(GetCharacterFolderPath(FileHelpers.FileSource.Legacy), name + ".fch"));
     public string GetFilename() => m_filename;
     public string GetName() => m_playerName;
     public void SetName(string name) => m_playerName = name;
@@ -129,6 +135,8 @@ public class PlayerProfile
     public Vector3 GetCustomSpawnPoint() => m_customSpawn ?? Vector3.zero;
     public void SetCustomSpawnPoint(Vector3 point) => m_customSpawn = point;
     public void ClearCustomSpawnPoint() => m_customSpawn = null;
+    public Vector3 GetHomePoint() => m_homePoint;
+    public void SetHomePoint(Vector3 point) => m_homePoint = point;
     public bool HaveLogoutPoint() => m_logoutPoint.HasValue;
     public Vector3 GetLogoutPoint() => m_logoutPoint ?? Vector3.zero;
     public void SetLogoutPoint(Vector3 point) => m_logoutPoint = point;
@@ -178,6 +186,7 @@ public class FejdStartup : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
     // the menu's start of a world: the game starts it when asked
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void LoadMainScene()
     {
         if (!m_startingWorld) return;

@@ -14,8 +14,8 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
-    private readonly List<TerrainOp> m_terrainOps = new List<TerrainOp>();
-    private readonly Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+    public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
+    public Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
 
     private void Awake()
     {
@@ -25,6 +25,7 @@ public class ObjectDB : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     // the lists of another database (the menu's, in the game) become this one's
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CopyOtherDB(ObjectDB other)
     {
         m_items = new List<GameObject>(other.m_items);
@@ -32,6 +33,7 @@ public class ObjectDB : MonoBehaviour
         m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects);
         UpdateRegisters();
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateRegisters()
     {
         m_itemByHash.Clear();

@@ -2,6 +2,7 @@
 // player from its spawn lists), ZSyncAnimation, ZSyncTransform.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 [Serializable]
@@ -24,7 +25,9 @@ public class DropTable
     public bool IsEmpty() => m_drops.Count == 0;
     public DropTable Clone() { var c = (DropTable)MemberwiseClone(); c.m_drops = new List<DropData>(m_drops); return c; }
     // the items to drop: by chance, then a weighted pick per drop, each in a stack of its size
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList() => GetDropList(m_dropMin + s_rng.Next(Math.Max(1, m_dropMax - m_dropMin + 1)));
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList(int amount)
     {
         var list = new List<GameObject>();
@@ -123,6 +126,7 @@ public class SpawnSystem : MonoBehaviour
             }
         }
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint)
     {
         if (ZoneSystem.instance == null) return false;
@@ -130,6 +134,7 @@ public class SpawnSystem : MonoBehaviour
         float alt = spawnPoint.y - ZoneSystem.instance.m_waterLevel;
         return alt >= spawn.m_minAltitude && alt <= spawn.m_maxAltitude;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
     {
         var go = Instantiate(critter.m_prefab, spawnPoint + Vector3.up * critter.m_groundOffset, Quaternion.Euler(0f, (float)s_rng.NextDouble() * 360f, 0f));

@@ -3,6 +3,7 @@
 // WaterVolume, Floating, LiquidType.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class WorldGenerator
@@ -125,6 +126,14 @@ public class Heightmap : MonoBehaviour
         var h = FindHeightmap(point);
         return h != null && h.GetLevelDelta(point) <= -c_maxLevelDepth;
     }
+    // the paint under a point: dirt and cultivated ground as the terrain tools left them
+    public Color GetPaintMask(Vector3 point)
+    {
+        var comp = TerrainComp.FindTerrainCompiler(point);
+        if (comp == null || !comp.m_paint.TryGetValue(new Vector3(Mathf.Round(point.x), 0f, Mathf.Round(point.z)), out var t)) return Color.black;
+        return t == TerrainModifier.PaintType.Dirt ? Color.red : t == TerrainModifier.PaintType.Cultivate ? Color.green : t == TerrainModifier.PaintType.Paved ? Color.blue : t == TerrainModifier.PaintType.DeepSnow ? Color.white : Color.black;
+    }
+    public float GetCultivationMask(Vector3 point) => GetPaintMask(point).g;
     public void Poke(bool delayed) { }
     public void Regenerate() { }
     public static void ForceGenerateAll() { }
@@ -155,7 +164,12 @@ public class TerrainOp : MonoBehaviour
             pkg.Write(m_smooth); pkg.Write(m_smoothRadius); pkg.Write(m_smoothPower);
             pkg.Write(m_paintCleared); pkg.Write(m_paintHeightCheck); pkg.Write((int)m_paintType); pkg.Write(m_paintRadius); pkg.Write(m_paintStrength);
         }
-        public void Deserialize(ZPackage pkg)
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static Settings Deserialize(ZPackage pkg)
+        {
+            var s = new Settings(); s.Read(pkg); return s;
+        }
+        private void Read(ZPackage pkg)
         {
             m_levelOffset = pkg.ReadSingle(); m_level = pkg.ReadBool(); m_levelRadius = pkg.ReadSingle(); m_square = pkg.ReadBool();
             m_raise = pkg.ReadBool(); m_raiseRadius = pkg.ReadSingle(); m_raisePower = pkg.ReadSingle(); m_raiseDelta = pkg.ReadSingle();
@@ -197,6 +211,7 @@ public class TerrainModifier : MonoBehaviour
     public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation, DeepSnow }
     private static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();
     public int m_sortOrder;
+    public bool m_useTerrainCompiler, m_playerModifiction, m_square = true;
     public bool m_level, m_smooth, m_paintCleared = true, m_paintHeightCheck;
     public float m_levelRadius = 2f, m_levelOffset, m_smoothRadius = 2f, m_smoothPower = 3f;
     public PaintType m_paintType;
@@ -236,6 +251,7 @@ public class TerrainComp : MonoBehaviour
         m_operations++;
     }
     public Heightmap GetHeightmap() => m_hmap;
+    public bool IsOwner() => m_nview == null || m_nview.IsOwner();
 }
 
 public class ClutterSystem : MonoBehaviour
@@ -250,6 +266,9 @@ public class ClutterSystem : MonoBehaviour
         public int m_amount = 80;
         public float m_scaleMin = 1f, m_scaleMax = 1f;
         public bool m_onUncleared = true, m_onCleared;
+        public bool m_instanced, m_snapToWater, m_terrainTilt, m_inForest;
+        public float m_minTilt, m_maxTilt = 18f, m_minAlt = -1000f, m_maxAlt = 1000f, m_randomOffset;
+        public float m_fractalScale, m_fractalOffset, m_fractalTresholdMin, m_fractalTresholdMax = 1f;
     }
     public static ClutterSystem instance;
     public List<Clutter> m_clutter = new List<Clutter>();
@@ -272,12 +291,14 @@ public class WaterVolume : MonoBehaviour
     public float m_surfaceOffset;
     public bool m_useGlobalWind = true;
     public Heightmap m_heightmap;
+    public MeshRenderer m_waterSurface;
     private void Awake() { s_instances.Add(this); }
     private void OnDestroy() { s_instances.Remove(this); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWaterSurface(Vector3 point, float waveFactor = 1f)
     {
         float level = (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) + m_surfaceOffset;
-        float t = (float)ZNet.GetTimeSeconds();
+        float t = (float)ZNet.Now;
         float wind = EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0.5f;
         return level + Mathf.Sin(point.x * 0.1f + t) * Mathf.Cos(point.z * 0.1f + t * 0.7f) * 0.5f * wind * waveFactor;
     }

@@ -48,7 +48,7 @@ public static class Utils
     public static float LerpStep(float l, float h, float v) => Mathf.Clamp01((v - l) / (h - l));
     public static float SmoothStep(float p_Min, float p_Max, float p_X) { float t = Mathf.Clamp01((p_X - p_Min) / (p_Max - p_Min)); return t * t * (3f - 2f * t); }
     public static long GenerateUID() => DateTime.Now.Ticks ^ Environment.TickCount;
-    public static double GetTimeSeconds() => ZNet.GetTimeSeconds();
+    public static double GetTimeSeconds() => ZNet.Now;
 }
 
 public enum IterativeSearchType { DepthFirst, BreadthFirst }

@@ -2,6 +2,7 @@
 // owner, position, rotation, prefab, persistence.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZDO : IEquatable<ZDO>
@@ -38,7 +39,8 @@ public class ZDO : IEquatable<ZDO>
     public bool IsValid() => m_valid;
     public void SetType(ObjectType type) => m_type = type;
     public void SetDistant(bool distant) => m_distant = distant;
-    public void SetPrefab(int prefab) { m_prefab = prefab; Changed(); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetPrefab(int prefab) { if (m_prefab == prefab) return; m_prefab = prefab; Changed(); ZDOMan.instance?.AddIfPortal(this, prefab); }
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos)

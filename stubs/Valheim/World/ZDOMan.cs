@@ -1,6 +1,7 @@
 // The game's stand-in: ZDOMan, which makes, finds and destroys the ZDOs of this one-machine world.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZDOMan
@@ -26,9 +27,10 @@ public class ZDOMan
     }
     public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash = 0)
     {
-        var zdo = new ZDO(uid, position) { m_prefab = prefabHash, m_owner = s_sessionID, m_created = true };
+        var zdo = new ZDO(uid, position) { m_owner = s_sessionID, m_created = true };
         m_objectsByID[uid] = zdo;
         AddToSector(zdo, zdo.GetSector());
+        if (prefabHash != 0) zdo.SetPrefab(prefabHash);
         return zdo;
     }
     public ZDO GetZDO(ZDOID id) => id != ZDOID.None && m_objectsByID.TryGetValue(id, out var z) ? z : null;
@@ -51,6 +53,7 @@ public class ZDOMan
         if (zdo == null || !zdo.IsValid()) return;
         if (!m_objectsByID.Remove(zdo.m_uid)) return;
         RemoveFromSector(zdo, zdo.GetSector());
+        m_portalObjects.Remove(zdo);
         m_destroySendList.Add(zdo.m_uid);
         m_onZDODestroyed?.Invoke(zdo);
         ZNetScene.instance?.OnZDODestroyed(zdo);
@@ -98,14 +101,25 @@ public class ZDOMan
     public void FindObjects(Vector2s sector, List<ZDO> objects) { if (m_objectsBySector.TryGetValue(sector, out var l)) objects.AddRange(l); }
 
     // peers and housekeeping of the networked game; on one machine there is little to do
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RemovePeer(ZNetPeer netPeer) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool IsPeerConnected(long uid) => uid == s_sessionID || ZNet.instance != null && ZNet.instance.GetPeer(uid) != null;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RemoveOrphanNonPersistentZDOS()
     {
         foreach (var z in AllZDOs())
             if (!z.Persistent && (!z.HasOwner() || !IsPeerConnected(z.GetOwner()))) DestroyZDO(z);
     }
-    private void AddIfPortal(ZDO zdo) { }
+    // the portals of the world, kept apart so they can be paired
+    private static readonly HashSet<int> s_portalPrefabs = new HashSet<int> { "portal_wood".GetStableHashCode(), "portal_stone".GetStableHashCode(), "portal".GetStableHashCode() };
+    private readonly List<ZDO> m_portalObjects = new List<ZDO>();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    internal void AddIfPortal(ZDO zdo, int prefabHash)
+    {
+        if (s_portalPrefabs.Contains(prefabHash) && !m_portalObjects.Contains(zdo)) m_portalObjects.Add(zdo);
+    }
+    public List<ZDO> GetPortals() { m_portalObjects.RemoveAll(z => !z.IsValid()); return m_portalObjects; }
     public void PrepareSave() { }
     public void ShutDown() { instance = null; }
 }

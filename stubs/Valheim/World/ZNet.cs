@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket, None }
@@ -55,6 +56,7 @@ public class ZNet : MonoBehaviour
         ZRoutedRpc.instance = null;
         ZDOMan.instance?.ShutDown();
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown(bool save = true) { if (save) SaveWorld(true); }
 
     private void Update()
@@ -84,8 +86,8 @@ public class ZNet : MonoBehaviour
     }
 
     public static long GetUID() => ZDOMan.GetSessionID();
-    public static double GetTimeSeconds() => instance != null ? instance.m_netTime : 0.0;
-    public double GetTimeSecondsInstance() => m_netTime;
+    public double GetTimeSeconds() => m_netTime;
+    internal static double Now => instance != null ? instance.m_netTime : 0.0;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
     public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 86400.0);
     public void SetNetTime(double time) => m_netTime = time;
@@ -113,6 +115,7 @@ public class ZNet : MonoBehaviour
     public static void ResetServerHost() { m_online = false; }
 
     // the world's save: the net time and every persistent ZDO's place, written beside the world
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorld(bool sync)
     {
         if (m_world == null) return;
@@ -129,7 +132,9 @@ public class ZNet : MonoBehaviour
         catch (Exception e) { ZLog.LogWarning("Saving the world failed: " + e.Message); }
     }
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) => SaveWorld(sync);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Save(ZRpc rpc) => SaveWorld(false);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SaveOtherPlayerProfiles() { }
 }
 
@@ -143,10 +148,12 @@ public class ZNetPeer
     public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
+    public long m_playerID;
 
     public ZNetPeer(ISocket socket, bool server) { m_socket = socket; m_rpc = new ZRpc(socket); m_server = server; }
     public bool IsReady() => m_uid != 0L;
     public void SetRefPos(Vector3 pos) => m_refPos = pos;
+    public Vector3 GetRefPos() => m_refPos;
 }
 
 public interface ISocket
@@ -186,6 +193,7 @@ public class ZRpc
 public class World
 {
     public string m_name = "";
+    public string m_worldName = "";
     public string m_seedName = "";
     public int m_seed;
     public long m_uid;
@@ -197,11 +205,11 @@ public class World
     public World() { }
     public World(string name, string seed)
     {
-        m_name = name; m_fileName = name; m_seedName = seed;
+        m_name = name; m_worldName = name; m_fileName = name; m_seedName = seed;
         m_seed = seed.GetStableHashCode();
         m_uid = ((long)name.GetStableHashCode() << 32) ^ (uint)seed.GetStableHashCode();
     }
-    public static string GetWorldSavePath(FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local) => Path.Combine(Application.persistentDataPath, "worlds_local");
+    public static string GetWorldSavePath(FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local) => SaveSystem.GetWorldsSaveRootPath(fileSource);
     public string GetDBPath() => Path.Combine(GetWorldSavePath(m_fileSource), m_fileName + ".db");
     public string GetMetaPath() => Path.Combine(GetWorldSavePath(m_fileSource), m_fileName + ".fwl");
     // the world of that name: read from its file, or made (with a seed of its name) and saved
@@ -228,4 +236,11 @@ public class World
         pkg.Write(m_name); pkg.Write(m_seedName); pkg.Write(m_seed); pkg.Write(m_uid);
         File.WriteAllBytes(GetMetaPath(), pkg.GetArray());
     }
+}
+
+// where the game keeps its saves
+public static class SaveSystem
+{
+    public static string GetWorldsSaveRootPath(FileHelpers.FileSource source) => Path.Combine(Application.persistentDataPath, source == FileHelpers.FileSource.Legacy ? "worlds" : "worlds_local");
+    public static string GetCharactersSaveRootPath(FileHelpers.FileSource source) => Path.Combine(Application.persistentDataPath, source == FileHelpers.FileSource.Legacy ? "characters" : "characters_local");
 }

@@ -3,6 +3,7 @@
 // get one each frame; Destroy removes both object and ZDO.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZNetScene : MonoBehaviour
@@ -23,7 +24,9 @@ public class ZNetScene : MonoBehaviour
     }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
     public int GetPrefabHash(GameObject go) => go.name.GetStableHashCode();
     public List<string> GetPrefabNames() { var l = new List<string>(); foreach (var p in m_namedPrefabs.Values) if (p != null) l.Add(p.name); return l; }
@@ -55,6 +58,7 @@ public class ZNetScene : MonoBehaviour
         return v != null ? v.gameObject : null;
     }
     public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddInstance(ZDO zdo, ZNetView nview) { if (zdo != null) m_instances[zdo] = nview; }
     internal void RemoveInstance(ZDO zdo, ZNetView nview)
     {
@@ -63,6 +67,7 @@ public class ZNetScene : MonoBehaviour
     internal int NrOfInstances() => m_instances.Count;
 
     // the ZDO's object, made from its prefab
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject CreateObject(ZDO zdo)
     {
         var prefab = GetPrefab(zdo.GetPrefab());
@@ -74,6 +79,7 @@ public class ZNetScene : MonoBehaviour
         return go;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(GameObject go)
     {
         if (go == null) return;
@@ -111,6 +117,7 @@ public class ZNetScene : MonoBehaviour
         foreach (var z in currentDistantObjects) if (z.IsValid() && !HaveInstance(z)) CreateObject(z);
     }
     // the objects whose ZDO is gone or far away leave the scene (their ZDO stays)
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
         var keep = new HashSet<ZDO>(currentNearObjects); keep.UnionWith(currentDistantObjects);

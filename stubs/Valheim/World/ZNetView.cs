@@ -2,6 +2,7 @@
 // Awake, answers ownership, and registers and invokes the object's RPCs through ZRoutedRpc.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZNetView : MonoBehaviour
@@ -63,6 +64,7 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (!IsOwner() && m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetZDO() { m_zdo = null; }
     internal void SetZDO(ZDO zdo) => m_zdo = zdo;
     public bool IsGhost() => m_ghost;

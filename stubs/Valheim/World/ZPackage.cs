@@ -49,9 +49,22 @@ public class ZPackage
     public void Write(Vector2s v) { m_writer.Write(v.x); m_writer.Write(v.y); }
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
     public void WriteNumItems(int n) => m_writer.Write(n);
+    public void WriteCompressed(ZPackage pkg)
+    {
+        using var ms = new MemoryStream();
+        using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Fastest, true)) { byte[] a = pkg.GetArray(); gz.Write(a, 0, a.Length); }
+        Write(ms.ToArray());
+    }
 
     public ZPackage ReadPackage() { int n = m_reader.ReadInt32(); return new ZPackage(m_reader.ReadBytes(n)); }
     public void ReadPackage(ref ZPackage pkg) { int n = m_reader.ReadInt32(); pkg.Load(m_reader.ReadBytes(n)); }
+    public ZPackage ReadCompressedPackage()
+    {
+        using var src = new MemoryStream(ReadByteArray());
+        using var gz = new System.IO.Compression.GZipStream(src, System.IO.Compression.CompressionMode.Decompress);
+        using var dst = new MemoryStream(); gz.CopyTo(dst);
+        return new ZPackage(dst.ToArray());
+    }
     public byte[] ReadByteArray() { int n = m_reader.ReadInt32(); return m_reader.ReadBytes(n); }
     public void ReadByteArray(ref byte[] array) => array = ReadByteArray();
     public byte ReadByte() => m_reader.ReadByte();

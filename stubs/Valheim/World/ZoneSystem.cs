@@ -3,6 +3,7 @@
 // location types, GlobalKeys.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public enum GlobalKeys
@@ -108,6 +109,7 @@ public class ZoneSystem : MonoBehaviour
                 SpawnZone(id, SpawnMode.Full, out _);
             }
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private bool SpawnZone(Vector2s zoneID, SpawnMode mode, out GameObject root)
     {
         Vector3 pos = GetZonePos(zoneID);
@@ -136,6 +138,7 @@ public class ZoneSystem : MonoBehaviour
         clearAreas.Add(new ClearArea(p, li.m_location.m_exteriorRadius));
     }
     // the zone's vegetation: each kind, as many as its count asks, at places the world's seed decides
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlaceVegetation(Vector2s zoneID, Vector3 zoneCenterPos, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects)
     {
         int seed = (WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0) ^ (zoneID.x * 4271 + zoneID.y * 9187);
@@ -171,7 +174,9 @@ public class ZoneSystem : MonoBehaviour
         float size = instance != null ? instance.m_zoneSize : 64f;
         return new Vector3(id.x * size, 0f, id.y * size);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsZoneGenerated(Vector2s zoneID) => m_generatedZones.Contains(zoneID);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetZoneGenerated(Vector2s zoneID) => m_generatedZones.Add(zoneID);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2s zoneID) => m_zones.ContainsKey(zoneID);
@@ -179,7 +184,9 @@ public class ZoneSystem : MonoBehaviour
     public int SectorToIndex(Vector2s s) { int w = 2 * 500 + 1; return (s.y + 500) * w + s.x + 500; }
 
     // heights: the terrain of the WorldGenerator, raised by whatever solid stands on it
-    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetGroundHeight(Vector3 p) => Heightmap.GetHeight(p);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return IsZoneLoaded(p); }
     public float GetSolidHeight(Vector3 p) { GetSolidHeight(p, out float h, 1000); return h; }
     public bool GetSolidHeight(Vector3 p, out float height, int sourceLayer = 1000)
@@ -241,6 +248,22 @@ public class ZoneSystem : MonoBehaviour
         }
         return found;
     }
+    public bool ZoneHasLocation(Vector3 point) => m_locationInstances.ContainsKey(GetZone(point));
+    // the map's location icons: where each placed location with an icon stands
+    public void GetLocationIcons(Dictionary<Vector3, string> icons)
+    {
+        foreach (var li in m_locationInstances.Values)
+            if (li.m_location != null && (li.m_location.m_iconAlways || li.m_location.m_iconPlaced && li.m_placed)) icons[li.m_position] = li.m_location.m_prefabName;
+    }
+    public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
+    {
+        hmap = Heightmap.FindHeightmap(p);
+        p.y = GetGroundHeight(p);
+        float hx = GetGroundHeight(p + Vector3.right), hz = GetGroundHeight(p + Vector3.forward);
+        normal = new Vector3(p.y - hx, 1f, p.y - hz).normalized;
+        biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(p) : Heightmap.Biome.Meadows;
+        biomeArea = Heightmap.BiomeArea.Median;
+    }
     public ZoneLocation GetLocation(string name) { foreach (var l in m_locations) if (l.m_prefabName == name) return l; return null; }
     public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
     {
@@ -261,6 +284,7 @@ public class Location : MonoBehaviour
 
     private void Awake() { s_allLocations.Add(this); }
     private void OnDestroy() { s_allLocations.Remove(this); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsInsideNoBuildLocation(Vector3 point)
     {
         foreach (var l in s_allLocations) if (l.m_noBuild && l.IsInside(point, 0f)) return true;
