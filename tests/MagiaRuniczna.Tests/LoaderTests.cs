@@ -23,7 +23,7 @@ namespace MagiaRuniczna.Tests
                 string guid = t.GetCustomAttribute<BepInPlugin>().GUID;
                 Assert.True(Chainloader.PluginInfos.TryGetValue(guid, out var info), guid + " is not loaded");
                 Assert.IsType(t, info.Instance);
-                Assert.True(Host.Loader.Loaded.Contains(info.Instance));
+                Assert.Contains(info.Instance, Host.Loader.Loaded);
             }
         }
 
