@@ -193,7 +193,7 @@ namespace MagiaRuniczna
             {
                 RuneCircleCore.ForEachActive(sl =>
                 {
-                    if (sl.Kind == RuneShapeKind.Othala
+                    if (sl.Kind == RuneCircleCore.CircleKind.Shelter
                         && Utils.DistanceXZ(sl.Pos, p) <= sl.Radius + 0.5f)
                     { inside = true; return false; }
                     return true;

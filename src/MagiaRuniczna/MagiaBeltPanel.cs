@@ -1230,14 +1230,14 @@ namespace MagiaRuniczna
             if (e == null) return "";
             var s = MagiaBeltRules.EffectiveCost(e).ToString("0.##", CultureInfo.InvariantCulture).Replace('.', ',');
             // One-shot effects are priced per use; every other cost kind is priced per minute.
-            return e.CostKind == MagiaBeltCostKind.OneShotJump ? s + " / użycie" : s + " / min";
+            return e.CostKind == MagiaBeltCostKind.PerProc ? s + " / użycie" : s + " / min";
         }
 
         private static string DetailCost(MagiaBeltEffectDef e)
         {
             if (e == null) return "";
             var s = MagiaBeltRules.EffectiveCost(e).ToString("0.##", CultureInfo.InvariantCulture).Replace('.', ',');
-            return e.CostKind == MagiaBeltCostKind.OneShotJump ? s + " / użycie" : s + " / min";
+            return e.CostKind == MagiaBeltCostKind.PerProc ? s + " / użycie" : s + " / min";
         }
 
         private static string OneLine(string s, int max)

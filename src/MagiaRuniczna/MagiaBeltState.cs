@@ -613,7 +613,7 @@ namespace MagiaRuniczna
                 // The catalog lookup gets the EffectId even when it is empty or null; an unknown
                 // id gives null, and the slot is skipped.
                 MagiaBeltEffectDef d = MagiaBeltCatalog.Get(s.EffectId);
-                if (d == null || d.CostKind != MagiaBeltCostKind.PerMinute) continue;
+                if (d == null || d.CostKind != MagiaBeltCostKind.PerMin) continue;
                 if (d.Hook == MagiaBeltHook.None) continue; // scripts no longer drain
                 if (d.Id == "Light_1")
                 {

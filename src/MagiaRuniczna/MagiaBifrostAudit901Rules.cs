@@ -5,9 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using Jotunn.Managers;
-using GuiR = MagiaRuniczna.MagiaBifrostGuiRules;
-using MGui = MagiaRuniczna.MagiaGuiUtils;
-using ELF = MagiaRuniczna.MagiaEnemyLevelFontRules;
 
 namespace MagiaRuniczna
 {

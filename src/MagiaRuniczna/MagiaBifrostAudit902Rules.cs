@@ -1,6 +1,5 @@
 using HarmonyLib;
 using UnityEngine;
-using GuiR = MagiaRuniczna.MagiaBifrostGuiRules;
 
 namespace MagiaRuniczna
 {

@@ -5,8 +5,6 @@ using UnityEngine.UI;
 using Jotunn.Managers;
 using Jotunn.Entities;
 using Jotunn.Extensions;
-using GuiR = MagiaRuniczna.MagiaBifrostGuiRules;
-using MGui = MagiaRuniczna.MagiaGuiUtils;
 
 namespace MagiaRuniczna
 {

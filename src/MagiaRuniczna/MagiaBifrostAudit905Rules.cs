@@ -2,7 +2,6 @@ using System;
 using Jotunn.Managers;
 using Jotunn.Extensions;
 using UnityEngine;
-using GuiR = MagiaRuniczna.MagiaBifrostGuiRules;
 
 namespace MagiaRuniczna
 {

@@ -2,8 +2,6 @@ using System;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using GuiR = MagiaRuniczna.MagiaBifrostGuiRules;
-using MGui = MagiaRuniczna.MagiaGuiUtils;
 using TMPro;
 
 namespace MagiaRuniczna

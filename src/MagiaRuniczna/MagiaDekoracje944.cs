@@ -486,7 +486,7 @@ namespace MagiaRuniczna
 
             if (e.Shape == MagiaKrysztaly944Rules.Shape.Geoda || e.Shape == MagiaKrysztaly944Rules.Shape.MalaGeoda)
             {
-                if (e.Hue == MagiaCrystal943.Hue.Fiolet) MagiaKrysztalLook944.ForcePurple(root);
+                if (e.Hue == MagiaKrysztaly944Rules.Hue.Fiolet) MagiaKrysztalLook944.ForcePurple(root);
                 MagiaKrysztalLook944.LogGeode(root, e.Prefab);
             }
 

@@ -144,7 +144,7 @@ namespace MagiaRuniczna
             Inventory i = p != null ? p.GetInventory() : null;
             if (i == null) return false;
             foreach (ItemDrop.ItemData j in Equipped(p))
-                if (MagiaEnchant.Scope(j) == MagiaCrewScope.Armour && MagiaEnchant.RuneOf(j) == (byte)id && MagiaEnchant.Lit(j))
+                if (MagiaEnchant.Scope(j) == MagiaEnchantFxRules.ScopeArmour && MagiaEnchant.RuneOf(j) == (byte)id && MagiaEnchant.Lit(j))
                     return true;
             return false;
         }
@@ -517,7 +517,7 @@ namespace MagiaRuniczna
             if (!MagiaEnchantPolicy.On || player == null || player != Player.m_localPlayer || player.IsDead() || hit == null) return;
             BillingOwner(player);
             foreach (ItemDrop.ItemData item in Equipped(player)) {
-                if (item != null && item.m_equipped && MagiaEnchant.Scope(item) == MagiaCrewScope.Armour &&
+                if (item != null && item.m_equipped && MagiaEnchant.Scope(item) == MagiaEnchantFxRules.ScopeArmour &&
                     MagiaEnchant.Lit(item)) { MagiaRuneId rune = (MagiaRuneId)MagiaEnchant.RuneOf(item);
                 // The rune is added to the protecting set only after it matches this hit, and
                 // armour is billed only for matching hits.

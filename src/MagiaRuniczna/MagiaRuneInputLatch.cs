@@ -1,4 +1,3 @@
-using MagiaRuniczna.Circles;
 using UnityEngine;
 
 namespace MagiaRuniczna

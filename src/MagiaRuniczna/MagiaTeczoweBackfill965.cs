@@ -13,7 +13,6 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 using TMPro;
-using AssetIds = MagiaRuniczna.MagiaRuniczna980JsonAssets.Ids;
 
 namespace MagiaRuniczna {
     /// <summary>

@@ -176,7 +176,7 @@ namespace MagiaRuniczna
                 s_setOk = MagiaBeltState.PutOnlyForTest((byte)d.Rune, d.Id, out s_err);
                 // Stat effects are judged by max health, stamina or carry change only when their
                 // filter is Any.
-                s_statHook = d.Filter == MagiaBeltFilter.Any && (d.Hook == MagiaBeltHook.MaxHp
+                s_statHook = d.Filter == MagiaBeltFilter.None && (d.Hook == MagiaBeltHook.MaxHp
                     || d.Hook == MagiaBeltHook.MaxStamina || d.Hook == MagiaBeltHook.Carry);
                 s_next = Time.time + MagiaTestPasRules.SekundNaEfekt;
                 // Progress is printed every 24 effects.
@@ -254,7 +254,7 @@ namespace MagiaRuniczna
                 string ocena;
                 if (!sl.On) ocena = "wyłączony";
                 else if (MagiaPasProbe.WasFired(sl.EffectId)) ocena = "ZADZIAŁAŁ";
-                else if (d != null && d.CostKind == MagiaBeltCost.PerMinute && MagiaPasProbe.WasAsked(sl.EffectId))
+                else if (d != null && d.CostKind == MagiaBeltCostKind.PerMin && MagiaPasProbe.WasAsked(sl.EffectId))
                     ocena = "działa w tle (płatny na minutę) – test nie widzi chwili działania, sprawdź na oko";
                 else if (MagiaPasProbe.WasAsked(sl.EffectId)) ocena = "pilnowany, ale ani razu nie zadziałał";
                 else ocena = "ani razu nie użyty";

@@ -108,6 +108,13 @@ namespace MagiaRuniczna
         }
     }
 
+    /// <summary>Kafelek kamienia wiru 0.41.62 (2×1), z którym 4164 porównuje swój.</summary>
+    internal static class MagiaBifrostWheelBoostRules
+    {
+        internal const float StoneScaleU = 2f;
+        internal const float StoneScaleV = 1f;
+    }
+
     /// <summary>Czysta logika 0.42.164: kafelek kamienia 2×1, normalna 0,85, tekstura kamienia z prefabów gry.</summary>
     internal static class MagiaBifrostPedestal4164Rules
     {

@@ -28,7 +28,7 @@ namespace MagiaRuniczna
                 foreach (MagiaBeltEffectDef d in e)
                 {
                     if (d.Unique) uniq++;
-                    if (d.Class == MagiaBeltClass.Podstawowe) basic++;
+                    if (d.Class == MagiaBeltClass.Stale) basic++;
                     else if (d.Class == MagiaBeltClass.Sytuacyjne) situ++;
                     else enh++;
                     string t = (d.Name + " " + d.Desc).ToLowerInvariant();
@@ -80,7 +80,7 @@ namespace MagiaRuniczna
                 foreach (MagiaBeltEffectDef d in e)
                 {
                     if (d.Unique) uniq++;
-                    if (d.Class == MagiaBeltClass.Podstawowe) basic++;
+                    if (d.Class == MagiaBeltClass.Stale) basic++;
                     else if (d.Class == MagiaBeltClass.Sytuacyjne) situ++;
                     else enh++;
                     string t = (d.Name + " " + d.Desc).ToLowerInvariant();

@@ -3,7 +3,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using MagiaRuniczna;
-using MagiaRuniczna.RuneUi;
 
 namespace RuneOfAlgiz
 {

@@ -69,7 +69,6 @@ namespace RuneOfDagaz
             // Harmony patches and the cleanse RPC are set up in Awake, before any prefab exists,
             // so the caster component added next can rely on them.
             DagazWheelBlock.TryApply(_harmony);
-            MagiaRuniczna.MagiaDagazCleanseRpc.Register();
             DagazCleanseNet.Apply(_harmony);
             gameObject.AddComponent<DagazCaster>();
             Log.LogInfo(PluginName + " " + PluginVersion + " załadowany.");

@@ -29,7 +29,7 @@ namespace RuneOfLight
                 // A light the caster carries counts as hit whatever the aim, so it still shrinks
                 // when held behind or at the chest.
                 bool carrided   = rl.IsCarried && rl.CarrierPid == p.GetPlayerID();
-                bool hit        = carrided || MagiaRuniczna.Sowilo628Rules.Targeted(toLight.x, toLight.y, toLight.z,
+                bool hit        = carrided || Sowilo628Rules.Targeted(toLight.x, toLight.y, toLight.z,
                                       direction.x, direction.y, direction.z, range);
                 MagiaRuniczna.MagiaLog.Throttled("sowilo.red855",
                     "Redukcja (0.40.855): światło " + toLight.magnitude.ToString("0.0") + " m od piersi, " +
@@ -52,7 +52,7 @@ namespace RuneOfLight
 
                 var rp = target.ReductionPoint;
                 Vector3 toTarget = rp - point;
-                if (!MagiaRuniczna.Sowilo628Rules.InCone(toTarget.x, toTarget.y, toTarget.z,
+                if (!Sowilo628Rules.InCone(toTarget.x, toTarget.y, toTarget.z,
                         direction.x, direction.y, direction.z, range)) continue;
 
                 target.RequestLightReduction(p);

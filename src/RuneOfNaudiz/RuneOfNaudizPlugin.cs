@@ -502,7 +502,7 @@ namespace RuneOfNaudiz
         {
             Dictionary<string, string> t = new Dictionary<string, string>
             {
-                { "item_runeofnaudiz", "Runa Potrzeby (" + MagiaRuniczna.MagiaRuneNames.Naudiz + ")" },
+                { "item_runeofnaudiz", "Runa Potrzeby (" + MagiaRuniczna.MagiaRuneId.Naudiz + ")" },
                 { "item_runeofnaudiz_desc",
                   "Naudiz – cierpienie i potrzeba. Przytrzymaj lewy przycisk myszy: runa ᚾ unosi się tuż przed tobą, nieco nad głową (kółkiem myszy odsuniesz ją najdalej na 12 metrów), a jej krwawa sfera wysysa życie z wrogów, których runa widzi (najwyżej 8 naraz) — ściany i skały ich zasłaniają, a pancerz nieco osłabia wysysanie. Przytrzymaj E, aby poszerzyć sferę — kosztuje więcej eitru i nie da się jej zmniejszyć (puść lewy przycisk myszy, aby zacząć od nowa). Po zakończeniu odzyskujesz 15% wyssanego zdrowia. Więź z Tiwaz: wrogowie w sferze zwalniają." },
                 { "se_runeofnaudiz_slow", "Spowolnienie Naudiz" },
