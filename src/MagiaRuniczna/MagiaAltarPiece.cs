@@ -1173,7 +1173,7 @@ public sealed class MagiaAltarPiece : MonoBehaviour, Hoverable
             _pendSince507 = Time.unscaledTime;
         }
         MagiaAltarTransferRules.Phase phase = MagiaAltarTransferRules.Age(Time.unscaledTime - _pendSince507);
-        if (phase == MagiaAltarTransferRules.Phase.Fresh) return false;
+        if (phase == MagiaAltarTransferRules.Phase.Send) return false;
         // In the quiet phase the request is neither resent nor closed.
         if (phase == MagiaAltarTransferRules.Phase.Quiet) return true;
         // Some verdicts must not be refunded on timeout alone; for those the age clock restarts

@@ -333,7 +333,7 @@ namespace MagiaRuniczna
             int iss;
             // Candidate 1 at 3.2 m must win over a keyed stone_pillar at 100 m and a ring at 50 m.
             var bi = PickBest(cands, 3, 0f, 0f, 0L, 0L, 2.4f, 6f, out d, out iss);
-            if (bi != 1 || Math.Abs(d - 3.2f) > 1e-3f || iss != (int)MagiaBifrostPedestalRules.IssueCode.Ok)
+            if (bi != 1 || Math.Abs(d - 3.2f) > 1e-3f || iss != (int)MagiaBifrostPedestalRules.PlaceIssue.Ok)
             {
                 why = "najbliższy krąg 3,2 m w oknie 2,4–6 m";
                 return false;
@@ -343,7 +343,7 @@ namespace MagiaRuniczna
                 {
                     new Cand {User=9, Id=1, X=3f, Z=0f, PrefabHash=Hash("stone_pillar"), Name="stone_pillar", HasRingKeys=true},
                 }, 1, 0f, 0f, 0L, 0L, 2.4f, 6f, out d, out iss) != 0
-                || iss != (int)MagiaBifrostPedestalRules.IssueCode.Ok
+                || iss != (int)MagiaBifrostPedestalRules.PlaceIssue.Ok
                 || Math.Abs(d - 3f) > 1e-3f)
             {
                 why = "krąg z obcym hashem i kluczami musiał być znaleziony (to była przyczyna NoRing)";
@@ -351,7 +351,7 @@ namespace MagiaRuniczna
             }
             // none
             if (PickBest(Array.Empty<Cand>(), 0, 0f, 0f, 0L, 0L, 2.4f, 6f, out d, out iss) != -1
-                || iss != (int)MagiaBifrostPedestalRules.IssueCode.NoRing || d < 900f)
+                || iss != (int)MagiaBifrostPedestalRules.PlaceIssue.NoRing || d < 900f)
             {
                 why = "brak kręgu = NoRing / 999";
                 return false;

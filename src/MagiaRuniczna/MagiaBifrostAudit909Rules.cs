@@ -300,7 +300,7 @@ namespace MagiaRuniczna
                 2.2f, 6f,
                 out farD, out farIssue);
             float expectedFar = MagiaBifrostPedestalRules.LinkDistance(0f, 0f, RingX, RingZ);
-            if (biF != 0 || farIssue != (int)MagiaBifrostPedestalRules.IssueCode.TooFar
+            if (biF != 0 || farIssue != (int)MagiaBifrostPedestalRules.PlaceIssue.TooFar
                 || Math.Abs(farD - expectedFar) > 0.05f || farD < 100f)
             {
                 why = "krąg z Birkheim vs prefab (0,0,0) ma być TooFar (było NoRing/999): d="
@@ -315,7 +315,7 @@ namespace MagiaRuniczna
                 2.2f, 6f,
                 out fromGhost, out issueG);
             float expectedLink = MagiaBifrostPedestalRules.LinkDistance(ghostX, ghostZ, RingX, RingZ);
-            if (biG != 0 || issueG != (int)MagiaBifrostPedestalRules.IssueCode.Ok
+            if (biG != 0 || issueG != (int)MagiaBifrostPedestalRules.PlaceIssue.Ok
                 || Math.Abs(fromGhost - expectedLink) > 0.05f)
             {
                 why = "duch koło kręgu Birkheim ma być Ok: d=" + fromGhost.ToString("0.00")
@@ -330,7 +330,7 @@ namespace MagiaRuniczna
             if (PickBestAnyDistance(cands, 1, RingX + 1f, RingZ, 0L, 0L,
                     2.2f, 6f,
                     out okD, out okIssue) != 0
-                || okIssue != (int)MagiaBifrostPedestalRules.IssueCode.TooClose
+                || okIssue != (int)MagiaBifrostPedestalRules.PlaceIssue.TooClose
                 || Math.Abs(okD - 1f) > 1e-3f)
             {
                 why = "1 m od środka = TooClose, nie NoRing";
@@ -341,7 +341,7 @@ namespace MagiaRuniczna
             if (PickBestAnyDistance(cands, 1, RingX + 2.21f, RingZ, 0L, 0L,
                     2.2f, 6f,
                     out okD, out okIssue) != 0
-                || okIssue != (int)MagiaBifrostPedestalRules.IssueCode.Ok
+                || okIssue != (int)MagiaBifrostPedestalRules.PlaceIssue.Ok
                 || Math.Abs(okD - 2.21f) > 1e-3f)
             {
                 why = "2,21 m XZ od środka ma być Ok po obniżeniu min do 2,2";
@@ -352,7 +352,7 @@ namespace MagiaRuniczna
             if (PickBestAnyDistance(Array.Empty<MagiaBifrostAudit908Rules.Cand>(), 0, ghostX, ghostZ, 0L, 0L,
                     2.2f, 6f,
                     out okD, out okIssue) != -1
-                || okIssue != (int)MagiaBifrostPedestalRules.IssueCode.NoRing || okD < 900f)
+                || okIssue != (int)MagiaBifrostPedestalRules.PlaceIssue.NoRing || okD < 900f)
             {
                 why = "brak kandydatów = NoRing / 999";
                 return false;

@@ -176,7 +176,7 @@ namespace MagiaRuniczna
             why = "";
             // Guards the shared range constant so changing it in the pedestal rules breaks this
             // test and the 6 m message together.
-            if (Math.Abs(MagiaBifrostPedestalRules.LinkRangeMeters - 6f) > 0.001f)
+            if (Math.Abs(MagiaBifrostPedestalRules.LinkRange - 6f) > 0.001f)
             {
                 why = "limit powiązania 6 m"; return false;
             }

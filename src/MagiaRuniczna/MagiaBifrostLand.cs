@@ -582,7 +582,7 @@ namespace MagiaRuniczna
                 MagiaBifrost928Rules.Known known928 = MagiaBifrost928Rules.KnownVerdict(known.y, hits, hitYs, insides, knownInside, out pick, out landY);
                 MagiaBifrostAudit926Rules.KnownVerdict verdict =
                     known928 == MagiaBifrost928Rules.Known.Blocked ? MagiaBifrostAudit926Rules.KnownVerdict.Blocked :
-                    known928 == MagiaBifrost928Rules.Known.Ground ? MagiaBifrostAudit926Rules.KnownVerdict.Ground :
+                    known928 == MagiaBifrost928Rules.Known.Candidate ? MagiaBifrostAudit926Rules.KnownVerdict.Candidate :
                     MagiaBifrostAudit926Rules.KnownVerdict.KnownY;
                 // Index 0 is the exit and index 1 the centre, as LandCandidates orders them. Both
                 // are used only for logging.
@@ -599,7 +599,7 @@ namespace MagiaRuniczna
                     return Result.None;
                 }
 
-                if (verdict == MagiaBifrostAudit926Rules.KnownVerdict.Ground)
+                if (verdict == MagiaBifrostAudit926Rules.KnownVerdict.Candidate)
                 {
                     // Pick indexes the full candidate array. Since it came from the trimmed
                     // prefix, it is always within cand.

@@ -134,7 +134,7 @@ namespace MagiaRuniczna {
             MagiaBifrostLand.Result r = MagiaBifrostLand.Resolve(dest, out land, out basis);
             // A resolved landing more than 16 m from the destination is treated as still-loading
             // terrain rather than accepted.
-            if (r == MagiaBifrostLand.Result.Success && MagiaBifrostAudit919Rules.LandTooFar(dest.x, dest.z, land.x, land.z, 16f)) {
+            if (r == MagiaBifrostLand.Result.Safe && MagiaBifrostAudit919Rules.LandTooFar(dest.x, dest.z, land.x, land.z, 16f)) {
                 r = MagiaBifrostLand.Result.WaitingTerrain;
                 basis = "too-far";
             }

@@ -188,6 +188,33 @@ namespace MagiaRuniczna
             return true;
         }
 
+        /// <summary>
+        /// Fills map with each owner's live load: [0] circles, [1] other objects (signs, spells),
+        /// counted as NewestOwnCircle judges them, with life as the circles' lifetime.
+        /// </summary>
+        internal static void CountInto(Dictionary<long, int[]> map, float life)
+        {
+            map.Clear();
+            ZDOMan man = ZDOMan.instance;
+            if (man == null) return;
+            EnsureSeed();
+            Hashes();
+            foreach (KeyValuePair<ZDOID, int> e in s_idx)
+            {
+                CircleUpkeepRules.Kind k = CircleUpkeepRules.Kinds[e.Value];
+                ZDO z = man.GetZDO(e.Key);
+                if (z == null || z.GetPrefab() != s_kindHash[e.Value]) continue;
+                long owner = z.GetLong(k.OwnerKey, 0L);
+                if (owner == 0) continue;
+                bool dispelled = k.Dispel != null && z.GetBool(k.Dispel, false);
+                if (!CircleUpkeepRules.Counts(k.Circle, CircleLifetime.IsPillarAnchored(z), dispelled,
+                        CircleLifetime.AgeSeconds(z), MagiaObjSpellRules.LifeFor(k.Prefab, life))) continue;
+                int[] v;
+                if (!map.TryGetValue(owner, out v)) { v = new int[2]; map[owner] = v; }
+                v[k.Circle ? 0 : 1]++;
+            }
+        }
+
         internal static int CountOwnObj(long owner)
         {
             ZDOMan man = ZDOMan.instance;

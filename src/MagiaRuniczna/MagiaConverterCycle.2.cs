@@ -219,7 +219,7 @@ namespace MagiaRuniczna
                 int prog = zdo.GetInt("mr_prz_cypr", 0);
                 // A full output is flushed through TryCommit first, then state, output room and
                 // progress are read again. If it is still full, the start is refused.
-                if (st0 == MagiaConverterCycleRules.OutFull)
+                if (st0 == MagiaConverterCycleRules.StBlocked)
                 {
                     TryCommit(piece, zdo);
                     st0 = zdo.GetInt("mr_prz_cyst", 0);
@@ -228,7 +228,7 @@ namespace MagiaRuniczna
                     outRoom = MagiaConverterProcessRules.Deposit(w0b, w1b, 1, stack,
                         out _w1, out _w0) == 0;
                     prog = zdo.GetInt("mr_prz_cypr", 0);
-                    if (st0 == MagiaConverterCycleRules.OutFull || !outRoom)
+                    if (st0 == MagiaConverterCycleRules.StBlocked || !outRoom)
                     {
                         MagiaRunicznaPlugin.Log?.LogInfo("[PrzetwornikCykl] start: Blocked — commit nie przeszedł / pełne wyjście");
                         return;
@@ -251,7 +251,7 @@ namespace MagiaRuniczna
                 {
                     if (!outRoom)
                     {
-                        zdo.Set("mr_prz_cyst", MagiaConverterCycleRules.OutFull);
+                        zdo.Set("mr_prz_cyst", MagiaConverterCycleRules.StBlocked);
                         MagiaRunicznaPlugin.Log?.LogInfo("[PrzetwornikCykl] start blocked — pełne wyjście");
                     }
                     else
@@ -352,7 +352,7 @@ namespace MagiaRuniczna
                 { MagiaLog.Throttled("przetwornik.pay.shape", "[PrzetwornikCykl] pay odrzucone: zła kwota/seq paid=" + paid + " seq=" + seq, 10f, LogLevel.Warning); return; }
                 int st = zdo.GetInt("mr_prz_cyst", 0);
                 if (st != 1
-                    && st != MagiaConverterCycleRules.WaitFuel
+                    && st != MagiaConverterCycleRules.StWaitingForEnergy
                     && st != 4)
                 { MagiaRunicznaPlugin.Log?.LogInfo("[PrzetwornikCykl] pay ignored state=" + st); return; }
                 int prog = zdo.GetInt("mr_prz_cypr", 0);
@@ -363,7 +363,7 @@ namespace MagiaRuniczna
                 if (good < 0) good = 0;
                 if (good == 0)
                 {
-                    zdo.Set("mr_prz_cyst", MagiaConverterCycleRules.WaitFuel);
+                    zdo.Set("mr_prz_cyst", MagiaConverterCycleRules.StWaitingForEnergy);
                     MagiaRunicznaPlugin.Log?.LogInfo("[PrzetwornikCykl] waiting for energy prog=" + prog + " cycleId=" + cycleId);
                     return;
                 }
@@ -379,7 +379,7 @@ namespace MagiaRuniczna
                 if (clamped > rem) clamped = rem;
                 if (clamped == 0)
                 {
-                    zdo.Set("mr_prz_cyst", MagiaConverterCycleRules.WaitFuel);
+                    zdo.Set("mr_prz_cyst", MagiaConverterCycleRules.StWaitingForEnergy);
                     return;
                 }
                 // A seq of 0 is not stored, so it never raises the bar for later pays.
@@ -534,7 +534,7 @@ namespace MagiaRuniczna
                     // the cycle charging while energy is still free.
                     if (MagiaConverterFlowRules.StayChargingWhenNoUnit(free, power)) return;
                     if (piece.Nview.IsOwner())
-                        zdo.Set("mr_prz_cyst", MagiaConverterCycleRules.WaitFuel);
+                        zdo.Set("mr_prz_cyst", MagiaConverterCycleRules.StWaitingForEnergy);
                     else
                         MagiaConverterProcess.RequestCyPay(piece, cycleId, 0, NextClientPaySeq(zdo));
                     return;

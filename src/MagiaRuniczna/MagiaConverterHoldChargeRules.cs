@@ -30,9 +30,9 @@ internal static class MagiaConverterHoldChargeRules {
         if (prog <= 0 || prog >= progressMax) {
             return false;
         }
-        return st == MagiaConverterCycleRules.Paused
+        return st == MagiaConverterCycleRules.StPaused
             || st == 3
-            || st == MagiaConverterCycleRules.Charging;
+            || st == MagiaConverterCycleRules.StCharging;
     }
 
     /// <summary>Hold may add charge only while the state drains actively.</summary>
@@ -49,7 +49,7 @@ internal static class MagiaConverterHoldChargeRules {
         detail = "";
         int progOld = 0;
         progOld = 10;
-        int stPaused = MagiaConverterCycleRules.Paused;
+        int stPaused = MagiaConverterCycleRules.StPaused;
         bool old = StartResetsProgress_OLD(true, progOld);
         // This models the old behavior, where a re-press on a paused cycle reset progress to 0.
         int progAfterOldRepress = old ? 0 : progOld;
@@ -67,15 +67,15 @@ internal static class MagiaConverterHoldChargeRules {
             detail = "persist lost " + prog;
             return false;
         }
-        if (MayChargeThisTick(false, MagiaConverterCycleRules.Charging)) {
+        if (MayChargeThisTick(false, MagiaConverterCycleRules.StCharging)) {
             detail = "must not charge without hold";
             return false;
         }
-        if (!MayChargeThisTick(true, MagiaConverterCycleRules.Charging)) {
+        if (!MayChargeThisTick(true, MagiaConverterCycleRules.StCharging)) {
             detail = "must charge while hold+Charging";
             return false;
         }
-        if (MayChargeThisTick(true, MagiaConverterCycleRules.Paused)) {
+        if (MayChargeThisTick(true, MagiaConverterCycleRules.StPaused)) {
             detail = "no charge while paused even if hold";
             return false;
         }
@@ -94,7 +94,7 @@ internal static class MagiaConverterHoldChargeRules {
     /// <summary>Testable replica: existing progress 0 begin; small prog resume.</summary>
     internal static HoldStartAction ResolveHoldStart(int st, int prog, int progressMax, bool outputHasRoom) {
         // While already Charging a re-press does nothing, so progress cannot be restarted.
-        if (st == MagiaConverterCycleRules.Charging) {
+        if (st == MagiaConverterCycleRules.StCharging) {
             return HoldStartAction.None;
         }
         // Resume is checked before MayStart so that partial progress is never wiped by a new

@@ -265,7 +265,7 @@ namespace MagiaRuniczna
                     working, now, zdo.GetLong("mr_prz_koniec", 0L),
                     MagiaConverterConfig.Gap,
                     distance, MagiaConverterConfig.Range, points);
-                if (refusal != MagiaConverterProcessRules.Refusal.None)
+                if (refusal != MagiaConverterProcessRules.Refusal.Ok)
                 {
                     MagiaLog.Throttled("przetwornik.odmowa." + refusal,
                         "Przetwornik: prośba odrzucona (" + refusal + ")", 10f, LogLevel.Info);

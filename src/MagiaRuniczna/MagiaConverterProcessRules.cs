@@ -12,6 +12,8 @@ namespace MagiaRuniczna
         /// "nazwy" check.
         /// </summary>
         internal const string RpcStart = "MR_PrzetwornikStart";
+        /// <summary>The lever shows no hover text of its own (the model clears it).</summary>
+        internal const string SwitchHover = "";
         internal const string RpcEnergy = "MR_PrzetwornikEnergy";
         internal const string RpcEnergyNack = "MR_PrzetwornikEnergyNack";
         internal const string RpcTake = "MR_PrzetwornikWez";

@@ -11,6 +11,8 @@ namespace MagiaRuniczna
         internal const string PrefabName = "MagiaRuniczna_Przetwornik";
         internal const string PieceToken = "$piece_magiaruniczna_przetwornik";
         internal const string PieceTokenKey = "piece_magiaruniczna_przetwornik";
+        /// <summary>The converter's box has no name of its own (MagiaConverter clears it).</summary>
+        internal const string ContainerName = "";
         internal const string PieceName = "Przetwornik esencji";
 
         internal const string LeverHover = "[<color=yellow><b>$KEY_Use</b></color>] Przetwórz na Esencję";

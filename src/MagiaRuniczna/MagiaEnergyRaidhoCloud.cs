@@ -176,7 +176,7 @@ namespace MagiaRuniczna
             Player p = Player.m_localPlayer;
             MagiaBifrostAudit926Rules.OwnerChange o = MagiaBifrostAudit926Rules.Owner(
                 p != null, ReferenceEquals(p, s_owner), s_owner != null);
-            if (o == MagiaBifrostAudit926Rules.OwnerChange.None) return;
+            if (o == MagiaBifrostAudit926Rules.OwnerChange.Same) return;
             if (o == MagiaBifrostAudit926Rules.OwnerChange.Logout)
             { s_owner = null; ResetMemory("brak lokalnego gracza (wylogowanie/śmierć)"); return; }
             ResetMemory("nowy lokalny gracz");

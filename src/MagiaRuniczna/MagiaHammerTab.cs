@@ -328,7 +328,7 @@ namespace MagiaRuniczna
             if (k == MagiaBudowle972Rules.Kind.Beam67 || k == MagiaBudowle972Rules.Kind.Ledge) return TypBeam;
             // WallWindow sits in the wall list but is returned as a door, so it sorts next to
             // gates rather than walls.
-            if (k == MagiaBudowle972Rules.Kind.Floor || k == MagiaBudowle972Rules.Kind.Wall67i || k == MagiaBudowle972Rules.Kind.WallWindow ||
+            if (k == MagiaBudowle972Rules.Kind.Wall67 || k == MagiaBudowle972Rules.Kind.Wall67i || k == MagiaBudowle972Rules.Kind.WallWindow ||
                 k == MagiaBudowle972Rules.Kind.WallArch || k == MagiaBudowle972Rules.Kind.Wall4 || k == MagiaBudowle972Rules.Kind.Wall4Cren ||
                 k == MagiaBudowle972Rules.Kind.Crenels || k == MagiaBudowle972Rules.Kind.Corner || k == MagiaBudowle972Rules.Kind.Tower) return k == MagiaBudowle972Rules.Kind.WallWindow ? TypDoor : TypWall;
             if (k == MagiaBudowle972Rules.Kind.GateTower || k == MagiaBudowle972Rules.Kind.StoneGate) return TypDoor;

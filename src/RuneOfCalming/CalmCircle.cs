@@ -366,7 +366,7 @@ namespace RuneOfCalming
 
             try
             {
-                RuneCircleCore.Upsert(MagiaRuniczna.RuneCircleCore.CircleKind.CalmCircle, GetInstanceID(),
+                RuneCircleCore.Upsert(MagiaRuniczna.RuneCircleCore.CircleKind.Wunjo, GetInstanceID(),
                     GroundCenter,
                     Radius, IsActive, _glyph != null ? _glyph.transform.position.y : Center.y);
             }
@@ -487,7 +487,7 @@ namespace RuneOfCalming
             }
             try
             {
-                RuneCircleCore.Upsert(MagiaRuniczna.RuneCircleCore.CircleKind.CalmCircle, GetInstanceID(),
+                RuneCircleCore.Upsert(MagiaRuniczna.RuneCircleCore.CircleKind.Wunjo, GetInstanceID(),
                     GroundCenter,
                     Radius, false, _glyph != null ? _glyph.transform.position.y : Center.y);
             }

@@ -381,7 +381,7 @@ namespace RuneOfFehu
         // --- charge state ---
         private bool _charging;
         private bool _placeCircle;
-        private MagiaRuniczna.RuneCircleCore.CircleKind _hoverKind = MagiaRuniczna.RuneCircleCore.CircleKind.None;
+        private MagiaRuniczna.RuneCircleCore.CircleKind _hoverKind = default(MagiaRuniczna.RuneCircleCore.CircleKind);
         private WorkZone _hoverZone;
         /// <summary>
         /// Full reset that also zeroes the collected pool and hides all charge visuals. Use this

@@ -238,7 +238,7 @@ namespace RuneOfFehu
             try
             {
                 MagiaRuniczna.RuneCircleCore.Upsert(
-                    MagiaRuniczna.RuneCircleCore.CircleKind.FehuZone, GetInstanceID(),
+                    MagiaRuniczna.RuneCircleCore.CircleKind.Fehu, GetInstanceID(),
                     GroundCenter, Radius, true,
                     _glyph != null ? _glyph.transform.position.y : Center.y);
             }
@@ -478,7 +478,7 @@ namespace RuneOfFehu
             catch (Exception e) { MagiaRuniczna.MagiaLog.Site("WorkZone.StartBreak#4", e); }
             try
             {
-                MagiaRuniczna.RuneCircleCore.Upsert(MagiaRuniczna.RuneCircleCore.CircleKind.FehuZone,
+                MagiaRuniczna.RuneCircleCore.Upsert(MagiaRuniczna.RuneCircleCore.CircleKind.Fehu,
                     GetInstanceID(), GroundCenter, Radius, false,
                     _glyph != null ? _glyph.transform.position.y : Center.y);
             }

@@ -366,7 +366,7 @@ namespace RuneOfIsaz
                     status = _concentrated
                         ? string.Format("Koncentracja (E) — szukam metalu do {0:0.#} m pod gruntem", RuneOfIsazPlugin.PenetrationDepthFor(level))
                         : "Brak złoża w celowniku — wyceluj · [E] koncentracja ×2 + kop grunt / przebicie";
-                var mode = (_beam.HittingMetal || _beam.HittingTerrain) ? RadialChargeUI.ChannelMode.Mining : RadialChargeUI.ChannelMode.Aiming;
+                var mode = (_beam.HittingMetal || _beam.HittingTerrain) ? RadialChargeUI.ChannelMode.Flowing : RadialChargeUI.ChannelMode.Searching;
                 _ui.SetChannel(q, mode, name, status);
             }
         }
@@ -684,7 +684,7 @@ namespace RuneOfIsaz
                         : (IsazShape.Simple ? "Bez Voxheim: kopiec zamiast kuli. Kółko zmienia wielkość." : "Dokładanie stawia kulę terenu. Kółko zmienia wielkość.");
                 if (IsazShape.Simple)
                     status += "  Tryb prosty (bez Voxheim).";
-                _ui.SetChannel(hit ? 1f : 0.28f, hit ? RadialChargeUI.ChannelMode.Mining : RadialChargeUI.ChannelMode.Aiming,
+                _ui.SetChannel(hit ? 1f : 0.28f, hit ? RadialChargeUI.ChannelMode.Flowing : RadialChargeUI.ChannelMode.Searching,
                     "Isaz  ·  " + IsazShape.Label() + "  ·  " + d.ToString("0.#") + " m  ·  " + cost.ToString("0.#") + " " + MagiaRuniczna.RuneCircleCore.PoolUnit, status);
             }
         }

@@ -288,7 +288,7 @@ namespace RuneOfJeran
             catch (Exception ex) { MagiaLog.Site("GrowthZone.StartBreak#3", ex); }
             // Upserted with inactive so the shared circle registry stops treating the zone as
             // live.
-            try { RuneCircleCore.Upsert(RuneCircleCore.CircleKind.Jera, GetInstanceID(),
+            try { RuneCircleCore.Upsert(RuneCircleCore.CircleKind.Jeran, GetInstanceID(),
                 GroundCenter, Radius, false, _glyph != null ? _glyph.transform.position.y : Center.y); }
             catch (Exception ex) { MagiaLog.Site("GrowthZone.StartBreak#4", ex); }
             try { _ring.Hide(); }
@@ -634,7 +634,7 @@ namespace RuneOfJeran
             try
             {
                 MagiaRuniczna.RuneCircleCore.Upsert(
-                    MagiaRuniczna.RuneCircleCore.CircleKind.Jera, GetInstanceID(),
+                    MagiaRuniczna.RuneCircleCore.CircleKind.Jeran, GetInstanceID(),
                     GroundCenter, Radius, IsActive,
                     _glyph != null ? _glyph.transform.position.y : Center.y);
             }

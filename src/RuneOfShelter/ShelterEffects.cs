@@ -345,6 +345,15 @@ namespace RuneOfShelter
             }
         }
 
+        /// <summary>Oszołomienie po schronieniu: gracz nosi efekt SE_ShelterDaze.</summary>
+        internal static bool IsDazed(Player p)
+        {
+            if (p == null) return false;
+            foreach (StatusEffect se in p.GetSEMan().GetStatusEffects())
+                if (se is SE_ShelterDaze) return true;
+            return false;
+        }
+
         internal static bool IsEligible(Player p, out ShelterZone zone)
         {
             zone = null;

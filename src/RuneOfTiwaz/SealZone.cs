@@ -271,7 +271,7 @@ namespace RuneOfTiwaz
 
             // The circle registry is refreshed every frame with the current centre, radius and
             // active state.
-            try { RuneCircleCore.Upsert(RuneCircleCore.CircleKind.TiwazExclusion, GetInstanceID(), GroundCenter, Radius, IsActive, _glyph != null ? _glyph.transform.position.y : Center.y); }
+            try { RuneCircleCore.Upsert(RuneCircleCore.CircleKind.Tiwaz, GetInstanceID(), GroundCenter, Radius, IsActive, _glyph != null ? _glyph.transform.position.y : Center.y); }
             catch (System.Exception e) { MagiaLog.Site("RuneOfTiwaz/SealZone.Tick#7", e); }
 
             if (_nview.IsOwner()) OwnerTick(zdo);
@@ -331,7 +331,7 @@ namespace RuneOfTiwaz
             try { RuneSounds.PlayAt(RuneSounds.Kind.Break, transform.position, 0.7f, 28f, 0.92f); } catch (System.Exception e) { MagiaRuniczna.MagiaLog.Site("SealZone.StartBreak#2", e); }
             try { RuneCircleCore.SpawnBreakBurst(transform.position, RuneVisual.RingColor); } catch (System.Exception e) { MagiaRuniczna.MagiaLog.Site("SealZone.StartBreak#3", e); }
             try { _ring.Hide(); } catch (System.Exception e) { MagiaRuniczna.MagiaLog.Site("SealZone.StartBreak#4", e); }
-            try { RuneCircleCore.Upsert(RuneCircleCore.CircleKind.TiwazExclusion, GetInstanceID(), GroundCenter, Radius, false, _glyph != null ? _glyph.transform.position.y : Center.y); } catch (System.Exception e) { MagiaRuniczna.MagiaLog.Site("SealZone.GetInstanceID#1", e); }
+            try { RuneCircleCore.Upsert(RuneCircleCore.CircleKind.Tiwaz, GetInstanceID(), GroundCenter, Radius, false, _glyph != null ? _glyph.transform.position.y : Center.y); } catch (System.Exception e) { MagiaRuniczna.MagiaLog.Site("SealZone.GetInstanceID#1", e); }
             if (_glyph != null) _glyph.SetFade(1f);
         }
 
