@@ -365,7 +365,7 @@ namespace MagiaRuniczna
                         // drain. Either way, "worked" is recomputed from the charge left
                         // afterwards, so a piece that empties this tick already counts as not
                         // working.
-                        if (worked && rune == MagiaDrzewka.GeboRune)
+                        if (worked && rune == (int)MagiaRuneId.Gebo)
                         {
                             MagiaAmuletPassive.GeboTransfer(lp, w, dtw);
                             worked = MagiaAmulet.ChargeOf(w) > 0f;
@@ -413,7 +413,7 @@ namespace MagiaRuniczna
                             worked2 = false;
                         if (worked && worked2 && MagiaEnchantLevels.JewelFx1 != null && def2 != null
                             && MagiaEnchantLevels.JewelFx1 == def2.Id) worked2 = false;
-                        if (worked2 && rune2 == MagiaDrzewka.GeboRune)
+                        if (worked2 && rune2 == (int)MagiaRuneId.Gebo)
                         {
                             MagiaAmuletPassive.GeboTransfer(lp, wr, dtw);
                             worked2 = MagiaAmulet.ChargeOf(wr) > 0f;

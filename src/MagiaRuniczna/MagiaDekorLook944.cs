@@ -47,7 +47,7 @@ namespace MagiaRuniczna
                 // The order of checks matters: "KragDywan" is tested before the general Dywan
                 // kind, so the rune-circle carpet gets the circle texture instead of the plain
                 // carpet one.
-                if (e.Kind == MagiaDekoracje944Rules.Kind.Kociol)
+                if (e.Kind == MagiaDekoracje944Rules.Kind.Kociolek)
                     PrepareCauldron(go);
                 else if (e.Prefab.IndexOf("SwiecaScienna", StringComparison.Ordinal) >= 0)
                     ComposeSconce(go);

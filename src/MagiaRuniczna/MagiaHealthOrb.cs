@@ -240,7 +240,7 @@ namespace MagiaRuniczna
                 float healOut = Mathf.Clamp01(s_hpDeltaSmooth / 8f);
                 float lossOut = Mathf.Clamp01(-s_hpDeltaSmooth / 8f);
                 if (deltaKind == MagiaHealthOrbRules.HpDeltaKind.RealHeal ||
-                    (deltaKind == MagiaHealthOrbRules.HpDeltaKind.Unchanged && deltaHp > 0.02f && sameMax))
+                    (deltaKind == MagiaHealthOrbRules.HpDeltaKind.None && deltaHp > 0.02f && sameMax))
                 {
                     // A heal clears the loss accumulator and a loss clears the heal one, so mixed
                     // small changes do not add up across directions.
@@ -252,7 +252,7 @@ namespace MagiaRuniczna
                         s_healUntil = now + 0.5f;
                 }
                 else if (deltaKind == MagiaHealthOrbRules.HpDeltaKind.RealDamage ||
-                         (deltaKind == MagiaHealthOrbRules.HpDeltaKind.Unchanged && deltaHp < -0.02f && sameMax))
+                         (deltaKind == MagiaHealthOrbRules.HpDeltaKind.None && deltaHp < -0.02f && sameMax))
                 {
                     s_lossAcc += Mathf.Max(0f, -deltaHp);
                     s_healAcc = 0f;

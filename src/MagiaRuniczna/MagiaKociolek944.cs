@@ -211,7 +211,7 @@ namespace MagiaRuniczna
                 }
                 var d = MagiaKociolek953Rules.OwnerReserve(Stan, ZL("mr_koc953_partia"), ZL("mr_koc953_rez_do"), now, HasFire(), recipe, batch);
                 long until = ZL("mr_koc953_rez_do");
-                if (d == MagiaKociolek953Rules.Answer.Zgoda)
+                if (d == MagiaKociolek953Rules.Answer.Przyjeta)
                 {
                     until = (long)Math.Ceiling(now + MagiaKociolek953Rules.ReserveTtl(eta));
                     z.Set("mr_kot943_stan", 3);
@@ -245,7 +245,7 @@ namespace MagiaRuniczna
                 string iluz = z.GetString("mr_koc953_uniewaznione", "");
                 var d = MagiaKociolek953Rules.OwnerPaid(Stan, ZL("mr_koc953_partia"), ZL("mr_koc953_gracz"), ZL("mr_koc953_rez_do"), WorldNow(), batch, partia, MagiaKociolek953Rules.LedgerHas(ok, batch), MagiaKociolek953Rules.LedgerHas(iluz, batch));
                 if (d == MagiaKociolek953Rules.Answer.Odmowa && batch != 0L) z.Set("mr_koc953_uniewaznione", MagiaKociolek953Rules.LedgerAdd(iluz, batch));
-                if (d == MagiaKociolek953Rules.Answer.Zgoda)
+                if (d == MagiaKociolek953Rules.Answer.Przyjeta)
                 {
                     z.Set("mr_koc953_oplacone", MagiaKociolek953Rules.LedgerAdd(ok, batch));
                     z.Set("mr_kot943_stan", 1);
@@ -287,7 +287,7 @@ namespace MagiaRuniczna
                 double now = WorldNow();
                 var d = MagiaKociolek953Rules.OwnerTake(Stan, ZL("mr_koc953_odbior"), ZL("mr_koc953_odbior_do"), now, take, MagiaKociolek953Rules.LedgerHas(z.GetString("mr_koc953_odbior_niewazne", ""), take));
                 int recipeId = Id;
-                if (d == MagiaKociolek953Rules.Answer.Zgoda)
+                if (d == MagiaKociolek953Rules.Answer.Przyjeta)
                 {
                     z.Set("mr_kot943_stan", 4);
                     z.Set("mr_koc953_odbior", take);
@@ -399,7 +399,7 @@ namespace MagiaRuniczna
                 var d = MagiaKociolek955Rules.OwnerReserve(Stan, ZL("mr_koc955_nonce"), ZL("mr_koc953_rez_do"), now, HasFire(), known, known ? rec.MinLevel : 99, Level(), nonce);
                 long until = ZL("mr_koc953_rez_do");
                 long batch = ZL("mr_koc953_partia");
-                if (d == MagiaKociolek955Rules.Answer.Zgoda)
+                if (d == MagiaKociolek955Rules.Answer.Przyjeta)
                 {
                     // Batch numbers come from the cauldron's own sequence, not from the client.
                     // Each new reservation gets the next number.

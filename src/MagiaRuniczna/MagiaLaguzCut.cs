@@ -124,7 +124,7 @@ namespace MagiaRuniczna
                     if (cut >= 32) continue;
                     e = Classify(c, from); _cls[id] = e; cut++; _classified++;
                 }
-                if (e.Kind == MagiaCutRules.Kind.None) continue;
+                if (e.Kind == MagiaCutRules.Kind.Skip) continue;
                 bool onGround = MagiaCutRules.UsesGroundReach(e.Kind) || Has(s_leg, l, c);
                 if (!onGround) continue;
                 int target = e.Target.GetInstanceID();
@@ -226,7 +226,7 @@ namespace MagiaRuniczna
                     pickable != null, obtainable, aggravates, isPlant, isBuilt,
                     tree != null, log != null, destr != null, spawner, dType, hp, chopV,
                     _planted);
-                if (e.Kind == MagiaCutRules.Kind.None) return e;
+                if (e.Kind == MagiaCutRules.Kind.Skip) return e;
                 // Target priority: pickable, then tree, then log, then destructible.
                 e.Target = pickable != null ? (Component)pickable
                     : (tree != null ? (Component)tree : (log != null ? (Component)log : destr));

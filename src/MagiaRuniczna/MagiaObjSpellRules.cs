@@ -31,7 +31,8 @@ namespace MagiaRuniczna
             Piece = 1 << 15,
             Ore = 1 << 16,
             Craft = 1 << 17,
-            Stonecutter = 1 << 18
+            Stonecutter = 1 << 18,
+            AllKnown = (1 << 19) - 1
         }
 
         public enum Lay

@@ -467,7 +467,7 @@ namespace MagiaRuniczna
                     }
                     string from;
                     m = FromPrefab(src, out from);
-                    if (m != null && set == MagiaPalisada971Rules.Set.Graft && (src == MagiaBudowle972Rules.StoneFloorSrc || src == MagiaBudowle972Rules.StoneWallSrc))
+                    if (m != null && set == MagiaPalisada971Rules.Set.Grafit && (src == MagiaBudowle972Rules.StoneFloorSrc || src == MagiaBudowle972Rules.StoneWallSrc))
                     {
                         // Stone materials for the Graft set are tinted to 62 percent grey with a
                         // slightly lower blue channel, giving a paler, cooler stone; the tint is

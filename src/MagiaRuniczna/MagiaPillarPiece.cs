@@ -455,7 +455,7 @@ namespace MagiaRuniczna
 
         internal static int SlotOf(ZDO z, MagiaRuneId id) {
             if (z == null) return -1;
-            for (int s = 0; s < PillarSockets.Slots; s++)
+            for (int s = 0; s < PillarSockets.Count; s++)
                 if (z.GetInt(K(ZRune, s), -1) == (byte)id) return s;
             return -1;
         }
@@ -499,7 +499,7 @@ namespace MagiaRuniczna
         internal int FilledCount {
             get {
                 int n = 0;
-                for (int s = 0; s < PillarSockets.Slots; s++) if (RuneAt(s) >= 0) n++;
+                for (int s = 0; s < PillarSockets.Count; s++) if (RuneAt(s) >= 0) n++;
                 return n;
             }
         }
@@ -1087,7 +1087,7 @@ namespace MagiaRuniczna
                 .Append(Mathf.FloorToInt(Mathf.Min(Cap(), Energy()))).Append("/")
                 .Append(Mathf.FloorToInt(Cap()));
             if (IsLevel2) b.Append("\nSłup podwójny (dwie runy)");
-            for (int s = 0; s < PillarSockets.Slots; s++) b.Append("\n").Append(FieldLine(s));
+            for (int s = 0; s < PillarSockets.Count; s++) b.Append("\n").Append(FieldLine(s));
             int pb = PairBindrune;
             if (pb >= 0)
                 b.Append("\n<color=#9CD86A>Wiązana runa: ")
@@ -1228,7 +1228,7 @@ namespace MagiaRuniczna
 
         internal Vector3 GlyphWorld {
             get {
-                for (int s = 0; s < PillarSockets.Slots; s++) if (RuneAt(s) == 17) return GlyphWorldAt(s);
+                for (int s = 0; s < PillarSockets.Count; s++) if (RuneAt(s) == 17) return GlyphWorldAt(s);
                 return GlyphWorldAt(0);
             }
         }
@@ -1342,7 +1342,7 @@ namespace MagiaRuniczna
         }
 
         internal void RequestGuardKinds(int slot, int mask) {
-            if (Valid) _nv.InvokeRPC(RpcKinds, Mathf.Clamp(slot, 0, PillarSockets.Slots - 1), mask);
+            if (Valid) _nv.InvokeRPC(RpcKinds, Mathf.Clamp(slot, 0, PillarSockets.Count - 1), mask);
         }
 
         private void RPC_Kinds(long sender, int slot, int mask)
@@ -1354,13 +1354,13 @@ namespace MagiaRuniczna
                 MagiaLog.Throttled("slup.kinds", "Słup: zmiana strażników odrzucona (nie twórca, gracz " + p + ")", 10f, LogLevel.Info);
                 return;
             }
-            slot = Mathf.Clamp(slot, 0, PillarSockets.Slots - 1);
+            slot = Mathf.Clamp(slot, 0, PillarSockets.Count - 1);
             // Only five guard bits are kept.
             _nv.GetZDO().Set(K("mr_slup_typy", slot), mask & 31);
         }
 
         internal void RequestRemove(int slot) {
-            if (Valid) { ZPackage pkg = new ZPackage(); pkg.Write(Mathf.Clamp(slot, 0, PillarSockets.Slots - 1)); pkg.Write(NewOp());
+            if (Valid) { ZPackage pkg = new ZPackage(); pkg.Write(Mathf.Clamp(slot, 0, PillarSockets.Count - 1)); pkg.Write(NewOp());
                 _nv.InvokeRPC(RpcRemove3, pkg); }
         }
 
@@ -1444,7 +1444,7 @@ namespace MagiaRuniczna
 
         private void ApplySharedRadius() {
             float want = RadiusAt(0);
-            for (int s = 0; s < PillarSockets.Slots; s++) {
+            for (int s = 0; s < PillarSockets.Count; s++) {
             PillarRune pr = RuneInfoAt(s);
             GameObject go = FindZone(s);
             if (pr == null || go == null || pr.ZRadiusKey == null) continue;
@@ -1486,7 +1486,7 @@ namespace MagiaRuniczna
             if (_nv == null || !_nv.IsOwner()) return;
             long p = AllowedSender(sender, "zdjęcie runy");
             if (p == 0L) { SendOpResult(sender, RpcRemoved, op, 0f); return; }
-            slot = Mathf.Clamp(slot, 0, PillarSockets.Slots - 1);
+            slot = Mathf.Clamp(slot, 0, PillarSockets.Count - 1);
             ZDO z = _nv.GetZDO();
             bool hadRune = z.GetInt(PillarSockets.Key(ZRune, slot), -1) >= 0;
             float store = hadRune ? OwnerStoreContent(slot) : 0f;
@@ -1502,7 +1502,7 @@ namespace MagiaRuniczna
             int slot; float amount; long op = 0L;
             try { slot = pkg.ReadInt(); amount = pkg.ReadSingle(); if (pkg.GetPos() < pkg.Size()) op = pkg.ReadLong(); }
             catch (Exception ex) { MagiaLog.Site("MagiaPillarPiece.RPC_Pour.packet", ex); return; }
-            if (slot < 0 || slot >= PillarSockets.Slots || !(amount > 0f) || !MagiaTx.Finite(amount)) { SendOpResult(sender, RpcPourAck, op, 0f); return; }
+            if (slot < 0 || slot >= PillarSockets.Count || !(amount > 0f) || !MagiaTx.Finite(amount)) { SendOpResult(sender, RpcPourAck, op, 0f); return; }
             if (KnownSender(sender) == 0L) { SendOpResult(sender, RpcPourAck, op, 0f); return; }
             float accepted = OwnerPour(slot, amount);
             SendOpResult(sender, RpcPourAck, op, accepted);
@@ -1540,7 +1540,7 @@ namespace MagiaRuniczna
             z.Set(ZPool, newPool);
             float kick = Time.time + 1.5f;
             // Delays respawns of suspended slots by at least 1.5 s after a refill.
-            for (int i = 0; i < PillarSockets.Slots; i++) if (z.GetBool(K(ZSusp, i), false) && _slots[i].NextSpawnAt < kick) _slots[i].NextSpawnAt = kick;
+            for (int i = 0; i < PillarSockets.Count; i++) if (z.GetBool(K(ZSusp, i), false) && _slots[i].NextSpawnAt < kick) _slots[i].NextSpawnAt = kick;
             return Mathf.Max(0f, newPool - beforePool);
         }
 
@@ -1695,7 +1695,7 @@ namespace MagiaRuniczna
                 ZDO z = (_nv != null && _nv.IsValid()) ? _nv.GetZDO() : null;
                 MagiaPillarRefundRules.Tally t = new MagiaPillarRefundRules.Tally(Pool);
                 float cap = Cap();
-                for (int s = 0; s < PillarSockets.Slots; s++)
+                for (int s = 0; s < PillarSockets.Count; s++)
                 {
                     PillarRune pr = RuneInfoAt(s);
                     if (pr != null)
@@ -1767,7 +1767,7 @@ namespace MagiaRuniczna
         internal static float CapFor(bool gebo) { return gebo ? 1000f : 600f; }
 
         internal int GeboSlot() {
-            for (int s = 0; s < PillarSockets.Slots; s++) if (RuneAt(s) == 21) return s;
+            for (int s = 0; s < PillarSockets.Count; s++) if (RuneAt(s) == 21) return s;
             return -1;
         }
 
@@ -1869,7 +1869,7 @@ namespace MagiaRuniczna
                 float pool = Mathf.Max(0f, z.GetFloat(ZPool, 0f));
                 _diagTickEnd = pool;
                 MagiaPoolDiag.PillarAcc acc = MagiaPoolDiag.For(MagiaPoolDiag.KeyZdo(z));
-                for (int s = 0; s < PillarSockets.Slots; s++) {
+                for (int s = 0; s < PillarSockets.Count; s++) {
                     GameObject go = FindZone(s);
                     if (go == null) continue;
                     ZNetView nv = go.GetComponent<ZNetView>();
@@ -1883,7 +1883,7 @@ namespace MagiaRuniczna
                     string reasons = MagiaPoolDiagRules.Format(acc.Reasons, 8);
                     string circles = MagiaPoolDiagRules.Format(acc.Circles, 8);
                     string runes = "";
-                    for (int s = 0; s < PillarSockets.Slots; s++) {
+                    for (int s = 0; s < PillarSockets.Count; s++) {
                         PillarRune pr = RuneInfoAt(s);
                         if (pr != null) runes = runes + (runes.Length > 0 ? "+" : "") + pr.Id.ToString();
                     }
@@ -1908,7 +1908,7 @@ namespace MagiaRuniczna
             // Two passes: aura and timed runes pay from the pool first, and then own-pool and
             // store runes reconcile against what remains.
             for (int pass = 0; pass < 2; pass++)
-                for (int s = 0; s < PillarSockets.Slots; s++)
+                for (int s = 0; s < PillarSockets.Count; s++)
                     if (PaysFirst(RuneInfoAt(s)) == (pass == 0)) OwnerTickSlot(_slots[s]);
             try { FlightOwnerTick(0.5f); } catch (Exception ex) { MagiaLog.Site("MagiaPillarPiece.FlightOwnerTick", ex); }
             FeedAround();
@@ -1982,7 +1982,7 @@ namespace MagiaRuniczna
         private void WriteMirrors() {
             ZDO z = _nv.GetZDO();
             float pool = Mathf.Max(0f, z.GetFloat(ZPool, 0f));
-            for (int s = 0; s < PillarSockets.Slots; s++) {
+            for (int s = 0; s < PillarSockets.Count; s++) {
                 PillarRune pr = RuneInfoAt(s);
                 if (!OwnPool(pr)) continue;
                 GameObject go = FindZone(s);
@@ -2205,7 +2205,7 @@ namespace MagiaRuniczna
             for (int i = 0; i < All.Count; i++) {
                 MagiaPillarPiece p = All[i];
                 if (p == null || !p.Placed) continue;
-                for (int s = 0; s < PillarSockets.Slots; s++)
+                for (int s = 0; s < PillarSockets.Count; s++)
                     if (MagiaPillarOrphanRules.SlotTracks(p.FindZone(s) == circle, p.RuneAt(s) >= 0, p.SuspendedAt(s))) { n++; break; }
             }
             return n;
@@ -2250,7 +2250,7 @@ namespace MagiaRuniczna
         }
 
         internal void RemoveAllZonesNow() {
-            for (int s = 0; s < PillarSockets.Slots; s++)
+            for (int s = 0; s < PillarSockets.Count; s++)
                 try { RemoveZone(s); } catch (Exception ex) { MagiaLog.Site("MagiaPillarPiece.RemoveAllZonesNow", ex); }
         }
 

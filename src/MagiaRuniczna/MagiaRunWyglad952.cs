@@ -90,7 +90,7 @@ namespace MagiaRuniczna
                 return;
             }
             MagiaRunWyglad952Rules.Style style = MagiaRunWyglad952Rules.StyleOf(e.Prefab);
-            if (style == MagiaRunWyglad952Rules.Style.Inne)
+            if (style == MagiaRunWyglad952Rules.Style.Brak)
             {
                 return;
             }

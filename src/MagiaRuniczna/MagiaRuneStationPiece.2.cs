@@ -797,7 +797,7 @@ public class MagiaRuneStationPiece : MonoBehaviour, Hoverable, Interactable
             if (GiveUp(p.Tries))
             {
                 var act = FallbackAct(p);
-                if (act == MagiaStationRules.FallbackAct.Fallback) { s_pend.RemoveAt(i); Fallback(p); continue; }
+                if (act == MagiaStationRules.FallbackAct.Return) { s_pend.RemoveAt(i); Fallback(p); continue; }
                 if (act == MagiaStationRules.FallbackAct.Skip) { s_pend.RemoveAt(i);
                     MagiaRunicznaPlugin.Log?.LogInfo($"Krąg (0.40.216): {p.Op} – właściciel zapisał wykonanie w ZDO stacji, nic nie cofam");
                     continue; }

@@ -1236,7 +1236,7 @@ namespace MagiaRuniczna
                         MagiaStationRules.FallbackAct craftFallback =
                             MagiaStationPendingRules.CraftAfterRetries818(s_given.Contains(p.Nonce));
                         s_pend.RemoveAt(i);
-                        if (craftFallback == MagiaStationRules.FallbackAct.Retry)
+                        if (craftFallback == MagiaStationRules.FallbackAct.Return)
                             Fallback(p);
                         else
                             MagiaRunicznaPlugin.Log?.LogInfo("Krąg (0.40.818): Twórz – przedmiot już przyjęty, nic nie cofam");
@@ -1245,7 +1245,7 @@ namespace MagiaRuniczna
                     if (GiveUp(p.Tries))
                     {
                         MagiaStationRules.FallbackAct fallback = FallbackAct(p);
-                        if (fallback == MagiaStationRules.FallbackAct.Retry)
+                        if (fallback == MagiaStationRules.FallbackAct.Return)
                         {
                             s_pend.RemoveAt(i);
                             Fallback(p);

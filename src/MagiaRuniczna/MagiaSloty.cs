@@ -164,7 +164,7 @@ namespace MagiaRuniczna
             var act = MagiaSlotyRules.Decide(ExtraSlotsPresent(), done, inSlots.Count, hasBackup);
             // If there is nothing to migrate, the character is still marked as done, so the
             // decision is not repeated on later spawns.
-            if (act == MagiaSlotyRules.Migrate.Nothing)
+            if (act == MagiaSlotyRules.Migrate.Nic)
             {
                 if (!done) cd["MR_SlotyMigracjaV1"] = "1";
                 return;

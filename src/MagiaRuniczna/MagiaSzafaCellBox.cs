@@ -538,7 +538,7 @@ namespace MagiaRuniczna
                         // player's edit made while the panel was open be detected instead of
                         // silently overwritten.
                         var decision = MagiaSzafaMergeRules.Decide(stSnap, hasSnap, stMine, hasMine, stNow, hasNow, changedSnapshot, out stToWrite, out toReturn, out writeDeficit);
-                        if (decision == MagiaSzafaMergeRules.Decision.NoWrite) continue;
+                        if (decision == MagiaSzafaMergeRules.Decision.KeepTheirs) continue;
                         string nm = cells[i].CustomName; string asg = cells[i].AssignedPrefab;
                         // Przypisanie prefabu przegródki brane ze snapshotu, gdy go brak,
                         // żeby opróżniona przegródka zachowała przypisanie.
