@@ -1,12 +1,159 @@
-// The game's stand-in: the vanilla prefabs the mod clones or looks up by name, as plain objects with
-// the components their callers expect.
+// The game's stand-in: the vanilla prefabs that the mod clones or looks up by name, as plain objects
+// with the components their callers expect (items an ItemDrop, pieces a Piece and their station or
+// function, creatures a Character and its AI, effects and sounds). The component types of the
+// characters part are added by name, so this table stands whichever of them exist.
+using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 
 internal static class VanillaPrefabs
 {
+    // name, item type (ItemDrop.ItemData.ItemType by name), display token
+    private static readonly string[][] s_items =
+    {
+        new[] { "Wood", "Material" }, new[] { "Stone", "Material" }, new[] { "FineWood", "Material" }, new[] { "RoundLog", "Material" },
+        new[] { "Coal", "Material" }, new[] { "Resin", "Material" }, new[] { "Flint", "Material" }, new[] { "LeatherScraps", "Material" },
+        new[] { "SurtlingCore", "Material" }, new[] { "Crystal", "Material" }, new[] { "Coins", "Material" }, new[] { "Honey", "Consumable" },
+        new[] { "Dandelion", "Consumable" }, new[] { "MushroomMagecap", "Consumable" }, new[] { "Iron", "Material" }, new[] { "Silver", "Material" },
+        new[] { "Copper", "Material" }, new[] { "Bronze", "Material" }, new[] { "BlackMetal", "Material" }, new[] { "GreydwarfEye", "Material" },
+        new[] { "Grausten", "Material" }, new[] { "Needle", "Material" }, new[] { "BoneFragments", "Material" }, new[] { "WolfPelt", "Material" },
+        new[] { "WolfClaw", "Material" }, new[] { "Obsidian", "Material" }, new[] { "FreezeGland", "Material" }, new[] { "Chain", "Material" },
+        new[] { "Thunderstone", "Material" }, new[] { "TrophyFenring", "Trophie" }, new[] { "MeadHealthMinor", "Consumable" },
+        new[] { "Hammer", "Tool" }, new[] { "Cultivator", "Tool" }, new[] { "Shovel", "Tool" }, new[] { "BeltStrength", "Utility" },
+        new[] { "MaceIron", "OneHandedWeapon" }, new[] { "SpearBronze", "OneHandedWeapon" }, new[] { "SledgeIron", "TwoHandedWeapon" },
+        new[] { "SledgeStagbreaker", "TwoHandedWeapon" }, new[] { "ShieldBlackmetal", "Shield" }, new[] { "CrossbowArbalest", "Bow" },
+        new[] { "skeleton_mace", "OneHandedWeapon" },
+    };
+    // name, the component that makes the piece what it is
+    private static readonly string[][] s_pieces =
+    {
+        new[] { "piece_workbench", "CraftingStation" }, new[] { "forge", "CraftingStation" }, new[] { "piece_cauldron", "CraftingStation" },
+        new[] { "cauldron_ext1_spice", "StationExtension" }, new[] { "guard_stone", "PrivateArea" }, new[] { "fire_pit", "Fireplace" },
+        new[] { "portal_wood", "TeleportWorld" }, new[] { "piece_bed02", "Bed" }, new[] { "fermenter", "Fermenter" },
+        new[] { "piece_banner01", "" }, new[] { "stone_wall_2x1", "" }, new[] { "stone_wall_1x1", "" }, new[] { "stone_pillar", "" },
+        new[] { "woodwall", "" }, new[] { "piece_stonefloor", "" }, new[] { "crystal_window", "" }, new[] { "crystal_wall_1x1", "" },
+        new[] { "ashwood_stair", "" }, new[] { "blackmarble_tile_floor_2x2", "" }, new[] { "iron_wall_1x1", "" }, new[] { "stave_beam_2m", "" },
+        new[] { "Piece_grausten_floor_1x1", "" }, new[] { "trainingdummy", "" },
+    };
+    // name, character kind (Humanoid or Character), AI
+    private static readonly string[][] s_creatures =
+    {
+        new[] { "Wolf", "Character", "MonsterAI" }, new[] { "Boar", "Character", "MonsterAI" }, new[] { "Hatchling", "Character", "MonsterAI" },
+        new[] { "Troll", "Humanoid", "MonsterAI" }, new[] { "Serpent", "Character", "MonsterAI" }, new[] { "Leviathan", "Character", "" },
+        new[] { "Ghost", "Humanoid", "MonsterAI" }, new[] { "Deathsquito", "Character", "MonsterAI" }, new[] { "Fenring", "Humanoid", "MonsterAI" },
+        new[] { "Seagal", "Character", "AnimalAI" }, new[] { "gd_king", "Humanoid", "MonsterAI" }, new[] { "TrainingDummy", "Character", "" },
+    };
+    private static readonly string[] s_effects =
+    {
+        "fx_fireball_staff_explosion", "vfx_lightningstaff_explosion", "fx_eikthyr_stomp", "FireFlies",
+    };
+    private static readonly string[] s_sounds = { "sfx_metal_heavy", "sfx_lightning", "sfx_forge_addfuel", "sfx_eikthyr_idle" };
+    private static readonly string[][] s_pickables = { new[] { "Pickable_Mushroom_Magecap", "MushroomMagecap" }, new[] { "Pickable_Dandelion", "Dandelion" } };
+    private static readonly string[] s_terrainOps = { "digg", "digg_v2" };
+
+    private static Transform s_holder;
+
     internal static void Build(Transform holder, out List<GameObject> netPrefabs, out List<GameObject> otherPrefabs, out List<GameObject> items)
     {
+        s_holder = holder;
         netPrefabs = new List<GameObject>(); otherPrefabs = new List<GameObject>(); items = new List<GameObject>();
+        var byName = new Dictionary<string, GameObject>();
+        foreach (var it in s_items)
+        {
+            var go = Net(it[0], true);
+            var drop = Add(go, "ItemDrop");
+            var data = Get(drop, "m_itemData");
+            var shared = Get(data, "m_shared");
+            Set(shared, "m_name", "$item_" + it[0].ToLowerInvariant());
+            Set(shared, "m_description", "$item_" + it[0].ToLowerInvariant() + "_description");
+            SetEnum(shared, "m_itemType", it[1]);
+            Set(shared, "m_maxStackSize", it[1] == "Material" ? 50 : 1);
+            Set(shared, "m_weight", 1f);
+            Set(data, "m_dropPrefab", go);
+            Set(data, "m_stack", 1);
+            items.Add(go); netPrefabs.Add(go); byName[it[0]] = go;
+        }
+        foreach (var p in s_pieces)
+        {
+            var go = Net(p[0], true);
+            var piece = Add(go, "Piece");
+            Set(piece, "m_name", "$piece_" + p[0].ToLowerInvariant());
+            Add(go, "WearNTear");
+            if (p[1] != "")
+            {
+                var c = Add(go, p[1]);
+                if (p[1] == "CraftingStation") Set(c, "m_name", "$piece_" + p[0].ToLowerInvariant());
+            }
+            netPrefabs.Add(go); byName[p[0]] = go;
+        }
+        // the hammer builds the pieces
+        var table = new GameObject("_HammerPieceTable");
+        table.transform.SetParent(holder);
+        var pt = Add(table, "PieceTable");
+        if (pt != null && Get(pt, "m_pieces") is List<GameObject> list) foreach (var p in s_pieces) list.Add(byName[p[0]]);
+        var hammer = byName["Hammer"];
+        Set(Get(Get(hammer.GetComponent("ItemDrop"), "m_itemData"), "m_shared"), "m_buildPieces", pt);
+        var ctable = new GameObject("_CultivatorPieceTable");
+        ctable.transform.SetParent(holder);
+        Set(Get(Get(byName["Cultivator"].GetComponent("ItemDrop"), "m_itemData"), "m_shared"), "m_buildPieces", Add(ctable, "PieceTable"));
+
+        foreach (var c in s_creatures)
+        {
+            var go = Net(c[0], false);
+            var ch = Add(go, c[1]);
+            Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
+            if (c[2] != "") Add(go, c[2]);
+            go.AddComponent<ZSyncTransform>();
+            go.AddComponent<ZSyncAnimation>();
+            netPrefabs.Add(go);
+        }
+        foreach (var pk in s_pickables)
+        {
+            var go = Net(pk[0], true);
+            var pick = Add(go, "Pickable");
+            Set(pick, "m_itemPrefab", byName[pk[1]]);
+            netPrefabs.Add(go);
+        }
+        foreach (var name in s_effects) otherPrefabs.Add(Plain(name));
+        foreach (var name in s_sounds) { var go = Plain(name); go.AddComponent<ZSFX>(); otherPrefabs.Add(go); }
+        foreach (var name in s_terrainOps)
+        {
+            var go = Plain(name);
+            var op = go.AddComponent<TerrainOp>();
+            op.m_settings.m_raise = true; op.m_settings.m_raiseDelta = -0.5f; op.m_settings.m_paintType = TerrainModifier.PaintType.Dirt;
+            otherPrefabs.Add(go);
+        }
+    }
+
+    private static GameObject Plain(string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(s_holder);
+        return go;
+    }
+    private static GameObject Net(string name, bool persistent)
+    {
+        var go = Plain(name);
+        if (persistent) { var nv = go.AddComponent<ZNetView>(); nv.m_persistent = true; }
+        else go.AddComponent<ZNetView>();
+        return go;
+    }
+    private static Component Add(GameObject go, string typeName)
+    {
+        var t = typeof(VanillaPrefabs).Assembly.GetType(typeName);
+        return t != null && typeof(Component).IsAssignableFrom(t) ? go.AddComponent(t) : null;
+    }
+    private const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+    private static object Get(object o, string field) => o?.GetType().GetField(field, All)?.GetValue(o);
+    private static void Set(object o, string field, object value)
+    {
+        var f = o?.GetType().GetField(field, All);
+        if (f != null && (value == null ? !f.FieldType.IsValueType : f.FieldType.IsInstanceOfType(value))) f.SetValue(o, value);
+    }
+    private static void SetEnum(object o, string field, string value)
+    {
+        var f = o?.GetType().GetField(field, All);
+        if (f != null && f.FieldType.IsEnum && Enum.IsDefined(f.FieldType, value)) f.SetValue(o, Enum.Parse(f.FieldType, value));
     }
 }

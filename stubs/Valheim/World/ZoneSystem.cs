@@ -90,7 +90,7 @@ public class ZoneSystem : MonoBehaviour
     private readonly Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
     public HashSet<string> m_globalKeys = new HashSet<string>();
     public HashSet<GlobalKeys> m_globalKeysEnums = new HashSet<GlobalKeys>();
-    private static int m_solidRayMask, m_blockRayMask, m_terrainRayMask;
+    private static int m_solidRayMask = ~0, m_blockRayMask = ~0, m_terrainRayMask = ~0;
     public Action<Vector2s, GameObject> m_onZoneLoaded;
 
     private void Awake() { instance = this; }
