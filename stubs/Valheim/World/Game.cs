@@ -31,6 +31,7 @@ public class Game : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        m_shuttingDown = false;
         if (string.IsNullOrEmpty(s_profileFilename)) s_profileFilename = "Player";
         m_playerProfile = new PlayerProfile(s_profileFilename, s_profileFileSource);
         m_playerProfile.Load();
@@ -38,9 +39,18 @@ public class Game : MonoBehaviour
     private void Start() { }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    public float m_saveInterval = 1200f;
+    private float m_saveTimer;
     private void Update()
     {
         if (m_requestRespawn) UpdateRespawn(Time.deltaTime);
+        m_saveTimer += Time.deltaTime;
+        if (m_saveTimer >= m_saveInterval)
+        {
+            m_saveTimer = 0f;
+            SavePlayerProfile(false);
+            ZNet.instance?.Save(false);
+        }
     }
     public void RequestRespawn(float delay, bool afterDeath = false)
     {
@@ -95,8 +105,11 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
-        if (save) { SavePlayerProfile(true); ZNet.instance?.SaveWorld(true); }
+        if (m_shuttingDown) return;
         m_shuttingDown = true;
+        if (save) SavePlayerProfile(true);
+        ZNet.instance?.Shutdown(save);
+        if (changeToStartScene) GameWorld.UnloadMainScene();
     }
     public bool IsPaused() => m_paused;
     public static bool IsPaused_() => instance != null && instance.m_paused;
@@ -183,14 +196,25 @@ public class FejdStartup : MonoBehaviour
 {
     public static FejdStartup instance;
     private bool m_startingWorld;
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+        instance = this;
+        SetupObjectDB();
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
-    // the menu's start of a world: the game starts it when asked
+    // the menu's database is a copy of the game's
+    private void SetupObjectDB()
+    {
+        var db = GetComponent<ObjectDB>();
+        if (db != null && GameWorld.GameDB != null) db.CopyOtherDB(GameWorld.GameDB);
+    }
+    internal void StartWorld() { m_startingWorld = true; LoadMainScene(); }
+    // the menu's start of a world: the main scene loads
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LoadMainScene()
     {
         if (!m_startingWorld) return;
         m_startingWorld = false;
-        GameWorld.Start();
+        GameWorld.LoadMainScene();
     }
 }

@@ -1,13 +1,18 @@
-// The game's stand-in: the world part of the start. The game's main scene brings up its singletons
-// on one object (the network as server, the scene with its prefabs, the object database, zones,
-// environment, the session) so their Awake runs with the prefab lists already filled; the vanilla
-// prefabs that the mod clones by name stand in a hidden holder.
+// The game's stand-in: the world part of the start, as the game goes: the start menu (FejdStartup and
+// its object database, a copy of the game's) comes up first; starting a world then unloads it and
+// loads the main scene, whose singletons stand on one object (the network as server, the scene with
+// its prefabs, the object database, zones, environment, the session...) so each Awake runs with the
+// prefab lists filled. The vanilla prefabs stand in a hidden holder.
+using System.Collections.Generic;
 using UnityEngine;
 
 internal static partial class GameWorld
 {
+    internal static GameObject Menu { get; private set; }
     internal static GameObject Main { get; private set; }
     internal static GameObject PrefabHolder { get; private set; }
+    private static List<GameObject> s_netPrefabs, s_otherPrefabs, s_items;
+    private static ObjectDB s_gameDB;   // the game's own database, as shipped: what the menu copies
 
     static partial void StartWorld()
     {
@@ -15,26 +20,52 @@ internal static partial class GameWorld
         PrefabHolder = new GameObject("_VanillaPrefabs");
         PrefabHolder.SetActive(false);
         Object.DontDestroyOnLoad(PrefabHolder);
-        VanillaPrefabs.Build(PrefabHolder.transform, out var netPrefabs, out var otherPrefabs, out var items);
+        VanillaPrefabs.Build(PrefabHolder.transform, out s_netPrefabs, out s_otherPrefabs, out s_items);
+        var dbHolder = new GameObject("_GameMainObjectDB");
+        dbHolder.transform.SetParent(PrefabHolder.transform);
+        s_gameDB = dbHolder.AddComponent<ObjectDB>();
+        s_gameDB.m_items.AddRange(s_items);
 
+        Menu = new GameObject("_Menu");
+        Menu.SetActive(false);
+        Menu.AddComponent<ObjectDB>();
+        Menu.AddComponent<FejdStartup>();
+        Menu.SetActive(true);                 // the menu's ObjectDB, then FejdStartup takes the game's lists
+        FejdStartup.instance.StartWorld();    // the player starts the world
+    }
+
+    // the main scene: the menu goes, the game's singletons come
+    internal static void LoadMainScene()
+    {
+        if (Menu != null) { Object.DestroyImmediate(Menu); Menu = null; }
         Main = new GameObject("_GameMain");
         Main.SetActive(false);
         Main.AddComponent<ZNet>();
         var scene = Main.AddComponent<ZNetScene>();
-        scene.m_prefabs.AddRange(netPrefabs);
-        scene.m_nonNetViewPrefabs.AddRange(otherPrefabs);
+        scene.m_prefabs.AddRange(s_netPrefabs);
+        scene.m_nonNetViewPrefabs.AddRange(s_otherPrefabs);
         var db = Main.AddComponent<ObjectDB>();
-        db.m_items.AddRange(items);
+        db.m_items.AddRange(s_items);
         Main.AddComponent<ZoneSystem>();
         Main.AddComponent<EnvMan>();
         Main.AddComponent<ClutterSystem>();
         Main.AddComponent<AudioMan>();
         Main.AddComponent<MusicMan>();
-        Main.AddComponent<SpawnSystem>();
+        var spawn = Main.AddComponent<SpawnSystem>();
+        spawn.m_spawnLists.Add(VanillaPrefabs.SpawnList(PrefabHolder.transform));
         Main.AddComponent<Game>();
         Main.SetActive(true);   // Awake of each, in that order
         WorldGenerator.Initialize(ZNet.World);
         var water = new GameObject("WaterVolume");
+        water.transform.SetParent(Main.transform);
         water.AddComponent<WaterVolume>();
+    }
+    internal static ObjectDB GameDB => s_gameDB;
+
+    // logout: the world is saved and the main scene unloaded
+    internal static void UnloadMainScene()
+    {
+        if (Main != null) Object.Destroy(Main);
+        Main = null;
     }
 }

@@ -39,7 +39,9 @@ public class ObjectDB : MonoBehaviour
         m_itemByHash.Clear();
         foreach (var go in m_items) if (go != null) m_itemByHash[go.name.GetStableHashCode()] = go;
         m_terrainOps.Clear(); m_terrainOpsByHash.Clear();
-        foreach (var go in m_items)
+        var sources = new List<GameObject>(m_items);
+        if (ZNetScene.instance != null) { sources.AddRange(ZNetScene.instance.m_prefabs); sources.AddRange(ZNetScene.instance.m_nonNetViewPrefabs); }
+        foreach (var go in sources)
         {
             var op = go != null ? go.GetComponentInChildren<TerrainOp>(true) : null;
             if (op != null) { m_terrainOps.Add(op); m_terrainOpsByHash[op.gameObject.name.GetStableHashCode()] = op; }

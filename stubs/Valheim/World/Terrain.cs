@@ -60,7 +60,7 @@ public class WorldGenerator
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
     [Flags]
     public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
 
@@ -157,24 +157,15 @@ public class TerrainOp : MonoBehaviour
         public TerrainModifier.PaintType m_paintType;
         public float m_paintRadius = 2f;
         public float m_paintStrength = 1f;
-        public void Serialize(ZPackage pkg)
-        {
-            pkg.Write(m_levelOffset); pkg.Write(m_level); pkg.Write(m_levelRadius); pkg.Write(m_square);
-            pkg.Write(m_raise); pkg.Write(m_raiseRadius); pkg.Write(m_raisePower); pkg.Write(m_raiseDelta);
-            pkg.Write(m_smooth); pkg.Write(m_smoothRadius); pkg.Write(m_smoothPower);
-            pkg.Write(m_paintCleared); pkg.Write(m_paintHeightCheck); pkg.Write((int)m_paintType); pkg.Write(m_paintRadius); pkg.Write(m_paintStrength);
-        }
+        // on the wire a terrain operation is its prefab's hash; the receiver finds the settings by it
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static Settings Deserialize(ZPackage pkg)
         {
-            var s = new Settings(); s.Read(pkg); return s;
-        }
-        private void Read(ZPackage pkg)
-        {
-            m_levelOffset = pkg.ReadSingle(); m_level = pkg.ReadBool(); m_levelRadius = pkg.ReadSingle(); m_square = pkg.ReadBool();
-            m_raise = pkg.ReadBool(); m_raiseRadius = pkg.ReadSingle(); m_raisePower = pkg.ReadSingle(); m_raiseDelta = pkg.ReadSingle();
-            m_smooth = pkg.ReadBool(); m_smoothRadius = pkg.ReadSingle(); m_smoothPower = pkg.ReadSingle();
-            m_paintCleared = pkg.ReadBool(); m_paintHeightCheck = pkg.ReadBool(); m_paintType = (TerrainModifier.PaintType)pkg.ReadInt(); m_paintRadius = pkg.ReadSingle(); m_paintStrength = pkg.ReadSingle();
+            int hash = pkg.ReadInt();
+            if (ObjectDB.instance != null && ObjectDB.instance.TryGetTerrainOp(hash, out TerrainOp op)) return op.m_settings;
+            var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(hash) : null;
+            var top = prefab != null ? prefab.GetComponent<TerrainOp>() : null;
+            return top != null ? top.m_settings : null;
         }
         public float GetRadius() => Mathf.Max(m_levelRadius, m_raiseRadius, m_smoothRadius, m_paintRadius);
     }
@@ -231,16 +222,31 @@ public class TerrainComp : MonoBehaviour
     public int m_operations;
     public readonly Dictionary<Vector3, TerrainModifier.PaintType> m_paint = new Dictionary<Vector3, TerrainModifier.PaintType>();
 
-    private void Awake() { s_instances.Add(this); m_hmap = GetComponent<Heightmap>(); m_nview = GetComponent<ZNetView>(); }
+    private void Awake()
+    {
+        s_instances.Add(this); m_hmap = GetComponent<Heightmap>(); m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<ZPackage>("ApplyOperation", RPC_ApplyOperation);
+    }
     private void OnDestroy() { s_instances.Remove(this); }
     public static TerrainComp FindTerrainCompiler(Vector3 pos)
     {
         foreach (var c in s_instances) if (c != null && c.m_hmap != null && c.m_hmap.IsPointInside(pos)) return c;
         return null;
     }
+    // an operation reaches the heightmap as a package: where, and the settings
     public void ApplyOperation(TerrainOp modifier)
     {
-        var s = modifier.m_settings; var p = modifier.transform.position;
+        var pkg = new ZPackage();
+        pkg.Write(modifier.transform.position);
+        pkg.Write(Utils.GetPrefabName(modifier.gameObject).GetStableHashCode());
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("ApplyOperation", pkg);
+        else RPC_ApplyOperation(0L, new ZPackage(pkg.GetArray()));
+    }
+    private void RPC_ApplyOperation(long sender, ZPackage pkg)
+    {
+        Vector3 p = pkg.ReadVector3();
+        var s = TerrainOp.Settings.Deserialize(pkg);
+        if (s == null) return;
         if (m_hmap == null) m_hmap = GetComponent<Heightmap>();
         if (m_hmap != null)
         {

@@ -156,4 +156,16 @@ internal static class VanillaPrefabs
         var f = o?.GetType().GetField(field, All);
         if (f != null && f.FieldType.IsEnum && Enum.IsDefined(f.FieldType, value)) f.SetValue(o, Enum.Parse(f.FieldType, value));
     }
+
+    // what the world spawns around the player: a boar now and then in the meadows by day
+    internal static SpawnSystemList SpawnList(Transform holder)
+    {
+        var go = new GameObject("_SpawnList");
+        go.transform.SetParent(holder);
+        var list = go.AddComponent<SpawnSystemList>();
+        var boar = holder.Find("Boar");
+        if (boar != null)
+            list.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Boar", m_prefab = boar.gameObject, m_biome = Heightmap.Biome.Meadows, m_maxSpawned = 2, m_spawnInterval = 120f, m_spawnChance = 30f, m_spawnAtNight = false });
+        return list;
+    }
 }

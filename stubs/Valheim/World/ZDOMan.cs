@@ -121,6 +121,14 @@ public class ZDOMan
     }
     public List<ZDO> GetPortals() { m_portalObjects.RemoveAll(z => !z.IsValid()); return m_portalObjects; }
     public void PrepareSave() { }
+    private float m_orphanTimer;
+    internal void Update(float dt)
+    {
+        m_orphanTimer += dt;
+        if (m_orphanTimer < 10f) return;
+        m_orphanTimer = 0f;
+        RemoveOrphanNonPersistentZDOS();
+    }
     public void ShutDown() { instance = null; }
 }
 

@@ -49,6 +49,7 @@ public class ZNet : MonoBehaviour
         m_routedRpc.SetUID(ZDOMan.GetSessionID());
         m_localPeer = new ZNetPeer(new ZSocket("127.0.0.1"), false) { m_uid = ZDOMan.GetSessionID(), m_playerName = "Player" };
         m_peers.Add(m_localPeer);
+        m_localPeer.m_rpc.Register("Save", RPC_Save);
     }
     private void OnDestroy()
     {
@@ -57,11 +58,16 @@ public class ZNet : MonoBehaviour
         ZDOMan.instance?.ShutDown();
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Shutdown(bool save = true) { if (save) SaveWorld(true); }
+    public void Shutdown(bool save = true)
+    {
+        if (save) SaveWorld(true);
+        ZNetScene.instance?.Shutdown();
+    }
 
     private void Update()
     {
         m_netTime += Time.deltaTime;
+        m_zdoMan.Update(Time.deltaTime);
         var player = LocalCharacter();
         if (player != null) m_referencePosition = player.transform.position;
         UpdatePlayerList();
@@ -128,10 +134,16 @@ public class ZNet : MonoBehaviour
             pkg.Write(n);
             foreach (var z in m_zdoMan.AllZDOs()) if (z.Persistent) { pkg.Write(z.m_uid); pkg.Write(z.GetPrefab()); pkg.Write(z.GetPosition()); pkg.Write(z.GetRotation()); }
             File.WriteAllBytes(m_world.GetDBPath(), pkg.GetArray());
+            m_world.SaveWorldMetaData();
         }
         catch (Exception e) { ZLog.LogWarning("Saving the world failed: " + e.Message); }
     }
-    public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) => SaveWorld(sync);
+    // a save asked for (the console's "save"): the request reaches the server as an RPC
+    public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false)
+    {
+        if (saveOtherPlayerProfiles) SaveOtherPlayerProfiles();
+        if (sync) SaveWorld(true); else m_localPeer.m_rpc.Invoke("Save");
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Save(ZRpc rpc) => SaveWorld(false);
     [MethodImpl(MethodImplOptions.NoInlining)]
