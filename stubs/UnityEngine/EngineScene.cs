@@ -246,7 +246,7 @@ namespace UnityEngine
             if (parent != null) { tr.m_parent = parent; parent.m_children.Add(tr); }
             if (place) { tr.position = pos; tr.rotation = rot; }
             else if (parent != null) { tr.localPosition = srcGo.transform.localPosition; tr.localRotation = srcGo.transform.localRotation; }
-            foreach (var kv in map)
+            foreach (var kv in new List<KeyValuePair<object, object>>(map))
                 if (kv.Value is Component c && !(c is Transform)) CopyFields(kv.Key, c, map);
             if (copy.activeInHierarchy)
                 foreach (var mb in copy.GetComponentsInChildren<MonoBehaviour>(true)) if (mb.gameObject.activeInHierarchy) Wake(mb);
