@@ -152,7 +152,7 @@ namespace RuneOfLight
             DeterrentMinLevel = Config.Bind(S, "OdstraszanieOdPoziomu", 1, Admin("Od którego poziomu światło odstrasza.", new AcceptableValueRange<int>(1, 4)));
             DeterrentMargin = Config.Bind(S, "OdstraszanieMarginesMetry", 2f, Admin("Stwory trzymają się tyle metrów za granicą światła.", new AcceptableValueRange<float>(0f, 20f)));
             DeterrentCreatures = Config.Bind(S, "OdstraszaneStwory", DeterrentListRules.Default, Admin("Prefaby stworów, które uciekają ze światła (po przecinku)."));
-            DeterrentMigrated = Config.Bind("9 - Wewnetrzne", DeterrentListRules.MigrateKey, false, "Znacznik jednorazowej zmiany starej domyślnej listy odstraszanych stworów. Nie zmieniaj.");
+            DeterrentMigrated = Config.Bind(S, DeterrentListRules.MigrateKey, false, new ConfigDescription("0.40.505: znacznik techniczny – prawda = jednorazowa zamiana dawnej domyślnej listy odstraszanych stworów (Greyling, Greydwarf, Boar, Neck, Deathsquito) na nową (z Leech, Tick i Bat) została już wykonana. Nie zmieniaj.", null));
             if (!DeterrentMigrated.Value)
             {
                 // The old default list becomes the new one once; a custom list stays as it is.
