@@ -71,7 +71,9 @@ public class Heightmap : MonoBehaviour
     private readonly Dictionary<long, float> m_levelDelta = new Dictionary<long, float>();
     public const float c_maxLevelDepth = 8f;
 
+    internal HeightmapBuilder.HMBuildData m_buildData;
     private void Awake() { s_heightmaps.Add(this); }
+    private void Start() { Regenerate(); }
     private void OnDestroy() { s_heightmaps.Remove(this); }
 
     public static Heightmap FindHeightmap(Vector3 point)
@@ -135,7 +137,7 @@ public class Heightmap : MonoBehaviour
     }
     public float GetCultivationMask(Vector3 point) => GetPaintMask(point).g;
     public void Poke(bool delayed) { }
-    public void Regenerate() { }
+    public void Regenerate() => m_buildData = HeightmapBuilder.instance.RequestTerrainSync(transform.position, m_width, m_scale, m_isDistantLod, WorldGenerator.instance);
     public static void ForceGenerateAll() { }
 }
 

@@ -1,5 +1,4 @@
-// The game's stand-in: placeholders of the characters part's types (ItemDrop, StatusEffect, Piece,
-// CraftingStation) with only what the world part uses; the characters part owns them.
+// The game's stand-in: ItemDrop placeholder (the characters part owns it) with only what the world part uses.
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
@@ -11,10 +10,4 @@ public class ItemDrop : MonoBehaviour
         public class SharedData { public string m_name = ""; public ItemType m_itemType; }
         public SharedData m_shared = new SharedData();
     }
-}
-public class StatusEffect : ScriptableObject { }
-public class CraftingStation : MonoBehaviour { }
-public class Piece : MonoBehaviour
-{
-    public class Requirement { public ItemDrop m_resItem; public int m_amount = 1; public int GetAmount(int qualityLevel) => m_amount; }
 }
