@@ -75,8 +75,16 @@ public class ZNet : MonoBehaviour
     // the local player's character: the object whose ZDO the peer names
     private GameObject LocalCharacter()
     {
+        if (m_localPeer.m_characterID.IsNone()) FindLocalCharacter();
         if (m_localPeer.m_characterID.IsNone() || ZNetScene.instance == null) return null;
         return ZNetScene.instance.FindInstance(m_localPeer.m_characterID);
+    }
+    // the local player, once the characters part has made it (Player.m_localPlayer)
+    private void FindLocalCharacter()
+    {
+        var f = typeof(ZNet).Assembly.GetType("Player")?.GetField("m_localPlayer", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+        var nview = (f?.GetValue(null) as Component)?.GetComponent<ZNetView>();
+        if (nview != null && nview.IsValid()) m_localPeer.m_characterID = nview.GetZDO().m_uid;
     }
     internal void SetLocalCharacter(ZDOID id, string playerName)
     {

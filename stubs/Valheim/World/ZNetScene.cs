@@ -89,7 +89,7 @@ public class ZNetScene : MonoBehaviour
             var zdo = nview.GetZDO();
             nview.ResetZDO();
             m_instances.Remove(zdo);
-            if (zdo.IsOwner() || !zdo.HasOwner()) ZDOMan.instance?.DestroyZDO(zdo);
+            ZDOMan.instance?.DestroyZDO(zdo);   // the server's word is final; there is no other machine to ask
         }
         UnityEngine.Object.Destroy(go);
     }
