@@ -36,7 +36,10 @@ public class Game : MonoBehaviour
         m_playerProfile = new PlayerProfile(s_profileFilename, s_profileFileSource);
         m_playerProfile.Load();
     }
-    private void Start() { }
+    private void Start()
+    {
+        ZRoutedRpc.instance?.Register("SavePlayerProfile", RPC_SavePlayerProfile);
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public float m_saveInterval = 1200f;

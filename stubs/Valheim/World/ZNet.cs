@@ -133,6 +133,7 @@ public class ZNet : MonoBehaviour
     public void SaveWorld(bool sync)
     {
         if (m_world == null) return;
+        SaveOtherPlayerProfiles();
         try
         {
             Directory.CreateDirectory(World.GetWorldSavePath(m_world.m_fileSource));
@@ -149,13 +150,13 @@ public class ZNet : MonoBehaviour
     // a save asked for (the console's "save"): the request reaches the server as an RPC
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false)
     {
-        if (saveOtherPlayerProfiles) SaveOtherPlayerProfiles();
         if (sync) SaveWorld(true); else m_localPeer.m_rpc.Invoke("Save");
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Save(ZRpc rpc) => SaveWorld(false);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SaveOtherPlayerProfiles() { }
+    // every player saves its character: the server asks them all
+    private void SaveOtherPlayerProfiles() => ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SavePlayerProfile");
 }
 
 public class ZNetPeer
