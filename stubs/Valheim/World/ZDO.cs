@@ -121,6 +121,33 @@ public class ZDO : IEquatable<ZDO>
     public bool RemoveLong(int hash) => m_longs.Remove(hash);
     public bool RemoveVec3(int hash) => m_vec3.Remove(hash);
 
+    // the ZDO in the world's file
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_uid); pkg.Write(m_prefab); pkg.Write(m_position); pkg.Write(m_rotation);
+        pkg.Write(m_persistent); pkg.Write(m_distant); pkg.Write((int)m_type);
+        pkg.Write(m_floats.Count); foreach (var kv in m_floats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_vec3.Count); foreach (var kv in m_vec3) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_quats.Count); foreach (var kv in m_quats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_ints.Count); foreach (var kv in m_ints) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_longs.Count); foreach (var kv in m_longs) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_strings.Count); foreach (var kv in m_strings) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_byteArrays.Count); foreach (var kv in m_byteArrays) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+    }
+    public void Load(ZPackage pkg, int version)
+    {
+        m_uid = pkg.ReadZDOID(); m_prefab = pkg.ReadInt(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadQuaternion();
+        m_sector = ZoneSystem.GetZone(m_position);
+        m_persistent = pkg.ReadBool(); m_distant = pkg.ReadBool(); m_type = (ObjectType)pkg.ReadInt();
+        int n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_floats[pkg.ReadInt()] = pkg.ReadSingle();
+        n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_vec3[pkg.ReadInt()] = pkg.ReadVector3();
+        n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_quats[pkg.ReadInt()] = pkg.ReadQuaternion();
+        n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_ints[pkg.ReadInt()] = pkg.ReadInt();
+        n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_longs[pkg.ReadInt()] = pkg.ReadLong();
+        n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_strings[pkg.ReadInt()] = pkg.ReadString();
+        n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_byteArrays[pkg.ReadInt()] = pkg.ReadByteArray();
+    }
+
     // a copy of all values (ZDO.Clone in ZDOMan and saving)
     internal void CopyValuesFrom(ZDO o)
     {

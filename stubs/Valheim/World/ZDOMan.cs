@@ -121,6 +121,27 @@ public class ZDOMan
     }
     public List<ZDO> GetPortals() { m_portalObjects.RemoveAll(z => !z.IsValid()); return m_portalObjects; }
     public void PrepareSave() { }
+    // the persistent ZDOs, written to the world's file and read back when the world loads
+    internal void Save(ZPackage pkg)
+    {
+        var keep = new List<ZDO>(); foreach (var z in m_objectsByID.Values) if (z.Persistent) keep.Add(z);
+        pkg.Write(keep.Count);
+        foreach (var z in keep) z.Save(pkg);
+    }
+    private void Load(ZPackage pkg, int version)
+    {
+        int n = pkg.ReadInt();
+        for (int i = 0; i < n; i++)
+        {
+            var z = new ZDO();
+            z.Load(pkg, version);
+            if (m_objectsByID.ContainsKey(z.m_uid)) continue;
+            m_objectsByID[z.m_uid] = z;
+            AddToSector(z, z.GetSector());
+            AddIfPortal(z, z.GetPrefab());
+        }
+    }
+    internal void LoadWorld(ZPackage pkg, int version) => Load(pkg, version);
     private float m_orphanTimer;
     internal void Update(float dt)
     {

@@ -50,6 +50,7 @@ public class ZNet : MonoBehaviour
         m_localPeer = new ZNetPeer(new ZSocket("127.0.0.1"), false) { m_uid = ZDOMan.GetSessionID(), m_playerName = "Player" };
         m_peers.Add(m_localPeer);
         m_localPeer.m_rpc.Register("Save", RPC_Save);
+        LoadWorld();
     }
     private void OnDestroy()
     {
@@ -128,7 +129,25 @@ public class ZNet : MonoBehaviour
     }
     public static void ResetServerHost() { m_online = false; }
 
-    // the world's save: the net time and every persistent ZDO's place, written beside the world
+    private const int c_worldVersion = 1;
+    // the world's file, read when the world starts: its time, its objects, its zones and keys
+    private void LoadWorld()
+    {
+        try
+        {
+            string path = m_world.GetDBPath();
+            if (!File.Exists(path)) return;
+            var pkg = new ZPackage(File.ReadAllBytes(path));
+            int version = pkg.ReadInt();
+            m_netTime = pkg.ReadDouble();
+            m_zdoMan.LoadWorld(pkg, version);
+            m_pendingZones = pkg;
+        }
+        catch (Exception e) { ZLog.LogWarning("Loading the world failed: " + e.Message); m_loadError = true; }
+    }
+    private ZPackage m_pendingZones;   // the zones' part, for the ZoneSystem when it wakes
+    internal ZPackage TakeZoneData() { var p = m_pendingZones; m_pendingZones = null; return p; }
+    // the world's save: the net time, every persistent ZDO, the zones, written beside the world
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorld(bool sync)
     {
@@ -138,10 +157,10 @@ public class ZNet : MonoBehaviour
         {
             Directory.CreateDirectory(World.GetWorldSavePath(m_world.m_fileSource));
             var pkg = new ZPackage();
+            pkg.Write(c_worldVersion);
             pkg.Write(m_netTime);
-            int n = 0; foreach (var z in m_zdoMan.AllZDOs()) if (z.Persistent) n++;
-            pkg.Write(n);
-            foreach (var z in m_zdoMan.AllZDOs()) if (z.Persistent) { pkg.Write(z.m_uid); pkg.Write(z.GetPrefab()); pkg.Write(z.GetPosition()); pkg.Write(z.GetRotation()); }
+            m_zdoMan.Save(pkg);
+            ZoneSystem.instance?.Save(pkg);
             File.WriteAllBytes(m_world.GetDBPath(), pkg.GetArray());
             m_world.SaveWorldMetaData();
         }
@@ -154,8 +173,8 @@ public class ZNet : MonoBehaviour
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Save(ZRpc rpc) => SaveWorld(false);
-    [MethodImpl(MethodImplOptions.NoInlining)]
     // every player saves its character: the server asks them all
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SaveOtherPlayerProfiles() => ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SavePlayerProfile");
 }
 

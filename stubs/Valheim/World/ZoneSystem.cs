@@ -93,7 +93,28 @@ public class ZoneSystem : MonoBehaviour
     private static int m_solidRayMask = ~0, m_blockRayMask = ~0, m_terrainRayMask = ~0;
     public Action<Vector2s, GameObject> m_onZoneLoaded;
 
-    private void Awake() { instance = this; }
+    private void Awake()
+    {
+        instance = this;
+        var pkg = ZNet.instance?.TakeZoneData();
+        if (pkg != null) Load(pkg);
+    }
+    internal void Save(ZPackage pkg)
+    {
+        pkg.Write(m_generatedZones.Count);
+        foreach (var z in m_generatedZones) pkg.Write(z);
+        pkg.Write(m_globalKeysValues.Count);
+        foreach (var kv in m_globalKeysValues) pkg.Write(kv.Value.Length > 0 ? kv.Key + " " + kv.Value : kv.Key);
+    }
+    private void Load(ZPackage pkg)
+    {
+        try
+        {
+            int n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_generatedZones.Add(pkg.ReadVector2s());
+            n = pkg.ReadInt(); for (int i = 0; i < n; i++) SetGlobalKey(pkg.ReadString());
+        }
+        catch (Exception e) { ZLog.LogWarning("Loading the zones failed: " + e.Message); }
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     // zones come into being around the player
