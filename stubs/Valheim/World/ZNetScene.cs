@@ -27,7 +27,14 @@ public class ZNetScene : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
+    public GameObject GetPrefab(int hash)
+    {
+        if (m_namedPrefabs.TryGetValue(hash, out var p) && p != null) return p;
+        // a prefab put straight into the lists is found there
+        foreach (var list in new[] { m_prefabs, m_nonNetViewPrefabs })
+            foreach (var go in list) if (go != null && go.name.GetStableHashCode() == hash) return m_namedPrefabs[hash] = go;
+        return null;
+    }
     public int GetPrefabHash(GameObject go) => go.name.GetStableHashCode();
     public List<string> GetPrefabNames() { var l = new List<string>(); foreach (var p in m_namedPrefabs.Values) if (p != null) l.Add(p.name); return l; }
     // a prefab registered after Awake (the mod's own, and the tools that add them)
