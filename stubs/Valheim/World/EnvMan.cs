@@ -49,7 +49,16 @@ public class EnvMan : MonoBehaviour
     {
         instance = this;
         if (m_environments.Count == 0)
+        {
+            // the world's weathers
             m_environments.Add(new EnvSetup { m_name = "Clear", m_default = true, m_windMin = 0.1f, m_windMax = 0.6f });
+            m_environments.Add(new EnvSetup { m_name = "Misty", m_windMin = 0.1f, m_windMax = 0.3f, m_fogDensityDay = 0.05f });
+            m_environments.Add(new EnvSetup { m_name = "Rain", m_isWet = true, m_windMin = 0.5f, m_windMax = 0.8f, m_rainCloudAlpha = 1f });
+            m_environments.Add(new EnvSetup { m_name = "ThunderStorm", m_isWet = true, m_windMin = 0.8f, m_windMax = 1f, m_rainCloudAlpha = 1f, m_alwaysDark = true });
+            m_environments.Add(new EnvSetup { m_name = "Snow", m_isFreezing = true, m_windMin = 0.2f, m_windMax = 0.5f });
+            m_environments.Add(new EnvSetup { m_name = "Mistlands_thunder", m_isWet = true, m_windMin = 0.5f, m_windMax = 1f, m_alwaysDark = true });
+            m_environments.Add(new EnvSetup { m_name = "Caves", m_isCold = true, m_windMin = 0f, m_windMax = 0f, m_alwaysDark = true });
+        }
     }
     private void OnDestroy() { if (instance == this) instance = null; }
 
@@ -67,10 +76,9 @@ public class EnvMan : MonoBehaviour
         EnvSetup env = !string.IsNullOrEmpty(name) ? GetEnv(name) : null;
         if (env == null)
         {
-            // the weather changes every 666 seconds, chosen from the environments by the time
+            // the weather changes every 666 seconds, chosen by the time: mostly the default, else one of the next few
             var rng = new System.Random((int)(sec / 666.0));
-            env = m_environments.Count > 0 ? m_environments[rng.Next(m_environments.Count)] : null;
-            foreach (var e in m_environments) if (e.m_default && rng.Next(2) == 0) env = e;
+            env = rng.Next(3) == 0 && m_environments.Count > 1 ? m_environments[1 + rng.Next(Mathf.Min(3, m_environments.Count - 1))] : GetDefaultEnv();
         }
         if (env != null && env != m_currentEnv) SetEnv(env, GetDayFraction(), false, false, false, Time.deltaTime);
     }
