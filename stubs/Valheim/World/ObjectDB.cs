@@ -101,7 +101,7 @@ public class Recipe : ScriptableObject
     public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
     {
         need = 0; singleReqItem = null;
-        foreach (var r in m_resources) need += r.GetAmount(quality) * craftMultiplier;
+        foreach (var r in m_resources) need += r.m_amount * craftMultiplier;
         return m_amount * craftMultiplier;
     }
 }

@@ -19,7 +19,7 @@ internal static class VanillaPrefabs
         new[] { "Copper", "Material" }, new[] { "Bronze", "Material" }, new[] { "BlackMetal", "Material" }, new[] { "GreydwarfEye", "Material" },
         new[] { "Grausten", "Material" }, new[] { "Needle", "Material" }, new[] { "BoneFragments", "Material" }, new[] { "WolfPelt", "Material" },
         new[] { "WolfClaw", "Material" }, new[] { "Obsidian", "Material" }, new[] { "FreezeGland", "Material" }, new[] { "Chain", "Material" },
-        new[] { "Thunderstone", "Material" }, new[] { "TrophyFenring", "Trophie" }, new[] { "MeadHealthMinor", "Consumable" },
+        new[] { "Thunderstone", "Material" }, new[] { "TrophyFenring", "Trophy" }, new[] { "MeadHealthMinor", "Consumable" },
         new[] { "Hammer", "Tool" }, new[] { "Cultivator", "Tool" }, new[] { "Shovel", "Tool" }, new[] { "BeltStrength", "Utility" },
         new[] { "MaceIron", "OneHandedWeapon" }, new[] { "SpearBronze", "OneHandedWeapon" }, new[] { "SledgeIron", "TwoHandedWeapon" },
         new[] { "SledgeStagbreaker", "TwoHandedWeapon" }, new[] { "ShieldBlackmetal", "Shield" }, new[] { "CrossbowArbalest", "Bow" },
