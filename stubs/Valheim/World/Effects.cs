@@ -15,7 +15,7 @@ public class EffectList
         public GameObject m_prefab;
         public bool m_enabled = true;
         public int m_variant = -1;
-        public bool m_attach, m_follow, m_inheritParentRotation, m_inheritParentScale, m_multiplyParentVisualScale, m_randomRotation, m_scale;
+        public bool m_attach, m_inheritParentRotation, m_randomRotation, m_scale;
         public string m_childTransform = "";
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
@@ -53,15 +53,12 @@ public class ZSFX : MonoBehaviour
     public float m_minVol = 1f, m_maxVol = 1f, m_minPitch = 1f, m_maxPitch = 1f;
     public float m_maxConcurrentSources;
     public float m_minDelay, m_maxDelay;
-    public bool m_playOnAwake = true, m_closedCaptions;
-    public string m_secondaryCaptionToken = "";
+    public bool m_playOnAwake = true;
     public string m_name = "";
     private bool m_playing;
     private void Awake() { if (m_playOnAwake) Play(); }
     public void Play() => m_playing = true;
     public void Stop() => m_playing = false;
-    public bool IsPlaying() => m_playing;
-    public void FadeOut() => m_playing = false;
 }
 
 public class AudioMan : MonoBehaviour
@@ -69,7 +66,6 @@ public class AudioMan : MonoBehaviour
     public static AudioMan instance;
     public AudioMixer m_masterMixer;
     public AudioMixerGroup m_ambientMixer;
-    public AudioMixerGroup m_sfxMixer;
     public AudioSource m_windAudio;
     private AudioListener m_activeListener;
     private void Awake() { instance = this; }
@@ -89,7 +85,7 @@ public class MusicMan : MonoBehaviour
         public string m_name = "";
         public AudioClip[] m_clips = new AudioClip[0];
         public float m_volume = 1f;
-        public bool m_enabled = true, m_loop, m_ambientMusic, m_resume;
+        public bool m_enabled = true;
     }
     public static MusicMan instance;
     public AudioMixerGroup m_musicMixer;
@@ -97,16 +93,11 @@ public class MusicMan : MonoBehaviour
     private string m_triggerMusic = "";
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void TriggerMusic(string name) => m_triggerMusic = name ?? "";
-    public void ResetCombatTimer() { }
-    public string GetCurrentMusic() => m_triggerMusic;
 }
 
 // shakes the camera when something big happens nearby (held as data)
 public class CamShaker : MonoBehaviour
 {
-    public float m_strength = 1f, m_range = 50f, m_delay;
-    public bool m_continous, m_continousDuration, m_localOnly;
     private void Start() { }
 }
 
@@ -141,10 +132,9 @@ public class LightLod : MonoBehaviour
     public bool m_lightLod = true;
     public float m_lightDistance = 40f;
     public bool m_shadowLod = true;
-    public float m_shadowDistance = 20f;
 }
 
 public class LightFlicker : MonoBehaviour
 {
-    public float m_flickerIntensity = 0.1f, m_flickerSpeed = 10f, m_movement = 0.1f, m_ttl, m_fadeDuration = 0.2f, m_fadeInDuration;
+    public float m_flickerIntensity = 0.1f, m_movement = 0.1f, m_ttl, m_fadeInDuration;
 }

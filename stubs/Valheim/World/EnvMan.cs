@@ -11,18 +11,11 @@ public class EnvSetup
     public string m_name = "";
     public bool m_default;
     public bool m_isWet, m_isFreezing, m_isFreezingAtNight, m_isCold, m_isColdAtNight = true, m_alwaysDark;
-    public Color m_ambColorNight = Color.black, m_ambColorDay = Color.white;
-    public float m_fogDensityNight = 0.01f, m_fogDensityMorning = 0.01f, m_fogDensityDay = 0.01f, m_fogDensityEvening = 0.01f;
-    public float m_lightIntensityDay = 1.2f, m_lightIntensityNight;
+    public float m_fogDensityDay = 0.01f;
     public float m_windMin, m_windMax = 1f;
-    public GameObject m_envObject;
     public GameObject[] m_psystems = new GameObject[0];
-    public bool m_psystemsOutsideOnly;
     public float m_rainCloudAlpha;
     public AudioClip m_ambientLoop;
-    public float m_ambientVol = 0.3f;
-    public string m_ambientList = "";
-    public string m_musicMorning = "", m_musicEvening = "", m_musicDay = "", m_musicNight = "";
     public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
 }
 
@@ -101,9 +94,7 @@ public class EnvMan : MonoBehaviour
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; if (!string.IsNullOrEmpty(m_forceEnv)) { var e = GetEnv(m_forceEnv); if (e != null) SetEnv(e, GetDayFraction(), false, false, false, 0f); } }
     public EnvSetup GetEnv(string name) { foreach (var e in m_environments) if (e.m_name == name) return e; return null; }
     public EnvSetup GetDefaultEnv() { foreach (var e in m_environments) if (e.m_default) return e; return m_environments.Count > 0 ? m_environments[0] : null; }
-    public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
     public EnvSetup GetCurrentEnvironment() => m_currentEnv ?? GetDefaultEnv();
-    public string GetCurrentEnvironmentName() => GetCurrentEnvironment()?.m_name ?? "";
 
     // the day: 0 midnight, 0.25 dawn, 0.5 noon, 0.75 dusk
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -124,7 +115,6 @@ public class EnvMan : MonoBehaviour
     public Vector3 GetWindDir() => new Vector3(m_wind.x, m_wind.y, m_wind.z);
     public Vector3 GetWindForce() => GetWindDir() * m_wind.w;
     public Vector4 GetWind() => m_wind;
-    public float GetSunFraction() => Mathf.Clamp01(Mathf.Sin((GetDayFraction() - 0.25f) * Mathf.PI * 2f));
 
     public static bool IsDay() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f >= 0.25f && f <= 0.75f; }
     public static bool IsNight() => !IsDay();
@@ -134,5 +124,4 @@ public class EnvMan : MonoBehaviour
     public static bool IsWet() => instance?.GetCurrentEnvironment()?.m_isWet == true;
     public static bool IsFreezing() { var e = instance?.GetCurrentEnvironment(); return e != null && (e.m_isFreezing || e.m_isFreezingAtNight && IsNight()); }
     public static bool IsCold() { var e = instance?.GetCurrentEnvironment(); return e != null && (e.m_isCold || e.m_isColdAtNight && IsNight()) && !IsFreezing(); }
-    public bool IsEnvironment(string name) => GetCurrentEnvironment()?.m_name == name;
 }

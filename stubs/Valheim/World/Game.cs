@@ -115,9 +115,7 @@ public class Game : MonoBehaviour
         if (changeToStartScene) GameWorld.UnloadMainScene();
     }
     public bool IsPaused() => m_paused;
-    public static bool IsPaused_() => instance != null && instance.m_paused;
     public void Pause(bool pause) { m_paused = pause; Time.timeScale = pause ? 0f : 1f; }
-    public static void UpdateWorldRates(HashSet<string> globalKeys, Dictionary<string, string> globalKeysValues) { }
 }
 
 // the character's file: id, name, spawn and logout points, and the data the game keeps per world
@@ -132,7 +130,6 @@ public class PlayerProfile
     private Vector3 m_homePoint;
     public byte[] m_playerData;
     public readonly Dictionary<string, float> m_playerStats = new Dictionary<string, float>();
-    public readonly HashSet<string> m_knownWorlds = new HashSet<string>();
 
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     {
@@ -143,23 +140,18 @@ public class PlayerProfile
     public static string GetCharacterFolderPath(FileHelpers.FileSource source = FileHelpers.FileSource.Local) => SaveSystem.GetCharactersSaveRootPath(source);
     public string GetPath() => Path.Combine(GetCharacterFolderPath(m_fileSource), m_filename + ".fch");
     public static bool HaveProfile(string name) => File.Exists(Path.Combine(GetCharacterFolderPath(FileHelpers.FileSource.Local), name + ".fch")) || File.Exists(Path.Combine(GetCharacterFolderPath(FileHelpers.FileSource.Legacy), name + ".fch"));
-    public string GetFilename() => m_filename;
     public string GetName() => m_playerName;
     public void SetName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
     public bool HaveCustomSpawnPoint() => m_customSpawn.HasValue;
     public Vector3 GetCustomSpawnPoint() => m_customSpawn ?? Vector3.zero;
     public void SetCustomSpawnPoint(Vector3 point) => m_customSpawn = point;
-    public void ClearCustomSpawnPoint() => m_customSpawn = null;
     public Vector3 GetHomePoint() => m_homePoint;
     public void SetHomePoint(Vector3 point) => m_homePoint = point;
     public bool HaveLogoutPoint() => m_logoutPoint.HasValue;
     public Vector3 GetLogoutPoint() => m_logoutPoint ?? Vector3.zero;
     public void SetLogoutPoint(Vector3 point) => m_logoutPoint = point;
-    public void ClearLoguoutPoint() => m_logoutPoint = null;
-    public bool HaveDeathPoint() => m_deathPoint.HasValue;
     public Vector3 GetDeathPoint() => m_deathPoint ?? Vector3.zero;
-    public void SetDeathPoint(Vector3 point) => m_deathPoint = point;
 
     public bool Save()
     {

@@ -26,7 +26,6 @@ public class Smoke : MonoBehaviour
         if (m_fadeOut && (m_fadeTimer += Time.deltaTime) >= m_fadetime) Destroy(gameObject);
     }
     public void StartFadeOut() { if (m_fadeOut) return; m_fadeOut = true; m_fadeTimer = 0f; }
-    public static int GetTotalSmoke() => s_smoke.Count;
 }
 
 public class SmokeSpawner : MonoBehaviour
@@ -77,7 +76,6 @@ public class InstanceRenderer : MonoBehaviour
     private readonly List<Vector3> m_instances = new List<Vector3>();
     public void AddInstance(Vector3 pos) => m_instances.Add(pos);
     public void Clear() => m_instances.Clear();
-    public int GetInstanceCount() => m_instances.Count;
 }
 
 // a heightmap's heights, computed from the world generator

@@ -58,7 +58,6 @@ public class ObjectDB : MonoBehaviour
         foreach (var g in m_items) if (g != null && g.name.GetStableHashCode() == hash) { m_itemByHash[hash] = g; return g; }
         return null;
     }
-    public bool TryGetItemPrefab(string name, out GameObject prefab) => (prefab = GetItemPrefab(name)) != null;
     public bool TryGetTerrainOp(int hash, out TerrainOp op) => m_terrainOpsByHash.TryGetValue(hash, out op) && op != null;
     public StatusEffect GetStatusEffect(int nameHash)
     {
@@ -88,16 +87,12 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
-    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation != null ? m_craftingStation : quality > 1 ? m_repairStation : null;
     public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
     {
         need = 0; singleReqItem = null;

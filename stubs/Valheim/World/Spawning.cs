@@ -14,7 +14,6 @@ public class DropTable
         public GameObject m_item;
         public int m_stackMin, m_stackMax;
         public float m_weight;
-        public bool m_dontScale;
     }
     public List<DropData> m_drops = new List<DropData>();
     public int m_dropMin = 1, m_dropMax = 1;
@@ -41,20 +40,6 @@ public class DropTable
             if (m_oneOfEach) pool.Remove(d);
         }
         return list;
-    }
-    public List<KeyValuePair<GameObject, int>> GetDropListItems()
-    {
-        var l = new List<KeyValuePair<GameObject, int>>();
-        if (m_drops.Count == 0 || s_rng.NextDouble() > m_dropChance) return l;
-        var pool = new List<DropData>(m_drops);
-        int amount = m_dropMin + s_rng.Next(Math.Max(1, m_dropMax - m_dropMin + 1));
-        for (int i = 0; i < amount && pool.Count > 0; i++)
-        {
-            var d = Pick(pool);
-            l.Add(new KeyValuePair<GameObject, int>(d.m_item, d.m_stackMin + s_rng.Next(Math.Max(1, d.m_stackMax - d.m_stackMin + 1))));
-            if (m_oneOfEach) pool.Remove(d);
-        }
-        return l;
     }
     private static DropData Pick(List<DropData> pool)
     {
@@ -83,19 +68,15 @@ public class SpawnSystem : MonoBehaviour
         public int m_maxSpawned = 1;
         public float m_spawnInterval = 4f;
         public float m_spawnChance = 100f;
-        public float m_spawnDistance = 10f;
-        public float m_spawnRadiusMin, m_spawnRadiusMax;
-        public string m_requiredGlobalKey = "", m_requiredEnvironments = "";
+        public string m_requiredGlobalKey = "";
         public int m_groupSizeMin = 1, m_groupSizeMax = 1;
         public bool m_spawnAtNight = true, m_spawnAtDay = true;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public bool m_huntPlayer;
         public float m_groundOffset = 0.5f;
-        public int m_maxLevel = 1, m_minLevel = 1;
+        public int m_maxLevel = 1;
         public SpawnData Clone() => (SpawnData)MemberwiseClone();
     }
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
-    public float m_levelupChance = 10f;
     private readonly Dictionary<SpawnData, float> m_lastSpawn = new Dictionary<SpawnData, float>();
     private readonly List<GameObject> m_spawned = new List<GameObject>();
     private static readonly System.Random s_rng = new System.Random(5);
@@ -166,7 +147,7 @@ public class ZSyncAnimation : MonoBehaviour
 // keeps the ZDO's position and rotation with the object's (the owner writes, others follow)
 public class ZSyncTransform : MonoBehaviour
 {
-    public bool m_syncPosition = true, m_syncRotation = true, m_syncScale, m_syncBodyVelocity, m_characterParentSync;
+    public bool m_syncPosition = true, m_syncRotation = true, m_syncScale;
     private ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     private void LateUpdate()
@@ -184,5 +165,4 @@ public class ZSyncTransform : MonoBehaviour
             if (m_syncRotation) transform.rotation = zdo.GetRotation();
         }
     }
-    public void SyncNow() => LateUpdate();
 }

@@ -20,7 +20,6 @@ public class WorldGenerator
         m_offset0 = rng.Next(-10000, 10000); m_offset1 = rng.Next(-10000, 10000);
     }
     public static void Initialize(World world) { instance = new WorldGenerator(world); }
-    public static void Deitialize() { instance = null; }
     public int GetSeed() => m_seed;
 
     // the biome by distance from the world's centre, broken up by noise
@@ -38,7 +37,6 @@ public class WorldGenerator
         if (dist < 6000f) return n > 0.5f ? Heightmap.Biome.Plains : Heightmap.Biome.BlackForest;
         return n > 0.5f ? Heightmap.Biome.Mistlands : Heightmap.Biome.Plains;
     }
-    public Heightmap.BiomeArea GetBiomeArea(Vector3 point) => Heightmap.BiomeArea.Median;
     // 0 is the sea's bottom edge, 1 the highest peaks
     private float GetBaseHeight(float wx, float wy)
     {
@@ -53,8 +51,6 @@ public class WorldGenerator
     public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask) => GetHeight(wx, wy, out mask);
     public static float GetForestFactor(Vector3 pos) => Mathf.PerlinNoise(pos.x * 0.01f, pos.z * 0.01f) * 1.5f;
     public static float GetAshlandsOceanGradient(Vector3 pos) => Mathf.Clamp01((-pos.z - 10000f) / 500f);
-    public static bool IsAshlands(float x, float z) => z < -10000f;
-    public static bool IsDeepnorth(float x, float y) => y > 10000f;
 }
 
 public class Heightmap : MonoBehaviour
@@ -85,7 +81,6 @@ public class Heightmap : MonoBehaviour
     {
         foreach (var h in s_heightmaps) if (h != null && h.IsPointInside(point, radius)) heightmaps.Add(h);
     }
-    public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
     public bool IsPointInside(Vector3 point, float radius = 0f)
     {
         float half = m_width * m_scale * 0.5f;
@@ -95,7 +90,6 @@ public class Heightmap : MonoBehaviour
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => FindBiome(point);
     public bool HaveBiome(Biome biome) => (FindBiome(transform.position) & biome) != 0;
-    public static bool HaveQueuedRebuild(Vector3 point, float radius) => false;
     // the ground under a point: the world's terrain plus what terrain tools have changed here
     public static bool GetHeight(Vector3 point, out float height)
     {
@@ -109,7 +103,6 @@ public class Heightmap : MonoBehaviour
         height = (WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(point.x, point.z) : 0f) + GetLevelDelta(point);
         return IsPointInside(point);
     }
-    public float GetHeightOffset(Vector3 point) => GetLevelDelta(point);
     private static long Cell(Vector3 p) => ((long)Mathf.FloorToInt(p.x) << 32) ^ (uint)Mathf.FloorToInt(p.z);
     internal float GetLevelDelta(Vector3 p) => m_levelDelta.TryGetValue(Cell(p), out var d) ? d : 0f;
     internal void AddLevelDelta(Vector3 center, float radius, float delta)
@@ -138,7 +131,6 @@ public class Heightmap : MonoBehaviour
     public float GetCultivationMask(Vector3 point) => GetPaintMask(point).g;
     public void Poke(bool delayed) { }
     public void Regenerate() => m_buildData = HeightmapBuilder.instance.RequestTerrainSync(transform.position, m_width, m_scale, m_isDistantLod, WorldGenerator.instance);
-    public static void ForceGenerateAll() { }
 }
 
 // a change of the ground: raise, level, smooth, paint; applied to the heightmaps under it when placed
@@ -203,7 +195,6 @@ public class TerrainModifier : MonoBehaviour
 {
     public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation, DeepSnow }
     private static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();
-    public int m_sortOrder;
     public bool m_useTerrainCompiler, m_playerModifiction, m_square = true;
     public bool m_level, m_smooth, m_paintCleared = true, m_paintHeightCheck;
     public float m_levelRadius = 2f, m_levelOffset, m_smoothRadius = 2f, m_smoothPower = 3f;
@@ -258,7 +249,6 @@ public class TerrainComp : MonoBehaviour
         m_paint[new Vector3(Mathf.Round(p.x), 0f, Mathf.Round(p.z))] = s.m_paintType;
         m_operations++;
     }
-    public Heightmap GetHeightmap() => m_hmap;
     public bool IsOwner() => m_nview == null || m_nview.IsOwner();
 }
 
@@ -297,8 +287,6 @@ public class WaterVolume : MonoBehaviour
     private static readonly List<WaterVolume> s_instances = new List<WaterVolume>();
     public static List<WaterVolume> Instances => s_instances;
     public float m_surfaceOffset;
-    public bool m_useGlobalWind = true;
-    public Heightmap m_heightmap;
     public MeshRenderer m_waterSurface;
     private void Awake() { s_instances.Add(this); }
     private void OnDestroy() { s_instances.Remove(this); }
@@ -310,7 +298,6 @@ public class WaterVolume : MonoBehaviour
         float wind = EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0.5f;
         return level + Mathf.Sin(point.x * 0.1f + t) * Mathf.Cos(point.z * 0.1f + t * 0.7f) * 0.5f * wind * waveFactor;
     }
-    public LiquidType GetLiquidType() => LiquidType.Water;
 }
 
 // floats on the water; the static helpers answer the liquid level at a point
@@ -328,5 +315,4 @@ public class Floating : MonoBehaviour
         if (previousAndOut == null) foreach (var w in WaterVolume.Instances) if (w != null) { previousAndOut = w; break; }
         return previousAndOut != null ? previousAndOut.GetWaterSurface(p) : GetLiquidLevel(p);
     }
-    public bool IsInTar() => false;
 }

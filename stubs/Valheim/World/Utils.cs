@@ -9,9 +9,7 @@ using UnityEngine;
 public static class Utils
 {
     public static float DistanceXZ(Vector3 v0, Vector3 v1) { float dx = v1.x - v0.x, dz = v1.z - v0.z; return Mathf.Sqrt(dx * dx + dz * dz); }
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
     public static Vector3 DirectionXZ(Vector3 dir) { dir.y = 0f; return dir.normalized; }
-    public static float YawFromDirection(Vector3 dir) => Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     // a copy's name less what the engine adds: "(Clone)" and " (1)"
     public static string GetPrefabName(string name)
@@ -45,9 +43,7 @@ public static class Utils
     }
     public static Camera GetMainCamera() => Camera.main;
     public static float Pull(float v, float target, float speed) => Mathf.MoveTowards(v, target, speed);
-    public static float LerpStep(float l, float h, float v) => Mathf.Clamp01((v - l) / (h - l));
     public static float SmoothStep(float p_Min, float p_Max, float p_X) { float t = Mathf.Clamp01((p_X - p_Min) / (p_Max - p_Min)); return t * t * (3f - 2f * t); }
-    public static long GenerateUID() => DateTime.Now.Ticks ^ Environment.TickCount;
     public static double GetTimeSeconds() => ZNet.Now;
 }
 
@@ -56,7 +52,6 @@ public enum IterativeSearchType { DepthFirst, BreadthFirst }
 public static class ZLog
 {
     public static void Log(object o) => Debug.Log(o);
-    public static void DevLog(object o) => Debug.Log(o);
     public static void LogWarning(object o) => Debug.LogWarning(o);
     public static void LogError(object o) => Debug.LogError(o);
 }
@@ -80,8 +75,6 @@ public class ZInput
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonDown(string name) => Key(name, out var k) && Input.GetKeyDown(k);
     public static bool GetButtonUp(string name) => Key(name, out var k) && Input.GetKeyUp(k);
-    public static bool GetButtonPressedTimer(string name) => GetButton(name);
-    public static void ResetButtonStatus(string name) { }
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
@@ -93,13 +86,8 @@ public class ZInput
     public static Vector3 mousePosition => Input.mousePosition;
     public static float GetJoyLeftStickX(bool smooth = true) => 0f;
     public static float GetJoyLeftStickY(bool smooth = true) => 0f;
-    public static float GetJoyRightStickX(bool smooth = true) => 0f;
-    public static float GetJoyRightStickY(bool smooth = true) => 0f;
-    public static bool IsGamepadActive() => false;
     public static bool IsKeyCodeValid(KeyCode key) => Enum.IsDefined(typeof(KeyCode), key) && key != KeyCode.None;
     public static bool IsKeyCodeValid(string name) => Enum.TryParse(name, true, out KeyCode k) && IsKeyCodeValid(k);
-    public KeyCode GetBoundKeyCode(string name) => Key(name, out var k) ? k : KeyCode.None;
-    public void Setbutton(string name, KeyCode key) => s_buttons[name] = key;
     public static bool InputEnabled = true;
 }
 
@@ -113,10 +101,8 @@ public class Localization
     private string m_language = "English";
 
     public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language;
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
     public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
-    public string TranslateSingleId(string word) => TryTranslate(word, out var t) ? t : word;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string Localize(string text)
     {
@@ -129,7 +115,6 @@ public class Localization
         for (int i = 0; i < words.Length; i++) s = s.Replace("$" + (i + 1), Localize(words[i]));
         return s;
     }
-    public Dictionary<string, string> GetStrings() => m_translations;
 }
 
 public static class FileHelpers

@@ -53,7 +53,6 @@ public class ZDO : IEquatable<ZDO>
     public Vector2s GetSector() => m_sector;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) { if (m_owner == uid) return; m_owner = uid; OwnerRevision++; }
-    public void SetOwnerInternal(long uid) => m_owner = uid;
     public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public void IncreaseDataRevision() => DataRevision++;
@@ -117,9 +116,6 @@ public class ZDO : IEquatable<ZDO>
 
     public bool RemoveInt(string name) => m_ints.Remove(H(name));
     public bool RemoveInt(int hash) => m_ints.Remove(hash);
-    public bool RemoveFloat(int hash) => m_floats.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs.Remove(hash);
-    public bool RemoveVec3(int hash) => m_vec3.Remove(hash);
 
     // the ZDO in the world's file
     public void Save(ZPackage pkg)

@@ -62,7 +62,6 @@ public class ZDOMan
 
     public void ForceSendZDO(ZDOID id) { GetZDO(id)?.IncreaseDataRevision(); }
     public void ForceSendZDO(long peerID, ZDOID id) => ForceSendZDO(id);
-    public void ClientChanged(ZDOID id) { }
 
     // every ZDO of that prefab, a batch at a time; true once the whole list has been walked
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
@@ -98,7 +97,6 @@ public class ZDOMan
     }
     public void FindSectorObjects(Vector2s sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
         => FindSectorObjects(sector, distance.m_area, distance.m_distantArea, sectorObjects, distantSectorObjects);
-    public void FindObjects(Vector2s sector, List<ZDO> objects) { if (m_objectsBySector.TryGetValue(sector, out var l)) objects.AddRange(l); }
 
     // peers and housekeeping of the networked game; on one machine there is little to do
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -119,8 +117,6 @@ public class ZDOMan
     {
         if (s_portalPrefabs.Contains(prefabHash) && !m_portalObjects.Contains(zdo)) m_portalObjects.Add(zdo);
     }
-    public List<ZDO> GetPortals() { m_portalObjects.RemoveAll(z => !z.IsValid()); return m_portalObjects; }
-    public void PrepareSave() { }
     // the persistent ZDOs, written to the world's file and read back when the world loads
     internal void Save(ZPackage pkg)
     {

@@ -20,7 +20,6 @@ public static class ZDOVars
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
@@ -41,28 +40,4 @@ public static class ZDOVars
     public static readonly int s_queued = "queued".GetStableHashCode();
     public static readonly int s_lastTime = "lastTime".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
-    public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
-    public static readonly int s_text = "text".GetStableHashCode();
-    public static readonly int s_fuel = "fuel".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_crafterID = "crafterID".GetStableHashCode();
-    public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_pickedUp = "pickedUp".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
-    public static readonly int s_support = "support".GetStableHashCode();
-    public static readonly int s_noise = "noise".GetStableHashCode();
-    public static readonly int s_aggravated = "aggravated".GetStableHashCode();
-    public static readonly int s_alert = "alert".GetStableHashCode();
-    public static readonly int s_haveTarget = "haveTarget".GetStableHashCode();
-    public static readonly int s_seAttrib = "seAttrib".GetStableHashCode();
-    public static readonly int s_team = "team".GetStableHashCode();
-    public static readonly int s_location = "location".GetStableHashCode();
-    public static readonly int s_seed = "seed".GetStableHashCode();
-    public static readonly int s_rotation = "rotation".GetStableHashCode();
-    public static readonly int s_body = "body".GetStableHashCode();
 }

@@ -30,7 +30,6 @@ public class ZNet : MonoBehaviour
     internal static bool s_dedicated;
     public static bool m_loadError;
 
-    public int m_hostPort = 2456;
     private double m_netTime = 2340.0;   // a fresh world: the morning of its first day
     private Vector3 m_referencePosition;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
@@ -104,12 +103,9 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     internal static double Now => instance != null ? instance.m_netTime : 0.0;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
-    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 86400.0);
     public void SetNetTime(double time) => m_netTime = time;
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => s_dedicated;
-    public static bool IsSinglePlayer => !m_online;
-    public static bool IsOpenServer() => m_openServer;
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
     public bool LocalPlayerIsAdminOrHost() => m_isServer || IsAdmin(m_localPeer.m_socket.GetHostName());
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
@@ -185,14 +181,12 @@ public class ZNetPeer
     public long m_uid;
     public bool m_server;
     public Vector3 m_refPos = Vector3.zero;
-    public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
     public long m_playerID;
 
     public ZNetPeer(ISocket socket, bool server) { m_socket = socket; m_rpc = new ZRpc(socket); m_server = server; }
     public bool IsReady() => m_uid != 0L;
-    public void SetRefPos(Vector3 pos) => m_refPos = pos;
     public Vector3 GetRefPos() => m_refPos;
 }
 
@@ -219,7 +213,6 @@ public class ZRpc
     private readonly ISocket m_socket;
     private readonly Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public ISocket GetSocket() => m_socket;
     public bool IsConnected() => m_socket.IsConnected();
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(_ => f(this));
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>((_, a) => f(this, a));
@@ -237,10 +230,8 @@ public class World
     public string m_seedName = "";
     public int m_seed;
     public long m_uid;
-    public int m_worldGenVersion = 2;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     public string m_fileName = "";
-    public List<string> m_startingGlobalKeys = new List<string>();
 
     public World() { }
     public World(string name, string seed)

@@ -36,7 +36,6 @@ public class ZNetScene : MonoBehaviour
         return null;
     }
     public int GetPrefabHash(GameObject go) => go.name.GetStableHashCode();
-    public List<string> GetPrefabNames() { var l = new List<string>(); foreach (var p in m_namedPrefabs.Values) if (p != null) l.Add(p.name); return l; }
     // a prefab registered after Awake (the mod's own, and the tools that add them)
     internal void AddPrefab(GameObject prefab)
     {
@@ -55,7 +54,6 @@ public class ZNetScene : MonoBehaviour
         return Math.Abs(zone.x - refCenterZone.x) <= area && Math.Abs(zone.y - refCenterZone.y) <= area;
     }
     public static bool InActiveArea(Vector3 point, Vector3 refPoint) => InActiveArea(ZoneSystem.GetZone(point), refPoint);
-    public bool OutsideActiveArea(Vector3 point) => !InActiveArea(ZoneSystem.GetZone(point), ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero);
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v : null;
     public GameObject FindInstance(ZDOID id)

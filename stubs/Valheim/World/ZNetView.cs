@@ -67,8 +67,6 @@ public class ZNetView : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetZDO() { m_zdo = null; }
     internal void SetZDO(ZDO zdo) => m_zdo = zdo;
-    public bool IsGhost() => m_ghost;
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
     public void SetLocalScale(Vector3 scale)
     {
         transform.localScale = scale;

@@ -48,7 +48,6 @@ public class ZPackage
     public void Write(Vector2i v) { m_writer.Write(v.x); m_writer.Write(v.y); }
     public void Write(Vector2s v) { m_writer.Write(v.x); m_writer.Write(v.y); }
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
-    public void WriteNumItems(int n) => m_writer.Write(n);
     public void WriteCompressed(ZPackage pkg)
     {
         using var ms = new MemoryStream();
@@ -85,5 +84,4 @@ public class ZPackage
     public Vector2i ReadVector2i() { int x = m_reader.ReadInt32(), y = m_reader.ReadInt32(); return new Vector2i(x, y); }
     public Vector2s ReadVector2s() { short x = m_reader.ReadInt16(), y = m_reader.ReadInt16(); return new Vector2s(x, y); }
     public Quaternion ReadQuaternion() { float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle(), w = m_reader.ReadSingle(); return new Quaternion(x, y, z, w); }
-    public int ReadNumItems() => m_reader.ReadInt32();
 }

@@ -8,7 +8,6 @@ public class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
-    public Action<long> m_onNewPeer;
     private readonly bool m_server;
     private long m_id;
     private int m_rpcMsgID = 1;

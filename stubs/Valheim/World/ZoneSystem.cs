@@ -25,21 +25,14 @@ public class ZoneSystem : MonoBehaviour
         public GameObject m_prefab;
         public bool m_enable = true;
         public float m_min, m_max = 10f;
-        public bool m_forcePlacement;
         public float m_scaleMin = 1f, m_scaleMax = 1f;
-        public float m_randTilt, m_chanceToUseGroundTilt;
         public Heightmap.Biome m_biome;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
-        public bool m_blockCheck = true, m_snapToStaticSolid;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public float m_minOceanDepth, m_maxOceanDepth;
         public float m_minTilt, m_maxTilt = 90f;
-        public float m_terrainDeltaRadius, m_maxTerrainDelta = 2f, m_minTerrainDelta;
         public bool m_snapToWater, m_inForest;
-        public float m_forestTresholdMin, m_forestTresholdMax = 1f;
         public float m_groundOffset;
         public int m_groupSizeMin = 1, m_groupSizeMax = 1;
-        public float m_groupRadius;
         public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
     }
 
@@ -49,15 +42,11 @@ public class ZoneSystem : MonoBehaviour
         public bool m_enable = true;
         public string m_prefabName = "";
         public GameObject m_prefab;
-        public int m_hash;
         public Heightmap.Biome m_biome;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
-        public int m_quantity;
-        public bool m_prioritized, m_centerFirst, m_unique;
         public string m_group = "";
-        public float m_minDistanceFromSimilar, m_minDistance, m_maxDistance;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public bool m_iconAlways, m_iconPlaced, m_randomRotation = true, m_slopeRotation, m_snapToWater, m_clearArea;
+        public bool m_iconAlways, m_iconPlaced, m_randomRotation = true, m_snapToWater, m_clearArea;
         public float m_exteriorRadius = 10f, m_interiorRadius;
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
     }
@@ -81,7 +70,6 @@ public class ZoneSystem : MonoBehaviour
     public int m_activeArea = 2;
     public int m_activeDistantArea = 4;
     public float m_waterLevel = 30f;
-    public GameObject m_zonePrefab;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
@@ -201,7 +189,6 @@ public class ZoneSystem : MonoBehaviour
     private void SetZoneGenerated(Vector2s zoneID) => m_generatedZones.Add(zoneID);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2s zoneID) => m_zones.ContainsKey(zoneID);
-    public bool IsActiveAreaLoaded() => IsZoneLoaded(GetZone(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero));
     public int SectorToIndex(Vector2s s) { int w = 2 * 500 + 1; return (s.y + 500) * w + s.x + 500; }
 
     // heights: the terrain of the WorldGenerator, raised by whatever solid stands on it
@@ -254,8 +241,6 @@ public class ZoneSystem : MonoBehaviour
         if (Enum.TryParse(key, true, out GlobalKeys gk)) m_globalKeysEnums.Remove(gk);
     }
     public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
-    public void ResetGlobalKeys() { m_globalKeysValues.Clear(); m_globalKeys.Clear(); m_globalKeysEnums.Clear(); }
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     // locations
     public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
@@ -286,10 +271,6 @@ public class ZoneSystem : MonoBehaviour
         biomeArea = Heightmap.BiomeArea.Median;
     }
     public ZoneLocation GetLocation(string name) { foreach (var l in m_locations) if (l.m_prefabName == name) return l; return null; }
-    public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
-    {
-        m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
-    }
 }
 
 // a place in the world: while it stands, nothing may be built inside it unless it allows
@@ -300,8 +281,6 @@ public class Location : MonoBehaviour
     public float m_interiorRadius;
     public bool m_noBuild = true;
     public bool m_clearArea = true;
-    public bool m_hasInterior;
-    public GameObject m_interiorPrefab;
 
     private void Awake() { s_allLocations.Add(this); }
     private void OnDestroy() { s_allLocations.Remove(this); }
@@ -316,7 +295,5 @@ public class Location : MonoBehaviour
         foreach (var l in s_allLocations) if (l.IsInside(point, 0f)) return l;
         return null;
     }
-    public static bool IsInsideLocation(Vector3 point, float distance) { foreach (var l in s_allLocations) if (l.IsInside(point, distance)) return true; return false; }
     public bool IsInside(Vector3 point, float radius, bool buildCheck = false) => Utils.DistanceXZ(transform.position, point) < m_exteriorRadius + radius;
-    public float GetMaxRadius() => Mathf.Max(m_exteriorRadius, m_interiorRadius);
 }
