@@ -211,7 +211,7 @@ namespace UnityEngine
             }
             StepRoutines(false);
             foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "LateUpdate");
-            foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
+            foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) { GUI.BeginOnGUI(); Send(mb, "OnGUI"); }
             StepRoutines(true);
             foreach (var d in s_pendingDestroy.ToArray()) if (d.at <= Time.time) { s_pendingDestroy.Remove(d); DestroyNow(d.obj); }
             Input.EndFrame();
@@ -261,7 +261,7 @@ namespace UnityEngine
             {
                 if (c.m_destroyed) continue;
                 var nc = go.AddComponentRaw(c.GetType());
-                if (nc is Transform nt) { var st = (Transform)c; nt.localPosition = st.localPosition; nt.localRotation = st.localRotation; nt.localScale = st.localScale; }
+                if (nc is Transform nt) { var st = (Transform)c; nt.localPosition = st.localPosition; nt.localRotation = st.localRotation; nt.localScale = st.localScale; if (nt is RectTransform nr) nr.CopyFrom((RectTransform)st); }
                 if (nc is MonoBehaviour) s_behaviours.Add((MonoBehaviour)nc);
                 map[c] = nc;
             }

@@ -37,9 +37,20 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(t, true);
             c.m_go = this;
-            if (c is Transform tr) m_transform = tr;
+            if (c is Transform tr) { if (m_transform != null) Replace(m_transform, tr); m_transform = tr; }
             m_components.Add(c);
             return c;
+        }
+        // A RectTransform added to an object takes the place of its Transform (placement, parent, children).
+        private void Replace(Transform old, Transform now)
+        {
+            now.localPosition = old.localPosition; now.localRotation = old.localRotation; now.localScale = old.localScale;
+            now.m_parent = old.m_parent;
+            if (old.m_parent != null) { var l = old.m_parent.m_children; l[l.IndexOf(old)] = now; }
+            foreach (var ch in old.m_children) { ch.m_parent = now; now.m_children.Add(ch); }
+            old.m_children.Clear(); old.m_parent = null;
+            m_components.Remove(old);
+            old.m_destroyed = true;
         }
         public Component AddComponent(Type t)
         {
