@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
 
     public sealed class Canvas : Behaviour
     {
@@ -17,21 +17,18 @@ namespace UnityEngine
         public RenderMode renderMode { get => m_renderMode; set { m_renderMode = value; (transform as RectTransform)?.Sync(); } }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public string sortingLayerName { get; set; } = "Default";
         // A CanvasScaler on the canvas decides its scale factor.
         public float scaleFactor
         {
             get { var s = m_go != null ? GetComponent<CanvasScaler>() : null; return s != null && s.enabled && isRootCanvas ? s.Factor() : m_scaleFactor; }
             set => m_scaleFactor = value;
         }
-        public bool isRootCanvas { get { var p = transform.parent; return p == null || p.GetComponentInParent<Canvas>() == null; } }
+        internal bool isRootCanvas { get { var p = transform.parent; return p == null || p.GetComponentInParent<Canvas>() == null; } }
         public Canvas rootCanvas { get { var c = this; for (var p = transform.parent; p != null; p = p.parent) { var pc = p.GetComponent<Canvas>(); if (pc != null) c = pc; } return c; } }
         internal bool Overlay => renderMode != RenderMode.WorldSpace && isRootCanvas;
-        public static void ForceUpdateCanvases() => Graphic.RebuildDirty();
+        // The host's canvas update: dirty graphics build their meshes.
+        internal static void ForceUpdateCanvases() => Graphic.RebuildDirty();
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -40,23 +37,13 @@ namespace UnityEngine
         public float alpha { get => m_alpha; set => m_alpha = Mathf.Clamp01(value); }
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-        public bool cull { get; set; }
-        public Color GetColor() => m_color;
-        public void SetColor(Color color) => m_color = color;
-        public float GetAlpha() => m_color.a;
-        public void SetAlpha(float alpha) => m_color.a = alpha;
-        private Color m_color = Color.white;
-    }
+    public sealed class CanvasRenderer : Component { }
 
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
         internal Vector2 m_anchorMin = new Vector2(0.5f, 0.5f), m_anchorMax = new Vector2(0.5f, 0.5f), m_sizeDelta = new Vector2(100f, 100f), m_pivot = new Vector2(0.5f, 0.5f);
 
         internal void CopyFrom(RectTransform o) { m_anchorMin = o.m_anchorMin; m_anchorMax = o.m_anchorMax; m_sizeDelta = o.m_sizeDelta; m_pivot = o.m_pivot; }
@@ -85,7 +72,6 @@ namespace UnityEngine
             get { Sync(); var r = AnchorRef(); return new Vector2(localPosition.x - r.x, localPosition.y - r.y); }
             set { var r = AnchorRef(); localPosition = new Vector3(value.x + r.x, value.y + r.y, localPosition.z); }
         }
-        public Vector3 anchoredPosition3D { get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); } set { anchoredPosition = new Vector2(value.x, value.y); localPosition = new Vector3(localPosition.x, localPosition.y, value.z); } }
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -114,27 +100,13 @@ namespace UnityEngine
             sd[i] = size - (i == 0 ? pr.width : pr.height) * (m_anchorMax[i] - m_anchorMin[i]);
             m_sizeDelta = sd;
         }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int i = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            var amin = m_anchorMin; var amax = m_anchorMax; amin[i] = amax[i] = end ? 1f : 0f; m_anchorMin = amin; m_anchorMax = amax;
-            var sd = m_sizeDelta; sd[i] = size; m_sizeDelta = sd;
-            var ap = anchoredPosition; ap[i] = end ? -inset - size * (1f - m_pivot[i]) : inset + size * m_pivot[i]; anchoredPosition = ap;
-        }
         // Corners in the order bottom-left, top-left, top-right, bottom-right.
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0f); corners[1] = new Vector3(r.xMin, r.yMax, 0f);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0f); corners[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
         public void GetWorldCorners(Vector3[] corners)
         {
-            GetLocalCorners(corners);
-            for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
+            var r = rect;
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
-        public void ForceUpdateRectTransforms() => Sync();
     }
 
     public static class RectTransformUtility
@@ -154,7 +126,6 @@ namespace UnityEngine
             localPoint = new Vector2(l.x, l.y);
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
             => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var lp) && rect.rect.Contains(lp);
     }
@@ -164,11 +135,12 @@ namespace UnityEngine.UI
 {
     public class CanvasScaler : EventSystems.UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1 }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0 }
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
@@ -178,19 +150,10 @@ namespace UnityEngine.UI
             if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return scaleFactor;
             float rw = referenceResolution.x <= 0f ? 1f : referenceResolution.x, rh = referenceResolution.y <= 0f ? 1f : referenceResolution.y;
             float sw = Screen.width / rw, sh = Screen.height / rh;
-            switch (screenMatchMode)
-            {
-                case ScreenMatchMode.Expand: return Math.Min(sw, sh);
-                case ScreenMatchMode.Shrink: return Math.Max(sw, sh);
-                default:
-                    float lw = (float)Math.Log(sw, 2), lh = (float)Math.Log(sh, 2);
-                    return (float)Math.Pow(2, lw + (lh - lw) * Mathf.Clamp01(matchWidthOrHeight));
-            }
+            float lw = (float)Math.Log(sw, 2), lh = (float)Math.Log(sh, 2);
+            return (float)Math.Pow(2, lw + (lh - lw) * Mathf.Clamp01(matchWidthOrHeight));
         }
     }
 
-    public class GraphicRaycaster : EventSystems.BaseRaycaster
-    {
-        public bool ignoreReversedGraphics { get; set; } = true;
-    }
+    public class GraphicRaycaster : EventSystems.UIBehaviour { }
 }

@@ -9,13 +9,11 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, DragExited = 15, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum TextClipping { Overflow, Clip, Ellipsis }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
+    public enum FontStyle { Normal = 0, Bold = 1 }
+    public enum ScaleMode { StretchToFill = 0, ScaleToFit = 2 }
+    public enum TextClipping { Overflow = 0, Clip = 1 }
 
     public sealed class Event
     {
@@ -23,7 +21,6 @@ namespace UnityEngine
         internal Vector2 m_screenMouse;
         private EventType m_type;
         public Event() { }
-        public Event(Event other) { m_type = other.m_type; rawType = other.rawType; m_screenMouse = other.m_screenMouse; delta = other.delta; button = other.button; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; clickCount = other.clickCount; }
 
         // The host sets the event of the frame; null stands for a plain repaint.
         public static Event current { get => s_current; set => s_current = value ?? new Event { type = EventType.Repaint }; }
@@ -33,15 +30,9 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public int clickCount { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shift { get => (modifiers & EventModifiers.Shift) != 0; set => modifiers = value ? modifiers | EventModifiers.Shift : modifiers & ~EventModifiers.Shift; }
-        public bool control { get => (modifiers & EventModifiers.Control) != 0; set => modifiers = value ? modifiers | EventModifiers.Control : modifiers & ~EventModifiers.Control; }
-        public bool alt { get => (modifiers & EventModifiers.Alt) != 0; set => modifiers = value ? modifiers | EventModifiers.Alt : modifiers & ~EventModifiers.Alt; }
-        public bool isMouse => m_type == EventType.MouseDown || m_type == EventType.MouseUp || m_type == EventType.MouseMove || m_type == EventType.MouseDrag || m_type == EventType.ContextClick;
-        public bool isKey => m_type == EventType.KeyDown || m_type == EventType.KeyUp;
-        public bool isScrollWheel => m_type == EventType.ScrollWheel;
+        internal char character { get; set; }
+        public bool shift { get; set; }
+        public bool isMouse => m_type == EventType.MouseDown || m_type == EventType.MouseUp || m_type == EventType.MouseDrag;
         public void Use() => m_type = EventType.Used;
     }
 
@@ -59,7 +50,6 @@ namespace UnityEngine
         public GUIContent(Texture image, string tooltip) : this(image) { this.tooltip = tooltip ?? ""; }
         public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
         public static GUIContent none => new GUIContent("");
-        internal static GUIContent Temp(string t) => new GUIContent(t);
     }
 
     [Serializable]
@@ -72,9 +62,6 @@ namespace UnityEngine
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
-        public int vertical => top + bottom;
-        public Rect Add(Rect r) => new Rect(r.x - left, r.y - top, r.width + horizontal, r.height + vertical);
-        public Rect Remove(Rect r) => new Rect(r.x + left, r.y + top, r.width - horizontal, r.height - vertical);
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
     }
 
@@ -83,8 +70,7 @@ namespace UnityEngine
     {
         public Texture2D background { get; set; }
         public Color textColor { get; set; } = Color.black;
-        public Texture2D[] scaledBackgrounds { get; set; } = new Texture2D[0];
-        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor, scaledBackgrounds = (Texture2D[])scaledBackgrounds.Clone() };
+        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor };
     }
 
     [Serializable]
@@ -104,7 +90,6 @@ namespace UnityEngine
         public RectOffset border { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
@@ -112,12 +97,8 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
         public TextClipping clipping { get; set; }
-        public ImagePosition imagePosition { get; set; }
-        public Vector2 contentOffset { get; set; }
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
         public float lineHeight => 1.2f * Size;
 
         public GUIStyle() { }
@@ -126,13 +107,12 @@ namespace UnityEngine
             if (other == null) return;
             name = other.name; normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
+            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy();
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
-            richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition; contentOffset = other.contentOffset;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            richText = other.richText; clipping = other.clipping;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
         }
         public static GUIStyle none => s_none ??= new GUIStyle { name = "none" };
-        public static implicit operator GUIStyle(string styleName) => GUI.skin.GetStyle(styleName);
 
         // A plain estimate of the text's size: 0.5 * fontSize per character, 1.2 * fontSize per line.
         private float Size => fontSize > 0 ? fontSize : DefaultFontSize;
@@ -152,7 +132,7 @@ namespace UnityEngine
             foreach (var l in lines) w = Math.Max(w, l.Length * CharW);
             float h = lines.Length * 1.2f * Size;
             if (content?.image != null) { w += content.image.width; h = Math.Max(h, content.image.height); }
-            w += padding.horizontal; h += padding.vertical;
+            w += padding.horizontal; h += (padding.top + padding.bottom);
             return new Vector2(fixedWidth > 0f ? fixedWidth : w, fixedHeight > 0f ? fixedHeight : h);
         }
         public float CalcHeight(GUIContent content, float width)
@@ -160,40 +140,20 @@ namespace UnityEngine
             if (fixedHeight > 0f) return fixedHeight;
             int n = 0;
             foreach (var l in Lines(Plain(content?.text))) n += WrappedLines(l, width - padding.horizontal);
-            return n * 1.2f * Size + padding.vertical;
+            return n * 1.2f * Size + (padding.top + padding.bottom);
         }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
-        public Vector2 CalcScreenSize(Vector2 contentSize) => new Vector2(contentSize.x + padding.horizontal, contentSize.y + padding.vertical);
-        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
     }
 
     public sealed class GUISkin : Object
     {
-        public Font font { get; set; }
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true, normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true };
-        public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
         public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
         public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle verticalSlider { get; set; } = new GUIStyle { name = "verticalslider" };
-        public GUIStyle verticalSliderThumb { get; set; } = new GUIStyle { name = "verticalsliderthumb" };
-        public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle { name = "horizontalscrollbar" };
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
-        public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
-        public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? GUIStyle.none;
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (var s in new[] { box, label, button, toggle, textField, textArea, window, horizontalSlider, horizontalSliderThumb, verticalSlider, verticalSliderThumb, horizontalScrollbar, verticalScrollbar, scrollView })
-                if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            foreach (var s in customStyles) if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
     }
 
     public static class GUI
@@ -202,16 +162,13 @@ namespace UnityEngine
         private static Matrix4x4 s_matrix = Matrix4x4.identity;
         // Each open group or scroll view moves the GUI origin; the stack holds the moves.
         private static readonly List<Vector2> s_clips = new List<Vector2>();
-        private static readonly Dictionary<int, Vector2> s_scrollViews = new Dictionary<int, Vector2>();
         private static string s_nextName, s_focused = "";
 
         public static GUISkin skin { get => s_skin ??= new GUISkin { name = "GameSkin" }; set => s_skin = value; }
         public static Matrix4x4 matrix { get => s_matrix; set => s_matrix = value; }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
         public static int depth { get; set; }
         public static string tooltip { get; set; } = "";
 
@@ -219,7 +176,7 @@ namespace UnityEngine
         internal static Vector2 ToGui(Vector2 screen) { var p = s_matrix.inverse.MultiplyPoint(new Vector3(screen.x, screen.y, 0f)); return new Vector2(p.x, p.y) - Origin(); }
         internal static Vector2 ToScreen(Vector2 gui) { var g = gui + Origin(); var p = s_matrix.MultiplyPoint(new Vector3(g.x, g.y, 0f)); return new Vector2(p.x, p.y); }
         // Each OnGUI call starts with no group open, the identity matrix and the GUI enabled, as in the engine.
-        internal static void BeginOnGUI() { s_clips.Clear(); s_matrix = Matrix4x4.identity; enabled = true; changed = false; GUILayout.ResetFrame(); }
+        internal static void BeginOnGUI() { s_clips.Clear(); s_matrix = Matrix4x4.identity; enabled = true; GUILayout.ResetFrame(); }
 
         internal static bool Over(Rect r) => r.Contains(Event.current.mousePosition);
         internal static bool Clicked(Rect r)
@@ -228,7 +185,7 @@ namespace UnityEngine
             if (!enabled || !Over(r)) return false;
             if (e.type == EventType.MouseDown) { e.Use(); return false; }
             if (e.type != EventType.MouseUp) return false;
-            e.Use(); changed = true; return true;
+            e.Use(); return true;
         }
         private static string Text(GUIContent c) => c?.text ?? "";
 
@@ -262,14 +219,12 @@ namespace UnityEngine
         {
             var e = Event.current;
             if (!enabled || !Over(r) || (e.type != EventType.MouseDown && e.type != EventType.MouseDrag)) return false;
-            e.Use(); changed = true; return true;
+            e.Use(); return true;
         }
         public static bool RepeatButton(Rect position, string text) => Repeat(position);
         public static bool RepeatButton(Rect position, string text, GUIStyle style) => Repeat(position);
         public static bool RepeatButton(Rect position, GUIContent content, GUIStyle style) => Repeat(position);
         public static bool Toggle(Rect position, bool value, string text) => Clicked(position) ? !value : value;
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Clicked(position) ? !value : value;
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => Clicked(position) ? !value : value;
 
         // A text field keeps its text; a focused field takes the typed character or a backspace.
         private static string Field(Rect r, string text, int maxLength)
@@ -280,16 +235,14 @@ namespace UnityEngine
             if (!enabled) return text;
             if (e.type == EventType.MouseDown && Over(r)) { s_focused = myName ?? ""; return text; }
             if (e.type != EventType.KeyDown || myName == null || myName != s_focused) return text;
-            if (e.keyCode == KeyCode.Backspace && text.Length > 0) { e.Use(); changed = true; return text.Substring(0, text.Length - 1); }
-            if (e.character >= ' ' && (maxLength <= 0 || text.Length < maxLength)) { e.Use(); changed = true; return text + e.character; }
+            if (e.keyCode == KeyCode.Backspace && text.Length > 0) { e.Use(); return text.Substring(0, text.Length - 1); }
+            if (e.character >= ' ' && (maxLength <= 0 || text.Length < maxLength)) { e.Use(); return text + e.character; }
             return text;
         }
         public static string TextField(Rect position, string text) => Field(position, text, -1);
         public static string TextField(Rect position, string text, int maxLength) => Field(position, text, maxLength);
         public static string TextField(Rect position, string text, GUIStyle style) => Field(position, text, -1);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Field(position, text, maxLength);
-        public static string TextArea(Rect position, string text) => Field(position, text, -1);
-        public static string TextArea(Rect position, string text, GUIStyle style) => Field(position, text, -1);
 
         // A slider takes the value under a press or drag inside its rect.
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => Slide(position, value, leftValue, rightValue);
@@ -299,14 +252,11 @@ namespace UnityEngine
             var e = Event.current;
             if (!enabled || r.width <= 0f || !Over(r) || (e.type != EventType.MouseDown && e.type != EventType.MouseDrag)) return value;
             float t = Mathf.Clamp01((e.mousePosition.x - r.x) / r.width);
-            e.Use(); changed = true;
+            e.Use();
             return a + (b - a) * t;
         }
 
         public static void BeginGroup(Rect position) => s_clips.Add(position.position);
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position);
-        public static void BeginGroup(Rect position, string text, GUIStyle style) => BeginGroup(position);
-        public static void BeginGroup(Rect position, GUIContent content, GUIStyle style) => BeginGroup(position);
         public static void EndGroup() { if (s_clips.Count > 0) s_clips.RemoveAt(s_clips.Count - 1); }
 
         // A scroll view follows the wheel inside it (20 px a notch), bounded by its content.
@@ -327,7 +277,6 @@ namespace UnityEngine
             return scrollPosition;
         }
         public static void EndScrollView() => EndGroup();
-        public static void EndScrollView(bool handleScrollWheel) => EndGroup();
 
         public static void SetNextControlName(string name) => s_nextName = name;
         public static void FocusControl(string name) => s_focused = name ?? "";
@@ -336,14 +285,15 @@ namespace UnityEngine
 
     public sealed class GUILayoutOption
     {
-        internal enum Kind { Width, Height, MinWidth, MaxWidth, MinHeight, MaxHeight, ExpandWidth, ExpandHeight }
+        internal enum Kind { Width, Height, ExpandWidth, ExpandHeight }
         internal readonly Kind kind;
         internal readonly float value;
         internal GUILayoutOption(Kind kind, float value) { this.kind = kind; this.value = value; }
     }
 
-    // GUILayout places its controls in a plain flow: down a vertical group, across a horizontal one,
-    // each as big as its Width/Height option or its style's CalcSize, then acts as the GUI control.
+    // GUILayout places its controls in a plain flow: down a vertical group (each control as wide as the
+    // group), across a horizontal one (each as wide as its text); a Width/Height option fixes a size.
+    // A control then acts as its GUI counterpart in the rect it got.
     public static class GUILayout
     {
         private sealed class Group { public Rect area; public Vector2 cursor; public bool horizontal; public float extent; }
@@ -361,27 +311,21 @@ namespace UnityEngine
             float width = w, height = h;
             if (options != null)
                 foreach (var o in options)
-                    switch (o.kind)
-                    {
-                        case GUILayoutOption.Kind.Width: width = o.value; break;
-                        case GUILayoutOption.Kind.Height: height = o.value; break;
-                        case GUILayoutOption.Kind.MinWidth: width = Math.Max(width, o.value); break;
-                        case GUILayoutOption.Kind.MaxWidth: width = Math.Min(width, o.value); break;
-                        case GUILayoutOption.Kind.MinHeight: height = Math.Max(height, o.value); break;
-                        case GUILayoutOption.Kind.MaxHeight: height = Math.Min(height, o.value); break;
-                        case GUILayoutOption.Kind.ExpandWidth: if (o.value > 0f && !g.horizontal) width = g.area.width; break;
-                    }
+                {
+                    if (o.kind == GUILayoutOption.Kind.Width) width = o.value;
+                    else if (o.kind == GUILayoutOption.Kind.Height) height = o.value;
+                    else if (o.kind == GUILayoutOption.Kind.ExpandWidth && o.value > 0f && !g.horizontal) width = g.area.width - g.cursor.x;
+                }
             var r = new Rect(g.area.x + g.cursor.x, g.area.y + g.cursor.y, width, height);
             if (g.horizontal) { g.cursor.x += width; g.extent = Math.Max(g.extent, height); }
             else { g.cursor.y += height; g.extent = Math.Max(g.extent, width); }
-            s_last = r;
-            return r;
+            return s_last = r;
         }
-        private static Rect PlaceContent(GUIContent c, GUIStyle style, GUILayoutOption[] options)
+        private static Rect Place(GUIContent c, GUIStyle style, GUILayoutOption[] options)
         {
             var s = (style ?? GUIStyle.none).CalcSize(c);
             var g = Top();
-            if (!g.horizontal && (style == null || style.stretchWidth)) s.x = Math.Max(s.x, g.area.width - g.cursor.x);
+            if (!g.horizontal) s.x = Math.Max(s.x, g.area.width - g.cursor.x);
             return Place(s.x, s.y, options);
         }
         private static void Open(bool horizontal, GUILayoutOption[] options)
@@ -396,70 +340,41 @@ namespace UnityEngine
             if (s_groups.Count == 0) return;
             var g = s_groups[s_groups.Count - 1];
             s_groups.RemoveAt(s_groups.Count - 1);
-            float w = g.horizontal ? g.cursor.x : Math.Max(g.extent, g.area.width), h = g.horizontal ? Math.Max(g.extent, g.area.height) : g.cursor.y;
-            Place(w, h, null);
+            Place(g.horizontal ? g.cursor.x : Math.Max(g.extent, g.area.width), g.horizontal ? Math.Max(g.extent, g.area.height) : g.cursor.y, null);
         }
-        internal static void ResetFrame() { s_groups.Clear(); }
+        internal static void ResetFrame() => s_groups.Clear();
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.Width, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.Height, height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption(GUILayoutOption.Kind.MinWidth, minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption(GUILayoutOption.Kind.MaxWidth, maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption(GUILayoutOption.Kind.MaxHeight, maxHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f);
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f);
 
-        public static void BeginArea(Rect screenRect) { s_groups.Add(new Group { area = screenRect }); }
-        public static void BeginArea(Rect screenRect, GUIStyle style) => BeginArea(screenRect);
+        public static void BeginArea(Rect screenRect) => s_groups.Add(new Group { area = screenRect });
         public static void EndArea() { if (s_groups.Count > 0) s_groups.RemoveAt(s_groups.Count - 1); }
         public static void BeginHorizontal(params GUILayoutOption[] options) => Open(true, options);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Open(true, options);
         public static void EndHorizontal() => Close();
         public static void BeginVertical(params GUILayoutOption[] options) => Open(false, options);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Open(false, options);
         public static void EndVertical() => Close();
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { Open(false, options); return scrollPosition; }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { Open(false, options); return scrollPosition; }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) { Open(false, options); return scrollPosition; }
         public static void EndScrollView() => Close();
         public static void Space(float pixels) { var g = Top(); if (g.horizontal) g.cursor.x += pixels; else g.cursor.y += pixels; }
         public static void FlexibleSpace() { }
 
-        public static void Label(string text, params GUILayoutOption[] options) => PlaceContent(new GUIContent(text), GUI.skin.label, options);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => PlaceContent(new GUIContent(text), style, options);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => PlaceContent(content, style, options);
-        public static void Label(Texture image, params GUILayoutOption[] options) => PlaceContent(new GUIContent(image), GUI.skin.label, options);
-        public static void Box(string text, params GUILayoutOption[] options) => PlaceContent(new GUIContent(text), GUI.skin.box, options);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => PlaceContent(new GUIContent(text), style, options);
-        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(PlaceContent(new GUIContent(text), GUI.skin.button, options));
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(PlaceContent(new GUIContent(text), style, options));
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(PlaceContent(content, style, options));
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Clicked(PlaceContent(new GUIContent(text), GUI.skin.toggle, options)) ? !value : value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(PlaceContent(new GUIContent(text), style, options)) ? !value : value;
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.TextField(PlaceContent(new GUIContent(text), GUI.skin.textField, options), text);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.TextField(PlaceContent(new GUIContent(text), style, options), text);
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.TextField(PlaceContent(new GUIContent(text), GUI.skin.textField, options), text, maxLength);
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.HorizontalSlider(Place(100f, 16f, options), value, leftValue, rightValue);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Place(new GUIContent(text), style, options);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(Place(new GUIContent(text), style, options));
+        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.TextField(Place(new GUIContent(text), style, options), text, maxLength);
     }
 
     public static class GUILayoutUtility
     {
         public static Rect GetLastRect() => GUILayout.s_last;
-        public static Rect GetRect(float width, float height) => GUILayout.Place(width, height, null);
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GUILayout.Place(width, height, options);
-        public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => GUILayout.Place(width, height, options);
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { var s = style.CalcSize(content); return GUILayout.Place(s.x, s.y, options); }
     }
 
     public static class GUIUtility
     {
-        private static int s_nextId;
         public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
-        public static int GetControlID(FocusType focus) => ++s_nextId;
-        public static int GetControlID(int hint, FocusType focus) => ++s_nextId;
-        public static int GetControlID(FocusType focus, Rect position) => ++s_nextId;
         // Turns the GUI about a point: the matrix becomes T(pivot) R(angle) T(-pivot) M, as in the engine.
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
@@ -471,11 +386,5 @@ namespace UnityEngine
             var p = GUI.matrix.MultiplyPoint(new Vector3(pivotPoint.x, pivotPoint.y, 0f));
             GUI.matrix = Matrix4x4.TRS(p, Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
         }
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GUI.ToScreen(guiPoint);
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.ToGui(screenPoint);
-        public static Rect GUIToScreenRect(Rect guiRect) { var p = GUI.ToScreen(guiRect.position); return new Rect(p.x, p.y, guiRect.width, guiRect.height); }
-        public static Rect ScreenToGUIRect(Rect screenRect) { var p = GUI.ToGui(screenRect.position); return new Rect(p.x, p.y, screenRect.width, screenRect.height); }
     }
-
-    public enum FocusType { Passive = 2, Keyboard = 1 }
 }
