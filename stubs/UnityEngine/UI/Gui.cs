@@ -178,6 +178,32 @@ namespace UnityEngine
         // Each OnGUI call starts with no group open, the identity matrix and the GUI enabled, as in the engine.
         internal static void BeginOnGUI() { s_clips.Clear(); s_matrix = Matrix4x4.identity; enabled = true; GUILayout.ResetFrame(); }
 
+        // The events of this frame, from the input the host set: a MouseDown/MouseUp for each button pressed or
+        // let go, a ScrollWheel, a KeyDown for each key pressed, then the Repaint. The frame loop runs the OnGUI
+        // pass once for each. The mouse is in GUI space (y down from the top of the screen).
+        internal static List<Event> FrameEvents()
+        {
+            var list = new List<Event>();
+            var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+            bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+            Event Make(EventType t) { var e = new Event { type = t, shift = shift }; e.m_screenMouse = mouse; list.Add(e); return e; }
+            for (int b = 0; b < 3; b++)
+            {
+                if (Input.GetMouseButtonDown(b)) Make(EventType.MouseDown).button = b;
+                if (Input.GetMouseButtonUp(b)) Make(EventType.MouseUp).button = b;
+            }
+            if (Input.mouseScrollDelta.y != 0f) Make(EventType.ScrollWheel).delta = new Vector2(0f, -Input.mouseScrollDelta.y);
+            int ci = 0;
+            foreach (var k in Input.s_down)
+            {
+                if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6) continue;
+                var e = Make(EventType.KeyDown); e.keyCode = k;
+                if (ci < Input.inputString.Length) e.character = Input.inputString[ci++];
+            }
+            Make(EventType.Repaint);
+            return list;
+        }
+
         internal static bool Over(Rect r) => r.Contains(Event.current.mousePosition);
         internal static bool Clicked(Rect r)
         {
