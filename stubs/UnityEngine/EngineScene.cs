@@ -64,6 +64,7 @@ namespace UnityEngine
             {
                 if (m.Invoke(mb, null) is IEnumerator e && (name == "Start")) StartCoroutine(mb, e);
             }
+            catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
             catch (TargetInvocationException e) { OnException(e.InnerException ?? e, mb.GetType().FullName + "." + name); }
         }
 

@@ -309,6 +309,9 @@ namespace UnityEngine
         public static string GetNameOfFocusedControl() => s_focused;
     }
 
+    // Thrown to leave an OnGUI pass at once (the engine catches it).
+    public sealed class ExitGUIException : Exception { }
+
     public sealed class GUILayoutOption
     {
         internal enum Kind { Width, Height, ExpandWidth, ExpandHeight }

@@ -54,16 +54,59 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public bool enableVertexGradient { get; set; }
 
-        // A plain estimate: 0.5 * fontSize per character, 1.2 * fontSize per line; within a width, a wrapping
-        // text breaks its lines at width / (0.5 * fontSize) characters.
+        public float lineSpacing { get; set; }
+        public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
+
+        // A plain estimate: 0.5 * fontSize per character, a line 1.2 * fontSize high (plus lineSpacing, in
+        // hundredths of the font size); within a width, a wrapping text breaks its lines at width / (0.5 * fontSize)
+        // characters. Rich-text tags take no room.
+        private float LineHeight => 1.2f * fontSize + 0.01f * lineSpacing * fontSize;
+        private List<string> Lines(string t, float width)
+        {
+            var res = new List<string>();
+            int per = enableWordWrapping && width > 0f ? Math.Max(1, (int)(width / (0.5f * fontSize))) : int.MaxValue;
+            foreach (var l in (richText ? Regex.Replace(t ?? "", "<[^<>]+>", "") : t ?? "").Split('\n'))
+            {
+                if (l.Length == 0) { res.Add(l); continue; }
+                for (int i = 0; i < l.Length; i += per) res.Add(l.Substring(i, Math.Min(per, l.Length - i)));
+            }
+            return res;
+        }
+        private float Width => rectTransform != null ? rectTransform.rect.width : 0f;
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
-            var lines = (richText ? Regex.Replace(text ?? "", "<[^<>]+>", "") : text ?? "").Split('\n');
-            float cw = 0.5f * fontSize, w = 0f; int n = 0;
-            int per = enableWordWrapping && width > 0f ? Math.Max(1, (int)(width / cw)) : int.MaxValue;
-            foreach (var l in lines) { n += Math.Max(1, (l.Length + per - 1) / per); w = Math.Max(w, Math.Min(l.Length, per) * cw); }
-            return new Vector2(w, n * 1.2f * fontSize);
+            var lines = Lines(text, width);
+            float w = 0f;
+            foreach (var l in lines) w = Math.Max(w, l.Length * 0.5f * fontSize);
+            return new Vector2(w, lines.Count * LineHeight);
         }
+        public float preferredHeight => GetPreferredValues(text, Width, 0f).y;
+        // Lays the text out in the rect: line i of n spans LineHeight, from the top, middle or bottom by alignment.
+        public void ForceMeshUpdate()
+        {
+            var r = rectTransform != null ? rectTransform.rect : new Rect(0f, 0f, 0f, 0f);
+            var lines = Lines(text, r.width);
+            float total = lines.Count * LineHeight, h = LineHeight;
+            int v = (int)alignment & ~0xFF;
+            float top = v == 256 ? r.yMax : v == 1024 ? r.yMin + total : r.yMin + r.height / 2f + total / 2f;
+            textInfo.lineCount = lines.Count;
+            textInfo.lineInfo = new TMP_LineInfo[lines.Count];
+            for (int i = 0; i < lines.Count; i++)
+                textInfo.lineInfo[i] = new TMP_LineInfo { ascender = top - i * h, descender = top - (i + 1) * h };
+            Rebuild();
+        }
+    }
+
+    public class TMP_TextInfo
+    {
+        public int lineCount;
+        public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
+    }
+
+    public struct TMP_LineInfo
+    {
+        public float ascender;
+        public float descender;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -6,9 +6,5 @@ namespace UnityEngine
         public virtual int width { get; set; }
         public virtual int height { get; set; }
     }
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public static Texture2D whiteTexture => new Texture2D(4, 4);
-    }
+    public class Texture2D : Texture { }
 }
