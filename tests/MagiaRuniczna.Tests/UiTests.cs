@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -12,6 +13,61 @@ namespace MagiaRuniczna.Tests
         {
             public int clicks;
             private void OnGUI() { if (GUI.Button(new Rect(10f, 10f, 100f, 30f), "ok")) clicks++; }
+        }
+
+        private sealed class Tri : MaskableGraphic
+        {
+            protected override void OnPopulateMesh(VertexHelper vh)
+            {
+                vh.Clear();
+                var v = UIVertex.simpleVert;
+                for (int i = 0; i < 3; i++) { v.position = new Vector3(i, 0f, 0f); vh.AddVert(v); }
+                vh.AddTriangle(0, 1, 2);
+            }
+        }
+
+        // A dirty graphic builds its mesh through its own OnPopulateMesh when the canvases update.
+        [Fact]
+        public void CanvasUpdateBuildsDirtyGraphics()
+        {
+            var go = new GameObject("tri", typeof(RectTransform));
+            var g = go.AddComponent<Tri>();
+            g.color = Color.red;
+            Canvas.ForceUpdateCanvases();
+            Assert.Equal(3, g.m_builtVerts);
+            Assert.Equal(3, g.m_builtIndices);
+            Assert.False(g.m_dirty);
+            Object.DestroyImmediate(go);
+        }
+
+        // RaycastAll finds the raycast-target graphics under the point on a screen-space canvas.
+        [Fact]
+        public void EventSystemRaycastsTheGraphicsUnderThePoint()
+        {
+            var esGo = new GameObject("es");
+            var es = esGo.AddComponent<EventSystem>();
+            Assert.Same(es, EventSystem.current);
+            var root = new GameObject("canvas", typeof(RectTransform));
+            root.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            root.AddComponent<GraphicRaycaster>();
+            var img = new GameObject("img", typeof(RectTransform));
+            img.transform.SetParent(root.transform, false);
+            var rt = (RectTransform)img.transform;
+            rt.anchorMin = rt.anchorMax = Vector2.zero;
+            rt.sizeDelta = new Vector2(100f, 100f);
+            rt.anchoredPosition = new Vector2(100f, 100f);
+            img.AddComponent<Image>();
+            var hits = new System.Collections.Generic.List<RaycastResult>();
+            es.RaycastAll(new PointerEventData(es) { position = new Vector2(120f, 90f) }, hits);
+            Assert.Single(hits);
+            Assert.Same(img, hits[0].gameObject);
+            es.RaycastAll(new PointerEventData(es) { position = new Vector2(300f, 300f) }, hits);
+            Assert.Empty(hits);
+            img.GetComponent<Image>().raycastTarget = false;
+            es.RaycastAll(new PointerEventData(es) { position = new Vector2(120f, 90f) }, hits);
+            Assert.Empty(hits);
+            Object.DestroyImmediate(root);
+            Object.DestroyImmediate(esGo);
         }
 
         // A button clicks only on a mouse release inside it; the GUI matrix and groups move it as in the engine.

@@ -43,9 +43,9 @@ namespace UnityEngine.UI
 
     public abstract class Graphic : UIBehaviour
     {
-        private static readonly List<Graphic> s_dirty = new List<Graphic>();
         private Color m_color = Color.white;
         internal float m_fadeAlpha = 1f;
+        internal bool m_dirty = true;
         internal int m_builtVerts, m_builtIndices;
 
         public virtual Color color { get => m_color; set { m_color = value; SetVerticesDirty(); } }
@@ -54,7 +54,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => m_go == null ? null : GetComponentInParent<Canvas>();
 
-        public virtual void SetVerticesDirty() { if (!s_dirty.Contains(this)) s_dirty.Add(this); }
+        public virtual void SetVerticesDirty() => m_dirty = true;
         // A fade is done at once (nothing is drawn in between): the graphic's alpha multiplier is set.
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => m_fadeAlpha = alpha;
 
@@ -70,12 +70,8 @@ namespace UnityEngine.UI
             vh.AddVert(new Vector3(r.xMax, r.yMin, 0f), c, new Vector4(1f, 0f, 0f, 0f));
             vh.AddTriangle(0, 1, 2); vh.AddTriangle(2, 3, 0);
         }
-        internal void Rebuild() { var vh = new VertexHelper(); OnPopulateMesh(vh); m_builtVerts = vh.currentVertCount; m_builtIndices = vh.currentIndexCount; }
-        internal static void RebuildDirty()
-        {
-            var list = s_dirty.ToArray(); s_dirty.Clear();
-            foreach (var g in list) if (g != null && g.isActiveAndEnabled) g.Rebuild();
-        }
+        internal void Rebuild() { var vh = new VertexHelper(); OnPopulateMesh(vh); m_builtVerts = vh.currentVertCount; m_builtIndices = vh.currentIndexCount; m_dirty = false; }
+        internal static void RebuildDirty() { foreach (var g in FindObjectsOfType<Graphic>()) if (g.m_dirty) g.Rebuild(); }
     }
 
     public abstract class MaskableGraphic : Graphic
