@@ -301,6 +301,7 @@ namespace UnityEngine
                 for (int i = 0; i < a.Length; i++) na.SetValue(CopyValue(a.GetValue(i), map, shallow), i);
                 return na;
             }
+            if (v is IEngineData data) return data.Copy();
             if (shallow) return v;
             if (v is IList list && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
             {
@@ -330,6 +331,8 @@ namespace UnityEngine
         private static Object CloneAsset(Object original)
         {
             var t = original.GetType();
+            var own = original.CopyAsset();
+            if (own != null) { own.name = original.name + "(Clone)"; return own; }
             var copy = (Object)Activator.CreateInstance(t, true);
             for (var k = t; k != null && k != typeof(Object); k = k.BaseType)
                 foreach (var f in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -338,6 +341,9 @@ namespace UnityEngine
             return copy;
         }
     }
+
+    // Data that an engine component keeps in a class of its own: copied, not shared, by Instantiate.
+    internal interface IEngineData { object Copy(); }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }

@@ -118,6 +118,7 @@ namespace UnityEngine
             foreach (var go in EngineScene.AllObjects()) if (go.name == name && go.activeInHierarchy) return go;
             return null;
         }
+        public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
         public static GameObject FindWithTag(string tag) { foreach (var go in EngineScene.AllObjects()) if (go.tag == tag && go.activeInHierarchy) return go; return null; }
         public static GameObject[] FindGameObjectsWithTag(string tag) { var l = new List<GameObject>(); foreach (var go in EngineScene.AllObjects()) if (go.tag == tag && go.activeInHierarchy) l.Add(go); return l.ToArray(); }
     }

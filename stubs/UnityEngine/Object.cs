@@ -16,9 +16,28 @@ namespace UnityEngine
         internal bool m_destroyed;
         private string m_name = "";
         public HideFlags hideFlags { get; set; }
+        // Every object made, so that Resources.FindObjectsOfTypeAll can list the live ones.
+        private static readonly List<WeakReference<Object>> s_all = new List<WeakReference<Object>>();
+        private static int s_prune = 1024;
+        protected Object()
+        {
+            lock (s_all)
+            {
+                s_all.Add(new WeakReference<Object>(this));
+                if (s_all.Count >= s_prune) { s_all.RemoveAll(w => !w.TryGetTarget(out var o) || o.m_destroyed); s_prune = Math.Max(1024, s_all.Count * 2); }
+            }
+        }
+        internal static List<Object> AllLive(Type t)
+        {
+            var l = new List<Object>();
+            lock (s_all) foreach (var w in s_all) if (w.TryGetTarget(out var o) && !o.m_destroyed && t.IsInstanceOfType(o)) l.Add(o);
+            return l;
+        }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
         public int GetInstanceID() => m_id;
+        // An asset that copies itself deeper than field by field (Instantiate of a mesh or material).
+        internal virtual Object CopyAsset() => null;
         public override int GetHashCode() => m_id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -53,6 +72,16 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => EngineScene.FindAll<T>(includeInactive).ToArray();
         public static Object[] FindObjectsOfType(Type type) => EngineScene.FindAll(type, false).ToArray();
         public static Object FindObjectOfType(Type type) { var l = EngineScene.FindAll(type, false); return l.Count > 0 ? l[0] : null; }
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object { var l = EngineScene.FindAll<T>(inactive == FindObjectsInactive.Include); if (sortMode == FindObjectsSortMode.InstanceID) l.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID())); return l.ToArray(); }
+        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
+        public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) { var l = EngineScene.FindAll(type, inactive == FindObjectsInactive.Include); if (sortMode == FindObjectsSortMode.InstanceID) l.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID())); return l.ToArray(); }
+        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
+        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
+        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
+        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
+        public static Object FindFirstObjectByType(Type type) => FindObjectOfType(type);
+        public static Object FindAnyObjectByType(Type type) => FindObjectOfType(type);
     }
 
     public class Component : Object
