@@ -32,6 +32,8 @@ namespace UnityEngine
         public bool defaultBool { get; set; }
     }
 
+    public struct AnimatorClipInfo { internal AnimationClip m_Clip; internal float m_Weight; public AnimationClip clip => m_Clip; public float weight => m_Weight; }
+
     public struct AnimatorStateInfo
     {
         internal int m_Name, m_Path; internal float m_Time, m_Length, m_Speed; internal bool m_Loop; internal int m_Tag;
@@ -145,6 +147,8 @@ namespace UnityEngine
             return new AnimatorStateInfo { m_Name = s.hash, m_Path = s.hash, m_Length = 1f, m_Speed = 1f, m_Time = (Time.time - s.start) * speed };
         }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => default;
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layer) => new AnimatorClipInfo[0];
+        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layer) => new AnimatorClipInfo[0];
         public bool IsInTransition(int layer) => false;
         public void Update(float deltaTime) { }
         public void Rebind() { m_d.states.Clear(); }

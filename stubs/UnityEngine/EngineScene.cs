@@ -183,6 +183,20 @@ namespace UnityEngine
         internal static void CancelInvoke(MonoBehaviour owner, string method) => s_invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
         internal static bool IsInvoking(MonoBehaviour owner, string method) => s_invokes.Exists(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
 
+        // Scripts run in their [DefaultExecutionOrder] (lower first), otherwise in the order they were added.
+        private static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
+        private static int Order(Type t)
+        {
+            if (!s_order.TryGetValue(t, out int o)) s_order[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return o;
+        }
+        private static MonoBehaviour[] Ordered(List<MonoBehaviour> l)
+        {
+            var a = l.ToArray(); var keys = new (int, int)[a.Length];
+            for (int i = 0; i < a.Length; i++) keys[i] = (Order(a[i].GetType()), i);
+            Array.Sort(keys, a);
+            return a;
+        }
         private static bool Runs(MonoBehaviour mb) => !mb.m_destroyed && mb.enabled && mb.gameObject.activeInHierarchy;
 
         // One frame of the engine: the clock, Start, FixedUpdate, Update, Invoke, coroutines, LateUpdate,
@@ -191,7 +205,7 @@ namespace UnityEngine
         {
             Time.deltaTime = dt * Time.timeScale; Time.unscaledDeltaTime = dt;
             Time.time += Time.deltaTime; Time.unscaledTime += dt; Time.frameCount++;
-            var snapshot = s_behaviours.ToArray();
+            var snapshot = Ordered(s_behaviours);
             foreach (var mb in snapshot) if (Runs(mb) && !mb.m_started) { mb.m_started = true; Send(mb, "Start"); }
             Time.inFixedTimeStep = true;
             for (float f = Time.fixedTime; f + Time.fixedDeltaTime <= Time.time; f += Time.fixedDeltaTime)
@@ -211,6 +225,7 @@ namespace UnityEngine
             }
             StepRoutines(false);
             foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "LateUpdate");
+            try { Application.BeforeRender(); } catch (Exception e) { OnException(e, "Application.onBeforeRender"); }
             foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
             StepRoutines(true);
             foreach (var d in s_pendingDestroy.ToArray()) if (d.at <= Time.time) { s_pendingDestroy.Remove(d); DestroyNow(d.obj); }

@@ -31,6 +31,8 @@ namespace UnityEngine
         public static int Max(int a, int b) => a > b ? a : b;
         public static int Max(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
+        public static float HalfToFloat(ushort val) => (float)BitConverter.UInt16BitsToHalf(val);
+        public static ushort FloatToHalf(float val) => BitConverter.HalfToUInt16Bits((Half)val);
         public static float Exp(float p) => (float)Math.Exp(p);
         public static float Log(float f, float p) => (float)Math.Log(f, p);
         public static float Log(float f) => (float)Math.Log(f);

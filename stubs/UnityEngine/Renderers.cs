@@ -242,6 +242,7 @@ namespace UnityEngine
         public void ForceLOD(int index) => m_forced = index;
     }
 
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
@@ -279,6 +280,8 @@ namespace UnityEngine
         private float? m_aspect;
         public float aspect { get => m_aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => m_aspect = value; }
         public void ResetAspect() => m_aspect = null;
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
         private int TargetW => targetTexture != null ? targetTexture.width : Screen.width;
         private int TargetH => targetTexture != null ? targetTexture.height : Screen.height;
         public Rect pixelRect { get => new Rect(rect.x * TargetW, rect.y * TargetH, rect.width * TargetW, rect.height * TargetH); set => rect = new Rect(value.x / TargetW, value.y / TargetH, value.width / TargetW, value.height / TargetH); }

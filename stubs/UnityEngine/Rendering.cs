@@ -130,6 +130,8 @@ namespace UnityEngine
         public bool HasTexture(string n) => HasProperty(n);
         public bool HasVector(string n) => HasProperty(n);
         public bool HasInt(string n) => HasProperty(n);
+        public bool HasInteger(string n) => HasProperty(n);
+        public bool HasInteger(int id) => HasProperty(id);
         public void SetFloat(string n, float f) => m_props.v[Shader.PropertyToID(n)] = f;
         public void SetFloat(int id, float f) => m_props.v[id] = f;
         public float GetFloat(string n) => m_props.Float(Shader.PropertyToID(n));

@@ -278,6 +278,10 @@ namespace UnityEngine
         public float pixelsPerUnit => m_ppu;
         public Vector4 border => m_border;
         public bool packed => false;
+        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
+        public SpritePackingRotation packingRotation => SpritePackingRotation.None;
+        public Vector2[] vertices { get { float w = m_rect.width / m_ppu, h = m_rect.height / m_ppu, x = -m_pivot.x / m_ppu, y = -m_pivot.y / m_ppu; return new[] { new Vector2(x, y + h), new Vector2(x + w, y + h), new Vector2(x, y), new Vector2(x + w, y) }; } }
+        public ushort[] triangles => new ushort[] { 0, 1, 3, 3, 2, 0 };
         public Bounds bounds => new Bounds(new Vector3((m_rect.width / 2f - m_pivot.x) / m_ppu, (m_rect.height / 2f - m_pivot.y) / m_ppu, 0f), new Vector3(m_rect.width / m_ppu, m_rect.height / m_ppu, 0.2f));
         public Vector2[] uv { get { float w = m_texture.width, h = m_texture.height; return new[] { new Vector2(m_rect.xMin / w, m_rect.yMax / h), new Vector2(m_rect.xMax / w, m_rect.yMax / h), new Vector2(m_rect.xMin / w, m_rect.yMin / h), new Vector2(m_rect.xMax / w, m_rect.yMin / h) }; } }
     }

@@ -81,6 +81,8 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static bool isQuitting { get; internal set; }
         public static event Action quitting;
+        public static event Action onBeforeRender;
+        internal static void BeforeRender() => onBeforeRender?.Invoke();
         public static event Action<string, string, LogType> logMessageReceived;
         public static void Quit() { isQuitting = true; quitting?.Invoke(); }
         public static void Quit(int code) => Quit();
