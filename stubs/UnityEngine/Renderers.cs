@@ -250,9 +250,12 @@ namespace UnityEngine
     {
         public enum MonoOrStereoscopicEye { Left, Right, Mono }
         public static Camera current { get; internal set; }
+        // The first enabled camera tagged "MainCamera"; the game's stand-in may name its camera directly.
+        private static Camera s_main;
         public static Camera main
         {
-            get { foreach (var c in EngineScene.FindAll<Camera>(false)) if (c.enabled && c.CompareTag("MainCamera")) return c; return null; }
+            get { if (s_main != null && s_main.isActiveAndEnabled) return s_main; foreach (var c in EngineScene.FindAll<Camera>(false)) if (c.enabled && c.CompareTag("MainCamera")) return c; return null; }
+            internal set => s_main = value;
         }
         public static Camera[] allCameras => EngineScene.FindAll<Camera>(false).FindAll(c => c.enabled).ToArray();
         public static int allCamerasCount => allCameras.Length;
