@@ -64,6 +64,7 @@ namespace UnityEngine
             {
                 if (m.Invoke(mb, null) is IEnumerator e && (name == "Start")) StartCoroutine(mb, e);
             }
+            catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
             catch (TargetInvocationException e) { OnException(e.InnerException ?? e, mb.GetType().FullName + "." + name); }
         }
 
@@ -226,7 +227,7 @@ namespace UnityEngine
             StepRoutines(false);
             foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "LateUpdate");
             try { Application.BeforeRender(); } catch (Exception e) { OnException(e, "Application.onBeforeRender"); }
-            foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
+            foreach (var ev in GUI.FrameEvents()) { Event.current = ev; foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) { GUI.BeginOnGUI(); Send(mb, "OnGUI"); } }
             StepRoutines(true);
             foreach (var d in s_pendingDestroy.ToArray()) if (d.at <= Time.time) { s_pendingDestroy.Remove(d); DestroyNow(d.obj); }
             Input.EndFrame();
@@ -276,7 +277,7 @@ namespace UnityEngine
             {
                 if (c.m_destroyed) continue;
                 var nc = go.AddComponentRaw(c.GetType());
-                if (nc is Transform nt) { var st = (Transform)c; nt.localPosition = st.localPosition; nt.localRotation = st.localRotation; nt.localScale = st.localScale; }
+                if (nc is Transform nt) { var st = (Transform)c; nt.localPosition = st.localPosition; nt.localRotation = st.localRotation; nt.localScale = st.localScale; if (nt is RectTransform nr) nr.CopyFrom((RectTransform)st); }
                 if (nc is MonoBehaviour) s_behaviours.Add((MonoBehaviour)nc);
                 map[c] = nc;
             }
