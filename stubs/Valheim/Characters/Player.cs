@@ -1,0 +1,640 @@
+// The game's stand-in: Player (the local player: stamina and eitr, food, inventory and hotbar, known
+// recipes, pieces and items, custom data, build mode and placement, messages, teleporting, saving).
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Player : Humanoid
+{
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
+
+    public class Food
+    {
+        public string m_name = "";
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+        public float m_health;
+        public float m_stamina;
+        public float m_eitr;
+        public bool CanEatAgain() => m_time < m_item.m_shared.m_foodBurnTime / 2f;
+    }
+
+    public static Player m_localPlayer;
+    internal static readonly List<Player> s_players = new List<Player>();
+
+    public float m_maxPlaceDistance = 5f;
+    public float m_maxInteractDistance = 5f;
+    public float m_scrollSens = 4f;
+    public float m_staminaRegen = 5f;
+    public float m_staminaRegenTimeMultiplier = 1f;
+    public float m_staminaRegenDelay = 1f;
+    public float m_runStaminaDrain = 10f;
+    public float m_sneakStaminaDrain = 5f;
+    public float m_swimStaminaDrainMinSkill = 5f;
+    public float m_swimStaminaDrainMaxSkill = 2f;
+    public float m_dodgeStaminaUsage = 10f;
+    public float m_weightStaminaFactor = 0.1f;
+    public float m_eitrRegen = 2f;
+    public float m_eitrRegenDelay = 1f;
+    public float m_autoPickupRange = 2f;
+    public float m_maxCarryWeight = 300f;
+    public float m_encumberedStaminaDrain = 10f;
+    public float m_hardDeathCooldown = 10f;
+    public float m_baseCameraShake = 4f;
+    public float m_placeDelay = 0.4f;
+    public float m_removeDelay = 0.25f;
+    public float m_baseHP = 25f;
+    public float m_baseStamina = 50f;
+    public int m_baseValueUpdateInterval;
+    public EffectList m_drownEffects = new EffectList();
+    public EffectList m_spawnEffects = new EffectList();
+    public EffectList m_removeEffects = new EffectList();
+    public EffectList m_dodgeEffects = new EffectList();
+    public EffectList m_autopickupEffects = new EffectList();
+    public EffectList m_skillLevelupEffects = new EffectList();
+    public EffectList m_equipStartEffects = new EffectList();
+    public GameObject m_placeMarker;
+    public GameObject m_tombstone;
+    public GameObject m_valkyrie;
+    public Sprite m_textIcon;
+    public float m_baseValueUpdatetimer;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public bool m_noPlacementCost;
+    public bool m_debugFly;
+    public bool m_godMode;
+    public bool m_ghostMode;
+
+    protected float m_stamina = 100f;
+    protected float m_maxStamina = 100f;
+    protected float m_staminaRegenTimer;
+    protected float m_eitr;
+    protected float m_maxEitr;
+    protected float m_eitrRegenTimer;
+    protected readonly List<Food> m_foods = new List<Food>();
+    protected Skills m_skills;
+    protected readonly HashSet<string> m_knownRecipes = new HashSet<string>();
+    protected readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
+    protected readonly HashSet<string> m_knownMaterial = new HashSet<string>();
+    protected readonly HashSet<string> m_shownTutorials = new HashSet<string>();
+    protected readonly HashSet<string> m_uniques = new HashSet<string>();
+    protected readonly HashSet<string> m_trophies = new HashSet<string>();
+    protected readonly HashSet<string> m_knownTexts = new HashSet<string>();
+    protected readonly HashSet<string> m_knownBiome = new HashSet<string>();
+    protected readonly List<Piece> m_knownPieces = new List<Piece>();
+    protected long m_playerID;
+    protected string m_playerName = "";
+    protected PieceTable m_buildPieces;
+    protected GameObject m_placementGhost;
+    protected GameObject m_placementMarkerInstance;
+    protected PlacementStatus m_placementStatus;
+    protected int m_placeRotation;
+    protected int m_placeRayMask;
+    protected int m_removeRayMask;
+    protected GameObject m_hovering;
+    protected Character m_hoveringCreature;
+    protected Piece m_hoveringPiece;
+    protected float m_lookPitch;
+    protected bool m_teleporting;
+    protected bool m_distantTeleport;
+    protected Vector3 m_teleportTargetPos;
+    protected Quaternion m_teleportTargetRot;
+    protected float m_teleportTimer;
+    protected bool m_sleeping;
+    protected bool m_crouch;
+    protected bool m_autoRun;
+    protected string m_emoteState = "";
+    protected CraftingStation m_currentStation;
+    protected float m_timeSinceDeath = 999999f;
+    protected bool m_firstSpawn = true;
+    protected Vector3 m_lookDirection = Vector3.forward;
+    protected bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blockInput;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        if (!s_players.Contains(this)) s_players.Add(this);
+        m_faction = Faction.Players;
+        m_skills = GetComponent<Skills>();
+        if (m_skills == null) m_skills = gameObject.AddComponent<Skills>();
+        m_skills.m_player = this;
+        SetupAwake();
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && m_localPlayer == null) m_localPlayer = this;
+        m_name = string.IsNullOrEmpty(m_name) ? "Human" : m_name;
+    }
+    private void SetupAwake()
+    {
+        m_maxStamina = m_baseStamina;
+        m_stamina = m_maxStamina;
+        SetMaxHealth(m_baseHP);
+    }
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+
+    // The engine's frame: input, stamina and eitr regen, food, placement, teleport.
+    protected virtual void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        float dt = Time.deltaTime;
+        bool takeInput = TakeInput();
+        UpdateTeleport(dt);
+        if (IsDead()) { m_timeSinceDeath += dt; return; }
+        UpdateBaseValue(dt);
+        UpdateFood(dt, false);
+        UpdateStats(dt);
+        UpdateEnvStatusEffects(dt);
+        UpdateStations(dt);
+        UpdatePlacement(takeInput, dt);
+        UpdateHover();
+        UpdateCrouch(dt);
+    }
+    protected virtual void LateUpdate()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        UpdateEyeRotation();
+    }
+    public bool TakeInput() => !IsDead() && !m_teleporting && !m_sleeping;
+    private void UpdateEyeRotation() { m_lookDir = Quaternion.Euler(m_lookPitch, transform.rotation.eulerAngles.y, 0f) * Vector3.forward; }
+    private void UpdateHover() { }
+    private void UpdateCrouch(float dt) { }
+    private void UpdateBaseValue(float dt) { m_baseValueUpdatetimer += dt; }
+    private void UpdateEnvStatusEffects(float dt) { }
+    private void UpdateStations(float dt) { }
+    private void UpdateStats(float dt)
+    {
+        if (InIntro() || IsTeleporting()) return;
+        m_staminaRegenTimer -= dt;
+        if (m_stamina < m_maxStamina && m_staminaRegenTimer <= 0f)
+        {
+            float mult = 1f;
+            m_seman.ModifyStaminaRegen(ref mult);
+            m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * mult * dt);
+        }
+        m_eitrRegenTimer -= dt;
+        if (m_eitr < m_maxEitr && m_eitrRegenTimer <= 0f)
+        {
+            float mult = 1f;
+            m_seman.ModifyEitrRegen(ref mult);
+            m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * mult * dt);
+        }
+    }
+    public bool InIntro() => false;
+
+    // Controls, as the game's PlayerController passes them each frame.
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
+    {
+        if (IsAttached() && (movedir.magnitude > 0.1f || jump)) AttachStop();
+        if (autoRun) m_autoRun = !m_autoRun;
+        SetMoveDir(m_autoRun && movedir.magnitude < 0.1f ? transform.forward : movedir);
+        SetRun(run);
+        m_crouch = crouch;
+        if (jump) Jump();
+        if (attack || attackHold) StartAttack(null, false);
+        else if (secondaryAttack || secondaryAttackHold) StartAttack(null, true);
+        SetBlocking(blockHold);
+    }
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        transform.rotation = Quaternion.Euler(0f, transform.rotation.eulerAngles.y + mouseLook.x, 0f);
+        m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+        UpdateEyeRotation();
+    }
+    public override bool IsCrouching() => m_crouch;
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        m_attached = true;
+        if (attachPoint != null) { transform.position = attachPoint.position; transform.rotation = attachPoint.rotation; }
+        if (hideWeapons) HideHandItems();
+    }
+    public void AttachStop() { if (!m_attached) return; m_attached = false; }
+    public void StartEmote(string emote, bool oneshot = true) { m_emoteState = emote; }
+    public void StopEmote() { m_emoteState = ""; }
+
+    // Identity.
+    public override bool IsPlayer() => true;
+    public long GetPlayerID() => m_playerID != 0L ? m_playerID : (m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("playerID", 0L) : 0L);
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID; m_playerName = name;
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("playerID", playerID); m_nview.GetZDO().Set("playerName", name); }
+    }
+    public string GetPlayerName() => m_playerName;
+    public override string GetHoverName() => m_playerName;
+    public override string GetHoverText() => "";
+    public static List<Player> GetAllPlayers() { s_players.RemoveAll(p => p == null); return s_players; }
+    public static Player GetPlayer(long playerID) { foreach (var p in GetAllPlayers()) if (p.GetPlayerID() == playerID) return p; return null; }
+    public static Player GetClosestPlayer(Vector3 point, float maxRange)
+    {
+        Player best = null; float bestD = float.MaxValue;
+        foreach (var p in GetAllPlayers()) { float d = Vector3.Distance(p.transform.position, point); if (d < bestD && d < maxRange) { bestD = d; best = p; } }
+        return best;
+    }
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
+    {
+        foreach (var p in GetAllPlayers()) if (Vector3.Distance(p.transform.position, point) < range) players.Add(p);
+    }
+    public static bool IsPlayerInRange(Vector3 point, float range)
+    {
+        foreach (var p in GetAllPlayers()) if (Vector3.Distance(p.transform.position, point) < range) return true;
+        return false;
+    }
+    public static bool IsPlayerInRange(Vector3 point, float range, long playerID)
+    {
+        foreach (var p in GetAllPlayers()) if (p.GetPlayerID() == playerID && Vector3.Distance(p.transform.position, point) < range) return true;
+        return false;
+    }
+
+    // Messages go to the HUD's message line.
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (m_nview == null || !m_nview.IsValid() || string.IsNullOrEmpty(msg)) return;
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
+    // Stamina and eitr.
+    public override bool UseStamina(float v)
+    {
+        if (v == 0f || m_godMode) return true;
+        m_stamina -= v;
+        if (m_stamina < 0f) m_stamina = 0f;
+        m_staminaRegenTimer = m_staminaRegenDelay;
+        return true;
+    }
+    public override bool HaveStamina(float amount = 0f) => m_godMode || m_stamina > amount;
+    public override float GetStamina() => m_stamina;
+    public override float GetMaxStamina() => m_maxStamina;
+    public float GetStaminaPercentage() => m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
+    public void AddStamina(float v) { m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina); }
+    public void SetMaxStamina(float stamina, bool flashBar) { m_maxStamina = stamina; m_stamina = Mathf.Clamp(m_stamina, 0f, m_maxStamina); }
+    public override void UseEitr(float v)
+    {
+        if (v == 0f) return;
+        m_eitr -= v;
+        if (m_eitr < 0f) m_eitr = 0f;
+        m_eitrRegenTimer = m_eitrRegenDelay;
+    }
+    public override bool HaveEitr(float amount = 0f) => m_eitr > amount;
+    public override float GetEitr() => m_eitr;
+    public override float GetMaxEitr() => m_maxEitr;
+    public float GetEitrPercentage() => m_maxEitr > 0f ? m_eitr / m_maxEitr : 0f;
+    public void AddEitr(float v) { m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr); }
+    public void SetMaxEitr(float eitr, bool flashBar) { m_maxEitr = eitr; m_eitr = Mathf.Clamp(m_eitr, 0f, m_maxEitr); }
+    public override bool InGodMode() => m_godMode;
+    public override bool InGhostMode() => m_ghostMode;
+    public void SetGodMode(bool godMode) { m_godMode = godMode; }
+    public void SetGhostMode(bool ghostmode) { m_ghostMode = ghostmode; }
+    public bool NoCostCheat() => m_noPlacementCost;
+    public void SetNoPlacementCost(bool value) { m_noPlacementCost = value; }
+
+    // Food sets max health, stamina and eitr.
+    public List<Food> GetFoods() => m_foods;
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages)
+    {
+        foreach (var f in m_foods) if (f.m_item.m_shared.m_name == item.m_shared.m_name) { if (f.CanEatAgain()) return true; if (showMessages) Message(MessageHud.MessageType.Center, "$msg_nomore " + item.m_shared.m_name); return false; }
+        foreach (var f in m_foods) if (f.CanEatAgain()) return true;
+        if (m_foods.Count >= 3) { if (showMessages) Message(MessageHud.MessageType.Center, "$msg_isfull"); return false; }
+        return true;
+    }
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (!CanEat(item, false)) return false;
+        foreach (var f in m_foods)
+            if (f.m_item.m_shared.m_name == item.m_shared.m_name && f.CanEatAgain())
+            {
+                f.m_time = item.m_shared.m_foodBurnTime; f.m_health = item.m_shared.m_food; f.m_stamina = item.m_shared.m_foodStamina; f.m_eitr = item.m_shared.m_foodEitr;
+                UpdateFood(0f, true); return true;
+            }
+        if (m_foods.Count >= 3) { Food worst = null; foreach (var f in m_foods) if (f.CanEatAgain() && (worst == null || f.m_time < worst.m_time)) worst = f; if (worst == null) return false; m_foods.Remove(worst); }
+        m_foods.Add(new Food { m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name, m_item = item, m_time = item.m_shared.m_foodBurnTime, m_health = item.m_shared.m_food, m_stamina = item.m_shared.m_foodStamina, m_eitr = item.m_shared.m_foodEitr });
+        UpdateFood(0f, true);
+        return true;
+    }
+    public void ClearFood() { m_foods.Clear(); UpdateFood(0f, true); }
+    private void UpdateFood(float dt, bool forceUpdate)
+    {
+        foreach (var f in m_foods.ToArray()) { f.m_time -= dt; if (f.m_time <= 0f) m_foods.Remove(f); }
+        GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        SetMaxHealth(hp, true);
+        SetMaxStamina(stamina, true);
+        SetMaxEitr(eitr, true);
+    }
+    public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
+    {
+        hp = m_baseHP; stamina = m_baseStamina; eitr = 0f;
+        foreach (var f in m_foods) { hp += f.m_health; stamina += f.m_stamina; eitr += f.m_eitr; }
+    }
+    public float GetBaseFoodHP() => m_baseHP;
+    public void SetMaxHealth(float health, bool flashBar) { SetMaxHealth(health); }
+    public override bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        if (item == null || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable) return false;
+        bool food = item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f;
+        if (food && !CanEat(item, true)) return false;
+        if (item.m_shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect, true);
+        if (food) EatFood(item);
+        inventory.RemoveOneItem(item);
+        return true;
+    }
+    public float GetMaxCarryWeight()
+    {
+        float limit = m_maxCarryWeight;
+        m_seman.ModifyMaxCarryWeight(m_maxCarryWeight, ref limit);
+        return limit;
+    }
+    public override bool IsEncumbered() => m_inventory.GetTotalWeight() > GetMaxCarryWeight();
+
+    // Skills.
+    public override Skills GetSkills() => m_skills;
+    public override float GetSkillFactor(Skills.SkillType skill) { float level = m_skills.GetSkillLevel(skill); m_seman.ModifySkillLevel(skill, ref level); return Mathf.Clamp01(level / 100f); }
+    public float GetSkillLevel(Skills.SkillType skill) { float level = m_skills.GetSkillLevel(skill); m_seman.ModifySkillLevel(skill, ref level); return level; }
+    public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        if (skill == Skills.SkillType.None) return;
+        float mult = 1f;
+        m_seman.ModifyRaiseSkill(skill, ref mult);
+        m_skills.RaiseSkill(skill, value * mult);
+    }
+    internal void OnSkillLevelup(Skills.SkillType skill, float level)
+    {
+        m_skillLevelupEffects.Create(GetHeadPoint().position, transform.rotation, GetHeadPoint());
+    }
+
+    // Known recipes, pieces, items.
+    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
+    public void AddKnownRecipe(Recipe recipe)
+    {
+        if (recipe == null || recipe.m_item == null || m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name)) return;
+        m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+        Message(MessageHud.MessageType.TopLeft, "$msg_newrecipe: " + recipe.m_item.m_itemData.m_shared.m_name, 0, recipe.m_item.m_itemData.GetIcon());
+    }
+    public void AddKnownPiece(Piece piece)
+    {
+        if (piece == null || m_knownRecipes.Contains(piece.m_name)) return;
+        m_knownRecipes.Add(piece.m_name);
+        Message(MessageHud.MessageType.TopLeft, "$msg_newpiece: " + piece.m_name, 0, piece.m_icon);
+    }
+    public void AddKnownItem(ItemDrop.ItemData item)
+    {
+        if (item == null || m_knownMaterial.Contains(item.m_shared.m_name)) return;
+        m_knownMaterial.Add(item.m_shared.m_name);
+        UpdateKnownRecipesList();
+    }
+    public bool IsMaterialKnown(string materialName) => m_knownMaterial.Contains(materialName);
+    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
+    public void AddKnownText(string label, string text) { if (!string.IsNullOrEmpty(label)) m_knownTexts.Add(label + "\u0001" + text); }
+    public List<KeyValuePair<string, string>> GetKnownTexts()
+    {
+        var l = new List<KeyValuePair<string, string>>();
+        foreach (var t in m_knownTexts) { int i = t.IndexOf('\u0001'); l.Add(new KeyValuePair<string, string>(t.Substring(0, i), t.Substring(i + 1))); }
+        return l;
+    }
+    public HashSet<string> GetKnownRecipes() => m_knownRecipes;
+    private void UpdateKnownRecipesList()
+    {
+        if (ObjectDB.instance == null) return;
+        foreach (var recipe in ObjectDB.instance.m_recipes)
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null && !m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name) && HaveRequirements(recipe, true, 0))
+                AddKnownRecipe(recipe);
+    }
+    public void GetAvailableRecipes(ref List<Recipe> available)
+    {
+        if (ObjectDB.instance == null) return;
+        foreach (var recipe in ObjectDB.instance.m_recipes)
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null && (m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name) || m_noPlacementCost)
+                && (recipe.m_craftingStation == null || (m_currentStation != null && m_currentStation.m_name == recipe.m_craftingStation.m_name)))
+                available.Add(recipe);
+    }
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    {
+        if (discover) { foreach (var r in recipe.m_resources) if (r.m_resItem != null && !m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name)) return false; return true; }
+        if (m_noPlacementCost) return true;
+        foreach (var r in recipe.m_resources)
+        {
+            if (r.m_resItem == null) continue;
+            if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.GetAmount(qualityLevel) * amount) return false;
+        }
+        return true;
+    }
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (piece == null) return false;
+        if (mode == RequirementMode.IsKnown) return m_knownRecipes.Contains(piece.m_name) || m_noPlacementCost;
+        if (m_noPlacementCost) return true;
+        foreach (var r in piece.m_resources)
+        {
+            if (r.m_resItem == null) continue;
+            int have = m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name);
+            if (mode == RequirementMode.CanAlmostBuild ? have <= 0 && r.m_amount > 0 : have < r.m_amount) return false;
+        }
+        return true;
+    }
+    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1) => HaveRequirements(piece, discover, qualityLevel, amount);
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (var r in requirements)
+            if (r.m_resItem != null) { int n = r.GetAmount(qualityLevel) * multiplier; if (n > 0) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, n, itemQuality); }
+    }
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
+
+    // Build mode and placement.
+    public void SetPieceTable(PieceTable table) => m_buildPieces = table;
+    public bool InPlaceMode() => m_buildPieces != null;
+    public PieceTable GetBuildPieces() => m_buildPieces;
+    public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
+    public bool IsPlacementGhost(GameObject obj) => m_placementGhost != null && obj == m_placementGhost;
+    public GameObject GetPlacementGhost() => m_placementGhost;
+    public Piece GetHoveringPiece() => m_hoveringPiece;
+    public GameObject GetHoverObject2() => m_hovering;
+    public override GameObject GetHoverObject() => m_hovering;
+    public Character GetHoverCreature() => m_hoveringCreature;
+    private void UpdatePlacement(bool takeInput, float dt)
+    {
+        if (!InPlaceMode()) { if (m_placementGhost != null) m_placementGhost.SetActive(false); return; }
+        UpdatePlacementGhost(false);
+    }
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        var piece = GetSelectedPiece();
+        if (piece == null) { if (m_placementGhost != null) m_placementGhost.SetActive(false); return; }
+        if (m_placementGhost == null || m_placementGhost.name != piece.gameObject.name) SetupPlacementGhost();
+        if (m_placementGhost == null) return;
+        m_placementGhost.SetActive(true);
+        if (PieceRayTest(out Vector3 point, out Vector3 normal, out Piece _, out Heightmap _, out Collider _, false))
+        {
+            m_placementGhost.transform.position = point;
+            m_placementGhost.transform.rotation = Quaternion.Euler(0f, 22.5f * m_placeRotation, 0f);
+            m_placementStatus = PlacementStatus.Valid;
+        }
+        else m_placementStatus = PlacementStatus.Invalid;
+    }
+    private void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null) { UnityEngine.Object.Destroy(m_placementGhost); m_placementGhost = null; }
+        var piece = GetSelectedPiece();
+        if (piece == null) return;
+        m_placementGhost = UnityEngine.Object.Instantiate(piece.gameObject);
+        m_placementGhost.name = piece.gameObject.name;
+    }
+    private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
+    {
+        point = GetEyePoint() + m_lookDir * Mathf.Min(m_maxPlaceDistance, 3f);
+        point.y = transform.position.y;
+        normal = Vector3.up; piece = null; heightmap = null; waterSurface = null;
+        return true;
+    }
+    private bool TryPlacePiece(Piece piece)
+    {
+        if (piece == null || m_placementGhost == null) return false;
+        if (m_placementStatus != PlacementStatus.Valid) { Message(MessageHud.MessageType.Center, "$msg_invalidplacement"); return false; }
+        if (!HaveRequirements(piece, RequirementMode.CanBuild)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+        PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, true);
+        ConsumeResources(piece.m_resources, 0);
+        return true;
+    }
+    private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool replace)
+    {
+        var go = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
+        var placed = go.GetComponent<Piece>();
+        if (placed != null) placed.SetCreator(GetPlayerID());
+        var wear = go.GetComponent<WearNTear>();
+        if (wear != null) wear.OnPlaced();
+        piece.m_placeEffect.Create(pos, rot, go.transform);
+    }
+    public bool PlaceSelectedPiece() => TryPlacePiece(GetSelectedPiece());
+    private bool RemovePiece()
+    {
+        if (m_hoveringPiece == null || !CheckCanRemovePiece(m_hoveringPiece)) return false;
+        var piece = m_hoveringPiece;
+        if (!piece.CanBeRemoved()) return false;
+        piece.DropResources();
+        var wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove(); else UnityEngine.Object.Destroy(piece.gameObject);
+        m_removeEffects.Create(piece.transform.position, Quaternion.identity);
+        return true;
+    }
+    private bool CheckCanRemovePiece(Piece piece) => m_noPlacementCost || piece.m_craftingStation == null || CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) != null;
+    public void SetSelectedPiece(Vector2Int p) { if (m_buildPieces != null) m_buildPieces.SetSelected(p); }
+
+    // Interaction.
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null || InAttack() || InDodge()) return false;
+        var interactable = go.GetComponentInParent<Interactable>();
+        if (interactable == null) return false;
+        return interactable.Interact(this, hold, alt);
+    }
+    public void SetHovering(GameObject go) { m_hovering = go; m_hoveringCreature = go != null ? go.GetComponentInParent<Character>() : null; m_hoveringPiece = go != null ? go.GetComponentInParent<Piece>() : null; }
+
+    // Teleporting, sleeping, death and spawn.
+    public override bool IsTeleporting() => m_teleporting;
+    public bool IsTeleportable()
+    {
+        if (m_noPlacementCost) return true;
+        foreach (var item in m_inventory.GetAllItems()) if (!item.m_shared.m_teleportable) return false;
+        return true;
+    }
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting()) return false;
+        m_teleporting = true; m_distantTeleport = distantTeleport;
+        m_teleportTargetPos = pos; m_teleportTargetRot = rot; m_teleportTimer = 0f;
+        return true;
+    }
+    private void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting) return;
+        m_teleportTimer += dt;
+        if (m_teleportTimer > (m_distantTeleport ? 2f : 0f))
+        {
+            transform.position = m_teleportTargetPos; transform.rotation = m_teleportTargetRot;
+            m_currentVel = Vector3.zero; m_maxAirAltitude = m_teleportTargetPos.y;
+            m_teleporting = false;
+            ResetCloth();
+        }
+    }
+    public void ResetCloth() { }
+    public bool IsSleeping() => m_sleeping;
+    public void SetSleeping(bool sleep) { m_sleeping = sleep; }
+    public bool InBed() => m_sleeping;
+    public bool InShelter() => m_seman.HaveStatusEffect(SEMan.s_statusEffectShelter);
+    public bool IsSafeInHome() => InShelter();
+    public float GetTimeSinceDeath() => m_timeSinceDeath;
+    protected override void OnDeath()
+    {
+        if (m_dead) return;
+        m_dead = true;
+        m_timeSinceDeath = 0f;
+        bool hardDeath = m_timeSinceDeath > m_hardDeathCooldown || true;
+        if (hardDeath) m_skills.OnDeath();
+        m_seman.RemoveAllStatusEffects();
+        CreateTombStone();
+        m_foods.Clear();
+        m_onDeath?.Invoke();
+        Message(MessageHud.MessageType.TopLeft, "$msg_youdied");
+    }
+    private void CreateTombStone()
+    {
+        if (m_inventory.NrOfItems() == 0) return;
+        UnequipAllItems();
+        GameObject go = m_tombstone != null ? UnityEngine.Object.Instantiate(m_tombstone, GetCenterPoint(), transform.rotation) : new GameObject("Player_tombstone");
+        if (m_tombstone == null) go.transform.position = GetCenterPoint();
+        var container = go.GetComponent<Container>() ?? go.AddComponent<Container>();
+        container.GetInventory().MoveInventoryToGrave(m_inventory);
+        var tomb = go.GetComponent<TombStone>() ?? go.AddComponent<TombStone>();
+        tomb.Setup(m_playerName, GetPlayerID());
+    }
+    public void OnSpawned(bool spawnValkyrie)
+    {
+        m_firstSpawn = false;
+        m_dead = false;
+        m_timeSinceDeath = 999999f;
+        SetHealth(GetMaxHealth());
+        m_stamina = m_maxStamina;
+        m_eitr = m_maxEitr;
+        m_spawnEffects.Create(transform.position, Quaternion.identity);
+    }
+    public void OnRespawn() { OnSpawned(false); }
+
+    // Saving into the player profile.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(29);
+        pkg.Write(GetMaxHealth()); pkg.Write(GetHealth()); pkg.Write(m_maxStamina); pkg.Write(m_firstSpawn); pkg.Write(m_timeSinceDeath);
+        m_inventory.Save(pkg);
+        pkg.Write(m_knownRecipes.Count); foreach (var r in m_knownRecipes) pkg.Write(r);
+        pkg.Write(m_knownMaterial.Count); foreach (var r in m_knownMaterial) pkg.Write(r);
+        pkg.Write(m_foods.Count);
+        foreach (var f in m_foods) { pkg.Write(f.m_name); pkg.Write(f.m_time); }
+        m_skills.Save(pkg);
+        pkg.Write(m_customData.Count);
+        foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_stamina); pkg.Write(m_maxEitr); pkg.Write(m_eitr);
+    }
+    public void Load(ZPackage pkg)
+    {
+        pkg.ReadInt();
+        float maxHealth = pkg.ReadSingle(); float health = pkg.ReadSingle(); m_maxStamina = pkg.ReadSingle(); m_firstSpawn = pkg.ReadBool(); m_timeSinceDeath = pkg.ReadSingle();
+        m_inventory.Load(pkg);
+        m_knownRecipes.Clear(); int n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_knownRecipes.Add(pkg.ReadString());
+        m_knownMaterial.Clear(); n = pkg.ReadInt(); for (int i = 0; i < n; i++) m_knownMaterial.Add(pkg.ReadString());
+        m_foods.Clear(); n = pkg.ReadInt();
+        for (int i = 0; i < n; i++)
+        {
+            string name = pkg.ReadString(); float time = pkg.ReadSingle();
+            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+            var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop != null) m_foods.Add(new Food { m_name = name, m_item = drop.m_itemData, m_time = time, m_health = drop.m_itemData.m_shared.m_food, m_stamina = drop.m_itemData.m_shared.m_foodStamina, m_eitr = drop.m_itemData.m_shared.m_foodEitr });
+        }
+        m_skills.Load(pkg);
+        m_customData.Clear(); n = pkg.ReadInt(); for (int i = 0; i < n; i++) { string k = pkg.ReadString(); m_customData[k] = pkg.ReadString(); }
+        m_stamina = pkg.ReadSingle(); m_maxEitr = pkg.ReadSingle(); m_eitr = pkg.ReadSingle();
+        SetMaxHealth(maxHealth); SetHealth(health);
+        foreach (var item in m_inventory.GetAllItems().ToArray()) if (item.m_equipped) { item.m_equipped = false; EquipItem(item, false); }
+    }
+    public void SetInventorySize(int w, int h) { m_inventory.SetSize(w, h); }
+}
