@@ -108,6 +108,7 @@ public class BaseAI : MonoBehaviour
     public void SetPatrolPoint() { m_patrol = true; m_patrolPoint = transform.position; }
     public void ResetPatrolPoint() { m_patrol = false; }
     public virtual Character GetTargetCreature() => null;
+    public bool HaveTarget() => GetTargetCreature() != null;
     public void StopMoving() { m_moveDir = Vector3.zero; if (m_character != null) m_character.SetMoveDir(Vector3.zero); }
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
@@ -116,7 +117,7 @@ public class BaseAI : MonoBehaviour
         MoveTowards(d.normalized, run);
         return false;
     }
-    protected void MoveTowards(Vector3 dir, bool run) { m_moveDir = dir; m_run = run; if (m_character != null) { m_character.SetMoveDir(dir); m_character.SetRun(run); } }
+    public void MoveTowards(Vector3 dir, bool run) { m_moveDir = dir; m_run = run; if (m_character != null) { m_character.SetMoveDir(dir); m_character.SetRun(run); } }
     protected void LookAt(Vector3 point) { if (m_character != null) m_character.SetLookDir(point - m_character.GetEyePoint()); }
     protected void RandomMovement(float dt, Vector3 centerPoint, bool snapToGround = false)
     {
@@ -355,6 +356,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 {
     public float m_fedDuration = 30f;
     public float m_tamingTime = 1800f;
+    public float m_tamingSpeedMultiplierRange = 60f;
     public bool m_startsTamed;
     public EffectList m_tamedEffect = new EffectList();
     public EffectList m_sootheEffect = new EffectList();

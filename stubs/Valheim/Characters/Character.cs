@@ -281,13 +281,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_currentVel = Vector3.zero;
     }
     public bool IsStaggering() => m_staggerTimer > 0f;
-    protected virtual void ApplyPushback(HitData hit)
+    public virtual void ApplyPushback(HitData hit)
     {
         if (hit.m_pushForce == 0f) return;
         Vector3 dir = hit.m_dir; dir.y = 0f;
         m_currentVel += dir.normalized * (hit.m_pushForce / Mathf.Max(1f, GetMass()));
     }
-    protected virtual float GetMass() => 50f;
+    public virtual float GetMass() => 50f;
     public virtual HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         var mods = m_damageModifiers.Clone();
@@ -298,13 +298,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual void ApplyArmorDamageMods(ref HitData.DamageModifiers mods) { }
     public virtual float GetBodyArmor() => 0f;
     protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
-    protected virtual bool IsDodgeInvincible() => false;
+    public virtual bool IsDodgeInvincible() => false;
     public virtual bool InGodMode() => false;
     public virtual bool InGhostMode() => false;
     public virtual bool InCheatMode() => false;
     public virtual bool IsTeleporting() => false;
 
-    protected virtual void OnDeath()
+    public virtual void OnDeath()
     {
         if (m_dead) return;
         m_dead = true;
@@ -345,6 +345,26 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_onLevelSet?.Invoke(level);
     }
     public SEMan GetSEMan() => m_seman;
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("owner", 0L) : 0L;
+    public virtual void AddStamina(float v) { }
+    public virtual float GetEquipmentMovementModifier() => 0f;
+    public virtual bool HaveRider() => false;
+    public bool InInterior() => InInterior(transform.position);
+    public static bool InInterior(Vector3 position) => position.y > 3000f;
+    public static bool InInterior(Transform me) => me != null && InInterior(me.position);
+    public void ForceJump(Vector3 vel, bool effects = true)
+    {
+        if (IsDead()) return;
+        m_jumpTimer = 0f;
+        m_onGround = false;
+        m_currentVel = vel;
+        if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
+    }
+    public void Land() { if (!m_flying) return; m_flying = false; }
+    public void TakeOff() { m_flying = true; }
+    public bool IsDebugFlying() => false;
+    public virtual bool InCutscene() => false;
+    public ZSyncAnimation GetZAnim() => m_zanim;
     public BaseAI GetBaseAI() => m_baseAI;
     public virtual Skills GetSkills() => null;
     public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
@@ -357,7 +377,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool HaveEitr(float amount = 0f) => true;
     public virtual float GetEitr() => 0f;
     public virtual float GetMaxEitr() => 0f;
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showInChat = false) { }
     public virtual string GetHoverText() => "";
     public virtual string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     public DestructibleType GetDestructibleType() => DestructibleType.Character;
@@ -426,4 +446,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 public class WeakSpot : MonoBehaviour
 {
     public HitData.DamageModifiers m_damageModifiers;
+}
+
+public interface IMonoUpdater
+{
+    void CustomFixedUpdate(float deltaTime);
+    void CustomUpdate(float deltaTime, float time);
+    void CustomLateUpdate(float deltaTime);
 }

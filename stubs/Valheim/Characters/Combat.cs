@@ -45,6 +45,8 @@ public class Attack
     public HitPointType m_hitPointtype;
     public bool m_hitThroughWalls;
     public bool m_multiHit = true;
+    public bool m_harvest;
+    public bool m_hitFriendly;
     public bool m_pickaxeSpecial;
     public float m_lastChainDamageMultiplier = 2f;
     public DestructibleType m_resetChainIfHit;
@@ -107,7 +109,6 @@ public class Attack
         }
         character.UseStamina(stamina);
         character.UseEitr(eitr);
-        if (zanim != null) zanim.SetTrigger(m_attackAnimation);
         m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform);
         return true;
     }
@@ -206,6 +207,14 @@ public class Attack
     }
     private void DoNonAttack() { if (m_spawnOnTrigger != null) UnityEngine.Object.Instantiate(m_spawnOnTrigger, m_character.transform.position, m_character.transform.rotation); }
     public Character GetCharacter() => m_character;
+    public static GameObject SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, float attackHitNoise, ItemDrop.ItemData weapon, ItemDrop.ItemData ammo, bool randomRotation)
+    {
+        if (prefab == null) return null;
+        var go = UnityEngine.Object.Instantiate(prefab, hitPoint, randomRotation ? Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) : Quaternion.identity);
+        var ip = go.GetComponent<IProjectile>();
+        if (ip != null) ip.Setup(character, Vector3.zero, attackHitNoise, null, weapon, ammo);
+        return go;
+    }
 }
 
 public interface IProjectile
@@ -256,6 +265,9 @@ public class Projectile : MonoBehaviour, IProjectile
     public bool m_bounce;
     public bool m_respawnItemOnHit;
     public bool m_spawnItem;
+    public GameObject m_visual;
+    public bool m_onlySpawnedProjectilesDealDamage;
+    public bool m_aoeSkipWearNTear;
     public Action<Collider, Vector3, bool> m_onHit;
     protected ZNetView m_nview;
     protected Character m_owner;

@@ -268,7 +268,7 @@ public class Smelter : MonoBehaviour
     private void SetFuel(float fuel) { m_fuel = fuel; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("fuel", fuel); }
     private float GetBakeTimer() => m_bakeTimer;
     private void SetBakeTimer(float t) { m_bakeTimer = t; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("accTime", t); }
-    private bool IsActive() => (m_maxFuel == 0 || GetFuel() > 0f) && m_queue.Count > 0 && (!m_requiresRoof || m_haveRoof) && !m_blockedSmoke;
+    public bool IsActive() => (m_maxFuel == 0 || GetFuel() > 0f) && m_queue.Count > 0 && (!m_requiresRoof || m_haveRoof) && !m_blockedSmoke;
     private void UpdateSmelter()
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
@@ -401,7 +401,8 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public float m_secPerFuel = 5000f;
     public ItemDrop m_overCookedItem;
     public Transform[] m_slots = new Transform[0];
-    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public ItemConversion[] m_conversion = new ItemConversion[0];
+    public bool m_canOvercookItems = true;
     public EffectList m_addEffect = new EffectList();
     public EffectList m_doneEffect = new EffectList();
     public EffectList m_overcookedEffect = new EffectList();

@@ -104,6 +104,7 @@ public class HitData
     public HitType m_hitType;
     public float m_healthReturn;
     public float m_radius;
+    public int m_variant;
     public Skills.SkillType m_skill;
     public float m_skillRaiseAmount = 1f;
     public Collider m_hitCollider;

@@ -215,7 +215,8 @@ public class Humanoid : Character
         else if (m_rightItem != null) SetAnimationState(m_rightItem.m_shared.m_animationState);
         else SetAnimationState(ItemDrop.ItemData.AnimationState.Unarmed);
     }
-    private void SetAnimationState(ItemDrop.ItemData.AnimationState state) { if (m_zanim != null) m_zanim.SetFloat("statef", (float)state); }
+    private void SetAnimationState(ItemDrop.ItemData.AnimationState state) { m_animationState = state; }
+    protected ItemDrop.ItemData.AnimationState m_animationState;
     protected void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
     {
         if (visEq == null) return;

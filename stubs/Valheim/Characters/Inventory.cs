@@ -21,6 +21,8 @@ public class Inventory
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public void SetSize(int w, int h) { m_width = w; m_height = h; Changed(); }
+    public void SetWidth(int w) { m_width = w; Changed(); }
+    public void SetHeight(int h) { m_height = h; Changed(); }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public void GetAllItems(string name, List<ItemDrop.ItemData> items) { foreach (var i in m_inventory) if (i.m_shared.m_name == name) items.Add(i); }
     public void GetAllItems(ItemDrop.ItemData.ItemType type, List<ItemDrop.ItemData> items) { foreach (var i in m_inventory) if (i.m_shared.m_itemType == type) items.Add(i); }

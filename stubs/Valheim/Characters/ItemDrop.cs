@@ -56,6 +56,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
+            public float m_foodEatAnimTime = 1.1f;
             public float m_foodRegen;
             public bool m_isDrink;
             public Material m_armorMaterial;
@@ -126,6 +127,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public int m_variant;
         public int m_worldLevel;
         public bool m_pickedUp;
+        public bool m_cheated;
         public SharedData m_shared = new SharedData();
         public long m_crafterID;
         public string m_crafterName = "";
@@ -238,12 +240,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         var drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop != null) OnCreateNew(drop);
     }
-    public static void OnCreateNew(ItemDrop item) { item.m_itemData.m_durability = item.m_itemData.GetMaxDurability(); }
+    public static void OnCreateNew(ItemDrop item, bool cheated = false) { item.m_itemData.m_durability = item.m_itemData.GetMaxDurability(); item.m_itemData.m_cheated = cheated; item.Save(); }
     public static void OnCreateNew(ItemData item) { item.m_durability = item.GetMaxDurability(); }
 
     public void Save() { if (m_nview != null && m_nview.IsValid()) SaveToZDO(m_itemData, m_nview.GetZDO()); }
     public void Load() { if (m_nview != null && m_nview.IsValid()) LoadFromZDO(m_itemData, m_nview.GetZDO()); }
-    public static void SaveToZDO(ItemData itemData, ZDO zdo)
+    public static void SaveToZDO(ItemData itemData, ZDO zdo) => SaveToZDO(itemData, zdo, -1);
+    public static void SaveToZDO(ItemData itemData, ZDO zdo, int index)
     {
         zdo.Set("durability", itemData.m_durability);
         zdo.Set("stack", itemData.m_stack);

@@ -20,6 +20,7 @@ public class Plant : MonoBehaviour, Hoverable
     public bool m_destroyIfCantGrow;
     public bool m_tolerateHeat;
     public bool m_tolerateCold;
+    public Heightmap.Biome m_biome;
     public GameObject m_healthy;
     public GameObject m_unhealthy;
     public GameObject m_healthyGrown;
@@ -47,7 +48,7 @@ public class Plant : MonoBehaviour, Hoverable
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         if (m_status == Status.Healthy && TimeSincePlanted() > GetGrowTime()) Grow();
     }
-    private void Grow()
+    public void Grow()
     {
         if (m_grownPrefabs.Length == 0) return;
         var prefab = m_grownPrefabs[UnityEngine.Random.Range(0, m_grownPrefabs.Length)];
@@ -81,6 +82,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public bool m_defaultPicked;
     public bool m_defaultEnabled = true;
     public bool m_harvestable;
+    public EffectList m_bonusEffect = new EffectList();
     protected ZNetView m_nview;
     protected bool m_picked;
     protected long m_pickedTime;
@@ -228,6 +230,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public GameObject m_trunk;
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
+    public GameObject m_spawnOnDamage;
     public Transform m_logSpawnPoint;
     public DropTable m_dropWhenDestroyed = new DropTable();
     public float m_spawnYOffset = 0.5f;
@@ -311,7 +314,7 @@ public class DropOnDestroyed : MonoBehaviour
     }
 }
 
-public class Fish : MonoBehaviour, Interactable, Hoverable
+public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
 {
     public string m_name = "Fish";
     public float m_swimRange = 20f;
@@ -340,6 +343,11 @@ public class Fish : MonoBehaviour, Interactable, Hoverable
     protected ItemDrop m_itemDrop;
     protected Vector3 m_spawnPoint;
     protected FishingFloat m_fishingFloat;
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+    public bool IsOutOfWater() => transform.position.y > 30f;
+    public bool Pickup(Humanoid character) => Interact(character, false, false);
+    protected virtual void OnEnable() { if (!Instances.Contains(this)) Instances.Add(this); }
+    protected virtual void OnDisable() { Instances.Remove(this); }
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -348,6 +356,8 @@ public class Fish : MonoBehaviour, Interactable, Hoverable
     }
     private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
     public void CustomFixedUpdate(float fixedDeltaTime) { }
+    public void CustomUpdate(float deltaTime, float time) { }
+    public void CustomLateUpdate(float deltaTime) { }
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid character, bool repeat, bool alt)

@@ -18,6 +18,7 @@ public class Piece : StaticTarget
         public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+        public bool m_upgraderResource;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
@@ -58,10 +59,11 @@ public class Piece : StaticTarget
     public float m_connectRadius;
     public bool m_mustBeAboveConnected;
     public bool m_noVines;
+    public Heightmap.Biome m_onlyInBiome;
     public int m_extraPlacementDistance;
     public string m_dlc = "";
     public CraftingStation m_craftingStation;
-    public StationExtension m_isUpgrade;
+    public bool m_isUpgrade;
     public Requirement[] m_resources = new Requirement[0];
     public GameObject m_destroyedLootPrefab;
     public EffectList m_placeEffect = new EffectList();
@@ -87,6 +89,7 @@ public class Piece : StaticTarget
     public bool IsCreator() { var p = Player.m_localPlayer; return p != null && GetCreator() == p.GetPlayerID(); }
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public bool CanBeRemoved() => m_canBeRemoved;
+    public string FreeBuildKey() => "";
     public void DropResources()
     {
         foreach (var r in m_resources)
@@ -117,6 +120,7 @@ public class PieceTable : MonoBehaviour
     public List<string> m_categoryLabels = new List<string>();
     public bool m_useCategories = true;
     public bool m_canRemovePieces = true;
+    public bool m_hideAdvancedMenu;
     public Skills.SkillType m_skill;
     internal List<List<Piece>> m_availablePieces = new List<List<Piece>>();
     public Piece.PieceCategory m_selectedCategory;
@@ -150,6 +154,7 @@ public class PieceTable : MonoBehaviour
     }
     public void SetSelected(Vector2Int p) { m_selectedPiece[(int)m_selectedCategory] = p; }
     public void SetCategory(int index) { m_selectedCategory = (Piece.PieceCategory)index; }
+    public void SetCategory(Piece.PieceCategory category) { m_selectedCategory = category; }
     public void NextCategory() { m_selectedCategory = (Piece.PieceCategory)(((int)m_selectedCategory + 1) % (int)Piece.PieceCategory.Max); }
     public void PrevCategory() { m_selectedCategory = (Piece.PieceCategory)(((int)m_selectedCategory + (int)Piece.PieceCategory.Max - 1) % (int)Piece.PieceCategory.Max); }
     public int GetAvailablePiecesInCategory(Piece.PieceCategory cat) => (int)cat < m_availablePieces.Count ? m_availablePieces[(int)cat].Count : 0;
@@ -168,6 +173,13 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public Transform m_roofCheckPoint;
     public Transform m_connectionPoint;
     public bool m_showBasicRecipies;
+    public bool m_upgrader;
+    public bool m_canRepair = true;
+    public bool m_hasCraftTab = true;
+    public float m_hoverOffset;
+    public float m_extraRangePerLevel;
+    public Skills.SkillType m_craftingSkill = Skills.SkillType.Crafting;
+    public EffectList m_craftItemDoneFailEffects = new EffectList();
     public float m_useDistance = 2f;
     public int m_useAnimation;
     public GameObject m_areaMarker;
@@ -207,6 +219,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     }
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
     public void ShowAreaMarker() { if (m_areaMarker != null) m_areaMarker.SetActive(true); }
+    public int GetExtentionCount(bool checkExtensions = true) => GetLevel(checkExtensions) - 1;
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
         foreach (var s in m_allStations) if (s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild) return s;
@@ -257,6 +270,11 @@ public class WearNTear : MonoBehaviour, IDestructible
     public GameObject m_worn;
     public GameObject m_broken;
     public GameObject m_wet;
+    public GameObject m_snow;
+    public GameObject m_snowWorn;
+    public GameObject m_snowBroken;
+    public bool m_snowDamageImmune;
+    public bool m_ashDamageImmune;
     public bool m_noRoofWear = true;
     public bool m_noSupportWear = true;
     public MaterialType m_materialType;

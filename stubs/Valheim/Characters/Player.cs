@@ -102,7 +102,7 @@ public class Player : Humanoid
     protected float m_teleportTimer;
     protected bool m_sleeping;
     protected bool m_crouch;
-    protected bool m_autoRun;
+    public bool m_autoRun;
     protected string m_emoteState = "";
     protected CraftingStation m_currentStation;
     protected float m_timeSinceDeath = 999999f;
@@ -183,6 +183,42 @@ public class Player : Humanoid
         }
     }
     public bool InIntro() => false;
+    public float m_jumpStaminaUsage = 10f;
+    public float m_slipperyControl = 0.1f;
+    public float m_slipperyControlRun = 0.1f;
+    protected float m_noise;
+    protected bool m_pvp;
+    protected int m_baseValue;
+    protected readonly Dictionary<string, string> m_uniqueKeyValues = new Dictionary<string, string>();
+    public ItemDrop.ItemData RightItem => m_rightItem;
+    public ItemDrop.ItemData LeftItem => m_leftItem;
+    public override bool InCutscene() => false;
+    public bool IsPVPEnabled() => m_pvp;
+    public void SetPVP(bool enabled) { m_pvp = enabled; }
+    public void AddNoise(float v) { m_noise = Mathf.Max(m_noise, v); }
+    public float GetNoiseRange() => m_noise;
+    public int GetBaseValue() => m_baseValue;
+    public void AddUniqueKeyValue(string key, string value) { m_uniqueKeyValues[key] = value; }
+    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
+    public void RemoveUniqueKeyValue(string key) { m_uniqueKeyValues.Remove(key); }
+    public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
+    public Ship GetControlledShip() { var dc = GetDoodadController(); return dc != null ? dc.GetControlledComponent() as Ship : null; }
+    public IDoodadController m_doodadController;
+    public IDoodadController GetDoodadController() => m_doodadController;
+    public void SetDoodadControlls(IDoodadController dc) { m_doodadController = dc; }
+    public bool IsAttachedToShip() => m_attached && m_attachedToShip;
+    protected bool m_attachedToShip;
+    public bool IsRiding() => m_doodadController is Sadle;
+    public bool IsTargeted() { foreach (var ai in BaseAI.GetAllInstances()) if (ai != null && ai.GetTargetCreature() == this) return true; return false; }
+    public bool InDebugFlyMode() => m_debugFly;
+    public Quaternion GetLookYaw() => Quaternion.Euler(0f, transform.rotation.eulerAngles.y, 0f);
+    public void UseHealth(float hp)
+    {
+        if (hp <= 0f || InGodMode()) return;
+        float health = GetHealth() - hp;
+        SetHealth(health < 1f && health > 0f ? health : Mathf.Max(health, 0f));
+    }
+    public override void AddStamina(float v) { m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina); }
 
     // Controls, as the game's PlayerController passes them each frame.
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
@@ -207,10 +243,11 @@ public class Player : Humanoid
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
         m_attached = true;
+        m_attachedToShip = onShip;
         if (attachPoint != null) { transform.position = attachPoint.position; transform.rotation = attachPoint.rotation; }
         if (hideWeapons) HideHandItems();
     }
-    public void AttachStop() { if (!m_attached) return; m_attached = false; }
+    public void AttachStop() { if (!m_attached) return; m_attached = false; m_attachedToShip = false; if (m_doodadController != null) { m_doodadController.OnUseStop(this); m_doodadController = null; } }
     public void StartEmote(string emote, bool oneshot = true) { m_emoteState = emote; }
     public void StopEmote() { m_emoteState = ""; }
 
@@ -249,7 +286,7 @@ public class Player : Humanoid
     }
 
     // Messages go to the HUD's message line.
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showInChat = false)
     {
         if (m_nview == null || !m_nview.IsValid() || string.IsNullOrEmpty(msg)) return;
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
@@ -268,7 +305,6 @@ public class Player : Humanoid
     public override float GetStamina() => m_stamina;
     public override float GetMaxStamina() => m_maxStamina;
     public float GetStaminaPercentage() => m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
-    public void AddStamina(float v) { m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina); }
     public void SetMaxStamina(float stamina, bool flashBar) { m_maxStamina = stamina; m_stamina = Mathf.Clamp(m_stamina, 0f, m_maxStamina); }
     public override void UseEitr(float v)
     {
@@ -446,7 +482,7 @@ public class Player : Humanoid
     public bool InPlaceMode() => m_buildPieces != null;
     public PieceTable GetBuildPieces() => m_buildPieces;
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-    public bool IsPlacementGhost(GameObject obj) => m_placementGhost != null && obj == m_placementGhost;
+    public static bool IsPlacementGhost(GameObject obj) { foreach (var p in GetAllPlayers()) if (p.m_placementGhost != null && obj == p.m_placementGhost) return true; return false; }
     public GameObject GetPlacementGhost() => m_placementGhost;
     public Piece GetHoveringPiece() => m_hoveringPiece;
     public GameObject GetHoverObject2() => m_hovering;
@@ -532,7 +568,7 @@ public class Player : Humanoid
 
     // Teleporting, sleeping, death and spawn.
     public override bool IsTeleporting() => m_teleporting;
-    public bool IsTeleportable()
+    public bool IsTeleportable(bool checkOnly = false)
     {
         if (m_noPlacementCost) return true;
         foreach (var item in m_inventory.GetAllItems()) if (!item.m_shared.m_teleportable) return false;
@@ -564,7 +600,7 @@ public class Player : Humanoid
     public bool InShelter() => m_seman.HaveStatusEffect(SEMan.s_statusEffectShelter);
     public bool IsSafeInHome() => InShelter();
     public float GetTimeSinceDeath() => m_timeSinceDeath;
-    protected override void OnDeath()
+    public override void OnDeath()
     {
         if (m_dead) return;
         m_dead = true;

@@ -24,7 +24,7 @@ public class StatusEffect : ScriptableObject
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
     public EffectList m_stopEffects = new EffectList();
-    protected Character m_character;
+    public Character m_character;
     protected float m_time;
     protected bool m_isNew = true;
     private int m_nameHash;
@@ -44,6 +44,7 @@ public class StatusEffect : ScriptableObject
     public virtual void OnDamaged(HitData hit, Character attacker) { }
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyWalkVelocity(ref Vector3 vel) { }
+    public virtual void ModifyJump(ref Vector3 jump) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
     public virtual void ModifyEitrRegen(ref float eitrRegen) { }
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
@@ -73,6 +74,7 @@ public class SE_Stats : StatusEffect
     public float m_staminaOverTime;
     public float m_staminaOverTimeDuration;
     public float m_staminaDrainPerSec;
+    public float m_swimStaminaUseModifier;
     public float m_runStaminaDrainModifier;
     public float m_jumpStaminaUseModifier;
     public float m_eitrOverTime;
@@ -202,6 +204,7 @@ public class SE_Burning : SE_Stats
     public float m_fireDamagePerHit = 1f;
     public float m_spiritDamagePerHit = 1f;
     public float m_damageInterval = 1f;
+    public EffectList m_tickEffect = new EffectList();
     private float m_timer;
     private float m_totalDamage;
     private HitData.DamageTypes m_damage;
@@ -349,6 +352,7 @@ public class SEMan
     public void ApplyDamageMods(ref HitData.DamageModifiers mods) { foreach (var se in m_statusEffects) se.ModifyDamageMods(ref mods); }
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (var se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }
     public void ModifyWalkVelocity(ref Vector3 vel) { foreach (var se in m_statusEffects) se.ModifyWalkVelocity(ref vel); }
+    public void ApplyStatusEffectJumpMods(ref Vector3 jump) { foreach (var se in m_statusEffects) se.ModifyJump(ref jump); }
     public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (var se in m_statusEffects) se.ModifyStaminaRegen(ref staminaMultiplier); }
     public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (var se in m_statusEffects) se.ModifyEitrRegen(ref eitrMultiplier); }
     public void ModifyHealthRegen(ref float regenMultiplier) { foreach (var se in m_statusEffects) se.ModifyHealthRegen(ref regenMultiplier); }

@@ -13,7 +13,7 @@ public interface IDoodadController
     bool IsValid();
 }
 
-public class Ship : MonoBehaviour
+public class Ship : MonoBehaviour, IMonoUpdater
 {
     public enum Speed { Stop, Back, Slow, Half, Full }
     internal static readonly List<Ship> s_currentShips = new List<Ship>();
@@ -52,6 +52,13 @@ public class Ship : MonoBehaviour
     protected readonly List<Player> m_players = new List<Player>();
     protected Speed m_speed;
     protected float m_sendRudderTime;
+    protected float m_rudderValue;
+    public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
+    protected virtual void OnEnable() { if (!Instances.Contains(this)) Instances.Add(this); }
+    protected virtual void OnDisable() { Instances.Remove(this); }
+    public float GetRudderValue() => m_rudderValue;
+    public void CustomUpdate(float deltaTime, float time) { }
+    public void CustomLateUpdate(float deltaTime) { }
 
     protected virtual void Awake()
     {
@@ -122,7 +129,7 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public Component GetControlledComponent() => m_ship;
     public Vector3 GetPosition() => transform.position;
     public bool IsValid() => this != null;
-    private bool HaveValidUser() => m_user != 0L && Player.GetPlayer(m_user) != null;
+    public bool HaveValidUser() => m_user != 0L && Player.GetPlayer(m_user) != null;
     public long GetUser() => m_user;
     public bool IsLocalUser() { var p = Player.m_localPlayer; return p != null && p.GetPlayerID() == m_user; }
 }
@@ -159,6 +166,7 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool IsAttached(Character character) => m_attachedTo == character;
     public bool IsAttached() => m_attachedTo != null;
+    public bool InUse() => IsAttached() || (m_container != null && m_container.IsInUse());
     private void FixedUpdate()
     {
         if (m_attachedTo == null) return;

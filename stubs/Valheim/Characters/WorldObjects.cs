@@ -136,6 +136,7 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Guardstone";
     public float m_radius = 10f;
     public float m_updateConnectionsInterval = 5f;
+    public Character.Faction m_ownerFaction = Character.Faction.Players;
     public bool m_enabledByDefault;
     public GameObject m_enabledEffect;
     public GameObject m_model;
@@ -218,6 +219,7 @@ public class RuneStone : MonoBehaviour, Hoverable, Interactable
     public string m_locationName = "";
     public string m_pinName = "";
     public bool m_showMap;
+    public string m_dreamCinematic = "";
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_rune_read");
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -422,6 +424,7 @@ public class EffectArea : MonoBehaviour
         foreach (var a in s_allAreas) if (a != null && (a.m_type & type) != 0 && Vector3.Distance(a.transform.position, p) < a.m_radius + radius) return a;
         return null;
     }
+    public static bool IsPointPlus025InsideBurningArea(Vector3 p) => IsPointInsideArea(p + Vector3.up * 0.25f, Type.Burning) != null;
     public static int GetBaseValue(Vector3 p, float radius)
     {
         int n = 0;
@@ -439,6 +442,7 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     public Color m_colorUnconnected = Color.white;
     public Color m_colorTargetfound = Color.white;
     public EffectList m_connected = new EffectList();
+    public Transform m_target_found;
     public bool m_allowAllItems;
     protected ZNetView m_nview;
     private string m_tag = "";
