@@ -544,10 +544,12 @@ public class CharacterDrop : MonoBehaviour
 public class CharacterAnimEvent : MonoBehaviour
 {
     protected Character m_character;
-    protected virtual void Awake() { m_character = GetComponentInParent<Character>(); }
+    protected Animator m_animator;
+    protected float m_pauseTimer;
+    protected virtual void Awake() { m_character = GetComponentInParent<Character>(); m_animator = GetComponent<Animator>(); }
     private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
-    public void CustomFixedUpdate(float fixedDeltaTime) { }
-    public void FreezeFrame(float delay) { }
+    public void CustomFixedUpdate(float fixedDeltaTime) { if (m_pauseTimer > 0f) m_pauseTimer -= fixedDeltaTime; }
+    public void FreezeFrame(float delay) { m_pauseTimer = Mathf.Max(m_pauseTimer, delay); }
 }
 
 public class VisEquipment : MonoBehaviour
@@ -565,9 +567,11 @@ public class VisEquipment : MonoBehaviour
     internal string m_rightItem = "", m_leftItem = "", m_chestItem = "", m_legItem = "", m_helmetItem = "", m_shoulderItem = "", m_utilityItem = "", m_trinketItem = "";
     internal int m_leftItemVariant, m_shoulderItemVariant;
     private readonly Dictionary<string, GameObject> m_instances = new Dictionary<string, GameObject>();
+    protected GameObject m_rightItemInstance;
+    protected GameObject m_leftItemInstance;
 
-    public void SetRightItem(string name) { m_rightItem = name; AttachSlot("right", name, m_rightHand, 0); }
-    public void SetLeftItem(string name, int variant) { m_leftItem = name; m_leftItemVariant = variant; AttachSlot("left", name, m_leftHand, variant); }
+    public void SetRightItem(string name) { m_rightItem = name; AttachSlot("right", name, m_rightHand, 0); m_rightItemInstance = GetRightHandEquipped(); }
+    public void SetLeftItem(string name, int variant) { m_leftItem = name; m_leftItemVariant = variant; AttachSlot("left", name, m_leftHand, variant); m_leftItemInstance = GetLeftHandEquipped(); }
     public void SetChestItem(string name) { m_chestItem = name; }
     public void SetLegItem(string name) { m_legItem = name; }
     public void SetHelmetItem(string name) { m_helmetItem = name; AttachSlot("helmet", name, m_helmet, 0); }

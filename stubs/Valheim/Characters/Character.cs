@@ -114,7 +114,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected float m_standUp;
     protected bool m_attached;
     protected float m_backstabTime = -99999f;
-    protected float m_lastHit = -99999f;
+    protected HitData m_lastHit;
+    protected float m_lastHitTime = -99999f;
+    public GameObject m_visual;
     protected Character m_lastHitBy;
     protected bool m_inWater;
     protected float m_waterLevel = -10000f;
@@ -253,7 +255,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (spirit > 0f && !IsDead() && m_seman.AddStatusEffect(SEMan.s_statusEffectBurning, true) is SE_Burning sb) sb.AddSpiritDamage(spirit);
         if (poison > 0f && !IsDead() && !IsDead()) { var ph = new HitData(); ph.m_damage.m_damage = poison; ph.m_hitType = HitData.HitType.Poisoned; ApplyDamage(ph, true, false); }
         AddStaggerDamage(hit.m_damage.GetTotalStaggerDamage() * hit.m_staggerMultiplier, hit.m_dir);
-        m_lastHit = Time.time; m_lastHitBy = attacker;
+        m_lastHit = hit; m_lastHitTime = Time.time; m_lastHitBy = attacker;
         if (hit.m_pushForce > 0f) ApplyPushback(hit);
         if (!string.IsNullOrEmpty(hit.m_statusEffect) && !IsDead()) m_seman.AddStatusEffect(hit.m_statusEffect.GetStableHashCode(), true, (int)hit.m_itemLevel, hit.m_skillLevel);
     }
@@ -281,12 +283,16 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_currentVel = Vector3.zero;
     }
     public bool IsStaggering() => m_staggerTimer > 0f;
-    public virtual void ApplyPushback(HitData hit)
+    public virtual void ApplyPushback(HitData hit) { ApplyPushback(hit.m_dir, hit.m_pushForce); }
+    public void ApplyPushback(Vector3 dir, float pushForce)
     {
-        if (hit.m_pushForce == 0f) return;
-        Vector3 dir = hit.m_dir; dir.y = 0f;
-        m_currentVel += dir.normalized * (hit.m_pushForce / Mathf.Max(1f, GetMass()));
+        if (pushForce == 0f) return;
+        dir.y = 0f;
+        m_pushForce += dir.normalized * (pushForce / Mathf.Max(1f, GetMass()));
+        m_currentVel += m_pushForce;
+        m_pushForce = Vector3.zero;
     }
+    protected Vector3 m_pushForce;
     public virtual float GetMass() => 50f;
     public virtual HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
@@ -426,7 +432,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public Transform GetHeadPoint() => m_head != null ? m_head : transform;
     public Collider GetCollider() => m_collider;
-    public float GetTimeSinceLastHit() => Time.time - m_lastHit;
+    public float GetTimeSinceLastHit() => Time.time - m_lastHitTime;
+    public HitData GetLastHit() => m_lastHit;
     public virtual void OnNearProjectileHit(Character attacker) { }
     public Ship GetStandingOnShip() => null;
 

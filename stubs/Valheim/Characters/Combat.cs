@@ -233,6 +233,7 @@ public class Projectile : MonoBehaviour, IProjectile
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
     public bool m_canHitWater;
+    public int m_statusEffectHash;
     public float m_ttl = 4f;
     public float m_gravity;
     public float m_drag;

@@ -79,7 +79,7 @@ public class Inventory
         return result;
     }
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y);
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool sameWorldLevel = true)
     {
         amount = Mathf.Min(amount, item.m_stack);
         if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
@@ -101,19 +101,19 @@ public class Inventory
         Changed();
         return result;
     }
-    public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
+    public bool AddItem(GameObject prefab, int amount)
     {
         var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
+        if (drop == null) return false;
         var item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = Mathf.Min(amount, item.m_shared.m_maxStackSize);
         ItemDrop.OnCreateNew(item);
-        return AddItem(item) ? item : null;
+        return AddItem(item);
     }
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
-        => AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(-1, -1), pickedUp);
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp = false)
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool worldLevelBased = false)
+        => AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(-1, -1), pickedUp, worldLevelBased, false);
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp, bool worldLevelBased, bool cheated)
     {
         var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
         var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -121,7 +121,7 @@ public class Inventory
         var item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = Mathf.Min(stack, item.m_shared.m_maxStackSize);
-        item.m_quality = quality; item.m_variant = variant; item.m_crafterID = crafterID; item.m_crafterName = crafterName; item.m_pickedUp = pickedUp;
+        item.m_quality = quality; item.m_variant = variant; item.m_crafterID = crafterID; item.m_crafterName = crafterName; item.m_pickedUp = pickedUp; item.m_cheated = cheated;
         item.m_durability = item.GetMaxDurability();
         if (position.x >= 0) return AddItem(item, item.m_stack, position.x, position.y) ? GetItemAt(position.x, position.y) : null;
         return AddItem(item) ? item : null;
@@ -299,7 +299,7 @@ public class Inventory
             int c = pkg.ReadInt();
             for (int k = 0; k < c; k++) { string key = pkg.ReadString(); data[key] = pkg.ReadString(); }
             int worldLevel = pkg.ReadInt(); bool pickedUp = pkg.ReadBool();
-            var item = AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(x, y), pickedUp);
+            var item = AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(x, y), pickedUp, false, false);
             if (item == null) continue;
             item.m_durability = durability; item.m_equipped = equipped; item.m_worldLevel = worldLevel;
             item.m_customData = data;

@@ -200,9 +200,17 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
+    private class HitArea { public Collider m_collider; public float m_health; }
+    private readonly List<HitArea> m_hitAreas = new List<HitArea>();
     protected ZNetView m_nview;
     private float m_currentHealth = -1f;
-    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health; }
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health;
+        foreach (var c in GetComponentsInChildren<Collider>()) m_hitAreas.Add(new HitArea { m_collider = c, m_health = m_health });
+    }
+    private int GetAreaIndex(Collider area) { for (int i = 0; i < m_hitAreas.Count; i++) if (m_hitAreas[i].m_collider == area) return i; return -1; }
+    private void RPC_SetAreaHealth(long sender, int index, float health) { if (index >= 0 && index < m_hitAreas.Count) m_hitAreas[index].m_health = health; }
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
@@ -343,6 +351,10 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
     protected ItemDrop m_itemDrop;
     protected Vector3 m_spawnPoint;
     protected FishingFloat m_fishingFloat;
+    protected Vector3 m_waypoint;
+    protected FishingFloat m_waypointFF;
+    protected bool m_haveWaypoint;
+    protected float m_swimTimer;
     public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
     public bool IsOutOfWater() => transform.position.y > 30f;
     public bool Pickup(Humanoid character) => Interact(character, false, false);
@@ -355,7 +367,19 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
         m_spawnPoint = transform.position;
     }
     private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
-    public void CustomFixedUpdate(float fixedDeltaTime) { }
+    public void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        m_swimTimer -= fixedDeltaTime;
+        if (m_swimTimer <= 0f || !m_haveWaypoint)
+        {
+            m_swimTimer = UnityEngine.Random.Range(m_wpDurationMin, m_wpDurationMax);
+            m_waypoint = m_spawnPoint + new Vector3(UnityEngine.Random.Range(-m_swimRange, m_swimRange), 0f, UnityEngine.Random.Range(-m_swimRange, m_swimRange));
+            m_haveWaypoint = true; m_waypointFF = null;
+        }
+        Vector3 target = m_waypointFF != null ? m_waypointFF.transform.position : m_waypoint;
+        transform.position = Vector3.MoveTowards(transform.position, target, m_speed * 0.1f * fixedDeltaTime);
+    }
     public void CustomUpdate(float deltaTime, float time) { }
     public void CustomLateUpdate(float deltaTime) { }
     public string GetHoverText() => Localization.instance.Localize(m_name);
@@ -363,8 +387,7 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || m_pickupItem == null) return false;
-        var item = character.GetInventory().AddItem(m_pickupItem, m_pickupItemStackSize);
-        if (item == null) return false;
+        if (!character.GetInventory().AddItem(m_pickupItem, m_pickupItemStackSize)) return false;
         if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject);
         return true;
     }

@@ -58,7 +58,7 @@ public class Player : Humanoid
     public GameObject m_tombstone;
     public GameObject m_valkyrie;
     public Sprite m_textIcon;
-    public float m_baseValueUpdatetimer;
+    public float m_baseValueUpdateTimer;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public bool m_noPlacementCost;
     public bool m_debugFly;
@@ -161,8 +161,51 @@ public class Player : Humanoid
     private void UpdateEyeRotation() { m_lookDir = Quaternion.Euler(m_lookPitch, transform.rotation.eulerAngles.y, 0f) * Vector3.forward; }
     private void UpdateHover() { }
     private void UpdateCrouch(float dt) { }
-    private void UpdateBaseValue(float dt) { m_baseValueUpdatetimer += dt; }
-    private void UpdateEnvStatusEffects(float dt) { }
+    private void UpdateBaseValue(float dt)
+    {
+        m_baseValueUpdateTimer += dt;
+        if (m_baseValueUpdateTimer < 2f) return;
+        m_baseValueUpdateTimer = 0f;
+        m_baseValue = EffectArea.GetBaseValue(transform.position, 20f);
+    }
+    protected int m_comfortLevel;
+    protected float m_coverPercentage;
+    protected bool m_underRoof = true;
+    protected float m_nearFireTimer;
+    protected float m_drownDamageTimer;
+    protected float m_placePressedTime = -1000f;
+    protected int m_placeWaterRayMask;
+    protected Vector3 m_teleportFromPos;
+    protected Quaternion m_teleportFromRot;
+    public int GetComfortLevel() => m_comfortLevel;
+    public float GetStealthFactor() => IsCrouching() ? 0.5f : 1f;
+    private void OnSwimming(Vector3 targetVel, float dt)
+    {
+        m_drownDamageTimer += dt;
+        if (m_stamina > 0f) UseStamina(m_swimStaminaDrainMinSkill * dt);
+        if (m_stamina <= 0f && m_drownDamageTimer > 1f)
+        {
+            m_drownDamageTimer = 0f;
+            var hit = new HitData(); hit.m_damage.m_damage = Mathf.Ceil(GetMaxHealth() / 20f); hit.m_point = GetCenterPoint(); hit.m_dir = Vector3.down; hit.m_hitType = HitData.HitType.Drowning;
+            Damage(hit);
+        }
+    }
+    private void UpdateAvailablePiecesList()
+    {
+        if (m_buildPieces != null) m_buildPieces.UpdateAvailable(m_knownRecipes, this, false, m_noPlacementCost);
+    }
+    private void UpdateEnvStatusEffects(float dt)
+    {
+        m_nearFireTimer += dt;
+        bool fire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null;
+        if (fire) m_nearFireTimer = 0f;
+        bool shelter = m_underRoof && m_coverPercentage >= 0.8f;
+        if (shelter) m_seman.AddStatusEffect(SEMan.s_statusEffectShelter); else m_seman.RemoveStatusEffect(SEMan.s_statusEffectShelter, true);
+        if (m_nearFireTimer < 0.25f) m_seman.AddStatusEffect(SEMan.s_statusEffectCampFire); else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCampFire, true);
+        m_comfortLevel = SE_Rested.CalculateComfortLevel(this);
+        if (m_comfortLevel > 1 && (shelter || m_nearFireTimer < 0.25f)) m_seman.AddStatusEffect(SEMan.s_statusEffectResting); else m_seman.RemoveStatusEffect(SEMan.s_statusEffectResting, true);
+        if (IsSwimming()) OnSwimming(m_moveDir, dt); else m_drownDamageTimer = 0f;
+    }
     private void UpdateStations(float dt) { }
     private void UpdateStats(float dt)
     {
@@ -478,7 +521,7 @@ public class Player : Humanoid
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
 
     // Build mode and placement.
-    public void SetPieceTable(PieceTable table) => m_buildPieces = table;
+    public void SetPieceTable(PieceTable table) { m_buildPieces = table; UpdateAvailablePiecesList(); }
     public bool InPlaceMode() => m_buildPieces != null;
     public PieceTable GetBuildPieces() => m_buildPieces;
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
@@ -541,7 +584,7 @@ public class Player : Humanoid
         if (wear != null) wear.OnPlaced();
         piece.m_placeEffect.Create(pos, rot, go.transform);
     }
-    public bool PlaceSelectedPiece() => TryPlacePiece(GetSelectedPiece());
+    public bool PlaceSelectedPiece() { m_placePressedTime = Time.time; return TryPlacePiece(GetSelectedPiece()); }
     private bool RemovePiece()
     {
         if (m_hoveringPiece == null || !CheckCanRemovePiece(m_hoveringPiece)) return false;
@@ -577,6 +620,7 @@ public class Player : Humanoid
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
+        m_teleportFromPos = transform.position; m_teleportFromRot = transform.rotation;
         m_teleporting = true; m_distantTeleport = distantTeleport;
         m_teleportTargetPos = pos; m_teleportTargetRot = rot; m_teleportTimer = 0f;
         return true;
@@ -672,5 +716,5 @@ public class Player : Humanoid
         SetMaxHealth(maxHealth); SetHealth(health);
         foreach (var item in m_inventory.GetAllItems().ToArray()) if (item.m_equipped) { item.m_equipped = false; EquipItem(item, false); }
     }
-    public void SetInventorySize(int w, int h) { m_inventory.SetSize(w, h); }
+    public void SetInventorySize(int rows) { m_inventory.SetHeight(rows); }
 }

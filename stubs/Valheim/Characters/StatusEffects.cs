@@ -282,6 +282,8 @@ public class SEMan
         return Internal_AddStatusEffect(nameHash, resetTime, itemLevel, skillLevel, worldLevel);
     }
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short worldLevel = -1)
+        => AddStatusEffect(statusEffect, resetTime, itemLevel, skillLevel);
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime, int itemLevel, float skillLevel)
     {
         if (statusEffect == null) return null;
         var existing = GetStatusEffect(statusEffect.NameHash());
