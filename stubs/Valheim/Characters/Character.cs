@@ -455,9 +455,3 @@ public class WeakSpot : MonoBehaviour
     public HitData.DamageModifiers m_damageModifiers;
 }
 
-public interface IMonoUpdater
-{
-    void CustomFixedUpdate(float deltaTime);
-    void CustomUpdate(float deltaTime, float time);
-    void CustomLateUpdate(float deltaTime);
-}

@@ -313,7 +313,6 @@ public class Smelter : MonoBehaviour
     }
 }
 
-public class SmokeSpawner : MonoBehaviour { public bool IsBlocked() => false; }
 
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
@@ -401,7 +400,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public float m_secPerFuel = 5000f;
     public ItemDrop m_overCookedItem;
     public Transform[] m_slots = new Transform[0];
-    public ItemConversion[] m_conversion = new ItemConversion[0];
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public bool m_canOvercookItems = true;
     public EffectList m_addEffect = new EffectList();
     public EffectList m_doneEffect = new EffectList();
