@@ -1,0 +1,91 @@
+// The game's stand-in: GameCamera, the player's camera (on an object with the engine's Camera). Each frame
+// (LateUpdate) it sits m_distance behind the local player's head, looking the way the player looks, and
+// lets shakes (AddShake) die down; UpdateMouseCapture frees the cursor while a window is open. CamShaker is
+// the effect part that shakes it when it comes alive.
+using UnityEngine;
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+
+    public float m_distance = 4f;
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 6f;
+    public float m_minWaterDistance = 0.3f;
+    public float m_fov = 65f;
+    public float m_height = 1.6f;
+    public float m_shakeIntensity;
+    public float m_shakeMovement = 1f;
+    private Camera m_camera;
+    private bool m_mouseCapture;
+
+    public void Awake()
+    {
+        instance = this;
+        m_camera = GetComponent<Camera>() ?? gameObject.AddComponent<Camera>();
+        m_camera.fieldOfView = m_fov;
+        if (Camera.main == null) Camera.main = m_camera;
+    }
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+        if (Camera.main == m_camera) Camera.main = null;
+    }
+
+    private void LateUpdate()
+    {
+        float dt = Time.deltaTime;
+        UpdateMouseCapture();
+        if (Player.m_localPlayer == null) return;
+        GetCameraPosition(dt, out Vector3 pos, out Quaternion rot);
+        transform.position = pos;
+        transform.rotation = rot;
+        m_shakeIntensity = Mathf.Max(0f, m_shakeIntensity - dt);
+    }
+
+    private void GetCameraPosition(float dt, out Vector3 pos, out Quaternion rot)
+    {
+        Transform p = Player.m_localPlayer.transform;
+        rot = p.rotation;
+        Vector3 head = p.position + Vector3.up * m_height;
+        pos = head - rot * Vector3.forward * Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
+    }
+
+    private void UpdateMouseCapture()
+    {
+        bool free = InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || TextInput.IsVisible()
+                    || StoreGui.IsVisible() || Minimap.IsOpen() || ZCursor.IsRequested;
+        m_mouseCapture = !free;
+        Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
+        Cursor.visible = free;
+    }
+
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+        float d = Vector3.Distance(point, transform.position);
+        if (d > range) return;
+        float s = strength * (1f - d / range);
+        if (continous) m_shakeIntensity = Mathf.Max(m_shakeIntensity, s * Time.deltaTime);
+        else m_shakeIntensity = Mathf.Max(m_shakeIntensity, s);
+    }
+
+    public Vector3 GetCameraPosition() => transform.position;
+}
+
+public class CamShaker : MonoBehaviour
+{
+    public float m_strength = 1f;
+    public float m_range = 50f;
+    public bool m_continous;
+
+    public void Start()
+    {
+        if (GameCamera.instance != null) GameCamera.instance.AddShake(transform.position, m_range, m_strength, m_continous);
+    }
+
+    public void Update()
+    {
+        if (m_continous && GameCamera.instance != null) GameCamera.instance.AddShake(transform.position, m_range, m_strength, true);
+    }
+}

@@ -1,0 +1,128 @@
+// The game's stand-in: Hud, the heads-up display (health, food, guardian power, eitr and status-effect
+// parts, the crosshair's hover text, the build menu), and BuildUi, its piece-selection panel. Each frame
+// (Update, LateUpdate) it reads the local player into its parts; it draws nothing.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+
+    public GameObject m_rootObject;
+    public BuildUi m_buildUi;
+    public bool m_userHidden;
+    public CanvasGroup m_loadingScreen;
+
+    public RectTransform m_healthPanel;
+    public RectTransform m_healthBarRoot;
+    public GuiBar m_healthBarFast;
+    public GuiBar m_healthBarSlow;
+    public TMP_Text m_healthText;
+    public Animator m_healthAnimator;
+
+    public RectTransform m_eitrBarRoot;
+    public Animator m_eitrAnimator;
+    public float m_eitrBarSize;
+
+    public RectTransform m_foodBarRoot;
+    public Image m_foodBaseBar;
+    public Image[] m_foodBars;
+    public Image[] m_foodIcons;
+    public TMP_Text[] m_foodTime;
+    public Image m_foodIcon;
+    public TMP_Text m_foodText;
+
+    public RectTransform m_gpRoot;
+    public Image m_gpIcon;
+    public TMP_Text m_gpName;
+    public TMP_Text m_gpCooldown;
+
+    public TMP_Text m_hoverName;
+
+    public RectTransform m_statusEffectListRoot;
+    public RectTransform m_statusEffectTemplate;
+    public float m_statusEffectSpacing = 55f;
+
+    private bool m_staminaFlash;
+
+    public void Awake()
+    {
+        instance = this;
+        m_rootObject = UiParts.Child(this, "hudroot");
+        Transform root = m_rootObject.transform;
+        m_buildUi = UiParts.Part<BuildUi>(m_rootObject, "BuildHud");
+        m_loadingScreen = UiParts.Part<CanvasGroup>(this, "LoadingBlack");
+        m_healthPanel = UiParts.Part<RectTransform>(m_rootObject, "healthpanel");
+        m_healthBarRoot = UiParts.Part<RectTransform>(m_healthPanel.gameObject, "Health");
+        m_healthBarFast = UiParts.Part<GuiBar>(m_healthBarRoot.gameObject, "health_fast");
+        m_healthBarSlow = UiParts.Part<GuiBar>(m_healthBarRoot.gameObject, "health_slow");
+        m_healthText = UiParts.Part<TextMeshProUGUI>(m_healthBarRoot.gameObject, "HealthText");
+        m_healthAnimator = m_healthPanel.gameObject.AddComponent<Animator>();
+        m_eitrBarRoot = UiParts.Part<RectTransform>(m_rootObject, "EitrBar");
+        m_eitrAnimator = m_eitrBarRoot.gameObject.AddComponent<Animator>();
+        m_foodBarRoot = UiParts.Part<RectTransform>(m_healthPanel.gameObject, "Food");
+        m_foodBaseBar = UiParts.Part<Image>(m_foodBarRoot.gameObject, "foodbar_base");
+        m_foodBars = UiParts.Parts<Image>(m_foodBarRoot, "foodbar", 3);
+        m_foodIcons = UiParts.Parts<Image>(m_foodBarRoot, "foodicon", 3);
+        m_foodTime = UiParts.Parts<TextMeshProUGUI>(m_foodBarRoot, "foodtime", 3);
+        m_foodIcon = UiParts.Part<Image>(m_foodBarRoot.gameObject, "food_icon");
+        m_foodText = UiParts.Part<TextMeshProUGUI>(m_foodBarRoot.gameObject, "FoodText");
+        m_gpRoot = UiParts.Part<RectTransform>(m_rootObject, "GuardianPower");
+        m_gpIcon = UiParts.Part<Image>(m_gpRoot.gameObject, "gpicon");
+        m_gpName = UiParts.Part<TextMeshProUGUI>(m_gpRoot.gameObject, "gpname");
+        m_gpCooldown = UiParts.Part<TextMeshProUGUI>(m_gpRoot.gameObject, "gpcooldown");
+        m_hoverName = UiParts.Part<TextMeshProUGUI>(m_rootObject, "HoverName");
+        m_statusEffectListRoot = UiParts.Part<RectTransform>(m_rootObject, "StatusEffects");
+        m_statusEffectTemplate = UiParts.Part<RectTransform>(m_statusEffectListRoot.gameObject, "SE_Template");
+        m_statusEffectTemplate.gameObject.SetActive(false);
+    }
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.F3) && Input.GetKey(KeyCode.LeftControl)) m_userHidden = !m_userHidden;
+        m_rootObject.SetActive(!m_userHidden);
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        UpdateHealth(player);
+        UpdateFood(player);
+        UpdateCrosshair(player, 0f);
+    }
+
+    public void LateUpdate()
+    {
+        if (Player.m_localPlayer != null && Input.GetKeyDown(KeyCode.Escape) && IsPieceSelectionVisible()) HidePieceSelection();
+    }
+
+    public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+    public static bool InRadial() => false;
+
+    private bool IsVisible() => !m_userHidden && m_rootObject.activeSelf;
+
+    private void UpdateHealth(Player player) { }
+    private void UpdateFood(Player player) { }
+    private void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+    private void SetupPieceInfo(Piece piece) { }
+    private void SetEitrBarSize(float size) => m_eitrBarSize = size;
+
+    public void StaminaBarEmptyFlash() => m_staminaFlash = true;
+
+    // The build menu.
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_buildUi.gameObject.activeSelf && instance.m_buildUi.m_open;
+    public void TogglePieceSelection() { if (IsPieceSelectionVisible()) HidePieceSelection(); else m_buildUi.m_open = true; }
+    public static void HidePieceSelection() { if (instance != null) instance.m_buildUi.m_open = false; }
+}
+
+public class BuildUi : MonoBehaviour
+{
+    public bool m_open;
+    public int m_selectedList;
+
+    public void SelectPieceList(int list, bool playSound) => m_selectedList = list;
+}

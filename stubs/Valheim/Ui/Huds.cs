@@ -1,0 +1,193 @@
+// The game's stand-in: the smaller HUD parts. EnemyHud (a bar and name over each character near the
+// player, m_huds), DamageText (the floating numbers and words, kept in m_texts and written to the log),
+// HotkeyBar (the player's hotbar slots 1-8), KeyHints (the key help), SkillsDialog (the skills window).
+// Each frame (Update) they refresh from the local player; they draw nothing.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class EnemyHud : MonoBehaviour
+{
+    public static EnemyHud instance;
+
+    public class HudData
+    {
+        public Character m_character;
+        public GameObject m_gui;
+        public TextMeshProUGUI m_name;
+        public float m_hoverTimer = 99999f;
+    }
+
+    public float m_maxShowDistance = 10f;
+    public float m_hoverShowDuration = 60f;
+    private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+
+    public void Awake() => instance = this;
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void LateUpdate()
+    {
+        UpdateHuds(Player.m_localPlayer, Time.deltaTime);
+    }
+
+    // A character the player looks at gets a HUD (the game calls this from the player's hover).
+    public void ShowHud(Character c)
+    {
+        if (c == null) return;
+        if (!m_huds.TryGetValue(c, out var hud))
+        {
+            hud = new HudData { m_character = c, m_gui = UiParts.Child(this, "EnemyHud") };
+            hud.m_name = UiParts.Part<TextMeshProUGUI>(hud.m_gui, "Name");
+            hud.m_name.text = c.name;
+            m_huds[c] = hud;
+        }
+        hud.m_hoverTimer = 0f;
+    }
+
+    private void UpdateHuds(Player player, float dt)
+    {
+        var gone = new List<Character>();
+        foreach (var kv in m_huds)
+        {
+            HudData hud = kv.Value;
+            hud.m_hoverTimer += dt;
+            if (kv.Key == null || hud.m_hoverTimer > m_hoverShowDuration) gone.Add(kv.Key);
+        }
+        foreach (var c in gone)
+        {
+            Destroy(m_huds[c].m_gui);
+            m_huds.Remove(c);
+        }
+    }
+}
+
+public class DamageText : MonoBehaviour
+{
+    public static DamageText instance;
+
+    public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
+
+    public class WorldTextInstance
+    {
+        public TextType m_type;
+        public Vector3 m_worldPos;
+        public string m_text;
+        public bool m_huge;
+        public float m_timer;
+    }
+
+    public float m_textDuration = 1.5f;
+    public readonly List<WorldTextInstance> m_texts = new List<WorldTextInstance>();
+
+    public void Awake() => instance = this;
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void LateUpdate()
+    {
+        for (int i = m_texts.Count - 1; i >= 0; i--)
+        {
+            m_texts[i].m_timer += Time.deltaTime;
+            if (m_texts[i].m_timer > m_textDuration) m_texts.RemoveAt(i);
+        }
+    }
+
+    public void ShowText(TextType type, Vector3 pos, float dmg, bool huge = false)
+    {
+        ShowText(type, pos, type == TextType.Immune ? "$menu_immune" : Mathf.CeilToInt(dmg).ToString(), huge);
+    }
+
+    public void ShowText(TextType type, Vector3 pos, string text, bool huge = false)
+    {
+        m_texts.Add(new WorldTextInstance { m_type = type, m_worldPos = pos, m_text = text, m_huge = huge });
+        Debug.Log("[DamageText] " + type + " " + text + " at " + pos);
+    }
+}
+
+public class HotkeyBar : MonoBehaviour
+{
+    public class ElementData
+    {
+        public GameObject m_go;
+        public Image m_icon;
+        public TMP_Text m_amount;
+        public bool m_used;
+    }
+
+    private readonly List<ElementData> m_elements = new List<ElementData>();
+    private readonly List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
+    public int m_slots = 8;
+
+    public void Awake()
+    {
+        for (int i = 0; i < m_slots; i++)
+        {
+            var go = UiParts.Child(this, "ElementData" + i);
+            m_elements.Add(new ElementData { m_go = go, m_icon = UiParts.Part<Image>(go, "icon"), m_amount = UiParts.Part<TextMeshProUGUI>(go, "amount") });
+        }
+    }
+
+    public void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null) UpdateIcons(player);
+    }
+
+    private void UpdateIcons(Player player)
+    {
+        m_items.Clear();
+        foreach (var e in m_elements) e.m_used = false;
+    }
+}
+
+public class KeyHints : MonoBehaviour
+{
+    public static KeyHints instance;
+
+    public GameObject m_buildHints;
+    public GameObject m_combatHints;
+    private bool m_keyHintsEnabled = true;
+
+    public void Awake()
+    {
+        instance = this;
+        m_buildHints = UiParts.Child(this, "KeyHintsBuild");
+        m_combatHints = UiParts.Child(this, "KeyHintsCombat");
+    }
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void Update() => UpdateHints();
+
+    private void UpdateHints()
+    {
+        Player player = Player.m_localPlayer;
+        bool show = m_keyHintsEnabled && player != null && !InventoryGui.IsVisible() && !Minimap.IsOpen();
+        m_combatHints.SetActive(show && !Hud.IsPieceSelectionVisible());
+        m_buildHints.SetActive(show && Hud.IsPieceSelectionVisible());
+    }
+}
+
+public class SkillsDialog : MonoBehaviour
+{
+    public Player m_player;
+
+    public void Setup(Player player)
+    {
+        m_player = player;
+        gameObject.SetActive(true);
+    }
+
+    public void OnClose() => gameObject.SetActive(false);
+}

@@ -1,0 +1,245 @@
+// The game's stand-in: Minimap, the map. It keeps its pins (AddPin/RemovePin/GetClosestPin, m_pins), a
+// plain explored grid (m_explored, textureSize x textureSize cells, row-major, the world's origin at the
+// texture's middle, m_pixelSize metres a cell; Explore/IsExplored), and its mode (small or large map;
+// SetMapMode, IsOpen). Each frame (Update) it explores around the local player. It draws nothing: its
+// textures and images hold data only.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Minimap : MonoBehaviour
+{
+    public static Minimap instance;
+
+    public enum MapMode { None, Small, Large }
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4, Death, Bed, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+
+    public class PinData
+    {
+        public string m_name = "";
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+        public Sprite m_icon;
+        public bool m_animate;
+        public bool m_doubleSize;
+        public float m_worldSize;
+        public RectTransform m_uiElement;
+        public Image m_iconElement;
+    }
+
+    public MapMode m_mode = MapMode.None;
+    public int m_textureSize = 256;
+    public float m_pixelSize = 64f;
+    public float m_exploreRadius = 100f;
+    public float m_exploreInterval = 2f;
+    public float m_largeZoom = 0.1f;
+    public float m_smallZoom = 0.01f;
+
+    public GameObject m_smallRoot;
+    public GameObject m_largeRoot;
+    public RawImage m_mapImageSmall;
+    public RawImage m_mapImageLarge;
+    public RectTransform m_pinRootSmall;
+    public RectTransform m_pinRootLarge;
+    public RectTransform m_pinNameRootSmall;
+    public RectTransform m_pinNameRootLarge;
+    public Texture2D m_mapTexture;
+    public Texture2D m_forestMaskTexture;
+    public Texture2D m_heightTexture;
+    public Texture2D m_fogTexture;
+    public Material m_mapLargeShader;
+    public Material m_mapSmallShader;
+
+    public Color m_meadowsColor = new Color(0.57f, 0.65f, 0.36f, 1f);
+    public Color m_ashlandsColor = new Color(0.69f, 0.19f, 0.13f, 1f);
+    public Color m_blackforestColor = new Color(0.42f, 0.45f, 0.26f, 1f);
+    public Color m_deepnorthColor = new Color(1f, 1f, 1f, 1f);
+    public Color m_heathColor = new Color(0.91f, 0.67f, 0.32f, 1f);
+    public Color m_swampColor = new Color(0.64f, 0.45f, 0.31f, 1f);
+    public Color m_mountainColor = new Color(1f, 1f, 1f, 1f);
+    public Color m_mistlandsColor = new Color(0.2f, 0.2f, 0.2f, 1f);
+
+    private readonly List<PinData> m_pins = new List<PinData>();
+    private bool[] m_explored;
+    private bool[] m_exploredOthers;
+    private float m_exploreTimer;
+    private Vector3 m_mapOffset;
+    private bool m_wasFocused;
+
+    public void Awake()
+    {
+        instance = this;
+        m_explored = new bool[m_textureSize * m_textureSize];
+        m_exploredOthers = new bool[m_textureSize * m_textureSize];
+        m_mapTexture = new Texture2D(m_textureSize, m_textureSize);
+        m_forestMaskTexture = new Texture2D(m_textureSize, m_textureSize);
+        m_heightTexture = new Texture2D(m_textureSize, m_textureSize);
+        m_fogTexture = new Texture2D(m_textureSize, m_textureSize);
+        m_smallRoot = Child("small");
+        m_largeRoot = Child("large");
+        m_mapImageSmall = Child("map_small", m_smallRoot).AddComponent<RawImage>();
+        m_mapImageLarge = Child("map_large", m_largeRoot).AddComponent<RawImage>();
+        m_mapImageSmall.texture = m_mapTexture;
+        m_mapImageLarge.texture = m_mapTexture;
+        m_pinRootSmall = Child("pins_small", m_smallRoot).AddComponent<RectTransform>();
+        m_pinRootLarge = Child("pins_large", m_largeRoot).AddComponent<RectTransform>();
+        m_pinNameRootSmall = Child("pin_names_small", m_smallRoot).AddComponent<RectTransform>();
+        m_pinNameRootLarge = Child("pin_names_large", m_largeRoot).AddComponent<RectTransform>();
+        SetMapMode(MapMode.Small);
+    }
+
+    private GameObject Child(string name, GameObject parent = null)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent((parent ?? gameObject).transform, false);
+        return go;
+    }
+
+    public void Start() => LoadMapData();
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
+
+    public static bool InTextInput() => false;
+
+    public void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        m_exploreTimer += Time.deltaTime;
+        if (m_exploreTimer > m_exploreInterval)
+        {
+            m_exploreTimer = 0f;
+            Explore(player.transform.position, m_exploreRadius);
+        }
+        if (m_mode == MapMode.Large && Input.GetKeyDown(KeyCode.Escape)) SetMapMode(MapMode.Small);
+        else if (Input.GetKeyDown(KeyCode.M)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+    }
+
+    public void SetMapMode(MapMode mode)
+    {
+        if (mode == m_mode) return;
+        m_mode = mode;
+        m_largeRoot.SetActive(mode == MapMode.Large);
+        m_smallRoot.SetActive(mode == MapMode.Small);
+    }
+
+    // Pins.
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
+    {
+        var pin = new PinData { m_type = type, m_name = name ?? "", m_pos = pos, m_save = save, m_checked = isChecked };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin)
+    {
+        m_pins.Remove(pin);
+    }
+
+    public bool RemovePin(Vector3 pos, float radius)
+    {
+        PinData pin = GetClosestPin(pos, radius);
+        if (pin == null) return false;
+        RemovePin(pin);
+        return true;
+    }
+
+    public PinData GetClosestPin(Vector3 pos, float radius)
+    {
+        PinData best = null;
+        float bestDist = float.MaxValue;
+        foreach (var pin in m_pins)
+        {
+            float d = Utils2D(pos, pin.m_pos);
+            if (d < radius && d < bestDist) { best = pin; bestDist = d; }
+        }
+        return best;
+    }
+
+    public bool HaveSimilarPin(Vector3 pos, PinType type, string name, bool save)
+    {
+        foreach (var pin in m_pins)
+            if (pin.m_name == name && pin.m_type == type && pin.m_save == save && Utils2D(pos, pin.m_pos) < 1f) return true;
+        return false;
+    }
+
+    private static float Utils2D(Vector3 a, Vector3 b)
+    {
+        float dx = a.x - b.x, dz = a.z - b.z;
+        return Mathf.Sqrt(dx * dx + dz * dz);
+    }
+
+    // The explored grid.
+    private bool WorldToPixel(Vector3 p, out int px, out int py)
+    {
+        int half = m_textureSize / 2;
+        px = Mathf.RoundToInt(p.x / m_pixelSize + half);
+        py = Mathf.RoundToInt(p.z / m_pixelSize + half);
+        return px >= 0 && py >= 0 && px < m_textureSize && py < m_textureSize;
+    }
+
+    private Vector3 PixelToWorld(int x, int y)
+    {
+        int half = m_textureSize / 2;
+        return new Vector3((x - half) * m_pixelSize, 0f, (y - half) * m_pixelSize);
+    }
+
+    private void Explore(Vector3 p, float radius)
+    {
+        int r = Mathf.CeilToInt(radius / m_pixelSize);
+        WorldToPixel(p, out int cx, out int cy);
+        for (int y = cy - r; y <= cy + r; y++)
+            for (int x = cx - r; x <= cx + r; x++)
+            {
+                if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize) continue;
+                if (Utils2D(PixelToWorld(x, y), p) > radius) continue;
+                Explore(x, y);
+            }
+    }
+
+    private bool Explore(int x, int y)
+    {
+        int i = y * m_textureSize + x;
+        if (m_explored[i]) return false;
+        m_explored[i] = true;
+        return true;
+    }
+
+    private bool IsExplored(Vector3 worldPos)
+    {
+        if (!WorldToPixel(worldPos, out int x, out int y)) return false;
+        int i = y * m_textureSize + x;
+        return m_explored[i] || m_exploredOthers[i];
+    }
+
+    public Vector3 MapPointToWorld(Vector3 mapPoint)
+    {
+        return new Vector3((mapPoint.x * m_textureSize - m_textureSize / 2f) * m_pixelSize, 0f, (mapPoint.y * m_textureSize - m_textureSize / 2f) * m_pixelSize);
+    }
+
+    public void WorldToMapPoint(Vector3 p, out float mx, out float my)
+    {
+        mx = (p.x / m_pixelSize + m_textureSize / 2f) / m_textureSize;
+        my = (p.z / m_pixelSize + m_textureSize / 2f) / m_textureSize;
+    }
+
+    // Map data: the game loads the explored grid with the player's profile and saves it back.
+    private void LoadMapData() { }
+    private void SaveMapData() { }
+
+    // Pointer events of the large map; the stand-in has no pointer over the map.
+    private void OnMapLeftDown() { }
+    private void OnMapLeftUp() { }
+    private void OnMapLeftClick() { }
+    private void OnMapDblClick() { }
+    private void RemovePinUnderPointer() { }
+}

@@ -1,0 +1,35 @@
+// The game's stand-in: UiParts, how the UI classes build their parts (a child object with one component),
+// and GuiBar, the game's value bar (a value out of a maximum; draws nothing).
+using UnityEngine;
+
+internal static class UiParts
+{
+    internal static GameObject Child(Component owner, string name) => Child(owner.gameObject, name);
+    internal static GameObject Child(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+    internal static T Part<T>(Component owner, string name) where T : Component => Child(owner, name).AddComponent<T>();
+    internal static T Part<T>(GameObject parent, string name) where T : Component => Child(parent, name).AddComponent<T>();
+    internal static T[] Parts<T>(Component owner, string name, int n) where T : Component
+    {
+        var a = new T[n];
+        for (int i = 0; i < n; i++) a[i] = Part<T>(owner, name + i);
+        return a;
+    }
+}
+
+public class GuiBar : MonoBehaviour
+{
+    public float m_value;
+    public float m_maxValue = 1f;
+    public Color m_color = Color.white;
+
+    public void SetValue(float value) => m_value = value;
+    public float GetSmoothValue() => m_value;
+    public void SetMaxValue(float value) => m_maxValue = value;
+    public void SetColor(Color color) => m_color = color;
+    public void UpdateValue(float value) => m_value = value;
+}

@@ -1,0 +1,4 @@
+// The game's stand-in: placeholder Container for the UI part until the characters part's lands.
+using UnityEngine;
+
+public class Container : MonoBehaviour { }
