@@ -15,12 +15,12 @@ namespace Host
             {
                 if (args[i] == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
                 else if (args[i] == "--game-dir" && i + 1 < args.Length) dir = args[++i];
-                else { Console.Error.WriteLine("usage: Host [--frames N] [--game-dir DIR] < input"); return 2; }
+                else { System.Console.Error.WriteLine("usage: Host [--frames N] [--game-dir DIR] < input"); return 2; }
             }
             Loader.Start(dir);
             Loader.RunFrames(frames);
             string line;
-            while ((line = Console.In.ReadLine()) != null)
+            while ((line = System.Console.In.ReadLine()) != null)
                 if (!Loader.Input(line)) break;
             return 0;
         }
