@@ -154,6 +154,20 @@ public class KeyHints : MonoBehaviour
 
     public GameObject m_buildHints;
     public GameObject m_combatHints;
+    public GameObject m_inventoryHints;
+    public GameObject m_inventoryWithContainerHints;
+    public GameObject m_fishingHints;
+    public GameObject m_barberHints;
+    public GameObject m_radialHints;
+    public GameObject m_primaryAttackGP;
+    public GameObject m_primaryAttackKB;
+    public GameObject m_secondaryAttackGP;
+    public GameObject m_secondaryAttackKB;
+    public GameObject m_bowDrawGP;
+    public GameObject m_bowDrawKB;
+    public GameObject[] m_buildMenuHintsKB;
+    public GameObject[] m_buildMenuHintsGP;
+    public GameObject[] m_equipButtons;
     private bool m_keyHintsEnabled = true;
 
     public void Awake()
@@ -161,6 +175,20 @@ public class KeyHints : MonoBehaviour
         instance = this;
         m_buildHints = UiParts.Child(this, "KeyHintsBuild");
         m_combatHints = UiParts.Child(this, "KeyHintsCombat");
+        m_inventoryHints = UiParts.Child(this, "KeyHintsInventory");
+        m_inventoryWithContainerHints = UiParts.Child(this, "KeyHintsInventoryContainer");
+        m_fishingHints = UiParts.Child(this, "KeyHintsFishing");
+        m_barberHints = UiParts.Child(this, "KeyHintsBarber");
+        m_radialHints = UiParts.Child(this, "KeyHintsRadial");
+        m_primaryAttackGP = UiParts.Child(m_combatHints, "PrimaryAttackGP");
+        m_primaryAttackKB = UiParts.Child(m_combatHints, "PrimaryAttackKB");
+        m_secondaryAttackGP = UiParts.Child(m_combatHints, "SecondaryAttackGP");
+        m_secondaryAttackKB = UiParts.Child(m_combatHints, "SecondaryAttackKB");
+        m_bowDrawGP = UiParts.Child(m_combatHints, "BowDrawGP");
+        m_bowDrawKB = UiParts.Child(m_combatHints, "BowDrawKB");
+        m_buildMenuHintsKB = new[] { UiParts.Child(m_buildHints, "BuildMenuKB") };
+        m_buildMenuHintsGP = new[] { UiParts.Child(m_buildHints, "BuildMenuGP") };
+        m_equipButtons = new[] { UiParts.Child(m_inventoryHints, "EquipKB"), UiParts.Child(m_inventoryHints, "EquipGP") };
     }
 
     public void OnDestroy()
@@ -173,9 +201,13 @@ public class KeyHints : MonoBehaviour
     private void UpdateHints()
     {
         Player player = Player.m_localPlayer;
-        bool show = m_keyHintsEnabled && player != null && !InventoryGui.IsVisible() && !Minimap.IsOpen();
-        m_combatHints.SetActive(show && !Hud.IsPieceSelectionVisible());
-        m_buildHints.SetActive(show && Hud.IsPieceSelectionVisible());
+        bool show = m_keyHintsEnabled && player != null && !Minimap.IsOpen();
+        bool inv = show && InventoryGui.IsVisible();
+        bool container = inv && InventoryGui.instance.IsContainerOpen();
+        m_inventoryHints.SetActive(inv && !container);
+        m_inventoryWithContainerHints.SetActive(container);
+        m_combatHints.SetActive(show && !inv && !Hud.IsPieceSelectionVisible());
+        m_buildHints.SetActive(show && !inv && Hud.IsPieceSelectionVisible());
     }
 }
 

@@ -38,6 +38,8 @@ public class Minimap : MonoBehaviour
     public float m_exploreInterval = 2f;
     public float m_largeZoom = 0.1f;
     public float m_smallZoom = 0.01f;
+    public float m_minZoom = 0.01f;
+    public float m_maxZoom = 1f;
 
     public GameObject m_smallRoot;
     public GameObject m_largeRoot;
