@@ -19,7 +19,7 @@ internal static partial class GameWorld
         AddUi<DamageText>(gui, "DamageText");
         AddUi<Chat>(gui, "Chat");
         AddUi<Console>(gui, "Console");
-        AddUi<Menu>(gui, "Menu");
+        AddUi<global::Menu>(gui, "Menu");   // global: the world part names its start-menu object GameWorld.Menu
         AddUi<TextInput>(gui, "TextInput");
         AddUi<StoreGui>(gui, "Store_Screen");
         var skills = AddUi<SkillsDialog>(gui, "SkillsDialog");

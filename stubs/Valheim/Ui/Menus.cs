@@ -1,6 +1,5 @@
 // The game's stand-in: the game's windows and cursor. Menu (the Esc menu), TextInput (the text-entry
-// dialog), StoreGui (the trader's window), FejdStartup (the start screen; the stand-in starts straight into
-// the world, so it has none), ZCursor (who wants the mouse cursor free), GuiScaler and UIGamePad (parts of
+// dialog), StoreGui (the trader's window), ZCursor (who wants the mouse cursor free), GuiScaler and UIGamePad (parts of
 // the game's panels). They hold their state and draw nothing.
 using System;
 using TMPro;
@@ -47,6 +46,8 @@ public class TextInput : MonoBehaviour
     public GameObject m_panel;
     public TMP_Text m_topic;
     public string m_text = "";
+    public int m_charLimit;
+    private TextReceiver m_queuedSign;
     private Action<string> m_onDone;
 
     public void Awake()
@@ -64,9 +65,17 @@ public class TextInput : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_panel.activeSelf;
 
+    // A sign, a portal's tag...: the dialog opens with its text; what the player enters goes back to it.
+    public void RequestText(TextReceiver sign, string topic, int charLimit)
+    {
+        m_queuedSign = sign;
+        m_charLimit = charLimit;
+        RequestText(topic, sign != null ? sign.GetText() : "", text => m_queuedSign?.SetText(text));
+    }
+
     public void RequestText(string topic, string text, Action<string> onDone)
     {
-        m_topic.text = topic ?? "";
+        m_topic.text = Localization.instance != null ? Localization.instance.Localize(topic ?? "") : topic ?? "";
         m_text = text ?? "";
         m_onDone = onDone;
         m_panel.SetActive(true);
@@ -76,13 +85,14 @@ public class TextInput : MonoBehaviour
     public void OnEnter(string text)
     {
         m_text = text ?? "";
+        if (m_charLimit > 0 && m_text.Length > m_charLimit) m_text = m_text.Substring(0, m_charLimit);
         m_panel.SetActive(false);
         var done = m_onDone;
         m_onDone = null;
         done?.Invoke(m_text);
     }
 
-    public void Hide() { m_panel.SetActive(false); m_onDone = null; }
+    public void Hide() { m_panel.SetActive(false); m_onDone = null; m_queuedSign = null; }
 }
 
 public class StoreGui : MonoBehaviour
@@ -92,6 +102,7 @@ public class StoreGui : MonoBehaviour
     public GameObject m_rootPanel;
     public Button m_buyButton;
     public Button m_sellButton;
+    private Trader m_trader;
 
     public void Awake()
     {
@@ -112,23 +123,25 @@ public class StoreGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_rootPanel.activeSelf;
 
-    public void Show() => m_rootPanel.SetActive(true);
-    public void Hide() => m_rootPanel.SetActive(false);
-}
-
-public class FejdStartup : MonoBehaviour
-{
-    public static FejdStartup instance;
-    private bool m_startingWorld;
-
-    public void Awake() => instance = this;
-
-    public void OnDestroy()
+    public void Show(Trader trader)
     {
-        if (instance == this) instance = null;
+        m_trader = trader;
+        m_rootPanel.SetActive(true);
     }
 
-    private void LoadMainScene() => m_startingWorld = true;
+    public void Hide()
+    {
+        m_trader = null;
+        m_rootPanel.SetActive(false);
+    }
+
+    public void Update()
+    {
+        if (!IsVisible()) return;
+        Player player = Player.m_localPlayer;
+        if (m_trader == null || player == null || Input.GetKeyDown(KeyCode.Escape)
+            || Vector3.Distance(m_trader.transform.position, player.transform.position) > 15f) Hide();
+    }
 }
 
 public static class ZCursor

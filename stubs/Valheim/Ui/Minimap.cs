@@ -13,7 +13,7 @@ public class Minimap : MonoBehaviour
     public static Minimap instance;
 
     public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4, Death, Bed, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
 
     public class PinData
     {
@@ -232,6 +232,14 @@ public class Minimap : MonoBehaviour
     {
         mx = (p.x / m_pixelSize + m_textureSize / 2f) / m_textureSize;
         my = (p.z / m_pixelSize + m_textureSize / 2f) / m_textureSize;
+    }
+
+    // The map's mask at a world point: forest in red, mist in alpha (what the map's shader reads).
+    private Color GetMaskColor(float wx, float wy, float height, Heightmap.Biome biome)
+    {
+        float forest = biome == Heightmap.Biome.BlackForest || biome == Heightmap.Biome.Meadows || biome == Heightmap.Biome.Plains ? 1f : 0f;
+        float mist = biome == Heightmap.Biome.Mistlands ? 1f : 0f;
+        return new Color(forest, 0f, 0f, mist);
     }
 
     // Map data: the game loads the explored grid with the player's profile and saves it back.

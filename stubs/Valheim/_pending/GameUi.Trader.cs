@@ -1,0 +1,4 @@
+// The game's stand-in: placeholder Trader for the UI part until the characters part's lands.
+using UnityEngine;
+
+public class Trader : MonoBehaviour { }
