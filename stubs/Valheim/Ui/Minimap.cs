@@ -68,9 +68,12 @@ public class Minimap : MonoBehaviour
     private readonly List<PinData> m_pins = new List<PinData>();
     private bool[] m_explored;
     private bool[] m_exploredOthers;
+    public PinType m_selectedType = PinType.Icon0;
+    public float m_removeRadius = 128f;
     private float m_exploreTimer;
     private Vector3 m_mapOffset;
-    private bool m_wasFocused;
+    private float m_lastClickTime = -10f;
+    private bool m_leftDown;
 
     public void Awake()
     {
@@ -105,6 +108,7 @@ public class Minimap : MonoBehaviour
 
     public void OnDestroy()
     {
+        if (m_explored != null) SaveMapData();
         if (instance == this) instance = null;
     }
 
@@ -123,7 +127,24 @@ public class Minimap : MonoBehaviour
             Explore(player.transform.position, m_exploreRadius);
         }
         if (m_mode == MapMode.Large && Input.GetKeyDown(KeyCode.Escape)) SetMapMode(MapMode.Small);
-        else if (Input.GetKeyDown(KeyCode.M)) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        else if (Input.GetKeyDown(KeyCode.M) && !Console.IsVisible() && !TextInput.IsVisible()) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+        if (m_mode == MapMode.Large) UpdatePointer();
+    }
+
+    // The large map's pointer: the engine's mouse over the map, as the map's UI events would report it.
+    private void UpdatePointer()
+    {
+        if (Input.mouseScrollDelta.y != 0f)
+            m_largeZoom = Mathf.Clamp(m_largeZoom * (Input.mouseScrollDelta.y > 0f ? 0.8f : 1.25f), m_minZoom, m_maxZoom);
+        if (Input.GetMouseButtonDown(0)) { m_leftDown = true; OnMapLeftDown(); }
+        if (Input.GetMouseButtonUp(0) && m_leftDown)
+        {
+            m_leftDown = false;
+            OnMapLeftUp();
+            if (Time.unscaledTime - m_lastClickTime < 0.3f) { m_lastClickTime = -10f; OnMapDblClick(); }
+            else { m_lastClickTime = Time.unscaledTime; OnMapLeftClick(); }
+        }
+        if (Input.GetMouseButtonDown(1)) RemovePinUnderPointer();
     }
 
     public void SetMapMode(MapMode mode)
@@ -223,6 +244,17 @@ public class Minimap : MonoBehaviour
         return m_explored[i] || m_exploredOthers[i];
     }
 
+    // The large map shows m_largeZoom of the texture's width across the screen, centred on the player
+    // (moved by m_mapOffset).
+    private Vector3 MapCenter() => (Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero) + m_mapOffset;
+
+    public Vector3 ScreenToWorldPoint(Vector3 screenPos)
+    {
+        float worldPerPixel = m_largeZoom * m_textureSize * m_pixelSize / Mathf.Max(1, Screen.width);
+        Vector3 c = MapCenter();
+        return new Vector3(c.x + (screenPos.x - Screen.width / 2f) * worldPerPixel, 0f, c.z + (screenPos.y - Screen.height / 2f) * worldPerPixel);
+    }
+
     public Vector3 MapPointToWorld(Vector3 mapPoint)
     {
         return new Vector3((mapPoint.x * m_textureSize - m_textureSize / 2f) * m_pixelSize, 0f, (mapPoint.y * m_textureSize - m_textureSize / 2f) * m_pixelSize);
@@ -242,14 +274,64 @@ public class Minimap : MonoBehaviour
         return new Color(forest, 0f, 0f, mist);
     }
 
-    // Map data: the game loads the explored grid with the player's profile and saves it back.
-    private void LoadMapData() { }
-    private void SaveMapData() { }
+    // Map data: the explored grid and the saved pins, kept between worlds of this run (the game keeps
+    // them in the player's profile); saved when the map goes, loaded when it starts.
+    private static byte[] s_mapData;
 
-    // Pointer events of the large map; the stand-in has no pointer over the map.
+    private void SaveMapData()
+    {
+        using var ms = new System.IO.MemoryStream();
+        using (var w = new System.IO.BinaryWriter(ms))
+        {
+            w.Write(m_textureSize);
+            for (int i = 0; i < m_explored.Length; i++) w.Write(m_explored[i]);
+            var saved = m_pins.FindAll(p => p.m_save);
+            w.Write(saved.Count);
+            foreach (var p in saved)
+            {
+                w.Write(p.m_name); w.Write(p.m_pos.x); w.Write(p.m_pos.y); w.Write(p.m_pos.z);
+                w.Write((int)p.m_type); w.Write(p.m_checked); w.Write(p.m_ownerID);
+            }
+        }
+        s_mapData = ms.ToArray();
+    }
+
+    private void LoadMapData()
+    {
+        if (s_mapData == null) return;
+        using var r = new System.IO.BinaryReader(new System.IO.MemoryStream(s_mapData));
+        if (r.ReadInt32() != m_textureSize) return;
+        for (int i = 0; i < m_explored.Length; i++) m_explored[i] = r.ReadBoolean();
+        int n = r.ReadInt32();
+        for (int i = 0; i < n; i++)
+        {
+            string name = r.ReadString();
+            var pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            var type = (PinType)r.ReadInt32();
+            bool isChecked = r.ReadBoolean();
+            AddPin(pos, type, name, true, isChecked).m_ownerID = r.ReadInt64();
+        }
+    }
+
+    // Pointer events of the large map: a click checks (or unchecks) the pin under the pointer, a double
+    // click adds a pin of the selected type there, the right button removes the pin under the pointer.
+    private float PointerRadius() => m_removeRadius * (m_largeZoom * 2f);
     private void OnMapLeftDown() { }
     private void OnMapLeftUp() { }
-    private void OnMapLeftClick() { }
-    private void OnMapDblClick() { }
-    private void RemovePinUnderPointer() { }
+
+    private void OnMapLeftClick()
+    {
+        PinData pin = GetClosestPin(ScreenToWorldPoint(Input.mousePosition), PointerRadius());
+        if (pin != null) pin.m_checked = !pin.m_checked;
+    }
+
+    private void OnMapDblClick()
+    {
+        AddPin(ScreenToWorldPoint(Input.mousePosition), m_selectedType, "", true, false);
+    }
+
+    private void RemovePinUnderPointer()
+    {
+        RemovePin(ScreenToWorldPoint(Input.mousePosition), PointerRadius());
+    }
 }
