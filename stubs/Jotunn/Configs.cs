@@ -1,0 +1,239 @@
+// Replacement for the Jotunn library: the configs (Jotunn.Configs) that describe items, recipes, pieces,
+// piece tables, vegetation and creatures; each turns itself into the game's objects when registered.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Jotunn.Configs
+{
+    public class RequirementConfig
+    {
+        public string Item { get; set; }
+        public int Amount { get; set; } = 1;
+        public int AmountPerLevel { get; set; }
+        public bool Recover { get; set; }
+
+        public RequirementConfig() { }
+        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
+        { Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover; }
+
+        public bool IsValid() => !string.IsNullOrEmpty(Item) && (Amount > 0 || AmountPerLevel > 0);
+
+        // The game's requirement, its item resolved in the object database (null when the item is unknown).
+        internal Piece.Requirement GetRequirement()
+        {
+            GameObject go = Managers.PrefabManager.Instance.GetPrefab(Item);
+            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            if (drop == null) return null;
+            return new Piece.Requirement { m_resItem = drop, m_amount = Amount, m_amountPerLevel = AmountPerLevel, m_recover = Recover };
+        }
+
+        internal static Piece.Requirement[] Resolve(RequirementConfig[] reqs, string owner)
+        {
+            var list = new List<Piece.Requirement>();
+            if (reqs == null) return list.ToArray();
+            foreach (RequirementConfig rc in reqs)
+            {
+                if (rc == null || !rc.IsValid()) continue;
+                Piece.Requirement r = rc.GetRequirement();
+                if (r != null) list.Add(r);
+                else Main.Log.LogWarning($"{owner}: requirement {rc.Item} is no item in the game, left out");
+            }
+            return list.ToArray();
+        }
+    }
+
+    public class ItemConfig
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool? Enabled { get; set; }
+        public int Amount { get; set; } = 1;
+        public string CraftingStation { get; set; }
+        public string RepairStation { get; set; }
+        public int MinStationLevel { get; set; } = 1;
+        public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
+        public Sprite[] Icons { get; set; }
+        public float? Weight { get; set; }
+        public int? StackSize { get; set; }
+        public string PieceTable { get; set; }
+
+        // Writes the texts and numbers set here into the item's shared data.
+        internal void Apply(GameObject prefab)
+        {
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null) return;
+            ItemDrop.ItemData.SharedData sh = drop.m_itemData.m_shared;
+            if (!string.IsNullOrEmpty(Name)) sh.m_name = Name;
+            if (!string.IsNullOrEmpty(Description)) sh.m_description = Description;
+            if (Icons != null && Icons.Length > 0) sh.m_icons = Icons;
+            if (Weight.HasValue) sh.m_weight = Weight.Value;
+            if (StackSize.HasValue) sh.m_maxStackSize = StackSize.Value;
+            if (!string.IsNullOrEmpty(PieceTable))
+            {
+                GameObject table = Managers.PieceManager.Instance.GetPieceTablePrefab(PieceTable);
+                if (table != null) sh.m_buildPieces = table.GetComponent<global::PieceTable>();
+            }
+        }
+
+        // The recipe that crafts the item, when requirements are given (null otherwise).
+        internal Recipe GetRecipe(GameObject prefab)
+        {
+            if (Requirements == null || Requirements.Length == 0) return null;
+            Recipe r = ScriptableObject.CreateInstance<Recipe>();
+            r.name = "Recipe_" + prefab.name;
+            r.m_item = prefab.GetComponent<ItemDrop>();
+            r.m_amount = Amount;
+            r.m_enabled = Enabled ?? true;
+            r.m_minStationLevel = MinStationLevel;
+            return r;
+        }
+    }
+
+    public class RecipeConfig
+    {
+        public string Name { get; set; }
+        public string Item { get; set; }
+        public int Amount { get; set; } = 1;
+        public bool Enabled { get; set; } = true;
+        public string CraftingStation { get; set; }
+        public string RepairStation { get; set; }
+        public int MinStationLevel { get; set; } = 1;
+        public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
+
+        internal Recipe GetRecipe()
+        {
+            Recipe r = ScriptableObject.CreateInstance<Recipe>();
+            r.name = string.IsNullOrEmpty(Name) ? "Recipe_" + Item : Name;
+            r.m_amount = Amount;
+            r.m_enabled = Enabled;
+            r.m_minStationLevel = MinStationLevel;
+            return r;
+        }
+    }
+
+    public class PieceConfig
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool? Enabled { get; set; }
+        public string PieceTable { get; set; } = "";
+        public string Category { get; set; } = "";
+        public string CraftingStation { get; set; }
+        public string ExtendStation { get; set; }
+        public bool? AllowedInDungeons { get; set; }
+        public Sprite Icon { get; set; }
+        public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
+
+        internal void Apply(GameObject prefab)
+        {
+            Piece p = prefab != null ? prefab.GetComponent<Piece>() : null;
+            if (p == null) return;
+            if (!string.IsNullOrEmpty(Name)) p.m_name = Name;
+            if (!string.IsNullOrEmpty(Description)) p.m_description = Description;
+            if (Enabled.HasValue) p.m_enabled = Enabled.Value;
+            if (Icon != null) p.m_icon = Icon;
+        }
+    }
+
+    public class PieceTableConfig
+    {
+        public bool UseCategories { get; set; } = true;
+        public bool UseCustomCategories { get; set; }
+        public bool CanRemovePieces { get; set; } = true;
+        public string[] CustomCategories { get; set; } = Array.Empty<string>();
+    }
+
+    public class VegetationConfig
+    {
+        public Heightmap.Biome Biome { get; set; }
+        public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
+        public float Min { get; set; }
+        public float Max { get; set; } = 10f;
+        public bool ForcePlacement { get; set; }
+        public float ScaleMin { get; set; } = 1f;
+        public float ScaleMax { get; set; } = 1f;
+        public int GroupSizeMin { get; set; } = 1;
+        public int GroupSizeMax { get; set; } = 1;
+        public float GroupRadius { get; set; }
+        public bool BlockCheck { get; set; } = true;
+        public float MinAltitude { get; set; } = -1000f;
+        public float MaxAltitude { get; set; } = 1000f;
+        public float MinTilt { get; set; }
+        public float MaxTilt { get; set; } = 90f;
+    }
+
+    public class DropConfig
+    {
+        public string Item { get; set; }
+        public int MinAmount { get; set; } = 1;
+        public int MaxAmount { get; set; } = 1;
+        public float Chance { get; set; } = 100f;
+        public bool OnePerPlayer { get; set; }
+        public bool LevelMultiplier { get; set; } = true;
+    }
+
+    public class SpawnConfig
+    {
+        public string Name { get; set; }
+        public Heightmap.Biome Biome { get; set; }
+        public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
+        public int MaxSpawned { get; set; } = 1;
+        public float SpawnInterval { get; set; } = 4f;
+        public float SpawnChance { get; set; } = 100f;
+        public float SpawnDistance { get; set; } = 10f;
+        public int MinLevel { get; set; } = 1;
+        public int MaxLevel { get; set; } = 1;
+        public bool SpawnAtNight { get; set; } = true;
+        public bool SpawnAtDay { get; set; } = true;
+        public float MinAltitude { get; set; } = -1000f;
+        public float MaxAltitude { get; set; } = 1000f;
+        public int GroupSizeMin { get; set; } = 1;
+        public int GroupSizeMax { get; set; } = 1;
+        public string RequiredGlobalKey { get; set; }
+    }
+
+    public class CreatureConfig
+    {
+        public string Name { get; set; }
+        public Character.Faction? Faction { get; set; }
+        public DropConfig[] DropConfigs { get; set; } = Array.Empty<DropConfig>();
+        public SpawnConfig[] SpawnConfigs { get; set; } = Array.Empty<SpawnConfig>();
+    }
+
+    // The internal names of the game's crafting stations.
+    public static class CraftingStations
+    {
+        public static string None => string.Empty;
+        public static string Workbench => "piece_workbench";
+        public static string Forge => "forge";
+        public static string Stonecutter => "piece_stonecutter";
+        public static string Cauldron => "piece_cauldron";
+        public static string ArtisanTable => "piece_artisanstation";
+        public static string BlackForge => "blackforge";
+        public static string GaldrTable => "piece_magetable";
+        public static string MeadKetill => "piece_MeadCauldron";
+
+        private static readonly Dictionary<string, string> s_names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "None", "" }, { "Workbench", "piece_workbench" }, { "Forge", "forge" }, { "Stonecutter", "piece_stonecutter" },
+            { "Cauldron", "piece_cauldron" }, { "ArtisanTable", "piece_artisanstation" }, { "BlackForge", "blackforge" },
+            { "GaldrTable", "piece_magetable" }, { "MeadKetill", "piece_MeadCauldron" },
+        };
+
+        // A station's internal name from its friendly name; other names (already internal) pass through.
+        public static string GetInternalName(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return string.Empty;
+            return s_names.TryGetValue(name, out string n) ? n : name;
+        }
+        public static Dictionary<string, string> GetNames() => new Dictionary<string, string>(s_names);
+    }
+
+    public static class PieceTables
+    {
+        public static string Hammer => "_HammerPieceTable";
+        public static string Cultivator => "_CultivatorPieceTable";
+        public static string Hoe => "_HoePieceTable";
+    }
+}

@@ -1,0 +1,161 @@
+// Replacement for the Jotunn library: PrefabManager - copies of vanilla prefabs, empty prefabs and the
+// plug-ins' own prefabs, kept inactive under a hidden container (so their Awake doesn't run) and put into
+// the game's ZNetScene when it awakes; its Cache finds any loaded object by type and name.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using Jotunn.Entities;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Jotunn.Managers
+{
+    public class PrefabManager
+    {
+        private static PrefabManager s_instance;
+        public static PrefabManager Instance => s_instance ??= new PrefabManager();
+
+        // Fired once the game's vanilla prefabs exist (ZNetScene and ObjectDB awake), before registration.
+        public static event Action OnVanillaPrefabsAvailable;
+        // Fired after the custom prefabs were put into ZNetScene.
+        public static event Action OnPrefabsRegistered;
+
+        internal readonly Dictionary<string, CustomPrefab> Prefabs = new Dictionary<string, CustomPrefab>();
+        private GameObject m_container;
+
+        // The hidden, inactive parent of every prefab made here.
+        internal GameObject Container
+        {
+            get
+            {
+                if (m_container == null)
+                {
+                    m_container = new GameObject("_JotunnPrefabContainer");
+                    m_container.SetActive(false);
+                    m_container.hideFlags = HideFlags.HideAndDontSave;
+                    Object.DontDestroyOnLoad(m_container);
+                }
+                return m_container;
+            }
+        }
+
+        public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
+        {
+            if (string.IsNullOrEmpty(name)) { Main.Log.LogWarning("CreateEmptyPrefab: no name"); return null; }
+            var go = new GameObject(name);
+            go.transform.SetParent(Container.transform, false);
+            if (addZNetView) go.AddComponent<ZNetView>();
+            return go;
+        }
+
+        public GameObject CreateClonedPrefab(string name, string baseName)
+        {
+            GameObject basePrefab = GetPrefab(baseName);
+            if (basePrefab == null) { Main.Log.LogWarning($"CreateClonedPrefab {name}: no prefab {baseName} to copy"); return null; }
+            return CreateClonedPrefab(name, basePrefab);
+        }
+
+        public GameObject CreateClonedPrefab(string name, GameObject prefab)
+        {
+            if (string.IsNullOrEmpty(name) || prefab == null) { Main.Log.LogWarning($"CreateClonedPrefab {name}: nothing to copy"); return null; }
+            GameObject copy = Object.Instantiate(prefab, Container.transform);
+            copy.name = name;
+            return copy;
+        }
+
+        public void AddPrefab(GameObject prefab) => AddPrefab(new CustomPrefab(prefab, false));
+        public void AddPrefab(CustomPrefab customPrefab)
+        {
+            if (customPrefab == null || !customPrefab.IsValid()) { Main.Log.LogWarning("AddPrefab: no prefab"); return; }
+            string name = customPrefab.Prefab.name;
+            if (Prefabs.ContainsKey(name)) { Main.Log.LogWarning($"AddPrefab: {name} is already added"); return; }
+            Prefabs.Add(name, customPrefab);
+            if (Registration.Registered) Registration.RegisterPrefab(customPrefab.Prefab);
+        }
+
+        public void RemovePrefab(string name) => Prefabs.Remove(name);
+
+        // A prefab by name: the custom ones, then the game's scene and object database, then the cache.
+        public GameObject GetPrefab(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (Prefabs.TryGetValue(name, out CustomPrefab cp) && cp.Prefab != null) return cp.Prefab;
+            GameObject go = Registration.GamePrefab(name);
+            if (go != null) return go;
+            foreach (CustomItem ci in ItemManager.Instance.Items) if (ci.ItemPrefab != null && ci.ItemPrefab.name == name) return ci.ItemPrefab;
+            foreach (CustomPiece p in PieceManager.Instance.Pieces) if (p.PiecePrefab != null && p.PiecePrefab.name == name) return p.PiecePrefab;
+            return Cache.GetPrefab<GameObject>(name);
+        }
+
+        internal static void FireVanillaPrefabsAvailable() => Registration.Fire(OnVanillaPrefabsAvailable, nameof(OnVanillaPrefabsAvailable));
+        internal static void FirePrefabsRegistered() => Registration.Fire(OnPrefabsRegistered, nameof(OnPrefabsRegistered));
+
+        // Every loaded object by type and name: the game's registered prefabs, the custom ones, every
+        // scene object, their components, and the objects those components hold in their fields.
+        public static class Cache
+        {
+            public static T GetPrefab<T>(string name) where T : Object => GetPrefab(typeof(T), name) as T;
+
+            public static Object GetPrefab(Type type, string name)
+            {
+                if (string.IsNullOrEmpty(name)) return null;
+                return GetPrefabs(type).TryGetValue(name, out Object o) ? o : null;
+            }
+
+            public static Dictionary<string, Object> GetPrefabs(Type type)
+            {
+                var result = new Dictionary<string, Object>();
+                var seen = new HashSet<object>(ReferenceEqualityComparer.Instance);
+                foreach (GameObject root in Roots()) Walk(root, type, result, seen);
+                foreach (Object o in Registration.GameAssets()) Take(o, type, result, seen, 1);
+                return result;
+            }
+
+            private static IEnumerable<GameObject> Roots()
+            {
+                foreach (CustomPrefab cp in Instance.Prefabs.Values) if (cp.Prefab != null) yield return cp.Prefab;
+                foreach (GameObject go in Registration.GamePrefabs()) yield return go;
+                foreach (GameObject go in Object.FindObjectsOfType<GameObject>(true)) yield return go;
+            }
+
+            private static void Walk(GameObject go, Type type, Dictionary<string, Object> result, HashSet<object> seen)
+            {
+                if (go == null || !seen.Add(go)) return;
+                Take(go, type, result, seen, 0);
+                foreach (Component c in go.GetComponents<Component>()) Take(c, type, result, seen, 1);
+                foreach (Transform ch in go.transform) Walk(ch.gameObject, type, result, seen);
+            }
+
+            private static void Take(Object o, Type type, Dictionary<string, Object> result, HashSet<object> seen, int depth)
+            {
+                if (o == null) return;
+                if (type.IsInstanceOfType(o) && !(o is Component) && !result.ContainsKey(o.name)) result[o.name] = o;
+                else if (o is Component comp && type.IsInstanceOfType(comp) && !result.ContainsKey(comp.name)) result[comp.name] = comp;
+                if (depth <= 0 || o is GameObject || o is Transform) return;
+                // The objects held in the fields (and in arrays or lists in the fields) of a component or asset.
+                for (Type t = o.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        object v;
+                        try { v = f.GetValue(o); } catch { continue; }
+                        foreach (Object held in Held(v)) Hold(held, type, result, seen, depth);
+                    }
+            }
+
+            private static void Hold(Object held, Type type, Dictionary<string, Object> result, HashSet<object> seen, int depth)
+            {
+                if (held == null || held is Component || held is GameObject) return;
+                if (!seen.Add(held)) return;
+                Take(held, type, result, seen, depth - 1);
+            }
+
+            private static IEnumerable<Object> Held(object v)
+            {
+                if (v is Object o) { yield return o; yield break; }
+                if (v is IEnumerable e && !(v is string))
+                    foreach (object x in e) if (x is Object xo) yield return xo;
+            }
+        }
+    }
+}

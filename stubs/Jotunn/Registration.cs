@@ -1,0 +1,210 @@
+// Replacement for the Jotunn library: where the managers meet the game's stand-in. Main's Awake patches
+// the game's methods with Harmony, as the library does: when ZNetScene and ObjectDB have awoken, the
+// vanilla prefabs are there (OnVanillaPrefabsAvailable), then the custom prefabs, items, recipes, status
+// effects and pieces go into ZNetScene, ObjectDB and the piece tables (OnPrefabsRegistered,
+// OnItemsRegistered, OnPiecesRegistered); ZoneSystem gets the vegetation, the console the commands, and
+// Localization.Localize the plug-ins' $tokens.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Jotunn
+{
+    internal static class Registration
+    {
+        private static Harmony s_harmony;
+        private static bool s_sceneAwake, s_dbAwake, s_vanillaFired;
+        private static ObjectDB s_db;
+        private static ZNetScene s_scene;
+
+        // True once the custom content went into this ObjectDB/ZNetScene (later additions go in at once).
+        internal static bool Registered { get; private set; }
+        internal static bool ZonesReady { get; private set; }
+
+        internal static void Hook()
+        {
+            if (s_harmony != null) return;
+            s_harmony = new Harmony(Main.ModGuid);
+            Patch(typeof(ZNetScene), "Awake", postfix: nameof(SceneAwake));
+            Patch(typeof(ObjectDB), "Awake", postfix: nameof(DbAwake));
+            Patch(typeof(ZoneSystem), "Awake", postfix: nameof(ZonesAwake));
+            Patch(typeof(Localization), "Localize", prefix: nameof(LocalizePrefix), args: new[] { typeof(string) });
+        }
+
+        private static void Patch(Type type, string method, string prefix = null, string postfix = null, Type[] args = null)
+        {
+            MethodInfo target = AccessTools.Method(type, method, args);
+            if (target == null) { Main.Log.LogWarning($"Jotunn: no {type.Name}.{method} in the game to hook"); return; }
+            s_harmony.Patch(target,
+                prefix: prefix != null ? new HarmonyMethod(typeof(Registration), prefix) : null,
+                postfix: postfix != null ? new HarmonyMethod(typeof(Registration), postfix) : null);
+        }
+
+        private static void SceneAwake(ZNetScene __instance) { s_sceneAwake = true; s_scene = __instance; TryRegister(); }
+        private static void DbAwake(ObjectDB __instance) { s_dbAwake = true; s_db = __instance; TryRegister(); }
+
+        private static void ZonesAwake()
+        {
+            ZoneManager.FireVanillaLocationsAvailable();
+            ZonesReady = true;
+            foreach (CustomVegetation v in ZoneManager.Instance.Vegetations) RegisterVegetation(v);
+        }
+
+        private static void LocalizePrefix(ref string __0) => __0 = LocalizationManager.Instance.Localize(__0);
+
+        // Both the scene's prefab list and the object database are up: the vanilla prefabs are there.
+        private static void TryRegister()
+        {
+            if (!s_sceneAwake || !s_dbAwake) return;
+            if (!s_vanillaFired) { s_vanillaFired = true; PrefabManager.FireVanillaPrefabsAvailable(); }
+            Registered = true;
+
+            foreach (CustomPrefab p in new List<CustomPrefab>(PrefabManager.Instance.Prefabs.Values)) RegisterPrefab(p.Prefab);
+            foreach (CustomItem i in ItemManager.Instance.Items) RegisterItem(i);
+            foreach (CustomStatusEffect s in ItemManager.Instance.StatusEffects) RegisterStatusEffect(s);
+            foreach (CustomRecipe r in ItemManager.Instance.Recipes) RegisterRecipe(r);
+            foreach (CustomCreature c in CreatureManager.Instance.Creatures) c.ResolveDrops();
+            UpdateRegisters();
+            PrefabManager.FirePrefabsRegistered();
+            ItemManager.FireItemsRegistered();
+            foreach (CustomPiece p in PieceManager.Instance.Pieces) RegisterPiece(p);
+            PieceManager.FirePiecesRegistered();
+            foreach (ConsoleCommand c in CommandManager.Instance.CustomCommands) RegisterCommand(c);
+
+            Main.Log.LogInfo($"Jotunn: registered {ItemManager.Instance.Items.Count} items, {ItemManager.Instance.Recipes.Count} recipes, " +
+                $"{PieceManager.Instance.Pieces.Count} pieces, {PieceManager.Instance.PieceTables.Count} piece tables, " +
+                $"{ItemManager.Instance.StatusEffects.Count} status effects, {PrefabManager.Instance.Prefabs.Count} prefabs, " +
+                $"{CreatureManager.Instance.Creatures.Count} creatures, {ZoneManager.Instance.Vegetations.Count} vegetation, " +
+                $"{CommandManager.Instance.CustomCommands.Count} console commands, {LocalizationManager.Instance.TokenCount} translated tokens");
+        }
+
+        // The game's lookup tables (ObjectDB's by-hash maps) rebuilt after additions.
+        private static void UpdateRegisters()
+        {
+            if (s_db == null) return;
+            MethodInfo m = AccessTools.Method(typeof(ObjectDB), "UpdateRegisters");
+            if (m != null && m.GetParameters().Length == 0) m.Invoke(s_db, null);
+        }
+
+        internal static void RegisterPrefab(GameObject prefab)
+        {
+            if (prefab == null || s_scene == null) return;
+            if (!s_scene.m_prefabs.Contains(prefab))
+            {
+                GameObject other = s_scene.m_prefabs.Find(p => p != null && p.name == prefab.name);
+                if (other != null) { Main.Log.LogWarning($"Jotunn: ZNetScene already has a prefab {prefab.name}"); return; }
+                s_scene.m_prefabs.Add(prefab);
+            }
+            s_scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+        }
+
+        internal static void RegisterItem(CustomItem item)
+        {
+            if (item.ItemPrefab == null || s_db == null) return;
+            if (!s_db.m_items.Contains(item.ItemPrefab)) s_db.m_items.Add(item.ItemPrefab);
+            RegisterPrefab(item.ItemPrefab);
+            if (Registered) UpdateRegisters();
+        }
+
+        internal static void RegisterStatusEffect(CustomStatusEffect se)
+        {
+            if (s_db == null || se.StatusEffect == null) return;
+            if (!s_db.m_StatusEffects.Contains(se.StatusEffect)) s_db.m_StatusEffects.Add(se.StatusEffect);
+        }
+
+        internal static void RegisterRecipe(CustomRecipe recipe)
+        {
+            if (s_db == null || recipe.Recipe == null) return;
+            if (!recipe.Resolve()) return;
+            if (!s_db.m_recipes.Contains(recipe.Recipe)) s_db.m_recipes.Add(recipe.Recipe);
+        }
+
+        internal static void RegisterPiece(CustomPiece cp)
+        {
+            if (cp.PiecePrefab == null || cp.Piece == null) return;
+            string owner = cp.PiecePrefab.name;
+            PieceConfig cfg = cp.Config;
+            if (cfg != null)
+            {
+                if (cfg.Requirements != null && cfg.Requirements.Length > 0) cp.Piece.m_resources = RequirementConfig.Resolve(cfg.Requirements, owner);
+                if (!string.IsNullOrEmpty(cfg.CraftingStation)) cp.Piece.m_craftingStation = CustomRecipe.Station(cfg.CraftingStation, owner);
+            }
+            if (!string.IsNullOrEmpty(cp.Category)) cp.Piece.m_category = PieceManager.Instance.AddPieceCategory(cp.Category);
+            RegisterPrefab(cp.PiecePrefab);
+            if (string.IsNullOrEmpty(cp.PieceTable)) return;
+            PieceTable table = PieceManager.Instance.GetPieceTable(cp.PieceTable);
+            if (table == null) { Main.Log.LogWarning($"Jotunn: piece {owner}: no piece table {cp.PieceTable}"); return; }
+            if (!table.m_pieces.Contains(cp.PiecePrefab)) table.m_pieces.Add(cp.PiecePrefab);
+        }
+
+        internal static void RegisterVegetation(CustomVegetation v)
+        {
+            ZoneSystem zs = ZoneSystem.instance;
+            if (zs == null || v.Vegetation == null) return;
+            if (!zs.m_vegetation.Contains(v.Vegetation)) zs.m_vegetation.Add(v.Vegetation);
+        }
+
+        // Puts a command into the game's console, once the console's table exists.
+        internal static void RegisterCommand(ConsoleCommand cmd)
+        {
+            if (Terminal.commands.ContainsKey(cmd.Name.ToLowerInvariant())) return;
+            new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args =>
+            {
+                string[] rest = args.Args != null && args.Args.Length > 1 ? args.Args[1..] : Array.Empty<string>();
+                try { cmd.Run(rest); }
+                catch (Exception e) { Main.Log.LogError($"Console command {cmd.Name}: {e}"); }
+            }, cmd.IsCheat, cmd.IsNetwork, false, cmd.IsSecret, false, () => cmd.CommandOptionList());
+        }
+
+        // A vanilla prefab by name: the scene's named prefabs, then the object database.
+        internal static GameObject GamePrefab(string name)
+        {
+            ZNetScene scene = s_scene ?? ZNetScene.instance;
+            if (scene != null)
+            {
+                if (scene.m_namedPrefabs != null && scene.m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out GameObject go) && go != null) return go;
+                if (scene.m_prefabs != null) { GameObject p = scene.m_prefabs.Find(x => x != null && x.name == name); if (p != null) return p; }
+            }
+            ObjectDB db = s_db ?? ObjectDB.instance;
+            if (db != null && db.m_items != null) { GameObject i = db.m_items.Find(x => x != null && x.name == name); if (i != null) return i; }
+            return null;
+        }
+
+        internal static IEnumerable<GameObject> GamePrefabs()
+        {
+            ZNetScene scene = s_scene ?? ZNetScene.instance;
+            if (scene?.m_prefabs != null) foreach (GameObject go in scene.m_prefabs.ToArray()) yield return go;
+            ObjectDB db = s_db ?? ObjectDB.instance;
+            if (db?.m_items != null) foreach (GameObject go in db.m_items.ToArray()) yield return go;
+        }
+
+        internal static IEnumerable<Object> GameAssets()
+        {
+            ObjectDB db = s_db ?? ObjectDB.instance;
+            if (db?.m_StatusEffects != null) foreach (StatusEffect se in db.m_StatusEffects.ToArray()) yield return se;
+            if (db?.m_recipes != null) foreach (Recipe r in db.m_recipes.ToArray()) yield return r;
+            foreach (CustomStatusEffect se in ItemManager.Instance.StatusEffects) yield return se.StatusEffect;
+        }
+
+        internal static string GameLanguage()
+        {
+            try { return Localization.instance != null ? Localization.instance.GetSelectedLanguage() : null; }
+            catch (Exception) { return null; }
+        }
+
+        // Calls each subscriber on its own, so one failing handler doesn't stop the others.
+        internal static void Fire(Action ev, string name)
+        {
+            if (ev == null) return;
+            foreach (Delegate d in ev.GetInvocationList())
+                try { ((Action)d)(); }
+                catch (Exception e) { Main.Log.LogError($"{name}: {d.Method.DeclaringType?.FullName}.{d.Method.Name}: {e}"); }
+        }
+    }
+}
