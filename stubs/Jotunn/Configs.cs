@@ -54,6 +54,12 @@ namespace Jotunn.Configs
         public int MinStationLevel { get; set; } = 1;
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
         public Sprite[] Icons { get; set; }
+        // The first icon.
+        public Sprite Icon
+        {
+            get => Icons != null && Icons.Length > 0 ? Icons[0] : null;
+            set => Icons = value != null ? new[] { value } : null;
+        }
         public float? Weight { get; set; }
         public int? StackSize { get; set; }
         public string PieceTable { get; set; }
@@ -124,6 +130,13 @@ namespace Jotunn.Configs
         public bool? AllowedInDungeons { get; set; }
         public Sprite Icon { get; set; }
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
+
+        public void AddRequirement(RequirementConfig requirementConfig)
+        {
+            if (requirementConfig == null) return;
+            var list = new List<RequirementConfig>(Requirements ?? Array.Empty<RequirementConfig>()) { requirementConfig };
+            Requirements = list.ToArray();
+        }
 
         internal void Apply(GameObject prefab)
         {

@@ -201,7 +201,7 @@ namespace Jotunn.Managers
         public Sprite Render(RenderRequest renderRequest)
         {
             if (renderRequest == null || renderRequest.Target == null) return null;
-            string key = renderRequest.Target.name + "|" + renderRequest.Width + "x" + renderRequest.Height;
+             string key = renderRequest.TargetPlugin?.GUID + "|" + renderRequest.Target.name + "|" + renderRequest.Width + "x" + renderRequest.Height;
             if (renderRequest.UseCache && m_cache.TryGetValue(key, out Sprite cached) && cached != null) return cached;
             var tex = new Texture2D(renderRequest.Width, renderRequest.Height) { name = renderRequest.Target.name + "_icon" };
             Sprite sprite = Sprite.Create(tex, new Rect(0f, 0f, renderRequest.Width, renderRequest.Height), new Vector2(0.5f, 0.5f));
@@ -220,6 +220,7 @@ namespace Jotunn.Managers
             public float DistanceMultiplier { get; set; } = 1f;
             public bool UseCache { get; set; }
             public float ParticleSimulationTime { get; set; } = 5f;
+            public BepInEx.BepInPlugin TargetPlugin { get; set; }
             public RenderRequest(GameObject target) { Target = target; }
         }
     }

@@ -25,6 +25,7 @@ public class ZoneSystem : MonoBehaviour
     public class ZoneLocation
     {
         public string m_prefabName = "";
+        public float m_exteriorRadius = 10f;
         public SoftReference<GameObject> m_prefab;
     }
 }
