@@ -1,0 +1,125 @@
+// Tests of the Jotunn replacement: what a plug-in registers through its managers reaches the game's
+// stand-in (ObjectDB, ZNetScene, piece tables, the console, Localization).
+using System.Collections.Generic;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class JotunnTests
+    {
+        public JotunnTests()
+        {
+            // The world brings up ZNetScene and ObjectDB; until it does, bring them up as it would.
+            if (ZNetScene.instance == null) new GameObject("_NetScene").AddComponent<ZNetScene>();
+            if (ObjectDB.instance == null) new GameObject("_ObjectDB").AddComponent<ObjectDB>();
+        }
+
+        private static GameObject BaseItem(string name)
+        {
+            GameObject go = PrefabManager.Instance.GetPrefab(name);
+            if (go != null) return go;
+            go = PrefabManager.Instance.CreateEmptyPrefab(name);
+            go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$base";
+            PrefabManager.Instance.AddPrefab(go);
+            return go;
+        }
+
+        [Fact]
+        public void ClonedPrefabIsARealInactiveCopy()
+        {
+            GameObject b = BaseItem("JT_Base0");
+            GameObject c = PrefabManager.Instance.CreateClonedPrefab("JT_Clone0", "JT_Base0");
+            Assert.NotNull(c);
+            Assert.NotSame(b, c);
+            Assert.Equal("JT_Clone0", c.name);
+            Assert.False(c.activeInHierarchy);
+            Assert.Equal("$base", c.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+        }
+
+        [Fact]
+        public void ItemWithRecipeGoesIntoObjectDB()
+        {
+            BaseItem("JT_Base1");
+            var item = new CustomItem("JT_Item1", "JT_Base1", new ItemConfig
+            {
+                Name = "$jt_item1", Description = "$jt_item1_desc", Weight = 2.5f, StackSize = 7,
+                Requirements = new[] { new RequirementConfig("JT_Base1", 3, 1, true) },
+            });
+            Assert.True(ItemManager.Instance.AddItem(item));
+            Assert.Contains(item.ItemPrefab, ObjectDB.instance.m_items);
+            Assert.Contains(item.ItemPrefab, ZNetScene.instance.m_prefabs);
+            var sh = item.ItemDrop.m_itemData.m_shared;
+            Assert.Equal("$jt_item1", sh.m_name);
+            Assert.Equal(7, sh.m_maxStackSize);
+            Recipe r = ObjectDB.instance.m_recipes.Find(x => x.m_item == item.ItemDrop);
+            Assert.NotNull(r);
+            Assert.Single(r.m_resources);
+            Assert.Equal(3, r.m_resources[0].m_amount);
+            Assert.Equal("JT_Base1", r.m_resources[0].m_resItem.name);
+        }
+
+        [Fact]
+        public void StatusEffectGoesIntoObjectDB()
+        {
+            var se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = "JT_SE";
+            Assert.True(ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false)));
+            Assert.Contains(se, ObjectDB.instance.m_StatusEffects);
+            Assert.False(ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false)));
+        }
+
+        [Fact]
+        public void PieceGoesIntoItsTableWithItsCategory()
+        {
+            BaseItem("JT_Base2");
+            var table = new CustomPieceTable("JT_Table", new PieceTableConfig());
+            PieceManager.Instance.AddPieceTable(table);
+            GameObject go = PrefabManager.Instance.CreateEmptyPrefab("JT_Piece");
+            go.AddComponent<Piece>();
+            var cp = new CustomPiece(go, new PieceConfig
+            {
+                Name = "$jt_piece", PieceTable = "JT_Table", Category = "JT Category",
+                Requirements = new[] { new RequirementConfig("JT_Base2", 4) },
+            });
+            Assert.True(PieceManager.Instance.AddPiece(cp));
+            Assert.Contains(go, table.PieceTable.m_pieces);
+            Assert.Same(cp, PieceManager.Instance.GetPiece("JT_Piece"));
+            Piece p = go.GetComponent<Piece>();
+            Assert.Equal("$jt_piece", p.m_name);
+            Assert.Equal(PieceManager.Instance.GetPieceCategory("JT Category"), p.m_category);
+            Assert.Equal("JT Category", PieceManager.Instance.GetPieceCategoriesMap()[p.m_category]);
+            Assert.Equal(4, p.m_resources[0].m_amount);
+        }
+
+        [Fact]
+        public void TokensAreTranslatedInTheGamesTexts()
+        {
+            CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
+            loc.AddTranslation("jt_hello", "Hello");
+            loc.AddTranslation("English", new Dictionary<string, string> { { "jt_world", "world" } });
+            Assert.True(loc.Contains("English", "jt_hello"));
+            Assert.Equal("Hello world!", Localization.instance.Localize("$jt_hello $jt_world!"));
+            Assert.Equal("Hello", LocalizationManager.Instance.TryTranslate("$jt_hello"));
+        }
+
+        private sealed class EchoCommand : ConsoleCommand
+        {
+            public static string[] Last;
+            public override string Name => "jt_echo";
+            public override string Help => "echoes";
+            public override void Run(string[] args) => Last = args;
+        }
+
+        [Fact]
+        public void ConsoleCommandIsInTheGamesConsole()
+        {
+            CommandManager.Instance.AddConsoleCommand(new EchoCommand());
+            Assert.True(Terminal.commands.ContainsKey("jt_echo"));
+        }
+    }
+}
