@@ -277,6 +277,7 @@ namespace Jotunn.Entities
             if (string.IsNullOrEmpty(language) || string.IsNullOrEmpty(token)) return;
             if (!m_map.TryGetValue(language, out var d)) m_map[language] = d = new Dictionary<string, string>();
             d[Strip(token)] = translation ?? "";
+            LocalizationManager.Instance.Added(language, Strip(token), translation ?? "");
         }
         public void AddTranslation(string language, Dictionary<string, string> tokenValue)
         {

@@ -49,6 +49,12 @@ namespace Jotunn.Managers
             return Translate(word, out string t) ? t : word;
         }
 
+        private bool HasIn(string language, string token)
+        {
+            foreach (CustomLocalization l in Localizations.Values) if (l.Contains(language, token)) return true;
+            return false;
+        }
+
         internal bool Translate(string token, out string text)
         {
             string lang = CurrentLanguage;
@@ -63,6 +69,31 @@ namespace Jotunn.Managers
         {
             if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0 || Localizations.Count == 0) return text;
             return s_token.Replace(text, m => Translate(m.Value, out string t) ? t : m.Value);
+        }
+
+        // The game's own table gets every token in the current language (English where it has none), so the
+        // game's lookups know them too; later translations follow as they are added.
+        internal void PushToGame()
+        {
+            Localization game = Localization.instance;
+            if (game == null) return;
+            m_pushed = true;
+            string lang = CurrentLanguage;
+            foreach (CustomLocalization l in Localizations.Values)
+            {
+                foreach (var kv in l.GetTranslations(DefaultLanguage)) game.AddWord(kv.Key, kv.Value);
+                if (lang != DefaultLanguage) foreach (var kv in l.GetTranslations(lang)) game.AddWord(kv.Key, kv.Value);
+            }
+        }
+        private bool m_pushed;
+
+        internal void Added(string language, string token, string text)
+        {
+            if (!m_pushed || Localization.instance == null) return;
+            string lang = CurrentLanguage;
+            if (string.Equals(language, lang, StringComparison.OrdinalIgnoreCase)) Localization.instance.AddWord(token, text);
+            else if (string.Equals(language, DefaultLanguage, StringComparison.OrdinalIgnoreCase) && !HasIn(lang, token))
+                Localization.instance.AddWord(token, text);
         }
 
         internal int TokenCount

@@ -119,6 +119,15 @@ namespace Jotunn.Managers
             if (table == null) { Main.Log.LogWarning($"RegisterPieceInPieceTable {prefab.name}: no piece table {pieceTable}"); return; }
             if (!string.IsNullOrEmpty(category)) piece.m_category = AddPieceCategory(category);
             if (!table.m_pieces.Contains(prefab)) table.m_pieces.Add(prefab);
+            AddCategoryToTable(table, piece.m_category);
+        }
+
+        // The table shows the category's tab (its label is the category's name).
+        internal void AddCategoryToTable(PieceTable table, Piece.PieceCategory cat)
+        {
+            if (table.m_categories == null || table.m_categories.Contains(cat)) return;
+            table.m_categories.Add(cat);
+            table.m_categoryLabels?.Add(GetPieceCategoriesMap().TryGetValue(cat, out string label) ? label : cat.ToString());
         }
 
         internal static void FirePiecesRegistered() => Registration.Fire(OnPiecesRegistered, nameof(OnPiecesRegistered));

@@ -75,7 +75,7 @@ namespace Jotunn
             ItemManager.FireItemsRegistered();
             foreach (CustomPiece p in PieceManager.Instance.Pieces) RegisterPiece(p);
             PieceManager.FirePiecesRegistered();
-            foreach (ConsoleCommand c in CommandManager.Instance.CustomCommands) RegisterCommand(c);
+            LocalizationManager.Instance.PushToGame();
 
             Main.Log.LogInfo($"Jotunn: registered {ItemManager.Instance.Items.Count} items, {ItemManager.Instance.Recipes.Count} recipes, " +
                 $"{PieceManager.Instance.Pieces.Count} pieces, {PieceManager.Instance.PieceTables.Count} piece tables, " +
@@ -95,13 +95,9 @@ namespace Jotunn
         internal static void RegisterPrefab(GameObject prefab)
         {
             if (prefab == null || s_scene == null) return;
-            if (!s_scene.m_prefabs.Contains(prefab))
-            {
-                GameObject other = s_scene.m_prefabs.Find(p => p != null && p.name == prefab.name);
-                if (other != null) { Main.Log.LogWarning($"Jotunn: ZNetScene already has a prefab {prefab.name}"); return; }
-                s_scene.m_prefabs.Add(prefab);
-            }
-            s_scene.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+            GameObject have = s_scene.GetPrefab(prefab.name);
+            if (have == null) s_scene.AddPrefab(prefab);
+            else if (have != prefab) Main.Log.LogWarning($"Jotunn: ZNetScene already has a prefab {prefab.name}");
         }
 
         internal static void RegisterItem(CustomItem item)
@@ -141,6 +137,7 @@ namespace Jotunn
             PieceTable table = PieceManager.Instance.GetPieceTable(cp.PieceTable);
             if (table == null) { Main.Log.LogWarning($"Jotunn: piece {owner}: no piece table {cp.PieceTable}"); return; }
             if (!table.m_pieces.Contains(cp.PiecePrefab)) table.m_pieces.Add(cp.PiecePrefab);
+            PieceManager.Instance.AddCategoryToTable(table, cp.Piece.m_category);
         }
 
         internal static void RegisterVegetation(CustomVegetation v)
@@ -150,27 +147,19 @@ namespace Jotunn
             if (!zs.m_vegetation.Contains(v.Vegetation)) zs.m_vegetation.Add(v.Vegetation);
         }
 
-        // Puts a command into the game's console, once the console's table exists.
+        // Puts a command into the game's console (its table of commands by name); the console passes the
+        // words after the name.
         internal static void RegisterCommand(ConsoleCommand cmd)
         {
-            if (Terminal.commands.ContainsKey(cmd.Name.ToLowerInvariant())) return;
-            new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args =>
-            {
-                string[] rest = args.Args != null && args.Args.Length > 1 ? args.Args[1..] : Array.Empty<string>();
-                try { cmd.Run(rest); }
-                catch (Exception e) { Main.Log.LogError($"Console command {cmd.Name}: {e}"); }
-            }, cmd.IsCheat, cmd.IsNetwork, false, cmd.IsSecret, false, () => cmd.CommandOptionList());
+            if (Terminal.Commands.ContainsKey(cmd.Name)) { Main.Log.LogWarning($"Jotunn: the console already has a command {cmd.Name}"); return; }
+            Terminal.AddCommand(cmd.Name, cmd.Help, args => cmd.Run(args ?? Array.Empty<string>()), cmd.IsCheat);
         }
 
         // A vanilla prefab by name: the scene's named prefabs, then the object database.
         internal static GameObject GamePrefab(string name)
         {
             ZNetScene scene = s_scene ?? ZNetScene.instance;
-            if (scene != null)
-            {
-                if (scene.m_namedPrefabs != null && scene.m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out GameObject go) && go != null) return go;
-                if (scene.m_prefabs != null) { GameObject p = scene.m_prefabs.Find(x => x != null && x.name == name); if (p != null) return p; }
-            }
+            if (scene != null) { GameObject go = scene.GetPrefab(name); if (go != null) return go; }
             ObjectDB db = s_db ?? ObjectDB.instance;
             if (db != null && db.m_items != null) { GameObject i = db.m_items.Find(x => x != null && x.name == name); if (i != null) return i; }
             return null;
@@ -180,6 +169,7 @@ namespace Jotunn
         {
             ZNetScene scene = s_scene ?? ZNetScene.instance;
             if (scene?.m_prefabs != null) foreach (GameObject go in scene.m_prefabs.ToArray()) yield return go;
+            if (scene?.m_nonNetViewPrefabs != null) foreach (GameObject go in scene.m_nonNetViewPrefabs.ToArray()) yield return go;
             ObjectDB db = s_db ?? ObjectDB.instance;
             if (db?.m_items != null) foreach (GameObject go in db.m_items.ToArray()) yield return go;
         }
@@ -192,11 +182,7 @@ namespace Jotunn
             foreach (CustomStatusEffect se in ItemManager.Instance.StatusEffects) yield return se.StatusEffect;
         }
 
-        internal static string GameLanguage()
-        {
-            try { return Localization.instance != null ? Localization.instance.GetSelectedLanguage() : null; }
-            catch (Exception) { return null; }
-        }
+        internal static string GameLanguage() => Localization.instance != null ? Localization.instance.GetSelectedLanguage() : null;
 
         // Calls each subscriber on its own, so one failing handler doesn't stop the others.
         internal static void Fire(Action ev, string name)

@@ -119,7 +119,9 @@ namespace MagiaRuniczna.Tests
         public void ConsoleCommandIsInTheGamesConsole()
         {
             CommandManager.Instance.AddConsoleCommand(new EchoCommand());
-            Assert.True(Terminal.commands.ContainsKey("jt_echo"));
+            Assert.True(Terminal.Commands.ContainsKey("jt_echo"));
+            Terminal.Commands["jt_echo"].Run(new[] { "a", "b" });
+            Assert.Equal(new[] { "a", "b" }, EchoCommand.Last);
         }
     }
 }

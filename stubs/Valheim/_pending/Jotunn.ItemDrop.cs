@@ -34,7 +34,7 @@ public class StatusEffect : ScriptableObject { public string m_name = ""; }
 public class CraftingStation : MonoBehaviour { public string m_name = ""; }
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Max = 5, All = 100 }
+    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
     public class Requirement
     {
         public ItemDrop m_resItem;
@@ -53,5 +53,8 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
+    public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
+    public List<string> m_categoryLabels = new List<string>();
+    public bool m_useCategories = true;
     public bool m_canRemovePieces = true;
 }

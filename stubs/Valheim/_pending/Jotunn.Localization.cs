@@ -1,23 +1,21 @@
-// The game's stand-in: Localization and Terminal (console) placeholders for the Jotunn replacement (the UI part owns them).
+// The game's stand-in: Localization and Terminal (console registry) placeholders for the Jotunn replacement (the world and UI parts own them).
 using System;
 using System.Collections.Generic;
+using UnityEngine;
 public class Localization
 {
-    public static Localization instance { get; } = new Localization();
-    public string Localize(string text) => text;
+    private static Localization m_instance;
+    public static Localization instance => m_instance ?? (m_instance = new Localization());
+    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     public string GetSelectedLanguage() => "English";
+    public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
+    public string Localize(string text) => text;
 }
-public class Terminal
+public class Terminal : MonoBehaviour
 {
-    public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
-    public delegate void ConsoleEvent(ConsoleEventArgs args);
-    public delegate List<string> ConsoleOptionsFetcher();
-    public class ConsoleEventArgs { public string[] Args; public string FullLine; }
-    public class ConsoleCommand
-    {
-        public string Command, Description;
-        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
-            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null)
-        { Command = command; Description = description; commands[command.ToLower()] = this; }
-    }
+    internal sealed class Command { public string Name, Help; public bool IsCheat; public Action<string[]> Run; }
+    private static readonly Dictionary<string, Command> s_commands = new Dictionary<string, Command>(StringComparer.OrdinalIgnoreCase);
+    internal static IReadOnlyDictionary<string, Command> Commands => s_commands;
+    internal static void AddCommand(string name, string help, Action<string[]> run, bool isCheat = false) =>
+        s_commands[name] = new Command { Name = name, Help = help ?? "", IsCheat = isCheat, Run = run };
 }
