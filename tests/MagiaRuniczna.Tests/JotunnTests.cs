@@ -29,6 +29,26 @@ namespace MagiaRuniczna.Tests
             return go;
         }
 
+        // Whatever the plug-ins registered at the start is in the game: items and status effects in ObjectDB,
+        // item and piece prefabs in ZNetScene, pieces in their tables, commands in the console.
+        [Fact]
+        public void EverythingThePluginsRegisteredIsInTheGame()
+        {
+            foreach (CustomItem i in ItemManager.Instance.Items)
+            {
+                Assert.Contains(i.ItemPrefab, ObjectDB.instance.m_items);
+                Assert.Same(i.ItemPrefab, ObjectDB.instance.GetItemPrefab(i.ItemPrefab.name));
+                Assert.Same(i.ItemPrefab, ZNetScene.instance.GetPrefab(i.ItemPrefab.name));
+            }
+            foreach (CustomStatusEffect se in ItemManager.Instance.StatusEffects) Assert.Contains(se.StatusEffect, ObjectDB.instance.m_StatusEffects);
+            foreach (CustomPiece p in PieceManager.Instance.Pieces)
+            {
+                Assert.Same(p.PiecePrefab, ZNetScene.instance.GetPrefab(p.PiecePrefab.name));
+                if (!string.IsNullOrEmpty(p.PieceTable)) Assert.Contains(p.PiecePrefab, PieceManager.Instance.GetPieceTable(p.PieceTable).m_pieces);
+            }
+            foreach (ConsoleCommand c in CommandManager.Instance.CustomCommands) Assert.True(Terminal.Commands.ContainsKey(c.Name), c.Name);
+        }
+
         [Fact]
         public void ClonedPrefabIsARealInactiveCopy()
         {

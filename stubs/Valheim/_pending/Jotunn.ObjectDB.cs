@@ -8,4 +8,5 @@ public class ObjectDB : MonoBehaviour
     public List<Recipe> m_recipes = new List<Recipe>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     private void Awake() { instance = this; }
+    public GameObject GetItemPrefab(string name) => m_items.Find(g => g != null && g.name == name);
 }
