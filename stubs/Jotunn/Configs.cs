@@ -17,7 +17,7 @@ namespace Jotunn.Configs
         public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
         { Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover; }
 
-        public bool IsValid() => !string.IsNullOrEmpty(Item) && (Amount > 0 || AmountPerLevel > 0);
+        internal bool IsValid() => !string.IsNullOrEmpty(Item) && (Amount > 0 || AmountPerLevel > 0);
 
         // The game's requirement, its item resolved in the object database (null when the item is unknown).
         internal Piece.Requirement GetRequirement()
@@ -50,7 +50,6 @@ namespace Jotunn.Configs
         public bool? Enabled { get; set; }
         public int Amount { get; set; } = 1;
         public string CraftingStation { get; set; }
-        public string RepairStation { get; set; }
         public int MinStationLevel { get; set; } = 1;
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
         public Sprite[] Icons { get; set; }
@@ -103,7 +102,6 @@ namespace Jotunn.Configs
         public int Amount { get; set; } = 1;
         public bool Enabled { get; set; } = true;
         public string CraftingStation { get; set; }
-        public string RepairStation { get; set; }
         public int MinStationLevel { get; set; } = 1;
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
 
@@ -126,8 +124,6 @@ namespace Jotunn.Configs
         public string PieceTable { get; set; } = "";
         public string Category { get; set; } = "";
         public string CraftingStation { get; set; }
-        public string ExtendStation { get; set; }
-        public bool? AllowedInDungeons { get; set; }
         public Sprite Icon { get; set; }
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
 
@@ -151,10 +147,7 @@ namespace Jotunn.Configs
 
     public class PieceTableConfig
     {
-        public bool UseCategories { get; set; } = true;
-        public bool UseCustomCategories { get; set; }
         public bool CanRemovePieces { get; set; } = true;
-        public string[] CustomCategories { get; set; } = Array.Empty<string>();
     }
 
     public class VegetationConfig
@@ -172,7 +165,6 @@ namespace Jotunn.Configs
         public bool BlockCheck { get; set; } = true;
         public float MinAltitude { get; set; } = -1000f;
         public float MaxAltitude { get; set; } = 1000f;
-        public float MinTilt { get; set; }
         public float MaxTilt { get; set; } = 90f;
     }
 
@@ -182,28 +174,12 @@ namespace Jotunn.Configs
         public int MinAmount { get; set; } = 1;
         public int MaxAmount { get; set; } = 1;
         public float Chance { get; set; } = 100f;
-        public bool OnePerPlayer { get; set; }
         public bool LevelMultiplier { get; set; } = true;
     }
 
+    // Where and how often a creature spawns (the callers give none).
     public class SpawnConfig
     {
-        public string Name { get; set; }
-        public Heightmap.Biome Biome { get; set; }
-        public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
-        public int MaxSpawned { get; set; } = 1;
-        public float SpawnInterval { get; set; } = 4f;
-        public float SpawnChance { get; set; } = 100f;
-        public float SpawnDistance { get; set; } = 10f;
-        public int MinLevel { get; set; } = 1;
-        public int MaxLevel { get; set; } = 1;
-        public bool SpawnAtNight { get; set; } = true;
-        public bool SpawnAtDay { get; set; } = true;
-        public float MinAltitude { get; set; } = -1000f;
-        public float MaxAltitude { get; set; } = 1000f;
-        public int GroupSizeMin { get; set; } = 1;
-        public int GroupSizeMax { get; set; } = 1;
-        public string RequiredGlobalKey { get; set; }
     }
 
     public class CreatureConfig
@@ -217,15 +193,7 @@ namespace Jotunn.Configs
     // The internal names of the game's crafting stations.
     public static class CraftingStations
     {
-        public static string None => string.Empty;
         public static string Workbench => "piece_workbench";
-        public static string Forge => "forge";
-        public static string Stonecutter => "piece_stonecutter";
-        public static string Cauldron => "piece_cauldron";
-        public static string ArtisanTable => "piece_artisanstation";
-        public static string BlackForge => "blackforge";
-        public static string GaldrTable => "piece_magetable";
-        public static string MeadKetill => "piece_MeadCauldron";
 
         private static readonly Dictionary<string, string> s_names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -240,13 +208,5 @@ namespace Jotunn.Configs
             if (string.IsNullOrEmpty(name)) return string.Empty;
             return s_names.TryGetValue(name, out string n) ? n : name;
         }
-        public static Dictionary<string, string> GetNames() => new Dictionary<string, string>(s_names);
-    }
-
-    public static class PieceTables
-    {
-        public static string Hammer => "_HammerPieceTable";
-        public static string Cultivator => "_CultivatorPieceTable";
-        public static string Hoe => "_HoePieceTable";
     }
 }

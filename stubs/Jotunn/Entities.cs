@@ -72,13 +72,11 @@ namespace Jotunn.Entities
     public class CustomRecipe : CustomEntity
     {
         public Recipe Recipe { get; }
-        public bool FixReference { get; set; }
-        public bool FixRequirementReferences { get; set; }
         internal RecipeConfig Config { get; }
         internal ItemConfig ItemConfig { get; set; }
 
         public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
-        { Recipe = recipe; FixReference = fixReference; FixRequirementReferences = fixRequirementReferences; }
+        { Recipe = recipe; }
         public CustomRecipe(RecipeConfig recipeConfig) : this(recipeConfig?.GetRecipe(), true, true) { Config = recipeConfig; }
 
         // Resolves the names (item, station, requirements) against the game's objects once they exist.
@@ -88,7 +86,6 @@ namespace Jotunn.Entities
             string owner = Recipe.name;
             string item = Config?.Item;
             string station = Config != null ? Config.CraftingStation : ItemConfig?.CraftingStation;
-            string repair = Config != null ? Config.RepairStation : ItemConfig?.RepairStation;
             RequirementConfig[] reqs = Config != null ? Config.Requirements : ItemConfig?.Requirements;
             if (!string.IsNullOrEmpty(item))
             {
@@ -97,7 +94,6 @@ namespace Jotunn.Entities
             }
             if (Recipe.m_item == null) { Main.Log.LogWarning($"Recipe {owner}: no item {item}"); return false; }
             Recipe.m_craftingStation = Station(station, owner);
-            Recipe.m_repairStation = Station(repair, owner);
             if (reqs != null) Recipe.m_resources = RequirementConfig.Resolve(reqs, owner);
             return true;
         }
@@ -171,7 +167,6 @@ namespace Jotunn.Entities
     {
         public GameObject PieceTablePrefab { get; }
         public PieceTable PieceTable { get; }
-        public string[] Categories { get; }
 
         public CustomPieceTable(GameObject pieceTablePrefab) : this(pieceTablePrefab, new PieceTableConfig()) { }
         public CustomPieceTable(GameObject pieceTablePrefab, PieceTableConfig config)
@@ -179,7 +174,6 @@ namespace Jotunn.Entities
             PieceTablePrefab = pieceTablePrefab;
             PieceTable = pieceTablePrefab.GetComponent<PieceTable>() ?? pieceTablePrefab.AddComponent<PieceTable>();
             PieceTable.m_canRemovePieces = config.CanRemovePieces;
-            Categories = config.CustomCategories ?? Array.Empty<string>();
         }
         public CustomPieceTable(string name, PieceTableConfig config) : this(PrefabManager.Instance.CreateEmptyPrefab(name, false), config) { }
 
@@ -215,7 +209,6 @@ namespace Jotunn.Entities
                 m_blockCheck = config.BlockCheck,
                 m_minAltitude = config.MinAltitude,
                 m_maxAltitude = config.MaxAltitude,
-                m_minTilt = config.MinTilt,
                 m_maxTilt = config.MaxTilt,
             };
         }
@@ -254,7 +247,7 @@ namespace Jotunn.Entities
                 cd.m_drops.Add(new CharacterDrop.Drop
                 {
                     m_prefab = item, m_amountMin = dc.MinAmount, m_amountMax = dc.MaxAmount, m_chance = dc.Chance / 100f,
-                    m_onePerPlayer = dc.OnePerPlayer, m_levelMultiplier = dc.LevelMultiplier,
+                    m_levelMultiplier = dc.LevelMultiplier,
                 });
             }
         }
@@ -269,7 +262,7 @@ namespace Jotunn.Entities
         private readonly Dictionary<string, Dictionary<string, string>> m_map =
             new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
 
-        public IEnumerable<string> GetLanguages() => m_map.Keys;
+        internal IEnumerable<string> GetLanguages() => m_map.Keys;
 
         public void AddTranslation(string token, string translation) => AddTranslation("English", token, translation);
         public void AddTranslation(string language, string token, string translation)
@@ -296,7 +289,7 @@ namespace Jotunn.Entities
         }
         public string TryTranslate(string token) => TryTranslate(LocalizationManager.Instance.CurrentLanguage, token, out string t) ? t : token;
 
-        public Dictionary<string, string> GetTranslations(string language) =>
+        internal Dictionary<string, string> GetTranslations(string language) =>
             m_map.TryGetValue(language ?? "", out var d) ? new Dictionary<string, string>(d) : new Dictionary<string, string>();
 
         internal static string Strip(string token) => token.StartsWith("$", StringComparison.Ordinal) ? token.Substring(1) : token;
@@ -307,11 +300,7 @@ namespace Jotunn.Entities
     {
         public abstract string Name { get; }
         public abstract string Help { get; }
-        public virtual bool IsCheat => false;
-        public virtual bool IsNetwork => false;
-        public virtual bool IsSecret => false;
         public abstract void Run(string[] args);
-        public virtual List<string> CommandOptionList() => new List<string>();
         public override string ToString() => Name + " - " + Help;
     }
 }

@@ -31,14 +31,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomItem GetItem(string name) => Items.Find(i => i.ItemPrefab != null && i.ItemPrefab.name == name);
-
-        public void RemoveItem(string name)
-        {
-            CustomItem ci = GetItem(name);
-            if (ci != null) Items.Remove(ci);
-        }
-
         public bool AddRecipe(CustomRecipe customRecipe)
         {
             if (customRecipe == null || !customRecipe.IsValid()) { Main.Log.LogWarning("AddRecipe: no recipe"); return false; }
@@ -48,8 +40,6 @@ namespace Jotunn.Managers
             if (Registration.Registered) Registration.RegisterRecipe(customRecipe);
             return true;
         }
-
-        public CustomRecipe GetRecipe(string name) => Recipes.Find(r => r.Recipe != null && r.Recipe.name == name);
 
         public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
         {

@@ -21,8 +21,6 @@ namespace Jotunn.Managers
         // One localization per plug-in (by its GUID), and one for the library itself.
         private readonly Dictionary<string, CustomLocalization> Localizations = new Dictionary<string, CustomLocalization>();
 
-        public CustomLocalization JotunnLocalization => GetLocalization(Main.ModGuid);
-
         // The calling plug-in's localization.
         public CustomLocalization GetLocalization() => GetLocalization(Utils.ModRegistry.CallingPlugin()?.GUID ?? Main.ModGuid);
         private CustomLocalization GetLocalization(string guid)
@@ -31,16 +29,7 @@ namespace Jotunn.Managers
             return l;
         }
 
-        public void AddLocalization(CustomLocalization localization)
-        {
-            if (localization == null) return;
-            string guid = localization.SourceMod?.GUID ?? Main.ModGuid;
-            if (Localizations.TryGetValue(guid, out CustomLocalization have) && ReferenceEquals(have, localization)) return;
-            if (have == null) { Localizations[guid] = localization; return; }
-            foreach (string lang in localization.GetLanguages()) have.AddTranslation(lang, localization.GetTranslations(lang));
-        }
-
-        public string CurrentLanguage => Registration.GameLanguage() ?? DefaultLanguage;
+        internal string CurrentLanguage => Registration.GameLanguage() ?? DefaultLanguage;
 
         // A token's text in the current language, else in English; the token itself when none knows it.
         public string TryTranslate(string word)
@@ -114,7 +103,6 @@ namespace Jotunn.Managers
         public static CommandManager Instance => s_instance ??= new CommandManager();
 
         internal readonly List<ConsoleCommand> CustomCommands = new List<ConsoleCommand>();
-        public IEnumerable<ConsoleCommand> GetConsoleCommands() => CustomCommands;
 
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
@@ -148,8 +136,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomVegetation GetCustomVegetation(string name) => Vegetations.Find(v => v.Name == name);
-
         // A location of the game's ZoneSystem by its prefab name.
         public ZoneSystem.ZoneLocation GetZoneLocation(string name)
         {
@@ -180,14 +166,12 @@ namespace Jotunn.Managers
             if (Registration.Registered) customCreature.ResolveDrops();
             return true;
         }
-
-        public CustomCreature GetCreature(string name) => Creatures.Find(c => c.Prefab != null && c.Prefab.name == name);
     }
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization { get; set; }
-        public HashSet<string> UpdatedPluginGUIDs { get; set; } = new HashSet<string>();
+        internal bool InitialSynchronization { get; set; }
+        internal HashSet<string> UpdatedPluginGUIDs { get; set; } = new HashSet<string>();
     }
 
     public class SynchronizationManager
@@ -198,14 +182,12 @@ namespace Jotunn.Managers
         // Fired when configuration arrives from the server (a local game is its own server, so it only
         // fires when the host or the tests hand over a synchronization).
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
-        public static event Action OnAdminStatusChanged;
-
         private bool m_admin = true;
         // In a local game the player hosts the world and so is its admin.
         public bool PlayerIsAdmin
         {
             get => m_admin;
-            internal set { if (m_admin == value) return; m_admin = value; Registration.Fire(OnAdminStatusChanged, nameof(OnAdminStatusChanged)); }
+            internal set => m_admin = value;
         }
 
         internal void Synchronized(bool initial, params string[] guids)
@@ -223,11 +205,7 @@ namespace Jotunn.Managers
         private static RenderManager s_instance;
         public static RenderManager Instance => s_instance ??= new RenderManager();
 
-        public static readonly Quaternion IsometricRotation = Quaternion.Euler(23f, 51f, 25.8f);
         private readonly Dictionary<string, Sprite> m_cache = new Dictionary<string, Sprite>();
-
-        public Sprite Render(GameObject target) => Render(new RenderRequest(target));
-        public Sprite Render(GameObject target, Quaternion rotation) => Render(new RenderRequest(target) { Rotation = rotation });
 
         public Sprite Render(RenderRequest renderRequest)
         {

@@ -40,19 +40,12 @@ namespace Jotunn.Managers
 
         public CustomPiece GetPiece(string name) => Pieces.Find(p => p.PiecePrefab != null && p.PiecePrefab.name == name);
 
-        public void RemovePiece(string name)
-        {
-            CustomPiece cp = GetPiece(name);
-            if (cp != null) Pieces.Remove(cp);
-        }
-
         public void AddPieceTable(CustomPieceTable customPieceTable)
         {
             if (customPieceTable == null || !customPieceTable.IsValid()) { Main.Log.LogWarning("AddPieceTable: no table"); return; }
             string name = customPieceTable.PieceTablePrefab.name;
             if (PieceTables.Exists(t => t.PieceTablePrefab.name == name)) { Main.Log.LogWarning($"AddPieceTable: {name} is already added"); return; }
             PieceTables.Add(customPieceTable);
-            foreach (string cat in customPieceTable.Categories) AddPieceCategory(cat);
             PrefabManager.Instance.AddPrefab(new CustomPrefab(customPieceTable.PieceTablePrefab, false));
         }
 
@@ -92,7 +85,6 @@ namespace Jotunn.Managers
             m_categories[name] = cat;
             return cat;
         }
-        public Piece.PieceCategory AddPieceCategory(string table, string name) => AddPieceCategory(name);
 
         public Piece.PieceCategory? GetPieceCategory(string name)
         {

@@ -74,8 +74,6 @@ namespace Jotunn.Managers
             if (Registration.Registered) Registration.RegisterPrefab(customPrefab.Prefab);
         }
 
-        public void RemovePrefab(string name) => Prefabs.Remove(name);
-
         // A prefab by name: the custom ones, then the game's scene and object database, then the cache.
         public GameObject GetPrefab(string name)
         {

@@ -152,7 +152,7 @@ namespace Jotunn
         internal static void RegisterCommand(ConsoleCommand cmd)
         {
             if (Terminal.Commands.ContainsKey(cmd.Name)) { Main.Log.LogWarning($"Jotunn: the console already has a command {cmd.Name}"); return; }
-            Terminal.AddCommand(cmd.Name, cmd.Help, args => cmd.Run(args ?? Array.Empty<string>()), cmd.IsCheat);
+            Terminal.AddCommand(cmd.Name, cmd.Help, args => cmd.Run(args ?? Array.Empty<string>()), false);
         }
 
         // A vanilla prefab by name: the scene's named prefabs, then the object database.

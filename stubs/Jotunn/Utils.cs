@@ -9,9 +9,9 @@ using BepInEx.Bootstrap;
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod, OnlySyncWhenInstalled }
-    public enum VersionStrictness { None, Major, Minor, Patch }
-    public enum AdminOnlyStrictness { IfOnServer, Always }
+    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod, ClientMustHaveMod }
+    public enum VersionStrictness { None, Minor, Patch }
+    public enum AdminOnlyStrictness { Always }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
@@ -29,13 +29,8 @@ namespace Jotunn.Utils
         public SynchronizationModeAttribute(AdminOnlyStrictness enforceAdminOnly) { EnforceAdminOnly = enforceAdminOnly; }
     }
 
-    public static class ModRegistry
+    internal static class ModRegistry
     {
-        // The plug-ins loaded so far (by the loader's table).
-        public static IEnumerable<PluginInfo> GetPlugins()
-        {
-            foreach (PluginInfo pi in Chainloader.PluginInfos.Values) yield return pi;
-        }
 
         // The plug-in whose code called into the library: the first caller outside this assembly, mapped
         // to the plug-in of its assembly whose namespace is the closest match.
@@ -85,16 +80,15 @@ namespace Jotunn.Utils
 
 namespace Jotunn.Extensions
 {
-    // Small helpers on the engine's and the game's objects.
+    // The namespace the callers import (none of its extension methods is called).
     public static class GameObjectExtension
     {
-        public static T GetOrAddComponent<T>(this UnityEngine.GameObject go) where T : UnityEngine.Component =>
-            go.GetComponent<T>() ?? go.AddComponent<T>();
     }
 }
 
 namespace Jotunn.GUI
 {
+    // The callers name it in a using alias only.
     public static class GUIUtils
     {
     }
