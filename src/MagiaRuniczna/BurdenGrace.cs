@@ -12,12 +12,6 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace MagiaRuniczna {
-    /// <summary>Tryb wpisu obciążenia wobec rozpadu.</summary>
-    internal enum GraceMode { Decay, NoGrace }
-
-    /// <summary>Stan rejestru: w przepływie / odlicza łaskę / rozpada.</summary>
-    internal enum BurdenPhase { Ok, Grace, Decay }
-
     /// <summary>Stan łaski całego rejestru obciążeń.</summary>
     internal sealed class BurdenGraceState {
         /// <summary>

@@ -558,8 +558,6 @@ public partial class MagiaBifrostPiece : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
-    static int s_winTickFrame;
-
     internal static void TickWindowStatic()
     {
         if (s_winTickFrame == Time.frameCount) return;

@@ -317,6 +317,60 @@ namespace MagiaRuniczna
             public string Fx;
         }
 
+        /// <summary>
+        /// Entry point for weapon runes. It runs before Character.Damage and only for hits by the
+        /// local player, on a valid target, carrying the skill of the weapon held in Ctx. s_inHit
+        /// stops re-entry when an effect itself deals damage.
+        /// </summary>
+        private static void HitPrefix(Character __instance, HitData hit)
+        {
+            // An effect that calls Damage again must not trigger weapon effects recursively.
+            if (s_inHit) return;
+            try
+            {
+                Player lp = Player.m_localPlayer;
+                if (hit == null || !ReferenceEquals(hit.GetAttacker(), lp)) return;
+                if (!Counts(lp, __instance, hit)) return;
+                ItemDrop.ItemData rawHitWeapon = Ctx;
+                // Only actual melee/projectile weapon skill may define weapon identity.
+                if (!RealItemHit(rawHitWeapon, hit)) return;
+                MagiaEnchantAnsuz.OnAnyHit(__instance, hit,
+                    MagiaEnchant595.DawnAdd(__instance, rawHitWeapon) + RuneOfUruz.UruzEffects.FrenzyAdd(rawHitWeapon) + RuneOfUruz.UruzMightPatch.MightAdd());
+                ItemDrop.ItemData it = rawHitWeapon;
+                if (it == null || MagiaEnchant.Scope(it) != 1) return;
+                MagiaEnchantFxRules.Def fxDef = MagiaEnchantLevels.DefOf(it);
+                if (fxDef == null || !MagiaEnchantLevels.Enabled(it)) return;
+                if (!fxDef.Legacy)
+                {
+                    if (!MagiaEnchant.WeaponReady(it)) return;
+                    int lv = MagiaEnchantLevels.LevelOf(it);
+                    // Level-based kill effects fire only on death. The hit just registers the
+                    // target with rune -1, and Fx marks the level path in OnKill.
+                    if (MagiaEnchantLevelFx.KillFx(fxDef.Id)) { Remember(__instance, it, -1, fxDef.Id); return; }
+                    // s_inHit is set only around the effect call, and finally clears it even if
+                    // the effect throws.
+                    s_inHit = true;
+                    try { MagiaEnchant.TryEffect(it, () => MagiaEnchantLevelFx.WeaponHit(lp, __instance, hit, fxDef, lv)); }
+                    finally { s_inHit = false; }
+                    return;
+                }
+                // Recovery runes are queued instead of applied immediately, and they skip the
+                // WeaponReady check here.
+                if (MagiaEnchantReactions.On && MagiaWoundRecovery.IsRecovery(MagiaEnchant.RuneOf(it)))
+                { MagiaWoundRecovery.Queue(lp, __instance, it, hit); return; }
+                if (!MagiaEnchant.WeaponReady(it)) return;
+                int rune = MagiaEnchant.RuneOf(it);
+                // The target is remembered before the hit effect, so a rune can have both a kill
+                // effect and a hit effect.
+                if (s_kill.ContainsKey(rune)) Remember(__instance, it, rune);
+                if (!s_weapon.TryGetValue(rune, out WeaponFx fx)) { return; }
+                s_inHit = true;
+                try { MagiaEnchant.TryEffect(it, () => fx(lp, __instance, hit)); }
+                finally { s_inHit = false; }
+            }
+            catch (Exception e) { MagiaLog.Site("MagiaEnchantEffects.HitPrefix", e); }
+        }
+
         static void Remember(Character ch, ItemDrop.ItemData it, int rune, string fxId = null)
         {
             // Each character has at most one watch. A new hit overwrites the item, rune and effect

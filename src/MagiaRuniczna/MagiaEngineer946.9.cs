@@ -289,32 +289,6 @@ namespace MagiaRuniczna
             public Texture2D Emit;
         }
 
-        private struct GoldSeg
-        {
-            public Vector3 A;
-            public Vector3 B;
-            public float T0;
-            public float T1;
-            public float F0;
-            public float F1;
-        }
-
-        private struct Look
-        {
-            public string Prefab;
-            public string Base;
-            public string NamePl;
-            public string NameEn;
-            public string DescPl;
-            public string DescEn;
-            public Color Shadow;
-            public Color Mid;
-            public Color Glow;
-            public bool Shield;
-            public RequirementConfig[] Req;
-            public int StationLevel;
-        }
-
         private struct Rel
         {
             public Vector3 pos;

@@ -193,9 +193,6 @@ internal static partial class MagiaSwiat955
         (ZFaza970(go) == 0 && sz < 0.01f ? (System.Action<string>)OK970 : BAD970)("Ziemia po walce wraca do małej formy (rozmiar " + sz.ToString("0.00") + ")");
     }
 
-    private static readonly StringBuilder s_rep = new StringBuilder();
-    private static readonly List<GameObject> s_tmp = new List<GameObject>();
-    private static readonly List<GameObject> s_fixed = new List<GameObject>();
     private static readonly List<GameObject> s_hutShell962 = new List<GameObject>();
     private static readonly List<GameObject> s_hutRoofs962 = new List<GameObject>();
     private static HashSet<ZDOID> s_base970 = new HashSet<ZDOID>();

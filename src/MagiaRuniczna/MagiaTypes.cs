@@ -1,5 +1,6 @@
 namespace MagiaRuniczna
 {
+    /// <summary>Stan rejestru: w przepływie / odlicza łaskę / rozpada.</summary>
     internal enum BurdenPhase { Ok, Grace, Decay }
 
     internal enum EnergyUse { Cast, Charge, Channel, Pour, Station, Bindrune, Reserve }
@@ -17,6 +18,7 @@ namespace MagiaRuniczna
     /// </summary>
     public enum GlyphKind : byte { None, Triangle, Circle, Square, Pentagram }
 
+    /// <summary>Tryb wpisu obciążenia wobec rozpadu.</summary>
     internal enum GraceMode { None, Decay }
 
     internal enum GrantKind { Shelter, GeboHit, Other }

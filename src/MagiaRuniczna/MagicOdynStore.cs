@@ -5,8 +5,6 @@ namespace MagiaRuniczna
 {
     // Definicje zadan, warunkow i darow Sieci Odyna oraz wspolny stan.
 
-    internal enum OdynKind { Service = 0, Command = 1, Favour = 2 }
-
     internal sealed class OdynQuest
     {
         public int Id;
