@@ -122,7 +122,7 @@ namespace MagiaRuniczna
                 { Cancel(); return; }
                 float limit = s_timeout != null ? s_timeout.Value : 30f;
                 if (Time.unscaledTime - s_since > limit) { Cancel(); return; }
-                if (GrimuarUI.IsOpen || InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || TextInput.IsVisible())
+                if (GrimuarUI.IsOpen || InventoryGui.IsVisible() || Menu.IsVisible() || global::Console.IsVisible() || TextInput.IsVisible())
                 { MagiaGlyphWorld.HidePreview(); return; }
                 if (Time.frameCount == s_beganFrame) { MagiaGlyphWorld.UpdatePreview(); return; }
 
