@@ -533,43 +533,4 @@ public class Leviathan : MonoBehaviour
     public void Leave() { m_leaveEffects.Create(transform.position, transform.rotation); if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); }
 }
 
-public class Raven : MonoBehaviour, Hoverable, Interactable, IDestructible
-{
-    [Serializable]
-    public class RavenText { public bool m_alwaysSpawn = true; public bool m_munin; public int m_priority; public string m_key = ""; public string m_topic = ""; public string m_label = ""; public string m_text = ""; }
-    public GameObject m_visual;
-    public GameObject m_exclamation;
-    public string m_name = "Name";
-    public bool m_isMunin;
-    public bool m_autoTalk = true;
-    public float m_idleEffectIntervalMin = 10f;
-    public float m_idleEffectIntervalMax = 20f;
-    public float m_spawnDistance = 15f;
-    public float m_despawnDistance = 20f;
-    public float m_autoTalkDistance = 3f;
-    public float m_enemyCheckDistance = 10f;
-    public float m_rotateSpeed = 10f;
-    public float m_minRotationAngle = 15f;
-    public float m_dialogVisibleTime = 10f;
-    public float m_longDialogVisibleTime = 10f;
-    public float m_dontFlyDistance = 3f;
-    public float m_textOffset = 1.5f;
-    public float m_textCullDistance = 20f;
-    public float m_randomTextInterval = 30f;
-    public float m_randomTextIntervalImportant = 10f;
-    public List<string> m_randomTextsImportant = new List<string>();
-    public List<string> m_randomTexts = new List<string>();
-    public EffectList m_idleEffect = new EffectList();
-    public EffectList m_despawnEffect = new EffectList();
-    public static List<RavenText> m_tutorialsToShow = new List<RavenText>();
-    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact");
-    public string GetHoverName() => Localization.instance.Localize(m_name);
-    public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public DestructibleType GetDestructibleType() => DestructibleType.Character;
-    public void Damage(HitData hit) { m_despawnEffect.Create(transform.position, transform.rotation); if (m_visual != null) m_visual.SetActive(false); }
-    public static bool IsInstantiated() => UnityEngine.Object.FindObjectOfType<Raven>() != null;
-    public static void AddTempText(string key, string topic, string text, string label, bool munin) { m_tutorialsToShow.Add(new RavenText { m_key = key, m_topic = topic, m_text = text, m_label = label, m_munin = munin }); }
-}
-
 public interface TextReceiver { string GetText(); void SetText(string text); }

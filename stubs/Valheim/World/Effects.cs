@@ -102,14 +102,6 @@ public class MusicMan : MonoBehaviour
     public string GetCurrentMusic() => m_triggerMusic;
 }
 
-// shakes the camera when something big happens nearby (held as data)
-public class CamShaker : MonoBehaviour
-{
-    public float m_strength = 1f, m_range = 50f, m_delay;
-    public bool m_continous, m_continousDuration, m_localOnly;
-    private void Start() { }
-}
-
 // per-object material values the game sets over the shared materials
 public class MaterialMan : MonoBehaviour
 {

@@ -1,9 +1,0 @@
-// The engine's stand-in: ScriptableObject placeholder (the engine part owns it) with only what the characters part uses.
-namespace UnityEngine
-{
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-        public static ScriptableObject CreateInstance(System.Type t) => (ScriptableObject)System.Activator.CreateInstance(t);
-    }
-}

@@ -1,4 +1,0 @@
-// The game's stand-in: placeholder Container for the UI part until the characters part's lands.
-using UnityEngine;
-
-public class Container : MonoBehaviour { }
