@@ -40,15 +40,6 @@ public partial class GrimuarUI : MonoBehaviour
         internal string Example;
         internal TutKind Kind;
     }
-    internal sealed class TutGeom
-    {
-        internal Rect Prev;
-        internal Rect Next;
-        internal Rect Board;
-        internal Rect Illus;
-        internal Rect Text;
-        internal Rect Dots;
-    }
     private sealed class WhereDef
     {
         internal MagiaRuneId Id;
