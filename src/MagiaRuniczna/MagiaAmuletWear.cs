@@ -209,7 +209,7 @@ namespace MagiaRuniczna
 
         /// <summary>Świeci? Tylko Naudiza i tylko naciągnięty amulet.</summary>
         internal static bool Lit(bool equipped, int rune, float charge)
-            => equipped && rune == (int)MagiaRuneId.RNaudiz && charge > 0f;
+            => equipped && rune == (int)MagiaRuneId.Naudiz && charge > 0f;
 
         /// <summary>Amulet gracza, jeżeli ma założony.</summary>
         internal static ItemDrop.ItemData WornAmuletOf(Player p)
@@ -459,8 +459,8 @@ namespace MagiaRuniczna
                             int ringKind = wr != null && IsRingItem(wr) ? MagiaAmulet.KindOf(wr)
                                 : w != null && IsRingItem(w) && wr == null ? MagiaAmulet.KindOf(w) : -1;
                             if (z.GetInt(ZRingKind, -1) != ringKind) z.Set(ZRingKind, ringKind);
-                            bool ansuzBit = (worked && MagiaAmuletPassive.Active == (int)MagiaRuneId.RAnsuz)
-                                || (worked2 && MagiaAmuletPassive.Active2 == (int)MagiaRuneId.RAnsuz);
+                            bool ansuzBit = (worked && MagiaAmuletPassive.Active == (int)MagiaRuneId.Ansuz)
+                                || (worked2 && MagiaAmuletPassive.Active2 == (int)MagiaRuneId.Ansuz);
                             // The amulet-only result is kept before "worked" is widened with the
                             // ring. The travel record needs each slot separately, while the shared
                             // "active" bit covers both.
