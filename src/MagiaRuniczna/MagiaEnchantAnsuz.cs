@@ -70,7 +70,7 @@ namespace MagiaRuniczna
             catch (Exception e) { MagiaLog.Site("MagiaEnchantAnsuz.Register", e); }
             // The Ansuz weapon only tags the hit with the mark hash; stacks are counted in
             // RpcDamagePostfix.
-            MagiaEnchantEffects.RegisterWeapon(MagiaRuneId.RuneAnsuz, (a, t, h) => MagiaEnchantEffects.MarkStatus(h, Hash, true));
+            MagiaEnchantEffects.RegisterWeapon(MagiaRuneId.Ansuz, (a, t, h) => MagiaEnchantEffects.MarkStatus(h, Hash, true));
             try
             {
                 var se = ScriptableObject.CreateInstance<SE_Mark>();
@@ -83,7 +83,7 @@ namespace MagiaRuniczna
                 global::Jotunn.Managers.ItemManager.Instance.AddStatusEffect(new global::Jotunn.Entities.CustomStatusEffect(se, false));
             }
             catch (Exception e) { MagiaLog.Site("MagiaEnchantAnsuz.Register#Mannaz", e); }
-            MagiaEnchantEffects.RegisterWeapon(MagiaRuneId.RuneMannaz, (a, t, h) => MagiaEnchantEffects.MarkStatus(h, MannazHash, true));
+            MagiaEnchantEffects.RegisterWeapon(MagiaRuneId.Mannaz, (a, t, h) => MagiaEnchantEffects.MarkStatus(h, MannazHash, true));
         }
 
         internal static void ApplyHooks(global::HarmonyLib.Harmony h)

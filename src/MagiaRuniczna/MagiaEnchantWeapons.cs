@@ -108,7 +108,7 @@ internal static class MagiaEnchantWeapons {
         RootLvl(h, t.GetInstanceID(),
             MagiaEnchantEffects.Roll(MagiaEnchantEffects.ForTarget(t, MagiaEnchantLevelFx.RootChance(MagiaEnchantLevels.LevelOf(MagiaEnchantEffects.Ctx)))),
             Time.time, t.IsBoss(), MagiaEnchantLevels.LevelOf(MagiaEnchantEffects.Ctx)));
-    MagiaEnchantEffects.RegisterWeapon(MagiaRuneId.Othala, (_p, t, h) =>
+    MagiaEnchantEffects.RegisterWeapon(MagiaRuneId.Shelter, (_p, t, h) =>
         Boost(h, InHome(_p.transform.position)
             ? MagiaRules593.StackMul(MagiaEnchantAnsuz.LastMarkAdd, MagiaEnchantEffects.ForTarget(t, OthalaBonus))
             : 1f));

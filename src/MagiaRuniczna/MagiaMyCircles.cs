@@ -264,7 +264,7 @@ namespace MagiaRuniczna
                 foreach (ZDO sl in pillars)
                 {
                     int a = sl.GetInt(PillarSockets.Key("mr_slup_rune", 0), -1), b = sl.GetInt(PillarSockets.Key("mr_slup_rune", 1), -1);
-                    bool fut = a == (int)MagiaRuneId.Inguz || b == (int)MagiaRuneId.Inguz;
+                    bool fut = a == (int)MagiaRuneId.Ingwaz || b == (int)MagiaRuneId.Ingwaz;
                     outp.Write(sl.m_uid);
                     outp.Write(PillarKind);
                     outp.Write(sl.GetPosition());

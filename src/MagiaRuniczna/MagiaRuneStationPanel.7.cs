@@ -25,7 +25,7 @@ namespace MagiaRuniczna
             var res = new List<KeyValuePair<string, int>> { new KeyValuePair<string, int>("Resin", 1) };
             ok = ok && OrbsMatch(new[] { "Resin", null, null }, res) &&
                 !OrbsMatch(new[] { "Resin", "Amber", null }, res);
-            var a1 = MagiaAmulet.RecipeFor(MagiaRuneId.Tyr);
+            var a1 = MagiaAmulet.RecipeFor(MagiaRuneId.Tiwaz);
             ok = ok && a1 != null && a1.Count == 3 &&
                 OrbsMatch(new[] { "Resin", "Amber", "GreydwarfEye" }, a1) &&
                 !OrbsMatch(new[] { "Resin", null, "Amber" }, a1);

@@ -24,7 +24,7 @@ namespace MagiaRuniczna
             try
             {
                 PillarSockets.DictStore d = new PillarSockets.DictStore();
-                int a = (int)MagiaRuneId.Hagalaz, b = (int)MagiaRuneId.Raidho;
+                int a = (int)MagiaRuneId.Dance, b = (int)MagiaRuneId.Raidho;
                 // The same rune cannot occupy two sockets, so the second Insert of Hagalaz must
                 // fail while Raidho goes in.
                 if (!PillarSockets.Insert(d, 0, a, 4, 10f, 3, 7L)) return false;
@@ -52,12 +52,12 @@ namespace MagiaRuniczna
             {
                 // zapis bez przyrostka czyta się jak pierwsze gniazdo; drugie gniazdo używa przyrostka
                 PillarSockets.DictStore d = new PillarSockets.DictStore();
-                d.SetInt("mr_slup_rune", (int)MagiaRuneId.Jera);
+                d.SetInt("mr_slup_rune", (int)MagiaRuneId.Jeran);
                 d.SetInt("mr_slup_level", 3);
                 d.SetFloat("mr_slup_radius", 9f);
                 d.SetFloat("mr_slup_pool", 250f);
                 PillarSockets.State s0 = PillarSockets.Read(d, 0), s1 = PillarSockets.Read(d, 1);
-                return s0.Rune == (int)MagiaRuneId.Jera && s0.Level == 3 && Mathf.Abs(s0.Radius - 9f) < 0.001f && s1.Rune == -1
+                return s0.Rune == (int)MagiaRuneId.Jeran && s0.Level == 3 && Mathf.Abs(s0.Radius - 9f) < 0.001f && s1.Rune == -1
                     && PillarSockets.Key("mr_slup_rune", 0) == "mr_slup_rune" && PillarSockets.Key("mr_slup_rune", 1) == "mr_slup_rune_2"
                     && PillarSockets.Key("mr_slup_pool", 0) == "mr_slup_pool";
             }
@@ -84,7 +84,7 @@ namespace MagiaRuniczna
 
         private static bool PillarBindOk()
         {
-            int wunjo = (int)MagiaRuneId.Wunjo, gebo = (int)MagiaRuneId.Gebo, hagalaz = (int)MagiaRuneId.Hagalaz;
+            int wunjo = (int)MagiaRuneId.Wunjo, gebo = (int)MagiaRuneId.Gebo, hagalaz = (int)MagiaRuneId.Dance;
             // The bindrune of Wunjo and Gebo is 24 in either order. Any other pair, an empty
             // socket or a doubled rune gives -1.
             if (PillarSockets.Bindrune(wunjo, gebo) != 24 || PillarSockets.Bindrune(gebo, wunjo) != 24) return false;

@@ -467,8 +467,8 @@ namespace MagiaRuniczna
         {
             switch ((MagiaRuneId)(byte)id)
             {
-                case MagiaRuneId.Sowilo: return "Sowilo";
-                case MagiaRuneId.Hagalaz: return "Hagalaz";
+                case MagiaRuneId.Light: return "Sowilo";
+                case MagiaRuneId.Dance: return "Hagalaz";
                 default: return ((MagiaRuneId)(byte)id).ToString();
             }
         }
