@@ -77,8 +77,7 @@ namespace MagiaRuniczna
                 foreach (MagiaBudowle938Rules.Entry e in MagiaBudowle938Rules.All) { pl[e.TokenKey] = e.Pl; en[e.TokenKey] = e.En; }
                 for (int i = 0; i < MagiaBudowle938Rules.Descs.GetLength(0); i++)
                 { pl[MagiaBudowle938Rules.Descs[i, 0]] = MagiaBudowle938Rules.Descs[i, 1]; en[MagiaBudowle938Rules.Descs[i, 0]] = MagiaBudowle938Rules.Descs[i, 2]; }
-                string lp = "Polish";
-                loc.AddTranslation(ref lp, pl);
+                loc.AddTranslation("Polish", pl);
                 loc.AddTranslation("English", MagiaLoc951.EnglishTable(pl, en));
                 PrefabManager.OnVanillaPrefabsAvailable -= OnVanilla;
                 PrefabManager.OnVanillaPrefabsAvailable += OnVanilla;

@@ -83,8 +83,7 @@ namespace MagiaRuniczna
                     { key + "_desc", "Crystallised rune power. Made in the Essence Converter; used by the Rune Circle, " +
                       "enchanting, the Runic Belt, Bifrost and the Star ritual." }
                 };
-                string lp = "Polish";
-                loc.AddTranslation(ref lp, pl);
+                loc.AddTranslation("Polish", pl);
                 loc.AddTranslation("English", MagiaLoc951.EnglishTable(pl, en));
                 // Removed before adding, so a second Register never builds the item twice.
                 PrefabManager.OnVanillaPrefabsAvailable -= OnVanilla;

@@ -120,8 +120,7 @@ namespace MagiaRuniczna
                     { TorchToken, "Ritual torch" },
                     { TorchToken + "_desc", "Five of these at the points of a pentagram open the Star ritual. Afterwards they point at the chunk." }
                 };
-                string lp = "Polish";
-                loc.AddTranslation(ref lp, pl);
+                loc.AddTranslation("Polish", pl);
                 loc.AddTranslation("English", MagiaLoc951.EnglishTable(pl, en));
                 PrefabManager.OnVanillaPrefabsAvailable -= OnVanilla;
                 PrefabManager.OnVanillaPrefabsAvailable += OnVanilla;
