@@ -93,6 +93,7 @@ namespace MagiaRuniczna
             {
                 string name = g.Holder == null ? m.Name : g.Name + "." + m.Name;
                 bool ok;
+                string thrown = null;
                 try
                 {
                     object r = m.GetParameters().Length == 0 ? m.Invoke(holder, null) : m.Invoke(holder, new object[] { sb });
@@ -102,9 +103,16 @@ namespace MagiaRuniczna
                 {
                     Exception ex = tie.InnerException ?? tie;
                     ok = false;
-                    sb.AppendLine("    " + name + ": " + ex.GetType().Name + ": " + ex.Message);
+                    thrown = ex.GetType().Name + ": " + ex.Message;
                 }
                 fails += IsGfxName(m.Name) ? CheckGfx(name, ok, sb) : Check(name, ok, sb);
+                if (thrown != null) sb.AppendLine("    wyjątek: " + thrown);
+                // A failed holder check leaves its reasons in its public string fields (the rules'
+                // SelfTest out texts); they go under the failure line.
+                if (!ok && holder != null)
+                    foreach (FieldInfo f in g.Holder.GetFields(BindingFlags.Public | BindingFlags.Instance))
+                        if (f.FieldType == typeof(string) && f.GetValue(holder) is string why && why.Length > 0)
+                            sb.AppendLine("    " + f.Name + ": " + why);
             }
             return fails;
         }
