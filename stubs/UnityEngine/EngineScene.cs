@@ -64,6 +64,7 @@ namespace UnityEngine
             {
                 if (m.Invoke(mb, null) is IEnumerator e && (name == "Start")) StartCoroutine(mb, e);
             }
+            catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
             catch (TargetInvocationException e) { OnException(e.InnerException ?? e, mb.GetType().FullName + "." + name); }
         }
 
@@ -183,6 +184,20 @@ namespace UnityEngine
         internal static void CancelInvoke(MonoBehaviour owner, string method) => s_invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
         internal static bool IsInvoking(MonoBehaviour owner, string method) => s_invokes.Exists(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
 
+        // Scripts run in their [DefaultExecutionOrder] (lower first), otherwise in the order they were added.
+        private static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
+        private static int Order(Type t)
+        {
+            if (!s_order.TryGetValue(t, out int o)) s_order[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return o;
+        }
+        private static MonoBehaviour[] Ordered(List<MonoBehaviour> l)
+        {
+            var a = l.ToArray(); var keys = new (int, int)[a.Length];
+            for (int i = 0; i < a.Length; i++) keys[i] = (Order(a[i].GetType()), i);
+            Array.Sort(keys, a);
+            return a;
+        }
         private static bool Runs(MonoBehaviour mb) => !mb.m_destroyed && mb.enabled && mb.gameObject.activeInHierarchy;
 
         // One frame of the engine: the clock, Start, FixedUpdate, Update, Invoke, coroutines, LateUpdate,
@@ -191,7 +206,7 @@ namespace UnityEngine
         {
             Time.deltaTime = dt * Time.timeScale; Time.unscaledDeltaTime = dt;
             Time.time += Time.deltaTime; Time.unscaledTime += dt; Time.frameCount++;
-            var snapshot = s_behaviours.ToArray();
+            var snapshot = Ordered(s_behaviours);
             foreach (var mb in snapshot) if (Runs(mb) && !mb.m_started) { mb.m_started = true; Send(mb, "Start"); }
             Time.inFixedTimeStep = true;
             for (float f = Time.fixedTime; f + Time.fixedDeltaTime <= Time.time; f += Time.fixedDeltaTime)
@@ -211,7 +226,8 @@ namespace UnityEngine
             }
             StepRoutines(false);
             foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "LateUpdate");
-            foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
+            try { Application.BeforeRender(); } catch (Exception e) { OnException(e, "Application.onBeforeRender"); }
+            foreach (var ev in GUI.FrameEvents()) { Event.current = ev; foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) { GUI.BeginOnGUI(); Send(mb, "OnGUI"); } }
             StepRoutines(true);
             foreach (var d in s_pendingDestroy.ToArray()) if (d.at <= Time.time) { s_pendingDestroy.Remove(d); DestroyNow(d.obj); }
             Input.EndFrame();
@@ -261,7 +277,7 @@ namespace UnityEngine
             {
                 if (c.m_destroyed) continue;
                 var nc = go.AddComponentRaw(c.GetType());
-                if (nc is Transform nt) { var st = (Transform)c; nt.localPosition = st.localPosition; nt.localRotation = st.localRotation; nt.localScale = st.localScale; }
+                if (nc is Transform nt) { var st = (Transform)c; nt.localPosition = st.localPosition; nt.localRotation = st.localRotation; nt.localScale = st.localScale; if (nt is RectTransform nr) nr.CopyFrom((RectTransform)st); }
                 if (nc is MonoBehaviour) s_behaviours.Add((MonoBehaviour)nc);
                 map[c] = nc;
             }
@@ -301,6 +317,7 @@ namespace UnityEngine
                 for (int i = 0; i < a.Length; i++) na.SetValue(CopyValue(a.GetValue(i), map, shallow), i);
                 return na;
             }
+            if (v is IEngineData data) return data.Copy();
             if (shallow) return v;
             if (v is IList list && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
             {
@@ -330,6 +347,8 @@ namespace UnityEngine
         private static Object CloneAsset(Object original)
         {
             var t = original.GetType();
+            var own = original.CopyAsset();
+            if (own != null) { own.name = original.name + "(Clone)"; return own; }
             var copy = (Object)Activator.CreateInstance(t, true);
             for (var k = t; k != null && k != typeof(Object); k = k.BaseType)
                 foreach (var f in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -338,6 +357,9 @@ namespace UnityEngine
             return copy;
         }
     }
+
+    // Data that an engine component keeps in a class of its own: copied, not shared, by Instantiate.
+    internal interface IEngineData { object Copy(); }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }

@@ -95,12 +95,6 @@ public class MusicMan : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 }
 
-// shakes the camera when something big happens nearby (held as data)
-public class CamShaker : MonoBehaviour
-{
-    private void Start() { }
-}
-
 // per-object material values the game sets over the shared materials
 public class MaterialMan : MonoBehaviour
 {

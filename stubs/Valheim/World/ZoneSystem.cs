@@ -22,6 +22,8 @@ public class ZoneSystem : MonoBehaviour
     public class ZoneVegetation
     {
         public string m_name = "veg";
+        public bool m_forcePlacement, m_blockCheck = true;
+        public float m_groupRadius;
         public GameObject m_prefab;
         public bool m_enable = true;
         public float m_min, m_max = 10f;
