@@ -78,12 +78,13 @@ internal static class VanillaPrefabs
         {
             var go = Net(p[0], true);
             var piece = Add(go, "Piece");
-            Set(piece, "m_name", "$piece_" + p[0].ToLowerInvariant());
+            string token = "$piece_" + p[0].ToLowerInvariant().Replace("piece_", "");
+            Set(piece, "m_name", token);
             Add(go, "WearNTear");
             if (p[1] != "")
             {
                 var c = Add(go, p[1]);
-                if (p[1] == "CraftingStation") Set(c, "m_name", "$piece_" + p[0].ToLowerInvariant());
+                if (p[1] == "CraftingStation") Set(c, "m_name", token);
             }
             netPrefabs.Add(go); byName[p[0]] = go;
         }
