@@ -46,6 +46,10 @@ public class Game : MonoBehaviour
     private float m_saveTimer;
     private void Update()
     {
+        // the local player has died: after a while it comes back at the spawn point
+        var local = Player.m_localPlayer;
+        if (local != null && m_firstSpawn && !m_requestRespawn) RequestRespawn(0f, false);   // the first spawn: at the logout point or the world's start
+        if (local != null && local.IsDead() && !m_requestRespawn) RequestRespawn(10f, true);
         if (m_requestRespawn) UpdateRespawn(Time.deltaTime);
         m_saveTimer += Time.deltaTime;
         if (m_saveTimer >= m_saveInterval)
@@ -63,7 +67,17 @@ public class Game : MonoBehaviour
     {
         if (!FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, dt)) return;
         m_requestRespawn = false;
-        SpawnPlayer(point);
+        var local = Player.m_localPlayer;
+        if (local != null)
+        {
+            // the same character stands up again at the spawn point
+            local.transform.position = point;
+            local.OnRespawn();
+            m_firstSpawn = false;
+            SetLocalPlayerObject(local.gameObject);
+            PlayerSpawned?.Invoke(local.gameObject);
+        }
+        else SpawnPlayer(point);
     }
     // where the player comes back: the bed of the profile, else the world's start (the ground at 0,0)
     [MethodImpl(MethodImplOptions.NoInlining)]
