@@ -12,7 +12,8 @@ internal static partial class GameWorld
     internal static GameObject Main { get; private set; }
     internal static GameObject PrefabHolder { get; private set; }
     private static List<GameObject> s_netPrefabs, s_otherPrefabs, s_items;
-    private static ObjectDB s_gameDB;   // the game's own database, as shipped: what the menu copies
+    private static ObjectDB s_gameDB;
+    private static ZoneSystem.ZoneLocation s_startTemple;   // the game's own database, as shipped: what the menu copies
 
     static partial void StartWorld()
     {
@@ -21,6 +22,7 @@ internal static partial class GameWorld
         PrefabHolder.SetActive(false);
         Object.DontDestroyOnLoad(PrefabHolder);
         VanillaPrefabs.Build(PrefabHolder.transform, out s_netPrefabs, out s_otherPrefabs, out s_items);
+        s_startTemple = VanillaPrefabs.StartTemple(PrefabHolder.transform, s_netPrefabs);
         var dbHolder = new GameObject("_GameMainObjectDB");
         dbHolder.transform.SetParent(PrefabHolder.transform);
         s_gameDB = dbHolder.AddComponent<ObjectDB>();
@@ -46,7 +48,8 @@ internal static partial class GameWorld
         scene.m_nonNetViewPrefabs.AddRange(s_otherPrefabs);
         var db = Main.AddComponent<ObjectDB>();
         db.m_items.AddRange(s_items);
-        Main.AddComponent<ZoneSystem>();
+        var zones = Main.AddComponent<ZoneSystem>();
+        zones.m_locations.Add(s_startTemple);
         Main.AddComponent<EnvMan>();
         Main.AddComponent<ClutterSystem>();
         Main.AddComponent<AudioMan>();
@@ -56,6 +59,7 @@ internal static partial class GameWorld
         Main.AddComponent<Game>();
         Main.SetActive(true);   // Awake of each, in that order
         WorldGenerator.Initialize(ZNet.World);
+        zones.PlaceStartLocation(s_startTemple);
         var water = new GameObject("WaterVolume");
         water.transform.SetParent(Main.transform);
         water.AddComponent<WaterVolume>();

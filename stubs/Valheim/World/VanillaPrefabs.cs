@@ -158,6 +158,16 @@ internal static class VanillaPrefabs
         if (f != null && f.FieldType.IsEnum && Enum.IsDefined(f.FieldType, value)) f.SetValue(o, Enum.Parse(f.FieldType, value));
     }
 
+    // the world's start: a temple at the centre, where new characters first stand
+    internal static ZoneSystem.ZoneLocation StartTemple(Transform holder, List<GameObject> netPrefabs)
+    {
+        var go = Net("StartTemple", true);
+        var loc = go.AddComponent<Location>();
+        loc.m_exteriorRadius = 20f; loc.m_noBuild = false;
+        netPrefabs.Add(go);
+        return new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple", m_prefab = go, m_exteriorRadius = 20f, m_iconAlways = true, m_biome = Heightmap.Biome.Meadows };
+    }
+
     // what the world spawns around the player: a boar now and then in the meadows by day
     internal static SpawnSystemList SpawnList(Transform holder)
     {

@@ -272,6 +272,12 @@ public class ZoneSystem : MonoBehaviour
         biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(p) : Heightmap.Biome.Meadows;
         biomeArea = Heightmap.BiomeArea.Median;
     }
+    // the start location stands at the world's centre
+    internal void PlaceStartLocation(ZoneLocation location)
+    {
+        var zone = GetZone(Vector3.zero);
+        m_locationInstances[zone] = new LocationInstance { m_location = location, m_position = Vector3.zero, m_placed = IsZoneGenerated(zone) };
+    }
     public ZoneLocation GetLocation(string name) { foreach (var l in m_locations) if (l.m_prefabName == name) return l; return null; }
 }
 
