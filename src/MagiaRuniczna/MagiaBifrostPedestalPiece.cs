@@ -642,14 +642,14 @@ namespace MagiaRuniczna
             harmony.Patch(original, prefix: new HarmonyMethod(typeof(MagiaBifrostPedestalPiece), nameof(TryPlacePrefix)));
         }
 
-        private static bool TryPlacePrefix(Player __instance, Piece piece)
+        private static bool TryPlacePrefix(Player __instance, Piece piece, GameObject ___m_placementGhost)
         {
             try
             {
                 if (piece == null || piece.gameObject == null || piece.gameObject.name == null) return true;
                 if (piece.gameObject.name.IndexOf(MagiaBifrostPedestalRules.PrefabName, StringComparison.Ordinal) < 0) return true;
                 if (__instance == null || __instance != Player.m_localPlayer) return true;
-                GameObject ghost = __instance.m_placementGhost;
+                GameObject ghost = ___m_placementGhost;
                 Vector3 at = ghost != null ? ghost.transform.position : __instance.transform.position;
                 ZDO ring; float dist;
                 MagiaBifrostPedestalRules.PlaceIssue issue = NearestRing(at, null, out ring, out dist);
