@@ -70,6 +70,7 @@ public class ZNet : MonoBehaviour
         m_zdoMan.Update(Time.deltaTime);
         var player = LocalCharacter();
         if (player != null) m_referencePosition = player.transform.position;
+        m_localPeer.m_refPos = m_referencePosition;
         UpdatePlayerList();
     }
     // the local player's character: the object whose ZDO the peer names
