@@ -173,12 +173,49 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman.ApplyStatusEffectSpeedMods(ref s, dir);
         Vector3 vel = dir * s;
         m_seman.ModifyWalkVelocity(ref vel);
-        m_currentVel = Vector3.Lerp(m_currentVel, vel, Mathf.Clamp01(m_acceleration));
-        if (m_currentVel.sqrMagnitude > 0f) transform.position += m_currentVel * dt;
+        float vy = m_currentVel.y;
+        Vector3 horizontal = Vector3.Lerp(new Vector3(m_currentVel.x, 0f, m_currentVel.z), new Vector3(vel.x, 0f, vel.z), Mathf.Clamp01(m_acceleration));
+        if (m_flying) vy = vel.y;
+        else if (!m_onGround) vy -= 20f * dt;
+        else if (vy < 0f) vy = 0f;
+        m_currentVel = new Vector3(horizontal.x, vy, horizontal.z);
+        if (m_currentVel.sqrMagnitude <= 0f) return;
+        Vector3 pos = transform.position + m_currentVel * dt;
+        if (!m_flying)
+        {
+            float ground = GetGroundLevel(pos);
+            if (pos.y <= ground) { pos.y = ground; if (m_currentVel.y < 0f) m_currentVel.y = 0f; if (!m_onGround) { transform.position = pos; Landed(); } }
+            else if (pos.y > ground + 0.1f && m_onGround && m_currentVel.y > 0f) m_onGround = false;
+        }
+        transform.position = pos;
+    }
+    // The ground under a point: the world's terrain where there is one, else where the character stood.
+    protected float GetGroundLevel(Vector3 p)
+    {
+        if (ZoneSystem.instance != null) return ZoneSystem.instance.GetGroundHeight(p);
+        return m_onGround ? transform.position.y : m_standingLevel;
+    }
+    protected float m_standingLevel;
+    private void Landed()
+    {
+        m_onGround = true;
+        float fall = m_maxAirAltitude - transform.position.y;
+        m_maxAirAltitude = transform.position.y;
+        if (IsPlayer() && fall > 4f && !m_flying)
+        {
+            float damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+            m_seman.ModifyFallDamage(damage, ref damage);
+            if (damage > 0f)
+            {
+                var hit = new HitData(); hit.m_damage.m_damage = damage; hit.m_point = transform.position; hit.m_dir = Vector3.up; hit.m_hitType = HitData.HitType.Fall;
+                Damage(hit);
+            }
+        }
+        m_onLand?.Invoke(transform.position);
     }
     protected virtual void UpdateGroundContact(float dt)
     {
-        if (m_onGround) { m_lastGroundTouch = 0f; m_fallTimer = 0f; m_maxAirAltitude = transform.position.y; return; }
+        if (m_onGround) { m_lastGroundTouch = 0f; m_fallTimer = 0f; m_maxAirAltitude = transform.position.y; m_standingLevel = transform.position.y; return; }
         m_lastGroundTouch += dt;
         m_fallTimer += dt;
         m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);

@@ -58,15 +58,13 @@ public class Inventory
                 int add = Mathf.Min(free.m_shared.m_maxStackSize - free.m_stack, left);
                 free.m_stack += add; left -= add;
             }
-            if (left > 0)
+            while (left > 0)
             {
                 Vector2i slot = FindEmptySlot(TopFirst(item));
-                if (slot.x >= 0)
-                {
-                    var copy = item.Clone(); copy.m_stack = left; copy.m_gridPos = slot;
-                    m_inventory.Add(copy);
-                }
-                else result = false;
+                if (slot.x < 0) { result = false; break; }
+                var copy = item.Clone(); copy.m_stack = Mathf.Min(left, item.m_shared.m_maxStackSize); copy.m_gridPos = slot;
+                m_inventory.Add(copy);
+                left -= copy.m_stack;
             }
         }
         else

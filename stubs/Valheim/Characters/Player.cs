@@ -119,7 +119,6 @@ public class Player : Humanoid
         if (m_skills == null) m_skills = gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
         SetupAwake();
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && m_localPlayer == null) m_localPlayer = this;
         m_name = string.IsNullOrEmpty(m_name) ? "Human" : m_name;
     }
     private void SetupAwake()
@@ -151,6 +150,34 @@ public class Player : Humanoid
         UpdatePlacement(takeInput, dt);
         UpdateHover();
         UpdateCrouch(dt);
+        AutoPickup(dt);
+        if (takeInput) PlayerInput();
+    }
+    // The buttons the game handles in the Player itself: use, the hotbar, placing and removing pieces.
+    private void PlayerInput()
+    {
+        if (ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+        for (int i = 0; i < 8; i++) if (ZInput.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
+        if (InPlaceMode())
+        {
+            if (ZInput.GetButtonDown("Attack")) PlaceSelectedPiece();
+            if (ZInput.GetButtonDown("Remove")) RemovePiece();
+        }
+    }
+    public void UseHotbarItem(int index)
+    {
+        var item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
+    private void AutoPickup(float dt)
+    {
+        if (IsTeleporting() || m_autoPickupRange <= 0f) return;
+        foreach (var drop in ItemDrop.s_instances.ToArray())
+        {
+            if (drop == null || !drop.m_autoPickup || !drop.CanPickup(true) || Vector3.Distance(drop.transform.position, GetCenterPoint()) > m_autoPickupRange) continue;
+            if (!m_inventory.CanAddItem(drop.m_itemData)) continue;
+            if (Pickup(drop.gameObject, true, true)) m_autopickupEffects.Create(drop.transform.position, Quaternion.identity);
+        }
     }
     protected virtual void LateUpdate()
     {
@@ -159,7 +186,24 @@ public class Player : Humanoid
     }
     public bool TakeInput() => !IsDead() && !m_teleporting && !m_sleeping;
     private void UpdateEyeRotation() { m_lookDir = Quaternion.Euler(m_lookPitch, transform.rotation.eulerAngles.y, 0f) * Vector3.forward; }
-    private void UpdateHover() { }
+    // The nearest thing that can be hovered in front of the eyes, within reach.
+    private void UpdateHover()
+    {
+        GameObject best = null; float bestD = float.MaxValue;
+        Vector3 eye = GetEyePoint();
+        foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(mb is Hoverable) && !(mb is Interactable)) continue;
+            if (mb.gameObject == gameObject || mb.transform.IsChildOf(transform)) continue;
+            if (m_placementGhost != null && mb.transform.IsChildOf(m_placementGhost.transform)) continue;
+            Vector3 to = mb.transform.position - eye;
+            float d = to.magnitude;
+            if (d > m_maxInteractDistance || d >= bestD) continue;
+            if (d > 0.5f && Vector3.Angle(m_lookDir, to) > 45f) continue;
+            best = mb.gameObject; bestD = d;
+        }
+        SetHovering(best);
+    }
     private void UpdateCrouch(float dt) { }
     private void UpdateBaseValue(float dt)
     {
@@ -272,9 +316,12 @@ public class Player : Humanoid
         SetRun(run);
         m_crouch = crouch;
         if (jump) Jump();
-        if (attack || attackHold) StartAttack(null, false);
-        else if (secondaryAttack || secondaryAttackHold) StartAttack(null, true);
-        SetBlocking(blockHold);
+        if (!InPlaceMode())
+        {
+            if (attack || attackHold) StartAttack(null, false);
+            else if (secondaryAttack || secondaryAttackHold) StartAttack(null, true);
+            SetBlocking(blockHold);
+        }
     }
     public void SetMouseLook(Vector2 mouseLook)
     {
@@ -303,6 +350,7 @@ public class Player : Humanoid
         if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("playerID", playerID); m_nview.GetZDO().Set("playerName", name); }
     }
     public string GetPlayerName() => m_playerName;
+    public void SetLocalPlayer() { if (m_localPlayer == this) return; m_localPlayer = this; }
     public override string GetHoverName() => m_playerName;
     public override string GetHoverText() => "";
     public static List<Player> GetAllPlayers() { s_players.RemoveAll(p => p == null); return s_players; }
@@ -656,6 +704,13 @@ public class Player : Humanoid
         m_foods.Clear();
         m_onDeath?.Invoke();
         Message(MessageHud.MessageType.TopLeft, "$msg_youdied");
+        if (this != m_localPlayer || Game.instance == null) return;
+        // the game keeps what the player knows in the profile, comes back after a while and removes the body
+        var profile = Game.instance.GetPlayerProfile();
+        profile.SetDeathPoint(transform.position);
+        var pkg = new ZPackage(); Save(pkg); profile.m_playerData = pkg.GetArray();
+        Game.instance.RequestRespawn(10f, true);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject);
     }
     private void CreateTombStone()
     {
@@ -713,7 +768,7 @@ public class Player : Humanoid
         m_skills.Load(pkg);
         m_customData.Clear(); n = pkg.ReadInt(); for (int i = 0; i < n; i++) { string k = pkg.ReadString(); m_customData[k] = pkg.ReadString(); }
         m_stamina = pkg.ReadSingle(); m_maxEitr = pkg.ReadSingle(); m_eitr = pkg.ReadSingle();
-        SetMaxHealth(maxHealth); SetHealth(health);
+        SetMaxHealth(maxHealth); SetHealth(health > 0f ? health : maxHealth);   // a body saved dead comes back whole
         foreach (var item in m_inventory.GetAllItems().ToArray()) if (item.m_equipped) { item.m_equipped = false; EquipItem(item, false); }
     }
     public void SetInventorySize(int rows) { m_inventory.SetHeight(rows); }

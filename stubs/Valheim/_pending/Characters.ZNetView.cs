@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
+    public bool m_persistent;
     internal ZDO m_zdo = new ZDO();
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
