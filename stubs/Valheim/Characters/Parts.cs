@@ -1,0 +1,160 @@
+// The game's stand-in: small parts of creatures, items and pieces that src/ looks for on prefabs: Tail,
+// FootStep, RandomFlyingBird, ItemStyle, WeaponLoadState, BossStone, SpawnArea, MaterialVariation,
+// RandomMaterialValues. They hold their settings; what they draw, nothing here draws.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Tail : MonoBehaviour
+{
+    public List<Transform> m_tailJoints = new List<Transform>();
+    public float m_yMovementDistance = 0.5f;
+    public float m_yMovementFreq = 0.5f;
+    public float m_yMovementOffset = 0.2f;
+    public float m_maxAngle = 80f;
+    public float m_gravity = 2f;
+    public float m_gravityInWater = 0.1f;
+    public bool m_waterSurfaceCheck;
+    public bool m_groundCheck;
+    public float m_smoothness = 0.1f;
+    public float m_tailRadius;
+    public Character m_character;
+    public Rigidbody m_characterBody;
+    public Rigidbody m_tailBody;
+    protected virtual void Awake() { if (m_character == null) m_character = GetComponentInParent<Character>(); }
+}
+
+public class FootStep : MonoBehaviour
+{
+    [Flags] public enum MotionType { Jog = 1, Run = 2, Sneak = 4, Climbing = 8, Swimming = 16, Land = 32, Walk = 64 }
+    [Flags] public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Mud = 32, Grass = 64, GenericGround = 128, Metal = 256, Tar = 512, Ashlands = 1024, Lava = 2048, Everything = 4095 }
+
+    [Serializable]
+    public class StepEffect
+    {
+        public string m_name = "";
+        public MotionType m_motionType = MotionType.Jog;
+        public GroundMaterial m_material = GroundMaterial.Default;
+        public GameObject[] m_effectPrefabs = new GameObject[0];
+    }
+
+    public bool m_footlessFootsteps;
+    public float m_footlessTriggerDistance = 1f;
+    public float m_footstepCullDistance = 20f;
+    public List<StepEffect> m_effects = new List<StepEffect>();
+    public Transform[] m_feet = new Transform[0];
+    protected Character m_character;
+    protected virtual void Awake() { m_character = GetComponent<Character>(); }
+    public void OnFoot(int foot = 0)
+    {
+        foreach (var e in m_effects)
+            if ((e.m_motionType & MotionType.Jog) != 0)
+                foreach (var prefab in e.m_effectPrefabs) if (prefab != null) UnityEngine.Object.Instantiate(prefab, transform.position, Quaternion.identity);
+    }
+}
+
+public class RandomFlyingBird : MonoBehaviour
+{
+    public float m_flyRange = 20f;
+    public float m_minAlt = 5f;
+    public float m_maxAlt = 20f;
+    public float m_speed = 10f;
+    public float m_turnRate = 10f;
+    public float m_wpDuration = 1f;
+    public float m_flapDuration = 2f;
+    public float m_sailDuration = 4f;
+    public float m_landChance = 0.5f;
+    public float m_landDuration = 2f;
+    public float m_avoidDangerDistance = 4f;
+    public bool m_noRandomFlightAtNight = true;
+    public float m_randomNoiseIntervalMin = 3f;
+    public float m_randomNoiseIntervalMax = 6f;
+    public bool m_noNoiseAtNight = true;
+    public EffectList m_randomNoise = new EffectList();
+    public GameObject m_flyingModel;
+    public GameObject m_landedModel;
+    protected Vector3 m_spawnPoint;
+    protected Vector3 m_waypoint;
+    protected float m_waypointTimer;
+    protected virtual void Awake() { m_spawnPoint = transform.position; m_waypoint = m_spawnPoint; }
+    private void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        m_waypointTimer -= dt;
+        if (m_waypointTimer <= 0f)
+        {
+            m_waypointTimer = m_wpDuration;
+            m_waypoint = m_spawnPoint + new Vector3(UnityEngine.Random.Range(-m_flyRange, m_flyRange), UnityEngine.Random.Range(m_minAlt, m_maxAlt), UnityEngine.Random.Range(-m_flyRange, m_flyRange));
+        }
+        transform.position = Vector3.MoveTowards(transform.position, m_waypoint, m_speed * dt);
+    }
+}
+
+public class ItemStyle : MonoBehaviour
+{
+    public void Setup(int style) { m_style = style; }
+    internal int m_style;
+}
+
+public class WeaponLoadState : MonoBehaviour
+{
+    public GameObject m_unloaded;
+    public GameObject m_loaded;
+    protected Player m_owner;
+    protected virtual void Start() { m_owner = GetComponentInParent<Player>(); }
+}
+
+public class BossStone : MonoBehaviour
+{
+    public GameObject m_activeEffect;
+    public string m_completedMessage = "";
+}
+
+public class SpawnArea : MonoBehaviour
+{
+    [Serializable]
+    public class SpawnData { public GameObject m_prefab; public float m_weight; public int m_maxLevel = 1; public int m_minLevel = 1; }
+    public List<SpawnData> m_prefabs = new List<SpawnData>();
+    public float m_levelupChance = 15f;
+    public float m_spawnIntervalSec = 30f;
+    public float m_triggerDistance = 256f;
+    public bool m_setPatrolSpawnPoint = true;
+    public float m_spawnRadius = 2f;
+    public float m_nearRadius = 10f;
+    public float m_farRadius = 1000f;
+    public int m_maxNear = 3;
+    public int m_maxTotal = 20;
+    public bool m_onGroundOnly;
+    public EffectList m_spawnEffects = new EffectList();
+    private float m_spawnTimer;
+    private void FixedUpdate()
+    {
+        m_spawnTimer += Time.fixedDeltaTime;
+        if (m_spawnTimer < m_spawnIntervalSec || m_prefabs.Count == 0) return;
+        m_spawnTimer = 0f;
+        if (Player.GetClosestPlayer(transform.position, m_triggerDistance) == null) return;
+        int near = 0;
+        foreach (var c in Character.GetAllCharacters()) if (!c.IsPlayer() && Vector3.Distance(c.transform.position, transform.position) < m_nearRadius) near++;
+        if (near >= m_maxNear) return;
+        var data = m_prefabs[UnityEngine.Random.Range(0, m_prefabs.Count)];
+        if (data.m_prefab == null) return;
+        Vector3 at = transform.position + new Vector3(UnityEngine.Random.Range(-m_spawnRadius, m_spawnRadius), 0f, UnityEngine.Random.Range(-m_spawnRadius, m_spawnRadius));
+        var go = UnityEngine.Object.Instantiate(data.m_prefab, at, Quaternion.identity);
+        var ai = go.GetComponent<BaseAI>();
+        if (ai != null && m_setPatrolSpawnPoint) ai.SetPatrolPoint();
+        m_spawnEffects.Create(at, Quaternion.identity);
+    }
+}
+
+public class MaterialVariation : MonoBehaviour
+{
+    [Serializable] public class MaterialEntry { public Material m_material; public float m_weight = 1f; }
+    public int m_materialIndex;
+    public List<MaterialEntry> m_materials = new List<MaterialEntry>();
+}
+
+public class RandomMaterialValues : MonoBehaviour
+{
+    [Serializable] public class VectorProperty { public List<string> m_propertyNames = new List<string>(); public Vector4 m_minimum; public Vector4 m_maximum; }
+    public List<VectorProperty> m_vectorProperties = new List<VectorProperty>();
+}
