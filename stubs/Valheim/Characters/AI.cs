@@ -14,6 +14,7 @@ public class BaseAI : MonoBehaviour
     public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
     public bool m_mistVision;
+    public bool m_canBeAlerted = true;
     public EffectList m_alertedEffects = new EffectList();
     public EffectList m_idleSound = new EffectList();
     public float m_idleSoundInterval = 5f;
@@ -87,7 +88,7 @@ public class BaseAI : MonoBehaviour
     public virtual void OnDamaged(float damage, Character attacker) { m_timeSinceHurt = 0f; }
 
     public bool IsAlerted() => m_alerted;
-    public virtual void Alert() { if (!IsAlerted()) SetAlerted(true); }
+    public virtual void Alert() { if (m_canBeAlerted && !IsAlerted()) SetAlerted(true); }
     protected virtual void SetAlerted(bool alert)
     {
         if (m_alerted == alert) return;

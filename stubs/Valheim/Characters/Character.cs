@@ -455,11 +455,23 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual void Jump(bool force = false)
     {
         if (!force && (!IsOnGround() || IsDead() || m_jumpTimer < 0.2f)) return;
+        float cost = GetJumpStaminaUsage();
+        if (cost > 0f)
+        {
+            float use = cost;
+            m_seman.ModifyJumpStaminaUsage(cost, ref use);
+            if (!force && !HaveStamina(use)) { Message(MessageHud.MessageType.Center, "$msg_nostamina"); return; }
+            UseStamina(use);
+        }
+        Vector3 jump = m_moveDir * m_jumpForceForward;
+        jump.y = m_jumpForce * (HaveStamina() ? 1f : m_jumpForceTiredFactor);
+        m_seman.ApplyStatusEffectJumpMods(ref jump);
         m_jumpTimer = 0f;
         m_onGround = false;
-        m_currentVel.y = m_jumpForce;
+        m_currentVel = new Vector3(m_currentVel.x + jump.x, jump.y, m_currentVel.z + jump.z);
         m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }
+    protected virtual float GetJumpStaminaUsage() => 0f;
     public float GetJogSpeedFactor() => 1f;
     public float GetRunSpeedFactor() => 1f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;

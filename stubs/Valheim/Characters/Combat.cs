@@ -71,7 +71,7 @@ public class Attack
     public float m_drawDurationMin;
     public float m_drawStaminaDrain;
     public float m_drawEitrDrain;
-    public string m_requiresReload = "";
+    public bool m_requiresReload;
     public float m_reloadTime = 2f;
     public float m_reloadStaminaDrain;
     public float m_reloadEitrDrain;

@@ -24,6 +24,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_rootObjectOverride;
     public Vagon m_wagon;
     public GameObject m_destroyedLootPrefab;
+    public PlayerStatType m_discoverStat;
+    public Action m_onTakeAllSuccess;
     protected Inventory m_inventory;
     protected ZNetView m_nview;
     protected Piece m_piece;
@@ -91,6 +93,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         }
     }
     public bool IsInUse() => m_inUse;
+    public bool CanBeRemoved() => m_inventory.NrOfItems() == 0;
     public void SetInUse(bool inUse)
     {
         if (m_inUse == inUse) return;
@@ -113,6 +116,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         var p = Player.m_localPlayer;
         if (p == null || !granted) return;
         p.GetInventory().MoveAll(m_inventory);
+        m_onTakeAllSuccess?.Invoke();
         if (m_autoDestroyEmpty && m_inventory.NrOfItems() == 0) { if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); }
     }
     public void DropAllItems()

@@ -249,6 +249,7 @@ public class StationExtension : MonoBehaviour, Hoverable
     public CraftingStation m_craftingStation;
     public float m_maxStationDistance = 5f;
     public bool m_stack;
+    public bool m_continousConnection;
     public GameObject m_connectionPrefab;
     public Vector3 m_connectionOffset = new Vector3(0f, 0f, 0f);
     protected virtual void Awake() { if (!s_allExtensions.Contains(this)) s_allExtensions.Add(this); }

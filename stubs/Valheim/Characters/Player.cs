@@ -254,6 +254,19 @@ public class Player : Humanoid
     private void UpdateStats(float dt)
     {
         if (InIntro() || IsTeleporting()) return;
+        if (IsRunning() && IsOnGround() && !m_godMode)
+        {
+            float drain = m_runStaminaDrain * dt, use = drain;
+            m_seman.ModifyRunStaminaDrain(drain, ref use, m_moveDir);
+            UseStamina(use);
+            if (!HaveStamina()) SetRun(false);
+        }
+        else if (IsCrouching() && m_moveDir.magnitude > 0.1f && !m_godMode)
+        {
+            float drain = m_sneakStaminaDrain * dt, use = drain;
+            m_seman.ModifySneakStaminaUsage(drain, ref use);
+            UseStamina(use);
+        }
         m_staminaRegenTimer -= dt;
         if (m_stamina < m_maxStamina && m_staminaRegenTimer <= 0f)
         {
@@ -271,6 +284,7 @@ public class Player : Humanoid
     }
     public bool InIntro() => false;
     public float m_jumpStaminaUsage = 10f;
+    protected override float GetJumpStaminaUsage() => m_jumpStaminaUsage;
     public float m_slipperyControl = 0.1f;
     public float m_slipperyControlRun = 0.1f;
     protected float m_noise;

@@ -13,6 +13,8 @@ public class StatusEffect : ScriptableObject
     public Sprite m_icon;
     public bool m_flashIcon;
     public bool m_cooldownIcon;
+    public bool m_hidden;
+    public short m_hitVariant;
     public string m_tooltip = "";
     public StatusAttribute m_attributes;
     public string m_startMessage = "";
@@ -76,6 +78,9 @@ public class SE_Stats : StatusEffect
     public float m_staminaDrainPerSec;
     public float m_swimStaminaUseModifier;
     public float m_runStaminaDrainModifier;
+    public float m_runStaminaUseModifier;
+    public float m_swimSpeedModifier;
+    public Vector3 m_jumpModifier;
     public float m_jumpStaminaUseModifier;
     public float m_eitrOverTime;
     public float m_eitrOverTimeDuration;
@@ -150,12 +155,13 @@ public class SE_Stats : StatusEffect
     {
         if (skill == m_modifyAttackSkill || m_modifyAttackSkill == Skills.SkillType.All) hitData.m_damage.Modify(m_damageModifier);
     }
-    public override void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { drain += baseDrain * m_runStaminaDrainModifier; }
+    public override void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { drain += baseDrain * (m_runStaminaDrainModifier + m_runStaminaUseModifier); }
     public override void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse) { staminaUse += baseStaminaUse * m_jumpStaminaUseModifier; }
     public override void ModifyMaxCarryWeight(float baseLimit, ref float limit) { limit += m_addMaxCarryWeight; }
     public override void ModifyFallDamage(float baseDamage, ref float damage) { damage += baseDamage * m_fallDamageModifier; if (damage < 0f) damage = 0f; }
     public override void ModifyNoise(float baseNoise, ref float noise) { noise += baseNoise * m_noiseModifier; }
-    public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { speed += baseSpeed * m_speedModifier; }
+    public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { speed += baseSpeed * (character != null && character.IsSwimming() ? m_swimSpeedModifier : m_speedModifier); }
+    public override void ModifyJump(ref Vector3 jump) { jump = new Vector3(jump.x * (1f + m_jumpModifier.x), jump.y * (1f + m_jumpModifier.y), jump.z * (1f + m_jumpModifier.z)); }
     public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
         if (skill == m_skillLevel || m_skillLevel == Skills.SkillType.All) level += m_skillLevelModifier;

@@ -79,6 +79,7 @@ public class Ship : MonoBehaviour, IMonoUpdater
     public void Backward() { if (m_speed > Speed.Back) m_speed = m_speed == Speed.Slow ? Speed.Stop : m_speed - 1; else m_speed = Speed.Back; }
     public void Stop() { m_speed = Speed.Stop; }
     public bool HasPlayerOnboard() => m_players.Count > 0;
+    public bool CanBeRemoved() => m_players.Count == 0;
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
     public bool IsPlayerInBoat(long playerID) { foreach (var p in m_players) if (p.GetPlayerID() == playerID) return true; return false; }
     public List<Player> GetPlayers() => m_players;
