@@ -13,41 +13,17 @@ public class BaseAI : MonoBehaviour
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
-    public bool m_mistVision;
     public bool m_canBeAlerted = true;
     public EffectList m_alertedEffects = new EffectList();
-    public EffectList m_idleSound = new EffectList();
-    public float m_idleSoundInterval = 5f;
-    public float m_idleSoundChance = 0.5f;
-    public float m_moveMinAngle = 10f;
-    public bool m_smoothMovement = true;
-    public bool m_serpentMovement;
-    public float m_jumpInterval;
-    public bool m_randomCircleInterval;
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
     public bool m_randomFly;
-    public float m_chanceToTakeoff = 1f;
-    public float m_chanceToLand = 1f;
-    public float m_groundDuration = 10f;
-    public float m_airDuration = 10f;
-    public float m_maxLandAltitude = -10f;
-    public float m_takeoffTime = 5f;
     public float m_flyAltitudeMin = 3f;
     public float m_flyAltitudeMax = 10f;
-    public float m_flyAbsMinAltitude = 32f;
     public bool m_avoidFire;
     public bool m_afraidOfFire;
     public bool m_avoidWater = true;
-    public bool m_avoidLava = true;
-    public bool m_skipLavaTargets;
     public bool m_avoidLand;
-    public string m_spawnMessage = "";
-    public string m_deathMessage = "";
-    public string m_alertedMessage = "";
-    public float m_fleeRange = 25f;
-    public float m_fleeAngle = 45f;
-    public float m_fleeInterval = 2f;
     public bool m_patrol;
     public Action<Vector3> m_onBecameAggravated;
 
@@ -107,7 +83,6 @@ public class BaseAI : MonoBehaviour
     public void SetHuntPlayer(bool hunt) { m_huntPlayer = hunt; }
     public virtual bool HuntPlayer() => m_huntPlayer;
     public void SetPatrolPoint() { m_patrol = true; m_patrolPoint = transform.position; }
-    public void ResetPatrolPoint() { m_patrol = false; }
     public virtual Character GetTargetCreature() => null;
     public bool HaveTarget() => GetTargetCreature() != null;
     public void StopMoving() { m_moveDir = Vector3.zero; if (m_character != null) m_character.SetMoveDir(Vector3.zero); }
@@ -188,29 +163,18 @@ public class BaseAI : MonoBehaviour
         return true;
     }
     public Vector3 GetSpawnPoint() => m_spawnPoint;
-    public float GetTimeSinceHurt() => m_timeSinceHurt;
     public virtual bool IsSleeping() => false;
     public static List<BaseAI> GetAllInstances() => m_instances;
-    public static List<BaseAI> BaseAIInstances => m_instances;
 }
 
 public class MonsterAI : BaseAI
 {
     public float m_alertRange = 9999f;
     public bool m_fleeIfHurtWhenTargetCantBeReached = true;
-    public float m_fleeUnreachableSinceAttacking = 30f;
-    public float m_fleeUnreachableSinceHurt = 20f;
     public bool m_fleeIfNotAlerted;
     public float m_fleeIfLowHealth;
-    public float m_fleeTimeSinceHurt = 20f;
-    public bool m_fleeInLava = true;
-    public bool m_circulateWhileCharging;
-    public bool m_circulateWhileChargingFlying;
     public bool m_enableHuntPlayer;
     public bool m_attackPlayerObjects = true;
-    public int m_privateAreaTriggerTreshold = 4;
-    public float m_interceptTimeMax;
-    public float m_interceptTimeMin;
     public float m_maxChaseDistance;
     public float m_minAttackInterval;
     public float m_circleTargetInterval;
@@ -218,16 +182,8 @@ public class MonsterAI : BaseAI
     public float m_circleTargetDistance = 10f;
     public bool m_sleeping;
     public float m_wakeupRange = 5f;
-    public bool m_noiseWakeup;
-    public float m_maxNoiseWakeupRange = 50f;
     public EffectList m_wakeupEffects = new EffectList();
-    public float m_wakeUpDelayMin;
-    public float m_wakeUpDelayMax;
     public bool m_avoidLand;
-    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f;
-    public float m_consumeSearchRange = 5f;
-    public float m_consumeSearchInterval = 10f;
     public Func<ItemDrop.ItemData, bool> m_onConsumedItem2;
     public Action<ItemDrop> m_onConsumedItem;
 
@@ -314,7 +270,6 @@ public class MonsterAI : BaseAI
         SetTarget(attacker);
     }
     public override Character GetTargetCreature() => m_targetCreature;
-    public StaticTarget GetStaticTarget() => m_targetStatic;
     public void SetFollowTarget(GameObject go) { m_follow = go; }
     public GameObject GetFollowTarget() => m_follow;
     protected void Follow(GameObject go, float dt)
@@ -324,8 +279,6 @@ public class MonsterAI : BaseAI
         if (d < 3f) { StopMoving(); return; }
         MoveTo(dt, go.transform.position, 0f, run);
     }
-    public void SetDespawnInDay(bool despawn) { }
-    public bool IsEventCreature() => false;
 }
 
 public class AnimalAI : BaseAI
@@ -363,17 +316,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public EffectList m_sootheEffect = new EffectList();
     public EffectList m_petEffect = new EffectList();
     public bool m_commandable;
-    public float m_unsummonDistance;
-    public float m_unsummonOnOwnerLogoutSeconds;
-    public EffectList m_unSummonEffect = new EffectList();
-    public Skills.SkillType m_levelUpOwnerSkill;
-    public float m_levelUpFactor = 1f;
-    public ItemDrop m_saddleItem;
     public Sadle m_saddle;
-    public bool m_dropSaddleOnDeath = true;
-    public Vector3 m_dropSaddleOffset = new Vector3(0f, 1f, 0f);
-    public float m_dropItemVel = 5f;
-    public List<string> m_randomStartingName = new List<string>();
     protected Character m_character;
     protected MonsterAI m_monsterAI;
     protected ZNetView m_nview;
@@ -400,7 +343,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         m_nview.GetZDO().Set("TameTimeLeft", left);
     }
     public float GetRemainingTime() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("TameTimeLeft", m_tamingTime) : m_tamingTime;
-    public float GetTameness() => 1f - Mathf.Clamp01(GetRemainingTime() / m_tamingTime);
     public bool IsHungry() => true;
     public void Tame()
     {
@@ -428,19 +370,12 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 public class Procreation : MonoBehaviour
 {
     public float m_updateInterval = 10f;
-    public float m_totalCheckRange = 10f;
-    public int m_maxCreatures = 4;
-    public float m_partnerCheckRange = 3f;
     public float m_pregnancyChance = 0.5f;
     public float m_pregnancyDuration = 10f;
     public int m_requiredLovePoints = 4;
     public GameObject m_offspring;
     public int m_minOffspringLevel;
     public float m_spawnOffset = 2f;
-    public float m_spawnOffsetMax;
-    public bool m_spawnRandomDirection;
-    public GameObject m_seperatePartner;
-    public GameObject m_noPartnerOffspring;
     public EffectList m_birthEffects = new EffectList();
     public EffectList m_loveEffects = new EffectList();
     protected ZNetView m_nview;
@@ -480,7 +415,6 @@ public class Procreation : MonoBehaviour
     private void ResetPregnancy() { m_nview.GetZDO().Set("pregnant", 0f); }
     public bool IsPregnant() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetFloat("pregnant", 0f) > 0f;
     public bool IsDue() => IsPregnant() && Time.time - m_nview.GetZDO().GetFloat("pregnant", 0f) > m_pregnancyDuration;
-    public bool ReadyForProcreation() => m_character != null && m_character.IsTamed() && !IsPregnant();
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -506,7 +440,6 @@ public class CharacterDrop : MonoBehaviour
     {
         m_character = GetComponent<Character>();
     }
-    public void SetDropsEnabled(bool enabled) { m_dropsEnabled = enabled; }
     internal void OnDeath()
     {
         if (!m_dropsEnabled) return;
@@ -550,7 +483,6 @@ public class CharacterAnimEvent : MonoBehaviour
     protected virtual void Awake() { m_character = GetComponentInParent<Character>(); m_animator = GetComponent<Animator>(); }
     private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
     public void CustomFixedUpdate(float fixedDeltaTime) { if (m_pauseTimer > 0f) m_pauseTimer -= fixedDeltaTime; }
-    public void FreezeFrame(float delay) { m_pauseTimer = Mathf.Max(m_pauseTimer, delay); }
 }
 
 public class VisEquipment : MonoBehaviour
@@ -559,12 +491,6 @@ public class VisEquipment : MonoBehaviour
     public Transform m_leftHand;
     public Transform m_rightHand;
     public Transform m_helmet;
-    public Transform m_backShield;
-    public Transform m_backMelee;
-    public Transform m_backTwohandedMelee;
-    public Transform m_backBow;
-    public Transform m_backTool;
-    public Transform m_backAtgeir;
     internal string m_rightItem = "", m_leftItem = "", m_chestItem = "", m_legItem = "", m_helmetItem = "", m_shoulderItem = "", m_utilityItem = "", m_trinketItem = "";
     internal int m_leftItemVariant, m_shoulderItemVariant;
     private readonly Dictionary<string, GameObject> m_instances = new Dictionary<string, GameObject>();

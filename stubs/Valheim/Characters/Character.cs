@@ -40,46 +40,31 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public bool m_dontHideBossHud;
     public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_tolerateWater = true;
     public bool m_tolerateFire;
     public bool m_tolerateSmoke = true;
-    public bool m_tolerateTar;
-    public bool m_staggerWhenBlocked = true;
     public float m_staggerDamageFactor;
-    public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 5f;
     public float m_speed = 10f;
     public float m_turnSpeed = 300f;
     public float m_runSpeed = 20f;
-    public float m_runTurnSpeed = 300f;
     public float m_flySlowSpeed = 5f;
     public float m_flyFastSpeed = 12f;
-    public float m_flyTurnSpeed = 12f;
     public float m_acceleration = 1f;
     public float m_jumpForce = 10f;
     public float m_jumpForceForward;
     public float m_jumpForceTiredFactor = 0.7f;
-    public float m_airControl = 0.1f;
     public bool m_canSwim = true;
     public float m_swimDepth = 2f;
     public float m_swimSpeed = 2f;
-    public float m_swimTurnSpeed = 100f;
-    public float m_swimAcceleration = 0.05f;
     public bool m_flying;
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
-    public EffectList m_backstabHitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
-    public EffectList m_waterEffects = new EffectList();
-    public EffectList m_tarEffects = new EffectList();
-    public EffectList m_slideEffects = new EffectList();
     public EffectList m_jumpEffects = new EffectList();
-    public EffectList m_flyingContinuousEffect = new EffectList();
     public Transform m_eye;
     public Transform m_head;
 
@@ -111,7 +96,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_dead;
     protected float m_staggerDamage;
     protected float m_staggerTimer;
-    protected float m_standUp;
     protected bool m_attached;
     protected float m_backstabTime = -99999f;
     protected HitData m_lastHit;
@@ -404,7 +388,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }
     public void Land() { if (!m_flying) return; m_flying = false; }
-    public void TakeOff() { m_flying = true; }
     public bool IsDebugFlying() => false;
     public virtual bool InCutscene() => false;
     public ZSyncAnimation GetZAnim() => m_zanim;
@@ -437,19 +420,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsEncumbered() => false;
     public virtual bool IsCrouching() => false;
     public bool IsRunning() => m_run && m_moveDir.magnitude > 0.1f;
-    public bool IsWalking() => m_walk && m_moveDir.magnitude > 0.1f;
     public virtual bool IsAttached() => m_attached;
     public virtual bool IsSitting() => false;
     public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
     public virtual bool InDodge() => false;
-    public virtual bool IsHoldingAttack() => false;
     public Vector3 GetVelocity() => m_currentVel;
     public void SetMoveDir(Vector3 dir) { m_moveDir = Vector3.ClampMagnitude(dir, 1f); }
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetRun(bool run) { m_run = run; }
-    public void SetWalk(bool walk) { m_walk = walk; }
-    public bool GetWalk() => m_walk;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
     public Vector3 GetLookDir() => m_lookDir;
     public virtual void Jump(bool force = false)
@@ -480,10 +459,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float GetHeight() => 2f;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public Transform GetHeadPoint() => m_head != null ? m_head : transform;
-    public Collider GetCollider() => m_collider;
-    public float GetTimeSinceLastHit() => Time.time - m_lastHitTime;
-    public HitData GetLastHit() => m_lastHit;
-    public virtual void OnNearProjectileHit(Character attacker) { }
     public Ship GetStandingOnShip() => null;
 
     // Everyone in the world.
@@ -491,11 +466,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {
         foreach (var c in GetAllCharacters()) if (Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
-    }
-    public static bool IsCharacterInRange(Vector3 point, float range)
-    {
-        foreach (var c in GetAllCharacters()) if (Vector3.Distance(c.transform.position, point) < range) return true;
-        return false;
     }
 }
 

@@ -12,75 +12,35 @@ public class Attack
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";
-    public int m_attackRandomAnimations;
     public int m_attackChainLevels;
     public bool m_loopingAttack;
     public bool m_consumeItem;
     public bool m_hitTerrain = true;
-    public bool m_isHomeItem;
     public float m_attackStamina = 20f;
     public float m_attackEitr;
     public float m_attackHealth;
-    public float m_attackHealthPercentage;
-    public float m_speedFactor = 0.2f;
-    public float m_speedFactorRotation = 0.2f;
-    public float m_attackStartNoise = 10f;
     public float m_attackHitNoise = 30f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
-    public float m_recoilPushback;
-    public int m_selfDamage;
-    public string m_attackOriginJoint = "";
     public float m_attackRange = 1.5f;
     public float m_attackHeight = 0.6f;
     public float m_attackOffset;
     public GameObject m_spawnOnTrigger;
-    public bool m_toggleFlying;
     public bool m_attach;
     public float m_attackAngle = 90f;
-    public float m_attackRayWidth;
-    public float m_maxYAngle;
-    public bool m_lowerDamagePerHit = true;
-    public HitPointType m_hitPointtype;
-    public bool m_hitThroughWalls;
     public bool m_multiHit = true;
     public bool m_harvest;
     public bool m_hitFriendly;
-    public bool m_pickaxeSpecial;
-    public float m_lastChainDamageMultiplier = 2f;
-    public DestructibleType m_resetChainIfHit;
-    public Skills.SkillType m_raiseSkillAmount;
-    public DestructibleType m_skillHitType = DestructibleType.Character;
-    public Skills.SkillType m_specialHitSkill;
-    public DestructibleType m_specialHitType;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
-    public float m_projectileVelMin = 2f;
-    public float m_projectileAccuracy = 10f;
-    public float m_projectileAccuracyMin = 20f;
-    public bool m_useCharacterFacing;
-    public bool m_useCharacterFacingYAim;
-    public float m_launchAngle;
     public int m_projectiles = 1;
-    public int m_projectileBursts = 1;
-    public float m_burstInterval;
-    public bool m_destroyPreviousProjectile;
-    public bool m_perBurstResourceUsage;
-    public bool m_bowDraw;
-    public float m_drawDurationMin;
-    public float m_drawStaminaDrain;
-    public float m_drawEitrDrain;
     public bool m_requiresReload;
-    public float m_reloadTime = 2f;
-    public float m_reloadStaminaDrain;
-    public float m_reloadEitrDrain;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_hitTerrainEffect = new EffectList();
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
     public EffectList m_trailStartEffect = new EffectList();
-    public EffectList m_burstEffect = new EffectList();
 
     [NonSerialized] protected Humanoid m_character;
     [NonSerialized] protected ItemDrop.ItemData m_weapon;
@@ -89,7 +49,6 @@ public class Attack
     [NonSerialized] protected bool m_wasTriggered;
     [NonSerialized] protected float m_duration = 0.5f;
     [NonSerialized] protected bool m_abortAttack;
-    [NonSerialized] protected int m_currentAttackCainLevel;
 
     public Attack Clone() => (Attack)MemberwiseClone();
     public ItemDrop.ItemData GetWeapon() => m_weapon;
@@ -114,7 +73,6 @@ public class Attack
     }
     public float GetAttackStamina() => m_attackStamina;
     public float GetAttackEitr() => m_attackEitr;
-    public float GetAttackHealth() => m_attackHealth;
     public void Update(float dt)
     {
         m_time += dt;
@@ -123,7 +81,6 @@ public class Attack
     public bool IsDone() => m_abortAttack || m_time >= m_duration;
     public void Stop() { m_abortAttack = true; }
     public void Abort() { m_abortAttack = true; }
-    public bool CanStartChainAttack() => false;
     private void OnAttackTrigger()
     {
         if (m_character == null || m_weapon == null) return;
@@ -232,39 +189,20 @@ public class Projectile : MonoBehaviour, IProjectile
     public float m_attackForce;
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
-    public bool m_canHitWater;
     public int m_statusEffectHash;
     public float m_ttl = 4f;
     public float m_gravity;
     public float m_drag;
     public float m_rayRadius;
     public float m_hitNoise = 50f;
-    public bool m_doOwnerRaytest;
-    public bool m_stayAfterHitStatic;
-    public bool m_stayAfterHitDynamic;
-    public float m_stayTTL = 1f;
-    public bool m_attachToClosestBone;
-    public float m_attachPenetration;
-    public string m_attachBoneName = "";
-    public GameObject m_hideOnHit;
-    public bool m_stopEmittersOnHit = true;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_hitWaterEffects = new EffectList();
     public bool m_spawnOnTtl;
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance = 1f;
     public int m_spawnCount = 1;
-    public bool m_showBreakMessage;
-    public bool m_staticHitOnly;
-    public bool m_groundHitOnly;
     public Vector3 m_spawnOffset = Vector3.zero;
-    public bool m_randomSpawnOnHit = true;
-    public int m_randomSpawnOnHitCount = 1;
-    public bool m_randomSpawnSkipLava;
     public bool m_spawnFacingRotation;
     public EffectList m_spawnOnHitEffects = new EffectList();
-    public bool m_bounce;
-    public bool m_respawnItemOnHit;
     public bool m_spawnItem;
     public GameObject m_visual;
     public bool m_onlySpawnedProjectilesDealDamage;
@@ -373,21 +311,15 @@ public class Aoe : MonoBehaviour, IProjectile
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
     public bool m_hitOwner;
-    public bool m_hitSame;
     public bool m_hitFriendly = true;
     public bool m_hitEnemy = true;
     public bool m_hitCharacters = true;
-    public bool m_hitProps = true;
     public bool m_hitTerrain;
-    public bool m_useTriggers;
-    public bool m_triggerEnterOnly;
     public float m_radius = 4f;
     public float m_ttl = 4f;
     public float m_hitInterval = 1f;
-    public float m_damagePerSecond;
     public Skills.SkillType m_skill;
     public EffectList m_hitEffects = new EffectList();
-    public bool m_attachToCaster;
     protected ZNetView m_nview;
     protected Character m_owner;
     protected float m_hitTimer;

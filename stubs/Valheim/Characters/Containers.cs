@@ -131,7 +131,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 public class TombStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_text = "$piece_tombstone";
-    public GameObject m_floater;
     public EffectList m_removeEffect = new EffectList();
     protected Container m_container;
     protected ZNetView m_nview;
@@ -176,19 +175,12 @@ public class Smelter : MonoBehaviour
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; }
 
     public string m_name = "Smelter";
-    public string m_addOreTooltip = "$piece_smelter_additem";
-    public string m_emptyOreTooltip = "$piece_smelter_empty";
     public Switch m_addWoodSwitch;
     public Switch m_addOreSwitch;
     public Switch m_emptyOreSwitch;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public GameObject m_enabledObject;
-    public GameObject m_disabledObject;
-    public GameObject m_haveFuelObject;
-    public GameObject m_haveOreObject;
-    public GameObject m_noOreObject;
-    public Animator[] m_animators = new Animator[0];
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;
@@ -198,7 +190,6 @@ public class Smelter : MonoBehaviour
     public bool m_requiresRoof;
     public Windmill m_windmill;
     public SmokeSpawner m_smokeSpawner;
-    public float m_addOreAnimationDuration;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public EffectList m_oreAddedEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();
@@ -325,23 +316,14 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
-    public bool m_canTurnOff;
     public bool m_canRefill = true;
-    public float m_checkTerrainOffset = 0.2f;
-    public float m_coverCheckOffset = 0.5f;
     public float m_holdRepeatInterval = 0.2f;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
-    public GameObject m_fullObject;
-    public GameObject m_halfObject;
-    public GameObject m_emptyObject;
-    public GameObject m_playerBaseObject;
     public ItemDrop m_fuelItem;
     public SmokeSpawner m_smokeSpawner;
     public EffectList m_fuelAddedEffects = new EffectList();
-    public EffectList m_toggleOnEffects = new EffectList();
-    public GameObject m_igniteSpawn;
     protected ZNetView m_nview;
     protected Piece m_piece;
     protected bool m_wet;
@@ -395,10 +377,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public float m_cookTime = 10f; }
 
     public string m_name = "";
-    public bool m_requireFire = true;
-    public Transform[] m_fireCheckPoints = new Transform[0];
-    public float m_fireCheckRadius = 0.25f;
-    public bool m_useFuel;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 1;
     public float m_secPerFuel = 5000f;
@@ -478,15 +456,9 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Fermentation barrel";
     public float m_fermentationDuration = 2400f;
-    public GameObject m_fermentingObject;
-    public GameObject m_readyObject;
-    public GameObject m_topObject;
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
-    public Switch m_addSwitch;
-    public Switch m_tapSwitch;
-    public float m_tapDelay = 1.5f;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
@@ -543,33 +515,20 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 
 public class Windmill : MonoBehaviour
 {
-    public Transform m_propeller;
-    public Transform m_grindstone;
-    public Transform m_bom;
-    public float m_minWindSpeed = 0.1f;
-    public float m_propellerRotationSpeed = 10f;
-    public float m_grindstoneRotationSpeed = 10f;
     public float m_minPitch = 1f;
     public float m_maxPitch = 1.5f;
-    public float m_maxPitchVel = 10f;
     public float m_maxVol = 1f;
-    public float m_maxVolVel = 10f;
-    public float m_audioChangeSpeed = 2f;
     public float GetPowerOutput() => 1f;
 }
 
 public class SapCollector : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
-    public string m_spawnItem_name = "";
     public float m_secPerUnit = 10f;
     public int m_maxLevel = 4;
     public ItemDrop m_spawnItem;
     public EffectList m_extractEffect = new EffectList();
     public Transform m_spawnPoint;
-    public GameObject m_workingEffect;
-    public GameObject m_notConnectedEffect;
-    public GameObject m_fullEffect;
     protected ZNetView m_nview;
     protected ResourceRoot m_root;
     private int m_level;
@@ -607,8 +566,6 @@ public class ResourceRoot : MonoBehaviour, Hoverable
 {
     public string m_name = "$item_ancientroot";
     public float m_maxLevel = 100f;
-    public float m_highThreshold = 50f;
-    public float m_emptyTreshold = 10f;
     public float m_regenPerSec = 1f;
     protected ZNetView m_nview;
     private float m_level = -1f;
@@ -632,7 +589,6 @@ public class ResourceRoot : MonoBehaviour, Hoverable
     private void SetLevel(float level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public bool CanDrain(float amount) => GetLevel() > amount;
     public bool RemoveResource(float amount) { if (!CanDrain(amount)) return false; SetLevel(GetLevel() - amount); return true; }
-    public bool IsLevelLow() => GetLevel() < m_emptyTreshold;
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
 }
@@ -643,11 +599,9 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
     public float m_secPerUnit = 10f;
     public int m_maxHoney = 4;
     public ItemDrop m_honeyItem;
-    public EffectList m_spawnEffect = new EffectList();
     protected ZNetView m_nview;
     private int m_level;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public int GetHoneyLevel() => m_level;
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + m_level + "/" + m_maxHoney + ")");
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt)

@@ -102,7 +102,6 @@ public class HitData
     public float m_skillLevel, m_itemLevel;
     public int m_itemWorldLevel;
     public HitType m_hitType;
-    public float m_healthReturn;
     public float m_radius;
     public int m_variant;
     public Skills.SkillType m_skill;

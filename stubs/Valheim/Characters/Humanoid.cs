@@ -9,11 +9,9 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet { public string m_name = ""; public GameObject[] m_items = new GameObject[0]; }
 
-    public float m_equipStaminaDrain = 10f;
     public float m_blockStaminaDrain = 25f;
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
-    public GameObject[] m_randomArmor = new GameObject[0];
     public GameObject[] m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public ItemDrop m_unarmedWeapon;
@@ -21,7 +19,6 @@ public class Humanoid : Character
     public EffectList m_dropEffects = new EffectList();
     public EffectList m_consumeItemEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
-    public EffectList m_perfectBlockEffect = new EffectList();
 
     protected readonly Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_rightItem;
@@ -193,14 +190,6 @@ public class Humanoid : Character
         SetupVisEquipment(m_visEquipment, false);
         return true;
     }
-    public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
-    {
-        var left = m_hiddenLeftItem; var right = m_hiddenRightItem;
-        if (left == null && right == null) return;
-        m_hiddenLeftItem = null; m_hiddenRightItem = null;
-        if (left != null && !onlyRightHand) EquipItem(left, true);
-        if (right != null) EquipItem(right, true);
-    }
     private void TriggerEquipEffect(ItemDrop.ItemData item) { m_equipEffects.Create(transform.position, Quaternion.identity); }
     protected virtual void SetupEquipment()
     {
@@ -249,15 +238,7 @@ public class Humanoid : Character
         if (m_leftItem != null) return m_leftItem;
         return GetCurrentWeapon();
     }
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
-    public ItemDrop.ItemData GetUtilityItem() => m_utilityItem;
-    public ItemDrop.ItemData GetTrinketItem() => m_trinketItem;
-    public ItemDrop.ItemData GetHelmetItem() => m_helmetItem;
-    public ItemDrop.ItemData GetChestItem() => m_chestItem;
-    public ItemDrop.ItemData GetLegItem() => m_legItem;
-    public ItemDrop.ItemData GetShoulderItem() => m_shoulderItem;
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.GetEquippedItems();
     public override float GetBodyArmor()
     {
@@ -269,7 +250,6 @@ public class Humanoid : Character
     {
         foreach (var item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }) if (item != null) mods.Apply(item.m_shared.m_damageModifiers);
     }
-    public VisEquipment GetVisEquipment() => m_visEquipment;
 
     // Using and picking up.
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
@@ -352,13 +332,11 @@ public class Humanoid : Character
     }
     public float GetTimeSinceLastAttack() => m_timeSinceLastAttack;
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
-    public Attack GetCurrentAttack() => m_currentAttack;
     public bool HaveQueuedChain() => false;
     public virtual bool CanMove() => !IsStaggering() && !IsDead();
     public bool IsKnockedBack() => false;
     public virtual bool InMinorAction() => false;
     protected virtual void ClearActionQueue() { }
-    public void AbortEquipQueue() { }
     protected override bool BlockAttack(HitData hit, Character attacker)
     {
         if (!IsBlocking()) return false;

@@ -17,19 +17,14 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public void SetSize(int w, int h) { m_width = w; m_height = h; Changed(); }
-    public void SetWidth(int w) { m_width = w; Changed(); }
     public void SetHeight(int h) { m_height = h; Changed(); }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public void GetAllItems(string name, List<ItemDrop.ItemData> items) { foreach (var i in m_inventory) if (i.m_shared.m_name == name) items.Add(i); }
     public void GetAllItems(ItemDrop.ItemData.ItemType type, List<ItemDrop.ItemData> items) { foreach (var i in m_inventory) if (i.m_shared.m_itemType == type) items.Add(i); }
-    public List<ItemDrop.ItemData> GetAllItemsSorted() { var l = new List<ItemDrop.ItemData>(m_inventory); l.Sort((a, b) => a.m_gridPos.y != b.m_gridPos.y ? a.m_gridPos.y.CompareTo(b.m_gridPos.y) : a.m_gridPos.x.CompareTo(b.m_gridPos.x)); return l; }
     public int NrOfItems() => m_inventory.Count;
-    public int NrOfItemsIncludingStacks() { int n = 0; foreach (var i in m_inventory) n += i.m_stack; return n; }
-    public float SlotsUsedPercentage() => (float)m_inventory.Count / (m_width * m_height) * 100f;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public float GetTotalWeight() => m_totalWeight;
@@ -160,11 +155,6 @@ public class Inventory
         return RemoveItem(item);
     }
     public void RemoveAll() { m_inventory.Clear(); Changed(); }
-    public void RemoveUnequipped()
-    {
-        m_inventory.RemoveAll(i => !i.m_equipped);
-        Changed();
-    }
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
@@ -194,8 +184,6 @@ public class Inventory
         return null;
     }
     public List<ItemDrop.ItemData> GetEquippedItems() { var l = new List<ItemDrop.ItemData>(); foreach (var i in m_inventory) if (i.m_equipped) l.Add(i); return l; }
-    public void GetWornItems(List<ItemDrop.ItemData> worn) { foreach (var i in m_inventory) if (i.m_shared.m_useDurability && i.m_durability < i.GetMaxDurability()) worn.Add(i); }
-    public void GetValuableItems(List<ItemDrop.ItemData> items) { foreach (var i in m_inventory) if (i.m_shared.m_value > 0) items.Add(i); }
 
     private Vector2i FindEmptySlot(bool topFirst)
     {

@@ -26,7 +26,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_maxStackSize = 1;
             public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleByQuality;
             public float m_weight = 1f;
             public float m_scaleWeightByQuality;
             public int m_value;
@@ -34,24 +33,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_questItem;
             public float m_equipDuration = 1f;
             public int m_variants;
-            public Vector2Int m_trophyPos;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
             public string m_setName = "";
-            public int m_setSize;
             public StatusEffect m_setStatusEffect;
             public StatusEffect m_equipStatusEffect;
             public float m_movementModifier;
-            public float m_eitrRegenModifier;
-            public float m_homeItemsStaminaModifier;
-            public float m_heatResistanceModifier;
-            public float m_jumpStaminaModifier;
-            public float m_attackStaminaModifier;
-            public float m_blockStaminaModifier;
-            public float m_dodgeStaminaModifier;
-            public float m_swimStaminaModifier;
-            public float m_sneakStaminaModifier;
-            public float m_runStaminaModifier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -59,9 +45,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodEatAnimTime = 1.1f;
             public float m_foodRegen;
             public bool m_isDrink;
-            public Material m_armorMaterial;
-            public bool m_helmetHideHair = true;
-            public bool m_helmetHideBeard;
             public float m_armor = 10f;
             public float m_armorPerLevel = 1f;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
@@ -79,13 +62,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_backstabBonus = 4f;
             public bool m_dodgeable;
             public bool m_blockable;
-            public bool m_tamedOnly;
-            public bool m_alwaysRotate;
             public StatusEffect m_attackStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
             public GameObject m_spawnOnHit;
             public GameObject m_spawnOnHitTerrain;
-            public bool m_projectileToolTier;
             public bool m_useDurability;
             public bool m_destroyBroken = true;
             public bool m_canBeReparied = true;
@@ -94,28 +73,14 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_useDurabilityDrain = 1f;
             public float m_durabilityDrain;
             public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
             public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
-            public bool m_aiWhenFlying = true;
-            public bool m_aiWhenWalking = true;
-            public bool m_aiWhenSwiming = true;
-            public bool m_aiPrioritized;
-            public bool m_aiInDungeonOnly;
-            public bool m_aiInMistOnly;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public string m_ammoType = "";
-            public float m_aiMaxHealthPercentage = 1f;
-            public float m_aiMinHealthPercentage;
             public StatusEffect m_consumeStatusEffect;
             public EffectList m_hitEffect = new EffectList();
             public EffectList m_hitTerrainEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
-            public EffectList m_holdStartEffect = new EffectList();
-            public EffectList m_equipEffect = new EffectList();
-            public EffectList m_unequipEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
             public EffectList m_trailStartEffect = new EffectList();
             public SharedData Clone() => (SharedData)MemberwiseClone();
@@ -135,7 +100,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Vector2i m_gridPos = new Vector2i(0, 0);
         public bool m_equipped;
         public GameObject m_dropPrefab;
-        public float m_lastAttackTime;
         public GameObject m_lastProjectile;
 
         public ItemData Clone()
@@ -200,7 +164,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public Action<ItemDrop> m_onDrop;
     internal ZNetView m_nview;
     private float m_spawnTime;
-    private bool m_haveAutoStacked;
 
     protected virtual void Awake()
     {
@@ -280,14 +243,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject);
         }
     }
-    public bool RemoveOne()
-    {
-        if (m_itemData.m_stack <= 1) { if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); return true; }
-        m_itemData.m_stack--; Save(); return true;
-    }
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); Save(); }
-    public int GetStack() => m_itemData.m_stack;
-    public bool IsPiece() => GetComponent<Piece>() != null;
     public string GetHoverText()
     {
         string text = m_itemData.m_shared.m_name;
@@ -303,5 +259,4 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return true;
     }
     public bool UseItem(Humanoid user, ItemData item) => false;
-    public static List<ItemDrop> GetInstances() => s_instances;
 }

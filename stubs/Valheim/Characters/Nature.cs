@@ -14,17 +14,8 @@ public class Plant : MonoBehaviour, Hoverable
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public float m_minScale = 1f;
     public float m_maxScale = 1f;
-    public float m_growRadius = 1f;
-    public float m_growRadiusVines;
     public bool m_needCultivatedGround;
-    public bool m_destroyIfCantGrow;
-    public bool m_tolerateHeat;
-    public bool m_tolerateCold;
     public Heightmap.Biome m_biome;
-    public GameObject m_healthy;
-    public GameObject m_unhealthy;
-    public GameObject m_healthyGrown;
-    public GameObject m_unhealthyGrown;
     public EffectList m_growEffect = new EffectList();
     protected ZNetView m_nview;
     protected Status m_status;
@@ -66,21 +57,15 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public int m_minAmountScaled = 1;
     public bool m_dontScale;
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
     public int m_respawnTimeMinutes;
-    public float m_respawnTimeInitMin;
-    public float m_respawnTimeInitMax;
     public float m_spawnOffset = 0.5f;
     public EffectList m_pickEffector = new EffectList();
-    public bool m_pickEffectAtSpawnPoint;
     public bool m_useInteractAnimation;
-    public bool m_tarPreventsPicking;
     public float m_aggravateRange;
     public bool m_defaultPicked;
-    public bool m_defaultEnabled = true;
     public bool m_harvestable;
     public EffectList m_bonusEffect = new EffectList();
     protected ZNetView m_nview;
@@ -138,7 +123,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 public class PickableItem : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable] public struct RandomItem { public ItemDrop m_itemPrefab; public int m_stackMin; public int m_stackMax; }
-    public RandomItem[] m_randomItemPrefabs = new RandomItem[0];
     public ItemDrop m_itemPrefab;
     public int m_stack;
     public EffectList m_pickEffector = new EffectList();
@@ -165,8 +149,6 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public bool m_removeWhenDestroyed = true;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
-    public GameObject m_areaRoot;
-    public GameObject m_baseModel;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
@@ -196,7 +178,6 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public float m_health = 2f;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
-    public bool m_supportCheck = true;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
@@ -234,7 +215,6 @@ public class TreeBase : MonoBehaviour, IDestructible
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_respawnEffect = new EffectList();
     public GameObject m_trunk;
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
@@ -285,7 +265,6 @@ public class TreeLog : MonoBehaviour, IDestructible
     public DropTable m_dropWhenDestroyed = new DropTable();
     public GameObject m_subLogPrefab;
     public Transform[] m_subLogPoints = new Transform[0];
-    public bool m_useMaxStackSize;
     protected ZNetView m_nview;
     private float m_currentHealth = -1f;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health; }
@@ -326,25 +305,13 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
 {
     public string m_name = "Fish";
     public float m_swimRange = 20f;
-    public float m_minDepth = 1f;
-    public float m_maxDepth = 4f;
     public float m_speed = 10f;
     public float m_acceleration = 5f;
     public float m_turnRate = 10f;
     public float m_wpDurationMin = 4f;
     public float m_wpDurationMax = 4f;
-    public float m_avoidSpeedScale = 2f;
     public float m_avoidRange = 5f;
     public float m_height = 0.2f;
-    public float m_hookForce = 4f;
-    public float m_staminaUse = 1f;
-    public float m_escapeStaminaUse = 2f;
-    public float m_escapeMin = 0.5f;
-    public float m_escapeMax = 3f;
-    public float m_escapeWaitMin = 0.75f;
-    public float m_escapeWaitMax = 4f;
-    public float m_escapeMaxPerLevel = 1.5f;
-    public float m_baseHookChance = 0.5f;
     public GameObject m_pickupItem;
     public int m_pickupItemStackSize = 1;
     protected ZNetView m_nview;
@@ -393,31 +360,14 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool IsHooked() => m_fishingFloat != null;
-    public void OnHooked(FishingFloat ff) { m_fishingFloat = ff; }
 }
 
 public class FishingFloat : MonoBehaviour, IProjectile
 {
     public float m_maxDistance = 30f;
-    public float m_moveForce = 10f;
-    public float m_pullLineSpeed = 1f;
-    public float m_pullStaminaUse = 10f;
-    public float m_hookedStaminaPerSec = 1f;
-    public float m_breakDistance = 4f;
     public float m_range = 10f;
-    public float m_nibbleForce = 10f;
-    public EffectList m_nibbleEffect = new EffectList();
-    public EffectList m_lineBreakEffect = new EffectList();
-    public float m_maxLineSlack = 0.3f;
     protected Character m_owner;
-    protected Fish m_catch;
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { m_owner = owner; }
     public string GetTooltipString(int itemQuality) => "";
     public Character GetOwner() => m_owner;
-    public Fish GetCatch() => m_catch;
-    public static FishingFloat FindFloat(Character owner)
-    {
-        foreach (var f in UnityEngine.Object.FindObjectsOfType<FishingFloat>()) if (f.m_owner == owner) return f;
-        return null;
-    }
 }

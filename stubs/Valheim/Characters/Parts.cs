@@ -8,9 +8,6 @@ using UnityEngine;
 public class Tail : MonoBehaviour
 {
     public List<Transform> m_tailJoints = new List<Transform>();
-    public float m_yMovementDistance = 0.5f;
-    public float m_yMovementFreq = 0.5f;
-    public float m_yMovementOffset = 0.2f;
     public float m_maxAngle = 80f;
     public float m_gravity = 2f;
     public float m_gravityInWater = 0.1f;
@@ -33,24 +30,13 @@ public class FootStep : MonoBehaviour
     public class StepEffect
     {
         public string m_name = "";
-        public MotionType m_motionType = MotionType.Jog;
         public GroundMaterial m_material = GroundMaterial.Default;
         public GameObject[] m_effectPrefabs = new GameObject[0];
     }
 
-    public bool m_footlessFootsteps;
-    public float m_footlessTriggerDistance = 1f;
-    public float m_footstepCullDistance = 20f;
     public List<StepEffect> m_effects = new List<StepEffect>();
-    public Transform[] m_feet = new Transform[0];
     protected Character m_character;
     protected virtual void Awake() { m_character = GetComponent<Character>(); }
-    public void OnFoot(int foot = 0)
-    {
-        foreach (var e in m_effects)
-            if ((e.m_motionType & MotionType.Jog) != 0)
-                foreach (var prefab in e.m_effectPrefabs) if (prefab != null) UnityEngine.Object.Instantiate(prefab, transform.position, Quaternion.identity);
-    }
 }
 
 public class RandomFlyingBird : MonoBehaviour
@@ -61,18 +47,6 @@ public class RandomFlyingBird : MonoBehaviour
     public float m_speed = 10f;
     public float m_turnRate = 10f;
     public float m_wpDuration = 1f;
-    public float m_flapDuration = 2f;
-    public float m_sailDuration = 4f;
-    public float m_landChance = 0.5f;
-    public float m_landDuration = 2f;
-    public float m_avoidDangerDistance = 4f;
-    public bool m_noRandomFlightAtNight = true;
-    public float m_randomNoiseIntervalMin = 3f;
-    public float m_randomNoiseIntervalMax = 6f;
-    public bool m_noNoiseAtNight = true;
-    public EffectList m_randomNoise = new EffectList();
-    public GameObject m_flyingModel;
-    public GameObject m_landedModel;
     protected Vector3 m_spawnPoint;
     protected Vector3 m_waypoint;
     protected float m_waypointTimer;
@@ -98,16 +72,12 @@ public class ItemStyle : MonoBehaviour
 
 public class WeaponLoadState : MonoBehaviour
 {
-    public GameObject m_unloaded;
-    public GameObject m_loaded;
     protected Player m_owner;
     protected virtual void Start() { m_owner = GetComponentInParent<Player>(); }
 }
 
 public class BossStone : MonoBehaviour
 {
-    public GameObject m_activeEffect;
-    public string m_completedMessage = "";
 }
 
 public class SpawnArea : MonoBehaviour
@@ -121,10 +91,7 @@ public class SpawnArea : MonoBehaviour
     public bool m_setPatrolSpawnPoint = true;
     public float m_spawnRadius = 2f;
     public float m_nearRadius = 10f;
-    public float m_farRadius = 1000f;
     public int m_maxNear = 3;
-    public int m_maxTotal = 20;
-    public bool m_onGroundOnly;
     public EffectList m_spawnEffects = new EffectList();
     private float m_spawnTimer;
     private void FixedUpdate()
@@ -149,7 +116,6 @@ public class SpawnArea : MonoBehaviour
 public class MaterialVariation : MonoBehaviour
 {
     [Serializable] public class MaterialEntry { public Material m_material; public float m_weight = 1f; }
-    public int m_materialIndex;
     public List<MaterialEntry> m_materials = new List<MaterialEntry>();
 }
 

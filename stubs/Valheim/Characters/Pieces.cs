@@ -30,10 +30,7 @@ public class Piece : StaticTarget
     public string m_description = "";
     public Sprite m_icon;
     public int m_comfort;
-    public ComfortGroup m_comfortGroup;
-    public GameObject m_comfortObject;
     public bool m_groundPiece;
-    public bool m_allowAltGroundPlacement;
     public bool m_groundOnly;
     public bool m_cultivatedGroundOnly;
     public bool m_waterPiece;
@@ -47,18 +44,9 @@ public class Piece : StaticTarget
     public bool m_noClipping;
     public bool m_onlyInTeleportArea;
     public bool m_allowedInDungeons;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
     public bool m_canRotate = true;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
     public bool m_vegetationGroundOnly;
-    public List<Piece> m_blockingPieces = new List<Piece>();
-    public float m_blockRadius;
-    public ZNetView m_mustConnectTo;
-    public float m_connectRadius;
-    public bool m_mustBeAboveConnected;
-    public bool m_noVines;
     public Heightmap.Biome m_onlyInBiome;
     public int m_extraPlacementDistance;
     public string m_dlc = "";
@@ -67,7 +55,6 @@ public class Piece : StaticTarget
     public Requirement[] m_resources = new Requirement[0];
     public GameObject m_destroyedLootPrefab;
     public EffectList m_placeEffect = new EffectList();
-    public Transform[] m_targetPoints = new Transform[0];
     public ZNetView m_nview;
     private long m_creator;
 
@@ -105,12 +92,10 @@ public class Piece : StaticTarget
             }
         }
     }
-    public bool IsPriorityTarget() => false;
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {
         foreach (var piece in s_allPieces) if (piece != null && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
-    public static List<Piece> GetAllPieces() => s_allPieces;
 }
 
 public class PieceTable : MonoBehaviour
@@ -118,14 +103,12 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
-    public bool m_useCategories = true;
     public bool m_canRemovePieces = true;
     public bool m_hideAdvancedMenu;
     public Skills.SkillType m_skill;
     internal List<List<Piece>> m_availablePieces = new List<List<Piece>>();
     public Piece.PieceCategory m_selectedCategory;
     public Vector2Int[] m_selectedPiece = new Vector2Int[(int)Piece.PieceCategory.Max + 1];
-    public Vector2Int[] m_lastSelectedPiece = new Vector2Int[(int)Piece.PieceCategory.Max + 1];
 
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
     {
@@ -155,9 +138,6 @@ public class PieceTable : MonoBehaviour
     public void SetSelected(Vector2Int p) { m_selectedPiece[(int)m_selectedCategory] = p; }
     public void SetCategory(int index) { m_selectedCategory = (Piece.PieceCategory)index; }
     public void SetCategory(Piece.PieceCategory category) { m_selectedCategory = category; }
-    public void NextCategory() { m_selectedCategory = (Piece.PieceCategory)(((int)m_selectedCategory + 1) % (int)Piece.PieceCategory.Max); }
-    public void PrevCategory() { m_selectedCategory = (Piece.PieceCategory)(((int)m_selectedCategory + (int)Piece.PieceCategory.Max - 1) % (int)Piece.PieceCategory.Max); }
-    public int GetAvailablePiecesInCategory(Piece.PieceCategory cat) => (int)cat < m_availablePieces.Count ? m_availablePieces[(int)cat].Count : 0;
 }
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
@@ -171,7 +151,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire = true;
     public Transform m_roofCheckPoint;
-    public Transform m_connectionPoint;
     public bool m_showBasicRecipies;
     public bool m_upgrader;
     public bool m_canRepair = true;
@@ -218,21 +197,11 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return level;
     }
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
-    public void ShowAreaMarker() { if (m_areaMarker != null) m_areaMarker.SetActive(true); }
     public int GetExtentionCount(bool checkExtensions = true) => GetLevel(checkExtensions) - 1;
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
         foreach (var s in m_allStations) if (s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild) return s;
         return null;
-    }
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (var s in m_allStations) if (s != null && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild) return s;
-        return null;
-    }
-    public static void FindStationsInRange(string name, Vector3 point, float range, List<CraftingStation> stations)
-    {
-        foreach (var s in m_allStations) if (s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < range) stations.Add(s);
     }
     public static CraftingStation FindClosestStationInRange(string name, Vector3 point, float range)
     {
@@ -240,7 +209,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         foreach (var s in m_allStations) { if (s == null || s.m_name != name) continue; float d = Vector3.Distance(s.transform.position, point); if (d < range && d < bestD) { best = s; bestD = d; } }
         return best;
     }
-    public static List<CraftingStation> GetAllStations() => m_allStations;
 }
 
 public class StationExtension : MonoBehaviour, Hoverable
@@ -256,7 +224,6 @@ public class StationExtension : MonoBehaviour, Hoverable
     protected virtual void OnDestroy() { s_allExtensions.Remove(this); }
     public string GetHoverText() => Localization.instance.Localize(m_craftingStation != null ? m_craftingStation.m_name : "");
     public string GetHoverName() => m_craftingStation != null ? m_craftingStation.m_name : "";
-    public string GetExtensionName() => GetComponent<Piece>() != null ? GetComponent<Piece>().m_name : name;
 }
 
 public class WearNTear : MonoBehaviour, IDestructible
@@ -280,7 +247,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public bool m_noSupportWear = true;
     public MaterialType m_materialType;
     public bool m_supports = true;
-    public Vector3 m_comOffset = Vector3.zero;
     public float m_health = 100f;
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
@@ -294,7 +260,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public GameObject[] m_fragmentRoots = new GameObject[0];
     internal ZNetView m_nview;
     protected Piece m_piece;
-    private float m_support = 1f;
     private float m_healthValue = -1f;
     private List<Renderer> m_renderers;
 
@@ -311,12 +276,9 @@ public class WearNTear : MonoBehaviour, IDestructible
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : (m_healthValue < 0f ? m_health : m_healthValue);
     private void SetHealth(float health) { m_healthValue = health; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("health", health); }
     public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 0f;
-    public float GetSupport() => m_support;
-    public float GetMaxSupport() => 1f;
     public bool HaveSupport() => true;
     public bool HaveRoof() => false;
     public bool IsWet() => false;
-    public bool IsUnderWater() => false;
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     private void UpdateWear(float time) { }
     public void Damage(HitData hit)
@@ -352,6 +314,5 @@ public class WearNTear : MonoBehaviour, IDestructible
     }
     public bool Repair() { if (GetHealth() >= m_health) return false; SetHealth(m_health); return true; }
     public List<Renderer> GetHighlightRenderers() { if (m_renderers == null) m_renderers = new List<Renderer>(GetComponentsInChildren<Renderer>(true)); return m_renderers; }
-    public void Highlight() { }
     public static List<WearNTear> GetAllInstances() => s_allInstances;
 }

@@ -25,39 +25,24 @@ public class Player : Humanoid
 
     public float m_maxPlaceDistance = 5f;
     public float m_maxInteractDistance = 5f;
-    public float m_scrollSens = 4f;
     public float m_staminaRegen = 5f;
-    public float m_staminaRegenTimeMultiplier = 1f;
     public float m_staminaRegenDelay = 1f;
     public float m_runStaminaDrain = 10f;
     public float m_sneakStaminaDrain = 5f;
     public float m_swimStaminaDrainMinSkill = 5f;
-    public float m_swimStaminaDrainMaxSkill = 2f;
-    public float m_dodgeStaminaUsage = 10f;
-    public float m_weightStaminaFactor = 0.1f;
     public float m_eitrRegen = 2f;
     public float m_eitrRegenDelay = 1f;
     public float m_autoPickupRange = 2f;
     public float m_maxCarryWeight = 300f;
-    public float m_encumberedStaminaDrain = 10f;
     public float m_hardDeathCooldown = 10f;
-    public float m_baseCameraShake = 4f;
-    public float m_placeDelay = 0.4f;
-    public float m_removeDelay = 0.25f;
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
-    public int m_baseValueUpdateInterval;
     public EffectList m_drownEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
     public EffectList m_removeEffects = new EffectList();
-    public EffectList m_dodgeEffects = new EffectList();
     public EffectList m_autopickupEffects = new EffectList();
     public EffectList m_skillLevelupEffects = new EffectList();
-    public EffectList m_equipStartEffects = new EffectList();
-    public GameObject m_placeMarker;
     public GameObject m_tombstone;
-    public GameObject m_valkyrie;
-    public Sprite m_textIcon;
     public float m_baseValueUpdateTimer;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public bool m_noPlacementCost;
@@ -76,17 +61,11 @@ public class Player : Humanoid
     protected readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     protected readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     protected readonly HashSet<string> m_knownMaterial = new HashSet<string>();
-    protected readonly HashSet<string> m_shownTutorials = new HashSet<string>();
-    protected readonly HashSet<string> m_uniques = new HashSet<string>();
-    protected readonly HashSet<string> m_trophies = new HashSet<string>();
     protected readonly HashSet<string> m_knownTexts = new HashSet<string>();
-    protected readonly HashSet<string> m_knownBiome = new HashSet<string>();
-    protected readonly List<Piece> m_knownPieces = new List<Piece>();
     protected long m_playerID;
     protected string m_playerName = "";
     protected PieceTable m_buildPieces;
     protected GameObject m_placementGhost;
-    protected GameObject m_placementMarkerInstance;
     protected PlacementStatus m_placementStatus;
     protected int m_placeRotation;
     protected int m_placeRayMask;
@@ -107,7 +86,6 @@ public class Player : Humanoid
     protected CraftingStation m_currentStation;
     protected float m_timeSinceDeath = 999999f;
     protected bool m_firstSpawn = true;
-    protected Vector3 m_lookDirection = Vector3.forward;
     protected bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blockInput;
 
     protected override void Awake()
@@ -221,7 +199,6 @@ public class Player : Humanoid
     protected int m_placeWaterRayMask;
     protected Vector3 m_teleportFromPos;
     protected Quaternion m_teleportFromRot;
-    public int GetComfortLevel() => m_comfortLevel;
     public float GetStealthFactor() => IsCrouching() ? 0.5f : 1f;
     private void OnSwimming(Vector3 targetVel, float dt)
     {
@@ -295,18 +272,13 @@ public class Player : Humanoid
     public ItemDrop.ItemData LeftItem => m_leftItem;
     public override bool InCutscene() => false;
     public bool IsPVPEnabled() => m_pvp;
-    public void SetPVP(bool enabled) { m_pvp = enabled; }
     public void AddNoise(float v) { m_noise = Mathf.Max(m_noise, v); }
-    public float GetNoiseRange() => m_noise;
     public int GetBaseValue() => m_baseValue;
     public void AddUniqueKeyValue(string key, string value) { m_uniqueKeyValues[key] = value; }
-    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
-    public void RemoveUniqueKeyValue(string key) { m_uniqueKeyValues.Remove(key); }
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
     public Ship GetControlledShip() { var dc = GetDoodadController(); return dc != null ? dc.GetControlledComponent() as Ship : null; }
     public IDoodadController m_doodadController;
     public IDoodadController GetDoodadController() => m_doodadController;
-    public void SetDoodadControlls(IDoodadController dc) { m_doodadController = dc; }
     public bool IsAttachedToShip() => m_attached && m_attachedToShip;
     protected bool m_attachedToShip;
     public bool IsRiding() => m_doodadController is Sadle;
@@ -409,7 +381,6 @@ public class Player : Humanoid
     public override bool HaveStamina(float amount = 0f) => m_godMode || m_stamina > amount;
     public override float GetStamina() => m_stamina;
     public override float GetMaxStamina() => m_maxStamina;
-    public float GetStaminaPercentage() => m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
     public void SetMaxStamina(float stamina, bool flashBar) { m_maxStamina = stamina; m_stamina = Mathf.Clamp(m_stamina, 0f, m_maxStamina); }
     public override void UseEitr(float v)
     {
@@ -421,7 +392,6 @@ public class Player : Humanoid
     public override bool HaveEitr(float amount = 0f) => m_eitr > amount;
     public override float GetEitr() => m_eitr;
     public override float GetMaxEitr() => m_maxEitr;
-    public float GetEitrPercentage() => m_maxEitr > 0f ? m_eitr / m_maxEitr : 0f;
     public void AddEitr(float v) { m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr); }
     public void SetMaxEitr(float eitr, bool flashBar) { m_maxEitr = eitr; m_eitr = Mathf.Clamp(m_eitr, 0f, m_maxEitr); }
     public override bool InGodMode() => m_godMode;
@@ -429,7 +399,6 @@ public class Player : Humanoid
     public void SetGodMode(bool godMode) { m_godMode = godMode; }
     public void SetGhostMode(bool ghostmode) { m_ghostMode = ghostmode; }
     public bool NoCostCheat() => m_noPlacementCost;
-    public void SetNoPlacementCost(bool value) { m_noPlacementCost = value; }
 
     // Food sets max health, stamina and eitr.
     public List<Food> GetFoods() => m_foods;
@@ -454,7 +423,6 @@ public class Player : Humanoid
         UpdateFood(0f, true);
         return true;
     }
-    public void ClearFood() { m_foods.Clear(); UpdateFood(0f, true); }
     private void UpdateFood(float dt, bool forceUpdate)
     {
         foreach (var f in m_foods.ToArray()) { f.m_time -= dt; if (f.m_time <= 0f) m_foods.Remove(f); }
@@ -525,7 +493,6 @@ public class Player : Humanoid
         UpdateKnownRecipesList();
     }
     public bool IsMaterialKnown(string materialName) => m_knownMaterial.Contains(materialName);
-    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
     public void AddKnownText(string label, string text) { if (!string.IsNullOrEmpty(label)) m_knownTexts.Add(label + "\u0001" + text); }
     public List<KeyValuePair<string, string>> GetKnownTexts()
     {
@@ -533,7 +500,6 @@ public class Player : Humanoid
         foreach (var t in m_knownTexts) { int i = t.IndexOf('\u0001'); l.Add(new KeyValuePair<string, string>(t.Substring(0, i), t.Substring(i + 1))); }
         return l;
     }
-    public HashSet<string> GetKnownRecipes() => m_knownRecipes;
     private void UpdateKnownRecipesList()
     {
         if (ObjectDB.instance == null) return;
@@ -583,14 +549,9 @@ public class Player : Humanoid
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
 
     // Build mode and placement.
-    public void SetPieceTable(PieceTable table) { m_buildPieces = table; UpdateAvailablePiecesList(); }
     public bool InPlaceMode() => m_buildPieces != null;
-    public PieceTable GetBuildPieces() => m_buildPieces;
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
     public static bool IsPlacementGhost(GameObject obj) { foreach (var p in GetAllPlayers()) if (p.m_placementGhost != null && obj == p.m_placementGhost) return true; return false; }
-    public GameObject GetPlacementGhost() => m_placementGhost;
-    public Piece GetHoveringPiece() => m_hoveringPiece;
-    public GameObject GetHoverObject2() => m_hovering;
     public override GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hoveringCreature;
     private void UpdatePlacement(bool takeInput, float dt)
@@ -659,7 +620,6 @@ public class Player : Humanoid
         return true;
     }
     private bool CheckCanRemovePiece(Piece piece) => m_noPlacementCost || piece.m_craftingStation == null || CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) != null;
-    public void SetSelectedPiece(Vector2Int p) { if (m_buildPieces != null) m_buildPieces.SetSelected(p); }
 
     // Interaction.
     public bool Interact(GameObject go, bool hold, bool alt)
@@ -704,8 +664,6 @@ public class Player : Humanoid
     public void SetSleeping(bool sleep) { m_sleeping = sleep; }
     public bool InBed() => m_sleeping;
     public bool InShelter() => m_seman.HaveStatusEffect(SEMan.s_statusEffectShelter);
-    public bool IsSafeInHome() => InShelter();
-    public float GetTimeSinceDeath() => m_timeSinceDeath;
     public override void OnDeath()
     {
         if (m_dead) return;
@@ -747,7 +705,6 @@ public class Player : Humanoid
         m_eitr = m_maxEitr;
         m_spawnEffects.Create(transform.position, Quaternion.identity);
     }
-    public void OnRespawn() { OnSpawned(false); }
 
     // Saving into the player profile.
     public void Save(ZPackage pkg)

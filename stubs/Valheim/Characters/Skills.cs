@@ -34,13 +34,10 @@ public class Skills : MonoBehaviour
             return true;
         }
         private float GetNextLevelRequirement() => Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f;
-        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();
     public float m_DeathLowerFactor = 0.25f;
-    public bool m_useSkillCap;
-    public float m_totalSkillCap = 600f;
     private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
     internal Player m_player;
 
@@ -63,13 +60,6 @@ public class Skills : MonoBehaviour
     public bool IsSkillValid(SkillType type) => Enum.IsDefined(typeof(SkillType), type) && type != SkillType.None && type != SkillType.All;
     public float GetSkillLevel(SkillType type) => type == SkillType.None ? 0f : GetSkill(type).m_level;
     public float GetSkillFactor(SkillType skillType) => skillType == SkillType.None ? 0f : Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
-    public void GetRandomSkillRange(out float min, out float max, SkillType skillType)
-    {
-        float f = GetSkillFactor(skillType);
-        min = Mathf.Lerp(0.4f, 1f, f) - 0.15f; max = Mathf.Lerp(0.4f, 1f, f) + 0.15f;
-        min = Mathf.Clamp01(min); max = Mathf.Clamp01(max);
-    }
-    public float GetRandomSkillFactor(SkillType skillType) { GetRandomSkillRange(out float lo, out float hi, skillType); return UnityEngine.Random.Range(lo, hi); }
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {
         if (skillType == SkillType.None) return;
@@ -77,17 +67,6 @@ public class Skills : MonoBehaviour
         float before = skill.m_level;
         if (skill.Raise(factor) && m_player != null) m_player.OnSkillLevelup(skillType, skill.m_level);
     }
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        foreach (SkillType t in Enum.GetValues(typeof(SkillType)))
-            if (string.Equals(t.ToString(), name, StringComparison.OrdinalIgnoreCase)) { var s = GetSkill(t); s.m_level = Mathf.Clamp(s.m_level + value, 0f, 100f); return; }
-    }
-    public void CheatResetSkill(string name)
-    {
-        foreach (SkillType t in Enum.GetValues(typeof(SkillType)))
-            if (string.Equals(t.ToString(), name, StringComparison.OrdinalIgnoreCase)) { var s = GetSkill(t); s.m_level = 0f; s.m_accumulator = 0f; }
-    }
-    public void SetSkillLevel(SkillType type, float level) { GetSkill(type).m_level = Mathf.Clamp(level, 0f, 100f); }
     public List<Skill> GetSkillList() { var l = new List<Skill>(); foreach (var s in m_skillData.Values) l.Add(s); return l; }
     public void OnDeath() { LowerAllSkills(m_DeathLowerFactor); }
     public void LowerAllSkills(float factor) { foreach (var s in m_skillData.Values) { s.m_level -= s.m_level * factor; s.m_accumulator = 0f; } }

@@ -12,20 +12,14 @@ public class StatusEffect : ScriptableObject
     public string m_category = "";
     public Sprite m_icon;
     public bool m_flashIcon;
-    public bool m_cooldownIcon;
     public bool m_hidden;
     public short m_hitVariant;
     public string m_tooltip = "";
     public StatusAttribute m_attributes;
     public string m_startMessage = "";
     public string m_stopMessage = "";
-    public string m_repeatMessage = "";
-    public float m_repeatInterval;
-    public float m_cooldown;
-    public string m_activationAnimation = "gpower";
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
     public Character m_character;
     protected float m_time;
     protected bool m_isNew = true;
@@ -62,7 +56,6 @@ public class StatusEffect : ScriptableObject
     public float GetRemaningTime() => m_ttl - m_time;
     public float GetDuration() => m_time;
     public Character GetCharacter() => m_character;
-    public bool IsCooldown() => m_cooldown > 0f;
 }
 
 public class SE_Stats : StatusEffect
@@ -74,7 +67,6 @@ public class SE_Stats : StatusEffect
     public float m_healthOverTimeDuration;
     public float m_healthOverTimeInterval = 5f;
     public float m_staminaOverTime;
-    public float m_staminaOverTimeDuration;
     public float m_staminaDrainPerSec;
     public float m_swimStaminaUseModifier;
     public float m_runStaminaDrainModifier;
@@ -82,8 +74,6 @@ public class SE_Stats : StatusEffect
     public float m_swimSpeedModifier;
     public Vector3 m_jumpModifier;
     public float m_jumpStaminaUseModifier;
-    public float m_eitrOverTime;
-    public float m_eitrOverTimeDuration;
     public float m_healthRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
@@ -97,15 +87,9 @@ public class SE_Stats : StatusEffect
     public Skills.SkillType m_modifyAttackSkill;
     public float m_damageModifier = 1f;
     public float m_noiseModifier;
-    public float m_stealthModifier;
     public float m_addMaxCarryWeight;
     public float m_speedModifier;
-    public float m_maxMaxFallSpeed;
     public float m_fallDamageModifier;
-    public float m_windMovementModifier;
-    public float m_armorAdd;
-    public float m_armorMultiplier;
-    public HitData.DamageTypes m_percentigeDamageModifiers;
     private float m_tickTimer;
     private float m_healthOverTimeTimer, m_healthOverTimeTicks, m_healthOverTimeTickHP;
 
@@ -207,8 +191,6 @@ public class SE_Rested : SE_Stats
 
 public class SE_Burning : SE_Stats
 {
-    public float m_fireDamagePerHit = 1f;
-    public float m_spiritDamagePerHit = 1f;
     public float m_damageInterval = 1f;
     public EffectList m_tickEffect = new EffectList();
     private float m_timer;
@@ -230,9 +212,6 @@ public class SE_Burning : SE_Stats
 public class SE_Shield : StatusEffect
 {
     public float m_absorbDamage = 100f;
-    public float m_absorbDamageWorldLevel = 100f;
-    public Skills.SkillType m_levelUpSkillOnBreak;
-    public float m_levelUpSkillFactor = 1f;
     public int m_ttlPerItemLevel;
     public float m_absorbDamagePerSkillLevel;
     public EffectList m_breakEffects = new EffectList();
@@ -258,8 +237,6 @@ public class SE_Shield : StatusEffect
 public class SEMan
 {
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
-    public static readonly int s_statusEffectEncumbered = "Encumbered".GetStableHashCode();
-    public static readonly int s_statusEffectSoftDeath = "SoftDeath".GetStableHashCode();
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public static readonly int s_statusEffectShelter = "Shelter".GetStableHashCode();
     public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();
@@ -338,11 +315,8 @@ public class SEMan
     }
     public bool HaveStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se.NameHash() == nameHash) return true; return false; }
     public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
-    public bool HaveStatusEffectCategory(string cat) { if (string.IsNullOrEmpty(cat)) return false; foreach (var se in m_statusEffects) if (se.m_category == cat) return true; return false; }
-    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => (m_statusEffectAttributes & value) != 0;
     public StatusEffect GetStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se.NameHash() == nameHash) return se; return null; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-    public void GetHUDStatusEffects(List<StatusEffect> effects) { foreach (var se in m_statusEffects) if (se.m_icon != null) effects.Add(se); }
     private void UpdateAttributes() { m_statusEffectAttributes = 0; foreach (var se in m_statusEffects) m_statusEffectAttributes |= se.m_attributes; }
 
     public void Update(ZDO zdo, float dt)

@@ -18,40 +18,17 @@ public class Ship : MonoBehaviour, IMonoUpdater
     public enum Speed { Stop, Back, Slow, Half, Full }
     internal static readonly List<Ship> s_currentShips = new List<Ship>();
 
-    public GameObject m_sailObject;
-    public GameObject m_mastObject;
-    public GameObject m_rudderObject;
     public ShipControlls m_shipControlls;
-    public Transform m_controlGuiPos;
     public BoxCollider m_floatCollider;
     public float m_waterLevelOffset;
-    public float m_forceDistance = 1f;
     public float m_force = 0.5f;
-    public float m_damping = 0.05f;
-    public float m_dampingSideway = 0.05f;
-    public float m_dampingForward = 0.01f;
-    public float m_angularDamping = 0.01f;
     public float m_disableLevel = -0.5f;
-    public float m_sailForceOffset;
     public float m_sailForceFactor = 0.1f;
-    public float m_rudderSpeed = 0.5f;
-    public float m_stearForceOffset = -10f;
-    public float m_stearForce = 0.5f;
-    public float m_stearVelForceFactor = 0.1f;
     public float m_backwardForce = 50f;
-    public float m_rudderRotationMax = 30f;
-    public float m_minWaterImpactForce = 2.5f;
-    public float m_minWaterImpactInterval = 2f;
-    public float m_waterImpactDamage = 10f;
-    public float m_upsideDownDmgInterval = 1f;
-    public float m_upsideDownDmg = 20f;
-    public EffectList m_waterImpactEffect = new EffectList();
-    public bool m_sailWasInPosition;
     protected ZNetView m_nview;
     protected Vector3 m_sailForce = Vector3.zero;
     protected readonly List<Player> m_players = new List<Player>();
     protected Speed m_speed;
-    protected float m_sendRudderTime;
     protected float m_rudderValue;
     public static List<IMonoUpdater> Instances { get; } = new List<IMonoUpdater>();
     protected virtual void OnEnable() { if (!Instances.Contains(this)) Instances.Add(this); }
@@ -82,12 +59,9 @@ public class Ship : MonoBehaviour, IMonoUpdater
     public bool CanBeRemoved() => m_players.Count == 0;
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
     public bool IsPlayerInBoat(long playerID) { foreach (var p in m_players) if (p.GetPlayerID() == playerID) return true; return false; }
-    public List<Player> GetPlayers() => m_players;
     internal void AddPlayer(Player p) { if (!m_players.Contains(p)) m_players.Add(p); }
-    internal void RemovePlayer(Player p) { m_players.Remove(p); }
     public bool IsOwner() => m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
     public float GetSpeed() => Vector3.Dot(m_sailForce, transform.forward);
-    public float GetWindAngleFactor() => 1f;
     public static Ship GetLocalShip()
     {
         var p = Player.m_localPlayer;
@@ -132,7 +106,6 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public bool IsValid() => this != null;
     public bool HaveValidUser() => m_user != 0L && Player.GetPlayer(m_user) != null;
     public long GetUser() => m_user;
-    public bool IsLocalUser() { var p = Player.m_localPlayer; return p != null && p.GetPlayerID() == m_user; }
 }
 
 public class Vagon : MonoBehaviour, Hoverable, Interactable
@@ -141,17 +114,9 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
     public Transform m_attachPoint;
     public string m_name = "Wagon";
     public float m_detachDistance = 2f;
-    public Vector3 m_attachOffset = new Vector3(0f, 0.8f, 0f);
     public Container m_container;
-    public Transform m_lineAttachPoints0;
-    public Transform m_lineAttachPoints1;
-    public Vector3 m_lineAttachOffset = new Vector3(0f, 1f, 0f);
-    public float m_breakForce = 10000f;
-    public float m_spring = 5000f;
-    public float m_springDamping = 1000f;
     public float m_baseMass = 20f;
     public float m_itemWeightMassFactor = 1f;
-    public float m_playerExtraPullMass;
     protected ZNetView m_nview;
     private Humanoid m_attachedTo;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); if (!m_instances.Contains(this)) m_instances.Add(this); }
@@ -186,9 +151,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public string m_attachAnimation = "attach_chair";
     public float m_maxStamina = 100f;
     public float m_runStaminaDrain = 10f;
-    public float m_swimStaminaDrain = 10f;
     public float m_staminaRegen = 10f;
-    public float m_staminaRegenHungry = 10f;
     public EffectList m_drownEffects = new EffectList();
     protected Character m_character;
     protected ZNetView m_nview;
@@ -231,5 +194,4 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public bool IsValid() => this != null;
     public bool HaveValidUser() => m_rider != null;
     public Character GetCharacter() => m_character;
-    public Tameable GetTameable() => m_tambable;
 }

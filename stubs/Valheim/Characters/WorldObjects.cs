@@ -7,10 +7,7 @@ using UnityEngine;
 
 public class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
     public bool IsValid() => this != null;
-    public Vector3 GetCenter() => transform.position;
 }
 
 public class HoverText : MonoBehaviour, Hoverable
@@ -44,10 +41,8 @@ public class Switch : MonoBehaviour, Interactable, Hoverable
 public class Door : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "door";
-    public GameObject m_doorObject;
     public ItemDrop m_keyItem;
     public bool m_canNotBeClosed;
-    public bool m_invertedOpenClosedText;
     public bool m_checkGuardStone = true;
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
@@ -59,7 +54,6 @@ public class Door : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid()) m_state = m_nview.GetZDO().GetInt("state", 0);
     }
-    public int GetState() => m_state;
     public bool IsOpen() => m_state != 0;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (m_state != 0 ? "$piece_door_close" : "$piece_door_open"));
     public string GetHoverName() => m_name;
@@ -85,7 +79,6 @@ public class Door : MonoBehaviour, Hoverable, Interactable
 public class Bed : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_spawnPoint;
-    public float m_monsterCheckRadius = 20f;
     protected ZNetView m_nview;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("owner", 0L) : 0L;
@@ -135,16 +128,13 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Guardstone";
     public float m_radius = 10f;
-    public float m_updateConnectionsInterval = 5f;
     public Character.Faction m_ownerFaction = Character.Faction.Players;
     public bool m_enabledByDefault;
     public GameObject m_enabledEffect;
-    public GameObject m_model;
     public EffectList m_flashEffect = new EffectList();
     public EffectList m_activateEffect = new EffectList();
     public EffectList m_deactivateEffect = new EffectList();
     public EffectList m_addPermittedEffect = new EffectList();
-    public EffectList m_removedPermittedEffect = new EffectList();
     protected ZNetView m_nview;
     protected Piece m_piece;
     private readonly List<KeyValuePair<long, string>> m_permitted = new List<KeyValuePair<long, string>>();
@@ -167,7 +157,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         if (m_enabledEffect != null) m_enabledEffect.SetActive(enabled);
     }
     public long GetCreator() => m_piece != null ? m_piece.GetCreator() : 0L;
-    public string GetCreatorName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("creatorName", "") : "";
     public bool IsPermitted(long playerID) { foreach (var kv in m_permitted) if (kv.Key == playerID) return true; return false; }
     private void AddPermitted(long playerID, string playerName) { if (!IsPermitted(playerID)) { m_permitted.Add(new KeyValuePair<long, string>(playerID, playerName)); m_addPermittedEffect.Create(transform.position, transform.rotation); } }
     public List<KeyValuePair<long, string>> GetPermittedPlayers() => m_permitted;
@@ -192,11 +181,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public void FlashShield(bool flashConnected) { m_flashEffect.Create(transform.position, Quaternion.identity); }
-    public static bool CheckInPrivateArea(Vector3 point, bool flash = false)
-    {
-        foreach (var a in m_allAreas) if (a != null && a.IsEnabled() && a.IsInside(point, 0f)) { if (flash) a.FlashShield(false); return true; }
-        return false;
-    }
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         bool access = true;
@@ -204,7 +188,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
             if (a != null && a.IsEnabled() && a.IsInside(point, radius) && !a.HaveLocalAccess()) { access = false; if (flash) a.FlashShield(false); }
         return access;
     }
-    public static bool InsideFactionArea(Vector3 point, Character.Faction faction) => false;
     public static List<PrivateArea> GetAllAreas() => m_allAreas;
 }
 
@@ -243,8 +226,6 @@ public class Vegvisir : MonoBehaviour, Hoverable, Interactable
     public string m_name = "$piece_vegvisir";
     public string m_useText = "$piece_register_location";
     public string m_hoverName = "Pin";
-    public string m_setsGlobalKey = "";
-    public string m_setsPlayerKey = "";
     public List<VegvisrLocation> m_locations = new List<VegvisrLocation>();
     public string GetHoverText() => Localization.instance.Localize(m_name + " " + m_hoverName + "\n[<color=yellow><b>$KEY_Use</b></color>] " + m_useText);
     public string GetHoverName() => m_name;
@@ -262,22 +243,7 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     [Serializable]
     public class TradeItem { public ItemDrop m_prefab; public int m_stack = 1; public int m_price = 100; public string m_requiredGlobalKey = ""; }
     public string m_name = "Haldor";
-    public float m_standRange = 15f;
-    public float m_greetRange = 5f;
-    public float m_byeRange = 5f;
     public List<TradeItem> m_items = new List<TradeItem>();
-    public List<string> m_randomTalk = new List<string>();
-    public List<string> m_randomGreets = new List<string>();
-    public List<string> m_randomGoodbye = new List<string>();
-    public List<string> m_randomStartTrade = new List<string>();
-    public List<string> m_randomBuy = new List<string>();
-    public List<string> m_randomSell = new List<string>();
-    public EffectList m_randomTalkFX = new EffectList();
-    public EffectList m_randomGreetFX = new EffectList();
-    public EffectList m_randomGoodbyeFX = new EffectList();
-    public EffectList m_randomStartTradeFX = new EffectList();
-    public EffectList m_randomBuyFX = new EffectList();
-    public EffectList m_randomSellFX = new EffectList();
     public List<TradeItem> GetAvailableItems() { var l = new List<TradeItem>(); foreach (var t in m_items) if (t.m_prefab != null) l.Add(t); return l; }
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $raven_interact");
     public string GetHoverName() => m_name;
@@ -288,8 +254,6 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
         return false;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public void OnBought(TradeItem item) { m_randomBuyFX.Create(transform.position, Quaternion.identity); }
-    public void OnSold() { m_randomSellFX.Create(transform.position, Quaternion.identity); }
 }
 
 public class Turret : MonoBehaviour, Hoverable, Interactable, IPieceMarker
@@ -297,45 +261,21 @@ public class Turret : MonoBehaviour, Hoverable, Interactable, IPieceMarker
     [Serializable] public class AmmoType { public ItemDrop m_ammo; public GameObject m_visual; }
     [Serializable] public class TrophyTarget { public string m_nameOverride = ""; public ItemDrop m_item; public List<Character> m_targets = new List<Character>(); }
     public string m_name = "Turret";
-    public Transform m_turretBody;
-    public Transform m_turretBodyArmed;
-    public Transform m_turretBodyUnarmed;
-    public Transform m_turretNeck;
     public Transform m_eye;
     public float m_turnRate = 45f;
-    public float m_horizontalAngle = 85f;
-    public float m_verticalAngle = 85f;
     public float m_viewDistance = 10f;
-    public float m_noTargetScanRate = 10f;
-    public float m_lookAcceleration = 1.2f;
-    public float m_lookDeacceleration = 0.05f;
-    public float m_lookMinDegreesDelta = 0.005f;
     public ItemDrop m_defaultAmmo;
     public float m_attackCooldown = 1f;
-    public float m_attackWarmup = 1f;
     public float m_hitNoise = 10f;
-    public float m_shootWhenAimDiff = 0.9f;
-    public float m_predictionModifier = 1f;
-    public float m_updateTargetIntervalNear = 1f;
-    public float m_updateTargetIntervalFar = 10f;
     public int m_maxAmmo = 40;
     public string m_ammoType = "$ammo_turretbolt";
     public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
-    public bool m_returnAmmoOnDestroy = true;
     public float m_holdRepeatInterval = 0.2f;
     public bool m_targetPlayers = true;
     public bool m_targetTamed = true;
     public bool m_targetEnemies = true;
-    public bool m_targetTamedConfig;
-    public List<TrophyTarget> m_configTargets = new List<TrophyTarget>();
-    public int m_maxConfigTargets = 1;
     public EffectList m_shootEffect = new EffectList();
     public EffectList m_addAmmoEffect = new EffectList();
-    public EffectList m_reloadEffect = new EffectList();
-    public EffectList m_warmUpStartEffect = new EffectList();
-    public EffectList m_newTargetEffect = new EffectList();
-    public EffectList m_lostTargetEffect = new EffectList();
-    public EffectList m_setTargetEffect = new EffectList();
     protected ZNetView m_nview;
     protected Character m_target;
     private int m_ammo;
@@ -377,7 +317,6 @@ public class Turret : MonoBehaviour, Hoverable, Interactable, IPieceMarker
         if (ip != null) ip.Setup(null, dir * ammo.m_itemData.m_shared.m_attack.m_projectileVel, m_hitNoise, hit, null, ammo.m_itemData);
     }
     public bool HasAmmo() => m_ammo > 0;
-    public int GetAmmo() => m_ammo;
     private void SetAmmo(int ammo) { m_ammo = Mathf.Max(0, ammo); if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("ammo", m_ammo); }
     public string GetHoverText() => Localization.instance.Localize(m_name + " ( " + m_ammo + " / " + m_maxAmmo + " )");
     public string GetHoverName() => m_name;
@@ -436,12 +375,7 @@ public class EffectArea : MonoBehaviour
 
 public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
-    public Transform m_proximityRoot;
-    public Color m_colorUnconnected = Color.white;
-    public Color m_colorTargetfound = Color.white;
-    public EffectList m_connected = new EffectList();
     public Transform m_target_found;
     public bool m_allowAllItems;
     protected ZNetView m_nview;
@@ -458,7 +392,6 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     public void SetText(string text) { m_tag = text ?? ""; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tag", m_tag); }
     private TeleportWorld GetTarget() { foreach (var t in s_all) if (t != null && t != this && t.m_tag == m_tag) return t; return null; }
     public bool HaveTarget() => GetTarget() != null;
-    public bool TargetFound() => HaveTarget();
     public string GetHoverText() => Localization.instance.Localize("$piece_portal $piece_portal_tag:\"" + m_tag + "\"  [" + (HaveTarget() ? "$piece_portal_connected" : "$piece_portal_unconnected") + "]\n[<color=yellow><b>$KEY_Use</b></color>] $piece_portal_settag");
     public string GetHoverName() => "Teleport";
     public bool Interact(Humanoid human, bool hold, bool alt)
@@ -486,23 +419,8 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;
     public ItemDrop m_itemPrefab;
-    public Transform m_itemSpawnPoint;
-    public string m_setGlobalKey = "";
-    public bool m_renderSpawnAreaGizmos;
-    public float m_spawnBossDelay = 5f;
-    public float m_spawnBossMaxDistance = 40f;
-    public float m_spawnBossMinDistance;
-    public float m_spawnBossMaxYDistance = 9999f;
-    public int m_getSolidHeightMargin = 1000;
-    public bool m_enableSolidHeightCheck = true;
-    public float m_spawnPointClearingRadius;
     public float m_spawnYOffset = 1f;
-    public bool m_useItemStands;
-    public string m_itemStandPrefix = "";
-    public float m_itemstandMaxRange = 20f;
     public EffectList m_fuelAddedEffects = new EffectList();
-    public EffectList m_spawnBossStartEffects = new EffectList();
-    public EffectList m_spawnBossDoneffects = new EffectList();
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>1-8</b></color>] " + m_useItemText);
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt) => false;
@@ -519,14 +437,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 
 public class Leviathan : MonoBehaviour
 {
-    public float m_waveScale = 0.5f;
-    public float m_floatOffset;
-    public float m_movementSpeed = 0.1f;
-    public float m_maxSpeed = 1f;
     public MineRock m_mineRock;
-    public float m_hitReactionChance = 0.25f;
-    public int m_leaveDelay = 5;
-    public EffectList m_reactionEffects = new EffectList();
     public EffectList m_leaveEffects = new EffectList();
     protected ZNetView m_nview;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); if (m_mineRock == null) m_mineRock = GetComponent<MineRock>(); }
