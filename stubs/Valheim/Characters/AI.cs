@@ -59,8 +59,12 @@ public class BaseAI : MonoBehaviour
     public virtual bool UpdateAI(float dt)
     {
         m_timeSinceHurt += dt;
+        m_idleSoundTimer += dt;
+        if (m_idleSoundTimer > m_idleSoundInterval) { m_idleSoundTimer = 0f; DoIdleSound(); }
         return true;
     }
+    private float m_idleSoundTimer;
+    public float m_idleSoundInterval = 5f;
     public virtual void OnDamaged(float damage, Character attacker) { m_timeSinceHurt = 0f; }
 
     public bool IsAlerted() => m_alerted;
@@ -132,7 +136,8 @@ public class BaseAI : MonoBehaviour
     public bool CanSeeTarget(Character target)
     {
         if (target == null) return false;
-        return Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
+        float range = m_viewRange * (target is Player p ? p.GetStealthFactor() : 1f);
+        return Vector3.Distance(target.transform.position, transform.position) <= range;
     }
     public bool CanHearTarget(Character target)
     {
@@ -186,6 +191,30 @@ public class MonsterAI : BaseAI
     public bool m_avoidLand;
     public Func<ItemDrop.ItemData, bool> m_onConsumedItem2;
     public Action<ItemDrop> m_onConsumedItem;
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public float m_consumeRange = 2f;
+    public float m_consumeSearchRange = 5f;
+    // Eats food lying near it (what a tameable creature does when hungry).
+    private bool UpdateConsumeItem(float dt)
+    {
+        if (m_consumeItems.Count == 0 || m_targetCreature != null) return false;
+        if (m_tamable != null && !m_tamable.IsHungry()) return false;
+        foreach (var drop in ItemDrop.s_instances.ToArray())
+        {
+            if (drop == null || Vector3.Distance(drop.transform.position, transform.position) > m_consumeSearchRange) continue;
+            bool edible = false;
+            foreach (var c in m_consumeItems) if (c != null && c.m_itemData.m_shared.m_name == drop.m_itemData.m_shared.m_name) edible = true;
+            if (!edible) continue;
+            if (MoveTo(dt, drop.transform.position, m_consumeRange, false))
+            {
+                if (m_onConsumedItem2 != null && !m_onConsumedItem2(drop.m_itemData)) return true;
+                drop.RemoveOne();
+                m_onConsumedItem?.Invoke(drop);
+            }
+            return true;
+        }
+        return false;
+    }
 
     protected Character m_targetCreature;
     protected StaticTarget m_targetStatic;
@@ -229,6 +258,7 @@ public class MonsterAI : BaseAI
             else { StopMoving(); LookAt(m_targetCreature.GetCenterPoint()); DoAttack(m_targetCreature); }
             return true;
         }
+        if (UpdateConsumeItem(dt)) return true;
         if (m_follow != null) { Follow(m_follow, dt); return true; }
         IdleMovement(dt);
         return true;

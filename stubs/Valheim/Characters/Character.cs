@@ -142,6 +142,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman.Update(m_nview.GetZDO(), fixedDeltaTime);
         if (IsDead()) return;
         UpdateGroundContact(fixedDeltaTime);
+        UpdateGroundTilt(fixedDeltaTime);
         UpdateMotion(fixedDeltaTime);
         UpdateRotation(m_turnSpeed, fixedDeltaTime, false);
         UpdateStagger(fixedDeltaTime);
@@ -150,8 +151,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     protected virtual void UpdateMotion(float dt)
     {
-        float speed = m_run ? m_runSpeed : (m_walk ? m_walkSpeed : m_speed);
+        float speed = m_run ? m_runSpeed * GetRunSpeedFactor() : (m_walk ? m_walkSpeed : m_speed * GetJogSpeedFactor());
         if (IsSwimming()) speed = m_swimSpeed;
+        if (InTar()) speed *= 0.5f;
         Vector3 dir = m_moveDir;
         float s = speed;
         m_seman.ApplyStatusEffectSpeedMods(ref s, dir);
@@ -446,7 +448,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         jump.y = m_jumpForce * (HaveStamina() ? 1f : m_jumpForceTiredFactor);
         m_seman.ApplyStatusEffectJumpMods(ref jump);
         m_jumpTimer = 0f;
-        m_onGround = false;
+        ResetGroundContact();
         m_currentVel = new Vector3(m_currentVel.x + jump.x, jump.y, m_currentVel.z + jump.z);
         m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }

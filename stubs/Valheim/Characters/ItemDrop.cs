@@ -244,6 +244,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
     }
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); Save(); }
+    public bool RemoveOne()
+    {
+        if (m_itemData.m_stack <= 1) { if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); return true; }
+        m_itemData.m_stack--; Save(); return true;
+    }
     public string GetHoverText()
     {
         string text = m_itemData.m_shared.m_name;

@@ -199,7 +199,15 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     {
         hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier _);
         if (hit.m_toolTier < m_minToolTier) return;
-        m_currentHealth -= hit.GetTotalDamage();
+        int area = hit.m_hitCollider != null ? GetAreaIndex(hit.m_hitCollider) : -1;
+        if (area >= 0)
+        {
+            RPC_SetAreaHealth(0L, area, m_hitAreas[area].m_health - hit.GetTotalDamage());
+            bool anyLeft = false;
+            foreach (var a in m_hitAreas) if (a.m_health > 0f) anyLeft = true;
+            m_currentHealth = anyLeft ? m_currentHealth : 0f;
+        }
+        else m_currentHealth -= hit.GetTotalDamage();
         m_hitEffect.Create(hit.m_point, Quaternion.identity);
         if (m_currentHealth > 0f) return;
         m_destroyedEffect.Create(transform.position, transform.rotation);

@@ -280,7 +280,13 @@ public class WearNTear : MonoBehaviour, IDestructible
     public bool HaveRoof() => false;
     public bool IsWet() => false;
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
-    private void UpdateWear(float time) { }
+    // A piece without support or roof wears down slowly, as the game's pieces do.
+    private void UpdateWear(float time)
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        if (!HaveSupport() && !m_noSupportWear) ApplyDamage(m_health * 0.05f * time);
+        else if (!HaveRoof() && !m_noRoofWear && GetHealthPercentage() > 0.5f) ApplyDamage(m_health * 0.001f * time);
+    }
     public void Damage(HitData hit)
     {
         if (m_nview == null || !m_nview.IsValid()) { RPC_Damage(0L, hit); return; }

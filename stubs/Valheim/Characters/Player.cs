@@ -227,7 +227,10 @@ public class Player : Humanoid
         if (m_comfortLevel > 1 && (shelter || m_nearFireTimer < 0.25f)) m_seman.AddStatusEffect(SEMan.s_statusEffectResting); else m_seman.RemoveStatusEffect(SEMan.s_statusEffectResting, true);
         if (IsSwimming()) OnSwimming(m_moveDir, dt); else m_drownDamageTimer = 0f;
     }
-    private void UpdateStations(float dt) { }
+    private void UpdateStations(float dt)
+    {
+        if (m_currentStation != null && (!InventoryGui.IsVisible() || Vector3.Distance(m_currentStation.transform.position, transform.position) > m_currentStation.m_useDistance + 2f)) m_currentStation = null;
+    }
     private void UpdateStats(float dt)
     {
         if (InIntro() || IsTeleporting()) return;
@@ -260,6 +263,13 @@ public class Player : Humanoid
         }
     }
     public bool InIntro() => false;
+    // What the player carries teaches recipes, as in the game.
+    protected override void OnInventoryChanged()
+    {
+        foreach (var item in m_inventory.GetAllItems()) AddKnownItem(item);
+        UpdateKnownRecipesList();
+        if (InPlaceMode()) UpdateAvailablePiecesList();
+    }
     public float m_jumpStaminaUsage = 10f;
     protected override float GetJumpStaminaUsage() => m_jumpStaminaUsage;
     public float m_slipperyControl = 0.1f;
@@ -272,13 +282,14 @@ public class Player : Humanoid
     public ItemDrop.ItemData LeftItem => m_leftItem;
     public override bool InCutscene() => false;
     public bool IsPVPEnabled() => m_pvp;
-    public void AddNoise(float v) { m_noise = Mathf.Max(m_noise, v); }
+    public void AddNoise(float v) { float noise = v; m_seman.ModifyNoise(v, ref noise); m_noise = Mathf.Max(m_noise, noise); }
     public int GetBaseValue() => m_baseValue;
     public void AddUniqueKeyValue(string key, string value) { m_uniqueKeyValues[key] = value; }
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
     public Ship GetControlledShip() { var dc = GetDoodadController(); return dc != null ? dc.GetControlledComponent() as Ship : null; }
     public IDoodadController m_doodadController;
     public IDoodadController GetDoodadController() => m_doodadController;
+    public void SetDoodadControlls(IDoodadController dc) { m_doodadController = dc; }
     public bool IsAttachedToShip() => m_attached && m_attachedToShip;
     protected bool m_attachedToShip;
     public bool IsRiding() => m_doodadController is Sadle;
@@ -296,7 +307,14 @@ public class Player : Humanoid
     // Controls, as the game's PlayerController passes them each frame.
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
+        if (m_doodadController != null && m_doodadController.IsValid())
+        {
+            m_doodadController.ApplyControlls(movedir, m_lookDir, run, autoRun, blockHold);
+            if (jump) AttachStop();
+            return;
+        }
         if (IsAttached() && (movedir.magnitude > 0.1f || jump)) AttachStop();
+        if (m_emoteState != "" && movedir.magnitude > 0.1f) StopEmote();
         if (autoRun) m_autoRun = !m_autoRun;
         SetMoveDir(m_autoRun && movedir.magnitude < 0.1f ? transform.forward : movedir);
         SetRun(run);
@@ -433,7 +451,7 @@ public class Player : Humanoid
     }
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
-        hp = m_baseHP; stamina = m_baseStamina; eitr = 0f;
+        hp = GetBaseFoodHP(); stamina = m_baseStamina; eitr = 0f;
         foreach (var f in m_foods) { hp += f.m_health; stamina += f.m_stamina; eitr += f.m_eitr; }
     }
     public float GetBaseFoodHP() => m_baseHP;
@@ -549,6 +567,16 @@ public class Player : Humanoid
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
 
     // Build mode and placement.
+    // A tool in the right hand that builds pieces puts the player in build mode.
+    protected override void SetupEquipment()
+    {
+        base.SetupEquipment();
+        var table = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        if (table == m_buildPieces) return;
+        m_buildPieces = table;
+        if (m_buildPieces != null) UpdateAvailablePiecesList();
+        else if (m_placementGhost != null) { UnityEngine.Object.Destroy(m_placementGhost); m_placementGhost = null; }
+    }
     public bool InPlaceMode() => m_buildPieces != null;
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
     public static bool IsPlacementGhost(GameObject obj) { foreach (var p in GetAllPlayers()) if (p.m_placementGhost != null && obj == p.m_placementGhost) return true; return false; }
@@ -594,6 +622,7 @@ public class Player : Humanoid
         if (piece == null || m_placementGhost == null) return false;
         if (m_placementStatus != PlacementStatus.Valid) { Message(MessageHud.MessageType.Center, "$msg_invalidplacement"); return false; }
         if (!HaveRequirements(piece, RequirementMode.CanBuild)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+        if (piece.m_craftingStation != null && !m_noPlacementCost && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, m_placementGhost.transform.position) == null) { Message(MessageHud.MessageType.Center, "$msg_missingstation"); return false; }
         PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, true);
         ConsumeResources(piece.m_resources, 0);
         return true;

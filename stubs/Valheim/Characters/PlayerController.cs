@@ -1,5 +1,5 @@
-// The game's stand-in: PlayerController (reads the player's buttons each fixed step and passes them to the
-// local Player as controls, as the game does).
+// The game's stand-in: PlayerController (reads the player's buttons each fixed step and the mouse each frame
+// and passes them to the local Player as controls and look, as the game does).
 using UnityEngine;
 
 public class PlayerController : MonoBehaviour
@@ -33,6 +33,14 @@ public class PlayerController : MonoBehaviour
         bool jump = ZInput.GetButtonDown("Jump"), crouch = ZInput.GetButtonDown("Crouch"), run = ZInput.GetButton("Run");
         bool autoRun = ZInput.GetButtonDown("AutoRun");
         m_character.SetControls(move, attack, attackHold, secondary, secondaryHold, block, blockHold, jump, crouch, run, autoRun, false);
+    }
+
+    // the mouse turns the player and tilts the look, each frame after the others have moved
+    private void LateUpdate()
+    {
+        if (m_character == null || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
+        Vector2 look = TakeInput() ? new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y")) : Vector2.zero;
+        m_character.SetMouseLook(look);
     }
 
     private bool TakeInput() => !InventoryGui.IsVisible() && m_character.TakeInput();

@@ -62,7 +62,7 @@ public class Skills : MonoBehaviour
     public float GetSkillFactor(SkillType skillType) => skillType == SkillType.None ? 0f : Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {
-        if (skillType == SkillType.None) return;
+        if (skillType == SkillType.None || !IsSkillValid(skillType)) return;
         var skill = GetSkill(skillType);
         float before = skill.m_level;
         if (skill.Raise(factor) && m_player != null) m_player.OnSkillLevelup(skillType, skill.m_level);

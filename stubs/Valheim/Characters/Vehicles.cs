@@ -89,6 +89,7 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         if (player == null || HaveValidUser()) return false;
         m_user = player.GetPlayerID();
         player.AttachStart(m_attachPoint, null, false, false, true, m_attachAnimation, m_detachOffset);
+        player.SetDoodadControlls(this);
         if (m_ship != null) m_ship.AddPlayer(player);
         return false;
     }
@@ -174,6 +175,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         if (player == null || m_rider != null) return false;
         m_rider = player;
         player.AttachStart(m_attachPoint, m_character != null ? m_character.gameObject : null, false, false, false, m_attachAnimation, m_detachOffset);
+        player.SetDoodadControlls(this);
         return false;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
