@@ -337,6 +337,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_dead) return;
         m_dead = true;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         m_deathEffects.Create(transform.position, transform.rotation, transform);
         m_onDeath?.Invoke();
         var drop = GetComponent<CharacterDrop>();
@@ -374,7 +375,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_onLevelSet?.Invoke(level);
     }
     public SEMan GetSEMan() => m_seman;
-    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("owner", 0L) : 0L;
+    // The world's clock (the network time), as the game keeps times in its objects.
+    public static System.DateTime Now() => ZNet.instance != null ? ZNet.instance.GetTime() : new System.DateTime(2000, 1, 1).AddSeconds(Time.time);
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
     public virtual void AddStamina(float v) { }
     public virtual float GetEquipmentMovementModifier() => 0f;
     public virtual bool HaveRider() => false;

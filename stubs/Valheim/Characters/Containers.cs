@@ -92,12 +92,13 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             default: return true;
         }
     }
-    public bool IsInUse() => m_inUse;
+    public bool IsInUse() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1 : m_inUse;
     public bool CanBeRemoved() => m_inventory.NrOfItems() == 0;
     public void SetInUse(bool inUse)
     {
-        if (m_inUse == inUse) return;
+        if (IsInUse() == inUse) return;
         m_inUse = inUse;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
         if (m_open != null) m_open.SetActive(inUse);
         if (m_closed != null) m_closed.SetActive(!inUse);
         if (inUse) m_openEffects.Create(transform.position, transform.rotation); else m_closeEffects.Create(transform.position, transform.rotation);
@@ -464,17 +465,18 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     protected ZNetView m_nview;
     private string m_content = "";
-    private float m_startTime;
+    private long m_startTime;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid()) { m_content = m_nview.GetZDO().GetString("Content", ""); m_startTime = m_nview.GetZDO().GetFloat("StartTime", 0f); }
+        if (m_nview != null && m_nview.IsValid()) { m_content = m_nview.GetZDO().GetString("Content", ""); m_startTime = m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L); }
     }
     private Status GetStatus()
     {
         if (string.IsNullOrEmpty(m_content)) return Status.Empty;
-        return Time.time - m_startTime > m_fermentationDuration ? Status.Ready : Status.Fermenting;
+        long start = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_startTime, m_startTime) : m_startTime;
+        return (Character.Now() - new System.DateTime(start)).TotalSeconds > m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + GetStatus() + ")");
     public string GetHoverName() => m_name;
@@ -508,8 +510,8 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     }
     private void SetContent(string name)
     {
-        m_content = name; m_startTime = Time.time;
-        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("Content", name); m_nview.GetZDO().Set("StartTime", m_startTime); }
+        m_content = name; m_startTime = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("Content", name); m_nview.GetZDO().Set(ZDOVars.s_startTime, m_startTime); }
     }
 }
 
@@ -544,10 +546,12 @@ public class SapCollector : MonoBehaviour, Hoverable, Interactable
     {
         if (m_root == null) foreach (var r in UnityEngine.Object.FindObjectsOfType<ResourceRoot>()) if (Vector3.Distance(r.transform.position, transform.position) < 10f) { m_root = r; break; }
         if (m_root == null || GetLevel() >= m_maxLevel) return;
-        m_timer += 1f;
-        if (m_timer >= m_secPerUnit && m_root.RemoveResource(1f)) { m_timer = 0f; SetLevel(GetLevel() + 1); }
+        float product = (m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_product, m_timer) : m_timer) + 1f;
+        if (product >= m_secPerUnit && m_root.RemoveResource(1f)) { product = 0f; SetLevel(GetLevel() + 1); }
+        m_timer = product;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_product, product);
     }
-    private int GetLevel() => m_level;
+    private int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
     private void SetLevel(int level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + GetLevel() + "/" + m_maxLevel + ")");
     public string GetHoverName() => m_name;
@@ -569,23 +573,24 @@ public class ResourceRoot : MonoBehaviour, Hoverable
     public float m_regenPerSec = 1f;
     protected ZNetView m_nview;
     private float m_level = -1f;
-    private float m_lastUpdate;
+    private long m_lastUpdate;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_level = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("level", m_maxLevel) : m_maxLevel;
-        m_lastUpdate = Time.time;
+        m_lastUpdate = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, Character.Now().Ticks) : Character.Now().Ticks;
         InvokeRepeating("UpdateTick", 1f, 1f);
     }
     private void UpdateTick()
     {
         float dt = GetTimeSinceLastUpdate();
-        m_lastUpdate = Time.time;
+        m_lastUpdate = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_lastTime, m_lastUpdate);
         SetLevel(Mathf.Min(m_maxLevel, GetLevel() + m_regenPerSec * dt));
     }
-    private float GetTimeSinceLastUpdate() => Time.time - m_lastUpdate;
-    public float GetLevel() => m_level;
+    private float GetTimeSinceLastUpdate() => (float)(Character.Now() - new System.DateTime(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, m_lastUpdate) : m_lastUpdate)).TotalSeconds;
+    public float GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_level, m_level) : m_level;
     private void SetLevel(float level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public bool CanDrain(float amount) => GetLevel() > amount;
     public bool RemoveResource(float amount) { if (!CanDrain(amount)) return false; SetLevel(GetLevel() - amount); return true; }

@@ -19,13 +19,17 @@ public class Plant : MonoBehaviour, Hoverable
     public EffectList m_growEffect = new EffectList();
     protected ZNetView m_nview;
     protected Status m_status;
-    private float m_plantTime;
+    private long m_plantTime;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_plantTime = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("plantTime", Time.time) : Time.time;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("plantTime", m_plantTime);
+        m_plantTime = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_plantTime = m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, 0L);
+            if (m_plantTime == 0L) { m_plantTime = Character.Now().Ticks; m_nview.GetZDO().Set(ZDOVars.s_plantTime, m_plantTime); }
+        }
         InvokeRepeating("SUpdate", 0f, 10f);
     }
     private float GetGrowTime()
@@ -33,7 +37,11 @@ public class Plant : MonoBehaviour, Hoverable
         var rng = new System.Random(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid.GetHashCode() : 0);
         return Mathf.Lerp(m_growTime, m_growTimeMax, (float)rng.NextDouble());
     }
-    public float TimeSincePlanted() => Time.time - m_plantTime;
+    public double TimeSincePlanted()
+    {
+        long planted = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, m_plantTime) : m_plantTime;
+        return (Character.Now() - new System.DateTime(planted)).TotalSeconds;
+    }
     private void SUpdate()
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
@@ -82,7 +90,8 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     private void UpdateRespawn()
     {
         if (!m_picked || m_respawnTimeMinutes <= 0) return;
-        if (Time.time - m_pickedTime > m_respawnTimeMinutes * 60f) SetPicked(false);
+        long picked = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime, m_pickedTime) : m_pickedTime;
+        if ((Character.Now() - new System.DateTime(picked)).TotalMinutes > m_respawnTimeMinutes) SetPicked(false);
     }
     public string GetHoverText() => m_picked ? "" : Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
     public string GetHoverName()
@@ -111,8 +120,12 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public void SetPicked(bool picked)
     {
         m_picked = picked;
-        if (picked) m_pickedTime = (long)Time.time;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("picked", picked);
+        if (picked) m_pickedTime = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_picked, picked);
+            if (picked) m_nview.GetZDO().Set(ZDOVars.s_pickedTime, m_pickedTime);
+        }
         if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(!picked);
     }
     public bool GetPicked() => m_picked;
@@ -242,6 +255,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
     private void RPC_Damage(long sender, HitData hit)
     {
+        if (m_nview != null && m_nview.IsValid()) m_currentHealth = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health);
         if (m_currentHealth <= 0f) return;
         hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier _);
         float dmg = hit.GetTotalDamage();

@@ -87,7 +87,7 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         if (repeat) return false;
         var player = character as Player;
         if (player == null || HaveValidUser()) return false;
-        m_user = player.GetPlayerID();
+        SetUser(player.GetPlayerID());
         player.AttachStart(m_attachPoint, null, false, false, true, m_attachAnimation, m_detachOffset);
         player.SetDoodadControlls(this);
         if (m_ship != null) m_ship.AddPlayer(player);
@@ -96,7 +96,8 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText);
     public string GetHoverName() => Localization.instance.Localize(m_hoverText);
-    public void OnUseStop(Player player) { if (player != null && player.GetPlayerID() == m_user) m_user = 0L; }
+    public void OnUseStop(Player player) { if (player != null && player.GetPlayerID() == GetUser()) SetUser(0L); }
+    private void SetUser(long uid) { m_user = uid; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_user, uid); }
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {
         if (m_ship == null) return;
@@ -105,8 +106,8 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public Component GetControlledComponent() => m_ship;
     public Vector3 GetPosition() => transform.position;
     public bool IsValid() => this != null;
-    public bool HaveValidUser() => m_user != 0L && Player.GetPlayer(m_user) != null;
-    public long GetUser() => m_user;
+    public bool HaveValidUser() => GetUser() != 0L && Player.GetPlayer(GetUser()) != null;
+    public long GetUser() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, m_user) : m_user;
 }
 
 public class Vagon : MonoBehaviour, Hoverable, Interactable
@@ -174,6 +175,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         var player = character as Player;
         if (player == null || m_rider != null) return false;
         m_rider = player;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_user, player.GetPlayerID());
         player.AttachStart(m_attachPoint, m_character != null ? m_character.gameObject : null, false, false, false, m_attachAnimation, m_detachOffset);
         player.SetDoodadControlls(this);
         return false;
@@ -181,7 +183,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize(m_hoverText);
     public string GetHoverName() => Localization.instance.Localize(m_hoverText);
-    public void OnUseStop(Player player) { if (player == m_rider) m_rider = null; }
+    public void OnUseStop(Player player) { if (player != m_rider) return; m_rider = null; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_user, 0L); }
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {
         if (m_character == null) return;
