@@ -99,7 +99,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public Vector2i m_gridPos = new Vector2i(0, 0);
         public bool m_equipped;
-        public GameObject m_dropPrefab;
+        [NonSerialized] public GameObject m_dropPrefab;
         public GameObject m_lastProjectile;
 
         public ItemData Clone()
@@ -170,6 +170,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (!s_instances.Contains(this)) s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
+        m_itemData.m_customData = new Dictionary<string, string>(m_itemData.m_customData);   // each copy its own, as the engine does not share it
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (m_nview != null && m_nview.IsValid()) LoadFromZDO(m_itemData, m_nview.GetZDO());
     }

@@ -96,6 +96,7 @@ public class Player : Humanoid
         m_skills = GetComponent<Skills>();
         if (m_skills == null) m_skills = gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
+        m_customData = new Dictionary<string, string>(m_customData);   // each player its own
         SetupAwake();
         m_name = string.IsNullOrEmpty(m_name) ? "Human" : m_name;
     }
