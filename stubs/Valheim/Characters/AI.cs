@@ -268,7 +268,7 @@ public class MonsterAI : BaseAI
         var humanoid = m_character as Humanoid;
         if (humanoid == null) return;
         var weapon = humanoid.GetCurrentWeapon();
-        if (weapon == null || m_timeSinceAttacking < Mathf.Max(m_minAttackInterval, weapon.m_shared.m_aiAttackInterval)) return;
+        if (weapon == null || humanoid.GetTimeSinceLastAttack() < Mathf.Max(m_minAttackInterval, weapon.m_shared.m_aiAttackInterval)) return;
         if (humanoid.StartAttack(target, false)) m_timeSinceAttacking = 0f;
     }
     private void UpdateSleep(float dt)

@@ -215,6 +215,8 @@ public class Smelter : MonoBehaviour
         if (m_addOreSwitch != null) { m_addOreSwitch.m_onUse = OnAddOre; m_addOreSwitch.m_onHover = OnHoverAddOre; }
         if (m_addWoodSwitch != null) { m_addWoodSwitch.m_onUse = OnAddFuel; m_addWoodSwitch.m_onHover = OnHoverAddFuel; }
         if (m_emptyOreSwitch != null) { m_emptyOreSwitch.m_onUse = OnEmpty; m_emptyOreSwitch.m_onHover = OnHoverEmptyOre; }
+        var wear = GetComponent<WearNTear>();
+        if (wear != null) wear.m_onDestroyed = (Action)Delegate.Combine(wear.m_onDestroyed, new Action(DropAllItems));
         InvokeRepeating("UpdateSmelter", 1f, 1f);
     }
     private void SaveQueue()

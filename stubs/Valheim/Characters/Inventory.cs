@@ -37,7 +37,9 @@ public class Inventory
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack <= 0) stack = item.m_stack;
-        return FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) + (m_width * m_height - m_inventory.Count) * item.m_shared.m_maxStackSize >= stack;
+        int free = FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel);
+        if (free >= stack) return true;
+        return HaveEmptySlot() && free + GetEmptySlots() * item.m_shared.m_maxStackSize >= stack;
     }
 
     public bool AddItem(ItemDrop.ItemData item)

@@ -182,6 +182,7 @@ public class Player : Humanoid
             best = mb.gameObject; bestD = d;
         }
         SetHovering(best);
+        if (InPlaceMode() && m_hoveringPiece != null) { var wear = m_hoveringPiece.GetComponent<WearNTear>(); if (wear != null) wear.GetHighlightRenderers(); }
     }
     private void UpdateCrouch(float dt) { }
     private void UpdateBaseValue(float dt)
@@ -260,7 +261,7 @@ public class Player : Humanoid
         {
             float mult = 1f;
             m_seman.ModifyEitrRegen(ref mult);
-            m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * mult * dt);
+            AddEitr(m_eitrRegen * mult * dt);
         }
     }
     public bool InIntro() => false;
@@ -525,6 +526,20 @@ public class Player : Humanoid
         foreach (var recipe in ObjectDB.instance.m_recipes)
             if (recipe != null && recipe.m_enabled && recipe.m_item != null && !m_knownRecipes.Contains(recipe.m_item.m_itemData.m_shared.m_name) && HaveRequirements(recipe, true, 0))
                 AddKnownRecipe(recipe);
+        // the pieces of the tools the player carries, once their materials are known
+        foreach (var item in m_inventory.GetAllItems())
+        {
+            var table = item.m_shared.m_buildPieces;
+            if (table == null) continue;
+            foreach (var go in table.m_pieces)
+            {
+                var piece = go != null ? go.GetComponent<Piece>() : null;
+                if (piece == null || !piece.m_enabled || m_knownRecipes.Contains(piece.m_name)) continue;
+                bool known = true;
+                foreach (var r in piece.m_resources) if (r.m_resItem != null && !m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name)) known = false;
+                if (known) AddKnownPiece(piece);
+            }
+        }
     }
     public void GetAvailableRecipes(ref List<Recipe> available)
     {

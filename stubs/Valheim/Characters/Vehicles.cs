@@ -47,7 +47,8 @@ public class Ship : MonoBehaviour, IMonoUpdater
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
-        m_sailForce = GetSailForce(m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : 0f, fixedDeltaTime);
+        if (!HasPlayerOnboard() && m_speed != Speed.Stop) m_speed = Speed.Stop;
+        m_sailForce = GetSailForce(m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : m_speed == Speed.Slow ? 0.25f : 0f, fixedDeltaTime);
         transform.position += m_sailForce * fixedDeltaTime;
     }
     private Vector3 GetSailForce(float sailSize, float dt) => transform.forward * sailSize * m_sailForceFactor * 10f;
