@@ -244,6 +244,7 @@ public class Humanoid : Character
     {
         float a = 0f;
         foreach (var item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }) if (item != null) a += item.GetArmor();
+        m_seman.ModifyArmor(ref a);
         return a;
     }
     public override void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)

@@ -16,7 +16,9 @@ public class StatusEffect : ScriptableObject
     public short m_hitVariant;
     public string m_tooltip = "";
     public StatusAttribute m_attributes;
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public string m_startMessage = "";
+    public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
     public string m_stopMessage = "";
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
@@ -41,6 +43,7 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyWalkVelocity(ref Vector3 vel) { }
     public virtual void ModifyJump(ref Vector3 jump) { }
+    public virtual void ModifyArmor(ref float armor) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
     public virtual void ModifyEitrRegen(ref float eitrRegen) { }
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
@@ -72,6 +75,7 @@ public class SE_Stats : StatusEffect
     public float m_runStaminaDrainModifier;
     public float m_runStaminaUseModifier;
     public float m_swimSpeedModifier;
+    public float m_addArmor;
     public Vector3 m_jumpModifier;
     public float m_jumpStaminaUseModifier;
     public float m_healthRegenMultiplier = 1f;
@@ -145,6 +149,7 @@ public class SE_Stats : StatusEffect
     public override void ModifyFallDamage(float baseDamage, ref float damage) { damage += baseDamage * m_fallDamageModifier; if (damage < 0f) damage = 0f; }
     public override void ModifyNoise(float baseNoise, ref float noise) { noise += baseNoise * m_noiseModifier; }
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { speed += baseSpeed * (character != null && character.IsSwimming() ? m_swimSpeedModifier : m_speedModifier); }
+    public override void ModifyArmor(ref float armor) { armor += m_addArmor; }
     public override void ModifyJump(ref Vector3 jump) { jump = new Vector3(jump.x * (1f + m_jumpModifier.x), jump.y * (1f + m_jumpModifier.y), jump.z * (1f + m_jumpModifier.z)); }
     public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
@@ -280,7 +285,7 @@ public class SEMan
         m_statusEffects.Add(se);
         se.Setup(m_character);
         se.SetLevel(itemLevel, skillLevel);
-        if (m_character != null && m_character.IsPlayer()) m_character.Message(MessageHud.MessageType.TopLeft, se.m_startMessage);
+        if (m_character != null && m_character.IsPlayer() && !string.IsNullOrEmpty(se.m_startMessage)) m_character.Message(se.m_startMessageType, se.m_startMessage);
         UpdateAttributes();
         return se;
     }
@@ -304,6 +309,7 @@ public class SEMan
     {
         if (se == null || !m_statusEffects.Remove(se)) return false;
         se.Stop();
+        if (!quiet && m_character != null && m_character.IsPlayer() && !string.IsNullOrEmpty(se.m_stopMessage)) m_character.Message(se.m_stopMessageType, se.m_stopMessage);
         UpdateAttributes();
         return true;
     }
@@ -334,6 +340,7 @@ public class SEMan
     public void ApplyDamageMods(ref HitData.DamageModifiers mods) { foreach (var se in m_statusEffects) se.ModifyDamageMods(ref mods); }
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (var se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }
     public void ModifyWalkVelocity(ref Vector3 vel) { foreach (var se in m_statusEffects) se.ModifyWalkVelocity(ref vel); }
+    public void ModifyArmor(ref float armor) { foreach (var se in m_statusEffects) se.ModifyArmor(ref armor); }
     public void ApplyStatusEffectJumpMods(ref Vector3 jump) { foreach (var se in m_statusEffects) se.ModifyJump(ref jump); }
     public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (var se in m_statusEffects) se.ModifyStaminaRegen(ref staminaMultiplier); }
     public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (var se in m_statusEffects) se.ModifyEitrRegen(ref eitrMultiplier); }
