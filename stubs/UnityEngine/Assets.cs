@@ -142,8 +142,8 @@ namespace UnityEngine
         {
             var l = new List<FieldInfo>();
             for (var k = t; k != null && k != typeof(object) && k != typeof(Object); k = k.BaseType)
-                foreach (var f in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null)) l.Insert(0, f);
+                l.InsertRange(0, Array.FindAll(k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly),
+                    f => !f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null)));
             return l;
         }
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));

@@ -56,6 +56,22 @@ namespace UnityEngine
             }
             return s_methods[(t, name)] = m;
         }
+        // A message with one argument (OnTriggerEnter(Collider), OnCollisionEnter(Collision), ...) to every running script of the object.
+        internal static void SendAll(GameObject go, string name, object arg)
+        {
+            if (go == null || !go.activeInHierarchy) return;
+            foreach (var c in go.m_components.ToArray())
+            {
+                if (!(c is MonoBehaviour mb) || mb.m_destroyed || !mb.enabled) continue;
+                MethodInfo m = null;
+                for (var k = mb.GetType(); k != null && k != typeof(MonoBehaviour) && m == null; k = k.BaseType)
+                    foreach (var cand in k.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (cand.Name == name && cand.GetParameters().Length <= 1) { m = cand; break; }
+                if (m == null) continue;
+                try { m.Invoke(mb, m.GetParameters().Length == 0 ? null : new[] { arg }); }
+                catch (TargetInvocationException e) { OnException(e.InnerException ?? e, mb.GetType().FullName + "." + name); }
+            }
+        }
         internal static void Send(MonoBehaviour mb, string name)
         {
             var m = Message(mb.GetType(), name);
@@ -212,6 +228,7 @@ namespace UnityEngine
             {
                 Time.fixedTime = f + Time.fixedDeltaTime;
                 foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "FixedUpdate");
+                Physics.Contacts();
             }
             Time.inFixedTimeStep = false;
             foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "Update");

@@ -373,6 +373,65 @@ namespace UnityEngine
         public static void Simulate(float step) { }
         public static void BakeMesh(int meshID, bool convex) { }
 
+        // Contacts of the fixed step: pairs of touching colliders of which one has a rigidbody get OnTrigger*/OnCollision*
+        // Enter, Stay and Exit, as the engine sends them (triggers when either is a trigger).
+        private static HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
+        internal static bool Touch(Collider a, Collider b)
+        {
+            if (!a.bounds.Intersects(b.bounds)) return false;
+            var p = b.Closest(a.bounds.center); var q = a.Closest(p);
+            for (int i = 0; i < 6; i++)
+            {
+                if ((p - q).sqrMagnitude < 1e-8f) return true;
+                p = b.Closest(q); q = a.Closest(p);
+            }
+            return (p - q).sqrMagnitude < 1e-6f;
+        }
+        internal static void Contacts()
+        {
+            var all = EngineScene.FindAll<Collider>(false).FindAll(c => c.Live);
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var a in all)
+            {
+                var ra = a.attachedRigidbody;
+                if (ra == null && !(a is CharacterController)) continue;
+                foreach (var b in all)
+                {
+                    if (a == b) continue;
+                    var rb = b.attachedRigidbody;
+                    if (ra != null && rb == ra) continue;
+                    if (rb != null && b.GetInstanceID() < a.GetInstanceID()) continue;   // the pair once
+                    if (GetIgnoreCollision(a, b) || GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer)) continue;
+                    if (Touch(a, b)) now.Add(a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a));
+                }
+            }
+            var before = s_touching; s_touching = now;
+            foreach (var pr in now) Message(pr, before.Contains(pr) ? "Stay" : "Enter");
+            foreach (var pr in before) if (!now.Contains(pr) && pr.Item1 && pr.Item2) Message(pr, "Exit");
+        }
+        private static void Message((Collider a, Collider b) pr, string phase)
+        {
+            var (a, b) = pr;
+            bool trigger = a.isTrigger || b.isTrigger;
+            foreach (var (self, other) in new[] { (a, b), (b, a) })
+            {
+                if (self.gameObject == null) continue;
+                object arg = other;
+                if (!trigger)
+                {
+                    var p = other.Closest(self.bounds.center);
+                    var rs = self.attachedRigidbody; var ro = other.attachedRigidbody;
+                    var n = (self.bounds.center - p).normalized;
+                    arg = new Collision { m_Collider = other, m_Velocity = (ro != null ? ro.velocity : Vector3.zero) - (rs != null ? rs.velocity : Vector3.zero),
+                        m_Contacts = new[] { new ContactPoint { m_Point = p, m_Normal = n, m_This = self, m_Other = other } } };
+                }
+                string msg = (trigger ? "OnTrigger" : "OnCollision") + phase;
+                EngineScene.SendAll(self.gameObject, msg, arg);
+                var body = self.attachedRigidbody;
+                if (body != null && body.gameObject != self.gameObject) EngineScene.SendAll(body.gameObject, msg, arg);
+            }
+        }
+
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
