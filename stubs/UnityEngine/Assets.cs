@@ -284,16 +284,18 @@ namespace UnityEngine.SceneManagement
     public enum LoadSceneMode { Single, Additive }
     public struct Scene
     {
-        public string name => "main";
-        public int buildIndex => 0;
-        public bool isLoaded => true;
-        public bool IsValid() => true;
+        private readonly bool m_valid;
+        internal Scene(bool valid) { m_valid = valid; }
+        public string name => m_valid ? "main" : null;
+        public int buildIndex => m_valid ? 0 : -1;
+        public bool isLoaded => m_valid;
+        public bool IsValid() => m_valid;
         public GameObject[] GetRootGameObjects() => new List<GameObject>(EngineScene.Roots()).ToArray();
     }
     public static class SceneManager
     {
         public static int sceneCount => 1;
-        public static Scene GetActiveScene() => new Scene();
+        public static Scene GetActiveScene() => new Scene(true);
         public static event Action<Scene, LoadSceneMode> sceneLoaded { add { } remove { } }
         public static event Action<Scene> sceneUnloaded { add { } remove { } }
     }

@@ -23,6 +23,9 @@ namespace UnityEngine
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
         public bool isStatic { get; set; }
+        // A prefab that stands for an asset (the game's stand-in marks its prefabs) lies in no scene.
+        internal bool m_isAsset;
+        public UnityEngine.SceneManagement.Scene scene => new UnityEngine.SceneManagement.Scene(!(transform.root.gameObject.m_isAsset || m_isAsset));
 
         public void SetActive(bool value)
         {
@@ -63,7 +66,8 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.Count > 0 ? l[0] : default; }
-        public Component GetComponentInChildren(Type t) { foreach (var c in GetComponentsInChildren<Component>()) if (t.IsInstanceOfType(c)) return c; return null; }
+        public Component GetComponentInChildren(Type t) => GetComponentInChildren(t, false);
+        public Component GetComponentInChildren(Type t, bool includeInactive) { foreach (var c in GetComponentsInChildren<Component>(includeInactive)) if (t.IsInstanceOfType(c)) return c; return null; }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(this, includeInactive, results); }

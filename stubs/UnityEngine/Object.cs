@@ -100,6 +100,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
         public Component GetComponentInChildren(Type t) => m_go.GetComponentInChildren(t);
+        public Component GetComponentInChildren(Type t, bool includeInactive) => m_go.GetComponentInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type t) => m_go.GetComponentInParent(t);
