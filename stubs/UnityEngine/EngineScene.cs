@@ -80,6 +80,7 @@ namespace UnityEngine
             {
                 if (m.Invoke(mb, null) is IEnumerator e && (name == "Start")) StartCoroutine(mb, e);
             }
+            catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
             catch (TargetInvocationException e) { OnException(e.InnerException ?? e, mb.GetType().FullName + "." + name); }
         }
 
@@ -243,7 +244,7 @@ namespace UnityEngine
             StepRoutines(false);
             foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "LateUpdate");
             try { Application.BeforeRender(); } catch (Exception e) { OnException(e, "Application.onBeforeRender"); }
-            foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "OnGUI");
+            foreach (var ev in GUI.FrameEvents()) { Event.current = ev; foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) { GUI.BeginOnGUI(); Send(mb, "OnGUI"); } }
             StepRoutines(true);
             foreach (var d in s_pendingDestroy.ToArray()) if (d.at <= Time.time) { s_pendingDestroy.Remove(d); DestroyNow(d.obj); }
             Input.EndFrame();
@@ -278,7 +279,7 @@ namespace UnityEngine
             if (parent != null) { tr.m_parent = parent; parent.m_children.Add(tr); }
             if (place) { tr.position = pos; tr.rotation = rot; }
             else if (parent != null) { tr.localPosition = srcGo.transform.localPosition; tr.localRotation = srcGo.transform.localRotation; }
-            foreach (var kv in map)
+            foreach (var kv in new List<KeyValuePair<object, object>>(map))
                 if (kv.Value is Component c && !(c is Transform)) CopyFields(kv.Key, c, map);
             if (copy.activeInHierarchy)
                 foreach (var mb in copy.GetComponentsInChildren<MonoBehaviour>(true)) if (mb.gameObject.activeInHierarchy) Wake(mb);
@@ -293,7 +294,7 @@ namespace UnityEngine
             {
                 if (c.m_destroyed) continue;
                 var nc = go.AddComponentRaw(c.GetType());
-                if (nc is Transform nt) { var st = (Transform)c; nt.localPosition = st.localPosition; nt.localRotation = st.localRotation; nt.localScale = st.localScale; }
+                if (nc is Transform nt) { var st = (Transform)c; nt.localPosition = st.localPosition; nt.localRotation = st.localRotation; nt.localScale = st.localScale; if (nt is RectTransform nr) nr.CopyFrom((RectTransform)st); }
                 if (nc is MonoBehaviour) s_behaviours.Add((MonoBehaviour)nc);
                 map[c] = nc;
             }
