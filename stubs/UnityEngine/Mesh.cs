@@ -54,11 +54,12 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        private Vector3[] m_vertices = new Vector3[0], m_normals = new Vector3[0];
+        internal Vector3[] m_vertices = new Vector3[0];
+        private Vector3[] m_normals = new Vector3[0];
         private Vector4[] m_tangents = new Vector4[0];
         private Color[] m_colors = new Color[0];
         private readonly Vector4[][] m_uv = new Vector4[8][];
-        private readonly List<int[]> m_sub = new List<int[]> { new int[0] };
+        internal readonly List<int[]> m_sub = new List<int[]> { new int[0] };
         private readonly List<MeshTopology> m_topo = new List<MeshTopology> { MeshTopology.Triangles };
         private Bounds m_bounds;
         private IndexFormat m_indexFormat = IndexFormat.UInt16;

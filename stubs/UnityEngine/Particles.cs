@@ -37,7 +37,7 @@ namespace UnityEngine
             m_limit = new ModuleStore(), m_force = new ModuleStore(), m_tex = new ModuleStore(), m_collision = new ModuleStore(), m_sub = new ModuleStore(),
             m_ext = new ModuleStore(), m_inherit = new ModuleStore(), m_cbs = new ModuleStore(), m_sbs = new ModuleStore(), m_custom = new ModuleStore(), m_trigger = new ModuleStore();
         private Particle[] m_particles = new Particle[0];
-        private bool m_playing, m_paused, m_emitting;
+        private bool m_playing = true, m_paused, m_emitting = true;   // a new system plays at once (playOnAwake)
         public MainModule main => new MainModule { s = m_main };
         public EmissionModule emission => new EmissionModule { s = m_emission };
         public ShapeModule shape => new ShapeModule { s = m_shape };
@@ -60,8 +60,8 @@ namespace UnityEngine
         public CustomDataModule customData => new CustomDataModule { s = m_custom };
         public TriggerModule trigger => new TriggerModule { s = m_trigger };
 
-        public bool isPlaying => m_playing && !m_paused;
-        public bool isEmitting => m_playing && m_emitting && !m_paused;
+        public bool isPlaying => m_playing && !m_paused && gameObject != null && gameObject.activeInHierarchy;
+        public bool isEmitting => isPlaying && m_emitting;
         public bool isStopped => !m_playing && m_particles.Length == 0;
         public bool isPaused => m_paused;
         public int particleCount => m_particles.Length;

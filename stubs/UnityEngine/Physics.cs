@@ -68,6 +68,9 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Every collider made, so that queries look at colliders only.
+        internal static readonly List<Collider> s_all = new List<Collider>();
+        public Collider() { s_all.Add(this); }
         private bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
@@ -208,11 +211,11 @@ namespace UnityEngine
         private IEnumerable<(Vector3 a, Vector3 b, Vector3 c, int i)> Triangles()
         {
             if (sharedMesh == null) yield break;
-            var v = sharedMesh.vertices; var m = transform.localToWorldMatrix;
+            var v = sharedMesh.m_vertices; var m = transform.localToWorldMatrix;
             for (int s = 0; s < sharedMesh.subMeshCount; s++)
             {
                 if (sharedMesh.GetTopology(s) != MeshTopology.Triangles) continue;
-                var t = sharedMesh.GetIndices(s);
+                var t = sharedMesh.m_sub[s];
                 for (int i = 0; i + 2 < t.Length; i += 3) yield return (m.MultiplyPoint3x4(v[t[i]]), m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]]), i / 3);
             }
         }
@@ -389,7 +392,8 @@ namespace UnityEngine
         }
         internal static void Contacts()
         {
-            var all = EngineScene.FindAll<Collider>(false).FindAll(c => c.Live);
+            s_all_prune();
+            var all = Collider.s_all.FindAll(c => c.Live);
             var now = new HashSet<(Collider, Collider)>();
             foreach (var a in all)
             {
@@ -432,10 +436,13 @@ namespace UnityEngine
             }
         }
 
+        private static int s_lastCount;
+        private static void s_all_prune() { if (Collider.s_all.Count > 2 * s_lastCount + 256) { Collider.s_all.RemoveAll(c => c.m_destroyed); s_lastCount = Collider.s_all.Count; } }
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            foreach (var c in EngineScene.FindAll<Collider>(false))
+            s_all_prune();
+            foreach (var c in Collider.s_all.ToArray())
                 if (c.Live && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger)) yield return c;
         }
         internal static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, QueryTriggerInteraction q, Collider skip = null)
