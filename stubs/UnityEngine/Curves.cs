@@ -83,8 +83,9 @@ namespace UnityEngine
     public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
 
     [Serializable]
-    public class Gradient
+    public class Gradient : IEngineData
     {
+        object IEngineData.Copy() => new Gradient { m_color = m_color, m_alpha = m_alpha, mode = mode };
         private GradientColorKey[] m_color = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] m_alpha = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         public GradientMode mode { get; set; }
@@ -122,8 +123,9 @@ namespace UnityEngine
 
     // A Hermite curve through its keys, clamped (or repeated) outside them.
     [Serializable]
-    public class AnimationCurve
+    public class AnimationCurve : IEngineData
     {
+        object IEngineData.Copy() => new AnimationCurve(keys) { preWrapMode = preWrapMode, postWrapMode = postWrapMode };
         private readonly List<Keyframe> m_keys = new List<Keyframe>();
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { if (keys != null) { m_keys.AddRange(keys); Sort(); } }

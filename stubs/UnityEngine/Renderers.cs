@@ -254,10 +254,13 @@ namespace UnityEngine
         private static Camera s_main;
         public static Camera main
         {
-            get { if (s_main != null && s_main.isActiveAndEnabled) return s_main; foreach (var c in EngineScene.FindAll<Camera>(false)) if (c.enabled && c.CompareTag("MainCamera")) return c; return null; }
+            get { if (s_main != null && s_main.isActiveAndEnabled) return s_main; foreach (var c in Live()) if (c.CompareTag("MainCamera")) return c; return null; }
             internal set => s_main = value;
         }
-        public static Camera[] allCameras => EngineScene.FindAll<Camera>(false).FindAll(c => c.enabled).ToArray();
+        private static readonly List<Camera> s_cameras = new List<Camera>();
+        public Camera() { s_cameras.Add(this); }
+        private static List<Camera> Live() { s_cameras.RemoveAll(c => c.m_destroyed); return s_cameras.FindAll(c => c.isActiveAndEnabled); }
+        public static Camera[] allCameras => Live().ToArray();
         public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
