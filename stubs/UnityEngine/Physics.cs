@@ -68,6 +68,9 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Every collider made, so that queries look at colliders only.
+        internal static readonly List<Collider> s_all = new List<Collider>();
+        public Collider() { s_all.Add(this); }
         private bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
@@ -208,11 +211,11 @@ namespace UnityEngine
         private IEnumerable<(Vector3 a, Vector3 b, Vector3 c, int i)> Triangles()
         {
             if (sharedMesh == null) yield break;
-            var v = sharedMesh.vertices; var m = transform.localToWorldMatrix;
+            var v = sharedMesh.m_vertices; var m = transform.localToWorldMatrix;
             for (int s = 0; s < sharedMesh.subMeshCount; s++)
             {
                 if (sharedMesh.GetTopology(s) != MeshTopology.Triangles) continue;
-                var t = sharedMesh.GetIndices(s);
+                var t = sharedMesh.m_sub[s];
                 for (int i = 0; i + 2 < t.Length; i += 3) yield return (m.MultiplyPoint3x4(v[t[i]]), m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]]), i / 3);
             }
         }
@@ -373,10 +376,73 @@ namespace UnityEngine
         public static void Simulate(float step) { }
         public static void BakeMesh(int meshID, bool convex) { }
 
+        // Contacts of the fixed step: pairs of touching colliders of which one has a rigidbody get OnTrigger*/OnCollision*
+        // Enter, Stay and Exit, as the engine sends them (triggers when either is a trigger).
+        private static HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
+        internal static bool Touch(Collider a, Collider b)
+        {
+            if (!a.bounds.Intersects(b.bounds)) return false;
+            var p = b.Closest(a.bounds.center); var q = a.Closest(p);
+            for (int i = 0; i < 6; i++)
+            {
+                if ((p - q).sqrMagnitude < 1e-8f) return true;
+                p = b.Closest(q); q = a.Closest(p);
+            }
+            return (p - q).sqrMagnitude < 1e-6f;
+        }
+        internal static void Contacts()
+        {
+            s_all_prune();
+            var all = Collider.s_all.FindAll(c => c.Live);
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var a in all)
+            {
+                var ra = a.attachedRigidbody;
+                if (ra == null && !(a is CharacterController)) continue;
+                foreach (var b in all)
+                {
+                    if (a == b) continue;
+                    var rb = b.attachedRigidbody;
+                    if (ra != null && rb == ra) continue;
+                    if (rb != null && b.GetInstanceID() < a.GetInstanceID()) continue;   // the pair once
+                    if (GetIgnoreCollision(a, b) || GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer)) continue;
+                    if (Touch(a, b)) now.Add(a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a));
+                }
+            }
+            var before = s_touching; s_touching = now;
+            foreach (var pr in now) Message(pr, before.Contains(pr) ? "Stay" : "Enter");
+            foreach (var pr in before) if (!now.Contains(pr) && pr.Item1 && pr.Item2) Message(pr, "Exit");
+        }
+        private static void Message((Collider a, Collider b) pr, string phase)
+        {
+            var (a, b) = pr;
+            bool trigger = a.isTrigger || b.isTrigger;
+            foreach (var (self, other) in new[] { (a, b), (b, a) })
+            {
+                if (self.gameObject == null) continue;
+                object arg = other;
+                if (!trigger)
+                {
+                    var p = other.Closest(self.bounds.center);
+                    var rs = self.attachedRigidbody; var ro = other.attachedRigidbody;
+                    var n = (self.bounds.center - p).normalized;
+                    arg = new Collision { m_Collider = other, m_Velocity = (ro != null ? ro.velocity : Vector3.zero) - (rs != null ? rs.velocity : Vector3.zero),
+                        m_Contacts = new[] { new ContactPoint { m_Point = p, m_Normal = n, m_This = self, m_Other = other } } };
+                }
+                string msg = (trigger ? "OnTrigger" : "OnCollision") + phase;
+                EngineScene.SendAll(self.gameObject, msg, arg);
+                var body = self.attachedRigidbody;
+                if (body != null && body.gameObject != self.gameObject) EngineScene.SendAll(body.gameObject, msg, arg);
+            }
+        }
+
+        private static int s_lastCount;
+        private static void s_all_prune() { if (Collider.s_all.Count > 2 * s_lastCount + 256) { Collider.s_all.RemoveAll(c => c.m_destroyed); s_lastCount = Collider.s_all.Count; } }
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            foreach (var c in EngineScene.FindAll<Collider>(false))
+            s_all_prune();
+            foreach (var c in Collider.s_all.ToArray())
                 if (c.Live && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger)) yield return c;
         }
         internal static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, QueryTriggerInteraction q, Collider skip = null)
