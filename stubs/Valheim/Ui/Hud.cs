@@ -46,6 +46,8 @@ public class Hud : MonoBehaviour
     public float m_statusEffectSpacing = 55f;
 
     private bool m_staminaFlash;
+    private float m_lastMaxEitr = -1f;
+    private string m_pieceName = "";
 
     public void Awake()
     {
@@ -92,7 +94,10 @@ public class Hud : MonoBehaviour
         if (player == null) return;
         UpdateHealth(player);
         UpdateFood(player);
+        UpdateEitr(player);
         UpdateCrosshair(player, 0f);
+        if (player.InPlaceMode()) SetupPieceInfo(player.GetSelectedPiece());
+        else if (IsPieceSelectionVisible()) HidePieceSelection();
     }
 
     public void LateUpdate()
@@ -105,10 +110,57 @@ public class Hud : MonoBehaviour
 
     private bool IsVisible() => !m_userHidden && m_rootObject.activeSelf;
 
-    private void UpdateHealth(Player player) { }
-    private void UpdateFood(Player player) { }
-    private void UpdateCrosshair(Player player, float bowDrawPercentage) { }
-    private void SetupPieceInfo(Piece piece) { }
+    private void UpdateHealth(Player player)
+    {
+        float max = player.GetMaxHealth(), hp = player.GetHealth();
+        m_healthBarFast.SetMaxValue(max);
+        m_healthBarFast.SetValue(hp);
+        m_healthBarSlow.SetMaxValue(max);
+        m_healthBarSlow.SetValue(hp);
+        m_healthText.text = Mathf.CeilToInt(hp).ToString();
+    }
+
+    // One bar, icon and time per food the player has eaten.
+    private void UpdateFood(Player player)
+    {
+        List<Player.Food> foods = player.GetFoods();
+        for (int i = 0; i < m_foodBars.Length; i++)
+        {
+            Player.Food food = i < foods.Count ? foods[i] : null;
+            m_foodBars[i].gameObject.SetActive(food != null);
+            m_foodIcons[i].gameObject.SetActive(food != null);
+            m_foodTime[i].gameObject.SetActive(food != null);
+            if (food == null) continue;
+            m_foodIcons[i].sprite = food.m_item != null ? food.m_item.GetIcon() : null;
+            m_foodTime[i].text = Mathf.CeilToInt(food.m_time / 60f) + "m";
+        }
+        m_foodText.text = Mathf.CeilToInt(player.GetMaxHealth()).ToString();
+    }
+
+    private void UpdateEitr(Player player)
+    {
+        float max = player.GetMaxEitr();
+        m_eitrBarRoot.gameObject.SetActive(max > 0f);
+        if (max != m_lastMaxEitr)
+        {
+            m_lastMaxEitr = max;
+            SetEitrBarSize(max);
+        }
+    }
+
+    // The name of what the player looks at.
+    private void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        GameObject hover = player.GetHoverObject();
+        Hoverable h = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = h != null ? h.GetHoverText() : "";
+    }
+
+    private void SetupPieceInfo(Piece piece)
+    {
+        m_pieceName = piece != null ? (Localization.instance != null ? Localization.instance.Localize(piece.m_name) : piece.m_name) : "";
+    }
+
     private void SetEitrBarSize(float size) => m_eitrBarSize = size;
 
     public void StaminaBarEmptyFlash() => m_staminaFlash = true;

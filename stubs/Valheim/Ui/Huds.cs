@@ -32,7 +32,9 @@ public class EnemyHud : MonoBehaviour
 
     public void LateUpdate()
     {
-        UpdateHuds(Player.m_localPlayer, Time.deltaTime);
+        Player player = Player.m_localPlayer;
+        if (player != null) ShowHud(player.GetHoverCreature());
+        UpdateHuds(player, Time.deltaTime);
     }
 
     // A character the player looks at gets a HUD (the game calls this from the player's hover).
@@ -43,20 +45,26 @@ public class EnemyHud : MonoBehaviour
         {
             hud = new HudData { m_character = c, m_gui = UiParts.Child(this, "EnemyHud") };
             hud.m_name = UiParts.Part<TextMeshProUGUI>(hud.m_gui, "Name");
-            hud.m_name.text = c.name;
+            hud.m_name.text = c.m_name;
             m_huds[c] = hud;
         }
         hud.m_hoverTimer = 0f;
     }
 
+    // Characters near the player keep their HUD; a HUD goes when its character dies or is gone, or some
+    // time after the player last looked at it while it is out of range.
     private void UpdateHuds(Player player, float dt)
     {
+        if (player != null)
+            foreach (var c in Character.GetAllCharacters())
+                if (c != null && c != player && !c.IsDead() && Vector3.Distance(c.transform.position, player.transform.position) < m_maxShowDistance) ShowHud(c);
         var gone = new List<Character>();
         foreach (var kv in m_huds)
         {
             HudData hud = kv.Value;
             hud.m_hoverTimer += dt;
-            if (kv.Key == null || hud.m_hoverTimer > m_hoverShowDuration) gone.Add(kv.Key);
+            if (kv.Key == null || kv.Key.IsDead() || hud.m_hoverTimer > m_hoverShowDuration) gone.Add(kv.Key);
+            else hud.m_name.text = kv.Key.m_name;
         }
         foreach (var c in gone)
         {
@@ -141,10 +149,24 @@ public class HotkeyBar : MonoBehaviour
         if (player != null) UpdateIcons(player);
     }
 
+    // The first row of the player's inventory is the hotbar: slot x shows the item at (x, 0).
     private void UpdateIcons(Player player)
     {
         m_items.Clear();
+        Inventory inv = player.GetInventory();
+        if (inv != null)
+            foreach (var item in inv.GetAllItems())
+                if (item.m_gridPos.y == 0 && item.m_gridPos.x < m_slots) m_items.Add(item);
         foreach (var e in m_elements) e.m_used = false;
+        foreach (var item in m_items)
+        {
+            ElementData e = m_elements[item.m_gridPos.x];
+            e.m_used = true;
+            e.m_icon.sprite = item.GetIcon();
+            e.m_amount.text = item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
+        }
+        foreach (var e in m_elements)
+            if (!e.m_used) { e.m_icon.sprite = null; e.m_amount.text = ""; }
     }
 }
 

@@ -27,7 +27,12 @@ public class InventoryGui : MonoBehaviour
     public Button m_stackAllButton;
     public TMP_Text m_containerName;
     public TMP_Text m_containerWeight;
+    public TMP_Text m_recipeName;
     public TMP_Text m_recipeDecription;
+    public Button m_craftButton;
+    public Transform[] m_recipeRequirementList;
+    public SkillsDialog m_skillsDialog;
+    public float m_craftDuration = 2f;
 
     private bool m_animatorOpen;
     private int m_activeGroup = 1;
@@ -58,7 +63,20 @@ public class InventoryGui : MonoBehaviour
         m_stackAllButton = UiParts.Part<Button>(m_container.gameObject, "StackAll");
         m_containerName = UiParts.Part<TextMeshProUGUI>(m_container.gameObject, "container_name");
         m_containerWeight = UiParts.Part<TextMeshProUGUI>(m_container.gameObject, "Weight");
+        m_recipeName = UiParts.Part<TextMeshProUGUI>(m_crafting.gameObject, "RecipeName");
         m_recipeDecription = UiParts.Part<TextMeshProUGUI>(m_crafting.gameObject, "Description");
+        m_craftButton = UiParts.Part<Button>(m_crafting.gameObject, "CraftButton");
+        m_recipeRequirementList = new Transform[4];
+        for (int i = 0; i < m_recipeRequirementList.Length; i++)
+        {
+            var req = UiParts.Child(m_crafting.gameObject, "res" + i);
+            UiParts.Part<Image>(req, "res_icon");
+            UiParts.Part<TextMeshProUGUI>(req, "res_name");
+            UiParts.Part<TextMeshProUGUI>(req, "res_amount");
+            m_recipeRequirementList[i] = req.transform;
+        }
+        m_skillsDialog = UiParts.Part<SkillsDialog>(this, "SkillsDialog");
+        m_skillsDialog.gameObject.SetActive(false);
         m_container.gameObject.SetActive(false);
     }
 
@@ -71,22 +89,28 @@ public class InventoryGui : MonoBehaviour
 
     public bool IsContainerOpen() => m_currentContainer != null;
 
+    // Opens the screen (with a container's grid beside the player's when one is given); activeGroup is
+    // the part that takes the gamepad's focus.
     public void Show(Container container, int activeGroup = 1)
     {
         Player player = Player.m_localPlayer;
-        if (player == null) return;
+        if (player == null || player.IsDead()) return;
         m_currentContainer = container;
         m_activeGroup = activeGroup;
         m_animatorOpen = true;
         m_container.gameObject.SetActive(container != null);
+        m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
         UpdateContainer(player);
-        UpdateCraftingPanel();
+        UpdateCraftingPanel(true);
     }
 
     public void Hide()
     {
         if (!m_animatorOpen) return;
         m_animatorOpen = false;
+        SetupDragItem(null, null, 1);
+        m_craftTimer = -1f;
+        m_skillsDialog.OnClose();
         CloseContainer();
     }
 
@@ -94,6 +118,7 @@ public class InventoryGui : MonoBehaviour
     {
         m_currentContainer = null;
         m_container.gameObject.SetActive(false);
+        m_containerGrid.UpdateInventory(null, null, null);
     }
 
     public void SetInventorySize(int rows) => m_visibleRows = rows;
@@ -101,29 +126,63 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player player = Player.m_localPlayer;
-        if (player == null) { if (m_animatorOpen) Hide(); return; }
-        if (Input.GetKeyDown(KeyCode.Tab) || Input.GetKeyDown(KeyCode.I))
+        if (player == null || player.IsDead()) { if (m_animatorOpen) Hide(); return; }
+        bool typing = Console.IsVisible() || TextInput.IsVisible() || (Chat.instance != null && Chat.instance.HasFocus());
+        if (!typing && (Input.GetKeyDown(KeyCode.Tab) || Input.GetKeyDown(KeyCode.I)))
         {
             if (m_animatorOpen) Hide(); else Show(null);
         }
         else if (m_animatorOpen && Input.GetKeyDown(KeyCode.Escape)) Hide();
         if (!m_animatorOpen) return;
+        m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
         UpdateContainer(player);
         UpdateRecipe(player, Time.deltaTime);
     }
 
     private void UpdateContainer(Player player)
     {
-        if (m_currentContainer == null && m_container.gameObject.activeSelf) CloseContainer();
+        if (m_currentContainer == null)   // none, or destroyed while open
+        {
+            if (m_container.gameObject.activeSelf) CloseContainer();
+            return;
+        }
+        Inventory inv = m_currentContainer.GetInventory();
+        m_containerGrid.UpdateInventory(inv, null, m_dragItem);
+        m_containerName.text = Localization.instance != null ? Localization.instance.Localize(m_currentContainer.m_name) : m_currentContainer.m_name;
+        m_containerWeight.text = inv != null ? inv.GetAllItems().Count.ToString() : "0";
     }
 
-    // The crafting panel.
+    // The skills button of the screen.
+    public void OnOpenSkills()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null) m_skillsDialog.Setup(player);
+    }
+
+    // The crafting panel: the recipes the player can make here (or, on the upgrade tab, the items in
+    // the inventory the recipes can raise a quality level), the selected one, and the craft button.
     public void OnTabCraftPressed() { m_craftUpgradeTab = false; UpdateCraftingPanel(); }
     public void OnTabUpgradePressed() { m_craftUpgradeTab = true; UpdateCraftingPanel(); }
 
     private void UpdateCraftingPanel(bool focusView = false)
     {
-        if (m_selectedRecipe == null && m_availableRecipes.Count > 0) SetRecipe(0, focusView);
+        Player player = Player.m_localPlayer;
+        m_availableRecipes.Clear();
+        if (player == null) return;
+        var recipes = new List<Recipe>();
+        player.GetAvailableRecipes(ref recipes);
+        foreach (var recipe in recipes)
+        {
+            if (recipe == null || recipe.m_item == null) continue;
+            if (!m_craftUpgradeTab) { m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe }); continue; }
+            Inventory inv = player.GetInventory();
+            if (inv == null) continue;
+            foreach (var item in inv.GetAllItems())
+                if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality)
+                    m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item });
+        }
+        int keep = m_selectedRecipe != null ? m_availableRecipes.FindIndex(r => r.Recipe == m_selectedRecipe.Recipe && r.ItemData == m_selectedRecipe.ItemData) : -1;
+        SetRecipe(keep >= 0 ? keep : 0, focusView);
     }
 
     private void SetRecipe(int index, bool center)
@@ -133,32 +192,95 @@ public class InventoryGui : MonoBehaviour
 
     private void UpdateRecipe(Player player, float dt)
     {
+        if (m_selectedRecipe != null && m_selectedRecipe.Recipe != null)
+        {
+            Recipe recipe = m_selectedRecipe.Recipe;
+            int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+            m_recipeName.text = Localize(recipe.m_item.m_itemData.m_shared.m_name);
+            m_recipeDecription.text = Localize(recipe.m_item.m_itemData.m_shared.m_description);
+            for (int i = 0; i < m_recipeRequirementList.Length; i++)
+            {
+                bool used = i < recipe.m_resources.Length && SetupRequirement(m_recipeRequirementList[i], recipe.m_resources[i], player, true, quality);
+                m_recipeRequirementList[i].gameObject.SetActive(used);
+            }
+            m_craftButton.interactable = HaveRequirementItems(player, false);
+        }
+        else
+        {
+            m_recipeName.text = "";
+            m_recipeDecription.text = "";
+            m_craftButton.interactable = false;
+        }
         if (m_craftTimer < 0f) return;
         m_craftTimer += dt;
-        if (m_craftTimer > 0f)
+        if (m_craftTimer >= m_craftDuration)
         {
             m_craftTimer = -1f;
             DoCrafting(player);
+            UpdateCraftingPanel();
         }
     }
 
+    private string Localize(string text) => Localization.instance != null ? Localization.instance.Localize(text) : text;
+
     private void OnCraftPressed()
     {
-        if (m_selectedRecipe == null) return;
+        Player player = Player.m_localPlayer;
+        if (m_selectedRecipe == null || player == null || !HaveRequirementItems(player, false)) return;
         m_craftRecipe = m_selectedRecipe.Recipe;
         m_craftUpgradeItem = m_selectedRecipe.ItemData;
         m_craftTimer = 0f;
     }
 
+    // Makes the recipe taken by the craft button: the item (or the upgraded item) goes into the
+    // player's inventory and the requirements are taken from it.
     private void DoCrafting(Player player)
     {
+        Recipe recipe = m_craftRecipe;
+        ItemDrop.ItemData upgrade = m_craftUpgradeItem;
         m_craftRecipe = null;
         m_craftUpgradeItem = null;
+        if (recipe == null || recipe.m_item == null || player == null) return;
+        Inventory inv = player.GetInventory();
+        if (inv == null) return;
+        int multiplier = m_multiCrafting ? Mathf.Max(1, m_multiCraftAmount) : 1;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        if (quality > recipe.m_item.m_itemData.m_shared.m_maxQuality) return;
+        if (!player.HaveRequirements(recipe, false, quality, multiplier)) return;
+        if (upgrade != null && !inv.GetAllItems().Contains(upgrade)) return;
+        int variant = upgrade != null ? upgrade.m_variant : 0;
+        if (upgrade != null) inv.RemoveItem(upgrade);
+        ItemDrop.ItemData made = inv.AddItem(recipe.m_item.gameObject.name, recipe.m_amount * multiplier, quality, variant, player.GetPlayerID(), player.GetPlayerName());
+        if (made == null)
+        {
+            if (upgrade != null) inv.AddItem(recipe.m_item.gameObject.name, upgrade.m_stack, upgrade.m_quality, variant, player.GetPlayerID(), player.GetPlayerName());
+            return;
+        }
+        player.ConsumeResources(recipe.m_resources, quality, -1, multiplier);
+        Debug.Log("[InventoryGui] crafted " + recipe.m_item.gameObject.name + " x" + recipe.m_amount * multiplier + " (quality " + quality + ")");
     }
 
-    private bool HaveRequirementItems(Player player, bool discover) => false;
+    private bool HaveRequirementItems(Player player, bool discover)
+    {
+        if (m_selectedRecipe == null || m_selectedRecipe.Recipe == null || player == null) return false;
+        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+        int amount = m_multiCrafting ? Mathf.Max(1, m_multiCraftAmount) : 1;
+        return player.HaveRequirements(m_selectedRecipe.Recipe, discover, quality, amount);
+    }
 
-    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality) => true;
+    // Fills a requirement's element (icon, name, amount); false if the requirement names no item.
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality)
+    {
+        if (elementRoot == null || req == null || req.m_resItem == null) return false;
+        var icon = elementRoot.Find("res_icon")?.GetComponent<Image>();
+        var name = elementRoot.Find("res_name")?.GetComponent<TMP_Text>();
+        var amount = elementRoot.Find("res_amount")?.GetComponent<TMP_Text>();
+        ItemDrop.ItemData data = req.m_resItem.m_itemData;
+        if (icon != null) icon.sprite = data.GetIcon();
+        if (name != null) name.text = Localization.instance != null ? Localization.instance.Localize(data.m_shared.m_name) : data.m_shared.m_name;
+        if (amount != null) amount.text = req.GetAmount(quality).ToString();
+        return true;
+    }
 
     // Dragging items out of a grid.
     private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
@@ -168,6 +290,7 @@ public class InventoryGui : MonoBehaviour
         m_dragAmount = amount;
     }
 
+    // An item dragged off the screen: the game drops it on the ground; the stand-in lets go of it.
     private void OnDropOutside()
     {
         SetupDragItem(null, null, 1);
@@ -197,7 +320,39 @@ public class InventoryGrid : MonoBehaviour
         UpdateGui(player, dragItem);
     }
 
-    private void UpdateGui(Player player, ItemDrop.ItemData dragItem) { }
+    // One element per slot of the inventory, showing the item in it (the dragged one shows empty).
+    private void UpdateGui(Player player, ItemDrop.ItemData dragItem)
+    {
+        int w = m_inventory != null ? m_inventory.GetWidth() : 0;
+        int h = m_inventory != null ? m_inventory.GetHeight() : 0;
+        if (m_elements.Count != w * h)
+        {
+            foreach (var e in m_elements) Destroy(e.m_go);
+            m_elements.Clear();
+            m_width = w;
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    var go = UiParts.Child(this, "Element " + x + "," + y);
+                    m_elements.Add(new Element { m_pos = new Vector2i(x, y), m_go = go, m_icon = UiParts.Part<Image>(go, "icon"), m_amount = UiParts.Part<TextMeshProUGUI>(go, "amount") });
+                }
+        }
+        foreach (var e in m_elements)
+        {
+            ItemDrop.ItemData item = m_inventory.GetItemAt(e.m_pos.x, e.m_pos.y);
+            e.m_used = item != null && item != dragItem;
+            e.m_icon.sprite = e.m_used ? item.GetIcon() : null;
+            e.m_icon.enabled = e.m_used;
+            e.m_amount.text = e.m_used && item.m_shared.m_maxStackSize > 1 ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
+        }
+    }
 
-    private bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos) => false;
+    public Element GetElement(int x, int y, int width) => m_elements.Find(e => e.m_pos.x == x && e.m_pos.y == y);
+
+    // An item dropped on a slot of this grid: it moves (the amount given) from its inventory here.
+    private bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    {
+        if (m_inventory == null || fromInventory == null || item == null) return false;
+        return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
+    }
 }

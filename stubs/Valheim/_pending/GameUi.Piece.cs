@@ -3,5 +3,8 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public class Requirement { }
+    public class Requirement { public ItemDrop m_resItem; public int GetAmount(int qualityLevel) => 0; }
+    public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
 }
