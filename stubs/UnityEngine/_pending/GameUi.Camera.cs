@@ -4,6 +4,5 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public static Camera main { get; set; }
     }
 }

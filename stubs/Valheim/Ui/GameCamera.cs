@@ -23,13 +23,12 @@ public class GameCamera : MonoBehaviour
         instance = this;
         m_camera = GetComponent<Camera>() ?? gameObject.AddComponent<Camera>();
         m_camera.fieldOfView = m_fov;
-        if (Camera.main == null) Camera.main = m_camera;
+        gameObject.tag = "MainCamera";
     }
 
     public void OnDestroy()
     {
         if (instance == this) instance = null;
-        if (Camera.main == m_camera) Camera.main = null;
     }
 
     private void LateUpdate()

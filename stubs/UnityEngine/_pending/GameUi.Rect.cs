@@ -1,4 +1,4 @@
-// The engine's stand-in (UnityEngine): placeholder Rect for the UI part until the engine part's Rect lands.
+// The engine's stand-in (UnityEngine): placeholder Rect for the game's UI part until the engine part's Rect lands.
 namespace UnityEngine
 {
     public struct Rect

@@ -1,4 +1,4 @@
-// The engine's stand-in (UnityEngine): placeholder Screen for the UI part until the engine part's Screen lands.
+// The engine's stand-in (UnityEngine): placeholder Screen for the game's UI part until the engine part's Screen lands.
 namespace UnityEngine
 {
     public static class Screen

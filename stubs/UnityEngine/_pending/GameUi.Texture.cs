@@ -1,4 +1,4 @@
-// The engine's stand-in (UnityEngine): placeholder Texture and Texture2D for the UI part until the engine part's land.
+// The engine's stand-in (UnityEngine): placeholder Texture and Texture2D for the game's UI part until the engine part's land.
 namespace UnityEngine
 {
     public class Texture : Object

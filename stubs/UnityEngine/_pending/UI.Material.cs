@@ -1,8 +1,0 @@
-// The engine's stand-in (UnityEngine): placeholder Material for the UI part until the engine part's Material lands.
-namespace UnityEngine
-{
-    public class Material : Object
-    {
-        public Material(Material source) { }
-    }
-}
