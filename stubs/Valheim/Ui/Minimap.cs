@@ -64,6 +64,7 @@ public class Minimap : MonoBehaviour
     public Color m_swampColor = new Color(0.64f, 0.45f, 0.31f, 1f);
     public Color m_mountainColor = new Color(1f, 1f, 1f, 1f);
     public Color m_mistlandsColor = new Color(0.2f, 0.2f, 0.2f, 1f);
+    public Color m_oceanColor = new Color(0.2f, 0.35f, 0.55f, 1f);
 
     private readonly List<PinData> m_pins = new List<PinData>();
     private bool[] m_explored;
@@ -104,7 +105,50 @@ public class Minimap : MonoBehaviour
         return go;
     }
 
-    public void Start() => LoadMapData();
+    public void Start()
+    {
+        GenerateWorldMap();
+        LoadMapData();
+    }
+
+    // The map's textures from the world's generator: each cell's biome colour, its mask (GetMaskColor)
+    // and its height.
+    private void GenerateWorldMap()
+    {
+        WorldGenerator wg = WorldGenerator.instance;
+        if (wg == null) return;
+        int half = m_textureSize / 2;
+        for (int y = 0; y < m_textureSize; y++)
+            for (int x = 0; x < m_textureSize; x++)
+            {
+                float wx = (x - half) * m_pixelSize, wy = (y - half) * m_pixelSize;
+                Heightmap.Biome biome = wg.GetBiome(wx, wy);
+                float height = wg.GetBiomeHeight(biome, wx, wy, out Color _);
+                m_mapTexture.SetPixel(x, y, GetPixelColor(biome));
+                m_forestMaskTexture.SetPixel(x, y, GetMaskColor(wx, wy, height, biome));
+                m_heightTexture.SetPixel(x, y, new Color(height, 0f, 0f, 1f));
+            }
+        m_mapTexture.Apply();
+        m_forestMaskTexture.Apply();
+        m_heightTexture.Apply();
+    }
+
+    private Color GetPixelColor(Heightmap.Biome biome)
+    {
+        switch (biome)
+        {
+            case Heightmap.Biome.Meadows: return m_meadowsColor;
+            case Heightmap.Biome.AshLands: return m_ashlandsColor;
+            case Heightmap.Biome.BlackForest: return m_blackforestColor;
+            case Heightmap.Biome.DeepNorth: return m_deepnorthColor;
+            case Heightmap.Biome.Plains: return m_heathColor;
+            case Heightmap.Biome.Swamp: return m_swampColor;
+            case Heightmap.Biome.Mountain: return m_mountainColor;
+            case Heightmap.Biome.Mistlands: return m_mistlandsColor;
+            case Heightmap.Biome.Ocean: return m_oceanColor;
+            default: return Color.white;
+        }
+    }
 
     public void OnDestroy()
     {
