@@ -1,6 +1,7 @@
 // The game's stand-in: GameCamera, the player's camera (on an object with the engine's Camera). Each frame
 // (LateUpdate) it sits m_distance behind the local player's head, looking the way the player looks, and
-// lets shakes (AddShake) die down; UpdateMouseCapture frees the cursor while a window is open.
+// lets shakes (AddShake) die down; UpdateMouseCapture frees the cursor while a window is open. CamShaker is
+// the effect part that shakes it when it comes alive.
 using UnityEngine;
 
 public class GameCamera : MonoBehaviour
@@ -69,4 +70,21 @@ public class GameCamera : MonoBehaviour
     }
 
     public Vector3 GetCameraPosition() => transform.position;
+}
+
+public class CamShaker : MonoBehaviour
+{
+    public float m_strength = 1f;
+    public float m_range = 50f;
+    public bool m_continous;
+
+    public void Start()
+    {
+        if (GameCamera.instance != null) GameCamera.instance.AddShake(transform.position, m_range, m_strength, m_continous);
+    }
+
+    public void Update()
+    {
+        if (m_continous && GameCamera.instance != null) GameCamera.instance.AddShake(transform.position, m_range, m_strength, true);
+    }
 }
