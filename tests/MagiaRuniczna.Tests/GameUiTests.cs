@@ -113,4 +113,29 @@ namespace MagiaRuniczna.Tests
             finally { Terminal.RemoveCommand("test_ui_cheat"); }
         }
     }
+
+        private static void Press(KeyCode k)
+        {
+            Input.Press(k);
+            Host.Loader.RunFrames(1);
+            Input.Release(k);
+            Host.Loader.RunFrames(1);
+        }
+
+        // Tab opens the inventory screen, Escape closes one window at a time, then opens the Esc menu.
+        [Fact]
+        public void EscapeClosesOneThingAtATime()
+        {
+            Assert.NotNull(Player.m_localPlayer);
+            Press(KeyCode.Tab);
+            Assert.True(InventoryGui.IsVisible());
+            Press(KeyCode.Escape);
+            Assert.False(InventoryGui.IsVisible());
+            Assert.False(Menu.IsVisible());
+            Press(KeyCode.Escape);
+            Assert.True(Menu.IsVisible());
+            Press(KeyCode.Escape);
+            Assert.False(Menu.IsVisible());
+        }
+    }
 }

@@ -102,7 +102,7 @@ public class Hud : MonoBehaviour
 
     public void LateUpdate()
     {
-        if (Player.m_localPlayer != null && Input.GetKeyDown(KeyCode.Escape) && IsPieceSelectionVisible()) HidePieceSelection();
+        if (Player.m_localPlayer != null && IsPieceSelectionVisible() && UiParts.TakeEscape()) HidePieceSelection();
     }
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;

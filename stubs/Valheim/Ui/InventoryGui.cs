@@ -132,7 +132,7 @@ public class InventoryGui : MonoBehaviour
         {
             if (m_animatorOpen) Hide(); else Show(null);
         }
-        else if (m_animatorOpen && Input.GetKeyDown(KeyCode.Escape)) Hide();
+        else if (m_animatorOpen && UiParts.TakeEscape()) Hide();
         if (!m_animatorOpen) return;
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
         UpdateContainer(player);

@@ -32,9 +32,10 @@ public class Menu : MonoBehaviour
     private void Update()
     {
         if (!Input.GetKeyDown(KeyCode.Escape)) return;
-        if (IsVisible()) Hide();
+        if (IsVisible()) { if (UiParts.TakeEscape()) Hide(); }
         else if (!InventoryGui.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !TextInput.IsVisible()
-                 && !StoreGui.IsVisible() && !Hud.IsPieceSelectionVisible() && (Chat.instance == null || !Chat.instance.HasFocus()))
+                 && !StoreGui.IsVisible() && !Hud.IsPieceSelectionVisible() && (Chat.instance == null || !Chat.instance.HasFocus())
+                 && UiParts.TakeEscape())
             Show();
     }
 }
@@ -139,8 +140,8 @@ public class StoreGui : MonoBehaviour
     {
         if (!IsVisible()) return;
         Player player = Player.m_localPlayer;
-        if (m_trader == null || player == null || Input.GetKeyDown(KeyCode.Escape)
-            || Vector3.Distance(m_trader.transform.position, player.transform.position) > 15f) Hide();
+        if (m_trader == null || player == null || Vector3.Distance(m_trader.transform.position, player.transform.position) > 15f
+            || UiParts.TakeEscape()) Hide();
     }
 }
 

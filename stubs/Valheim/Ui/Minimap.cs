@@ -170,7 +170,7 @@ public class Minimap : MonoBehaviour
             m_exploreTimer = 0f;
             Explore(player.transform.position, m_exploreRadius);
         }
-        if (m_mode == MapMode.Large && Input.GetKeyDown(KeyCode.Escape)) SetMapMode(MapMode.Small);
+        if (m_mode == MapMode.Large && UiParts.TakeEscape()) SetMapMode(MapMode.Small);
         else if (Input.GetKeyDown(KeyCode.M) && !Console.IsVisible() && !TextInput.IsVisible()) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         if (m_mode == MapMode.Large) UpdatePointer();
     }

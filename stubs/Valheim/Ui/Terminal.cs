@@ -116,7 +116,7 @@ public class Console : Terminal
     public void Update()
     {
         if (Input.GetKeyDown(KeyCode.F5)) m_chatWindow.SetActive(!m_chatWindow.activeSelf);
-        else if (Input.GetKeyDown(KeyCode.Escape) && m_chatWindow.activeSelf) m_chatWindow.SetActive(false);
+        else if (m_chatWindow.activeSelf && UiParts.TakeEscape()) m_chatWindow.SetActive(false);
     }
 
     public void Print(string text) => AddString(text);
@@ -145,6 +145,6 @@ public class Chat : Terminal
     public void Update()
     {
         if (!m_focused && Input.GetKeyDown(KeyCode.Return)) m_focused = true;
-        else if (m_focused && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Return))) m_focused = false;
+        else if (m_focused && (Input.GetKeyDown(KeyCode.Return) || UiParts.TakeEscape())) m_focused = false;
     }
 }

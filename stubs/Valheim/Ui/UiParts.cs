@@ -1,5 +1,5 @@
 // The game's stand-in: UiParts, how the UI classes build their parts (a child object with one component),
-// and GuiBar, the game's value bar (a value out of a maximum; draws nothing).
+// which window takes a press of Escape, and GuiBar, the game's value bar (a value out of a maximum; draws nothing).
 using UnityEngine;
 
 internal static class UiParts
@@ -13,6 +13,16 @@ internal static class UiParts
     }
     internal static T Part<T>(Component owner, string name) where T : Component => Child(owner, name).AddComponent<T>();
     internal static T Part<T>(GameObject parent, string name) where T : Component => Child(parent, name).AddComponent<T>();
+    // Escape closes one thing a frame: the window that acts on it takes it, so the Esc menu does not open
+    // on the press that closed something else.
+    private static int s_escapeFrame = -1;
+    internal static bool TakeEscape()
+    {
+        if (!Input.GetKeyDown(KeyCode.Escape) || s_escapeFrame == Time.frameCount) return false;
+        s_escapeFrame = Time.frameCount;
+        return true;
+    }
+
     internal static T[] Parts<T>(Component owner, string name, int n) where T : Component
     {
         var a = new T[n];
