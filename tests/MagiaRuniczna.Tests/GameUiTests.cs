@@ -112,7 +112,6 @@ namespace MagiaRuniczna.Tests
             }
             finally { Terminal.RemoveCommand("test_ui_cheat"); }
         }
-    }
 
         private static void Press(KeyCode k)
         {
