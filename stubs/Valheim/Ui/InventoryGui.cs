@@ -47,6 +47,7 @@ public class InventoryGui : MonoBehaviour
     private bool m_craftUpgradeTab;
     private int m_visibleRows = 4;
     private ItemDrop.ItemData m_dragItem;
+    private GameObject m_dragGo;
     private Inventory m_dragInventory;
     private int m_dragAmount;
 
@@ -285,9 +286,15 @@ public class InventoryGui : MonoBehaviour
     // Dragging items out of a grid.
     private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
+        if (m_dragGo != null) { Destroy(m_dragGo); m_dragGo = null; }
         m_dragItem = item;
         m_dragInventory = inventory;
         m_dragAmount = amount;
+        if (item == null) return;
+        m_dragGo = UiParts.Child(this, "drag_item");
+        m_dragGo.AddComponent<RectTransform>();
+        UiParts.Part<Image>(m_dragGo, "icon").sprite = item.GetIcon();
+        UiParts.Part<TextMeshProUGUI>(m_dragGo, "amount").text = amount > 1 ? amount.ToString() : "";
     }
 
     // An item dragged off the screen: the game drops it on the ground; the stand-in lets go of it.
