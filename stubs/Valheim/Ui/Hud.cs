@@ -78,6 +78,9 @@ public class Hud : MonoBehaviour
         m_hoverName = UiParts.Part<TextMeshProUGUI>(m_rootObject, "HoverName");
         m_statusEffectListRoot = UiParts.Part<RectTransform>(m_rootObject, "StatusEffects");
         m_statusEffectTemplate = UiParts.Part<RectTransform>(m_statusEffectListRoot.gameObject, "SE_Template");
+        UiParts.Child(m_statusEffectTemplate.gameObject, "Icon").AddComponent<RectTransform>().gameObject.AddComponent<Image>();
+        UiParts.Child(m_statusEffectTemplate.gameObject, "Name").AddComponent<RectTransform>().gameObject.AddComponent<TextMeshProUGUI>();
+        UiParts.Child(m_statusEffectTemplate.gameObject, "TimeText").AddComponent<RectTransform>().gameObject.AddComponent<TextMeshProUGUI>();
         m_statusEffectTemplate.gameObject.SetActive(false);
     }
 
@@ -95,6 +98,7 @@ public class Hud : MonoBehaviour
         UpdateHealth(player);
         UpdateFood(player);
         UpdateEitr(player);
+        UpdateStatusEffects(player.GetSEMan() != null ? player.GetSEMan().GetStatusEffects() : s_noEffects);
         UpdateCrosshair(player, 0f);
         if (player.InPlaceMode()) SetupPieceInfo(player.GetSelectedPiece());
         else if (IsPieceSelectionVisible()) HidePieceSelection();
@@ -154,6 +158,36 @@ public class Hud : MonoBehaviour
         GameObject hover = player.GetHoverObject();
         Hoverable h = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
         m_hoverName.text = h != null ? h.GetHoverText() : "";
+    }
+
+    // One element per status effect on the player, copied from the template: its icon, name and time.
+    private static readonly List<StatusEffect> s_noEffects = new List<StatusEffect>();
+    private readonly List<RectTransform> m_statusEffects = new List<RectTransform>();
+
+    private void UpdateStatusEffects(List<StatusEffect> statusEffects)
+    {
+        int shown = 0;
+        foreach (var se in statusEffects)
+        {
+            if (se == null || se.m_icon == null) continue;
+            if (shown == m_statusEffects.Count)
+            {
+                RectTransform e = Instantiate(m_statusEffectTemplate, m_statusEffectListRoot);
+                e.gameObject.SetActive(true);
+                m_statusEffects.Add(e);
+            }
+            RectTransform el = m_statusEffects[shown];
+            el.anchoredPosition = new Vector2(-shown * m_statusEffectSpacing, 0f);
+            el.Find("Icon").GetComponent<Image>().sprite = se.m_icon;
+            el.Find("Name").GetComponent<TMP_Text>().text = Localization.instance != null ? Localization.instance.Localize(se.m_name) : se.m_name;
+            el.Find("TimeText").GetComponent<TMP_Text>().text = se.GetIconText();
+            shown++;
+        }
+        while (m_statusEffects.Count > shown)
+        {
+            Destroy(m_statusEffects[m_statusEffects.Count - 1].gameObject);
+            m_statusEffects.RemoveAt(m_statusEffects.Count - 1);
+        }
     }
 
     private void SetupPieceInfo(Piece piece)
