@@ -173,6 +173,24 @@ public class Minimap : MonoBehaviour
         if (m_mode == MapMode.Large && UiParts.TakeEscape()) SetMapMode(MapMode.Small);
         else if (Input.GetKeyDown(KeyCode.M) && !Console.IsVisible() && !TextInput.IsVisible()) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         if (m_mode == MapMode.Large) UpdatePointer();
+        UpdatePins();
+    }
+
+    // Each pin has its element (an icon) on the open map's pin root.
+    private void UpdatePins()
+    {
+        RectTransform root = m_mode == MapMode.Large ? m_pinRootLarge : m_pinRootSmall;
+        foreach (var pin in m_pins)
+        {
+            if (pin.m_uiElement == null)
+            {
+                var go = UiParts.Child(root.gameObject, "pin " + pin.m_name);
+                pin.m_uiElement = go.AddComponent<RectTransform>();
+                pin.m_iconElement = go.AddComponent<Image>();
+                pin.m_iconElement.sprite = pin.m_icon;
+            }
+            else if (pin.m_uiElement.transform.parent != root.transform) pin.m_uiElement.transform.SetParent(root.transform, false);
+        }
     }
 
     // The large map's pointer: the engine's mouse over the map, as the map's UI events would report it.
@@ -209,7 +227,10 @@ public class Minimap : MonoBehaviour
 
     public void RemovePin(PinData pin)
     {
-        m_pins.Remove(pin);
+        if (pin == null || !m_pins.Remove(pin)) return;
+        if (pin.m_uiElement != null) Destroy(pin.m_uiElement.gameObject);
+        pin.m_uiElement = null;
+        pin.m_iconElement = null;
     }
 
     public bool RemovePin(Vector3 pos, float radius)
