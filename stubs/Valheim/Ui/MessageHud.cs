@@ -34,13 +34,11 @@ public class MessageHud : MonoBehaviour
     public float m_messageTime = 4f;
     public float m_unlockTime = 4f;
 
-    // Every message shown this session, in order; Shown is what a test reads.
+    // Every message shown this session, in order (what a test reads).
     public readonly List<Message> m_messages = new List<Message>();
     private readonly Queue<UnlockMsg> m_unlockMsgQueue = new Queue<UnlockMsg>();
     private float m_unlockTimer;
     private float m_centerTimer;
-
-    internal static IReadOnlyList<Message> Shown => instance != null ? instance.m_messages : (IReadOnlyList<Message>)new List<Message>();
 
     public void Awake()
     {

@@ -32,7 +32,7 @@ public class Minimap : MonoBehaviour
     }
 
     public MapMode m_mode = MapMode.None;
-    public int m_textureSize = 256;
+    public int m_textureSize = 320;
     public float m_pixelSize = 64f;
     public float m_exploreRadius = 100f;
     public float m_exploreInterval = 2f;
