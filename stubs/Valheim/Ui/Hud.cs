@@ -46,6 +46,8 @@ public class Hud : MonoBehaviour
     public float m_statusEffectSpacing = 55f;
 
     private bool m_staminaFlash;
+    private float m_lastMaxEitr = -1f;
+    private string m_pieceName = "";
 
     public void Awake()
     {
@@ -76,6 +78,9 @@ public class Hud : MonoBehaviour
         m_hoverName = UiParts.Part<TextMeshProUGUI>(m_rootObject, "HoverName");
         m_statusEffectListRoot = UiParts.Part<RectTransform>(m_rootObject, "StatusEffects");
         m_statusEffectTemplate = UiParts.Part<RectTransform>(m_statusEffectListRoot.gameObject, "SE_Template");
+        UiParts.Child(m_statusEffectTemplate.gameObject, "Icon").AddComponent<RectTransform>().gameObject.AddComponent<Image>();
+        UiParts.Child(m_statusEffectTemplate.gameObject, "Name").AddComponent<RectTransform>().gameObject.AddComponent<TextMeshProUGUI>();
+        UiParts.Child(m_statusEffectTemplate.gameObject, "TimeText").AddComponent<RectTransform>().gameObject.AddComponent<TextMeshProUGUI>();
         m_statusEffectTemplate.gameObject.SetActive(false);
     }
 
@@ -92,12 +97,16 @@ public class Hud : MonoBehaviour
         if (player == null) return;
         UpdateHealth(player);
         UpdateFood(player);
+        UpdateEitr(player);
+        UpdateStatusEffects(player.GetSEMan() != null ? player.GetSEMan().GetStatusEffects() : s_noEffects);
         UpdateCrosshair(player, 0f);
+        if (player.InPlaceMode()) SetupPieceInfo(player.GetSelectedPiece());
+        else if (IsPieceSelectionVisible()) HidePieceSelection();
     }
 
     public void LateUpdate()
     {
-        if (Player.m_localPlayer != null && Input.GetKeyDown(KeyCode.Escape) && IsPieceSelectionVisible()) HidePieceSelection();
+        if (Player.m_localPlayer != null && IsPieceSelectionVisible() && UiParts.TakeEscape()) HidePieceSelection();
     }
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
@@ -105,10 +114,87 @@ public class Hud : MonoBehaviour
 
     private bool IsVisible() => !m_userHidden && m_rootObject.activeSelf;
 
-    private void UpdateHealth(Player player) { }
-    private void UpdateFood(Player player) { }
-    private void UpdateCrosshair(Player player, float bowDrawPercentage) { }
-    private void SetupPieceInfo(Piece piece) { }
+    private void UpdateHealth(Player player)
+    {
+        float max = player.GetMaxHealth(), hp = player.GetHealth();
+        m_healthBarFast.SetMaxValue(max);
+        m_healthBarFast.SetValue(hp);
+        m_healthBarSlow.SetMaxValue(max);
+        m_healthBarSlow.SetValue(hp);
+        m_healthText.text = Mathf.CeilToInt(hp).ToString();
+    }
+
+    // One bar, icon and time per food the player has eaten.
+    private void UpdateFood(Player player)
+    {
+        List<Player.Food> foods = player.GetFoods();
+        for (int i = 0; i < m_foodBars.Length; i++)
+        {
+            Player.Food food = i < foods.Count ? foods[i] : null;
+            m_foodBars[i].gameObject.SetActive(food != null);
+            m_foodIcons[i].gameObject.SetActive(food != null);
+            m_foodTime[i].gameObject.SetActive(food != null);
+            if (food == null) continue;
+            m_foodIcons[i].sprite = food.m_item != null ? food.m_item.GetIcon() : null;
+            m_foodTime[i].text = Mathf.CeilToInt(food.m_time / 60f) + "m";
+        }
+        m_foodText.text = Mathf.CeilToInt(player.GetMaxHealth()).ToString();
+    }
+
+    private void UpdateEitr(Player player)
+    {
+        float max = player.GetMaxEitr();
+        m_eitrBarRoot.gameObject.SetActive(max > 0f);
+        if (max != m_lastMaxEitr)
+        {
+            m_lastMaxEitr = max;
+            SetEitrBarSize(max);
+        }
+    }
+
+    // The name of what the player looks at.
+    private void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        GameObject hover = player.GetHoverObject();
+        Hoverable h = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = h != null ? h.GetHoverText() : "";
+    }
+
+    // One element per status effect on the player, copied from the template: its icon, name and time.
+    private static readonly List<StatusEffect> s_noEffects = new List<StatusEffect>();
+    private readonly List<RectTransform> m_statusEffects = new List<RectTransform>();
+
+    private void UpdateStatusEffects(List<StatusEffect> statusEffects)
+    {
+        int shown = 0;
+        foreach (var se in statusEffects)
+        {
+            if (se == null || se.m_icon == null) continue;
+            if (shown == m_statusEffects.Count)
+            {
+                RectTransform e = Instantiate(m_statusEffectTemplate, m_statusEffectListRoot);
+                e.gameObject.SetActive(true);
+                m_statusEffects.Add(e);
+            }
+            RectTransform el = m_statusEffects[shown];
+            el.anchoredPosition = new Vector2(-shown * m_statusEffectSpacing, 0f);
+            el.Find("Icon").GetComponent<Image>().sprite = se.m_icon;
+            el.Find("Name").GetComponent<TMP_Text>().text = Localization.instance != null ? Localization.instance.Localize(se.m_name) : se.m_name;
+            el.Find("TimeText").GetComponent<TMP_Text>().text = se.GetIconText();
+            shown++;
+        }
+        while (m_statusEffects.Count > shown)
+        {
+            Destroy(m_statusEffects[m_statusEffects.Count - 1].gameObject);
+            m_statusEffects.RemoveAt(m_statusEffects.Count - 1);
+        }
+    }
+
+    private void SetupPieceInfo(Piece piece)
+    {
+        m_pieceName = piece != null ? (Localization.instance != null ? Localization.instance.Localize(piece.m_name) : piece.m_name) : "";
+    }
+
     private void SetEitrBarSize(float size) => m_eitrBarSize = size;
 
     public void StaminaBarEmptyFlash() => m_staminaFlash = true;
