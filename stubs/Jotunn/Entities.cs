@@ -1,5 +1,5 @@
 // Replacement for the Jotunn library: the entities (Jotunn.Entities) that plug-ins hand to the managers -
-// custom items, recipes, status effects, conversions, pieces, piece tables, prefabs, vegetation,
+// custom items, recipes, status effects, pieces, piece tables, prefabs, vegetation,
 // creatures, localizations and console commands. Each remembers the plug-in that made it (SourceMod).
 using System;
 using System.Collections.Generic;
@@ -19,9 +19,8 @@ namespace Jotunn.Entities
     public class CustomPrefab : CustomEntity
     {
         public GameObject Prefab { get; }
-        public bool FixReference { get; set; }
-        public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; FixReference = fixReference; }
-        public bool IsValid() => Prefab != null;
+        public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; }
+        internal bool IsValid() => Prefab != null;
         public override string ToString() => Prefab != null ? Prefab.name : "(no prefab)";
     }
 
@@ -29,30 +28,20 @@ namespace Jotunn.Entities
     {
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
-        public CustomRecipe Recipe { get; set; }
-        public bool FixReference { get; set; }
+        public CustomRecipe Recipe { get; internal set; }
         internal ItemConfig Config { get; }
 
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
             ItemPrefab = itemPrefab;
             ItemDrop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
-            FixReference = fixReference;
-        }
-        public CustomItem(GameObject itemPrefab, bool fixReference, ItemConfig itemConfig) : this(itemPrefab, fixReference)
-        {
-            Config = itemConfig;
-            ApplyConfig();
         }
         // A copy of a vanilla item under a new name.
-        public CustomItem(string name, string basePrefabName)
+        public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
         {
             ItemPrefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
             ItemDrop = ItemPrefab != null ? ItemPrefab.GetComponent<ItemDrop>() : null;
             if (ItemPrefab == null) Main.Log.LogWarning($"CustomItem {name}: no vanilla prefab {basePrefabName} to copy");
-        }
-        public CustomItem(string name, string basePrefabName, ItemConfig itemConfig) : this(name, basePrefabName)
-        {
             Config = itemConfig;
             ApplyConfig();
         }
@@ -62,10 +51,10 @@ namespace Jotunn.Entities
             if (Config == null || ItemPrefab == null) return;
             Config.Apply(ItemPrefab);
             if (Config.Requirements != null && Config.Requirements.Length > 0)
-                Recipe = new CustomRecipe(Config.GetRecipe(ItemPrefab), true, true) { ItemConfig = Config };
+                Recipe = new CustomRecipe(Config.GetRecipe(ItemPrefab)) { ItemConfig = Config };
         }
 
-        public bool IsValid() => ItemPrefab != null && ItemDrop != null;
+        internal bool IsValid() => ItemPrefab != null && ItemDrop != null;
         public override string ToString() => ItemPrefab != null ? ItemPrefab.name : "(no item)";
     }
 
@@ -75,9 +64,8 @@ namespace Jotunn.Entities
         internal RecipeConfig Config { get; }
         internal ItemConfig ItemConfig { get; set; }
 
-        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
-        { Recipe = recipe; }
-        public CustomRecipe(RecipeConfig recipeConfig) : this(recipeConfig?.GetRecipe(), true, true) { Config = recipeConfig; }
+        internal CustomRecipe(Recipe recipe) { Recipe = recipe; }
+        public CustomRecipe(RecipeConfig recipeConfig) : this(recipeConfig?.GetRecipe()) { Config = recipeConfig; }
 
         // Resolves the names (item, station, requirements) against the game's objects once they exist.
         internal bool Resolve()
@@ -108,16 +96,15 @@ namespace Jotunn.Entities
             return cs;
         }
 
-        public bool IsValid() => Recipe != null;
+        internal bool IsValid() => Recipe != null;
         public override string ToString() => Recipe != null ? Recipe.name : "(no recipe)";
     }
 
     public class CustomStatusEffect : CustomEntity
     {
         public StatusEffect StatusEffect { get; }
-        public bool FixReference { get; set; }
-        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference) { StatusEffect = statusEffect; FixReference = fixReference; }
-        public bool IsValid() => StatusEffect != null;
+        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference) { StatusEffect = statusEffect; }
+        internal bool IsValid() => StatusEffect != null;
         public override string ToString() => StatusEffect != null ? StatusEffect.name : "(no status effect)";
     }
 
@@ -125,7 +112,6 @@ namespace Jotunn.Entities
     {
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
-        public bool FixReference { get; set; }
         public string PieceTable { get; set; }
         public string Category { get; set; }
         internal PieceConfig Config { get; }
@@ -135,31 +121,15 @@ namespace Jotunn.Entities
             PiecePrefab = piecePrefab;
             Piece = piecePrefab != null ? piecePrefab.GetComponent<Piece>() : null;
             PieceTable = pieceTable;
-            FixReference = fixReference;
         }
-        public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
-            : this(piecePrefab, pieceConfig?.PieceTable, fixReference)
+        public CustomPiece(GameObject piecePrefab, PieceConfig pieceConfig) : this(piecePrefab, pieceConfig?.PieceTable, false)
         {
             Config = pieceConfig;
             Category = pieceConfig?.Category;
             pieceConfig?.Apply(piecePrefab);
         }
-        public CustomPiece(GameObject piecePrefab, PieceConfig pieceConfig) : this(piecePrefab, false, pieceConfig) { }
-        // A copy of a vanilla piece under a new name.
-        public CustomPiece(string name, string basePieceName, PieceConfig pieceConfig)
-            : this(PrefabManager.Instance.CreateClonedPrefab(name, basePieceName), true, pieceConfig) { }
-        // A piece made on an empty prefab.
-        public CustomPiece(string name, bool addZNetView, PieceConfig pieceConfig)
-            : this(NewPiece(name, addZNetView), false, pieceConfig) { }
 
-        private static GameObject NewPiece(string name, bool addZNetView)
-        {
-            GameObject go = PrefabManager.Instance.CreateEmptyPrefab(name, addZNetView);
-            go.AddComponent<Piece>();
-            return go;
-        }
-
-        public bool IsValid() => PiecePrefab != null && Piece != null;
+        internal bool IsValid() => PiecePrefab != null && Piece != null;
         public override string ToString() => PiecePrefab != null ? PiecePrefab.name : "(no piece)";
     }
 
@@ -168,16 +138,15 @@ namespace Jotunn.Entities
         public GameObject PieceTablePrefab { get; }
         public PieceTable PieceTable { get; }
 
-        public CustomPieceTable(GameObject pieceTablePrefab) : this(pieceTablePrefab, new PieceTableConfig()) { }
-        public CustomPieceTable(GameObject pieceTablePrefab, PieceTableConfig config)
+        // A new table on an empty prefab.
+        public CustomPieceTable(string name, PieceTableConfig config)
         {
-            PieceTablePrefab = pieceTablePrefab;
-            PieceTable = pieceTablePrefab.GetComponent<PieceTable>() ?? pieceTablePrefab.AddComponent<PieceTable>();
-            PieceTable.m_canRemovePieces = config.CanRemovePieces;
+            PieceTablePrefab = PrefabManager.Instance.CreateEmptyPrefab(name, false);
+            PieceTable = PieceTablePrefab.AddComponent<PieceTable>();
+            PieceTable.m_canRemovePieces = (config ?? new PieceTableConfig()).CanRemovePieces;
         }
-        public CustomPieceTable(string name, PieceTableConfig config) : this(PrefabManager.Instance.CreateEmptyPrefab(name, false), config) { }
 
-        public bool IsValid() => PieceTablePrefab != null && PieceTable != null;
+        internal bool IsValid() => PieceTablePrefab != null && PieceTable != null;
         public override string ToString() => PieceTablePrefab != null ? PieceTablePrefab.name : "(no piece table)";
     }
 
@@ -212,7 +181,7 @@ namespace Jotunn.Entities
                 m_maxTilt = config.MaxTilt,
             };
         }
-        public bool IsValid() => Prefab != null;
+        internal bool IsValid() => Prefab != null;
         public override string ToString() => Name ?? "(no vegetation)";
     }
 
@@ -252,7 +221,7 @@ namespace Jotunn.Entities
             }
         }
 
-        public bool IsValid() => Prefab != null;
+        internal bool IsValid() => Prefab != null;
         public override string ToString() => Prefab != null ? Prefab.name : "(no creature)";
     }
 
