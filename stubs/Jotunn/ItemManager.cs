@@ -23,8 +23,6 @@ namespace Jotunn.Managers
             if (customItem == null || !customItem.IsValid()) { Main.Log.LogWarning($"AddItem: {customItem} has no prefab with an ItemDrop"); return false; }
             string name = customItem.ItemPrefab.name;
             if (Items.Exists(i => i.ItemPrefab != null && i.ItemPrefab.name == name)) { Main.Log.LogWarning($"AddItem: {name} is already added"); return false; }
-            // The prefab stays hidden until the game takes it.
-            if (customItem.ItemPrefab.transform.parent == null) customItem.ItemPrefab.transform.SetParent(PrefabManager.Instance.Container.transform, false);
             Items.Add(customItem);
             if (customItem.Recipe != null) AddRecipe(customItem.Recipe);
             if (Registration.Registered) Registration.RegisterItem(customItem);

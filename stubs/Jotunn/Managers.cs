@@ -159,7 +159,6 @@ namespace Jotunn.Managers
         {
             if (customCreature == null || !customCreature.IsValid()) { Main.Log.LogWarning("AddCreature: no prefab"); return false; }
             if (Creatures.Exists(c => c.Prefab.name == customCreature.Prefab.name)) { Main.Log.LogWarning($"AddCreature: {customCreature} is already added"); return false; }
-            if (customCreature.Prefab.transform.parent == null) customCreature.Prefab.transform.SetParent(PrefabManager.Instance.Container.transform, false);
             Creatures.Add(customCreature);
             if (PrefabManager.Instance.GetPrefab(customCreature.Prefab.name) != customCreature.Prefab)
                 PrefabManager.Instance.AddPrefab(new CustomPrefab(customCreature.Prefab, false));

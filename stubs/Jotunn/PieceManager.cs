@@ -32,7 +32,6 @@ namespace Jotunn.Managers
             if (customPiece == null || !customPiece.IsValid()) { Main.Log.LogWarning($"AddPiece: {customPiece} has no prefab with a Piece"); return false; }
             string name = customPiece.PiecePrefab.name;
             if (Pieces.Exists(p => p.PiecePrefab != null && p.PiecePrefab.name == name)) { Main.Log.LogWarning($"AddPiece: {name} is already added"); return false; }
-            if (customPiece.PiecePrefab.transform.parent == null) customPiece.PiecePrefab.transform.SetParent(PrefabManager.Instance.Container.transform, false);
             Pieces.Add(customPiece);
             if (Registration.Registered) Registration.RegisterPiece(customPiece);
             return true;
