@@ -89,8 +89,10 @@ namespace Jotunn.Managers
         internal static void FireVanillaPrefabsAvailable() => Registration.Fire(OnVanillaPrefabsAvailable, nameof(OnVanillaPrefabsAvailable));
         internal static void FirePrefabsRegistered() => Registration.Fire(OnPrefabsRegistered, nameof(OnPrefabsRegistered));
 
-        // Every loaded object by type and name: the game's registered prefabs, the custom ones, every
-        // scene object, their components, and the objects those components hold in their fields.
+        // Every loaded object by type and name: the registered prefabs first (custom, then the game's),
+        // then every object of the scene (hidden prefab holders included); objects that are no GameObject
+        // or component (sounds, materials, status effects...) are found in the fields of the components
+        // and in the object database.
         public static class Cache
         {
             public static T GetPrefab<T>(string name) where T : Object => GetPrefab(typeof(T), name) as T;
@@ -98,61 +100,62 @@ namespace Jotunn.Managers
             public static Object GetPrefab(Type type, string name)
             {
                 if (string.IsNullOrEmpty(name)) return null;
-                return GetPrefabs(type).TryGetValue(name, out Object o) ? o : null;
+                if (IsSceneType(type))
+                {
+                    foreach (GameObject go in Candidates())
+                        if (go != null && go.name == name) { Object o = Pick(go, type); if (o != null) return o; }
+                    return null;
+                }
+                return GetPrefabs(type).TryGetValue(name, out Object found) ? found : null;
             }
 
             public static Dictionary<string, Object> GetPrefabs(Type type)
             {
                 var result = new Dictionary<string, Object>();
+                if (IsSceneType(type))
+                {
+                    foreach (GameObject go in Candidates())
+                        if (go != null && !result.ContainsKey(go.name)) { Object o = Pick(go, type); if (o != null) result[go.name] = o; }
+                    return result;
+                }
                 var seen = new HashSet<object>(ReferenceEqualityComparer.Instance);
-                foreach (GameObject root in Roots()) Walk(root, type, result, seen);
-                foreach (Object o in Registration.GameAssets()) Take(o, type, result, seen, 1);
+                foreach (GameObject go in Candidates())
+                {
+                    if (go == null || !seen.Add(go)) continue;
+                    foreach (Component c in go.GetComponents<Component>()) Held(c, type, result, seen);
+                }
+                foreach (Object o in Registration.GameAssets()) { Take(o, type, result); if (o != null && seen.Add(o)) Held(o, type, result, seen); }
                 return result;
             }
 
-            private static IEnumerable<GameObject> Roots()
+            private static bool IsSceneType(Type t) => t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t);
+            private static Object Pick(GameObject go, Type type) => type == typeof(GameObject) ? go : (Object)go.GetComponent(type);
+
+            private static IEnumerable<GameObject> Candidates()
             {
-                foreach (CustomPrefab cp in Instance.Prefabs.Values) if (cp.Prefab != null) yield return cp.Prefab;
+                foreach (CustomPrefab cp in Instance.Prefabs.Values) yield return cp.Prefab;
                 foreach (GameObject go in Registration.GamePrefabs()) yield return go;
                 foreach (GameObject go in Object.FindObjectsOfType<GameObject>(true)) yield return go;
             }
 
-            private static void Walk(GameObject go, Type type, Dictionary<string, Object> result, HashSet<object> seen)
+            private static void Take(Object o, Type type, Dictionary<string, Object> result)
             {
-                if (go == null || !seen.Add(go)) return;
-                Take(go, type, result, seen, 0);
-                foreach (Component c in go.GetComponents<Component>()) Take(c, type, result, seen, 1);
-                foreach (Transform ch in go.transform) Walk(ch.gameObject, type, result, seen);
+                if (o != null && type.IsInstanceOfType(o) && !result.ContainsKey(o.name)) result[o.name] = o;
             }
 
-            private static void Take(Object o, Type type, Dictionary<string, Object> result, HashSet<object> seen, int depth)
+            // The objects held in the fields of an object (directly, or in an array or list).
+            private static void Held(Object owner, Type type, Dictionary<string, Object> result, HashSet<object> seen)
             {
-                if (o == null) return;
-                if (type.IsInstanceOfType(o) && !(o is Component) && !result.ContainsKey(o.name)) result[o.name] = o;
-                else if (o is Component comp && type.IsInstanceOfType(comp) && !result.ContainsKey(comp.name)) result[comp.name] = comp;
-                if (depth <= 0 || o is GameObject || o is Transform) return;
-                // The objects held in the fields (and in arrays or lists in the fields) of a component or asset.
-                for (Type t = o.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+                for (Type t = owner.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
+                        if (f.FieldType.IsPrimitive || f.FieldType == typeof(string)) continue;
                         object v;
-                        try { v = f.GetValue(o); } catch { continue; }
-                        foreach (Object held in Held(v)) Hold(held, type, result, seen, depth);
+                        try { v = f.GetValue(owner); } catch { continue; }
+                        if (v is Object o) Take(o, type, result);
+                        else if (v is IEnumerable e)
+                            foreach (object x in e) if (x is Object xo) Take(xo, type, result);
                     }
-            }
-
-            private static void Hold(Object held, Type type, Dictionary<string, Object> result, HashSet<object> seen, int depth)
-            {
-                if (held == null || held is Component || held is GameObject) return;
-                if (!seen.Add(held)) return;
-                Take(held, type, result, seen, depth - 1);
-            }
-
-            private static IEnumerable<Object> Held(object v)
-            {
-                if (v is Object o) { yield return o; yield break; }
-                if (v is IEnumerable e && !(v is string))
-                    foreach (object x in e) if (x is Object xo) yield return xo;
             }
         }
     }

@@ -19,9 +19,9 @@ namespace Jotunn
     internal static class Registration
     {
         private static Harmony s_harmony;
-        private static bool s_sceneAwake, s_dbAwake, s_vanillaFired;
-        private static ObjectDB s_db;
-        private static ZNetScene s_scene;
+        private static bool s_vanillaFired;
+        private static ObjectDB s_db, s_doneDb;
+        private static ZNetScene s_scene, s_doneScene;
 
         // True once the custom content went into this ObjectDB/ZNetScene (later additions go in at once).
         internal static bool Registered { get; private set; }
@@ -46,8 +46,8 @@ namespace Jotunn
                 postfix: postfix != null ? new HarmonyMethod(typeof(Registration), postfix) : null);
         }
 
-        private static void SceneAwake(ZNetScene __instance) { s_sceneAwake = true; s_scene = __instance; TryRegister(); }
-        private static void DbAwake(ObjectDB __instance) { s_dbAwake = true; s_db = __instance; TryRegister(); }
+        private static void SceneAwake(ZNetScene __instance) { s_scene = __instance; TryRegister(); }
+        private static void DbAwake(ObjectDB __instance) { s_db = __instance; TryRegister(); }
 
         private static void ZonesAwake()
         {
@@ -58,10 +58,14 @@ namespace Jotunn
 
         private static void LocalizePrefix(ref string __0) => __0 = LocalizationManager.Instance.Localize(__0);
 
-        // Both the scene's prefab list and the object database are up: the vanilla prefabs are there.
+        // The main scene is up when both its ZNetScene and its ObjectDB have awoken (the start menu's
+        // ObjectDB, gone by then, doesn't count): the vanilla prefabs are there. Each new main scene (a world
+        // loaded again) gets the custom content again; OnVanillaPrefabsAvailable fires the first time only.
         private static void TryRegister()
         {
-            if (!s_sceneAwake || !s_dbAwake) return;
+            if (s_scene == null || s_db == null) return;
+            if (s_scene == s_doneScene && s_db == s_doneDb) return;
+            s_doneScene = s_scene; s_doneDb = s_db;
             if (!s_vanillaFired) { s_vanillaFired = true; PrefabManager.FireVanillaPrefabsAvailable(); }
             Registered = true;
 
@@ -158,25 +162,25 @@ namespace Jotunn
         // A vanilla prefab by name: the scene's named prefabs, then the object database.
         internal static GameObject GamePrefab(string name)
         {
-            ZNetScene scene = s_scene ?? ZNetScene.instance;
+            ZNetScene scene = s_scene != null ? s_scene : ZNetScene.instance;
             if (scene != null) { GameObject go = scene.GetPrefab(name); if (go != null) return go; }
-            ObjectDB db = s_db ?? ObjectDB.instance;
+            ObjectDB db = s_db != null ? s_db : ObjectDB.instance;
             if (db != null && db.m_items != null) { GameObject i = db.m_items.Find(x => x != null && x.name == name); if (i != null) return i; }
             return null;
         }
 
         internal static IEnumerable<GameObject> GamePrefabs()
         {
-            ZNetScene scene = s_scene ?? ZNetScene.instance;
+            ZNetScene scene = s_scene != null ? s_scene : ZNetScene.instance;
             if (scene?.m_prefabs != null) foreach (GameObject go in scene.m_prefabs.ToArray()) yield return go;
             if (scene?.m_nonNetViewPrefabs != null) foreach (GameObject go in scene.m_nonNetViewPrefabs.ToArray()) yield return go;
-            ObjectDB db = s_db ?? ObjectDB.instance;
+            ObjectDB db = s_db != null ? s_db : ObjectDB.instance;
             if (db?.m_items != null) foreach (GameObject go in db.m_items.ToArray()) yield return go;
         }
 
         internal static IEnumerable<Object> GameAssets()
         {
-            ObjectDB db = s_db ?? ObjectDB.instance;
+            ObjectDB db = s_db != null ? s_db : ObjectDB.instance;
             if (db?.m_StatusEffects != null) foreach (StatusEffect se in db.m_StatusEffects.ToArray()) yield return se;
             if (db?.m_recipes != null) foreach (Recipe r in db.m_recipes.ToArray()) yield return r;
             foreach (CustomStatusEffect se in ItemManager.Instance.StatusEffects) yield return se.StatusEffect;

@@ -84,6 +84,18 @@ namespace MagiaRuniczna.Tests
         }
 
         [Fact]
+        public void CacheFindsPrefabsAndAssetsByName()
+        {
+            GameObject b = BaseItem("JT_Base3");
+            Assert.Same(b, PrefabManager.Cache.GetPrefab<GameObject>("JT_Base3"));
+            Assert.Same(b.GetComponent<ItemDrop>(), PrefabManager.Cache.GetPrefab<ItemDrop>("JT_Base3"));
+            var se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = "JT_SE3";
+            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false));
+            Assert.Same(se, PrefabManager.Cache.GetPrefabs(typeof(StatusEffect))["JT_SE3"]);
+        }
+
+        [Fact]
         public void StatusEffectGoesIntoObjectDB()
         {
             var se = ScriptableObject.CreateInstance<StatusEffect>();
@@ -140,7 +152,7 @@ namespace MagiaRuniczna.Tests
         {
             CommandManager.Instance.AddConsoleCommand(new EchoCommand());
             Assert.True(Terminal.Commands.ContainsKey("jt_echo"));
-            Terminal.Commands["jt_echo"].Run(new[] { "a", "b" });
+            Assert.True(GameWorld.TypeLine("jt_echo a b"));
             Assert.Equal(new[] { "a", "b" }, EchoCommand.Last);
         }
     }
