@@ -18,28 +18,91 @@ namespace Jotunn.Configs
         { Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover; }
 
         internal bool IsValid() => !string.IsNullOrEmpty(Item) && (Amount > 0 || AmountPerLevel > 0);
+    }
 
-        // The game's requirement, its item resolved in the object database (null when the item is unknown).
-        internal Piece.Requirement GetRequirement()
+    // The game's objects named in a config (requirement items, crafting station, a recipe's item): found
+    // when the config is applied if they exist by then, else when the game registers the entity. The
+    // requirement objects made here stay the same objects (callers keep them), only their item is filled in.
+    internal sealed class LateRefs
+    {
+        private readonly string m_owner;
+        private readonly Dictionary<Piece.Requirement, string> m_items = new Dictionary<Piece.Requirement, string>(ReferenceEqualityComparer.Instance);
+        private string m_station, m_item;
+
+        internal LateRefs(string owner) { m_owner = owner; }
+
+        internal static ItemDrop ItemOf(string name)
         {
-            GameObject go = Managers.PrefabManager.Instance.GetPrefab(Item);
-            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (drop == null) return null;
-            return new Piece.Requirement { m_resItem = drop, m_amount = Amount, m_amountPerLevel = AmountPerLevel, m_recover = Recover };
+            GameObject go = Managers.PrefabManager.Instance.GetPrefab(name);
+            return go != null ? go.GetComponent<ItemDrop>() : null;
         }
 
-        internal static Piece.Requirement[] Resolve(RequirementConfig[] reqs, string owner)
+        internal Piece.Requirement[] Requirements(RequirementConfig[] reqs)
         {
             var list = new List<Piece.Requirement>();
-            if (reqs == null) return list.ToArray();
-            foreach (RequirementConfig rc in reqs)
+            foreach (RequirementConfig rc in reqs ?? Array.Empty<RequirementConfig>())
             {
                 if (rc == null || !rc.IsValid()) continue;
-                Piece.Requirement r = rc.GetRequirement();
-                if (r != null) list.Add(r);
-                else Main.Log.LogWarning($"{owner}: requirement {rc.Item} is no item in the game, left out");
+                var r = new Piece.Requirement { m_resItem = ItemOf(rc.Item), m_amount = rc.Amount, m_amountPerLevel = rc.AmountPerLevel, m_recover = rc.Recover };
+                if (r.m_resItem == null) m_items[r] = rc.Item;
+                list.Add(r);
             }
             return list.ToArray();
+        }
+
+        internal CraftingStation Station(string name)
+        {
+            name = CraftingStations.GetInternalName(name);
+            if (string.IsNullOrEmpty(name)) return null;
+            CraftingStation cs = StationOf(name);
+            if (cs == null) m_station = name;
+            return cs;
+        }
+
+        internal ItemDrop Item(string name)
+        {
+            ItemDrop drop = ItemOf(name);
+            if (drop == null) m_item = name;
+            return drop;
+        }
+
+        private static CraftingStation StationOf(string name)
+        {
+            GameObject go = Managers.PrefabManager.Instance.GetPrefab(name);
+            return go != null ? go.GetComponent<CraftingStation>() : null;
+        }
+
+        // Fills in what wasn't there when the config was applied; requirements whose item still isn't
+        // there are left out.
+        internal Piece.Requirement[] Fix(Piece.Requirement[] resources, ref CraftingStation station)
+        {
+            if (m_station != null && station == null)
+            {
+                station = StationOf(m_station);
+                if (station == null) Main.Log.LogWarning($"{m_owner}: no crafting station {m_station}");
+            }
+            m_station = null;
+            if (resources == null || m_items.Count == 0) return resources;
+            var list = new List<Piece.Requirement>();
+            foreach (Piece.Requirement r in resources)
+            {
+                if (r != null && r.m_resItem == null && m_items.TryGetValue(r, out string name))
+                {
+                    r.m_resItem = ItemOf(name);
+                    if (r.m_resItem == null) { Main.Log.LogWarning($"{m_owner}: requirement {name} is no item in the game, left out"); continue; }
+                    m_items.Remove(r);
+                }
+                list.Add(r);
+            }
+            return list.ToArray();
+        }
+
+        internal ItemDrop FixItem(ItemDrop item)
+        {
+            if (item == null && m_item != null) item = ItemOf(m_item);
+            if (item == null) Main.Log.LogWarning($"{m_owner}: no item {m_item}");
+            else m_item = null;
+            return item;
         }
     }
 
@@ -82,7 +145,7 @@ namespace Jotunn.Configs
         }
 
         // The recipe that crafts the item, when requirements are given (null otherwise).
-        internal Recipe GetRecipe(GameObject prefab)
+        internal Recipe GetRecipe(GameObject prefab, LateRefs refs)
         {
             if (Requirements == null || Requirements.Length == 0) return null;
             Recipe r = ScriptableObject.CreateInstance<Recipe>();
@@ -91,6 +154,8 @@ namespace Jotunn.Configs
             r.m_amount = Amount;
             r.m_enabled = Enabled ?? true;
             r.m_minStationLevel = MinStationLevel;
+            r.m_craftingStation = refs.Station(CraftingStation);
+            r.m_resources = refs.Requirements(Requirements);
             return r;
         }
     }
@@ -105,13 +170,16 @@ namespace Jotunn.Configs
         public int MinStationLevel { get; set; } = 1;
         public RequirementConfig[] Requirements { get; set; } = Array.Empty<RequirementConfig>();
 
-        internal Recipe GetRecipe()
+        internal Recipe GetRecipe(LateRefs refs)
         {
             Recipe r = ScriptableObject.CreateInstance<Recipe>();
             r.name = string.IsNullOrEmpty(Name) ? "Recipe_" + Item : Name;
+            r.m_item = refs.Item(Item);
             r.m_amount = Amount;
             r.m_enabled = Enabled;
             r.m_minStationLevel = MinStationLevel;
+            r.m_craftingStation = refs.Station(CraftingStation);
+            r.m_resources = refs.Requirements(Requirements);
             return r;
         }
     }
@@ -134,10 +202,12 @@ namespace Jotunn.Configs
             Requirements = list.ToArray();
         }
 
-        internal void Apply(GameObject prefab)
+        internal void Apply(GameObject prefab, LateRefs refs)
         {
             Piece p = prefab != null ? prefab.GetComponent<Piece>() : null;
             if (p == null) return;
+            if (Requirements != null && Requirements.Length > 0) p.m_resources = refs.Requirements(Requirements);
+            if (!string.IsNullOrEmpty(CraftingStation)) p.m_craftingStation = refs.Station(CraftingStation);
             if (!string.IsNullOrEmpty(Name)) p.m_name = Name;
             if (!string.IsNullOrEmpty(Description)) p.m_description = Description;
             if (Enabled.HasValue) p.m_enabled = Enabled.Value;

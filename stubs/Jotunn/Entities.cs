@@ -51,7 +51,10 @@ namespace Jotunn.Entities
             if (Config == null || ItemPrefab == null) return;
             Config.Apply(ItemPrefab);
             if (Config.Requirements != null && Config.Requirements.Length > 0)
-                Recipe = new CustomRecipe(Config.GetRecipe(ItemPrefab)) { ItemConfig = Config };
+            {
+                var refs = new LateRefs("Recipe_" + ItemPrefab.name);
+                Recipe = new CustomRecipe(Config.GetRecipe(ItemPrefab, refs), refs);
+            }
         }
 
         internal bool IsValid() => ItemPrefab != null && ItemDrop != null;
@@ -61,39 +64,26 @@ namespace Jotunn.Entities
     public class CustomRecipe : CustomEntity
     {
         public Recipe Recipe { get; }
-        internal RecipeConfig Config { get; }
-        internal ItemConfig ItemConfig { get; set; }
+        private readonly LateRefs m_refs;
 
-        internal CustomRecipe(Recipe recipe) { Recipe = recipe; }
-        public CustomRecipe(RecipeConfig recipeConfig) : this(recipeConfig?.GetRecipe()) { Config = recipeConfig; }
+        internal CustomRecipe(Recipe recipe, LateRefs refs) { Recipe = recipe; m_refs = refs; }
+        public CustomRecipe(RecipeConfig recipeConfig)
+        {
+            m_refs = new LateRefs(string.IsNullOrEmpty(recipeConfig?.Name) ? "Recipe_" + recipeConfig?.Item : recipeConfig.Name);
+            Recipe = recipeConfig?.GetRecipe(m_refs);
+        }
 
-        // Resolves the names (item, station, requirements) against the game's objects once they exist.
+        // Fills in the item, station and requirements that weren't there when it was made; false when the
+        // recipe has no item.
         internal bool Resolve()
         {
             if (Recipe == null) return false;
-            string owner = Recipe.name;
-            string item = Config?.Item;
-            string station = Config != null ? Config.CraftingStation : ItemConfig?.CraftingStation;
-            RequirementConfig[] reqs = Config != null ? Config.Requirements : ItemConfig?.Requirements;
-            if (!string.IsNullOrEmpty(item))
-            {
-                GameObject go = PrefabManager.Instance.GetPrefab(item);
-                Recipe.m_item = go != null ? go.GetComponent<ItemDrop>() : null;
-            }
-            if (Recipe.m_item == null) { Main.Log.LogWarning($"Recipe {owner}: no item {item}"); return false; }
-            Recipe.m_craftingStation = Station(station, owner);
-            if (reqs != null) Recipe.m_resources = RequirementConfig.Resolve(reqs, owner);
-            return true;
-        }
-
-        internal static CraftingStation Station(string name, string owner)
-        {
-            name = CraftingStations.GetInternalName(name);
-            if (string.IsNullOrEmpty(name)) return null;
-            GameObject go = PrefabManager.Instance.GetPrefab(name);
-            CraftingStation cs = go != null ? go.GetComponent<CraftingStation>() : null;
-            if (cs == null) Main.Log.LogWarning($"{owner}: no crafting station {name}");
-            return cs;
+            if (m_refs == null) return Recipe.m_item != null;
+            Recipe.m_item = m_refs.FixItem(Recipe.m_item);
+            CraftingStation cs = Recipe.m_craftingStation;
+            Recipe.m_resources = m_refs.Fix(Recipe.m_resources, ref cs);
+            Recipe.m_craftingStation = cs;
+            return Recipe.m_item != null;
         }
 
         internal bool IsValid() => Recipe != null;
@@ -115,6 +105,7 @@ namespace Jotunn.Entities
         public string PieceTable { get; set; }
         public string Category { get; set; }
         internal PieceConfig Config { get; }
+        private readonly LateRefs m_refs;
 
         public CustomPiece(GameObject piecePrefab, string pieceTable, bool fixReference)
         {
@@ -126,7 +117,18 @@ namespace Jotunn.Entities
         {
             Config = pieceConfig;
             Category = pieceConfig?.Category;
-            pieceConfig?.Apply(piecePrefab);
+            if (Piece != null && !string.IsNullOrEmpty(Category)) Piece.m_category = PieceManager.Instance.AddPieceCategory(Category);
+            m_refs = new LateRefs(piecePrefab != null ? piecePrefab.name : "piece");
+            pieceConfig?.Apply(piecePrefab, m_refs);
+        }
+
+        // Fills in the station and requirement items that weren't there when it was made.
+        internal void Resolve()
+        {
+            if (m_refs == null || Piece == null) return;
+            CraftingStation cs = Piece.m_craftingStation;
+            Piece.m_resources = m_refs.Fix(Piece.m_resources, ref cs);
+            Piece.m_craftingStation = cs;
         }
 
         internal bool IsValid() => PiecePrefab != null && Piece != null;

@@ -129,12 +129,7 @@ namespace Jotunn
         {
             if (cp.PiecePrefab == null || cp.Piece == null) return;
             string owner = cp.PiecePrefab.name;
-            PieceConfig cfg = cp.Config;
-            if (cfg != null)
-            {
-                if (cfg.Requirements != null && cfg.Requirements.Length > 0) cp.Piece.m_resources = RequirementConfig.Resolve(cfg.Requirements, owner);
-                if (!string.IsNullOrEmpty(cfg.CraftingStation)) cp.Piece.m_craftingStation = CustomRecipe.Station(cfg.CraftingStation, owner);
-            }
+            cp.Resolve();
             if (!string.IsNullOrEmpty(cp.Category)) cp.Piece.m_category = PieceManager.Instance.AddPieceCategory(cp.Category);
             RegisterPrefab(cp.PiecePrefab);
             if (string.IsNullOrEmpty(cp.PieceTable)) return;

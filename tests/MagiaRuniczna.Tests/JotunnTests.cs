@@ -95,6 +95,24 @@ namespace MagiaRuniczna.Tests
             Assert.Same(se, PrefabManager.Cache.GetPrefabs(typeof(StatusEffect))["JT_SE3"]);
         }
 
+        // The requirement objects of an item's recipe stay the ones its plug-in saw before registration.
+        [Fact]
+        public void RecipeKeepsItsRequirementObjects()
+        {
+            BaseItem("JT_Base4");
+            var item = new CustomItem("JT_Item4", "JT_Base4", new ItemConfig
+            {
+                CraftingStation = "Workbench",
+                Requirements = new[] { new RequirementConfig("JT_Base4", 1), new RequirementConfig("JT_NoSuchItem", 1) },
+            });
+            Piece.Requirement first = item.Recipe.Recipe.m_resources[0];
+            Assert.True(ItemManager.Instance.AddItem(item));
+            Recipe r = ObjectDB.instance.m_recipes.Find(x => x.m_item == item.ItemDrop);
+            Assert.Same(first, r.m_resources[0]);
+            Assert.Single(r.m_resources);
+            Assert.Equal("piece_workbench", r.m_craftingStation.name);
+        }
+
         [Fact]
         public void StatusEffectGoesIntoObjectDB()
         {
