@@ -84,6 +84,36 @@ namespace MagiaRuniczna.Tests
         }
 
         [Fact]
+        public void CacheFindsPrefabsAndAssetsByName()
+        {
+            GameObject b = BaseItem("JT_Base3");
+            Assert.Same(b, PrefabManager.Cache.GetPrefab<GameObject>("JT_Base3"));
+            Assert.Same(b.GetComponent<ItemDrop>(), PrefabManager.Cache.GetPrefab<ItemDrop>("JT_Base3"));
+            var se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = "JT_SE3";
+            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false));
+            Assert.Same(se, PrefabManager.Cache.GetPrefabs(typeof(StatusEffect))["JT_SE3"]);
+        }
+
+        // The requirement objects of an item's recipe stay the ones its plug-in saw before registration.
+        [Fact]
+        public void RecipeKeepsItsRequirementObjects()
+        {
+            BaseItem("JT_Base4");
+            var item = new CustomItem("JT_Item4", "JT_Base4", new ItemConfig
+            {
+                CraftingStation = "Workbench",
+                Requirements = new[] { new RequirementConfig("JT_Base4", 1), new RequirementConfig("JT_NoSuchItem", 1) },
+            });
+            Piece.Requirement first = item.Recipe.Recipe.m_resources[0];
+            Assert.True(ItemManager.Instance.AddItem(item));
+            Recipe r = ObjectDB.instance.m_recipes.Find(x => x.m_item == item.ItemDrop);
+            Assert.Same(first, r.m_resources[0]);
+            Assert.Single(r.m_resources);
+            Assert.Equal("piece_workbench", r.m_craftingStation.name);
+        }
+
+        [Fact]
         public void StatusEffectGoesIntoObjectDB()
         {
             var se = ScriptableObject.CreateInstance<StatusEffect>();
@@ -140,7 +170,7 @@ namespace MagiaRuniczna.Tests
         {
             CommandManager.Instance.AddConsoleCommand(new EchoCommand());
             Assert.True(Terminal.Commands.ContainsKey("jt_echo"));
-            Terminal.Commands["jt_echo"].Run(new[] { "a", "b" });
+            Assert.True(GameWorld.TypeLine("jt_echo a b"));
             Assert.Equal(new[] { "a", "b" }, EchoCommand.Last);
         }
     }
