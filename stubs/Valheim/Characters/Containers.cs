@@ -551,7 +551,7 @@ public class SapCollector : MonoBehaviour, Hoverable, Interactable
         m_timer = product;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_product, product);
     }
-    private int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
+    private int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("level", m_level) : m_level;
     private void SetLevel(int level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + GetLevel() + "/" + m_maxLevel + ")");
     public string GetHoverName() => m_name;
@@ -590,7 +590,7 @@ public class ResourceRoot : MonoBehaviour, Hoverable
         SetLevel(Mathf.Min(m_maxLevel, GetLevel() + m_regenPerSec * dt));
     }
     private float GetTimeSinceLastUpdate() => (float)(Character.Now() - new System.DateTime(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, m_lastUpdate) : m_lastUpdate)).TotalSeconds;
-    public float GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_level, m_level) : m_level;
+    public float GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("level", m_level) : m_level;
     private void SetLevel(float level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public bool CanDrain(float amount) => GetLevel() > amount;
     public bool RemoveResource(float amount) { if (!CanDrain(amount)) return false; SetLevel(GetLevel() - amount); return true; }

@@ -72,7 +72,7 @@ public class Game : MonoBehaviour
         {
             // the same character stands up again at the spawn point
             local.transform.position = point;
-            local.OnRespawn();
+            local.OnSpawned(false);
             m_firstSpawn = false;
             SetLocalPlayerObject(local.gameObject);
             PlayerSpawned?.Invoke(local.gameObject);
@@ -145,6 +145,7 @@ public class PlayerProfile
     public byte[] m_playerData;
     public readonly Dictionary<string, float> m_playerStats = new Dictionary<string, float>();
 
+    public void SetDeathPoint(Vector3 point) => m_deathPoint = point;
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     {
         m_filename = string.IsNullOrEmpty(filename) ? "Player" : filename;
