@@ -19,7 +19,7 @@ namespace UnityEngine
         // Every object made, so that Resources.FindObjectsOfTypeAll can list the live ones.
         private static readonly List<WeakReference<Object>> s_all = new List<WeakReference<Object>>();
         private static int s_prune = 1024;
-        protected Object()
+        public Object()
         {
             lock (s_all)
             {
