@@ -60,7 +60,11 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)EngineScene.Clone(original, null, false, Vector3.zero, Quaternion.identity);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineScene.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)EngineScene.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        {
+            var t = (original as GameObject)?.transform ?? (original as Component)?.transform;
+            return worldPositionStays && t != null ? (T)EngineScene.Clone(original, parent, true, t.position, t.rotation) : (T)EngineScene.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
+        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)EngineScene.Clone(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)EngineScene.Clone(original, parent, true, position, rotation);
         public static Object Instantiate(Object original) => EngineScene.Clone(original, null, false, Vector3.zero, Quaternion.identity);
