@@ -19,7 +19,7 @@ internal static class VanillaPrefabs
         new[] { "Copper", "Material" }, new[] { "Bronze", "Material" }, new[] { "BlackMetal", "Material" }, new[] { "GreydwarfEye", "Material" },
         new[] { "Grausten", "Material" }, new[] { "Needle", "Material" }, new[] { "BoneFragments", "Material" }, new[] { "WolfPelt", "Material" },
         new[] { "WolfClaw", "Material" }, new[] { "Obsidian", "Material" }, new[] { "FreezeGland", "Material" }, new[] { "Chain", "Material" },
-        new[] { "Thunderstone", "Material" }, new[] { "TrophyFenring", "Trophie" }, new[] { "MeadHealthMinor", "Consumable" },
+        new[] { "Thunderstone", "Material" }, new[] { "TrophyFenring", "Trophy" }, new[] { "MeadHealthMinor", "Consumable" },
         new[] { "Hammer", "Tool" }, new[] { "Cultivator", "Tool" }, new[] { "Shovel", "Tool" }, new[] { "BeltStrength", "Utility" },
         new[] { "MaceIron", "OneHandedWeapon" }, new[] { "SpearBronze", "OneHandedWeapon" }, new[] { "SledgeIron", "TwoHandedWeapon" },
         new[] { "SledgeStagbreaker", "TwoHandedWeapon" }, new[] { "ShieldBlackmetal", "Shield" }, new[] { "CrossbowArbalest", "Bow" },
@@ -78,12 +78,13 @@ internal static class VanillaPrefabs
         {
             var go = Net(p[0], true);
             var piece = Add(go, "Piece");
-            Set(piece, "m_name", "$piece_" + p[0].ToLowerInvariant());
+            string token = "$piece_" + p[0].ToLowerInvariant().Replace("piece_", "");
+            Set(piece, "m_name", token);
             Add(go, "WearNTear");
             if (p[1] != "")
             {
                 var c = Add(go, p[1]);
-                if (p[1] == "CraftingStation") Set(c, "m_name", "$piece_" + p[0].ToLowerInvariant());
+                if (p[1] == "CraftingStation") Set(c, "m_name", token);
             }
             netPrefabs.Add(go); byName[p[0]] = go;
         }
