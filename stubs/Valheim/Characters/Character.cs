@@ -4,6 +4,18 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+// The game's RPCs on one machine: a call goes through the object's view to its owner (here) when the
+// object has a network view, else it is handled at once.
+internal static class Rpc
+{
+    internal static bool Send(ZNetView nview, string method, params object[] args)
+    {
+        if (nview == null || !nview.IsValid() || ZRoutedRpc.instance == null) return false;
+        nview.InvokeRPC(method, args);
+        return true;
+    }
+}
+
 public interface IDestructible
 {
     DestructibleType GetDestructibleType();
@@ -123,6 +135,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_animEvent = GetComponentInChildren<CharacterAnimEvent>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
+        if (m_nview != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         m_currentHealth = -1f;
         SetupMaxHealth();
     }
@@ -252,7 +265,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual void Damage(HitData hit)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
-        RPC_Damage(0L, hit);
+        if (!Rpc.Send(m_nview, "RPC_Damage", hit.Clone())) RPC_Damage(0L, hit);
     }
     protected virtual void RPC_Damage(long sender, HitData hit)
     {

@@ -380,10 +380,10 @@ public class Destructible : MonoBehaviour, IDestructible
     protected bool m_destroyed;
     private float m_healthValue = -1f;
 
-    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
+    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
     public DestructibleType GetDestructibleType() => m_destructibleType;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : (m_healthValue < 0f ? m_health : m_healthValue);
-    public void Damage(HitData hit) { if (m_destroyed) return; RPC_Damage(0L, hit); }
+    public void Damage(HitData hit) { if (m_destroyed) return; if (!Rpc.Send(m_nview, "RPC_Damage", hit.Clone())) RPC_Damage(0L, hit); }
     private void RPC_Damage(long sender, HitData hit)
     {
         if (m_destroyed || hit == null) return;

@@ -38,6 +38,15 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_piece = GetComponent<Piece>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged = (Action)Delegate.Combine(m_inventory.m_onChanged, new Action(OnContainerChanged));
+        if (m_nview != null)
+        {
+            m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
+            m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenResponse);
+            m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
+            m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
+            m_nview.Register<long>("RPC_RequestTakeAll", RPC_RequestTakeAll);
+            m_nview.Register<bool>("RPC_TakeAllResponse", RPC_TakeAllResponse);
+        }
         if (m_nview != null && m_nview.IsValid()) Load();
     }
     private void OnContainerChanged() { if (m_loading || !IsOwner()) return; Save(); }
@@ -72,7 +81,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position)) return false;
         if (!CheckAccess(player.GetPlayerID())) { character.Message(MessageHud.MessageType.Center, "$msg_cantopen"); return false; }
         if (IsInUse()) { character.Message(MessageHud.MessageType.Center, "$msg_inuse"); return false; }
-        RPC_OpenResponse(0L, true);
+        if (!Rpc.Send(m_nview, "RPC_RequestOpen", player.GetPlayerID())) RPC_OpenResponse(0L, true);
         return true;
     }
     private void RPC_OpenResponse(long uid, bool granted)
@@ -103,7 +112,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (m_closed != null) m_closed.SetActive(!inUse);
         if (inUse) m_openEffects.Create(transform.position, transform.rotation); else m_closeEffects.Create(transform.position, transform.rotation);
     }
-    public bool StackAll() { var p = Player.m_localPlayer; if (p == null) return false; RPC_StackResponse(0L, true); return true; }
+    // The owner answers whether the chest may be opened, stacked into or emptied (not while someone else uses it).
+    private void RPC_RequestOpen(long uid, long playerID) => Respond(uid, "RPC_OpenResponse", !IsInUse() && CheckAccess(playerID));
+    private void RPC_RequestStack(long uid, long playerID) => Respond(uid, "RPC_StackResponse", CheckAccess(playerID));
+    private void RPC_RequestTakeAll(long uid, long playerID) => Respond(uid, "RPC_TakeAllResponse", CheckAccess(playerID));
+    private void Respond(long uid, string method, bool granted) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC(uid, method, granted); }
+    public bool StackAll() { var p = Player.m_localPlayer; if (p == null) return false; if (!Rpc.Send(m_nview, "RPC_RequestStack", p.GetPlayerID())) RPC_StackResponse(0L, true); return true; }
     private void RPC_StackResponse(long uid, bool granted)
     {
         var p = Player.m_localPlayer;
@@ -111,7 +125,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         int n = m_inventory.StackAll(p.GetInventory());
         if (n > 0) p.Message(MessageHud.MessageType.TopLeft, "$msg_stackall " + n);
     }
-    public bool TakeAll(Humanoid character) { RPC_TakeAllResponse(0L, true); return true; }
+    public bool TakeAll(Humanoid character) { var p = character as Player; if (!Rpc.Send(m_nview, "RPC_RequestTakeAll", p != null ? p.GetPlayerID() : 0L)) RPC_TakeAllResponse(0L, true); return true; }
     private void RPC_TakeAllResponse(long uid, bool granted)
     {
         var p = Player.m_localPlayer;
@@ -215,6 +229,11 @@ public class Smelter : MonoBehaviour
         if (m_addOreSwitch != null) { m_addOreSwitch.m_onUse = OnAddOre; m_addOreSwitch.m_onHover = OnHoverAddOre; }
         if (m_addWoodSwitch != null) { m_addWoodSwitch.m_onUse = OnAddFuel; m_addWoodSwitch.m_onHover = OnHoverAddFuel; }
         if (m_emptyOreSwitch != null) { m_emptyOreSwitch.m_onUse = OnEmpty; m_emptyOreSwitch.m_onHover = OnHoverEmptyOre; }
+        if (m_nview != null)
+        {
+            m_nview.Register<string, bool>("RPC_AddOre", RPC_AddOre);
+            m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+        }
         var wear = GetComponent<WearNTear>();
         if (wear != null) wear.m_onDestroyed = (Action)Delegate.Combine(wear.m_onDestroyed, new Action(DropAllItems));
         InvokeRepeating("UpdateSmelter", 1f, 1f);
@@ -235,8 +254,7 @@ public class Smelter : MonoBehaviour
         if (!IsItemAllowed(item.m_dropPrefab)) { user.Message(MessageHud.MessageType.Center, "$msg_wontwork"); return false; }
         if (GetQueueSize() >= m_maxOre) { user.Message(MessageHud.MessageType.Center, "$msg_itsfull"); return false; }
         user.GetInventory().RemoveItem(item, 1);
-        QueueOre(item.m_dropPrefab.name);
-        m_oreAddedEffects.Create(transform.position, transform.rotation);
+        if (!Rpc.Send(m_nview, "RPC_AddOre", item.m_dropPrefab.name, false)) RPC_AddOre(0L, item.m_dropPrefab.name, false);
         return true;
     }
     private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
@@ -246,9 +264,20 @@ public class Smelter : MonoBehaviour
         if (GetFuel() > m_maxFuel - 1) { user.Message(MessageHud.MessageType.Center, "$msg_itsfull"); return false; }
         if (!user.GetInventory().HaveItem(m_fuelItem.m_itemData.m_shared.m_name)) { user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + m_fuelItem.m_itemData.m_shared.m_name); return false; }
         user.GetInventory().RemoveItem(m_fuelItem.m_itemData.m_shared.m_name, 1);
+        if (!Rpc.Send(m_nview, "RPC_AddFuel")) RPC_AddFuel(0L);
+        return true;
+    }
+    private void RPC_AddOre(long sender, string name, bool fromQueue)
+    {
+        if (!IsItemAllowed(name) || GetQueueSize() >= m_maxOre) return;
+        QueueOre(name);
+        m_oreAddedEffects.Create(transform.position, transform.rotation);
+    }
+    private void RPC_AddFuel(long sender)
+    {
+        if (GetFuel() > m_maxFuel - 1) return;
         SetFuel(GetFuel() + 1f);
         m_fuelAddedEffects.Create(transform.position, transform.rotation);
-        return true;
     }
     private bool OnEmpty(Switch sw, Humanoid user, ItemDrop.ItemData item) { int n = GetProcessedQueueSize(); if (n <= 0) return false; DropAllProcessed(); return true; }
     private int m_processed;
@@ -262,9 +291,9 @@ public class Smelter : MonoBehaviour
     private string GetQueuedOre() => m_queue.Count > 0 ? m_queue[0] : "";
     private void RemoveOneOre() { if (m_queue.Count > 0) m_queue.RemoveAt(0); SaveQueue(); }
     public int GetQueueSize() => m_queue.Count;
-    public float GetFuel() => m_fuel;
+    public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_fuel) : m_fuel;
     private void SetFuel(float fuel) { m_fuel = fuel; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("fuel", fuel); }
-    private float GetBakeTimer() => m_bakeTimer;
+    private float GetBakeTimer() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_accTime, m_bakeTimer) : m_bakeTimer;
     private void SetBakeTimer(float t) { m_bakeTimer = t; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("accTime", t); }
     public bool IsActive() => (m_maxFuel == 0 || GetFuel() > 0f) && m_queue.Count > 0 && (!m_requiresRoof || m_haveRoof) && !m_blockedSmoke;
     private void UpdateSmelter()
@@ -339,17 +368,18 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         m_piece = GetComponent<Piece>();
         m_fuel = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_startFuel) : m_startFuel;
         m_lastTime = Time.time;
+        if (m_nview != null) m_nview.Register("RPC_AddFuel", RPC_AddFuel);
         InvokeRepeating("UpdateFireplace", 0f, 2f);
     }
-    public float GetFuel() => m_fuel;
+    public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_fuel) : m_fuel;
     public void SetFuel(float fuel) { m_fuel = Mathf.Clamp(fuel, 0f, m_maxFuel); if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("fuel", m_fuel); }
-    public bool IsBurning() => m_infiniteFuel || (m_fuel > 0f && !m_wet);
+    public bool IsBurning() => m_infiniteFuel || (GetFuel() > 0f && !m_wet);
     private void UpdateFireplace()
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         float now = Time.time, dt = now - m_lastTime; m_lastTime = now;
         CheckWet();
-        if (!m_infiniteFuel && IsBurning() && m_secPerFuel > 0f) SetFuel(m_fuel - dt / m_secPerFuel);
+        if (!m_infiniteFuel && IsBurning() && m_secPerFuel > 0f) SetFuel(GetFuel() - dt / m_secPerFuel);
         if (m_enabledObject != null) m_enabledObject.SetActive(IsBurning());
     }
     private void CheckWet() { m_wet = false; }
@@ -361,11 +391,15 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         var inv = user.GetInventory();
         string fuel = m_fuelItem.m_itemData.m_shared.m_name;
         if (!inv.HaveItem(fuel)) { user.Message(MessageHud.MessageType.Center, "$msg_outof " + fuel); return false; }
-        if (Mathf.CeilToInt(m_fuel) >= m_maxFuel) { user.Message(MessageHud.MessageType.Center, "$msg_cantaddmore " + fuel); return false; }
+        if (Mathf.CeilToInt(GetFuel()) >= m_maxFuel) { user.Message(MessageHud.MessageType.Center, "$msg_cantaddmore " + fuel); return false; }
         inv.RemoveItem(fuel, 1);
-        SetFuel(m_fuel + 1f);
-        m_fuelAddedEffects.Create(transform.position, transform.rotation);
+        if (!Rpc.Send(m_nview, "RPC_AddFuel")) RPC_AddFuel(0L);
         return true;
+    }
+    private void RPC_AddFuel(long sender)
+    {
+        SetFuel(GetFuel() + 1f);
+        m_fuelAddedEffects.Create(transform.position, transform.rotation);
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {

@@ -84,6 +84,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         m_picked = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool("picked", m_defaultPicked) : m_defaultPicked;
+        if (m_nview != null) m_nview.Register<bool>("RPC_SetPicked", RPC_SetPicked);
         SetPicked(m_picked);
         if (m_respawnTimeMinutes > 0) InvokeRepeating("UpdateRespawn", 1f, 1f);
     }
@@ -117,6 +118,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         var drop = go.GetComponent<ItemDrop>();
         if (drop != null) { ItemDrop.OnCreateNew(drop); drop.SetStack(stack); }
     }
+    private void RPC_SetPicked(long sender, bool picked) => SetPicked(picked);
     public void SetPicked(bool picked)
     {
         m_picked = picked;
@@ -167,11 +169,11 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public DropTable m_dropItems = new DropTable();
     protected ZNetView m_nview;
     private float m_currentHealth = -1f;
-    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health; }
+    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health; if (m_nview != null) m_nview.Register<HitData, int>("Hit", RPC_Hit); }
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
-    public void Damage(HitData hit) { RPC_Hit(0L, hit, 0); }
+    public void Damage(HitData hit) { if (!Rpc.Send(m_nview, "Hit", hit.Clone(), 0)) RPC_Hit(0L, hit, 0); }
     private void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
     {
         hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier _);
@@ -202,6 +204,11 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     {
         m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health;
         foreach (var c in GetComponentsInChildren<Collider>()) m_hitAreas.Add(new HitArea { m_collider = c, m_health = m_health });
+        if (m_nview != null)
+        {
+            m_nview.Register<HitData, int>("RPC_Damage", RPC_Damage);
+            m_nview.Register<int, float>("RPC_SetAreaHealth", RPC_SetAreaHealth);
+        }
     }
     private int GetAreaIndex(Collider area) { for (int i = 0; i < m_hitAreas.Count; i++) if (m_hitAreas[i].m_collider == area) return i; return -1; }
     private void RPC_SetAreaHealth(long sender, int index, float health) { if (index >= 0 && index < m_hitAreas.Count) m_hitAreas[index].m_health = health; }
@@ -210,12 +217,17 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public string GetHoverName() => m_name;
     public void Damage(HitData hit)
     {
+        int area = hit.m_hitCollider != null ? GetAreaIndex(hit.m_hitCollider) : -1;
+        if (!Rpc.Send(m_nview, "RPC_Damage", hit.Clone(), area)) RPC_Damage(0L, hit, area);
+    }
+    private void RPC_Damage(long sender, HitData hit, int area)
+    {
+        if (m_currentHealth <= 0f) return;
         hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier _);
         if (hit.m_toolTier < m_minToolTier) return;
-        int area = hit.m_hitCollider != null ? GetAreaIndex(hit.m_hitCollider) : -1;
-        if (area >= 0)
+        if (area >= 0 && area < m_hitAreas.Count)
         {
-            RPC_SetAreaHealth(0L, area, m_hitAreas[area].m_health - hit.GetTotalDamage());
+            if (!Rpc.Send(m_nview, "RPC_SetAreaHealth", area, m_hitAreas[area].m_health - hit.GetTotalDamage())) RPC_SetAreaHealth(0L, area, m_hitAreas[area].m_health - hit.GetTotalDamage());
             bool anyLeft = false;
             foreach (var a in m_hitAreas) if (a.m_health > 0f) anyLeft = true;
             m_currentHealth = anyLeft ? m_currentHealth : 0f;
@@ -250,9 +262,10 @@ public class TreeBase : MonoBehaviour, IDestructible
     {
         m_nview = GetComponent<ZNetView>();
         m_currentHealth = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
+        if (m_nview != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
     public DestructibleType GetDestructibleType() => DestructibleType.Tree;
-    public void Damage(HitData hit) { RPC_Damage(0L, hit); }
+    public void Damage(HitData hit) { if (!Rpc.Send(m_nview, "RPC_Damage", hit.Clone())) RPC_Damage(0L, hit); }
     private void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview != null && m_nview.IsValid()) m_currentHealth = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health);
@@ -289,9 +302,9 @@ public class TreeLog : MonoBehaviour, IDestructible
     public Transform[] m_subLogPoints = new Transform[0];
     protected ZNetView m_nview;
     private float m_currentHealth = -1f;
-    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health; }
+    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health; if (m_nview != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
     public DestructibleType GetDestructibleType() => DestructibleType.Tree;
-    public void Damage(HitData hit) { RPC_Damage(0L, hit); }
+    public void Damage(HitData hit) { if (!Rpc.Send(m_nview, "RPC_Damage", hit.Clone())) RPC_Damage(0L, hit); }
     private void RPC_Damage(long sender, HitData hit)
     {
         if (m_currentHealth <= 0f) return;
@@ -354,6 +367,7 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
         m_nview = GetComponent<ZNetView>();
         m_itemDrop = GetComponent<ItemDrop>();
         m_spawnPoint = transform.position;
+        if (m_nview != null) m_nview.Register("RequestOwn", RPC_RequestOwn);
     }
     private void FixedUpdate() { CustomFixedUpdate(Time.fixedDeltaTime); }
     public void CustomFixedUpdate(float fixedDeltaTime)
@@ -381,6 +395,7 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    private void RPC_RequestOwn(long sender) { if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) m_nview.GetZDO().SetOwner(sender); }
     public bool IsHooked() => m_fishingFloat != null;
 }
 

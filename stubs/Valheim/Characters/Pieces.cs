@@ -266,6 +266,12 @@ public class WearNTear : MonoBehaviour, IDestructible
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null)
+        {
+            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+            m_nview.Register<bool>("RPC_Remove", RPC_Remove);
+            m_nview.Register<float>("RPC_HealthChanged", RPC_HealthChanged);
+        }
         m_piece = GetComponent<Piece>();
         if (!s_allInstances.Contains(this)) s_allInstances.Add(this);
     }
@@ -289,8 +295,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     }
     public void Damage(HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid()) { RPC_Damage(0L, hit); return; }
-        RPC_Damage(0L, hit);
+        if (!Rpc.Send(m_nview, "RPC_Damage", hit.Clone())) RPC_Damage(0L, hit);
     }
     private void RPC_Damage(long sender, HitData hit)
     {
@@ -309,7 +314,8 @@ public class WearNTear : MonoBehaviour, IDestructible
         if (health <= 0f) Destroy(hitData, false);
         return true;
     }
-    public void Remove(bool blockDrop = false) { RPC_Remove(0L, blockDrop); }
+    public void Remove(bool blockDrop = false) { if (!Rpc.Send(m_nview, "RPC_Remove", blockDrop)) RPC_Remove(0L, blockDrop); }
+    private void RPC_HealthChanged(long sender, float health) { m_healthValue = health; }
     private void RPC_Remove(long sender, bool blockDrop) { Destroy(null, blockDrop); }
     public void Destroy(HitData hitData = null, bool blockDrop = false)
     {

@@ -145,6 +145,7 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
         m_enabled = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool("enabled", m_enabledByDefault) : m_enabledByDefault;
+        if (m_nview != null) m_nview.Register<long>("ToggleEnabled", RPC_ToggleEnabled);
         if (!m_allAreas.Contains(this)) m_allAreas.Add(this);
     }
     protected virtual void OnDestroy() { m_allAreas.Remove(this); }
@@ -173,12 +174,13 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         if (hold) return false;
         var player = human as Player;
         if (player == null) return false;
-        if (m_piece != null && m_piece.IsCreator()) { SetEnabled(!IsEnabled()); return true; }
+        if (m_piece != null && m_piece.IsCreator()) { if (!Rpc.Send(m_nview, "ToggleEnabled", player.GetPlayerID())) RPC_ToggleEnabled(0L, player.GetPlayerID()); return true; }
         if (IsEnabled()) { m_flashEffect.Create(transform.position, transform.rotation); return false; }
         if (IsPermitted(player.GetPlayerID())) m_permitted.RemoveAll(kv => kv.Key == player.GetPlayerID());
         else AddPermitted(player.GetPlayerID(), player.GetPlayerName());
         return true;
     }
+    private void RPC_ToggleEnabled(long uid, long playerID) { if (m_piece == null || m_piece.GetCreator() == playerID) SetEnabled(!IsEnabled()); }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public void FlashShield(bool flashConnected) { m_flashEffect.Create(transform.position, Quaternion.identity); }
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
