@@ -31,6 +31,7 @@ namespace MagiaRuniczna
         {
             if (cfg == null) return;
             try { BindStation(cfg); } catch (Exception ex) { MagiaLog.Site("Engineer946.BindStation", ex); }
+            try { BindCombat(cfg); } catch (Exception ex) { MagiaLog.Site("Engineer946.BindCombat", ex); }
             try { MagiaEngineer411.Bind(cfg); } catch (Exception ex) { MagiaLog.Site("Engineer946.Bind411", ex); }
             try { HookSync978(); } catch (Exception ex) { MagiaLog.Site("Engineer946.Sync978", ex); }
         }
@@ -43,7 +44,7 @@ namespace MagiaRuniczna
         }
 
         /// <summary>
-        /// Every frame from the plugin's Update: RPCs, heat, the local weapons, other players'
+        /// Every frame from the plugin's Update: RPCs, heat, the buttons held, the local weapons, other players'
         /// walls and beams, then the 411 weapons. Each stage has its own try, so one failing stage
         /// does not stop the rest of the frame.
         /// </summary>
@@ -51,6 +52,7 @@ namespace MagiaRuniczna
         {
             try { EnsureRpc(); } catch (Exception ex) { MagiaLog.Site("Engineer946.TickRpc", ex); }
             try { TickHeat(); } catch (Exception ex) { MagiaLog.Site("Engineer946.TickHeat", ex); }
+            try { TickInput(); } catch (Exception ex) { MagiaLog.Site("Engineer946.TickInput", ex); }
             try { TickCombat(); } catch (Exception ex) { MagiaLog.Site("Engineer946.TickCombat", ex); }
             try { TickPeerWalls(); } catch (Exception ex) { MagiaLog.Site("Engineer946.TickPeerWalls", ex); }
             try { Eng957Feel.Tick(); } catch (Exception ex) { MagiaLog.Site("Engineer946.Feel957", ex); }
