@@ -9,25 +9,6 @@ using Rules = MagiaRuniczna.MagiaEngineer957Rules;
 namespace MagiaRuniczna
 {
     /// <summary>
-    /// Kinds of the engineer's weapons, as KindOf returns them (0 = not an engineer weapon).
-    /// </summary>
-    internal enum MagicKind
-    {
-        None = 0,
-        EngineerZadlo = 1,
-        EngineerSzronnica = 2,
-        EngineerTarcza = 3,
-        EngineerRoj = 4,
-        EngineerGromnica = 5,
-        EngineerMlot = 6,
-        EngineerWlocznia = 7,
-        EngineerMacka = 8,
-        EngineerDzwon = 9,
-        /// <summary>The 411 weapon whose blow comes from the game's own attack (the whip), so its hit frame is the attack trigger.</summary>
-        EngineerJotunKluczMech = EngineerMacka,
-    }
-
-    /// <summary>
     /// MR-0.40.946 — stan Inżyniera: wejście, żar, ściana Tarczy, pociski, klucze ustawień
     /// broni, pamięć podręczna siatek i materiałów oraz stałe kowadła.
     /// </summary>
@@ -207,9 +188,9 @@ namespace MagiaRuniczna
             string prefab = it.m_dropPrefab.name;
             int k = KindOfPrefab956(prefab);
             if (k != 0) return k;
-            if (prefab == "MR_WloczniaPrzyzwana") return (int)MagicKind.EngineerWlocznia;
-            if (prefab == "MR_MackaBicz") return (int)MagicKind.EngineerMacka;
-            if (prefab == "MR_PrzekletyDzwon") return (int)MagicKind.EngineerDzwon;
+            if (prefab == "MR_WloczniaPrzyzwana") return 7;
+            if (prefab == "MR_MackaBicz") return 8;
+            if (prefab == "MR_PrzekletyDzwon") return 9;
             return 0;
         }
 
