@@ -218,9 +218,9 @@ namespace MagiaRuniczna
         internal const float ChargeBtnH = 46f;
         internal const float ChargeBtnGap = 76f;
         internal const float OrbScale = 0.8f;
-        internal const float RingSelMul = 1.2f;
+        internal const float RingSelMul = 1.3f;      // jak MagiaKragTexRules.SelMul
         internal const float RingGlowMul = 1.9f;
-        internal const float RingOutline = 1f;
+        internal const float RingOutline = 2.2f;     // jak MagiaKragTexRules.Outline
         internal const float SideCompact = 0.55f;
         internal const float CraftAnimSec = 1.5f;
         internal const float SweepSec = 2.4f;
@@ -245,7 +245,7 @@ namespace MagiaRuniczna
         /// </summary>
         void EnsureStyles()
         {
-            _sc = OdynPanelStyle.Scale(Screen.width, Screen.height, 1f);
+            _sc = GamePanelSkin.Scale(Screen.width, Screen.height);
             if (_cellBg == null)
             {
                 _cellBg = Solid(new Color(1f, 1f, 1f, 0.045f));
