@@ -174,8 +174,9 @@ namespace MagiaRuniczna
             s_fire = ZInput.GetButton("Attack") || ZInput.GetButton("JoyAttack");
             s_secondary = ZInput.GetButton("SecondaryAttack") || ZInput.GetButton("JoySecondaryAttack");
             s_block = ZInput.GetButton("Block") || ZInput.GetButton("JoyBlock");
-            // The hammer's charged slam is the secondary attack held.
-            s_mlotSec = s_secondary;
+            // The hammer charges its special swing while the attack button (LMB) is held; a short
+            // press stays an ordinary blow (Eng958Mlot).
+            s_mlotSec = s_fire;
         }
 
         /// <summary>
