@@ -40,46 +40,31 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public bool m_dontHideBossHud;
     public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_tolerateWater = true;
     public bool m_tolerateFire;
     public bool m_tolerateSmoke = true;
-    public bool m_tolerateTar;
-    public bool m_staggerWhenBlocked = true;
     public float m_staggerDamageFactor;
-    public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 5f;
     public float m_speed = 10f;
     public float m_turnSpeed = 300f;
     public float m_runSpeed = 20f;
-    public float m_runTurnSpeed = 300f;
     public float m_flySlowSpeed = 5f;
     public float m_flyFastSpeed = 12f;
-    public float m_flyTurnSpeed = 12f;
     public float m_acceleration = 1f;
     public float m_jumpForce = 10f;
     public float m_jumpForceForward;
     public float m_jumpForceTiredFactor = 0.7f;
-    public float m_airControl = 0.1f;
     public bool m_canSwim = true;
     public float m_swimDepth = 2f;
     public float m_swimSpeed = 2f;
-    public float m_swimTurnSpeed = 100f;
-    public float m_swimAcceleration = 0.05f;
     public bool m_flying;
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
-    public EffectList m_backstabHitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
-    public EffectList m_waterEffects = new EffectList();
-    public EffectList m_tarEffects = new EffectList();
-    public EffectList m_slideEffects = new EffectList();
     public EffectList m_jumpEffects = new EffectList();
-    public EffectList m_flyingContinuousEffect = new EffectList();
     public Transform m_eye;
     public Transform m_head;
 
@@ -111,7 +96,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_dead;
     protected float m_staggerDamage;
     protected float m_staggerTimer;
-    protected float m_standUp;
     protected bool m_attached;
     protected float m_backstabTime = -99999f;
     protected HitData m_lastHit;
@@ -158,6 +142,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman.Update(m_nview.GetZDO(), fixedDeltaTime);
         if (IsDead()) return;
         UpdateGroundContact(fixedDeltaTime);
+        UpdateGroundTilt(fixedDeltaTime);
         UpdateMotion(fixedDeltaTime);
         UpdateRotation(m_turnSpeed, fixedDeltaTime, false);
         UpdateStagger(fixedDeltaTime);
@@ -166,19 +151,57 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     protected virtual void UpdateMotion(float dt)
     {
-        float speed = m_run ? m_runSpeed : (m_walk ? m_walkSpeed : m_speed);
+        float speed = m_run ? m_runSpeed * GetRunSpeedFactor() : (m_walk ? m_walkSpeed : m_speed * GetJogSpeedFactor());
         if (IsSwimming()) speed = m_swimSpeed;
+        if (InTar()) speed *= 0.5f;
         Vector3 dir = m_moveDir;
         float s = speed;
         m_seman.ApplyStatusEffectSpeedMods(ref s, dir);
         Vector3 vel = dir * s;
         m_seman.ModifyWalkVelocity(ref vel);
-        m_currentVel = Vector3.Lerp(m_currentVel, vel, Mathf.Clamp01(m_acceleration));
-        if (m_currentVel.sqrMagnitude > 0f) transform.position += m_currentVel * dt;
+        float vy = m_currentVel.y;
+        Vector3 horizontal = Vector3.Lerp(new Vector3(m_currentVel.x, 0f, m_currentVel.z), new Vector3(vel.x, 0f, vel.z), Mathf.Clamp01(m_acceleration));
+        if (m_flying) vy = vel.y;
+        else if (!m_onGround) vy -= 20f * dt;
+        else if (vy < 0f) vy = 0f;
+        m_currentVel = new Vector3(horizontal.x, vy, horizontal.z);
+        if (m_currentVel.sqrMagnitude <= 0f) return;
+        Vector3 pos = transform.position + m_currentVel * dt;
+        if (!m_flying)
+        {
+            float ground = GetGroundLevel(pos);
+            if (pos.y <= ground) { pos.y = ground; if (m_currentVel.y < 0f) m_currentVel.y = 0f; if (!m_onGround) { transform.position = pos; Landed(); } }
+            else if (pos.y > ground + 0.1f && m_onGround && m_currentVel.y > 0f) m_onGround = false;
+        }
+        transform.position = pos;
+    }
+    // The ground under a point: the world's terrain where there is one, else where the character stood.
+    protected float GetGroundLevel(Vector3 p)
+    {
+        if (ZoneSystem.instance != null) return ZoneSystem.instance.GetGroundHeight(p);
+        return m_onGround ? transform.position.y : m_standingLevel;
+    }
+    protected float m_standingLevel;
+    private void Landed()
+    {
+        m_onGround = true;
+        float fall = m_maxAirAltitude - transform.position.y;
+        m_maxAirAltitude = transform.position.y;
+        if (IsPlayer() && fall > 4f && !m_flying)
+        {
+            float damage = Mathf.Clamp01((fall - 4f) / 16f) * 100f;
+            m_seman.ModifyFallDamage(damage, ref damage);
+            if (damage > 0f)
+            {
+                var hit = new HitData(); hit.m_damage.m_damage = damage; hit.m_point = transform.position; hit.m_dir = Vector3.up; hit.m_hitType = HitData.HitType.Fall;
+                Damage(hit);
+            }
+        }
+        m_onLand?.Invoke(transform.position);
     }
     protected virtual void UpdateGroundContact(float dt)
     {
-        if (m_onGround) { m_lastGroundTouch = 0f; m_fallTimer = 0f; m_maxAirAltitude = transform.position.y; return; }
+        if (m_onGround) { m_lastGroundTouch = 0f; m_fallTimer = 0f; m_maxAirAltitude = transform.position.y; m_standingLevel = transform.position.y; return; }
         m_lastGroundTouch += dt;
         m_fallTimer += dt;
         m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
@@ -314,6 +337,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_dead) return;
         m_dead = true;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         m_deathEffects.Create(transform.position, transform.rotation, transform);
         m_onDeath?.Invoke();
         var drop = GetComponent<CharacterDrop>();
@@ -351,7 +375,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_onLevelSet?.Invoke(level);
     }
     public SEMan GetSEMan() => m_seman;
-    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("owner", 0L) : 0L;
+    // The world's clock (the network time), as the game keeps times in its objects.
+    public static System.DateTime Now() => ZNet.instance != null ? ZNet.instance.GetTime() : new System.DateTime(2000, 1, 1).AddSeconds(Time.time);
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
     public virtual void AddStamina(float v) { }
     public virtual float GetEquipmentMovementModifier() => 0f;
     public virtual bool HaveRider() => false;
@@ -367,7 +393,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }
     public void Land() { if (!m_flying) return; m_flying = false; }
-    public void TakeOff() { m_flying = true; }
     public bool IsDebugFlying() => false;
     public virtual bool InCutscene() => false;
     public ZSyncAnimation GetZAnim() => m_zanim;
@@ -400,29 +425,37 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsEncumbered() => false;
     public virtual bool IsCrouching() => false;
     public bool IsRunning() => m_run && m_moveDir.magnitude > 0.1f;
-    public bool IsWalking() => m_walk && m_moveDir.magnitude > 0.1f;
     public virtual bool IsAttached() => m_attached;
     public virtual bool IsSitting() => false;
     public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
     public virtual bool InDodge() => false;
-    public virtual bool IsHoldingAttack() => false;
     public Vector3 GetVelocity() => m_currentVel;
     public void SetMoveDir(Vector3 dir) { m_moveDir = Vector3.ClampMagnitude(dir, 1f); }
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetRun(bool run) { m_run = run; }
-    public void SetWalk(bool walk) { m_walk = walk; }
-    public bool GetWalk() => m_walk;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
     public Vector3 GetLookDir() => m_lookDir;
     public virtual void Jump(bool force = false)
     {
         if (!force && (!IsOnGround() || IsDead() || m_jumpTimer < 0.2f)) return;
+        float cost = GetJumpStaminaUsage();
+        if (cost > 0f)
+        {
+            float use = cost;
+            m_seman.ModifyJumpStaminaUsage(cost, ref use);
+            if (!force && !HaveStamina(use)) { Message(MessageHud.MessageType.Center, "$msg_nostamina"); return; }
+            UseStamina(use);
+        }
+        Vector3 jump = m_moveDir * m_jumpForceForward;
+        jump.y = m_jumpForce * (HaveStamina() ? 1f : m_jumpForceTiredFactor);
+        m_seman.ApplyStatusEffectJumpMods(ref jump);
         m_jumpTimer = 0f;
-        m_onGround = false;
-        m_currentVel.y = m_jumpForce;
+        ResetGroundContact();
+        m_currentVel = new Vector3(m_currentVel.x + jump.x, jump.y, m_currentVel.z + jump.z);
         m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }
+    protected virtual float GetJumpStaminaUsage() => 0f;
     public float GetJogSpeedFactor() => 1f;
     public float GetRunSpeedFactor() => 1f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
@@ -431,10 +464,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float GetHeight() => 2f;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public Transform GetHeadPoint() => m_head != null ? m_head : transform;
-    public Collider GetCollider() => m_collider;
-    public float GetTimeSinceLastHit() => Time.time - m_lastHitTime;
-    public HitData GetLastHit() => m_lastHit;
-    public virtual void OnNearProjectileHit(Character attacker) { }
     public Ship GetStandingOnShip() => null;
 
     // Everyone in the world.
@@ -442,11 +471,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {
         foreach (var c in GetAllCharacters()) if (Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
-    }
-    public static bool IsCharacterInRange(Vector3 point, float range)
-    {
-        foreach (var c in GetAllCharacters()) if (Vector3.Distance(c.transform.position, point) < range) return true;
-        return false;
     }
 }
 

@@ -14,27 +14,22 @@ public class Plant : MonoBehaviour, Hoverable
     public GameObject[] m_grownPrefabs = new GameObject[0];
     public float m_minScale = 1f;
     public float m_maxScale = 1f;
-    public float m_growRadius = 1f;
-    public float m_growRadiusVines;
     public bool m_needCultivatedGround;
-    public bool m_destroyIfCantGrow;
-    public bool m_tolerateHeat;
-    public bool m_tolerateCold;
     public Heightmap.Biome m_biome;
-    public GameObject m_healthy;
-    public GameObject m_unhealthy;
-    public GameObject m_healthyGrown;
-    public GameObject m_unhealthyGrown;
     public EffectList m_growEffect = new EffectList();
     protected ZNetView m_nview;
     protected Status m_status;
-    private float m_plantTime;
+    private long m_plantTime;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_plantTime = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("plantTime", Time.time) : Time.time;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("plantTime", m_plantTime);
+        m_plantTime = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_plantTime = m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, 0L);
+            if (m_plantTime == 0L) { m_plantTime = Character.Now().Ticks; m_nview.GetZDO().Set(ZDOVars.s_plantTime, m_plantTime); }
+        }
         InvokeRepeating("SUpdate", 0f, 10f);
     }
     private float GetGrowTime()
@@ -42,7 +37,11 @@ public class Plant : MonoBehaviour, Hoverable
         var rng = new System.Random(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid.GetHashCode() : 0);
         return Mathf.Lerp(m_growTime, m_growTimeMax, (float)rng.NextDouble());
     }
-    public float TimeSincePlanted() => Time.time - m_plantTime;
+    public double TimeSincePlanted()
+    {
+        long planted = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_plantTime, m_plantTime) : m_plantTime;
+        return (Character.Now() - new System.DateTime(planted)).TotalSeconds;
+    }
     private void SUpdate()
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
@@ -66,21 +65,15 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public int m_minAmountScaled = 1;
     public bool m_dontScale;
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
     public int m_respawnTimeMinutes;
-    public float m_respawnTimeInitMin;
-    public float m_respawnTimeInitMax;
     public float m_spawnOffset = 0.5f;
     public EffectList m_pickEffector = new EffectList();
-    public bool m_pickEffectAtSpawnPoint;
     public bool m_useInteractAnimation;
-    public bool m_tarPreventsPicking;
     public float m_aggravateRange;
     public bool m_defaultPicked;
-    public bool m_defaultEnabled = true;
     public bool m_harvestable;
     public EffectList m_bonusEffect = new EffectList();
     protected ZNetView m_nview;
@@ -97,7 +90,8 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     private void UpdateRespawn()
     {
         if (!m_picked || m_respawnTimeMinutes <= 0) return;
-        if (Time.time - m_pickedTime > m_respawnTimeMinutes * 60f) SetPicked(false);
+        long picked = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime, m_pickedTime) : m_pickedTime;
+        if ((Character.Now() - new System.DateTime(picked)).TotalMinutes > m_respawnTimeMinutes) SetPicked(false);
     }
     public string GetHoverText() => m_picked ? "" : Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
     public string GetHoverName()
@@ -126,8 +120,12 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public void SetPicked(bool picked)
     {
         m_picked = picked;
-        if (picked) m_pickedTime = (long)Time.time;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("picked", picked);
+        if (picked) m_pickedTime = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_picked, picked);
+            if (picked) m_nview.GetZDO().Set(ZDOVars.s_pickedTime, m_pickedTime);
+        }
         if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(!picked);
     }
     public bool GetPicked() => m_picked;
@@ -138,7 +136,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 public class PickableItem : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable] public struct RandomItem { public ItemDrop m_itemPrefab; public int m_stackMin; public int m_stackMax; }
-    public RandomItem[] m_randomItemPrefabs = new RandomItem[0];
     public ItemDrop m_itemPrefab;
     public int m_stack;
     public EffectList m_pickEffector = new EffectList();
@@ -165,8 +162,6 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public bool m_removeWhenDestroyed = true;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
-    public GameObject m_areaRoot;
-    public GameObject m_baseModel;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
@@ -196,7 +191,6 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public float m_health = 2f;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
-    public bool m_supportCheck = true;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
@@ -218,7 +212,15 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     {
         hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier _);
         if (hit.m_toolTier < m_minToolTier) return;
-        m_currentHealth -= hit.GetTotalDamage();
+        int area = hit.m_hitCollider != null ? GetAreaIndex(hit.m_hitCollider) : -1;
+        if (area >= 0)
+        {
+            RPC_SetAreaHealth(0L, area, m_hitAreas[area].m_health - hit.GetTotalDamage());
+            bool anyLeft = false;
+            foreach (var a in m_hitAreas) if (a.m_health > 0f) anyLeft = true;
+            m_currentHealth = anyLeft ? m_currentHealth : 0f;
+        }
+        else m_currentHealth -= hit.GetTotalDamage();
         m_hitEffect.Create(hit.m_point, Quaternion.identity);
         if (m_currentHealth > 0f) return;
         m_destroyedEffect.Create(transform.position, transform.rotation);
@@ -234,7 +236,6 @@ public class TreeBase : MonoBehaviour, IDestructible
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_respawnEffect = new EffectList();
     public GameObject m_trunk;
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
@@ -254,6 +255,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
     private void RPC_Damage(long sender, HitData hit)
     {
+        if (m_nview != null && m_nview.IsValid()) m_currentHealth = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health);
         if (m_currentHealth <= 0f) return;
         hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier _);
         float dmg = hit.GetTotalDamage();
@@ -285,7 +287,6 @@ public class TreeLog : MonoBehaviour, IDestructible
     public DropTable m_dropWhenDestroyed = new DropTable();
     public GameObject m_subLogPrefab;
     public Transform[] m_subLogPoints = new Transform[0];
-    public bool m_useMaxStackSize;
     protected ZNetView m_nview;
     private float m_currentHealth = -1f;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); m_currentHealth = m_health; }
@@ -326,25 +327,13 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
 {
     public string m_name = "Fish";
     public float m_swimRange = 20f;
-    public float m_minDepth = 1f;
-    public float m_maxDepth = 4f;
     public float m_speed = 10f;
     public float m_acceleration = 5f;
     public float m_turnRate = 10f;
     public float m_wpDurationMin = 4f;
     public float m_wpDurationMax = 4f;
-    public float m_avoidSpeedScale = 2f;
     public float m_avoidRange = 5f;
     public float m_height = 0.2f;
-    public float m_hookForce = 4f;
-    public float m_staminaUse = 1f;
-    public float m_escapeStaminaUse = 2f;
-    public float m_escapeMin = 0.5f;
-    public float m_escapeMax = 3f;
-    public float m_escapeWaitMin = 0.75f;
-    public float m_escapeWaitMax = 4f;
-    public float m_escapeMaxPerLevel = 1.5f;
-    public float m_baseHookChance = 0.5f;
     public GameObject m_pickupItem;
     public int m_pickupItemStackSize = 1;
     protected ZNetView m_nview;
@@ -393,31 +382,14 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool IsHooked() => m_fishingFloat != null;
-    public void OnHooked(FishingFloat ff) { m_fishingFloat = ff; }
 }
 
 public class FishingFloat : MonoBehaviour, IProjectile
 {
     public float m_maxDistance = 30f;
-    public float m_moveForce = 10f;
-    public float m_pullLineSpeed = 1f;
-    public float m_pullStaminaUse = 10f;
-    public float m_hookedStaminaPerSec = 1f;
-    public float m_breakDistance = 4f;
     public float m_range = 10f;
-    public float m_nibbleForce = 10f;
-    public EffectList m_nibbleEffect = new EffectList();
-    public EffectList m_lineBreakEffect = new EffectList();
-    public float m_maxLineSlack = 0.3f;
     protected Character m_owner;
-    protected Fish m_catch;
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { m_owner = owner; }
     public string GetTooltipString(int itemQuality) => "";
     public Character GetOwner() => m_owner;
-    public Fish GetCatch() => m_catch;
-    public static FishingFloat FindFloat(Character owner)
-    {
-        foreach (var f in UnityEngine.Object.FindObjectsOfType<FishingFloat>()) if (f.m_owner == owner) return f;
-        return null;
-    }
 }
