@@ -178,6 +178,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         else if (!m_onGround) vy -= 20f * dt;
         else if (vy < 0f) vy = 0f;
         m_currentVel = new Vector3(horizontal.x, vy, horizontal.z);
+        if (m_body != null) m_body.linearVelocity = m_currentVel;
         if (m_currentVel.sqrMagnitude <= 0f) return;
         Vector3 pos = transform.position + m_currentVel * dt;
         if (!m_flying)
@@ -471,7 +472,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected virtual float GetJumpStaminaUsage() => 0f;
     public float GetJogSpeedFactor() => 1f;
     public float GetRunSpeedFactor() => 1f;
-    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+    public Vector3 GetCenterPoint() => m_collider != null ? m_collider.bounds.center : transform.position + Vector3.up;
     public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
     public float GetRadius() => 0.5f;
     public float GetHeight() => 2f;

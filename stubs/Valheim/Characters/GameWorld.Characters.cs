@@ -1,5 +1,5 @@
 // The game's stand-in: the characters' share of the world's start. The player's prefab (a Player with its
-// network view, skills, equipment and controller) is given to the Game, which spawns it at the world's
+// network view, body, skills, equipment and controller) is given to the Game, which spawns it at the world's
 // spawn point as the game does once the world is up (and again after each death); each spawned player
 // becomes the local player with the profile's id, name and saved data.
 using UnityEngine;
@@ -29,7 +29,11 @@ internal static partial class GameWorld
         Object.DontDestroyOnLoad(holder);
         var go = new GameObject("Player");
         go.transform.SetParent(holder.transform);
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>().m_persistent = true;
+        var body = go.AddComponent<CapsuleCollider>();
+        body.center = new Vector3(0f, 0.95f, 0f); body.radius = 0.4f; body.height = 1.9f;
+        go.AddComponent<Rigidbody>();
         go.AddComponent<Skills>();
         go.AddComponent<VisEquipment>().m_isPlayer = true;
         go.AddComponent<Player>();
