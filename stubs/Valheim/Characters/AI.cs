@@ -254,7 +254,7 @@ public class MonsterAI : BaseAI
             SetAlerted(true);
             var weapon = (m_character as Humanoid)?.GetCurrentWeapon();
             float range = weapon != null ? weapon.m_shared.m_aiAttackRange : 2f;
-            if (Vector3.Distance(m_targetCreature.transform.position, transform.position) > range) MoveTo(dt, m_targetCreature.transform.position, range, true);
+            if (Vector3.Distance(m_targetCreature.transform.position, transform.position) > range) MoveTo(dt, m_targetCreature.transform.position, range * 0.8f, true);
             else { StopMoving(); LookAt(m_targetCreature.GetCenterPoint()); DoAttack(m_targetCreature); }
             return true;
         }
@@ -263,10 +263,19 @@ public class MonsterAI : BaseAI
         IdleMovement(dt);
         return true;
     }
+    // Takes the weapon it carries in hand when it has none, as the game's creatures pick their attack.
+    private void SelectBestAttack(Humanoid humanoid)
+    {
+        var current = humanoid.GetCurrentWeapon();
+        if (current != null && humanoid.IsItemEquiped(current)) return;
+        foreach (var item in humanoid.GetInventory().GetAllItems())
+            if (item.IsWeapon() && item.HavePrimaryAttack()) { humanoid.EquipItem(item, false); return; }
+    }
     private void DoAttack(Character target)
     {
         var humanoid = m_character as Humanoid;
         if (humanoid == null) return;
+        SelectBestAttack(humanoid);
         var weapon = humanoid.GetCurrentWeapon();
         if (weapon == null || humanoid.GetTimeSinceLastAttack() < Mathf.Max(m_minAttackInterval, weapon.m_shared.m_aiAttackInterval)) return;
         if (humanoid.StartAttack(target, false)) m_timeSinceAttacking = 0f;

@@ -222,10 +222,14 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
     protected void ResetGroundContact() { m_onGround = false; m_lastGroundTouch = 0f; }
     protected virtual void UpdateGroundTilt(float dt) { }
+    // A creature turns toward where it walks, or else toward where it looks; the player turns with the mouse.
     protected void UpdateRotation(float turnSpeed, float dt, bool smooth)
     {
-        if (m_moveDir.sqrMagnitude > 0.0001f && !IsPlayer())
-            transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized == Vector3.zero ? transform.forward : new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized), turnSpeed * dt);
+        if (IsPlayer()) return;
+        Vector3 dir = m_moveDir.sqrMagnitude > 0.0001f ? m_moveDir : m_lookDir;
+        dir.y = 0f;
+        if (dir.sqrMagnitude < 0.0001f) return;
+        transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(dir.normalized), turnSpeed * dt);
     }
     private void UpdateStagger(float dt) { if (m_staggerTimer > 0f) m_staggerTimer -= dt; m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * 0.1f * dt); }
 
