@@ -113,6 +113,18 @@ namespace MagiaRuniczna.Tests
             finally { Terminal.RemoveCommand("test_ui_cheat"); }
         }
 
+        // A line typed while the text dialog is open is the dialog's text, not a command.
+        [Fact]
+        public void ATypedLineFillsTheOpenTextDialog()
+        {
+            string got = null;
+            TextInput.instance.RequestText("$test_topic", "", text => got = text);
+            Assert.True(TextInput.IsVisible());
+            Assert.True(GameWorld.TypeLine("my portal"));
+            Assert.Equal("my portal", got);
+            Assert.False(TextInput.IsVisible());
+        }
+
         private static void Press(KeyCode k)
         {
             Input.Press(k);

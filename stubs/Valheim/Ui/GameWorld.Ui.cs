@@ -1,6 +1,6 @@
 // The game's stand-in: the UI part of the world's start. StartUi brings up the game's HUD and windows the
 // way the game's scene holds them, each on its own object (their Awake runs as they are added), and the
-// camera; TypeConsole passes a typed line to the console.
+// camera; TypeConsole passes a typed line to the open text dialog or the console.
 using UnityEngine;
 
 internal static partial class GameWorld
@@ -37,9 +37,18 @@ internal static partial class GameWorld
         return go.AddComponent<T>();
     }
 
+    // While the text dialog is open (a sign, a portal's tag...) the typed line is its text; otherwise it
+    // goes to the console.
     static partial void TypeConsole(string line, ref bool taken)
     {
-        if (taken || Console.instance == null || string.IsNullOrWhiteSpace(line)) return;
+        if (taken || line == null) return;
+        if (TextInput.IsVisible())
+        {
+            TextInput.instance.OnEnter(line);
+            taken = true;
+            return;
+        }
+        if (Console.instance == null || string.IsNullOrWhiteSpace(line)) return;
         taken = Console.instance.TryRunCommand(line);
     }
 }
