@@ -96,6 +96,7 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null || player.IsDead()) return;
+        if (m_currentContainer != null && m_currentContainer != container) CloseContainer();
         m_currentContainer = container;
         m_activeGroup = activeGroup;
         m_animatorOpen = true;
@@ -115,8 +116,10 @@ public class InventoryGui : MonoBehaviour
         CloseContainer();
     }
 
+    // The container is free again for others once its grid closes.
     private void CloseContainer()
     {
+        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_container.gameObject.SetActive(false);
         m_containerGrid.UpdateInventory(null, null, null);
