@@ -125,6 +125,53 @@ namespace MagiaRuniczna.Tests
             Assert.False(TextInput.IsVisible());
         }
 
+        // The craft button takes the selected recipe; after the crafting time the item is in the player's
+        // inventory and the requirements are gone from it.
+        [Fact]
+        public void CraftingMakesTheItemAndTakesTheRequirements()
+        {
+            var player = Player.m_localPlayer;
+            var db = ObjectDB.instance;
+            ItemDrop res = null, made = null;
+            foreach (var go in db.m_items)
+            {
+                var drop = go != null ? go.GetComponent<ItemDrop>() : null;
+                if (drop == null || drop.m_itemData.m_shared.m_maxStackSize < 5) continue;
+                if (res == null) res = drop; else if (made == null) { made = drop; break; }
+            }
+            Assert.NotNull(made);
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_gameui_test";
+            recipe.m_item = made;
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = res, m_amount = 2 } };
+            db.m_recipes.Add(recipe);
+            var inv = player.GetInventory();
+            string resName = res.m_itemData.m_shared.m_name, madeName = made.m_itemData.m_shared.m_name;
+            int resBefore = inv.CountItems(resName), madeBefore = inv.CountItems(madeName);
+            try
+            {
+                inv.AddItem(res.gameObject.name, 3, 1, 0, 0L, "");
+                player.AddKnownRecipe(recipe);
+                InventoryGui.instance.Show(null);
+                var pairs = (System.Collections.IList)HarmonyLib.AccessTools.Field(typeof(InventoryGui), "m_availableRecipes").GetValue(InventoryGui.instance);
+                int index = -1;
+                for (int i = 0; i < pairs.Count; i++) if (((InventoryGui.RecipeDataPair)pairs[i]).Recipe == recipe) index = i;
+                Assert.True(index >= 0);
+                HarmonyLib.AccessTools.Method(typeof(InventoryGui), "SetRecipe").Invoke(InventoryGui.instance, new object[] { index, true });
+                HarmonyLib.AccessTools.Method(typeof(InventoryGui), "OnCraftPressed").Invoke(InventoryGui.instance, null);
+                Host.Loader.RunFrames(90);
+                Assert.Equal(madeBefore + 1, inv.CountItems(madeName));
+                Assert.Equal(resBefore + 1, inv.CountItems(resName));
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                db.m_recipes.Remove(recipe);
+                inv.RemoveItem(resName, inv.CountItems(resName) - resBefore);
+                inv.RemoveItem(madeName, inv.CountItems(madeName) - madeBefore);
+            }
+        }
+
         private static void Press(KeyCode k)
         {
             Input.Press(k);
