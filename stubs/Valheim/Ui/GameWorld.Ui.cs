@@ -9,6 +9,8 @@ internal static partial class GameWorld
     {
         var gui = new GameObject("_GameMain_GUI");
         Object.DontDestroyOnLoad(gui);
+        gui.AddComponent<RectTransform>();
+        gui.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
         AddUi<Hud>(gui, "hud");
         AddUi<Minimap>(gui, "Minimap");
         AddUi<MessageHud>(gui, "MessageHud");
@@ -32,9 +34,7 @@ internal static partial class GameWorld
 
     private static T AddUi<T>(GameObject parent, string name) where T : Component
     {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go.AddComponent<T>();
+        return UiParts.Child(parent, name).AddComponent<T>();
     }
 
     // While the text dialog is open (a sign, a portal's tag...) the typed line is its text; otherwise it

@@ -78,9 +78,9 @@ public class Hud : MonoBehaviour
         m_hoverName = UiParts.Part<TextMeshProUGUI>(m_rootObject, "HoverName");
         m_statusEffectListRoot = UiParts.Part<RectTransform>(m_rootObject, "StatusEffects");
         m_statusEffectTemplate = UiParts.Part<RectTransform>(m_statusEffectListRoot.gameObject, "SE_Template");
-        UiParts.Child(m_statusEffectTemplate.gameObject, "Icon").AddComponent<RectTransform>().gameObject.AddComponent<Image>();
-        UiParts.Child(m_statusEffectTemplate.gameObject, "Name").AddComponent<RectTransform>().gameObject.AddComponent<TextMeshProUGUI>();
-        UiParts.Child(m_statusEffectTemplate.gameObject, "TimeText").AddComponent<RectTransform>().gameObject.AddComponent<TextMeshProUGUI>();
+        UiParts.Part<Image>(m_statusEffectTemplate.gameObject, "Icon");
+        UiParts.Part<TextMeshProUGUI>(m_statusEffectTemplate.gameObject, "Name");
+        UiParts.Part<TextMeshProUGUI>(m_statusEffectTemplate.gameObject, "TimeText");
         m_statusEffectTemplate.gameObject.SetActive(false);
     }
 

@@ -295,7 +295,6 @@ public class InventoryGui : MonoBehaviour
         m_dragAmount = amount;
         if (item == null) return;
         m_dragGo = UiParts.Child(this, "drag_item");
-        m_dragGo.AddComponent<RectTransform>();
         UiParts.Part<Image>(m_dragGo, "icon").sprite = item.GetIcon();
         UiParts.Part<TextMeshProUGUI>(m_dragGo, "amount").text = amount > 1 ? amount.ToString() : "";
     }

@@ -91,19 +91,14 @@ public class Minimap : MonoBehaviour
         m_mapImageLarge = Child("map_large", m_largeRoot).AddComponent<RawImage>();
         m_mapImageSmall.texture = m_mapTexture;
         m_mapImageLarge.texture = m_mapTexture;
-        m_pinRootSmall = Child("pins_small", m_smallRoot).AddComponent<RectTransform>();
-        m_pinRootLarge = Child("pins_large", m_largeRoot).AddComponent<RectTransform>();
-        m_pinNameRootSmall = Child("pin_names_small", m_smallRoot).AddComponent<RectTransform>();
-        m_pinNameRootLarge = Child("pin_names_large", m_largeRoot).AddComponent<RectTransform>();
+        m_pinRootSmall = UiParts.Part<RectTransform>(m_smallRoot, "pins_small");
+        m_pinRootLarge = UiParts.Part<RectTransform>(m_largeRoot, "pins_large");
+        m_pinNameRootSmall = UiParts.Part<RectTransform>(m_smallRoot, "pin_names_small");
+        m_pinNameRootLarge = UiParts.Part<RectTransform>(m_largeRoot, "pin_names_large");
         SetMapMode(MapMode.Small);
     }
 
-    private GameObject Child(string name, GameObject parent = null)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent((parent ?? gameObject).transform, false);
-        return go;
-    }
+    private GameObject Child(string name, GameObject parent = null) => UiParts.Child(parent ?? gameObject, name);
 
     public void Start()
     {
@@ -185,7 +180,7 @@ public class Minimap : MonoBehaviour
             if (pin.m_uiElement == null)
             {
                 var go = UiParts.Child(root.gameObject, "pin " + pin.m_name);
-                pin.m_uiElement = go.AddComponent<RectTransform>();
+                pin.m_uiElement = go.GetComponent<RectTransform>();
                 pin.m_iconElement = go.AddComponent<Image>();
                 pin.m_iconElement.sprite = pin.m_icon;
             }

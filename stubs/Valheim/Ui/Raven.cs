@@ -9,6 +9,8 @@ public class Raven : MonoBehaviour
 
     public void Awake()
     {
-        if (m_visual == null) m_visual = UiParts.Child(this, "visual");
+        if (m_visual != null) return;
+        m_visual = new GameObject("visual");
+        m_visual.transform.SetParent(transform, false);
     }
 }

@@ -1,18 +1,24 @@
-// The game's stand-in: UiParts, how the UI classes build their parts (a child object with one component),
+// The game's stand-in: UiParts, how the UI classes build their parts (a child UI object with one component),
 // which window takes a press of Escape, and GuiBar, the game's value bar (a value out of a maximum; draws nothing).
 using UnityEngine;
 
 internal static class UiParts
 {
     internal static GameObject Child(Component owner, string name) => Child(owner.gameObject, name);
+    // A UI object: placed by a RectTransform under its parent.
     internal static GameObject Child(GameObject parent, string name)
     {
         var go = new GameObject(name);
+        go.AddComponent<RectTransform>();
         go.transform.SetParent(parent.transform, false);
         return go;
     }
-    internal static T Part<T>(Component owner, string name) where T : Component => Child(owner, name).AddComponent<T>();
-    internal static T Part<T>(GameObject parent, string name) where T : Component => Child(parent, name).AddComponent<T>();
+    internal static T Part<T>(Component owner, string name) where T : Component => Part<T>(owner.gameObject, name);
+    internal static T Part<T>(GameObject parent, string name) where T : Component
+    {
+        var go = Child(parent, name);
+        return go.GetComponent<T>() ?? go.AddComponent<T>();
+    }
     // Escape closes one thing a frame: the window that acts on it takes it, so the Esc menu does not open
     // on the press that closed something else.
     private static int s_escapeFrame = -1;
