@@ -24,6 +24,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_rootObjectOverride;
     public Vagon m_wagon;
     public GameObject m_destroyedLootPrefab;
+    public PlayerStatType m_discoverStat;
+    public Action m_onTakeAllSuccess;
     protected Inventory m_inventory;
     protected ZNetView m_nview;
     protected Piece m_piece;
@@ -90,11 +92,13 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             default: return true;
         }
     }
-    public bool IsInUse() => m_inUse;
+    public bool IsInUse() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1 : m_inUse;
+    public bool CanBeRemoved() => m_inventory.NrOfItems() == 0;
     public void SetInUse(bool inUse)
     {
-        if (m_inUse == inUse) return;
+        if (IsInUse() == inUse) return;
         m_inUse = inUse;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
         if (m_open != null) m_open.SetActive(inUse);
         if (m_closed != null) m_closed.SetActive(!inUse);
         if (inUse) m_openEffects.Create(transform.position, transform.rotation); else m_closeEffects.Create(transform.position, transform.rotation);
@@ -113,6 +117,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         var p = Player.m_localPlayer;
         if (p == null || !granted) return;
         p.GetInventory().MoveAll(m_inventory);
+        m_onTakeAllSuccess?.Invoke();
         if (m_autoDestroyEmpty && m_inventory.NrOfItems() == 0) { if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); }
     }
     public void DropAllItems()
@@ -127,7 +132,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 public class TombStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_text = "$piece_tombstone";
-    public GameObject m_floater;
     public EffectList m_removeEffect = new EffectList();
     protected Container m_container;
     protected ZNetView m_nview;
@@ -172,19 +176,12 @@ public class Smelter : MonoBehaviour
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; }
 
     public string m_name = "Smelter";
-    public string m_addOreTooltip = "$piece_smelter_additem";
-    public string m_emptyOreTooltip = "$piece_smelter_empty";
     public Switch m_addWoodSwitch;
     public Switch m_addOreSwitch;
     public Switch m_emptyOreSwitch;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public GameObject m_enabledObject;
-    public GameObject m_disabledObject;
-    public GameObject m_haveFuelObject;
-    public GameObject m_haveOreObject;
-    public GameObject m_noOreObject;
-    public Animator[] m_animators = new Animator[0];
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;
@@ -194,7 +191,6 @@ public class Smelter : MonoBehaviour
     public bool m_requiresRoof;
     public Windmill m_windmill;
     public SmokeSpawner m_smokeSpawner;
-    public float m_addOreAnimationDuration;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public EffectList m_oreAddedEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();
@@ -321,23 +317,14 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
-    public bool m_canTurnOff;
     public bool m_canRefill = true;
-    public float m_checkTerrainOffset = 0.2f;
-    public float m_coverCheckOffset = 0.5f;
     public float m_holdRepeatInterval = 0.2f;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
-    public GameObject m_fullObject;
-    public GameObject m_halfObject;
-    public GameObject m_emptyObject;
-    public GameObject m_playerBaseObject;
     public ItemDrop m_fuelItem;
     public SmokeSpawner m_smokeSpawner;
     public EffectList m_fuelAddedEffects = new EffectList();
-    public EffectList m_toggleOnEffects = new EffectList();
-    public GameObject m_igniteSpawn;
     protected ZNetView m_nview;
     protected Piece m_piece;
     protected bool m_wet;
@@ -391,10 +378,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public float m_cookTime = 10f; }
 
     public string m_name = "";
-    public bool m_requireFire = true;
-    public Transform[] m_fireCheckPoints = new Transform[0];
-    public float m_fireCheckRadius = 0.25f;
-    public bool m_useFuel;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 1;
     public float m_secPerFuel = 5000f;
@@ -474,31 +457,26 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Fermentation barrel";
     public float m_fermentationDuration = 2400f;
-    public GameObject m_fermentingObject;
-    public GameObject m_readyObject;
-    public GameObject m_topObject;
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
-    public Switch m_addSwitch;
-    public Switch m_tapSwitch;
-    public float m_tapDelay = 1.5f;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     protected ZNetView m_nview;
     private string m_content = "";
-    private float m_startTime;
+    private long m_startTime;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid()) { m_content = m_nview.GetZDO().GetString("Content", ""); m_startTime = m_nview.GetZDO().GetFloat("StartTime", 0f); }
+        if (m_nview != null && m_nview.IsValid()) { m_content = m_nview.GetZDO().GetString("Content", ""); m_startTime = m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L); }
     }
     private Status GetStatus()
     {
         if (string.IsNullOrEmpty(m_content)) return Status.Empty;
-        return Time.time - m_startTime > m_fermentationDuration ? Status.Ready : Status.Fermenting;
+        long start = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_startTime, m_startTime) : m_startTime;
+        return (Character.Now() - new System.DateTime(start)).TotalSeconds > m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + GetStatus() + ")");
     public string GetHoverName() => m_name;
@@ -532,40 +510,27 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     }
     private void SetContent(string name)
     {
-        m_content = name; m_startTime = Time.time;
-        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("Content", name); m_nview.GetZDO().Set("StartTime", m_startTime); }
+        m_content = name; m_startTime = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("Content", name); m_nview.GetZDO().Set(ZDOVars.s_startTime, m_startTime); }
     }
 }
 
 public class Windmill : MonoBehaviour
 {
-    public Transform m_propeller;
-    public Transform m_grindstone;
-    public Transform m_bom;
-    public float m_minWindSpeed = 0.1f;
-    public float m_propellerRotationSpeed = 10f;
-    public float m_grindstoneRotationSpeed = 10f;
     public float m_minPitch = 1f;
     public float m_maxPitch = 1.5f;
-    public float m_maxPitchVel = 10f;
     public float m_maxVol = 1f;
-    public float m_maxVolVel = 10f;
-    public float m_audioChangeSpeed = 2f;
     public float GetPowerOutput() => 1f;
 }
 
 public class SapCollector : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
-    public string m_spawnItem_name = "";
     public float m_secPerUnit = 10f;
     public int m_maxLevel = 4;
     public ItemDrop m_spawnItem;
     public EffectList m_extractEffect = new EffectList();
     public Transform m_spawnPoint;
-    public GameObject m_workingEffect;
-    public GameObject m_notConnectedEffect;
-    public GameObject m_fullEffect;
     protected ZNetView m_nview;
     protected ResourceRoot m_root;
     private int m_level;
@@ -581,10 +546,12 @@ public class SapCollector : MonoBehaviour, Hoverable, Interactable
     {
         if (m_root == null) foreach (var r in UnityEngine.Object.FindObjectsOfType<ResourceRoot>()) if (Vector3.Distance(r.transform.position, transform.position) < 10f) { m_root = r; break; }
         if (m_root == null || GetLevel() >= m_maxLevel) return;
-        m_timer += 1f;
-        if (m_timer >= m_secPerUnit && m_root.RemoveResource(1f)) { m_timer = 0f; SetLevel(GetLevel() + 1); }
+        float product = (m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_product, m_timer) : m_timer) + 1f;
+        if (product >= m_secPerUnit && m_root.RemoveResource(1f)) { product = 0f; SetLevel(GetLevel() + 1); }
+        m_timer = product;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_product, product);
     }
-    private int GetLevel() => m_level;
+    private int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("level", m_level) : m_level;
     private void SetLevel(int level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + GetLevel() + "/" + m_maxLevel + ")");
     public string GetHoverName() => m_name;
@@ -603,32 +570,30 @@ public class ResourceRoot : MonoBehaviour, Hoverable
 {
     public string m_name = "$item_ancientroot";
     public float m_maxLevel = 100f;
-    public float m_highThreshold = 50f;
-    public float m_emptyTreshold = 10f;
     public float m_regenPerSec = 1f;
     protected ZNetView m_nview;
     private float m_level = -1f;
-    private float m_lastUpdate;
+    private long m_lastUpdate;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_level = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("level", m_maxLevel) : m_maxLevel;
-        m_lastUpdate = Time.time;
+        m_lastUpdate = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, Character.Now().Ticks) : Character.Now().Ticks;
         InvokeRepeating("UpdateTick", 1f, 1f);
     }
     private void UpdateTick()
     {
         float dt = GetTimeSinceLastUpdate();
-        m_lastUpdate = Time.time;
+        m_lastUpdate = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_lastTime, m_lastUpdate);
         SetLevel(Mathf.Min(m_maxLevel, GetLevel() + m_regenPerSec * dt));
     }
-    private float GetTimeSinceLastUpdate() => Time.time - m_lastUpdate;
-    public float GetLevel() => m_level;
+    private float GetTimeSinceLastUpdate() => (float)(Character.Now() - new System.DateTime(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, m_lastUpdate) : m_lastUpdate)).TotalSeconds;
+    public float GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("level", m_level) : m_level;
     private void SetLevel(float level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public bool CanDrain(float amount) => GetLevel() > amount;
     public bool RemoveResource(float amount) { if (!CanDrain(amount)) return false; SetLevel(GetLevel() - amount); return true; }
-    public bool IsLevelLow() => GetLevel() < m_emptyTreshold;
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
 }
@@ -639,11 +604,9 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
     public float m_secPerUnit = 10f;
     public int m_maxHoney = 4;
     public ItemDrop m_honeyItem;
-    public EffectList m_spawnEffect = new EffectList();
     protected ZNetView m_nview;
     private int m_level;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public int GetHoneyLevel() => m_level;
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + m_level + "/" + m_maxHoney + ")");
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt)

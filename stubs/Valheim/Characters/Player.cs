@@ -25,39 +25,24 @@ public class Player : Humanoid
 
     public float m_maxPlaceDistance = 5f;
     public float m_maxInteractDistance = 5f;
-    public float m_scrollSens = 4f;
     public float m_staminaRegen = 5f;
-    public float m_staminaRegenTimeMultiplier = 1f;
     public float m_staminaRegenDelay = 1f;
     public float m_runStaminaDrain = 10f;
     public float m_sneakStaminaDrain = 5f;
     public float m_swimStaminaDrainMinSkill = 5f;
-    public float m_swimStaminaDrainMaxSkill = 2f;
-    public float m_dodgeStaminaUsage = 10f;
-    public float m_weightStaminaFactor = 0.1f;
     public float m_eitrRegen = 2f;
     public float m_eitrRegenDelay = 1f;
     public float m_autoPickupRange = 2f;
     public float m_maxCarryWeight = 300f;
-    public float m_encumberedStaminaDrain = 10f;
     public float m_hardDeathCooldown = 10f;
-    public float m_baseCameraShake = 4f;
-    public float m_placeDelay = 0.4f;
-    public float m_removeDelay = 0.25f;
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
-    public int m_baseValueUpdateInterval;
     public EffectList m_drownEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
     public EffectList m_removeEffects = new EffectList();
-    public EffectList m_dodgeEffects = new EffectList();
     public EffectList m_autopickupEffects = new EffectList();
     public EffectList m_skillLevelupEffects = new EffectList();
-    public EffectList m_equipStartEffects = new EffectList();
-    public GameObject m_placeMarker;
     public GameObject m_tombstone;
-    public GameObject m_valkyrie;
-    public Sprite m_textIcon;
     public float m_baseValueUpdateTimer;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public bool m_noPlacementCost;
@@ -76,17 +61,11 @@ public class Player : Humanoid
     protected readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     protected readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     protected readonly HashSet<string> m_knownMaterial = new HashSet<string>();
-    protected readonly HashSet<string> m_shownTutorials = new HashSet<string>();
-    protected readonly HashSet<string> m_uniques = new HashSet<string>();
-    protected readonly HashSet<string> m_trophies = new HashSet<string>();
     protected readonly HashSet<string> m_knownTexts = new HashSet<string>();
-    protected readonly HashSet<string> m_knownBiome = new HashSet<string>();
-    protected readonly List<Piece> m_knownPieces = new List<Piece>();
     protected long m_playerID;
     protected string m_playerName = "";
     protected PieceTable m_buildPieces;
     protected GameObject m_placementGhost;
-    protected GameObject m_placementMarkerInstance;
     protected PlacementStatus m_placementStatus;
     protected int m_placeRotation;
     protected int m_placeRayMask;
@@ -107,7 +86,6 @@ public class Player : Humanoid
     protected CraftingStation m_currentStation;
     protected float m_timeSinceDeath = 999999f;
     protected bool m_firstSpawn = true;
-    protected Vector3 m_lookDirection = Vector3.forward;
     protected bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blockInput;
 
     protected override void Awake()
@@ -118,8 +96,8 @@ public class Player : Humanoid
         m_skills = GetComponent<Skills>();
         if (m_skills == null) m_skills = gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
+        m_customData = new Dictionary<string, string>(m_customData);   // each player its own
         SetupAwake();
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && m_localPlayer == null) m_localPlayer = this;
         m_name = string.IsNullOrEmpty(m_name) ? "Human" : m_name;
     }
     private void SetupAwake()
@@ -151,6 +129,34 @@ public class Player : Humanoid
         UpdatePlacement(takeInput, dt);
         UpdateHover();
         UpdateCrouch(dt);
+        AutoPickup(dt);
+        if (takeInput) PlayerInput();
+    }
+    // The buttons the game handles in the Player itself: use, the hotbar, placing and removing pieces.
+    private void PlayerInput()
+    {
+        if (ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+        for (int i = 0; i < 8; i++) if (ZInput.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
+        if (InPlaceMode())
+        {
+            if (ZInput.GetButtonDown("Attack")) PlaceSelectedPiece();
+            if (ZInput.GetButtonDown("Remove")) RemovePiece();
+        }
+    }
+    public void UseHotbarItem(int index)
+    {
+        var item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
+    private void AutoPickup(float dt)
+    {
+        if (IsTeleporting() || m_autoPickupRange <= 0f) return;
+        foreach (var drop in ItemDrop.s_instances.ToArray())
+        {
+            if (drop == null || !drop.m_autoPickup || !drop.CanPickup(true) || Vector3.Distance(drop.transform.position, GetCenterPoint()) > m_autoPickupRange) continue;
+            if (!m_inventory.CanAddItem(drop.m_itemData)) continue;
+            if (Pickup(drop.gameObject, true, true)) m_autopickupEffects.Create(drop.transform.position, Quaternion.identity);
+        }
     }
     protected virtual void LateUpdate()
     {
@@ -159,7 +165,24 @@ public class Player : Humanoid
     }
     public bool TakeInput() => !IsDead() && !m_teleporting && !m_sleeping;
     private void UpdateEyeRotation() { m_lookDir = Quaternion.Euler(m_lookPitch, transform.rotation.eulerAngles.y, 0f) * Vector3.forward; }
-    private void UpdateHover() { }
+    // The nearest thing that can be hovered in front of the eyes, within reach.
+    private void UpdateHover()
+    {
+        GameObject best = null; float bestD = float.MaxValue;
+        Vector3 eye = GetEyePoint();
+        foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(mb is Hoverable) && !(mb is Interactable)) continue;
+            if (mb.gameObject == gameObject || mb.transform.IsChildOf(transform)) continue;
+            if (m_placementGhost != null && mb.transform.IsChildOf(m_placementGhost.transform)) continue;
+            Vector3 to = mb.transform.position - eye;
+            float d = to.magnitude;
+            if (d > m_maxInteractDistance || d >= bestD) continue;
+            if (d > 0.5f && Vector3.Angle(m_lookDir, to) > 45f) continue;
+            best = mb.gameObject; bestD = d;
+        }
+        SetHovering(best);
+    }
     private void UpdateCrouch(float dt) { }
     private void UpdateBaseValue(float dt)
     {
@@ -177,7 +200,6 @@ public class Player : Humanoid
     protected int m_placeWaterRayMask;
     protected Vector3 m_teleportFromPos;
     protected Quaternion m_teleportFromRot;
-    public int GetComfortLevel() => m_comfortLevel;
     public float GetStealthFactor() => IsCrouching() ? 0.5f : 1f;
     private void OnSwimming(Vector3 targetVel, float dt)
     {
@@ -206,10 +228,26 @@ public class Player : Humanoid
         if (m_comfortLevel > 1 && (shelter || m_nearFireTimer < 0.25f)) m_seman.AddStatusEffect(SEMan.s_statusEffectResting); else m_seman.RemoveStatusEffect(SEMan.s_statusEffectResting, true);
         if (IsSwimming()) OnSwimming(m_moveDir, dt); else m_drownDamageTimer = 0f;
     }
-    private void UpdateStations(float dt) { }
+    private void UpdateStations(float dt)
+    {
+        if (m_currentStation != null && (!InventoryGui.IsVisible() || Vector3.Distance(m_currentStation.transform.position, transform.position) > m_currentStation.m_useDistance + 2f)) m_currentStation = null;
+    }
     private void UpdateStats(float dt)
     {
         if (InIntro() || IsTeleporting()) return;
+        if (IsRunning() && IsOnGround() && !m_godMode)
+        {
+            float drain = m_runStaminaDrain * dt, use = drain;
+            m_seman.ModifyRunStaminaDrain(drain, ref use, m_moveDir);
+            UseStamina(use);
+            if (!HaveStamina()) SetRun(false);
+        }
+        else if (IsCrouching() && m_moveDir.magnitude > 0.1f && !m_godMode)
+        {
+            float drain = m_sneakStaminaDrain * dt, use = drain;
+            m_seman.ModifySneakStaminaUsage(drain, ref use);
+            UseStamina(use);
+        }
         m_staminaRegenTimer -= dt;
         if (m_stamina < m_maxStamina && m_staminaRegenTimer <= 0f)
         {
@@ -226,7 +264,15 @@ public class Player : Humanoid
         }
     }
     public bool InIntro() => false;
+    // What the player carries teaches recipes, as in the game.
+    protected override void OnInventoryChanged()
+    {
+        foreach (var item in m_inventory.GetAllItems()) AddKnownItem(item);
+        UpdateKnownRecipesList();
+        if (InPlaceMode()) UpdateAvailablePiecesList();
+    }
     public float m_jumpStaminaUsage = 10f;
+    protected override float GetJumpStaminaUsage() => m_jumpStaminaUsage;
     public float m_slipperyControl = 0.1f;
     public float m_slipperyControlRun = 0.1f;
     protected float m_noise;
@@ -237,13 +283,9 @@ public class Player : Humanoid
     public ItemDrop.ItemData LeftItem => m_leftItem;
     public override bool InCutscene() => false;
     public bool IsPVPEnabled() => m_pvp;
-    public void SetPVP(bool enabled) { m_pvp = enabled; }
-    public void AddNoise(float v) { m_noise = Mathf.Max(m_noise, v); }
-    public float GetNoiseRange() => m_noise;
+    public void AddNoise(float v) { float noise = v; m_seman.ModifyNoise(v, ref noise); m_noise = Mathf.Max(m_noise, noise); }
     public int GetBaseValue() => m_baseValue;
     public void AddUniqueKeyValue(string key, string value) { m_uniqueKeyValues[key] = value; }
-    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
-    public void RemoveUniqueKeyValue(string key) { m_uniqueKeyValues.Remove(key); }
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
     public Ship GetControlledShip() { var dc = GetDoodadController(); return dc != null ? dc.GetControlledComponent() as Ship : null; }
     public IDoodadController m_doodadController;
@@ -266,15 +308,25 @@ public class Player : Humanoid
     // Controls, as the game's PlayerController passes them each frame.
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
+        if (m_doodadController != null && m_doodadController.IsValid())
+        {
+            m_doodadController.ApplyControlls(movedir, m_lookDir, run, autoRun, blockHold);
+            if (jump) AttachStop();
+            return;
+        }
         if (IsAttached() && (movedir.magnitude > 0.1f || jump)) AttachStop();
+        if (m_emoteState != "" && movedir.magnitude > 0.1f) StopEmote();
         if (autoRun) m_autoRun = !m_autoRun;
         SetMoveDir(m_autoRun && movedir.magnitude < 0.1f ? transform.forward : movedir);
         SetRun(run);
         m_crouch = crouch;
         if (jump) Jump();
-        if (attack || attackHold) StartAttack(null, false);
-        else if (secondaryAttack || secondaryAttackHold) StartAttack(null, true);
-        SetBlocking(blockHold);
+        if (!InPlaceMode())
+        {
+            if (attack || attackHold) StartAttack(null, false);
+            else if (secondaryAttack || secondaryAttackHold) StartAttack(null, true);
+            SetBlocking(blockHold);
+        }
     }
     public void SetMouseLook(Vector2 mouseLook)
     {
@@ -303,6 +355,7 @@ public class Player : Humanoid
         if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("playerID", playerID); m_nview.GetZDO().Set("playerName", name); }
     }
     public string GetPlayerName() => m_playerName;
+    public void SetLocalPlayer() { if (m_localPlayer == this) return; m_localPlayer = this; }
     public override string GetHoverName() => m_playerName;
     public override string GetHoverText() => "";
     public static List<Player> GetAllPlayers() { s_players.RemoveAll(p => p == null); return s_players; }
@@ -347,7 +400,6 @@ public class Player : Humanoid
     public override bool HaveStamina(float amount = 0f) => m_godMode || m_stamina > amount;
     public override float GetStamina() => m_stamina;
     public override float GetMaxStamina() => m_maxStamina;
-    public float GetStaminaPercentage() => m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
     public void SetMaxStamina(float stamina, bool flashBar) { m_maxStamina = stamina; m_stamina = Mathf.Clamp(m_stamina, 0f, m_maxStamina); }
     public override void UseEitr(float v)
     {
@@ -359,7 +411,6 @@ public class Player : Humanoid
     public override bool HaveEitr(float amount = 0f) => m_eitr > amount;
     public override float GetEitr() => m_eitr;
     public override float GetMaxEitr() => m_maxEitr;
-    public float GetEitrPercentage() => m_maxEitr > 0f ? m_eitr / m_maxEitr : 0f;
     public void AddEitr(float v) { m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr); }
     public void SetMaxEitr(float eitr, bool flashBar) { m_maxEitr = eitr; m_eitr = Mathf.Clamp(m_eitr, 0f, m_maxEitr); }
     public override bool InGodMode() => m_godMode;
@@ -367,7 +418,6 @@ public class Player : Humanoid
     public void SetGodMode(bool godMode) { m_godMode = godMode; }
     public void SetGhostMode(bool ghostmode) { m_ghostMode = ghostmode; }
     public bool NoCostCheat() => m_noPlacementCost;
-    public void SetNoPlacementCost(bool value) { m_noPlacementCost = value; }
 
     // Food sets max health, stamina and eitr.
     public List<Food> GetFoods() => m_foods;
@@ -392,7 +442,6 @@ public class Player : Humanoid
         UpdateFood(0f, true);
         return true;
     }
-    public void ClearFood() { m_foods.Clear(); UpdateFood(0f, true); }
     private void UpdateFood(float dt, bool forceUpdate)
     {
         foreach (var f in m_foods.ToArray()) { f.m_time -= dt; if (f.m_time <= 0f) m_foods.Remove(f); }
@@ -403,7 +452,7 @@ public class Player : Humanoid
     }
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
-        hp = m_baseHP; stamina = m_baseStamina; eitr = 0f;
+        hp = GetBaseFoodHP(); stamina = m_baseStamina; eitr = 0f;
         foreach (var f in m_foods) { hp += f.m_health; stamina += f.m_stamina; eitr += f.m_eitr; }
     }
     public float GetBaseFoodHP() => m_baseHP;
@@ -463,7 +512,6 @@ public class Player : Humanoid
         UpdateKnownRecipesList();
     }
     public bool IsMaterialKnown(string materialName) => m_knownMaterial.Contains(materialName);
-    public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
     public void AddKnownText(string label, string text) { if (!string.IsNullOrEmpty(label)) m_knownTexts.Add(label + "\u0001" + text); }
     public List<KeyValuePair<string, string>> GetKnownTexts()
     {
@@ -471,7 +519,6 @@ public class Player : Humanoid
         foreach (var t in m_knownTexts) { int i = t.IndexOf('\u0001'); l.Add(new KeyValuePair<string, string>(t.Substring(0, i), t.Substring(i + 1))); }
         return l;
     }
-    public HashSet<string> GetKnownRecipes() => m_knownRecipes;
     private void UpdateKnownRecipesList()
     {
         if (ObjectDB.instance == null) return;
@@ -521,14 +568,19 @@ public class Player : Humanoid
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
 
     // Build mode and placement.
-    public void SetPieceTable(PieceTable table) { m_buildPieces = table; UpdateAvailablePiecesList(); }
+    // A tool in the right hand that builds pieces puts the player in build mode.
+    protected override void SetupEquipment()
+    {
+        base.SetupEquipment();
+        var table = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        if (table == m_buildPieces) return;
+        m_buildPieces = table;
+        if (m_buildPieces != null) UpdateAvailablePiecesList();
+        else if (m_placementGhost != null) { UnityEngine.Object.Destroy(m_placementGhost); m_placementGhost = null; }
+    }
     public bool InPlaceMode() => m_buildPieces != null;
-    public PieceTable GetBuildPieces() => m_buildPieces;
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
     public static bool IsPlacementGhost(GameObject obj) { foreach (var p in GetAllPlayers()) if (p.m_placementGhost != null && obj == p.m_placementGhost) return true; return false; }
-    public GameObject GetPlacementGhost() => m_placementGhost;
-    public Piece GetHoveringPiece() => m_hoveringPiece;
-    public GameObject GetHoverObject2() => m_hovering;
     public override GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hoveringCreature;
     private void UpdatePlacement(bool takeInput, float dt)
@@ -571,6 +623,7 @@ public class Player : Humanoid
         if (piece == null || m_placementGhost == null) return false;
         if (m_placementStatus != PlacementStatus.Valid) { Message(MessageHud.MessageType.Center, "$msg_invalidplacement"); return false; }
         if (!HaveRequirements(piece, RequirementMode.CanBuild)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+        if (piece.m_craftingStation != null && !m_noPlacementCost && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, m_placementGhost.transform.position) == null) { Message(MessageHud.MessageType.Center, "$msg_missingstation"); return false; }
         PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, true);
         ConsumeResources(piece.m_resources, 0);
         return true;
@@ -597,7 +650,6 @@ public class Player : Humanoid
         return true;
     }
     private bool CheckCanRemovePiece(Piece piece) => m_noPlacementCost || piece.m_craftingStation == null || CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) != null;
-    public void SetSelectedPiece(Vector2Int p) { if (m_buildPieces != null) m_buildPieces.SetSelected(p); }
 
     // Interaction.
     public bool Interact(GameObject go, bool hold, bool alt)
@@ -642,8 +694,6 @@ public class Player : Humanoid
     public void SetSleeping(bool sleep) { m_sleeping = sleep; }
     public bool InBed() => m_sleeping;
     public bool InShelter() => m_seman.HaveStatusEffect(SEMan.s_statusEffectShelter);
-    public bool IsSafeInHome() => InShelter();
-    public float GetTimeSinceDeath() => m_timeSinceDeath;
     public override void OnDeath()
     {
         if (m_dead) return;
@@ -656,6 +706,13 @@ public class Player : Humanoid
         m_foods.Clear();
         m_onDeath?.Invoke();
         Message(MessageHud.MessageType.TopLeft, "$msg_youdied");
+        if (this != m_localPlayer || Game.instance == null) return;
+        // the game keeps what the player knows in the profile, comes back after a while and removes the body
+        var profile = Game.instance.GetPlayerProfile();
+        profile.SetDeathPoint(transform.position);
+        var pkg = new ZPackage(); Save(pkg); profile.m_playerData = pkg.GetArray();
+        Game.instance.RequestRespawn(10f, true);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject);
     }
     private void CreateTombStone()
     {
@@ -678,7 +735,6 @@ public class Player : Humanoid
         m_eitr = m_maxEitr;
         m_spawnEffects.Create(transform.position, Quaternion.identity);
     }
-    public void OnRespawn() { OnSpawned(false); }
 
     // Saving into the player profile.
     public void Save(ZPackage pkg)
@@ -713,7 +769,7 @@ public class Player : Humanoid
         m_skills.Load(pkg);
         m_customData.Clear(); n = pkg.ReadInt(); for (int i = 0; i < n; i++) { string k = pkg.ReadString(); m_customData[k] = pkg.ReadString(); }
         m_stamina = pkg.ReadSingle(); m_maxEitr = pkg.ReadSingle(); m_eitr = pkg.ReadSingle();
-        SetMaxHealth(maxHealth); SetHealth(health);
+        SetMaxHealth(maxHealth); SetHealth(health > 0f ? health : maxHealth);   // a body saved dead comes back whole
         foreach (var item in m_inventory.GetAllItems().ToArray()) if (item.m_equipped) { item.m_equipped = false; EquipItem(item, false); }
     }
     public void SetInventorySize(int rows) { m_inventory.SetHeight(rows); }
