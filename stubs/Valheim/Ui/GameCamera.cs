@@ -1,5 +1,5 @@
 // The game's stand-in: GameCamera, the player's camera (on an object with the engine's Camera). Each frame
-// (LateUpdate) it sits m_distance behind the local player's head, looking the way the player looks, and
+// (LateUpdate) it sits m_distance behind the local player's eyes, looking the way the player looks, and
 // lets shakes (AddShake) die down; UpdateMouseCapture frees the cursor while a window is open. CamShaker is
 // the effect part that shakes it when it comes alive.
 using UnityEngine;
@@ -13,7 +13,6 @@ public class GameCamera : MonoBehaviour
     public float m_maxDistance = 6f;
     public float m_minWaterDistance = 0.3f;
     public float m_fov = 65f;
-    public float m_height = 1.6f;
     public float m_shakeIntensity;
     public float m_shakeMovement = 1f;
     private Camera m_camera;
@@ -45,10 +44,11 @@ public class GameCamera : MonoBehaviour
 
     private void GetCameraPosition(float dt, out Vector3 pos, out Quaternion rot)
     {
-        Transform p = Player.m_localPlayer.transform;
-        rot = p.rotation;
-        Vector3 head = p.position + Vector3.up * m_height;
-        pos = head - rot * Vector3.forward * Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
+        Player player = Player.m_localPlayer;
+        Vector3 look = player.GetLookDir();
+        if (look.sqrMagnitude < 0.0001f) look = player.transform.forward;
+        rot = Quaternion.LookRotation(look.normalized);
+        pos = player.GetEyePoint() - look.normalized * Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
     }
 
     private void UpdateMouseCapture()
