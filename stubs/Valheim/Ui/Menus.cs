@@ -170,12 +170,6 @@ public static class ZCursor
     }
 }
 
-public class GuiScaler : MonoBehaviour
-{
-    public static float m_largeGuiScale = 1f;
-}
+public class GuiScaler : MonoBehaviour { }
 
-public class UIGamePad : MonoBehaviour
-{
-    public KeyCode m_keyCode;
-}
+public class UIGamePad : MonoBehaviour { }

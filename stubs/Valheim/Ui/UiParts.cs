@@ -41,11 +41,7 @@ public class GuiBar : MonoBehaviour
 {
     public float m_value;
     public float m_maxValue = 1f;
-    public Color m_color = Color.white;
 
     public void SetValue(float value) => m_value = value;
-    public float GetSmoothValue() => m_value;
     public void SetMaxValue(float value) => m_maxValue = value;
-    public void SetColor(Color color) => m_color = color;
-    public void UpdateValue(float value) => m_value = value;
 }
