@@ -68,7 +68,6 @@ public class Player : Humanoid
     protected GameObject m_placementGhost;
     protected PlacementStatus m_placementStatus;
     protected int m_placeRotation;
-    protected int m_placeRayMask;
     protected int m_removeRayMask;
     protected GameObject m_hovering;
     protected Character m_hoveringCreature;
@@ -86,7 +85,6 @@ public class Player : Humanoid
     protected CraftingStation m_currentStation;
     protected float m_timeSinceDeath = 999999f;
     protected bool m_firstSpawn = true;
-    protected bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blockInput;
 
     protected override void Awake()
     {
