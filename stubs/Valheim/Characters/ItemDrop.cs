@@ -236,14 +236,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool CanPickup(bool autoPickupDelay = true) => !autoPickupDelay || Time.time - m_spawnTime > 0.5f;
-    public void Pickup(Humanoid character)
-    {
-        if (character == null) return;
-        if (character.GetInventory().AddItem(m_itemData))
-        {
-            if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject);
-        }
-    }
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); Save(); }
     public bool RemoveOne()
     {
@@ -260,9 +252,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_itemData.m_shared.m_name;
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (repeat) return false;
-        Pickup(character);
-        return true;
+        if (repeat || character == null) return false;
+        return character.Pickup(gameObject, true, false);   // the character picks it up, as the game does
     }
     public bool UseItem(Humanoid user, ItemData item) => false;
 }
