@@ -7,6 +7,12 @@ namespace MagiaRuniczna;
 
 public partial class GrimuarUI : MonoBehaviour
 {
+    private static void W(Dictionary<MagiaRuneId, WhereDef> d, MagiaRuneId id, string idPl, string idEn,
+        string handPl, string handEn, string ePl, string eEn, string circlePl, string circleEn)
+    {
+        d[id] = new WhereDef { Id = id, IdPl = idPl, IdEn = idEn, HandPl = handPl, HandEn = handEn, EPl = ePl, EEn = eEn, CirclePl = circlePl, CircleEn = circleEn };
+    }
+
     private static Dictionary<MagiaRuneId, WhereDef> BuildWhere()
     {
         // Each rune gets identity, hand, E and circle texts, in Polish then English; a null circle
