@@ -12,18 +12,16 @@ public class StatusEffect : ScriptableObject
     public string m_category = "";
     public Sprite m_icon;
     public bool m_flashIcon;
-    public bool m_cooldownIcon;
+    public bool m_hidden;
+    public short m_hitVariant;
     public string m_tooltip = "";
     public StatusAttribute m_attributes;
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public string m_startMessage = "";
+    public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
     public string m_stopMessage = "";
-    public string m_repeatMessage = "";
-    public float m_repeatInterval;
-    public float m_cooldown;
-    public string m_activationAnimation = "gpower";
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
     public Character m_character;
     protected float m_time;
     protected bool m_isNew = true;
@@ -45,6 +43,7 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyWalkVelocity(ref Vector3 vel) { }
     public virtual void ModifyJump(ref Vector3 jump) { }
+    public virtual void ModifyArmor(ref float armor) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
     public virtual void ModifyEitrRegen(ref float eitrRegen) { }
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
@@ -60,7 +59,6 @@ public class StatusEffect : ScriptableObject
     public float GetRemaningTime() => m_ttl - m_time;
     public float GetDuration() => m_time;
     public Character GetCharacter() => m_character;
-    public bool IsCooldown() => m_cooldown > 0f;
 }
 
 public class SE_Stats : StatusEffect
@@ -72,13 +70,14 @@ public class SE_Stats : StatusEffect
     public float m_healthOverTimeDuration;
     public float m_healthOverTimeInterval = 5f;
     public float m_staminaOverTime;
-    public float m_staminaOverTimeDuration;
     public float m_staminaDrainPerSec;
     public float m_swimStaminaUseModifier;
     public float m_runStaminaDrainModifier;
+    public float m_runStaminaUseModifier;
+    public float m_swimSpeedModifier;
+    public float m_addArmor;
+    public Vector3 m_jumpModifier;
     public float m_jumpStaminaUseModifier;
-    public float m_eitrOverTime;
-    public float m_eitrOverTimeDuration;
     public float m_healthRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
@@ -92,15 +91,9 @@ public class SE_Stats : StatusEffect
     public Skills.SkillType m_modifyAttackSkill;
     public float m_damageModifier = 1f;
     public float m_noiseModifier;
-    public float m_stealthModifier;
     public float m_addMaxCarryWeight;
     public float m_speedModifier;
-    public float m_maxMaxFallSpeed;
     public float m_fallDamageModifier;
-    public float m_windMovementModifier;
-    public float m_armorAdd;
-    public float m_armorMultiplier;
-    public HitData.DamageTypes m_percentigeDamageModifiers;
     private float m_tickTimer;
     private float m_healthOverTimeTimer, m_healthOverTimeTicks, m_healthOverTimeTickHP;
 
@@ -150,12 +143,14 @@ public class SE_Stats : StatusEffect
     {
         if (skill == m_modifyAttackSkill || m_modifyAttackSkill == Skills.SkillType.All) hitData.m_damage.Modify(m_damageModifier);
     }
-    public override void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { drain += baseDrain * m_runStaminaDrainModifier; }
+    public override void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { drain += baseDrain * (m_runStaminaDrainModifier + m_runStaminaUseModifier); }
     public override void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse) { staminaUse += baseStaminaUse * m_jumpStaminaUseModifier; }
     public override void ModifyMaxCarryWeight(float baseLimit, ref float limit) { limit += m_addMaxCarryWeight; }
     public override void ModifyFallDamage(float baseDamage, ref float damage) { damage += baseDamage * m_fallDamageModifier; if (damage < 0f) damage = 0f; }
     public override void ModifyNoise(float baseNoise, ref float noise) { noise += baseNoise * m_noiseModifier; }
-    public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { speed += baseSpeed * m_speedModifier; }
+    public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { speed += baseSpeed * (character != null && character.IsSwimming() ? m_swimSpeedModifier : m_speedModifier); }
+    public override void ModifyArmor(ref float armor) { armor += m_addArmor; }
+    public override void ModifyJump(ref Vector3 jump) { jump = new Vector3(jump.x * (1f + m_jumpModifier.x), jump.y * (1f + m_jumpModifier.y), jump.z * (1f + m_jumpModifier.z)); }
     public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
         if (skill == m_skillLevel || m_skillLevel == Skills.SkillType.All) level += m_skillLevelModifier;
@@ -201,8 +196,6 @@ public class SE_Rested : SE_Stats
 
 public class SE_Burning : SE_Stats
 {
-    public float m_fireDamagePerHit = 1f;
-    public float m_spiritDamagePerHit = 1f;
     public float m_damageInterval = 1f;
     public EffectList m_tickEffect = new EffectList();
     private float m_timer;
@@ -224,9 +217,6 @@ public class SE_Burning : SE_Stats
 public class SE_Shield : StatusEffect
 {
     public float m_absorbDamage = 100f;
-    public float m_absorbDamageWorldLevel = 100f;
-    public Skills.SkillType m_levelUpSkillOnBreak;
-    public float m_levelUpSkillFactor = 1f;
     public int m_ttlPerItemLevel;
     public float m_absorbDamagePerSkillLevel;
     public EffectList m_breakEffects = new EffectList();
@@ -252,8 +242,6 @@ public class SE_Shield : StatusEffect
 public class SEMan
 {
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
-    public static readonly int s_statusEffectEncumbered = "Encumbered".GetStableHashCode();
-    public static readonly int s_statusEffectSoftDeath = "SoftDeath".GetStableHashCode();
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public static readonly int s_statusEffectShelter = "Shelter".GetStableHashCode();
     public static readonly int s_statusEffectCampFire = "CampFire".GetStableHashCode();
@@ -297,7 +285,7 @@ public class SEMan
         m_statusEffects.Add(se);
         se.Setup(m_character);
         se.SetLevel(itemLevel, skillLevel);
-        if (m_character != null && m_character.IsPlayer()) m_character.Message(MessageHud.MessageType.TopLeft, se.m_startMessage);
+        if (m_character != null && m_character.IsPlayer() && !string.IsNullOrEmpty(se.m_startMessage)) m_character.Message(se.m_startMessageType, se.m_startMessage);
         UpdateAttributes();
         return se;
     }
@@ -321,6 +309,7 @@ public class SEMan
     {
         if (se == null || !m_statusEffects.Remove(se)) return false;
         se.Stop();
+        if (!quiet && m_character != null && m_character.IsPlayer() && !string.IsNullOrEmpty(se.m_stopMessage)) m_character.Message(se.m_stopMessageType, se.m_stopMessage);
         UpdateAttributes();
         return true;
     }
@@ -332,11 +321,8 @@ public class SEMan
     }
     public bool HaveStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se.NameHash() == nameHash) return true; return false; }
     public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
-    public bool HaveStatusEffectCategory(string cat) { if (string.IsNullOrEmpty(cat)) return false; foreach (var se in m_statusEffects) if (se.m_category == cat) return true; return false; }
-    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => (m_statusEffectAttributes & value) != 0;
     public StatusEffect GetStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se.NameHash() == nameHash) return se; return null; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-    public void GetHUDStatusEffects(List<StatusEffect> effects) { foreach (var se in m_statusEffects) if (se.m_icon != null) effects.Add(se); }
     private void UpdateAttributes() { m_statusEffectAttributes = 0; foreach (var se in m_statusEffects) m_statusEffectAttributes |= se.m_attributes; }
 
     public void Update(ZDO zdo, float dt)
@@ -354,6 +340,7 @@ public class SEMan
     public void ApplyDamageMods(ref HitData.DamageModifiers mods) { foreach (var se in m_statusEffects) se.ModifyDamageMods(ref mods); }
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (var se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }
     public void ModifyWalkVelocity(ref Vector3 vel) { foreach (var se in m_statusEffects) se.ModifyWalkVelocity(ref vel); }
+    public void ModifyArmor(ref float armor) { foreach (var se in m_statusEffects) se.ModifyArmor(ref armor); }
     public void ApplyStatusEffectJumpMods(ref Vector3 jump) { foreach (var se in m_statusEffects) se.ModifyJump(ref jump); }
     public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (var se in m_statusEffects) se.ModifyStaminaRegen(ref staminaMultiplier); }
     public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (var se in m_statusEffects) se.ModifyEitrRegen(ref eitrMultiplier); }
