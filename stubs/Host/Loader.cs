@@ -73,6 +73,7 @@ namespace Host
             Started = true;
             Directory.CreateDirectory(gameDir);
             Paths.SetRoot(Path.Combine(Path.GetFullPath(gameDir), "BepInEx"));
+            Application.persistentDataPath = Path.Combine(Path.GetFullPath(gameDir), "persistent");   // the saved world and profile
             Directory.CreateDirectory(Paths.ConfigPath);
             EngineScene.OnException = (e, where) => Log.LogError($"{where}: {e}");
             var types = new List<Type>();

@@ -69,7 +69,7 @@ namespace UnityEngine
     public static class PlayerPrefs
     {
         private static Dictionary<string, object> s_values;
-        internal static string FilePath = Path.Combine(Application.persistentDataPath, "playerprefs.txt");
+        internal static string FilePath => Path.Combine(Application.persistentDataPath, "playerprefs.txt");
         private static Dictionary<string, object> V
         {
             get

@@ -73,7 +73,7 @@ namespace UnityEngine
         public static string unityVersion => "stand-in";
         public static string productName { get; set; } = "Valheim";
         public static string dataPath => AppContext.BaseDirectory;
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "persistent");
+        public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "persistent");
         public static string streamingAssetsPath => System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string temporaryCachePath => System.IO.Path.GetTempPath();
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
