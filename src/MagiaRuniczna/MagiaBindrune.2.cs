@@ -23,7 +23,7 @@ namespace MagiaRuniczna
             if (id == MagiaRuneId.Wunjo) return NieboText();
             // Every value read from config falls back to its default when the entry has not been
             // bound yet, so the text can be built before the config exists.
-            if (id == MagiaRuneId.Dagaz || id == MagiaRuneId.None) return
+            if (id == MagiaRuneId.Dagaz || id == MagiaRuneId.Light) return
                 "Brama Nieba (Dagaz i Sowilo – klepsydra Dagaz z błyskawicą Sowilo przez środek). " +
                 "Przytrzymaj lewy Alt i narysuj znak. Wymaga założonej Księgi Run i odblokowanych run Dagaz i Sowilo. " +
                 "Lewy przycisk myszy: czas całego świata przesuwa się o dokładnie 12 godzin – z dnia robi się noc albo z nocy dzień. " +

@@ -61,12 +61,12 @@ namespace MagiaRuniczna
             BurdenPhase phase = s_burdenGrace.Step(now, mine, s_burdens.Total,
                 BurdenGraceCfg != null ? BurdenGraceCfg.Value : 5f);
 
-            // Under the 550 rules, one form ends per grace period. A Scope phase empties s_spent
+            // Under the 550 rules, one form ends per grace period. An Ok phase empties s_spent
             // and ends nothing. Entries already picked keep answering true on every call until
             // released.
             if (Keep550Rules.On)
             {
-                if (phase == BurdenPhase.Scope)
+                if (phase == BurdenPhase.Ok)
                 {
                     s_spent.Clear();
                     return false;
@@ -132,8 +132,8 @@ namespace MagiaRuniczna
             float mine = FlowYMine;
             BurdenPhase phase = s_burdenGrace.Step(now, mine, s_burdens.Total,
                 BurdenGraceCfg != null ? BurdenGraceCfg.Value : 5f);
-            // The Scope phase clears s_spent here as well, so both paths reset the same set.
-            if (phase == BurdenPhase.Scope)
+            // The Ok phase clears s_spent here as well, so both paths reset the same set.
+            if (phase == BurdenPhase.Ok)
             {
                 s_spent.Clear();
             }

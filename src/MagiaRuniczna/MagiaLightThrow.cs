@@ -49,8 +49,8 @@ namespace MagiaRuniczna
         internal static LightKind Kind(bool sat, bool canFire, string rune)
         {
             LightKind kind = LightThrowRules.Decide(On, sat, canFire);
-            // Only throws other than Normal are logged.
-            if (kind != LightKind.Normal)
+            // Only throws other than Old are logged.
+            if (kind != LightKind.Old)
             {
                 try { MagiaRunicznaPlugin.Log?.LogInfo("Lekki rzut: " + rune + ": " + LightThrowRules.Name(kind)); }
                 catch (System.Exception e) { MagiaLog.Site("MagiaLightThrow.Kind#1", e); }

@@ -173,7 +173,7 @@ namespace MagiaRuniczna
                     && BindFlowRules.Bar(50f, 100f) == "[█████░░░░░] 50%";
             }
 
-            internal bool gyn() => LightThrowRules.SelfTest(out _) && LightThrowRules.Decide(true, true, false) == LightKind.Light && LightThrowRules.Decide(true, true, true) == LightKind.Charged && LightThrowRules.Decide(false, true, false) == LightKind.None && !LightThrowRules.Active(true, 4, 5) && LightThrowRules.SpendsCharge(LightKind.Light) && !LightThrowRules.SpendsCharge(LightKind.Charged);
+            internal bool gyn() => LightThrowRules.SelfTest(out _) && LightThrowRules.Decide(true, true, false) == LightKind.Light && LightThrowRules.Decide(true, true, true) == LightKind.Charged && LightThrowRules.Decide(false, true, false) == LightKind.Old && !LightThrowRules.Active(true, 4, 5) && LightThrowRules.SpendsCharge(LightKind.Light) && !LightThrowRules.SpendsCharge(LightKind.Charged);
             internal bool gyo() => FlowChargeRules.SelfTest(out _) && MagiaFlowKeys.Pertho != null && (bool)MagiaFlowKeys.Pertho.DefaultValue && !FlowChargeRules.On(true, 4, 5) && FlowChargeRules.On(true, 5, 5) && !FlowChargeRules.On(false, 5, 5) && RuneOfPertho.PerthoState.Lock == 150f && RuneOfPertho.PerthoState.PlaceCost == 10f;
             /// <summary>
             /// A hold of 0.79 s is short of the 0.8 threshold and returns 0; reaching 0.8 returns

@@ -520,7 +520,7 @@ namespace MagiaRuniczna
                 // When the stored radii differ, Shared returns the larger one, 13.
                 bool mixedOk = Mathf.Abs(PillarSockets.Shared(m) - 13f) < 0.001f;
                 // Gron do wspólnego sufitu 25 m.
-                PillarRune grn = PillarRune.All[MagiaRuneId.Gron];
+                PillarRune grn = PillarRune.All[MagiaRuneId.Light];
                 float grnMax = grn.MaxR(4);
                 // Gron clamps 99 down to the larger of its level-4 maximum and 25, and 0 up to its
                 // maximum.

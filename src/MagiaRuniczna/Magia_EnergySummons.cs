@@ -145,7 +145,7 @@ namespace MagiaRuniczna
             // nothing.
             float rate = fixedRate >= 0f ? fixedRate : RateFor(reserve);
             SummonAdopt ad = s_book.Adopt(id, ownerPid, p.GetPlayerID(), rate, expireMs);
-            if (ad == SummonAdopt.Rejected) return false;
+            if (ad == SummonAdopt.Ignored) return false;
             // The handle is replaced even for an already known id, so the latest dismiss callback
             // and keys are kept.
             s_handles[id] = new Handle { Uid = uid, MarkerKey = markerKey, ExpireKey = expireKey, Dismiss = dismissLoaded };

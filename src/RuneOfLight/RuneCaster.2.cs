@@ -616,7 +616,7 @@ namespace RuneOfLight
             if (!CheckCanCast(p, level, true, !MagiaRuniczna.LightThrowRules.NeedsCharge(light))) return false;
             // A flow-type throw in saturation mode still needs enough saturation to fire. Without
             // it the release does nothing.
-            if (sat && light == MagiaRuniczna.LightKind.Flow && !SatCanFire(satE, level)) return false;
+            if (sat && light == MagiaRuniczna.LightKind.Old && !SatCanFire(satE, level)) return false;
 
             float afford = sat ? 1f : AffordableShot(p, level);
             if (afford < 0f) return false;

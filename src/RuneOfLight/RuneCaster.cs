@@ -450,7 +450,7 @@ namespace RuneOfLight
             int level = RuneOfLightPlugin.ClampLevel(item.m_quality);
             var light = MagiaRuniczna.MagiaLightThrow.Kind(sat, sat && SatCanFire(energy, level), "Sowilo");
             if (!CheckCanCast(p, level, shot: true, start: !MagiaRuniczna.LightThrowRules.NeedsCharge(light))) return false;
-            if (sat && light == MagiaRuniczna.LightKind.Reach && !SatCanFire(energy, level)) return false;
+            if (sat && light == MagiaRuniczna.LightKind.Old && !SatCanFire(energy, level)) return false;
             float max = sat ? 1f : AffordableShot(p, level);
             if (max < 0f) return false;
             charge = Mathf.Min(Mathf.Clamp01(charge), max);

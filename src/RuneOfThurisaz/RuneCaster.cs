@@ -352,7 +352,7 @@ namespace RuneOfThurisaz
                 return false;
             }
             // A saturated shot that cannot fire is dropped quietly with no message.
-            if (sat && kind == LightKind.Saturation && !SatCanFire(satE))
+            if (sat && kind == LightKind.Old && !SatCanFire(satE))
                 return false;
             if (!sat && MagiaCastFlow.ThurisazOn)
             {
