@@ -12,7 +12,7 @@ namespace MagiaRuniczna
     {
         /// <summary>
         /// Picks the grimoire description for a rune id. Both runes of a pair lead to the same
-        /// text, and None falls back to Brama Nieba. Any id that is not handled returns null.
+        /// text, and Light (Sowilo) shares Brama Nieba with Dagaz. Any id that is not handled returns null.
         /// </summary>
         private static string GrimuarTextBase(MagiaRuneId id)
         {
