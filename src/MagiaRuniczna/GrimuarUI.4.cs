@@ -430,7 +430,7 @@ namespace MagiaRuniczna
             // margin.
             float footY = root.yMax - 34f - (anyLive ? dockH + 10f : 0f) - 6f;
             Rect body;
-            if (_mainTab == MainTab.Page)
+            if (_mainTab == MainTab.Runy)
             {
                 float detailTop = DrawColorRow(new Rect(root.x + inner, brandTop, root.width - inner * 2f, 0f));
                 float slotsTop = DrawIconStrip(new Rect(root.x + inner, detailTop, root.width - inner * 2f, 0f));

@@ -573,6 +573,17 @@ namespace MagiaRuniczna
             return GlyphTutorialSmoke();
         }
 
+        // Autotest stron glifów: cztery strony, każda z tytułem, treścią i przykładem.
+        internal static bool GlyphTutorialSmoke()
+        {
+            List<TutPage> pages = GlyphTutorialPages();
+            if (pages == null || pages.Count != 4) return false;
+            foreach (TutPage p in pages)
+                if (string.IsNullOrEmpty(p.Title) || string.IsNullOrEmpty(p.Body)
+                    || string.IsNullOrEmpty(p.Example)) return false;
+            return true;
+        }
+
         // Autotest grafiki słupa: położenie glifu względem rysunku, mieszczenie
         // się w kartce 600x630, obecność zasobu PNG i barwy tablicy.
         internal static bool TutRealArtSmoke()

@@ -577,7 +577,7 @@ namespace MagiaRuniczna
             var sr = new Rect(area.xMax - left, area.y, left, area.height);
             if (GUI.Button(sr, MagiaLang.Tr(settings ? "« Księga" : "Ustawienia"),
                 settings ? _lvlOn : _lvlOff)) {
-                _mainTab = settings ? MainTab.Runy : MainTab.Ustawienia;
+                _mainTab = settings ? MainTab.Runy : BookSettingsTabs[0];
                 _refScroll = Vector2.zero;
             }
             DrawBorder(sr, 1f, _silverDim);
