@@ -91,6 +91,22 @@ namespace MagiaRuniczna
             return RestoreFate.KeepPending;                     // w 'held': składaj dalej
         }
 
+        /// <summary>Odległość dwóch punktów świata (m).</summary>
+        public static float Dist(UnityEngine.Vector3 a, UnityEngine.Vector3 b)
+        {
+            float dx = a.x - b.x, dy = a.y - b.y, dz = a.z - b.z;
+            return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
+        }
+
+        /// <summary>
+        /// 0.42.151: drapieżnik rusza na zabójcę, gdy ten jest najwyżej chase metrów od niego
+        /// i w jego własnym zasięgu wzroku; ofiara leży już w promieniu, w którym słychać śmierć.
+        /// </summary>
+        public static bool WithinSenses(float killerDist, float victimDist, float chase, float viewRange)
+        {
+            return killerDist <= chase && killerDist <= viewRange;
+        }
+
         public static bool ClearHeldAfter(int pendingLeft)
         {
             // Zero or a negative count both count as done.

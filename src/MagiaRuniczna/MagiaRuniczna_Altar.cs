@@ -75,6 +75,8 @@ namespace MagiaRuniczna
         internal const string RpcPour = "MR_OltarzDolej", RpcPourAck = "MR_OltarzDolejOk",
             RpcHeart = "MR_OltarzSerce", RpcRefund = "MR_OltarzZwrot",
             RpcHeartAck = "MR_OltarzSerceOk";
+        // Rodzaj prośby do ołtarza (int w pakiecie): 0 = dolewanie Eitru, 1 = Serce.
+        internal enum TransferKind { Pour, Heart }
 
         internal const float PoolCapDefault = 1200f;
         internal const float PoolCapMin = 100f, PoolCapMax = 5000f;
