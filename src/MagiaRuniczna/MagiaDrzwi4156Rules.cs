@@ -18,6 +18,14 @@ namespace MagiaRuniczna {
         internal const string VisualRoot  = "Wizual";
         internal const string BlockerName = "Warder";
         internal const string HazeName    = "Znieksztalcenie";
+        // Zmarszczka powietrza: skopiowany efekt w połowie wysokości otworu, rozciągnięty na
+        // jego szerokość i wysokość (nie mniej niż pół metra), cienki w głąb.
+        internal const float HazeYScale      = 0.5f;
+        internal const float HazeUnitMin     = 0.5f;
+        internal const float HazeWidthScale  = 1f;
+        internal const float HazeHeightMin   = 0.5f;
+        internal const float HazeHeightScale = 1f;
+        internal const float HazeDepthScale  = 0.25f;
         internal const string GlyphName   = "Bindruna";
         internal const string PlateName   = "Prog";
         internal const string FootName    = "Stopa";

@@ -31,6 +31,9 @@ namespace MagiaRuniczna
       new Color(0.30f,0.86f,1.00f), // lód
     };
 
+    // Mnożnik jasności nocnego światła przy danym przejściu w biom (bez pulsu i wagi miejsca).
+    internal static float LightMul(float blend) => 2.2f * MagiaKraina4195MglaRules.Clamp01(blend);
+
     internal void Tick(Player pl, bool biome, float blend)
     {
       int n = MagiaKraina4195Mgla.NightV;
@@ -91,7 +94,7 @@ namespace MagiaRuniczna
         // ±12% swing keeps intensity between 0.88 and 1.12 of the base.
         float pulse = 1f + 0.12f * Mathf.Sin((float)(t * 1.3) + i * 1.7f);
         float k = a * _night * MagiaKraina4195MglaRules.Clamp01(blend);
-        _l[i].intensity = 2.2f * k * pulse;
+        _l[i].intensity = LightMul(blend) * a * _night * pulse;
         // The light is disabled below a tiny weight instead of drawn at near-zero intensity.
         _l[i].enabled = k > 0.002f;
         Rate(i, k);
