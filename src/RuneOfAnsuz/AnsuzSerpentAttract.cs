@@ -100,6 +100,43 @@ namespace RuneOfAnsuz
             AnsuzSerpentFishPickup.Release(s_att);
         }
 
+        private static float[] s_dist = new float[8];
+
+        /// <summary>
+        /// Przed ruchem ryby (tylko u właściciela): najbliższy wąż w zasięgu staje się jej celem,
+        /// tuż nad korpusem i pod taflą, a ryba przestaje uciekać. Zwraca dawny zasięg ucieczki
+        /// dla End albo -1, gdy ryby nic nie przyciąga.
+        /// </summary>
+        internal static float Begin(Fish f)
+        {
+            if (f == null || !Init()) { return -1f; }
+            Refresh();
+            if (s_att.Count == 0 || f.IsHooked()) { return -1f; }
+            ZNetView nv = s_nv(f);
+            if (nv == null || !nv.IsValid() || !nv.IsOwner()) { return -1f; }
+            if (s_dist.Length < s_att.Count) { s_dist = new float[s_att.Count]; }
+            Vector3 fp = f.transform.position;
+            for (int i = 0; i < s_att.Count; i++)
+            {
+                s_dist[i] = s_att[i] != null ? Vector3.Distance(fp, s_att[i].transform.position) : float.NaN;
+            }
+            int best = AnsuzSerpentAttractRules.Nearest(s_dist, s_att.Count, On, RangeCfg);
+            if (best < 0) { return -1f; }
+            Player snake = s_att[best];
+            Vector3 sp = snake.transform.position;
+            sp.y = AnsuzSerpentAttractRules.TargetY(sp.y, snake.GetLiquidLevel());
+            s_wp(f) = sp;
+            s_have(f) = true;
+            s_bait(f) = null;
+            s_timer(f) = AnsuzSerpentAttractRules.KeepTimer;
+            // Ryba tuż przy wężu nie odbija się od jego ciała.
+            if (AnsuzSerpentAttractRules.Holds(s_dist[best])) { AnsuzSerpentFishPickup.NoCollide(f, snake); }
+            s_ids.Add(f.GetInstanceID());
+            float original = f.m_avoidRange;
+            f.m_avoidRange = AnsuzSerpentAttractRules.AvoidFor(true, original);
+            return original;
+        }
+
         internal static void End(Fish f, float state)
         {
             // A negative state means nothing to restore.
