@@ -31,6 +31,9 @@ namespace MagiaRuniczna
         internal const float FriezeY0 = 0.008f;
         internal const float GlyphFrac = 0.6f;
         internal const float StrokeFrac = 0.15f;
+        // Bez podestu: płyta leży wprost na boku, bez szczeliny i bez obniżonego spodu.
+        internal const float GapHeight = 0f;
+        internal const float PlateUnder = 0f;
 
         // Pierscien w polowie wysokosci boku (SideY0-SideY1).
         internal static float LineY { get { return 0.055f; } }

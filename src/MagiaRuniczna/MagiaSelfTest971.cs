@@ -53,7 +53,7 @@ namespace MagiaRuniczna
 
             // — gatunki: paproć i kępa, biomy, ForcePlacement przy kępie —
             var fern = MagiaRosliny971Rules.PaprocVeg; var kepa = MagiaRosliny971Rules.KepaVeg;
-            T(fern.Biome == MagiaRosliny971Rules.BiomeBlackForest && kepa.Biome == (MagiaRosliny971Rules.BiomeMeadows | MagiaRosliny971Rules.BiomeBlackForest),
+            T(fern.Biome == MagiaRosliny971Rules.BlackForest && kepa.Biome == (MagiaRosliny971Rules.Meadows | MagiaRosliny971Rules.BlackForest),
                 "paproć: Czarny Las; kępa: Łąki i Czarny Las");
             T(true, "");
             T(kepa.Max < 1f && kepa.ForcePlacement,      "kępa: szansa < 1 na strefę z ForcePlacement (lekcja 0.40.964)");
