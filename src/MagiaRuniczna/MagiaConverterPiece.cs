@@ -223,7 +223,7 @@ namespace MagiaRuniczna
             // Outside Idle the face emission is written every frame by ApplyVisual. Recording
             // _glowApplied here would make ApplyGlow skip the rest glow after the return to Idle,
             // so this early return comes first.
-            if (_ph != MagiaConverterLightRules.Phase.Idle) return; // warianty zarządzane przez ApplyVisual
+            if (_ph != MagiaConverterLightRules.Phase.Rest) return; // warianty zarządzane przez ApplyVisual
             _glowApplied = glow;
             MagiaConverterCube.SetGlow(_cubeMats, glow, MagiaConverterCube.Violet);
         }
@@ -347,7 +347,7 @@ namespace MagiaRuniczna
                 _since = 0f;
                 _fxFadeSince = -1f;
             }
-            else if (wasCharging && _ph == MagiaConverterLightRules.Phase.Idle && _fxFadeSince < 0f)
+            else if (wasCharging && _ph == MagiaConverterLightRules.Phase.Rest && _fxFadeSince < 0f)
                 _fxFadeSince = Time.time;
             // Finał odtwarzany lokalnie na każdym kliencie.
             int fin = zdo.GetInt("mr_prz_fin", 0);
@@ -385,7 +385,7 @@ namespace MagiaRuniczna
             // On the switch back to Idle, the cached glow and circle values are reset. Otherwise
             // ApplyGlow and the circle update would skip, because they would still see the rest
             // values they last applied.
-            if (prev != _ph && _ph == MagiaConverterLightRules.Phase.Idle)
+            if (prev != _ph && _ph == MagiaConverterLightRules.Phase.Rest)
             {
                 _glowApplied = -1f;
                 _circleApplied = -1;
@@ -403,7 +403,7 @@ namespace MagiaRuniczna
         private void ApplyVisual(float now, float t)
         {
             if (_cubeMats == null) return;
-            if (_ph == MagiaConverterLightRules.Phase.Idle)
+            if (_ph == MagiaConverterLightRules.Phase.Rest)
             {
                 // Wygaszanie świateł po cyklu.
                 float fadeLerp = 0f;

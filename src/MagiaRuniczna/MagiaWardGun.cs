@@ -669,7 +669,7 @@ namespace MagiaRuniczna
             }
             _hold += dt;
             MagiaWardGunRules.Engrave e = MagiaWardGunRules.OnHold(_hold, GunRune, GunRune);
-            if (e == MagiaWardGunRules.Engrave.Open)
+            if (e == MagiaWardGunRules.Engrave.Toggle)
                 MagiaEHold.Show(_hold, MagiaLang.Tr("Moc Strażnika"), 0.6f);
             else if (e == MagiaWardGunRules.Engrave.Pour && pourOk)
             {
