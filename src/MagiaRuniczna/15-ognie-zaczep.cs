@@ -52,7 +52,7 @@ internal static class MagiaOdynLinkFx
                 var go = new GameObject("OdynLaczePortal" + i);
                 // If any comet fails, all are torn down and the portal path is disabled for good,
                 // so a partial set never shows.
-                if (MagiaOdynPortalFx.Make(go.transform, 0.35f, new Color(col.r, col.g, col.b, 1f), additive: true) == null)
+                if (MagiaOdynPortalFx.Make(go.transform, 0.35f, new Color(col.r, col.g, col.b, 1f), world: true) == null)
                 {
                     UnityEngine.Object.Destroy(go);
                     DropComets();

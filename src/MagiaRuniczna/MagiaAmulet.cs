@@ -235,8 +235,8 @@ namespace MagiaRuniczna
         internal static Mesh SplitBulb(Mesh m)
         {
             if (m == null) return null;
-            var emis = MagiaPillar.LoadTexture(ResEmis, false, preciseAlpha: true, copyForRead: true);
-            var albedo = MagiaPillar.LoadTexture(ResAlbedo, false, preciseAlpha: true, copyForRead: true);
+            var emis = MagiaPillar.LoadTexture(ResEmis, false, mipmaps: false, cpuReadable: true);
+            var albedo = MagiaPillar.LoadTexture(ResAlbedo, false, mipmaps: false, cpuReadable: true);
             // If either texture is missing, the mesh stays a single submesh, and the second
             // material has nothing to draw.
             if (emis == null || albedo == null) return m;
@@ -698,7 +698,7 @@ namespace MagiaRuniczna
         internal static Mesh SplitGlowIron(Mesh m)
         {
             if (m == null) return null;
-            var glow = MagiaPillar.LoadTexture(ResNEmis, false, preciseAlpha: true, copyForRead: true);
+            var glow = MagiaPillar.LoadTexture(ResNEmis, false, mipmaps: false, cpuReadable: true);
             if (glow == null) return m;
             try
             {
@@ -898,7 +898,7 @@ namespace MagiaRuniczna
         internal static Mesh SplitGlow(Mesh m)
         {
             if (m == null) return null;
-            var glow = MagiaPillar.LoadTexture(ResPEmis, false, preciseAlpha: true, copyForRead: true);
+            var glow = MagiaPillar.LoadTexture(ResPEmis, false, mipmaps: false, cpuReadable: true);
             if (glow == null) return m;
             try
             {
@@ -1060,7 +1060,7 @@ namespace MagiaRuniczna
         internal static Mesh SplitGlowRing(Mesh m, int kind)
         {
             if (m == null) return null;
-            var glow = MagiaPillar.LoadTexture(MagiaRingRules.Resource(MagiaRingRules.ResName(kind), "emisja.png"), false, preciseAlpha: true, copyForRead: true);
+            var glow = MagiaPillar.LoadTexture(MagiaRingRules.Resource(MagiaRingRules.ResName(kind), "emisja.png"), false, mipmaps: false, cpuReadable: true);
             if (glow == null) return m;
             try
             {

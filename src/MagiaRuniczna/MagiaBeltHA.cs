@@ -151,7 +151,7 @@ namespace MagiaRuniczna
                 if (other == null || other is Player) { return; }
                 // Algiz_8 makes non-player characters that target the local player, or are
                 // targeted by it, non-hostile when the rule allows it for their faction.
-                if (MagiaBeltHARules.CalmBlocks(N("Algiz_8") > 0, tamed: true, other.m_faction))
+                if (MagiaBeltHARules.CalmBlocks(N("Algiz_8") > 0, oneIsPlayer: true, other.m_faction))
                     __result = false;
             }
             catch (Exception ex) { MagiaLog.Site("MagiaBeltHA.IsEnemy", ex); }

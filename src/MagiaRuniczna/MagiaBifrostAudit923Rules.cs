@@ -337,7 +337,7 @@ namespace MagiaRuniczna
             // price.
             if (cfgFlag < 0) return -1;
             if (cfgFlag == 0) return 0;
-            return MagiaBifrostAudit922Rules.JumpEssenceCost(horiz, bands, cap, capBeyond: true);
+            return MagiaBifrostAudit922Rules.JumpEssenceCost(horiz, bands, cap, capIfBeyondLast: true);
         }
 
         internal static float WaterOrContactFloor(float groundY, float waterY, float contactY,

@@ -104,7 +104,7 @@ namespace MagiaRuniczna
             }
             else
             {
-                MagiaAltar.AttachHeartKostkaTo(heartSocket.transform, HeartScale, showCores: true);
+                MagiaAltar.AttachHeartKostkaTo(heartSocket.transform, HeartScale, drift: true);
             }
 
             MagiaBifrostHeartHover hover = heartSocket.AddComponent<MagiaBifrostHeartHover>();

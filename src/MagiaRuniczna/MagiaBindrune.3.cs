@@ -567,7 +567,7 @@ namespace MagiaRuniczna
             // Only volume added beyond what current patches already displace is charged.
             // Overlapping strokes then cost nothing for the overlap, and the result is never below
             // 0.
-            float extra = Mathf.Max(0f, MagiaWodaSciezkaRules.Volume(MagiaWodaSciezkaFx.MineList, now, relaxed: false, candidate) - full);
+            float extra = Mathf.Max(0f, MagiaWodaSciezkaRules.Volume(MagiaWodaSciezkaFx.MineList, now, strength: false, candidate) - full);
             if (MagiaEnergyWoda.FlowMode)
             {
                 float need = MagiaWodaSciezkaRules.LoadYps(extra, WodaLoadNow);

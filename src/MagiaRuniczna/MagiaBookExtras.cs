@@ -253,7 +253,7 @@ namespace MagiaRuniczna
                         }
                         // Each orb fails alone; one broken orb does not stop the rest from
                         // updating.
-                        o.ApplyLevel(lv, forceMaterial: true);
+                        o.ApplyLevel(lv, force: true);
                     }
                     catch (Exception e) { MagiaLog.Site("MagiaBookExtras.SyncHeldVisual#1", e); }
                 }

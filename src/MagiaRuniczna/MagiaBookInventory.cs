@@ -777,7 +777,7 @@ namespace MagiaRuniczna
 
         private static bool TryMapPrefabName(string pn, out MagiaRuneId id)
         {
-            return MagiaRuniczna.Core.MrRunes.TryMatch((pn ?? "").ToLowerInvariant(), sourceOnly: false, out id);
+            return MagiaRuniczna.Core.MrRunes.TryMatch((pn ?? "").ToLowerInvariant(), itemName: false, out id);
         }
 
         /// <summary>
@@ -971,7 +971,7 @@ namespace MagiaRuniczna
             // The name passed on is the shared name and the prefab name, joined by "|" and
             // lowercased, so either one can match.
             string n = (it.m_shared?.m_name + "|" + (it.m_dropPrefab != null ? it.m_dropPrefab.name : "")).ToLowerInvariant();
-            return MagiaRuniczna.Core.MrRunes.TryMatch(n, sourceOnly: true, out id);
+            return MagiaRuniczna.Core.MrRunes.TryMatch(n, itemName: true, out id);
         }
     }
 }

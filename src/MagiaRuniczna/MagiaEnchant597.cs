@@ -386,7 +386,7 @@ namespace MagiaRuniczna
 					{
 						if (hit.m_damage.m_frost > 0f && !(__instance is Player) && !__instance.IsTamed() && MagiaAmuletPassive.Eff(MagiaAmuletPassive.Fx.FrostWeak))
 						{
-							float num = MagiaRules597.FrostMul(isFrost: true, ColdAdapted(__instance), FrostWeak);
+							float num = MagiaRules597.FrostMul(on: true, ColdAdapted(__instance), FrostWeak);
 							// A multiplier at or near 1 means no bonus applied, so the hit stays
 							// untouched and FrostHits counts only real boosts.
 							if (num > 1.0001f)
@@ -648,7 +648,7 @@ namespace MagiaRuniczna
 			try
 			{
 				Player localPlayer = Player.m_localPlayer;
-				if (!((Object)__instance == (Object)null) && hit != null && !((Object)localPlayer == (Object)null) && !((Object)hit.GetAttacker() != (Object)(object)localPlayer) && MagiaRules597.VeinHit(wood: true, hit.m_damage.m_chop, hit.m_damage.m_pickaxe))
+				if (!((Object)__instance == (Object)null) && hit != null && !((Object)localPlayer == (Object)null) && !((Object)hit.GetAttacker() != (Object)(object)localPlayer) && MagiaRules597.VeinHit(mine: true, hit.m_damage.m_chop, hit.m_damage.m_pickaxe))
 				{
 					float time = Time.time;
 					if (MagiaRules596.Ready(s_veinReady, time) && VeinTool(localPlayer))

@@ -182,7 +182,7 @@ namespace MagiaRuniczna
         internal static float EffDepth(float depth, float calm, float ground) =>
             Math.Max(0f, Math.Min(depth, calm - ground));
 
-        internal static float Volume(List<Hole> holes, long now, bool strength, Hole extra) =>
+        internal static float Volume(List<Hole> holes, long now, bool strength, Hole extra = null) =>
             Volume(holes, now, strength, extra, false);
 
         /// Objętość odsuniętej wody w kratce 1 m; nakładające się dołki liczą się raz (maksimum na kratkę).
