@@ -142,7 +142,7 @@ namespace MagiaRuniczna
 
             // Damage and world effects run in a coroutine on the shared host. The cast itself
             // returns at once.
-            MagiaBindrune.Host.Run(PozogaRun(p, lvl, center, pid));
+            MagiaBindrune.Host.Run(PozogaRun(lvl, center, p, pid));
 
             MagiaRunicznaPlugin.Log?.LogInfo(
                 $"Pożoga: poziom {lvl}, fala {radius:0} m w {seconds:0.0} s, " +
@@ -279,15 +279,15 @@ namespace MagiaRuniczna
             float c4 = MrDamage.Rule("pozoga").Cap;
             // For a 600 HP troll at level 4: 180 flat plus min(8% of 600 = 48, cap 120) gives 228
             // per second.
-            float rate4 = MagiaPozoga.CreatureRate(s4, p4, c4, 600f, hasBoss: false);
+            float rate4 = MagiaPozoga.CreatureRate(s4, p4, c4, 600f, boss: false);
             // The percent part is capped, so at 100000 HP the rate is 180 + 120 = 300. The boss
             // case expects 100, which is a third of 300.
             bool curve = s4 == 180f && Mathf.Abs(p4 - 0.08f) < 0.0001f
                 && c4 == 120f
                 && MrSpec.Level("pozoga.staly", 3, -1f) == 130f
                 && Mathf.Abs(rate4 - 228f) < 0.01f
-                && MagiaPozoga.CreatureRate(s4, p4, c4, 100000f, hasBoss: false) == 300f
-                && Mathf.Abs(MagiaPozoga.CreatureRate(s4, p4, c4, 4000f, hasBoss: true,
+                && MagiaPozoga.CreatureRate(s4, p4, c4, 100000f, boss: false) == 300f
+                && Mathf.Abs(MagiaPozoga.CreatureRate(s4, p4, c4, 4000f, boss: true,
                                                       MrSpec.Num("pozoga.boss", 1f)) - 100f) < 0.1f
                 && MagiaPozoga.KillTime(600f, rate4, 20f, 40f, 70f, 1.2f, 0.25f) == 3f
                 && MagiaPozoga.KillTime(600f, rate4, 35f, 40f, 70f, 1.2f, 0.25f) == 3.5f
@@ -297,9 +297,9 @@ namespace MagiaRuniczna
                 && MagiaPozoga.LevelOf(4, 4) == 4 && MagiaPozoga.LevelOf(9, 9) == 4;
 
             // reguła wyjątków celu i hash efektu statusu
-            bool wetExempt = PozogaExemptRule(isPlayer: true, owned: false)
-                && PozogaExemptRule(isPlayer: false, owned: true)
-                && !PozogaExemptRule(isPlayer: false, owned: false)
+            bool wetExempt = PozogaExemptRule(playerFaction: true, trader: false)
+                && PozogaExemptRule(playerFaction: false, trader: true)
+                && !PozogaExemptRule(playerFaction: false, trader: false)
                 && PozogaExempt(null)
                 && PozogaHash == StringExtensionMethods.GetStableHashCode(MagiaBindrune.PozogaSE);
 

@@ -83,7 +83,7 @@ namespace MagiaRuniczna
             => d <= WaveRadius(tick * TickSeconds, max, secs);
 
         // Damage per second for one creature: flat value plus % of max health (capped), scaled for bosses.
-        internal static float CreatureRate(float flat, float pct, float cap, float maxHp, bool boss, float bossFactor)
+        internal static float CreatureRate(float flat, float pct, float cap, float maxHp, bool boss, float bossFactor = 1f)
         {
             // The percentage part is skipped for non-positive max health. With pct 0.02 and maxHp
             // 1000 that is 20, then capped at cap before the flat part is added.
@@ -310,7 +310,7 @@ namespace MagiaRuniczna
         }
 
         // Camera shake strength at distance d: 0 outside the range or before the wave arrives.
-        internal static float ShakeStrength(float age, float d, float wave, float waveSecs, float baseStrength)
+        internal static float ShakeStrength(float age, float d, float wave, float waveSecs, float baseStrength = DefaultShake)
         {
             if (baseStrength <= 0f || d > DefaultShakeRange) return 0f;
             // Same arrival time as the wavefront. At d = 35 with wave 70 and secs 1.2 the shake
