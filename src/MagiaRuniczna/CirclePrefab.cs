@@ -8,7 +8,7 @@ namespace MagiaRuniczna
     {
         // 0.40.179: every circle parent is ours to cull - see MagiaShipPin.
         // 0.40.183: those parents also rise while one is near - see MagiaSurfaceCircle.
-        internal static GameObject Empty(string name, bool persistent,
+        internal static GameObject Empty(string name, bool persistent = true,
                                          bool shipPin = true, bool surface = true)
         {
             // The null check turns a failed creation into an exception carrying the prefab name

@@ -503,8 +503,8 @@ namespace MagiaRuniczna
         /// is queued. The wait is queued even when the owner is 0, so TickOwners can take over
         /// later.
         /// </summary>
-        private static void AskOwner(ZDO z, long replyTo, int mode, long nonce, float until,
-            long payer, long extraUser, long extraId)
+        private static void AskOwner(ZDO z, long replyTo, int mode, long nonce = 0L, float until = 0f,
+            long payer = 0L, long extraUser = 0L, long extraId = 0L)
         {
             if (z == null || ZNet.instance == null) return;
             if (CanWrite(z))

@@ -182,7 +182,7 @@ namespace MagiaRuniczna
             }
             // PickNewest returns a negative index when no candidate is left, including on an empty
             // list.
-            int idx = Keep550Rules.PickNewest(ages.ToArray());
+            int idx = Keep550Rules.PickNewest(ages.ToArray(), null);
             if (idx < 0) return false;
             best = ids[idx];
             return true;

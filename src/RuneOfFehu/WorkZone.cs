@@ -566,7 +566,7 @@ namespace RuneOfFehu
 
         public static GameObject CreatePrefab()
         {
-            GameObject root = MagiaRuniczna.CirclePrefab.Empty("RuneOfFehu_Zone", networked: true, sync: true, fire: true);
+            GameObject root = MagiaRuniczna.CirclePrefab.Empty("RuneOfFehu_Zone", true, true, true);
 
             try
             {

@@ -414,7 +414,7 @@ namespace RuneOfThurisaz
 
         public static GameObject CreatePrefab()
         {
-            GameObject root = MagiaRuniczna.CirclePrefab.Empty("RuneOfThurisaz_Wall", addZNetView: true, syncTransform: true);
+            GameObject root = MagiaRuniczna.CirclePrefab.Empty("RuneOfThurisaz_Wall", true);
 
             try { MagiaRuniczna.MagiaRuneDisplay.FloatingGlyph(root.transform, 0.6f, MagiaRuniczna.MagiaRuneId.Thurisaz, "ThurisazGlyph"); }
             catch (Exception e) { RuneOfThurisazPlugin.Log.LogWarning("Glif Thurisaz: " + e.Message); }
