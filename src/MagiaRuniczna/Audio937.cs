@@ -328,7 +328,7 @@ namespace MagiaRuniczna
             return e.Norn == 0 ? CastUrd : (e.Norn == 1 ? CastVerdandi : CastSkuld);
         }
 
-        internal static void Play(MagiaSfx937.Snd s, Vector3 at, bool broadcast)
+        internal static void Play(MagiaSfx937.Snd s, Vector3 at, bool broadcast = false)
         {
             if (broadcast) MagiaSfx937.Broadcast(s, at);
             else MagiaSfx937.PlayLocal(s, at);

@@ -718,7 +718,7 @@ namespace MagiaRuniczna
             {
                 host.anchorMin = host.anchorMax = new Vector2(0f, 0f);
                 host.pivot = new Vector2(0.5f, 1f);
-                host.anchoredPosition = new Vector2(screenX, MagiaHudLayoutRules.FromBottom(sh, guiTopY));
+                host.anchoredPosition = new Vector2(screenX, MagiaHudLayoutRules.FromBottom(sh, guiTopY, 0f));
             }
             host.localEulerAngles = Vector3.zero;
             host.localScale = Vector3.one;

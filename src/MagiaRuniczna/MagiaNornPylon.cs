@@ -343,7 +343,7 @@ namespace MagiaRuniczna
                 if (gk != _glowK || col != _glowCol) { _glowK = gk; _glowCol = col; MagiaNornModel.SetGlow(_glow, col, gk); } // 0.42.151: jedno źródło k (Rules.PylonGlow)
             }
             if (!_near) return;
-            _ang = (_ang + MagiaNornRules.RingSpeed(_status) * 1.5f * Time.deltaTime) % 360f;
+            _ang = (_ang + MagiaNornRules.RingSpeed(_status, 0) * 1.5f * Time.deltaTime) % 360f;
             // The sway phase is picked once per instance, so neighbouring pylons don't sway in
             // step.
             if (_swayPhase < 0f) _swayPhase = UnityEngine.Random.Range(0f, 100f);          /// 0.43.77: faza z RNG (raz na życie pylonu)

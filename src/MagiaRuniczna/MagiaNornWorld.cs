@@ -501,7 +501,7 @@ namespace MagiaRuniczna
                 {
                     touched++;
                     s_mSave.Invoke(tc, new object[] { false });
-                    h.Poke(0, false);
+                    h.Poke(false);
                 }
             }
 
