@@ -141,7 +141,7 @@ namespace MagiaRuniczna
             var kPlate = new GameObject("KragModel") { layer = layer };
             kPlate.transform.SetParent(piece.transform, false);
             kPlate.transform.localPosition = new Vector3(
-                0f, MagiaKrag945Rules.PlateY(true), 0f);
+                0f, MagiaKrag945Rules.PlateY(true, 0d, 0d), 0f);
             kPlate.AddComponent<MeshFilter>().sharedMesh = LoadMesh();
             kPlate.AddComponent<MeshRenderer>().sharedMaterial = MakeMaterial();
             var kSpod945 = new GameObject("KragSpod945") { layer = layer };

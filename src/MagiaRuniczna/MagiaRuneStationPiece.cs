@@ -279,7 +279,7 @@ namespace MagiaRuniczna
                 GameObject mg = new GameObject("KragDrobiny");
                 mg.transform.SetParent(transform, false);
                 // Tuż nad płytą stacji.
-                mg.transform.localPosition = new Vector3(0f, MagiaKrag945Rules.PlateY(true) + 0.02f, 0f);
+                mg.transform.localPosition = new Vector3(0f, MagiaKrag945Rules.PlateY(true, 0d, 0d) + 0.02f, 0f);
                 mg.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
 
                 _motes = MagiaGraphics.Track(mg.AddComponent<ParticleSystem>());

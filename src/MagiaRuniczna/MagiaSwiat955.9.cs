@@ -353,7 +353,7 @@ namespace MagiaRuniczna
             int idx = -1;
             // The index comes from the list shown in the window; -1 skips crafting and the check
             // below then fails.
-            try { idx = FindRecipeIndex(gui, pick.m_item.name); } catch (Exception e) { MagiaLog.Site("MagiaSwiat970.Idx", e); }
+            try { idx = FindRecipeIndex(gui, pick.m_item.name, false, 0); } catch (Exception e) { MagiaLog.Site("MagiaSwiat970.Idx", e); }
             bool have = false;
             try { have = pl.HaveRequirements(pick, false, 1, 1); } catch (Exception e) { MagiaLog.Site("MagiaSwiat970.Have", e); }
             R("kociołek: pozycja w oknie " + idx + ", gra widzi składniki " + have);

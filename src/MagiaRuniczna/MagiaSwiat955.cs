@@ -195,7 +195,7 @@ namespace MagiaRuniczna
 				}
 				else if (flagMode == "970k")
 				{
-					it = InWorld970(kucie: true);
+					it = InWorld970(onlyKoc: true);
 				}
 				else if (flagMode == "970z")
 				{
