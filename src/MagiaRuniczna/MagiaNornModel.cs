@@ -69,7 +69,7 @@ namespace MagiaRuniczna
             // equal.
             s_table = ToMesh(MagiaNornGeom.Table(64), new[] { true, true, true, false });
             var map = new MagiaNornGeom.Part("MR_StolNornMapaTarcza", 1);
-            MagiaNornGeom.Disc(map, 0, 1.8f, 0f, 64, flatUv: true);
+            MagiaNornGeom.Disc(map, 0, 1.8f, 0f, 64, mapUv: true);
             s_map = ToMesh(map);
             s_pylon = ToMesh(MagiaNornGeom.Pylon(), new[] { true, true, true, false });
             for (int i = 0; i < 3; i++)

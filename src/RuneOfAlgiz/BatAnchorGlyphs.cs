@@ -59,7 +59,7 @@ internal static class BatAnchorGlyphs
                 float pr = g.Pres.Tick(g.Pos, BatSwarm.AnchorRadius, g.Pos + Vector3.up * BatSwarm.GlyphHeight,
                     (int)(kv.Key & 0x7fffffff), g.Pid, Time.time - g.Born < 1.8f);
                 if (g.Orb) g.Orb.SetFade(CirclePresence.Glyph(1f, pr));
-                g.Ring.Show(g.Pos, BatSwarm.AnchorRadius, CirclePresence.Alpha(0.55f, 0.30f, pr, 0.06f));
+                g.Ring.Show(g.Pos, BatSwarm.AnchorRadius, CirclePresence.Alpha(0.55f, 0.30f, pr, 0.06f), RuneOfAlgizPlugin.BoundaryWidth.Value);
                 g.Ring.Tick();
             }
             if (dead != null)

@@ -49,7 +49,7 @@ namespace RuneOfAlgiz
 
             if (_selected == SummonKind.Bat) return CheckSwarm(p);
 
-            int active = AlgizFamiliar.CountFor(p.GetPlayerID(), onlySummons: true);
+            int active = AlgizFamiliar.CountFor(p.GetPlayerID(), withoutBats: true);
             int maxSummons = RuneOfAlgizPlugin.MaxSummonsFor(level);
             if (active >= maxSummons) { Msg($"Limit chowańców ({maxSummons}).", throttle: true); return false; }
 
@@ -135,7 +135,7 @@ namespace RuneOfAlgiz
                 {
                     Vector3 pos = BatSwarm.OrbitPoint(anchor, i, count, Time.time);
                     var go = AlgizSpawn.Create(prefab, pos, Quaternion.identity,
-                        setup: created =>
+                        initialize: created =>
                         {
                             var fam = created.AddComponent<AlgizFamiliar>();
                             fam.PresetAnchor(anchor, swarmId);
@@ -253,7 +253,7 @@ namespace RuneOfAlgiz
             {
                 // Spawning 0.2 m up keeps the creature from being placed inside the floor.
                 var go = AlgizSpawn.Create(prefab, castPoint + Vector3.up * 0.2f, rot,
-                    setup: created =>
+                    initialize: created =>
                     {
                         var ch = created.GetComponent<Character>();
                         if (ch != null)
@@ -481,7 +481,7 @@ namespace RuneOfAlgiz
             {
                 // The source is made lazily and only once the scene exists.
                 if (target <= 0f || ZNetScene.instance == null) return;
-                _hum = RuneSounds.CreateSource(gameObject, loop: false, minDist: 1f, maxDist: 10f);
+                _hum = RuneSounds.CreateSource(gameObject, spatial: false, minDist: 1f, maxDist: 10f);
                 _hum.clip = RuneSounds.Get(RuneSounds.Kind.ChargeLoop);
                 _hum.loop = true;
                 _hum.volume = 0f;

@@ -490,7 +490,7 @@ namespace RuneOfAnsuz
                     float effCd = MagiaBookItem.CapCooldown(RuneOfAnsuzPlugin.Cooldown(_level));
                     AnsuzCooldown.Start(_player, _level, effCd);
                     try { AnsuzStatus.ApplyCooldown(_player, effCd); } catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#7", ex); }
-                    try { MagiaRuneStats.AddSpec(MagiaRuneId.Ansuz); } catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#8", ex); }
+                    try { MagiaRuneStats.AddSpec(MagiaRuneId.Ansuz, 1f); } catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#8", ex); }
                     try { RuneOfAnsuzPlugin.Log.LogInfo(string.Format("Ansuz: CD {0:0.#}s after flight {1:0.#}s reason={2}", effCd, flown, reason)); }
                     catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#9", ex); }
                 }

@@ -133,7 +133,7 @@ internal class RuneCaster : MonoBehaviour
         if (paidEntry && frac < 1f) MagiaRuniczna.MagiaEHold.Show(frac, "przemiana", 1f);
         if (_chargeIsRevert)
         {
-            if (RuneOfAnsuzPlugin.ShowChargeBar.Value) _ui.SetChargeTimed(Mathf.Clamp01(frac), _chargeNeed, 0f, noEitr: false);
+            if (RuneOfAnsuzPlugin.ShowChargeBar.Value) _ui.SetChargeTimed(Mathf.Clamp01(frac), _chargeNeed, 0f, capped: false);
             try
             {
                 MagiaRuniczna.MagiaHintHud.Set("Ansuz.hint",

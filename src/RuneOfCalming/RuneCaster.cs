@@ -323,7 +323,7 @@ namespace RuneOfCalming
             {
                 // No source is made until there is something to play and a scene to attach it to.
                 if (target <= 0f || ZNetScene.instance == null) return;
-                _hum = RuneSounds.CreateSource(gameObject, loop: false, minDist: 1f, maxDist: 10f);
+                _hum = RuneSounds.CreateSource(gameObject, spatial: false, minDist: 1f, maxDist: 10f);
                 _hum.clip = RuneSounds.Get(RuneSounds.Kind.ChargeLoop);
                 _hum.loop = true;
                 _hum.volume = 0f;

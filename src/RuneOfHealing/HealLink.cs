@@ -107,7 +107,7 @@ namespace RuneOfHealing
 
             try
             {
-                _ambient = RuneSounds.CreateSource(gameObject, loop: true, minDist: 1.2f, maxDist: 18f);
+                _ambient = RuneSounds.CreateSource(gameObject, spatial: true, minDist: 1.2f, maxDist: 18f);
                 _ambient.clip = RuneSounds.Get(RuneSounds.Kind.Ambient);
                 _ambient.loop = true;
                 _ambient.volume = 0f;

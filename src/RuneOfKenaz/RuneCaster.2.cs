@@ -298,7 +298,7 @@ namespace RuneOfKenaz
             if (_hum == null)
             {
                 if (t <= 0f || ZNetScene.instance == null) return;
-                _hum = RuneSounds.CreateSource(gameObject, loop: false, minDist: 1f, maxDist: 10f);
+                _hum = RuneSounds.CreateSource(gameObject, spatial: false, minDist: 1f, maxDist: 10f);
                 _hum.clip = RuneSounds.Get(RuneSounds.Kind.ChargeLoop);
                 _hum.loop = true;
                 _hum.volume = 0f;
