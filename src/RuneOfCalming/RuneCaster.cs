@@ -830,7 +830,7 @@ namespace RuneOfCalming
                 _hoverRing.Show(target.Center, target.Radius,
                     RuneCircleCore.BoundaryAlpha(RuneOfCalmingPlugin.BoundaryAlpha.Value),
                     RuneCircleCore.BoundaryWidth(RuneOfCalmingPlugin.BoundaryWidth.Value),
-                    ring: RuneVisual.RingColor);
+                    tint: RuneVisual.RingColor);
                 // the hovered circle shows its remaining time
                 if (!_wasExtending && !s_hintShown)
                 {

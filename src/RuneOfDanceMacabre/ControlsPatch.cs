@@ -3,7 +3,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using MagiaRuniczna;
 using UnityEngine;
-using Player = global::Player;
 
 namespace RuneOfDanceMacabre
 {
