@@ -39,7 +39,7 @@ namespace RuneOfFehu
         private float _ringBornAt = -1f;
         // v0.43.8.014: visibility presence (see Nordland CirclePresence)
         private readonly MagiaRuniczna.CirclePresence _pres =
-            new MagiaRuniczna.CirclePresence(useGlyphPivot: true);
+            new MagiaRuniczna.CirclePresence();
         private float _presence;
         private MagiaRuniczna.CircleBreak _breakObj;
         private float _awakeAt;
@@ -327,7 +327,7 @@ namespace RuneOfFehu
             {
                 float ra = MagiaRuniczna.RuneCircleCore.BoundaryAlpha(RuneOfFehuPlugin.BoundaryAlpha.Value, ringT);
                 float rw = MagiaRuniczna.RuneCircleCore.BoundaryWidth(RuneOfFehuPlugin.BoundaryWidth.Value);
-                _ring.Show(GroundCenter, Radius, ra, rw, RuneVisual.RingColor, fillInside: false);
+                _ring.Show(GroundCenter, Radius, ra, rw, RuneVisual.RingColor);
             }
 
 

@@ -857,7 +857,7 @@ namespace RuneOfGebo
                 // Zones with a different owner field, or with owner 0 when there is no player, are
                 // skipped.
                 if (z._nv.GetZDO().GetLong(ZOwner, 0L) != uid) continue; // cudzy znak się nie wyszukuje
-                float s; bool f;
+                float s, f;
                 if (CircleAimHover.TryGlyphScreenScore(z.transform.position + Vector3.up * 1.2f, 0.18f, 18f, out s, out f))
                     if (best == null || s < bs) { bs = s; best = z; }
             }
@@ -877,7 +877,7 @@ namespace RuneOfGebo
             {
                 GeboZone z = All[i];
                 if (z == null || z._nv == null || !z._nv.IsValid()) continue;
-                float s; bool f;
+                float s, f;
                 if (CircleAimHover.TryGlyphScreenScore(z.transform.position + Vector3.up * 1.2f, 0.18f, 18f, out s, out f))
                     if (best == null || s < bs) { bs = s; best = z; }
             }
