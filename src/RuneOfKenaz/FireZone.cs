@@ -163,7 +163,7 @@ void Awake()
             MagiaRuneFx.Attach(this, MagiaRuneId.Kenaz, () => Radius, 0);
             s_all.Add(this);
             _nview = GetComponent<ZNetView>();
-            if (_nview != null) _own = MrOwnership.Register("Kenaz", _nview);
+            if (_nview != null) _own = MrOwnership.Register("Kenaz", _nview, Radius);
             _seed = UnityEngine.Random.value * 100f;
             if (_nview != null)
             {
@@ -234,7 +234,7 @@ void Awake()
             if (Break.Active)
             {
 // Animacja pęknięcia; iskry/dźwięk odpalamy tylko na starcie.
-                try { _ripples.Tick(GroundCenter, Radius, false, RuneVisual.RingColor); }
+                try { _ripples.Tick(GroundCenter, Radius, false, RuneVisual.RingColor, 0f); }
                 catch (Exception ex) { MagiaLog.Site("RuneOfKenaz/FireZone.Tick#1", ex); }
                 // t runs from 0 to 1 over BreakSeconds. For example, 0.275 s into the break gives
                 // t = 0.5, so the glyph is at half fade.

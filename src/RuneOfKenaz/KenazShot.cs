@@ -277,7 +277,7 @@ namespace RuneOfKenaz
             try { MagiaKenazCookedDrops.MarkBurnedByKenaz(ch); } catch (System.Exception _e) { MagiaLog.Site("KenazShot.Burn#cooked", _e); }
             // A light throw uses the light impact value and ignores charge.
             float hit = (_light ? RuneOfKenazPlugin.LightImpact(_level) : RuneOfKenazPlugin.ChargedImpact(_level, _charge)) * _mul;
-            if (hit > 0.01f) try { KenazDamage.Deal(ch, hit, _caster, _dir); } catch (System.Exception _e) { MagiaLog.Site("KenazShot.Burn#1", _e); }
+            if (hit > 0.01f) try { KenazDamage.Deal(ch, hit, _caster, _dir, KenazDamage.Src.Uderzenie); } catch (System.Exception _e) { MagiaLog.Site("KenazShot.Burn#1", _e); }
             try { MagiaGameFx.Once("kenaz-istota", 0.8f, new string[] { "fx_fireball_staff_explosion" }, ch.GetCenterPoint(), 1.10f, 0.32f); } catch (System.Exception _e) { MagiaLog.Site("KenazShot.Burn#2", _e); }
             // The shock fires only on the hit that ends piercing, never on targets the shot passes
             // through.
@@ -334,7 +334,7 @@ namespace RuneOfKenaz
                     if (dps * k > 0.01f)
                         MagiaRuniczna.Core.MrEffects.Apply(ch, _caster, new MagiaRuniczna.Core.MrPacket { BurnFire = dps * k, Source = "KenazWybuch" });
                     if (hit * k > 0.01f)
-                        KenazDamage.Deal(ch, hit * k, _caster, (ch.GetCenterPoint() - pos).normalized);
+                        KenazDamage.Deal(ch, hit * k, _caster, (ch.GetCenterPoint() - pos).normalized, KenazDamage.Src.Uderzenie);
                 }
             }
             catch (System.Exception _e) { MagiaLog.Site("KenazShot.Blast", _e); }
