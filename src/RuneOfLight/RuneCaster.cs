@@ -783,9 +783,9 @@ namespace RuneOfLight
                     _ui.PayProgress = MagiaRuniczna.MagiaCastFlow.SowiloOn
                         ? _charge : -1f;
                     _ui.PayCostText = MagiaRuniczna.MagiaCastFlow.SowiloOn ? (_lifeText ?? (_castE.ToString("0") + "/" + RuneOfLightPlugin.EitrCostFor(_chargeLevel, 1f).ToString("0") + " Y")) : null;
-                    _ui.SetCharge(area: charge2, radius: shownRadius,
-                        cost: RealCost(_chargeLevel, charge2),
-                        capped: _capped, height: _placeHeight, shotSeconds: -1f);
+                    _ui.SetCharge(charge: charge2, radius: shownRadius,
+                        eitrCost: RealCost(_chargeLevel, charge2),
+                        capped: _capped, placeHeight: _placeHeight, shineSeconds: -1f);
                     UpdateMarker(p, _chargeLevel, shownRadius, _placeHeight);
                 }
                 else
@@ -793,9 +793,9 @@ namespace RuneOfLight
                     _marker.Hide();
                     float shot = MagiaRuniczna.MagiaEnergy.SatSowiloOn ? SatShotPower(_satE, _chargeLevel) : ShotReal(_chargeLevel, charge2);
                     _ui.PayCostText = MagiaRuniczna.MagiaLightThrow.On ? MagiaRuniczna.MagiaLightThrow.Payment(_satE) : null;
-                    _ui.SetCharge(area: charge2, radius: shownRadius,
-                        cost: shot, capped: _capped, height: -1f,
-                        shotSeconds: Sowilo627Rules.Seconds(_chargeLevel, charge2));
+                    _ui.SetCharge(charge: charge2, radius: shownRadius,
+                        eitrCost: shot, capped: _capped, placeHeight: -1f,
+                        shineSeconds: Sowilo627Rules.Seconds(_chargeLevel, charge2));
                 }
             }
             else

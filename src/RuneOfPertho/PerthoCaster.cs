@@ -82,7 +82,7 @@ public class PerthoCaster : MonoBehaviour
             int step = MagiaScrollLatch.ReadSign();
             // Each wheel step saves the state at once, so the chosen row survives a restart.
             if (step != 0) { PerthoGrave.Scroll(p, step); PerthoState.Save(p); }
-            else PerthoGrave.Refresh(p, setFocus: false);
+            else PerthoGrave.Refresh(p, force: false);
         }
         ReadUse(p);
         bool k = Input.GetMouseButton(0);

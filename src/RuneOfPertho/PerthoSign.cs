@@ -412,13 +412,13 @@ namespace RuneOfPertho
             PerthoSpawn.Forget(p);
             if (s == null)
             {
-                PerthoSygnal.Dz("przybycie", "odrodzenie przy znaku: gra podała punkt przy znaku, ale znaku z ustawionym powrotem już nie ma wśród wczytanych (komunikat i efekt pominięte)", immediate: true);
+                PerthoSygnal.Dz("przybycie", "odrodzenie przy znaku: gra podała punkt przy znaku, ale znaku z ustawionym powrotem już nie ma wśród wczytanych (komunikat i efekt pominięte)", zdarzenie: true);
                 return;
             }
             PerthoSygnal.Dz("przybycie", "odrodzenie przy znaku WYKONANE: gracz " + p.transform.position.ToString("0.0")
                 + ", znak " + s.transform.position.ToString("0.0")
                 + ", odległość " + Vector3.Distance(p.transform.position, s.transform.position).ToString("0.0")
-                + " m; znak pęka", immediate: true);
+                + " m; znak pęka", zdarzenie: true);
             try { PerthoSygnal.Respawned(p, s.transform.position, BreakMsg); }
             catch (Exception ex) { MagiaLog.Site("PerthoSign.ArriveAtSign#fx", ex); }
             try { MagiaOwn.Destroy(s.gameObject); }

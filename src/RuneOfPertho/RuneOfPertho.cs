@@ -454,7 +454,7 @@ namespace RuneOfPertho
             Save(p);
             try { p.SetHealth(1f); } catch (Exception ex) { MagiaLog.Site("PerthoState.TryRescue#1", ex); }
             p.Message(MessageHud.MessageType.Center, "Pertho trzyma cię przy życiu.");
-            try { MagiaGameFx.Show(new[] { "vfx_Potion_health_medium", "fx_DvergerMage_Support_hit" }, p.GetCenterPoint(), 1.6f); }
+            try { MagiaGameFx.Show(new[] { "vfx_Potion_health_medium", "fx_DvergerMage_Support_hit" }, p.GetCenterPoint(), 1.6f, 1f); }
             catch (Exception ex) { MagiaLog.Site("PerthoState.TryRescue#2", ex); }
             // Błysk widoczny dla graczy w pobliżu.
             try { MagiaPeerLook.Pulse(p, p.transform.position, 3f, new Color(1f, 0.82f, 0.4f, 1f)); }

@@ -437,7 +437,7 @@ namespace RuneOfShelter
             catch (Exception e) { RuneOfShelterPlugin.Log.LogWarning("Glif Othala pominięty: " + e.Message); }
 
             // bladoblue halo circle on the ground
-            CirclePrefab.Glow(go, new Color(0.65f, 0.78f, 0.95f, 1f), 0.3f, 5f, pos01: 0f);
+            CirclePrefab.Glow(go, new Color(0.65f, 0.78f, 0.95f, 1f), 0.3f, 5f, bounce: 0f);
 
             go.AddComponent<ShelterZone>();
             PrefabManager.Instance.AddPrefab(go);

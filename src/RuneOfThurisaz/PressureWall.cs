@@ -947,7 +947,7 @@ namespace RuneOfThurisaz
         {
             if (_fx == null)
             {
-                _fx = ThurisazWallFx.Create(transform, isGhost: false, goName: "ThurisazWallFx");
+                _fx = ThurisazWallFx.Create(transform, preview: false, name: "ThurisazWallFx");
                 if (_fx == null || !_fx.HasMaterials)
                     MagiaRuniczna.MagiaLog.Once(RuneOfThurisazPlugin.Log, "thurisaz.fx",
                         "Thurisaz: granica bez wyglądu (brak przezroczystego shadera)", LogLevel.Warning);
