@@ -127,7 +127,7 @@ namespace RuneOfUruz
             float dleft = Mathf.Max(0f, dispelTotal - _dispelHold);
             _ui.SetLabel(_dispelHold / dispelTotal,
                 $"Zdejmowanie Uruz  •  {dleft:0.0} s",
-                "Przytrzymaj prawy przycisk myszy, aby zdjąć Uruz – puść, aby zostawić", critical: false);
+                "Przytrzymaj prawy przycisk myszy, aby zdjąć Uruz – puść, aby zostawić", capped: false);
             MagiaHintHud.Clear("Uruz.dispel"); MagiaHintHud.Tick();
             if (_dispelHold >= dispelTotal)
             {
@@ -410,7 +410,7 @@ namespace RuneOfUruz
                     MagiaUseTarget.Claim(p, "Uruz");
                     AdvanceCharge(p);
                     float c = RuneOfUruzPlugin.CastEitrCost() * (MagiaEnergyUruzCost.On ? 1f : EitrRate);
-                    _ui.SetLabel(_charge, FrenzyLabel(_chargeLevel, c), "puść E – Szał · PPM – anuluj", critical: _capped);
+                    _ui.SetLabel(_charge, FrenzyLabel(_chargeLevel, c), "puść E – Szał · PPM – anuluj", capped: _capped);
                 }
                 return;
             }
@@ -440,7 +440,7 @@ namespace RuneOfUruz
                 {
                     _ui.Begin();
                     _ui.SetLabel(0f, FrenzyLabel(level, RuneOfUruzPlugin.CastEitrCost() * (MagiaEnergyUruzCost.On ? 1f : EitrRate)),
-                        "puść E – Szał · PPM – anuluj", critical: false);
+                        "puść E – Szał · PPM – anuluj", capped: false);
                 }
             }
         }
@@ -712,7 +712,7 @@ namespace RuneOfUruz
                         : string.Format("Wlewasz {0:0} eitru na sekundę – 30 eitru = 1%", RuneOfUruzPlugin.PourRateFor(se.m_runeLevel));
             // The bar shows poured eitr against the cap. The Max(1) keeps a zero cap from dividing
             // by zero.
-            _ui.SetLabel(Mathf.Clamp01(se.m_resPoured / Mathf.Max(1f, capEitr)), main, sub, critical: starved);
+            _ui.SetLabel(Mathf.Clamp01(se.m_resPoured / Mathf.Max(1f, capEitr)), main, sub, capped: starved);
             // The starvation message repeats at most every 2 s.
             if (starved && Time.time - _noEitrMsgAt > 2f)
             {
@@ -951,13 +951,13 @@ namespace RuneOfUruz
                 if (_pushCdHold)
                 {
                     _ui.SetLabel(0f, "Pchnięcie: odnowienie " + Mathf.Max(0f, _pushCdUntil - Time.time).ToString("0.0") + " s",
-                        "poczekaj albo celuj w przedmiot (telekineza)", critical: false);
+                        "poczekaj albo celuj w przedmiot (telekineza)", capped: false);
                 }
                 else if (_tkCand != null)
                 {
                     float grip = Mathf.Clamp01(_pushT / 0.8f);
                     _ui.SetLabel(grip, "Uruz: telekineza – " + NameOf(_tkCand) + " (trzymaj LPM)",
-                        "chwyt za " + Mathf.Max(0f, 0.8f - _pushT).ToString("0.0") + " s (zwierzę 1,6 s) · puść wcześniej = pchnięcie", critical: false);
+                        "chwyt za " + Mathf.Max(0f, 0.8f - _pushT).ToString("0.0") + " s (zwierzę 1,6 s) · puść wcześniej = pchnięcie", capped: false);
                 }
                 else
                 {
@@ -968,9 +968,9 @@ namespace RuneOfUruz
                     else _capFor866 = 0f;
                     if (_capFor866 > 0.25f)
                         _ui.SetLabel(bar, "Za mało wolnego przepływu Y – pasek stoi (" + _pushY.ToString("0") + "/" + lo.ToString("0") + " Y)",
-                            "inne runy zajmują przepływ · puść LPM = anuluj · PPM = anuluj", critical: true);
+                            "inne runy zajmują przepływ · puść LPM = anuluj · PPM = anuluj", capped: true);
                     else
-                        _ui.SetLabel(bar, PushLabel(frac, lo, hi), "PUŚĆ Q = WYBUCH DOOKOŁA · PPM = anuluj", critical: starved);
+                        _ui.SetLabel(bar, PushLabel(frac, lo, hi), "PUŚĆ Q = WYBUCH DOOKOŁA · PPM = anuluj", capped: starved);
                 }
                 return true;
             }
@@ -1583,7 +1583,7 @@ namespace RuneOfUruz
             {
                 float sat = UruzPushRules.TkThrowSat816(_tkThrowHold);
                 _ui.SetLabel(sat, "Telekineza: " + UruzPushRules.TkThrowHud816(_tkThrowHold),
-                    "puść PPM – rzuć · puść LPM – upuść · kółko – dalej / bliżej", critical: false);
+                    "puść PPM – rzuć · puść LPM – upuść · kółko – dalej / bliżej", capped: false);
                 try
                 {
                     Vector3 aim = cam.transform.forward;
@@ -1611,7 +1611,7 @@ namespace RuneOfUruz
                 _ui.SetLabel(1f - _tkT / 30f,
                     "Telekineza: " + NameOf(_tk.gameObject) + "  •  " + _tkDist.ToString("0") + " m  •  " + rate.ToString("0.#")
                         + (MagiaEnergyUruzCost.On ? " Y/s" : " eitru/s") + "  •  " + Mathf.CeilToInt(30f - _tkT) + " s",
-                    "kółko myszy – dalej / bliżej · puść LPM – upuść · przytrzymaj PPM – nasycenie rzutu", critical: false);
+                    "kółko myszy – dalej / bliżej · puść LPM – upuść · przytrzymaj PPM – nasycenie rzutu", capped: false);
             }
             return true;
         }
