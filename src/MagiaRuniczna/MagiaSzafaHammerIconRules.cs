@@ -147,10 +147,10 @@ namespace MagiaRuniczna
             var coll = Render(BuildCollector(), Side);
             if (w44 == null || w42 == null || w88 == null || coll == null) { detail = "render null"; return false; }
 
-            string w44Err = MagiaIconRules.Check(w44, Side, Side, Side, TorchMinOpaqueWidthFrac, 0.85f, requireMost: true);
-            string w42Err = MagiaIconRules.Check(w42, Side, Side, Side, TorchMinOpaqueWidthFrac, 0.85f, requireMost: true);
-            string w88Err = MagiaIconRules.Check(w88, Side, Side, Side, TorchMinOpaqueWidthFrac, 0.85f, requireMost: true);
-            string collErr = MagiaIconRules.Check(coll, Side, Side, Side, minOpaqueWidthFrac: 0.20f, minTransparentCornerFrac: 0.85f, requireMost: true);
+            string w44Err = MagiaIconRules.Check(w44, Side, Side, Side, TorchMinOpaqueWidthFrac, 0.85f, centerSolid: true);
+            string w42Err = MagiaIconRules.Check(w42, Side, Side, Side, TorchMinOpaqueWidthFrac, 0.85f, centerSolid: true);
+            string w88Err = MagiaIconRules.Check(w88, Side, Side, Side, TorchMinOpaqueWidthFrac, 0.85f, centerSolid: true);
+            string collErr = MagiaIconRules.Check(coll, Side, Side, Side, minFill: 0.20f, maxFill: 0.85f, centerSolid: true);
 
             if (w44Err.Length > 0) { detail = "4x4 " + w44Err; return false; }
             if (w42Err.Length > 0) { detail = "4x2 " + w42Err; return false; }
@@ -167,7 +167,7 @@ namespace MagiaRuniczna
             // Together these prove that the width check tells the two apart.
             if (thinFrac >= TorchMinOpaqueWidthFrac) { detail = "FAIL-old thin torch width " + thinFrac.ToString("0.00") + " should be < " + TorchMinOpaqueWidthFrac; return false; }
             if (thickFrac < TorchMinOpaqueWidthFrac) { detail = "PASS-new torch width " + thickFrac.ToString("0.00") + " < " + TorchMinOpaqueWidthFrac; return false; }
-            string torchErr = MagiaIconRules.Check(torchThick, Side, Side, Side, minOpaqueWidthFrac: 0.20f, minTransparentCornerFrac: 0.85f, requireMost: true);
+            string torchErr = MagiaIconRules.Check(torchThick, Side, Side, Side, minFill: 0.20f, maxFill: 0.85f, centerSolid: true);
             if (torchErr.Length > 0) { detail = "torch thick " + torchErr; return false; }
 
             detail = "ok801 distinct szafa+kolektor icons + torch width FAIL-old thin PASS-new thick";
