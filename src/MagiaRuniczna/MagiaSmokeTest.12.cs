@@ -29,7 +29,7 @@ namespace MagiaRuniczna
                 var dr = rf && DrainListRules.Name("uruz:szal") == "Uruz – szał"
                       && typeof(RuneOfUruz.RuneOfUruzPlugin).Assembly.GetType("RuneOfUruz.UruzStaminaBonus") == null;
 
-                return dr && MagiaSmokeTest.bnj(
+                return dr && MagiaSmokeTest.HasMethods(
                     typeof(RuneOfUruz.UruzEffects), new[] { "FrenzyAdd", "StartFrenzy", "FrenzyTick" });
             }
         }

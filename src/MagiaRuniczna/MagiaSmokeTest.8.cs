@@ -43,7 +43,7 @@ namespace MagiaRuniczna
             {
                 // A glyph point far below the camera (y = -90000) must not score as a screen hit,
                 // so TryGlyphScreenScore returns false and its outputs are ignored.
-                return MagiaSmokeTest.bnj(typeof(RuneOfLaguz.LaguzZone), "LookedAt", "AimingAtOwnSign") && !CircleAimHover.TryGlyphScreenScore(new Vector3(0f, -90000f, 0f), 0.18f, 18f, out float angleDeg, out float distanceDeg);
+                return MagiaSmokeTest.HasMethods(typeof(RuneOfLaguz.LaguzZone), new[] { "LookedAt", "AimingAtOwnSign" }) && !CircleAimHover.TryGlyphScreenScore(new Vector3(0f, -90000f, 0f), 0.18f, 18f, out float angleDeg, out float distanceDeg);
             }
             /// <summary>
             /// The text-renderer test passes if either flag is true and fails only when both are
