@@ -157,6 +157,243 @@ internal static partial class MagiaConverterGeo {
         return z;
     }
 
+    // Wierzchołki dwudziestościanu z ziarna: 0..3 usunięte (20..14 ścian), każdy lekko
+    // przesunięty po sferze i w promieniu, żeby ściany nie były współpłaszczyznowe.
+    private static V3[] Points(int seed) {
+        Random rnd = new Random(seed);
+        List<V3> list = new List<V3>(IcoPoints());
+        int drop = rnd.Next(0, 4);
+        List<V3> gone = new List<V3>();
+        for (int i = 0; i < drop; i++) {
+            // No two removed vertices are neighbours, so no face grows large enough to pass
+            // near the centre.
+            List<int> free = new List<int>();
+            for (int q = 0; q < list.Count; q++) {
+                bool near = false;
+                foreach (V3 g in gone) {
+                    near |= V3.Dot(g, list[q]) > 0.3f;
+                }
+                if (!near) {
+                    free.Add(q);
+                }
+            }
+            if (free.Count == 0) {
+                break;
+            }
+            int pick = free[rnd.Next(free.Count)];
+            gone.Add(list[pick]);
+            list.RemoveAt(pick);
+        }
+        float r = CubeSize * 0.5f;
+        V3[] pts = new V3[list.Count];
+        for (int i = 0; i < pts.Length; i++) {
+            V3 j = new V3((float)rnd.NextDouble() - 0.5f, (float)rnd.NextDouble() - 0.5f,
+                (float)rnd.NextDouble() - 0.5f);
+            V3 d = (list[i] + j * 0.3f).Norm();
+            pts[i] = d * (r * (0.88f + 0.12f * (float)rnd.NextDouble()));
+        }
+        return pts;
+    }
+
+    // Otoczka wypukła (trójkąty o indeksach w pts), nawinięte tak, że Cross(b - a, c - a)
+    // wskazuje na zewnątrz. Dla kilkunastu punktów wystarcza przegląd wszystkich trójek.
+    private static List<int[]> Hull(V3[] pts) {
+        List<int[]> faces = new List<int[]>();
+        int n = pts.Length;
+        for (int i = 0; i < n; i++) {
+            for (int j = i + 1; j < n; j++) {
+                for (int k = j + 1; k < n; k++) {
+                    V3 nr = V3.Cross(pts[j] - pts[i], pts[k] - pts[i]);
+                    if (nr.Len() < 1e-9f) {
+                        continue;
+                    }
+                    bool front = false;
+                    bool back = false;
+                    for (int m = 0; m < n && !(front && back); m++) {
+                        if (m == i || m == j || m == k) {
+                            continue;
+                        }
+                        float d = V3.Dot(nr, pts[m] - pts[i]);
+                        if (d > 1e-9f) {
+                            front = true;
+                        } else if (d < -1e-9f) {
+                            back = true;
+                        } else {
+                            front = back = true;
+                        }
+                    }
+                    if (front && back) {
+                        continue;
+                    }
+                    // All other points behind the plane: the normal already points outward.
+                    faces.Add(back ? new[] { i, j, k } : new[] { i, k, j });
+                }
+            }
+        }
+        return faces;
+    }
+
+    // Każda ściana: ramka (6 trójkątów w podsiatce 0) wokół mniejszego, lekko uniesionego
+    // trójkąta z runą z atlasu (podsiatka 1..3 na zmianę).
+    private static Cube Assemble(V3[] pts, List<int[]> hull, int seed) {
+        Random rnd = new Random(seed ^ 0x5bd1e995);
+        List<float> pos = new List<float>();
+        List<float> nrm = new List<float>();
+        List<float> uv = new List<float>();
+        List<int>[] tris = new List<int>[SubMeshes];
+        for (int s = 0; s < SubMeshes; s++) {
+            tris[s] = new List<int>();
+        }
+        int[] glyphs = new int[hull.Count];
+        float cellUv = (float)CellPx / AtlasSize;
+        for (int f = 0; f < hull.Count; f++) {
+            V3 a = pts[hull[f][0]];
+            V3 b = pts[hull[f][1]];
+            V3 c = pts[hull[f][2]];
+            V3 n = V3.Cross(b - a, c - a).Norm();
+            V3 g = (a + b + c) * (1f / 3f);
+            V3 lift = n * InnerRaise;
+            V3 ia = g + (a - g) * InnerScale + lift;
+            V3 ib = g + (b - g) * InnerScale + lift;
+            V3 ic = g + (c - g) * InnerScale + lift;
+            int v0 = pos.Count / 3;
+            V3[] ring = { a, b, c, ia, ib, ic };
+            foreach (V3 p in ring) {
+                Add(pos, nrm, uv, p, n, FrameUv, FrameUv);
+            }
+            // Edge a-b, b-c, c-a: outer pair and inner pair, same winding as the face.
+            for (int e = 0; e < 3; e++) {
+                int o0 = v0 + e;
+                int o1 = v0 + (e + 1) % 3;
+                int i0 = v0 + 3 + e;
+                int i1 = v0 + 3 + (e + 1) % 3;
+                tris[0].Add(o0); tris[0].Add(o1); tris[0].Add(i1);
+                tris[0].Add(o0); tris[0].Add(i1); tris[0].Add(i0);
+            }
+            // The glyph triangle fits its circumcircle into the atlas cell of its rune.
+            int glyph = rnd.Next(GlyphCount);
+            glyphs[f] = glyph;
+            float cu = (glyph % AtlasCells + 0.5f) * cellUv;
+            float cv = (glyph / AtlasCells + 0.5f) * cellUv;
+            V3 ax = (ia - g - lift).Norm();
+            V3 ay = V3.Cross(n, ax).Norm();
+            float reach = Math.Max((ia - g - lift).Len(), Math.Max((ib - g - lift).Len(), (ic - g - lift).Len()));
+            float k = reach > 1e-9f ? cellUv * 0.5f / reach : 0f;
+            int v1 = pos.Count / 3;
+            V3[] inner = { ia, ib, ic };
+            foreach (V3 p in inner) {
+                V3 l = p - g - lift;
+                Add(pos, nrm, uv, p, n, cu + V3.Dot(l, ax) * k, cv + V3.Dot(l, ay) * k);
+            }
+            List<int> sub = tris[1 + f % (SubMeshes - 1)];
+            sub.Add(v1); sub.Add(v1 + 1); sub.Add(v1 + 2);
+        }
+        Cube cube = new Cube {
+            Pos = pos.ToArray(),
+            Nrm = nrm.ToArray(),
+            Uv = uv.ToArray(),
+            Tris = tris,
+            Faces = hull.Count,
+            Vertices = pos.Count / 3,
+            Triangles = hull.Count * 7,
+            Plain = false,
+            Glyphs = glyphs
+        };
+        return cube;
+    }
+
+    // Zapasowy ośmiościan: 6 wspólnych wierzchołków, 8 trójkątów w jednej podsiatce, bez run.
+    internal static Cube Octahedron() {
+        float r = CubeSize * 0.5f;
+        V3[] p = {
+            new V3(r, 0f, 0f), new V3(-r, 0f, 0f),
+            new V3(0f, r, 0f), new V3(0f, -r, 0f),
+            new V3(0f, 0f, r), new V3(0f, 0f, -r)
+        };
+        List<float> pos = new List<float>();
+        List<float> nrm = new List<float>();
+        List<float> uv = new List<float>();
+        foreach (V3 v in p) {
+            Add(pos, nrm, uv, v, v.Norm(), FrameUv, FrameUv);
+        }
+        List<int>[] tris = new List<int>[SubMeshes];
+        for (int s = 0; s < SubMeshes; s++) {
+            tris[s] = new List<int>();
+        }
+        int[] xs = { 0, 1 };
+        int[] ys = { 2, 3 };
+        int[] zs = { 4, 5 };
+        foreach (int x in xs) {
+            foreach (int y in ys) {
+                foreach (int z in zs) {
+                    // Wind each corner triangle so that its normal points away from the centre.
+                    V3 n = V3.Cross(p[y] - p[x], p[z] - p[x]);
+                    if (V3.Dot(n, p[x] + p[y] + p[z]) > 0f) {
+                        tris[0].Add(x); tris[0].Add(y); tris[0].Add(z);
+                    } else {
+                        tris[0].Add(x); tris[0].Add(z); tris[0].Add(y);
+                    }
+                }
+            }
+        }
+        return new Cube {
+            Pos = pos.ToArray(),
+            Nrm = nrm.ToArray(),
+            Uv = uv.ToArray(),
+            Tris = tris,
+            Faces = 8,
+            Vertices = 6,
+            Triangles = 8,
+            HullVertices = 6,
+            Plain = true,
+            Glyphs = new int[0]
+        };
+    }
+
+    // Każdy trójkąt nawinięty na zewnątrz (normalna ściany i normalne wierzchołków od środka),
+    // UV w 0..1, długości tablic zgodne.
+    private static bool OutwardAndUv(Cube c) {
+        if (c == null || c.Pos == null || c.Nrm == null || c.Uv == null || c.Tris == null) {
+            return false;
+        }
+        int n = c.Pos.Length / 3;
+        if (c.Pos.Length != n * 3 || c.Nrm.Length != n * 3 || c.Uv.Length != n * 2) {
+            return false;
+        }
+        for (int i = 0; i < c.Uv.Length; i++) {
+            if (!(c.Uv[i] >= 0f && c.Uv[i] <= 1f)) {
+                return false;
+            }
+        }
+        foreach (List<int> t in c.Tris) {
+            if (t == null || t.Count % 3 != 0) {
+                return false;
+            }
+            for (int i = 0; i < t.Count; i += 3) {
+                if (t[i] < 0 || t[i] >= n || t[i + 1] < 0 || t[i + 1] >= n || t[i + 2] < 0 || t[i + 2] >= n) {
+                    return false;
+                }
+                V3 a = At(c.Pos, t[i]);
+                V3 b = At(c.Pos, t[i + 1]);
+                V3 d = At(c.Pos, t[i + 2]);
+                V3 g = (a + b + d) * (1f / 3f);
+                if (V3.Dot(V3.Cross(b - a, d - a), g) <= 0f) {
+                    return false;
+                }
+                for (int q = 0; q < 3; q++) {
+                    if (V3.Dot(At(c.Nrm, t[i + q]), At(c.Pos, t[i + q])) <= 0f) {
+                        return false;
+                    }
+                }
+            }
+        }
+        return true;
+    }
+
+    private static V3 At(float[] a, int i) {
+        return new V3(a[i * 3], a[i * 3 + 1], a[i * 3 + 2]);
+    }
+
     private static void Add(List<float> pos, List<float> nrm, List<float> uv,
         V3 p, V3 n, float u, float v) {
         pos.Add(p.X);
