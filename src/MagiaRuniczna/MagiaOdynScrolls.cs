@@ -504,7 +504,7 @@ namespace MagiaRuniczna
         {
             ZNetView nv = go.GetComponent<ZNetView>();
             if (nv != null && nv.IsValid())
-                nv.GetZDO().Set(EndKey, CircleLifetime.NowMs() + (long)seconds * 1000L);
+                nv.GetZDO().Set(EndKey, (long)CircleLifetime.NowMs() + (long)seconds * 1000L);
             if (go.GetComponent<MagiaOdynTimed>() == null)
                 go.AddComponent<MagiaOdynTimed>();
         }

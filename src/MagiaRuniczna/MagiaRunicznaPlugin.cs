@@ -379,7 +379,7 @@ namespace MagiaRuniczna
                     }
                 }
             }
-            string uw;
+            int uw;
             // If no cell qualified, the add is still attempted on the original cell. The result
             // can then be 0, and the caller keeps whatever was not deposited.
             int delivered = MagiaSzafaRules.TryAdd(wall, cell, prefab, count, payload, out uw);

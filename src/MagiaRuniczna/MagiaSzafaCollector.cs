@@ -237,7 +237,9 @@ namespace MagiaRuniczna
         private static RequirementConfig[] Reqs(string text)
         {
             List<RequirementConfig> L = new List<RequirementConfig>();
-            Dictionary<string, int> R = MagiaConverterRules.Recipe(text);
+            Dictionary<string, int> R = new Dictionary<string, int>();
+            foreach (KeyValuePair<string, int> E in MagiaConverterRules.Recipe(text))
+                R[E.Key] = (R.TryGetValue(E.Key, out int had) ? had : 0) + E.Value;
             foreach (KeyValuePair<string, int> Kv in R)
             {
                 // Each recipe entry becomes one requirement with no per-level amount and recovery

@@ -55,7 +55,7 @@ namespace MagiaRuniczna
                     // 0.40.745: jeśli KGun już jest (reload), wyczyść stale Ask.
                     if (z != null && z.GetInt(MagiaWardGun.KGun, 0) > 0)
                     {
-                        MagiaLog.Throttled("ward.awake.kgun", "WardGunPiece (0.40.745): Awake – KGun już ustawiony, skip Ask", 60.0, BepInEx.Logging.LogLevel.Info);
+                        MagiaLog.Throttled("ward.awake.kgun", "WardGunPiece (0.40.745): Awake – KGun już ustawiony, skip Ask", 60f, BepInEx.Logging.LogLevel.Info);
                         _initialRune626 = -1;
                     }
                 }
