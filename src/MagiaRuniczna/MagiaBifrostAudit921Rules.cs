@@ -1,7 +1,6 @@
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Utils;
-using Services;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

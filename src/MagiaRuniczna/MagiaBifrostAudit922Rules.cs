@@ -4,7 +4,6 @@ using System.IO;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Utils;
-using Services;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
