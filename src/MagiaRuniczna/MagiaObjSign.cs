@@ -602,8 +602,8 @@ namespace MagiaRuniczna
                     var cooks = go.GetComponentsInChildren<CookingStation>();
                     for (int i = 0; i < cooks.Length; i++)
                     {
-                        CookingStation.ItemConversion[] conv = cooks[i].m_conversion;
-                        for (int c = 0; conv != null && c < conv.Length; c++)
+                        var conv = cooks[i].m_conversion;
+                        for (int c = 0; conv != null && c < conv.Count; c++)
                         {
                             CookingStation.ItemConversion cv = conv[c];
                             if (cv == null) continue;
