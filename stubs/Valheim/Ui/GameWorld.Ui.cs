@@ -1,6 +1,6 @@
 // The game's stand-in: the UI part of the world's start. StartUi brings up the game's HUD and windows the
 // way the game's scene holds them, each on its own object (their Awake runs as they are added), and the
-// camera; TypeConsole passes a typed line to the console.
+// camera; TypeConsole passes a typed line to the open text dialog or the console.
 using UnityEngine;
 
 internal static partial class GameWorld
@@ -9,6 +9,8 @@ internal static partial class GameWorld
     {
         var gui = new GameObject("_GameMain_GUI");
         Object.DontDestroyOnLoad(gui);
+        gui.AddComponent<RectTransform>();
+        gui.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
         AddUi<Hud>(gui, "hud");
         AddUi<Minimap>(gui, "Minimap");
         AddUi<MessageHud>(gui, "MessageHud");
@@ -32,14 +34,21 @@ internal static partial class GameWorld
 
     private static T AddUi<T>(GameObject parent, string name) where T : Component
     {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go.AddComponent<T>();
+        return UiParts.Child(parent, name).AddComponent<T>();
     }
 
+    // While the text dialog is open (a sign, a portal's tag...) the typed line is its text; otherwise it
+    // goes to the console.
     static partial void TypeConsole(string line, ref bool taken)
     {
-        if (taken || Console.instance == null || string.IsNullOrWhiteSpace(line)) return;
+        if (taken || line == null) return;
+        if (TextInput.IsVisible())
+        {
+            TextInput.instance.OnEnter(line);
+            taken = true;
+            return;
+        }
+        if (Console.instance == null || string.IsNullOrWhiteSpace(line)) return;
         taken = Console.instance.TryRunCommand(line);
     }
 }
