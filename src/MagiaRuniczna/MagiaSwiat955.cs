@@ -167,7 +167,7 @@ namespace MagiaRuniczna
 				Game.SetProfile(ProfileFile, FileHelpers.FileSource.Legacy);
 				World world = World.GetCreateWorld("MagiaTest955", FileHelpers.FileSource.Legacy);
 				ZNet.m_onlineBackend = OnlineBackendType.Steamworks;
-				ZNet.SetServer(online: true, publicServer: false, openServer: false, world.m_name, "", world);
+				ZNet.SetServer(server: true, openServer: false, publicServer: false, world.m_name, "", world);
 				ZNet.ResetServerHost();
 				// The private m_startingWorld flag is set by reflection, as the menu's own start
 				// path would do, before LoadMainScene is called.
