@@ -547,8 +547,8 @@ namespace MagiaRuniczna
                               == "ObciazenieEihwazZwinnyKrokYnaSekundeV1"
                            && DrainListRules.Name("utrzymanie:eihwaz-zwinny-krok").Contains
                                   ("zwinny krok")
-                           && HasHarmonyPatch(typeof(MagiaEihwazLightStep), new[] { "JumpPost", "RunPost" })
-                           && HasHarmonyPatch(typeof(MagiaLmbExtras), new[] { "LightStepCast" })
+                           && HasMethods(typeof(MagiaEihwazLightStep), new[] { "JumpPost", "RunPost" })
+                           && HasMethods(typeof(MagiaLmbExtras), new[] { "LightStepCast" })
                            && Array.IndexOf(EihwazLightStepRules.OldKeys,
                                   "ObciazenieEihwazUdzwigYnaPoziomV1") >= 0
                            && typeof(MagiaLmbExtras).GetMethod("CarryBuff",

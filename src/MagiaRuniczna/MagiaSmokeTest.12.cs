@@ -11,6 +11,10 @@ namespace MagiaRuniczna
     {
         private sealed partial class apb
         {
+            // Szczegóły obu samobadań Uruza (wypełnia hgw).
+            public string d595sz;
+            public string d530sz;
+
             internal bool hgw()
             {
                 // Both rule self-tests must pass before the default settings are checked; && stops

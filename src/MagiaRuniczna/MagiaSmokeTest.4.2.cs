@@ -257,8 +257,8 @@ namespace MagiaRuniczna
                                 == "ObciazenieEihwazZwinnyKrokYnaSekundeV1"
                          && DrainListRules.Name("utrzymanie:eihwaz-zwinny-krok")
                                 .Contains("zwinny krok")
-                         && Hp(typeof(MagiaEihwazLightStep), new[] { "JumpPost", "RunPost" })
-                         && Hp(typeof(MagiaLmbExtras), new[] { "LightStepCast" })
+                         && HasMethods(typeof(MagiaEihwazLightStep), new[] { "JumpPost", "RunPost" })
+                         && HasMethods(typeof(MagiaLmbExtras), new[] { "LightStepCast" })
                          && Array.IndexOf(EihwazLightStepRules.OldKeys,
                                 "ObciazenieEihwazUdzwigYnaPoziomV1") >= 0
                          && typeof(MagiaLmbExtras).GetMethod("CarryBuff",
@@ -295,7 +295,7 @@ namespace MagiaRuniczna
                                    .GetType("RuneOfUruz.UruzStaminaBonus") == null;
                 // Szał obsługuje UruzEffects.
                 bool host = retired
-                         && Hp(typeof(RuneOfUruz.UruzEffects),
+                         && HasMethods(typeof(RuneOfUruz.UruzEffects),
                                new[] { "FrenzyAdd", "StartFrenzy", "FrenzyTick" });
                 bool ok = host;
                 return ok;
