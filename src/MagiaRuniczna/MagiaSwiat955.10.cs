@@ -138,7 +138,7 @@ namespace MagiaRuniczna
             yield return new WaitForSeconds(9f);
             // The stage is identified by the prefab name found at each spawn point after growth.
             // The young tree is looked up at the same ground point it was spawned at.
-            string kielNa = bby(gp), mlodeNa = bby(Ground961(gp + right * 8f));
+            string kielNa = RainbowTreeAt(gp), mlodeNa = RainbowTreeAt(Ground961(gp + right * 8f));
             string wzr = "wzrost po etapie: kiełek → " + kielNa + ", młode → " + mlodeNa;
             // Expected outcome: the sprout becomes the young tree, and the young tree becomes the
             // mature one.

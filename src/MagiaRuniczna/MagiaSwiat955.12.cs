@@ -1081,7 +1081,7 @@ namespace MagiaRuniczna
                     Traverse vis = Traverse.Create(p.GetComponent<VisEquipment>());
                     GameObject rightBack = vis.Field("m_rightBackItemInstance").GetValue<GameObject>();
                     GameObject leftBack = vis.Field("m_leftBackItemInstance").GetValue<GameObject>();
-                    backInfo = "prawa na plecach " + DescribeBack(rightBack) + ", lewa na plecach " + DescribeBack(leftBack);
+                    backInfo = "prawa na plecach " + DescribeBounds(rightBack) + ", lewa na plecach " + DescribeBounds(leftBack);
                 }
                 catch (Exception ex) { MagiaLog.Site("MagiaSwiat956.Back", ex); }
                 Vector3 bp = p.transform.position;

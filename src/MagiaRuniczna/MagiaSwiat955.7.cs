@@ -27,15 +27,15 @@ internal static partial class MagiaSwiat955
                 Give(pl, "MagiaRuniczna_TeczoweDrewno", 1);
                 Give(pl, "MagiaRuniczna_SadzonkaTeczowa", 1);
             }
-            string wood = bbx("$item_mr960_teczowe_drewno");
-            string tname = bbx("$piece_mr960_teczowe_drzewo");
-            string sap = bbx("$item_mr960_sadzonka_teczowa");
+            string wood = Loc("$item_mr960_teczowe_drewno");
+            string tname = Loc("$piece_mr960_teczowe_drzewo");
+            string sap = Loc("$item_mr960_sadzonka_teczowa");
             ItemDrop.ItemData wd = Find(pl, "MagiaRuniczna_TeczoweDrewno");
             ItemDrop.ItemData sp = Find(pl, "MagiaRuniczna_SadzonkaTeczowa");
             string hud = wd != null && wd.m_shared != null ? wd.m_shared.m_name : "";
             string hus = sp != null && sp.m_shared != null ? sp.m_shared.m_name : "";
-            if (!string.IsNullOrEmpty(hud)) hud = bbx(hud);
-            if (!string.IsNullOrEmpty(hus)) hus = bbx(hus);
+            if (!string.IsNullOrEmpty(hud)) hud = Loc(hud);
+            if (!string.IsNullOrEmpty(hus)) hus = Loc(hus);
             R("jotun nazwy: drzewo=[" + tname + "] drewno=[" + wood + " / " + hud +
               "] sadzonka=[" + sap + " / " + hus + "] prefaby=" +
               "MagiaRuniczna_TeczoweDrzewo,MagiaRuniczna_TeczoweDrewno,MagiaRuniczna_SadzonkaTeczowa");

@@ -207,7 +207,7 @@ namespace MagiaRuniczna
 				}
 				else if (flagMode == "956")
 				{
-					it = InWorld956();
+					it = Run956();
 				}
 				else
 				{
