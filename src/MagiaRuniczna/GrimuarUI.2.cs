@@ -260,7 +260,7 @@ namespace MagiaRuniczna
             // disabled.
             GUI.enabled = hasBook && canAfford;
             DrawBorder(new Rect(unlockBtn.x - 2f, unlockBtn.y - 2f, unlockBtn.width + 4f, unlockBtn.height + 4f), 2f, _goldSoft);
-            if (GUI.Button(unlockBtn, label, FitText(unlockBtn, label, _btnGrant))) TryUnlockRune(card, 1);
+            if (GUI.Button(unlockBtn, label, Fit956(unlockBtn, label, _btnGrant))) TryUnlockRune(card, 1);
             GUI.enabled = true;
             y += btnH;
             return y - area.y;
