@@ -452,10 +452,10 @@ namespace MagiaRuniczna
             var order = new System.Text.StringBuilder();
             var entries = new List<MagiaControlsGate.Entry>
             {
-                new MagiaControlsGate.Entry("A", new MagiaControlsGate.Rule(() => order.Append('A')), null),
-                new MagiaControlsGate.Entry("B", new MagiaControlsGate.Rule(() => order.Append('B')), null),
-                new MagiaControlsGate.Entry("C", new MagiaControlsGate.Rule(() => order.Append('C')), null),
-                new MagiaControlsGate.Entry("D", null, new MagiaControlsGate.FullRule(() => order.Append('D'))),
+                new MagiaControlsGate.Entry("A", new MagiaControlsGate.Rule((Player p, ref bool a, ref bool ah, ref bool s, ref bool sh, ref bool b, ref bool bh, ref bool j) => order.Append('A')), null),
+                new MagiaControlsGate.Entry("B", new MagiaControlsGate.Rule((Player p, ref bool a, ref bool ah, ref bool s, ref bool sh, ref bool b, ref bool bh, ref bool j) => order.Append('B')), null),
+                new MagiaControlsGate.Entry("C", new MagiaControlsGate.Rule((Player p, ref bool a, ref bool ah, ref bool s, ref bool sh, ref bool b, ref bool bh, ref bool j) => order.Append('C')), null),
+                new MagiaControlsGate.Entry("D", null, new MagiaControlsGate.FullRule((Player p, ref Vector3 m, ref bool a, ref bool ah, ref bool s, ref bool sh, ref bool b, ref bool bh, ref bool j, ref bool c, ref bool r, ref bool ar, ref bool d) => order.Append('D'))),
             };
             // All flags start true. The expected result shows the gate clears attack, jump, move
             // and tool, zeroes the move vector, and leaves the rest untouched.
