@@ -4,6 +4,18 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+// The game's RPCs on one machine: a call goes through the object's view to its owner (here) when the
+// object has a network view, else it is handled at once.
+internal static class Rpc
+{
+    internal static bool Send(ZNetView nview, string method, params object[] args)
+    {
+        if (nview == null || !nview.IsValid() || ZRoutedRpc.instance == null) return false;
+        nview.InvokeRPC(method, args);
+        return true;
+    }
+}
+
 public interface IDestructible
 {
     DestructibleType GetDestructibleType();
@@ -123,6 +135,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_animEvent = GetComponentInChildren<CharacterAnimEvent>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
+        if (m_nview != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         m_currentHealth = -1f;
         SetupMaxHealth();
     }
@@ -165,6 +178,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         else if (!m_onGround) vy -= 20f * dt;
         else if (vy < 0f) vy = 0f;
         m_currentVel = new Vector3(horizontal.x, vy, horizontal.z);
+        if (m_body != null) m_body.linearVelocity = m_currentVel;
         if (m_currentVel.sqrMagnitude <= 0f) return;
         Vector3 pos = transform.position + m_currentVel * dt;
         if (!m_flying)
@@ -208,10 +222,14 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
     protected void ResetGroundContact() { m_onGround = false; m_lastGroundTouch = 0f; }
     protected virtual void UpdateGroundTilt(float dt) { }
+    // A creature turns toward where it walks, or else toward where it looks; the player turns with the mouse.
     protected void UpdateRotation(float turnSpeed, float dt, bool smooth)
     {
-        if (m_moveDir.sqrMagnitude > 0.0001f && !IsPlayer())
-            transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized == Vector3.zero ? transform.forward : new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized), turnSpeed * dt);
+        if (IsPlayer()) return;
+        Vector3 dir = m_moveDir.sqrMagnitude > 0.0001f ? m_moveDir : m_lookDir;
+        dir.y = 0f;
+        if (dir.sqrMagnitude < 0.0001f) return;
+        transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(dir.normalized), turnSpeed * dt);
     }
     private void UpdateStagger(float dt) { if (m_staggerTimer > 0f) m_staggerTimer -= dt; m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * 0.1f * dt); }
 
@@ -252,7 +270,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual void Damage(HitData hit)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
-        RPC_Damage(0L, hit);
+        if (!Rpc.Send(m_nview, "RPC_Damage", hit.Clone())) RPC_Damage(0L, hit);
     }
     protected virtual void RPC_Damage(long sender, HitData hit)
     {
@@ -458,7 +476,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected virtual float GetJumpStaminaUsage() => 0f;
     public float GetJogSpeedFactor() => 1f;
     public float GetRunSpeedFactor() => 1f;
-    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+    public Vector3 GetCenterPoint() => m_collider != null ? m_collider.bounds.center : transform.position + Vector3.up;
     public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
     public float GetRadius() => 0.5f;
     public float GetHeight() => 2f;
