@@ -163,17 +163,6 @@ public partial class GrimuarUI : MonoBehaviour
         return d;
     }
 
-    // One rune's entry: identity, hand, E and circle texts, each in Polish then English.
-    private static void W(Dictionary<MagiaRuneId, WhereDef> d, MagiaRuneId id, string idPl, string idEn,
-        string handPl, string handEn, string ePl, string eEn, string circlePl, string circleEn)
-    {
-        d[id] = new WhereDef
-        {
-            Id = id, IdPl = idPl, IdEn = idEn, HandPl = handPl, HandEn = handEn,
-            EPl = ePl, EEn = eEn, CirclePl = circlePl, CircleEn = circleEn
-        };
-    }
-
     internal static string WhereCfg(MagiaRuneId id, string key, bool pct)
     {
         // Any failure while reading the live config is logged and falls through to the "?"
