@@ -83,8 +83,9 @@ namespace MagiaRuniczna
         private static void FixMeadBases()
         {
             var fp = FermenterMap();
-            foreach (var mead in MagiaKociolek944Catalog.Meads)
+            for (int mi = 0; mi < MagiaKociolek944Catalog.Meads.Length; mi++)
             {
+                ref var mead = ref MagiaKociolek944Catalog.Meads[mi];
                 var fixedBase = MagiaRules966.FixMeadBase(mead.BasePrefab);
                 string fromFermenter;
                 // A non-empty fermenter base wins over the rule-based fix.

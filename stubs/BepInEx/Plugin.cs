@@ -38,6 +38,13 @@ namespace BepInEx
         public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
+    public static class MetadataHelper
+    {
+        // The [BepInPlugin] of a plug-in object or type.
+        public static BepInPlugin GetMetadata(object plugin) => plugin == null ? null
+            : (BepInPlugin)Attribute.GetCustomAttribute(plugin as Type ?? plugin.GetType(), typeof(BepInPlugin));
+    }
+
     public static class Paths
     {
         private static string s_root = Path.Combine(AppContext.BaseDirectory, "BepInEx");

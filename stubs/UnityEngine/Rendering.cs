@@ -231,6 +231,7 @@ namespace UnityEngine
         public bool HasProperty(string n) => m_props.v.ContainsKey(Shader.PropertyToID(n));
         public bool HasProperty(int id) => m_props.v.ContainsKey(id);
         public bool HasColor(string n) => HasProperty(n);
+        public bool HasColor(int id) => HasProperty(id);
         public bool HasFloat(string n) => HasProperty(n);
     }
 
@@ -331,6 +332,7 @@ namespace UnityEngine
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip) => CopyPixels(src, dst);
         public static void DrawTexture(Rect screenRect, Texture texture) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
+        public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Color color, Material mat) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }

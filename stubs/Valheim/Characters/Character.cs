@@ -481,7 +481,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float GetRadius() => 0.5f;
     public float GetHeight() => 2f;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
-    public Transform GetHeadPoint() => m_head != null ? m_head : transform;
+    public Vector3 GetHeadPoint() => (m_head != null ? m_head : transform).position;
     public Ship GetStandingOnShip() => null;
 
     // Everyone in the world.

@@ -68,7 +68,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public bool m_dontScale;
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
-    public int m_respawnTimeMinutes;
+    public float m_respawnTimeMinutes;
     public float m_spawnOffset = 0.5f;
     public EffectList m_pickEffector = new EffectList();
     public bool m_useInteractAnimation;

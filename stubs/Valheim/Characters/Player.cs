@@ -487,7 +487,7 @@ public class Player : Humanoid
     }
     internal void OnSkillLevelup(Skills.SkillType skill, float level)
     {
-        m_skillLevelupEffects.Create(GetHeadPoint().position, transform.rotation, GetHeadPoint());
+        m_skillLevelupEffects.Create(GetHeadPoint(), transform.rotation, m_head != null ? m_head : transform);
     }
 
     // Known recipes, pieces, items.

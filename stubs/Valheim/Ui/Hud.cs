@@ -209,6 +209,46 @@ public class BuildUi : MonoBehaviour
 {
     public bool m_open;
     public int m_selectedList;
+    private readonly List<PieceTagList> m_pieceLists = new List<PieceTagList> { new ByUsagePieceList(), new ByMaterialPieceList() };
+    private readonly List<Piece> m_shown = new List<Piece>();
 
     public void SelectPieceList(int list, bool playSound) => m_selectedList = list;
+
+    // The build menu shows the pieces of the held tool's table under one tag of the selected list.
+    private void SetCurrentTag(int tag, bool playSound)
+    {
+        Player p = Player.m_localPlayer;
+        PieceTable table = p != null ? (PieceTable)typeof(Player).GetField("m_buildPieces", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(p) : null;
+        m_shown.Clear();
+        if (table != null) m_pieceLists[Mathf.Clamp(m_selectedList, 0, m_pieceLists.Count - 1)].GetAvailablePiecesWithTag(tag, table, m_shown);
+    }
+}
+
+// The build menu's ways of grouping a piece table: by usage (the piece's category) and by material.
+public abstract class PieceTagList
+{
+    public int TagCount => (int)Piece.PieceCategory.Max;
+    public string GetTagDisplayName(int index) => ((Piece.PieceCategory)index).ToString();
+    public int GetTagIdByIndex(int index) => index;
+    public virtual void GetAvailablePiecesWithTag(int tagId, PieceTable pieceTable, IList<Piece> resultOut)
+    {
+        foreach (GameObject go in pieceTable.m_pieces)
+        {
+            Piece piece = go != null ? go.GetComponent<Piece>() : null;
+            if (piece != null && (int)piece.m_category == tagId) resultOut.Add(piece);
+        }
+    }
+}
+public class ByUsagePieceList : PieceTagList { }
+public class ByMaterialPieceList : PieceTagList
+{
+    public override void GetAvailablePiecesWithTag(int tagId, PieceTable pieceTable, IList<Piece> resultOut)
+    {
+        base.GetAvailablePiecesWithTag(tagId, pieceTable, resultOut);
+        var sorted = new List<Piece>(resultOut);
+        sorted.Sort((a, b) => string.CompareOrdinal(a.m_resources.Length > 0 && a.m_resources[0].m_resItem != null ? a.m_resources[0].m_resItem.name : "",
+                                                    b.m_resources.Length > 0 && b.m_resources[0].m_resItem != null ? b.m_resources[0].m_resItem.name : ""));
+        resultOut.Clear();
+        foreach (Piece piece in sorted) resultOut.Add(piece);
+    }
 }

@@ -6,6 +6,7 @@ public class Raven : MonoBehaviour
 {
     public GameObject m_visual;
     public bool m_isMunin;
+    public EffectList m_idleEffect = new EffectList();
 
     public void Awake()
     {

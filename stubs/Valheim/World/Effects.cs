@@ -26,7 +26,7 @@ public class EffectList
         foreach (var e in m_effectPrefabs) if (e.m_enabled) return true;
         return false;
     }
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID owner = default)
     {
         var made = new List<GameObject>();
         if (m_effectPrefabs == null) return made.ToArray();
@@ -66,7 +66,7 @@ public class AudioMan : MonoBehaviour
     public static AudioMan instance;
     public AudioMixer m_masterMixer;
     public AudioMixerGroup m_ambientMixer;
-    public AudioSource m_windAudio;
+    public AudioClip m_windAudio;
     private AudioListener m_activeListener;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }

@@ -49,6 +49,7 @@ public class WorldGenerator
     public float GetHeight(float wx, float wy) => Mathf.Max(GetBaseHeight(wx, wy), -0.15f) * 200f + (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) - 4f;
     public float GetHeight(float wx, float wy, out Color mask) { mask = Color.black; return GetHeight(wx, wy); }
     public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask) => GetHeight(wx, wy, out mask);
+    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration, bool noCache) => GetHeight(wx, wy, out mask);
     public static float GetForestFactor(Vector3 pos) => Mathf.PerlinNoise(pos.x * 0.01f, pos.z * 0.01f) * 1.5f;
     public static float GetAshlandsOceanGradient(Vector3 pos) => Mathf.Clamp01((-pos.z - 10000f) / 500f);
 }
