@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 
 namespace MagiaRuniczna
 {
@@ -9,7 +10,7 @@ namespace MagiaRuniczna
     {
         internal const double Rim = 9800.0, BandWarp = 300.0, BlendIn = 60.0;
         internal const double EdgeOld = 7000.0, EdgeSmall = 7250.0, EdgeSmaller = 7400.0;
-        internal const double Cell = 300.0, Floor = 10.0, Wall = 26.0, FloorY = 29.8;
+        internal const double Cell = 300.0, Floor = 10.0, Wall = 26.0, FloorY = 29.8, CrackDepth = 10.0;
 
         // Stan świata: światy od 0.42.206 mniejsze, od 0.42.210 jeszcze mniejsze, od 0.42.200 niższe ściany.
         internal static bool WorldSmall206 = true, WorldSmaller210 = true, WorldRelief200 = true;
@@ -137,24 +138,55 @@ namespace MagiaRuniczna
         internal static double Lower(double v) { return Relief200 ? MagiaKraina4200Rules.Cap(v) : v; }
 
         // ---- cenoty i iglice ----
+        // Opis komórki cenoty/iglicy liczony raz (wątki ozdób czytają równolegle); null = brak.
+        private static readonly ConcurrentDictionary<(int, long, long, int, bool), double[]> s_cells = new ConcurrentDictionary<(int, long, long, int, bool), double[]>();
+
+        private static double[] CellOf(int seed, long i, long j, int kind)
+        {
+            var key = (seed, i, j, kind, Small206);
+            double[] d;
+            if (s_cells.TryGetValue(key, out d)) return d;
+            d = kind == 0 ? MakeCenote(seed, i, j) : MakeSpire(seed, i, j);
+            if (s_cells.Count > 200000) s_cells.Clear();
+            s_cells[key] = d;
+            return d;
+        }
+
+        private const double CenoteGrid = 600, SpireGrid = 700;
+
+        private static double[] MakeCenote(int seed, long i, long j)
+        {
+            if (Hash(seed, i, j, 31) >= 0.35) return null;
+            double px = (i + 0.2 + 0.6 * Hash(seed, i, j, 32)) * CenoteGrid, pz = (j + 0.2 + 0.6 * Hash(seed, i, j, 33)) * CenoteGrid;
+            double pr = 14 + 8 * Hash(seed, i, j, 34);
+            if (GorgeDist(seed, px, pz) < pr + Wall + 20 || !IsKraina(seed, px, pz)) return null;
+            double a = Hash(seed, i, j, 35) * 2 * Math.PI;
+            return new[] { px, pz, pr, px + Math.Cos(a) * pr * 0.2, pz + Math.Sin(a) * pr * 0.2, pr * 0.6 };
+        }
+
+        private static double[] MakeSpire(int seed, long i, long j)
+        {
+            if (Hash(seed, i, j, 41) >= 0.3) return null;
+            double px = (i + 0.2 + 0.6 * Hash(seed, i, j, 42)) * SpireGrid, pz = (j + 0.2 + 0.6 * Hash(seed, i, j, 43)) * SpireGrid;
+            if (GorgeDist(seed, px, pz) < Wall + 30 || !IsKraina(seed, px, pz)) return null;
+            double a = Hash(seed, i, j, 44) * 2 * Math.PI, sep = 12 + 8 * Hash(seed, i, j, 45);
+            double r1 = 4 + 3 * Hash(seed, i, j, 46), r2 = 3 + 3 * Hash(seed, i, j, 47);
+            return new[] { px, pz, r1, 25 + 20 * Hash(seed, i, j, 48), px + Math.Cos(a) * sep, pz + Math.Sin(a) * sep, r2, 18 + 16 * Hash(seed, i, j, 49) };
+        }
+
         internal static bool CenoteAt(int seed, double x, double z, double margin,
             out double cx, out double cz, out double r, out double poolX, out double poolZ, out double poolR)
         {
             cx = cz = r = poolX = poolZ = poolR = 0;
-            const double G = 600;
-            long gi = (long)Math.Floor(x / G), gj = (long)Math.Floor(z / G);
+            long gi = (long)Math.Floor(x / CenoteGrid), gj = (long)Math.Floor(z / CenoteGrid);
             for (long i = gi - 1; i <= gi + 1; i++)
                 for (long j = gj - 1; j <= gj + 1; j++)
                 {
-                    if (Hash(seed, i, j, 31) >= 0.35) continue;
-                    double px = (i + 0.2 + 0.6 * Hash(seed, i, j, 32)) * G, pz = (j + 0.2 + 0.6 * Hash(seed, i, j, 33)) * G;
-                    double pr = 14 + 8 * Hash(seed, i, j, 34);
-                    if (GorgeDist(seed, px, pz) < pr + Wall + 20 || !IsKraina(seed, px, pz)) continue;
-                    double d = Math.Sqrt((px - x) * (px - x) + (pz - z) * (pz - z));
-                    if (d >= pr + margin) continue;
-                    cx = px; cz = pz; r = pr;
-                    double a = Hash(seed, i, j, 35) * 2 * Math.PI;
-                    poolR = pr * 0.6; poolX = px + Math.Cos(a) * pr * 0.2; poolZ = pz + Math.Sin(a) * pr * 0.2;
+                    double[] c = CellOf(seed, i, j, 0);
+                    if (c == null) continue;
+                    double d = Math.Sqrt((c[0] - x) * (c[0] - x) + (c[1] - z) * (c[1] - z));
+                    if (d >= c[2] + margin) continue;
+                    cx = c[0]; cz = c[1]; r = c[2]; poolX = c[3]; poolZ = c[4]; poolR = c[5];
                     return true;
                 }
             return false;
@@ -165,24 +197,42 @@ namespace MagiaRuniczna
             out double s2x, out double s2z, out double s2r, out double s2h)
         {
             s1x = s1z = s1r = s1h = s2x = s2z = s2r = s2h = 0;
-            const double G = 700;
-            long gi = (long)Math.Floor(x / G), gj = (long)Math.Floor(z / G);
+            long gi = (long)Math.Floor(x / SpireGrid), gj = (long)Math.Floor(z / SpireGrid);
             for (long i = gi - 1; i <= gi + 1; i++)
                 for (long j = gj - 1; j <= gj + 1; j++)
                 {
-                    if (Hash(seed, i, j, 41) >= 0.3) continue;
-                    double px = (i + 0.2 + 0.6 * Hash(seed, i, j, 42)) * G, pz = (j + 0.2 + 0.6 * Hash(seed, i, j, 43)) * G;
-                    if (GorgeDist(seed, px, pz) < Wall + 30 || !IsKraina(seed, px, pz)) continue;
-                    double a = Hash(seed, i, j, 44) * 2 * Math.PI, sep = 12 + 8 * Hash(seed, i, j, 45);
-                    double r1 = 4 + 3 * Hash(seed, i, j, 46), r2 = 3 + 3 * Hash(seed, i, j, 47);
-                    double ax = px, az = pz, bx = px + Math.Cos(a) * sep, bz = pz + Math.Sin(a) * sep;
-                    double da = Math.Sqrt((ax - x) * (ax - x) + (az - z) * (az - z)), db = Math.Sqrt((bx - x) * (bx - x) + (bz - z) * (bz - z));
-                    if (da >= r1 + margin && db >= r2 + margin) continue;
-                    s1x = ax; s1z = az; s1r = r1; s1h = 25 + 20 * Hash(seed, i, j, 48);
-                    s2x = bx; s2z = bz; s2r = r2; s2h = 18 + 16 * Hash(seed, i, j, 49);
+                    double[] c = CellOf(seed, i, j, 1);
+                    if (c == null) continue;
+                    double da = Math.Sqrt((c[0] - x) * (c[0] - x) + (c[1] - z) * (c[1] - z)), db = Math.Sqrt((c[4] - x) * (c[4] - x) + (c[5] - z) * (c[5] - z));
+                    if (da >= c[2] + margin && db >= c[6] + margin) continue;
+                    s1x = c[0]; s1z = c[1]; s1r = c[2]; s1h = c[3];
+                    s2x = c[4]; s2z = c[5]; s2r = c[6]; s2h = c[7];
                     return true;
                 }
             return false;
+        }
+
+        // ---- szczeliny ----
+        internal const double CrackCell = 220.0;
+
+        /// <summary>
+        /// Wąska szczelina w płaskowyżu (0..1 głębokości) tam, gdzie sieć szczelin jest czynna:
+        /// ściany pionowe, szerokość 4–7 m, głębokość 10 m.
+        /// </summary>
+        private static double Crack(int seed, double x, double z)
+        {
+            if (Fbm(seed, x / 350.0, z / 350.0, 71, 2) < 0.56) return 0;
+            long cx = (long)Math.Floor(x / CrackCell), cz = (long)Math.Floor(z / CrackCell);
+            double d1 = double.MaxValue, d2 = double.MaxValue;
+            for (long i = cx - 1; i <= cx + 1; i++)
+                for (long j = cz - 1; j <= cz + 1; j++)
+                {
+                    double px = (i + 0.1 + 0.8 * Hash(seed, i, j, 72)) * CrackCell, pz = (j + 0.1 + 0.8 * Hash(seed, i, j, 73)) * CrackCell;
+                    double d = Math.Sqrt((px - x) * (px - x) + (pz - z) * (pz - z));
+                    if (d < d1) { d2 = d1; d1 = d; } else if (d < d2) d2 = d;
+                }
+            double cd = (d2 - d1) * 0.5, w = 2 + 1.5 * Fbm(seed, x / 60.0, z / 60.0, 74, 1);
+            return SStep(w, w - 0.8, cd);
         }
 
         // ---- wysokość ----
@@ -200,8 +250,14 @@ namespace MagiaRuniczna
             double rough = 0.25 * (Fbm(seed, x / 30.0, z / 30.0, 5, 1) - 0.5);
             // Taras w połowie wysokości, wierzch z drobną chropowatością.
             double rel = p < 0.5 ? lo * (p / 0.5) : lo + (hi - lo) * (p - 0.5) / 0.5 + rough * (p - 0.5) * 2;
-            double h = p <= 0 ? FloorY : 30 + rel;
+            double fy = FloorAt(seed, x, z);
+            double h = p <= 0 ? fy : Math.Max(fy, 30 + rel);
             mask = 1 - p;
+            if (p >= 1 && gd > Floor + Wall + 12)
+            {
+                double k = Crack(seed, x, z);
+                if (k > 0) { h -= CrackDepth * k; mask = Math.Max(mask, k); }
+            }
             if (CenoteAt(seed, x, z, 0, out double ccx, out double ccz, out double cr, out _, out _, out _))
             {
                 double d = Math.Sqrt((ccx - x) * (ccx - x) + (ccz - z) * (ccz - z));
@@ -224,10 +280,19 @@ namespace MagiaRuniczna
         /// <summary>Przy wodzie: dno wąwozu albo cenoty (do 0,7 m nad lustrem).</summary>
         internal static bool Wet(int seed, double x, double z) { return Height(seed, x, z) < 30.7; }
 
-        /// <summary>Zalany odcinek wąwozu: przy dnie i w połowie odcinków (szum wzdłuż sieci).</summary>
+        /// <summary>Zalany odcinek wąwozu: przy dnie, tam gdzie dno schodzi pod lustro wody.</summary>
         internal static bool Flooded(int seed, double x, double z)
         {
-            return GorgeDist(seed, x, z) < Floor + 8 && Fbm(seed, x / 200.0, z / 200.0, 61, 2) > 0.5;
+            return GorgeDist(seed, x, z) < Floor + 8 && FloorNoise(seed, x, z) < 0.5;
+        }
+
+        private static double FloorNoise(int seed, double x, double z) { return Fbm(seed, x / 250.0, z / 250.0, 23, 2); }
+
+        /// <summary>Dno wąwozu: zalane odcinki pod lustrem (29,6 m), suche do 33,6 m.</summary>
+        private static double FloorAt(int seed, double x, double z)
+        {
+            // Dno nie jest idealnie płaskie: drobne nierówności do ±0,15 m.
+            return FloorY - 0.2 + 4.0 * SStep(0.45, 0.65, FloorNoise(seed, x, z)) + 0.3 * (Lattice(seed, x / 7.0, z / 7.0, 29) - 0.5);
         }
 
         internal static bool SelfTest(out string why)
@@ -241,7 +306,7 @@ namespace MagiaRuniczna
                 for (double z = -1000; z < 1000; z += 113)
                 {
                     double h = Sample(seed, x, z, out double m);
-                    if (double.IsNaN(h) || h < FloorY - 1e-9 || h > 200 || m < 0 || m > 1) { why = "wysokość " + x + "," + z; return false; }
+                    if (double.IsNaN(h) || h < FloorY - 0.4 - 1e-9 || h > 200 || m < 0 || m > 1) { why = "wysokość " + x + "," + z; return false; }
                     double f = Fbm(seed, x, z, 3, 3), hs = Hash(seed, (long)x, (long)z, 7);
                     if (f < 0 || f > 1 || hs < 0 || hs >= 1) { why = "szum"; return false; }
                 }
