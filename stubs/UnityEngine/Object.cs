@@ -19,7 +19,7 @@ namespace UnityEngine
         // Every object made, so that Resources.FindObjectsOfTypeAll can list the live ones.
         private static readonly List<WeakReference<Object>> s_all = new List<WeakReference<Object>>();
         private static int s_prune = 1024;
-        protected Object()
+        public Object()
         {
             lock (s_all)
             {
@@ -60,7 +60,11 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)EngineScene.Clone(original, null, false, Vector3.zero, Quaternion.identity);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineScene.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)EngineScene.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        {
+            var t = (original as GameObject)?.transform ?? (original as Component)?.transform;
+            return worldPositionStays && t != null ? (T)EngineScene.Clone(original, parent, true, t.position, t.rotation) : (T)EngineScene.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
+        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)EngineScene.Clone(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)EngineScene.Clone(original, parent, true, position, rotation);
         public static Object Instantiate(Object original) => EngineScene.Clone(original, null, false, Vector3.zero, Quaternion.identity);
@@ -100,6 +104,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
         public Component GetComponentInChildren(Type t) => m_go.GetComponentInChildren(t);
+        public Component GetComponentInChildren(Type t, bool includeInactive) => m_go.GetComponentInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type t) => m_go.GetComponentInParent(t);

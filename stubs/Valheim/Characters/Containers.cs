@@ -24,6 +24,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_rootObjectOverride;
     public Vagon m_wagon;
     public GameObject m_destroyedLootPrefab;
+    public PlayerStatType m_discoverStat;
+    public Action m_onTakeAllSuccess;
     protected Inventory m_inventory;
     protected ZNetView m_nview;
     protected Piece m_piece;
@@ -36,6 +38,15 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_piece = GetComponent<Piece>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged = (Action)Delegate.Combine(m_inventory.m_onChanged, new Action(OnContainerChanged));
+        if (m_nview != null)
+        {
+            m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
+            m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenResponse);
+            m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
+            m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
+            m_nview.Register<long>("RPC_RequestTakeAll", RPC_RequestTakeAll);
+            m_nview.Register<bool>("RPC_TakeAllResponse", RPC_TakeAllResponse);
+        }
         if (m_nview != null && m_nview.IsValid()) Load();
     }
     private void OnContainerChanged() { if (m_loading || !IsOwner()) return; Save(); }
@@ -70,7 +81,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position)) return false;
         if (!CheckAccess(player.GetPlayerID())) { character.Message(MessageHud.MessageType.Center, "$msg_cantopen"); return false; }
         if (IsInUse()) { character.Message(MessageHud.MessageType.Center, "$msg_inuse"); return false; }
-        RPC_OpenResponse(0L, true);
+        if (!Rpc.Send(m_nview, "RPC_RequestOpen", player.GetPlayerID())) RPC_OpenResponse(0L, true);
         return true;
     }
     private void RPC_OpenResponse(long uid, bool granted)
@@ -90,16 +101,23 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             default: return true;
         }
     }
-    public bool IsInUse() => m_inUse;
+    public bool IsInUse() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1 : m_inUse;
+    public bool CanBeRemoved() => m_inventory.NrOfItems() == 0;
     public void SetInUse(bool inUse)
     {
-        if (m_inUse == inUse) return;
+        if (IsInUse() == inUse) return;
         m_inUse = inUse;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
         if (m_open != null) m_open.SetActive(inUse);
         if (m_closed != null) m_closed.SetActive(!inUse);
         if (inUse) m_openEffects.Create(transform.position, transform.rotation); else m_closeEffects.Create(transform.position, transform.rotation);
     }
-    public bool StackAll() { var p = Player.m_localPlayer; if (p == null) return false; RPC_StackResponse(0L, true); return true; }
+    // The owner answers whether the chest may be opened, stacked into or emptied (not while someone else uses it).
+    private void RPC_RequestOpen(long uid, long playerID) => Respond(uid, "RPC_OpenResponse", !IsInUse() && CheckAccess(playerID));
+    private void RPC_RequestStack(long uid, long playerID) => Respond(uid, "RPC_StackResponse", CheckAccess(playerID));
+    private void RPC_RequestTakeAll(long uid, long playerID) => Respond(uid, "RPC_TakeAllResponse", CheckAccess(playerID));
+    private void Respond(long uid, string method, bool granted) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC(uid, method, granted); }
+    public bool StackAll() { var p = Player.m_localPlayer; if (p == null) return false; if (!Rpc.Send(m_nview, "RPC_RequestStack", p.GetPlayerID())) RPC_StackResponse(0L, true); return true; }
     private void RPC_StackResponse(long uid, bool granted)
     {
         var p = Player.m_localPlayer;
@@ -107,12 +125,13 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         int n = m_inventory.StackAll(p.GetInventory());
         if (n > 0) p.Message(MessageHud.MessageType.TopLeft, "$msg_stackall " + n);
     }
-    public bool TakeAll(Humanoid character) { RPC_TakeAllResponse(0L, true); return true; }
+    public bool TakeAll(Humanoid character) { var p = character as Player; if (!Rpc.Send(m_nview, "RPC_RequestTakeAll", p != null ? p.GetPlayerID() : 0L)) RPC_TakeAllResponse(0L, true); return true; }
     private void RPC_TakeAllResponse(long uid, bool granted)
     {
         var p = Player.m_localPlayer;
         if (p == null || !granted) return;
         p.GetInventory().MoveAll(m_inventory);
+        m_onTakeAllSuccess?.Invoke();
         if (m_autoDestroyEmpty && m_inventory.NrOfItems() == 0) { if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); }
     }
     public void DropAllItems()
@@ -127,7 +146,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 public class TombStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_text = "$piece_tombstone";
-    public GameObject m_floater;
     public EffectList m_removeEffect = new EffectList();
     protected Container m_container;
     protected ZNetView m_nview;
@@ -172,19 +190,12 @@ public class Smelter : MonoBehaviour
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; }
 
     public string m_name = "Smelter";
-    public string m_addOreTooltip = "$piece_smelter_additem";
-    public string m_emptyOreTooltip = "$piece_smelter_empty";
     public Switch m_addWoodSwitch;
     public Switch m_addOreSwitch;
     public Switch m_emptyOreSwitch;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public GameObject m_enabledObject;
-    public GameObject m_disabledObject;
-    public GameObject m_haveFuelObject;
-    public GameObject m_haveOreObject;
-    public GameObject m_noOreObject;
-    public Animator[] m_animators = new Animator[0];
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;
@@ -194,7 +205,6 @@ public class Smelter : MonoBehaviour
     public bool m_requiresRoof;
     public Windmill m_windmill;
     public SmokeSpawner m_smokeSpawner;
-    public float m_addOreAnimationDuration;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public EffectList m_oreAddedEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();
@@ -219,6 +229,13 @@ public class Smelter : MonoBehaviour
         if (m_addOreSwitch != null) { m_addOreSwitch.m_onUse = OnAddOre; m_addOreSwitch.m_onHover = OnHoverAddOre; }
         if (m_addWoodSwitch != null) { m_addWoodSwitch.m_onUse = OnAddFuel; m_addWoodSwitch.m_onHover = OnHoverAddFuel; }
         if (m_emptyOreSwitch != null) { m_emptyOreSwitch.m_onUse = OnEmpty; m_emptyOreSwitch.m_onHover = OnHoverEmptyOre; }
+        if (m_nview != null)
+        {
+            m_nview.Register<string, bool>("RPC_AddOre", RPC_AddOre);
+            m_nview.Register("RPC_AddFuel", RPC_AddFuel);
+        }
+        var wear = GetComponent<WearNTear>();
+        if (wear != null) wear.m_onDestroyed = (Action)Delegate.Combine(wear.m_onDestroyed, new Action(DropAllItems));
         InvokeRepeating("UpdateSmelter", 1f, 1f);
     }
     private void SaveQueue()
@@ -237,8 +254,7 @@ public class Smelter : MonoBehaviour
         if (!IsItemAllowed(item.m_dropPrefab)) { user.Message(MessageHud.MessageType.Center, "$msg_wontwork"); return false; }
         if (GetQueueSize() >= m_maxOre) { user.Message(MessageHud.MessageType.Center, "$msg_itsfull"); return false; }
         user.GetInventory().RemoveItem(item, 1);
-        QueueOre(item.m_dropPrefab.name);
-        m_oreAddedEffects.Create(transform.position, transform.rotation);
+        if (!Rpc.Send(m_nview, "RPC_AddOre", item.m_dropPrefab.name, false)) RPC_AddOre(0L, item.m_dropPrefab.name, false);
         return true;
     }
     private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
@@ -248,9 +264,20 @@ public class Smelter : MonoBehaviour
         if (GetFuel() > m_maxFuel - 1) { user.Message(MessageHud.MessageType.Center, "$msg_itsfull"); return false; }
         if (!user.GetInventory().HaveItem(m_fuelItem.m_itemData.m_shared.m_name)) { user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + m_fuelItem.m_itemData.m_shared.m_name); return false; }
         user.GetInventory().RemoveItem(m_fuelItem.m_itemData.m_shared.m_name, 1);
+        if (!Rpc.Send(m_nview, "RPC_AddFuel")) RPC_AddFuel(0L);
+        return true;
+    }
+    private void RPC_AddOre(long sender, string name, bool fromQueue)
+    {
+        if (!IsItemAllowed(name) || GetQueueSize() >= m_maxOre) return;
+        QueueOre(name);
+        m_oreAddedEffects.Create(transform.position, transform.rotation);
+    }
+    private void RPC_AddFuel(long sender)
+    {
+        if (GetFuel() > m_maxFuel - 1) return;
         SetFuel(GetFuel() + 1f);
         m_fuelAddedEffects.Create(transform.position, transform.rotation);
-        return true;
     }
     private bool OnEmpty(Switch sw, Humanoid user, ItemDrop.ItemData item) { int n = GetProcessedQueueSize(); if (n <= 0) return false; DropAllProcessed(); return true; }
     private int m_processed;
@@ -264,9 +291,9 @@ public class Smelter : MonoBehaviour
     private string GetQueuedOre() => m_queue.Count > 0 ? m_queue[0] : "";
     private void RemoveOneOre() { if (m_queue.Count > 0) m_queue.RemoveAt(0); SaveQueue(); }
     public int GetQueueSize() => m_queue.Count;
-    public float GetFuel() => m_fuel;
+    public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_fuel) : m_fuel;
     private void SetFuel(float fuel) { m_fuel = fuel; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("fuel", fuel); }
-    private float GetBakeTimer() => m_bakeTimer;
+    private float GetBakeTimer() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_accTime, m_bakeTimer) : m_bakeTimer;
     private void SetBakeTimer(float t) { m_bakeTimer = t; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("accTime", t); }
     public bool IsActive() => (m_maxFuel == 0 || GetFuel() > 0f) && m_queue.Count > 0 && (!m_requiresRoof || m_haveRoof) && !m_blockedSmoke;
     private void UpdateSmelter()
@@ -321,23 +348,14 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
-    public bool m_canTurnOff;
     public bool m_canRefill = true;
-    public float m_checkTerrainOffset = 0.2f;
-    public float m_coverCheckOffset = 0.5f;
     public float m_holdRepeatInterval = 0.2f;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
-    public GameObject m_fullObject;
-    public GameObject m_halfObject;
-    public GameObject m_emptyObject;
-    public GameObject m_playerBaseObject;
     public ItemDrop m_fuelItem;
     public SmokeSpawner m_smokeSpawner;
     public EffectList m_fuelAddedEffects = new EffectList();
-    public EffectList m_toggleOnEffects = new EffectList();
-    public GameObject m_igniteSpawn;
     protected ZNetView m_nview;
     protected Piece m_piece;
     protected bool m_wet;
@@ -350,17 +368,18 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         m_piece = GetComponent<Piece>();
         m_fuel = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_startFuel) : m_startFuel;
         m_lastTime = Time.time;
+        if (m_nview != null) m_nview.Register("RPC_AddFuel", RPC_AddFuel);
         InvokeRepeating("UpdateFireplace", 0f, 2f);
     }
-    public float GetFuel() => m_fuel;
+    public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_fuel) : m_fuel;
     public void SetFuel(float fuel) { m_fuel = Mathf.Clamp(fuel, 0f, m_maxFuel); if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("fuel", m_fuel); }
-    public bool IsBurning() => m_infiniteFuel || (m_fuel > 0f && !m_wet);
+    public bool IsBurning() => m_infiniteFuel || (GetFuel() > 0f && !m_wet);
     private void UpdateFireplace()
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         float now = Time.time, dt = now - m_lastTime; m_lastTime = now;
         CheckWet();
-        if (!m_infiniteFuel && IsBurning() && m_secPerFuel > 0f) SetFuel(m_fuel - dt / m_secPerFuel);
+        if (!m_infiniteFuel && IsBurning() && m_secPerFuel > 0f) SetFuel(GetFuel() - dt / m_secPerFuel);
         if (m_enabledObject != null) m_enabledObject.SetActive(IsBurning());
     }
     private void CheckWet() { m_wet = false; }
@@ -372,11 +391,15 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         var inv = user.GetInventory();
         string fuel = m_fuelItem.m_itemData.m_shared.m_name;
         if (!inv.HaveItem(fuel)) { user.Message(MessageHud.MessageType.Center, "$msg_outof " + fuel); return false; }
-        if (Mathf.CeilToInt(m_fuel) >= m_maxFuel) { user.Message(MessageHud.MessageType.Center, "$msg_cantaddmore " + fuel); return false; }
+        if (Mathf.CeilToInt(GetFuel()) >= m_maxFuel) { user.Message(MessageHud.MessageType.Center, "$msg_cantaddmore " + fuel); return false; }
         inv.RemoveItem(fuel, 1);
-        SetFuel(m_fuel + 1f);
-        m_fuelAddedEffects.Create(transform.position, transform.rotation);
+        if (!Rpc.Send(m_nview, "RPC_AddFuel")) RPC_AddFuel(0L);
         return true;
+    }
+    private void RPC_AddFuel(long sender)
+    {
+        SetFuel(GetFuel() + 1f);
+        m_fuelAddedEffects.Create(transform.position, transform.rotation);
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
@@ -391,10 +414,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public float m_cookTime = 10f; }
 
     public string m_name = "";
-    public bool m_requireFire = true;
-    public Transform[] m_fireCheckPoints = new Transform[0];
-    public float m_fireCheckRadius = 0.25f;
-    public bool m_useFuel;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 1;
     public float m_secPerFuel = 5000f;
@@ -474,31 +493,26 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Fermentation barrel";
     public float m_fermentationDuration = 2400f;
-    public GameObject m_fermentingObject;
-    public GameObject m_readyObject;
-    public GameObject m_topObject;
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
-    public Switch m_addSwitch;
-    public Switch m_tapSwitch;
-    public float m_tapDelay = 1.5f;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     protected ZNetView m_nview;
     private string m_content = "";
-    private float m_startTime;
+    private long m_startTime;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid()) { m_content = m_nview.GetZDO().GetString("Content", ""); m_startTime = m_nview.GetZDO().GetFloat("StartTime", 0f); }
+        if (m_nview != null && m_nview.IsValid()) { m_content = m_nview.GetZDO().GetString("Content", ""); m_startTime = m_nview.GetZDO().GetLong(ZDOVars.s_startTime, 0L); }
     }
     private Status GetStatus()
     {
         if (string.IsNullOrEmpty(m_content)) return Status.Empty;
-        return Time.time - m_startTime > m_fermentationDuration ? Status.Ready : Status.Fermenting;
+        long start = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_startTime, m_startTime) : m_startTime;
+        return (Character.Now() - new System.DateTime(start)).TotalSeconds > m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + GetStatus() + ")");
     public string GetHoverName() => m_name;
@@ -532,40 +546,27 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     }
     private void SetContent(string name)
     {
-        m_content = name; m_startTime = Time.time;
-        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("Content", name); m_nview.GetZDO().Set("StartTime", m_startTime); }
+        m_content = name; m_startTime = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("Content", name); m_nview.GetZDO().Set(ZDOVars.s_startTime, m_startTime); }
     }
 }
 
 public class Windmill : MonoBehaviour
 {
-    public Transform m_propeller;
-    public Transform m_grindstone;
-    public Transform m_bom;
-    public float m_minWindSpeed = 0.1f;
-    public float m_propellerRotationSpeed = 10f;
-    public float m_grindstoneRotationSpeed = 10f;
     public float m_minPitch = 1f;
     public float m_maxPitch = 1.5f;
-    public float m_maxPitchVel = 10f;
     public float m_maxVol = 1f;
-    public float m_maxVolVel = 10f;
-    public float m_audioChangeSpeed = 2f;
     public float GetPowerOutput() => 1f;
 }
 
 public class SapCollector : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
-    public string m_spawnItem_name = "";
     public float m_secPerUnit = 10f;
     public int m_maxLevel = 4;
     public ItemDrop m_spawnItem;
     public EffectList m_extractEffect = new EffectList();
     public Transform m_spawnPoint;
-    public GameObject m_workingEffect;
-    public GameObject m_notConnectedEffect;
-    public GameObject m_fullEffect;
     protected ZNetView m_nview;
     protected ResourceRoot m_root;
     private int m_level;
@@ -581,10 +582,12 @@ public class SapCollector : MonoBehaviour, Hoverable, Interactable
     {
         if (m_root == null) foreach (var r in UnityEngine.Object.FindObjectsOfType<ResourceRoot>()) if (Vector3.Distance(r.transform.position, transform.position) < 10f) { m_root = r; break; }
         if (m_root == null || GetLevel() >= m_maxLevel) return;
-        m_timer += 1f;
-        if (m_timer >= m_secPerUnit && m_root.RemoveResource(1f)) { m_timer = 0f; SetLevel(GetLevel() + 1); }
+        float product = (m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_product, m_timer) : m_timer) + 1f;
+        if (product >= m_secPerUnit && m_root.RemoveResource(1f)) { product = 0f; SetLevel(GetLevel() + 1); }
+        m_timer = product;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_product, product);
     }
-    private int GetLevel() => m_level;
+    private int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("level", m_level) : m_level;
     private void SetLevel(int level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + GetLevel() + "/" + m_maxLevel + ")");
     public string GetHoverName() => m_name;
@@ -603,32 +606,30 @@ public class ResourceRoot : MonoBehaviour, Hoverable
 {
     public string m_name = "$item_ancientroot";
     public float m_maxLevel = 100f;
-    public float m_highThreshold = 50f;
-    public float m_emptyTreshold = 10f;
     public float m_regenPerSec = 1f;
     protected ZNetView m_nview;
     private float m_level = -1f;
-    private float m_lastUpdate;
+    private long m_lastUpdate;
 
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_level = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("level", m_maxLevel) : m_maxLevel;
-        m_lastUpdate = Time.time;
+        m_lastUpdate = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, Character.Now().Ticks) : Character.Now().Ticks;
         InvokeRepeating("UpdateTick", 1f, 1f);
     }
     private void UpdateTick()
     {
         float dt = GetTimeSinceLastUpdate();
-        m_lastUpdate = Time.time;
+        m_lastUpdate = Character.Now().Ticks;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_lastTime, m_lastUpdate);
         SetLevel(Mathf.Min(m_maxLevel, GetLevel() + m_regenPerSec * dt));
     }
-    private float GetTimeSinceLastUpdate() => Time.time - m_lastUpdate;
-    public float GetLevel() => m_level;
+    private float GetTimeSinceLastUpdate() => (float)(Character.Now() - new System.DateTime(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, m_lastUpdate) : m_lastUpdate)).TotalSeconds;
+    public float GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("level", m_level) : m_level;
     private void SetLevel(float level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public bool CanDrain(float amount) => GetLevel() > amount;
     public bool RemoveResource(float amount) { if (!CanDrain(amount)) return false; SetLevel(GetLevel() - amount); return true; }
-    public bool IsLevelLow() => GetLevel() < m_emptyTreshold;
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
 }
@@ -639,11 +640,9 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
     public float m_secPerUnit = 10f;
     public int m_maxHoney = 4;
     public ItemDrop m_honeyItem;
-    public EffectList m_spawnEffect = new EffectList();
     protected ZNetView m_nview;
     private int m_level;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public int GetHoneyLevel() => m_level;
     public string GetHoverText() => Localization.instance.Localize(m_name + " (" + m_level + "/" + m_maxHoney + ")");
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt)
