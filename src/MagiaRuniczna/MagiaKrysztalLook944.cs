@@ -47,26 +47,44 @@ namespace MagiaRuniczna
         internal static void AttachGlaz(Transform root, Color glass, Color emit, float s, bool small)
         {
             if (root == null) return;
-            float k = small ? 0.6f : 1f;
-            Rock(root, "MR944_Glaz", Vector3.zero, new Vector3(1.1f, 0.7f, 0.9f) * s * k);
-            AttachCluster(root, glass, emit, s * 0.7f * k, new Vector3(0.15f, 0.45f, 0f) * s * k, 5);
+            PlantGlaz954(root.transform, glass, emit, s * (small ? 0.6f : 1f));
+        }
+
+        // Głaz (bryła skały) i kępa własnych kryształów wyrastająca z jego boku.
+        private static void PlantGlaz954(Transform root, Color glass, Color emit, float s)
+        {
+            Rock(root, "MR944_Glaz", Vector3.zero, new Vector3(1.1f, 0.7f, 0.9f) * s, null);
+            AttachCluster(root, glass, emit, s * 0.7f, new Vector3(0.15f, 0.45f, 0f) * s, 5);
         }
 
         /// <summary>Geoda: skalna misa (wyściółka) z kryształami do środka; mini = mała geoda.</summary>
         internal static void AttachGeode(Transform root, Color glass, Color emit, float s, bool mini)
         {
             if (root == null) return;
-            float k = mini ? 0.55f : 1f;
-            int ring = mini ? 6 : 9;
-            float baseR = 0.9f * s * k;
+            BuildGeode954(root.transform, glass, emit, s * (mini ? 0.55f : 1f), mini ? 6 : 9);
+        }
+
+        // Płytka misa: pierścień skał z ciemną wyściółką, kryształy ścian skierowane do środka,
+        // kępa środka wyżej niż brzeg.
+        private static void BuildGeode954(Transform root, Color glass, Color emit, float s, int ring)
+        {
+            float baseR = 0.9f * s;
+            Material lining = GeodeLining(glass);
             for (int i = 0; i < ring; i++)
             {
                 float a = i * Mathf.PI * 2f / ring;
-                Rock(root, "MR944_GeodaSciana", new Vector3(Mathf.Cos(a) * baseR, 0.1f * s * k, Mathf.Sin(a) * baseR), new Vector3(0.55f, 0.45f, 0.55f) * s * k);
-                var t = AttachOne(root, glass, emit, s * 0.5f * k, new Vector3(Mathf.Cos(a) * baseR * 0.7f, 0.15f * s * k, Mathf.Sin(a) * baseR * 0.7f), 40 + i);
+                Rock(root, "MR944_GeodaSciana", new Vector3(Mathf.Cos(a) * baseR, 0.1f * s, Mathf.Sin(a) * baseR), new Vector3(0.55f, 0.45f, 0.55f) * s, lining);
+                var t = AttachOne(root, glass, emit, s * 0.5f, new Vector3(Mathf.Cos(a) * baseR * 0.7f, 0.15f * s, Mathf.Sin(a) * baseR * 0.7f), 40 + i);
                 if (t != null) t.localRotation = Quaternion.LookRotation(new Vector3(-Mathf.Cos(a), 1.2f, -Mathf.Sin(a))) * Quaternion.Euler(90f, 0f, 0f);
             }
-            AttachCluster(root, glass, emit, s * 0.6f * k, Vector3.zero, mini ? 3 : 5);
+            AttachCluster(root, glass, emit, s * 0.6f, Vector3.zero, ring > 6 ? 5 : 3);
+        }
+
+        // Ciemna wyściółka misy geody w odcieniu kryształu.
+        private static Material GeodeLining(Color glass)
+        {
+            var c = new Color(0.18f + glass.r * 0.12f, 0.16f + glass.g * 0.12f, 0.18f + glass.b * 0.12f);
+            return MagiaShader949.NewLit(c, "Krysztal944.Wysciolka");
         }
 
         /// <summary>Fioletowa geoda: każdy kryształ (materiał szkła) w barwie fioletu.</summary>
@@ -95,28 +113,52 @@ namespace MagiaRuniczna
 
         private static readonly Dictionary<int, Material> s_glass = new Dictionary<int, Material>();
 
-        private static Material Glass(Color glass, Color emit)
+        private static Material Glass(Color col, Color emit)
         {
-            int key = ((Color32)glass).GetHashCode() ^ ((Color32)emit).GetHashCode() * 31;
+            int key = ((Color32)col).GetHashCode() ^ ((Color32)emit).GetHashCode() * 31;
             Material m;
             if (s_glass.TryGetValue(key, out m) && m != null) return m;
-            m = MagiaShader949.NewCrystal954(glass, "Krysztal944") ?? MagiaShader949.NewGlassLit(glass, "Krysztal944");
+            // Świeży materiał kryształu (bez szarej tekstury); zapas: szkło oświetlane.
+            m = MagiaShader949.NewCrystal954(col, "Krysztal944") ?? MagiaShader949.NewGlassLit(col, "Krysztal944");
             s_glass[key] = m;
             return m;
         }
 
         private static Material s_rock;
 
-        private static void Rock(Transform root, string name, Vector3 at, Vector3 size)
+        private static void Rock(Transform root, string name, Vector3 at, Vector3 size, Material mat)
         {
             var go = new GameObject(name);
             go.transform.SetParent(root, false);
             go.transform.localPosition = at;
             go.transform.localScale = size;
-            go.AddComponent<MeshFilter>().sharedMesh = RockLump();
+            var mf = go.AddComponent<MeshFilter>();
+            mf.sharedMesh = RockLump();
             var mr = go.AddComponent<MeshRenderer>();
             if (s_rock == null) s_rock = MagiaShader949.NewLit(new Color(0.32f, 0.30f, 0.29f), "Krysztal944.Skala");
-            mr.sharedMaterial = s_rock;
+            mr.sharedMaterial = mat ?? s_rock;
+            SitY0(mf);
+        }
+
+        /// <summary>Stawia bryłę spodem na Y 0 rodzica (przesunięcie o dół siatki w skali).</summary>
+        private static void SitY0(MeshFilter mf)
+        {
+            if (mf == null || MagiaMeshRead951.Skip(mf.sharedMesh, "Krysztal.SitY0")) return;
+            float minY = mf.sharedMesh.bounds.min.y * mf.transform.localScale.y;
+            var p = mf.transform.localPosition;
+            mf.transform.localPosition = new Vector3(p.x, p.y - minY, p.z);
+        }
+
+        /// <summary>Ściany z własnymi wierzchołkami (płaskie fasety, bez uśrednionych normalnych).</summary>
+        private static Mesh FacetFrameOf(Mesh src)
+        {
+            if (MagiaMeshRead951.Skip(src, "Krysztal.FacetFrameOf")) return src;
+            var v = src.vertices; var t = src.triangles;
+            var nv = new Vector3[t.Length]; var nt = new int[t.Length];
+            for (int i = 0; i < t.Length; i++) { nv[i] = v[t[i]]; nt[i] = i; }
+            var m = new Mesh { name = src.name + "_fasety" };
+            m.vertices = nv; m.triangles = nt; m.RecalculateNormals(); m.RecalculateBounds();
+            return m;
         }
 
         // Bryła skały: spłaszczony ośmiościan.
@@ -125,8 +167,9 @@ namespace MagiaRuniczna
             if (s_lump != null) return s_lump;
             var v = new[] { new Vector3(0.5f, 0f, 0f), new Vector3(-0.5f, 0f, 0f), new Vector3(0f, 0.5f, 0f), new Vector3(0f, -0.2f, 0f), new Vector3(0f, 0f, 0.5f), new Vector3(0f, 0f, -0.5f) };
             var t = new[] { 0, 2, 4, 4, 2, 1, 1, 2, 5, 5, 2, 0, 0, 4, 3, 4, 1, 3, 1, 5, 3, 5, 0, 3 };
-            s_lump = new Mesh { name = "MR944_Skala" };
-            s_lump.vertices = v; s_lump.triangles = t; s_lump.RecalculateNormals(); s_lump.RecalculateBounds();
+            var m = new Mesh { name = "MR944_Skala" };
+            m.vertices = v; m.triangles = t; m.RecalculateBounds();
+            s_lump = FacetFrameOf(m);
             return s_lump;
         }
 
