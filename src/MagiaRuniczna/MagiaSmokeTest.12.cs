@@ -11,6 +11,10 @@ namespace MagiaRuniczna
     {
         private sealed partial class apb
         {
+            // Szczegóły obu samobadań Uruza (wypełnia hgw).
+            public string d595sz;
+            public string d530sz;
+
             internal bool hgw()
             {
                 // Both rule self-tests must pass before the default settings are checked; && stops
@@ -29,7 +33,7 @@ namespace MagiaRuniczna
                 var dr = rf && DrainListRules.Name("uruz:szal") == "Uruz – szał"
                       && typeof(RuneOfUruz.RuneOfUruzPlugin).Assembly.GetType("RuneOfUruz.UruzStaminaBonus") == null;
 
-                return dr && MagiaSmokeTest.bnj(
+                return dr && MagiaSmokeTest.HasMethods(
                     typeof(RuneOfUruz.UruzEffects), new[] { "FrenzyAdd", "StartFrenzy", "FrenzyTick" });
             }
         }

@@ -414,7 +414,7 @@ namespace RuneOfThurisaz
 
         public static GameObject CreatePrefab()
         {
-            GameObject root = MagiaRuniczna.CirclePrefab.Empty("RuneOfThurisaz_Wall", addZNetView: true, syncTransform: true);
+            GameObject root = MagiaRuniczna.CirclePrefab.Empty("RuneOfThurisaz_Wall", true);
 
             try { MagiaRuniczna.MagiaRuneDisplay.FloatingGlyph(root.transform, 0.6f, MagiaRuniczna.MagiaRuneId.Thurisaz, "ThurisazGlyph"); }
             catch (Exception e) { RuneOfThurisazPlugin.Log.LogWarning("Glif Thurisaz: " + e.Message); }
@@ -947,7 +947,7 @@ namespace RuneOfThurisaz
         {
             if (_fx == null)
             {
-                _fx = ThurisazWallFx.Create(transform, isGhost: false, goName: "ThurisazWallFx");
+                _fx = ThurisazWallFx.Create(transform, preview: false, name: "ThurisazWallFx");
                 if (_fx == null || !_fx.HasMaterials)
                     MagiaRuniczna.MagiaLog.Once(RuneOfThurisazPlugin.Log, "thurisaz.fx",
                         "Thurisaz: granica bez wyglądu (brak przezroczystego shadera)", LogLevel.Warning);
