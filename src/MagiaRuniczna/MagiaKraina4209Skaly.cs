@@ -320,8 +320,8 @@ namespace MagiaRuniczna
                     // Only the High renderer is searched, and the first material named
                     // crystal_window is taken.
                     if (mr == null || mr.name != "High" || mr.sharedMaterials == null) continue;
-                    foreach (Material m in mr.sharedMaterials)
-                        if (m != null && m.name == "crystal_window") { glass = m; break; }
+                    foreach (Material mt in mr.sharedMaterials)
+                        if (mt != null && mt.name == "crystal_window") { glass = mt; break; }
                     if (glass != null) break;
                 }
             }

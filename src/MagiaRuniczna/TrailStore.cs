@@ -61,7 +61,7 @@ namespace MagiaRuniczna
             if (CountOf(owner) >= 400 || All.Count >= 4000) return ch;
             // Style is clamped to 0..3 and color to a palette index; only bit 0 of flags (fill)
             // survives, so flags 0xFF is stored as 1.
-            TrailData t = new TrailData { Owner = owner, Id = FreeId(owner, id, rnd), Style = (byte)Math.Min(style, 3), Color = (byte)Math.Min(color, TrailRules.Colors.Length - 1), Width = TrailRules.ClampWidth(width), Flags = (byte)(flags & 1), Pts = c };
+            TrailData t = new TrailData { Owner = owner, Id = FreeId(owner, id, rnd), Style = (byte)Math.Min(style, (byte)3), Color = (byte)Math.Min(color, TrailRules.Colors.Length - 1), Width = TrailRules.ClampWidth(width), Flags = (byte)(flags & 1), Pts = c };
             Put(t);
             ch.Add(new Change { Key = t.Key, Trail = t });
             return ch;

@@ -344,7 +344,7 @@ namespace RuneOfKenaz
                 Destructible des = tree == null && log == null ? col.GetComponentInParent<Destructible>() : null;
                 // The lookup order is TreeBase, then TreeLog, then Destructible. The first one
                 // found is the single damage target for the object.
-                Component d = (Component)tree ?? log ?? des;
+                Component d = (Component)tree ?? (Component)log ?? des;
                 if (d == null) continue;
                 int id = d.GetInstanceID();
                 // Set only after a successful hit, so other colliders of the same object are still

@@ -101,7 +101,7 @@ public class Attack
         hit.m_toolTier = (short)m_weapon.m_shared.m_toolTier;
         hit.m_statusEffectHash = m_weapon.m_shared.m_attackStatusEffect != null ? m_weapon.m_shared.m_attackStatusEffect.NameHash() : 0;
         hit.m_skillLevel = m_character.GetSkillFactor(m_weapon.m_shared.m_skillType) * 100f;
-        hit.m_itemLevel = m_weapon.m_quality;
+        hit.m_itemLevel = (short)m_weapon.m_quality;
         hit.m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier;
         hit.m_backstabBonus = m_weapon.m_shared.m_backstabBonus;
         hit.m_staggerMultiplier = m_staggerMultiplier;

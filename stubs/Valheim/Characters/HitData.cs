@@ -99,7 +99,8 @@ public class HitData
     public Vector3 m_point, m_dir;
     public string m_statusEffect = "";
     public int m_statusEffectHash;
-    public float m_skillLevel, m_itemLevel;
+    public float m_skillLevel;
+    public short m_itemLevel;
     public int m_itemWorldLevel;
     public HitType m_hitType;
     public float m_radius;

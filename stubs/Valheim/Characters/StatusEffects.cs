@@ -57,6 +57,14 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
     public virtual void ModifyRaiseSkill(Skills.SkillType skill, ref float value) { }
     public float GetRemaningTime() => m_ttl - m_time;
+    // a duration as the game writes it: "1h 5m", "3m 20s", "45s" (with seconds left out past a minute when asked)
+    public static string GetTimeString(float time, bool sufix = false, bool alwaysShowMinutes = false)
+    {
+        int t = Mathf.Max(0, Mathf.CeilToInt(time)), h = t / 3600, m = t % 3600 / 60, sec = t % 60;
+        if (h > 0) return h + "h " + m + "m";
+        if (m > 0 || alwaysShowMinutes) return m + "m " + sec + "s";
+        return sec + "s";
+    }
     public float GetDuration() => m_time;
     public Character GetCharacter() => m_character;
 }

@@ -130,4 +130,13 @@ namespace SoftReferenceableAssets
     {
         public static bool Loaded => true;
     }
+
+    // a reference to an asset that is loaded when asked for: here it is held from the start
+    public struct SoftReference<T> where T : UnityEngine.Object
+    {
+        public T Asset;
+        public SoftReference(T asset) { Asset = asset; }
+        public void Load() { }
+        public void Release() { }
+    }
 }

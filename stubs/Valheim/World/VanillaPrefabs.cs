@@ -165,7 +165,7 @@ internal static class VanillaPrefabs
         var loc = go.AddComponent<Location>();
         loc.m_exteriorRadius = 20f; loc.m_noBuild = false;
         netPrefabs.Add(go);
-        return new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple", m_prefab = go, m_exteriorRadius = 20f, m_iconAlways = true, m_biome = Heightmap.Biome.Meadows };
+        return new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple", m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(go), m_exteriorRadius = 20f, m_iconAlways = true, m_biome = Heightmap.Biome.Meadows };
     }
 
     // what the world spawns around the player: a boar now and then in the meadows by day

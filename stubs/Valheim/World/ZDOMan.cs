@@ -10,7 +10,14 @@ public class ZDOMan
     internal static long s_sessionID = 100001L;
     private uint m_nextUid = 1u;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
-    private readonly Dictionary<Vector2s, List<ZDO>> m_objectsBySector = new Dictionary<Vector2s, List<ZDO>>();
+    private readonly List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.SectorWidth * ZoneSystem.SectorWidth];
+    private List<ZDO> SectorList(Vector2s s, bool make)
+    {
+        var (i, inside) = ZoneSystem.SectorToIndex(s.x, s.y);
+        if (!inside) return null;
+        if (m_objectsBySector[i] == null && make) m_objectsBySector[i] = new List<ZDO>();
+        return m_objectsBySector[i];
+    }
     private readonly List<ZDOID> m_destroySendList = new List<ZDOID>();
     public Action<ZDO> m_onZDODestroyed;
 
@@ -37,10 +44,11 @@ public class ZDOMan
 
     internal void AddToSector(ZDO zdo, Vector2s sector)
     {
-        if (!m_objectsBySector.TryGetValue(sector, out var list)) m_objectsBySector[sector] = list = new List<ZDO>();
+        var list = SectorList(sector, true);
+        if (list == null) return;
         list.Add(zdo);
     }
-    internal void RemoveFromSector(ZDO zdo, Vector2s sector) { if (m_objectsBySector.TryGetValue(sector, out var list)) list.Remove(zdo); }
+    internal void RemoveFromSector(ZDO zdo, Vector2s sector) => SectorList(sector, false)?.Remove(zdo);
     // a ZDO that moved is filed under its new sector
     internal void ZDOSectorInvalidated(ZDO zdo, Vector2s oldSector)
     {
@@ -86,7 +94,8 @@ public class ZDOMan
         for (int y = sector.y - distantArea; y <= sector.y + distantArea; y++)
             for (int x = sector.x - distantArea; x <= sector.x + distantArea; x++)
             {
-                if (!m_objectsBySector.TryGetValue(new Vector2s(x, y), out var list)) continue;
+                var list = SectorList(new Vector2s(x, y), false);
+                if (list == null) continue;
                 bool near = Math.Abs(x - sector.x) <= area && Math.Abs(y - sector.y) <= area;
                 foreach (var z in list)
                 {

@@ -43,7 +43,7 @@ public class ZoneSystem : MonoBehaviour
     {
         public bool m_enable = true;
         public string m_prefabName = "";
-        public GameObject m_prefab;
+        public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
         public Heightmap.Biome m_biome;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public string m_group = "";
@@ -142,9 +142,9 @@ public class ZoneSystem : MonoBehaviour
     }
     private void PlaceLocations(Vector2s zoneID, Vector3 zoneCenterPos, Transform parent, Heightmap hmap, List<ClearArea> clearAreas, SpawnMode mode, List<GameObject> spawnedObjects)
     {
-        if (!m_locationInstances.TryGetValue(zoneID, out var li) || li.m_placed || li.m_location?.m_prefab == null) return;
+        if (!m_locationInstances.TryGetValue(zoneID, out var li) || li.m_placed || li.m_location?.m_prefab.Asset == null) return;
         var p = li.m_position; p.y = GetGroundHeight(p);
-        spawnedObjects.Add(Instantiate(li.m_location.m_prefab, p, Quaternion.identity));
+        spawnedObjects.Add(Instantiate(li.m_location.m_prefab.Asset, p, Quaternion.identity));
         li.m_placed = true; m_locationInstances[zoneID] = li;
         clearAreas.Add(new ClearArea(p, li.m_location.m_exteriorRadius));
     }
@@ -191,7 +191,13 @@ public class ZoneSystem : MonoBehaviour
     private void SetZoneGenerated(Vector2s zoneID) => m_generatedZones.Add(zoneID);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2s zoneID) => m_zones.ContainsKey(zoneID);
-    public int SectorToIndex(Vector2s s) { int w = 2 * 500 + 1; return (s.y + 500) * w + s.x + 500; }
+    // Sectors (zones) are numbered row by row over ±SectorReach; outside that there is none.
+    internal const int SectorReach = 200, SectorWidth = 2 * SectorReach + 1;
+    public static (uint Sector, bool Inside) SectorToIndex(int x, int y)
+    {
+        bool inside = x >= -SectorReach && x <= SectorReach && y >= -SectorReach && y <= SectorReach;
+        return (inside ? (uint)((y + SectorReach) * SectorWidth + x + SectorReach) : uint.MaxValue, inside);
+    }
 
     // heights: the terrain of the WorldGenerator, raised by whatever solid stands on it
     [MethodImpl(MethodImplOptions.NoInlining)]
