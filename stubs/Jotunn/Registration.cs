@@ -19,7 +19,7 @@ namespace Jotunn
     internal static class Registration
     {
         private static Harmony s_harmony;
-        private static bool s_vanillaFired;
+        private static bool s_vanillaFired, s_batch;
         private static ObjectDB s_db, s_doneDb;
         private static ZNetScene s_scene, s_doneScene;
 
@@ -70,7 +70,9 @@ namespace Jotunn
             Registered = true;
 
             foreach (CustomPrefab p in new List<CustomPrefab>(PrefabManager.Instance.Prefabs.Values)) RegisterPrefab(p.Prefab);
+            s_batch = true;
             foreach (CustomItem i in ItemManager.Instance.Items) RegisterItem(i);
+            s_batch = false;
             foreach (CustomStatusEffect s in ItemManager.Instance.StatusEffects) RegisterStatusEffect(s);
             foreach (CustomRecipe r in ItemManager.Instance.Recipes) RegisterRecipe(r);
             foreach (CustomCreature c in CreatureManager.Instance.Creatures) c.ResolveDrops();
@@ -109,7 +111,7 @@ namespace Jotunn
             if (item.ItemPrefab == null || s_db == null) return;
             if (!s_db.m_items.Contains(item.ItemPrefab)) s_db.m_items.Add(item.ItemPrefab);
             RegisterPrefab(item.ItemPrefab);
-            if (Registered) UpdateRegisters();
+            if (!s_batch) UpdateRegisters();
         }
 
         internal static void RegisterStatusEffect(CustomStatusEffect se)
