@@ -235,23 +235,23 @@ namespace Jotunn.Entities
 
         internal IEnumerable<string> GetLanguages() => m_map.Keys;
 
-        public void AddTranslation(string token, string translation) => AddTranslation("English", token, translation);
-        public void AddTranslation(string language, string token, string translation)
+        // The callers pass the texts as in (or ref) arguments, as the library declares them.
+        public void AddTranslation(in string token, in string translation) => AddTranslation("English", token, translation);
+        public void AddTranslation(in string language, in string token, in string translation)
         {
             if (string.IsNullOrEmpty(language) || string.IsNullOrEmpty(token)) return;
             if (!m_map.TryGetValue(language, out var d)) m_map[language] = d = new Dictionary<string, string>();
             d[Strip(token)] = translation ?? "";
             LocalizationManager.Instance.Added(language, Strip(token), translation ?? "");
         }
-        public void AddTranslation(string language, Dictionary<string, string> tokenValue)
+        public void AddTranslation(in string language, Dictionary<string, string> tokenValue)
         {
             if (tokenValue == null) return;
             foreach (var kv in tokenValue) AddTranslation(language, kv.Key, kv.Value);
         }
 
-        public bool Contains(string language, string token) =>
+        public bool Contains(in string language, in string token) =>
             !string.IsNullOrEmpty(token) && m_map.TryGetValue(language ?? "", out var d) && d.ContainsKey(Strip(token));
-        public bool Contains(ref string language, ref string token) => Contains(language, token);
 
         public bool TryTranslate(string language, string token, out string translation)
         {
