@@ -12,13 +12,6 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class JotunnTests
     {
-        public JotunnTests()
-        {
-            // The world brings up ZNetScene and ObjectDB; until it does, bring them up as it would.
-            if (ZNetScene.instance == null) new GameObject("_NetScene").AddComponent<ZNetScene>();
-            if (ObjectDB.instance == null) new GameObject("_ObjectDB").AddComponent<ObjectDB>();
-        }
-
         private static GameObject BaseItem(string name)
         {
             GameObject go = PrefabManager.Instance.GetPrefab(name);
@@ -34,6 +27,8 @@ namespace MagiaRuniczna.Tests
         [Fact]
         public void EverythingThePluginsRegisteredIsInTheGame()
         {
+            Assert.NotNull(ObjectDB.instance);
+            Assert.NotNull(ZNetScene.instance);
             foreach (CustomItem i in ItemManager.Instance.Items)
             {
                 Assert.Contains(i.ItemPrefab, ObjectDB.instance.m_items);
