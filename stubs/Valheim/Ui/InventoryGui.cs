@@ -96,6 +96,7 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null || player.IsDead()) return;
+        if (m_currentContainer != null && m_currentContainer != container) CloseContainer();
         m_currentContainer = container;
         m_activeGroup = activeGroup;
         m_animatorOpen = true;
@@ -115,8 +116,10 @@ public class InventoryGui : MonoBehaviour
         CloseContainer();
     }
 
+    // The container is free again for others once its grid closes.
     private void CloseContainer()
     {
+        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_container.gameObject.SetActive(false);
         m_containerGrid.UpdateInventory(null, null, null);
@@ -292,7 +295,6 @@ public class InventoryGui : MonoBehaviour
         m_dragAmount = amount;
         if (item == null) return;
         m_dragGo = UiParts.Child(this, "drag_item");
-        m_dragGo.AddComponent<RectTransform>();
         UiParts.Part<Image>(m_dragGo, "icon").sprite = item.GetIcon();
         UiParts.Part<TextMeshProUGUI>(m_dragGo, "amount").text = amount > 1 ? amount.ToString() : "";
     }
