@@ -1,20 +1,39 @@
-// Starts the plug-ins once for every test, through the host's own loader, in a game folder of its own.
+// Starts the plug-ins once for every test, through the host's own loader, in a game folder of its own,
+// and keeps every log line so that a test can look for what a job wrote.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace MagiaRuniczna.Tests
 {
     public sealed class StartFixture
     {
+        internal static readonly List<string> Log = new List<string>();
+
         public StartFixture()
         {
+            BepInEx.Logging.Logger.Written += (level, source, text) => { lock (Log) Log.Add($"[{level}:{source}] {text}"); };
+            UnityEngine.Debug.Logged += (text, type) => { lock (Log) Log.Add($"[Unity {type}] {text}"); };
             string dir = Path.Combine(Path.GetTempPath(), "magia-tests-" + Guid.NewGuid().ToString("N"));
             Host.Loader.Start(dir);
-            Host.Loader.RunFrames(3);
+            Host.Loader.RunFrames(10);   // the local player is spawned by the game's first frames
         }
     }
 
     [CollectionDefinition("game")]
     public sealed class GameCollection : ICollectionFixture<StartFixture> { }
+
+    // What a player does, through the host's own input words (see Host.Loader.Input).
+    internal static class Play
+    {
+        internal static void Frames(int n) => Host.Loader.RunFrames(n);
+        internal static void Line(string line) => Host.Loader.Input(line);
+        internal static Player Me => Player.m_localPlayer;
+        // Log lines written since the mark, e.g. var m = Play.Mark(); ...; Play.Since(m).
+        internal static int Mark() { lock (StartFixture.Log) return StartFixture.Log.Count; }
+        internal static List<string> Since(int mark) { lock (StartFixture.Log) return StartFixture.Log.Skip(mark).ToList(); }
+        internal static bool Logged(string part) { lock (StartFixture.Log) return StartFixture.Log.Any(l => l.Contains(part)); }
+    }
 }
