@@ -42,7 +42,7 @@ internal static class VanillaPrefabs
         new[] { "Wolf", "Character", "MonsterAI" }, new[] { "Boar", "Character", "MonsterAI" }, new[] { "Hatchling", "Character", "MonsterAI" },
         new[] { "Troll", "Humanoid", "MonsterAI" }, new[] { "Serpent", "Character", "MonsterAI" }, new[] { "Leviathan", "Character", "" },
         new[] { "Ghost", "Humanoid", "MonsterAI" }, new[] { "Deathsquito", "Character", "MonsterAI" }, new[] { "Fenring", "Humanoid", "MonsterAI" },
-        new[] { "Seagal", "Character", "AnimalAI" }, new[] { "gd_king", "Humanoid", "MonsterAI" }, new[] { "TrainingDummy", "Character", "" },
+        new[] { "Seagal", "Character", "AnimalAI" }, new[] { "Skeleton", "Humanoid", "MonsterAI" }, new[] { "gd_king", "Humanoid", "MonsterAI" }, new[] { "TrainingDummy", "Character", "" },
     };
     private static readonly string[] s_effects =
     {

@@ -1,0 +1,156 @@
+// The rune plug-ins, as a player uses them: the rune goes into the Book of Runes, the Book is taken in
+// hand and turned to the rune (Alt + wheel), then the attack button is held and released (E during the
+// charge lays a circle). Energy comes from the player's own flow, raised by a drunk Flow Brew.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class RuneTests
+    {
+        private static readonly Dictionary<string, string> s_ids = new Dictionary<string, string>
+        {
+            ["RuneOfHealing"] = "Berkano", ["RuneOfIsaz"] = "Isaz", ["RuneOfLight"] = "Light",
+            ["RuneOfShelter"] = "Shelter", ["RuneOfDanceMacabre"] = "Dance",
+        };
+
+        // Each rune plug-in puts its item and the item's recipe into ObjectDB.
+        [Theory]
+        [InlineData("RuneOfHealing")] [InlineData("RuneOfIsaz")] [InlineData("RuneOfLight")] [InlineData("RuneOfShelter")] [InlineData("RuneOfDanceMacabre")]
+        public void RuneItemAndRecipeAreInObjectDB(string rune)
+        {
+            var prefab = ObjectDB.instance.GetItemPrefab(rune);
+            Assert.NotNull(prefab);
+            Assert.NotNull(prefab.GetComponent<ItemDrop>());
+            var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.gameObject.name == rune);
+            Assert.NotNull(recipe);
+            Assert.NotEmpty(recipe.m_resources);
+        }
+
+        // Berkano: LMB + E lays a healing circle; a hurt player standing in it is healed.
+        [Fact]
+        public void HealingCircleHealsTheHurtPlayerInIt()
+        {
+            Ready("RuneOfHealing");
+            var zones = Live("RuneOfHealing.HealZone");
+            var p = Play.Me;
+            try
+            {
+                Play.Line("hold Mouse0"); Play.Frames(10); Play.Line("press E"); Play.Frames(150); Play.Line("release Mouse0");
+                var made = Live("RuneOfHealing.HealZone").Except(zones).ToList();
+                Assert.Single(made);
+                p.SetHealth(p.GetMaxHealth() * 0.3f);
+                float hurt = p.GetHealth();
+                Play.Frames(90);
+                Assert.True(p.GetHealth() > hurt + 5f, $"health {hurt} -> {p.GetHealth()}");
+                Assert.NotNull(p.GetSEMan().GetStatusEffect("SE_RuneOfBerkanoBless".GetStableHashCode()));
+            }
+            finally { Remove(Live("RuneOfHealing.HealZone").Except(zones)); p.SetHealth(p.GetMaxHealth()); }
+        }
+
+        // Isaz: the held beam breaks a rock in front of the player.
+        [Fact]
+        public void IsazBeamBreaksARock()
+        {
+            Ready("RuneOfIsaz");
+            var p = Play.Me;
+            var rock = new GameObject("rock_test");
+            rock.transform.position = p.GetEyePoint() + p.transform.forward * 5f;
+            var box = rock.AddComponent<BoxCollider>(); box.size = new Vector3(3f, 3f, 3f);
+            var dest = rock.AddComponent<Destructible>(); dest.m_health = 40f; dest.m_destructibleType = DestructibleType.Default;
+            try
+            {
+                Play.Line("hold Mouse0"); Play.Frames(120); Play.Line("release Mouse0");
+                Assert.True(dest == null || dest.GetHealth() < 40f, "the rock was not hit");
+            }
+            finally { if (rock != null) UnityEngine.Object.Destroy(rock); Play.Frames(1); }
+        }
+
+        // Sowilo: a click shoots the light bolt, and where it ends it leaves a light.
+        [Fact]
+        public void LightBoltLeavesALight()
+        {
+            Ready("RuneOfLight");
+            var lights = Live("RuneOfLight.RuneLight");
+            try
+            {
+                Play.Line("hold Mouse0"); Play.Frames(3); Play.Line("release Mouse0");
+                Play.Frames(60);
+                Assert.Single(Live("RuneOfLight.RuneLight").Except(lights));
+            }
+            finally { Remove(Live("RuneOfLight.RuneLight").Except(lights)); }
+        }
+
+        // Othala: LMB + E lays a bubble over the player; a creature's blow at the player inside is stopped.
+        [Fact]
+        public void ShelterBubbleStopsABlow()
+        {
+            Ready("RuneOfShelter");
+            var zones = Live("RuneOfShelter.ShelterZone");
+            var p = Play.Me;
+            var wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), p.transform.position + p.transform.forward * 6f, Quaternion.identity);
+            try
+            {
+                Play.Line("hold Mouse0"); Play.Frames(10); Play.Line("press E"); Play.Frames(60); Play.Line("release Mouse0"); Play.Frames(5);
+                Assert.Single(Live("RuneOfShelter.ShelterZone").Except(zones));
+                float before = p.GetHealth();
+                var hit = new HitData(); hit.m_damage.m_slash = 20f; hit.m_point = p.GetCenterPoint(); hit.SetAttacker(wolf.GetComponent<Character>());
+                int m = Play.Mark();
+                p.Damage(hit);
+                Assert.Equal(before, p.GetHealth());
+                Assert.Contains(Play.Since(m), l => l.Contains("zatrzymała cios"));
+            }
+            finally { Remove(Live("RuneOfShelter.ShelterZone").Except(zones)); Remove(new UnityEngine.Object[] { wolf.GetComponent<Character>() }); p.SetHealth(p.GetMaxHealth()); }
+        }
+
+        // Hagalaz: holding LMB gathers the summon's energy; release raises an undead minion.
+        [Fact]
+        public void DanceMacabreSummonsAMinion()
+        {
+            Ready("RuneOfDanceMacabre");
+            var minions = Live("RuneOfDanceMacabre.DanceMinion");
+            try
+            {
+                Play.Line("hold Mouse0"); Play.Frames(900); Play.Line("release Mouse0");
+                Play.Frames(10);
+                Assert.Single(Live("RuneOfDanceMacabre.DanceMinion").Except(minions));
+            }
+            finally { Remove(Live("RuneOfDanceMacabre.DanceMinion").Except(minions)); }
+        }
+
+        // The player picks up the rune (it goes into the Book), takes the Book in hand, turns it to the
+        // rune with Alt + wheel, and drinks a Flow Brew.
+        private static void Ready(string rune)
+        {
+            var p = Play.Me;
+            var inv = p.GetInventory();
+            inv.AddItem(rune, 1, 1, 0, 0L, "");
+            var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
+            Assert.NotNull(book);
+            if (!p.IsItemEquiped(book)) Assert.True(p.EquipItem(book));
+            string id = s_ids[rune];
+            Play.Line("hold LeftAlt");
+            for (int i = 0; i < 30 && MagiaBookState.Active.ToString() != id; i++) Play.Line("wheel -1");
+            Play.Line("release LeftAlt");
+            Assert.Equal(id, MagiaBookState.Active.ToString());
+            var brew = inv.AddItem("MagiaRuniczna_MiksturaPrzeplywu", 1, 1, 0, 0L, "");
+            p.UseItem(inv, inv.GetItem(brew.m_shared.m_name), false);
+            p.AddEitr(p.GetMaxEitr());
+            Play.Frames(2);
+        }
+
+        private static List<UnityEngine.Object> Live(string type)
+            => UnityEngine.Object.FindObjectsOfType(Type.GetType(type + ", MagiaRuniczna", true)).ToList();
+
+        private static void Remove(IEnumerable<UnityEngine.Object> objs)
+        {
+            foreach (var o in objs.ToList())
+                if (o is Component c && c != null) { if (c.GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(c.gameObject); else UnityEngine.Object.Destroy(c.gameObject); }
+            Play.Frames(2);
+        }
+    }
+}
