@@ -184,6 +184,7 @@ namespace UnityEngine
         internal static List<Event> FrameEvents()
         {
             var list = new List<Event>();
+            Shown.Clear();
             var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
             bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             Event Make(EventType t) { var e = new Event { type = t, shift = shift }; e.m_screenMouse = mouse; list.Add(e); return e; }
@@ -215,10 +216,19 @@ namespace UnityEngine
         }
         private static string Text(GUIContent c) => c?.text ?? "";
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+        // The texts drawn in this frame's repaint pass, with where they are on the screen (GUI space), as a
+        // player would read them.
+        internal static readonly List<KeyValuePair<Rect, string>> Shown = new List<KeyValuePair<Rect, string>>();
+        private static void Show(Rect r, string text)
+        {
+            if (Event.current == null || Event.current.type != EventType.Repaint || string.IsNullOrEmpty(text)) return;
+            Vector2 a = ToScreen(r.position), b = ToScreen(r.position + r.size);
+            Shown.Add(new KeyValuePair<Rect, string>(new Rect(a.x, a.y, b.x - a.x, b.y - a.y), text));
+        }
+        public static void Label(Rect position, string text) => Show(position, text);
+        public static void Label(Rect position, string text, GUIStyle style) => Show(position, text);
+        public static void Label(Rect position, GUIContent content) => Show(position, content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Show(position, content?.text);
         public static void Label(Rect position, Texture image) { }
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
