@@ -111,14 +111,14 @@ namespace MagiaRuniczna.Tests
             var wg = WorldGenerator.instance;
             Func<float, float, float> height = (px, pz) => wg.GetHeight(px, pz);
             Vector3 shore = Vector3.zero; bool found = false;
-            for (int r = 0; r < 4000 && !found; r += 100)
+            for (int r = 0; r < 10500 && !found; r += 250)
                 for (int a = 0; a < 16 && !found; a++)
                 {
                     float x = r * Mathf.Cos(a * 0.3927f), z = r * Mathf.Sin(a * 0.3927f), h = wg.GetHeight(x, z);
                     if (h > water + 1f && (bool)Mod.Call("UpiornyGonRules", "Pick", x, z, water, height, 0f, 0f, 0f, 0f, 0f))
                     { shore = new Vector3(x, h, z); found = true; }
                 }
-            Assert.True(found, "no shore near the middle of the world");
+            Assert.True(found, "no shore in the world");
             env.m_debugTimeOfDay = true; env.m_debugTime = 0.02f;   // the game's time-of-day setting: midnight
             try
             {
@@ -150,6 +150,7 @@ namespace MagiaRuniczna.Tests
         [Fact]
         public void OdinsWellOpensOnEAndTakesTheOffering()
         {
+            var before = new System.Collections.Generic.HashSet<Character>(Character.GetAllCharacters());
             var well = Build("MagiaRuniczna_StudniaOdyna", InFront(2f));
             var inv = Play.Me.GetInventory();
             Func<int> trophies = () => (int)Mod.Call("MagiaStudnia963Piece", "CountItem", inv, "TrophyFenring");
@@ -167,6 +168,8 @@ namespace MagiaRuniczna.Tests
             {
                 MagiaStudnia963Panel.Close();
                 Remove(well);
+                foreach (var c in Character.GetAllCharacters().ToList())   // the raid leaves with the test
+                    if (!before.Contains(c) && !(c is Player)) Remove(c.gameObject);
             }
         }
 

@@ -30,7 +30,7 @@ internal static partial class GameWorld
         var go = new GameObject("Player");
         go.transform.SetParent(holder.transform);
         go.layer = LayerMask.NameToLayer("character");
-        go.AddComponent<ZNetView>().m_persistent = true;
+        go.AddComponent<ZNetView>();   // not saved with the world (the profile keeps the player), so it stays in the scene wherever it goes
         var body = go.AddComponent<CapsuleCollider>();
         body.center = new Vector3(0f, 0.95f, 0f); body.radius = 0.4f; body.height = 1.9f;
         go.AddComponent<Rigidbody>();

@@ -46,10 +46,12 @@ public class WorldGenerator
                 + Mathf.PerlinNoise((m_offset1 + wx) * 0.008f, (m_offset0 + wy) * 0.008f) * 0.15f;
         return h - 0.1f;
     }
-    public float GetHeight(float wx, float wy) => Mathf.Max(GetBaseHeight(wx, wy), -0.15f) * 200f + (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) - 4f;
-    public float GetHeight(float wx, float wy, out Color mask) { mask = Color.black; return GetHeight(wx, wy); }
-    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask) => GetHeight(wx, wy, out mask);
-    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration, bool noCache) => GetHeight(wx, wy, out mask);
+    // the ground's height is its biome's height (the biome's own shape of the land, plain here)
+    public float GetHeight(float wx, float wy) => GetHeight(wx, wy, out _);
+    public float GetHeight(float wx, float wy, out Color mask) => GetBiomeHeight(GetBiome(wx, wy), wx, wy, out mask);
+    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask) { mask = Color.black; return PlainHeight(wx, wy); }
+    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy, out Color mask, bool preGeneration, bool noCache) { mask = Color.black; return PlainHeight(wx, wy); }
+    private float PlainHeight(float wx, float wy) => Mathf.Max(GetBaseHeight(wx, wy), -0.15f) * 200f + (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f) - 4f;
     public static float GetForestFactor(Vector3 pos) => Mathf.PerlinNoise(pos.x * 0.01f, pos.z * 0.01f) * 1.5f;
     public static float GetAshlandsOceanGradient(Vector3 pos) => Mathf.Clamp01((-pos.z - 10000f) / 500f);
 }
