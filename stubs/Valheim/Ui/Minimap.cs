@@ -89,6 +89,7 @@ public class Minimap : MonoBehaviour
         m_largeRoot = Child("large");
         m_mapImageSmall = Child("map_small", m_smallRoot).AddComponent<RawImage>();
         m_mapImageLarge = Child("map_large", m_largeRoot).AddComponent<RawImage>();
+        m_mapImageLarge.rectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);   // the large map spans the screen
         m_mapImageSmall.texture = m_mapTexture;
         m_mapImageLarge.texture = m_mapTexture;
         m_pinRootSmall = UiParts.Part<RectTransform>(m_smallRoot, "pins_small");
