@@ -502,14 +502,14 @@ public class CharacterDrop : MonoBehaviour
         }
         return list;
     }
-    public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea)
+    public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea, bool cheated = false)
     {
         foreach (var kv in drops)
             for (int i = 0; i < kv.Value; i++)
             {
                 var go = UnityEngine.Object.Instantiate(kv.Key, centerPos + new Vector3(UnityEngine.Random.Range(-dropArea, dropArea), 0f, UnityEngine.Random.Range(-dropArea, dropArea)), Quaternion.identity);
                 var drop = go.GetComponent<ItemDrop>();
-                if (drop != null) ItemDrop.OnCreateNew(drop);
+                if (drop != null) ItemDrop.OnCreateNew(drop, cheated);
             }
     }
 }

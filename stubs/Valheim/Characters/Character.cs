@@ -474,8 +474,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }
     protected virtual float GetJumpStaminaUsage() => 0f;
-    public float GetJogSpeedFactor() => 1f;
-    public float GetRunSpeedFactor() => 1f;
+    public virtual float GetJogSpeedFactor() => 1f;
+    public virtual float GetRunSpeedFactor() => 1f;
     public Vector3 GetCenterPoint() => m_collider != null ? m_collider.bounds.center : transform.position + Vector3.up;
     public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
     public float GetRadius() => 0.5f;

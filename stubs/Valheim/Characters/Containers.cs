@@ -58,13 +58,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_inventory.Save(pkg);
         m_nview.GetZDO().Set("items", Convert.ToBase64String(pkg.GetArray()));
     }
-    private void Load()
+    private bool Load()
     {
         string data = m_nview.GetZDO().GetString("items", "");
-        if (string.IsNullOrEmpty(data)) return;
+        if (string.IsNullOrEmpty(data)) return false;
         m_loading = true;
         m_inventory.Load(new ZPackage(Convert.FromBase64String(data)));
         m_loading = false;
+        return true;
     }
     public Inventory GetInventory() => m_inventory;
     public string GetHoverText()
@@ -174,12 +175,14 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
         var player = character as Player;
         if (player == null) return false;
         player.GetInventory().MoveAll(m_container.GetInventory());
-        if (m_container.GetInventory().NrOfItems() == 0)
-        {
-            m_removeEffect.Create(transform.position, transform.rotation);
-            if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject);
-        }
+        if (m_container.GetInventory().NrOfItems() == 0) OnTakeAllSuccess();
         return true;
+    }
+    // Everything was taken: the tombstone goes.
+    private void OnTakeAllSuccess()
+    {
+        m_removeEffect.Create(transform.position, transform.rotation);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject);
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
@@ -425,6 +428,9 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public EffectList m_doneEffect = new EffectList();
     public EffectList m_overcookedEffect = new EffectList();
     public EffectList m_pickEffector = new EffectList();
+    public EffectList m_fuelAddedEffects = new EffectList();
+    public Switch m_addFoodSwitch;
+    public Switch m_addFuelSwitch;
     protected ZNetView m_nview;
     private string[] m_slotItems;
     private float[] m_slotTimes;
@@ -435,7 +441,30 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         m_slotItems = new string[Mathf.Max(1, m_slots.Length)];
         m_slotTimes = new float[m_slotItems.Length];
         for (int i = 0; i < m_slotItems.Length; i++) m_slotItems[i] = "";
+        if (m_addFoodSwitch != null) m_addFoodSwitch.m_onUse = OnAddFoodSwitch;
+        if (m_addFuelSwitch != null) m_addFuelSwitch.m_onUse = OnAddFuelSwitch;
         InvokeRepeating("UpdateCooking", 0f, 1f);
+    }
+    private float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", 0f) : 0f;
+    // The player puts food on (the item given, or the first the station cooks from the inventory).
+    private bool OnAddFoodSwitch(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null)
+            foreach (var c in m_conversion) { item = c.m_from != null ? user.GetInventory().GetItem(c.m_from.m_itemData.m_shared.m_name) : null; if (item != null) break; }
+        if (item == null) { user.Message(MessageHud.MessageType.Center, "$msg_nocookitems"); return false; }
+        return UseItem(user, item);
+    }
+    // The player adds one of the fuel item.
+    private bool OnAddFuelSwitch(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (m_fuelItem == null) return false;
+        if (item != null && item.m_shared.m_name != m_fuelItem.m_itemData.m_shared.m_name) { user.Message(MessageHud.MessageType.Center, "$msg_wrongitem"); return false; }
+        if (GetFuel() > m_maxFuel - 1) { user.Message(MessageHud.MessageType.Center, "$msg_itsfull"); return false; }
+        if (!user.GetInventory().HaveItem(m_fuelItem.m_itemData.m_shared.m_name)) { user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + m_fuelItem.m_itemData.m_shared.m_name); return false; }
+        user.GetInventory().RemoveItem(m_fuelItem.m_itemData.m_shared.m_name, 1);
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("fuel", GetFuel() + 1f);
+        m_fuelAddedEffects.Create(transform.position, transform.rotation);
+        return true;
     }
     private ItemConversion GetItemConversion(string itemName) { foreach (var c in m_conversion) if (c.m_from != null && (c.m_from.gameObject.name == itemName || c.m_to.gameObject.name == itemName)) return c; return null; }
     public bool IsItemAllowed(string itemName) { foreach (var c in m_conversion) if (c.m_from != null && c.m_from.gameObject.name == itemName) return true; return false; }
@@ -467,12 +496,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
             m_slotItems[i] = ""; m_slotTimes[i] = 0f;
             return true;
         }
-        foreach (var c in m_conversion)
-        {
-            var item = user.GetInventory().GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return UseItem(user, item);
-        }
-        return false;
+        return OnAddFoodSwitch(m_addFoodSwitch, user, null);
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
@@ -620,12 +644,12 @@ public class ResourceRoot : MonoBehaviour, Hoverable
     }
     private void UpdateTick()
     {
-        float dt = GetTimeSinceLastUpdate();
+        float dt = (float)GetTimeSinceLastUpdate();
         m_lastUpdate = Character.Now().Ticks;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_lastTime, m_lastUpdate);
         SetLevel(Mathf.Min(m_maxLevel, GetLevel() + m_regenPerSec * dt));
     }
-    private float GetTimeSinceLastUpdate() => (float)(Character.Now() - new System.DateTime(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, m_lastUpdate) : m_lastUpdate)).TotalSeconds;
+    private double GetTimeSinceLastUpdate() => (Character.Now() - new System.DateTime(m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_lastTime, m_lastUpdate) : m_lastUpdate)).TotalSeconds;
     public float GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("level", m_level) : m_level;
     private void SetLevel(float level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); }
     public bool CanDrain(float amount) => GetLevel() > amount;

@@ -174,7 +174,30 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (m_nview != null && m_nview.IsValid()) LoadFromZDO(m_itemData, m_nview.GetZDO());
     }
+    protected virtual void Start()
+    {
+        if (m_itemData.m_shared.m_autoStack && m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) Invoke(nameof(AutoStackItems), 0.2f);
+    }
     protected virtual void OnDestroy() { s_instances.Remove(this); }
+
+    // A drop lying by others of the same item takes them into its own stack, up to the stack's size.
+    private void AutoStackItems()
+    {
+        int max = m_itemData.m_shared.m_maxStackSize;
+        if (max <= 1 || m_itemData.m_stack >= max || m_nview == null || !m_nview.IsValid()) return;
+        string name = Utils.GetPrefabName(gameObject);
+        foreach (ItemDrop other in new List<ItemDrop>(s_instances))
+        {
+            if (other == null || other == this || other.m_nview == null || !other.m_nview.IsValid() || !other.m_nview.IsOwner()) continue;
+            if (Utils.GetPrefabName(other.gameObject) != name || other.m_itemData.m_quality != m_itemData.m_quality) continue;
+            if (Vector3.Distance(other.transform.position, transform.position) > 4f) continue;
+            int take = Mathf.Min(other.m_itemData.m_stack, max - m_itemData.m_stack);
+            if (take <= 0) break;
+            m_itemData.m_stack += take;
+            if (take >= other.m_itemData.m_stack) other.m_nview.Destroy(); else other.SetStack(other.m_itemData.m_stack - take);
+        }
+        Save();
+    }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {

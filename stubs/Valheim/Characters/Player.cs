@@ -69,6 +69,7 @@ public class Player : Humanoid
     protected PlacementStatus m_placementStatus;
     protected int m_placeRotation;
     protected int m_removeRayMask;
+    protected int m_placeRayMask;
     protected GameObject m_hovering;
     protected Character m_hoveringCreature;
     protected Piece m_hoveringPiece;
@@ -97,6 +98,9 @@ public class Player : Humanoid
         m_customData = new Dictionary<string, string>(m_customData);   // each player its own
         SetupAwake();
         m_name = string.IsNullOrEmpty(m_name) ? "Human" : m_name;
+        m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
+        m_placeWaterRayMask = m_placeRayMask | LayerMask.GetMask("Water");
+        m_removeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
     }
     private void SetupAwake()
     {
@@ -272,6 +276,9 @@ public class Player : Humanoid
     }
     public float m_jumpStaminaUsage = 10f;
     protected override float GetJumpStaminaUsage() => m_jumpStaminaUsage;
+    public override float GetJogSpeedFactor() => base.GetJogSpeedFactor();
+    public override float GetRunSpeedFactor() => base.GetRunSpeedFactor();
+    public override float GetBodyArmor() => base.GetBodyArmor();
     public float m_slipperyControl = 0.1f;
     public float m_slipperyControlRun = 0.1f;
     protected float m_noise;

@@ -93,9 +93,17 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
         var player = human as Player;
         if (player == null) return false;
         if (GetOwner() == 0L || !IsMine()) { SetOwner(player.GetPlayerID(), player.GetPlayerName()); player.Message(MessageHud.MessageType.Center, "$msg_spawnpointset"); return true; }
+        if (!CheckFire(player)) return false;
         player.AttachStart(m_spawnPoint, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
         player.SetSleeping(true);
         return true;
+    }
+    // One sleeps only by a fire's warmth.
+    private bool CheckFire(Player human)
+    {
+        if (EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat) != null) return true;
+        human.Message(MessageHud.MessageType.Center, "$msg_bednofire");
+        return false;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public Vector3 GetSpawnPoint() => m_spawnPoint != null ? m_spawnPoint.position : transform.position;
@@ -362,7 +370,7 @@ public class EffectArea : MonoBehaviour
     }
     public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
     {
-        foreach (var a in s_allAreas) if (a != null && (a.m_type & type) != 0 && Vector3.Distance(a.transform.position, p) < a.m_radius + radius) return a;
+        foreach (var a in s_allAreas) if (a != null && a.gameObject.activeInHierarchy && (a.m_type & type) != 0 && Vector3.Distance(a.transform.position, p) < a.m_radius + radius) return a;
         return null;
     }
     public static bool IsPointPlus025InsideBurningArea(Vector3 p) => IsPointInsideArea(p + Vector3.up * 0.25f, Type.Burning) != null;

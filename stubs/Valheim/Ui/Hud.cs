@@ -239,7 +239,10 @@ public abstract class PieceTagList
         }
     }
 }
-public class ByUsagePieceList : PieceTagList { }
+public class ByUsagePieceList : PieceTagList
+{
+    public override void GetAvailablePiecesWithTag(int tagId, PieceTable pieceTable, IList<Piece> resultOut) => base.GetAvailablePiecesWithTag(tagId, pieceTable, resultOut);
+}
 public class ByMaterialPieceList : PieceTagList
 {
     public override void GetAvailablePiecesWithTag(int tagId, PieceTable pieceTable, IList<Piece> resultOut)

@@ -236,11 +236,22 @@ public class KeyHints : MonoBehaviour
 public class SkillsDialog : MonoBehaviour
 {
     public Player m_player;
+    private readonly List<GameObject> m_elements = new List<GameObject>();
 
+    // One row a skill, in the order of the player's skill list: its name and level.
     public void Setup(Player player)
     {
         m_player = player;
         gameObject.SetActive(true);
+        foreach (GameObject go in m_elements) UnityEngine.Object.Destroy(go);
+        m_elements.Clear();
+        foreach (Skills.Skill skill in player.GetSkills().GetSkillList())
+        {
+            var go = UiParts.Child(this, "SkillElement" + m_elements.Count);
+            UiParts.Part<TextMeshProUGUI>(go, "name").text = skill.m_info.m_skill.ToString();
+            UiParts.Part<TextMeshProUGUI>(go, "leveltext").text = ((int)skill.m_level).ToString();
+            m_elements.Add(go);
+        }
     }
 
     public void OnClose() => gameObject.SetActive(false);

@@ -67,8 +67,8 @@ public class Minimap : MonoBehaviour
     public Color m_oceanColor = new Color(0.2f, 0.35f, 0.55f, 1f);
 
     private readonly List<PinData> m_pins = new List<PinData>();
-    private bool[] m_explored;
-    private bool[] m_exploredOthers;
+    private System.Collections.BitArray m_explored;
+    private System.Collections.BitArray m_exploredOthers;
     public PinType m_selectedType = PinType.Icon0;
     public float m_removeRadius = 128f;
     private float m_exploreTimer;
@@ -79,8 +79,8 @@ public class Minimap : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        m_explored = new bool[m_textureSize * m_textureSize];
-        m_exploredOthers = new bool[m_textureSize * m_textureSize];
+        m_explored = new System.Collections.BitArray(m_textureSize * m_textureSize);
+        m_exploredOthers = new System.Collections.BitArray(m_textureSize * m_textureSize);
         m_mapTexture = new Texture2D(m_textureSize, m_textureSize);
         m_forestMaskTexture = new Texture2D(m_textureSize, m_textureSize);
         m_heightTexture = new Texture2D(m_textureSize, m_textureSize);

@@ -85,6 +85,15 @@ internal static class VanillaPrefabs
             {
                 var c = Add(go, p[1]);
                 if (p[1] == "CraftingStation") Set(c, "m_name", token);
+                if (p[1] == "Fireplace")
+                {
+                    // the fire's warmth, there while it burns
+                    var fire = new GameObject("_enabled");
+                    fire.transform.SetParent(go.transform, false);
+                    var heat = fire.AddComponent<EffectArea>();
+                    heat.m_type = EffectArea.Type.Heat | EffectArea.Type.Fire; heat.m_radius = 3f;
+                    Set(c, "m_enabledObject", fire);
+                }
             }
             netPrefabs.Add(go); byName[p[0]] = go;
         }
