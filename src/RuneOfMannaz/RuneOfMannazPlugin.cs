@@ -21,7 +21,7 @@ namespace RuneOfMannaz
     [SynchronizationMode(AdminOnlyStrictness.Always)]
     public class RuneOfMannazPlugin : BaseUnityPlugin
     {
-        public const string PluginGUID = "modauthor.runeofmannaz";
+        public const string PluginGUID = "telnoza.runeofmannaz";
         public const string PluginName = "Rune of Mannaz";
         public const string PluginVersion = "0.42.218";
         public const string ItemPrefabName = "RuneOfMannaz";

@@ -23,7 +23,15 @@ internal static class VanillaPrefabs
         new[] { "Hammer", "Tool" }, new[] { "Cultivator", "Tool" }, new[] { "Shovel", "Tool" }, new[] { "BeltStrength", "Utility" },
         new[] { "MaceIron", "OneHandedWeapon" }, new[] { "SpearBronze", "OneHandedWeapon" }, new[] { "SledgeIron", "TwoHandedWeapon" },
         new[] { "SledgeStagbreaker", "TwoHandedWeapon" }, new[] { "ShieldBlackmetal", "Shield" }, new[] { "CrossbowArbalest", "Bow" },
-        new[] { "skeleton_mace", "OneHandedWeapon" },
+        new[] { "skeleton_mace", "OneHandedWeapon" }, new[] { "SpearFlint", "OneHandedWeapon" },
+        new[] { "ShieldWood", "Shield" }, new[] { "ShieldBanded", "Shield" }, new[] { "ShieldWoodTower", "Shield" },
+        new[] { "Raspberry", "Consumable" }, new[] { "Blueberries", "Consumable" }, new[] { "Cloudberry", "Consumable" }, new[] { "Thistle", "Material" },
+        new[] { "DeerHide", "Material" }, new[] { "TrollHide", "Material" }, new[] { "WolfFang", "Material" }, new[] { "Feathers", "Material" },
+        new[] { "Entrails", "Material" }, new[] { "WitheredBone", "Material" }, new[] { "ElderBark", "Material" }, new[] { "AncientSeed", "Material" },
+        new[] { "DragonTear", "Material" }, new[] { "Eitr", "Material" }, new[] { "Root", "Material" }, new[] { "Guck", "Material" },
+        new[] { "CopperOre", "Material" }, new[] { "TinOre", "Material" }, new[] { "Tin", "Material" }, new[] { "BlackMarble", "Material" },
+        new[] { "TrophyBoar", "Trophy" }, new[] { "TrophyDeer", "Trophy" }, new[] { "TrophyWolf", "Trophy" }, new[] { "TrophyDraugr", "Trophy" },
+        new[] { "TrophySkeleton", "Trophy" }, new[] { "CandleWick", "Material" },
     };
     // name, the component that makes the piece what it is
     private static readonly string[][] s_pieces =
@@ -35,6 +43,12 @@ internal static class VanillaPrefabs
         new[] { "woodwall", "" }, new[] { "piece_stonefloor", "" }, new[] { "crystal_window", "" }, new[] { "crystal_wall_1x1", "" },
         new[] { "ashwood_stair", "" }, new[] { "blackmarble_tile_floor_2x2", "" }, new[] { "iron_wall_1x1", "" }, new[] { "stave_beam_2m", "" },
         new[] { "Piece_grausten_floor_1x1", "" }, new[] { "trainingdummy", "" },
+        new[] { "piece_chest_wood", "Container" }, new[] { "piece_stonecutter", "CraftingStation" }, new[] { "blastfurnace", "Smelter" },
+        new[] { "forge_ext4", "StationExtension" }, new[] { "piece_workbench_ext4", "StationExtension" }, new[] { "cauldron_ext5_mortarandpestle", "StationExtension" },
+        new[] { "piece_groundtorch_wood", "Fireplace" }, new[] { "piece_walltorch", "Fireplace" }, new[] { "piece_brazierfloor01", "Fireplace" },
+        new[] { "piece_brazierceiling01", "Fireplace" }, new[] { "Candle_resin", "" }, new[] { "piece_hoodedlantern", "" }, new[] { "skull_pile", "" },
+        new[] { "bone_stack", "" }, new[] { "piece_jute_carpet", "" }, new[] { "bowl", "" }, new[] { "stone_floor", "" }, new[] { "stone_floor_2x2", "" }, new[] { "wood_floor", "" },
+        new[] { "wood_floor_1x1", "" }, new[] { "wood_beam", "" }, new[] { "wood_wall_half", "" }, new[] { "wood_door", "Door" },
     };
     // name, character kind (Humanoid or Character), AI
     private static readonly string[][] s_creatures =
@@ -84,7 +98,7 @@ internal static class VanillaPrefabs
             if (p[1] != "")
             {
                 var c = Add(go, p[1]);
-                if (p[1] == "CraftingStation") Set(c, "m_name", token);
+                if (p[1] == "CraftingStation" || p[1] == "Container") Set(c, "m_name", token);
                 if (p[1] == "Fireplace")
                 {
                     // the fire's warmth, there while it burns
