@@ -75,6 +75,7 @@ namespace Host
             Paths.SetRoot(Path.Combine(Path.GetFullPath(gameDir), "BepInEx"));
             Application.persistentDataPath = Path.Combine(Path.GetFullPath(gameDir), "persistent");   // the saved world and profile
             Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);   // the game folder's plug-in folder, as BepInEx has it
             EngineScene.OnException = (e, where) => Log.LogError($"{where}: {e}");
             var types = new List<Type>();
             foreach (var asm in PluginAssemblies())
