@@ -67,6 +67,7 @@ public class InventoryGui : MonoBehaviour
         m_recipeName = UiParts.Part<TextMeshProUGUI>(m_crafting.gameObject, "RecipeName");
         m_recipeDecription = UiParts.Part<TextMeshProUGUI>(m_crafting.gameObject, "Description");
         m_craftButton = UiParts.Part<Button>(m_crafting.gameObject, "CraftButton");
+        m_craftButton.onClick.AddListener(OnCraftPressed);
         m_recipeRequirementList = new Transform[4];
         for (int i = 0; i < m_recipeRequirementList.Length; i++)
         {
