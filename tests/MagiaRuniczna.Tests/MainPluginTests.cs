@@ -63,7 +63,7 @@ namespace MagiaRuniczna.Tests
         }
 
         // mr_testpas starts the belt walk-through (and stops); mr_testbroni says it needs cheats, and
-        // with them places its dummy and gives a weapon.
+        // with them gives the weapon asked for (and places its dummy).
         [Fact]
         public void ConsoleBeltAndWeaponTests()
         {
@@ -77,6 +77,22 @@ namespace MagiaRuniczna.Tests
             m = Play.Mark();
             Play.Line("mr_testbroni");
             Assert.Contains(Play.Since(m), l => l.Contains("Test broni jest tylko dla gospodarza, przy włączonych oszustwach."));
+
+            var inv = Play.Me.GetInventory();
+            Play.Line("devcommands");
+            try
+            {
+                m = Play.Mark();
+                Play.Line("mr_testbroni wlocznia");
+                Assert.Contains(Play.Since(m), l => l.Contains("Bronie 4113: Test broni. Dano sztuk: 1."));
+                Assert.Equal(1, Count(inv, "MR_WloczniaPrzyzwana"));
+            }
+            finally
+            {
+                Play.Line("mr_testbroni stop");
+                foreach (var it in inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "MR_WloczniaPrzyzwana").ToList()) inv.RemoveItem(it);
+                Play.Line("devcommands");
+            }
         }
 
         // Craft the book at a workbench: the materials in the bag, E on the bench, the recipe, Craft.
