@@ -277,13 +277,13 @@ namespace UnityEngine
         public static string[] names => new[] { "Default" };
     }
 
-    // A player's client: a graphics device is there (the stand-in draws nothing with it).
+    // Headless: no graphics device, nothing is drawn.
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.OpenGLCore;
-        public static string graphicsDeviceName => "Stand-in Device";
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static string graphicsDeviceName => "Null Device";
         public static string graphicsDeviceVendor => "";
-        public static string graphicsDeviceVersion => "OpenGL 4.5";
+        public static string graphicsDeviceVersion => "NULL 1.0 [1.0]";
         public static int graphicsMemorySize => 0;
         public static int graphicsShaderLevel => 50;
         public static bool supportsInstancing => false;

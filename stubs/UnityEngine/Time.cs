@@ -66,7 +66,7 @@ namespace UnityEngine
     {
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode { get; set; }
+        public static bool isBatchMode { get; set; } = true;
         public static bool isFocused { get; set; } = true;
         public static bool runInBackground { get; set; } = true;
         public static string version { get; set; } = "0.0.0";
