@@ -183,7 +183,8 @@ namespace MagiaRuniczna.Tests
                 Play.Line("press E");
                 Play.Frames(2);
                 Assert.True((bool)Mod.Get("MagiaNornPanel", "IsOpen"), "a short E did not open the Norn panel");
-                Play.Frames(30);
+                // the map is put together a few milliseconds a frame, so it takes as many frames as the machine needs
+                for (int i = 0; i < 600 && !(Mod.Get("MagiaNorn943Map", "Tex") != null && (bool)Mod.Call("MagiaNorn943Map", "BuiltFor", table.transform.position)); i++) Play.Frames(1);
                 Assert.True(Mod.Get("MagiaNorn943Map", "Tex") != null && (bool)Mod.Call("MagiaNorn943Map", "BuiltFor", table.transform.position),
                     "the panel has no map: " + Mod.Get("MagiaNorn943Map", "Info"));
             }
