@@ -49,7 +49,7 @@ namespace MagiaRuniczna.Tests
                 Assert.True(p.GetHealth() > hurt + 5f, $"health {hurt} -> {p.GetHealth()}");
                 Assert.NotNull(p.GetSEMan().GetStatusEffect("SE_RuneOfBerkanoBless".GetStableHashCode()));
             }
-            finally { Remove(Live("RuneOfHealing.HealZone").Except(zones)); p.SetHealth(p.GetMaxHealth()); }
+            finally { Restore(); Remove(Live("RuneOfHealing.HealZone").Except(zones)); p.SetHealth(p.GetMaxHealth()); }
         }
 
         // Isaz: the held beam breaks a rock in front of the player.
@@ -67,7 +67,7 @@ namespace MagiaRuniczna.Tests
                 Play.Line("hold Mouse0"); Play.Frames(120); Play.Line("release Mouse0");
                 Assert.True(dest == null || dest.GetHealth() < 40f, "the rock was not hit");
             }
-            finally { if (rock != null) UnityEngine.Object.Destroy(rock); Play.Frames(1); }
+            finally { Restore(); if (rock != null) UnityEngine.Object.Destroy(rock); Play.Frames(1); }
         }
 
         // Sowilo: a click shoots the light bolt, and where it ends it leaves a light.
@@ -82,7 +82,7 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(60);
                 Assert.Single(Live("RuneOfLight.RuneLight").Except(lights));
             }
-            finally { Remove(Live("RuneOfLight.RuneLight").Except(lights)); }
+            finally { Restore(); Remove(Live("RuneOfLight.RuneLight").Except(lights)); }
         }
 
         // Othala: LMB + E lays a bubble over the player; a creature's blow at the player inside is stopped.
@@ -104,7 +104,7 @@ namespace MagiaRuniczna.Tests
                 Assert.Equal(before, p.GetHealth());
                 Assert.Contains(Play.Since(m), l => l.Contains("zatrzymała cios"));
             }
-            finally { Remove(Live("RuneOfShelter.ShelterZone").Except(zones)); Remove(new UnityEngine.Object[] { wolf.GetComponent<Character>() }); p.SetHealth(p.GetMaxHealth()); }
+            finally { Restore(); Remove(Live("RuneOfShelter.ShelterZone").Except(zones)); Remove(new UnityEngine.Object[] { wolf.GetComponent<Character>() }); p.SetHealth(p.GetMaxHealth()); }
         }
 
         // Hagalaz: holding LMB gathers the summon's energy; release raises an undead minion.
@@ -119,15 +119,33 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(10);
                 Assert.Single(Live("RuneOfDanceMacabre.DanceMinion").Except(minions));
             }
-            finally { Remove(Live("RuneOfDanceMacabre.DanceMinion").Except(minions)); }
+            finally { Restore(); Remove(Live("RuneOfDanceMacabre.DanceMinion").Except(minions)); }
         }
 
         // The player picks up the rune (it goes into the Book), takes the Book in hand, turns it to the
         // rune with Alt + wheel, and drinks a Flow Brew.
+        private static Action s_restore;
+        private static void Restore() { s_restore?.Invoke(); s_restore = null; }
+
         private static void Ready(string rune)
         {
             var p = Play.Me;
             var inv = p.GetInventory();
+            // What the rune leaves behind is put back afterwards: its unlock in the Book, the active rune,
+            // the Book in hand.
+            var rid = (MagiaRuniczna.MagiaRuneId)Enum.Parse(typeof(MagiaRuniczna.MagiaRuneId), s_ids[rune]);
+            int unlock = MagiaBookState.GetUnlockRaw(rid);
+            var active = MagiaBookState.Active;
+            var hadBook = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
+            bool heldBook = hadBook != null && p.IsItemEquiped(hadBook);
+            s_restore = () =>
+            {
+                MagiaBookState.SetUnlock(rid, unlock);
+                MagiaBookState.SetActive(active);
+                var b = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
+                if (b != null && !heldBook && p.IsItemEquiped(b)) p.UnequipItem(b);
+                if (b != null && hadBook == null) inv.RemoveItem(b);
+            };
             inv.AddItem(rune, 1, 1, 0, 0L, "");
             var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
             Assert.NotNull(book);
