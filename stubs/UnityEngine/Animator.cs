@@ -5,22 +5,20 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime, Fixed = 1 }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
+    public enum AnimatorUpdateMode { Normal, Fixed = 1 }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55 }
+    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, Spine = 7, Chest = 8, Neck = 9, LeftUpperArm = 13, RightUpperArm = 14, LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18, UpperChest = 54 }
 
-    public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
+    public class RuntimeAnimatorController : Object { }
     public class AnimatorOverrideController : RuntimeAnimatorController
     {
-        private readonly Dictionary<string, AnimationClip> m_over = new Dictionary<string, AnimationClip>();
         public AnimatorOverrideController() { }
         public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimationClip this[string name] { get => m_over.TryGetValue(name, out var c) ? c : null; set => m_over[name] = value; }
     }
-    public class AnimationClip : Object { public float length { get; set; } = 1f; public float frameRate { get; set; } = 60f; public bool legacy { get; set; } }
-    public class Avatar : Object { public bool isHuman { get; set; } public bool isValid => true; }
+    public class AnimationClip : Object { public float length { get; set; } = 1f; public bool legacy { get; set; } }
+    public class Avatar : Object { public bool isHuman { get; set; } }
 
     public sealed class AnimatorControllerParameter
     {
@@ -39,12 +37,9 @@ namespace UnityEngine
         internal int m_Name, m_Path; internal float m_Time, m_Length, m_Speed; internal bool m_Loop; internal int m_Tag;
         public int fullPathHash => m_Path;
         public int shortNameHash => m_Name;
-        public int nameHash => m_Path;
-        public int tagHash => m_Tag;
         public float normalizedTime => m_Time;
         public float length => m_Length;
         public float speed => m_Speed;
-        public float speedMultiplier => 1f;
         public bool loop => m_Loop;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_Name || h == m_Path; }
         public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
@@ -70,28 +65,14 @@ namespace UnityEngine
                 int r = (int)~h; lock (s_names) s_names[r] = name; return r;
             }
         }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null && avatar.isHuman;
-        public bool hasBoundPlayables => false;
         public bool isInitialized => gameObject != null && gameObject.activeInHierarchy;
-        public bool isOptimizable => false;
         public float speed { get; set; } = 1f;
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
         public bool applyRootMotion { get; set; }
         public bool keepAnimatorStateOnDisable { get; set; }
-        public bool writeDefaultValuesOnDisable { get; set; }
-        public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
-        public bool stabilizeFeet { get; set; }
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
-        public Vector3 velocity => Vector3.zero;
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
         public int layerCount => Math.Max(1, m_d.weights.Count);
-        public int parameterCount => m_d.p.Count;
         public AnimatorControllerParameter[] parameters
         {
             get
@@ -101,7 +82,6 @@ namespace UnityEngine
                 return l.ToArray();
             }
         }
-        public AnimatorControllerParameter GetParameter(int index) => parameters[index];
 
         private void Set(int id, AnimatorControllerParameterType t, float v) { string n; lock (s_names) s_names.TryGetValue(id, out n); m_d.p[id] = (n ?? id.ToString(), t, v); }
         private float Get(int id) => m_d.p.TryGetValue(id, out var v) ? v.value : 0f;
@@ -114,21 +94,15 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
         public bool GetBool(string name) => Get(StringToHash(name)) != 0f;
-        public bool GetBool(int id) => Get(id) != 0f;
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => Set(id, AnimatorControllerParameterType.Int, value);
         public int GetInteger(string name) => (int)Get(StringToHash(name));
-        public int GetInteger(int id) => (int)Get(id);
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, 1f);
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, 0f);
-        public bool IsParameterControlledByCurve(string name) => false;
 
         public float GetLayerWeight(int layer) => m_d.weights.TryGetValue(layer, out var w) ? w : layer == 0 ? 1f : 0f;
-        public void SetLayerWeight(int layer, float weight) => m_d.weights[layer] = weight;
-        public string GetLayerName(int layer) => layer == 0 ? "Base Layer" : "Layer " + layer;
-        public int GetLayerIndex(string name) => name == "Base Layer" ? 0 : -1;
 
         public void Play(string stateName) => Play(StringToHash(stateName), -1, 0f);
         public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, 0f);
@@ -140,21 +114,13 @@ namespace UnityEngine
         public void CrossFade(int stateHash, float transitionDuration, int layer = -1, float normalizedTime = 0f) => Play(stateHash, layer, normalizedTime);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Play(stateName, layer, 0f);
         public void CrossFadeInFixedTime(int stateHash, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => Play(stateHash, layer, 0f);
-        public bool HasState(int layer, int stateID) => m_d.states.TryGetValue(layer, out var s) && s.hash == stateID;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer)
         {
             if (!m_d.states.TryGetValue(layer, out var s)) return new AnimatorStateInfo { m_Length = 1f, m_Speed = 1f };
             return new AnimatorStateInfo { m_Name = s.hash, m_Path = s.hash, m_Length = 1f, m_Speed = 1f, m_Time = (Time.time - s.start) * speed };
         }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => default;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layer) => new AnimatorClipInfo[0];
-        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layer) => new AnimatorClipInfo[0];
-        public bool IsInTransition(int layer) => false;
         public void Update(float deltaTime) { }
-        public void Rebind() { m_d.states.Clear(); }
-        public void StartPlayback() { }
-        public void StopPlayback() { }
-        public void WriteDefaultValues() { }
 
         // A bone is the descendant named as the bone (or by its usual rig name).
         private static readonly Dictionary<HumanBodyBones, string[]> s_alias = new Dictionary<HumanBodyBones, string[]>
