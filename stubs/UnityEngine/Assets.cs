@@ -28,12 +28,6 @@ namespace UnityEngine
             return so;
         }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var a in AppDomain.CurrentDomain.GetAssemblies()) { var t = a.GetType(className, false); if (t != null && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t); }
-            foreach (var a in AppDomain.CurrentDomain.GetAssemblies()) { Type[] ts; try { ts = a.GetTypes(); } catch (ReflectionTypeLoadException e) { ts = Array.FindAll(e.Types, x => x != null); } foreach (var t in ts) if (t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t); }
-            return null;
-        }
     }
 
     public enum FindObjectsSortMode { None, InstanceID }
@@ -47,7 +41,6 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type) { var n = Path.GetFileName(path); foreach (var o in Object.AllLive(type)) if (o.name == n) return o; return null; }
-        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
         private static readonly Dictionary<string, Object> s_builtin = new Dictionary<string, Object>();
         public static Object GetBuiltinResource(Type type, string path)
@@ -61,8 +54,6 @@ namespace UnityEngine
             else return null;
             return s_builtin[type.Name + "/" + path] = o;
         }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-        public static void UnloadAsset(Object asset) { }
     }
 
     // Kept in a small text file beside the program (key, type, value a line), saved as it changes.
@@ -107,25 +98,13 @@ namespace UnityEngine
         }
         public static void SetInt(string key, int value) { V[key] = value; Save(); }
         public static void SetFloat(string key, float value) { V[key] = value; Save(); }
-        public static void SetString(string key, string value) { V[key] = value ?? ""; Save(); }
         public static int GetInt(string key, int defaultValue = 0) => V.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => V.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static string GetString(string key, string defaultValue = "") => V.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static bool HasKey(string key) => V.ContainsKey(key);
-        public static void DeleteKey(string key) { if (V.Remove(key)) Save(); }
-        public static void DeleteAll() { V.Clear(); Save(); }
     }
 
     // The public fields (and [SerializeField] ones) of an object, as JSON.
     public static class JsonUtility
     {
-        private static readonly JsonSerializerOptions s_opt = new JsonSerializerOptions { IncludeFields = true };
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            if (obj == null) return "";
-            return JsonSerializer.Serialize(ToTree(obj), new JsonSerializerOptions { WriteIndented = prettyPrint });
-        }
         private static object ToTree(object v)
         {
             if (v == null) return null;
@@ -146,15 +125,6 @@ namespace UnityEngine
                     f => !f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null)));
             return l;
         }
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
-        {
-            if (string.IsNullOrEmpty(json)) return null;
-            var obj = Activator.CreateInstance(type, true);
-            FromJsonOverwrite(json, obj, ref obj);
-            return obj;
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) { var o = objectToOverwrite; FromJsonOverwrite(json, o, ref o); }
         private static void FromJsonOverwrite(string json, object target, ref object boxed)
         {
             using var doc = JsonDocument.Parse(json);
@@ -287,16 +257,9 @@ namespace UnityEngine.SceneManagement
         private readonly bool m_valid;
         internal Scene(bool valid) { m_valid = valid; }
         public string name => m_valid ? "main" : null;
-        public int buildIndex => m_valid ? 0 : -1;
-        public bool isLoaded => m_valid;
         public bool IsValid() => m_valid;
-        public GameObject[] GetRootGameObjects() => new List<GameObject>(EngineScene.Roots()).ToArray();
     }
     public static class SceneManager
     {
-        public static int sceneCount => 1;
-        public static Scene GetActiveScene() => new Scene(true);
-        public static event Action<Scene, LoadSceneMode> sceneLoaded { add { } remove { } }
-        public static event Action<Scene> sceneUnloaded { add { } remove { } }
     }
 }
