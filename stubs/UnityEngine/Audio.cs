@@ -18,21 +18,16 @@ namespace UnityEngine.Audio
             foreach (var p in groupPaths) m_groups.Add(new AudioMixerGroup(this, p));
             m_snapshots.Add(new AudioMixerSnapshot(this, "Snapshot"));
         }
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AudioMixerUpdateMode updateMode { get; set; }
         public bool SetFloat(string name, float value) { m_params[name] = value; return true; }
         public bool GetFloat(string name, out float value) => m_params.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => m_params.Remove(name);
         // Groups whose path holds the sub-path (case-insensitive), as the engine matches them.
         public AudioMixerGroup[] FindMatchingGroups(string subPath)
         {
             if (string.IsNullOrEmpty(subPath)) return m_groups.ToArray();
             return m_groups.FindAll(g => g.m_path.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
         }
-        public AudioMixerSnapshot FindSnapshot(string name) => m_snapshots.Find(s => s.name == name);
-        public void TransitionToSnapshots(AudioMixerSnapshot[] snapshots, float[] weights, float timeToReach) { }
     }
-    public enum AudioMixerUpdateMode { Normal, UnscaledTime }
+    public enum AudioMixerUpdateMode { Normal }
     public class AudioMixerGroup : Object
     {
         internal readonly string m_path;
@@ -43,19 +38,18 @@ namespace UnityEngine.Audio
     {
         internal AudioMixerSnapshot(AudioMixer mixer, string name) { audioMixer = mixer; this.name = name; }
         public AudioMixer audioMixer { get; }
-        public void TransitionTo(float timeToReach) { }
     }
 }
 
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioVelocityUpdateMode { Auto, Fixed, Dynamic }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioVelocityUpdateMode { Auto, Fixed }
+    public enum AudioSourceCurveType { Spread = 3 }
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
-    public enum AudioReverbPreset { Off, Generic, PaddedCell, Room, Bathroom, Livingroom, Stoneroom, Auditorium, Concerthall, Cave, Arena, Hangar, CarpetedHallway, Hallway, StoneCorridor, Alley, Forest, City, Mountains, Quarry, Plain, ParkingLot, SewerPipe, Underwater, Drugged, Dizzy, Psychotic, User }
-    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
+    public enum AudioClipLoadType { }
+    public enum AudioReverbPreset { Off, Generic, Room = 3, StoneCorridor = 14, Forest = 16, Mountains = 18, Plain = 20 }
+    public enum FFTWindow { }
 
     public sealed class AudioClip : Object
     {
@@ -76,16 +70,7 @@ namespace UnityEngine
             return c;
         }
         public float length => m_frequency > 0 ? (float)m_samples / m_frequency : 0f;
-        public int samples => m_samples;
         public int channels => m_channels;
-        public int frequency => m_frequency;
-        public bool ambisonic => false;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
         // offsetSamples counts sample frames; the data wraps around the clip's end, as the engine does.
         public bool SetData(float[] data, int offsetSamples)
         {
@@ -94,20 +79,12 @@ namespace UnityEngine
             for (int i = 0; i < data.Length && i < m_data.Length; i++) m_data[(start + i) % m_data.Length] = data[i];
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || m_data.Length == 0) return false;
-            int start = (offsetSamples % m_samples) * m_channels;
-            for (int i = 0; i < data.Length; i++) data[i] = m_data[(start + i) % m_data.Length];
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
     {
         private bool m_playing, m_paused;
         private float m_startTime, m_pausedAt;
-        private readonly Dictionary<AudioSourceCurveType, AnimationCurve> m_curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
@@ -116,20 +93,14 @@ namespace UnityEngine
         public bool mute { get; set; }
         public int priority { get; set; } = 128;
         public float spatialBlend { get; set; }
-        public bool spatialize { get; set; }
-        public float panStereo { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
         public float reverbZoneMix { get; set; } = 1f;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
         public bool bypassReverbZones { get; set; }
         public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         // Playing until the clip has run out at this pitch (a looping clip plays until stopped).
         private float Elapsed => (m_paused ? m_pausedAt : Time.time - m_startTime) * Math.Abs(pitch);
@@ -139,38 +110,18 @@ namespace UnityEngine
             get => !m_playing || clip == null ? 0f : loop && clip.length > 0f ? Elapsed % clip.length : Math.Min(Elapsed, clip.length);
             set { m_startTime = Time.time - value / Math.Max(1e-6f, Math.Abs(pitch)); m_pausedAt = value / Math.Max(1e-6f, Math.Abs(pitch)); }
         }
-        public int timeSamples { get => clip == null ? 0 : (int)(time * clip.frequency); set { if (clip != null) time = (float)value / clip.frequency; } }
         public void Play() { m_playing = true; m_paused = false; m_startTime = Time.time; }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) { Play(); m_startTime = Time.time + delay; }
-        public void PlayScheduled(double time) => Play();
-        public void SetScheduledEndTime(double time) { }
         public void Stop() { m_playing = false; m_paused = false; }
-        public void Pause() { if (!m_playing || m_paused) return; m_pausedAt = Time.time - m_startTime; m_paused = true; }
-        public void UnPause() { if (!m_paused) return; m_startTime = Time.time - m_pausedAt; m_paused = false; }
         public int oneShotCount { get; private set; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) oneShotCount++; }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var s = go.AddComponent<AudioSource>(); s.clip = clip; s.spatialBlend = 1f; s.volume = volume; s.Play();
-            Destroy(go, clip.length * Math.Max(Time.timeScale, 0.01f));
-        }
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => m_curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => m_curves.TryGetValue(type, out var c) ? c : AnimationCurve.Constant(0f, 1f, 1f);
-        public void GetOutputData(float[] samples, int channel) => Array.Clear(samples, 0, samples.Length);
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples, 0, samples.Length);
     }
 
     public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
         public static bool pause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
     }
 
     public sealed class AudioReverbZone : Behaviour
@@ -179,15 +130,9 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 15f;
         public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.Generic;
         public int room { get; set; } = -1000;
-        public int roomHF { get; set; } = -100;
-        public float decayTime { get; set; } = 1.49f;
-        public int reverb { get; set; } = 200;
-        public float reverbDelay { get; set; } = 0.011f;
     }
 
     public static class AudioSettings
     {
-        public static int outputSampleRate { get; set; } = 48000;
-        public static double dspTime => Time.realtimeSinceStartupAsDouble;
     }
 }
