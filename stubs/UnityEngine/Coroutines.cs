@@ -28,8 +28,6 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
-        public event Action<AsyncOperation> completed { add { value?.Invoke(this); } remove { } }
     }
 }
