@@ -10,7 +10,6 @@ namespace UnityEngine
         private static System.Random s_rng = new System.Random(12345);
         public struct State { internal int seed; internal long draws; }
         private static State s_state = new State { seed = 12345 };
-        public static void InitState(int seed) { s_rng = new System.Random(seed); s_state = new State { seed = seed }; }
         public static State state
         {
             get => s_state;
@@ -36,46 +35,15 @@ namespace UnityEngine
                 return new Quaternion((float)(a * Math.Sin(u2)), (float)(a * Math.Cos(u2)), (float)(b * Math.Sin(u3)), (float)(b * Math.Cos(u3)));
             }
         }
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) => ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
-        {
-            var c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
-            c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-            return c;
-        }
     }
 
     public static class ColorUtility
     {
         private static string H(float f) => ((byte)Math.Round(Mathf.Clamp01(f) * 255f)).ToString("X2");
         public static string ToHtmlStringRGB(Color c) => H(c.r) + H(c.g) + H(c.b);
-        public static string ToHtmlStringRGBA(Color c) => H(c.r) + H(c.g) + H(c.b) + H(c.a);
-        public static bool TryParseHtmlString(string s, out Color color)
-        {
-            color = new Color(0f, 0f, 0f, 1f);
-            if (string.IsNullOrEmpty(s)) return false;
-            if (s[0] == '#') s = s.Substring(1);
-            else
-            {
-                switch (s.ToLowerInvariant())
-                {
-                    case "red": color = Color.red; return true; case "green": color = Color.green; return true; case "blue": color = Color.blue; return true;
-                    case "white": color = Color.white; return true; case "black": color = Color.black; return true; case "yellow": color = Color.yellow; return true;
-                    case "cyan": color = Color.cyan; return true; case "magenta": color = Color.magenta; return true; case "grey": case "gray": color = Color.gray; return true;
-                }
-                return false;
-            }
-            if (s.Length == 3 || s.Length == 4) { var e = ""; foreach (var ch in s) e += new string(ch, 2); s = e; }
-            if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
     }
 
-    public enum GradientMode { Blend, Fixed, PerceptualBlend }
+    public enum GradientMode { Blend, Fixed }
 
     [Serializable]
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
@@ -110,7 +78,7 @@ namespace UnityEngine
         }
     }
 
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, Clamp = 1 }
 
     [Serializable]
     public struct Keyframe
@@ -131,15 +99,10 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { if (keys != null) { m_keys.AddRange(keys); Sort(); } }
         public Keyframe[] keys { get => m_keys.ToArray(); set { m_keys.Clear(); if (value != null) m_keys.AddRange(value); Sort(); } }
         public int length => m_keys.Count;
-        public Keyframe this[int i] => m_keys[i];
         public WrapMode preWrapMode { get; set; } = WrapMode.Clamp;
         public WrapMode postWrapMode { get; set; } = WrapMode.Clamp;
         private void Sort() => m_keys.Sort((a, b) => a.time.CompareTo(b.time));
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
         public int AddKey(Keyframe key) { foreach (var k in m_keys) if (k.time == key.time) return -1; m_keys.Add(key); Sort(); return m_keys.IndexOf(key); }
-        public int MoveKey(int index, Keyframe key) { m_keys.RemoveAt(index); m_keys.Add(key); Sort(); return m_keys.IndexOf(key); }
-        public void RemoveKey(int index) => m_keys.RemoveAt(index);
-        public void ClearKeys() => m_keys.Clear();
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
