@@ -198,7 +198,6 @@ namespace UnityEngine
 
         internal static void Invoke(MonoBehaviour owner, string method, float time, float repeat) => s_invokes.Add(new Invocation { owner = owner, method = method, at = Time.time + time, repeat = repeat });
         internal static void CancelInvoke(MonoBehaviour owner, string method) => s_invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method) => s_invokes.Exists(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
 
         // Scripts run in their [DefaultExecutionOrder] (lower first), otherwise in the order they were added.
         private static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
