@@ -22,7 +22,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         // A prefab that stands for an asset (the game's stand-in marks its prefabs) lies in no scene.
         internal bool m_isAsset;
         public UnityEngine.SceneManagement.Scene scene => new UnityEngine.SceneManagement.Scene(!(transform.root.gameObject.m_isAsset || m_isAsset));
@@ -96,7 +95,6 @@ namespace UnityEngine
             return default;
         }
         public Component GetComponentInParent(Type t) { for (var tr = m_transform; tr != null; tr = tr.parent) { var c = tr.gameObject.GetComponent(t); if (c != null) return c; } return null; }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var l = new List<T>();
@@ -105,7 +103,6 @@ namespace UnityEngine
             return l.ToArray();
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null);
         public void SendMessage(string methodName, object value)
         {
             foreach (var c in m_components.ToArray())
@@ -134,8 +131,6 @@ namespace UnityEngine
             return null;
         }
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
-        public static GameObject FindWithTag(string tag) { foreach (var go in EngineScene.AllObjects()) if (go.tag == tag && go.activeInHierarchy) return go; return null; }
-        public static GameObject[] FindGameObjectsWithTag(string tag) { var l = new List<GameObject>(); foreach (var go in EngineScene.AllObjects()) if (go.tag == tag && go.activeInHierarchy) l.Add(go); return l.ToArray(); }
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
