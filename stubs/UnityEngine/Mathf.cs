@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public static readonly float Epsilon = float.Epsilon;
@@ -16,7 +15,6 @@ namespace UnityEngine
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Tan(float f) => (float)Math.Tan(f);
         public static float Asin(float f) => (float)Math.Asin(f);
-        public static float Acos(float f) => (float)Math.Acos(f);
         public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
@@ -32,11 +30,9 @@ namespace UnityEngine
         public static int Max(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float HalfToFloat(ushort val) => (float)BitConverter.UInt16BitsToHalf(val);
-        public static ushort FloatToHalf(float val) => BitConverter.HalfToUInt16Bits((Half)val);
         public static float Exp(float p) => (float)Math.Exp(p);
         public static float Log(float f, float p) => (float)Math.Log(f, p);
         public static float Log(float f) => (float)Math.Log(f);
-        public static float Log10(float f) => (float)Math.Log10(f);
         public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Floor(float f) => (float)Math.Floor(f);
         public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
@@ -58,12 +54,8 @@ namespace UnityEngine
         public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
         public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); if (d > 180f) d -= 360f; return d; }
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
         public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
-        public static int ClosestPowerOfTwo(int v) { int n = NextPowerOfTwo(v); int l = n >> 1; return (v - l) < (n - v) ? Math.Max(l, 1) : n; }
         public static float Gamma(float value, float absmax, float gamma) { bool neg = value < 0f; float a = Math.Abs(value); if (a > absmax) return neg ? -a : a; float r = Pow(a / absmax, gamma) * absmax; return neg ? -r : r; }
-        public static float SmoothDamp(float current, float target, ref float vel, float smoothTime) => SmoothDamp(current, target, ref vel, smoothTime, float.PositiveInfinity, Time.deltaTime);
-        public static float SmoothDamp(float current, float target, ref float vel, float smoothTime, float maxSpeed) => SmoothDamp(current, target, ref vel, smoothTime, maxSpeed, Time.deltaTime);
         public static float SmoothDamp(float current, float target, ref float vel, float smoothTime, float maxSpeed, float deltaTime)
         {
             smoothTime = Math.Max(0.0001f, smoothTime);
@@ -78,9 +70,6 @@ namespace UnityEngine
             if (orig - current > 0f == output > orig) { output = orig; vel = (output - orig) / Math.Max(deltaTime, 1e-6f); }
             return output;
         }
-        public static float SmoothDampAngle(float current, float target, ref float vel, float smoothTime) => SmoothDamp(current, current + DeltaAngle(current, target), ref vel, smoothTime);
-        public static float SmoothDampAngle(float current, float target, ref float vel, float smoothTime, float maxSpeed) => SmoothDamp(current, current + DeltaAngle(current, target), ref vel, smoothTime, maxSpeed);
-        public static float SmoothDampAngle(float current, float target, ref float vel, float smoothTime, float maxSpeed, float deltaTime) => SmoothDamp(current, current + DeltaAngle(current, target), ref vel, smoothTime, maxSpeed, deltaTime);
 
         // Smooth gradient noise in [0, 1], deterministic for the same input.
         public static float PerlinNoise(float x, float y)
