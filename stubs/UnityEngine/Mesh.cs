@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
     public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
     public struct VertexAttributeDescriptor
     {
@@ -29,23 +29,22 @@ namespace UnityEngine.Rendering
         public Bounds bounds { get; set; }
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles) : this() { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
     }
-    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
+    [Flags] public enum MeshUpdateFlags { Default = 0 }
 }
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0, Lines = 3, Points = 5 }
 
     // A buffer of bytes, read back with GetData.
     public sealed class GraphicsBuffer : IDisposable
     {
-        [Flags] public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32 }
+        [Flags] public enum Target { Vertex = 1, Index = 2, Raw = 32 }
         private byte[] m_data;
         public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; m_data = new byte[count * stride]; }
         public Target target { get; }
         public int count { get; }
         public int stride { get; }
-        public bool IsValid() => m_data != null;
         public void SetData(Array data) => Buffer.BlockCopy(data, 0, m_data, 0, Math.Min(m_data.Length, Buffer.ByteLength(data)));
         public void GetData(Array data) => Buffer.BlockCopy(m_data, 0, data, 0, Math.Min(m_data.Length, Buffer.ByteLength(data)));
         public void Release() => m_data = null;
@@ -75,7 +74,6 @@ namespace UnityEngine
         public int vertexCount => m_vertices.Length;
         public IndexFormat indexFormat { get => m_indexFormat; set => m_indexFormat = value; }
         public Bounds bounds { get => m_bounds; set => m_bounds = value; }
-        public int blendShapeCount => 0;
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public int subMeshCount
         {
@@ -89,9 +87,6 @@ namespace UnityEngine
         public Color[] colors { get => (Color[])m_colors.Clone(); set => m_colors = Checked(value); }
         public Color32[] colors32 { get => Array.ConvertAll(m_colors, c => (Color32)c); set => m_colors = value == null ? new Color[0] : Checked(Array.ConvertAll(value, c => (Color)c)); }
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
-        public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
-        public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
         public int[] triangles
         {
             get { var l = new List<int>(); for (int i = 0; i < m_sub.Count; i++) if (m_topo[i] == MeshTopology.Triangles) l.AddRange(m_sub[i]); return l.ToArray(); }
@@ -113,12 +108,8 @@ namespace UnityEngine
         private void SetUV2(int ch, Vector2[] v) => m_uv[ch] = v == null || v.Length == 0 ? null : Checked(Array.ConvertAll(v, q => (Vector4)q));
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetVertices(List<Vector3> v, int start, int length) => vertices = v.GetRange(start, length).ToArray();
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetNormals(Vector3[] v) => normals = v;
-        public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
-        public void SetTangents(Vector4[] v) => tangents = v;
         public void SetColors(List<Color> v) => colors = v.ToArray();
         public void SetColors(Color[] v) => colors = v;
         public void SetColors(List<Color32> v) => colors32 = v.ToArray();
@@ -128,11 +119,6 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector3> v) => m_uv[channel] = v.Count == 0 ? null : Checked(v.ConvertAll(q => (Vector4)q).ToArray());
         public void SetUVs(int channel, List<Vector4> v) => m_uv[channel] = v.Count == 0 ? null : Checked(v.ToArray());
         public void SetUVs(int channel, Vector4[] v) => m_uv[channel] = v == null || v.Length == 0 ? null : Checked(v);
-        public void GetVertices(List<Vector3> l) { l.Clear(); l.AddRange(m_vertices); }
-        public void GetNormals(List<Vector3> l) { l.Clear(); l.AddRange(m_normals); }
-        public void GetColors(List<Color> l) { l.Clear(); l.AddRange(m_colors); }
-        public void GetUVs(int channel, List<Vector2> l) { l.Clear(); l.AddRange(GetUV2(channel)); }
-        public void GetTriangles(List<int> l, int submesh) { l.Clear(); l.AddRange(m_sub[submesh]); }
 
         public void SetTriangles(int[] t, int submesh) => SetTriangles(t, submesh, true, 0);
         public void SetTriangles(int[] t, int submesh, bool calculateBounds) => SetTriangles(t, submesh, calculateBounds, 0);
@@ -140,7 +126,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> t, int submesh) => SetTriangles(t.ToArray(), submesh, true, 0);
         public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => SetTriangles(t.ToArray(), submesh, calculateBounds, 0);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex)
         {
             if (submesh < 0 || submesh >= m_sub.Count) throw new IndexOutOfRangeException("Mesh: submesh index " + submesh + " is out of bounds (subMeshCount " + m_sub.Count + ").");
@@ -151,7 +136,6 @@ namespace UnityEngine
         }
         public int[] GetTriangles(int submesh) => (int[])m_sub[submesh].Clone();
         public int[] GetIndices(int submesh) => (int[])m_sub[submesh].Clone();
-        public uint GetIndexCount(int submesh) => (uint)m_sub[submesh].Length;
         public MeshTopology GetTopology(int submesh) => m_topo[submesh];
         public SubMeshDescriptor GetSubMesh(int index)
         {
@@ -197,7 +181,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_normals = n;
         }
-        public void RecalculateNormals(MeshUpdateFlags flags) => RecalculateNormals();
         public void RecalculateTangents()
         {
             var tan = new Vector4[m_vertices.Length];
@@ -223,8 +206,6 @@ namespace UnityEngine
             m_tangents = tan;
         }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
 
         // The vertex layout: one interleaved stream of float attributes, in the engine's order.
         private List<(VertexAttribute a, int dim)> Layout()
@@ -237,13 +218,8 @@ namespace UnityEngine
             return l;
         }
         public VertexAttributeDescriptor[] GetVertexAttributes() => Layout().ConvertAll(x => new VertexAttributeDescriptor(x.a, VertexAttributeFormat.Float32, x.dim, 0)).ToArray();
-        public bool HasVertexAttribute(VertexAttribute a) => Layout().Exists(x => x.a == a);
-        public int GetVertexAttributeDimension(VertexAttribute a) { foreach (var x in Layout()) if (x.a == a) return x.dim; return 0; }
-        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute a) => VertexAttributeFormat.Float32;
-        public int GetVertexAttributeStream(VertexAttribute a) => HasVertexAttribute(a) ? 0 : -1;
         public int GetVertexAttributeOffset(VertexAttribute a) { int o = 0; foreach (var x in Layout()) { if (x.a == a) return o; o += x.dim * 4; } return -1; }
         public int GetVertexBufferStride(int stream) { if (stream != 0) return 0; int o = 0; foreach (var x in Layout()) o += x.dim * 4; return o; }
-        public int vertexBufferCount => 1;
         public GraphicsBuffer GetVertexBuffer(int stream)
         {
             if (stream != 0) return null;
