@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -71,7 +71,6 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => EngineScene.Clone(original, null, true, position, rotation);
 
         public static T FindObjectOfType<T>() where T : Object { foreach (T t in EngineScene.FindAll<T>(false)) return t; return null; }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { foreach (T t in EngineScene.FindAll<T>(includeInactive)) return t; return null; }
         public static T[] FindObjectsOfType<T>() where T : Object => EngineScene.FindAll<T>(false).ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => EngineScene.FindAll<T>(includeInactive).ToArray();
         public static Object[] FindObjectsOfType(Type type) => EngineScene.FindAll(type, false).ToArray();
@@ -80,12 +79,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object { var l = EngineScene.FindAll<T>(inactive == FindObjectsInactive.Include); if (sortMode == FindObjectsSortMode.InstanceID) l.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID())); return l.ToArray(); }
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) { var l = EngineScene.FindAll(type, inactive == FindObjectsInactive.Include); if (sortMode == FindObjectsSortMode.InstanceID) l.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID())); return l.ToArray(); }
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
-        public static Object FindFirstObjectByType(Type type) => FindObjectOfType(type);
-        public static Object FindAnyObjectByType(Type type) => FindObjectOfType(type);
     }
 
     public class Component : Object
@@ -115,10 +108,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(List<T> results) => m_go.GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_go.GetComponentsInChildren(includeInactive, results);
-        public T[] GetComponentsInParent<T>() => m_go.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => m_go.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_go.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
@@ -137,7 +126,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started;
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineScene.StartCoroutine(this, routine);
         public Coroutine StartCoroutine(string methodName)
@@ -146,14 +134,8 @@ namespace UnityEngine
             return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, null));
         }
         public void StopCoroutine(Coroutine routine) => EngineScene.StopCoroutine(this, routine, null);
-        public void StopCoroutine(IEnumerator routine) => EngineScene.StopCoroutine(this, null, routine);
         public void StopAllCoroutines() => EngineScene.StopAllCoroutines(this);
         public void Invoke(string methodName, float time) => EngineScene.Invoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineScene.Invoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => EngineScene.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => EngineScene.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => EngineScene.IsInvoking(this, methodName);
-        public bool IsInvoking() => EngineScene.IsInvoking(this, null);
-        public static void print(object message) => Debug.Log(message);
     }
 }
