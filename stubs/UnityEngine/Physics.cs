@@ -7,47 +7,33 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum PhysicsMaterialCombine { Average, Minimum = 2, Multiply = 1, Maximum = 3 }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
+    public enum RigidbodyInterpolation { None, Interpolate }
+    public enum CollisionDetectionMode { ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum PhysicsMaterialCombine { Minimum = 2, Multiply = 1 }
 
     public class PhysicsMaterial : Object
     {
         public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
-        public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
     public struct RaycastHit
     {
-        internal Collider m_Collider; internal Vector3 m_Point, m_Normal, m_Bary; internal float m_Distance; internal int m_Tri; internal Vector2 m_UV;
+        internal Collider m_Collider; internal Vector3 m_Point, m_Normal, m_Bary; internal float m_Distance; internal int m_Tri;
         public Collider collider => m_Collider;
         public Vector3 point { get => m_Point; set => m_Point = value; }
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
-        public Vector3 barycentricCoordinate { get => m_Bary; set => m_Bary = value; }
-        public int triangleIndex => m_Tri;
-        public Vector2 textureCoord => m_UV;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public ArticulationBody articulationBody => null;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
     }
     public sealed class ArticulationBody : Behaviour { }
 
     public struct ContactPoint
     {
-        internal Vector3 m_Point, m_Normal; internal Collider m_This, m_Other; internal float m_Separation;
+        internal Vector3 m_Point, m_Normal; internal Collider m_This, m_Other;
         public Vector3 point => m_Point;
         public Vector3 normal => m_Normal;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
-        public float separation => m_Separation;
     }
 
     public class Collision
@@ -56,14 +42,9 @@ namespace UnityEngine
         public Collider collider => m_Collider;
         public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
         public Vector3 relativeVelocity => m_Velocity;
         public Vector3 impulse => m_Impulse;
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
         public int contactCount => m_Contacts.Length;
-        public ContactPoint GetContact(int i) => m_Contacts[i];
-        public int GetContacts(ContactPoint[] a) { int n = Math.Min(a.Length, m_Contacts.Length); Array.Copy(m_Contacts, a, n); return n; }
-        public int GetContacts(List<ContactPoint> l) { l.Clear(); l.AddRange(m_Contacts); return l.Count; }
     }
 
     public class Collider : Component
@@ -74,13 +55,8 @@ namespace UnityEngine
         private bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial("Default (Instance)"); set => sharedMaterial = value; }
-        public LayerMask excludeLayers { get; set; }
-        public LayerMask includeLayers { get; set; }
-        public bool providesContacts { get; set; }
-        public int layerOverridePriority { get; set; }
         public Rigidbody attachedRigidbody => gameObject != null ? gameObject.GetComponentInParent<Rigidbody>(true) : null;
         public Bounds bounds { get { var b = WorldBounds(); return b; } }
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
@@ -89,7 +65,6 @@ namespace UnityEngine
         internal virtual Vector3 Closest(Vector3 p) => transform.position;
         internal bool Live => !m_destroyed && m_enabled && gameObject != null && gameObject.activeInHierarchy;
         public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -206,7 +181,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
         internal override Bounds WorldBounds() => sharedMesh != null ? Renderer.WorldBounds(transform, sharedMesh.bounds) : new Bounds(transform.position, Vector3.zero);
         private IEnumerable<(Vector3 a, Vector3 b, Vector3 c, int i)> Triangles()
         {
@@ -257,7 +231,7 @@ namespace UnityEngine
             float den = 1f / (va + vb + vc); return a + ab * (vb * den) + ac * (vc * den);
         }
     }
-    [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
+    [Flags] public enum MeshColliderCookingOptions { None = 0 }
 
     public class TerrainCollider : Collider { }
 
@@ -266,15 +240,9 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float skinWidth { get; set; } = 0.08f;
-        public bool isGrounded { get; internal set; }
         public Vector3 velocity { get; internal set; }
-        public CollisionFlags Move(Vector3 motion) { transform.position += motion; velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero; return CollisionFlags.None; }
-        public bool SimpleMove(Vector3 speed) { Move(speed * Time.deltaTime); return isGrounded; }
     }
-    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    [Flags] public enum CollisionFlags { None = 0, Above = 2 }
 
     public class Rigidbody : Component
     {
@@ -284,25 +252,13 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float linearDamping { get => drag; set => drag = value; }
-        public float angularDrag { get; set; } = 0.05f;
-        public float angularDamping { get => angularDrag; set => angularDrag = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public Vector3 centerOfMass { get => m_com ?? Vector3.zero; set => m_com = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public void ResetCenterOfMass() => m_com = null;
-        public void ResetInertiaTensor() => inertiaTensor = Vector3.one;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         private bool m_sleeping;
@@ -320,45 +276,14 @@ namespace UnityEngine
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode) { if (isKinematic) return; velocity += Delta(force, mode); m_sleeping = false; }
         public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (isKinematic) return; angularVelocity += Delta(torque, mode); m_sleeping = false; }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode); }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            var d = worldCenterOfMass - explosionPosition; float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            d.y += upwardsModifier;
-            float k = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            AddForce(d.normalized * explosionForce * k, mode);
-        }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-        public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default; bool any = false;
-            foreach (var c in GetComponentsInChildren<Collider>())
-            {
-                var b = c.bounds; float r = Math.Max(b.extents.x, Math.Max(b.extents.y, b.extents.z));
-                foreach (var h in Physics.Cast(b.center, direction, r, maxDistance, Physics.AllLayers, q, c))
-                    if (h.collider.attachedRigidbody != this && (!any || h.distance < hitInfo.distance)) { hitInfo = h; any = true; }
-            }
-            return any;
-        }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static bool autoSimulation { get; set; } = true;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
         private static readonly HashSet<(int, int)> s_ignored = new HashSet<(int, int)>();
         private static readonly HashSet<(int, int)> s_ignoredLayers = new HashSet<(int, int)>();
         public static void IgnoreCollision(Collider a, Collider b) => IgnoreCollision(a, b, true);
@@ -369,11 +294,8 @@ namespace UnityEngine
             if (ignore) s_ignored.Add(k); else s_ignored.Remove(k);
         }
         public static bool GetIgnoreCollision(Collider a, Collider b) => a != null && b != null && s_ignored.Contains(Key(a.GetInstanceID(), b.GetInstanceID()));
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { if (ignore) s_ignoredLayers.Add(Key(a, b)); else s_ignoredLayers.Remove(Key(a, b)); }
         public static bool GetIgnoreLayerCollision(int a, int b) => s_ignoredLayers.Contains(Key(a, b));
         private static (int, int) Key(int a, int b) => a < b ? (a, b) : (b, a);
-        public static void SyncTransforms() { }
-        public static void Simulate(float step) { }
         public static void BakeMesh(int meshID, bool convex) { }
 
         // Contacts of the fixed step: pairs of touching colliders of which one has a rigidbody get OnTrigger*/OnCollision*
@@ -475,8 +397,6 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First(Cast(origin, direction, radius, maxDistance, layerMask, q), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(ray.origin, ray.direction, radius, maxDistance, layerMask, q).Count > 0;
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, q);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, radius, maxDistance, layerMask, q).ToArray();
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, q);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(Cast(origin, direction, radius, maxDistance, layerMask, q), results);
@@ -490,11 +410,8 @@ namespace UnityEngine
                     if (!best.TryGetValue(h.collider, out var o) || h.distance < o.distance) best[h.collider] = h;
             var l = new List<RaycastHit>(best.Values); l.Sort((a, b) => a.distance.CompareTo(b.distance)); return l;
         }
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, q).Count > 0;
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First(CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, q), out hitInfo);
         public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, q).ToArray();
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, q), results);
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First(Cast(center, direction, halfExtents.magnitude, maxDistance, layerMask, q), out hitInfo);
 
         // Overlaps: a collider is in when its nearest point to the query shape lies within it.
         private static List<Collider> Overlap(Func<Collider, bool> inside, int mask, QueryTriggerInteraction q) { var l = new List<Collider>(); foreach (var c in Candidates(mask, q)) if (inside(c)) l.Add(c); return l; }
@@ -526,23 +443,10 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Overlap(InSphere(position, radius), layerMask, q).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(InSphere(position, radius), layerMask, q), results);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Overlap(InSphere(position, radius), layerMask, q).Count > 0;
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Overlap(InCapsule(point0, point1, radius), layerMask, q).ToArray();
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(InCapsule(point0, point1, radius), layerMask, q), results);
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Overlap(InCapsule(start, end, radius), layerMask, q).Count > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Overlap(InBox(center, halfExtents, orientation), layerMask, q).ToArray();
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(InBox(center, halfExtents, orientation), mask, q), results);
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Overlap(InBox(center, halfExtents, orientation), layermask, q).Count > 0;
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            var t = collider.transform; var lp = t.position; var lr = t.rotation;
-            t.SetPositionAndRotation(position, rotation);
-            try { return collider.Closest(point); } finally { t.SetPositionAndRotation(lp, lr); }
-        }
-        public static bool ComputePenetration(Collider a, Vector3 posA, Quaternion rotA, Collider b, Vector3 posB, Quaternion rotB, out Vector3 direction, out float distance)
-        {
-            var pb = ClosestPoint(posA, b, posB, rotB); var pa = ClosestPoint(pb, a, posA, rotA);
-            var d = pb - pa; direction = d.sqrMagnitude > 1e-12f ? -d.normalized : Vector3.up; distance = d.magnitude;
-            return (ClosestPoint(pa, b, posB, rotB) - pa).sqrMagnitude < 1e-10f && distance > 0f;
-        }
     }
 }
