@@ -17,17 +17,9 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
         public bool allowOcclusionWhenDynamic { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public Transform probeAnchor { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public bool staticShadowCaster { get; set; }
 
         public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set { if (m_materials.Length == 0) m_materials = new Material[1]; else m_materials = (Material[])m_materials.Clone(); m_materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])(value ?? new Material[0]).Clone(); }
@@ -41,10 +33,6 @@ namespace UnityEngine
             m.m_owner = this;
             m_materials = (Material[])m_materials.Clone(); m_materials[i] = m;
         }
-        public void GetSharedMaterials(List<Material> l) { l.Clear(); l.AddRange(m_materials); }
-        public void GetMaterials(List<Material> l) { l.Clear(); l.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> l) => sharedMaterials = l.ToArray();
-        public void SetMaterials(List<Material> l) => sharedMaterials = l.ToArray();
         public bool HasPropertyBlock() => m_block != null && m_block.v.Count > 0;
         public void SetPropertyBlock(MaterialPropertyBlock b) => m_block = b == null ? null : b.m_props.Copy();
         public void SetPropertyBlock(MaterialPropertyBlock b, int materialIndex) => SetPropertyBlock(b);
@@ -56,8 +44,6 @@ namespace UnityEngine
         private Bounds? m_localBounds;
         public Bounds bounds { get => WorldBounds(transform, localBounds); set => m_worldBounds = value; }
         private Bounds? m_worldBounds;
-        public void ResetBounds() { m_localBounds = null; m_worldBounds = null; }
-        public void ResetLocalBounds() => m_localBounds = null;
         internal static Bounds WorldBounds(Transform t, Bounds local)
         {
             if (t == null) return local;
@@ -69,27 +55,19 @@ namespace UnityEngine
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
     }
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+    public enum MotionVectorGenerationMode { Camera, Object }
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex => 0;
     }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bones2 = 2, Bones4 = 4 }
+    public enum SkinQuality { Auto = 0 }
     public class SkinnedMeshRenderer : Renderer
     {
-        private readonly Dictionary<int, float> m_blend = new Dictionary<int, float>();
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
         internal override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.bounds : new Bounds();
-        public float GetBlendShapeWeight(int index) => m_blend.TryGetValue(index, out var w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) => m_blend[index] = value;
         // The mesh as it stands: the stand-in does not pose bones, so the bind pose is baked.
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
@@ -102,7 +80,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment, Static }
+    public enum LineTextureMode { Stretch }
     public enum LineAlignment { View, TransformZ, Local = 1 }
 
     public class LineRenderer : Renderer
@@ -121,15 +99,12 @@ namespace UnityEngine
         public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public Vector2 textureScale { get; set; } = Vector2.one;
         public bool generateLightingData { get; set; }
-        public float shadowBias { get; set; } = 0.5f;
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 p) { if (index < 0 || index >= m_positions.Length) throw new IndexOutOfRangeException("LineRenderer.SetPosition index " + index + " out of bounds"); m_positions[index] = p; }
         public Vector3 GetPosition(int index) => m_positions[index];
         public void SetPositions(Vector3[] p) { if (p == null) return; if (p.Length > m_positions.Length) m_positions = (Vector3[])p.Clone(); else Array.Copy(p, m_positions, p.Length); }
         public int GetPositions(Vector3[] p) { int n = Math.Min(p.Length, m_positions.Length); Array.Copy(m_positions, p, n); return n; }
-        public void Simplify(float tolerance) { }
         internal override Bounds LocalBounds()
         {
             if (m_positions.Length == 0) return new Bounds();
@@ -145,7 +120,6 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
@@ -155,32 +129,24 @@ namespace UnityEngine
         public bool autodestruct { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public bool generateLightingData { get; set; }
-        public int positionCount => m_points.Count;
         public void Clear() => m_points.Clear();
-        public void AddPosition(Vector3 p) => m_points.Add(p);
         public Vector3 GetPosition(int i) => m_points[i];
     }
 
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteDrawMode { }
     public sealed class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
         internal override Bounds LocalBounds() => sprite != null ? sprite.bounds : new Bounds();
     }
 
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
-    public enum LightShadowResolution { FromQualitySettings = -1, Low, Medium, High, VeryHigh }
+    public enum LightType { Spot, Directional, Point, Area, Disc = 4 }
+    public enum LightShadows { None, Soft = 2 }
+    public enum LightRenderMode { Auto, ForcePixel }
+    public enum LightmapBakeType { }
+    public enum LightShadowResolution { Low = 0, Medium = 1, High = 2 }
 
     public sealed class Light : Behaviour
     {
@@ -189,23 +155,13 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowNearPlane { get; set; } = 0.2f;
-        public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
         public LightRenderMode renderMode { get; set; }
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
         public int cullingMask { get; set; } = -1;
         public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
         public Texture cookie { get; set; }
         public float cookieSize { get; set; } = 10f;
         public Flare flare { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
     }
     public sealed class Flare : Object { }
 
@@ -217,7 +173,7 @@ namespace UnityEngine
         public Renderer[] renderers;
         public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0f; }
     }
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
+    public enum LODFadeMode { None, CrossFade }
 
     public class LODGroup : Component
     {
@@ -226,8 +182,6 @@ namespace UnityEngine
         public Vector3 localReferencePoint { get; set; }
         public float size { get; set; } = 1f;
         public int lodCount => m_lods.Length;
-        public LODFadeMode fadeMode { get; set; }
-        public bool animateCrossFading { get; set; }
         public void SetLODs(LOD[] lods) { m_lods = (LOD[])(lods ?? new LOD[0]).Clone(); }
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
         public void RecalculateBounds()
@@ -242,13 +196,13 @@ namespace UnityEngine
         public void ForceLOD(int index) => m_forced = index;
     }
 
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward }
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2 }
+    [Flags] public enum DepthTextureMode { None = 0 }
 
     public class Camera : Behaviour
     {
-        public enum MonoOrStereoscopicEye { Left, Right, Mono }
+        public enum MonoOrStereoscopicEye { Left, Right }
         public static Camera current { get; internal set; }
         // The first enabled camera tagged "MainCamera"; the game's stand-in may name its camera directly.
         private static Camera s_main;
@@ -260,8 +214,6 @@ namespace UnityEngine
         private static readonly List<Camera> s_cameras = new List<Camera>();
         public Camera() { s_cameras.Add(this); }
         private static List<Camera> Live() { s_cameras.RemoveAll(c => c.m_destroyed); return s_cameras.FindAll(c => c.isActiveAndEnabled); }
-        public static Camera[] allCameras => Live().ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -270,22 +222,14 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public DepthTextureMode depthTextureMode { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public OpaqueSortMode opaqueSortMode { get; set; }
-        public int targetDisplay { get; set; }
         private float? m_aspect;
         public float aspect { get => m_aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => m_aspect = value; }
-        public void ResetAspect() => m_aspect = null;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
         private int TargetW => targetTexture != null ? targetTexture.width : Screen.width;
@@ -293,31 +237,7 @@ namespace UnityEngine
         public Rect pixelRect { get => new Rect(rect.x * TargetW, rect.y * TargetH, rect.width * TargetW, rect.height * TargetH); set => rect = new Rect(value.x / TargetW, value.y / TargetH, value.width / TargetW, value.height / TargetH); }
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
-        public Vector3 velocity => Vector3.zero;
 
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                var m = new Matrix4x4(); float n = nearClipPlane, f = farClipPlane;
-                if (orthographic)
-                {
-                    float h = orthographicSize, w = h * aspect;
-                    m.m00 = 1f / w; m.m11 = 1f / h; m.m22 = -2f / (f - n); m.m23 = -(f + n) / (f - n); m.m33 = 1f;
-                }
-                else
-                {
-                    float t = 1f / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
-                    m.m00 = t / aspect; m.m11 = t; m.m22 = -(f + n) / (f - n); m.m23 = -2f * f * n / (f - n); m.m32 = -1f;
-                }
-                return m;
-            }
-            set { }
-        }
 
         // Viewport (0..1) and depth along the view from a camera-space point, and back.
         private Vector3 ToViewport(Vector3 world)
@@ -342,11 +262,7 @@ namespace UnityEngine
         private Vector3 VpToScreen(Vector3 v) { var r = pixelRect; return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z); }
         public Vector3 WorldToViewportPoint(Vector3 p) => ToViewport(p);
         public Vector3 WorldToScreenPoint(Vector3 p) => VpToScreen(ToViewport(p));
-        public Vector3 WorldToScreenPoint(Vector3 p, MonoOrStereoscopicEye eye) => WorldToScreenPoint(p);
-        public Vector3 ViewportToWorldPoint(Vector3 v) => FromViewport(v);
         public Vector3 ScreenToWorldPoint(Vector3 s) => FromViewport(ScreenToVp(s));
-        public Vector3 ScreenToViewportPoint(Vector3 s) => ScreenToVp(s);
-        public Vector3 ViewportToScreenPoint(Vector3 v) => VpToScreen(v);
         public Ray ViewportPointToRay(Vector3 v)
         {
             if (orthographic) return new Ray(FromViewport(new Vector3(v.x, v.y, nearClipPlane)), transform.forward);
@@ -355,16 +271,7 @@ namespace UnityEngine
             var near = FromViewport(new Vector3(v.x, v.y, nearClipPlane));
             return new Ray(near, d);
         }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToVp(s));
-        public Ray ScreenPointToRay(Vector3 s, MonoOrStereoscopicEye eye) => ScreenPointToRay(s);
         public void Render() { }
-        public void CopyFrom(Camera other)
-        {
-            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic;
-            orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
-            depth = other.depth; rect = other.rect; targetTexture = other.targetTexture;
-            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
-        }
     }
 
     public enum TextAlignment { Left, Center, Right }
@@ -374,12 +281,7 @@ namespace UnityEngine
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public float offsetZ { get; set; }
-        public float tabSize { get; set; } = 4f;
-        public bool richText { get; set; } = true;
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;
@@ -387,21 +289,12 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        private static readonly string[] s_os = { "Arial", "Liberation Sans", "DejaVu Sans", "Norse", "AveriaSerifLibre-Bold" };
         public Font() { }
         public Font(string name) { this.name = name; }
         public Material material { get; set; }
         public string[] fontNames { get; set; } = new string[0];
-        public bool dynamic => true;
         public int fontSize { get; set; } = 16;
-        public int lineHeight => (int)Math.Ceiling(fontSize * 1.15f);
-        public int ascent => (int)Math.Ceiling(fontSize * 0.9f);
-        public static string[] GetOSInstalledFontNames() => (string[])s_os.Clone();
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontNames = new[] { fontname }, fontSize = size };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Arial") { fontNames = fontnames ?? new string[0], fontSize = size };
         public bool HasCharacter(char c) => !char.IsControl(c);
-        public void RequestCharactersInTexture(string characters) { }
-        public void RequestCharactersInTexture(string characters, int size) { }
-        public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
     }
 }
