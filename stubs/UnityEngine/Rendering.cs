@@ -5,29 +5,29 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum IndexFormat { UInt16, UInt32, UInt = UInt32 }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum ShadowCastingMode { Off, On, TwoSided }
+    public enum GraphicsDeviceType { Null = 4, Metal = 16 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum BlendMode { Zero, One, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum RenderQueue { Geometry = 2000, AlphaTest = 2450, Transparent = 3000 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
     public enum CullMode { Off, Front, Back }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
+    public enum CompareFunction { LessEqual = 4 }
+    [Flags] public enum CopyTextureSupport { None = 0 }
+    public enum AmbientMode { Skybox = 0, Flat = 3, Custom = 4 }
+    public enum OpaqueSortMode { Default }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum MaterialPropertyType { Float, Int, Vector, Matrix, Texture, ConstantBuffer, ComputeBuffer }
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum MaterialPropertyType { Float, Int, Vector, Matrix, Texture }
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, EmissiveIsBlack = 4 }
+    public enum ColorSpace { Gamma = 0, Linear = 1 }
+    public enum CursorLockMode { None, Locked }
 
     // A shader is known by its name; Find gives one object per name. Its properties are the common ones.
     public sealed class Shader : Object
@@ -51,13 +51,9 @@ namespace UnityEngine
         }
         public bool isSupported => true;
         public int renderQueue { get; set; } = 2000;
-        public int maximumLOD { get; set; } = int.MaxValue;
-        public int passCount => 1;
         public int GetPropertyCount() => s_common.Length;
         public string GetPropertyName(int i) => s_common[i].name;
-        public int GetPropertyNameId(int i) => PropertyToID(s_common[i].name);
         public ShaderPropertyType GetPropertyType(int i) => s_common[i].type;
-        public int FindPropertyIndex(string n) => Array.FindIndex(s_common, p => p.name == n);
         public static int PropertyToID(string name)
         {
             name ??= "";
@@ -65,22 +61,11 @@ namespace UnityEngine
             return id;
         }
         internal static string IdToName(int id) => id > 0 && id <= s_idNames.Count ? s_idNames[id - 1] : "";
-        public static void SetGlobalColor(string n, Color c) => s_globals[PropertyToID(n)] = c;
         public static void SetGlobalColor(int id, Color c) => s_globals[id] = c;
-        public static Color GetGlobalColor(string n) => s_globals.TryGetValue(PropertyToID(n), out var v) && v is Color c ? c : default;
         public static Color GetGlobalColor(int id) => s_globals.TryGetValue(id, out var v) && v is Color c ? c : default;
-        public static void SetGlobalVector(string n, Vector4 v) => s_globals[PropertyToID(n)] = v;
         public static void SetGlobalVector(int id, Vector4 v) => s_globals[id] = v;
-        public static Vector4 GetGlobalVector(string n) => s_globals.TryGetValue(PropertyToID(n), out var v) && v is Vector4 c ? c : v is Color cc ? (Vector4)cc : default;
         public static Vector4 GetGlobalVector(int id) => s_globals.TryGetValue(id, out var v) && v is Vector4 c ? c : v is Color cc ? (Vector4)cc : default;
-        public static void SetGlobalFloat(string n, float f) => s_globals[PropertyToID(n)] = f;
-        public static void SetGlobalFloat(int id, float f) => s_globals[id] = f;
-        public static float GetGlobalFloat(string n) => s_globals.TryGetValue(PropertyToID(n), out var v) && v is float f ? f : 0f;
-        public static void SetGlobalTexture(string n, Texture t) => s_globals[PropertyToID(n)] = t;
-        public static void SetGlobalTexture(int id, Texture t) => s_globals[id] = t;
         public static void EnableKeyword(string k) => s_globals[PropertyToID("kw:" + k)] = true;
-        public static void DisableKeyword(string k) => s_globals.Remove(PropertyToID("kw:" + k));
-        public static bool IsKeywordEnabled(string k) => s_globals.ContainsKey(PropertyToID("kw:" + k));
     }
 
     // Property values by id: the store behind Material and MaterialPropertyBlock.
@@ -89,7 +74,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, object> v = new Dictionary<int, object>();
         internal T Get<T>(int id, T def) => v.TryGetValue(id, out var o) && o is T t ? t : def;
         internal Color Color(int id, Color def) => v.TryGetValue(id, out var o) ? (o is Color c ? c : o is Vector4 w ? (Color)w : def) : def;
-        internal Vector4 Vector(int id) => v.TryGetValue(id, out var o) ? (o is Vector4 w ? w : o is Color c ? (Vector4)c : default) : default;
         internal float Float(int id) => v.TryGetValue(id, out var o) ? (o is float f ? f : o is int i ? i : 0f) : 0f;
         object IEngineData.Copy() => Copy();
         internal PropertyStore Copy() { var s = new PropertyStore(); foreach (var kv in v) s.v[kv.Key] = kv.Value; return s; }
@@ -117,21 +101,14 @@ namespace UnityEngine
         public Vector2 mainTextureOffset { get => GetTextureOffset(s_mainTex); set => SetTextureOffset(s_mainTex, value); }
         public string[] shaderKeywords { get { var a = new string[m_keywords.Count]; m_keywords.CopyTo(a); return a; } set { m_keywords = new HashSet<string>(value ?? new string[0]); } }
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int passCount => 1;
 
         public bool HasProperty(string n) => HasProperty(Shader.PropertyToID(n));
         public bool HasProperty(int id) { if (m_props.v.ContainsKey(id)) return true; var n = Shader.IdToName(id); return Array.Exists(Shader.s_common, p => p.name == n); }
         public bool HasFloat(string n) => HasProperty(n);
-        public bool HasFloat(int id) => HasProperty(id);
         public bool HasColor(string n) => HasProperty(n);
         public bool HasColor(int id) => HasProperty(id);
-        public bool HasTexture(string n) => HasProperty(n);
-        public bool HasVector(string n) => HasProperty(n);
-        public bool HasInt(string n) => HasProperty(n);
         public bool HasInteger(string n) => HasProperty(n);
-        public bool HasInteger(int id) => HasProperty(id);
         public void SetFloat(string n, float f) => m_props.v[Shader.PropertyToID(n)] = f;
         public void SetFloat(int id, float f) => m_props.v[id] = f;
         public float GetFloat(string n) => m_props.Float(Shader.PropertyToID(n));
@@ -141,22 +118,12 @@ namespace UnityEngine
         public int GetInt(string n) => (int)m_props.Float(Shader.PropertyToID(n));
         public int GetInt(int id) => (int)m_props.Float(id);
         public void SetInteger(string n, int i) => SetInt(n, i);
-        public void SetInteger(int id, int i) => SetInt(id, i);
         public int GetInteger(string n) => GetInt(n);
-        public int GetInteger(int id) => GetInt(id);
         public void SetColor(string n, Color c) => m_props.v[Shader.PropertyToID(n)] = c;
         public void SetColor(int id, Color c) => m_props.v[id] = c;
         public Color GetColor(string n) => GetColor(Shader.PropertyToID(n));
         public Color GetColor(int id) => m_props.Color(id, id == s_color && !m_props.v.ContainsKey(id) ? Color.white : default);
         public void SetVector(string n, Vector4 v) => m_props.v[Shader.PropertyToID(n)] = v;
-        public void SetVector(int id, Vector4 v) => m_props.v[id] = v;
-        public Vector4 GetVector(string n) => m_props.Vector(Shader.PropertyToID(n));
-        public Vector4 GetVector(int id) => m_props.Vector(id);
-        public void SetMatrix(string n, Matrix4x4 m) => m_props.v[Shader.PropertyToID(n)] = m;
-        public Matrix4x4 GetMatrix(string n) => m_props.Get(Shader.PropertyToID(n), Matrix4x4.identity);
-        public void SetFloatArray(string n, float[] a) => m_props.v[Shader.PropertyToID(n)] = a;
-        public void SetColorArray(string n, Color[] a) => m_props.v[Shader.PropertyToID(n)] = a;
-        public void SetVectorArray(string n, Vector4[] a) => m_props.v[Shader.PropertyToID(n)] = a;
         public void SetTexture(string n, Texture t) => m_props.v[Shader.PropertyToID(n)] = t;
         public void SetTexture(int id, Texture t) => m_props.v[id] = t;
         public Texture GetTexture(string n) => GetTexture(Shader.PropertyToID(n));
@@ -175,13 +142,9 @@ namespace UnityEngine
         public void DisableKeyword(string k) => m_keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
         public void SetOverrideTag(string tag, string val) { if (string.IsNullOrEmpty(val)) m_tags.Remove(tag); else m_tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public void CopyPropertiesFromMaterial(Material m) { var n = name; CopyFrom(m); name = n; }
-        public void SetShaderPassEnabled(string pass, bool enabled) { }
-        public bool SetPass(int pass) => true;
         public string[] GetTexturePropertyNames() => Names(o => o is Texture, ShaderPropertyType.Texture);
-        public int[] GetTexturePropertyNameIDs() => Array.ConvertAll(GetTexturePropertyNames(), Shader.PropertyToID);
         public string[] GetPropertyNames(MaterialPropertyType type)
         {
             switch (type)
@@ -205,7 +168,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal PropertyStore m_props = new PropertyStore();
-        public bool isEmpty => m_props.v.Count == 0;
         public void Clear() => m_props.v.Clear();
         public void SetFloat(string n, float f) => m_props.v[Shader.PropertyToID(n)] = f;
         public void SetFloat(int id, float f) => m_props.v[id] = f;
@@ -215,24 +177,14 @@ namespace UnityEngine
         public void SetInt(int id, int i) => SetFloat(id, i);
         public void SetColor(string n, Color c) => m_props.v[Shader.PropertyToID(n)] = c;
         public void SetColor(int id, Color c) => m_props.v[id] = c;
-        public Color GetColor(string n) => m_props.Color(Shader.PropertyToID(n), default);
         public Color GetColor(int id) => m_props.Color(id, default);
         public void SetVector(string n, Vector4 v) => m_props.v[Shader.PropertyToID(n)] = v;
-        public void SetVector(int id, Vector4 v) => m_props.v[id] = v;
-        public Vector4 GetVector(string n) => m_props.Vector(Shader.PropertyToID(n));
-        public Vector4 GetVector(int id) => m_props.Vector(id);
         public void SetTexture(string n, Texture t) => m_props.v[Shader.PropertyToID(n)] = t;
         public void SetTexture(int id, Texture t) => m_props.v[id] = t;
-        public Texture GetTexture(string n) => m_props.Get<Texture>(Shader.PropertyToID(n), null);
-        public Texture GetTexture(int id) => m_props.Get<Texture>(id, null);
-        public void SetMatrix(string n, Matrix4x4 m) => m_props.v[Shader.PropertyToID(n)] = m;
-        public void SetFloatArray(string n, float[] a) => m_props.v[Shader.PropertyToID(n)] = a;
-        public void SetVectorArray(string n, Vector4[] a) => m_props.v[Shader.PropertyToID(n)] = a;
         public bool HasProperty(string n) => m_props.v.ContainsKey(Shader.PropertyToID(n));
         public bool HasProperty(int id) => m_props.v.ContainsKey(id);
         public bool HasColor(string n) => HasProperty(n);
         public bool HasColor(int id) => HasProperty(id);
-        public bool HasFloat(string n) => HasProperty(n);
     }
 
     public static class RenderSettings
@@ -246,34 +198,17 @@ namespace UnityEngine
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = Color.gray;
         public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static float reflectionIntensity { get; set; } = 1f;
         public static Light sun { get; set; }
         public static Material skybox { get; set; }
-        public static Color subtractiveShadowColor { get; set; }
     }
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+    public enum FogMode { }
 
-    public enum ShadowQuality { Disable, HardOnly, All }
+    public enum ShadowQuality { Disable, All = 2 }
     public static class QualitySettings
     {
         public static ColorSpace activeColorSpace => ColorSpace.Linear;
         public static int pixelLightCount { get; set; } = 4;
-        public static int antiAliasing { get; set; }
-        public static int vSyncCount { get; set; }
-        public static float shadowDistance { get; set; } = 150f;
-        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-        public static float lodBias { get; set; } = 1f;
-        public static int maximumLODLevel { get; set; }
-        public static int masterTextureLimit { get; set; }
-        public static int globalTextureMipmapLimit { get; set; }
-        public static bool softParticles { get; set; }
-        public static bool realtimeReflectionProbes { get; set; }
-        public static int GetQualityLevel() => 0;
-        public static void SetQualityLevel(int index) { }
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { }
         public static string[] names => new[] { "Default" };
     }
 
@@ -281,49 +216,26 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
-        public static string graphicsDeviceVendor => "";
-        public static string graphicsDeviceVersion => "NULL 1.0 [1.0]";
-        public static int graphicsMemorySize => 0;
-        public static int graphicsShaderLevel => 50;
-        public static bool supportsInstancing => false;
-        public static bool supportsComputeShaders => false;
-        public static int maxTextureSize => 16384;
         public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.None;
-        public static string deviceUniqueIdentifier => "stand-in";
-        public static string deviceName => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 8192;
-        public static bool SupportsTextureFormat(TextureFormat f) => true;
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat f) => true;
     }
 
-    public sealed class Resolution { public int width; public int height; public int refreshRate = 60; }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public sealed class Resolution { public int width; public int height; }
+    public enum FullScreenMode { Windowed = 3 }
     public static class Screen
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Resolution currentResolution => new Resolution { width = width, height = height };
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
-        public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
     }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode mode) { }
     }
-    public enum CursorMode { Auto, ForceSoftware }
+    public enum CursorMode { Auto }
 
     public static class Graphics
     {
-        public static RenderTexture activeColorBuffer => RenderTexture.active;
         public static void Blit(Texture source, RenderTexture dest) => CopyPixels(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Material mat) => CopyPixels(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => CopyPixels(source, dest);
@@ -333,10 +245,6 @@ namespace UnityEngine
         public static void DrawTexture(Rect screenRect, Texture texture) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Color color, Material mat) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count) { }
         // The copy that a blit or CopyTexture makes, sampled to the destination's size (materials are not run).
         private static void CopyPixels(Texture src, Texture dst)
         {
@@ -349,27 +257,15 @@ namespace UnityEngine
 
     public static class GL
     {
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
-        public static bool sRGBWrite { get; set; }
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) => Clear(clearDepth, clearColor, backgroundColor, 1f);
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth)
         {
             var rt = RenderTexture.active;
             if (clearColor && rt != null) { var p = new Color[rt.width * rt.height]; for (int i = 0; i < p.Length; i++) p[i] = backgroundColor; rt.SetAll(p); }
         }
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void LoadPixelMatrix() { }
-        public static void LoadIdentity() { }
-        public static void MultMatrix(Matrix4x4 m) { }
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Color(Color c) { }
-        public static void Vertex3(float x, float y, float z) { }
-        public static void Vertex(Vector3 v) { }
-        public static void TexCoord2(float x, float y) { }
         public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
     }
 }
