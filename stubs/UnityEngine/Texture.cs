@@ -6,14 +6,14 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63, RG16 = 62 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, DefaultHDR = 9 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R16 = 9, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63, RG16 = 62 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum SpritePackingMode { Tight, Rectangle }
-    public enum SpritePackingRotation { None = 0, Any = 15 }
+    public enum SpritePackingMode { Rectangle = 1 }
+    public enum SpritePackingRotation { None = 0 }
 
     // A texture's pixels live here as colours, row 0 at the bottom, as the engine counts them.
     public class Texture : Object
@@ -31,10 +31,7 @@ namespace UnityEngine
         public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => true;
-        public Vector2 texelSize => new Vector2(m_width > 0 ? 1f / m_width : 0f, m_height > 0 ? 1f / m_height : 0f);
         public uint updateCount { get; internal set; }
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
-        public void IncrementUpdateCount() => updateCount++;
         internal Color[] Pixels() => m_pixels ??= new Color[Math.Max(0, m_width * m_height)];
         internal void SetAll(Color[] p) { m_pixels = p; updateCount++; }
         internal static Color[] Resample(Color[] src, int sw, int sh, int dw, int dh)
@@ -51,15 +48,13 @@ namespace UnityEngine
     {
         private TextureFormat m_format;
         private bool m_mips;
-        private static Texture2D s_white, s_black, s_gray, s_red, s_normal;
+        private static Texture2D s_white;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { m_width = width; m_height = height; m_format = textureFormat; m_mips = mipChain; }
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
         public TextureFormat format => m_format;
         public override int mipmapCount => m_mips ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_width, m_height)), 2)) : 1;
-        public bool alphaIsTransparency { get; set; }
-        public bool requestedMipmapLevel { get; set; }
 
         private static Texture2D Solid(ref Texture2D t, Color c, string n)
         {
@@ -69,10 +64,6 @@ namespace UnityEngine
             return t;
         }
         public static Texture2D whiteTexture => Solid(ref s_white, Color.white, "UnityWhite");
-        public static Texture2D blackTexture => Solid(ref s_black, Color.black, "UnityBlack");
-        public static Texture2D grayTexture => Solid(ref s_gray, new Color(0.5f, 0.5f, 0.5f, 1f), "UnityGrey");
-        public static Texture2D redTexture => Solid(ref s_red, Color.red, "UnityRed");
-        public static Texture2D normalTexture => Solid(ref s_normal, new Color(0.5f, 0.5f, 1f, 0.5f), "UnityNormalMap");
 
         private int Index(int x, int y)
         {
@@ -83,7 +74,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) { if (x < 0 || y < 0 || x >= m_width || y >= m_height) return; Pixels()[y * m_width + x] = Quantize(c); }
         public void SetPixel(int x, int y, Color c, int mip) => SetPixel(x, y, c);
         public Color GetPixel(int x, int y) => m_width <= 0 || m_height <= 0 ? default : Pixels()[Index(x, y)];
-        public Color GetPixel(int x, int y, int mip) => GetPixel(x, y);
         public Color GetPixelBilinear(float u, float v)
         {
             if (m_width <= 0 || m_height <= 0) return default;
@@ -93,7 +83,6 @@ namespace UnityEngine
             Color a = Color.LerpUnclamped(p[Index(x0, y0)], p[Index(x0 + 1, y0)], tx), b = Color.LerpUnclamped(p[Index(x0, y0 + 1)], p[Index(x0 + 1, y0 + 1)], tx);
             return Color.LerpUnclamped(a, b, ty);
         }
-        public Color GetPixelBilinear(float u, float v, int mip) => GetPixelBilinear(u, v);
         public Color[] GetPixels() => (Color[])Pixels().Clone();
         public Color[] GetPixels(int mip) => GetPixels();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
@@ -103,7 +92,6 @@ namespace UnityEngine
             return r;
         }
         public Color32[] GetPixels32() { var p = Pixels(); var r = new Color32[p.Length]; for (int i = 0; i < p.Length; i++) r[i] = p[i]; return r; }
-        public Color32[] GetPixels32(int mip) => GetPixels32();
         public void SetPixels(Color[] colors) => SetPixels(0, 0, m_width, m_height, colors);
         public void SetPixels(Color[] colors, int mip) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
@@ -137,9 +125,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => updateCount++;
         public void Compress(bool highQuality) { }
         public bool Reinitialize(int width, int height) { m_width = width; m_height = height; m_pixels = null; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { m_format = format; m_mips = hasMipMap; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
@@ -239,16 +224,10 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
         internal RenderTextureReadWrite readWrite;
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public bool sRGB => readWrite == RenderTextureReadWrite.sRGB;
         private bool m_created;
         public bool Create() { m_created = true; return true; }
         public void Release() { m_created = false; m_pixels = null; }
-        public bool IsCreated() => m_created;
-        public void DiscardContents() { }
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default, 1);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format, readWrite, 1);
@@ -273,7 +252,6 @@ namespace UnityEngine
         public Texture2D texture => m_texture;
         public Rect rect => m_rect;
         public Rect textureRect => m_rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot => m_pivot;
         public float pixelsPerUnit => m_ppu;
         public Vector4 border => m_border;
@@ -281,7 +259,6 @@ namespace UnityEngine
         public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
         public SpritePackingRotation packingRotation => SpritePackingRotation.None;
         public Vector2[] vertices { get { float w = m_rect.width / m_ppu, h = m_rect.height / m_ppu, x = -m_pivot.x / m_ppu, y = -m_pivot.y / m_ppu; return new[] { new Vector2(x, y + h), new Vector2(x + w, y + h), new Vector2(x, y), new Vector2(x + w, y) }; } }
-        public ushort[] triangles => new ushort[] { 0, 1, 3, 3, 2, 0 };
         public Bounds bounds => new Bounds(new Vector3((m_rect.width / 2f - m_pivot.x) / m_ppu, (m_rect.height / 2f - m_pivot.y) / m_ppu, 0f), new Vector3(m_rect.width / m_ppu, m_rect.height / m_ppu, 0.2f));
         public Vector2[] uv { get { float w = m_texture.width, h = m_texture.height; return new[] { new Vector2(m_rect.xMin / w, m_rect.yMax / h), new Vector2(m_rect.xMax / w, m_rect.yMax / h), new Vector2(m_rect.xMin / w, m_rect.yMin / h), new Vector2(m_rect.xMax / w, m_rect.yMin / h) }; } }
     }
@@ -304,13 +281,6 @@ namespace UnityEngine
         {
             using var ms = new MemoryStream();
             new StbImageWriteSharp.ImageWriter().WritePng(tex.ToImage(), tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
-            return ms.ToArray();
-        }
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality)
-        {
-            using var ms = new MemoryStream();
-            new StbImageWriteSharp.ImageWriter().WriteJpg(tex.ToImage(), tex.width, tex.height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms, quality);
             return ms.ToArray();
         }
     }
