@@ -13,7 +13,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public bool hasChanged { get; set; }
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
@@ -24,7 +23,6 @@ namespace UnityEngine
         public void SetSiblingIndex(int i) { if (m_parent == null) return; var l = m_parent.m_children; l.Remove(this); l.Insert(Mathf.Clamp(i, 0, l.Count), this); }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -66,8 +64,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
 
         public Vector3 TransformPoint(Vector3 p) { var r = localRotation * Vector3.Scale(localScale, p) + localPosition; return m_parent == null ? r : m_parent.TransformPoint(r); }
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
@@ -78,22 +74,14 @@ namespace UnityEngine
             return new Vector3(Div(l.x, localScale.x), Div(l.y, localScale.y), Div(l.z, localScale.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => rotation * new Vector3(x, y, z);
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
         public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
 
-        public void Translate(Vector3 t) => Translate(t, Space.Self);
-        public void Translate(Vector3 t, Space space) { if (space == Space.World) position += t; else position += TransformDirection(t); }
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-        public void Translate(Vector3 t, Transform relativeTo) => position += relativeTo == null ? t : relativeTo.TransformDirection(t);
         public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
         public void Rotate(Vector3 euler, Space space) { var q = Quaternion.Euler(euler); if (space == Space.Self) localRotation = localRotation * q; else rotation = q * rotation; }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
         public void Rotate(float x, float y, float z, Space space) => Rotate(new Vector3(x, y, z), space);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
         public void Rotate(Vector3 axis, float angle, Space space) { var q = Quaternion.AngleAxis(angle, axis); if (space == Space.Self) localRotation = localRotation * q; else rotation = q * rotation; }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle) { var q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d, worldUp); }
@@ -111,6 +99,5 @@ namespace UnityEngine
             }
             return cur;
         }
-        public Transform FindChild(string n) => Find(n);
     }
 }
