@@ -27,8 +27,6 @@ namespace UnityEngine
         internal bool isRootCanvas { get { var p = transform.parent; return p == null || p.GetComponentInParent<Canvas>() == null; } }
         public Canvas rootCanvas { get { var c = this; for (var p = transform.parent; p != null; p = p.parent) { var pc = p.GetComponent<Canvas>(); if (pc != null) c = pc; } return c; } }
         internal bool Overlay => renderMode != RenderMode.WorldSpace && isRootCanvas;
-        // The host's canvas update: dirty graphics build their meshes.
-        internal static void ForceUpdateCanvases() => Graphic.RebuildDirty();
     }
 
     public sealed class CanvasGroup : Behaviour

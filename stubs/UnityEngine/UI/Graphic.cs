@@ -71,7 +71,6 @@ namespace UnityEngine.UI
             vh.AddTriangle(0, 1, 2); vh.AddTriangle(2, 3, 0);
         }
         internal void Rebuild() { var vh = new VertexHelper(); OnPopulateMesh(vh); m_builtVerts = vh.currentVertCount; m_builtIndices = vh.currentIndexCount; m_dirty = false; }
-        internal static void RebuildDirty() { foreach (var g in FindObjectsOfType<Graphic>()) if (g.m_dirty) g.Rebuild(); }
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -81,7 +80,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Filled = 3 }
+        public enum Type { Sliced = 1, Filled = 3 }
         public enum FillMethod { Radial360 = 4 }
         public enum Origin360 { Top = 2 }
         private float m_fillAmount = 1f;
