@@ -90,7 +90,6 @@ public class MusicMan : MonoBehaviour
     public static MusicMan instance;
     public AudioMixerGroup m_musicMixer;
     public List<NamedMusic> m_music = new List<NamedMusic>();
-    private string m_triggerMusic = "";
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 }

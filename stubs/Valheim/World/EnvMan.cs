@@ -103,24 +103,14 @@ public class EnvMan : MonoBehaviour
     public int GetDay(double time) => (int)(time / m_dayLengthSec);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetCurrentDay() => GetDay();
-    public double GetMorningStartSec(int day) => day * m_dayLengthSec + m_dayLengthSec * 0.15;
     public bool IsTimeSkipping() => m_timeSkipping;
-    public void SkipToMorning()
-    {
-        double now = ZNet.Now; int day = GetDay(now);
-        double morning = GetMorningStartSec(day + 1);
-        ZNet.instance?.SetNetTime(morning);
-    }
     public float GetWindIntensity() => m_wind.w;
     public Vector3 GetWindDir() => new Vector3(m_wind.x, m_wind.y, m_wind.z);
     public Vector3 GetWindForce() => GetWindDir() * m_wind.w;
-    public Vector4 GetWind() => m_wind;
 
     public static bool IsDay() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f >= 0.25f && f <= 0.75f; }
     public static bool IsNight() => !IsDay();
     public static bool IsDaylight() => IsDay() && (instance?.GetCurrentEnvironment() == null || !instance.GetCurrentEnvironment().m_alwaysDark);
-    public static bool IsAfternoon() { float f = instance != null ? instance.GetDayFraction() : 0.5f; return f > 0.5f && f <= 0.75f; }
-    public static bool CanSleep() => IsNight() || IsAfternoon();
     public static bool IsWet() => instance?.GetCurrentEnvironment()?.m_isWet == true;
     public static bool IsFreezing() { var e = instance?.GetCurrentEnvironment(); return e != null && (e.m_isFreezing || e.m_isFreezingAtNight && IsNight()); }
     public static bool IsCold() { var e = instance?.GetCurrentEnvironment(); return e != null && (e.m_isCold || e.m_isColdAtNight && IsNight()) && !IsFreezing(); }

@@ -11,9 +11,7 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
-    public static float m_playerDamageRate = 1f, m_enemyDamageRate = 1f, m_resourceRate = 1f, m_staminaRate = 1f,
-        m_moveStaminaRate = 1f, m_staminaRegenRate = 1f, m_skillGainRate = 1f, m_skillReductionRate = 1f,
-        m_enemySpeedSize = 1f, m_enemyLevelUpRate = 1f, m_foodRate = 1f, m_eitrRate = 1f, m_carryWeightRate = 1f;
+    public static float m_skillGainRate = 1f, m_foodRate = 1f, m_eitrRate = 1f, m_carryWeightRate = 1f;
     private static string s_profileFilename = "";
     private static FileHelpers.FileSource s_profileFileSource = FileHelpers.FileSource.Local;
     public static bool m_shuttingDown;
@@ -26,7 +24,6 @@ public class Game : MonoBehaviour
     private bool m_requestRespawn, m_respawnAfterDeath, m_firstSpawn = true;
     private float m_respawnWait;
     private GameObject m_localPlayer;
-    private bool m_paused;
 
     private void Awake()
     {
@@ -128,8 +125,6 @@ public class Game : MonoBehaviour
         ZNet.instance?.Shutdown(save);
         if (changeToStartScene) GameWorld.UnloadMainScene();
     }
-    public bool IsPaused() => m_paused;
-    public void Pause(bool pause) { m_paused = pause; Time.timeScale = pause ? 0f : 1f; }
 }
 
 // the character's file: id, name, spawn and logout points, and the data the game keeps per world
@@ -160,13 +155,10 @@ public class PlayerProfile
     public long GetPlayerID() => m_playerID;
     public bool HaveCustomSpawnPoint() => m_customSpawn.HasValue;
     public Vector3 GetCustomSpawnPoint() => m_customSpawn ?? Vector3.zero;
-    public void SetCustomSpawnPoint(Vector3 point) => m_customSpawn = point;
     public Vector3 GetHomePoint() => m_homePoint;
-    public void SetHomePoint(Vector3 point) => m_homePoint = point;
     public bool HaveLogoutPoint() => m_logoutPoint.HasValue;
     public Vector3 GetLogoutPoint() => m_logoutPoint ?? Vector3.zero;
     public void SetLogoutPoint(Vector3 point) => m_logoutPoint = point;
-    public Vector3 GetDeathPoint() => m_deathPoint ?? Vector3.zero;
 
     public bool Save()
     {

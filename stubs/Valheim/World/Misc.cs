@@ -40,7 +40,6 @@ public class SmokeSpawner : MonoBehaviour
         m_time = 0f;
         Instantiate(m_smokePrefab, transform.position, Quaternion.identity);
     }
-    public bool IsBlocked() => false;
 }
 
 // takes its object away after a time
@@ -72,7 +71,6 @@ public class TimedDestruction : MonoBehaviour
 public class InstanceRenderer : MonoBehaviour
 {
     public Material m_material;
-    public Vector3 m_scale = Vector3.one;
     private readonly List<Vector3> m_instances = new List<Vector3>();
     public void AddInstance(Vector3 pos) => m_instances.Add(pos);
     public void Clear() => m_instances.Clear();
@@ -117,10 +115,9 @@ public static class Watermap
 
 public enum PlayerStatType
 {
-    Deaths, CraftsOrUpgrades, Builds, Jumps, Cheats, EnemyHits, EnemyKills, PlayerHits, PlayerKills, HitsTakenEnemies, ItemsPickedUp,
-    Crafts, Upgrades, PortalsUsed, DistanceTraveled, DistanceWalk, DistanceRun, DistanceSail, DistanceAir, TimeInBase, TimeOutOfBase,
-    Sleep, ItemStandUses, ArmorStandUses, WorldLoads, TreeChops, Tree, TreeTier0, TreeTier1, TreeTier2, TreeTier3, TreeTier4, TreeTier5,
-    LogChops, Logs, MineHits, Mines, BossKills, BossLastHits, SetGuardianPower, SetPowerEikthyr, UsePowerEikthyr, TreasureContainers,
+    Builds = 2,
+    Sleep = 21, Tree = 26,
+    Logs = 34, TreasureContainers = 42,
 }
 
 namespace SoftReferenceableAssets

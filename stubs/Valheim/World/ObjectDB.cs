@@ -64,22 +64,6 @@ public class ObjectDB : MonoBehaviour
         foreach (var se in m_StatusEffects) if (se != null && se.name.GetStableHashCode() == nameHash) return se;
         return null;
     }
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (var r in m_recipes)
-            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
-    public List<ItemDrop.ItemData> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        var l = new List<ItemDrop.ItemData>();
-        foreach (var go in m_items)
-        {
-            var id = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (id != null && id.m_itemData.m_shared.m_itemType == type && id.gameObject.name.StartsWith(startWith, StringComparison.Ordinal)) l.Add(id.m_itemData);
-        }
-        return l;
-    }
 }
 
 public class Recipe : ScriptableObject

@@ -21,7 +21,6 @@ public class DropTable
     public bool m_oneOfEach;
     private static readonly System.Random s_rng = new System.Random(3);
 
-    public bool IsEmpty() => m_drops.Count == 0;
     public DropTable Clone() { var c = (DropTable)MemberwiseClone(); c.m_drops = new List<DropData>(m_drops); return c; }
     // the items to drop: by chance, then a weighted pick per drop, each in a stack of its size
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -64,12 +63,10 @@ public class SpawnSystem : MonoBehaviour
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
-        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_maxSpawned = 1;
         public float m_spawnInterval = 4f;
         public float m_spawnChance = 100f;
         public string m_requiredGlobalKey = "";
-        public int m_groupSizeMin = 1, m_groupSizeMax = 1;
         public bool m_spawnAtNight = true, m_spawnAtDay = true;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
         public float m_groundOffset = 0.5f;
@@ -137,11 +134,9 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetFloat(int hash, float value) => m_params[hash] = value;
     public void SetInt(string name, int value) => m_params[GetHash(name)] = value;
     public void SetInt(int hash, int value) => m_params[hash] = value;
-    public bool GetBool(int hash) => m_params.TryGetValue(hash, out var v) && v is bool b && b;
     public float GetFloat(int hash) => m_params.TryGetValue(hash, out var v) && v is float f ? f : 0f;
     public int GetInt(int hash) => m_params.TryGetValue(hash, out var v) && v is int i ? i : 0;
     public void SetSpeed(float speed) => m_speed = speed;
-    public float GetSpeed() => m_speed;
 }
 
 // keeps the ZDO's position and rotation with the object's (the owner writes, others follow)

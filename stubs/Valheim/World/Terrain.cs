@@ -189,22 +189,19 @@ public class TerrainOp : MonoBehaviour
             for (int i = 0; i < m_maxSpawned; i++) Instantiate(m_spawnOnPlaced, transform.position + Vector3.up * 0.5f, Quaternion.identity);
         Destroy(gameObject);
     }
-    public float GetRadius() => m_settings.GetRadius();
 }
 
 public class TerrainModifier : MonoBehaviour
 {
-    public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation, DeepSnow }
+    public enum PaintType { Dirt, Cultivate, Paved, Reset, DeepSnow = 5 }
     private static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();
     public bool m_useTerrainCompiler, m_playerModifiction, m_square = true;
     public bool m_level, m_smooth, m_paintCleared = true, m_paintHeightCheck;
-    public float m_levelRadius = 2f, m_levelOffset, m_smoothRadius = 2f, m_smoothPower = 3f;
+    public float m_levelOffset, m_smoothRadius = 2f, m_smoothPower = 3f;
     public PaintType m_paintType;
     public float m_paintRadius = 2f;
     private void Awake() { s_instances.Add(this); }
     private void OnDestroy() { s_instances.Remove(this); }
-    public static List<TerrainModifier> GetAllInstances() => s_instances;
-    public float GetRadius() => Mathf.Max(m_levelRadius, m_smoothRadius, m_paintRadius);
 }
 
 // a heightmap's record of the terrain operations done to it
@@ -304,7 +301,6 @@ public class WaterVolume : MonoBehaviour
 // floats on the water; the static helpers answer the liquid level at a point
 public class Floating : MonoBehaviour
 {
-    public float m_waterLevelOffset;
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)
     {
         if (type == LiquidType.Tar) return -10000f;

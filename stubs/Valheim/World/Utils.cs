@@ -9,7 +9,6 @@ using UnityEngine;
 public static class Utils
 {
     public static float DistanceXZ(Vector3 v0, Vector3 v1) { float dx = v1.x - v0.x, dz = v1.z - v0.z; return Mathf.Sqrt(dx * dx + dz * dz); }
-    public static Vector3 DirectionXZ(Vector3 dir) { dir.y = 0f; return dir.normalized; }
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     // a copy's name less what the engine adds: "(Clone)" and " (1)"
     public static string GetPrefabName(string name)
@@ -43,7 +42,6 @@ public static class Utils
     }
     public static Camera GetMainCamera() => Camera.main;
     public static float Pull(float v, float target, float speed) => Mathf.MoveTowards(v, target, speed);
-    public static float SmoothStep(float p_Min, float p_Max, float p_X) { float t = Mathf.Clamp01((p_X - p_Min) / (p_Max - p_Min)); return t * t * (3f - 2f * t); }
     public static double GetTimeSeconds() => ZNet.Now;
 }
 
@@ -53,7 +51,6 @@ public static class ZLog
 {
     public static void Log(object o) => Debug.Log(o);
     public static void LogWarning(object o) => Debug.LogWarning(o);
-    public static void LogError(object o) => Debug.LogError(o);
 }
 
 // the game's buttons, each bound to an engine key
@@ -77,18 +74,12 @@ public class ZInput
     public static bool GetButtonUp(string name) => Key(name, out var k) && Input.GetKeyUp(k);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
     public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
-    public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
-    public static bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
-    public static Vector3 mousePosition => Input.mousePosition;
     public static float GetJoyLeftStickX(bool smooth = true) => 0f;
     public static float GetJoyLeftStickY(bool smooth = true) => 0f;
     public static bool IsKeyCodeValid(KeyCode key) => Enum.IsDefined(typeof(KeyCode), key) && key != KeyCode.None;
-    public static bool IsKeyCodeValid(string name) => Enum.TryParse(name, true, out KeyCode k) && IsKeyCodeValid(k);
-    public static bool InputEnabled = true;
 }
 
 // $tokens to text: the words that the game and the mods add
@@ -102,7 +93,6 @@ public class Localization
 
     public string GetSelectedLanguage() => m_language;
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string Localize(string text)
     {
@@ -119,7 +109,7 @@ public class Localization
 
 public static class FileHelpers
 {
-    public enum FileSource { Auto, Local, Legacy, Cloud, SteamCloud }
+    public enum FileSource { Auto, Local, Legacy, Cloud }
 }
 
 // something the game updates from one place each frame

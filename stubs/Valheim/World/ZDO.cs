@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class ZDO : IEquatable<ZDO>
 {
-    public enum ObjectType : sbyte { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType : sbyte { Default, Solid = 2, Terrain = 3 }
 
     public ZDOID m_uid;
     public Vector3 m_position;
@@ -35,7 +35,6 @@ public class ZDO : IEquatable<ZDO>
     public bool Persistent { get => m_persistent; set => m_persistent = value; }
     public bool Distant { get => m_distant; set => m_distant = value; }
     public ObjectType Type { get => m_type; set => m_type = value; }
-    public bool Created { get => m_created; set => m_created = value; }
     public bool IsValid() => m_valid;
     public void SetType(ObjectType type) => m_type = type;
     public void SetDistant(bool distant) => m_distant = distant;
@@ -91,7 +90,6 @@ public class ZDO : IEquatable<ZDO>
     public bool GetFloat(int hash, out float value) => m_floats.TryGetValue(hash, out value);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(H(name), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out var v) ? v : defaultValue;
-    public bool GetVec3(int hash, out Vector3 value) => m_vec3.TryGetValue(hash, out value);
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(H(name), defaultValue);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(H(name), defaultValue);
@@ -107,15 +105,12 @@ public class ZDO : IEquatable<ZDO>
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(H(name), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(string name) => GetZDOID(H(name + "_u"), H(name + "_i"));
-    public ZDOID GetZDOID(KeyValuePair<int, int> hashPair) => GetZDOID(hashPair.Key, hashPair.Value);
     private ZDOID GetZDOID(int userKey, int idKey)
     {
         long u = GetLong(userKey), i = GetLong(idKey);
         return u == 0L || i == 0L ? ZDOID.None : new ZDOID(u, (uint)i);
     }
 
-    public bool RemoveInt(string name) => m_ints.Remove(H(name));
-    public bool RemoveInt(int hash) => m_ints.Remove(hash);
 
     // the ZDO in the world's file
     public void Save(ZPackage pkg)

@@ -7,8 +7,6 @@ public struct ZDOID : IEquatable<ZDOID>, IComparable<ZDOID>
     public static readonly ZDOID None = new ZDOID(0L, 0u);
     public long UserID { get; private set; }
     public uint ID { get; private set; }
-    public long m_userID => UserID;
-    public uint m_id => ID;
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public ZDOID(ZPackage pkg) { UserID = pkg.ReadLong(); ID = pkg.ReadUInt(); }
@@ -29,7 +27,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
     public Vector2i(Vector2i other) { x = other.x; y = other.y; }
-    public int Magnitude() => Math.Abs(x) + Math.Abs(y);
     public static int Distance(Vector2i a, Vector2i b) => Math.Max(Math.Abs(a.x - b.x), Math.Abs(a.y - b.y));
     public bool Equals(Vector2i o) => x == o.x && y == o.y;
     public override bool Equals(object obj) => obj is Vector2i o && Equals(o);
@@ -47,7 +44,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public short x, y;
     public Vector2s(short x, short y) { this.x = x; this.y = y; }
     public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
-    public Vector2i ToV2I() => new Vector2i(x, y);
     public bool Equals(Vector2s o) => x == o.x && y == o.y;
     public override bool Equals(object obj) => obj is Vector2s o && Equals(o);
     public override int GetHashCode() => x * 73856093 ^ y * 19349663;

@@ -24,7 +24,6 @@ public class ZDOMan
     public ZDOMan(int width) { instance = this; }
 
     public static long GetSessionID() => s_sessionID;
-    public static long compareReceiver;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {

@@ -7,7 +7,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket, None }
+public enum OnlineBackendType { Steamworks, None = 3 }
 
 public class ZNet : MonoBehaviour
 {
@@ -92,7 +92,6 @@ public class ZNet : MonoBehaviour
         m_localPeer.m_characterID = id;
         if (!string.IsNullOrEmpty(playerName)) m_localPeer.m_playerName = playerName;
     }
-    public void SetCharacterID(ZDOID id) => m_localPeer.m_characterID = id;
     private void UpdatePlayerList()
     {
         m_players.Clear();
@@ -117,7 +116,6 @@ public class ZNet : MonoBehaviour
     public World GetWorld() => m_world;
     public Vector3 GetReferencePosition() => m_referencePosition;
     public void SetReferencePosition(Vector3 pos) { m_referencePosition = pos; m_localPeer.m_refPos = pos; }
-    public bool IsConnected(long uid) => GetPeer(uid) != null;
 
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
@@ -214,7 +212,6 @@ public class ZRpc
     private readonly ISocket m_socket;
     private readonly Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public bool IsConnected() => m_socket.IsConnected();
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(_ => f(this));
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>((_, a) => f(this, a));
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>((_, a, b) => f(this, a, b));

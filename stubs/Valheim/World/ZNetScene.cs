@@ -35,7 +35,6 @@ public class ZNetScene : MonoBehaviour
             foreach (var go in list) if (go != null && go.name.GetStableHashCode() == hash) return m_namedPrefabs[hash] = go;
         return null;
     }
-    public int GetPrefabHash(GameObject go) => go.name.GetStableHashCode();
     // a prefab registered after Awake (the mod's own, and the tools that add them)
     internal void AddPrefab(GameObject prefab)
     {
@@ -69,7 +68,6 @@ public class ZNetScene : MonoBehaviour
     {
         if (zdo != null && m_instances.TryGetValue(zdo, out var v) && ReferenceEquals(v, nview)) m_instances.Remove(zdo);
     }
-    internal int NrOfInstances() => m_instances.Count;
 
     // the ZDO's object, made from its prefab
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -66,7 +66,6 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership() { if (!IsOwner() && m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetZDO() { m_zdo = null; }
-    internal void SetZDO(ZDO zdo) => m_zdo = zdo;
     public void SetLocalScale(Vector3 scale)
     {
         transform.localScale = scale;
@@ -80,7 +79,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
     public void Register<T, U, V, B>(string name, RoutedMethod<T, U, V, B>.Method f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {

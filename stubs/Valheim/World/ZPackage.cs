@@ -48,15 +48,8 @@ public class ZPackage
     public void Write(Vector2i v) { m_writer.Write(v.x); m_writer.Write(v.y); }
     public void Write(Vector2s v) { m_writer.Write(v.x); m_writer.Write(v.y); }
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
-    public void WriteCompressed(ZPackage pkg)
-    {
-        using var ms = new MemoryStream();
-        using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Fastest, true)) { byte[] a = pkg.GetArray(); gz.Write(a, 0, a.Length); }
-        Write(ms.ToArray());
-    }
 
     public ZPackage ReadPackage() { int n = m_reader.ReadInt32(); return new ZPackage(m_reader.ReadBytes(n)); }
-    public void ReadPackage(ref ZPackage pkg) { int n = m_reader.ReadInt32(); pkg.Load(m_reader.ReadBytes(n)); }
     public ZPackage ReadCompressedPackage()
     {
         using var src = new MemoryStream(ReadByteArray());
@@ -65,23 +58,16 @@ public class ZPackage
         return new ZPackage(dst.ToArray());
     }
     public byte[] ReadByteArray() { int n = m_reader.ReadInt32(); return m_reader.ReadBytes(n); }
-    public void ReadByteArray(ref byte[] array) => array = ReadByteArray();
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
     public ZDOID ReadZDOID() { long u = m_reader.ReadInt64(); uint id = m_reader.ReadUInt32(); return new ZDOID(u, id); }
     public Vector3 ReadVector3() { float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle(); return new Vector3(x, y, z); }
-    public Vector2i ReadVector2i() { int x = m_reader.ReadInt32(), y = m_reader.ReadInt32(); return new Vector2i(x, y); }
     public Vector2s ReadVector2s() { short x = m_reader.ReadInt16(), y = m_reader.ReadInt16(); return new Vector2s(x, y); }
     public Quaternion ReadQuaternion() { float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle(), w = m_reader.ReadSingle(); return new Quaternion(x, y, z, w); }
 }

@@ -8,15 +8,14 @@ using UnityEngine;
 
 public enum GlobalKeys
 {
-    PlayerDamage, EnemyDamage, ResourceRate, StaminaRate, MoveStaminaRate, StaminaRegenRate, SkillGainRate, SkillReductionRate,
-    EnemySpeedSize, EnemyLevelUpRate, PlayerEvents, Fire, DeathPenalty, WorldLevel, EventRate, NoBuildCost, NoCraftCost,
-    NoWorkbench, NoPortals, NoMap, AllPiecesUnlocked, AllRecipesUnlocked, Preset, NonServerOption, activeBosses, defeated_eikthyr,
-    defeated_gdking, defeated_bonemass, defeated_dragon, defeated_goblinking, defeated_queen, defeated_fader, Count
+    Fire = 11, WorldLevel = 13, NoBuildCost = 15,
+    NoWorkbench = 17, NoPortals = 18, defeated_eikthyr = 25,
+    defeated_gdking = 26, defeated_bonemass = 27, defeated_dragon = 28, defeated_goblinking = 29, defeated_queen = 30, defeated_fader = 31, Count = 32
 }
 
 public class ZoneSystem : MonoBehaviour
 {
-    public enum SpawnMode { Full, Client, Ghost }
+    public enum SpawnMode { Full, Ghost = 2 }
 
     [Serializable]
     public class ZoneVegetation
@@ -31,8 +30,7 @@ public class ZoneSystem : MonoBehaviour
         public Heightmap.Biome m_biome;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public float m_minTilt, m_maxTilt = 90f;
-        public bool m_snapToWater, m_inForest;
+        public float m_maxTilt = 90f;
         public float m_groundOffset;
         public int m_groupSizeMin = 1, m_groupSizeMax = 1;
         public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
@@ -45,10 +43,8 @@ public class ZoneSystem : MonoBehaviour
         public string m_prefabName = "";
         public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
         public Heightmap.Biome m_biome;
-        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public string m_group = "";
-        public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public bool m_iconAlways, m_iconPlaced, m_randomRotation = true, m_snapToWater, m_clearArea;
+        public bool m_iconAlways, m_iconPlaced;
         public float m_exteriorRadius = 10f, m_interiorRadius;
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
     }
@@ -80,7 +76,7 @@ public class ZoneSystem : MonoBehaviour
     private readonly Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
     public HashSet<string> m_globalKeys = new HashSet<string>();
     public HashSet<GlobalKeys> m_globalKeysEnums = new HashSet<GlobalKeys>();
-    private static int m_solidRayMask = ~0, m_blockRayMask = ~0, m_terrainRayMask = ~0;
+    private static int m_solidRayMask = ~0;
     public Action<Vector2s, GameObject> m_onZoneLoaded;
 
     private void Awake()
@@ -219,7 +215,6 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
     public bool IsLava(Vector3 position, bool defaultTrue = false) => WorldGenerator.instance != null && WorldGenerator.instance.GetBiome(position) == Heightmap.Biome.AshLands && GetGroundHeight(position) > m_waterLevel + 40f;
-    public bool IsBlocked(Vector3 p) => false;
 
     // global keys, with an optional value ("key value")
     public void SetGlobalKey(string name)
@@ -231,37 +226,17 @@ public class ZoneSystem : MonoBehaviour
         m_globalKeys.Add(key);
         if (Enum.TryParse(key, true, out GlobalKeys gk)) m_globalKeysEnums.Add(gk);
     }
-    public void SetGlobalKey(GlobalKeys key, float value) => SetGlobalKey(key.ToString() + " " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
-    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
     public bool GetGlobalKey(string name) => m_globalKeysValues.ContainsKey(name.ToLowerInvariant());
     public bool GetGlobalKey(string name, out string value) => m_globalKeysValues.TryGetValue(name.ToLowerInvariant(), out value);
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
-    public bool GetGlobalKey(GlobalKeys key, out string value) => GetGlobalKey(key.ToString(), out value);
-    public bool GetGlobalKey(GlobalKeys key, out float value)
-    {
-        value = 0f;
-        return GetGlobalKey(key, out string s) && float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
-    }
     public void RemoveGlobalKey(string name)
     {
         string key = name.ToLowerInvariant();
         m_globalKeysValues.Remove(key); m_globalKeys.Remove(key);
         if (Enum.TryParse(key, true, out GlobalKeys gk)) m_globalKeysEnums.Remove(gk);
     }
-    public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
 
     // locations
-    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
-    {
-        closest = default; float best = float.MaxValue; bool found = false;
-        foreach (var li in m_locationInstances.Values)
-        {
-            if (li.m_location == null || li.m_location.m_prefabName != name) continue;
-            float d = Vector3.Distance(li.m_position, point);
-            if (d < best) { best = d; closest = li; found = true; }
-        }
-        return found;
-    }
     public bool ZoneHasLocation(Vector3 point) => m_locationInstances.ContainsKey(GetZone(point));
     // the map's location icons: where each placed location with an icon stands
     public void GetLocationIcons(Dictionary<Vector3, string> icons)
@@ -284,7 +259,6 @@ public class ZoneSystem : MonoBehaviour
         var zone = GetZone(Vector3.zero);
         m_locationInstances[zone] = new LocationInstance { m_location = location, m_position = Vector3.zero, m_placed = IsZoneGenerated(zone) };
     }
-    public ZoneLocation GetLocation(string name) { foreach (var l in m_locations) if (l.m_prefabName == name) return l; return null; }
 }
 
 // a place in the world: while it stands, nothing may be built inside it unless it allows
@@ -292,9 +266,7 @@ public class Location : MonoBehaviour
 {
     private static readonly List<Location> s_allLocations = new List<Location>();
     public float m_exteriorRadius = 20f;
-    public float m_interiorRadius;
     public bool m_noBuild = true;
-    public bool m_clearArea = true;
 
     private void Awake() { s_allLocations.Add(this); }
     private void OnDestroy() { s_allLocations.Remove(this); }
