@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
-    public enum AggravatedReason { Damage, Building, Theif }
+    public enum AggravatedReason { Damage, Building }
 
     internal static readonly List<BaseAI> m_instances = new List<BaseAI>();
 
@@ -23,7 +23,6 @@ public class BaseAI : MonoBehaviour
     public bool m_avoidFire;
     public bool m_afraidOfFire;
     public bool m_avoidWater = true;
-    public bool m_avoidLand;
     public bool m_patrol;
     public Action<Vector3> m_onBecameAggravated;
 
@@ -167,7 +166,6 @@ public class BaseAI : MonoBehaviour
         if (fb == Character.Faction.Dverger) { var ai = b.GetBaseAI(); return ai != null && ai.IsAggravated() && a.IsPlayer(); }
         return true;
     }
-    public Vector3 GetSpawnPoint() => m_spawnPoint;
     public virtual bool IsSleeping() => false;
     public static List<BaseAI> GetAllInstances() => m_instances;
 }
@@ -393,7 +391,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public string GetHoverText() => Localization.instance.Localize(m_character != null ? m_character.m_name : "");
     public string GetHoverName() => GetText();
     public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("TamedName", m_character != null ? m_character.m_name : "") : "";
-    public void SetText(string text) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("TamedName", text); }
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !IsTamed()) return false;
@@ -403,7 +400,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool HaveSaddle() => m_saddle != null && m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("HaveSaddle", false);
-    public void Command(Humanoid user, bool message = true) { if (m_monsterAI != null) m_monsterAI.SetFollowTarget(m_monsterAI.GetFollowTarget() == null ? user.gameObject : null); }
 }
 
 public class Procreation : MonoBehaviour
@@ -467,7 +463,6 @@ public class CharacterDrop : MonoBehaviour
         public float m_chance = 1f;
         public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;

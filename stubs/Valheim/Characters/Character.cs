@@ -40,11 +40,11 @@ public interface Hoverable
 }
 
 [Flags]
-public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
+public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4 }
 
 public class Character : MonoBehaviour, IDestructible, Hoverable
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, PlainsMonsters = 7, Boss = 8, Dverger = 10, PlayerSpawned = 11, TrainingDummy = 12 }
 
     internal static readonly List<Character> s_characters = new List<Character>();
 
@@ -74,7 +74,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool m_flying;
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
-    public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
     public EffectList m_jumpEffects = new EffectList();
     public Transform m_eye;
@@ -437,7 +436,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool InWater() => m_waterLevel > transform.position.y;
     public bool InLiquid() => m_liquidLevel > transform.position.y || InWater();
     public bool InTar() => false;
-    public float GetWaterLevel() => m_waterLevel;
     public float GetLiquidLevel() => m_liquidLevel;
     public bool IsFlying() => m_flying;
     public virtual bool IsEncumbered() => false;
@@ -494,6 +492,5 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
 public class WeakSpot : MonoBehaviour
 {
-    public HitData.DamageModifiers m_damageModifiers;
 }
 

@@ -7,8 +7,8 @@ using UnityEngine;
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
-    public enum HitPointType { Closest, Average, First }
+    public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
+    public enum HitPointType { First = 2 }
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";
@@ -27,7 +27,6 @@ public class Attack
     public float m_attackHeight = 0.6f;
     public float m_attackOffset;
     public GameObject m_spawnOnTrigger;
-    public bool m_attach;
     public float m_attackAngle = 90f;
     public bool m_multiHit = true;
     public bool m_harvest;
@@ -37,10 +36,8 @@ public class Attack
     public int m_projectiles = 1;
     public bool m_requiresReload;
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_hitTerrainEffect = new EffectList();
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
-    public EffectList m_trailStartEffect = new EffectList();
 
     [NonSerialized] protected Humanoid m_character;
     [NonSerialized] protected ItemDrop.ItemData m_weapon;
@@ -80,7 +77,6 @@ public class Attack
     }
     public bool IsDone() => m_abortAttack || m_time >= m_duration;
     public void Stop() { m_abortAttack = true; }
-    public void Abort() { m_abortAttack = true; }
     private void OnAttackTrigger()
     {
         if (m_character == null || m_weapon == null) return;
@@ -163,7 +159,6 @@ public class Attack
         m_character.RaiseSkill(m_weapon.m_shared.m_skillType, 1f);
     }
     private void DoNonAttack() { if (m_spawnOnTrigger != null) UnityEngine.Object.Instantiate(m_spawnOnTrigger, m_character.transform.position, m_character.transform.rotation); }
-    public Character GetCharacter() => m_character;
     public static GameObject SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, float attackHitNoise, ItemDrop.ItemData weapon, ItemDrop.ItemData ammo, bool randomRotation)
     {
         if (prefab == null) return null;
@@ -203,7 +198,6 @@ public class Projectile : MonoBehaviour, IProjectile
     public Vector3 m_spawnOffset = Vector3.zero;
     public bool m_spawnFacingRotation;
     public EffectList m_spawnOnHitEffects = new EffectList();
-    public bool m_spawnItem;
     public GameObject m_visual;
     public bool m_onlySpawnedProjectilesDealDamage;
     public bool m_aoeSkipWearNTear;
@@ -298,7 +292,6 @@ public class Projectile : MonoBehaviour, IProjectile
     }
     private void Remove() { if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); }
     public Character GetOwner() => m_owner;
-    public Vector3 GetVelocity() => m_vel;
 }
 
 public class Aoe : MonoBehaviour, IProjectile
@@ -314,7 +307,6 @@ public class Aoe : MonoBehaviour, IProjectile
     public bool m_hitFriendly = true;
     public bool m_hitEnemy = true;
     public bool m_hitCharacters = true;
-    public bool m_hitTerrain;
     public float m_radius = 4f;
     public float m_ttl = 4f;
     public float m_hitInterval = 1f;
@@ -368,14 +360,9 @@ public class Destructible : MonoBehaviour, IDestructible
     public HitData.DamageModifiers m_damages;
     public float m_minDamageTreshold;
     public int m_minToolTier;
-    public float m_hitNoise;
-    public float m_destroyNoise;
-    public bool m_triggerPrivateArea;
-    public float m_ttl;
     public GameObject m_spawnWhenDestroyed;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public bool m_autoCreateFragments;
     protected ZNetView m_nview;
     protected bool m_destroyed;
     private float m_healthValue = -1f;
@@ -399,7 +386,6 @@ public class Destructible : MonoBehaviour, IDestructible
         m_onDamaged?.Invoke();
         if (health <= 0f) Destroy(hit);
     }
-    public void DestroyNow() { Destroy(null); }
     private void Destroy(HitData hit = null)
     {
         if (m_destroyed) return;

@@ -164,7 +164,6 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set("ownerName", ownerName); m_nview.GetZDO().Set("owner", ownerUID); m_nview.GetZDO().Set("timeOfDeath", (long)Time.time); }
     }
     public long GetOwner() => m_owner;
-    public string GetOwnerName() => m_ownerName;
     public bool IsOwner() { var p = Player.m_localPlayer; return p != null && p.GetPlayerID() == m_owner; }
     public string GetHoverText() => Localization.instance.Localize(m_text + " " + m_ownerName + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
     public string GetHoverName() => m_text;
@@ -194,8 +193,6 @@ public class Smelter : MonoBehaviour
     public Switch m_addOreSwitch;
     public Switch m_emptyOreSwitch;
     public Transform m_outputPoint;
-    public Transform m_roofCheckPoint;
-    public GameObject m_enabledObject;
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;
@@ -204,7 +201,6 @@ public class Smelter : MonoBehaviour
     public bool m_spawnStack;
     public bool m_requiresRoof;
     public Windmill m_windmill;
-    public SmokeSpawner m_smokeSpawner;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public EffectList m_oreAddedEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();
@@ -349,12 +345,10 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
     public bool m_canRefill = true;
-    public float m_holdRepeatInterval = 0.2f;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
     public ItemDrop m_fuelItem;
-    public SmokeSpawner m_smokeSpawner;
     public EffectList m_fuelAddedEffects = new EffectList();
     protected ZNetView m_nview;
     protected Piece m_piece;
@@ -415,8 +409,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "";
     public ItemDrop m_fuelItem;
-    public int m_maxFuel = 1;
-    public float m_secPerFuel = 5000f;
     public ItemDrop m_overCookedItem;
     public Transform[] m_slots = new Transform[0];
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
@@ -424,7 +416,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public EffectList m_addEffect = new EffectList();
     public EffectList m_doneEffect = new EffectList();
     public EffectList m_overcookedEffect = new EffectList();
-    public EffectList m_pickEffector = new EffectList();
     protected ZNetView m_nview;
     private string[] m_slotItems;
     private float[] m_slotTimes;
@@ -486,7 +477,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
 
 public class Fermenter : MonoBehaviour, Hoverable, Interactable
 {
-    public enum Status { Empty, Fermenting, Exposed, Ready }
+    public enum Status { Empty, Fermenting, Ready = 3 }
 
     [Serializable]
     public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public int m_producedItems = 4; }
@@ -495,9 +486,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public float m_fermentationDuration = 2400f;
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
-    public EffectList m_spawnEffects = new EffectList();
     public Transform m_outputPoint;
-    public Transform m_roofCheckPoint;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     protected ZNetView m_nview;
     private string m_content = "";

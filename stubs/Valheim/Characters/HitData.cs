@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, Impact = 11, Tree = 13, Self = 14, Turret = 16 }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
     [Flags] public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512, Damage = 1024, Physical = 31, Elemental = 224 }
 
@@ -115,8 +115,6 @@ public class HitData
     public HitData Clone() { var h = (HitData)MemberwiseClone(); return h; }
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public float GetTotalBlockableDamage() => m_damage.m_blunt + m_damage.m_slash + m_damage.m_pierce + m_damage.m_fire + m_damage.m_frost + m_damage.m_lightning + m_damage.m_poison + m_damage.m_spirit;
-    public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
-    public float GetTotalElementalDamage() => m_damage.GetTotalElementalDamage();
     public void ApplyModifier(float multiplier) { m_damage.Modify(multiplier); }
     public void ApplyArmor(float ac) { m_damage.ApplyArmor(ac); }
     public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)

@@ -239,7 +239,6 @@ public class Humanoid : Character
         return GetCurrentWeapon();
     }
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
-    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.GetEquippedItems();
     public override float GetBodyArmor()
     {
         float a = 0f;

@@ -16,14 +16,11 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public void SetSize(int w, int h) { m_width = w; m_height = h; Changed(); }
     public void SetHeight(int h) { m_height = h; Changed(); }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public void GetAllItems(string name, List<ItemDrop.ItemData> items) { foreach (var i in m_inventory) if (i.m_shared.m_name == name) items.Add(i); }
-    public void GetAllItems(ItemDrop.ItemData.ItemType type, List<ItemDrop.ItemData> items) { foreach (var i in m_inventory) if (i.m_shared.m_itemType == type) items.Add(i); }
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
@@ -176,7 +173,6 @@ public class Inventory
         }
         return null;
     }
-    public ItemDrop.ItemData GetItem(int index) => m_inventory[index];
     public ItemDrop.ItemData GetItemAt(int x, int y) { foreach (var i in m_inventory) if (i.m_gridPos.x == x && i.m_gridPos.y == y) return i; return null; }
     public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null)
     {

@@ -12,13 +12,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public class ItemData
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24 }
-        public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe, FishingRod, Crossbow, Knives, Staves, Greatsword, MagicItem, DualAxes }
+        public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, FishingRod = 9, Crossbow = 10, Staves = 12 }
 
         [Serializable]
         public class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public ItemType m_attachOverride;
@@ -63,7 +62,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_dodgeable;
             public bool m_blockable;
             public StatusEffect m_attackStatusEffect;
-            public GameObject m_spawnOnHit;
             public GameObject m_spawnOnHitTerrain;
             public bool m_useDurability;
             public bool m_destroyBroken = true;
@@ -78,11 +76,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Attack m_secondaryAttack = new Attack();
             public string m_ammoType = "";
             public StatusEffect m_consumeStatusEffect;
-            public EffectList m_hitEffect = new EffectList();
-            public EffectList m_hitTerrainEffect = new EffectList();
-            public EffectList m_startEffect = new EffectList();
-            public EffectList m_triggerEffect = new EffectList();
-            public EffectList m_trailStartEffect = new EffectList();
             public SharedData Clone() => (SharedData)MemberwiseClone();
         }
 
@@ -137,12 +130,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float GetDurabilityPercentage() { float max = GetMaxDurability(); return max == 0f ? 1f : Mathf.Clamp01(m_durability / max); }
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
         public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
         public float GetBlockPower(float skillFactor) => GetBlockPower(m_quality, skillFactor);
         public float GetBlockPower(int quality, float skillFactor) { float b = GetBaseBlockPower(quality); return b + b * skillFactor * 0.5f; }
-        public float GetDeflectionForce() => GetDeflectionForce(m_quality);
-        public float GetDeflectionForce(int quality) => m_shared.m_deflectionForce + Mathf.Max(0, quality - 1) * m_shared.m_deflectionForcePerLevel;
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool upgrade = false)

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Plant : MonoBehaviour, Hoverable
 {
-    public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold, NoAttachPiece, TooWet }
+    public enum Status { Healthy }
 
     public string m_name = "Plant";
     public float m_growTime = 10f;
@@ -65,7 +65,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public bool m_dontScale;
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
     public float m_respawnTimeMinutes;
@@ -132,7 +131,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     }
     public bool GetPicked() => m_picked;
     public bool CanBePicked() => !m_picked;
-    public void SetEnabled(bool enabled) { gameObject.SetActive(enabled); }
 }
 
 public class PickableItem : MonoBehaviour, Hoverable, Interactable
@@ -255,7 +253,6 @@ public class TreeBase : MonoBehaviour, IDestructible
     public Transform m_logSpawnPoint;
     public DropTable m_dropWhenDestroyed = new DropTable();
     public float m_spawnYOffset = 0.5f;
-    public float m_spawnYStep = 0.3f;
     protected ZNetView m_nview;
     private float m_currentHealth = -1f;
     protected virtual void Awake()
@@ -341,8 +338,6 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
     public string m_name = "Fish";
     public float m_swimRange = 20f;
     public float m_speed = 10f;
-    public float m_acceleration = 5f;
-    public float m_turnRate = 10f;
     public float m_wpDurationMin = 4f;
     public float m_wpDurationMax = 4f;
     public float m_avoidRange = 5f;
@@ -401,8 +396,6 @@ public class Fish : MonoBehaviour, Interactable, Hoverable, IMonoUpdater
 
 public class FishingFloat : MonoBehaviour, IProjectile
 {
-    public float m_maxDistance = 30f;
-    public float m_range = 10f;
     protected Character m_owner;
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { m_owner = owner; }
     public string GetTooltipString(int itemQuality) => "";

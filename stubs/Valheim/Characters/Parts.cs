@@ -23,14 +23,13 @@ public class Tail : MonoBehaviour
 
 public class FootStep : MonoBehaviour
 {
-    [Flags] public enum MotionType { Jog = 1, Run = 2, Sneak = 4, Climbing = 8, Swimming = 16, Land = 32, Walk = 64 }
-    [Flags] public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Mud = 32, Grass = 64, GenericGround = 128, Metal = 256, Tar = 512, Ashlands = 1024, Lava = 2048, Everything = 4095 }
+    [Flags] public enum MotionType { Run = 2, Land = 32 }
+    [Flags] public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Metal = 256, Tar = 512, Ashlands = 1024, Lava = 2048 }
 
     [Serializable]
     public class StepEffect
     {
         public string m_name = "";
-        public GroundMaterial m_material = GroundMaterial.Default;
         public GameObject[] m_effectPrefabs = new GameObject[0];
     }
 
@@ -45,7 +44,6 @@ public class RandomFlyingBird : MonoBehaviour
     public float m_minAlt = 5f;
     public float m_maxAlt = 20f;
     public float m_speed = 10f;
-    public float m_turnRate = 10f;
     public float m_wpDuration = 1f;
     protected Vector3 m_spawnPoint;
     protected Vector3 m_waypoint;
@@ -83,9 +81,8 @@ public class BossStone : MonoBehaviour
 public class SpawnArea : MonoBehaviour
 {
     [Serializable]
-    public class SpawnData { public GameObject m_prefab; public float m_weight; public int m_maxLevel = 1; public int m_minLevel = 1; }
+    public class SpawnData { public GameObject m_prefab; public float m_weight; public int m_maxLevel = 1; }
     public List<SpawnData> m_prefabs = new List<SpawnData>();
-    public float m_levelupChance = 15f;
     public float m_spawnIntervalSec = 30f;
     public float m_triggerDistance = 256f;
     public bool m_setPatrolSpawnPoint = true;

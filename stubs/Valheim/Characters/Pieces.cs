@@ -7,8 +7,8 @@ using UnityEngine;
 
 public class Piece : StaticTarget
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum PieceCategory { Misc = 0, Crafting = 1, Food = 6, Max = 8, All = 100 }
+    public enum ComfortGroup { None, Fire, Bed, Banner, Chair }
 
     [Serializable]
     public class Requirement
@@ -49,11 +49,9 @@ public class Piece : StaticTarget
     public bool m_vegetationGroundOnly;
     public Heightmap.Biome m_onlyInBiome;
     public int m_extraPlacementDistance;
-    public string m_dlc = "";
     public CraftingStation m_craftingStation;
     public bool m_isUpgrade;
     public Requirement[] m_resources = new Requirement[0];
-    public GameObject m_destroyedLootPrefab;
     public EffectList m_placeEffect = new EffectList();
     public ZNetView m_nview;
     private long m_creator;
@@ -136,7 +134,6 @@ public class PieceTable : MonoBehaviour
         return list[Mathf.Clamp(idx, 0, list.Count - 1)];
     }
     public void SetSelected(Vector2Int p) { m_selectedPiece[(int)m_selectedCategory] = p; }
-    public void SetCategory(int index) { m_selectedCategory = (Piece.PieceCategory)index; }
     public void SetCategory(Piece.PieceCategory category) { m_selectedCategory = category; }
 }
 
@@ -250,9 +247,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public float m_health = 100f;
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
-    public float m_hitNoise;
-    public float m_destroyNoise;
-    public bool m_triggerPrivateArea = true;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_switchEffect = new EffectList();
@@ -284,7 +278,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 0f;
     public bool HaveSupport() => true;
     public bool HaveRoof() => false;
-    public bool IsWet() => false;
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     // A piece without support or roof wears down slowly, as the game's pieces do.
     private void UpdateWear(float time)

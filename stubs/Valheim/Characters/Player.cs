@@ -7,7 +7,7 @@ using UnityEngine;
 public class Player : Humanoid
 {
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon }
+    public enum PlacementStatus { Valid, Invalid, NoBuildZone = 3, MoreSpace = 5, NotInDungeon = 11 }
 
     public class Food
     {
@@ -37,7 +37,6 @@ public class Player : Humanoid
     public float m_hardDeathCooldown = 10f;
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
-    public EffectList m_drownEffects = new EffectList();
     public EffectList m_spawnEffects = new EffectList();
     public EffectList m_removeEffects = new EffectList();
     public EffectList m_autopickupEffects = new EffectList();
@@ -59,7 +58,6 @@ public class Player : Humanoid
     protected readonly List<Food> m_foods = new List<Food>();
     protected Skills m_skills;
     protected readonly HashSet<string> m_knownRecipes = new HashSet<string>();
-    protected readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     protected readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     protected readonly HashSet<string> m_knownTexts = new HashSet<string>();
     protected long m_playerID;
@@ -369,16 +367,6 @@ public class Player : Humanoid
     {
         foreach (var p in GetAllPlayers()) if (Vector3.Distance(p.transform.position, point) < range) players.Add(p);
     }
-    public static bool IsPlayerInRange(Vector3 point, float range)
-    {
-        foreach (var p in GetAllPlayers()) if (Vector3.Distance(p.transform.position, point) < range) return true;
-        return false;
-    }
-    public static bool IsPlayerInRange(Vector3 point, float range, long playerID)
-    {
-        foreach (var p in GetAllPlayers()) if (p.GetPlayerID() == playerID && Vector3.Distance(p.transform.position, point) < range) return true;
-        return false;
-    }
 
     // Messages go to the HUD's message line.
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showInChat = false)
@@ -512,12 +500,6 @@ public class Player : Humanoid
     }
     public bool IsMaterialKnown(string materialName) => m_knownMaterial.Contains(materialName);
     public void AddKnownText(string label, string text) { if (!string.IsNullOrEmpty(label)) m_knownTexts.Add(label + "\u0001" + text); }
-    public List<KeyValuePair<string, string>> GetKnownTexts()
-    {
-        var l = new List<KeyValuePair<string, string>>();
-        foreach (var t in m_knownTexts) { int i = t.IndexOf('\u0001'); l.Add(new KeyValuePair<string, string>(t.Substring(0, i), t.Substring(i + 1))); }
-        return l;
-    }
     private void UpdateKnownRecipesList()
     {
         if (ObjectDB.instance == null) return;

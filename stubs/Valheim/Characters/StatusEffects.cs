@@ -6,10 +6,9 @@ using UnityEngine;
 
 public class StatusEffect : ScriptableObject
 {
-    [Flags] public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
+    [Flags] public enum StatusAttribute { None = 0, ColdResistance = 1, SailingPower = 4 }
 
     public string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
     public bool m_flashIcon;
     public bool m_hidden;
@@ -66,7 +65,6 @@ public class StatusEffect : ScriptableObject
         return sec + "s";
     }
     public float GetDuration() => m_time;
-    public Character GetCharacter() => m_character;
 }
 
 public class SE_Stats : StatusEffect
@@ -228,7 +226,6 @@ public class SE_Shield : StatusEffect
     public int m_ttlPerItemLevel;
     public float m_absorbDamagePerSkillLevel;
     public EffectList m_breakEffects = new EffectList();
-    public EffectList m_hitEffects = new EffectList();
     private float m_totalAbsorbDamage;
     private float m_damage;
     public override void Setup(Character character) { base.Setup(character); m_totalAbsorbDamage = m_absorbDamage; }
@@ -328,7 +325,6 @@ public class SEMan
         UpdateAttributes();
     }
     public bool HaveStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se.NameHash() == nameHash) return true; return false; }
-    public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
     public StatusEffect GetStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se.NameHash() == nameHash) return se; return null; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     private void UpdateAttributes() { m_statusEffectAttributes = 0; foreach (var se in m_statusEffects) m_statusEffectAttributes |= se.m_attributes; }
@@ -352,7 +348,6 @@ public class SEMan
     public void ApplyStatusEffectJumpMods(ref Vector3 jump) { foreach (var se in m_statusEffects) se.ModifyJump(ref jump); }
     public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (var se in m_statusEffects) se.ModifyStaminaRegen(ref staminaMultiplier); }
     public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (var se in m_statusEffects) se.ModifyEitrRegen(ref eitrMultiplier); }
-    public void ModifyHealthRegen(ref float regenMultiplier) { foreach (var se in m_statusEffects) se.ModifyHealthRegen(ref regenMultiplier); }
     public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir, bool minZero = true) { foreach (var se in m_statusEffects) se.ModifyRunStaminaDrain(baseDrain, ref drain, dir); if (minZero && drain < 0f) drain = 0f; }
     public void ModifyJumpStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { foreach (var se in m_statusEffects) se.ModifyJumpStaminaUsage(baseStaminaUse, ref staminaUse); if (minZero && staminaUse < 0f) staminaUse = 0f; }
     public void ModifySneakStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true) { if (minZero && staminaUse < 0f) staminaUse = 0f; }

@@ -21,7 +21,6 @@ public class Ship : MonoBehaviour, IMonoUpdater
     public ShipControlls m_shipControlls;
     public BoxCollider m_floatCollider;
     public float m_waterLevelOffset;
-    public float m_force = 0.5f;
     public float m_disableLevel = -0.5f;
     public float m_sailForceFactor = 0.1f;
     public float m_backwardForce = 50f;
@@ -59,7 +58,6 @@ public class Ship : MonoBehaviour, IMonoUpdater
     public bool HasPlayerOnboard() => m_players.Count > 0;
     public bool CanBeRemoved() => m_players.Count == 0;
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
-    public bool IsPlayerInBoat(long playerID) { foreach (var p in m_players) if (p.GetPlayerID() == playerID) return true; return false; }
     internal void AddPlayer(Player p) { if (!m_players.Contains(p)) m_players.Add(p); }
     public bool IsOwner() => m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
     public float GetSpeed() => Vector3.Dot(m_sailForce, transform.forward);
@@ -76,7 +74,6 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
 {
     public string m_hoverText = "";
     public Ship m_ship;
-    public float m_maxUseRange = 10f;
     public Transform m_attachPoint;
     public Vector3 m_detachOffset = new Vector3(0f, 0.5f, 0f);
     public string m_attachAnimation = "attach_chair";
@@ -114,11 +111,9 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
 public class Vagon : MonoBehaviour, Hoverable, Interactable
 {
     internal static readonly List<Vagon> m_instances = new List<Vagon>();
-    public Transform m_attachPoint;
     public string m_name = "Wagon";
     public float m_detachDistance = 2f;
     public Container m_container;
-    public float m_baseMass = 20f;
     public float m_itemWeightMassFactor = 1f;
     protected ZNetView m_nview;
     private Humanoid m_attachedTo;
@@ -133,7 +128,6 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public bool IsAttached(Character character) => m_attachedTo == character;
     public bool IsAttached() => m_attachedTo != null;
     public bool InUse() => IsAttached() || (m_container != null && m_container.IsInUse());
     private void FixedUpdate()
@@ -142,20 +136,16 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
         Vector3 target = m_attachedTo.transform.position - m_attachedTo.transform.forward * m_detachDistance;
         transform.position = Vector3.MoveTowards(transform.position, target, 10f * Time.fixedDeltaTime);
     }
-    public float GetMass() => m_baseMass + (m_container != null ? m_container.GetInventory().GetTotalWeight() * m_itemWeightMassFactor : 0f);
 }
 
 public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
 {
     public string m_hoverText = "";
-    public float m_maxUseRange = 10f;
     public Transform m_attachPoint;
     public Vector3 m_detachOffset = new Vector3(0f, 0.5f, 0f);
     public string m_attachAnimation = "attach_chair";
     public float m_maxStamina = 100f;
     public float m_runStaminaDrain = 10f;
-    public float m_staminaRegen = 10f;
-    public EffectList m_drownEffects = new EffectList();
     protected Character m_character;
     protected ZNetView m_nview;
     protected Tameable m_tambable;
@@ -198,5 +188,4 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public Vector3 GetPosition() => transform.position;
     public bool IsValid() => this != null;
     public bool HaveValidUser() => m_rider != null;
-    public Character GetCharacter() => m_character;
 }

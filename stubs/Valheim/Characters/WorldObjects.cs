@@ -7,7 +7,6 @@ using UnityEngine;
 
 public class StaticTarget : MonoBehaviour
 {
-    public bool IsValid() => this != null;
 }
 
 public class HoverText : MonoBehaviour, Hoverable
@@ -98,7 +97,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public Vector3 GetSpawnPoint() => m_spawnPoint != null ? m_spawnPoint.position : transform.position;
 }
 
 public class Chair : MonoBehaviour, Hoverable, Interactable
@@ -160,7 +158,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
     public long GetCreator() => m_piece != null ? m_piece.GetCreator() : 0L;
     public bool IsPermitted(long playerID) { foreach (var kv in m_permitted) if (kv.Key == playerID) return true; return false; }
     private void AddPermitted(long playerID, string playerName) { if (!IsPermitted(playerID)) { m_permitted.Add(new KeyValuePair<long, string>(playerID, playerName)); m_addPermittedEffect.Create(transform.position, transform.rotation); } }
-    public List<KeyValuePair<long, string>> GetPermittedPlayers() => m_permitted;
     public bool HaveLocalAccess() { var p = Player.m_localPlayer; return p == null || m_piece == null || m_piece.IsCreator() || IsPermitted(p.GetPlayerID()); }
     public bool IsInside(Vector3 point, float radius) => Vector3.Distance(new Vector3(transform.position.x, 0f, transform.position.z), new Vector3(point.x, 0f, point.z)) < m_radius + radius;
     public string GetHoverText()
@@ -190,19 +187,17 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
             if (a != null && a.IsEnabled() && a.IsInside(point, radius) && !a.HaveLocalAccess()) { access = false; if (flash) a.FlashShield(false); }
         return access;
     }
-    public static List<PrivateArea> GetAllAreas() => m_allAreas;
 }
 
 public class RuneStone : MonoBehaviour, Hoverable, Interactable
 {
-    [Serializable] public class RandomRuneText { public string m_topic = ""; public string m_label = ""; public string m_text = ""; }
+    [Serializable] public class RandomRuneText { public string m_label = ""; public string m_text = ""; }
     public string m_name = "Rune stone";
     public string m_topic = "";
     public string m_label = "";
     public string m_text = "";
     public List<RandomRuneText> m_randomTexts = new List<RandomRuneText>();
     public string m_locationName = "";
-    public string m_pinName = "";
     public bool m_showMap;
     public string m_dreamCinematic = "";
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_rune_read");
@@ -224,11 +219,10 @@ public class RuneStone : MonoBehaviour, Hoverable, Interactable
 
 public class Vegvisir : MonoBehaviour, Hoverable, Interactable
 {
-    [Serializable] public class VegvisrLocation { public string m_locationName = ""; public string m_pinName = "Pin"; public Minimap.PinType m_pinType; public bool m_discoverAll; public bool m_showMap; }
+    [Serializable] public class VegvisrLocation { public string m_locationName = ""; public bool m_showMap; }
     public string m_name = "$piece_vegvisir";
     public string m_useText = "$piece_register_location";
     public string m_hoverName = "Pin";
-    public List<VegvisrLocation> m_locations = new List<VegvisrLocation>();
     public string GetHoverText() => Localization.instance.Localize(m_name + " " + m_hoverName + "\n[<color=yellow><b>$KEY_Use</b></color>] " + m_useText);
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -243,7 +237,7 @@ public class Vegvisir : MonoBehaviour, Hoverable, Interactable
 public class Trader : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
-    public class TradeItem { public ItemDrop m_prefab; public int m_stack = 1; public int m_price = 100; public string m_requiredGlobalKey = ""; }
+    public class TradeItem { public ItemDrop m_prefab; public int m_stack = 1; public int m_price = 100; }
     public string m_name = "Haldor";
     public List<TradeItem> m_items = new List<TradeItem>();
     public List<TradeItem> GetAvailableItems() { var l = new List<TradeItem>(); foreach (var t in m_items) if (t.m_prefab != null) l.Add(t); return l; }
@@ -261,10 +255,9 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
 public class Turret : MonoBehaviour, Hoverable, Interactable, IPieceMarker
 {
     [Serializable] public class AmmoType { public ItemDrop m_ammo; public GameObject m_visual; }
-    [Serializable] public class TrophyTarget { public string m_nameOverride = ""; public ItemDrop m_item; public List<Character> m_targets = new List<Character>(); }
+    [Serializable] public class TrophyTarget { }
     public string m_name = "Turret";
     public Transform m_eye;
-    public float m_turnRate = 45f;
     public float m_viewDistance = 10f;
     public ItemDrop m_defaultAmmo;
     public float m_attackCooldown = 1f;
@@ -272,7 +265,6 @@ public class Turret : MonoBehaviour, Hoverable, Interactable, IPieceMarker
     public int m_maxAmmo = 40;
     public string m_ammoType = "$ammo_turretbolt";
     public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
-    public float m_holdRepeatInterval = 0.2f;
     public bool m_targetPlayers = true;
     public bool m_targetTamed = true;
     public bool m_targetEnemies = true;
@@ -344,7 +336,7 @@ public interface IPieceMarker { void ShowHoverMarker(); void ShowBuildMarker(); 
 
 public class EffectArea : MonoBehaviour
 {
-    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16 }
     internal static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
     public Type m_type = Type.None;
     public string m_statusEffect = "";
@@ -352,7 +344,6 @@ public class EffectArea : MonoBehaviour
     public float m_radius = 5f;
     protected virtual void Awake() { if (!s_allAreas.Contains(this)) s_allAreas.Add(this); }
     protected virtual void OnDestroy() { s_allAreas.Remove(this); }
-    public float GetRadius() => m_radius;
     private void FixedUpdate()
     {
         if (string.IsNullOrEmpty(m_statusEffect)) return;
@@ -372,7 +363,6 @@ public class EffectArea : MonoBehaviour
         foreach (var a in s_allAreas) if (a != null && (a.m_type & Type.PlayerBase) != 0 && Vector3.Distance(a.transform.position, p) < a.m_radius + radius) n++;
         return n;
     }
-    public static List<EffectArea> GetAllAreas() => s_allAreas;
 }
 
 public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceiver
@@ -421,7 +411,6 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;
     public ItemDrop m_itemPrefab;
-    public float m_spawnYOffset = 1f;
     public EffectList m_fuelAddedEffects = new EffectList();
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>1-8</b></color>] " + m_useItemText);
     public string GetHoverName() => m_name;
@@ -440,10 +429,8 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 public class Leviathan : MonoBehaviour
 {
     public MineRock m_mineRock;
-    public EffectList m_leaveEffects = new EffectList();
     protected ZNetView m_nview;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); if (m_mineRock == null) m_mineRock = GetComponent<MineRock>(); }
-    public void Leave() { m_leaveEffects.Create(transform.position, transform.rotation); if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); }
 }
 
 public interface TextReceiver { string GetText(); void SetText(string text); }
