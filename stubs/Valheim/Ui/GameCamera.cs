@@ -14,7 +14,6 @@ public class GameCamera : MonoBehaviour
     public float m_minWaterDistance = 0.3f;
     public float m_fov = 65f;
     public float m_shakeIntensity;
-    public float m_shakeMovement = 1f;
     private Camera m_camera;
     private bool m_mouseCapture;
 
@@ -69,7 +68,6 @@ public class GameCamera : MonoBehaviour
         else m_shakeIntensity = Mathf.Max(m_shakeIntensity, s);
     }
 
-    public Vector3 GetCameraPosition() => transform.position;
 }
 
 public class CamShaker : MonoBehaviour

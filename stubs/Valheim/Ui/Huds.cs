@@ -78,7 +78,7 @@ public class DamageText : MonoBehaviour
 {
     public static DamageText instance;
 
-    public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
+    public enum TextType { Normal, Resistant, Weak, Immune, Heal, Blocked = 6, Bonus = 7 }
 
     public class WorldTextInstance
     {

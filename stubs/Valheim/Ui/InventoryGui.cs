@@ -156,13 +156,6 @@ public class InventoryGui : MonoBehaviour
         m_containerWeight.text = inv != null ? inv.GetAllItems().Count.ToString() : "0";
     }
 
-    // The skills button of the screen.
-    public void OnOpenSkills()
-    {
-        Player player = Player.m_localPlayer;
-        if (player != null) m_skillsDialog.Setup(player);
-    }
-
     // The crafting panel: the recipes the player can make here (or, on the upgrade tab, the items in
     // the inventory the recipes can raise a quality level), the selected one, and the craft button.
     public void OnTabCraftPressed() { m_craftUpgradeTab = false; UpdateCraftingPanel(); }
@@ -356,7 +349,6 @@ public class InventoryGrid : MonoBehaviour
         }
     }
 
-    public Element GetElement(int x, int y, int width) => m_elements.Find(e => e.m_pos.x == x && e.m_pos.y == y);
 
     // An item dropped on a slot of this grid: it moves (the amount given) from its inventory here.
     private bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)

@@ -13,7 +13,7 @@ public class Minimap : MonoBehaviour
     public static Minimap instance;
 
     public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon0, Icon3 = 3, Death = 4, Bed = 5, Icon4 = 6, None = 8, Boss = 9, Player = 10, Ping = 12 }
 
     public class PinData
     {
@@ -37,7 +37,6 @@ public class Minimap : MonoBehaviour
     public float m_exploreRadius = 100f;
     public float m_exploreInterval = 2f;
     public float m_largeZoom = 0.1f;
-    public float m_smallZoom = 0.01f;
     public float m_minZoom = 0.01f;
     public float m_maxZoom = 1f;
 
@@ -248,12 +247,6 @@ public class Minimap : MonoBehaviour
         return best;
     }
 
-    public bool HaveSimilarPin(Vector3 pos, PinType type, string name, bool save)
-    {
-        foreach (var pin in m_pins)
-            if (pin.m_name == name && pin.m_type == type && pin.m_save == save && Utils2D(pos, pin.m_pos) < 1f) return true;
-        return false;
-    }
 
     private static float Utils2D(Vector3 a, Vector3 b)
     {
@@ -315,16 +308,7 @@ public class Minimap : MonoBehaviour
         return new Vector3(c.x + (screenPos.x - Screen.width / 2f) * worldPerPixel, 0f, c.z + (screenPos.y - Screen.height / 2f) * worldPerPixel);
     }
 
-    public Vector3 MapPointToWorld(Vector3 mapPoint)
-    {
-        return new Vector3((mapPoint.x * m_textureSize - m_textureSize / 2f) * m_pixelSize, 0f, (mapPoint.y * m_textureSize - m_textureSize / 2f) * m_pixelSize);
-    }
 
-    public void WorldToMapPoint(Vector3 p, out float mx, out float my)
-    {
-        mx = (p.x / m_pixelSize + m_textureSize / 2f) / m_textureSize;
-        my = (p.z / m_pixelSize + m_textureSize / 2f) / m_textureSize;
-    }
 
     // The map's mask at a world point: forest in red, mist in alpha (what the map's shader reads).
     private Color GetMaskColor(float wx, float wy, float height, Heightmap.Biome biome)

@@ -53,7 +53,6 @@ public class Terminal : MonoBehaviour
         s_commands[name] = new Command { Name = name, Help = help ?? "", IsCheat = isCheat, Run = run };
     }
 
-    internal static bool RemoveCommand(string name) => name != null && s_commands.Remove(name);
 
     // Runs the command the line names; false if no command has that name (or it is a cheat while cheats
     // are off). An exception from the command is printed, as the game's console does.
