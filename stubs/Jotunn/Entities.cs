@@ -236,7 +236,6 @@ namespace Jotunn.Entities
         internal IEnumerable<string> GetLanguages() => m_map.Keys;
 
         // The callers pass the texts as in (or ref) arguments, as the library declares them.
-        public void AddTranslation(in string token, in string translation) => AddTranslation("English", token, translation);
         public void AddTranslation(in string language, in string token, in string translation)
         {
             if (string.IsNullOrEmpty(language) || string.IsNullOrEmpty(token)) return;
@@ -258,7 +257,6 @@ namespace Jotunn.Entities
             translation = null;
             return !string.IsNullOrEmpty(token) && m_map.TryGetValue(language ?? "", out var d) && d.TryGetValue(Strip(token), out translation);
         }
-        public string TryTranslate(string token) => TryTranslate(LocalizationManager.Instance.CurrentLanguage, token, out string t) ? t : token;
 
         internal Dictionary<string, string> GetTranslations(string language) =>
             m_map.TryGetValue(language ?? "", out var d) ? new Dictionary<string, string>(d) : new Dictionary<string, string>();

@@ -31,13 +31,6 @@ namespace Jotunn.Managers
 
         internal string CurrentLanguage => Registration.GameLanguage() ?? DefaultLanguage;
 
-        // A token's text in the current language, else in English; the token itself when none knows it.
-        public string TryTranslate(string word)
-        {
-            if (string.IsNullOrEmpty(word)) return word;
-            return Translate(word, out string t) ? t : word;
-        }
-
         private bool HasIn(string language, string token)
         {
             foreach (CustomLocalization l in Localizations.Values) if (l.Contains(language, token)) return true;
@@ -169,8 +162,6 @@ namespace Jotunn.Managers
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        internal bool InitialSynchronization { get; set; }
-        internal HashSet<string> UpdatedPluginGUIDs { get; set; } = new HashSet<string>();
     }
 
     public class SynchronizationManager
@@ -189,13 +180,6 @@ namespace Jotunn.Managers
             internal set => m_admin = value;
         }
 
-        internal void Synchronized(bool initial, params string[] guids)
-        {
-            var args = new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial, UpdatedPluginGUIDs = new HashSet<string>(guids) };
-            foreach (Delegate d in OnConfigurationSynchronized?.GetInvocationList() ?? Array.Empty<Delegate>())
-                try { ((EventHandler<ConfigurationSynchronizationEventArgs>)d)(this, args); }
-                catch (Exception e) { Main.Log.LogError($"OnConfigurationSynchronized: {d.Method.DeclaringType?.Name}.{d.Method.Name}: {e}"); }
-        }
     }
 
     // Renders icons of prefabs: the picture is drawn nowhere, the sprite holds a texture of the asked size.
