@@ -151,15 +151,7 @@ namespace BepInEx.Configuration
         public ICollection<ConfigDefinition> Keys => _entries.Keys;
         public int Count => _entries.Count;
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
         public bool Remove(ConfigDefinition key) => _entries.Remove(key);
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(key, out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -302,8 +294,6 @@ namespace BepInEx.Configuration
             return true;
         }
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeldExactly();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeldExactly();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeldExactly();
         public string Serialize() => _allKeys == null ? "None" : string.Join(" + ", _allKeys.Select(k => k.ToString()).ToArray());
         public static KeyboardShortcut Deserialize(string str)
         {
