@@ -412,6 +412,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "";
     public ItemDrop m_fuelItem;
+    public int m_maxFuel = 1;
     public ItemDrop m_overCookedItem;
     public Transform[] m_slots = new Transform[0];
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
