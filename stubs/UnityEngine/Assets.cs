@@ -251,15 +251,11 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
     public struct Scene
     {
         private readonly bool m_valid;
         internal Scene(bool valid) { m_valid = valid; }
         public string name => m_valid ? "main" : null;
         public bool IsValid() => m_valid;
-    }
-    public static class SceneManager
-    {
     }
 }

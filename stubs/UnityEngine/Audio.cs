@@ -27,7 +27,6 @@ namespace UnityEngine.Audio
             return m_groups.FindAll(g => g.m_path.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
         }
     }
-    public enum AudioMixerUpdateMode { Normal }
     public class AudioMixerGroup : Object
     {
         internal readonly string m_path;
@@ -44,12 +43,7 @@ namespace UnityEngine.Audio
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioVelocityUpdateMode { Auto, Fixed }
-    public enum AudioSourceCurveType { Spread = 3 }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioClipLoadType { }
     public enum AudioReverbPreset { Off, Generic, Room = 3, StoneCorridor = 14, Forest = 16, Mountains = 18, Plain = 20 }
-    public enum FFTWindow { }
 
     public sealed class AudioClip : Object
     {
@@ -132,7 +126,4 @@ namespace UnityEngine
         public int room { get; set; } = -1000;
     }
 
-    public static class AudioSettings
-    {
-    }
 }

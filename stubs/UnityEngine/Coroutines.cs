@@ -24,10 +24,4 @@ namespace UnityEngine
     }
     public sealed class WaitUntil : CustomYieldInstruction { private readonly Func<bool> m_p; public WaitUntil(Func<bool> predicate) { m_p = predicate; } public override bool keepWaiting => !m_p(); }
     public sealed class WaitWhile : CustomYieldInstruction { private readonly Func<bool> m_p; public WaitWhile(Func<bool> predicate) { m_p = predicate; } public override bool keepWaiting => m_p(); }
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-    }
 }

@@ -15,11 +15,7 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum ParticleSystemNoiseQuality { Low, Medium, High }
-    public enum ParticleSystemStopAction { None, Disable, Destroy }
-    public enum ParticleSystemCullingMode { }
-    public enum ParticleSystemSortMode { None, Distance }
     public enum ParticleSystemForceFieldShape { Sphere, Hemisphere, Box = 3 }
-    public enum ParticleSystemEmitterVelocityMode { Transform, Rigidbody, Custom }
 
     // Settings by name: what each module keeps (copied, not shared, by Instantiate).
     internal sealed class ModuleStore : IEngineData
@@ -323,11 +319,6 @@ namespace UnityEngine
             public MinMaxCurve z { get => s.Get(new MinMaxCurve(0f)); set => s.Set(value); }
             public ParticleSystemSimulationSpace space { get => s.Get(ParticleSystemSimulationSpace.Local); set => s.Set(value); }
         }
-        public struct TextureSheetAnimationModule
-        {
-            internal ModuleStore s;
-            public bool enabled { get => s.Get(false); set => s.Set(value); }
-        }
         public struct CollisionModule
         {
             internal ModuleStore s;
@@ -337,8 +328,6 @@ namespace UnityEngine
         public struct SubEmittersModule { internal ModuleStore s; public bool enabled { get => s.Get(false); set => s.Set(value); } }
         public struct ExternalForcesModule { internal ModuleStore s; public bool enabled { get => s.Get(false); set => s.Set(value); } }
         public struct InheritVelocityModule { internal ModuleStore s; public bool enabled { get => s.Get(false); set => s.Set(value); } }
-        public struct ColorBySpeedModule { internal ModuleStore s; public bool enabled { get => s.Get(false); set => s.Set(value); } public MinMaxGradient color { get => s.Get(new MinMaxGradient(Color.white)); set => s.Set(value); } public Vector2 range { get => s.Get(new Vector2(0f, 1f)); set => s.Set(value); } }
-        public struct SizeBySpeedModule { internal ModuleStore s; public bool enabled { get => s.Get(false); set => s.Set(value); } public MinMaxCurve size { get => s.Get(new MinMaxCurve(1f)); set => s.Set(value); } public Vector2 range { get => s.Get(new Vector2(0f, 1f)); set => s.Set(value); } }
         public struct CustomDataModule { internal ModuleStore s; public bool enabled { get => s.Get(false); set => s.Set(value); } }
         public struct TriggerModule { internal ModuleStore s; public bool enabled { get => s.Get(false); set => s.Set(value); } }
     }

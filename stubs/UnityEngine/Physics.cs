@@ -10,7 +10,6 @@ namespace UnityEngine
     [Flags] public enum RigidbodyConstraints { None = 0, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
     public enum RigidbodyInterpolation { None, Interpolate }
     public enum CollisionDetectionMode { ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    public enum PhysicsMaterialCombine { Minimum = 2, Multiply = 1 }
 
     public class PhysicsMaterial : Object
     {
@@ -27,7 +26,6 @@ namespace UnityEngine
         public float distance { get => m_Distance; set => m_Distance = value; }
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
     }
-    public sealed class ArticulationBody : Behaviour { }
 
     public struct ContactPoint
     {

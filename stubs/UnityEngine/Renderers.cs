@@ -55,7 +55,6 @@ namespace UnityEngine
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
     }
-    public enum MotionVectorGenerationMode { Camera, Object }
 
     public class MeshRenderer : Renderer
     {
@@ -133,7 +132,6 @@ namespace UnityEngine
         public Vector3 GetPosition(int i) => m_points[i];
     }
 
-    public enum SpriteDrawMode { }
     public sealed class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
@@ -145,8 +143,6 @@ namespace UnityEngine
     public enum LightType { Spot, Directional, Point, Area, Disc = 4 }
     public enum LightShadows { None, Soft = 2 }
     public enum LightRenderMode { Auto, ForcePixel }
-    public enum LightmapBakeType { }
-    public enum LightShadowResolution { Low = 0, Medium = 1, High = 2 }
 
     public sealed class Light : Behaviour
     {
@@ -173,7 +169,6 @@ namespace UnityEngine
         public Renderer[] renderers;
         public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0f; }
     }
-    public enum LODFadeMode { None, CrossFade }
 
     public class LODGroup : Component
     {
@@ -202,7 +197,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public enum MonoOrStereoscopicEye { Left, Right }
         public static Camera current { get; internal set; }
         // The first enabled camera tagged "MainCamera"; the game's stand-in may name its camera directly.
         private static Camera s_main;

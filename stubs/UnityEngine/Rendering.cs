@@ -17,7 +17,6 @@ namespace UnityEngine.Rendering
     public enum CompareFunction { LessEqual = 4 }
     [Flags] public enum CopyTextureSupport { None = 0 }
     public enum AmbientMode { Skybox = 0, Flat = 3, Custom = 4 }
-    public enum OpaqueSortMode { Default }
 }
 
 namespace UnityEngine
@@ -202,9 +201,7 @@ namespace UnityEngine
         public static Light sun { get; set; }
         public static Material skybox { get; set; }
     }
-    public enum FogMode { }
 
-    public enum ShadowQuality { Disable, All = 2 }
     public static class QualitySettings
     {
         public static ColorSpace activeColorSpace => ColorSpace.Linear;
@@ -220,7 +217,6 @@ namespace UnityEngine
     }
 
     public sealed class Resolution { public int width; public int height; }
-    public enum FullScreenMode { Windowed = 3 }
     public static class Screen
     {
         public static int width { get; internal set; } = 1920;
@@ -232,7 +228,6 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
     }
-    public enum CursorMode { Auto }
 
     public static class Graphics
     {

@@ -212,7 +212,6 @@ namespace UnityEngine
         }
     }
 
-    public class Cubemap : Texture { }
 
     public class RenderTexture : Texture
     {

@@ -40,7 +40,6 @@ namespace UnityEngine
     }
 
     public enum RuntimePlatform { LinuxPlayer = 13 }
-    public enum SystemLanguage { English = 10, Polish = 30, German = 15, Unknown = 43 }
 
     public static class Application
     {

@@ -8,7 +8,6 @@ using UnityEngine;
 public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
-    public enum HitPointType { First = 2 }
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";

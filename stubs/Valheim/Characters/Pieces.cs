@@ -8,7 +8,6 @@ using UnityEngine;
 public class Piece : StaticTarget
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, Food = 6, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair }
 
     [Serializable]
     public class Requirement
