@@ -26,6 +26,8 @@ namespace UnityEngine
         public object Copy() { var s = new ModuleStore(); foreach (var kv in m_v) s.m_v[kv.Key] = kv.Value; return s; }
     }
 
+    // as in the engine, a particle system brings its renderer
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         internal ModuleStore m_main = new ModuleStore(), m_emission = new ModuleStore(), m_shape = new ModuleStore(), m_col = new ModuleStore(), m_size = new ModuleStore(),

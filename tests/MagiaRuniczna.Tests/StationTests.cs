@@ -1,7 +1,7 @@
 // The Rune Circle station, as a player uses it: the piece stands near them, E on it opens its panel, and
 // the panel's buttons are clicked with the mouse.
 using System;
-using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -14,25 +14,48 @@ namespace MagiaRuniczna.Tests
         private const System.Reflection.BindingFlags All = (System.Reflection.BindingFlags)(-1);
         private static bool PanelOpen => (bool)Type.GetType("MagiaRuniczna.MagiaRuneStationPanel, MagiaRuniczna", true).GetProperty("IsOpen", All).GetValue(null);
 
+        // A click where the panel shows the text, as a player reads it (IMGUI y from the top, input y from the bottom).
+        private static void Click(string text)
+        {
+            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
+            Assert.True(at.Count > 0, "the panel shows no \"" + text + "\"");
+            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
+            Play.Line("press Mouse0");
+        }
+
+        // E on the circle opens its panel; Tworzenie → Amulet runiczny → Twórz takes the recipe from the
+        // player's bag and gives them a plain amulet.
         [Fact]
-        public void EOnTheRuneCircleOpensItsPanel()
+        public void TheRuneCircleCraftsAnAmuletFromThePlayersMaterials()
         {
             var p = Play.Me;
-            var st = ZNetScene.instance.GetPrefab("MagiaRuniczna_KragRuniczny");
-            Assert.NotNull(st);
-            var go = UnityEngine.Object.Instantiate(st, p.transform.position + p.transform.forward * 2f, Quaternion.identity);
+            var inv = p.GetInventory();
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MagiaRuniczna_KragRuniczny"), p.transform.position + p.transform.forward * 2f, Quaternion.identity);
+            var mats = new[] { "Resin", "Amber", "GreydwarfEye" }.Select(n => ObjectDB.instance.GetItemPrefab(n).GetComponent<ItemDrop>().m_itemData.m_shared.m_name).ToArray();
+            var had = mats.Select(n => inv.CountItems(n)).ToArray();
+            var before = inv.GetAllItems().ToList();
             try
             {
+                inv.AddItem("Resin", 5, 1, 0, 0L, ""); inv.AddItem("Amber", 1, 1, 0, 0L, ""); inv.AddItem("GreydwarfEye", 5, 1, 0, 0L, "");
                 Play.Frames(3);
-                Assert.Equal(go, p.GetHoverObject() == null ? null : p.GetHoverObject().GetComponentInParent<MagiaRuneStationPiece>()?.gameObject);
+                Assert.Equal(go, p.GetHoverObject()?.GetComponentInParent<MagiaRuneStationPiece>()?.gameObject);
                 Play.Line("press E");
-                Play.Frames(2);
+                Play.Frames(1);
                 Assert.True(PanelOpen);
+                Click("Tworzenie");
+                Click("Amulet runiczny");
+                Click("Twórz");
+                Play.Frames(60);
+                var made = inv.GetAllItems().Except(before).Where(i => !mats.Contains(i.m_shared.m_name)).ToList();
+                Assert.True(made.Count == 1 && (bool)Mod.Call("MagiaAmulet", "IsAmulet", made[0]), "no amulet in the bag: " + string.Join(", ", made.Select(i => i.m_shared.m_name)));
+                Assert.Equal(had, mats.Select(n => inv.CountItems(n)).ToArray());
             }
             finally
             {
-                Play.Line("press Escape"); Play.Frames(2);
+                if (PanelOpen) { Play.Line("press Escape"); Play.Frames(2); }
                 ZNetScene.instance.Destroy(go); Play.Frames(2);
+                foreach (var it in inv.GetAllItems().Except(before).Where(i => !mats.Contains(i.m_shared.m_name)).ToList()) inv.RemoveItem(it);
+                for (int i = 0; i < mats.Length; i++) if (inv.CountItems(mats[i]) > had[i]) inv.RemoveItem(mats[i], inv.CountItems(mats[i]) - had[i]);
             }
             Assert.False(PanelOpen);
         }

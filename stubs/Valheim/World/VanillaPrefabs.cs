@@ -31,7 +31,7 @@ internal static class VanillaPrefabs
         new[] { "DragonTear", "Material" }, new[] { "Eitr", "Material" }, new[] { "Root", "Material" }, new[] { "Guck", "Material" },
         new[] { "CopperOre", "Material" }, new[] { "TinOre", "Material" }, new[] { "Tin", "Material" }, new[] { "BlackMarble", "Material" },
         new[] { "TrophyBoar", "Trophy" }, new[] { "TrophyDeer", "Trophy" }, new[] { "TrophyWolf", "Trophy" }, new[] { "TrophyDraugr", "Trophy" },
-        new[] { "TrophySkeleton", "Trophy" }, new[] { "CandleWick", "Material" },
+        new[] { "TrophySkeleton", "Trophy" }, new[] { "CandleWick", "Material" }, new[] { "Amber", "Material" },
     };
     // name, the component that makes the piece what it is
     private static readonly string[][] s_pieces =
