@@ -126,7 +126,7 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 Play.Line("press Escape");
-                UnityEngine.Object.Destroy(bench);
+                ZNetScene.instance.Destroy(bench);
                 foreach (var it in inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Book).Skip(books).ToList()) inv.RemoveItem(it);
                 Play.Frames(1);
             }

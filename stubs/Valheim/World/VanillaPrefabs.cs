@@ -1,7 +1,7 @@
 // The game's stand-in: the vanilla prefabs that the mod clones or looks up by name, as plain objects
 // with the components their callers expect (items an ItemDrop, pieces a Piece and their station or
-// function, creatures a Character and its AI, effects and sounds). The component types of the
-// characters part are added by name, so this table stands whichever of them exist.
+// function, creatures a body on the characters' layer, a Character and its AI, effects and sounds). The
+// component types of the characters part are added by name, so this table stands whichever of them exist.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -42,7 +42,7 @@ internal static class VanillaPrefabs
         new[] { "piece_banner01", "" }, new[] { "stone_wall_2x1", "" }, new[] { "stone_wall_1x1", "" }, new[] { "stone_pillar", "" },
         new[] { "woodwall", "" }, new[] { "piece_stonefloor", "" }, new[] { "crystal_window", "" }, new[] { "crystal_wall_1x1", "" },
         new[] { "ashwood_stair", "" }, new[] { "blackmarble_tile_floor_2x2", "" }, new[] { "iron_wall_1x1", "" }, new[] { "stave_beam_2m", "" },
-        new[] { "Piece_grausten_floor_1x1", "" }, new[] { "trainingdummy", "" },
+        new[] { "Piece_grausten_floor_1x1", "" },
         new[] { "piece_chest_wood", "Container" }, new[] { "piece_stonecutter", "CraftingStation" }, new[] { "blastfurnace", "Smelter" },
         new[] { "forge_ext4", "StationExtension" }, new[] { "piece_workbench_ext4", "StationExtension" }, new[] { "cauldron_ext5_mortarandpestle", "StationExtension" },
         new[] { "piece_groundtorch_wood", "Fireplace" }, new[] { "piece_walltorch", "Fireplace" }, new[] { "piece_brazierfloor01", "Fireplace" },
@@ -125,6 +125,10 @@ internal static class VanillaPrefabs
         foreach (var c in s_creatures)
         {
             var go = Net(c[0], false);
+            // a body on the characters' layer, that hits and sweeps find
+            go.layer = LayerMask.NameToLayer("character");
+            var body = go.AddComponent<CapsuleCollider>();
+            body.center = new Vector3(0f, 1f, 0f); body.radius = 0.5f; body.height = 2f;
             var ch = Add(go, c[1]);
             Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
             if (c[2] != "") Add(go, c[2]);
