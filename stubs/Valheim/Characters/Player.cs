@@ -343,10 +343,18 @@ public class Player : Humanoid
     {
         m_attached = true;
         m_attachedToShip = onShip;
+        m_attachPoint = attachPoint;
         if (attachPoint != null) { transform.position = attachPoint.position; transform.rotation = attachPoint.rotation; }
         if (hideWeapons) HideHandItems();
     }
-    public void AttachStop() { if (!m_attached) return; m_attached = false; m_attachedToShip = false; if (m_doodadController != null) { m_doodadController.OnUseStop(this); m_doodadController = null; } }
+    private Transform m_attachPoint;
+    // An attached player stays at the attach point as it moves (a helm on a sailing ship).
+    protected override void UpdateMotion(float dt)
+    {
+        if (m_attached && m_attachPoint != null) { transform.position = m_attachPoint.position; return; }
+        base.UpdateMotion(dt);
+    }
+    public void AttachStop() { if (!m_attached) return; m_attached = false; m_attachPoint = null; m_attachedToShip = false; if (m_doodadController != null) { m_doodadController.OnUseStop(this); m_doodadController = null; } }
     public void StartEmote(string emote, bool oneshot = true) { m_emoteState = emote; }
     public void StopEmote() { m_emoteState = ""; }
 

@@ -1,4 +1,5 @@
-// The game's stand-in: vehicles: Ship (sail, speed setting, players on board), ShipControlls (the helm),
+// The game's stand-in: vehicles: Ship (sail, speed setting, players on board; its body floats on the
+// water, falls above it and moves by its velocity, as the engine's physics would move it), ShipControlls (the helm),
 // Vagon (a cart), Sadle (a tamed mount's saddle) and the IDoodadController they share.
 using System;
 using System.Collections.Generic;
@@ -25,6 +26,8 @@ public class Ship : MonoBehaviour, IMonoUpdater
     public float m_sailForceFactor = 0.1f;
     public float m_backwardForce = 50f;
     protected ZNetView m_nview;
+    protected Rigidbody m_body;
+    private WaterVolume m_previousCenter;
     protected Vector3 m_sailForce = Vector3.zero;
     protected readonly List<Player> m_players = new List<Player>();
     protected Speed m_speed;
@@ -39,6 +42,7 @@ public class Ship : MonoBehaviour, IMonoUpdater
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
         if (!s_currentShips.Contains(this)) s_currentShips.Add(this);
     }
     protected virtual void OnDestroy() { s_currentShips.Remove(this); }
@@ -49,6 +53,16 @@ public class Ship : MonoBehaviour, IMonoUpdater
         if (!HasPlayerOnboard() && m_speed != Speed.Stop) m_speed = Speed.Stop;
         m_sailForce = GetSailForce(m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : m_speed == Speed.Slow ? 0.25f : 0f, fixedDeltaTime);
         transform.position += m_sailForce * fixedDeltaTime;
+        if (m_body == null || m_body.isKinematic) return;
+        // below the water line the water lifts the hull (and damps it); the body moves by its velocity
+        float depth = Floating.GetWaterLevel(m_body.worldCenterOfMass, ref m_previousCenter) + m_waterLevelOffset - m_body.worldCenterOfMass.y;
+        Vector3 v = m_body.linearVelocity;
+        if (m_body.useGravity) v += Physics.gravity * fixedDeltaTime;
+        if (depth > 0f) v += (Vector3.up * depth * 50f - v * 5f) * fixedDeltaTime;
+        m_body.linearVelocity = v;
+        transform.position += v * fixedDeltaTime;
+        Vector3 w = m_body.angularVelocity;
+        if (w.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.AngleAxis(w.magnitude * fixedDeltaTime * Mathf.Rad2Deg, w.normalized) * transform.rotation;
     }
     private Vector3 GetSailForce(float sailSize, float dt) => transform.forward * sailSize * m_sailForceFactor * 10f;
     public Speed GetSpeedSetting() => m_speed;

@@ -1,7 +1,8 @@
 // The game's stand-in: the vanilla prefabs that the mod clones or looks up by name, as plain objects
 // with the components their callers expect (items an ItemDrop, pieces a Piece and their station or
-// function, creatures a Character and its AI, effects and sounds). The component types of the
-// characters part are added by name, so this table stands whichever of them exist.
+// function, creatures a Character and its AI, ships a Ship with its helm and body, effects and sounds).
+// The component types of the characters part are added by name, so this table stands whichever of
+// them exist.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -65,6 +66,8 @@ internal static class VanillaPrefabs
     private static readonly string[] s_sounds = { "sfx_metal_heavy", "sfx_lightning", "sfx_forge_addfuel", "sfx_eikthyr_idle" };
     private static readonly string[][] s_pickables = { new[] { "Pickable_Mushroom_Magecap", "MushroomMagecap" }, new[] { "Pickable_Dandelion", "Dandelion" } };
     private static readonly string[] s_terrainOps = { "digg", "digg_v2" };
+    // name, hull width, hull length
+    private static readonly string[][] s_ships = { new[] { "Raft", "3", "4" }, new[] { "Karve", "3", "10" }, new[] { "VikingShip", "6", "20" }, new[] { "VikingShip_Ashlands", "7", "24" } };
 
     private static Transform s_holder;
 
@@ -137,6 +140,30 @@ internal static class VanillaPrefabs
             var go = Net(pk[0], true);
             var pick = Add(go, "Pickable");
             Set(pick, "m_itemPrefab", byName[pk[1]]);
+            netPrefabs.Add(go);
+        }
+        // ships: a body on the water, its hull a box on the vehicle layer (deck 1 m above the water line),
+        // the helm at the stern
+        foreach (var sh in s_ships)
+        {
+            float w = float.Parse(sh[1]), l = float.Parse(sh[2]);
+            var go = Net(sh[0], true);
+            go.layer = LayerMask.NameToLayer("vehicle");
+            Set(Add(go, "Piece"), "m_name", "$ship_" + sh[0].ToLowerInvariant());
+            Add(go, "WearNTear");
+            go.AddComponent<Rigidbody>().mass = 100f * w * l;
+            var hull = go.AddComponent<BoxCollider>();
+            hull.size = new Vector3(w, 1.5f, l); hull.center = new Vector3(0f, 0.25f, 0f);
+            var helm = new GameObject("ShipControlls");
+            helm.transform.SetParent(go.transform, false);
+            helm.transform.localPosition = new Vector3(0f, 1.5f, -l * 0.5f + 1f);
+            var seat = new GameObject("attachpoint");
+            seat.transform.SetParent(helm.transform, false);
+            seat.transform.localPosition = new Vector3(0f, -0.5f, -0.5f);
+            var ctl = Add(helm, "ShipControlls");
+            Set(ctl, "m_attachPoint", seat.transform);
+            var ship = Add(go, "Ship");
+            Set(ship, "m_floatCollider", hull); Set(ship, "m_shipControlls", ctl);
             netPrefabs.Add(go);
         }
         foreach (var name in s_effects) otherPrefabs.Add(Plain(name));
