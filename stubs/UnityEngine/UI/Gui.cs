@@ -216,8 +216,8 @@ namespace UnityEngine
         }
         private static string Text(GUIContent c) => c?.text ?? "";
 
-        // The texts drawn in this frame's repaint pass, with where they are on the screen (GUI space), as a
-        // player would read them.
+        // The texts drawn in this frame's repaint pass (labels and buttons), with where they are on the screen
+        // (GUI space), as a player would read them.
         internal static readonly List<KeyValuePair<Rect, string>> Shown = new List<KeyValuePair<Rect, string>>();
         private static void Show(Rect r, string text)
         {
@@ -245,10 +245,10 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
-        public static bool Button(Rect position, string text) => Clicked(position);
-        public static bool Button(Rect position, string text, GUIStyle style) => Clicked(position);
-        public static bool Button(Rect position, GUIContent content) => Clicked(position);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Clicked(position);
+        public static bool Button(Rect position, string text) { Show(position, text); return Clicked(position); }
+        public static bool Button(Rect position, string text, GUIStyle style) { Show(position, text); return Clicked(position); }
+        public static bool Button(Rect position, GUIContent content) { Show(position, content?.text); return Clicked(position); }
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) { Show(position, content?.text); return Clicked(position); }
         public static bool Button(Rect position, Texture image) => Clicked(position);
         public static bool Button(Rect position, Texture image, GUIStyle style) => Clicked(position);
         private static bool Repeat(Rect r)

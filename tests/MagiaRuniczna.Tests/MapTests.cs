@@ -1,0 +1,62 @@
+// Map panels through the loader: the circles map ("Moje kręgi w tym świecie") with its pins.
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class MapTests
+    {
+        private static void Click(Rect r)
+        {
+            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", r.center.x, Screen.height - r.center.y));   // IMGUI counts y from the top
+            Play.Line("press Mouse0");
+        }
+        // A text on the screen now (a label or a button), as the player reads it.
+        private static Rect Seen(System.Func<string, bool> what)
+        {
+            var hit = GUI.Shown.Where(s => what(s.Value)).ToList();
+            Assert.True(hit.Count > 0, "not on the screen; shown: " + string.Join(" | ", GUI.Shown.Select(s => s.Value)));
+            return hit[0].Key;
+        }
+
+        // The grimoire's "Moje kręgi w tym świecie" opens the circles map: the circle cast at the player's
+        // feet is a pin under the player's arrow (a click on it selects its row), and the row's Usuń
+        // takes it down through the server's confirmation while the panel stays open.
+        [Fact]
+        public void MyCirclesMapShowsTheCirclePinAndRemovesIt()
+        {
+            var inv = Play.Me.GetInventory();
+            var book = inv.GetAllItems().Any(MagiaBookAccess.IsBookItem) ? null : inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
+            var circle = WorldTests.Build("RuneOfHealing_Zone", Play.Me.transform.position);
+            var id = circle.GetComponent<ZNetView>().GetZDO().m_uid;
+            circle.GetComponent<ZNetView>().GetZDO().Set("roh_owner_pid", Play.Me.GetPlayerID());
+            try
+            {
+                Play.Line("press BackQuote");
+                Click(Seen(t => t == "Moje kręgi w tym świecie"));
+                Play.Frames(2);
+                Assert.True(MagiaMyCirclesPanel.IsOpen, "the button did not open the circles map");
+                Assert.Equal(1, (int)Mod.Get("MagiaMyCirclesPanel", "RowCount"));
+                Click(Seen(t => t == "▲"));
+                Assert.Equal(id, (ZDOID)Mod.Get(Mod.Get("MagiaMyCirclesPanel", "s_inst"), "_sel"));
+                var row = Seen(t => t.Contains("•  krąg  •"));
+                Click(GUI.Shown.Where(s => s.Value == "Usuń").OrderBy(s => Mathf.Abs(s.Key.center.y - row.center.y)).First().Key);
+                Play.Frames(2);
+                Assert.True(circle == null, "the circle still stands");
+                Assert.True(MagiaMyCirclesPanel.IsOpen);
+                Assert.Equal(0, (int)Mod.Get("MagiaMyCirclesPanel", "RowCount"));
+            }
+            finally
+            {
+                MagiaMyCirclesPanel.Close();
+                if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");
+                WorldTests.Remove(circle);
+                if (book != null) inv.RemoveItem(book);
+                Play.Frames(2);
+            }
+        }
+    }
+}
