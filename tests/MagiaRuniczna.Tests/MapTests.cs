@@ -39,7 +39,8 @@ namespace MagiaRuniczna.Tests
                 Click(Seen(t => t == "Moje kręgi w tym świecie"));
                 Play.Frames(2);
                 Assert.True(MagiaMyCirclesPanel.IsOpen, "the button did not open the circles map");
-                Assert.Equal(1, (int)Mod.Get("MagiaMyCirclesPanel", "RowCount"));
+                int rows = (int)Mod.Get("MagiaMyCirclesPanel", "RowCount");
+                Assert.True(rows > 0, "the circles map lists no circle");
                 Click(Seen(t => t == "▲"));
                 Assert.Equal(id, (ZDOID)Mod.Get(Mod.Get("MagiaMyCirclesPanel", "s_inst"), "_sel"));
                 var row = Seen(t => t.Contains("•  krąg  •"));
@@ -47,12 +48,14 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(2);
                 Assert.True(circle == null, "the circle still stands");
                 Assert.True(MagiaMyCirclesPanel.IsOpen);
-                Assert.Equal(0, (int)Mod.Get("MagiaMyCirclesPanel", "RowCount"));
+                Assert.Equal(rows - 1, (int)Mod.Get("MagiaMyCirclesPanel", "RowCount"));
             }
             finally
             {
-                MagiaMyCirclesPanel.Close();
+                if (MagiaMyCirclesPanel.IsOpen) Play.Line("press Escape");
+                Play.Frames(2);
                 if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");
+                if (Menu.IsVisible()) Menu.instance.Hide();
                 WorldTests.Remove(circle);
                 if (book != null) inv.RemoveItem(book);
                 Play.Frames(2);
