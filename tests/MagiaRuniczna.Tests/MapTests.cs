@@ -1,4 +1,6 @@
-// Map panels through the loader: the circles map ("Moje kręgi w tym świecie") with its pins.
+// Map panels through the loader: the circles map ("Moje kręgi w tym świecie") with its pins, and the
+// marks' pins on the game's large map.
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
@@ -59,6 +61,36 @@ namespace MagiaRuniczna.Tests
                 WorldTests.Remove(circle);
                 if (book != null) inv.RemoveItem(book);
                 Play.Frames(2);
+            }
+        }
+
+        // A Mannaz scan marks the boar in front; its mark is a pin on the game's map with the mark's own
+        // dot, and the large map (M) shows that dot on the pin.
+        [Fact]
+        public void MannazMarkIsAPinWithItsDotOnTheLargeMap()
+        {
+            var boar = WorldTests.Build("Boar", WorldTests.InFront(6f));
+            var pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Minimap.instance);
+            Minimap.PinData Mark() => pins.FirstOrDefault(p => p.m_icon != null && p.m_icon.texture.name.StartsWith("MR_Pin")
+                && Vector3.Distance(p.m_pos, boar.transform.position) < 20f);
+            RuneTests.Ready("RuneOfMannaz");
+            try
+            {
+                Play.Line("hold Mouse0");
+                for (int i = 0; i < 600 && Mark() == null; i++) Play.Frames(1);
+                Play.Line("release Mouse0");
+                for (int i = 0; i < 300 && Mark() == null; i++) Play.Frames(1);
+                var pin = Mark();
+                Assert.True(pin != null, "the scan put no mark pin on the map");
+                Play.Line("press M");
+                Assert.True(Minimap.IsOpen());
+                Assert.True(pin.m_iconElement != null && pin.m_iconElement.sprite == pin.m_icon, "the large map does not show the mark's dot");
+            }
+            finally
+            {
+                if (Minimap.IsOpen()) Play.Line("press M");
+                RuneTests.Restore();
+                WorldTests.Remove(boar);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace MagiaRuniczna.Tests
         private static readonly Dictionary<string, string> s_ids = new Dictionary<string, string>
         {
             ["RuneOfHealing"] = "Berkano", ["RuneOfIsaz"] = "Isaz", ["RuneOfLight"] = "Light",
-            ["RuneOfShelter"] = "Shelter", ["RuneOfDanceMacabre"] = "Dance",
+            ["RuneOfShelter"] = "Shelter", ["RuneOfDanceMacabre"] = "Dance", ["RuneOfMannaz"] = "Mannaz",
         };
 
         // Each rune plug-in puts its item and the item's recipe into ObjectDB.
@@ -125,9 +125,9 @@ namespace MagiaRuniczna.Tests
         // The player picks up the rune (it goes into the Book), takes the Book in hand, turns it to the
         // rune with Alt + wheel, and drinks a Flow Brew.
         private static Action s_restore;
-        private static void Restore() { s_restore?.Invoke(); s_restore = null; }
+        internal static void Restore() { s_restore?.Invoke(); s_restore = null; }
 
-        private static void Ready(string rune)
+        internal static void Ready(string rune)
         {
             var p = Play.Me;
             var inv = p.GetInventory();
