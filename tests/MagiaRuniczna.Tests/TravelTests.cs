@@ -1,6 +1,8 @@
-// Travel jobs through the loader: the trails on the large map.
+// Travel jobs through the loader: the trails on the large map, the Bifrost.
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using UnityEngine;
 using Xunit;
@@ -44,6 +46,90 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 if (Minimap.instance.m_mode == Minimap.MapMode.Large) Play.Line("press M");
+            }
+        }
+
+        // Clicks the IMGUI button whose label a player reads on the screen.
+        private static void Click(string label)
+        {
+            Play.Frames(1);
+            var hit = GUI.Shown.Where(s => s.Value == label).ToList();
+            Assert.True(hit.Count > 0, "no \"" + label + "\" on the screen");
+            MouseAt(hit[0].Key.center.x, Screen.height - hit[0].Key.center.y);
+            Play.Line("press Mouse0");
+            Play.Frames(2);
+        }
+
+        // Walks up to a piece and faces it.
+        private static void Face(GameObject go, Vector3 from)
+        {
+            var p = Play.Me;
+            p.transform.position = from;
+            Vector3 to = go.transform.position - from; to.y = 0f;
+            p.transform.rotation = Quaternion.LookRotation(to);
+            Play.Frames(2);
+        }
+
+        // A Bifrost ring with its pedestal built beside it (the pedestal links itself to the ring), a
+        // Rune Heart put in each pedestal and Essence poured into the first one from the pedestal's
+        // panel (E); "Mapa celu", hold the left button on the far ring, and stepping into the ring's
+        // centre takes the player across to the far ring.
+        [Fact]
+        public void BifrostRingLinkedToItsPedestalTakesThePlayerAcross()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            Vector3 home = p.transform.position;
+            var built = new List<GameObject>();
+            Vector3 f = WorldTests.InFront(1f) - home;
+            string[] tokens = { "$item_magiaruniczna_serce", "$item_magiaruniczna_esencja" };
+            int[] had = tokens.Select(t => inv.CountItems(t)).ToArray();
+            inv.AddItem("MagiaRuniczna_RuniczneSerce", 2, 1, 0, 0L, "");
+            inv.AddItem("MagiaRuniczna_Esencja", 10, 1, 0, 0L, "");
+            try
+            {
+                Vector3 far = home + new Vector3(400f, 0f, 0f);
+                foreach (var at in new[] { far, home })   // each site: stand, build the ring and its pedestal, put a heart in
+                {
+                    p.transform.position = at;
+                    built.Add(WorldTests.Build("MagiaRuniczna_Bifrost", at + f * 6f));
+                    built.Add(WorldTests.Build("MagiaRuniczna_BifrostPiedestal", at + f * 2f));
+                    Play.Frames(5);
+                    Face(built[built.Count - 1], at);
+                    Play.Line("press E");
+                    Click("Włóż serce");
+                    Play.Frames(5);
+                }
+                Vector3 a = built[2].transform.position, b = built[0].transform.position;
+                Click("Wszystko");
+                Click("Mapa celu");
+                Play.Frames(5);
+                Assert.Equal(Minimap.MapMode.Large, Minimap.instance.m_mode);
+                // The far ring's spot on the large map (its texture is centred on the world's origin).
+                var img = Minimap.instance.m_mapImageLarge; var rt = img.rectTransform; Rect r = rt.rect, uv = img.uvRect;
+                float tex = Minimap.instance.m_textureSize, px = Minimap.instance.m_pixelSize;
+                float fx = ((b.x / px + tex / 2f) / tex - uv.xMin) / uv.width, fy = ((b.z / px + tex / 2f) / tex - uv.yMin) / uv.height;
+                Vector3 onScreen = rt.TransformPoint(new Vector3(r.xMin + fx * r.width, r.yMin + fy * r.height, 0f));
+                MouseAt(onScreen.x, onScreen.y);
+                Play.Line("hold Mouse0");
+                Play.Frames(60);
+                Play.Line("release Mouse0");
+                Play.Frames(30);
+                // Into the ring: the passage binds; out and back in once it is open: across.
+                p.transform.position = a; Play.Frames(120);
+                p.transform.position = a - f * 3f; Play.Frames(10);
+                p.transform.position = a; Play.Frames(300);
+                Vector3 got = p.transform.position;
+                Assert.True(Vector3.Distance(new Vector3(got.x, 0f, got.z), new Vector3(b.x, 0f, b.z)) < 10f, "the player stayed at " + got);
+            }
+            finally
+            {
+                if (Minimap.instance.m_mode == Minimap.MapMode.Large) Play.Line("press Escape");
+                foreach (long id in (List<long>)Mod.Call("MagiaBifrostWindows", "SnapshotIds"))   // the passage would stay open 100 s
+                    Mod.Call("MagiaBifrostPiece", "CloseWindowRecord", id);
+                foreach (var go in built) WorldTests.Remove(go);
+                p.transform.position = home;
+                for (int i = 0; i < tokens.Length; i++) if (inv.CountItems(tokens[i]) > had[i]) inv.RemoveItem(tokens[i], inv.CountItems(tokens[i]) - had[i]);
+                Play.Frames(2);
             }
         }
     }

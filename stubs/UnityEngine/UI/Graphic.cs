@@ -41,6 +41,7 @@ namespace UnityEngine.UI
         public void AddTriangle(int idx0, int idx1, int idx2) { m_indices.Add(idx0); m_indices.Add(idx1); m_indices.Add(idx2); }
     }
 
+    [RequireComponent(typeof(RectTransform))]   // a graphic's object gets a RectTransform, as in the engine
     public abstract class Graphic : UIBehaviour
     {
         private Color m_color = Color.white;
