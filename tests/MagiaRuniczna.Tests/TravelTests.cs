@@ -78,8 +78,8 @@ namespace MagiaRuniczna.Tests
         public void BifrostRingLinkedToItsPedestalTakesThePlayerAcross()
         {
             var p = Play.Me; var inv = p.GetInventory();
-            Vector3 home = p.transform.position;
-            var built = new List<GameObject>();
+            Vector3 home = p.transform.position; Quaternion turn = p.transform.rotation;
+            var built = new List<ZDO>();   // the pieces go out of the world and back in as the player travels
             Vector3 f = WorldTests.InFront(1f) - home;
             string[] tokens = { "$item_magiaruniczna_serce", "$item_magiaruniczna_esencja" };
             int[] had = tokens.Select(t => inv.CountItems(t)).ToArray();
@@ -87,19 +87,19 @@ namespace MagiaRuniczna.Tests
             inv.AddItem("MagiaRuniczna_Esencja", 10, 1, 0, 0L, "");
             try
             {
-                Vector3 far = home + new Vector3(400f, 0f, 0f);
+                Vector3 far = home + new Vector3(400f, 0f, 0f), a = home + f * 6f, b = far + f * 6f;
                 foreach (var at in new[] { far, home })   // each site: stand, build the ring and its pedestal, put a heart in
                 {
                     p.transform.position = at;
-                    built.Add(WorldTests.Build("MagiaRuniczna_Bifrost", at + f * 6f));
-                    built.Add(WorldTests.Build("MagiaRuniczna_BifrostPiedestal", at + f * 2f));
+                    built.Add(WorldTests.Build("MagiaRuniczna_Bifrost", at + f * 6f).GetComponent<ZNetView>().GetZDO());
+                    var pedestal = WorldTests.Build("MagiaRuniczna_BifrostPiedestal", at + f * 2f);
+                    built.Add(pedestal.GetComponent<ZNetView>().GetZDO());
                     Play.Frames(5);
-                    Face(built[built.Count - 1], at);
+                    Face(pedestal, at);
                     Play.Line("press E");
                     Click("Włóż serce");
                     Play.Frames(5);
                 }
-                Vector3 a = built[2].transform.position, b = built[0].transform.position;
                 Click("Wszystko");
                 Click("Mapa celu");
                 Play.Frames(5);
@@ -126,8 +126,8 @@ namespace MagiaRuniczna.Tests
                 if (Minimap.instance.m_mode == Minimap.MapMode.Large) Play.Line("press Escape");
                 foreach (long id in (List<long>)Mod.Call("MagiaBifrostWindows", "SnapshotIds"))   // the passage would stay open 100 s
                     Mod.Call("MagiaBifrostPiece", "CloseWindowRecord", id);
-                foreach (var go in built) WorldTests.Remove(go);
-                p.transform.position = home;
+                foreach (var z in built) ZDOMan.instance.DestroyZDO(z);
+                p.transform.position = home; p.transform.rotation = turn;
                 for (int i = 0; i < tokens.Length; i++) if (inv.CountItems(tokens[i]) > had[i]) inv.RemoveItem(tokens[i], inv.CountItems(tokens[i]) - had[i]);
                 Play.Frames(2);
             }
