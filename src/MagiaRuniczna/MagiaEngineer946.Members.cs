@@ -268,6 +268,8 @@ namespace MagiaRuniczna
                 h.m_hitType = HitData.HitType.PlayerHit;
                 if (atk != null) h.SetAttacker(atk);
                 ch.Damage(h);
+                try { MagiaBronie4113.NoteGrom(pierce, frost, blunt, lightning, fire); }
+                catch (Exception ex) { MagiaLog.Site("Engineer946.Notatka", ex); }
             }
             catch (Exception ex) { MagiaLog.Site("Engineer946.Hit", ex); }
         }
