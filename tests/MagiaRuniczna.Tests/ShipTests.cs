@@ -1,6 +1,8 @@
-// Ship flight through the loader: a Flight Altar built on a ship's deck, the player at the helm with the
-// Book in hand holds the up key (PageUp), and the ship leaves the water.
+// Ship flight through the loader: a Flight Altar built on a ship's deck, a Rune Heart put in with the "+"
+// of its panel (short E), Flow poured in by holding E; the player at the helm with the Book in hand holds
+// the up key (PageUp), and the ship leaves the water.
 using System;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -23,6 +25,19 @@ namespace MagiaRuniczna.Tests
             throw new InvalidOperationException("no sea near the player");
         }
 
+        private static bool PanelOpen => (bool)Mod.Get("MagiaAltarPanel", "IsOpen");
+
+        // A click where the panel shows the text (IMGUI y from the top, input y from the bottom).
+        private static void Click(string text)
+        {
+            Play.Frames(1);
+            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
+            Assert.True(at.Count > 0, "the panel shows no \"" + text + "\"");
+            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
+            Play.Line("press Mouse0");
+            Play.Frames(2);
+        }
+
         [Fact]
         public void TheAltarOnTheDeckLiftsTheShipWhenTheHelmsmanHoldsPageUp()
         {
@@ -31,6 +46,8 @@ namespace MagiaRuniczna.Tests
             Vector3 home = p.transform.position;
             var hadBook = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
             bool heldBook = hadBook != null && p.IsItemEquiped(hadBook);
+            const string heart = "$item_magiaruniczna_serce";
+            int hearts = inv.CountItems(heart);
             GameObject ship = null, altar = null;
             try
             {
@@ -41,10 +58,33 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(2);
                 // the altar is built on the deck, at the bow
                 altar = WorldTests.Build("MagiaRuniczna_OltarzLotu", ship.transform.TransformPoint(new Vector3(0f, 1f, 3f)));
-                var z = altar.GetComponent<ZNetView>().GetZDO();
-                z.Set("mr_olt_serc", 1); z.Set("mr_olt_pool", 200f);   // a Rune Heart in it, and eitr
+                var ap = altar.GetComponent<MagiaAltarPiece>();
                 Play.Frames(5);
-                Assert.True((bool)Mod.Call(altar.GetComponent<MagiaAltarPiece>(), "ShipKey", new object[] { 0L, 0L }), "the altar did not pin itself to the ship");
+                Assert.True((bool)Mod.Call(ap, "ShipKey", new object[] { 0L, 0L }), "the altar did not pin itself to the ship");
+
+                // facing the altar: a short E opens its panel, "+" puts a Rune Heart from the bag in
+                inv.AddItem("MagiaRuniczna_RuniczneSerce", 1, 1, 0, 0L, "");
+                p.transform.position = altar.transform.position - ship.transform.forward * 2.5f;
+                p.transform.rotation = ship.transform.rotation;
+                Play.Frames(2);
+                Play.Line("press E");
+                Play.Frames(2);
+                Assert.True(PanelOpen, "a short E did not open the altar's panel");
+                Click("+");
+                Play.Frames(10);
+                Assert.Equal(1, (int)Mod.Get(ap, "Hearts"));
+                Assert.Equal(hearts, inv.CountItems(heart));
+                Play.Line("press Escape");
+                Play.Frames(2);
+                // a Flow Brew drunk, then E held on the altar pours Flow into it
+                var brew = inv.AddItem("MagiaRuniczna_MiksturaPrzeplywu", 1, 1, 0, 0L, "");
+                p.UseItem(inv, inv.GetItem(brew.m_shared.m_name), false);
+                Play.Line("hold E");   // 4 Flow a second with the brew: some 15 s to fill the altar for a start
+                Play.Frames(480);
+                Play.Line("release E");
+                Play.Frames(30);
+                Assert.False(PanelOpen);
+                Assert.True((bool)Mod.Call(ap, "ReadyToStart"), "the pour left the altar at " + Mod.Get(ap, "Pool"));
 
                 // the Book in hand, then E on the helm
                 if (hadBook == null) inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
@@ -66,12 +106,14 @@ namespace MagiaRuniczna.Tests
             }
             finally
             {
+                if (PanelOpen) Play.Line("press Escape");
                 p.AttachStop();
                 WorldTests.Remove(altar);
                 WorldTests.Remove(ship);
                 var b = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
                 if (b != null && !heldBook && p.IsItemEquiped(b)) p.UnequipItem(b);
                 if (b != null && hadBook == null) inv.RemoveItem(b);
+                if (inv.CountItems(heart) > hearts) inv.RemoveItem(heart, inv.CountItems(heart) - hearts);
                 p.transform.position = home;
                 Play.Frames(2);
             }
