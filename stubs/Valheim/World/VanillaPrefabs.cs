@@ -134,6 +134,7 @@ internal static class VanillaPrefabs
             body.center = new Vector3(0f, 1f, 0f); body.radius = 0.5f; body.height = 2f;
             var ch = Add(go, c[1]);
             Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
+            if (c[0] == "Wolf" || c[0] == "Fenring") SetEnum(ch, "m_faction", "MountainMonsters");   // the others stay animals
             if (c[2] != "") Add(go, c[2]);
             go.AddComponent<ZSyncTransform>();
             go.AddComponent<ZSyncAnimation>();

@@ -1,0 +1,107 @@
+// The creatures of the world through the loader: the man-eating bear, the Ulv and its mini-boss, the
+// elementals with the Chaos shrine, and Odin's Network at a lore runestone.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class CreatureTests
+    {
+        private const System.Reflection.BindingFlags All = (System.Reflection.BindingFlags)(-1);
+
+        private static void ClickAt(Rect r)
+        {
+            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", r.center.x, Screen.height - r.center.y));   // IMGUI counts y from the top
+            Play.Line("press Mouse0");
+            Play.Frames(2);
+        }
+        private static Rect Seen(string text)
+        {
+            Play.Frames(1);
+            var hit = GUI.Shown.Where(s => s.Value == text).ToList();
+            Assert.True(hit.Count > 0, "no \"" + text + "\" on the screen; shown: " + string.Join(" | ", GUI.Shown.Select(s => s.Value).Take(80)));
+            return hit[0].Key;
+        }
+
+        // The grimoire's settings, the Świat tab, and the button under a card's title.
+        private static void WorldButton(string card, string button)
+        {
+            Play.Line("press BackQuote");
+            ClickAt(Seen("Ustawienia"));
+            ClickAt(Seen("Świat"));
+            var title = GUI.Shown.First(s => s.Value.Contains(card)).Key;
+            ClickAt(GUI.Shown.Where(s => s.Value == button && s.Key.y > title.y && Mathf.Abs(s.Key.center.x - title.center.x) < title.width)
+                .OrderBy(s => s.Key.y).First().Key);
+        }
+        private static void CloseGrimoire()
+        {
+            Play.Frames(1);
+            if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");
+            if (Menu.IsVisible()) Menu.instance.Hide();
+            Play.Frames(1);
+        }
+
+        // In dense forest, the admin's "Przywołaj (test)" on the bear's card of the Świat tab brings out
+        // the blood-red man-eater 45-70 m away: four times the health, and it hunts this player.
+        [Fact]
+        public void ManEatingBearComesOutOfTheForestAndHuntsThePlayer()
+        {
+            var me = Play.Me; var home = me.transform.position;
+            var wg = WorldGenerator.instance; float water = ZoneSystem.instance.m_waterLevel;
+            Func<float, float, bool> forest = (x, z) => WorldGenerator.GetForestFactor(new Vector3(x, 0f, z)) <= 1f && wg.GetHeight(x, z) > water + 2f;
+            Vector3 at = Vector3.zero; bool found = false;
+            for (int r = 0; r < 8000 && !found; r += 200)
+                for (int a = 0; a < 12 && !found; a++)
+                {
+                    float x = r * Mathf.Cos(a * 0.5236f), z = r * Mathf.Sin(a * 0.5236f);
+                    if (Enumerable.Range(0, 24).All(i => forest(x + 57f * Mathf.Cos(i * 0.2618f), z + 57f * Mathf.Sin(i * 0.2618f))
+                        && forest(x + 47f * Mathf.Cos(i * 0.2618f), z + 47f * Mathf.Sin(i * 0.2618f)) && forest(x + 68f * Mathf.Cos(i * 0.2618f), z + 68f * Mathf.Sin(i * 0.2618f))))
+                    { at = new Vector3(x, wg.GetHeight(x, z), z); found = true; }
+                }
+            Assert.True(found, "no dense forest in the world");
+            var trees = new List<GameObject>();
+            for (int i = 0; i < 48; i++)   // the forest's trees around the spot
+            {
+                float x = at.x + 57f * Mathf.Cos(i * 0.1309f), z = at.z + 57f * Mathf.Sin(i * 0.1309f);
+                var t = new GameObject("Beech1");
+                t.transform.position = new Vector3(x, wg.GetHeight(x, z), z);
+                t.AddComponent<CapsuleCollider>().height = 10f;
+                t.AddComponent<TreeBase>();
+                trees.Add(t);
+            }
+            GameObject bear = null;
+            try
+            {
+                me.transform.position = at;
+                Play.Frames(2);
+                WorldButton("Niedźwiedź ludożerca", "Przywołaj (test)");
+                Play.Frames(5);
+                var beasts = (IList)Mod.Get("MagiaNiedzwiedzBeast", "All");
+                Assert.True(beasts.Count == 1, "no bear: " + Mod.Get("MagiaZjawy", "LastReply"));
+                bear = ((Component)beasts[0]).gameObject;
+                var ch = bear.GetComponent<Character>();
+                float d0 = Utils.DistanceXZ(bear.transform.position, at);
+                Assert.InRange(d0, 44f, 71f);
+                float baseHp = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(bear)).GetComponent<Character>().m_health;
+                Assert.Equal(baseHp * (float)Mod.Call("MagiaNiedzwiedzRules", "Health", (int)Mod.Get(beasts[0], "Tier")), ch.GetMaxHealth(), 1);
+                Play.Frames(120);
+                Assert.Same(me, typeof(MonsterAI).GetField("m_targetCreature", All).GetValue(bear.GetComponent<MonsterAI>()));
+                Assert.True(Utils.DistanceXZ(bear.transform.position, me.transform.position) < d0 - 3f, "the bear does not come for the player");
+            }
+            finally
+            {
+                CloseGrimoire();
+                if (bear != null) ZNetScene.instance.Destroy(bear);
+                foreach (var t in trees) UnityEngine.Object.Destroy(t);
+                me.transform.position = home;
+                Play.Frames(2);
+            }
+        }
+    }
+}
