@@ -153,7 +153,7 @@ namespace Jotunn.Managers
             if (customCreature == null || !customCreature.IsValid()) { Main.Log.LogWarning("AddCreature: no prefab"); return false; }
             if (Creatures.Exists(c => c.Prefab.name == customCreature.Prefab.name)) { Main.Log.LogWarning($"AddCreature: {customCreature} is already added"); return false; }
             Creatures.Add(customCreature);
-            if (PrefabManager.Instance.GetPrefab(customCreature.Prefab.name) != customCreature.Prefab)
+            if (!PrefabManager.Instance.Prefabs.ContainsKey(customCreature.Prefab.name))   // a clone is found in the scene, yet not registered
                 PrefabManager.Instance.AddPrefab(new CustomPrefab(customCreature.Prefab, false));
             if (Registration.Registered) customCreature.ResolveDrops();
             return true;

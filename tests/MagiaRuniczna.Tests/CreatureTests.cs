@@ -103,5 +103,55 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(2);
             }
         }
+        private static BepInEx.Configuration.ConfigEntry<float> Cfg(string type, string field) => (BepInEx.Configuration.ConfigEntry<float>)Mod.Get(type, field);
+
+        // The server rolls for an elemental every few minutes; with the rolls and the Chaos share at
+        // 100 % a Chaos elemental comes out 18-36 m from the player. Killed, it leaves a Chaos Essence,
+        // which the player picks up; E on the Chaos shrine takes it and gives the Chaos Ward.
+        [Fact]
+        public void ChaosElementalLeavesEssenceThatTheShrineTurnsIntoTheWard()
+        {
+            var me = Play.Me; var inv = me.GetInventory(); var home = me.transform.position;
+            var cfgs = new[] { Cfg("MagiaZywiolaki970", "s_chanceV4"), Cfg("MagiaZywiolaki970", "s_minutesV4"), Cfg("MagiaChaos4156", "ChanceCfg") };
+            var was = cfgs.Select(c => c.Value).ToArray();
+            string ess = ObjectDB.instance.GetItemPrefab("MagiaRuniczna_EsencjaChaosu").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int had = inv.CountItems(ess);
+            int ward = (int)Mod.Get("MagiaChaos4156", "WardHash");
+            Func<Character> chaos = () => Character.GetAllCharacters().FirstOrDefault(c => c.gameObject.name.StartsWith("MagiaRuniczna_ZywiolakChaosu") && !c.IsDead());
+            GameObject shrine = null; Character elemental = null;
+            try
+            {
+                cfgs[0].Value = 100f; cfgs[1].Value = 1f; cfgs[2].Value = 100f;
+                for (int i = 0; i < 100 && (elemental = chaos()) == null; i++) Host.Loader.RunFrames(5, 1f);
+                Assert.True(elemental != null, "no Chaos elemental came out");
+                float d = Utils.DistanceXZ(elemental.transform.position, me.transform.position);
+                Assert.InRange(d, 17f, 37f);
+                var hit = new HitData(); hit.m_damage.m_blunt = 100000f; hit.m_point = elemental.GetCenterPoint(); hit.SetAttacker(me);
+                elemental.Damage(hit);
+                Play.Frames(5);
+                Assert.True(elemental == null || elemental.IsDead(), "the elemental lives");
+                var drop = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).FirstOrDefault(x => x.m_itemData.m_shared.m_name == ess);
+                Assert.True(drop != null, "no Chaos Essence dropped");
+                me.transform.position = drop.transform.position;   // the player walks over it
+                Play.Frames(30);
+                Assert.Equal(had + 1, inv.CountItems(ess));
+                shrine = WorldTests.Build("MagiaRuniczna_KapliczkaChaosu", WorldTests.InFront(2f));
+                Play.Line("press E");
+                Play.Frames(2);
+                Assert.Equal(had, inv.CountItems(ess));
+                Assert.True(me.GetSEMan().HaveStatusEffect(ward), "no Chaos Ward");
+            }
+            finally
+            {
+                for (int i = 0; i < cfgs.Length; i++) cfgs[i].Value = was[i];
+                WorldTests.Remove(shrine);
+                if (elemental != null && !elemental.IsDead()) WorldTests.Remove(elemental.gameObject);
+                me.GetSEMan().RemoveStatusEffect(ward);
+                if (inv.CountItems(ess) > had) inv.RemoveItem(ess, inv.CountItems(ess) - had);
+                me.transform.position = home;
+                me.SetHealth(me.GetMaxHealth());
+                Play.Frames(2);
+            }
+        }
     }
 }
