@@ -29,14 +29,20 @@ namespace MagiaRuniczna.Tests
             return hit[0].Key;
         }
 
+        // What the mod writes in the player's language (the texts' Polish and English).
+        private static string L(string pl, string en) => (string)Mod.Call("MagiaLang", "L", pl, en);
+
         // The grimoire's settings, the Świat tab, and the button under a card's title.
-        private static void WorldButton(string card, string button)
+        private static void WorldButton(string pl, string en, string button)
         {
             Play.Line("press BackQuote");
-            ClickAt(Seen("Ustawienia"));
-            ClickAt(Seen("Świat"));
-            var title = GUI.Shown.First(s => s.Value.Contains(card)).Key;
-            ClickAt(GUI.Shown.Where(s => s.Value == button && s.Key.y > title.y && Mathf.Abs(s.Key.center.x - title.center.x) < title.width)
+            Play.Frames(1);
+            string settings = (string)Mod.Call("MagiaLang", "Tr", "Ustawienia");
+            if (GUI.Shown.Any(s => s.Value == settings)) ClickAt(Seen(settings));   // the grimoire opens where it was left
+            ClickAt(Seen((string)Mod.Call("MagiaLang", "Tr", "Świat")));
+            var title = Seen(GUI.Shown.Select(s => s.Value).FirstOrDefault(v => v.StartsWith(L(pl, en))) ?? L(pl, en));
+            button = L(button, "Summon (test)");
+            ClickAt(GUI.Shown.Where(s => s.Value == button && s.Key.y > title.y && Mathf.Abs(s.Key.x - title.x) < 40f)
                 .OrderBy(s => s.Key.y).First().Key);
         }
         private static void CloseGrimoire()
@@ -80,7 +86,7 @@ namespace MagiaRuniczna.Tests
             {
                 me.transform.position = at;
                 Play.Frames(2);
-                WorldButton("Niedźwiedź ludożerca", "Przywołaj (test)");
+                WorldButton("Niedźwiedź ludożerca", "Man-eater bear", "Przywołaj (test)");
                 Play.Frames(5);
                 var beasts = (IList)Mod.Get("MagiaNiedzwiedzBeast", "All");
                 Assert.True(beasts.Count == 1, "no bear: " + Mod.Get("MagiaZjawy", "LastReply"));
@@ -149,6 +155,53 @@ namespace MagiaRuniczna.Tests
                 me.GetSEMan().RemoveStatusEffect(ward);
                 if (inv.CountItems(ess) > had) inv.RemoveItem(ess, inv.CountItems(ess) - had);
                 me.transform.position = home;
+                me.SetHealth(me.GetMaxHealth());
+                Play.Frames(2);
+            }
+        }
+        // The admin's "Przywołaj (test)" on the Ulv card puts the apparition on a ridge 85-145 m away;
+        // with the mini-boss share at 100 %, the player walking up to it wakes the Ulv of the Ridge:
+        // a boss with five times a Fenring's health that comes for the player.
+        [Fact]
+        public void UlvApparitionWakesAsTheMiniBossWhenThePlayerWalksUp()
+        {
+            var me = Play.Me; var home = me.transform.position; var turn = me.transform.rotation;
+            var chance = Cfg("MagiaUlvBoss4156", "ChanceCfg"); float was = chance.Value;
+            var ghosts = (IList)Mod.Get("MagiaZjawaUlv", "All");
+            Func<Character> boss = () => Character.GetAllCharacters().FirstOrDefault(c => c.gameObject.name.StartsWith("MagiaRuniczna_UlvNaGrani"));
+            Character ulv = null;
+            try
+            {
+                chance.Value = 100f;
+                WorldButton("Ulv w górach", "Ulv in the mountains", "Przywołaj (test)");
+                CloseGrimoire();
+                Play.Frames(5);
+                Assert.True(ghosts.Count == 1, "no Ulv: " + Mod.Get("MagiaZjawy", "LastReply"));
+                var ghost = ((Component)ghosts[0]).transform;
+                Assert.InRange(Utils.DistanceXZ(ghost.position, me.transform.position), 80f, 150f);
+                Play.Line("hold W");
+                for (int i = 0; i < 60 && (ulv = boss()) == null; i++)
+                {
+                    Vector3 to = ghost.position - me.transform.position; to.y = 0f;
+                    me.transform.rotation = Quaternion.LookRotation(to);   // towards the ridge
+                    Play.Frames(30);
+                }
+                Play.Line("release W");
+                Assert.True(ulv != null, "no Ulv of the Ridge; the player is " + Utils.DistanceXZ(ghost.position, me.transform.position) + " m from the apparition");
+                Assert.Equal(0, ghosts.Count);
+                Assert.True(ulv.IsBoss());
+                Assert.Equal(ZNetScene.instance.GetPrefab("Fenring").GetComponent<Character>().m_health * 5f, ulv.GetMaxHealth(), 1);
+                Play.Frames(90);
+                Assert.Same(me, typeof(MonsterAI).GetField("m_targetCreature", All).GetValue(ulv.GetComponent<MonsterAI>()));
+            }
+            finally
+            {
+                Play.Line("release W");
+                CloseGrimoire();
+                chance.Value = was;
+                Mod.Call("MagiaZjawy", "Cancel");
+                if (ulv != null) WorldTests.Remove(ulv.gameObject);
+                me.transform.position = home; me.transform.rotation = turn;
                 me.SetHealth(me.GetMaxHealth());
                 Play.Frames(2);
             }
