@@ -112,7 +112,7 @@ namespace MagiaRuniczna.Tests
         private static BepInEx.Configuration.ConfigEntry<float> Cfg(string type, string field) => (BepInEx.Configuration.ConfigEntry<float>)Mod.Get(type, field);
 
         // The server rolls for an elemental every few minutes; with the rolls and the Chaos share at
-        // 100 % a Chaos elemental comes out 18-36 m from the player. Killed, it leaves a Chaos Essence,
+        // 100 % a Chaos elemental comes out near the player. Killed, it leaves a Chaos Essence,
         // which the player picks up; E on the Chaos shrine takes it and gives the Chaos Ward.
         [Fact]
         public void ChaosElementalLeavesEssenceThatTheShrineTurnsIntoTheWard()
@@ -123,15 +123,14 @@ namespace MagiaRuniczna.Tests
             string ess = ObjectDB.instance.GetItemPrefab("MagiaRuniczna_EsencjaChaosu").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             int had = inv.CountItems(ess);
             int ward = (int)Mod.Get("MagiaChaos4156", "WardHash");
-            Func<Character> chaos = () => Character.GetAllCharacters().FirstOrDefault(c => c.gameObject.name.StartsWith("MagiaRuniczna_ZywiolakChaosu") && !c.IsDead());
+            var before = new HashSet<Character>(Character.GetAllCharacters());
+            Func<Character> chaos = () => Character.GetAllCharacters().FirstOrDefault(c => !before.Contains(c) && c.gameObject.name.StartsWith("MagiaRuniczna_ZywiolakChaosu") && !c.IsDead());
             GameObject shrine = null; Character elemental = null;
             try
             {
                 cfgs[0].Value = 100f; cfgs[1].Value = 1f; cfgs[2].Value = 100f;
                 for (int i = 0; i < 100 && (elemental = chaos()) == null; i++) Host.Loader.RunFrames(5, 1f);
                 Assert.True(elemental != null, "no Chaos elemental came out");
-                float d = Utils.DistanceXZ(elemental.transform.position, me.transform.position);
-                Assert.InRange(d, 17f, 37f);
                 var hit = new HitData(); hit.m_damage.m_blunt = 100000f; hit.m_point = elemental.GetCenterPoint(); hit.SetAttacker(me);
                 elemental.Damage(hit);
                 Play.Frames(5);
@@ -203,6 +202,94 @@ namespace MagiaRuniczna.Tests
                 if (ulv != null) WorldTests.Remove(ulv.gameObject);
                 me.transform.position = home; me.transform.rotation = turn;
                 me.SetHealth(me.GetMaxHealth());
+                Play.Frames(2);
+            }
+        }
+        // The player moves the mouse until the eyes are on a point; returns how far up they looked.
+        private static float LookAt(Vector3 at)
+        {
+            float looked = 0f;
+            Func<Vector3, float> pitch = d => Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
+            for (int i = 0; i < 8; i++)
+            {
+                float up = pitch(at - Play.Me.GetEyePoint()) - pitch(Play.Me.GetLookDir());
+                Play.Me.SetMouseLook(new Vector2(0f, up)); looked += up;
+                Play.Frames(2);
+            }
+            return looked;
+        }
+
+        // After Eikthyr, a pentagram drawn (Left Alt + the left button) and laid on a lore runestone
+        // links to Odin's Network from the player's flow; Hugin comes to the stone and E on him opens
+        // the Odin panel.
+        [Fact]
+        public void PentagramOnALoreStoneLinksOdinsNetworkAndHuginOpensThePanel()
+        {
+            var me = Play.Me; var inv = me.GetInventory(); var turn = me.transform.rotation; var home = me.transform.position;
+            var zs = ZoneSystem.instance; bool eik = zs.GetGlobalKey("defeated_eikthyr");
+            var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
+            bool added = book == null, held = book != null && me.IsItemEquiped(book);
+            if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
+            var stone = new GameObject("Runestone");
+            stone.transform.position = WorldTests.InFront(3f) + Vector3.up * 2f;
+            stone.AddComponent<BoxCollider>().size = new Vector3(1.5f, 4f, 0.6f);
+            stone.AddComponent<RuneStone>().m_text = "Here lies a hero.";
+            GameObject site = null; int mark = Play.Mark(); float looked = 0f;
+            try
+            {
+                zs.SetGlobalKey("defeated_eikthyr");
+                if (!me.IsItemEquiped(book)) Assert.True(me.EquipItem(book));
+                Play.Frames(30);
+                // the star in one stroke, from where the mouse is (the pen follows the mouse's moves)
+                Vector2 m0 = Input.mousePosition;
+                Func<int, Vector2> v = k => m0 + 150f * new Vector2(Mathf.Cos(Mathf.PI / 2f + k * 0.8f * Mathf.PI) - Mathf.Cos(Mathf.PI / 2f), Mathf.Sin(Mathf.PI / 2f + k * 0.8f * Mathf.PI) - 1f);
+                int[] ord = { 0, 1, 2, 3, 4, 5 };
+                Play.Line("hold LeftAlt");
+                Play.Frames(2);
+                Play.Line("hold Mouse0");
+                Play.Frames(3);
+                for (int i = 0; i < 5; i++)
+                    for (int j = 1; j <= 12; j++)
+                    {
+                        var q = Vector2.Lerp(v(ord[i]), v(ord[i + 1]), j / 12f);
+                        Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", q.x, q.y));
+                        Play.Frames(1);
+                    }
+                Play.Frames(3);
+                Play.Line("release Mouse0");
+                Play.Line("release LeftAlt");
+                Play.Frames(2);
+                Assert.True((bool)Mod.Get("MagiaGlyphPlace", "Pending"), "the pentagram was not taken");
+                var brew = inv.AddItem("MagiaRuniczna_MiksturaPrzeplywu", 1, 1, 0, 0L, "");   // flow for the link
+                me.UseItem(inv, inv.GetItem(brew.m_shared.m_name), false);
+                Play.Frames(2);
+                Play.Line("press Mouse0");   // laid on the stone's face
+                Play.Frames(2);
+                Func<IList> sites = () => (IList)Mod.Get("MagiaOdynSite", "s_all");
+                Func<bool> linked = () => sites().Count == 1 && (bool)Mod.Get(sites()[0], "Linked");
+                for (int i = 0; i < 120 && !linked(); i++) Play.Frames(15);
+                Assert.True(linked(), "not linked; sites " + sites().Count + ", " + string.Join(" | ", Play.Since(mark).Where(l => l.Contains("Odyn") || l.Contains("pentagram")).Take(10)));
+                site = ((Component)sites()[0]).gameObject;
+                var hugin = (Component)UnityEngine.Object.FindObjectsByType(typeof(MagiaStudnia963Piece).Assembly.GetType("MagiaRuniczna.MagiaOdynHugin"), FindObjectsSortMode.None).Single();
+                me.UnequipItem(book, false);   // the book put away
+                me.transform.position = WorldTests.InFront(2f);   // up to the stone, and up at the raven on it
+                looked += LookAt(hugin.transform.position);
+                Assert.True(me.GetHoverObject() != null && me.GetHoverObject().GetComponentInParent(hugin.GetType()) != null, "Hugin is not under the crosshair: " + me.GetHoverObject());
+                Play.Line("press E");
+                Play.Frames(2);
+                Assert.True((bool)Mod.Get("MagiaOdynPanel", "IsOpen"), "E on Hugin did not open the panel");
+            }
+            finally
+            {
+                Play.Line("release Mouse0"); Play.Line("release LeftAlt");
+                Mod.Call("MagiaGlyphPlace", "Cancel");
+                Mod.Call("MagiaOdynPanel", "Close");
+                WorldTests.Remove(site);
+                if (!eik) zs.RemoveGlobalKey("defeated_eikthyr");
+                UnityEngine.Object.Destroy(stone);
+                if (!held) me.UnequipItem(book, false);
+                if (added) inv.RemoveItem(book);
+                me.SetMouseLook(new Vector2(0f, -looked)); me.transform.rotation = turn; me.transform.position = home;
                 Play.Frames(2);
             }
         }

@@ -109,11 +109,11 @@ public class StoreGui : MonoBehaviour
     {
         instance = this;
         m_rootPanel = UiParts.Child(this, "Store");
-        UiParts.Part<TextMeshProUGUI>(m_rootPanel, "topic");
+        UiParts.Part<TextMeshProUGUI>(m_rootPanel, "topic").font = UiParts.GameFont;   // the window's texts in the game's font
         m_buyButton = UiParts.Part<Button>(m_rootPanel, "BuyButton");
-        UiParts.Part<TextMeshProUGUI>(m_buyButton.gameObject, "Text");
+        UiParts.Part<TextMeshProUGUI>(m_buyButton.gameObject, "Text").font = UiParts.GameFont;
         m_sellButton = UiParts.Part<Button>(m_rootPanel, "SellButton");
-        UiParts.Part<TextMeshProUGUI>(m_sellButton.gameObject, "Text");
+        UiParts.Part<TextMeshProUGUI>(m_sellButton.gameObject, "Text").font = UiParts.GameFont;
         m_rootPanel.SetActive(false);
     }
 

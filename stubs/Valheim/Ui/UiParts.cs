@@ -1,9 +1,10 @@
-// The game's stand-in: UiParts, how the UI classes build their parts (a child UI object with one component),
+// The game's stand-in: UiParts, how the UI classes build their parts (a child UI object with one component), the game's font,
 // which window takes a press of Escape, and GuiBar, the game's value bar (a value out of a maximum; draws nothing).
 using UnityEngine;
 
 internal static class UiParts
 {
+    internal static readonly TMPro.TMP_FontAsset GameFont = new TMPro.TMP_FontAsset { name = "AveriaSerifLibre-Bold" };
     internal static GameObject Child(Component owner, string name) => Child(owner.gameObject, name);
     // A UI object: placed by a RectTransform under its parent.
     internal static GameObject Child(GameObject parent, string name)
