@@ -218,7 +218,7 @@ namespace MagiaRuniczna
             {
                 foreach(var c in Character.GetAllCharacters())
                 {
-                    if(c==null||!c.IsPlayer())continue;
+                    if(c==null)continue;
                     bool player=false,dead=false,bird=false;
                     try{player=c.IsPlayer();}catch(Exception e){MagiaLog.Site("MannazVision.Player",e);}
                     try{dead=c.IsDead();}catch(Exception e){MagiaLog.Site("MannazVision.Dead",e);}

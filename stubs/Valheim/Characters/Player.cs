@@ -357,6 +357,7 @@ public class Player : Humanoid
     public void AttachStop() { if (!m_attached) return; m_attached = false; m_attachPoint = null; m_attachedToShip = false; if (m_doodadController != null) { m_doodadController.OnUseStop(this); m_doodadController = null; } }
     public void StartEmote(string emote, bool oneshot = true) { m_emoteState = emote; }
     public void StopEmote() { m_emoteState = ""; }
+    public override bool IsSitting() => m_emoteState == "sit";
 
     // Identity.
     public override bool IsPlayer() => true;
