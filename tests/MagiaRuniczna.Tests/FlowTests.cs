@@ -98,6 +98,29 @@ namespace MagiaRuniczna.Tests
             finally { Play.Line("release Q Mouse1"); RuneTests.Restore(); Remove(Live("RuneOfHealing.HealZone").Except(zones)); p.transform.position = home; Play.Frames(1); }
         }
 
+        // A rune laid (LMB + E) with the crosshair on a door within 10 m enchants the door instead of
+        // raising Othala's bubble: the door then closes by itself.
+        [Fact]
+        public void OthalaLaidOnADoorMakesItCloseItself()
+        {
+            RuneTests.Ready("RuneOfShelter");
+            var zones = Live("RuneOfShelter.ShelterZone");
+            var signs = Live("MagiaRuniczna.MagiaObjSign");
+            var door = WorldTests.Build("wood_door", WorldTests.InFront(3f));
+            var d = door.GetComponent<Door>();
+            try
+            {
+                Play.Line("hold Mouse0"); Play.Frames(10); Play.Line("press E"); Play.Frames(60); Play.Line("release Mouse0"); Play.Frames(5);
+                Assert.Empty(Live("RuneOfShelter.ShelterZone").Except(zones));
+                Assert.NotNull(Mod.Call("MagiaObjSign", "On", door.GetComponent<ZNetView>().GetZDO().m_uid));
+                Play.Line("press E");
+                Assert.True(d.IsOpen());
+                Play.Frames(120);   // 4 s
+                Assert.False(d.IsOpen(), "the enchanted door stayed open");
+            }
+            finally { RuneTests.Restore(); Remove(Live("MagiaRuniczna.MagiaObjSign").Except(signs)); Remove(Live("RuneOfShelter.ShelterZone").Except(zones)); WorldTests.Remove(door); }
+        }
+
         private static System.Collections.Generic.List<UnityEngine.Object> Live(string type)
             => UnityEngine.Object.FindObjectsOfType(Type.GetType(type + ", MagiaRuniczna", true)).ToList();
 

@@ -53,6 +53,8 @@ public class Door : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid()) m_state = m_nview.GetZDO().GetInt("state", 0);
     }
+    // the door stands as its shared state says (whoever set it)
+    protected virtual void Update() { if (m_nview != null && m_nview.IsValid()) m_state = m_nview.GetZDO().GetInt("state", 0); }
     public bool IsOpen() => m_state != 0;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (m_state != 0 ? "$piece_door_close" : "$piece_door_open"));
     public string GetHoverName() => m_name;

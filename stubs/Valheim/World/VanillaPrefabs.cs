@@ -111,6 +111,12 @@ internal static class VanillaPrefabs
                     heat.m_type = EffectArea.Type.Heat | EffectArea.Type.Fire; heat.m_radius = 3f;
                     Set(c, "m_enabledObject", fire);
                 }
+                if (p[1] == "Door")
+                {
+                    // the door leaf, on the pieces' layer, that the crosshair and bodies meet
+                    var leaf = go.AddComponent<BoxCollider>(); leaf.center = new Vector3(0f, 1f, 0f); leaf.size = new Vector3(1.6f, 2f, 0.2f);
+                    go.layer = LayerMask.NameToLayer("piece");
+                }
             }
             netPrefabs.Add(go); byName[p[0]] = go;
         }
