@@ -121,6 +121,26 @@ namespace MagiaRuniczna.Tests
             finally { RuneTests.Restore(); Remove(Live("MagiaRuniczna.MagiaObjSign").Except(signs)); Remove(Live("RuneOfShelter.ShelterZone").Except(zones)); WorldTests.Remove(door); }
         }
 
+        // Mannaz's Brand, an extra LMB action paid from Flow: a short click on an enemy under the
+        // crosshair makes the player's next blows on it hit harder.
+        [Fact]
+        public void MannazClickBrandsAnEnemyForMoreDamage()
+        {
+            RuneTests.Ready("RuneOfMannaz");
+            var p = Play.Me;
+            var wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), WorldTests.InFront(1.5f), Quaternion.identity).GetComponent<Character>();
+            try
+            {
+                Play.Frames(2);
+                Play.Line("hold Mouse0"); Play.Frames(2); Play.Line("release Mouse0"); Play.Frames(2);
+                float hp = wolf.GetHealth();
+                var hit = new HitData(); hit.m_damage.m_slash = 2f; hit.m_point = wolf.GetCenterPoint(); hit.SetAttacker(p);
+                wolf.Damage(hit);
+                Assert.True(hp - wolf.GetHealth() > 2.3f, "a branded wolf took " + (hp - wolf.GetHealth()) + ", branded: " + Mod.Call("MagiaLmbExtras", "IsBranded", wolf));
+            }
+            finally { RuneTests.Restore(); WorldTests.Remove(wolf.gameObject); }
+        }
+
         private static System.Collections.Generic.List<UnityEngine.Object> Live(string type)
             => UnityEngine.Object.FindObjectsOfType(Type.GetType(type + ", MagiaRuniczna", true)).ToList();
 

@@ -51,13 +51,13 @@ internal static class VanillaPrefabs
         new[] { "bone_stack", "" }, new[] { "piece_jute_carpet", "" }, new[] { "bowl", "" }, new[] { "stone_floor", "" }, new[] { "stone_floor_2x2", "" }, new[] { "wood_floor", "" },
         new[] { "wood_floor_1x1", "" }, new[] { "wood_beam", "" }, new[] { "wood_wall_half", "" }, new[] { "wood_door", "Door" },
     };
-    // name, character kind (Humanoid or Character), AI
+    // name, character kind (Humanoid or Character), AI, faction (none: the wild animals')
     private static readonly string[][] s_creatures =
     {
-        new[] { "Wolf", "Character", "MonsterAI" }, new[] { "Boar", "Character", "MonsterAI" }, new[] { "Hatchling", "Character", "MonsterAI" },
-        new[] { "Troll", "Humanoid", "MonsterAI" }, new[] { "Serpent", "Character", "MonsterAI" }, new[] { "Leviathan", "Character", "" },
-        new[] { "Ghost", "Humanoid", "MonsterAI" }, new[] { "Deathsquito", "Character", "MonsterAI" }, new[] { "Fenring", "Humanoid", "MonsterAI" },
-        new[] { "Seagal", "Character", "AnimalAI" }, new[] { "Skeleton", "Humanoid", "MonsterAI" }, new[] { "gd_king", "Humanoid", "MonsterAI" }, new[] { "TrainingDummy", "Character", "" },
+        new[] { "Wolf", "Character", "MonsterAI", "MountainMonsters" }, new[] { "Boar", "Character", "MonsterAI", "" }, new[] { "Hatchling", "Character", "MonsterAI", "MountainMonsters" },
+        new[] { "Troll", "Humanoid", "MonsterAI", "ForestMonsters" }, new[] { "Serpent", "Character", "MonsterAI", "" }, new[] { "Leviathan", "Character", "", "" },
+        new[] { "Ghost", "Humanoid", "MonsterAI", "Undead" }, new[] { "Deathsquito", "Character", "MonsterAI", "PlainsMonsters" }, new[] { "Fenring", "Humanoid", "MonsterAI", "MountainMonsters" },
+        new[] { "Seagal", "Character", "AnimalAI", "" }, new[] { "Skeleton", "Humanoid", "MonsterAI", "Undead" }, new[] { "gd_king", "Humanoid", "MonsterAI", "Boss" }, new[] { "TrainingDummy", "Character", "", "TrainingDummy" },
     };
     private static readonly string[] s_effects =
     {
@@ -141,6 +141,7 @@ internal static class VanillaPrefabs
             var ch = Add(go, c[1]);
             Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
             if (c[2] != "") Add(go, c[2]);
+            if (c[3] != "") Set(ch, "m_faction", Enum.Parse(typeof(Character.Faction), c[3]));
             go.AddComponent<ZSyncTransform>();
             go.AddComponent<ZSyncAnimation>();
             netPrefabs.Add(go);
