@@ -1,5 +1,5 @@
 // Flow jobs as a player does them with the Book of Runes in hand: meditation (H), the astral sight (P),
-// Reduction (Q + RMB) and a rune laid on a world object with the crosshair on it.
+// Reduction (Q + RMB), a rune laid with the crosshair on a world object, and Mannaz's Brand click.
 using System;
 using System.Collections;
 using System.Linq;
