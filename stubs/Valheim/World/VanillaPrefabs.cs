@@ -1,6 +1,6 @@
 // The game's stand-in: the vanilla prefabs that the mod clones or looks up by name, as plain objects
 // with the components their callers expect (items an ItemDrop, pieces a Piece and their station or
-// function, creatures a body on the characters' layer, a Character and its AI, ships a Ship with its helm
+// function, creatures a body on the characters' layer, a Character, its AI and drops, ships a Ship with its helm
 // and body, effects and sounds). The component types of the characters part are added by name, so this
 // table stands whichever of them exist.
 using System;
@@ -134,7 +134,7 @@ internal static class VanillaPrefabs
             body.center = new Vector3(0f, 1f, 0f); body.radius = 0.5f; body.height = 2f;
             var ch = Add(go, c[1]);
             Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
-            if (c[2] != "") Add(go, c[2]);
+            if (c[2] != "") { Add(go, c[2]); Add(go, "CharacterDrop"); }
             go.AddComponent<ZSyncTransform>();
             go.AddComponent<ZSyncAnimation>();
             netPrefabs.Add(go);
