@@ -68,5 +68,40 @@ namespace MagiaRuniczna.Tests
             }
             finally { WorldTests.Remove(go); }
         }
+
+        private static bool EnchantPanelOpen => (bool)Mod.Get("MagiaEnchantPanel", "IsOpen");
+        private static bool[] BeltOn() => Enumerable.Range(0, 7).Select(i => Mod.Call("MagiaBeltState", "Get", i)).Select(s => !string.IsNullOrEmpty((string)Mod.Get(s, "EffectId")) && (bool)Mod.Get(s, "On")).ToArray();
+
+        // With the belt worn, a long U opens its panel: AKTYWUJ puts the chosen effect on the belt, switched on;
+        // after the panel is closed a short U tap switches the belt's effects off.
+        [Fact]
+        public void TheBeltTakesAnEffectAndAShortUTapSwitchesItOff()
+        {
+            var p = Play.Me;
+            var inv = p.GetInventory();
+            var kept = Mod.Call("MagiaBeltState", "SnapshotSlots");
+            var before = inv.GetAllItems().ToList();
+            try
+            {
+                for (int i = 0; i < 7; i++) Mod.Call("MagiaBeltState", "ClearSlot", i);   // an empty belt to start from
+                inv.AddItem("MagiaPas", 1, 1, 0, 0L, "");
+                p.UseItem(inv, inv.GetAllItems().Except(before).Single(), true);
+                Play.Line("hold U"); Play.Frames(30); Play.Line("release U"); Play.Frames(2);
+                Assert.True(EnchantPanelOpen);
+                Click("AKTYWUJ"); Play.Frames(2);
+                Assert.Equal(1, BeltOn().Count(x => x));
+                Play.Line("press Escape"); Play.Frames(2);
+                Assert.False(EnchantPanelOpen);
+                Play.Line("press U"); Play.Frames(2);
+                Assert.Equal(0, BeltOn().Count(x => x));
+            }
+            finally
+            {
+                if (EnchantPanelOpen) { Play.Line("press Escape"); Play.Frames(2); }
+                Mod.Call("MagiaBeltState", "RestoreSlots", kept);
+                foreach (var it in inv.GetAllItems().Except(before).ToList()) { p.UnequipItem(it, false); inv.RemoveItem(it); }
+                Play.Frames(2);
+            }
+        }
     }
 }
