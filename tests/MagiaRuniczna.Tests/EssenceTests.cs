@@ -103,5 +103,42 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(2);
             }
         }
+
+        // E on the Rune Circle, Zaklinanie: the player picks a blank amulet, then the Isaz rune on the ring, and
+        // Wyryj engraves it into the amulet for 3 Essence from the bag.
+        [Fact]
+        public void TheCircleEngravesARuneIntoAnAmuletForEssence()
+        {
+            var p = Play.Me;
+            var inv = p.GetInventory();
+            string ess = ObjectDB.instance.GetItemPrefab("MagiaRuniczna_Esencja").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int had = inv.CountItems(ess);
+            var before = inv.GetAllItems().ToList();
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MagiaRuniczna_KragRuniczny"), p.transform.position + p.transform.forward * 2f, Quaternion.identity);
+            try
+            {
+                inv.AddItem("MagiaRuniczna_Amulet", 1, 1, 0, 0L, ""); inv.AddItem("MagiaRuniczna_Esencja", 3, 1, 0, 0L, "");
+                var amulet = inv.GetAllItems().Except(before).Single(i => (bool)Mod.Call("MagiaAmulet", "IsAmulet", i));
+                Play.Frames(3);
+                Play.Line("press E"); Play.Frames(1);
+                Click("Zaklinanie"); Play.Frames(1);
+                Click("Biżuteria"); Play.Frames(1);   // the blank amulet's row
+                var icon = (Texture)Mod.Call("MagiaRuneDisplay", "Icon", MagiaRuneId.Isaz);
+                var at = GUI.Pictures.Where(s => s.Value == icon).Select(s => s.Key).ToList();
+                Assert.True(at.Count > 0, "the ring shows no Isaz; " + string.Join(" | ", GUI.Shown.Select(s => s.Value).Distinct()));
+                Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
+                Play.Line("press Mouse0"); Play.Frames(1);
+                Click("Wyryj (3 Es.)"); Play.Frames(2);
+                Assert.Equal((int)MagiaRuneId.Isaz, (int)Mod.Call("MagiaAmulet", "RuneOf", amulet));
+                Assert.Equal(had, inv.CountItems(ess));
+            }
+            finally
+            {
+                if ((bool)Mod.Get("MagiaRuneStationPanel", "IsOpen")) { Play.Line("press Escape"); Play.Frames(2); }
+                ZNetScene.instance.Destroy(go); Play.Frames(2);
+                foreach (var it in inv.GetAllItems().Except(before).ToList()) inv.RemoveItem(it);
+                if (inv.CountItems(ess) > had) inv.RemoveItem(ess, inv.CountItems(ess) - had);
+            }
+        }
     }
 }

@@ -184,7 +184,7 @@ namespace UnityEngine
         internal static List<Event> FrameEvents()
         {
             var list = new List<Event>();
-            Shown.Clear();
+            Shown.Clear(); Pictures.Clear();
             var mouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
             bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             Event Make(EventType t) { var e = new Event { type = t, shift = shift }; e.m_screenMouse = mouse; list.Add(e); return e; }
@@ -225,6 +225,14 @@ namespace UnityEngine
             Vector2 a = ToScreen(r.position), b = ToScreen(r.position + r.size);
             Shown.Add(new KeyValuePair<Rect, string>(new Rect(a.x, a.y, b.x - a.x, b.y - a.y), text));
         }
+        // The pictures drawn in this frame's repaint pass, with where they are on the screen (GUI space).
+        internal static readonly List<KeyValuePair<Rect, Texture>> Pictures = new List<KeyValuePair<Rect, Texture>>();
+        private static void Picture(Rect r, Texture image)
+        {
+            if (Event.current == null || Event.current.type != EventType.Repaint || image == null) return;
+            Vector2 a = ToScreen(r.position), b = ToScreen(r.position + r.size);
+            Pictures.Add(new KeyValuePair<Rect, Texture>(new Rect(a.x, a.y, b.x - a.x, b.y - a.y), image));
+        }
         public static void Label(Rect position, string text) => Show(position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Show(position, text);
         public static void Label(Rect position, GUIContent content) => Show(position, content?.text);
@@ -235,13 +243,13 @@ namespace UnityEngine
         public static void Box(Rect position, GUIContent content) { }
         public static void Box(Rect position, GUIContent content, GUIStyle style) { }
         public static void Box(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, float borderRadius) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, Vector4 borderRadiuses) { }
+        public static void DrawTexture(Rect position, Texture image) => Picture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => Picture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => Picture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => Picture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => Picture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, float borderRadius) => Picture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, Vector4 borderRadiuses) => Picture(position, image);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
