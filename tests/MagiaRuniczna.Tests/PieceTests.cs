@@ -49,5 +49,40 @@ namespace MagiaRuniczna.Tests
             }
             finally { WorldTests.Remove(go); }
         }
+
+        // A ward stone engraved with Ingwaz, used from the bag, turns into the hammer of its one piece; a click
+        // places the enchanted ward stone with the stone's rune and takes the stone from the bag.
+        [Fact]
+        public void WardStoneFromTheBagPlacesTheEnchantedWardWithItsRune()
+        {
+            var me = Play.Me; var inv = me.GetInventory();
+            int rune = (int)Mod.Get("MagiaWardGunRules", "Ingwaz");
+            var had = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.GetType().Name == "MagiaWardGunPieceHost").Select(b => b.gameObject).ToList();
+            GameObject ward = null;
+            var keys = me.m_customData.Keys.ToList();
+            Assert.True((bool)Mod.Call("MagiaWardStone", "Give", me, rune));
+            var stone = (ItemDrop.ItemData)Mod.Call("MagiaWardStone", "FindIn", inv);
+            try
+            {
+                Assert.Equal(1, (int)Mod.Call("MagiaWardStone", "CountIn", inv));
+                me.UseItem(inv, stone, true);   // a hotbar key or a right click on it in the bag
+                Play.Frames(2);
+                Assert.True(me.InPlaceMode(), "the stone gave no placement");
+                Play.Line("press Mouse0");
+                Play.Frames(5);
+                ward = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.GetType().Name == "MagiaWardGunPieceHost" && !had.Contains(b.gameObject) && !Player.IsPlacementGhost(b.gameObject)).Select(b => b.gameObject).FirstOrDefault();
+                Assert.True(ward != null, "no ward stone was placed");
+                Assert.Equal(rune + 1, ward.GetComponent<ZNetView>().GetZDO().GetInt((int)Mod.Get("MagiaWardGun", "KGun"), 0));
+                Assert.Equal(0, (int)Mod.Call("MagiaWardStone", "CountIn", inv));
+                Assert.False(me.InPlaceMode());
+            }
+            finally
+            {
+                if (ward != null) ZNetScene.instance.Destroy(ward);
+                foreach (var k in me.m_customData.Keys.Except(keys).ToList()) me.m_customData.Remove(k);
+                if (inv.ContainsItem(stone)) { if (me.IsItemEquiped(stone)) me.UnequipItem(stone, false); inv.RemoveItem(stone); }
+                Play.Frames(2);
+            }
+        }
     }
 }
