@@ -84,5 +84,43 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(2);
             }
         }
+
+        private static void Click(string text)
+        {
+            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
+            Assert.True(at.Count > 0, "the panel shows no \"" + text + "\"");
+            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
+            Play.Line("press Mouse0");
+        }
+
+        // A worn Wunjo amulet shows in the jewellery panel that I opens; its Wyłącz button switches it off.
+        [Fact]
+        public void JewelleryPanelOnIShowsTheWornAmuletAndSwitchesItOff()
+        {
+            var me = Play.Me; var inv = me.GetInventory();
+            var am = (ItemDrop.ItemData)Mod.Call("MagiaAmulet", "Build", (int)MagiaRuneId.Wunjo, "Wunjo", 5f, 0);
+            Func<bool> open = () => (bool)Mod.Get("MagiaJewelryPanel", "IsOpen");
+            Assert.True(inv.AddItem(am));
+            try
+            {
+                me.UseItem(inv, am, true);   // a right click on it in the bag puts it on
+                Play.Frames(10);   // the wear tick (250 ms) switches a piece just put on
+                Assert.True(me.IsItemEquiped(am), "the amulet is not worn");
+                Assert.True((bool)Mod.Call("MagiaAmuletWear", "IsOn", am));
+                Play.Line("press I");
+                Assert.True(open(), "I did not open the jewellery panel");
+                Click("Wyłącz");
+                Assert.False((bool)Mod.Call("MagiaAmuletWear", "IsOn", am));
+                Play.Line("press I");
+                Assert.False(open());
+            }
+            finally
+            {
+                if (open()) Mod.Call("MagiaJewelryPanel", "Close");
+                if (me.IsItemEquiped(am)) me.UnequipItem(am, false);
+                inv.RemoveItem(am);
+                Play.Frames(2);
+            }
+        }
     }
 }

@@ -133,7 +133,7 @@ public class InventoryGui : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (player == null || player.IsDead()) { if (m_animatorOpen) Hide(); return; }
         bool typing = Console.IsVisible() || TextInput.IsVisible() || (Chat.instance != null && Chat.instance.HasFocus());
-        if (!typing && (Input.GetKeyDown(KeyCode.Tab) || Input.GetKeyDown(KeyCode.I)))
+        if (!typing && ZInput.GetButtonDown("Inventory"))
         {
             if (m_animatorOpen) Hide(); else Show(null);
         }
