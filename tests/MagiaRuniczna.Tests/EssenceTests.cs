@@ -128,7 +128,7 @@ namespace MagiaRuniczna.Tests
                 Assert.True(at.Count > 0, "the ring shows no Isaz; " + string.Join(" | ", GUI.Shown.Select(s => s.Value).Distinct()));
                 Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
                 Play.Line("press Mouse0"); Play.Frames(1);
-                Click("Wyryj (3 Es.)"); Play.Frames(2);
+                Click(GUI.Shown.Select(t => t.Value).FirstOrDefault(t => t == "Engrave (3 Ess.)") ?? "Wyryj (3 Es.)"); Play.Frames(2);   // the game's language may be English
                 Assert.Equal((int)MagiaRuneId.Isaz, (int)Mod.Call("MagiaAmulet", "RuneOf", amulet));
                 Assert.Equal(had, inv.CountItems(ess));
             }
