@@ -89,7 +89,7 @@ public class Localization
     public static Localization instance => m_instance ?? (m_instance = new Localization());
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private static readonly Regex s_token = new Regex(@"\$[A-Za-z0-9_]+", RegexOptions.Compiled);
-    private string m_language = "English";
+    private string m_language = "Polish";   // the player's chosen language (the mod's own first language)
 
     public string GetSelectedLanguage() => m_language;
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
