@@ -64,7 +64,7 @@ public class ZInput
         ["Forward"] = KeyCode.W, ["Backward"] = KeyCode.S, ["Left"] = KeyCode.A, ["Right"] = KeyCode.D,
         ["Inventory"] = KeyCode.Tab, ["Map"] = KeyCode.M, ["Hide"] = KeyCode.R, ["AutoRun"] = KeyCode.Q, ["Sit"] = KeyCode.X,
         ["GPower"] = KeyCode.F, ["Hotbar"] = KeyCode.Alpha1, ["Menu"] = KeyCode.Escape, ["Console"] = KeyCode.F5, ["Chat"] = KeyCode.Return,
-        ["BuildMenu"] = KeyCode.Mouse1, ["Remove"] = KeyCode.Mouse2, ["Help"] = KeyCode.F1,
+        ["BuildMenu"] = KeyCode.Mouse1, ["Remove"] = KeyCode.Mouse2, ["Help"] = KeyCode.F1, ["AltPlace"] = KeyCode.LeftShift,
     };
     public static void Initialize() { if (instance == null) instance = new ZInput(); }
     private static bool Key(string name, out KeyCode k) => s_buttons.TryGetValue(name, out k);

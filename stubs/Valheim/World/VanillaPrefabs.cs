@@ -110,6 +110,7 @@ internal static class VanillaPrefabs
                     var heat = fire.AddComponent<EffectArea>();
                     heat.m_type = EffectArea.Type.Heat | EffectArea.Type.Fire; heat.m_radius = 3f;
                     Set(c, "m_enabledObject", fire);
+                    if (p[0] == "fire_pit") Set(c, "m_secPerFuel", 5000f);   // a log burns long (the mod's own fallback for this pit)
                 }
             }
             netPrefabs.Add(go); byName[p[0]] = go;
