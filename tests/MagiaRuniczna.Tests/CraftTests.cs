@@ -58,5 +58,48 @@ namespace MagiaRuniczna.Tests
                 if (inv.CountItems(potion) > 0) inv.RemoveItem(potion, inv.CountItems(potion));
             }
         }
+
+        // How many of a prefab the wardrobe's cells hold.
+        private static int InWardrobe(GameObject w, string prefab)
+        {
+            int n = 0;
+            foreach (var cell in (Array)Mod.Call(w.GetComponent<MagiaSzafaPiece>(), "ReadCellsPublic"))
+                foreach (var slot in (Array)Mod.Get(cell, "Slots") ?? new object[0])
+                    if ((string)Mod.Get(slot, "Prefab") == prefab) n += (int)Mod.Get(slot, "Count");
+            return n;
+        }
+
+        // E on the Wardrobe collector opens its HUD and its "to sort" box; what the player puts into the
+        // box is sorted into the wardrobe standing near it, and the box is left empty.
+        [Fact]
+        public void TheCollectorSortsWhatIsPutIntoItIntoANearbyWardrobe()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            string resin = Shared("Resin");
+            int had = inv.CountItems(resin);
+            var wardrobe = WorldTests.Build("MagiaRuniczna_Szafa4x2", WorldTests.InFront(-4f));
+            var col = WorldTests.Build("MagiaRuniczna_SzafaKolektor", WorldTests.InFront(2f));
+            try
+            {
+                inv.AddItem("Resin", 10, 1, 0, 0L, "");
+                Assert.Equal(0, InWardrobe(wardrobe, "Resin"));
+                Play.Line("press E");
+                Assert.True((bool)Mod.Get("MagiaSzafaCollectorHud", "IsOpen"), "E did not open the collector");
+                Assert.True(InventoryGui.IsVisible(), "the collector's box is not shown");
+                var box = col.GetComponent<Container>().GetInventory();
+                var item = inv.GetAllItems().First(i => i.m_shared.m_name == resin && i.m_stack >= 10);
+                Assert.True(box.MoveItemToThis(inv, item, 10, 0, 0));   // dragged into the box's grid
+                Play.Frames(90);
+                Assert.Equal(10, InWardrobe(wardrobe, "Resin"));
+                Assert.Empty(box.GetAllItems());
+                Assert.Equal(had, inv.CountItems(resin));
+            }
+            finally
+            {
+                Mod.Call("MagiaSzafaCollectorHud", "Close"); InventoryGui.instance.Hide();
+                WorldTests.Remove(col); WorldTests.Remove(wardrobe);
+                int x = inv.CountItems(resin) - had; if (x > 0) inv.RemoveItem(resin, x);
+            }
+        }
     }
 }
