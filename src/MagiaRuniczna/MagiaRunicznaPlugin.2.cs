@@ -596,6 +596,7 @@ namespace MagiaRuniczna
             MagiaOdlamek955.Bind(Config);
             MagiaStarRitual.Bind(Config);
             MagiaWildSigns.Bind(Config);
+            MagiaGlyphWorld.Register();
             MagiaStarRitual.Register();
             MagiaConverter.Bind(Config);
             MagiaSzafa.Bind(Config);

@@ -101,5 +101,57 @@ namespace MagiaRuniczna.Tests
                 int x = inv.CountItems(resin) - had; if (x > 0) inv.RemoveItem(resin, x);
             }
         }
+            // The star ritual: a pentagram (what drawing one lays down), five ritual torches at its points, the
+        // player's flow charges it, and 100 Essence dropped in the middle calls the star down: the circle
+        // takes the essence and a star chunk lands 300-500 m away.
+        [Fact]
+        public void TheStarRitualCallsDownAStarChunk()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            var made = new List<GameObject>();
+            var home = p.transform.position;
+            string essence = Shared("MagiaRuniczna_Esencja");
+            int had = inv.CountItems(essence);
+            var before = new HashSet<MonoBehaviour>(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>());
+            var chunksBefore = ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).ToList();
+            var kind = Enum.Parse(typeof(MagiaSzafaPiece).Assembly.GetType("MagiaRuniczna.GlyphKind", true), "Pentagram");
+            try
+            {
+                // the ground before the player (the stand-in's terrain has no collider); he looks down at it
+                var ground = new GameObject("ground_test") { layer = LayerMask.NameToLayer("terrain") };
+                ground.transform.position = home + Vector3.down * 0.5f;
+                ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+                made.Add(ground);
+                p.SetMouseLook(new Vector2(0f, -40f));
+                Play.Frames(2);
+                float size = ((float[])Mod.Call("MagiaGlyphRules", "Sizes", kind))[1];
+                Assert.True((bool)Mod.Call("MagiaGlyphWorld", "TryPlace", p, kind, null, size, 0f, 1f), "no pentagram laid down");
+                Play.Frames(3);
+                var circle = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => !before.Contains(c) && c.GetType().Name == "MagiaStarCircle");
+                var z = circle.GetComponent<ZNetView>().GetZDO();
+                foreach (var v in (Vector3[])Mod.Call("MagiaStarRitual", "Vertices", z)) made.Add(WorldTests.Build("MagiaRuniczna_PochodniaRytualna", v));
+                Host.Loader.RunFrames(320, 1f);   // a fresh player's free flow fills the 150 Y in about 300 s
+                Assert.True(z.GetBool("mr_star_charged819", false), "the pentagram was not charged: " + Mod.Get(circle, "_hover"));
+                p.transform.position = z.GetPosition() - p.transform.forward;   // steps to the middle, drops the essence, steps back
+                for (int i = 0; i < 2; i++) inv.AddItem("MagiaRuniczna_Esencja", 50, 1, 0, 0L, "");
+                foreach (var e in inv.GetAllItems().Where(i => i.m_shared.m_name == essence).ToList()) made.Add(p.DropItem(inv, e, e.m_stack).gameObject);
+                p.transform.position = home;
+                Host.Loader.RunFrames(20, 0.5f);
+                Assert.Equal(2, z.GetInt("mr_star_phase494", 0));
+                var chunk = ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).Except(chunksBefore).ToList();
+                Assert.Single(chunk);
+                float d = Vector2.Distance(new Vector2(chunk[0].GetPosition().x, chunk[0].GetPosition().z), new Vector2(z.GetPosition().x, z.GetPosition().z));
+                Assert.InRange(d, 300f, 500f);
+            }
+            finally
+            {
+                p.transform.position = home;
+                p.SetMouseLook(new Vector2(0f, 40f));
+                foreach (var g in made) WorldTests.Remove(g);
+                foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) if (mb != null && !before.Contains(mb) && mb.GetComponent<ZNetView>() != null && !(mb is Player)) WorldTests.Remove(mb.gameObject);
+                foreach (var c in ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).Except(chunksBefore).ToList()) ZDOMan.instance.DestroyZDO(c);
+                int x = inv.CountItems(essence) - had; if (x > 0) inv.RemoveItem(essence, x);
+            }
+        }
     }
 }
