@@ -42,5 +42,41 @@ namespace MagiaRuniczna.Tests
             }
             finally { RuneTests.Restore(); WorldTests.Remove(circle); }
         }
+
+        // A short E on a Rune Pillar opens its panel; Berkano → Osadź sets the rune in its top field, E held
+        // pours the player's energy into the pillar's pool, and the pillar raises the healing circle
+        // around itself and keeps it up from that pool.
+        [Fact]
+        public void ThePillarRaisesItsRuneCircleFromThePouredPool()
+        {
+            RuneTests.Ready("RuneOfHealing");   // Berkano unlocked in the Book, a Flow Brew drunk
+            var pillar = WorldTests.Build("MagiaRuniczna_SlupRuniczny", WorldTests.InFront(2f));
+            var piece = pillar.GetComponent<MagiaPillarPiece>();
+            Func<GameObject> circle = () => UnityEngine.Object.FindObjectsOfType<Component>().FirstOrDefault(c => c.GetType().Name == "HealZone"
+                && Vector3.Distance(c.transform.position, pillar.transform.position) < 3f)?.gameObject;
+            try
+            {
+                Play.Line("press E");
+                Play.Frames(2);
+                Assert.True((bool)Mod.Get("MagiaPillarPanel", "IsOpen"), "a short E did not open the pillar's panel");
+                Click("Berkano");
+                Click("Osadź");
+                Assert.Equal((int)MagiaRuneId.Berkano, (int)Mod.Call(piece, "RuneAt", 0));
+                Click(GUI.Shown.First(t => t.Value.StartsWith("Zamknij")).Value);
+                Assert.False((bool)Mod.Get("MagiaPillarPanel", "IsOpen"));
+                Play.Line("hold E"); Play.Frames(150); Play.Line("release E");
+                Play.Frames(120);
+                Assert.True(circle() != null, "the pillar raised no circle; its pool " + Mod.Get(piece, "Pool"));
+                Play.Frames(300);
+                Assert.True(circle() != null, "the pillar's circle went down; its pool " + Mod.Get(piece, "Pool"));
+            }
+            finally
+            {
+                if ((bool)Mod.Get("MagiaPillarPanel", "IsOpen")) Mod.Call("MagiaPillarPanel", "Close");
+                RuneTests.Restore();
+                WorldTests.Remove(pillar);
+                WorldTests.Remove(circle());
+            }
+        }
     }
 }
