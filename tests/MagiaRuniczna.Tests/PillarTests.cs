@@ -22,6 +22,9 @@ namespace MagiaRuniczna.Tests
             Play.Frames(2);
         }
 
+        // The text in the language the mod shows now.
+        private static string L(string pl, string en) => (string)Mod.Call("MagiaLang", "L", pl, en);
+
         // With the Book in hand, E held on a Berkano circle's glyph pours the player's energy into it.
         [Fact]
         public void EHeldOnACircleGlyphPoursEnergyIntoIt()
@@ -76,6 +79,47 @@ namespace MagiaRuniczna.Tests
                 RuneTests.Restore();
                 WorldTests.Remove(pillar);
                 WorldTests.Remove(circle());
+            }
+        }
+
+        // The admin's "Postaw znak przed sobą (test)" in the grimoire's Ustawienia → Świat sets a wild sign 8 m
+        // ahead; the player walks in, the sign wakes, and a second later it fires: its Hagalaz strike
+        // calls up creatures around the player.
+        [Fact]
+        public void AWildSignFiresWhenThePlayerWalksIn()
+        {
+            var p = Play.Me; var home = p.transform.position;
+            var inv = p.GetInventory();
+            var book = inv.GetAllItems().Any(MagiaBookAccess.IsBookItem) ? null : inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
+            var signs = ((System.Collections.IList)Mod.Get("MagiaWildSign", "All")).Cast<Component>().ToList();
+            var before = Character.GetAllCharacters().ToList();
+            Component sign = null;
+            try
+            {
+                Play.Line("press BackQuote");
+                Click("Ustawienia");
+                Click(L("Świat", "World"));
+                Click(L("Postaw znak przed sobą (test)", "Place a sign in front (test)"));
+                Click(GUI.Shown.First(t => t.Value.StartsWith("«")).Value);   // back to the book's pages
+                Play.Line("press Escape");
+                sign = ((System.Collections.IList)Mod.Get("MagiaWildSign", "All")).Cast<Component>().Except(signs).Single();
+                Play.Line("hold W");
+                for (int i = 0; i < 300 && Vector3.Distance(p.transform.position, sign.transform.position) > 1.5f; i++) Play.Frames(1);
+                Play.Line("release W");
+                Play.Frames(60);
+                Assert.True(sign.GetComponent<ZNetView>().GetZDO().GetLong("mr_ws_cd934", 0L) > 0L, "the sign did not fire; the player at " + p.transform.position + ", the sign at " + sign.transform.position);
+                Assert.True(Character.GetAllCharacters().Except(before).Any(c => c.GetComponents<Component>().Any(x => x.GetType().Name == "MagiaWildTimed")
+                    && Vector3.Distance(c.transform.position, p.transform.position) < 5f), "the sign called up no creatures");
+            }
+            finally
+            {
+                if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");
+                if (Menu.IsVisible()) Menu.instance.Hide();
+                if (sign != null) WorldTests.Remove(sign.gameObject);
+                foreach (var c in Character.GetAllCharacters().Except(before).ToList()) WorldTests.Remove(c.gameObject);
+                if (book != null) inv.RemoveItem(book);
+                p.transform.position = home;
+                Play.Frames(2);
             }
         }
     }

@@ -58,6 +58,7 @@ internal static class VanillaPrefabs
         new[] { "Troll", "Humanoid", "MonsterAI" }, new[] { "Serpent", "Character", "MonsterAI" }, new[] { "Leviathan", "Character", "" },
         new[] { "Ghost", "Humanoid", "MonsterAI" }, new[] { "Deathsquito", "Character", "MonsterAI" }, new[] { "Fenring", "Humanoid", "MonsterAI" },
         new[] { "Seagal", "Character", "AnimalAI" }, new[] { "Skeleton", "Humanoid", "MonsterAI" }, new[] { "gd_king", "Humanoid", "MonsterAI" }, new[] { "TrainingDummy", "Character", "" },
+        new[] { "Bat", "Character", "MonsterAI" }, new[] { "TentaRoot", "Character", "MonsterAI" }, new[] { "Greyling", "Humanoid", "MonsterAI" },
     };
     private static readonly string[] s_effects =
     {
