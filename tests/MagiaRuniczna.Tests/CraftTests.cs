@@ -1,0 +1,157 @@
+// Crafting jobs through the loader: brewing in the Runic Cauldron, the star ritual, the sorting wardrobe.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class CraftTests
+    {
+        private const System.Reflection.BindingFlags All = (System.Reflection.BindingFlags)(-1);
+
+        private static string Shared(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+
+        // Shift+E feeds the fire, E opens the cauldron's recipes; crafting Raidho Step starts the brew
+        // (ingredients and 1 Essence taken), and once it has brewed E gives the bottles.
+        [Fact]
+        public void TheCauldronBrewsAPotionOverItsFire()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            var mats = new[] { "Wood", "Feathers", "Thistle", "MagiaRuniczna_Esencja" }; var n = new[] { 1, 6, 2, 1 };
+            string potion = Shared("MagiaRuniczna_MiksturaRaidho");
+            var had = mats.Select(m => inv.CountItems(Shared(m))).ToArray();
+            var go = WorldTests.Build("MagiaRuniczna_Kociolek944", WorldTests.InFront(1.8f));
+            var gui = InventoryGui.instance;
+            try
+            {
+                for (int i = 0; i < mats.Length; i++) inv.AddItem(mats[i], n[i], 1, 0, 0L, "");
+                Play.Frames(2);
+                Assert.Equal(go, p.GetHoverObject()?.GetComponentInParent<MagiaKociolek944>()?.gameObject);
+                Play.Line("press LeftShift E");
+                Play.Frames(5);
+                Assert.True((float)Mod.Get(go.GetComponent("MagiaKociolekOgien954"), "Fuel") > 0f, "Shift+E put no wood on the fire");
+                Play.Line("press E");
+                Assert.True(InventoryGui.IsVisible(), "E did not open the cauldron's recipes");
+                var recipes = ((List<InventoryGui.RecipeDataPair>)typeof(InventoryGui).GetField("m_availableRecipes", All).GetValue(gui)).Select(d => d.Recipe).ToList();
+                int at = recipes.FindIndex(r => r.m_item.gameObject.name == "MagiaRuniczna_MiksturaRaidho");
+                Assert.True(at >= 0, "no Raidho recipe: " + string.Join(", ", recipes.Select(r => r.name)));
+                typeof(InventoryGui).GetMethod("SetRecipe", All).Invoke(gui, new object[] { at, false });
+                Play.Frames(1);
+                ((UnityEngine.UI.Button)typeof(InventoryGui).GetField("m_craftButton", All).GetValue(gui)).onClick.Invoke();
+                Play.Frames(90);
+                Assert.False(InventoryGui.IsVisible(), "the brew did not start");
+                for (int i = 1; i < mats.Length; i++) Assert.Equal(had[i], inv.CountItems(Shared(mats[i])));
+                Assert.Equal(0, inv.CountItems(potion));
+                Host.Loader.RunFrames(250, 1f);   // Raidho brews 240 s
+                Play.Line("press E");
+                Play.Frames(10);
+                Assert.True(inv.CountItems(potion) > 0, "E on the finished brew gave no potion");
+            }
+            finally
+            {
+                gui.Hide(); p.SetCraftingStation(null);
+                WorldTests.Remove(go);
+                for (int i = 0; i < mats.Length; i++) { int x = inv.CountItems(Shared(mats[i])) - had[i]; if (x > 0) inv.RemoveItem(Shared(mats[i]), x); }
+                if (inv.CountItems(potion) > 0) inv.RemoveItem(potion, inv.CountItems(potion));
+            }
+        }
+
+        // How many of a prefab the wardrobe's cells hold.
+        private static int InWardrobe(GameObject w, string prefab)
+        {
+            int n = 0;
+            foreach (var cell in (Array)Mod.Call(w.GetComponent<MagiaSzafaPiece>(), "ReadCellsPublic"))
+                foreach (var slot in (Array)Mod.Get(cell, "Slots") ?? new object[0])
+                    if ((string)Mod.Get(slot, "Prefab") == prefab) n += (int)Mod.Get(slot, "Count");
+            return n;
+        }
+
+        // E on the Wardrobe collector opens its HUD and its "to sort" box; what the player puts into the
+        // box is sorted into the wardrobe standing near it, and the box is left empty.
+        [Fact]
+        public void TheCollectorSortsWhatIsPutIntoItIntoANearbyWardrobe()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            string resin = Shared("Resin");
+            int had = inv.CountItems(resin);
+            var wardrobe = WorldTests.Build("MagiaRuniczna_Szafa4x2", WorldTests.InFront(-4f));
+            var col = WorldTests.Build("MagiaRuniczna_SzafaKolektor", WorldTests.InFront(2f));
+            try
+            {
+                inv.AddItem("Resin", 10, 1, 0, 0L, "");
+                Assert.Equal(0, InWardrobe(wardrobe, "Resin"));
+                Play.Line("press E");
+                Assert.True((bool)Mod.Get("MagiaSzafaCollectorHud", "IsOpen"), "E did not open the collector");
+                Assert.True(InventoryGui.IsVisible(), "the collector's box is not shown");
+                var box = col.GetComponent<Container>().GetInventory();
+                var item = inv.GetAllItems().First(i => i.m_shared.m_name == resin && i.m_stack >= 10);
+                Assert.True(box.MoveItemToThis(inv, item, 10, 0, 0));   // dragged into the box's grid
+                Play.Frames(90);
+                Assert.Equal(10, InWardrobe(wardrobe, "Resin"));
+                Assert.Empty(box.GetAllItems());
+                Assert.Equal(had, inv.CountItems(resin));
+            }
+            finally
+            {
+                Mod.Call("MagiaSzafaCollectorHud", "Close"); InventoryGui.instance.Hide();
+                WorldTests.Remove(col); WorldTests.Remove(wardrobe);
+                int x = inv.CountItems(resin) - had; if (x > 0) inv.RemoveItem(resin, x);
+            }
+        }
+            // The star ritual: a pentagram (what drawing one lays down), five ritual torches at its points, the
+        // player's flow charges it, and 100 Essence dropped in the middle calls the star down: the circle
+        // takes the essence and a star chunk lands 300-500 m away.
+        [Fact]
+        public void TheStarRitualCallsDownAStarChunk()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            var made = new List<GameObject>();
+            var home = p.transform.position;
+            string essence = Shared("MagiaRuniczna_Esencja");
+            int had = inv.CountItems(essence);
+            var before = new HashSet<MonoBehaviour>(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>());
+            var chunksBefore = ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).ToList();
+            var kind = Enum.Parse(typeof(MagiaSzafaPiece).Assembly.GetType("MagiaRuniczna.GlyphKind", true), "Pentagram");
+            try
+            {
+                // the ground before the player (the stand-in's terrain has no collider); he looks down at it
+                var ground = new GameObject("ground_test") { layer = LayerMask.NameToLayer("terrain") };
+                ground.transform.position = home + Vector3.down * 0.5f;
+                ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+                made.Add(ground);
+                p.SetMouseLook(new Vector2(0f, -40f));
+                Play.Frames(2);
+                float size = ((float[])Mod.Call("MagiaGlyphRules", "Sizes", kind))[1];
+                Assert.True((bool)Mod.Call("MagiaGlyphWorld", "TryPlace", p, kind, null, size, 0f, 1f), "no pentagram laid down");
+                Play.Frames(3);
+                var circle = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => !before.Contains(c) && c.GetType().Name == "MagiaStarCircle");
+                var z = circle.GetComponent<ZNetView>().GetZDO();
+                foreach (var v in (Vector3[])Mod.Call("MagiaStarRitual", "Vertices", z)) made.Add(WorldTests.Build("MagiaRuniczna_PochodniaRytualna", v));
+                Host.Loader.RunFrames(320, 1f);   // a fresh player's free flow fills the 150 Y in about 300 s
+                Assert.True(z.GetBool("mr_star_charged819", false), "the pentagram was not charged: " + Mod.Get(circle, "_hover"));
+                p.transform.position = z.GetPosition() - p.transform.forward;   // steps to the middle, drops the essence, steps back
+                for (int i = 0; i < 2; i++) inv.AddItem("MagiaRuniczna_Esencja", 50, 1, 0, 0L, "");
+                foreach (var e in inv.GetAllItems().Where(i => i.m_shared.m_name == essence).ToList()) made.Add(p.DropItem(inv, e, e.m_stack).gameObject);
+                p.transform.position = home;
+                Host.Loader.RunFrames(20, 0.5f);
+                Assert.Equal(2, z.GetInt("mr_star_phase494", 0));
+                var chunk = ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).Except(chunksBefore).ToList();
+                Assert.Single(chunk);
+                float d = Vector2.Distance(new Vector2(chunk[0].GetPosition().x, chunk[0].GetPosition().z), new Vector2(z.GetPosition().x, z.GetPosition().z));
+                Assert.InRange(d, 300f, 500f);
+            }
+            finally
+            {
+                p.transform.position = home;
+                p.SetMouseLook(new Vector2(0f, 40f));
+                foreach (var g in made) WorldTests.Remove(g);
+                foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) if (mb != null && !before.Contains(mb) && mb.GetComponent<ZNetView>() != null && !(mb is Player)) WorldTests.Remove(mb.gameObject);
+                foreach (var c in ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).Except(chunksBefore).ToList()) ZDOMan.instance.DestroyZDO(c);
+                int x = inv.CountItems(essence) - had; if (x > 0) inv.RemoveItem(essence, x);
+            }
+        }
+    }
+}

@@ -1,0 +1,144 @@
+// The Essence economy as a player meets it: shards from a kill, the Essence Converter, the Runic Belt and
+// enchanting gear with a rune effect.
+using System;
+using System.Globalization;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class EssenceTests
+    {
+        private static void Click(string text)
+        {
+            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
+            Assert.True(at.Count > 0, "the panel shows no \"" + text + "\"; it shows: " + string.Join(" | ", GUI.Shown.Select(s => s.Value).Distinct()));
+            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
+            Play.Line("press Mouse0");
+        }
+
+        // A wolf the player kills drops Essence Shards (the weak tier set, as an admin may, to always drop 3).
+        [Fact]
+        public void AKilledEnemyDropsEssenceShards()
+        {
+            var weak = (ConfigEntry<string>)Mod.Get("MagiaOdlamek955", "s_weak");
+            string was = weak.Value;
+            var p = Play.Me;
+            var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
+            var wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), p.transform.position + p.transform.forward * 3f, Quaternion.identity);
+            try
+            {
+                weak.Value = "1:3-3";
+                Play.Frames(2);
+                var hit = new HitData(); hit.m_damage.m_slash = 1000f; hit.m_point = wolf.transform.position; hit.SetAttacker(p);
+                wolf.GetComponent<Character>().Damage(hit);
+                Play.Frames(2);
+                var shards = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(before).Where(d => (bool)Mod.Call("MagiaOdlamek955", "IsShard", d.m_itemData)).ToList();
+                Assert.True(shards.Sum(d => d.m_itemData.m_stack) >= 3, "shards dropped: " + shards.Sum(d => d.m_itemData.m_stack));
+            }
+            finally
+            {
+                weak.Value = was;
+                if (wolf != null) ZNetScene.instance.Destroy(wolf);
+                foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(before).ToList()) ZNetScene.instance.Destroy(d.gameObject);
+                Play.Frames(1);
+            }
+        }
+
+        // 100 shards put in the converter; E on its lever turns them, after its delay, into 1 Essence in its output.
+        [Fact]
+        public void TheConverterLeverTurnsShardsIntoEssence()
+        {
+            var p = Play.Me;
+            var go = WorldTests.Build("MagiaRuniczna_Przetwornik", WorldTests.InFront(2f));
+            var zdo = go.GetComponent<ZNetView>().GetZDO();
+            var box = go.GetComponent<Container>().GetInventory();
+            try
+            {
+                box.AddItem("MagiaRuniczna_OdlamekEsencji", 100, 1, 0, 0L, "");
+                Play.Frames(2);
+                Assert.True(p.GetHoverObject()?.GetComponent<Switch>() != null && p.GetHoverObject().transform.IsChildOf(go.transform));
+                Play.Line("press E");
+                for (int i = 0; i < 900 && zdo.GetInt("mr_prz_stan", 0) != 2; i++) Play.Frames(1);
+                Assert.Empty(box.GetAllItems());
+                Assert.Equal(1, zdo.GetInt("mr_prz_wy0", 0));
+            }
+            finally { WorldTests.Remove(go); }
+        }
+
+        private static bool EnchantPanelOpen => (bool)Mod.Get("MagiaEnchantPanel", "IsOpen");
+        private static bool[] BeltOn() => Enumerable.Range(0, 7).Select(i => Mod.Call("MagiaBeltState", "Get", i)).Select(s => !string.IsNullOrEmpty((string)Mod.Get(s, "EffectId")) && (bool)Mod.Get(s, "On")).ToArray();
+
+        // With the belt worn, a long U opens its panel: AKTYWUJ puts the chosen effect on the belt, switched on;
+        // after the panel is closed a short U tap switches the belt's effects off.
+        [Fact]
+        public void TheBeltTakesAnEffectAndAShortUTapSwitchesItOff()
+        {
+            var p = Play.Me;
+            var inv = p.GetInventory();
+            var kept = Mod.Call("MagiaBeltState", "SnapshotSlots");
+            var before = inv.GetAllItems().ToList();
+            try
+            {
+                for (int i = 0; i < 7; i++) Mod.Call("MagiaBeltState", "ClearSlot", i);   // an empty belt to start from
+                inv.AddItem("MagiaPas", 1, 1, 0, 0L, "");
+                p.UseItem(inv, inv.GetAllItems().Except(before).Single(), true);
+                Play.Line("hold U"); Play.Frames(30); Play.Line("release U"); Play.Frames(2);
+                Assert.True(EnchantPanelOpen);
+                Click("AKTYWUJ"); Play.Frames(2);
+                Assert.Equal(1, BeltOn().Count(x => x));
+                Play.Line("press Escape"); Play.Frames(2);
+                Assert.False(EnchantPanelOpen);
+                Play.Line("press U"); Play.Frames(2);
+                Assert.Equal(0, BeltOn().Count(x => x));
+            }
+            finally
+            {
+                if (EnchantPanelOpen) { Play.Line("press Escape"); Play.Frames(2); }
+                Mod.Call("MagiaBeltState", "RestoreSlots", kept);
+                foreach (var it in inv.GetAllItems().Except(before).ToList()) { p.UnequipItem(it, false); inv.RemoveItem(it); }
+                Play.Frames(2);
+            }
+        }
+
+        // E on the Rune Circle, Zaklinanie: the player picks a blank amulet, then the Isaz rune on the ring, and
+        // Wyryj engraves it into the amulet for 3 Essence from the bag.
+        [Fact]
+        public void TheCircleEngravesARuneIntoAnAmuletForEssence()
+        {
+            var p = Play.Me;
+            var inv = p.GetInventory();
+            string ess = ObjectDB.instance.GetItemPrefab("MagiaRuniczna_Esencja").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int had = inv.CountItems(ess);
+            var before = inv.GetAllItems().ToList();
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MagiaRuniczna_KragRuniczny"), p.transform.position + p.transform.forward * 2f, Quaternion.identity);
+            try
+            {
+                inv.AddItem("MagiaRuniczna_Amulet", 1, 1, 0, 0L, ""); inv.AddItem("MagiaRuniczna_Esencja", 3, 1, 0, 0L, "");
+                var amulet = inv.GetAllItems().Except(before).Single(i => (bool)Mod.Call("MagiaAmulet", "IsAmulet", i));
+                Play.Frames(3);
+                Play.Line("press E"); Play.Frames(1);
+                Click("Zaklinanie"); Play.Frames(1);
+                Click("Biżuteria"); Play.Frames(1);   // the blank amulet's row
+                var icon = (Texture)Mod.Call("MagiaRuneDisplay", "Icon", MagiaRuneId.Isaz);
+                var at = GUI.Pictures.Where(s => s.Value == icon).Select(s => s.Key).ToList();
+                Assert.True(at.Count > 0, "the ring shows no Isaz; " + string.Join(" | ", GUI.Shown.Select(s => s.Value).Distinct()));
+                Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
+                Play.Line("press Mouse0"); Play.Frames(1);
+                Click(GUI.Shown.Select(t => t.Value).FirstOrDefault(t => t == "Engrave (3 Ess.)") ?? "Wyryj (3 Es.)"); Play.Frames(2);   // the game's language may be English
+                Assert.Equal((int)MagiaRuneId.Isaz, (int)Mod.Call("MagiaAmulet", "RuneOf", amulet));
+                Assert.Equal(had, inv.CountItems(ess));
+            }
+            finally
+            {
+                if ((bool)Mod.Get("MagiaRuneStationPanel", "IsOpen")) { Play.Line("press Escape"); Play.Frames(2); }
+                ZNetScene.instance.Destroy(go); Play.Frames(2);
+                foreach (var it in inv.GetAllItems().Except(before).ToList()) inv.RemoveItem(it);
+                if (inv.CountItems(ess) > had) inv.RemoveItem(ess, inv.CountItems(ess) - had);
+            }
+        }
+    }
+}
