@@ -1,6 +1,6 @@
 // The game's stand-in: the vanilla prefabs that the mod clones or looks up by name, as plain objects
 // with the components their callers expect (items an ItemDrop, pieces a Piece and their station or
-// function, creatures a body on the characters' layer, a Character and its AI, ships a Ship with its helm
+// function, creatures a body on the characters' layer, a Character, its AI and drops, ships a Ship with its helm
 // and body, effects and sounds). The component types of the characters part are added by name, so this
 // table stands whichever of them exist.
 using System;
@@ -51,13 +51,14 @@ internal static class VanillaPrefabs
         new[] { "bone_stack", "" }, new[] { "piece_jute_carpet", "" }, new[] { "bowl", "" }, new[] { "stone_floor", "" }, new[] { "stone_floor_2x2", "" }, new[] { "wood_floor", "" },
         new[] { "wood_floor_1x1", "" }, new[] { "wood_beam", "" }, new[] { "wood_wall_half", "" }, new[] { "wood_door", "Door" },
     };
-    // name, character kind (Humanoid or Character), AI
+    // name, character kind (Humanoid or Character), AI, faction (none: the wild animals')
     private static readonly string[][] s_creatures =
     {
-        new[] { "Wolf", "Character", "MonsterAI" }, new[] { "Boar", "Character", "MonsterAI" }, new[] { "Hatchling", "Character", "MonsterAI" },
-        new[] { "Troll", "Humanoid", "MonsterAI" }, new[] { "Serpent", "Character", "MonsterAI" }, new[] { "Leviathan", "Character", "" },
-        new[] { "Ghost", "Humanoid", "MonsterAI" }, new[] { "Deathsquito", "Character", "MonsterAI" }, new[] { "Fenring", "Humanoid", "MonsterAI" },
-        new[] { "Seagal", "Character", "AnimalAI" }, new[] { "Skeleton", "Humanoid", "MonsterAI" }, new[] { "gd_king", "Humanoid", "MonsterAI" }, new[] { "TrainingDummy", "Character", "" },
+        new[] { "Wolf", "Character", "MonsterAI", "MountainMonsters" }, new[] { "Boar", "Character", "MonsterAI", "" }, new[] { "Hatchling", "Character", "MonsterAI", "MountainMonsters" },
+        new[] { "Troll", "Humanoid", "MonsterAI", "ForestMonsters" }, new[] { "Serpent", "Character", "MonsterAI", "" }, new[] { "Leviathan", "Character", "", "" },
+        new[] { "Ghost", "Humanoid", "MonsterAI", "Undead" }, new[] { "Deathsquito", "Character", "MonsterAI", "PlainsMonsters" }, new[] { "Fenring", "Humanoid", "MonsterAI", "MountainMonsters" },
+        new[] { "Seagal", "Character", "AnimalAI", "" }, new[] { "Skeleton", "Humanoid", "MonsterAI", "Undead" }, new[] { "gd_king", "Humanoid", "MonsterAI", "Boss" }, new[] { "TrainingDummy", "Character", "", "TrainingDummy" },
+        new[] { "Bat", "Character", "MonsterAI", "" }, new[] { "TentaRoot", "Character", "MonsterAI", "" }, new[] { "Greyling", "Humanoid", "MonsterAI", "" },
     };
     private static readonly string[] s_effects =
     {
@@ -110,6 +111,13 @@ internal static class VanillaPrefabs
                     var heat = fire.AddComponent<EffectArea>();
                     heat.m_type = EffectArea.Type.Heat | EffectArea.Type.Fire; heat.m_radius = 3f;
                     Set(c, "m_enabledObject", fire);
+                    if (p[0] == "fire_pit") Set(c, "m_secPerFuel", 5000f);   // a log burns long (the mod's own fallback for this pit)
+                }
+                if (p[1] == "Door")
+                {
+                    // the door leaf, on the pieces' layer, that the crosshair and bodies meet
+                    var leaf = go.AddComponent<BoxCollider>(); leaf.center = new Vector3(0f, 1f, 0f); leaf.size = new Vector3(1.6f, 2f, 0.2f);
+                    go.layer = LayerMask.NameToLayer("piece");
                 }
             }
             netPrefabs.Add(go); byName[p[0]] = go;
@@ -134,8 +142,8 @@ internal static class VanillaPrefabs
             body.center = new Vector3(0f, 1f, 0f); body.radius = 0.5f; body.height = 2f;
             var ch = Add(go, c[1]);
             Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
-            if (c[0] == "Wolf" || c[0] == "Fenring") SetEnum(ch, "m_faction", "MountainMonsters");   // the others stay animals
-            if (c[2] != "") Add(go, c[2]);
+            if (c[2] != "") { Add(go, c[2]); Add(go, "CharacterDrop"); }
+            if (c[3] != "") Set(ch, "m_faction", Enum.Parse(typeof(Character.Faction), c[3]));
             go.AddComponent<ZSyncTransform>();
             go.AddComponent<ZSyncAnimation>();
             netPrefabs.Add(go);
