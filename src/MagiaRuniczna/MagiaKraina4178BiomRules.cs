@@ -100,12 +100,18 @@ namespace MagiaRuniczna
         /// <summary>Odległość do osi najbliższego wąwozu (krawędzie komórek Woronoja, ok. 300 m).</summary>
         internal static double GorgeDist(int seed, double x, double z)
         {
-            long cx = (long)Math.Floor(x / Cell), cz = (long)Math.Floor(z / Cell);
+            return CellEdge(seed, x, z, Cell, 0.15, 0.7, 11);
+        }
+
+        /// <summary>Połowa różnicy odległości do dwóch najbliższych punktów komórek (krawędź Woronoja).</summary>
+        private static double CellEdge(int seed, double x, double z, double cell, double off, double span, int salt)
+        {
+            long cx = (long)Math.Floor(x / cell), cz = (long)Math.Floor(z / cell);
             double d1 = double.MaxValue, d2 = double.MaxValue;
             for (long i = cx - 1; i <= cx + 1; i++)
                 for (long j = cz - 1; j <= cz + 1; j++)
                 {
-                    double px = (i + 0.15 + 0.7 * Hash(seed, i, j, 11)) * Cell, pz = (j + 0.15 + 0.7 * Hash(seed, i, j, 12)) * Cell;
+                    double px = (i + off + span * Hash(seed, i, j, salt)) * cell, pz = (j + off + span * Hash(seed, i, j, salt + 1)) * cell;
                     double d = Math.Sqrt((px - x) * (px - x) + (pz - z) * (pz - z));
                     if (d < d1) { d2 = d1; d1 = d; } else if (d < d2) d2 = d;
                 }
@@ -222,16 +228,7 @@ namespace MagiaRuniczna
         private static double Crack(int seed, double x, double z)
         {
             if (Fbm(seed, x / 350.0, z / 350.0, 71, 2) < 0.56) return 0;
-            long cx = (long)Math.Floor(x / CrackCell), cz = (long)Math.Floor(z / CrackCell);
-            double d1 = double.MaxValue, d2 = double.MaxValue;
-            for (long i = cx - 1; i <= cx + 1; i++)
-                for (long j = cz - 1; j <= cz + 1; j++)
-                {
-                    double px = (i + 0.1 + 0.8 * Hash(seed, i, j, 72)) * CrackCell, pz = (j + 0.1 + 0.8 * Hash(seed, i, j, 73)) * CrackCell;
-                    double d = Math.Sqrt((px - x) * (px - x) + (pz - z) * (pz - z));
-                    if (d < d1) { d2 = d1; d1 = d; } else if (d < d2) d2 = d;
-                }
-            double cd = (d2 - d1) * 0.5, w = 2 + 1.5 * Fbm(seed, x / 60.0, z / 60.0, 74, 1);
+            double cd = CellEdge(seed, x, z, CrackCell, 0.1, 0.8, 72), w = 2 + 1.5 * Fbm(seed, x / 60.0, z / 60.0, 74, 1);
             return SStep(w, w - 0.8, cd);
         }
 
