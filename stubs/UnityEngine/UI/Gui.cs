@@ -253,10 +253,11 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
 
-        public static bool Button(Rect position, string text) { Show(position, text); return Clicked(position); }
-        public static bool Button(Rect position, string text, GUIStyle style) { Show(position, text); return Clicked(position); }
-        public static bool Button(Rect position, GUIContent content) { Show(position, content?.text); return Clicked(position); }
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) { Show(position, content?.text); return Clicked(position); }
+        public static bool Button(Rect position, string text) => ShownButton(position, text);
+        public static bool Button(Rect position, string text, GUIStyle style) => ShownButton(position, text);
+        public static bool Button(Rect position, GUIContent content) => ShownButton(position, content?.text);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => ShownButton(position, content?.text);
+        private static bool ShownButton(Rect position, string text) { Show(position, text); return Clicked(position); }
         public static bool Button(Rect position, Texture image) => Clicked(position);
         public static bool Button(Rect position, Texture image, GUIStyle style) => Clicked(position);
         private static bool Repeat(Rect r)
