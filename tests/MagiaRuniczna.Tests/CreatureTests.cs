@@ -15,12 +15,7 @@ namespace MagiaRuniczna.Tests
     {
         private const System.Reflection.BindingFlags All = (System.Reflection.BindingFlags)(-1);
 
-        private static void ClickAt(Rect r)
-        {
-            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", r.center.x, Screen.height - r.center.y));   // IMGUI counts y from the top
-            Play.Line("press Mouse0");
-            Play.Frames(2);
-        }
+        private static void ClickAt(Rect r) { Play.ClickAt(r); Play.Frames(2); }
         private static Rect Seen(string text)
         {
             Play.Frames(1);

@@ -12,14 +12,6 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class EssenceTests
     {
-        private static void Click(string text)
-        {
-            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
-            Assert.True(at.Count > 0, "the panel shows no \"" + text + "\"; it shows: " + string.Join(" | ", GUI.Shown.Select(s => s.Value).Distinct()));
-            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
-            Play.Line("press Mouse0");
-        }
-
         // A wolf the player kills drops Essence Shards (the weak tier set, as an admin may, to always drop 3).
         [Fact]
         public void AKilledEnemyDropsEssenceShards()
@@ -88,7 +80,7 @@ namespace MagiaRuniczna.Tests
                 p.UseItem(inv, inv.GetAllItems().Except(before).Single(), true);
                 Play.Line("hold U"); Play.Frames(30); Play.Line("release U"); Play.Frames(2);
                 Assert.True(EnchantPanelOpen);
-                Click("AKTYWUJ"); Play.Frames(2);
+                Play.Click("AKTYWUJ"); Play.Frames(2);
                 Assert.Equal(1, BeltOn().Count(x => x));
                 Play.Line("press Escape"); Play.Frames(2);
                 Assert.False(EnchantPanelOpen);
@@ -121,14 +113,13 @@ namespace MagiaRuniczna.Tests
                 var amulet = inv.GetAllItems().Except(before).Single(i => (bool)Mod.Call("MagiaAmulet", "IsAmulet", i));
                 Play.Frames(3);
                 Play.Line("press E"); Play.Frames(1);
-                Click("Zaklinanie"); Play.Frames(1);
-                Click("Biżuteria"); Play.Frames(1);   // the blank amulet's row
+                Play.Click("Zaklinanie"); Play.Frames(1);
+                Play.Click("Biżuteria"); Play.Frames(1);   // the blank amulet's row
                 var icon = (Texture)Mod.Call("MagiaRuneDisplay", "Icon", MagiaRuneId.Isaz);
                 var at = GUI.Pictures.Where(s => s.Value == icon).Select(s => s.Key).ToList();
                 Assert.True(at.Count > 0, "the ring shows no Isaz; " + string.Join(" | ", GUI.Shown.Select(s => s.Value).Distinct()));
-                Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
-                Play.Line("press Mouse0"); Play.Frames(1);
-                Click(GUI.Shown.Select(t => t.Value).FirstOrDefault(t => t == "Engrave (3 Ess.)") ?? "Wyryj (3 Es.)"); Play.Frames(2);   // the game's language may be English
+                Play.ClickAt(at[0]); Play.Frames(1);
+                Play.Click(GUI.Shown.Select(t => t.Value).FirstOrDefault(t => t == "Engrave (3 Ess.)") ?? "Wyryj (3 Es.)"); Play.Frames(2);   // the game's language may be English
                 Assert.Equal((int)MagiaRuneId.Isaz, (int)Mod.Call("MagiaAmulet", "RuneOf", amulet));
                 Assert.Equal(had, inv.CountItems(ess));
             }

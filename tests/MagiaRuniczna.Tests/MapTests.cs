@@ -11,11 +11,6 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class MapTests
     {
-        private static void Click(Rect r)
-        {
-            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", r.center.x, Screen.height - r.center.y));   // IMGUI counts y from the top
-            Play.Line("press Mouse0");
-        }
         // A text on the screen now (a label or a button), as the player reads it.
         private static Rect Seen(System.Func<string, bool> what)
         {
@@ -38,15 +33,15 @@ namespace MagiaRuniczna.Tests
             try
             {
                 Play.Line("press BackQuote");
-                Click(Seen(t => t == "Moje kręgi w tym świecie"));
+                Play.ClickAt(Seen(t => t == "Moje kręgi w tym świecie"));
                 Play.Frames(2);
                 Assert.True(MagiaMyCirclesPanel.IsOpen, "the button did not open the circles map");
                 int rows = (int)Mod.Get("MagiaMyCirclesPanel", "RowCount");
                 Assert.True(rows > 0, "the circles map lists no circle");
-                Click(Seen(t => t == "▲"));
+                Play.ClickAt(Seen(t => t == "▲"));
                 Assert.Equal(id, (ZDOID)Mod.Get(Mod.Get("MagiaMyCirclesPanel", "s_inst"), "_sel"));
                 var row = Seen(t => t.Contains("•  krąg  •"));
-                Click(GUI.Shown.Where(s => s.Value == "Usuń").OrderBy(s => Mathf.Abs(s.Key.center.y - row.center.y)).First().Key);
+                Play.ClickAt(GUI.Shown.Where(s => s.Value == "Usuń").OrderBy(s => Mathf.Abs(s.Key.center.y - row.center.y)).First().Key);
                 Play.Frames(2);
                 Assert.True(circle == null, "the circle still stands");
                 Assert.True(MagiaMyCirclesPanel.IsOpen);

@@ -85,14 +85,6 @@ namespace MagiaRuniczna.Tests
             }
         }
 
-        private static void Click(string text)
-        {
-            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
-            Assert.True(at.Count > 0, "the panel shows no \"" + text + "\"");
-            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
-            Play.Line("press Mouse0");
-        }
-
         // A worn Wunjo amulet shows in the jewellery panel that I opens; its Wyłącz button switches it off.
         [Fact]
         public void JewelleryPanelOnIShowsTheWornAmuletAndSwitchesItOff()
@@ -109,7 +101,7 @@ namespace MagiaRuniczna.Tests
                 Assert.True((bool)Mod.Call("MagiaAmuletWear", "IsOn", am));
                 Play.Line("press I");
                 Assert.True(open(), "I did not open the jewellery panel");
-                Click("Wyłącz");
+                Play.Click("Wyłącz");
                 Assert.False((bool)Mod.Call("MagiaAmuletWear", "IsOn", am));
                 Play.Line("press I");
                 Assert.False(open());

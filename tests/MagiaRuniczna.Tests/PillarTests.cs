@@ -12,15 +12,7 @@ namespace MagiaRuniczna.Tests
     public class PillarTests
     {
         // A click where the screen shows the text (IMGUI y from the top, input y from the bottom).
-        private static void Click(string text)
-        {
-            Play.Frames(1);
-            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
-            Assert.True(at.Count > 0, "the screen shows no \"" + text + "\"; shown: " + string.Join(" | ", GUI.Shown.Select(s => s.Value)));
-            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
-            Play.Line("press Mouse0");
-            Play.Frames(2);
-        }
+        private static void Click(string text) { Play.Frames(1); Play.Click(text); Play.Frames(2); }
 
         // The text in the language the mod shows now.
         private static string L(string pl, string en) => (string)Mod.Call("MagiaLang", "L", pl, en);

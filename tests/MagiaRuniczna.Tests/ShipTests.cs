@@ -28,15 +28,7 @@ namespace MagiaRuniczna.Tests
         private static bool PanelOpen => (bool)Mod.Get("MagiaAltarPanel", "IsOpen");
 
         // A click where the panel shows the text (IMGUI y from the top, input y from the bottom).
-        private static void Click(string text)
-        {
-            Play.Frames(1);
-            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
-            Assert.True(at.Count > 0, "the panel shows no \"" + text + "\"");
-            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
-            Play.Line("press Mouse0");
-            Play.Frames(2);
-        }
+        private static void Click(string text) { Play.Frames(1); Play.Click(text); Play.Frames(2); }
 
         [Fact]
         public void TheAltarOnTheDeckLiftsTheShipWhenTheHelmsmanHoldsPageUp()

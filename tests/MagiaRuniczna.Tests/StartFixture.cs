@@ -35,5 +35,18 @@ namespace MagiaRuniczna.Tests
         internal static int Mark() { lock (StartFixture.Log) return StartFixture.Log.Count; }
         internal static List<string> Since(int mark) { lock (StartFixture.Log) return StartFixture.Log.Skip(mark).ToList(); }
         internal static bool Logged(string part) { lock (StartFixture.Log) return StartFixture.Log.Any(l => l.Contains(part)); }
+        // A left click on a place of the screen given in IMGUI space (y from the top; the mouse counts from the bottom).
+        internal static void ClickAt(UnityEngine.Rect r)
+        {
+            Line(string.Format(System.Globalization.CultureInfo.InvariantCulture, "mouse {0} {1}", r.center.x, UnityEngine.Screen.height - r.center.y));
+            Line("press Mouse0");
+        }
+        // A left click on a text shown on the screen (a label or a button), as the player reads it.
+        internal static void Click(string text)
+        {
+            var at = UnityEngine.GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
+            Assert.True(at.Count > 0, "the screen shows no \"" + text + "\"; shown: " + string.Join(" | ", UnityEngine.GUI.Shown.Select(s => s.Value).Distinct()));
+            ClickAt(at[0]);
+        }
     }
 }

@@ -15,14 +15,6 @@ namespace MagiaRuniczna.Tests
         private static bool PanelOpen => (bool)Type.GetType("MagiaRuniczna.MagiaRuneStationPanel, MagiaRuniczna", true).GetProperty("IsOpen", All).GetValue(null);
 
         // A click where the panel shows the text, as a player reads it (IMGUI y from the top, input y from the bottom).
-        private static void Click(string text)
-        {
-            var at = GUI.Shown.Where(s => s.Value == text).Select(s => s.Key).ToList();
-            Assert.True(at.Count > 0, "the panel shows no \"" + text + "\"");
-            Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", at[0].center.x, Screen.height - at[0].center.y));
-            Play.Line("press Mouse0");
-        }
-
         // E on the circle opens its panel; Tworzenie → Amulet runiczny → Twórz takes the recipe from the
         // player's bag and gives them a plain amulet.
         [Fact]
@@ -42,9 +34,9 @@ namespace MagiaRuniczna.Tests
                 Play.Line("press E");
                 Play.Frames(1);
                 Assert.True(PanelOpen);
-                Click("Tworzenie");
-                Click("Amulet runiczny");
-                Click("Twórz");
+                Play.Click("Tworzenie");
+                Play.Click("Amulet runiczny");
+                Play.Click("Twórz");
                 Play.Frames(60);
                 var made = inv.GetAllItems().Except(before).Where(i => !mats.Contains(i.m_shared.m_name)).ToList();
                 Assert.True(made.Count == 1 && (bool)Mod.Call("MagiaAmulet", "IsAmulet", made[0]), "no amulet in the bag: " + string.Join(", ", made.Select(i => i.m_shared.m_name)));

@@ -50,15 +50,7 @@ namespace MagiaRuniczna.Tests
         }
 
         // Clicks the IMGUI button whose label a player reads on the screen.
-        private static void Click(string label)
-        {
-            Play.Frames(1);
-            var hit = GUI.Shown.Where(s => s.Value == label).ToList();
-            Assert.True(hit.Count > 0, "no \"" + label + "\" on the screen");
-            MouseAt(hit[0].Key.center.x, Screen.height - hit[0].Key.center.y);
-            Play.Line("press Mouse0");
-            Play.Frames(2);
-        }
+        private static void Click(string label) { Play.Frames(1); Play.Click(label); Play.Frames(2); }
 
         // Walks up to a piece and faces it.
         private static void Face(GameObject go, Vector3 from)
