@@ -50,6 +50,8 @@ internal static class VanillaPrefabs
         new[] { "piece_brazierceiling01", "Fireplace" }, new[] { "Candle_resin", "" }, new[] { "piece_hoodedlantern", "" }, new[] { "skull_pile", "" },
         new[] { "bone_stack", "" }, new[] { "piece_jute_carpet", "" }, new[] { "bowl", "" }, new[] { "stone_floor", "" }, new[] { "stone_floor_2x2", "" }, new[] { "wood_floor", "" },
         new[] { "wood_floor_1x1", "" }, new[] { "wood_beam", "" }, new[] { "wood_wall_half", "" }, new[] { "wood_door", "Door" },
+        new[] { "wood_wall_roof_45", "" }, new[] { "wood_roof_45", "" }, new[] { "wood_roof_top_45", "" }, new[] { "wood_wall_roof_top_45", "" },
+        new[] { "wood_beam_45", "" }, new[] { "wood_pole", "" }, new[] { "wood_gate", "Door" },
     };
     // name, character kind (Humanoid or Character), AI, faction (none: the wild animals')
     private static readonly string[][] s_creatures =
