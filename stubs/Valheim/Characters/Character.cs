@@ -356,6 +356,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_dead = true;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         m_deathEffects.Create(transform.position, transform.rotation, transform);
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         m_onDeath?.Invoke();
         var drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath();

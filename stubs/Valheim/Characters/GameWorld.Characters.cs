@@ -1,5 +1,5 @@
 // The game's stand-in: the characters' share of the world's start. The player's prefab (a Player with its
-// network view, body, skills, equipment and controller) is given to the Game, which spawns it at the world's
+// network view, body, skills, equipment, tombstone and controller) is given to the Game, which spawns it at the world's
 // spawn point as the game does once the world is up (and again after each death); each spawned player
 // becomes the local player with the profile's id, name and saved data.
 using UnityEngine;
@@ -36,7 +36,7 @@ internal static partial class GameWorld
         go.AddComponent<Rigidbody>();
         go.AddComponent<Skills>();
         go.AddComponent<VisEquipment>().m_isPlayer = true;
-        go.AddComponent<Player>();
+        go.AddComponent<Player>().m_tombstone = PrefabHolder.transform.Find("Player_tombstone")?.gameObject;
         go.AddComponent<PlayerController>();
         return go;
     }

@@ -1,8 +1,8 @@
 // The game's stand-in: the vanilla prefabs that the mod clones or looks up by name, as plain objects
-// with the components their callers expect (items an ItemDrop, pieces a Piece and their station or
-// function, creatures a body on the characters' layer, a Character, its AI and drops, ships a Ship with its helm
-// and body, effects and sounds). The component types of the characters part are added by name, so this
-// table stands whichever of them exist.
+// with the components their callers expect (items an ItemDrop with its stack and food, pieces a Piece, a body and
+// their station or function, creatures a body on the characters' layer, a Character with its health and faction, its AI
+// and drops, ships a Ship with its helm and body, the player's tombstone, effects and sounds). The component types
+// of the characters part are added by name, so this table stands whichever of them exist.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -10,7 +10,7 @@ using UnityEngine;
 
 internal static class VanillaPrefabs
 {
-    // name, item type (ItemDrop.ItemData.ItemType by name), display token
+    // name, item type (ItemDrop.ItemData.ItemType by name), stack (else by type: materials 50, trophies 20, food 50, others 1)
     private static readonly string[][] s_items =
     {
         new[] { "Wood", "Material" }, new[] { "Stone", "Material" }, new[] { "FineWood", "Material" }, new[] { "RoundLog", "Material" },
@@ -20,7 +20,7 @@ internal static class VanillaPrefabs
         new[] { "Copper", "Material" }, new[] { "Bronze", "Material" }, new[] { "BlackMetal", "Material" }, new[] { "GreydwarfEye", "Material" },
         new[] { "Grausten", "Material" }, new[] { "Needle", "Material" }, new[] { "BoneFragments", "Material" }, new[] { "WolfPelt", "Material" },
         new[] { "WolfClaw", "Material" }, new[] { "Obsidian", "Material" }, new[] { "FreezeGland", "Material" }, new[] { "Chain", "Material" },
-        new[] { "Thunderstone", "Material" }, new[] { "TrophyFenring", "Trophy" }, new[] { "MeadHealthMinor", "Consumable" },
+        new[] { "Thunderstone", "Material" }, new[] { "TrophyFenring", "Trophy" }, 
         new[] { "Hammer", "Tool" }, new[] { "Cultivator", "Tool" }, new[] { "Shovel", "Tool" }, new[] { "BeltStrength", "Utility" },
         new[] { "MaceIron", "OneHandedWeapon" }, new[] { "SpearBronze", "OneHandedWeapon" }, new[] { "SledgeIron", "TwoHandedWeapon" },
         new[] { "SledgeStagbreaker", "TwoHandedWeapon" }, new[] { "ShieldBlackmetal", "Shield" }, new[] { "CrossbowArbalest", "Bow" },
@@ -33,6 +33,26 @@ internal static class VanillaPrefabs
         new[] { "CopperOre", "Material" }, new[] { "TinOre", "Material" }, new[] { "Tin", "Material" }, new[] { "BlackMarble", "Material" },
         new[] { "TrophyBoar", "Trophy" }, new[] { "TrophyDeer", "Trophy" }, new[] { "TrophyWolf", "Trophy" }, new[] { "TrophyDraugr", "Trophy" },
         new[] { "TrophySkeleton", "Trophy" }, new[] { "CandleWick", "Material" }, new[] { "Amber", "Material" },
+        new[] { "Tar", "Material" }, new[] { "IronNails", "Material", "100" }, new[] { "BlackCore", "Material" }, new[] { "HardAntler", "Material" },
+        new[] { "Ooze", "Material" }, new[] { "RoyalJelly", "Material" }, new[] { "SerpentScale", "Material" }, new[] { "Bloodbag", "Material" },
+        new[] { "TrophyFrostTroll", "Trophy" }, new[] { "TrophySurtling", "Trophy" }, new[] { "SilverOre", "Material" }, new[] { "Barley", "Material" },
+    };
+    // the food: name, health, stamina, eitr, burn time (s)
+    private static readonly string[][] s_foods =
+    {
+        new[] { "Raspberry", "7", "20", "0", "600" }, new[] { "Blueberries", "8", "25", "0", "600" }, new[] { "Cloudberry", "13", "40", "0", "900" },
+        new[] { "Honey", "8", "35", "0", "900" }, new[] { "MushroomMagecap", "25", "25", "25", "900" },
+    };
+    // the meads (stack 10) and the bases the fermenter turns into them
+    private static readonly string[][] s_meads =
+    {
+        new[] { "MeadTasty", "MeadBaseTasty" }, new[] { "MeadHealthMinor", "MeadBaseHealthMinor" }, new[] { "MeadHealthMedium", "MeadBaseHealthMedium" },
+        new[] { "MeadHealthMajor", "MeadBaseHealthMajor" }, new[] { "MeadHealthLingering", "MeadBaseHealthLingering" }, new[] { "MeadStaminaMinor", "MeadBaseStaminaMinor" },
+        new[] { "MeadStaminaMedium", "MeadBaseStaminaMedium" }, new[] { "MeadStaminaLingering", "MeadBaseStaminaLingering" }, new[] { "MeadEitrMinor", "MeadBaseEitrMinor" },
+        new[] { "MeadEitrLingering", "MeadBaseEitrLingering" }, new[] { "MeadPoisonResist", "MeadBasePoisonResist" }, new[] { "MeadFrostResist", "MeadBaseFrostResist" },
+        new[] { "BarleyWine", "BarleyWineBase" }, new[] { "MeadBzerker", "MeadBaseBzerker" }, new[] { "MeadHasty", "MeadBaseHasty" },
+        new[] { "MeadSwimmer", "MeadBaseSwimmer" }, new[] { "MeadLightfoot", "MeadBaseLightFoot" }, new[] { "MeadStrength", "MeadBaseStrength" },
+        new[] { "MeadTamer", "MeadBaseTamer" }, new[] { "MeadBugRepellent", "MeadBaseBugRepellent" }, new[] { "MeadTrollPheromones", "MeadBaseTrollPheromones" },
     };
     // name, the component that makes the piece what it is
     private static readonly string[][] s_pieces =
@@ -50,15 +70,19 @@ internal static class VanillaPrefabs
         new[] { "piece_brazierceiling01", "Fireplace" }, new[] { "Candle_resin", "" }, new[] { "piece_hoodedlantern", "" }, new[] { "skull_pile", "" },
         new[] { "bone_stack", "" }, new[] { "piece_jute_carpet", "" }, new[] { "bowl", "" }, new[] { "stone_floor", "" }, new[] { "stone_floor_2x2", "" }, new[] { "wood_floor", "" },
         new[] { "wood_floor_1x1", "" }, new[] { "wood_beam", "" }, new[] { "wood_wall_half", "" }, new[] { "wood_door", "Door" },
+        new[] { "smelter", "Smelter" }, new[] { "charcoal_kiln", "Smelter" }, new[] { "eitrrefinery", "Smelter" }, new[] { "piece_spinningwheel", "Smelter" },
+        new[] { "windmill", "Windmill" },
     };
-    // name, character kind (Humanoid or Character), AI, faction (none: the wild animals')
+    // name, character kind (Humanoid or Character), AI, faction (none: the wild animals'), health, the world key its death sets (bosses)
     private static readonly string[][] s_creatures =
     {
-        new[] { "Wolf", "Character", "MonsterAI", "MountainMonsters" }, new[] { "Boar", "Character", "MonsterAI", "" }, new[] { "Hatchling", "Character", "MonsterAI", "MountainMonsters" },
-        new[] { "Troll", "Humanoid", "MonsterAI", "ForestMonsters" }, new[] { "Serpent", "Character", "MonsterAI", "" }, new[] { "Leviathan", "Character", "", "" },
-        new[] { "Ghost", "Humanoid", "MonsterAI", "Undead" }, new[] { "Deathsquito", "Character", "MonsterAI", "PlainsMonsters" }, new[] { "Fenring", "Humanoid", "MonsterAI", "MountainMonsters" },
-        new[] { "Seagal", "Character", "AnimalAI", "" }, new[] { "Skeleton", "Humanoid", "MonsterAI", "Undead" }, new[] { "gd_king", "Humanoid", "MonsterAI", "Boss" }, new[] { "TrainingDummy", "Character", "", "TrainingDummy" },
-        new[] { "Bat", "Character", "MonsterAI", "" }, new[] { "TentaRoot", "Character", "MonsterAI", "" }, new[] { "Greyling", "Humanoid", "MonsterAI", "" },
+        new[] { "Wolf", "Character", "MonsterAI", "MountainMonsters", "80" }, new[] { "Boar", "Character", "MonsterAI", "", "20" }, new[] { "Hatchling", "Character", "MonsterAI", "MountainMonsters", "100" },
+        new[] { "Troll", "Humanoid", "MonsterAI", "ForestMonsters", "600" }, new[] { "Serpent", "Character", "MonsterAI", "", "400" }, new[] { "Leviathan", "Character", "", "", "5000" },
+        new[] { "Ghost", "Humanoid", "MonsterAI", "Undead", "60" }, new[] { "Deathsquito", "Character", "MonsterAI", "PlainsMonsters", "10" }, new[] { "Fenring", "Humanoid", "MonsterAI", "MountainMonsters", "150" },
+        new[] { "Seagal", "Character", "AnimalAI", "", "1" }, new[] { "Skeleton", "Humanoid", "MonsterAI", "Undead", "40" }, new[] { "gd_king", "Humanoid", "MonsterAI", "Boss", "2500", "defeated_gdking" },
+        new[] { "TrainingDummy", "Character", "", "TrainingDummy", "10" },
+        new[] { "Bat", "Character", "MonsterAI", "", "5" }, new[] { "TentaRoot", "Character", "MonsterAI", "", "50" }, new[] { "Greyling", "Humanoid", "MonsterAI", "ForestMonsters", "30" },
+        new[] { "Eikthyr", "Character", "MonsterAI", "Boss", "500", "defeated_eikthyr" }, new[] { "FrozenKing", "Humanoid", "MonsterAI", "Boss", "6000" },
     };
     private static readonly string[] s_effects =
     {
@@ -77,7 +101,11 @@ internal static class VanillaPrefabs
         s_holder = holder;
         netPrefabs = new List<GameObject>(); otherPrefabs = new List<GameObject>(); items = new List<GameObject>();
         var byName = new Dictionary<string, GameObject>();
-        foreach (var it in s_items)
+        var foods = new Dictionary<string, string[]>();
+        foreach (var f in s_foods) foods[f[0]] = f;
+        var all = new List<string[]>(s_items);
+        foreach (var m in s_meads) { all.Add(new[] { m[0], "Consumable", "10" }); all.Add(new[] { m[1], "Material", "10" }); }
+        foreach (var it in all)
         {
             var go = Net(it[0], true);
             var drop = Add(go, "ItemDrop");
@@ -86,7 +114,13 @@ internal static class VanillaPrefabs
             Set(shared, "m_name", "$item_" + it[0].ToLowerInvariant());
             Set(shared, "m_description", "$item_" + it[0].ToLowerInvariant() + "_description");
             SetEnum(shared, "m_itemType", it[1]);
-            Set(shared, "m_maxStackSize", it[1] == "Material" ? 50 : 1);
+            bool food = foods.TryGetValue(it[0], out var fv);
+            Set(shared, "m_maxStackSize", it.Length > 2 ? int.Parse(it[2]) : it[1] == "Material" || food ? 50 : it[1] == "Trophy" ? 20 : 1);
+            if (food)
+            {
+                Set(shared, "m_food", float.Parse(fv[1])); Set(shared, "m_foodStamina", float.Parse(fv[2]));
+                Set(shared, "m_foodEitr", float.Parse(fv[3])); Set(shared, "m_foodBurnTime", float.Parse(fv[4]));
+            }
             Set(shared, "m_weight", 1f);
             Set(data, "m_dropPrefab", go);
             Set(data, "m_stack", 1);
@@ -120,6 +154,12 @@ internal static class VanillaPrefabs
                     go.layer = LayerMask.NameToLayer("piece");
                 }
             }
+            if (p[1] != "Door")
+            {
+                // its body, on the pieces' layer, that aim, hits and bodies meet
+                var box = go.AddComponent<BoxCollider>(); box.center = new Vector3(0f, 1f, 0f); box.size = new Vector3(2f, 2f, 2f);
+                go.layer = LayerMask.NameToLayer("piece");
+            }
             netPrefabs.Add(go); byName[p[0]] = go;
         }
         // the hammer builds the pieces
@@ -144,10 +184,20 @@ internal static class VanillaPrefabs
             Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
             if (c[2] != "") { Add(go, c[2]); Add(go, "CharacterDrop"); }
             if (c[3] != "") Set(ch, "m_faction", Enum.Parse(typeof(Character.Faction), c[3]));
+            Set(ch, "m_health", float.Parse(c[4]));
+            Set(ch, "m_boss", c[3] == "Boss");
+            if (c.Length > 5) Set(ch, "m_defeatSetGlobalKey", c[5]);
             go.AddComponent<ZSyncTransform>();
             go.AddComponent<ZSyncAnimation>();
             netPrefabs.Add(go);
         }
+        // the player's grave: a chest as large as the player's inventory, that E empties into its owner's
+        var tomb = Net("Player_tombstone", true);
+        tomb.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.5f);
+        Add(tomb, "TombStone");   // before its chest: E takes all back
+        var grave = Add(tomb, "Container");
+        Set(grave, "m_name", "$piece_tombstone"); Set(grave, "m_width", 8); Set(grave, "m_height", 4);
+        netPrefabs.Add(tomb);
         foreach (var pk in s_pickables)
         {
             var go = Net(pk[0], true);

@@ -1,0 +1,177 @@
+// The game's own things as the mod's jobs meet them: Tar in the Rune Heart, vanilla food under the mod's
+// linear decay, shards by a creature's health, bosses whose deaths set world keys, and the player's grave.
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class VanillaTests
+    {
+        private static string Token(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        // The player's blow that ends a creature; what it drops is counted and taken away.
+        private static int Kill(string creature, Func<ItemDrop, bool> count = null)
+        {
+            var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(creature), WorldTests.InFront(4f), Quaternion.identity);
+            Play.Frames(1);
+            var hit = new HitData(); hit.m_damage.m_slash = 100000f; hit.m_point = go.transform.position; hit.SetAttacker(Play.Me);
+            go.GetComponent<Character>().Damage(hit);
+            Play.Frames(1);
+            var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(before).ToList();
+            int n = count == null ? 0 : drops.Where(count).Sum(d => d.m_itemData.m_stack);
+            if (go != null) ZNetScene.instance.Destroy(go);
+            foreach (var d in drops) ZNetScene.instance.Destroy(d.gameObject);
+            Play.Frames(1);
+            return n;
+        }
+        // A free place on the bar (row 1–8) or below it.
+        private static Vector2i Free(Inventory inv, bool bar) =>
+            Enumerable.Range(0, inv.GetWidth() * inv.GetHeight()).Select(i => new Vector2i(i % inv.GetWidth(), i / inv.GetWidth()))
+                .First(v => (v.y == 0) == bar && inv.GetItemAt(v.x, v.y) == null);
+
+        // E on the Rune Circle, Tworzenie → Runiczne Serce → Twórz: the heart is made of the core, black metal,
+        // crystals and six Tar from the player's bag.
+        [Fact]
+        public void TheRuneHeartIsCraftedWithTar()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MagiaRuniczna_KragRuniczny"), WorldTests.InFront(2f), Quaternion.identity);
+            var mats = new[] { "SurtlingCore", "BlackMetal", "Crystal", "Tar" };
+            var had = mats.Select(n => inv.CountItems(Token(n))).ToArray();
+            string heart = Token("MagiaRuniczna_RuniczneSerce"); int hearts = inv.CountItems(heart);
+            try
+            {
+                inv.AddItem("SurtlingCore", 1, 1, 0, 0L, ""); inv.AddItem("BlackMetal", 2, 1, 0, 0L, "");
+                inv.AddItem("Crystal", 2, 1, 0, 0L, ""); Assert.NotNull(inv.AddItem("Tar", 6, 1, 0, 0L, ""));
+                Play.Frames(3);
+                Play.Line("press E");
+                Play.Frames(1);
+                Play.Click("Tworzenie");
+                Play.Click("Runiczne Serce");
+                Play.Click("Twórz");
+                Play.Frames(60);
+                Assert.Equal(hearts + 1, inv.CountItems(heart));
+                Assert.Equal(had, mats.Select(n => inv.CountItems(Token(n))).ToArray());
+            }
+            finally
+            {
+                if ((bool)Mod.Get("MagiaRuneStationPanel", "IsOpen")) { Play.Line("press Escape"); Play.Frames(2); }
+                ZNetScene.instance.Destroy(go); Play.Frames(2);
+                if (inv.CountItems(heart) > hearts) inv.RemoveItem(heart, inv.CountItems(heart) - hearts);
+                for (int i = 0; i < mats.Length; i++) if (inv.CountItems(Token(mats[i])) > had[i]) inv.RemoveItem(Token(mats[i]), inv.CountItems(Token(mats[i])) - had[i]);
+            }
+        }
+
+        // A raspberry and blueberries eaten from the bar (keys 1–8) are two foods; in their last three minutes
+        // each gives its health in step with the time left, and the player's most health falls with them.
+        [Fact]
+        public void TwoVanillaFoodsDecayLinearly()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            p.GetFoods().Clear();
+            try
+            {
+                foreach (var name in new[] { "Raspberry", "Blueberries" })
+                {
+                    var at = Free(inv, true);
+                    Assert.NotNull(inv.AddItem(name, 1, 1, 0, 0L, "", at, false, false, false));
+                    Play.Line("press Alpha" + (at.x + 1));
+                    Play.Frames(2);
+                }
+                var foods = p.GetFoods();
+                Assert.Equal(new[] { "Raspberry", "Blueberries" }, foods.Select(f => f.m_name).ToArray());
+                foreach (var f in foods) f.m_time = 120f;   // eight minutes later: two left
+                Play.Frames(1);
+                float max = p.GetMaxHealth(), sum = foods.Sum(f => f.m_health);
+                Play.Frames(300);
+                foreach (var f in foods) Assert.Equal(f.m_item.m_shared.m_food * f.m_time / 180f, f.m_health, 3);
+                Assert.True(foods.Sum(f => f.m_health) < sum - 0.5f);
+                Assert.Equal(sum - foods.Sum(f => f.m_health), max - p.GetMaxHealth(), 2);
+            }
+            finally { p.GetFoods().Clear(); Play.Frames(1); }
+        }
+
+        // A troll (600 health) killed by the player leaves more Essence Shards than a boar (20 health).
+        [Fact]
+        public void ATrollGivesMoreShardsThanABoar()
+        {
+            Func<ItemDrop, bool> shard = d => (bool)Mod.Call("MagiaOdlamek955", "IsShard", d.m_itemData);
+            int troll = Kill("Troll", shard), boar = Kill("Boar", shard);
+            Assert.True(troll > boar, "troll " + troll + ", boar " + boar);
+        }
+
+        // Eikthyr killed sets its world key; then a pentagram at a lore runestone links Odin's Network and E on
+        // Hugin opens the panel (as in CreatureTests, which finds the key already set).
+        [Fact]
+        public void EikthyrKilledOpensOdinsNetwork()
+        {
+            var zs = ZoneSystem.instance; bool had = zs.GetGlobalKey("defeated_eikthyr");
+            zs.RemoveGlobalKey("defeated_eikthyr");
+            try
+            {
+                Kill("Eikthyr");
+                Assert.True(zs.GetGlobalKey("defeated_eikthyr"));
+                new CreatureTests().PentagramOnALoreStoneLinksOdinsNetworkAndHuginOpensThePanel();
+            }
+            finally { if (!had) zs.RemoveGlobalKey("defeated_eikthyr"); }
+        }
+
+        // The Kall (FrozenKing) has no key of its own: killed, the mod sets its defeat key in the world.
+        [Fact]
+        public void TheKallKilledGivesTheModsDefeatKey()
+        {
+            var zs = ZoneSystem.instance;
+            try
+            {
+                Kill("FrozenKing");
+                Assert.True(zs.GetGlobalKey("mr_defeated_frozenking"));
+            }
+            finally { zs.RemoveGlobalKey("mr_defeated_frozenking"); Mod.Call("MagiaKall4166Rules", "ResetForTest"); }
+        }
+
+        // The player dies: what is on the bar (row 1–8) comes back with them, the rest lies in their grave,
+        // and E on the grave takes it back.
+        [Fact]
+        public void OnDeathTheBarStaysAndTheRestLiesInTheGrave()
+        {
+            var home = Play.Me.transform.position; var turn = Play.Me.transform.rotation;
+            var inv = Play.Me.GetInventory();
+            var bar = inv.AddItem("Wood", 5, 1, 0, 0L, "", Free(inv, true), false, false, false);
+            var bag = inv.AddItem("Stone", 7, 1, 0, 0L, "", Free(inv, false), false, false, false);
+            var graves = UnityEngine.Object.FindObjectsOfType<TombStone>().ToList();
+            TombStone grave = null;
+            try
+            {
+                var hit = new HitData(); hit.m_damage.m_slash = 100000f; hit.m_point = Play.Me.GetCenterPoint();
+                Play.Me.Damage(hit);
+                Play.Frames(2);
+                grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Except(graves).Single();
+                var kept = grave.GetComponent<Container>().GetInventory();
+                Assert.Equal(7, kept.CountItems(bag.m_shared.m_name));
+                Assert.Equal(0, kept.CountItems(bar.m_shared.m_name));
+                for (int i = 0; i < 60 && (Play.Me == null || Play.Me.IsDead()); i++) Play.Frames(10);
+                var me = Play.Me; inv = me.GetInventory();
+                Assert.Equal(5, inv.CountItems(bar.m_shared.m_name));
+                Assert.Equal(0, inv.CountItems(bag.m_shared.m_name));
+                // back where they fell, and E on the grave
+                me.transform.position = home - turn * Vector3.forward * 1.5f; me.transform.rotation = turn;
+                Play.Frames(2);
+                Assert.Equal(grave.gameObject, me.GetHoverObject());
+                Play.Line("press E");
+                Play.Frames(2);
+                Assert.Equal(7, inv.CountItems(bag.m_shared.m_name));
+            }
+            finally
+            {
+                var me = Play.Me; inv = me.GetInventory();
+                if (grave != null) { inv.MoveAll(grave.GetComponent<Container>().GetInventory()); ZNetScene.instance.Destroy(grave.gameObject); }
+                inv.RemoveItem(bar.m_shared.m_name, 5); inv.RemoveItem(bag.m_shared.m_name, 7);
+                me.transform.position = home; me.transform.rotation = turn;
+                Play.Frames(2);
+            }
+        }
+    }
+}
