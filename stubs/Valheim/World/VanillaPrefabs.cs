@@ -10,7 +10,7 @@ using UnityEngine;
 
 internal static class VanillaPrefabs
 {
-    // name, item type (ItemDrop.ItemData.ItemType by name), stack (else by type: materials 50, trophies 20, food 50, others 1)
+    // name, item type (ItemDrop.ItemData.ItemType by name), stack (else by type: materials and consumables 50, trophies 20, others 1)
     private static readonly string[][] s_items =
     {
         new[] { "Wood", "Material" }, new[] { "Stone", "Material" }, new[] { "FineWood", "Material" }, new[] { "RoundLog", "Material" },
@@ -115,7 +115,7 @@ internal static class VanillaPrefabs
             Set(shared, "m_description", "$item_" + it[0].ToLowerInvariant() + "_description");
             SetEnum(shared, "m_itemType", it[1]);
             bool food = foods.TryGetValue(it[0], out var fv);
-            Set(shared, "m_maxStackSize", it.Length > 2 ? int.Parse(it[2]) : it[1] == "Material" || food ? 50 : it[1] == "Trophy" ? 20 : 1);
+            Set(shared, "m_maxStackSize", it.Length > 2 ? int.Parse(it[2]) : it[1] == "Material" || it[1] == "Consumable" ? 50 : it[1] == "Trophy" ? 20 : 1);
             if (food)
             {
                 Set(shared, "m_food", float.Parse(fv[1])); Set(shared, "m_foodStamina", float.Parse(fv[2]));
