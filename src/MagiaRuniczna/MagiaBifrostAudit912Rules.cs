@@ -170,7 +170,7 @@ namespace MagiaRuniczna
             if (!InventoryPaysWhenLinked(0, 14, 5) || !InventoryPaysWhenLinked(2, 99, 5)
                 || !PedestalFallbackWhenInvShort(200, 0, 5)
                 || MagiaBifrostPedestalRules.DecideEssencePay(true, 0, 2, 5)
-                    != MagiaBifrostPedestalRules.PaySrc.Inventory
+                    != MagiaBifrostPedestalRules.PaySrc.None
                 || !MagiaBifrostPedestalRules.InventoryFallbackAllowed(true))
             {
                 why = "esencja: najpierw ekwipunek, piedestał tylko jako zapas";

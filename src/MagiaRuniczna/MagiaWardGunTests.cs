@@ -325,7 +325,7 @@ namespace MagiaRuniczna
             CultureInfo inv = CultureInfo.InvariantCulture;
             sb.Append(after ? "PO 0.40.610\n" : "PRZED 0.40.610\n");
             sb.Append("runa | heat | CD | strzały do OH | czas do OH | odnowienie\n");
-            using (var e = MagiaWardGunRules.Guns.GetEnumerator())
+            using (var e = ((IEnumerable<MagiaWardGunRules.Gun>)MagiaWardGunRules.Guns).GetEnumerator())
             {
                 while (e.MoveNext())
                 {

@@ -385,6 +385,7 @@ namespace MagiaRuniczna
                 pkg.Write(new Vector3(cx, water, cz));      // β: cel przy brzegu
                 // The host handles its own request directly. The package is rebuilt from its bytes
                 // so reading starts at the first field.
+                if (force) LastReply = "Prośba wysłana…";
                 if (ZNet.instance != null && ZNet.instance.IsServer()) OnAsk(ZDOMan.GetSessionID(), new ZPackage(pkg.GetArray()));
                 else
                 {
@@ -392,7 +393,6 @@ namespace MagiaRuniczna
                     if (sp == null) return false;
                     ZRoutedRpc.instance.InvokeRoutedRPC(sp.m_uid, RpcAsk, pkg);
                 }
-                if (force) LastReply = "Prośba wysłana…";
                 return true;
             }
             catch (Exception e) { MagiaLog.Site("UpiornyGon.Ask", e); return false; }

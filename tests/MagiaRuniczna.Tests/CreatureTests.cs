@@ -28,7 +28,7 @@ namespace MagiaRuniczna.Tests
         private static string L(string pl, string en) => (string)Mod.Call("MagiaLang", "L", pl, en);
 
         // The grimoire's settings, the Świat tab, and the button under a card's title.
-        private static void WorldButton(string pl, string en, string button)
+        internal static void WorldButton(string pl, string en, string button)
         {
             Play.Line("press BackQuote");
             Play.Frames(1);
@@ -40,7 +40,7 @@ namespace MagiaRuniczna.Tests
             ClickAt(GUI.Shown.Where(s => s.Value == button && s.Key.y > title.y && Mathf.Abs(s.Key.x - title.x) < 40f)
                 .OrderBy(s => s.Key.y).First().Key);
         }
-        private static void CloseGrimoire()
+        internal static void CloseGrimoire()
         {
             Play.Frames(1);
             if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");

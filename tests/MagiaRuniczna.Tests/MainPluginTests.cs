@@ -56,7 +56,7 @@ namespace MagiaRuniczna.Tests
         {
             int m = Play.Mark();
             Play.Line("mr_test");
-            Assert.Contains(Play.Since(m), l => l.Contains("[mr_test] Reguły: ") && l.Contains(" dobrze, "));
+            Assert.Contains(Play.Since(m), l => l.Contains("[mr_test] Reguły: ") && l.Contains(" dobrze, 0 błędów"));
             m = Play.Mark();
             Play.Line("mr_kraina");
             Assert.Contains(Play.Since(m), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"\[Kraina 4177\] .* \d+ m "));

@@ -98,6 +98,21 @@ namespace MagiaRuniczna.Tests
         }
 
         private static int Hunts => ((ICollection)Mod.Get("UpiornyGonZone", "All")).Count;
+        // A shore with the sea before it whichever way a summon looks (it starts its rays at a random angle).
+        internal static Vector3 Shore()
+        {
+            float water = ZoneSystem.instance.m_waterLevel; var wg = WorldGenerator.instance;
+            Func<float, float, float> height = (px, pz) => wg.GetHeight(px, pz);
+            for (int r = 0; r < 10500; r += 250)
+                for (int a = 0; a < 16; a++)
+                {
+                    float x = r * Mathf.Cos(a * 0.3927f), z = r * Mathf.Sin(a * 0.3927f), h = wg.GetHeight(x, z);
+                    if (h > water + 1f && Enumerable.Range(0, 8).All(i => (bool)Mod.Call("UpiornyGonRules", "Pick", x, z, water, height, i * 0.05f, 0f, 0f, 0f, 0f)))
+                        return new Vector3(x, h, z);
+                }
+            Assert.Fail("no shore in the world");
+            return Vector3.zero;
+        }
         private static string HuntPhase => Mod.Get(((IList)Mod.Get("UpiornyGonZone", "All"))[0], "Phase").ToString();
 
         // At night, on a shore, the Wild Hunt starts (the admin's Summon) and its phases run from the
@@ -106,19 +121,7 @@ namespace MagiaRuniczna.Tests
         public void WildHuntStartsAtNightOverTheSeaAndItsPhasesAdvance()
         {
             var me = Play.Me; var home = me.transform.position;
-            var env = EnvMan.instance;
-            float water = ZoneSystem.instance.m_waterLevel;
-            var wg = WorldGenerator.instance;
-            Func<float, float, float> height = (px, pz) => wg.GetHeight(px, pz);
-            Vector3 shore = Vector3.zero; bool found = false;
-            for (int r = 0; r < 10500 && !found; r += 250)
-                for (int a = 0; a < 16 && !found; a++)
-                {
-                    float x = r * Mathf.Cos(a * 0.3927f), z = r * Mathf.Sin(a * 0.3927f), h = wg.GetHeight(x, z);
-                    if (h > water + 1f && (bool)Mod.Call("UpiornyGonRules", "Pick", x, z, water, height, 0f, 0f, 0f, 0f, 0f))
-                    { shore = new Vector3(x, h, z); found = true; }
-                }
-            Assert.True(found, "no shore in the world");
+            var env = EnvMan.instance; Vector3 shore = Shore();
             env.m_debugTimeOfDay = true; env.m_debugTime = 0.02f;   // the game's time-of-day setting: midnight
             try
             {
