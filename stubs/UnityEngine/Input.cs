@@ -37,6 +37,7 @@ namespace UnityEngine
         // The host's part: what changed this frame.
         internal static void Press(KeyCode k) { if (s_held.Add(k)) s_down.Add(k); }
         internal static void Release(KeyCode k) { if (s_held.Remove(k)) s_up.Add(k); }
-        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
+        internal static void Look(float dx, float dy) { s_axes["Mouse X"] = dx; s_axes["Mouse Y"] = dy; }
+        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; s_axes.Remove("Mouse X"); s_axes.Remove("Mouse Y"); }
     }
 }

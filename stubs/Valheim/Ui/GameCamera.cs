@@ -1,9 +1,11 @@
 // The game's stand-in: GameCamera, the player's camera (on an object with the engine's Camera). Each frame
-// (LateUpdate) it sits m_distance behind the local player's eyes, looking the way the player looks, and
+// (LateUpdate) it sits m_distance behind a point over the local player's right shoulder, looking the way the
+// player looks (so the crosshair ray passes the player's body), and
 // lets shakes (AddShake) die down; UpdateMouseCapture frees the cursor while a window is open. CamShaker is
 // the effect part that shakes it when it comes alive.
 using UnityEngine;
 
+[DefaultExecutionOrder(1000)]   // after the player's look has turned this frame
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
@@ -16,6 +18,7 @@ public class GameCamera : MonoBehaviour
     public float m_shakeIntensity;
     private Camera m_camera;
     private bool m_mouseCapture;
+    private static readonly Vector3 s_shoulder = new Vector3(0.6f, 0.4f, 0f);   // right of and above the eyes
 
     public void Awake()
     {
@@ -47,7 +50,7 @@ public class GameCamera : MonoBehaviour
         Vector3 look = player.GetLookDir();
         if (look.sqrMagnitude < 0.0001f) look = player.transform.forward;
         rot = Quaternion.LookRotation(look.normalized);
-        pos = player.GetEyePoint() - look.normalized * Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
+        pos = player.GetEyePoint() + rot * s_shoulder - look.normalized * Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
     }
 
     private void UpdateMouseCapture()
