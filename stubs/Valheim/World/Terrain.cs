@@ -1,5 +1,5 @@
 // The game's stand-in: WorldGenerator (a plain deterministic terrain and biome map from the world's
-// seed), Heightmap (a zone's ground), TerrainOp, TerrainModifier, TerrainComp, ClutterSystem,
+// seed), Heightmap (a zone's ground, with its collider on the terrain layer), TerrainOp, TerrainModifier, TerrainComp, ClutterSystem,
 // WaterVolume, Floating, LiquidType.
 using System;
 using System.Collections.Generic;
@@ -71,7 +71,7 @@ public class Heightmap : MonoBehaviour
     public const float c_maxLevelDepth = 8f;
 
     internal HeightmapBuilder.HMBuildData m_buildData;
-    private void Awake() { s_heightmaps.Add(this); }
+    private void Awake() { s_heightmaps.Add(this); gameObject.layer = LayerMask.NameToLayer("terrain"); gameObject.AddComponent<HeightmapCollider>(); }
     private void Start() { Regenerate(); }
     private void OnDestroy() { s_heightmaps.Remove(this); }
 
@@ -134,6 +134,64 @@ public class Heightmap : MonoBehaviour
     public float GetCultivationMask(Vector3 point) => GetPaintMask(point).g;
     public void Poke(bool delayed) { }
     public void Regenerate() => m_buildData = HeightmapBuilder.instance.RequestTerrainSync(transform.position, m_width, m_scale, m_isDistantLod, WorldGenerator.instance);
+}
+
+// the ground's collider: the solid under the heightmap's own height at each point of its zone
+internal class HeightmapCollider : MeshCollider
+{
+    private Heightmap m_hmap;
+    private Bounds m_bounds;
+    private Vector4 m_boundsKey = new Vector4(float.NaN, 0f, 0f, 0f);
+    private Heightmap Map => m_hmap != null ? m_hmap : (m_hmap = GetComponent<Heightmap>());
+    private float Half => Map.m_width * Map.m_scale * 0.5f;
+    private bool Over(Vector3 p) { var c = transform.position; float h = Half; return Math.Abs(p.x - c.x) <= h && Math.Abs(p.z - c.z) <= h; }
+    private float Height(Vector3 p) { Map.GetWorldHeight(p, out float h); return h; }
+    private float Gap(Vector3 p, float inflate) => Over(p) ? p.y - inflate - Height(p) : float.MaxValue;
+    // the zone's square, as high as its ground reaches (sampled, with room for what terrain tools change)
+    internal override Bounds WorldBounds()
+    {
+        var c = transform.position; float half = Half;
+        var key = new Vector4(c.x, c.y, c.z, half);
+        if (key.Equals(m_boundsKey)) return m_bounds;
+        float lo = float.MaxValue, hi = float.MinValue;
+        for (float x = -half; x <= half; x += half / 4f)
+            for (float z = -half; z <= half; z += half / 4f) { float h = Height(c + new Vector3(x, 0f, z)); lo = Math.Min(lo, h); hi = Math.Max(hi, h); }
+        float room = Heightmap.c_maxLevelDepth + 10f;
+        m_bounds = new Bounds(new Vector3(c.x, (lo + hi) * 0.5f, c.z), new Vector3(half * 2f, hi - lo + room * 2f, half * 2f));
+        m_boundsKey = key;
+        return m_bounds;
+    }
+    internal override Vector3 Closest(Vector3 p)
+    {
+        var c = transform.position; float half = Half;
+        var q = new Vector3(Mathf.Clamp(p.x, c.x - half, c.x + half), p.y, Mathf.Clamp(p.z, c.z - half, c.z + half));
+        float h = Height(q);
+        return q == p && p.y <= h ? p : new Vector3(q.x, h, q.z);
+    }
+    // marched along the ray in steps that shrink as it nears the ground, then the crossing halved down
+    internal override bool RayHit(Vector3 o, Vector3 d, float max, float inflate, out float t, out Vector3 n)
+    {
+        t = 0f; n = Vector3.zero;
+        var b = WorldBounds();
+        float s = 0f;
+        if (!b.Contains(o) && (!b.IntersectRay(new Ray(o, d), out s) || s > max)) return false;
+        float gap = Gap(o + d * s, inflate);
+        if (gap <= 0f) return false;   // starts under the ground: no hit, as the engine's raycast
+        float end = Math.Min(max, s + b.size.magnitude);
+        while (s < end)
+        {
+            float next = Math.Min(end, s + Mathf.Clamp(gap * 0.5f, 0.25f, 4f)), g = Gap(o + d * next, inflate);
+            if (g <= 0f)
+            {
+                for (int i = 0; i < 14; i++) { float m = (s + next) * 0.5f; if (Gap(o + d * m, inflate) > 0f) s = m; else next = m; }
+                t = next; var p = o + d * t;
+                n = new Vector3(Height(p - Vector3.right * 0.5f) - Height(p + Vector3.right * 0.5f), 1f, Height(p - Vector3.forward * 0.5f) - Height(p + Vector3.forward * 0.5f)).normalized;
+                return true;
+            }
+            s = next; gap = g;
+        }
+        return false;
+    }
 }
 
 // a change of the ground: raise, level, smooth, paint; applied to the heightmaps under it when placed
