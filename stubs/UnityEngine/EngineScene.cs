@@ -228,6 +228,7 @@ namespace UnityEngine
             {
                 Time.fixedTime = f + Time.fixedDeltaTime;
                 foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "FixedUpdate");
+                Physics.Move(Time.fixedDeltaTime);
                 Physics.Contacts();
             }
             Time.inFixedTimeStep = false;

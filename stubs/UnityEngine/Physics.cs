@@ -1,5 +1,6 @@
 // The engine's stand-in (UnityEngine): Physics queries answered from the colliders that exist in the scene (sphere, box,
-// capsule and mesh shapes in world space), the Collider family, Rigidbody (its state held, no simulation), RaycastHit, Collision.
+// capsule and mesh shapes in world space), the Collider family, Rigidbody (moved by its velocity each physics step
+// unless kinematic; no gravity or collision response), RaycastHit, Collision.
 using System;
 using System.Collections.Generic;
 
@@ -244,6 +245,8 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        internal static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
+        public Rigidbody() { s_bodies.Add(this); }
         private Vector3? m_com;
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
@@ -356,6 +359,20 @@ namespace UnityEngine
             }
         }
 
+        // The fixed step's motion: a body that is not kinematic moves by its velocity and turns by its angular velocity.
+        internal static void Move(float dt)
+        {
+            Rigidbody.s_bodies.RemoveAll(b => b.m_destroyed);
+            foreach (var b in Rigidbody.s_bodies.ToArray())
+            {
+                if (b.m_destroyed || b.isKinematic || b.IsSleeping() || b.gameObject == null || !b.gameObject.activeInHierarchy) continue;
+                if (b.velocity.sqrMagnitude > 0f) b.transform.position += b.velocity * dt;
+                var w = b.angularVelocity;
+                if (w.sqrMagnitude > 1e-8f && (b.constraints & RigidbodyConstraints.FreezeRotation) == 0)
+                    b.transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized) * b.transform.rotation;
+            }
+        }
+
         private static int s_lastCount;
         private static void s_all_prune() { if (Collider.s_all.Count > 2 * s_lastCount + 256) { Collider.s_all.RemoveAll(c => c.m_destroyed); s_lastCount = Collider.s_all.Count; } }
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
@@ -365,13 +382,16 @@ namespace UnityEngine
             foreach (var c in Collider.s_all.ToArray())
                 if (c.Live && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger)) yield return c;
         }
-        internal static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, QueryTriggerInteraction q, Collider skip = null)
+        // The sweeps that return every hit (startOverlaps) also return what the sphere overlaps where it starts, at
+        // distance 0 with the normal against the sweep, as the engine's do.
+        internal static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, QueryTriggerInteraction q, Collider skip = null, bool startOverlaps = false)
         {
             var l = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1e-12f) return l;
             var d = direction.normalized;
             foreach (var c in Candidates(mask, q))
             {
+                if (startOverlaps && c != skip && radius > 0f && (c.Closest(origin) - origin).sqrMagnitude <= radius * radius) { l.Add(new RaycastHit { m_Collider = c, m_Normal = -d, m_Tri = -1 }); continue; }
                 if (c == skip || !c.RayHit(origin, d, maxDistance, radius, out float t, out var n) || t > maxDistance) continue;
                 var h = new RaycastHit { m_Collider = c, m_Point = origin + d * t - n * radius, m_Normal = n, m_Distance = t };
                 if (c is MeshCollider mc) { h.m_Tri = mc.m_lastTri; h.m_Bary = mc.m_lastBary; } else h.m_Tri = -1;
@@ -395,16 +415,16 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First(Cast(origin, direction, radius, maxDistance, layerMask, q), out hitInfo);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, radius, maxDistance, layerMask, q).ToArray();
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, radius, maxDistance, layerMask, q, null, true).ToArray();
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, q);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(Cast(origin, direction, radius, maxDistance, layerMask, q), results);
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(Cast(origin, direction, radius, maxDistance, layerMask, q, null, true), results);
         public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, q);
         // A capsule sweep, taken as the nearer of the sweeps of its two end spheres.
         private static List<RaycastHit> CapsuleSweep(Vector3 p1, Vector3 p2, float radius, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q)
         {
             var best = new Dictionary<Collider, RaycastHit>();
             foreach (var p in new[] { p1, (p1 + p2) * 0.5f, p2 })
-                foreach (var h in Cast(p, direction, radius, maxDistance, mask, q))
+                foreach (var h in Cast(p, direction, radius, maxDistance, mask, q, null, true))
                     if (!best.TryGetValue(h.collider, out var o) || h.distance < o.distance) best[h.collider] = h;
             var l = new List<RaycastHit>(best.Values); l.Sort((a, b) => a.distance.CompareTo(b.distance)); return l;
         }

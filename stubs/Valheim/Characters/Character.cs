@@ -152,7 +152,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         m_seman.Update(m_nview.GetZDO(), fixedDeltaTime);
-        if (IsDead()) return;
+        if (IsDead()) { if (m_body != null) m_body.linearVelocity = Vector3.zero; return; }
         UpdateGroundContact(fixedDeltaTime);
         UpdateGroundTilt(fixedDeltaTime);
         UpdateMotion(fixedDeltaTime);
@@ -186,7 +186,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             if (pos.y <= ground) { pos.y = ground; if (m_currentVel.y < 0f) m_currentVel.y = 0f; if (!m_onGround) { transform.position = pos; Landed(); } }
             else if (pos.y > ground + 0.1f && m_onGround && m_currentVel.y > 0f) m_onGround = false;
         }
-        transform.position = pos;
+        // a body that is not kinematic is moved there by the physics step, at the velocity that reaches it
+        if (m_body != null && !m_body.isKinematic) m_body.linearVelocity = (pos - transform.position) / dt;
+        else transform.position = pos;
     }
     // The ground under a point: the world's terrain where there is one, else where the character stood.
     protected float GetGroundLevel(Vector3 p)

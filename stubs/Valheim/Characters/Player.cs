@@ -351,7 +351,7 @@ public class Player : Humanoid
     // An attached player stays at the attach point as it moves (a helm on a sailing ship).
     protected override void UpdateMotion(float dt)
     {
-        if (m_attached && m_attachPoint != null) { transform.position = m_attachPoint.position; return; }
+        if (m_attached && m_attachPoint != null) { transform.position = m_attachPoint.position; if (m_body != null) m_body.linearVelocity = Vector3.zero; return; }
         base.UpdateMotion(dt);
     }
     public void AttachStop() { if (!m_attached) return; m_attached = false; m_attachPoint = null; m_attachedToShip = false; if (m_doodadController != null) { m_doodadController.OnUseStop(this); m_doodadController = null; } }

@@ -1,5 +1,5 @@
 // The game's stand-in: vehicles: Ship (sail, speed setting, players on board; its body floats on the
-// water, falls above it and moves by its velocity, as the engine's physics would move it), ShipControlls (the helm),
+// water and falls above it; the engine's physics step moves it by its velocity), ShipControlls (the helm),
 // Vagon (a cart), Sadle (a tamed mount's saddle) and the IDoodadController they share.
 using System;
 using System.Collections.Generic;
@@ -60,9 +60,6 @@ public class Ship : MonoBehaviour, IMonoUpdater
         if (m_body.useGravity) v += Physics.gravity * fixedDeltaTime;
         if (depth > 0f) v += (Vector3.up * depth * 50f - v * 5f) * fixedDeltaTime;
         m_body.linearVelocity = v;
-        transform.position += v * fixedDeltaTime;
-        Vector3 w = m_body.angularVelocity;
-        if (w.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.AngleAxis(w.magnitude * fixedDeltaTime * Mathf.Rad2Deg, w.normalized) * transform.rotation;
     }
     private Vector3 GetSailForce(float sailSize, float dt) => transform.forward * sailSize * m_sailForceFactor * 10f;
     public Speed GetSpeedSetting() => m_speed;
