@@ -113,6 +113,12 @@ internal static class VanillaPrefabs
                     Set(c, "m_enabledObject", fire);
                     if (p[0] == "fire_pit") Set(c, "m_secPerFuel", 5000f);   // a log burns long (the mod's own fallback for this pit)
                 }
+                if (p[1] == "Smelter")
+                {
+                    // the furnace's body, on the pieces' layer, that the crosshair meets
+                    var body = go.AddComponent<BoxCollider>(); body.center = new Vector3(0f, 1f, 0f); body.size = new Vector3(2f, 2f, 2f);
+                    go.layer = LayerMask.NameToLayer("piece");
+                }
                 if (p[1] == "Door")
                 {
                     // the door leaf, on the pieces' layer, that the crosshair and bodies meet
@@ -142,6 +148,7 @@ internal static class VanillaPrefabs
             body.center = new Vector3(0f, 1f, 0f); body.radius = 0.5f; body.height = 2f;
             var ch = Add(go, c[1]);
             Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
+            Set(ch, "m_walkSpeed", 1.5f); Set(ch, "m_speed", 3f); Set(ch, "m_runSpeed", 6f);   // an animal's pace, not the class's defaults
             if (c[2] != "") { Add(go, c[2]); Add(go, "CharacterDrop"); }
             if (c[3] != "") Set(ch, "m_faction", Enum.Parse(typeof(Character.Faction), c[3]));
             go.AddComponent<ZSyncTransform>();
