@@ -258,6 +258,7 @@ namespace MagiaRuniczna.Tests
                 var brew = inv.AddItem("MagiaRuniczna_MiksturaPrzeplywu", 1, 1, 0, 0L, "");   // flow for the link
                 me.UseItem(inv, inv.GetItem(brew.m_shared.m_name), false);
                 Play.Frames(2);
+                AimTests.AimAt(stone.transform.position);
                 Play.Line("press Mouse0");   // laid on the stone's face
                 Play.Frames(2);
                 Func<IList> sites = () => (IList)Mod.Get("MagiaOdynSite", "s_all");
@@ -285,7 +286,7 @@ namespace MagiaRuniczna.Tests
                 if (!held) me.UnequipItem(book, false);
                 if (added) inv.RemoveItem(book);
                 me.SetMouseLook(new Vector2(0f, -looked)); me.transform.rotation = turn; me.transform.position = home;
-                Play.Frames(2);
+                Play.Frames(2); AimTests.Level();
             }
         }
     }

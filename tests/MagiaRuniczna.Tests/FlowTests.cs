@@ -132,13 +132,14 @@ namespace MagiaRuniczna.Tests
             try
             {
                 Play.Frames(2);
+                AimTests.AimAt(wolf.GetCenterPoint());
                 Play.Line("hold Mouse0"); Play.Frames(2); Play.Line("release Mouse0"); Play.Frames(2);
                 float hp = wolf.GetHealth();
                 var hit = new HitData(); hit.m_damage.m_slash = 2f; hit.m_point = wolf.GetCenterPoint(); hit.SetAttacker(p);
                 wolf.Damage(hit);
                 Assert.True(hp - wolf.GetHealth() > 2.3f, "a branded wolf took " + (hp - wolf.GetHealth()) + ", branded: " + Mod.Call("MagiaLmbExtras", "IsBranded", wolf));
             }
-            finally { RuneTests.Restore(); WorldTests.Remove(wolf.gameObject); }
+            finally { RuneTests.Restore(); WorldTests.Remove(wolf.gameObject); AimTests.Level(); }
         }
 
         private static System.Collections.Generic.List<UnityEngine.Object> Live(string type)

@@ -31,11 +31,12 @@ namespace MagiaRuniczna.Tests
             try
             {
                 float before = (float)Mod.Get(zone, "PouredEitr");
+                AimTests.AimAt(circle.transform.position);
                 Play.Line("hold E"); Play.Frames(120); Play.Line("release E"); Play.Frames(5);
                 float after = (float)Mod.Get(zone, "PouredEitr");
                 Assert.True(after > before + 1f, $"poured {before} -> {after}");
             }
-            finally { RuneTests.Restore(); WorldTests.Remove(circle); }
+            finally { RuneTests.Restore(); WorldTests.Remove(circle); AimTests.Level(); }
         }
 
         // A short E on a Rune Pillar opens its panel; Berkano → Osadź sets the rune in its top field, E held

@@ -12,7 +12,7 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class RuneTests
     {
-        private static readonly Dictionary<string, string> s_ids = new Dictionary<string, string>
+        internal static readonly Dictionary<string, string> s_ids = new Dictionary<string, string>
         {
             ["RuneOfHealing"] = "Berkano", ["RuneOfIsaz"] = "Isaz", ["RuneOfLight"] = "Light",
             ["RuneOfShelter"] = "Shelter", ["RuneOfDanceMacabre"] = "Dance", ["RuneOfMannaz"] = "Mannaz",

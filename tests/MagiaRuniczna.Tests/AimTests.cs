@@ -1,0 +1,237 @@
+// Aiming as a player does: the crosshair is the camera's forward ray, the camera sits over the shoulder,
+// and the mouse (the host's `look DX DY`) turns the player and tilts the view. Runes aimed at a creature,
+// at the ground or at a station.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class AimTests
+    {
+        // Turns the view (mouse moves) until the crosshair points at the spot. The crosshair ray runs along the
+        // view from the point the camera stands m_distance behind (over the shoulder), so it aims from there.
+        internal static void AimAt(Vector3 at, int moves = 2)
+        {
+            for (int i = 0; i < moves; i++)
+            {
+                var cam = Camera.main.transform;
+                Vector3 f = cam.forward, to = (at - (cam.position + f * GameCamera.instance.m_distance)).normalized;
+                float yaw = Mathf.DeltaAngle(Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+                float pitch = (Mathf.Asin(to.y) - Mathf.Asin(f.y)) * Mathf.Rad2Deg;
+                Play.Line(string.Format(System.Globalization.CultureInfo.InvariantCulture, "look {0} {1}", yaw, pitch));
+            }
+        }
+        // The view level again, as the tests before it left it.
+        internal static void Level() => Play.Line(string.Format(System.Globalization.CultureInfo.InvariantCulture, "look 0 {0}", Mathf.Asin(Play.Me.GetLookDir().y) * -Mathf.Rad2Deg));
+
+        private static void Ready(string rune, string id) { RuneTests.s_ids[rune] = id; RuneTests.Ready(rune); }
+
+        private static Character Boar(float d)
+        {
+            var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), WorldTests.InFront(d), Quaternion.identity).GetComponent<Character>();
+            Play.Frames(2);
+            for (int i = 0; i < 150 && boar.GetVelocity().magnitude > 0.05f; i++) Play.Frames(1);   // it stands still between its wanderings
+            return boar;
+        }
+
+        // A short click throws the rune's bolt at the boar under the crosshair; the view follows the boar
+        // until the bolt lands.
+        private static bool Throw(Character boar, Func<bool> landed)
+        {
+            AimAt(boar.GetCenterPoint());
+            Play.Line("hold Mouse0"); AimAt(boar.GetCenterPoint()); Play.Line("release Mouse0");
+            for (int i = 0; i < 40 && !landed(); i++) AimAt(boar.GetCenterPoint(), 1);
+            return landed();
+        }
+
+        // Kenaz: the fireball burns the boar.
+        [Fact]
+        public void KenazFireballHurtsABoar()
+        {
+            Ready("RuneOfKenaz", "Kenaz");
+            var boar = Boar(3f);
+            try
+            {
+                float hp = boar.GetHealth();
+                Assert.True(Throw(boar, () => boar == null || boar.GetHealth() < hp), "the boar kept its " + hp + " health");
+            }
+            finally { RuneTests.Restore(); if (boar != null) WorldTests.Remove(boar.gameObject); Level(); }
+        }
+
+        // Tiwaz: the weight bolt strikes the boar (the player reads "Ciężar."). A peaceful animal takes no seal
+        // by the mod's own rule (only an aggressor is fair game), so the hit is what is shown.
+        [Fact]
+        public void TiwazBoltStrikesABoar()
+        {
+            Ready("RuneOfTiwaz", "Tiwaz");
+            var boar = Boar(3f);
+            int m = Play.Mark();
+            try { Assert.True(Throw(boar, () => Play.Since(m).Any(l => l.Contains("Center: Ciężar."))), "the bolt did not strike the boar"); }
+            finally { RuneTests.Restore(); if (boar != null) WorldTests.Remove(boar.gameObject); Level(); }
+        }
+
+        // Ehwaz: LMB held on a boar under the crosshair binds it.
+        [Fact]
+        public void EhwazBindsTheBoarUnderTheCrosshair()
+        {
+            Ready("RuneOfEhwaz", "Ehwaz");
+            var boar = Boar(3f);
+            try
+            {
+                AimAt(boar.GetCenterPoint());
+                Play.Line("hold Mouse0");
+                for (int i = 0; i < 300 && boar.GetComponent("EhwazBond") == null; i++) AimAt(boar.GetCenterPoint(), 1);
+                Play.Line("release Mouse0");
+                Assert.NotNull(boar.GetComponent("EhwazBond"));
+            }
+            finally { RuneTests.Restore(); if (boar != null) WorldTests.Remove(boar.gameObject); Level(); }
+        }
+
+        // The ground d m in front of the player.
+        private static Vector3 Ground(float d)
+        {
+            var at = WorldTests.InFront(d);
+            at.y = ZoneSystem.instance.GetGroundHeight(at);
+            return at;
+        }
+        private static bool OnGround(Vector3 at, Vector3 spot, float above = 0f) => Mathf.Abs(at.y - above - ZoneSystem.instance.GetGroundHeight(at)) < 0.5f && Vector3.Distance(at - Vector3.up * above, spot) < 1.5f;
+        private static List<UnityEngine.Object> Live(string type) => UnityEngine.Object.FindObjectsOfType(Type.GetType(type + ", MagiaRuniczna", true)).ToList();
+
+        // The drawing pen follows the mouse (18 screen px a unit); it moves in short steps to the point.
+        private static void PenTo(ref Vector2 pen, Vector2 to)
+        {
+            int n = Mathf.CeilToInt((to - pen).magnitude / 8f);
+            var step = (to - pen) / n / 18f;
+            for (int i = 0; i < n; i++) Play.Line(string.Format(System.Globalization.CultureInfo.InvariantCulture, "look {0} {1}", step.x, step.y));
+            pen = to;
+        }
+
+        // The view pitched down, a pentagram drawn in one stroke with LeftAlt + LMB is laid (E) flat on the
+        // ground; five ritual torches at its points count for the star ritual.
+        [Fact]
+        public void PentagramLaidFlatOnTheGroundCountsFiveTorches()
+        {
+            RuneTests.Ready("RuneOfHealing");
+            var signs = Live("MagiaRuniczna.MagiaGlyphWorld");
+            var torches = new List<GameObject>();
+            try
+            {
+                var spot = Ground(4f);
+                AimAt(spot);
+                Vector2 pen = Vector2.zero;
+                Func<int, Vector2> point = i => new Vector2(Mathf.Cos(Mathf.PI / 2f + i * Mathf.PI * 0.4f), Mathf.Sin(Mathf.PI / 2f + i * Mathf.PI * 0.4f)) * 150f;
+                Play.Line("hold LeftAlt");
+                PenTo(ref pen, point(0));
+                Play.Line("hold Mouse0");
+                foreach (int i in new[] { 2, 4, 1, 3, 0 }) PenTo(ref pen, point(i));
+                Play.Line("release Mouse0");
+                Play.Line("release LeftAlt");
+                Play.Line("press E");
+                var glyph = (Component)Live("MagiaRuniczna.MagiaGlyphWorld").Except(signs).Single();
+                Assert.True(OnGround(glyph.transform.position, spot), "the pentagram lies at " + glyph.transform.position + ", the ground ahead at " + spot);
+                Assert.True(Mathf.Abs(Vector3.Dot(glyph.transform.forward, Vector3.up)) > 0.9f, "the pentagram stands at " + glyph.transform.forward);
+                var zdo = glyph.GetComponent<ZNetView>().GetZDO();
+                foreach (var v in (Vector3[])Mod.Call("MagiaStarRitual", "Vertices", zdo))
+                    torches.Add(WorldTests.Build("MagiaRuniczna_PochodniaRytualna", new Vector3(v.x, ZoneSystem.instance.GetGroundHeight(v), v.z)));
+                Play.Frames(20);   // the ritual looks for torches twice a second
+                Assert.Equal(5, ((IList)Mod.Call("MagiaStarRitual", "Torches", zdo)).Count);
+            }
+            finally
+            {
+                RuneTests.Restore(); Level();
+                foreach (var t in torches) WorldTests.Remove(t);
+                foreach (var g in Live("MagiaRuniczna.MagiaGlyphWorld").Except(signs)) WorldTests.Remove(((Component)g).gameObject);
+            }
+        }
+
+        // Berkano: with the view on the ground ahead, E during the charge lays the healing circle there (its glyph
+        // stands 1.15 m over the ground).
+        [Fact]
+        public void BerkanoCircleIsLaidOnTheGroundAhead()
+        {
+            RuneTests.Ready("RuneOfHealing");
+            var zones = Live("RuneOfHealing.HealZone");
+            try
+            {
+                var spot = Ground(5f);
+                AimAt(spot);
+                Play.Line("hold Mouse0"); Play.Frames(10); Play.Line("press E"); Play.Frames(150); Play.Line("release Mouse0");
+                var zone = (Component)Live("RuneOfHealing.HealZone").Except(zones).Single();
+                Assert.True(OnGround(zone.transform.position, spot, 1.15f), "the circle lies at " + zone.transform.position + ", the ground ahead at " + spot);
+            }
+            finally { RuneTests.Restore(); Level(); foreach (var z in Live("RuneOfHealing.HealZone").Except(zones)) WorldTests.Remove(((Component)z).gameObject); }
+        }
+
+        // Pertho: the wheel picks Respawn, and LMB held with the view on the ground ahead lays the respawn sign there.
+        [Fact]
+        public void PerthoLaysItsSignOnTheGround()
+        {
+            Ready("RuneOfPertho", "Pertho");
+            var signs = Live("RuneOfPertho.PerthoSign");
+            var mode = Type.GetType("RuneOfPertho.PerthoState, MagiaRuniczna", true).GetField("Mode", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            int was = (int)mode.GetValue(null);
+            try
+            {
+                for (int i = 0; i < 3 && (int)mode.GetValue(null) != 1; i++) Play.Line("wheel -1");   // the wheel picks the Respawn row
+                Assert.Equal(1, (int)mode.GetValue(null));
+                var spot = Ground(4f);
+                AimAt(spot);
+                Play.Line("hold Mouse0");
+                for (int i = 0; i < 600 && !Live("RuneOfPertho.PerthoSign").Except(signs).Any(); i++) Play.Frames(1);
+                Play.Line("release Mouse0");
+                var sign = (Component)Live("RuneOfPertho.PerthoSign").Except(signs).Single();
+                Assert.True(OnGround(sign.transform.position, spot), "the sign stands at " + sign.transform.position + ", the ground ahead at " + spot);
+            }
+            finally { Play.Line("release Mouse0"); mode.SetValue(null, was); RuneTests.Restore(); Level(); foreach (var g in Live("RuneOfPertho.PerthoSign").Except(signs)) WorldTests.Remove(((Component)g).gameObject); }
+        }
+
+        // Fehu: LMB held on a blast furnace under the crosshair sends the stream to it (it tells the furnace is idle).
+        [Fact]
+        public void FehuStreamReachesTheFurnaceUnderTheCrosshair()
+        {
+            Ready("RuneOfFehu", "Fehu");
+            var furnace = WorldTests.Build("blastfurnace", WorldTests.InFront(4f));
+            try
+            {
+                AimAt(furnace.transform.position + Vector3.up);
+                Play.Line("hold Mouse0"); Play.Frames(10);
+                var hints = ((IDictionary)Mod.Get("MagiaHintHud", "s_entries")).Values.Cast<object>().Select(e => (string)Mod.Get(e, "Text")).ToList();
+                Play.Line("release Mouse0");
+                Assert.True(hints.Any(h => h.Contains("Piec hutniczy teraz nie pracuje")), "hints: " + string.Join(" | ", hints));
+            }
+            finally { Play.Line("release Mouse0"); RuneTests.Restore(); Level(); WorldTests.Remove(furnace); }
+        }
+
+        private static object Cloud() => Type.GetType("RuneOfRaidho.RaidhoCloudFlight, MagiaRuniczna", true).GetField("Local", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+
+        // Raidho: LMB held raises the cloud under the feet; W then carries the player forward on it.
+        [Fact]
+        public void RaidhoCloudCarriesThePlayerForwardOnW()
+        {
+            Ready("RuneOfRaidho", "Raidho");
+            var p = Play.Me;
+            var home = p.transform.position;
+            try
+            {
+                Play.Line("hold Mouse0");
+                for (int i = 0; i < 200 && Cloud() == null; i++) Play.Frames(1);
+                Play.Line("release Mouse0");
+                Assert.NotNull(Cloud());
+                var from = p.transform.position; var fwd = p.transform.forward;
+                Play.Line("hold W"); Play.Frames(60); Play.Line("release W");
+                Assert.True(Vector3.Dot(p.transform.position - from, fwd) > 2f, "the cloud stayed at " + from + " -> " + p.transform.position);
+            }
+            finally
+            {
+                var cloud = Cloud();
+                if (cloud != null) Mod.Call(cloud, "Release");
+                RuneTests.Restore(); Play.Frames(30); p.transform.position = home; Play.Frames(2);
+            }
+        }
+    }
+}
