@@ -34,8 +34,8 @@ namespace MagiaRuniczna.Tests
         private static Character Boar(float d)
         {
             var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), WorldTests.InFront(d), Quaternion.identity).GetComponent<Character>();
-            Play.Frames(2);
-            for (int i = 0; i < 150 && boar.GetVelocity().magnitude > 0.05f; i++) Play.Frames(1);   // it stands still between its wanderings
+            Play.Frames(32);
+            for (int i = 0, still = 0; i < 300 && still < 15; i++) { Play.Frames(1); still = boar.GetVelocity().magnitude < 0.05f ? still + 1 : 0; }   // it stands still between its wanderings
             return boar;
         }
 
@@ -190,19 +190,19 @@ namespace MagiaRuniczna.Tests
             finally { Play.Line("release Mouse0"); mode.SetValue(null, was); RuneTests.Restore(); Level(); foreach (var g in Live("RuneOfPertho.PerthoSign").Except(signs)) WorldTests.Remove(((Component)g).gameObject); }
         }
 
-        // Fehu: LMB held on a blast furnace under the crosshair sends the stream to it (it tells the furnace is idle).
+        // Fehu: LMB held on a smelter under the crosshair sends the stream to it (it tells the smelter is idle).
         [Fact]
-        public void FehuStreamReachesTheFurnaceUnderTheCrosshair()
+        public void FehuStreamReachesTheSmelterUnderTheCrosshair()
         {
             Ready("RuneOfFehu", "Fehu");
-            var furnace = WorldTests.Build("blastfurnace", WorldTests.InFront(4f));
+            var furnace = WorldTests.Build("smelter", WorldTests.InFront(4f));
             try
             {
                 AimAt(furnace.transform.position + Vector3.up);
                 Play.Line("hold Mouse0"); Play.Frames(10);
                 var hints = ((IDictionary)Mod.Get("MagiaHintHud", "s_entries")).Values.Cast<object>().Select(e => (string)Mod.Get(e, "Text")).ToList();
                 Play.Line("release Mouse0");
-                Assert.True(hints.Any(h => h.Contains("Piec hutniczy teraz nie pracuje")), "hints: " + string.Join(" | ", hints));
+                Assert.True(hints.Any(h => h.Contains("Piec teraz nie pracuje")), "hints: " + string.Join(" | ", hints));
             }
             finally { Play.Line("release Mouse0"); RuneTests.Restore(); Level(); WorldTests.Remove(furnace); }
         }

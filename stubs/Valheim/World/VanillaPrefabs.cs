@@ -147,12 +147,6 @@ internal static class VanillaPrefabs
                     Set(c, "m_enabledObject", fire);
                     if (p[0] == "fire_pit") Set(c, "m_secPerFuel", 5000f);   // a log burns long (the mod's own fallback for this pit)
                 }
-                if (p[1] == "Smelter")
-                {
-                    // the furnace's body, on the pieces' layer, that the crosshair meets
-                    var body = go.AddComponent<BoxCollider>(); body.center = new Vector3(0f, 1f, 0f); body.size = new Vector3(2f, 2f, 2f);
-                    go.layer = LayerMask.NameToLayer("piece");
-                }
                 if (p[1] == "Door")
                 {
                     // the door leaf, on the pieces' layer, that the crosshair and bodies meet
