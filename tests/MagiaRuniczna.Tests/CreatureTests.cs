@@ -43,7 +43,11 @@ namespace MagiaRuniczna.Tests
         internal static void CloseGrimoire()
         {
             Play.Frames(1);
-            if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");
+            if ((bool)Mod.Get("GrimuarUI", "IsOpen"))
+            {
+                foreach (var back in GUI.Shown.Where(s => s.Value.StartsWith("«")).Take(1).ToList()) ClickAt(back.Key);   // back to the book's pages, where the next opening starts
+                Play.Line("press Escape");
+            }
             if (Menu.IsVisible()) Menu.instance.Hide();
             Play.Frames(1);
         }
