@@ -149,7 +149,7 @@ namespace MagiaRuniczna.Tests
             {
                 for (int i = 0; i < cfgs.Length; i++) cfgs[i].Value = was[i];
                 WorldTests.Remove(shrine);
-                if (elemental != null && !elemental.IsDead()) WorldTests.Remove(elemental.gameObject);
+                foreach (var c in Character.GetAllCharacters().Where(c => !before.Contains(c)).ToList()) WorldTests.Remove(c.gameObject);   // every elemental the rolls brought
                 me.GetSEMan().RemoveStatusEffect(ward);
                 if (inv.CountItems(ess) > had) inv.RemoveItem(ess, inv.CountItems(ess) - had);
                 me.transform.position = home;
