@@ -1,8 +1,9 @@
 // The start's loader: does what BepInEx does for the game. It finds every [BepInPlugin] class in
 // Jotunn.dll and MagiaRuniczna.dll, orders them by their [BepInDependency] attributes (a plug-in whose
 // hard dependency is absent is not loaded, and the log says why; soft ones only order), creates each
-// on its own GameObject (Awake), starts the game's stand-in world, and runs the engine's frame loop
-// (Start before the first Update). Tests start the plug-ins through this same loader.
+// on its own GameObject (Awake), brings up the game's start menu and stays in it a while as a player does
+// (a plug-in may start its own world from there), then starts the game's stand-in world, and runs the
+// engine's frame loop (Start before the first Update). Tests start the plug-ins through this same loader.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -98,10 +99,29 @@ namespace Host
             }
             foreach (var s in Skipped) Log.LogWarning("Not loaded: " + s);
             Log.LogInfo($"{Loaded.Count} plug-ins loaded");
+            float loaded = Time.realtimeSinceStartup;
             RunFrames(1);   // each plug-in's Start, before the game's world comes up
-            GameWorld.Start();
+            GameWorld.Start();   // the start menu
+            StayInMenu(loaded);
+            if (Application.isQuitting) return;
+            GameWorld.EnterWorld();
             var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType?.Name + "." + m.Name).OrderBy(n => n, StringComparer.Ordinal).ToList();
             Log.LogInfo($"Harmony patches applied to {patched.Count} game methods" + (patched.Count > 0 ? ": " + string.Join(", ", patched) : ""));
+        }
+
+        // The player stays in the start menu MenuSeconds of real time after the plug-ins loaded, at the
+        // game's pace, then MenuFrames frames more, unless the game quits or a plug-in starts a world.
+        public static float MenuSeconds = 6.5f;
+        public static int MenuFrames = 150;
+        private static void StayInMenu(float since)
+        {
+            for (int after = 0; GameWorld.InMenu && !Application.isQuitting && after < MenuFrames;)
+            {
+                RunFrames(1);
+                if (Time.realtimeSinceStartup - since < MenuSeconds) System.Threading.Thread.Sleep(30);
+                else after++;
+            }
+            Log.LogInfo(Application.isQuitting ? "The game quit in the start menu" : GameWorld.InMenu ? "The player starts the world from the start menu" : "A plug-in started its world from the start menu");
         }
 
         public static void RunFrames(int n, float dt = 1f / 30f)

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided }
-    public enum GraphicsDeviceType { Null = 4, Metal = 16 }
+    public enum GraphicsDeviceType { Null = 4, Metal = 16, Vulkan = 21 }
     public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
     public enum IndexFormat { UInt16, UInt32 }
@@ -212,7 +212,7 @@ namespace UnityEngine
     // Headless: no graphics device, nothing is drawn.
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
         public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.None;
     }
 

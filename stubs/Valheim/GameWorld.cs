@@ -1,6 +1,7 @@
-// The game's stand-in: the host's door into it. Start brings up the world the way the game does once
-// the mod loader has run (its singletons and their Awake, the world, a local Player, the HUD); TypeLine
-// passes a line typed by the player to the game's console. Each part of the stand-in adds its share
+// The game's stand-in: the host's door into it. Start brings up the start menu the way the game does once
+// the mod loader has run; EnterWorld then starts the world from it, unless a plug-in already did (its
+// singletons and their Awake, the world, a local Player, the HUD); TypeLine passes a line typed by the
+// player to the game's console. Each part of the stand-in adds its share
 // through the partial hooks below.
 using System;
 
@@ -12,7 +13,14 @@ internal static partial class GameWorld
     {
         if (Started) return;
         Started = true;
-        StartWorld();        // network, scene, object database, zones, environment (World/ files)
+        StartWorld();        // the start menu, with the game's prefabs (World/ files)
+    }
+
+    internal static bool InMenu => FejdStartup.instance != null;
+
+    internal static void EnterWorld()
+    {
+        if (InMenu) FejdStartup.instance.StartWorld();   // network, scene, object database, zones, environment
         StartCharacters();   // the local Player (Characters/ files)
         StartUi();           // HUD, map, inventory screen, console (Ui/ files)
     }

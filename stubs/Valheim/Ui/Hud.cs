@@ -94,6 +94,7 @@ public class Hud : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.F3) && Input.GetKey(KeyCode.LeftControl)) m_userHidden = !m_userHidden;
         m_rootObject.SetActive(!m_userHidden);
         Player player = Player.m_localPlayer;
+        UpdateBlackScreen(player, Time.deltaTime);
         if (player == null) return;
         UpdateHealth(player);
         UpdateFood(player);
@@ -107,6 +108,16 @@ public class Hud : MonoBehaviour
     public void LateUpdate()
     {
         if (Player.m_localPlayer != null && IsPieceSelectionVisible() && UiParts.TakeEscape()) HidePieceSelection();
+    }
+
+    // The loading screen: black while there is no live player or it is teleporting; it fades out and
+    // switches off once the local player stands in the world.
+    private void UpdateBlackScreen(Player player, float dt)
+    {
+        bool black = player == null || player.IsDead() || player.IsTeleporting();
+        if (black) m_loadingScreen.gameObject.SetActive(true);
+        m_loadingScreen.alpha = Mathf.MoveTowards(m_loadingScreen.alpha, black ? 1f : 0f, dt);
+        if (!black && m_loadingScreen.alpha <= 0f) m_loadingScreen.gameObject.SetActive(false);
     }
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;

@@ -46,6 +46,7 @@ public class MessageHud : MonoBehaviour
         m_messageText = UiParts.Part<TextMeshProUGUI>(this, "TopLeftMessage");
         m_messageCenterText = UiParts.Part<TextMeshProUGUI>(this, "CenterMessage");
         m_unlockText = UiParts.Part<TextMeshProUGUI>(this, "UnlockMessage");
+        m_messageText.font = m_messageCenterText.font = m_unlockText.font = UiParts.GameFont;   // the messages in the game's font
     }
 
     public void OnDestroy()

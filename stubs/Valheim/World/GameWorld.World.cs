@@ -1,5 +1,6 @@
 // The game's stand-in: the world part of the start, as the game goes: the start menu (FejdStartup and
-// its object database, a copy of the game's) comes up first; starting a world then unloads it and
+// its object database, a copy of the game's) comes up first; starting a world (the player's, or one a plug-in
+// sets up from the menu: profile, world, server, LoadMainScene) then unloads it and
 // loads the main scene, whose singletons stand on one object (the network as server, the scene with
 // its prefabs, the object database, zones, environment, the session...) so each Awake runs with the
 // prefab lists filled. The vanilla prefabs stand in a hidden holder.
@@ -33,7 +34,6 @@ internal static partial class GameWorld
         Menu.AddComponent<ObjectDB>();
         Menu.AddComponent<FejdStartup>();
         Menu.SetActive(true);                 // the menu's ObjectDB, then FejdStartup takes the game's lists
-        FejdStartup.instance.StartWorld();    // the player starts the world
     }
 
     // the main scene: the menu goes, the game's singletons come

@@ -267,9 +267,18 @@ public class World
     }
 }
 
-// where the game keeps its saves
+// where the game keeps its saves: the folder given after -savedir on the game's command line, else the player's data folder
 public static class SaveSystem
 {
-    public static string GetWorldsSaveRootPath(FileHelpers.FileSource source) => Path.Combine(Application.persistentDataPath, source == FileHelpers.FileSource.Legacy ? "worlds" : "worlds_local");
-    public static string GetCharactersSaveRootPath(FileHelpers.FileSource source) => Path.Combine(Application.persistentDataPath, source == FileHelpers.FileSource.Legacy ? "characters" : "characters_local");
+    public static string GetWorldsSaveRootPath(FileHelpers.FileSource source) => Path.Combine(SaveDataPath, source == FileHelpers.FileSource.Legacy ? "worlds" : "worlds_local");
+    public static string GetCharactersSaveRootPath(FileHelpers.FileSource source) => Path.Combine(SaveDataPath, source == FileHelpers.FileSource.Legacy ? "characters" : "characters_local");
+    private static string SaveDataPath
+    {
+        get
+        {
+            string[] a = Environment.GetCommandLineArgs();
+            int i = Array.FindIndex(a, x => string.Equals(x, "-savedir", StringComparison.OrdinalIgnoreCase));
+            return i >= 0 && i + 1 < a.Length ? Path.GetFullPath(a[i + 1]) : Application.persistentDataPath;
+        }
+    }
 }
