@@ -16,7 +16,7 @@ namespace Jotunn.Managers
         private static PrefabManager s_instance;
         public static PrefabManager Instance => s_instance ??= new PrefabManager();
 
-        // Fired once the game's vanilla prefabs exist (ZNetScene and ObjectDB awake), before registration.
+        // Fired once the game's vanilla prefabs exist (the start menu's object database), before registration.
         public static event Action OnVanillaPrefabsAvailable;
         // Fired after the custom prefabs were put into ZNetScene.
         public static event Action OnPrefabsRegistered;

@@ -1,6 +1,7 @@
 // Replacement for the Jotunn library: where the managers meet the game's stand-in. Main's Awake patches
-// the game's methods with Harmony, as the library does: when ZNetScene and ObjectDB have awoken, the
-// vanilla prefabs are there (OnVanillaPrefabsAvailable), then the custom prefabs, items, recipes, status
+// the game's methods with Harmony, as the library does: once the start menu has copied the game's object
+// database, the vanilla prefabs are there (OnVanillaPrefabsAvailable); when ZNetScene and ObjectDB have
+// awoken, the custom prefabs, items, recipes, status
 // effects and pieces go into ZNetScene, ObjectDB and the piece tables (OnPrefabsRegistered,
 // OnItemsRegistered, OnPiecesRegistered); ZoneSystem gets the vegetation, the console the commands, and
 // Localization.Localize the plug-ins' $tokens.
@@ -33,6 +34,7 @@ namespace Jotunn
             s_harmony = new Harmony(Main.ModGuid);
             Patch(typeof(ZNetScene), "Awake", postfix: nameof(SceneAwake));
             Patch(typeof(ObjectDB), "Awake", postfix: nameof(DbAwake));
+            Patch(typeof(ObjectDB), "CopyOtherDB", postfix: nameof(MenuDbCopied));
             Patch(typeof(ZoneSystem), "Awake", postfix: nameof(ZonesAwake));
             Patch(typeof(Localization), "Localize", prefix: nameof(LocalizePrefix), args: new[] { typeof(string) });
         }
@@ -48,6 +50,8 @@ namespace Jotunn
 
         private static void SceneAwake(ZNetScene __instance) { s_scene = __instance; TryRegister(); }
         private static void DbAwake(ObjectDB __instance) { s_db = __instance; TryRegister(); }
+        // The start menu copies the game's database: the vanilla prefabs are in memory from then on.
+        private static void MenuDbCopied() { if (!s_vanillaFired) { s_vanillaFired = true; PrefabManager.FireVanillaPrefabsAvailable(); } }
 
         private static void ZonesAwake()
         {
