@@ -43,7 +43,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isBatchMode { get; set; } = true;
+        public static bool isBatchMode { get; set; }
         public static bool isFocused { get; set; } = true;
         public static string version { get; set; } = "0.0.0";
         public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "persistent");

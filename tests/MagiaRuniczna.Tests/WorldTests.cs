@@ -115,7 +115,7 @@ namespace MagiaRuniczna.Tests
                 for (int a = 0; a < 16 && !found; a++)
                 {
                     float x = r * Mathf.Cos(a * 0.3927f), z = r * Mathf.Sin(a * 0.3927f), h = wg.GetHeight(x, z);
-                    if (h > water + 1f && (bool)Mod.Call("UpiornyGonRules", "Pick", x, z, water, height, 0f, 0f, 0f, 0f, 0f))
+                    if (h > water + 1f && Enumerable.Range(0, 8).All(k => (bool)Mod.Call("UpiornyGonRules", "Pick", x, z, water, height, k * 0.049f, 0f, 0f, 0f, 0f)))   // whatever way the hunt looks first
                     { shore = new Vector3(x, h, z); found = true; }
                 }
             Assert.True(found, "no shore in the world");
