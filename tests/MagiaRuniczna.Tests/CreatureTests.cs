@@ -43,6 +43,8 @@ namespace MagiaRuniczna.Tests
         internal static void CloseGrimoire()
         {
             Play.Frames(1);
+            var back = GUI.Shown.FirstOrDefault(t => t.Value.StartsWith("«"));   // back to the book's pages, where the next one opens it
+            if ((bool)Mod.Get("GrimuarUI", "IsOpen") && back.Value != null) Play.ClickAt(back.Key);
             if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");
             if (Menu.IsVisible()) Menu.instance.Hide();
             Play.Frames(1);

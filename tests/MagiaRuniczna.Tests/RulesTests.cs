@@ -60,6 +60,7 @@ namespace MagiaRuniczna.Tests
             try
             {
                 me.transform.position = shore;
+                me.SetGodMode(true);   // the admin's god mode: the hunt's waves don't kill the player
                 Play.Frames(2);
                 CreatureTests.WorldButton("Upiorny Gon", "Wild Hunt", "Przywołaj (test)");
                 CreatureTests.CloseGrimoire();
@@ -74,6 +75,7 @@ namespace MagiaRuniczna.Tests
                 CreatureTests.CloseGrimoire();
                 Mod.Call("UpiornyGon", "Cancel");
                 Host.Loader.RunFrames(60, 1f);
+                me.SetGodMode(false);
                 me.transform.position = home; env.m_debugTimeOfDay = false;
                 Play.Frames(2);
             }
