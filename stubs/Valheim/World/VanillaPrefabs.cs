@@ -72,6 +72,8 @@ internal static class VanillaPrefabs
         new[] { "wood_floor_1x1", "" }, new[] { "wood_beam", "" }, new[] { "wood_wall_half", "" }, new[] { "wood_door", "Door" },
         new[] { "smelter", "Smelter" }, new[] { "charcoal_kiln", "Smelter" }, new[] { "eitrrefinery", "Smelter" }, new[] { "piece_spinningwheel", "Smelter" },
         new[] { "windmill", "Windmill" },
+        new[] { "wood_wall_roof_45", "" }, new[] { "wood_roof_45", "" }, new[] { "wood_roof_top_45", "" }, new[] { "wood_wall_roof_top_45", "" },
+        new[] { "wood_beam_45", "" }, new[] { "wood_pole", "" }, new[] { "wood_gate", "Door" },
     };
     // name, character kind (Humanoid or Character), AI, faction (none: the wild animals'), health, the world key its death sets (bosses)
     private static readonly string[][] s_creatures =
@@ -182,6 +184,7 @@ internal static class VanillaPrefabs
             body.center = new Vector3(0f, 1f, 0f); body.radius = 0.5f; body.height = 2f;
             var ch = Add(go, c[1]);
             Set(ch, "m_name", "$enemy_" + c[0].ToLowerInvariant());
+            Set(ch, "m_walkSpeed", 1.5f); Set(ch, "m_speed", 3f); Set(ch, "m_runSpeed", 6f);   // an animal's pace, not the class's defaults
             if (c[2] != "") { Add(go, c[2]); Add(go, "CharacterDrop"); }
             if (c[3] != "") Set(ch, "m_faction", Enum.Parse(typeof(Character.Faction), c[3]));
             Set(ch, "m_health", float.Parse(c[4]));
