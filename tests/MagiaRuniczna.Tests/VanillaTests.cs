@@ -11,21 +11,35 @@ namespace MagiaRuniczna.Tests
     public class VanillaTests
     {
         private static string Token(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-        // The player's blow that ends a creature; what it drops is counted and taken away.
+        // The player kills a creature as a player does: an iron sledge on the bar, its key takes it in hand, the
+        // creature stands in front, Mouse0 is held until it dies (the host's clock runs in half seconds: swings
+        // wait on stamina, and a hurt creature flees and comes back). What it drops is counted and taken away.
         private static int Kill(string creature, Func<ItemDrop, bool> count = null)
         {
+            var p = Play.Me; var inv = p.GetInventory();
             var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
-            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(creature), WorldTests.InFront(4f), Quaternion.identity);
-            Play.Frames(1);
-            var hit = new HitData(); hit.m_damage.m_slash = 100000f; hit.m_point = go.transform.position; hit.SetAttacker(Play.Me);
-            go.GetComponent<Character>().Damage(hit);
-            Play.Frames(1);
-            var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(before).ToList();
-            int n = count == null ? 0 : drops.Where(count).Sum(d => d.m_itemData.m_stack);
-            if (go != null) ZNetScene.instance.Destroy(go);
-            foreach (var d in drops) ZNetScene.instance.Destroy(d.gameObject);
-            Play.Frames(1);
-            return n;
+            var at = Free(inv, true);
+            var sledge = inv.AddItem("SledgeIron", 1, 1, 0, 0L, "", at, false, false, false);
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(creature), WorldTests.InFront(2f), Quaternion.identity);
+            var ch = go.GetComponent<Character>();
+            try
+            {
+                Play.Line("press Alpha" + (at.x + 1));
+                Play.Line("hold Mouse0");
+                for (int i = 0; i < 4000 && !ch.IsDead(); i++) Host.Loader.RunFrames(1, 0.5f);
+                Assert.True(ch.IsDead(), creature + " still has " + ch.GetHealth() + " health");
+                var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(before).ToList();
+                int n = count == null ? 0 : drops.Where(count).Sum(d => d.m_itemData.m_stack);
+                foreach (var d in drops) ZNetScene.instance.Destroy(d.gameObject);
+                return n;
+            }
+            finally
+            {
+                Play.Line("release Mouse0");
+                p.UnequipItem(sledge); inv.RemoveItem(sledge);
+                if (go != null) ZNetScene.instance.Destroy(go);
+                for (int i = 0; i < 40 && p.GetStamina() < p.GetMaxStamina(); i++) Host.Loader.RunFrames(1, 0.5f);
+            }
         }
         // A free place on the bar (row 1–8) or below it.
         private static Vector2i Free(Inventory inv, bool bar) =>
@@ -132,7 +146,7 @@ namespace MagiaRuniczna.Tests
             finally { zs.RemoveGlobalKey("mr_defeated_frozenking"); Mod.Call("MagiaKall4166Rules", "ResetForTest"); }
         }
 
-        // The player dies: what is on the bar (row 1–8) comes back with them, the rest lies in their grave,
+        // The player dies (a blow dealt by the test: no creature of the stand-in carries a weapon): what is on the bar (row 1–8) comes back with them, the rest lies in their grave,
         // and E on the grave takes it back.
         [Fact]
         public void OnDeathTheBarStaysAndTheRestLiesInTheGrave()

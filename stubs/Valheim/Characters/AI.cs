@@ -243,7 +243,8 @@ public class MonsterAI : BaseAI
             var enemy = FindEnemy();
             if (enemy != null) { SetTarget(enemy); }
         }
-        if (m_fleeIfLowHealth > 0f && m_character.GetHealthPercentage() < m_fleeIfLowHealth && m_targetCreature != null) { Flee(dt, m_targetCreature.transform.position); return true; }
+        // low on health it flees while its last hurt is fresh, then comes back
+        if (m_fleeIfLowHealth > 0f && m_character.GetHealthPercentage() < m_fleeIfLowHealth && m_timeSinceHurt < 20f && m_targetCreature != null) { Flee(dt, m_targetCreature.transform.position); return true; }
         if (m_targetCreature != null)
         {
             m_lastKnownTargetPos = m_targetCreature.transform.position;

@@ -183,7 +183,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (!m_flying)
         {
             float ground = GetGroundLevel(pos);
-            if (pos.y <= ground) { pos.y = ground; if (m_currentVel.y < 0f) m_currentVel.y = 0f; if (!m_onGround) { transform.position = pos; Landed(); } }
+            // a creature on its feet keeps to the ground down a slope too
+            if (pos.y <= ground || (!IsPlayer() && m_onGround && m_currentVel.y <= 0f && pos.y - ground < 2f)) { pos.y = ground; if (m_currentVel.y < 0f) m_currentVel.y = 0f; if (!m_onGround) { transform.position = pos; Landed(); } }
             else if (pos.y > ground + 0.1f && m_onGround && m_currentVel.y > 0f) m_onGround = false;
         }
         transform.position = pos;

@@ -43,6 +43,14 @@ internal static class VanillaPrefabs
         new[] { "Raspberry", "7", "20", "0", "600" }, new[] { "Blueberries", "8", "25", "0", "600" }, new[] { "Cloudberry", "13", "40", "0", "900" },
         new[] { "Honey", "8", "35", "0", "900" }, new[] { "MushroomMagecap", "25", "25", "25", "900" },
     };
+    // the weapons: name, skill, attack (Attack.AttackType by name), its animation, range (m), stamina, then their damages (type, value)
+    private static readonly string[][] s_weapons =
+    {
+        new[] { "MaceIron", "Clubs", "Horizontal", "swing_axe", "2.2", "14", "blunt", "55" }, new[] { "SpearBronze", "Spears", "Horizontal", "spear_poke", "2.5", "12", "pierce", "35" },
+        new[] { "SledgeIron", "Clubs", "Vertical", "swing_sledge", "2.6", "22", "blunt", "70" }, new[] { "SledgeStagbreaker", "Clubs", "Vertical", "swing_sledge", "2.6", "18", "blunt", "20", "lightning", "5" },
+        new[] { "skeleton_mace", "Clubs", "Horizontal", "swing_axe", "2", "10", "blunt", "12" }, new[] { "SpearFlint", "Spears", "Horizontal", "spear_poke", "2.5", "10", "pierce", "20" },
+        new[] { "CrossbowArbalest", "Crossbows", "Projectile", "crossbow_fire", "0", "0", "pierce", "110" },
+    };
     // the meads (stack 10) and the bases the fermenter turns into them
     private static readonly string[][] s_meads =
     {
@@ -103,6 +111,8 @@ internal static class VanillaPrefabs
         var byName = new Dictionary<string, GameObject>();
         var foods = new Dictionary<string, string[]>();
         foreach (var f in s_foods) foods[f[0]] = f;
+        var weapons = new Dictionary<string, string[]>();
+        foreach (var w in s_weapons) weapons[w[0]] = w;
         var all = new List<string[]>(s_items);
         foreach (var m in s_meads) { all.Add(new[] { m[0], "Consumable", "10" }); all.Add(new[] { m[1], "Material", "10" }); }
         foreach (var it in all)
@@ -120,6 +130,18 @@ internal static class VanillaPrefabs
             {
                 Set(shared, "m_food", float.Parse(fv[1])); Set(shared, "m_foodStamina", float.Parse(fv[2]));
                 Set(shared, "m_foodEitr", float.Parse(fv[3])); Set(shared, "m_foodBurnTime", float.Parse(fv[4]));
+            }
+            if (weapons.TryGetValue(it[0], out var wv))
+            {
+                // what a swing reads: the skill it trains, the attack and its damages
+                SetEnum(shared, "m_skillType", wv[1]);
+                var attack = Get(shared, "m_attack");
+                SetEnum(attack, "m_attackType", wv[2]); Set(attack, "m_attackAnimation", wv[3]);
+                Set(attack, "m_attackRange", float.Parse(wv[4], System.Globalization.CultureInfo.InvariantCulture)); Set(attack, "m_attackStamina", float.Parse(wv[5]));
+                object damages = new HitData.DamageTypes();
+                for (int i = 6; i + 1 < wv.Length; i += 2) Set(damages, "m_" + wv[i], float.Parse(wv[i + 1]));
+                Set(shared, "m_damages", damages);
+                if (wv[2] == "Projectile") Set(shared, "m_ammoType", "$ammo_bolts");
             }
             Set(shared, "m_weight", 1f);
             Set(data, "m_dropPrefab", go);
