@@ -18,6 +18,7 @@ namespace MagiaRuniczna.Tests
         {
             var p = Play.Me; var inv = p.GetInventory();
             var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
+            var around = Character.GetAllCharacters().ToList();
             var at = Free(inv, true);
             var sledge = inv.AddItem("SledgeIron", 1, 1, 0, 0L, "", at, false, false, false);
             var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(creature), WorldTests.InFront(2f), Quaternion.identity);
@@ -37,7 +38,8 @@ namespace MagiaRuniczna.Tests
             {
                 Play.Line("release Mouse0");
                 p.UnequipItem(sledge); inv.RemoveItem(sledge);
-                if (go != null) ZNetScene.instance.Destroy(go);
+                // the creature, and those the world spawned while they fought
+                foreach (var c in Character.GetAllCharacters().Except(around).ToList()) ZNetScene.instance.Destroy(c.gameObject);
                 for (int i = 0; i < 40 && p.GetStamina() < p.GetMaxStamina(); i++) Host.Loader.RunFrames(1, 0.5f);
             }
         }
