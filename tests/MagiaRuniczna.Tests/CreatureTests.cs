@@ -43,7 +43,11 @@ namespace MagiaRuniczna.Tests
         internal static void CloseGrimoire()
         {
             Play.Frames(1);
-            if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");
+            if ((bool)Mod.Get("GrimuarUI", "IsOpen"))
+            {
+                foreach (var back in GUI.Shown.Where(s => s.Value.StartsWith("«")).Take(1).ToList()) ClickAt(back.Key);   // back to the book's pages, where the next opening starts
+                Play.Line("press Escape");
+            }
             if (Menu.IsVisible()) Menu.instance.Hide();
             Play.Frames(1);
         }
@@ -258,6 +262,7 @@ namespace MagiaRuniczna.Tests
                 var brew = inv.AddItem("MagiaRuniczna_MiksturaPrzeplywu", 1, 1, 0, 0L, "");   // flow for the link
                 me.UseItem(inv, inv.GetItem(brew.m_shared.m_name), false);
                 Play.Frames(2);
+                AimTests.AimAt(stone.transform.position);
                 Play.Line("press Mouse0");   // laid on the stone's face
                 Play.Frames(2);
                 Func<IList> sites = () => (IList)Mod.Get("MagiaOdynSite", "s_all");
@@ -285,7 +290,7 @@ namespace MagiaRuniczna.Tests
                 if (!held) me.UnequipItem(book, false);
                 if (added) inv.RemoveItem(book);
                 me.SetMouseLook(new Vector2(0f, -looked)); me.transform.rotation = turn; me.transform.position = home;
-                Play.Frames(2);
+                Play.Frames(2); AimTests.Level();
             }
         }
     }
