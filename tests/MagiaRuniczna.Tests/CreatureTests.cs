@@ -128,7 +128,7 @@ namespace MagiaRuniczna.Tests
             try
             {
                 cfgs[0].Value = 100f; cfgs[1].Value = 1f; cfgs[2].Value = 100f;
-                for (int i = 0; i < 100 && (elemental = chaos()) == null; i++) Host.Loader.RunFrames(5, 1f);
+                for (int i = 0; i < 200 && (elemental = chaos()) == null; i++) Host.Loader.RunFrames(5, 1f);   // up to a roll already due in the default 12 minutes
                 Assert.True(elemental != null, "no Chaos elemental came out");
                 var hit = new HitData(); hit.m_damage.m_blunt = 100000f; hit.m_point = elemental.GetCenterPoint(); hit.SetAttacker(me);
                 elemental.Damage(hit);
