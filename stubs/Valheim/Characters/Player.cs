@@ -69,6 +69,7 @@ public class Player : Humanoid
     protected int m_removeRayMask;
     protected int m_placeRayMask;
     protected GameObject m_hovering;
+    protected float m_lastHoverInteractTime;
     protected Character m_hoveringCreature;
     protected Piece m_hoveringPiece;
     protected float m_lookPitch;
@@ -132,10 +133,12 @@ public class Player : Humanoid
         AutoPickup(dt);
         if (takeInput) PlayerInput();
     }
-    // The buttons the game handles in the Player itself: use, the hotbar, placing and removing pieces.
+    // The buttons the game handles in the Player itself: use (a press interacts; while Use is held, again as held
+    // every 0.2 s), the hotbar, placing and removing pieces.
     private void PlayerInput()
     {
-        if (ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+        if (ZInput.GetButtonDown("Use") && m_hovering != null) { Interact(m_hovering, false, ZInput.GetButton("AltPlace")); m_lastHoverInteractTime = Time.time; }
+        else if (ZInput.GetButton("Use") && m_hovering != null && Time.time - m_lastHoverInteractTime >= 0.2f) { Interact(m_hovering, true, ZInput.GetButton("AltPlace")); m_lastHoverInteractTime = Time.time; }
         for (int i = 0; i < 8; i++) if (ZInput.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
         if (InPlaceMode())
         {

@@ -1,4 +1,4 @@
-// The game's stand-in: EnvMan (the time of day from the net time, the current environment and wind)
+// The game's stand-in: EnvMan (the time of day from the net time, the skip to morning when all sleep, the current environment and wind)
 // and EnvSetup (one weather).
 using System;
 using System.Collections.Generic;
@@ -60,6 +60,17 @@ public class EnvMan : MonoBehaviour
         m_smoothDayFraction = GetDayFraction();
         UpdateEnvironment(ZNet.Now, Heightmap.FindBiome(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero));
         UpdateWind(Time.deltaTime);
+        UpdateSkip(Time.deltaTime);
+    }
+    // everyone sleeps: the time runs on to the next dawn, a day in 3 seconds, and then goes on as before
+    private double m_skipTo;
+    public void SkipToMorning() { double len = m_dayLengthSec; m_skipTo = (Math.Floor(ZNet.Now / len - 0.25) + 1.25) * len; m_timeSkipping = true; }
+    private void UpdateSkip(float dt)
+    {
+        if (!m_timeSkipping || ZNet.instance == null) return;
+        double t = Math.Min(m_skipTo, ZNet.Now + m_dayLengthSec * dt / 3.0);
+        ZNet.instance.SetNetTime(t);
+        if (t >= m_skipTo) m_timeSkipping = false;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateEnvironment(double sec, Heightmap.Biome biome)

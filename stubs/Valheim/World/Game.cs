@@ -1,5 +1,5 @@
 // The game's stand-in: Game (the running session: the player's profile, the world's difficulty
-// rates, spawning and respawning the local player, logout), PlayerProfile (the character's file),
+// rates, spawning and respawning the local player, waking sleepers in the morning, logout), PlayerProfile (the character's file),
 // FejdStartup (the start menu's part: LoadMainScene).
 using System;
 using System.Collections.Generic;
@@ -48,6 +48,7 @@ public class Game : MonoBehaviour
         if (local != null && m_firstSpawn && !m_requestRespawn) RequestRespawn(0f, false);   // the first spawn: at the logout point or the world's start
         if (local != null && local.IsDead() && !m_requestRespawn) RequestRespawn(10f, true);
         if (m_requestRespawn) UpdateRespawn(Time.deltaTime);
+        UpdateSleeping();
         m_saveTimer += Time.deltaTime;
         if (m_saveTimer >= m_saveInterval)
         {
@@ -55,6 +56,26 @@ public class Game : MonoBehaviour
             SavePlayerProfile(false);
             ZNet.instance?.Save(false);
         }
+    }
+    // the server's part of sleeping: when every player lies asleep the time skips to the morning, then the sleepers wake
+    private bool m_sleeping;
+    private void UpdateSleeping()
+    {
+        var env = EnvMan.instance;
+        if (env == null || ZNet.instance == null || !ZNet.instance.IsServer()) return;
+        if (m_sleeping)
+        {
+            if (env.IsTimeSkipping()) return;
+            m_sleeping = false;
+            foreach (var p in Player.GetAllPlayers().ToArray()) if (p.IsSleeping()) { p.SetSleeping(false); p.AttachStop(); }
+        }
+        else if (EveryoneSleeping()) { env.SkipToMorning(); m_sleeping = true; }
+    }
+    private static bool EveryoneSleeping()
+    {
+        var all = Player.GetAllPlayers();
+        foreach (var p in all) if (!p.InBed()) return false;
+        return all.Count > 0;
     }
     public void RequestRespawn(float delay, bool afterDeath = false)
     {

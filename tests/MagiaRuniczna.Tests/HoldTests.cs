@@ -1,0 +1,147 @@
+// Holding E on a piece, and sleeping in a bed, as a player does them: the lamp's panel, pouring flow into
+// the Menhir, the Norn table, the runic door and hearth, and waking in the morning.
+using System;
+using MagiaRuniczna;
+using UnityEngine;
+using Xunit;
+
+namespace MagiaRuniczna.Tests
+{
+    [Collection("game")]
+    public class HoldTests
+    {
+        // E held for the frames given (1/30 s each), then let go.
+        private static void HoldE(int frames)
+        {
+            Play.Line("hold E");
+            Play.Frames(frames);
+            Play.Line("release E");
+            Play.Frames(20);
+        }
+
+        // A long E on the Runic Lamp opens its panel; a click on Zgaszona there puts the lamp out.
+        [Fact]
+        public void RunicLampLongEOpensThePanelWhoseClickPutsItOut()
+        {
+            var go = WorldTests.Build("MR_Lampka", WorldTests.InFront(2.5f));
+            try
+            {
+                var lamp = go.GetComponent<MagiaNightLampPiece>();
+                Assert.Equal(go, Play.Me.GetHoverObject());
+                HoldE(30);
+                Assert.True((bool)Mod.Get("MagiaNightLampPanel", "IsOpen"), "a long E did not open the lamp's panel");
+                Assert.Equal(0, lamp.Mode);   // a hold is no tap
+                Play.Click("Zgaszona");
+                Play.Frames(2);
+                Assert.Equal(2, lamp.Mode);
+                Assert.False(go.GetComponentInChildren<Light>(true).enabled);
+            }
+            finally { Mod.Call("MagiaNightLampPanel", "Close"); WorldTests.Remove(go); }
+        }
+
+        // E held on the Menhir pours flow into its pool, no faster than the player's flow rate; its health
+        // aura then heals a hurt player from that pool.
+        [Fact]
+        public void MenhirHeldEFillsThePoolByTheFlowRateAndItsAuraHeals()
+        {
+            var go = WorldTests.Build("MagiaRuniczna_MenhirRuniczny", WorldTests.InFront(2.5f));
+            var me = Play.Me;
+            try
+            {
+                var m = go.GetComponent<MagiaMenhir>();
+                float rate = (float)Mod.Get("MagiaEnergy", "FlowYMine");
+                Assert.Equal(go, me.GetHoverObject());
+                HoldE(90);   // 3 s, of which 0.6 s before pouring starts
+                float pool = (float)Mod.Get(m, "Pool");
+                Assert.True(pool >= rate * 1.5f && pool <= rate * 3.1f, "pool " + pool + " after 3 s at " + rate + " Y/s");
+                float max = me.GetMaxHealth();
+                me.SetHealth(max / 2f);
+                Play.Frames(90);
+                Assert.True(me.GetHealth() > max / 2f + 1f, "the aura did not heal: " + me.GetHealth());
+                Assert.True((float)Mod.Get(m, "Pool") < pool, "the heal was not paid from the pool");
+            }
+            finally { me.SetHealth(me.GetMaxHealth()); WorldTests.Remove(go); }
+        }
+
+        // E held on the Norn table pours flow into its preparation.
+        [Fact]
+        public void NornTableHeldEFillsItsPreparation()
+        {
+            var go = WorldTests.Build("MagiaRuniczna_StolNorn", WorldTests.InFront(2f));
+            try
+            {
+                var table = go.GetComponent<MagiaNornTable>();
+                Assert.Equal(0f, (float)Mod.Get(Mod.Get(table, "State"), "Prep"));
+                HoldE(60);
+                Assert.True((float)Mod.Get(Mod.Get(table, "State"), "Prep") > 0.5f, "held E poured nothing into the table");
+                Assert.False((bool)Mod.Get("MagiaNornPanel", "IsOpen"));   // a hold is no tap
+            }
+            finally { WorldTests.Remove(go); }
+        }
+
+        // The runic door's tap refuses the barrier while it is empty; E held charges it, and then the tap
+        // switches it on.
+        [Fact]
+        public void RunicDoorHeldEChargesItThenTheTapSwitchesTheBarrierOn()
+        {
+            var go = WorldTests.Build("MagiaRuniczna_DrzwiRuniczne", WorldTests.InFront(2f));
+            try
+            {
+                var door = go.GetComponent<MagiaDrzwi4156Gate>();
+                Play.Line("press E");
+                Play.Frames(5);
+                Assert.False((bool)Mod.Get(door, "WantOn"), "an empty barrier switched on");
+                HoldE(60);
+                Assert.True((float)Mod.Get(door, "Flow") > 0.5f, "held E did not charge the barrier");
+                Play.Line("press E");
+                Play.Frames(5);
+                Assert.True((bool)Mod.Get(door, "BarrierLive"), "the tap did not switch the barrier on");
+            }
+            finally { WorldTests.Remove(go); }
+        }
+
+        // The runic hearth's tap does not light it while empty; E held feeds it flow, and then the tap lights it.
+        [Fact]
+        public void RunicHearthHeldEFeedsItThenTheTapLightsIt()
+        {
+            var go = WorldTests.Build("MagiaRuniczna_PaleniskoRuniczne", WorldTests.InFront(2.5f));
+            try
+            {
+                var hearth = go.GetComponent("MagiaPalenisko4156Use");
+                Play.Line("press E");
+                Play.Frames(20);
+                Assert.False((bool)Mod.Get(hearth, "Lit"), "an empty hearth lit");
+                HoldE(60);
+                Assert.True((float)Mod.Get(hearth, "Flow") > 0.5f, "held E did not feed the hearth");
+                Play.Line("press E");
+                Play.Frames(20);
+                Assert.True((bool)Mod.Get(hearth, "Lit"), "the tap did not light the hearth");
+            }
+            finally { WorldTests.Remove(go); }
+        }
+
+        // A bed by a fire: the first E makes it mine, the second lays me to sleep; as everyone sleeps the time
+        // skips to the next dawn and I wake.
+        [Fact]
+        public void SleepingInABedEndsInTheMorning()
+        {
+            var fire = WorldTests.Build("fire_pit", WorldTests.InFront(4.5f));
+            var bed = WorldTests.Build("piece_bed02", WorldTests.InFront(2.5f));
+            var me = Play.Me;
+            try
+            {
+                Assert.Equal(bed, me.GetHoverObject());
+                Play.Line("press E");
+                Play.Line("press E");
+                Assert.True(me.IsSleeping(), "the bed did not lay me to sleep");
+                double before = ZNet.instance.GetTimeSeconds();
+                for (int i = 0; i < 300 && me.IsSleeping(); i++) Play.Frames(1);
+                Assert.False(me.IsSleeping(), "I did not wake");
+                float day = EnvMan.instance.GetDayFraction();
+                Assert.True(day >= 0.25f && day < 0.27f, "woke at " + day + " of the day");
+                Assert.True(ZNet.instance.GetTimeSeconds() > before + 60.0, "the night was not skipped");
+            }
+            finally { if (me.IsSleeping()) me.SetSleeping(false); me.AttachStop(); WorldTests.Remove(bed); WorldTests.Remove(fire); }
+        }
+    }
+}
