@@ -728,6 +728,7 @@ namespace MagiaRuniczna
             try { MagiaEngineer946.Apply(_harmony); } catch (Exception e) { MagiaLog.Site("Plugin.Apply946", e); }
             try { MagiaDekoracje944.ApplyGhostPatch(_harmony); } catch (Exception e) { MagiaLog.Site("Plugin.Ghost944", e); }
             try { MagiaSleep930.Apply(_harmony); MagiaStones930.Apply(_harmony); } catch (Exception e) { MagiaLog.Site("Plugin.Apply930", e); }
+            try { _harmony.PatchAll(typeof(MagiaLozko4156Sen)); } catch (Exception e) { MagiaLog.Site("Plugin.ApplyLozko4156Sen", e); }
             try { MagiaChronicle.Apply(_harmony); } catch (Exception e) { MagiaLog.Site("Plugin.Kronika873", e); }
             try { MagiaOdlamek955.Apply(_harmony); } catch (Exception e) { MagiaLog.Site("Plugin.Odlamek955", e); }
             try { MagiaEngineer955.Apply(_harmony); } catch (Exception e) { MagiaLog.Site("Plugin.Kowadlo955", e); }

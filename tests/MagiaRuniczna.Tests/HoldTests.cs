@@ -128,6 +128,7 @@ namespace MagiaRuniczna.Tests
             var fire = WorldTests.Build("fire_pit", WorldTests.InFront(4.5f));
             var bed = WorldTests.Build("piece_bed02", WorldTests.InFront(2.5f));
             var me = Play.Me;
+            var at = me.transform.position; var rot = me.transform.rotation;
             try
             {
                 Assert.Equal(bed, me.GetHoverObject());
@@ -141,7 +142,7 @@ namespace MagiaRuniczna.Tests
                 Assert.True(day >= 0.25f && day < 0.27f, "woke at " + day + " of the day");
                 Assert.True(ZNet.instance.GetTimeSeconds() > before + 60.0, "the night was not skipped");
             }
-            finally { if (me.IsSleeping()) me.SetSleeping(false); me.AttachStop(); WorldTests.Remove(bed); WorldTests.Remove(fire); }
+            finally { if (me.IsSleeping()) me.SetSleeping(false); me.AttachStop(); me.transform.position = at; me.transform.rotation = rot; WorldTests.Remove(bed); WorldTests.Remove(fire); }
         }
     }
 }

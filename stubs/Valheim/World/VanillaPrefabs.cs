@@ -113,6 +113,14 @@ internal static class VanillaPrefabs
                     Set(c, "m_enabledObject", fire);
                     if (p[0] == "fire_pit") Set(c, "m_secPerFuel", 5000f);   // a log burns long (the mod's own fallback for this pit)
                 }
+                if (p[1] == "Bed")
+                {
+                    // the bed's frame, on the pieces' layer, and the place on it where the sleeper lies
+                    var frame = go.AddComponent<BoxCollider>(); frame.center = new Vector3(0f, 0.5f, 0f); frame.size = new Vector3(1.86f, 1f, 2.58f);
+                    go.layer = LayerMask.NameToLayer("piece");
+                    var spawn = new GameObject("spawnpoint"); spawn.transform.SetParent(go.transform, false); spawn.transform.localPosition = new Vector3(0f, 0.6f, 0f);
+                    Set(c, "m_spawnPoint", spawn.transform);
+                }
                 if (p[1] == "Door")
                 {
                     // the door leaf, on the pieces' layer, that the crosshair and bodies meet
