@@ -120,29 +120,38 @@ namespace MagiaRuniczna.Tests
             finally { WorldTests.Remove(go); }
         }
 
-        // A bed by a fire: the first E makes it mine, the second lays me to sleep; as everyone sleeps the time
-        // skips to the next dawn and I wake.
-        [Fact]
-        public void SleepingInABedEndsInTheMorning()
+        // A bed by a fire in the last hours of a night already lived (the clock goes back after): the first E makes
+        // it mine, the second lays me to sleep; as everyone sleeps the time skips to dawn and I wake.
+        private static void SleepTillDawn(string bedPrefab)
         {
             var fire = WorldTests.Build("fire_pit", WorldTests.InFront(4.5f));
-            var bed = WorldTests.Build("piece_bed02", WorldTests.InFront(2.5f));
+            var bed = WorldTests.Build(bedPrefab, WorldTests.InFront(2.5f));
             var me = Play.Me;
             var at = me.transform.position; var rot = me.transform.rotation;
+            double now = ZNet.instance.GetTimeSeconds(), len = EnvMan.instance.m_dayLengthSec;
+            double dawn = (Math.Floor(now / len - 0.25) + 0.25) * len;
             try
             {
+                ZNet.instance.SetNetTime(dawn - 180.0);
                 Assert.Equal(bed, me.GetHoverObject());
                 Play.Line("press E");
                 Play.Line("press E");
                 Assert.True(me.IsSleeping(), "the bed did not lay me to sleep");
-                double before = ZNet.instance.GetTimeSeconds();
-                for (int i = 0; i < 300 && me.IsSleeping(); i++) Play.Frames(1);
+                for (int i = 0; i < 60 && me.IsSleeping(); i++) Play.Frames(1);   // 3 minutes of night in 2 s at most
                 Assert.False(me.IsSleeping(), "I did not wake");
-                float day = EnvMan.instance.GetDayFraction();
-                Assert.True(day >= 0.25f && day < 0.27f, "woke at " + day + " of the day");
-                Assert.True(ZNet.instance.GetTimeSeconds() > before + 60.0, "the night was not skipped");
+                double woke = ZNet.instance.GetTimeSeconds();
+                Assert.True(woke >= dawn && woke < dawn + 10.0, "woke at " + EnvMan.instance.GetDayFraction() + " of the day");
             }
-            finally { if (me.IsSleeping()) me.SetSleeping(false); me.AttachStop(); me.transform.position = at; me.transform.rotation = rot; WorldTests.Remove(bed); WorldTests.Remove(fire); }
+            finally
+            {
+                if (me.IsSleeping()) me.SetSleeping(false);
+                me.AttachStop(); me.transform.position = at; me.transform.rotation = rot;
+                ZNet.instance.SetNetTime(now);
+                WorldTests.Remove(bed); WorldTests.Remove(fire);
+            }
         }
+
+        [Fact]
+        public void SleepingInABedEndsInTheMorning() => SleepTillDawn("piece_bed02");
     }
 }
