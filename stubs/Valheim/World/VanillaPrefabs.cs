@@ -149,9 +149,7 @@ internal static class VanillaPrefabs
                 }
                 if (p[1] == "Bed")
                 {
-                    // the bed's frame, on the pieces' layer, and the place on it where the sleeper lies
-                    var frame = go.AddComponent<BoxCollider>(); frame.center = new Vector3(0f, 0.5f, 0f); frame.size = new Vector3(1.86f, 1f, 2.58f);
-                    go.layer = LayerMask.NameToLayer("piece");
+                    // the place on it where the sleeper lies
                     var spawn = new GameObject("spawnpoint"); spawn.transform.SetParent(go.transform, false); spawn.transform.localPosition = new Vector3(0f, 0.6f, 0f);
                     Set(c, "m_spawnPoint", spawn.transform);
                 }
