@@ -153,5 +153,19 @@ namespace MagiaRuniczna.Tests
 
         [Fact]
         public void SleepingInABedEndsInTheMorning() => SleepTillDawn("piece_bed02");
+
+        // Waking in the runic bed gives +1 Y/s of flow for 5 minutes.
+        [Fact]
+        public void WakingInTheRunicBedGivesItsFlowBonus()
+        {
+            var sen = typeof(MagiaStudnia963Piece).Assembly.GetType("MagiaRuniczna.MagiaLozko4156Sen", true);
+            try
+            {
+                Assert.Equal(0f, (float)Mod.Call("MagiaLozko4156Sen", "Bonus"));
+                SleepTillDawn("MagiaRuniczna_LozkoRuniczne");
+                Assert.Equal(1f, (float)Mod.Call("MagiaLozko4156Sen", "Bonus"));
+            }
+            finally { sen.GetField("s_until", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -1f); }
+        }
     }
 }
