@@ -43,7 +43,11 @@ namespace MagiaRuniczna.Tests
         internal static void CloseGrimoire()
         {
             Play.Frames(1);
-            if ((bool)Mod.Get("GrimuarUI", "IsOpen")) Play.Line("press Escape");
+            if ((bool)Mod.Get("GrimuarUI", "IsOpen"))
+            {
+                foreach (var back in GUI.Shown.Where(s => s.Value.StartsWith("«")).Take(1).ToList()) ClickAt(back.Key);   // back to the book's pages, where the next opening starts
+                Play.Line("press Escape");
+            }
             if (Menu.IsVisible()) Menu.instance.Hide();
             Play.Frames(1);
         }
@@ -145,7 +149,7 @@ namespace MagiaRuniczna.Tests
             {
                 for (int i = 0; i < cfgs.Length; i++) cfgs[i].Value = was[i];
                 WorldTests.Remove(shrine);
-                if (elemental != null && !elemental.IsDead()) WorldTests.Remove(elemental.gameObject);
+                foreach (var c in Character.GetAllCharacters().Where(c => !before.Contains(c)).ToList()) WorldTests.Remove(c.gameObject);   // every elemental the rolls brought
                 me.GetSEMan().RemoveStatusEffect(ward);
                 if (inv.CountItems(ess) > had) inv.RemoveItem(ess, inv.CountItems(ess) - had);
                 me.transform.position = home;
