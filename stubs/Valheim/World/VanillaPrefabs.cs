@@ -171,6 +171,12 @@ internal static class VanillaPrefabs
                     Set(c, "m_enabledObject", fire);
                     if (p[0] == "fire_pit") Set(c, "m_secPerFuel", 5000f);   // a log burns long (the mod's own fallback for this pit)
                 }
+                if (p[1] == "Bed")
+                {
+                    // the place on it where the sleeper lies
+                    var spawn = new GameObject("spawnpoint"); spawn.transform.SetParent(go.transform, false); spawn.transform.localPosition = new Vector3(0f, 0.6f, 0f);
+                    Set(c, "m_spawnPoint", spawn.transform);
+                }
                 if (p[1] == "Door")
                 {
                     // the door leaf, on the pieces' layer, that the crosshair and bodies meet
