@@ -122,6 +122,7 @@ namespace MagiaRuniczna.Tests
             string ess = ObjectDB.instance.GetItemPrefab("MagiaRuniczna_EsencjaChaosu").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             int had = inv.CountItems(ess);
             int ward = (int)Mod.Get("MagiaChaos4156", "WardHash");
+            foreach (var c in Character.GetAllCharacters().Where(c => c.gameObject.name.StartsWith("MagiaRuniczna_Zywiolak")).ToList()) WorldTests.Remove(c.gameObject);   // one elemental an area: those the earlier tests' hours woke go first
             var before = new HashSet<Character>(Character.GetAllCharacters());
             Func<Character> chaos = () => Character.GetAllCharacters().FirstOrDefault(c => !before.Contains(c) && c.gameObject.name.StartsWith("MagiaRuniczna_ZywiolakChaosu") && !c.IsDead());
             GameObject shrine = null; Character elemental = null;
