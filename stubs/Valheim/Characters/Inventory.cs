@@ -221,6 +221,9 @@ public class Inventory
     }
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
+        var at = GetItemAt(x, y);   // onto a stack of the same item: as much as it has room for
+        if (at != null && at != item && at.m_shared.m_name == item.m_shared.m_name) amount = Mathf.Min(amount, at.m_shared.m_maxStackSize - at.m_stack);
+        if (amount <= 0) return false;
         bool ok = AddItem(item, amount, x, y);
         if (ok) fromInventory.RemoveItem(item, amount);
         return ok;

@@ -116,7 +116,8 @@ public class PieceTable : MonoBehaviour
             var piece = go != null ? go.GetComponent<Piece>() : null;
             if (piece == null || !piece.m_enabled) continue;
             if (!noPlacementCost && !knownRecipies.Contains(piece.m_name)) continue;
-            int cat = piece.m_category == Piece.PieceCategory.All || (int)piece.m_category >= (int)Piece.PieceCategory.Max ? 0 : (int)piece.m_category;
+            int cat = piece.m_category == Piece.PieceCategory.All ? 0 : (int)piece.m_category;
+            while (m_availablePieces.Count <= cat) m_availablePieces.Add(new List<Piece>());   // a mod's own categories follow the game's
             m_availablePieces[cat].Add(piece);
         }
     }
@@ -133,7 +134,11 @@ public class PieceTable : MonoBehaviour
         return list[Mathf.Clamp(idx, 0, list.Count - 1)];
     }
     public void SetSelected(Vector2Int p) { m_selectedPiece[(int)m_selectedCategory] = p; }
-    public void SetCategory(Piece.PieceCategory category) { m_selectedCategory = category; }
+    public void SetCategory(Piece.PieceCategory category)
+    {
+        m_selectedCategory = category;
+        if ((int)category >= m_selectedPiece.Length) System.Array.Resize(ref m_selectedPiece, (int)category + 1);
+    }
 }
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable

@@ -139,6 +139,8 @@ public class Player : Humanoid
         for (int i = 0; i < 8; i++) if (ZInput.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
         if (InPlaceMode())
         {
+            if (ZInput.GetButtonDown("BuildMenu") && Hud.instance != null) Hud.instance.TogglePieceSelection();
+            else if (Hud.IsPieceSelectionVisible()) return;   // its clicks choose a piece
             if (ZInput.GetButtonDown("Attack")) PlaceSelectedPiece();
             if (ZInput.GetButtonDown("Remove")) RemovePiece();
         }
@@ -163,7 +165,7 @@ public class Player : Humanoid
         if (m_nview == null || !m_nview.IsValid()) return;
         UpdateEyeRotation();
     }
-    public bool TakeInput() => !IsDead() && !m_teleporting && !m_sleeping;
+    public bool TakeInput() => !IsDead() && !m_teleporting && !m_sleeping && !InventoryGui.IsVisible();
     private void UpdateEyeRotation() { m_lookDir = Quaternion.Euler(m_lookPitch, transform.rotation.eulerAngles.y, 0f) * Vector3.forward; }
     // The nearest thing that can be hovered in front of the eyes, within reach.
     private void UpdateHover()

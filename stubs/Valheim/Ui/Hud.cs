@@ -1,6 +1,7 @@
 // The game's stand-in: Hud, the heads-up display (health, food, guardian power, eitr and status-effect
 // parts, the crosshair's hover text, the build menu), and BuildUi, its piece-selection panel. Each frame
-// (Update, LateUpdate) it reads the local player into its parts; it draws nothing.
+// (Update, LateUpdate) it reads the local player into its parts; it draws nothing but the build menu
+// (BuildUi.OnGUI).
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -214,13 +215,49 @@ public class BuildUi : MonoBehaviour
 
     public void SelectPieceList(int list, bool playSound) => m_selectedList = list;
 
+    private static PieceTable Table(Player p) => p != null ? (PieceTable)typeof(Player).GetField("m_buildPieces", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(p) : null;
+
     // The build menu shows the pieces of the held tool's table under one tag of the selected list.
     private void SetCurrentTag(int tag, bool playSound)
     {
-        Player p = Player.m_localPlayer;
-        PieceTable table = p != null ? (PieceTable)typeof(Player).GetField("m_buildPieces", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(p) : null;
+        PieceTable table = Table(Player.m_localPlayer);
         m_shown.Clear();
         if (table != null) m_pieceLists[Mathf.Clamp(m_selectedList, 0, m_pieceLists.Count - 1)].GetAvailablePiecesWithTag(tag, table, m_shown);
+    }
+
+    // The open menu, drawn the way the engine's IMGUI stand-in shows texts: a row of the table's
+    // categories (its labels, else the category's name), under it the pieces of the chosen one that the
+    // player knows. A click on a category chooses it; a click on a piece selects it and closes the menu.
+    public void OnGUI()
+    {
+        PieceTable table = Table(Player.m_localPlayer);
+        if (!m_open || table == null) return;
+        GUI.Box(new Rect(340f, 160f, 1240f, 720f), "");
+        var cats = new List<Piece.PieceCategory>(table.m_categories);
+        foreach (GameObject go in table.m_pieces)
+        {
+            Piece piece = go != null ? go.GetComponent<Piece>() : null;
+            if (piece != null && piece.m_category != Piece.PieceCategory.All && !cats.Contains(piece.m_category)) cats.Add(piece.m_category);
+        }
+        cats.Sort();
+        for (int i = 0; i < cats.Count; i++)
+        {
+            int at = table.m_categories.IndexOf(cats[i]);
+            string label = at >= 0 && at < table.m_categoryLabels.Count ? table.m_categoryLabels[at] : cats[i].ToString();
+            if (GUI.Button(new Rect(360f + i % 8 * 150f, 180f + i / 8 * 34f, 146f, 30f), Localization.instance != null ? Localization.instance.Localize(label) : label)) table.SetCategory(cats[i]);
+        }
+        SetCurrentTag((int)table.m_selectedCategory, false);
+        List<Piece> available = table.GetPiecesInSelectedCategory();
+        float y = 200f + (cats.Count + 7) / 8 * 34f;
+        int n = 0;
+        foreach (Piece piece in m_shown)
+        {
+            int index = available.IndexOf(piece);
+            if (index < 0) continue;
+            string name = Localization.instance != null ? Localization.instance.Localize(piece.m_name) : piece.m_name;
+            if (GUI.Button(new Rect(360f + n % 6 * 200f, y + n / 6 * 34f, 196f, 30f), name)) { table.SetSelected(new Vector2Int(index, 0)); Hud.HidePieceSelection(); }
+            n++;
+        }
     }
 }
 

@@ -1,7 +1,7 @@
 // The game's stand-in: InventoryGui, the inventory screen (the player's grid, an open container's grid,
 // the crafting panel with its selected recipe and amount), and InventoryGrid, a grid that shows an
 // Inventory. Show/Hide open and close it; each frame (Update) it follows the open container and the
-// player's crafting station. It draws nothing.
+// player's crafting station. OnGUI draws it the way the engine's IMGUI stand-in shows texts (see OnGUI).
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -50,6 +50,7 @@ public class InventoryGui : MonoBehaviour
     private GameObject m_dragGo;
     private Inventory m_dragInventory;
     private int m_dragAmount;
+    private Vector2 m_recipeScroll;
 
     public void Awake()
     {
@@ -293,10 +294,104 @@ public class InventoryGui : MonoBehaviour
         UiParts.Part<TextMeshProUGUI>(m_dragGo, "amount").text = amount > 1 ? amount.ToString() : "";
     }
 
-    // An item dragged off the screen: the game drops it on the ground; the stand-in lets go of it.
+    // An item dragged off the screen is dropped on the ground.
     private void OnDropOutside()
     {
+        Player player = Player.m_localPlayer;
+        if (player != null && m_dragItem != null && m_dragInventory != null && m_dragInventory.ContainsItem(m_dragItem))
+            player.DropItem(m_dragInventory, m_dragItem, m_dragAmount);
         SetupDragItem(null, null, 1);
+    }
+
+    // A click on a slot: a left click takes up its item, or puts the item taken up there; a right click
+    // uses the item (equips it).
+    private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, int button)
+    {
+        Player player = Player.m_localPlayer;
+        Inventory inv = grid.GetInventory();
+        if (button == 1) { if (m_dragItem == null && item != null) player.UseItem(inv, item, true); return; }
+        if (m_dragItem == null) { if (item != null) SetupDragItem(item, inv, item.m_stack); return; }
+        if (item == m_dragItem || !m_dragInventory.ContainsItem(m_dragItem)) { SetupDragItem(null, null, 1); return; }
+        if (m_dragItem.m_equipped && m_dragInventory == player.GetInventory() && inv != m_dragInventory) player.UnequipItem(m_dragItem, false);
+        if (grid.DropItem(m_dragInventory, m_dragItem, m_dragAmount, pos)) SetupDragItem(null, null, 1);
+    }
+
+    // The screen: the crafting panel on the left (the station's recipes, the selected one with its
+    // requirements, Craft); on the right the open container's grid above the player's, each under its
+    // title, a slot a 64 px square (68 px apart) showing its item's name and amount. A click outside
+    // both panels with an item taken up drops it.
+    private static readonly Rect s_craftRect = new Rect(60f, 60f, 480f, 960f), s_gridRect = new Rect(580f, 60f, 600f, 1000f);
+    private const float Cell = 64f, Pitch = 68f;
+
+    public void OnGUI()
+    {
+        Player player = Player.m_localPlayer;
+        if (!m_animatorOpen || player == null) return;
+        GUI.Box(s_craftRect, ""); GUI.Box(s_gridRect, "");
+        DrawCrafting();
+        float y = s_gridRect.y + 10f;
+        if (m_currentContainer != null) y = DrawGrid(m_containerGrid, m_containerName.text, y) + 20f;
+        DrawGrid(m_playerGrid, player.GetPlayerName(), y);
+        Event e = Event.current;
+        if (e.type == EventType.MouseUp && e.button == 0 && m_dragItem != null && !s_craftRect.Contains(e.mousePosition) && !s_gridRect.Contains(e.mousePosition))
+        {
+            e.Use();
+            OnDropOutside();
+        }
+    }
+
+    private void DrawCrafting()
+    {
+        float x = s_craftRect.x + 10f, w = s_craftRect.width - 20f;
+        var view = new Rect(x, s_craftRect.y + 10f, w, 520f);
+        m_recipeScroll = GUI.BeginScrollView(view, m_recipeScroll, new Rect(0f, 0f, w, m_availableRecipes.Count * 26f));
+        for (int i = 0; i < m_availableRecipes.Count; i++)
+        {
+            if (i * 26f + 26f <= m_recipeScroll.y || i * 26f >= m_recipeScroll.y + view.height) continue;   // out of the view
+            Recipe recipe = m_availableRecipes[i].Recipe;
+            string name = Localize(recipe.m_item.m_itemData.m_shared.m_name) + (recipe.m_amount > 1 ? " x" + recipe.m_amount : "");
+            if (GUI.Button(new Rect(0f, i * 26f, w, 24f), name)) SetRecipe(i, false);
+        }
+        GUI.EndScrollView();
+        float y = view.yMax + 10f;
+        GUI.Label(new Rect(x, y, w, 24f), m_recipeName.text);
+        GUI.Label(new Rect(x, y + 28f, w, 72f), m_recipeDecription.text);
+        y += 104f;
+        foreach (Transform req in m_recipeRequirementList)
+        {
+            if (!req.gameObject.activeSelf) continue;
+            GUI.Label(new Rect(x, y, w, 24f), req.Find("res_name").GetComponent<TMP_Text>().text + " " + req.Find("res_amount").GetComponent<TMP_Text>().text);
+            y += 26f;
+        }
+        GUI.enabled = m_craftButton.interactable && m_craftTimer < 0f;
+        if (GUI.Button(new Rect(x, s_craftRect.yMax - 50f, w, 40f), "Craft")) m_craftButton.onClick.Invoke();
+        GUI.enabled = true;
+    }
+
+    private float DrawGrid(InventoryGrid grid, string title, float y)
+    {
+        Inventory inv = grid.GetInventory();
+        if (inv == null) return y;
+        float x0 = s_gridRect.x + 20f;
+        GUI.Label(new Rect(x0, y, 400f, 24f), title);
+        y += 28f;
+        Event e = Event.current;
+        for (int gy = 0; gy < inv.GetHeight(); gy++)
+            for (int gx = 0; gx < inv.GetWidth(); gx++)
+            {
+                var r = new Rect(x0 + gx * Pitch, y + gy * Pitch, Cell, Cell);
+                ItemDrop.ItemData item = inv.GetItemAt(gx, gy);
+                if (item != null && item != m_dragItem)
+                {
+                    GUI.Label(new Rect(r.x, r.y, Cell, 40f), Localize(item.m_shared.m_name));
+                    if (item.m_stack > 1) GUI.Label(new Rect(r.x, r.y + 44f, Cell, 20f), item.m_stack.ToString());
+                }
+                if (!r.Contains(e.mousePosition) || (e.type != EventType.MouseDown && e.type != EventType.MouseUp)) continue;
+                bool up = e.type == EventType.MouseUp;
+                e.Use();
+                if (up) OnSelectedItem(grid, item, new Vector2i(gx, gy), e.button);
+            }
+        return y + inv.GetHeight() * Pitch;
     }
 }
 
@@ -352,7 +447,7 @@ public class InventoryGrid : MonoBehaviour
 
 
     // An item dropped on a slot of this grid: it moves (the amount given) from its inventory here.
-    private bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
         if (m_inventory == null || fromInventory == null || item == null) return false;
         return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);

@@ -45,6 +45,37 @@ public class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             Console.instance?.AddString("Dev commands: " + m_cheat);
         });
+        AddCommand("spawn", "spawn NAME [amount]: an item, piece or creature in front of the player", Spawn, true);
+        AddCommand("setkey", "setkey NAME: sets a world key", args =>
+        {
+            if (args.Length == 0 || ZoneSystem.instance == null) return;
+            ZoneSystem.instance.SetGlobalKey(string.Join(" ", args));
+            Console.instance?.AddString("Setting global key " + args[0]);
+        }, true);
+    }
+
+    // An item lies before the player's feet (in stacks as large as the item's), a piece or creature
+    // stands 2 m in front, facing him.
+    private static void Spawn(string[] args)
+    {
+        Player p = Player.m_localPlayer;
+        if (args.Length == 0 || p == null) return;
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[0]) : null;
+        if (prefab == null && ObjectDB.instance != null) prefab = ObjectDB.instance.GetItemPrefab(args[0]);
+        if (prefab == null) { Console.instance?.AddString("Missing object " + args[0]); return; }
+        int amount = args.Length > 1 && int.TryParse(args[1], out int n) ? Mathf.Max(1, n) : 1;
+        ItemDrop item = prefab.GetComponent<ItemDrop>();
+        Vector3 at = p.transform.position + p.transform.forward * (item != null ? 1.5f : 2f);
+        Quaternion rot = Quaternion.LookRotation(-p.transform.forward);
+        while (amount > 0)
+        {
+            GameObject go = Instantiate(prefab, at, rot);
+            ItemDrop drop = go.GetComponent<ItemDrop>();
+            int stack = drop != null ? Mathf.Min(amount, Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize)) : 1;
+            if (drop != null) { drop.m_itemData.m_stack = stack; ItemDrop.OnCreateNew(drop, true); }
+            amount -= stack;
+        }
+        Console.instance?.AddString("Spawning object " + args[0]);
     }
 
     internal static void AddCommand(string name, string help, Action<string[]> run, bool isCheat = false)
