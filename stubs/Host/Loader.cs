@@ -109,8 +109,9 @@ namespace Host
             for (int i = 0; i < n; i++) EngineScene.RunFrame(dt);
         }
 
-        // A line of player input. Host words press, hold or release a key, scroll, move the mouse or run
-        // frames; any other line is typed into the game's console. Returns false on "quit".
+        // A line of player input. Host words press, hold or release a key, scroll, move the mouse, run
+        // frames or list the texts on the screen; any other line is typed into the game's console.
+        // Returns false on "quit".
         public static bool Input(string line)
         {
             string[] w = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -128,6 +129,7 @@ namespace Host
                 case "hold": foreach (var k in Keys(w)) UnityEngine.Input.Press(k); RunFrames(1); return true;
                 case "release": foreach (var k in Keys(w)) UnityEngine.Input.Release(k); RunFrames(1); return true;
                 case "wheel": UnityEngine.Input.mouseScrollDelta = new Vector2(0f, w.Length > 1 ? float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture) : 1f); RunFrames(1); return true;
+                case "shown": foreach (var s in GUI.Shown) Log.LogInfo(string.Format(System.Globalization.CultureInfo.InvariantCulture, "shown: {0} (mouse {1:0} {2:0})", s.Value, s.Key.center.x, Screen.height - s.Key.center.y)); return true;
                 case "mouse": UnityEngine.Input.mousePosition = new Vector3(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture), 0f); return true;
             }
             if (!GameWorld.TypeLine(line)) Log.LogWarning("The game's console did not take: " + line);

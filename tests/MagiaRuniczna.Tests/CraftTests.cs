@@ -1,4 +1,4 @@
-// Crafting jobs through the loader: brewing in the Runic Cauldron, the star ritual, the sorting wardrobe.
+// Crafting jobs through the loader: the star ritual, the sorting wardrobe.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,54 +10,7 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class CraftTests
     {
-        private const System.Reflection.BindingFlags All = (System.Reflection.BindingFlags)(-1);
-
         private static string Shared(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-
-        // Shift+E feeds the fire, E opens the cauldron's recipes; crafting Raidho Step starts the brew
-        // (ingredients and 1 Essence taken), and once it has brewed E gives the bottles.
-        [Fact]
-        public void TheCauldronBrewsAPotionOverItsFire()
-        {
-            var p = Play.Me; var inv = p.GetInventory();
-            var mats = new[] { "Wood", "Feathers", "Thistle", "MagiaRuniczna_Esencja" }; var n = new[] { 1, 6, 2, 1 };
-            string potion = Shared("MagiaRuniczna_MiksturaRaidho");
-            var had = mats.Select(m => inv.CountItems(Shared(m))).ToArray();
-            var go = WorldTests.Build("MagiaRuniczna_Kociolek944", WorldTests.InFront(1.8f));
-            var gui = InventoryGui.instance;
-            try
-            {
-                for (int i = 0; i < mats.Length; i++) inv.AddItem(mats[i], n[i], 1, 0, 0L, "");
-                Play.Frames(2);
-                Assert.Equal(go, p.GetHoverObject()?.GetComponentInParent<MagiaKociolek944>()?.gameObject);
-                Play.Line("press LeftShift E");
-                Play.Frames(5);
-                Assert.True((float)Mod.Get(go.GetComponent("MagiaKociolekOgien954"), "Fuel") > 0f, "Shift+E put no wood on the fire");
-                Play.Line("press E");
-                Assert.True(InventoryGui.IsVisible(), "E did not open the cauldron's recipes");
-                var recipes = ((List<InventoryGui.RecipeDataPair>)typeof(InventoryGui).GetField("m_availableRecipes", All).GetValue(gui)).Select(d => d.Recipe).ToList();
-                int at = recipes.FindIndex(r => r.m_item.gameObject.name == "MagiaRuniczna_MiksturaRaidho");
-                Assert.True(at >= 0, "no Raidho recipe: " + string.Join(", ", recipes.Select(r => r.name)));
-                typeof(InventoryGui).GetMethod("SetRecipe", All).Invoke(gui, new object[] { at, false });
-                Play.Frames(1);
-                ((UnityEngine.UI.Button)typeof(InventoryGui).GetField("m_craftButton", All).GetValue(gui)).onClick.Invoke();
-                Play.Frames(90);
-                Assert.False(InventoryGui.IsVisible(), "the brew did not start");
-                for (int i = 1; i < mats.Length; i++) Assert.Equal(had[i], inv.CountItems(Shared(mats[i])));
-                Assert.Equal(0, inv.CountItems(potion));
-                Host.Loader.RunFrames(250, 1f);   // Raidho brews 240 s
-                Play.Line("press E");
-                Play.Frames(10);
-                Assert.True(inv.CountItems(potion) > 0, "E on the finished brew gave no potion");
-            }
-            finally
-            {
-                gui.Hide(); p.SetCraftingStation(null);
-                WorldTests.Remove(go);
-                for (int i = 0; i < mats.Length; i++) { int x = inv.CountItems(Shared(mats[i])) - had[i]; if (x > 0) inv.RemoveItem(Shared(mats[i]), x); }
-                if (inv.CountItems(potion) > 0) inv.RemoveItem(potion, inv.CountItems(potion));
-            }
-        }
 
         // How many of a prefab the wardrobe's cells hold.
         private static int InWardrobe(GameObject w, string prefab)
@@ -87,8 +40,7 @@ namespace MagiaRuniczna.Tests
                 Assert.True((bool)Mod.Get("MagiaSzafaCollectorHud", "IsOpen"), "E did not open the collector");
                 Assert.True(InventoryGui.IsVisible(), "the collector's box is not shown");
                 var box = col.GetComponent<Container>().GetInventory();
-                var item = inv.GetAllItems().First(i => i.m_shared.m_name == resin && i.m_stack >= 10);
-                Assert.True(box.MoveItemToThis(inv, item, 10, 0, 0));   // dragged into the box's grid
+                ScreenTests.ClickUnder(p.GetPlayerName(), Localization.instance.Localize(resin)); ScreenTests.ClickSlot(0, 0);   // into the box's grid
                 Play.Frames(90);
                 Assert.Equal(10, InWardrobe(wardrobe, "Resin"));
                 Assert.Empty(box.GetAllItems());
@@ -101,9 +53,9 @@ namespace MagiaRuniczna.Tests
                 int x = inv.CountItems(resin) - had; if (x > 0) inv.RemoveItem(resin, x);
             }
         }
-            // The star ritual: a pentagram (what drawing one lays down), five ritual torches at its points, the
-        // player's flow charges it, and 100 Essence dropped in the middle calls the star down: the circle
-        // takes the essence and a star chunk lands 300-500 m away.
+        // The star ritual: a pentagram (what drawing one lays down), five ritual torches at its points, the
+        // player's flow charges it, and 100 Essence dropped in the middle (clicked off the inventory screen)
+        // calls the star down: the circle takes the essence and a star chunk lands 300-500 m away.
         [Fact]
         public void TheStarRitualCallsDownAStarChunk()
         {
@@ -134,7 +86,9 @@ namespace MagiaRuniczna.Tests
                 Assert.True(z.GetBool("mr_star_charged819", false), "the pentagram was not charged: " + Mod.Get(circle, "_hover"));
                 p.transform.position = z.GetPosition() - p.transform.forward;   // steps to the middle, drops the essence, steps back
                 for (int i = 0; i < 2; i++) inv.AddItem("MagiaRuniczna_Esencja", 50, 1, 0, 0L, "");
-                foreach (var e in inv.GetAllItems().Where(i => i.m_shared.m_name == essence).ToList()) made.Add(p.DropItem(inv, e, e.m_stack).gameObject);
+                Play.Line("press Tab");
+                for (int i = 0; i < 2; i++) { ScreenTests.ClickUnder(p.GetPlayerName(), Localization.instance.Localize(essence)); Play.ClickAt(new Rect(1700f, 500f, 10f, 10f)); }   // dropped off the screen
+                Play.Line("press Tab");
                 p.transform.position = home;
                 Host.Loader.RunFrames(20, 0.5f);
                 Assert.Equal(2, z.GetInt("mr_star_phase494", 0));

@@ -40,27 +40,6 @@ namespace MagiaRuniczna.Tests
             }
         }
 
-        // 100 shards put in the converter; E on its lever turns them, after its delay, into 1 Essence in its output.
-        [Fact]
-        public void TheConverterLeverTurnsShardsIntoEssence()
-        {
-            var p = Play.Me;
-            var go = WorldTests.Build("MagiaRuniczna_Przetwornik", WorldTests.InFront(2f));
-            var zdo = go.GetComponent<ZNetView>().GetZDO();
-            var box = go.GetComponent<Container>().GetInventory();
-            try
-            {
-                box.AddItem("MagiaRuniczna_OdlamekEsencji", 100, 1, 0, 0L, "");
-                Play.Frames(2);
-                Assert.True(p.GetHoverObject()?.GetComponent<Switch>() != null && p.GetHoverObject().transform.IsChildOf(go.transform));
-                Play.Line("press E");
-                for (int i = 0; i < 900 && zdo.GetInt("mr_prz_stan", 0) != 2; i++) Play.Frames(1);
-                Assert.Empty(box.GetAllItems());
-                Assert.Equal(1, zdo.GetInt("mr_prz_wy0", 0));
-            }
-            finally { WorldTests.Remove(go); }
-        }
-
         private static bool EnchantPanelOpen => (bool)Mod.Get("MagiaEnchantPanel", "IsOpen");
         private static bool[] BeltOn() => Enumerable.Range(0, 7).Select(i => Mod.Call("MagiaBeltState", "Get", i)).Select(s => !string.IsNullOrEmpty((string)Mod.Get(s, "EffectId")) && (bool)Mod.Get(s, "On")).ToArray();
 

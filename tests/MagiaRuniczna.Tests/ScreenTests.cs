@@ -24,7 +24,7 @@ namespace MagiaRuniczna.Tests
         }
 
         // A text shown under a title (a grid's), the nearest below it, clicked.
-        private static void ClickUnder(string title, string text, string button = "Mouse0")
+        internal static void ClickUnder(string title, string text, string button = "Mouse0")
         {
             var t = GUI.Shown.First(s => s.Value == title).Key;
             var at = GUI.Shown.Where(s => s.Value == text && s.Key.y > t.y).OrderBy(s => s.Key.y).Select(s => s.Key).ToList();
@@ -34,7 +34,7 @@ namespace MagiaRuniczna.Tests
         }
         // A slot of the open container's grid, which stands above the bag's title (slots are 64 px squares,
         // 68 px apart, the grids 20 px apart).
-        private static void ClickSlot(int x, int y)
+        internal static void ClickSlot(int x, int y)
         {
             var t = GUI.Shown.First(s => s.Value == Play.Me.GetPlayerName()).Key;
             int rows = InventoryGui.instance.m_containerGrid.GetInventory().GetHeight();
