@@ -124,6 +124,7 @@ namespace MagiaRuniczna.Tests
             try
             {
                 cfgs[0].Value = 100f; cfgs[1].Value = 1f; cfgs[2].Value = 100f;
+                ((System.Collections.IDictionary)Mod.Get("MagiaZywiolaki989", "s_next")).Clear();   // the rolls start afresh, whatever time the tests before let pass
                 for (int i = 0; i < 100 && (elemental = chaos()) == null; i++) Host.Loader.RunFrames(5, 1f);
                 Assert.True(elemental != null, "no Chaos elemental came out");
                 var hit = new HitData(); hit.m_damage.m_blunt = 100000f; hit.m_point = elemental.GetCenterPoint(); hit.SetAttacker(me);

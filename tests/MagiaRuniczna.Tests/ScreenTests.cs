@@ -19,7 +19,7 @@ namespace MagiaRuniczna.Tests
         private static void Spawn(params string[] lines)
         {
             if (!Console.instance.IsCheatsEnabled()) Play.Line("devcommands");
-            foreach (var l in lines) Play.Line("spawn " + l);
+            foreach (var l in lines) { Play.Line("spawn " + l); s_spawned.Add(l.Split(' ')[0]); }
             Play.Frames(20);
         }
 
@@ -41,9 +41,13 @@ namespace MagiaRuniczna.Tests
             Play.ClickAt(new Rect(t.x + x * 68f, t.y - 20f - (rows - y) * 68f, 64f, 64f));
         }
 
-        // What stands in the world now and did not before, removed; the bag back to what it held.
+        private static readonly HashSet<string> s_spawned = new HashSet<string> { "MagiaRuniczna_KragRuniczny" };
+
+        // What was spawned (or placed) and stands in the world now, removed; the bag back to what it held;
+        // cheats as they were.
         private sealed class Undo
         {
+            private readonly bool m_cheats = Console.instance.IsCheatsEnabled();
             private readonly HashSet<Object> m_before = new HashSet<Object>(Object.FindObjectsOfType<ZNetView>());
             private readonly Dictionary<string, int> m_had = new Dictionary<string, int>();
             internal Undo(params string[] items) { foreach (var i in items) m_had[Shared(i)] = Play.Me.GetInventory().CountItems(Shared(i)); }
@@ -52,9 +56,10 @@ namespace MagiaRuniczna.Tests
                 if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
                 Hud.HidePieceSelection();
                 Play.Me.SetCraftingStation(null);
-                foreach (var nv in Object.FindObjectsOfType<ZNetView>()) if (!m_before.Contains(nv) && nv.GetComponent<Player>() == null) WorldTests.Remove(nv.gameObject);
+                foreach (var nv in Object.FindObjectsOfType<ZNetView>()) if (!m_before.Contains(nv) && s_spawned.Contains(Utils.GetPrefabName(nv.gameObject))) WorldTests.Remove(nv.gameObject);
                 var inv = Play.Me.GetInventory();
                 foreach (var kv in m_had) { int x = inv.CountItems(kv.Key) - kv.Value; if (x > 0) inv.RemoveItem(kv.Key, x); }
+                if (Console.instance.IsCheatsEnabled() != m_cheats) Play.Line("devcommands");
                 Play.Frames(2);
             }
         }
@@ -132,6 +137,7 @@ namespace MagiaRuniczna.Tests
             var inv = Play.Me.GetInventory();
             var had = mats.Select(m => inv.CountItems(Shared(m))).ToArray();
             string potion = Shared("MagiaRuniczna_MiksturaRaidho");
+            var creatures = new HashSet<Character>(Character.GetAllCharacters());
             try
             {
                 Spawn("MagiaRuniczna_Kociolek944", "Wood 1", "Feathers 6", "Thistle 2", "MagiaRuniczna_Esencja 1");
@@ -151,7 +157,12 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(10);
                 Assert.True(inv.CountItems(potion) > 0, "E on the finished brew gave no potion");
             }
-            finally { undo.Run(); }
+            finally
+            {
+                undo.Run();
+                // what came out in the world in the 240 s of brewing
+                foreach (var c in Character.GetAllCharacters().Where(c => !creatures.Contains(c) && !(c is Player)).ToList()) WorldTests.Remove(c.gameObject);
+            }
         }
 
         // Job 21: E on the converter's body (beside its lever) opens its grid; 150 shards clicked from the
