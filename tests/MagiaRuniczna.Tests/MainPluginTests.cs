@@ -95,43 +95,6 @@ namespace MagiaRuniczna.Tests
             }
         }
 
-        // Craft the book at a workbench: the materials in the bag, E on the bench, the recipe, Craft.
-        [Fact]
-        public void CraftTheBookAtAWorkbench()
-        {
-            var p = Play.Me;
-            var inv = p.GetInventory();
-            int books = Count(inv, Book), wood = Count(inv, "Wood"), scraps = Count(inv, "LeatherScraps"), resin = Count(inv, "Resin");
-            inv.AddItem("Wood", 5, 1, 0, 0, "");
-            inv.AddItem("LeatherScraps", 2, 1, 0, 0, "");
-            inv.AddItem("Resin", 2, 1, 0, 0, "");
-            var bench = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), p.transform.position + p.transform.forward * 2f, Quaternion.identity);
-            try
-            {
-                Play.Frames(2);
-                Play.Line("press E");
-                Assert.True(InventoryGui.IsVisible());
-                var gui = InventoryGui.instance;
-                var pairs = (System.Collections.IList)Field(gui, "m_availableRecipes");
-                int idx = -1;
-                for (int i = 0; i < pairs.Count; i++)
-                    if (((InventoryGui.RecipeDataPair)pairs[i]).Recipe.m_item.name == Book) idx = i;
-                Assert.True(idx >= 0, "the book's recipe is not offered at the workbench");
-                typeof(InventoryGui).GetMethod("SetRecipe", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(gui, new object[] { idx, true });
-                gui.m_craftButton.onClick.Invoke();
-                Play.Frames(70);
-                Assert.Equal(books + 1, Count(inv, Book));
-                Assert.Equal(new[] { wood, scraps, resin }, new[] { Count(inv, "Wood"), Count(inv, "LeatherScraps"), Count(inv, "Resin") });
-            }
-            finally
-            {
-                Play.Line("press Escape");
-                ZNetScene.instance.Destroy(bench);
-                foreach (var it in inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Book).Skip(books).ToList()) inv.RemoveItem(it);
-                Play.Frames(1);
-            }
-        }
-
         // The codex key opens the grimoire only with the book in the bag (or a rune unlocked); Escape
         // closes it, and the same Escape does not open the game's menu.
         [Fact]
@@ -212,8 +175,5 @@ namespace MagiaRuniczna.Tests
 
         private static object Static(Type t, string name) =>
             t.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-
-        private static object Field(object o, string name) =>
-            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
     }
 }

@@ -73,6 +73,8 @@ namespace MagiaRuniczna.Tests
             var inv = Play.Me.GetInventory();
             string book = Shared("MagiaRuniczna_KsiegaRun");
             int had = inv.CountItems(book);
+            var mats = new[] { "Wood", "LeatherScraps", "Resin" }.Select(Shared).ToArray();
+            var hadMats = mats.Select(m => inv.CountItems(m)).ToArray();
             try
             {
                 Spawn("piece_workbench", "Wood 5", "LeatherScraps 2", "Resin 1");
@@ -85,6 +87,7 @@ namespace MagiaRuniczna.Tests
                 Play.Line("press E");
                 Play.Click(Shown("MagiaRuniczna_KsiegaRun")); Play.Click("Craft"); Play.Frames(90);
                 Assert.Equal(had + 1, inv.CountItems(book));
+                Assert.Equal(hadMats, mats.Select(m => inv.CountItems(m)).ToArray());   // the materials taken
             }
             finally { undo.Run(); }
         }
