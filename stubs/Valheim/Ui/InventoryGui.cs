@@ -359,8 +359,9 @@ public class InventoryGui : MonoBehaviour
         y += 104f;
         foreach (Transform req in m_recipeRequirementList)
         {
-            if (!req.gameObject.activeSelf) continue;
-            GUI.Label(new Rect(x, y, w, 24f), req.Find("res_name").GetComponent<TMP_Text>().text + " " + req.Find("res_amount").GetComponent<TMP_Text>().text);
+            string name = req.Find("res_name").GetComponent<TMP_Text>().text;
+            if (!req.gameObject.activeSelf || string.IsNullOrEmpty(name)) continue;
+            GUI.Label(new Rect(x, y, w, 24f), name + " " + req.Find("res_amount").GetComponent<TMP_Text>().text);
             y += 26f;
         }
         GUI.enabled = m_craftButton.interactable && m_craftTimer < 0f;
