@@ -130,8 +130,8 @@ namespace Host
         }
 
         // A line of player input. Host words press, hold or release a key, scroll, move the mouse (look: by
-        // DX DY for a frame, the "Mouse X"/"Mouse Y" axes that turn the view) or run
-        // frames; any other line is typed into the game's console. Returns false on "quit".
+        // DX DY for a frame, the "Mouse X"/"Mouse Y" axes that turn the view), run frames or list the texts
+        // on the screen; any other line is typed into the game's console. Returns false on "quit".
         public static bool Input(string line)
         {
             string[] w = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -149,6 +149,7 @@ namespace Host
                 case "hold": foreach (var k in Keys(w)) UnityEngine.Input.Press(k); RunFrames(1); return true;
                 case "release": foreach (var k in Keys(w)) UnityEngine.Input.Release(k); RunFrames(1); return true;
                 case "wheel": UnityEngine.Input.mouseScrollDelta = new Vector2(0f, w.Length > 1 ? float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture) : 1f); RunFrames(1); return true;
+                case "shown": foreach (var s in GUI.Shown) Log.LogInfo(string.Format(System.Globalization.CultureInfo.InvariantCulture, "shown: {0} (mouse {1:0} {2:0})", s.Value, s.Key.center.x, Screen.height - s.Key.center.y)); return true;
                 case "look": UnityEngine.Input.Look(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture)); RunFrames(1); return true;
                 case "mouse": UnityEngine.Input.mousePosition = new Vector3(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture), 0f); return true;
             }
