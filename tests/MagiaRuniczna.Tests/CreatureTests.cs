@@ -74,7 +74,7 @@ namespace MagiaRuniczna.Tests
             try
             {
                 me.transform.position = at;
-                Play.Frames(2);
+                Host.Loader.RunFrames(4, 1f);   // past the 3 s between two asks (in a forest the game's own minute ask may just have gone)
                 WorldButton("Niedźwiedź ludożerca", "Man-eater bear", "Przywołaj (test)");
                 Play.Frames(5);
                 var beasts = (IList)Mod.Get("MagiaNiedzwiedzBeast", "All");

@@ -15,13 +15,17 @@ namespace MagiaRuniczna.Tests
         [Fact]
         public void JotunSaplingIsPlantedWithTheCultivatorAndGrowsIntoTheYoungTree()
         {
-            var me = Play.Me; var inv = me.GetInventory();
+            var me = Play.Me; var inv = me.GetInventory(); var home = me.transform.position;
             Func<string, GameObject[]> live = n => UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.GetPrefabName(g) == n && !Player.IsPlacementGhost(g)).ToArray();
             inv.AddItem("Cultivator", 1, 1, 0, 0L, "");
             inv.AddItem("MagiaRuniczna_SadzonkaTeczowa", 1, 1, 0, 0L, "");
             var cultivator = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_cultivator");
             try
             {
+                // away from home: what the skipped time wakes in the world (an elemental's roll) stays there
+                var field = home + new Vector3(400f, 0f, 0f); field.y = ZoneSystem.instance.GetGroundHeight(field);
+                me.transform.position = field;
+                Play.Frames(2);
                 me.UseItem(inv, cultivator, true);   // a right click on it in the bag takes it in hand
                 Play.Frames(2);
                 Assert.Equal("MagiaRuniczna_TeczoweDrzewoKiel", me.GetSelectedPiece()?.name);
@@ -40,6 +44,7 @@ namespace MagiaRuniczna.Tests
                 if (me.IsItemEquiped(cultivator)) me.UnequipItem(cultivator, false);
                 inv.RemoveItem(cultivator);
                 if (inv.CountItems("$item_mr960_sadzonka_teczowa") > 0) inv.RemoveItem("$item_mr960_sadzonka_teczowa", inv.CountItems("$item_mr960_sadzonka_teczowa"));
+                me.transform.position = home;
                 Play.Frames(2);
             }
         }
