@@ -301,6 +301,7 @@ namespace MagiaRuniczna
                 pkg.Write(1);
                 pkg.Write(force);
                 pkg.Write(new Vector3(x, MagiaZjawy.Height(x, z), z));
+                if (force) MagiaZjawy.LastReply = MagiaLang.Tr("Prośba wysłana…");
                 if (ZNet.instance != null && ZNet.instance.IsServer())
                     OnAsk(ZDOMan.GetSessionID(), new ZPackage(pkg.GetArray()));
                 else
@@ -310,7 +311,6 @@ namespace MagiaRuniczna
                     ZRoutedRpc.instance.InvokeRoutedRPC(srv.m_uid, RpcAsk, new object[] { pkg });
                 }
                 Asked++;
-                if (force) MagiaZjawy.LastReply = MagiaLang.Tr("Prośba wysłana…");
                 MagiaZjawy.ClientLog("Niedźwiedź: proponuję (" + x.ToString("0") + ", " + z.ToString("0") + "), "
                     + Vector2.Distance(new Vector2(pos.x, pos.z), new Vector2(x, z)).ToString("0") + " m od gracza"
                     + (force ? " (administrator)" : ""), false);
