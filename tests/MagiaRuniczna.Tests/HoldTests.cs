@@ -79,46 +79,31 @@ namespace MagiaRuniczna.Tests
             finally { WorldTests.Remove(go); }
         }
 
-        // The runic door's tap refuses the barrier while it is empty; E held charges it, and then the tap
-        // switches it on.
-        [Fact]
-        public void RunicDoorHeldEChargesItThenTheTapSwitchesTheBarrierOn()
+        // A piece whose tap is refused while it holds no flow: the tap leaves it off, E held pours flow in, and then
+        // the tap switches it on (the door's barrier wanted on, then live; the hearth lit).
+        private static void TapThenHeldEThenTap(string prefab, string use, string wanted, string on)
         {
-            var go = WorldTests.Build("MagiaRuniczna_DrzwiRuniczne", WorldTests.InFront(2f));
+            var go = WorldTests.Build(prefab, WorldTests.InFront(2.5f));
             try
             {
-                var door = go.GetComponent<MagiaDrzwi4156Gate>();
+                var piece = go.GetComponent(use);
                 Play.Line("press E");
-                Play.Frames(5);
-                Assert.False((bool)Mod.Get(door, "WantOn"), "an empty barrier switched on");
+                Play.Frames(20);
+                Assert.False((bool)Mod.Get(piece, wanted), "the tap switched an empty " + prefab + " on");
                 HoldE(60);
-                Assert.True((float)Mod.Get(door, "Flow") > 0.5f, "held E did not charge the barrier");
+                Assert.True((float)Mod.Get(piece, "Flow") > 0.5f, "held E poured no flow into " + prefab);
                 Play.Line("press E");
-                Play.Frames(5);
-                Assert.True((bool)Mod.Get(door, "BarrierLive"), "the tap did not switch the barrier on");
+                Play.Frames(20);
+                Assert.True((bool)Mod.Get(piece, on), "the tap did not switch " + prefab + " on");
             }
             finally { WorldTests.Remove(go); }
         }
 
-        // The runic hearth's tap does not light it while empty; E held feeds it flow, and then the tap lights it.
         [Fact]
-        public void RunicHearthHeldEFeedsItThenTheTapLightsIt()
-        {
-            var go = WorldTests.Build("MagiaRuniczna_PaleniskoRuniczne", WorldTests.InFront(2.5f));
-            try
-            {
-                var hearth = go.GetComponent("MagiaPalenisko4156Use");
-                Play.Line("press E");
-                Play.Frames(20);
-                Assert.False((bool)Mod.Get(hearth, "Lit"), "an empty hearth lit");
-                HoldE(60);
-                Assert.True((float)Mod.Get(hearth, "Flow") > 0.5f, "held E did not feed the hearth");
-                Play.Line("press E");
-                Play.Frames(20);
-                Assert.True((bool)Mod.Get(hearth, "Lit"), "the tap did not light the hearth");
-            }
-            finally { WorldTests.Remove(go); }
-        }
+        public void RunicDoorHeldEChargesItThenTheTapSwitchesTheBarrierOn() => TapThenHeldEThenTap("MagiaRuniczna_DrzwiRuniczne", "MagiaDrzwi4156Gate", "WantOn", "BarrierLive");
+
+        [Fact]
+        public void RunicHearthHeldEFeedsItThenTheTapLightsIt() => TapThenHeldEThenTap("MagiaRuniczna_PaleniskoRuniczne", "MagiaPalenisko4156Use", "Lit", "Lit");
 
         // A bed by a fire in the last hours of a night already lived (the clock goes back after): the first E makes
         // it mine, the second lays me to sleep; as everyone sleeps the time skips to dawn and I wake.
