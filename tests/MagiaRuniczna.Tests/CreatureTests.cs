@@ -27,18 +27,21 @@ namespace MagiaRuniczna.Tests
         // What the mod writes in the player's language (the texts' Polish and English).
         private static string L(string pl, string en) => (string)Mod.Call("MagiaLang", "L", pl, en);
 
-        // The grimoire's settings, the Świat tab, and the button under a card's title.
-        internal static void WorldButton(string pl, string en, string button)
+        // The grimoire's settings, the Świat tab, and the button under a card's title (what the player does
+        // first, if anything, just before the click).
+        internal static void WorldButton(string pl, string en, string button, Action first = null)
         {
             Play.Line("press BackQuote");
             Play.Frames(1);
             string settings = (string)Mod.Call("MagiaLang", "Tr", "Ustawienia");
             if (GUI.Shown.Any(s => s.Value == settings)) ClickAt(Seen(settings));   // the grimoire opens where it was left
             ClickAt(Seen((string)Mod.Call("MagiaLang", "Tr", "Świat")));
-            var title = Seen(GUI.Shown.Select(s => s.Value).FirstOrDefault(v => v.StartsWith(L(pl, en))) ?? L(pl, en));
+            string name = L(pl, en);   // the card's title, with its "  · on" if it has one (an event's last reply may start with the name too)
+            var title = Seen(GUI.Shown.Select(s => s.Value).FirstOrDefault(v => v.StartsWith(name + "  ·")) ?? name);
             button = L(button, "Summon (test)");
-            ClickAt(GUI.Shown.Where(s => s.Value == button && s.Key.y > title.y && Mathf.Abs(s.Key.x - title.x) < 40f)
-                .OrderBy(s => s.Key.y).First().Key);
+            var at = GUI.Shown.Where(s => s.Value == button && s.Key.y > title.y && Mathf.Abs(s.Key.x - title.x) < 40f).OrderBy(s => s.Key.y).First().Key;
+            first?.Invoke();
+            ClickAt(at);
         }
         internal static void CloseGrimoire()
         {
@@ -53,7 +56,9 @@ namespace MagiaRuniczna.Tests
         }
 
         // In dense forest, the admin's "Przywołaj (test)" on the bear's card of the Świat tab brings out
-        // the blood-red man-eater 45-70 m away: four times the health, and it hunts this player.
+        // the blood-red man-eater 45-70 m away: four times the health, and it hunts this player. The player
+        // steps into the forest only as they click: there the game's own ask, once a minute, would take the
+        // 3 s that must pass between two asks.
         [Fact]
         public void ManEatingBearComesOutOfTheForestAndHuntsThePlayer()
         {
@@ -83,9 +88,7 @@ namespace MagiaRuniczna.Tests
             GameObject bear = null;
             try
             {
-                me.transform.position = at;
-                Play.Frames(2);
-                WorldButton("Niedźwiedź ludożerca", "Man-eater bear", "Przywołaj (test)");
+                WorldButton("Niedźwiedź ludożerca", "Man-eater bear", "Przywołaj (test)", () => me.transform.position = at);
                 Play.Frames(5);
                 var beasts = (IList)Mod.Get("MagiaNiedzwiedzBeast", "All");
                 Assert.True(beasts.Count == 1, "no bear: " + Mod.Get("MagiaZjawy", "LastReply"));
@@ -219,9 +222,9 @@ namespace MagiaRuniczna.Tests
             return looked;
         }
 
-        // After Eikthyr, a pentagram drawn (Left Alt + the left button) and laid on a lore runestone
-        // links to Odin's Network from the player's flow; Hugin comes to the stone and E on him opens
-        // the Odin panel.
+        // After Eikthyr (killed by the player: its death sets its world key), a pentagram drawn (Left Alt +
+        // the left button) and laid on a lore runestone links to Odin's Network from the player's flow;
+        // Hugin comes to the stone and E on him opens the Odin panel.
         [Fact]
         public void PentagramOnALoreStoneLinksOdinsNetworkAndHuginOpensThePanel()
         {
@@ -230,14 +233,16 @@ namespace MagiaRuniczna.Tests
             var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
             bool added = book == null, held = book != null && me.IsItemEquiped(book);
             if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
-            var stone = new GameObject("Runestone");
-            stone.transform.position = WorldTests.InFront(3f) + Vector3.up * 2f;
-            stone.AddComponent<BoxCollider>().size = new Vector3(1.5f, 4f, 0.6f);
-            stone.AddComponent<RuneStone>().m_text = "Here lies a hero.";
-            GameObject site = null; int mark = Play.Mark(); float looked = 0f;
+            GameObject stone = null, site = null; int mark = Play.Mark(); float looked = 0f;
             try
             {
-                zs.SetGlobalKey("defeated_eikthyr");
+                zs.RemoveGlobalKey("defeated_eikthyr");
+                VanillaTests.Kill("Eikthyr");
+                Assert.True(zs.GetGlobalKey("defeated_eikthyr"), "Eikthyr's death set no key");
+                stone = new GameObject("Runestone");
+                stone.transform.position = WorldTests.InFront(3f) + Vector3.up * 2f;
+                stone.AddComponent<BoxCollider>().size = new Vector3(1.5f, 4f, 0.6f);
+                stone.AddComponent<RuneStone>().m_text = "Here lies a hero.";
                 if (!me.IsItemEquiped(book)) Assert.True(me.EquipItem(book));
                 Play.Frames(30);
                 // the star in one stroke, from where the mouse is (the pen follows the mouse's moves)
@@ -287,7 +292,7 @@ namespace MagiaRuniczna.Tests
                 Mod.Call("MagiaOdynPanel", "Close");
                 WorldTests.Remove(site);
                 if (!eik) zs.RemoveGlobalKey("defeated_eikthyr");
-                UnityEngine.Object.Destroy(stone);
+                if (stone != null) UnityEngine.Object.Destroy(stone);
                 if (!held) me.UnequipItem(book, false);
                 if (added) inv.RemoveItem(book);
                 me.SetMouseLook(new Vector2(0f, -looked)); me.transform.rotation = turn; me.transform.position = home;

@@ -1,5 +1,5 @@
 // The game's own things as the mod's jobs meet them: Tar in the Rune Heart, vanilla food under the mod's
-// linear decay, shards by a creature's health, bosses whose deaths set world keys, and the player's grave.
+// linear decay, shards by a creature's health, the Kall's death that sets the mod's key, and the player's grave.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -14,7 +14,7 @@ namespace MagiaRuniczna.Tests
         // The player kills a creature as a player does: an iron sledge on the bar, its key takes it in hand, the
         // creature stands in front, Mouse0 is held until it dies (the host's clock runs in half seconds: swings
         // wait on stamina, and a hurt creature flees and comes back). What it drops is counted and taken away.
-        private static int Kill(string creature, Func<ItemDrop, bool> count = null)
+        internal static int Kill(string creature, Func<ItemDrop, bool> count = null)
         {
             var p = Play.Me; var inv = p.GetInventory();
             var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
@@ -117,22 +117,6 @@ namespace MagiaRuniczna.Tests
             Func<ItemDrop, bool> shard = d => (bool)Mod.Call("MagiaOdlamek955", "IsShard", d.m_itemData);
             int troll = Kill("Troll", shard), boar = Kill("Boar", shard);
             Assert.True(troll > boar, "troll " + troll + ", boar " + boar);
-        }
-
-        // Eikthyr killed sets its world key; then a pentagram at a lore runestone links Odin's Network and E on
-        // Hugin opens the panel (as in CreatureTests, which finds the key already set).
-        [Fact]
-        public void EikthyrKilledOpensOdinsNetwork()
-        {
-            var zs = ZoneSystem.instance; bool had = zs.GetGlobalKey("defeated_eikthyr");
-            zs.RemoveGlobalKey("defeated_eikthyr");
-            try
-            {
-                Kill("Eikthyr");
-                Assert.True(zs.GetGlobalKey("defeated_eikthyr"));
-                new CreatureTests().PentagramOnALoreStoneLinksOdinsNetworkAndHuginOpensThePanel();
-            }
-            finally { if (!had) zs.RemoveGlobalKey("defeated_eikthyr"); }
         }
 
         // The Kall (FrozenKing) has no key of its own: killed, the mod sets its defeat key in the world.
