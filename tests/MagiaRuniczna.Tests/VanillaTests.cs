@@ -12,8 +12,9 @@ namespace MagiaRuniczna.Tests
     {
         private static string Token(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
         // The player kills a creature as a player does: an iron sledge on the bar, its key takes it in hand, the
-        // creature stands in front, Mouse0 is held until it dies (the host's clock runs in half seconds: swings
-        // wait on stamina, and a hurt creature flees and comes back). What it drops is counted and taken away.
+        // creature stands in front, Mouse0 is held until it dies (the host's clock runs in half seconds, and a hurt
+        // creature flees and comes back). The admin's god mode (devcommands, god) spares the stamina that would
+        // hold each swing back. What it drops is counted and taken away.
         internal static int Kill(string creature, Func<ItemDrop, bool> count = null)
         {
             var p = Play.Me; var inv = p.GetInventory();
@@ -22,9 +23,10 @@ namespace MagiaRuniczna.Tests
             var at = Free(inv, true);
             var sledge = inv.AddItem("SledgeIron", 1, 1, 0, 0L, "", at, false, false, false);
             var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(creature), WorldTests.InFront(2f), Quaternion.identity);
-            var ch = go.GetComponent<Character>();
+            var ch = go.GetComponent<Character>(); bool god = p.InGodMode();
             try
             {
+                p.SetGodMode(true);
                 Play.Line("press Alpha" + (at.x + 1));
                 Play.Line("hold Mouse0");
                 for (int i = 0; i < 4000 && !ch.IsDead(); i++) Host.Loader.RunFrames(1, 0.5f);
@@ -37,7 +39,7 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 Play.Line("release Mouse0");
-                p.UnequipItem(sledge); inv.RemoveItem(sledge);
+                p.SetGodMode(god); p.UnequipItem(sledge); inv.RemoveItem(sledge);
                 // the creature, and those the world spawned while they fought
                 foreach (var c in Character.GetAllCharacters().Except(around).ToList()) ZNetScene.instance.Destroy(c.gameObject);
                 for (int i = 0; i < 40 && p.GetStamina() < p.GetMaxStamina(); i++) Host.Loader.RunFrames(1, 0.5f);
