@@ -1,5 +1,5 @@
-// Pieces, plants and decorations made from blank placeholder models (missing art): the runic bed, the
-// Fire shrine, the Glowing Tuft and a Land of the Jotuns decoration in a new zone there.
+// Pieces, plants and decorations made from blank placeholder models (missing art): the Fire shrine, the
+// Glowing Tuft and a Land of the Jotuns decoration in a new zone there (the runic bed's test is in HoldTests).
 using System.Linq;
 using MagiaRuniczna;
 using UnityEngine;
@@ -10,24 +10,6 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class ArtTests
     {
-        // The runic bed is placed; E on it makes it the player's bed (the spawn point).
-        [Fact]
-        public void RunicBedIsPlacedAndEOnItMakesItThePlayersBed()
-        {
-            var go = WorldTests.Build("MagiaRuniczna_LozkoRuniczne", WorldTests.InFront(2.5f));
-            try
-            {
-                var bed = go.GetComponent<Bed>();
-                Assert.True(go.transform.Find("MR4156_Model") != null, "the bed has no model");
-                Assert.Equal(go, Play.Me.GetHoverObject());
-                Assert.False(bed.IsMine());
-                Play.Line("press E");
-                Play.Frames(2);
-                Assert.True(bed.IsMine(), "E did not make the bed the player's");
-            }
-            finally { WorldTests.Remove(go); }
-        }
-
         // E on the Fire shrine takes a Glowing Core from the bag and gives the shrine's blessing.
         [Fact]
         public void FireShrineTakesItsCore()

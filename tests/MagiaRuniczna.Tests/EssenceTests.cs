@@ -1,5 +1,5 @@
-// The Essence economy as a player meets it: shards from a kill, the Essence Converter, the Runic Belt and
-// enchanting gear with a rune effect.
+// The Essence economy as a player meets it: the Runic Belt and enchanting gear with a rune effect (shards
+// from a kill are in VanillaTests, the Essence Converter in ScreenTests).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -12,34 +12,6 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class EssenceTests
     {
-        // A wolf the player kills drops Essence Shards (the weak tier set, as an admin may, to always drop 3).
-        [Fact]
-        public void AKilledEnemyDropsEssenceShards()
-        {
-            var weak = (ConfigEntry<string>)Mod.Get("MagiaOdlamek955", "s_weak");
-            string was = weak.Value;
-            var p = Play.Me;
-            var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
-            var wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), p.transform.position + p.transform.forward * 3f, Quaternion.identity);
-            try
-            {
-                weak.Value = "1:3-3";
-                Play.Frames(2);
-                var hit = new HitData(); hit.m_damage.m_slash = 1000f; hit.m_point = wolf.transform.position; hit.SetAttacker(p);
-                wolf.GetComponent<Character>().Damage(hit);
-                Play.Frames(2);
-                var shards = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(before).Where(d => (bool)Mod.Call("MagiaOdlamek955", "IsShard", d.m_itemData)).ToList();
-                Assert.True(shards.Sum(d => d.m_itemData.m_stack) >= 3, "shards dropped: " + shards.Sum(d => d.m_itemData.m_stack));
-            }
-            finally
-            {
-                weak.Value = was;
-                if (wolf != null) ZNetScene.instance.Destroy(wolf);
-                foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(before).ToList()) ZNetScene.instance.Destroy(d.gameObject);
-                Play.Frames(1);
-            }
-        }
-
         private static bool EnchantPanelOpen => (bool)Mod.Get("MagiaEnchantPanel", "IsOpen");
         private static bool[] BeltOn() => Enumerable.Range(0, 7).Select(i => Mod.Call("MagiaBeltState", "Get", i)).Select(s => !string.IsNullOrEmpty((string)Mod.Get(s, "EffectId")) && (bool)Mod.Get(s, "On")).ToArray();
 

@@ -1,5 +1,5 @@
 // Holding E on a piece, and sleeping in a bed, as a player does them: the lamp's panel, pouring flow into
-// the Menhir, the Norn table, the runic door and hearth, and waking in the morning.
+// the Menhir, the Norn table, the runic door and hearth, and waking in the runic bed in the morning.
 using System;
 using MagiaRuniczna;
 using UnityEngine;
@@ -105,27 +105,34 @@ namespace MagiaRuniczna.Tests
         [Fact]
         public void RunicHearthHeldEFeedsItThenTheTapLightsIt() => TapThenHeldEThenTap("MagiaRuniczna_PaleniskoRuniczne", "MagiaPalenisko4156Use", "Lit", "Lit");
 
-        // A bed by a fire in the last hours of a night already lived (the clock goes back after): the first E makes
-        // it mine, the second lays me to sleep; as everyone sleeps the time skips to dawn and I wake.
-        private static void SleepTillDawn(string bedPrefab)
+        // The runic bed (a placeholder model) by a fire, in the last hours of a night already lived (the clock goes
+        // back after): the first E makes it mine (my spawn point), the second lays me to sleep; as everyone sleeps
+        // the time skips to dawn and I wake, and waking in it gives +1 Y/s of flow for 5 minutes.
+        [Fact]
+        public void WakingInTheRunicBedGivesItsFlowBonus()
         {
+            var sen = typeof(MagiaStudnia963Piece).Assembly.GetType("MagiaRuniczna.MagiaLozko4156Sen", true);
             var fire = WorldTests.Build("fire_pit", WorldTests.InFront(4.5f));
-            var bed = WorldTests.Build(bedPrefab, WorldTests.InFront(2.5f));
+            var bed = WorldTests.Build("MagiaRuniczna_LozkoRuniczne", WorldTests.InFront(2.5f));
             var me = Play.Me;
             var at = me.transform.position; var rot = me.transform.rotation;
             double now = ZNet.instance.GetTimeSeconds(), len = EnvMan.instance.m_dayLengthSec;
             double dawn = (Math.Floor(now / len - 0.25) + 0.25) * len;
             try
             {
+                Assert.True(bed.transform.Find("MR4156_Model") != null, "the bed has no model");
+                Assert.Equal(0f, (float)Mod.Call("MagiaLozko4156Sen", "Bonus"));
                 ZNet.instance.SetNetTime(dawn - 180.0);
                 Assert.Equal(bed, me.GetHoverObject());
                 Play.Line("press E");
+                Assert.True(bed.GetComponent<Bed>().IsMine(), "E did not make the bed mine");
                 Play.Line("press E");
                 Assert.True(me.IsSleeping(), "the bed did not lay me to sleep");
                 for (int i = 0; i < 60 && me.IsSleeping(); i++) Play.Frames(1);   // 3 minutes of night in 2 s at most
                 Assert.False(me.IsSleeping(), "I did not wake");
                 double woke = ZNet.instance.GetTimeSeconds();
                 Assert.True(woke >= dawn && woke < dawn + 10.0, "woke at " + EnvMan.instance.GetDayFraction() + " of the day");
+                Assert.Equal(1f, (float)Mod.Call("MagiaLozko4156Sen", "Bonus"));
             }
             finally
             {
@@ -133,24 +140,8 @@ namespace MagiaRuniczna.Tests
                 me.AttachStop(); me.transform.position = at; me.transform.rotation = rot;
                 ZNet.instance.SetNetTime(now);
                 WorldTests.Remove(bed); WorldTests.Remove(fire);
+                sen.GetField("s_until", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -1f);
             }
-        }
-
-        [Fact]
-        public void SleepingInABedEndsInTheMorning() => SleepTillDawn("piece_bed02");
-
-        // Waking in the runic bed gives +1 Y/s of flow for 5 minutes.
-        [Fact]
-        public void WakingInTheRunicBedGivesItsFlowBonus()
-        {
-            var sen = typeof(MagiaStudnia963Piece).Assembly.GetType("MagiaRuniczna.MagiaLozko4156Sen", true);
-            try
-            {
-                Assert.Equal(0f, (float)Mod.Call("MagiaLozko4156Sen", "Bonus"));
-                SleepTillDawn("MagiaRuniczna_LozkoRuniczne");
-                Assert.Equal(1f, (float)Mod.Call("MagiaLozko4156Sen", "Bonus"));
-            }
-            finally { sen.GetField("s_until", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -1f); }
         }
     }
 }

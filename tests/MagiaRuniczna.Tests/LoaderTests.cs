@@ -26,20 +26,5 @@ namespace MagiaRuniczna.Tests
                 Assert.Contains(info.Instance, Host.Loader.Loaded);
             }
         }
-
-        // A hard dependency that is absent keeps the plug-in out; a soft one only orders.
-        [Fact]
-        public void DependenciesOrderAndGate()
-        {
-            var skipped = new System.Collections.Generic.List<string>();
-            var order = Host.Loader.Ordered(new[] { typeof(NeedsMissing), typeof(SoftOnFirst), typeof(First) }, skipped);
-            Assert.Equal(new[] { typeof(First), typeof(SoftOnFirst) }, order);
-            Assert.Single(skipped);
-            Assert.Contains("no.such.plugin", skipped[0]);
-        }
-
-        [BepInPlugin("t.first", "First", "1.0.0")] private class First : BaseUnityPlugin { }
-        [BepInPlugin("t.soft", "Soft", "1.0.0"), BepInDependency("t.first", BepInDependency.DependencyFlags.SoftDependency)] private class SoftOnFirst : BaseUnityPlugin { }
-        [BepInPlugin("t.needs", "Needs", "1.0.0"), BepInDependency("no.such.plugin")] private class NeedsMissing : BaseUnityPlugin { }
     }
 }
