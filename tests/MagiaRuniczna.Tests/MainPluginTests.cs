@@ -50,16 +50,13 @@ namespace MagiaRuniczna.Tests
             Assert.True(Play.Logged("[mr_test] Reguły (lekkie, przy starcie"));
         }
 
-        // Typing mr_test runs the full rule pass; mr_kraina tells the way to the Land of the Jotuns.
+        // Typing mr_test runs the full rule pass (mr_kraina's way to the Land of the Jotuns is in WorldTests).
         [Fact]
-        public void ConsoleTestAndKraina()
+        public void ConsoleMrTestRunsTheFullRulePass()
         {
             int m = Play.Mark();
             Play.Line("mr_test");
             Assert.Contains(Play.Since(m), l => l.Contains("[mr_test] Reguły: ") && l.Contains(" dobrze, 0 błędów"));
-            m = Play.Mark();
-            Play.Line("mr_kraina");
-            Assert.Contains(Play.Since(m), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"\[Kraina 4177\] .* \d+ m "));
         }
 
         // mr_testpas starts the belt walk-through (and stops); mr_testbroni says it needs cheats, and
