@@ -27,9 +27,8 @@ namespace MagiaRuniczna.Tests
         // What the mod writes in the player's language (the texts' Polish and English).
         private static string L(string pl, string en) => (string)Mod.Call("MagiaLang", "L", pl, en);
 
-        // The grimoire's settings, the Świat tab, and the button under a card's title (what the player does
-        // first, if anything, just before the click).
-        internal static void WorldButton(string pl, string en, string button, Action first = null)
+        // The grimoire's settings, the Świat tab, and the button under a card's title.
+        internal static void WorldButton(string pl, string en, string button)
         {
             Play.Line("press BackQuote");
             Play.Frames(1);
@@ -39,9 +38,8 @@ namespace MagiaRuniczna.Tests
             string name = L(pl, en);   // the card's title, with its "  · on" if it has one (an event's last reply may start with the name too)
             var title = Seen(GUI.Shown.Select(s => s.Value).FirstOrDefault(v => v.StartsWith(name + "  ·")) ?? name);
             button = L(button, "Summon (test)");
-            var at = GUI.Shown.Where(s => s.Value == button && s.Key.y > title.y && Mathf.Abs(s.Key.x - title.x) < 40f).OrderBy(s => s.Key.y).First().Key;
-            first?.Invoke();
-            ClickAt(at);
+            ClickAt(GUI.Shown.Where(s => s.Value == button && s.Key.y > title.y && Mathf.Abs(s.Key.x - title.x) < 40f)
+                .OrderBy(s => s.Key.y).First().Key);
         }
         internal static void CloseGrimoire()
         {
@@ -56,9 +54,7 @@ namespace MagiaRuniczna.Tests
         }
 
         // In dense forest, the admin's "Przywołaj (test)" on the bear's card of the Świat tab brings out
-        // the blood-red man-eater 45-70 m away: four times the health, and it hunts this player. The player
-        // steps into the forest only as they click: there the game's own ask, once a minute, would take the
-        // 3 s that must pass between two asks.
+        // the blood-red man-eater 45-70 m away: four times the health, and it hunts this player.
         [Fact]
         public void ManEatingBearComesOutOfTheForestAndHuntsThePlayer()
         {
@@ -85,10 +81,15 @@ namespace MagiaRuniczna.Tests
                 t.AddComponent<TreeBase>();
                 trees.Add(t);
             }
-            GameObject bear = null;
+            GameObject bear = null; var chance = Cfg("MagiaNiedzwiedz", "ChanceCfg"); float was = chance.Value;
             try
             {
-                WorldButton("Niedźwiedź ludożerca", "Man-eater bear", "Przywołaj (test)", () => me.transform.position = at);
+                chance.Value = 0f;   // the card's day chance at 0: the game's own ask brings no bear of its own
+                me.transform.position = at;
+                // that ask, once a minute, goes out within this minute (in a forest it is sent), then the 3 s that must
+                // pass between two asks go by before the admin's
+                Host.Loader.RunFrames(1, 61f); Host.Loader.RunFrames(4, 1f);
+                WorldButton("Niedźwiedź ludożerca", "Man-eater bear", "Przywołaj (test)");
                 Play.Frames(5);
                 var beasts = (IList)Mod.Get("MagiaNiedzwiedzBeast", "All");
                 Assert.True(beasts.Count == 1, "no bear: " + Mod.Get("MagiaZjawy", "LastReply"));
@@ -105,6 +106,7 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 CloseGrimoire();
+                chance.Value = was;
                 if (bear != null) ZNetScene.instance.Destroy(bear);
                 foreach (var t in trees) UnityEngine.Object.Destroy(t);
                 me.transform.position = home;
