@@ -72,6 +72,7 @@ namespace MagiaRuniczna.Tests
             }
             finally
             {
+                if (GUI.Shown.Any(s => s.Value == "« Księga")) Play.Click("« Księga");   // the grimoire opens where it was left
                 CreatureTests.CloseGrimoire();
                 Mod.Call("UpiornyGon", "Cancel");
                 Host.Loader.RunFrames(60, 1f);

@@ -44,7 +44,7 @@ public class Plant : MonoBehaviour, Hoverable
     }
     private void SUpdate()
     {
-        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         if (m_status == Status.Healthy && TimeSincePlanted() > GetGrowTime()) Grow();
     }
     public void Grow()

@@ -624,7 +624,8 @@ public class Player : Humanoid
         if (m_placementGhost != null) { UnityEngine.Object.Destroy(m_placementGhost); m_placementGhost = null; }
         var piece = GetSelectedPiece();
         if (piece == null) return;
-        m_placementGhost = UnityEngine.Object.Instantiate(piece.gameObject);
+        ZNetView.m_forceDisableInit = true;   // a ghost is no object of the world: it gets no ZDO
+        try { m_placementGhost = UnityEngine.Object.Instantiate(piece.gameObject); } finally { ZNetView.m_forceDisableInit = false; }
         m_placementGhost.name = piece.gameObject.name;
     }
     private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)

@@ -24,6 +24,7 @@ internal static partial class GameWorld
         Object.DontDestroyOnLoad(PrefabHolder);
         VanillaPrefabs.Build(PrefabHolder.transform, out s_netPrefabs, out s_otherPrefabs, out s_items);
         s_startTemple = VanillaPrefabs.StartTemple(PrefabHolder.transform, s_netPrefabs);
+        VanillaNature.Build(PrefabHolder.transform, s_netPrefabs);
         var dbHolder = new GameObject("_GameMainObjectDB");
         dbHolder.transform.SetParent(PrefabHolder.transform);
         s_gameDB = dbHolder.AddComponent<ObjectDB>();
@@ -50,6 +51,8 @@ internal static partial class GameWorld
         db.m_items.AddRange(s_items);
         var zones = Main.AddComponent<ZoneSystem>();
         zones.m_locations.Add(s_startTemple);
+        zones.m_locations.AddRange(VanillaNature.Locations);
+        zones.m_vegetation.AddRange(VanillaNature.Vegetation);
         Main.AddComponent<EnvMan>();
         Main.AddComponent<ClutterSystem>();
         Main.AddComponent<AudioMan>();
@@ -60,6 +63,7 @@ internal static partial class GameWorld
         Main.SetActive(true);   // Awake of each, in that order
         WorldGenerator.Initialize(ZNet.World);
         zones.PlaceStartLocation(s_startTemple);
+        zones.GenerateLocations();
         var water = new GameObject("WaterVolume");
         water.transform.SetParent(Main.transform);
         water.AddComponent<WaterVolume>();

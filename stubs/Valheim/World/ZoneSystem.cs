@@ -33,6 +33,8 @@ public class ZoneSystem : MonoBehaviour
         public float m_maxTilt = 90f;
         public float m_groundOffset;
         public int m_groupSizeMin = 1, m_groupSizeMax = 1;
+        public bool m_inForest;
+        public float m_forestTresholdMin, m_forestTresholdMax = 1f;
         public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
     }
 
@@ -46,6 +48,7 @@ public class ZoneSystem : MonoBehaviour
         public string m_group = "";
         public bool m_iconAlways, m_iconPlaced;
         public float m_exteriorRadius = 10f, m_interiorRadius;
+        public int m_quantity;
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
     }
 
@@ -159,6 +162,7 @@ public class ZoneSystem : MonoBehaviour
                 float half = m_zoneSize / 2f;
                 var p = new Vector3(zoneCenterPos.x + (float)(rng.NextDouble() * 2 - 1) * half, 0f, zoneCenterPos.z + (float)(rng.NextDouble() * 2 - 1) * half);
                 if (veg.m_biome != Heightmap.Biome.None && (WorldGenerator.instance.GetBiome(p) & veg.m_biome) == 0) continue;
+                if (veg.m_inForest) { float f = WorldGenerator.GetForestFactor(p); if (f < veg.m_forestTresholdMin || f > veg.m_forestTresholdMax) continue; }
                 bool cleared = false; foreach (var c in clearAreas) if (Utils.DistanceXZ(c.m_center, p) < c.m_radius) cleared = true;
                 if (cleared) continue;
                 p.y = GetGroundHeight(p) + veg.m_groundOffset;
@@ -252,6 +256,22 @@ public class ZoneSystem : MonoBehaviour
         normal = new Vector3(p.y - hx, 1f, p.y - hz).normalized;
         biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(p) : Heightmap.Biome.Meadows;
         biomeArea = Heightmap.BiomeArea.Median;
+    }
+    // the world's other locations, laid out as the world is made: each kind in as many zones of its
+    // biomes as its quantity asks, on dry ground, at places the world's seed decides
+    internal void GenerateLocations()
+    {
+        var rng = new System.Random(WorldGenerator.instance.GetSeed());
+        int reach = (int)(10000f / m_zoneSize);
+        foreach (var l in m_locations)
+            for (int tries = 0, placed = 0; l.m_enable && placed < l.m_quantity && tries < l.m_quantity * 200; tries++)
+            {
+                var zone = new Vector2s(rng.Next(-reach, reach + 1), rng.Next(-reach, reach + 1));
+                var p = GetZonePos(zone) + new Vector3((float)(rng.NextDouble() - 0.5) * m_zoneSize * 0.5f, 0f, (float)(rng.NextDouble() - 0.5) * m_zoneSize * 0.5f);
+                if (m_locationInstances.ContainsKey(zone) || (WorldGenerator.instance.GetBiome(p) & l.m_biome) == 0 || GetGroundHeight(p) < m_waterLevel + 1f) continue;
+                m_locationInstances[zone] = new LocationInstance { m_location = l, m_position = p, m_placed = IsZoneGenerated(zone) };
+                placed++;
+            }
     }
     // the start location stands at the world's centre
     internal void PlaceStartLocation(ZoneLocation location)
