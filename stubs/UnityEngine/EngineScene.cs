@@ -224,10 +224,11 @@ namespace UnityEngine
             var snapshot = Ordered(s_behaviours);
             foreach (var mb in snapshot) if (Runs(mb) && !mb.m_started) { mb.m_started = true; Send(mb, "Start"); }
             Time.inFixedTimeStep = true;
+            var fixedOnes = Array.FindAll(snapshot, mb => Message(mb.GetType(), "FixedUpdate") != null);
             for (float f = Time.fixedTime; f + Time.fixedDeltaTime <= Time.time; f += Time.fixedDeltaTime)
             {
                 Time.fixedTime = f + Time.fixedDeltaTime;
-                foreach (var mb in snapshot) if (Runs(mb) && mb.m_started) Send(mb, "FixedUpdate");
+                foreach (var mb in fixedOnes) if (Runs(mb) && mb.m_started) Send(mb, "FixedUpdate");
                 Physics.Move(Time.fixedDeltaTime);
                 Physics.Contacts();
             }

@@ -317,15 +317,17 @@ namespace UnityEngine
         {
             s_all_prune();
             var all = Collider.s_all.FindAll(c => c.Live);
+            var bodies = all.ConvertAll(c => c.attachedRigidbody); var boxes = all.ConvertAll(c => c.bounds);
             var now = new HashSet<(Collider, Collider)>();
-            foreach (var a in all)
+            for (int i = 0; i < all.Count; i++)
             {
-                var ra = a.attachedRigidbody;
+                var a = all[i]; var ra = bodies[i];
                 if (ra == null && !(a is CharacterController)) continue;
-                foreach (var b in all)
+                for (int j = 0; j < all.Count; j++)
                 {
-                    if (a == b) continue;
-                    var rb = b.attachedRigidbody;
+                    var b = all[j];
+                    if (a == b || !boxes[i].Intersects(boxes[j])) continue;
+                    var rb = bodies[j];
                     if (ra != null && rb == ra) continue;
                     if (rb != null && b.GetInstanceID() < a.GetInstanceID()) continue;   // the pair once
                     if (GetIgnoreCollision(a, b) || GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer)) continue;
