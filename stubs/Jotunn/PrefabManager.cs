@@ -74,7 +74,8 @@ namespace Jotunn.Managers
             if (Registration.Registered) Registration.RegisterPrefab(customPrefab.Prefab);
         }
 
-        // A prefab by name: the custom ones, then the game's scene and object database, then the cache.
+        // A prefab by name: the custom ones, then the game's scene and object database, then the cache. A copy
+        // made here and not added is no prefab yet (the library's cache of loaded objects was taken before it).
         public GameObject GetPrefab(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
@@ -83,7 +84,8 @@ namespace Jotunn.Managers
             if (go != null) return go;
             foreach (CustomItem ci in ItemManager.Instance.Items) if (ci.ItemPrefab != null && ci.ItemPrefab.name == name) return ci.ItemPrefab;
             foreach (CustomPiece p in PieceManager.Instance.Pieces) if (p.PiecePrefab != null && p.PiecePrefab.name == name) return p.PiecePrefab;
-            return Cache.GetPrefab<GameObject>(name);
+            go = Cache.GetPrefab<GameObject>(name);
+            return go != null && m_container != null && go.transform.root == m_container.transform ? null : go;
         }
 
         internal static void FireVanillaPrefabsAvailable() => Registration.Fire(OnVanillaPrefabsAvailable, nameof(OnVanillaPrefabsAvailable));
