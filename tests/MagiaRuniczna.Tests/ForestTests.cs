@@ -1,5 +1,5 @@
 // The world's trees and rocks that the zones place, as the mod's jobs meet them: the Jotun Tree's sapling
-// planted with the cultivator and grown, and Isaz's beam on a rock of the meadows.
+// planted with the cultivator, grown and felled, and Isaz's beam on a rock of the meadows.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -11,19 +11,26 @@ namespace MagiaRuniczna.Tests
     public class ForestTests
     {
         // The Jotun Tree's sapling, chosen in the cultivator, goes into the ground on a click; half an hour
-        // of the game's time later it has grown into the young tree.
+        // of the game's time later it is the young tree, another half hour the grown Jotun Tree, which a
+        // tier-4 axe fells: its log, cut up, gives Jotun Wood.
         [Fact]
-        public void JotunSaplingIsPlantedWithTheCultivatorAndGrowsIntoTheYoungTree()
+        public void JotunSaplingIsPlantedGrowsAndIsFelledForJotunWood()
         {
-            var me = Play.Me; var inv = me.GetInventory(); var home = me.transform.position;
-            Func<string, GameObject[]> live = n => UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.GetPrefabName(g) == n && !Player.IsPlacementGhost(g)).ToArray();
+            var me = Play.Me; var inv = me.GetInventory(); var home = me.transform.position; var turn = me.transform.rotation;
+            var field = home + new Vector3(400f, 0f, 0f); field.y = ZoneSystem.instance.GetGroundHeight(field);
+            Func<string, GameObject[]> live = n => UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
+                .Where(g => Utils.GetPrefabName(g) == n && !Player.IsPlacementGhost(g) && Utils.DistanceXZ(g.transform.position, field) < 12f).ToArray();
+            string[] placed = { "MagiaRuniczna_TeczoweDrzewoKiel", "MagiaRuniczna_TeczoweDrzewoMlode", "MagiaRuniczna_TeczoweDrzewo",
+                "MagiaRuniczna_TeczoweDrzewo_Kloda", "MagiaRuniczna_TeczoweDrzewo_Pniak", "MagiaRuniczna_TeczoweDrewno", "Wood" };
+            int wood = inv.CountItems("$item_wood");
             inv.AddItem("Cultivator", 1, 1, 0, 0L, "");
             inv.AddItem("MagiaRuniczna_SadzonkaTeczowa", 1, 1, 0, 0L, "");
+            inv.AddItem("AxeBlackMetal", 1, 1, 0, 0L, "");
             var cultivator = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_cultivator");
+            var axe = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_axeblackmetal");
             try
             {
                 // away from home: what the skipped time wakes in the world (an elemental's roll) stays there
-                var field = home + new Vector3(400f, 0f, 0f); field.y = ZoneSystem.instance.GetGroundHeight(field);
                 me.transform.position = field;
                 Play.Frames(2);
                 me.UseItem(inv, cultivator, true);   // a right click on it in the bag takes it in hand
@@ -37,18 +44,36 @@ namespace MagiaRuniczna.Tests
                 Host.Loader.RunFrames(12, 1f);
                 Assert.Empty(live("MagiaRuniczna_TeczoweDrzewoKiel"));
                 Assert.Single(live("MagiaRuniczna_TeczoweDrzewoMlode"));
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 2200.0);   // and again: the grown tree
+                Host.Loader.RunFrames(12, 1f);
+                Assert.Empty(live("MagiaRuniczna_TeczoweDrzewoMlode"));
+                var tree = Assert.Single(live("MagiaRuniczna_TeczoweDrzewo"));
+
+                me.UseItem(inv, axe, true);   // the axe in hand
+                Play.Frames(2);
+                Assert.True(me.IsItemEquiped(axe));
+                // at the trunk, facing it, the button held: swing after swing until the wood lies there
+                float reach = tree.GetComponentInChildren<Collider>().bounds.extents.x + 1.2f;
+                me.transform.position = tree.transform.position - Vector3.forward * reach;
+                me.transform.rotation = Quaternion.identity;
+                Play.Line("hold Mouse0");
+                for (int i = 0; i < 40 && live("MagiaRuniczna_TeczoweDrewno").Length == 0 && inv.CountItems("$item_mr960_teczowe_drewno") == 0; i++) Play.Frames(10);
+                Play.Line("release Mouse0");
+                Assert.True(tree == null, "the Jotun Tree stands");
+                Assert.True(live("MagiaRuniczna_TeczoweDrewno").Length + inv.CountItems("$item_mr960_teczowe_drewno") > 0, "no Jotun Wood from the felled tree");
             }
             finally
             {
-                foreach (var n in new[] { "MagiaRuniczna_TeczoweDrzewoKiel", "MagiaRuniczna_TeczoweDrzewoMlode" }) foreach (var g in live(n)) ZNetScene.instance.Destroy(g);
-                if (me.IsItemEquiped(cultivator)) me.UnequipItem(cultivator, false);
-                inv.RemoveItem(cultivator);
-                if (inv.CountItems("$item_mr960_sadzonka_teczowa") > 0) inv.RemoveItem("$item_mr960_sadzonka_teczowa", inv.CountItems("$item_mr960_sadzonka_teczowa"));
-                me.transform.position = home;
+                Play.Line("release Mouse0");
+                foreach (var n in placed) foreach (var g in live(n)) ZNetScene.instance.Destroy(g);
+                foreach (var it in new[] { cultivator, axe }) { if (me.IsItemEquiped(it)) me.UnequipItem(it, false); inv.RemoveItem(it); }
+                foreach (var n in new[] { "$item_mr960_sadzonka_teczowa", "$item_mr960_teczowe_drewno" }) if (inv.CountItems(n) > 0) inv.RemoveItem(n, inv.CountItems(n));
+                if (inv.CountItems("$item_wood") > wood) inv.RemoveItem("$item_wood", inv.CountItems("$item_wood") - wood);
+                me.transform.position = home; me.transform.rotation = turn;
                 Play.Frames(2);
             }
         }
-    
+
         // Isaz: the held beam breaks into a rock that the zones laid in the meadows.
         [Fact]
         public void IsazBeamDigsARockOfTheWorld()

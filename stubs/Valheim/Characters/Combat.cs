@@ -1,4 +1,4 @@
-// The game's stand-in: Attack (a weapon's swing or shot: stamina, eitr, hits in range, projectiles),
+// The game's stand-in: Attack (a weapon's swing or shot: stamina, eitr, hits on creatures and things in range, projectiles),
 // Projectile, Aoe (damage in an area) and Destructible (a thing with health that breaks).
 using System;
 using System.Collections.Generic;
@@ -128,6 +128,21 @@ public class Attack
             m_hitEffect.Create(target.GetCenterPoint(), Quaternion.identity);
             hitSomething = true;
             if (!m_multiHit) break;
+        }
+        // and what else stands in the arc: trees, logs, rocks, pieces, each once at its nearest point (a tier
+        // too low does nothing to them, they judge it)
+        var struck = new HashSet<IDestructible>();
+        foreach (var c in Physics.OverlapSphere(origin, m_attackRange, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+        {
+            if (hitSomething && !m_multiHit) break;
+            var d = c.GetComponentInParent<IDestructible>();
+            if (d == null || d is Character || !struck.Add(d)) continue;
+            Vector3 point = c.ClosestPoint(origin), to = point - origin; to.y = 0f;
+            if (to.magnitude > 0.01f && Vector3.Angle(forward, to) > m_attackAngle / 2f + 10f) continue;
+            var hit = MakeHit(point, to.normalized); hit.m_hitCollider = c;
+            d.Damage(hit);
+            m_hitEffect.Create(point, Quaternion.identity);
+            hitSomething = true;
         }
         if (hitSomething) m_character.RaiseSkill(m_weapon.m_shared.m_skillType, 1f);
     }

@@ -24,7 +24,7 @@ internal static class VanillaPrefabs
         new[] { "Hammer", "Tool" }, new[] { "Cultivator", "Tool" }, new[] { "Shovel", "Tool" }, new[] { "BeltStrength", "Utility" },
         new[] { "MaceIron", "OneHandedWeapon" }, new[] { "SpearBronze", "OneHandedWeapon" }, new[] { "SledgeIron", "TwoHandedWeapon" },
         new[] { "SledgeStagbreaker", "TwoHandedWeapon" }, new[] { "ShieldBlackmetal", "Shield" }, new[] { "CrossbowArbalest", "Bow" },
-        new[] { "skeleton_mace", "OneHandedWeapon" }, new[] { "SpearFlint", "OneHandedWeapon" },
+        new[] { "skeleton_mace", "OneHandedWeapon" }, new[] { "SpearFlint", "OneHandedWeapon" }, new[] { "AxeBlackMetal", "OneHandedWeapon" },
         new[] { "ShieldWood", "Shield" }, new[] { "ShieldBanded", "Shield" }, new[] { "ShieldWoodTower", "Shield" },
         new[] { "Raspberry", "Consumable" }, new[] { "Blueberries", "Consumable" }, new[] { "Cloudberry", "Consumable" }, new[] { "Thistle", "Material" },
         new[] { "DeerHide", "Material" }, new[] { "TrollHide", "Material" }, new[] { "WolfFang", "Material" }, new[] { "Feathers", "Material" },
@@ -44,12 +44,14 @@ internal static class VanillaPrefabs
         new[] { "Honey", "8", "35", "0", "900" }, new[] { "MushroomMagecap", "25", "25", "25", "900" },
     };
     // the weapons: name, skill, attack (Attack.AttackType by name), its animation, range (m), stamina, then their damages (type, value)
+    // and the tool's tier (what trees and rocks it can cut)
     private static readonly string[][] s_weapons =
     {
         new[] { "MaceIron", "Clubs", "Horizontal", "swing_axe", "2.2", "14", "blunt", "55" }, new[] { "SpearBronze", "Spears", "Horizontal", "spear_poke", "2.5", "12", "pierce", "35" },
         new[] { "SledgeIron", "Clubs", "Vertical", "swing_sledge", "2.6", "22", "blunt", "70" }, new[] { "SledgeStagbreaker", "Clubs", "Vertical", "swing_sledge", "2.6", "18", "blunt", "20", "lightning", "5" },
         new[] { "skeleton_mace", "Clubs", "Horizontal", "swing_axe", "2", "10", "blunt", "12" }, new[] { "SpearFlint", "Spears", "Horizontal", "spear_poke", "2.5", "10", "pierce", "20" },
         new[] { "CrossbowArbalest", "Crossbows", "Projectile", "crossbow_fire", "0", "0", "pierce", "110" },
+        new[] { "AxeBlackMetal", "Axes", "Horizontal", "swing_axe", "2.4", "14", "slash", "70", "chop", "70", "toolTier", "4" },
     };
     // the meads (stack 10) and the bases the fermenter turns into them
     private static readonly string[][] s_meads =
@@ -141,7 +143,7 @@ internal static class VanillaPrefabs
                 SetEnum(attack, "m_attackType", wv[2]); Set(attack, "m_attackAnimation", wv[3]);
                 Set(attack, "m_attackRange", float.Parse(wv[4], System.Globalization.CultureInfo.InvariantCulture)); Set(attack, "m_attackStamina", float.Parse(wv[5]));
                 object damages = new HitData.DamageTypes();
-                for (int i = 6; i + 1 < wv.Length; i += 2) Set(damages, "m_" + wv[i], float.Parse(wv[i + 1]));
+                for (int i = 6; i + 1 < wv.Length; i += 2) if (wv[i] == "toolTier") Set(shared, "m_toolTier", int.Parse(wv[i + 1])); else Set(damages, "m_" + wv[i], float.Parse(wv[i + 1]));
                 Set(shared, "m_damages", damages);
                 if (wv[2] == "Projectile") Set(shared, "m_ammoType", "$ammo_bolts");
             }
