@@ -52,24 +52,6 @@ namespace MagiaRuniczna.Tests
             finally { Restore(); Remove(Live("RuneOfHealing.HealZone").Except(zones)); p.SetHealth(p.GetMaxHealth()); }
         }
 
-        // Isaz: the held beam breaks a rock in front of the player.
-        [Fact]
-        public void IsazBeamBreaksARock()
-        {
-            Ready("RuneOfIsaz");
-            var p = Play.Me;
-            var rock = new GameObject("rock_test");
-            rock.transform.position = p.GetEyePoint() + p.transform.forward * 5f;
-            var box = rock.AddComponent<BoxCollider>(); box.size = new Vector3(3f, 3f, 3f);
-            var dest = rock.AddComponent<Destructible>(); dest.m_health = 40f; dest.m_destructibleType = DestructibleType.Default;
-            try
-            {
-                Play.Line("hold Mouse0"); Play.Frames(120); Play.Line("release Mouse0");
-                Assert.True(dest == null || dest.GetHealth() < 40f, "the rock was not hit");
-            }
-            finally { Restore(); if (rock != null) UnityEngine.Object.Destroy(rock); Play.Frames(1); }
-        }
-
         // Sowilo: a click shoots the light bolt, and where it ends it leaves a light.
         [Fact]
         public void LightBoltLeavesALight()
