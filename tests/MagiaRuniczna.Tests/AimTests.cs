@@ -75,15 +75,19 @@ namespace MagiaRuniczna.Tests
             finally { RuneTests.Restore(); if (boar != null) WorldTests.Remove(boar.gameObject); Level(); }
         }
 
-        // Ehwaz: LMB held on a boar under the crosshair binds it.
+        // Ehwaz: LMB held on a boar under the crosshair binds it. The player presses once the crosshair is on the
+        // boar (it may have stepped aside): a press on no creature scares those near away instead.
         [Fact]
         public void EhwazBindsTheBoarUnderTheCrosshair()
         {
             Ready("RuneOfEhwaz", "Ehwaz");
             var boar = Boar(3f);
+            Func<bool> onIt = () => Physics.Raycast(Camera.main.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out var hit, 30f, ~0, QueryTriggerInteraction.Ignore)
+                && hit.collider.GetComponentInParent<Character>() == boar;
             try
             {
-                AimAt(boar.GetCenterPoint());
+                for (int i = 0; i < 30 && !onIt(); i++) AimAt(boar.GetCenterPoint(), 1);
+                Assert.True(onIt(), "the crosshair is not on the boar");
                 Play.Line("hold Mouse0");
                 for (int i = 0; i < 300 && boar.GetComponent("EhwazBond") == null; i++) AimAt(boar.GetCenterPoint(), 1);
                 Play.Line("release Mouse0");
