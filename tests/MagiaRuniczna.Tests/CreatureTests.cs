@@ -219,10 +219,12 @@ namespace MagiaRuniczna.Tests
             var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
             bool added = book == null, held = book != null && me.IsItemEquiped(book);
             if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
-            var stone = new GameObject("Runestone");
-            stone.transform.position = WorldTests.InFront(3f) + Vector3.up * 2f;
-            stone.AddComponent<BoxCollider>().size = new Vector3(1.5f, 4f, 0.6f);
-            stone.AddComponent<RuneStone>().m_text = "Here lies a hero.";
+            // the meadows' lore runestone nearest home, where the zones laid it: the player walks up to its face
+            var lore = zs.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Runestone_Meadows").OrderBy(l => Utils.DistanceXZ(l.m_position, home)).First();
+            var at = lore.m_position - Vector3.forward * 3f; at.y = zs.GetGroundHeight(at);
+            me.transform.position = at; me.transform.rotation = Quaternion.identity;
+            Play.Frames(3);
+            var stone = UnityEngine.Object.FindObjectsOfType<RuneStone>().OrderBy(r => Utils.DistanceXZ(r.transform.position, at)).First().gameObject;
             GameObject site = null; int mark = Play.Mark(); float looked = 0f;
             try
             {
@@ -252,7 +254,7 @@ namespace MagiaRuniczna.Tests
                 var brew = inv.AddItem("MagiaRuniczna_MiksturaPrzeplywu", 1, 1, 0, 0L, "");   // flow for the link
                 me.UseItem(inv, inv.GetItem(brew.m_shared.m_name), false);
                 Play.Frames(2);
-                AimTests.AimAt(stone.transform.position);
+                AimTests.AimAt(stone.transform.position + Vector3.up);
                 Play.Line("press Mouse0");   // laid on the stone's face
                 Play.Frames(2);
                 Func<IList> sites = () => (IList)Mod.Get("MagiaOdynSite", "s_all");
@@ -276,7 +278,6 @@ namespace MagiaRuniczna.Tests
                 Mod.Call("MagiaOdynPanel", "Close");
                 WorldTests.Remove(site);
                 if (!eik) zs.RemoveGlobalKey("defeated_eikthyr");
-                UnityEngine.Object.Destroy(stone);
                 if (!held) me.UnequipItem(book, false);
                 if (added) inv.RemoveItem(book);
                 me.SetMouseLook(new Vector2(0f, -looked)); me.transform.rotation = turn; me.transform.position = home;

@@ -86,7 +86,7 @@ internal static class VanillaNature
         var stone = new GameObject("RuneStone");
         stone.transform.SetParent(loc.transform, false);
         stone.layer = LayerMask.NameToLayer("static_solid");
-        stone.AddComponent<BoxCollider>().size = new Vector3(1f, 2.5f, 0.5f);
+        var sb = stone.AddComponent<BoxCollider>(); sb.size = new Vector3(1f, 2.5f, 0.5f); sb.center = new Vector3(0f, 1.25f, 0f);
         var rs = stone.AddComponent<RuneStone>(); rs.m_name = "$piece_lore"; rs.m_label = "$lore_meadows_label01"; rs.m_text = "$lore_meadows_text01";
         Locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = loc.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(loc), m_biome = Heightmap.Biome.Meadows, m_exteriorRadius = 4f, m_quantity = 50 });
     }
