@@ -11,9 +11,18 @@ namespace MagiaRuniczna.Tests
     public class VanillaTests
     {
         private static string Token(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        // A devcommand typed into the console, with cheats on for it as they were before.
+        internal static void Cheat(string line)
+        {
+            bool on = Console.instance.IsCheatsEnabled();
+            if (!on) Play.Line("devcommands");
+            Play.Line(line);
+            if (!on) Play.Line("devcommands");
+        }
         // The player kills a creature as a player does: an iron sledge on the bar, its key takes it in hand, the
         // creature stands in front, Mouse0 is held until it dies (the host's clock runs in half seconds: swings
-        // wait on stamina, and a hurt creature flees and comes back). What it drops is counted and taken away.
+        // wait on stamina, and a hurt creature flees and comes back). A hostile one hits back: the player is in
+        // god mode (`god`) for the fight. What it drops is counted and taken away.
         private static int Kill(string creature, Func<ItemDrop, bool> count = null)
         {
             var p = Play.Me; var inv = p.GetInventory();
@@ -23,6 +32,7 @@ namespace MagiaRuniczna.Tests
             var sledge = inv.AddItem("SledgeIron", 1, 1, 0, 0L, "", at, false, false, false);
             var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(creature), WorldTests.InFront(2f), Quaternion.identity);
             var ch = go.GetComponent<Character>();
+            Cheat("god");
             try
             {
                 Play.Line("press Alpha" + (at.x + 1));
@@ -37,6 +47,7 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 Play.Line("release Mouse0");
+                if (p.InGodMode()) Cheat("god");
                 p.UnequipItem(sledge); inv.RemoveItem(sledge);
                 // the creature, and those the world spawned while they fought
                 foreach (var c in Character.GetAllCharacters().Except(around).ToList()) ZNetScene.instance.Destroy(c.gameObject);
@@ -148,8 +159,8 @@ namespace MagiaRuniczna.Tests
             finally { zs.RemoveGlobalKey("mr_defeated_frozenking"); Mod.Call("MagiaKall4166Rules", "ResetForTest"); }
         }
 
-        // The player dies (a blow dealt by the test: no creature of the stand-in carries a weapon): what is on the bar (row 1–8) comes back with them, the rest lies in their grave,
-        // and E on the grave takes it back.
+        // The player dies by a troll's blows (devcommands, `spawn Troll`, and he stands before it): what is on the
+        // bar (row 1–8) comes back with them, the rest lies in their grave, and E on the grave takes it back.
         [Fact]
         public void OnDeathTheBarStaysAndTheRestLiesInTheGrave()
         {
@@ -158,11 +169,15 @@ namespace MagiaRuniczna.Tests
             var bar = inv.AddItem("Wood", 5, 1, 0, 0L, "", Free(inv, true), false, false, false);
             var bag = inv.AddItem("Stone", 7, 1, 0, 0L, "", Free(inv, false), false, false, false);
             var graves = UnityEngine.Object.FindObjectsOfType<TombStone>().ToList();
+            var around = Character.GetAllCharacters().ToList();
             TombStone grave = null;
             try
             {
-                var hit = new HitData(); hit.m_damage.m_slash = 100000f; hit.m_point = Play.Me.GetCenterPoint();
-                Play.Me.Damage(hit);
+                Cheat("spawn Troll");
+                for (int i = 0; i < 600 && Play.Me != null && !Play.Me.IsDead(); i++) Play.Frames(1);
+                Assert.True(Play.Me == null || Play.Me.IsDead(), "the troll did not kill the player");
+                // the troll goes before the player comes back
+                foreach (var c in Character.GetAllCharacters().Except(around).Where(c => !c.IsPlayer()).ToList()) ZNetScene.instance.Destroy(c.gameObject);
                 Play.Frames(2);
                 grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Except(graves).Single();
                 var kept = grave.GetComponent<Container>().GetInventory();

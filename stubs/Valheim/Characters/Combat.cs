@@ -108,7 +108,7 @@ public class Attack
         hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
         hit.SetAttacker(m_character);
         hit.m_damage.Modify(m_damageMultiplier);
-        hit.m_damage.Modify(Mathf.Lerp(0.25f, 1f, m_character.GetSkillFactor(m_weapon.m_shared.m_skillType)));
+        if (m_character.IsPlayer()) hit.m_damage.Modify(Mathf.Lerp(0.25f, 1f, m_character.GetSkillFactor(m_weapon.m_shared.m_skillType)));   // a creature hits with its weapon's damage
         m_character.GetSEMan().ModifyAttack(m_weapon.m_shared.m_skillType, ref hit);
         return hit;
     }

@@ -46,6 +46,13 @@ public class Terminal : MonoBehaviour
             Console.instance?.AddString("Dev commands: " + m_cheat);
         });
         AddCommand("spawn", "spawn NAME [amount]: an item, piece or creature in front of the player", Spawn, true);
+        AddCommand("god", "toggles god mode: no damage, no stamina spent", args =>
+        {
+            var p = Player.m_localPlayer;
+            if (p == null) return;
+            p.SetGodMode(!p.InGodMode());
+            Console.instance?.AddString("God mode: " + p.InGodMode());
+        }, true);
         AddCommand("setkey", "setkey NAME: sets a world key", args =>
         {
             if (args.Length == 0 || ZoneSystem.instance == null) return;

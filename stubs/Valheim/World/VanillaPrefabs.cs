@@ -36,6 +36,10 @@ internal static class VanillaPrefabs
         new[] { "Tar", "Material" }, new[] { "IronNails", "Material", "100" }, new[] { "BlackCore", "Material" }, new[] { "HardAntler", "Material" },
         new[] { "Ooze", "Material" }, new[] { "RoyalJelly", "Material" }, new[] { "SerpentScale", "Material" }, new[] { "Bloodbag", "Material" },
         new[] { "TrophyFrostTroll", "Trophy" }, new[] { "TrophySurtling", "Trophy" }, new[] { "SilverOre", "Material" }, new[] { "Barley", "Material" },
+        new[] { "troll_punch", "OneHandedWeapon" }, new[] { "Greyling_attack", "OneHandedWeapon" }, new[] { "Wolf_bite", "OneHandedWeapon" },
+        new[] { "Hatchling_attack", "OneHandedWeapon" }, new[] { "Ghost_attack", "OneHandedWeapon" }, new[] { "Deathsquito_sting", "OneHandedWeapon" },
+        new[] { "Fenring_claw", "OneHandedWeapon" }, new[] { "gd_king_stomp", "OneHandedWeapon" }, new[] { "Eikthyr_antler", "OneHandedWeapon" },
+        new[] { "FrozenKing_attack", "OneHandedWeapon" },
     };
     // the food: name, health, stamina, eitr, burn time (s)
     private static readonly string[][] s_foods =
@@ -50,6 +54,13 @@ internal static class VanillaPrefabs
         new[] { "SledgeIron", "Clubs", "Vertical", "swing_sledge", "2.6", "22", "blunt", "70" }, new[] { "SledgeStagbreaker", "Clubs", "Vertical", "swing_sledge", "2.6", "18", "blunt", "20", "lightning", "5" },
         new[] { "skeleton_mace", "Clubs", "Horizontal", "swing_axe", "2", "10", "blunt", "12" }, new[] { "SpearFlint", "Spears", "Horizontal", "spear_poke", "2.5", "10", "pierce", "20" },
         new[] { "CrossbowArbalest", "Crossbows", "Projectile", "crossbow_fire", "0", "0", "pierce", "110" },
+        // the hostile creatures' own attacks (no stamina)
+        new[] { "troll_punch", "Unarmed", "Horizontal", "attack", "3", "0", "blunt", "60" }, new[] { "Greyling_attack", "Unarmed", "Horizontal", "attack", "1.5", "0", "slash", "5" },
+        new[] { "Wolf_bite", "Unarmed", "Horizontal", "attack", "2", "0", "slash", "22" }, new[] { "Hatchling_attack", "Unarmed", "Horizontal", "attack", "2", "0", "pierce", "15", "frost", "15" },
+        new[] { "Ghost_attack", "Unarmed", "Horizontal", "attack", "1.5", "0", "slash", "12" }, new[] { "Deathsquito_sting", "Unarmed", "Horizontal", "attack", "1.5", "0", "pierce", "40" },
+        new[] { "Fenring_claw", "Unarmed", "Horizontal", "attack", "2.5", "0", "slash", "40" }, new[] { "gd_king_stomp", "Unarmed", "Horizontal", "attack", "4", "0", "blunt", "50" },
+        new[] { "Eikthyr_antler", "Unarmed", "Horizontal", "attack", "3", "0", "pierce", "20", "lightning", "20" },
+        new[] { "FrozenKing_attack", "Unarmed", "Horizontal", "attack", "3", "0", "blunt", "80", "frost", "40" },
     };
     // the meads (stack 10) and the bases the fermenter turns into them
     private static readonly string[][] s_meads =
@@ -86,13 +97,20 @@ internal static class VanillaPrefabs
     // name, character kind (Humanoid or Character), AI, faction (none: the wild animals'), health, the world key its death sets (bosses)
     private static readonly string[][] s_creatures =
     {
-        new[] { "Wolf", "Character", "MonsterAI", "MountainMonsters", "80" }, new[] { "Boar", "Character", "MonsterAI", "", "20" }, new[] { "Hatchling", "Character", "MonsterAI", "MountainMonsters", "100" },
+        new[] { "Wolf", "Humanoid", "MonsterAI", "MountainMonsters", "80" }, new[] { "Boar", "Character", "MonsterAI", "", "20" }, new[] { "Hatchling", "Humanoid", "MonsterAI", "MountainMonsters", "100" },
         new[] { "Troll", "Humanoid", "MonsterAI", "ForestMonsters", "600" }, new[] { "Serpent", "Character", "MonsterAI", "", "400" }, new[] { "Leviathan", "Character", "", "", "5000" },
-        new[] { "Ghost", "Humanoid", "MonsterAI", "Undead", "60" }, new[] { "Deathsquito", "Character", "MonsterAI", "PlainsMonsters", "10" }, new[] { "Fenring", "Humanoid", "MonsterAI", "MountainMonsters", "150" },
+        new[] { "Ghost", "Humanoid", "MonsterAI", "Undead", "60" }, new[] { "Deathsquito", "Humanoid", "MonsterAI", "PlainsMonsters", "10" }, new[] { "Fenring", "Humanoid", "MonsterAI", "MountainMonsters", "150" },
         new[] { "Seagal", "Character", "AnimalAI", "", "1" }, new[] { "Skeleton", "Humanoid", "MonsterAI", "Undead", "40" }, new[] { "gd_king", "Humanoid", "MonsterAI", "Boss", "2500", "defeated_gdking" },
         new[] { "TrainingDummy", "Character", "", "TrainingDummy", "10" },
         new[] { "Bat", "Character", "MonsterAI", "", "5" }, new[] { "TentaRoot", "Character", "MonsterAI", "", "50" }, new[] { "Greyling", "Humanoid", "MonsterAI", "ForestMonsters", "30" },
-        new[] { "Eikthyr", "Character", "MonsterAI", "Boss", "500", "defeated_eikthyr" }, new[] { "FrozenKing", "Humanoid", "MonsterAI", "Boss", "6000" },
+        new[] { "Eikthyr", "Humanoid", "MonsterAI", "Boss", "500", "defeated_eikthyr" }, new[] { "FrozenKing", "Humanoid", "MonsterAI", "Boss", "6000" },
+    };
+    // the hostile creatures' attacks, items they carry (m_defaultItems): creature, item
+    private static readonly string[][] s_attacks =
+    {
+        new[] { "Troll", "troll_punch" }, new[] { "Greyling", "Greyling_attack" }, new[] { "Wolf", "Wolf_bite" }, new[] { "Hatchling", "Hatchling_attack" },
+        new[] { "Ghost", "Ghost_attack" }, new[] { "Deathsquito", "Deathsquito_sting" }, new[] { "Fenring", "Fenring_claw" }, new[] { "Skeleton", "skeleton_mace" },
+        new[] { "gd_king", "gd_king_stomp" }, new[] { "Eikthyr", "Eikthyr_antler" }, new[] { "FrozenKing", "FrozenKing_attack" },
     };
     private static readonly string[] s_effects =
     {
@@ -143,6 +161,7 @@ internal static class VanillaPrefabs
                 object damages = new HitData.DamageTypes();
                 for (int i = 6; i + 1 < wv.Length; i += 2) Set(damages, "m_" + wv[i], float.Parse(wv[i + 1]));
                 Set(shared, "m_damages", damages);
+                if (float.Parse(wv[4], System.Globalization.CultureInfo.InvariantCulture) > 0f) Set(shared, "m_aiAttackRange", float.Parse(wv[4], System.Globalization.CultureInfo.InvariantCulture));   // a creature closes in to its reach
                 if (wv[2] == "Projectile") Set(shared, "m_ammoType", "$ammo_bolts");
             }
             Set(shared, "m_weight", 1f);
@@ -218,6 +237,7 @@ internal static class VanillaPrefabs
             Set(ch, "m_health", float.Parse(c[4]));
             Set(ch, "m_boss", c[3] == "Boss");
             if (c.Length > 5) Set(ch, "m_defeatSetGlobalKey", c[5]);
+            foreach (var a in s_attacks) if (a[0] == c[0]) Set(ch, "m_defaultItems", new[] { byName[a[1]] });
             go.AddComponent<ZSyncTransform>();
             go.AddComponent<ZSyncAnimation>();
             netPrefabs.Add(go);
