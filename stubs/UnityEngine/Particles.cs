@@ -82,6 +82,10 @@ namespace UnityEngine
                 var l = new List<Particle>();
                 foreach (var q in p.m_particles) { var n = q; n.remainingLifetime -= t; n.position += n.velocity * t; if (n.remainingLifetime > 0f) l.Add(n); }
                 p.m_particles = l.ToArray();
+                // what the emission gives over t, each particle aged from its own moment
+                int had = p.m_particles.Length, k = p.emission.enabled ? (int)(p.emission.rateOverTime.Evaluate(0f, Random.value) * t) : 0;
+                p.Emit(k);
+                for (int i = had; i < p.m_particles.Length; i++) { float age = t * Random.value; p.m_particles[i].remainingLifetime -= age; p.m_particles[i].position += p.m_particles[i].velocity * age; }
             }
         }
         public void Emit(int count)

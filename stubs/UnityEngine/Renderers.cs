@@ -87,8 +87,10 @@ namespace UnityEngine
         private Vector3[] m_positions = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
+        private float m_startWidth = 1f, m_endWidth = 1f;
+        // as in the engine, the widths read back with the multiplier applied
+        public float startWidth { get => m_startWidth * widthMultiplier; set => m_startWidth = value; }
+        public float endWidth { get => m_endWidth * widthMultiplier; set => m_endWidth = value; }
         public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
         public Color startColor { get; set; } = Color.white;
@@ -108,7 +110,7 @@ namespace UnityEngine
         {
             if (m_positions.Length == 0) return new Bounds();
             var b = new Bounds(m_positions[0], Vector3.zero); foreach (var p in m_positions) b.Encapsulate(p);
-            b.Expand(Math.Max(startWidth, endWidth) * widthMultiplier);
+            b.Expand(Math.Max(startWidth, endWidth));
             return b;
         }
     }

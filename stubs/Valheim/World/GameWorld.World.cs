@@ -28,6 +28,7 @@ internal static partial class GameWorld
         dbHolder.transform.SetParent(PrefabHolder.transform);
         s_gameDB = dbHolder.AddComponent<ObjectDB>();
         s_gameDB.m_items.AddRange(s_items);
+        s_gameDB.m_StatusEffects.AddRange(VanillaPrefabs.StatusEffects());
 
         Menu = new GameObject("_Menu");
         Menu.SetActive(false);
@@ -48,6 +49,7 @@ internal static partial class GameWorld
         scene.m_nonNetViewPrefabs.AddRange(s_otherPrefabs);
         var db = Main.AddComponent<ObjectDB>();
         db.m_items.AddRange(s_items);
+        db.m_StatusEffects.AddRange(s_gameDB.m_StatusEffects);
         var zones = Main.AddComponent<ZoneSystem>();
         zones.m_locations.Add(s_startTemple);
         Main.AddComponent<EnvMan>();

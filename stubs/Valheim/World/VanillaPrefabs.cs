@@ -312,6 +312,14 @@ internal static class VanillaPrefabs
         return new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple", m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(go), m_exteriorRadius = 20f, m_iconAlways = true, m_biome = Heightmap.Biome.Meadows };
     }
 
+    // the status effects of the game's object database that the mod looks up by name: Frost, the frost hit's slow
+    internal static List<StatusEffect> StatusEffects()
+    {
+        var frost = ScriptableObject.CreateInstance<SE_Stats>();
+        frost.name = "Frost"; frost.m_name = "$se_frost_name"; frost.m_ttl = 5f; frost.m_speedModifier = -0.5f;
+        return new List<StatusEffect> { frost };
+    }
+
     // what the world spawns around the player: a boar now and then in the meadows by day
     internal static SpawnSystemList SpawnList(Transform holder)
     {
