@@ -10,10 +10,18 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class VanillaTests
     {
+        // A devcommand typed into the console, with cheats on for it as they were before.
+        internal static void Cheat(string line)
+        {
+            bool on = Console.instance.IsCheatsEnabled();
+            if (!on) Play.Line("devcommands");
+            Play.Line(line);
+            if (!on) Play.Line("devcommands");
+        }
         // The player kills a creature as a player does: an iron sledge on the bar, its key takes it in hand, the
         // creature stands in front, Mouse0 is held until it dies (the host's clock runs in half seconds, and a hurt
-        // creature flees and comes back). The admin's god mode (devcommands, god) spares the stamina that would
-        // hold each swing back. What it drops is counted and taken away.
+        // creature flees and comes back). The player is in god mode (`god`) for the fight: a hostile one hits back,
+        // and no swing waits on stamina. What it drops is counted and taken away.
         internal static int Kill(string creature, Func<ItemDrop, bool> count = null)
         {
             var p = Play.Me; var inv = p.GetInventory();
@@ -22,10 +30,10 @@ namespace MagiaRuniczna.Tests
             var at = Free(inv, true);
             var sledge = inv.AddItem("SledgeIron", 1, 1, 0, 0L, "", at, false, false, false);
             var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(creature), WorldTests.InFront(2f), Quaternion.identity);
-            var ch = go.GetComponent<Character>(); bool god = p.InGodMode();
+            var ch = go.GetComponent<Character>();
+            Cheat("god");
             try
             {
-                p.SetGodMode(true);
                 Play.Line("press Alpha" + (at.x + 1));
                 Play.Line("hold Mouse0");
                 for (int i = 0; i < 4000 && !ch.IsDead(); i++) Host.Loader.RunFrames(1, 0.5f);
@@ -38,7 +46,8 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 Play.Line("release Mouse0");
-                p.SetGodMode(god); p.UnequipItem(sledge); inv.RemoveItem(sledge);
+                if (p.InGodMode()) Cheat("god");
+                p.UnequipItem(sledge); inv.RemoveItem(sledge);
                 // the creature, and those the world spawned while they fought
                 foreach (var c in Character.GetAllCharacters().Except(around).ToList()) ZNetScene.instance.Destroy(c.gameObject);
                 for (int i = 0; i < 40 && p.GetStamina() < p.GetMaxStamina(); i++) Host.Loader.RunFrames(1, 0.5f);
@@ -100,8 +109,8 @@ namespace MagiaRuniczna.Tests
             finally { zs.RemoveGlobalKey("mr_defeated_frozenking"); Mod.Call("MagiaKall4166Rules", "ResetForTest"); }
         }
 
-        // The player dies (a blow dealt by the test: no creature of the stand-in carries a weapon): what is on the bar (row 1–8) comes back with them, the rest lies in their grave,
-        // and E on the grave takes it back.
+        // The player dies by a troll's blows (devcommands, `spawn Troll`, and he stands before it): what is on the
+        // bar (row 1–8) comes back with them, the rest lies in their grave, and E on the grave takes it back.
         [Fact]
         public void OnDeathTheBarStaysAndTheRestLiesInTheGrave()
         {
@@ -110,11 +119,15 @@ namespace MagiaRuniczna.Tests
             var bar = inv.AddItem("Wood", 5, 1, 0, 0L, "", Free(inv, true), false, false, false);
             var bag = inv.AddItem("Stone", 7, 1, 0, 0L, "", Free(inv, false), false, false, false);
             var graves = UnityEngine.Object.FindObjectsOfType<TombStone>().ToList();
+            var around = Character.GetAllCharacters().ToList();
             TombStone grave = null;
             try
             {
-                var hit = new HitData(); hit.m_damage.m_slash = 100000f; hit.m_point = Play.Me.GetCenterPoint();
-                Play.Me.Damage(hit);
+                Cheat("spawn Troll");
+                for (int i = 0; i < 600 && Play.Me != null && !Play.Me.IsDead(); i++) Play.Frames(1);
+                Assert.True(Play.Me == null || Play.Me.IsDead(), "the troll did not kill the player");
+                // the troll goes before the player comes back
+                foreach (var c in Character.GetAllCharacters().Except(around).Where(c => !c.IsPlayer()).ToList()) ZNetScene.instance.Destroy(c.gameObject);
                 Play.Frames(2);
                 grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Except(graves).Single();
                 var kept = grave.GetComponent<Container>().GetInventory();
