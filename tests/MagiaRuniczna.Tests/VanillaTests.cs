@@ -1,4 +1,4 @@
-// The game's own things as the mod's jobs meet them: vanilla food under the mod's linear decay, shards by a
+// The game's own things as the mod's jobs meet them: Tar in the Rune Heart, vanilla food under the mod's linear decay, shards by a
 // creature's health, the Kall's death that sets the mod's key, and the player's grave.
 using System;
 using System.Linq;
@@ -10,6 +10,7 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class VanillaTests
     {
+        private static string Token(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
         // A devcommand typed into the console, with cheats on for it as they were before.
         internal static void Cheat(string line)
         {
@@ -58,6 +59,41 @@ namespace MagiaRuniczna.Tests
             Enumerable.Range(0, inv.GetWidth() * inv.GetHeight()).Select(i => new Vector2i(i % inv.GetWidth(), i / inv.GetWidth()))
                 .First(v => (v.y == 0) == bar && inv.GetItemAt(v.x, v.y) == null);
 
+        // E on the Rune Circle, Tworzenie → Runiczne Serce → Twórz: the heart is made of the core, black metal,
+        // crystals and six Tar from the player's bag.
+        [Fact]
+        public void TheRuneHeartIsCraftedWithTar()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MagiaRuniczna_KragRuniczny"), WorldTests.InFront(2f), Quaternion.identity);
+            var mats = new[] { "SurtlingCore", "BlackMetal", "Crystal", "Tar" };
+            var had = mats.Select(n => inv.CountItems(Token(n))).ToArray();
+            string heart = Token("MagiaRuniczna_RuniczneSerce"); int hearts = inv.CountItems(heart);
+            try
+            {
+                inv.AddItem("SurtlingCore", 1, 1, 0, 0L, ""); inv.AddItem("BlackMetal", 2, 1, 0, 0L, "");
+                inv.AddItem("Crystal", 2, 1, 0, 0L, ""); Assert.NotNull(inv.AddItem("Tar", 6, 1, 0, 0L, ""));
+                Play.Frames(3);
+                Play.Line("press E");
+                Play.Frames(1);
+                Play.Click("Tworzenie");
+                Play.Click("Runiczne Serce");
+                Play.Click("Twórz");
+                Play.Frames(60);
+                Assert.Equal(hearts + 1, inv.CountItems(heart));
+                Assert.Equal(had, mats.Select(n => inv.CountItems(Token(n))).ToArray());
+            }
+            finally
+            {
+                if ((bool)Mod.Get("MagiaRuneStationPanel", "IsOpen")) { Play.Line("press Escape"); Play.Frames(2); }
+                ZNetScene.instance.Destroy(go); Play.Frames(2);
+                if (inv.CountItems(heart) > hearts) inv.RemoveItem(heart, inv.CountItems(heart) - hearts);
+                for (int i = 0; i < mats.Length; i++) if (inv.CountItems(Token(mats[i])) > had[i]) inv.RemoveItem(Token(mats[i]), inv.CountItems(Token(mats[i])) - had[i]);
+            }
+        }
+
+        // A raspberry and blueberries eaten from the bar (keys 1–8) are two foods; in their last three minutes
+        // each gives its health in step with the time left, and the player's most health falls with them.
         // A raspberry and blueberries eaten from the bar (keys 1–8) are two foods; in their last three minutes
         // each gives its health in step with the time left, and the player's most health falls with them.
         [Fact]
