@@ -53,9 +53,10 @@ namespace MagiaRuniczna.Tests
                 int x = inv.CountItems(resin) - had; if (x > 0) inv.RemoveItem(resin, x);
             }
         }
-        // The star ritual: a pentagram (what drawing one lays down), five ritual torches at its points, the
-        // player's flow charges it, and 100 Essence dropped in the middle (clicked off the inventory screen)
-        // calls the star down: the circle takes the essence and a star chunk lands 300-500 m away.
+        // The star ritual: a pentagram drawn (Left Alt + the left button, the Book in hand) and laid on the
+        // ground, five ritual torches at its points, the player's flow charges it, and 100 Essence dropped in
+        // the middle (clicked off the inventory screen) calls the star down: the circle takes the essence and
+        // a star chunk lands 300-500 m away.
         [Fact]
         public void TheStarRitualCallsDownAStarChunk()
         {
@@ -66,18 +67,21 @@ namespace MagiaRuniczna.Tests
             int had = inv.CountItems(essence);
             var before = new HashSet<MonoBehaviour>(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>());
             var chunksBefore = ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).ToList();
-            var kind = Enum.Parse(typeof(MagiaSzafaPiece).Assembly.GetType("MagiaRuniczna.GlyphKind", true), "Pentagram");
+            var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
+            bool added = book == null, held = book != null && p.IsItemEquiped(book);
+            if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
             try
             {
-                // the ground before the player (the stand-in's terrain has no collider); he looks down at it
+                // the ground before the player (the stand-in's terrain has no collider); he draws, looks down at it and lays the star
                 var ground = new GameObject("ground_test") { layer = LayerMask.NameToLayer("terrain") };
                 ground.transform.position = home + Vector3.down * 0.5f;
                 ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
                 made.Add(ground);
-                p.SetMouseLook(new Vector2(0f, -40f));
-                Play.Frames(2);
-                float size = ((float[])Mod.Call("MagiaGlyphRules", "Sizes", kind))[1];
-                Assert.True((bool)Mod.Call("MagiaGlyphWorld", "TryPlace", p, kind, null, size, 0f, 1f), "no pentagram laid down");
+                if (!p.IsItemEquiped(book)) Assert.True(p.EquipItem(book));
+                Play.Frames(30);
+                CreatureTests.DrawPentagram();
+                AimTests.AimAt(home + p.transform.forward * 3f);
+                Play.Line("press Mouse0");
                 Play.Frames(3);
                 var circle = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => !before.Contains(c) && c.GetType().Name == "MagiaStarCircle");
                 var z = circle.GetComponent<ZNetView>().GetZDO();
@@ -100,7 +104,10 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 p.transform.position = home;
-                p.SetMouseLook(new Vector2(0f, 40f));
+                Play.Line("release Mouse0"); Play.Line("release LeftAlt"); Mod.Call("MagiaGlyphPlace", "Cancel");
+                if (!held) p.UnequipItem(book, false);
+                if (added) inv.RemoveItem(book);
+                AimTests.Level();
                 foreach (var g in made) WorldTests.Remove(g);
                 foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) if (mb != null && !before.Contains(mb) && mb.GetComponent<ZNetView>() != null && !(mb is Player)) WorldTests.Remove(mb.gameObject);
                 foreach (var c in ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).Except(chunksBefore).ToList()) ZDOMan.instance.DestroyZDO(c);

@@ -213,6 +213,29 @@ namespace MagiaRuniczna.Tests
             return looked;
         }
 
+        // The star in one stroke with Left Alt + the left button held, from where the mouse is (the pen
+        // follows the mouse's moves); it waits then to be laid.
+        internal static void DrawPentagram()
+        {
+            Vector2 m0 = Input.mousePosition;
+            Func<int, Vector2> v = k => m0 + 150f * new Vector2(Mathf.Cos(Mathf.PI / 2f + k * 0.8f * Mathf.PI) - Mathf.Cos(Mathf.PI / 2f), Mathf.Sin(Mathf.PI / 2f + k * 0.8f * Mathf.PI) - 1f);
+            Play.Line("hold LeftAlt");
+            Play.Frames(2);
+            Play.Line("hold Mouse0");
+            Play.Frames(3);
+            for (int i = 0; i < 5; i++)
+                for (int j = 1; j <= 12; j++)
+                {
+                    var q = Vector2.Lerp(v(i), v(i + 1), j / 12f);
+                    Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", q.x, q.y));
+                    Play.Frames(1);
+                }
+            Play.Frames(3);
+            Play.Line("release Mouse0");
+            Play.Line("release LeftAlt");
+            Play.Frames(2);
+        }
+
         // After Eikthyr (killed by the player: its death sets its world key), a pentagram drawn (Left Alt +
         // the left button) and laid on a lore runestone links to Odin's Network from the player's flow;
         // Hugin comes to the stone and E on him opens the Odin panel.
@@ -238,25 +261,7 @@ namespace MagiaRuniczna.Tests
                 var stone = UnityEngine.Object.FindObjectsOfType<RuneStone>().OrderBy(r => Utils.DistanceXZ(r.transform.position, at)).First().gameObject;
                 if (!me.IsItemEquiped(book)) Assert.True(me.EquipItem(book));
                 Play.Frames(30);
-                // the star in one stroke, from where the mouse is (the pen follows the mouse's moves)
-                Vector2 m0 = Input.mousePosition;
-                Func<int, Vector2> v = k => m0 + 150f * new Vector2(Mathf.Cos(Mathf.PI / 2f + k * 0.8f * Mathf.PI) - Mathf.Cos(Mathf.PI / 2f), Mathf.Sin(Mathf.PI / 2f + k * 0.8f * Mathf.PI) - 1f);
-                int[] ord = { 0, 1, 2, 3, 4, 5 };
-                Play.Line("hold LeftAlt");
-                Play.Frames(2);
-                Play.Line("hold Mouse0");
-                Play.Frames(3);
-                for (int i = 0; i < 5; i++)
-                    for (int j = 1; j <= 12; j++)
-                    {
-                        var q = Vector2.Lerp(v(ord[i]), v(ord[i + 1]), j / 12f);
-                        Play.Line(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", q.x, q.y));
-                        Play.Frames(1);
-                    }
-                Play.Frames(3);
-                Play.Line("release Mouse0");
-                Play.Line("release LeftAlt");
-                Play.Frames(2);
+                DrawPentagram();
                 Assert.True((bool)Mod.Get("MagiaGlyphPlace", "Pending"), "the pentagram was not taken");
                 var brew = inv.AddItem("MagiaRuniczna_MiksturaPrzeplywu", 1, 1, 0, 0L, "");   // flow for the link
                 me.UseItem(inv, inv.GetItem(brew.m_shared.m_name), false);
