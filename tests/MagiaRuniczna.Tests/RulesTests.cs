@@ -60,7 +60,7 @@ namespace MagiaRuniczna.Tests
             try
             {
                 me.transform.position = shore;
-                me.SetGodMode(true);   // the admin's god mode: the hunt's waves don't kill the player
+                VanillaTests.Cheat("god");   // the admin's god mode: the hunt's waves don't kill the player
                 Play.Frames(2);
                 CreatureTests.WorldButton("Upiorny Gon", "Wild Hunt", "Przywołaj (test)");
                 CreatureTests.CloseGrimoire();
@@ -76,7 +76,7 @@ namespace MagiaRuniczna.Tests
                 CreatureTests.CloseGrimoire();
                 Mod.Call("UpiornyGon", "Cancel");
                 Host.Loader.RunFrames(60, 1f);
-                me.SetGodMode(false);
+                if (me.InGodMode()) VanillaTests.Cheat("god");
                 me.transform.position = home; env.m_debugTimeOfDay = false;
                 Play.Frames(2);
             }

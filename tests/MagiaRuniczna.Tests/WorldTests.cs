@@ -126,7 +126,7 @@ namespace MagiaRuniczna.Tests
             try
             {
                 me.transform.position = shore;
-                me.SetGodMode(true);   // the admin's god mode: the hunt's waves don't end it by killing the player
+                VanillaTests.Cheat("god");   // the admin's god mode: the hunt's waves don't end it by killing the player
                 Play.Frames(2);
                 Assert.True((bool)Mod.Call("UpiornyGon", "Night"));
                 Assert.Equal(0, Hunts);
@@ -144,7 +144,7 @@ namespace MagiaRuniczna.Tests
             {
                 Mod.Call("UpiornyGon", "Cancel");
                 Host.Loader.RunFrames(60, 1f);
-                me.SetGodMode(false);
+                if (me.InGodMode()) VanillaTests.Cheat("god");
                 me.transform.position = home;
                 env.m_debugTimeOfDay = false;
                 Play.Frames(2);

@@ -117,12 +117,13 @@ public class Attack
         Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight;
         Vector3 forward = m_character.transform.forward;
         bool hitSomething = false;
+        bool InArc(Vector3 to) => to.magnitude <= 0.01f || Vector3.Angle(forward, to) <= m_attackAngle / 2f + 10f;
         foreach (var target in Character.GetAllCharacters().ToArray())
         {
             if (target == m_character || target.IsDead()) continue;
             Vector3 to = target.transform.position - m_character.transform.position;
             if (to.magnitude > m_attackRange + target.GetRadius()) continue;
-            if (to.magnitude > 0.01f && Vector3.Angle(forward, to) > m_attackAngle / 2f + 10f) continue;
+            if (!InArc(to)) continue;
             if (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, target)) continue;
             target.Damage(MakeHit(target.GetCenterPoint(), to.normalized));
             m_hitEffect.Create(target.GetCenterPoint(), Quaternion.identity);
@@ -138,7 +139,7 @@ public class Attack
             var d = c.GetComponentInParent<IDestructible>();
             if (d == null || d is Character || !struck.Add(d)) continue;
             Vector3 point = c.ClosestPoint(origin), to = point - origin; to.y = 0f;
-            if (to.magnitude > 0.01f && Vector3.Angle(forward, to) > m_attackAngle / 2f + 10f) continue;
+            if (!InArc(to)) continue;
             var hit = MakeHit(point, to.normalized); hit.m_hitCollider = c;
             d.Damage(hit);
             m_hitEffect.Create(point, Quaternion.identity);

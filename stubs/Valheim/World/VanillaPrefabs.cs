@@ -159,11 +159,12 @@ internal static class VanillaPrefabs
                 SetEnum(shared, "m_skillType", wv[1]);
                 var attack = Get(shared, "m_attack");
                 SetEnum(attack, "m_attackType", wv[2]); Set(attack, "m_attackAnimation", wv[3]);
-                Set(attack, "m_attackRange", float.Parse(wv[4], System.Globalization.CultureInfo.InvariantCulture)); Set(attack, "m_attackStamina", float.Parse(wv[5]));
+                float reach = float.Parse(wv[4], System.Globalization.CultureInfo.InvariantCulture);
+                Set(attack, "m_attackRange", reach); Set(attack, "m_attackStamina", float.Parse(wv[5]));
                 object damages = new HitData.DamageTypes();
                 for (int i = 6; i + 1 < wv.Length; i += 2) if (wv[i] == "toolTier") Set(shared, "m_toolTier", int.Parse(wv[i + 1])); else Set(damages, "m_" + wv[i], float.Parse(wv[i + 1]));
                 Set(shared, "m_damages", damages);
-                if (float.Parse(wv[4], System.Globalization.CultureInfo.InvariantCulture) > 0f) Set(shared, "m_aiAttackRange", float.Parse(wv[4], System.Globalization.CultureInfo.InvariantCulture));   // a creature closes in to its reach
+                if (reach > 0f) Set(shared, "m_aiAttackRange", reach);   // a creature closes in to its reach
                 if (wv[2] == "Projectile") Set(shared, "m_ammoType", "$ammo_bolts");
             }
             Set(shared, "m_weight", 1f);
