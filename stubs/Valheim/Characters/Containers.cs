@@ -300,14 +300,16 @@ public class Smelter : MonoBehaviour
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         UpdateRoof(); UpdateSmoke();
         if (!IsActive()) return;
-        float t = GetBakeTimer() + 1f * (m_windmill != null ? m_windmill.GetPowerOutput() : 1f);
-        if (t > m_secPerProduct)
+        // a second of work (of the windmill's power): the fuel burns over the product's time, m_fuelPerProduct a product
+        float work = m_windmill != null ? m_windmill.GetPowerOutput() : 1f;
+        if (m_maxFuel > 0) SetFuel(Mathf.Max(0f, GetFuel() - work * m_fuelPerProduct / m_secPerProduct));
+        float t = GetBakeTimer() + work;
+        if (t >= m_secPerProduct)
         {
             t = 0f;
             string ore = GetQueuedOre();
             var conv = GetItemConversion(ore);
             RemoveOneOre();
-            if (m_maxFuel > 0) SetFuel(Mathf.Max(0f, GetFuel() - 1f / Mathf.Max(1, m_fuelPerProduct)));
             if (conv != null && conv.m_to != null) QueueProcessed(conv.m_to.gameObject.name);
         }
         SetBakeTimer(t);

@@ -39,7 +39,8 @@ internal static class VanillaPrefabs
         new[] { "troll_punch", "OneHandedWeapon" }, new[] { "Greyling_attack", "OneHandedWeapon" }, new[] { "Wolf_bite", "OneHandedWeapon" },
         new[] { "Hatchling_attack", "OneHandedWeapon" }, new[] { "Ghost_attack", "OneHandedWeapon" }, new[] { "Deathsquito_sting", "OneHandedWeapon" },
         new[] { "Fenring_claw", "OneHandedWeapon" }, new[] { "gd_king_stomp", "OneHandedWeapon" }, new[] { "Eikthyr_antler", "OneHandedWeapon" },
-        new[] { "FrozenKing_attack", "OneHandedWeapon" },
+        new[] { "FrozenKing_attack", "OneHandedWeapon" }, new[] { "IronScrap", "Material" }, new[] { "BlackMetalScrap", "Material" },
+        new[] { "Flax", "Material" }, new[] { "LinenThread", "Material" }, new[] { "Sap", "Material" },
     };
     // the food: name, health, stamina, eitr, burn time (s)
     private static readonly string[][] s_foods =
@@ -95,6 +96,16 @@ internal static class VanillaPrefabs
         new[] { "windmill", "Windmill" },
         new[] { "wood_wall_roof_45", "" }, new[] { "wood_roof_45", "" }, new[] { "wood_roof_top_45", "" }, new[] { "wood_wall_roof_top_45", "" },
         new[] { "wood_beam_45", "" }, new[] { "wood_pole", "" }, new[] { "wood_gate", "Door" },
+    };
+    // the smelters: name, fuel item (none: it burns nothing), ore it holds, fuel it holds, fuel per product, seconds per product,
+    // then what it turns into what
+    private static readonly string[][] s_smelters =
+    {
+        new[] { "smelter", "Coal", "10", "20", "2", "30", "CopperOre", "Copper", "TinOre", "Tin", "IronScrap", "Iron", "SilverOre", "Silver" },
+        new[] { "blastfurnace", "Coal", "10", "20", "2", "30", "BlackMetalScrap", "BlackMetal" },
+        new[] { "charcoal_kiln", "", "25", "0", "0", "15", "Wood", "Coal" },
+        new[] { "piece_spinningwheel", "", "40", "0", "0", "30", "Flax", "LinenThread" },
+        new[] { "eitrrefinery", "", "20", "0", "0", "40", "Sap", "Eitr" },
     };
     // name, character kind (Humanoid or Character), AI, faction (none: the wild animals'), health, the world key its death sets (bosses)
     private static readonly string[][] s_creatures =
@@ -193,6 +204,7 @@ internal static class VanillaPrefabs
                     Set(c, "m_enabledObject", fire);
                     if (p[0] == "fire_pit") Set(c, "m_secPerFuel", 5000f);   // a log burns long (the mod's own fallback for this pit)
                 }
+                if (c is Smelter sm) Smelting(go, sm, byName);
                 if (p[1] == "Bed")
                 {
                     // the place on it where the sleeper lies
@@ -294,6 +306,29 @@ internal static class VanillaPrefabs
         }
     }
 
+    // a smelter as the game has it: the ore switch and the fuel switch on its front (E puts in what the bag holds), its fuel,
+    // what it turns into what, and the output point before it
+    private static void Smelting(GameObject go, Smelter sm, Dictionary<string, GameObject> byName)
+    {
+        var s = Array.Find(s_smelters, x => x[0] == go.name);
+        if (s == null) return;
+        sm.m_name = "$piece_" + go.name.Replace("piece_", "");
+        sm.m_addOreSwitch = Part(go, "add_ore", new Vector3(-0.5f, 1.4f, 1f)).AddComponent<Switch>();
+        if (s[1] != "")
+        {
+            sm.m_fuelItem = byName[s[1]].GetComponent<ItemDrop>();
+            sm.m_addWoodSwitch = Part(go, "add_fuel", new Vector3(0.5f, 0.8f, 1f)).AddComponent<Switch>();
+        }
+        sm.m_maxOre = int.Parse(s[2]); sm.m_maxFuel = int.Parse(s[3]); sm.m_fuelPerProduct = int.Parse(s[4]); sm.m_secPerProduct = float.Parse(s[5]);
+        for (int i = 6; i + 1 < s.Length; i += 2) sm.m_conversion.Add(new Smelter.ItemConversion { m_from = byName[s[i]].GetComponent<ItemDrop>(), m_to = byName[s[i + 1]].GetComponent<ItemDrop>() });
+        sm.m_outputPoint = Part(go, "output", new Vector3(0f, 0.3f, 1.8f)).transform;
+    }
+    private static GameObject Part(GameObject go, string name, Vector3 at)
+    {
+        var part = new GameObject(name);
+        part.transform.SetParent(go.transform, false); part.transform.localPosition = at;
+        return part;
+    }
     private static GameObject Plain(string name)
     {
         var go = new GameObject(name);
