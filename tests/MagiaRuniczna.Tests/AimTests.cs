@@ -39,11 +39,21 @@ namespace MagiaRuniczna.Tests
             return boar;
         }
 
-        // A short click throws the rune's bolt at the boar under the crosshair; the view follows the boar
+        // The crosshair is on the creature: the view's middle ray meets it first.
+        private static bool OnIt(Character c) => Physics.Raycast(Camera.main.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out var hit, 30f, ~0, QueryTriggerInteraction.Ignore)
+            && hit.collider.GetComponentInParent<Character>() == c;
+        // The view follows the creature until the crosshair is on it (it may have stepped aside).
+        private static void AimOn(Character c)
+        {
+            for (int i = 0; i < 30 && !OnIt(c); i++) AimAt(c.GetCenterPoint(), 1);
+            Assert.True(OnIt(c), "the crosshair is not on the " + c.name);
+        }
+
+        // A short click, once the crosshair is on the boar, throws the rune's bolt at it; the view follows the boar
         // until the bolt lands.
         private static bool Throw(Character boar, Func<bool> landed)
         {
-            AimAt(boar.GetCenterPoint());
+            AimOn(boar);
             Play.Line("hold Mouse0"); AimAt(boar.GetCenterPoint()); Play.Line("release Mouse0");
             for (int i = 0; i < 40 && !landed(); i++) AimAt(boar.GetCenterPoint(), 1);
             return landed();
@@ -82,12 +92,9 @@ namespace MagiaRuniczna.Tests
         {
             Ready("RuneOfEhwaz", "Ehwaz");
             var boar = Boar(3f);
-            Func<bool> onIt = () => Physics.Raycast(Camera.main.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out var hit, 30f, ~0, QueryTriggerInteraction.Ignore)
-                && hit.collider.GetComponentInParent<Character>() == boar;
             try
             {
-                for (int i = 0; i < 30 && !onIt(); i++) AimAt(boar.GetCenterPoint(), 1);
-                Assert.True(onIt(), "the crosshair is not on the boar");
+                AimOn(boar);
                 Play.Line("hold Mouse0");
                 for (int i = 0; i < 300 && boar.GetComponent("EhwazBond") == null; i++) AimAt(boar.GetCenterPoint(), 1);
                 Play.Line("release Mouse0");
