@@ -55,8 +55,8 @@ namespace MagiaRuniczna.Tests
         }
         // The star ritual: a pentagram drawn (Left Alt + the left button, the Book in hand) and laid on the
         // ground, five ritual torches at its points, the player's flow charges it, and 100 Essence dropped in
-        // the middle (clicked off the inventory screen) calls the star down: the circle takes the essence and
-        // a star chunk lands 300-500 m away.
+        // the middle (clicked off the inventory screen) calls the star down: the circle takes the essence (none is
+        // left, on the ground or in the bag) and a star chunk lands 300-500 m away.
         [Fact]
         public void TheStarRitualCallsDownAStarChunk()
         {
@@ -100,6 +100,9 @@ namespace MagiaRuniczna.Tests
                 Assert.Single(chunk);
                 float d = Vector2.Distance(new Vector2(chunk[0].GetPosition().x, chunk[0].GetPosition().z), new Vector2(z.GetPosition().x, z.GetPosition().z));
                 Assert.InRange(d, 300f, 500f);
+                Play.Frames(60);   // the paid stacks are gone: none lies on the ground, none came back to the bag
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), i => !before.Contains(i) && i.m_itemData.m_shared.m_name == essence);
+                Assert.Equal(had, inv.CountItems(essence));
             }
             finally
             {

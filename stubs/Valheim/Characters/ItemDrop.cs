@@ -249,7 +249,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool CanPickup(bool autoPickupDelay = true) => !autoPickupDelay || Time.time - m_spawnTime > 0.5f;
-    public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); Save(); }
+    public void SetStack(int stack) { m_itemData.m_stack = Mathf.Min(stack, m_itemData.m_shared.m_maxStackSize); Save(); }   // keeps 0: a paid stack stays empty
     public bool RemoveOne()
     {
         if (m_itemData.m_stack <= 1) { if (m_nview != null && m_nview.IsValid()) m_nview.Destroy(); else UnityEngine.Object.Destroy(gameObject); return true; }
