@@ -117,5 +117,44 @@ namespace MagiaRuniczna.Tests
                 int x = inv.CountItems(essence) - had; if (x > 0) inv.RemoveItem(essence, x);
             }
         }
+
+        // The star ritual's last step: star metal (spawned with the console; the chunk drops it) put into a blast
+        // furnace with E on its ore switch, Coal with E on its fuel switch, comes out 1:1 as star steel at its
+        // output point, before the player's feet.
+        [Fact]
+        public void StarMetalIsSmeltedIntoStarSteelInTheBlastFurnace()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            string metal = Shared("MagiaRuniczna_GwiezdnyMetal"), steel = Shared("MagiaRuniczna_GwiezdnaStal"), coal = Shared("Coal");
+            var had = new[] { metal, steel, coal }.ToDictionary(n => n, n => inv.CountItems(n));
+            var before = new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
+            bool cheats = Console.instance.IsCheatsEnabled();
+            try
+            {
+                if (!cheats) Play.Line("devcommands");
+                Play.Line("spawn MagiaRuniczna_GwiezdnyMetal 1"); Play.Line("spawn Coal 2");
+                Play.Frames(20);
+                Assert.Equal(had[metal] + 1, inv.CountItems(metal));
+                Play.Line("spawn blastfurnace");
+                Play.Frames(2);
+                var furnace = UnityEngine.Object.FindObjectsOfType<Smelter>().Single(s => !before.Contains(s.GetComponent<ZNetView>()));
+                void Use(Switch sw) { AimTests.AimAt(sw.transform.position); Assert.Equal(sw.gameObject, p.GetHoverObject()); Play.Line("press E"); }
+                Use(furnace.m_addOreSwitch);
+                Use(furnace.m_addWoodSwitch); Play.Line("press E");
+                Assert.Equal(had[metal], inv.CountItems(metal));
+                Assert.Equal(had[coal], inv.CountItems(coal));
+                Host.Loader.RunFrames(40, 1f);   // 30 s a bar
+                Play.Frames(20);
+                int lying = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(i => i.m_itemData.m_shared.m_name == steel).Sum(i => i.m_itemData.m_stack);
+                Assert.Equal(1, inv.CountItems(steel) - had[steel] + lying);
+            }
+            finally
+            {
+                foreach (var nv in UnityEngine.Object.FindObjectsOfType<ZNetView>()) if (!before.Contains(nv)) WorldTests.Remove(nv.gameObject);
+                foreach (var kv in had) { int x = inv.CountItems(kv.Key) - kv.Value; if (x > 0) inv.RemoveItem(kv.Key, x); }
+                if (!cheats) Play.Line("devcommands");
+                AimTests.Level();
+            }
+        }
     }
 }
