@@ -55,8 +55,8 @@ namespace MagiaRuniczna.Tests
         }
         // The star ritual: a pentagram drawn (Left Alt + the left button, the Book in hand) and laid on the
         // ground, five ritual torches at its points, the player's flow charges it, and 100 Essence dropped in
-        // the middle (clicked off the inventory screen) calls the star down: the circle takes the essence and
-        // a star chunk lands 300-500 m away.
+        // the middle (clicked off the inventory screen) calls the star down: the circle takes the essence (none is
+        // left, on the ground or in the bag) and a star chunk lands 300-500 m away.
         [Fact]
         public void TheStarRitualCallsDownAStarChunk()
         {
@@ -100,6 +100,9 @@ namespace MagiaRuniczna.Tests
                 Assert.Single(chunk);
                 float d = Vector2.Distance(new Vector2(chunk[0].GetPosition().x, chunk[0].GetPosition().z), new Vector2(z.GetPosition().x, z.GetPosition().z));
                 Assert.InRange(d, 300f, 500f);
+                Play.Frames(60);   // the paid stacks are gone: none lies on the ground, none came back to the bag
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), i => !before.Contains(i) && i.m_itemData.m_shared.m_name == essence);
+                Assert.Equal(had, inv.CountItems(essence));
             }
             finally
             {
@@ -112,6 +115,45 @@ namespace MagiaRuniczna.Tests
                 foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) if (mb != null && !before.Contains(mb) && mb.GetComponent<ZNetView>() != null && !(mb is Player)) WorldTests.Remove(mb.gameObject);
                 foreach (var c in ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).Except(chunksBefore).ToList()) ZDOMan.instance.DestroyZDO(c);
                 int x = inv.CountItems(essence) - had; if (x > 0) inv.RemoveItem(essence, x);
+            }
+        }
+
+        // The star ritual's last step: star metal (spawned with the console; the chunk drops it) put into a blast
+        // furnace with E on its ore switch, Coal with E on its fuel switch, comes out 1:1 as star steel at its
+        // output point, before the player's feet.
+        [Fact]
+        public void StarMetalIsSmeltedIntoStarSteelInTheBlastFurnace()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            string metal = Shared("MagiaRuniczna_GwiezdnyMetal"), steel = Shared("MagiaRuniczna_GwiezdnaStal"), coal = Shared("Coal");
+            var had = new[] { metal, steel, coal }.ToDictionary(n => n, n => inv.CountItems(n));
+            var before = new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
+            bool cheats = Console.instance.IsCheatsEnabled();
+            try
+            {
+                if (!cheats) Play.Line("devcommands");
+                Play.Line("spawn MagiaRuniczna_GwiezdnyMetal 1"); Play.Line("spawn Coal 2");
+                Play.Frames(20);
+                Assert.Equal(had[metal] + 1, inv.CountItems(metal));
+                Play.Line("spawn blastfurnace");
+                Play.Frames(2);
+                var furnace = UnityEngine.Object.FindObjectsOfType<Smelter>().Single(s => !before.Contains(s.GetComponent<ZNetView>()));
+                void Use(Switch sw) { AimTests.AimAt(sw.transform.position); Assert.Equal(sw.gameObject, p.GetHoverObject()); Play.Line("press E"); }
+                Use(furnace.m_addOreSwitch);
+                Use(furnace.m_addWoodSwitch); Play.Line("press E");
+                Assert.Equal(had[metal], inv.CountItems(metal));
+                Assert.Equal(had[coal], inv.CountItems(coal));
+                Host.Loader.RunFrames(40, 1f);   // 30 s a bar
+                Play.Frames(20);
+                int lying = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(i => i.m_itemData.m_shared.m_name == steel).Sum(i => i.m_itemData.m_stack);
+                Assert.Equal(1, inv.CountItems(steel) - had[steel] + lying);
+            }
+            finally
+            {
+                foreach (var nv in UnityEngine.Object.FindObjectsOfType<ZNetView>()) if (!before.Contains(nv)) WorldTests.Remove(nv.gameObject);
+                foreach (var kv in had) { int x = inv.CountItems(kv.Key) - kv.Value; if (x > 0) inv.RemoveItem(kv.Key, x); }
+                if (!cheats) Play.Line("devcommands");
+                AimTests.Level();
             }
         }
     }
