@@ -59,6 +59,61 @@ namespace MagiaRuniczna.Tests
             Enumerable.Range(0, inv.GetWidth() * inv.GetHeight()).Select(i => new Vector2i(i % inv.GetWidth(), i / inv.GetWidth()))
                 .First(v => (v.y == 0) == bar && inv.GetItemAt(v.x, v.y) == null);
 
+        // The crosshair on one of a smelter's switches (add_ore, add_fuel), the player hovers it, and E.
+        internal static void UseSwitch(Smelter sm, string name)
+        {
+            var sw = sm.transform.Find(name);
+            AimTests.AimAt(sw.position);
+            Play.Frames(1);
+            Assert.Equal(sw.gameObject, Play.Me.GetHoverObject());
+            Play.Line("press E");
+        }
+
+        // devcommands, `spawn smelter`: E on its ore switch puts the bag's CopperOre in; E on its fuel switch with no Coal in
+        // the bag is refused as the game does, and with Coal puts one in; after 30 s the Copper drops and the player picks it up.
+        [Fact]
+        public void TheSmelterTurnsCopperOreIntoCopper()
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            string ore = Token("CopperOre"), coal = Token("Coal"), copper = Token("Copper");
+            int ores = inv.CountItems(ore), coals = inv.CountItems(coal), coppers = inv.CountItems(copper);
+            var smelters = UnityEngine.Object.FindObjectsOfType<Smelter>().ToList();
+            var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
+            Smelter sm = null;
+            if (coals > 0) inv.RemoveItem(coal, coals);   // what earlier tests left in the bag waits outside it
+            try
+            {
+                Cheat("spawn smelter");
+                sm = UnityEngine.Object.FindObjectsOfType<Smelter>().Except(smelters).Single();
+                Cheat("spawn CopperOre 1"); Play.Frames(10);
+                UseSwitch(sm, "add_ore");
+                Assert.Equal(1, sm.GetQueueSize()); Assert.Equal(ores, inv.CountItems(ore));
+                UseSwitch(sm, "add_fuel");
+                Assert.Equal(Localization.instance.Localize("$msg_donthaveany $item_coal"), MessageHud.instance.m_messages.Last().m_text);
+                Assert.Equal(0f, sm.GetFuel());
+                Cheat("spawn Coal 2"); Play.Frames(10);
+                UseSwitch(sm, "add_fuel"); UseSwitch(sm, "add_fuel");
+                Assert.Equal(2f, sm.GetFuel()); Assert.Equal(0, inv.CountItems(coal));
+                Host.Loader.RunFrames(35, 1f);
+                Assert.Equal(coppers + 1, inv.CountItems(copper));
+                Assert.Equal(0, sm.GetQueueSize());
+            }
+            finally
+            {
+                if (sm != null) WorldTests.Remove(sm.gameObject);
+                foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(drops).ToList()) ZNetScene.instance.Destroy(d.gameObject);
+                Play.Frames(2);
+                Restock(inv, "CopperOre", ores); Restock(inv, "Coal", coals); Restock(inv, "Copper", coppers);
+                AimTests.Level();
+            }
+        }
+        // The bag holds n of the item again.
+        internal static void Restock(Inventory inv, string item, int n)
+        {
+            int has = inv.CountItems(Token(item));
+            if (has > n) inv.RemoveItem(Token(item), has - n); else if (has < n) inv.AddItem(item, n - has, 1, 0, 0L, "");
+        }
+
         // E on the Rune Circle, Tworzenie → Runiczne Serce → Twórz: the heart is made of the core, black metal,
         // crystals and six Tar from the player's bag.
         [Fact]
