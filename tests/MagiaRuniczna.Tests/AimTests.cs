@@ -194,21 +194,50 @@ namespace MagiaRuniczna.Tests
             finally { Play.Line("release Mouse0"); mode.SetValue(null, was); RuneTests.Restore(); Level(); foreach (var g in Live("RuneOfPertho.PerthoSign").Except(signs)) WorldTests.Remove(((Component)g).gameObject); }
         }
 
-        // Fehu: LMB held on a smelter under the crosshair sends the stream to it (it tells the smelter is idle).
+        // Fehu: LMB held on a smelter under the crosshair sends the stream to it. On an idle one it only tells the smelter is
+        // idle; loaded by E on its switches (CopperOre, two Coal), the stream makes it work twice as fast as the game's time,
+        // and Q held on it (the forced work) four times.
         [Fact]
         public void FehuStreamReachesTheSmelterUnderTheCrosshair()
         {
+            var inv = Play.Me.GetInventory();
+            int ores = inv.CountItems(VanillaTests.Token("CopperOre")), coals = inv.CountItems(VanillaTests.Token("Coal"));
+            var smelters = UnityEngine.Object.FindObjectsOfType<Smelter>().ToList();
             Ready("RuneOfFehu", "Fehu");
-            var furnace = WorldTests.Build("smelter", WorldTests.InFront(4f));
+            VanillaTests.Cheat("spawn smelter");
+            var furnace = UnityEngine.Object.FindObjectsOfType<Smelter>().Except(smelters).Single();
+            List<string> Hints() => ((IDictionary)Mod.Get("MagiaHintHud", "s_entries")).Values.Cast<object>().Select(e => (string)Mod.Get(e, "Text")).ToList();
+            float Bake() => (float)Mod.Call(furnace, "GetBakeTimer");
+            // the bake timer's run, and the game's time, while the key is held on the smelter
+            float[] Held(string key)
+            {
+                AimAt(furnace.transform.position + Vector3.up);
+                float bake = Bake(), time = Time.time;
+                Play.Line("hold " + key); Play.Frames(120);
+                float[] run = { Bake() - bake, Time.time - time };
+                Play.Line("release " + key); Play.Frames(30);
+                return run;
+            }
             try
             {
                 AimAt(furnace.transform.position + Vector3.up);
                 Play.Line("hold Mouse0"); Play.Frames(10);
-                var hints = ((IDictionary)Mod.Get("MagiaHintHud", "s_entries")).Values.Cast<object>().Select(e => (string)Mod.Get(e, "Text")).ToList();
+                var hints = Hints();
                 Play.Line("release Mouse0");
                 Assert.True(hints.Any(h => h.Contains("Piec teraz nie pracuje")), "hints: " + string.Join(" | ", hints));
+                inv.AddItem("CopperOre", 1, 1, 0, 0L, ""); inv.AddItem("Coal", 2, 1, 0, 0L, "");
+                VanillaTests.UseSwitch(furnace, "add_ore"); VanillaTests.UseSwitch(furnace, "add_fuel"); VanillaTests.UseSwitch(furnace, "add_fuel");
+                Assert.True(furnace.IsActive());
+                var run = Held("Mouse0");
+                Assert.True(run[0] > 1.6f * run[1], "the stream: the timer ran " + run[0] + " s in " + run[1] + " s; hints: " + string.Join(" | ", Hints()));
+                run = Held("Q");
+                Assert.True(run[0] > 3f * run[1], "Q: the timer ran " + run[0] + " s in " + run[1] + " s; hints: " + string.Join(" | ", Hints()));
             }
-            finally { Play.Line("release Mouse0"); RuneTests.Restore(); Level(); WorldTests.Remove(furnace); }
+            finally
+            {
+                Play.Line("release Mouse0"); Play.Line("release Q"); RuneTests.Restore(); Level(); WorldTests.Remove(furnace.gameObject);
+                VanillaTests.Restock(inv, "CopperOre", ores); VanillaTests.Restock(inv, "Coal", coals);
+            }
         }
 
         private static object Cloud() => Type.GetType("RuneOfRaidho.RaidhoCloudFlight, MagiaRuniczna", true).GetField("Local", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);

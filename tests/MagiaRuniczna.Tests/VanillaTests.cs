@@ -10,7 +10,7 @@ namespace MagiaRuniczna.Tests
     [Collection("game")]
     public class VanillaTests
     {
-        private static string Token(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        internal static string Token(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
         // A devcommand typed into the console, with cheats on for it as they were before.
         internal static void Cheat(string line)
         {
