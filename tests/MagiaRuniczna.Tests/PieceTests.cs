@@ -85,6 +85,73 @@ namespace MagiaRuniczna.Tests
             }
         }
 
+        // Job 31, Fehu: a plain ward stone engraved with Fehu at the Rune Circle (Zaklinanie, the stone's row,
+        // Fehu on the ring, Wyryj), placed from the bag, switched on (E) and charged (E held); Coal and CopperOre
+        // clicked from the bag into a chest beside it; every 3 s the stone feeds a smelter in its reach, fuel
+        // first, then ore, from the chest.
+        [Fact]
+        public void FehuWardStoneFeedsASmelterFromAChestBesideIt()
+        {
+            var me = Play.Me; var inv = me.GetInventory(); var turn = me.transform.rotation;
+            Func<string, string> shown = n => Localization.instance.Localize(ObjectDB.instance.GetItemPrefab(n).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            string[] placed = { "MagiaRuniczna_KragRuniczny", "MagiaRuniczna_WardGun", "piece_chest_wood", "smelter", "Copper" };
+            var had = new System.Collections.Generic.HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
+            var bag = new[] { "Coal", "CopperOre", "MagiaRuniczna_WardStone" }.ToDictionary(n => n, n => inv.CountItems(shown(n)));
+            var keys = me.m_customData.Keys.ToList(); bool cheats = global::Console.instance.IsCheatsEnabled();
+            Func<string, GameObject> one = n => UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !had.Contains(v) && Utils.GetPrefabName(v.gameObject) == n && !Player.IsPlacementGhost(v.gameObject)).Select(v => v.gameObject).FirstOrDefault();
+            try
+            {
+                if (!cheats) Play.Line("devcommands");
+                Play.Line("spawn MagiaRuniczna_WardStone"); Play.Line("spawn MagiaRuniczna_KragRuniczny"); Play.Frames(20);
+                Play.Line("press E"); Play.Frames(1);
+                Play.Click("Zaklinanie"); Play.Frames(1);
+                Play.Click("Runiczny kamień strażniczy ×1"); Play.Frames(1);   // the stone's row
+                var icon = (Texture)Mod.Call("MagiaRuneDisplay", "Icon", MagiaRuneId.Fehu);
+                Play.ClickAt(GUI.Pictures.First(s => s.Value == icon).Key); Play.Frames(1);   // Fehu on the ring
+                Play.Click("Wyryj"); Play.Frames(2);
+                Play.Line("press Escape"); Play.Frames(2);
+                WorldTests.Remove(one("MagiaRuniczna_KragRuniczny"));
+                Play.Line("press Tab");
+                ScreenTests.ClickUnder(me.GetPlayerName(), shown("MagiaRuniczna_WardStone"), "Mouse1");   // the right click uses it
+                Assert.False(InventoryGui.IsVisible());
+                Play.Line("press Mouse0"); Play.Frames(5);
+                var ward = one("MagiaRuniczna_WardGun");
+                Assert.True(ward != null, "no ward stone was placed");
+                Assert.Equal((int)MagiaRuneId.Fehu + 1, ward.GetComponent<ZNetView>().GetZDO().GetInt((int)Mod.Get("MagiaWardGun", "KGun"), 0));
+                Play.Line("press E"); Play.Frames(2);
+                Play.Line("hold E"); Play.Frames(60); Play.Line("release E"); Play.Frames(30);
+                var gun = ward.GetComponent("MagiaWardGun");
+                Assert.True((bool)Mod.Get(gun, "WardOn") && (float)Mod.Get(gun, "Zapas") > 0f, "the stone is not on and charged");
+
+                Play.Line("look 90 0");
+                Play.Line("spawn piece_chest_wood"); Play.Line("spawn Coal 2"); Play.Line("spawn CopperOre 2"); Play.Frames(20);
+                var chest = one("piece_chest_wood").GetComponent<Container>().GetInventory();
+                Play.Line("press E");
+                Assert.True(InventoryGui.instance.IsContainerOpen(), "E did not open the chest");
+                ScreenTests.ClickUnder(me.GetPlayerName(), shown("Coal")); ScreenTests.ClickSlot(0, 0);
+                ScreenTests.ClickUnder(me.GetPlayerName(), shown("CopperOre")); ScreenTests.ClickSlot(1, 0);
+                Play.Line("press Escape");
+                Assert.Equal(new[] { 2, 2 }, new[] { chest.CountItems(shown("Coal")), chest.CountItems(shown("CopperOre")) });
+                Play.Line("look 90 0");
+                Play.Line("spawn smelter"); Play.Frames(2);
+                var sm = one("smelter").GetComponent<Smelter>();
+                Host.Loader.RunFrames(40, 0.5f);   // 20 s: the stone's passes, one every 3 s
+                Assert.True(sm.GetFuel() > 0f && sm.GetQueueSize() > 0, "the smelter got fuel " + sm.GetFuel() + ", ore " + sm.GetQueueSize());
+                Assert.Equal(new[] { 0, 0 }, new[] { chest.CountItems(shown("Coal")), chest.CountItems(shown("CopperOre")) });
+            }
+            finally
+            {
+                if ((bool)Mod.Get("MagiaRuneStationPanel", "IsOpen")) { Play.Line("press Escape"); Play.Frames(2); }
+                if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+                foreach (var v in UnityEngine.Object.FindObjectsOfType<ZNetView>()) if (!had.Contains(v) && placed.Contains(Utils.GetPrefabName(v.gameObject))) WorldTests.Remove(v.gameObject);
+                foreach (var i in inv.GetAllItems().Where(i => i.m_equipped && (bool)Mod.Call("MagiaWardStone", "IsOurs", i)).ToList()) me.UnequipItem(i, false);
+                foreach (var kv in bag) if (inv.CountItems(shown(kv.Key)) > kv.Value) inv.RemoveItem(shown(kv.Key), inv.CountItems(shown(kv.Key)) - kv.Value);
+                foreach (var k in me.m_customData.Keys.Except(keys).ToList()) me.m_customData.Remove(k);
+                if (global::Console.instance.IsCheatsEnabled() != cheats) Play.Line("devcommands");
+                me.transform.rotation = turn; Play.Frames(2);
+            }
+        }
+
         // A worn Wunjo amulet shows in the jewellery panel that I opens; its Wyłącz button switches it off.
         [Fact]
         public void JewelleryPanelOnIShowsTheWornAmuletAndSwitchesItOff()
