@@ -138,9 +138,8 @@ namespace MagiaRuniczna.Tests
                 Play.Line("spawn blastfurnace");
                 Play.Frames(2);
                 var furnace = UnityEngine.Object.FindObjectsOfType<Smelter>().Single(s => !before.Contains(s.GetComponent<ZNetView>()));
-                void Use(Switch sw) { AimTests.AimAt(sw.transform.position); Assert.Equal(sw.gameObject, p.GetHoverObject()); Play.Line("press E"); }
-                Use(furnace.m_addOreSwitch);
-                Use(furnace.m_addWoodSwitch); Play.Line("press E");
+                VanillaTests.UseSwitch(furnace, "add_ore");
+                VanillaTests.UseSwitch(furnace, "add_fuel"); Play.Line("press E");
                 Assert.Equal(had[metal], inv.CountItems(metal));
                 Assert.Equal(had[coal], inv.CountItems(coal));
                 Host.Loader.RunFrames(40, 1f);   // 30 s a bar
