@@ -216,8 +216,8 @@ namespace UnityEngine
         }
         private static string Text(GUIContent c) => c?.text ?? "";
 
-        // The texts drawn in this frame's repaint pass (labels and buttons), with where they are on the screen
-        // (GUI space), as a player would read them.
+        // The texts drawn in this frame's repaint pass (labels, buttons and text fields), with where they are on
+        // the screen (GUI space), as a player would read them.
         internal static readonly List<KeyValuePair<Rect, string>> Shown = new List<KeyValuePair<Rect, string>>();
         private static void Show(Rect r, string text)
         {
@@ -276,6 +276,7 @@ namespace UnityEngine
         {
             string myName = s_nextName; s_nextName = null;
             text ??= "";
+            Show(r, text);
             var e = Event.current;
             if (!enabled) return text;
             if (e.type == EventType.MouseDown && Over(r)) { s_focused = myName ?? ""; return text; }
@@ -409,8 +410,8 @@ namespace UnityEngine
         public static void Space(float pixels) { var g = Top(); if (g.horizontal) g.cursor.x += pixels; else g.cursor.y += pixels; }
         public static void FlexibleSpace() { }
 
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Place(new GUIContent(text), style, options);
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(Place(new GUIContent(text), style, options));
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(Place(new GUIContent(text), style, options), text);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(Place(new GUIContent(text), style, options), text);
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.TextField(Place(new GUIContent(text), style, options), text, maxLength);
     }
 
