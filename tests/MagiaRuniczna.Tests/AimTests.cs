@@ -29,7 +29,7 @@ namespace MagiaRuniczna.Tests
         // The view level again, as the tests before it left it.
         internal static void Level() => Play.Line(string.Format(System.Globalization.CultureInfo.InvariantCulture, "look 0 {0}", Mathf.Asin(Play.Me.GetLookDir().y) * -Mathf.Rad2Deg));
 
-        private static void Ready(string rune, string id) { RuneTests.s_ids[rune] = id; RuneTests.Ready(rune); }
+        internal static void Ready(string rune, string id) { RuneTests.s_ids[rune] = id; RuneTests.Ready(rune); }
 
         private static Character Boar(float d)
         {

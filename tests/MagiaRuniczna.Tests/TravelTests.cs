@@ -62,6 +62,56 @@ namespace MagiaRuniczna.Tests
             Play.Frames(2);
         }
 
+        // Raidho's portals: E held places one (its name panel, "Zatwierdź"), and another after a walk; a short E
+        // in the second lists the first with its "Przejdź", whose click charges the crossing from the flow, as
+        // much as the list says (the game's eitr untouched), and takes the player to the first.
+        [Fact]
+        public void RaidhoPortalListTakesThePlayerToTheOtherPortal()
+        {
+            AimTests.Ready("RuneOfRaidho", "Raidho");
+            var p = Play.Me;
+            Vector3 home = p.transform.position; Quaternion turn = p.transform.rotation;
+            string Place()
+            {
+                Play.Line("hold E"); Play.Frames(25); Play.Line("release E");
+                var shown = GUI.Shown.Select(s => s.Value).ToList();
+                int at = shown.IndexOf("Nazwa portalu:");
+                Assert.True(at >= 0 && at + 1 < shown.Count, "no name panel; shown: " + string.Join(" | ", shown));
+                Click("Zatwierdź");
+                return shown[at + 1];
+            }
+            try
+            {
+                string first = Place();
+                Play.Line("hold W"); Play.Frames(90); Play.Line("release W");
+                Assert.True(Vector3.Distance(p.transform.position, home) > 10f, "the player stayed at " + p.transform.position);
+                Place();
+                Play.Line("press E");
+                for (int i = 0; i < 120 && !MagiaRuniczna.MagiaPortalPanel.IsOpen; i++) Play.Frames(1);
+                Play.Frames(1);
+                string all = string.Join(" | ", GUI.Shown.Select(s => s.Value));
+                var row = GUI.Shown.Where(s => s.Value.StartsWith(first + " ")).Select(s => s.Key).ToList();
+                var cost = System.Text.RegularExpressions.Regex.Match(all, @"każde przejście kosztuje (\d+) Y");
+                Assert.True(row.Count == 1 && cost.Success, "the list does not show " + first + " and the cost; shown: " + all);
+                var charge = Mod.Get(UnityEngine.Object.FindObjectsOfType(Type.GetType("RuneOfRaidho.RuneCaster, MagiaRuniczna", true)).Single(), "_flowTravel");
+                float eitr = p.GetEitr(), paid = 0f;
+                Play.ClickAt(GUI.Shown.Where(s => s.Value == "Przejdź").OrderBy(s => Mathf.Abs(s.Key.center.y - row[0].center.y)).First().Key);
+                for (int i = 0; i < 3000 && Vector3.Distance(p.transform.position, home) > 3f; i++) { Play.Frames(1); paid = Math.Max(paid, (float)Mod.Get(charge, "Collected")); }
+                Assert.True(Vector3.Distance(p.transform.position, home) < 3f, "the player stayed at " + p.transform.position);
+                // the flow collected for the crossing (its last frame's share is taken as it fires)
+                Assert.True(Math.Abs(paid - float.Parse(cost.Groups[1].Value)) < 1f, "paid " + paid + " Y, the list says " + cost.Value);
+                Assert.Equal(eitr, p.GetEitr());
+            }
+            finally
+            {
+                MagiaRuniczna.MagiaPortalPanel.Close();
+                Play.Line("press Delete");   // takes down the player's portals
+                RuneTests.Restore();
+                p.transform.position = home; p.transform.rotation = turn;
+                Host.Loader.RunFrames(61, 1f);   // the crossing's 60 s load on the flow ends
+            }
+        }
+
         // A Bifrost ring with its pedestal built beside it (the pedestal links itself to the ring), a
         // Rune Heart put in each pedestal and Essence poured into the first one from the pedestal's
         // panel (E); "Mapa celu", hold the left button on the far ring, and stepping into the ring's

@@ -151,7 +151,8 @@ namespace MagiaRuniczna.Tests
             }
         }
 
-        // E within 5 m opens the well's panel; the offering of a raid (any trophy) is taken from the bag.
+        // E within 5 m opens the well's panel, which lists the offerings with what each asks; the trophy host
+        // clicked and "Przywołaj" take its offering (any trophy) from the bag.
         [Fact]
         public void OdinsWellOpensOnEAndTakesTheOffering()
         {
@@ -165,7 +166,12 @@ namespace MagiaRuniczna.Tests
                 Assert.True(MagiaStudnia963Panel.IsOpen, "E did not open the well");
                 inv.AddItem(ObjectDB.instance.GetItemPrefab("TrophyFenring"), 1);
                 Assert.Equal(1, trophies());
-                Mod.Call(well.GetComponent<MagiaStudnia963Piece>(), "RequestSummon", 1);   // the panel's confirm on "The Trophy Host"
+                Play.Frames(1);
+                var shown = GUI.Shown.Select(s => s.Value).ToList();
+                Assert.True(shown.Contains("Zastęp Trofeum") && shown.Any(t => t.StartsWith("Trofeum wroga") && t.Contains("masz 1 / potrzeba 1")),
+                    "the offerings are not listed; shown: " + string.Join(" | ", shown));
+                Play.Click("Zastęp Trofeum");
+                Play.Click("Przywołaj");
                 Play.Frames(3);
                 Assert.Equal(0, trophies());
             }
