@@ -193,7 +193,7 @@ internal static class VanillaPrefabs
             if (p[1] != "")
             {
                 var c = Add(go, p[1]);
-                if (p[1] == "CraftingStation" || p[1] == "Container") Set(c, "m_name", token);
+                if (p[1] == "CraftingStation" || p[1] == "Container" || p[1] == "Smelter") Set(c, "m_name", token);
                 if (p[1] == "Fireplace")
                 {
                     // the fire's warmth, there while it burns
@@ -312,7 +312,6 @@ internal static class VanillaPrefabs
     {
         var s = Array.Find(s_smelters, x => x[0] == go.name);
         if (s == null) return;
-        sm.m_name = "$piece_" + go.name.Replace("piece_", "");
         sm.m_addOreSwitch = Part(go, "add_ore", new Vector3(-0.5f, 1.4f, 1f)).AddComponent<Switch>();
         if (s[1] != "")
         {
