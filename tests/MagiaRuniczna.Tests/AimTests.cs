@@ -35,7 +35,9 @@ namespace MagiaRuniczna.Tests
         {
             var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), WorldTests.InFront(d), Quaternion.identity).GetComponent<Character>();
             Play.Frames(32);
-            for (int i = 0, still = 0; i < 300 && still < 15; i++) { Play.Frames(1); still = boar.GetVelocity().magnitude < 0.05f ? still + 1 : 0; }   // it stands still between its wanderings
+            // it stands still between its wanderings (up to 4 m about where it came); the player waits until it stands
+            // 2 m off at least, as the crosshair over the shoulder is not on a boar at the player's feet
+            for (int i = 0, still = 0; i < 900 && still < 15; i++) { Play.Frames(1); still = boar.GetVelocity().magnitude < 0.05f && Vector3.Distance(boar.transform.position, Play.Me.transform.position) > 2f ? still + 1 : 0; }
             return boar;
         }
 
