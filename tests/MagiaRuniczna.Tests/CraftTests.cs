@@ -130,14 +130,12 @@ namespace MagiaRuniczna.Tests
             string metal = Shared("MagiaRuniczna_GwiezdnyMetal"), steel = Shared("MagiaRuniczna_GwiezdnaStal"), coal = Shared("Coal");
             var had = new[] { metal, steel, coal }.ToDictionary(n => n, n => inv.CountItems(n));
             var before = new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
-            bool cheats = Console.instance.IsCheatsEnabled();
             try
             {
-                if (!cheats) Play.Line("devcommands");
-                Play.Line("spawn MagiaRuniczna_GwiezdnyMetal 1"); Play.Line("spawn Coal 2");
+                VanillaTests.Cheat("spawn MagiaRuniczna_GwiezdnyMetal 1"); VanillaTests.Cheat("spawn Coal 2");
                 Play.Frames(20);
                 Assert.Equal(had[metal] + 1, inv.CountItems(metal));
-                Play.Line("spawn blastfurnace");
+                VanillaTests.Cheat("spawn blastfurnace");
                 Play.Frames(2);
                 var furnace = UnityEngine.Object.FindObjectsOfType<Smelter>().Single(s => !before.Contains(s.GetComponent<ZNetView>()));
                 VanillaTests.UseSwitch(furnace, "add_ore");
@@ -153,7 +151,6 @@ namespace MagiaRuniczna.Tests
             {
                 foreach (var nv in UnityEngine.Object.FindObjectsOfType<ZNetView>()) if (!before.Contains(nv)) WorldTests.Remove(nv.gameObject);
                 foreach (var kv in had) { int x = inv.CountItems(kv.Key) - kv.Value; if (x > 0) inv.RemoveItem(kv.Key, x); }
-                if (!cheats) Play.Line("devcommands");
                 AimTests.Level();
             }
         }

@@ -93,16 +93,15 @@ namespace MagiaRuniczna.Tests
         public void FehuWardStoneFeedsASmelterFromAChestBesideIt()
         {
             var me = Play.Me; var inv = me.GetInventory(); var turn = me.transform.rotation;
-            Func<string, string> shown = n => Localization.instance.Localize(ObjectDB.instance.GetItemPrefab(n).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            Func<string, string> shown = n => Localization.instance.Localize(VanillaTests.Token(n));
             string[] placed = { "MagiaRuniczna_KragRuniczny", "MagiaRuniczna_WardGun", "piece_chest_wood", "smelter", "Copper" };
             var had = new System.Collections.Generic.HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
             var bag = new[] { "Coal", "CopperOre", "MagiaRuniczna_WardStone" }.ToDictionary(n => n, n => inv.CountItems(shown(n)));
-            var keys = me.m_customData.Keys.ToList(); bool cheats = global::Console.instance.IsCheatsEnabled();
+            var keys = me.m_customData.Keys.ToList();
             Func<string, GameObject> one = n => UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !had.Contains(v) && Utils.GetPrefabName(v.gameObject) == n && !Player.IsPlacementGhost(v.gameObject)).Select(v => v.gameObject).FirstOrDefault();
             try
             {
-                if (!cheats) Play.Line("devcommands");
-                Play.Line("spawn MagiaRuniczna_WardStone"); Play.Line("spawn MagiaRuniczna_KragRuniczny"); Play.Frames(20);
+                VanillaTests.Cheat("spawn MagiaRuniczna_WardStone"); VanillaTests.Cheat("spawn MagiaRuniczna_KragRuniczny"); Play.Frames(20);
                 Play.Line("press E"); Play.Frames(1);
                 Play.Click("Zaklinanie"); Play.Frames(1);
                 Play.Click("Runiczny kamień strażniczy ×1"); Play.Frames(1);   // the stone's row
@@ -124,7 +123,7 @@ namespace MagiaRuniczna.Tests
                 Assert.True((bool)Mod.Get(gun, "WardOn") && (float)Mod.Get(gun, "Zapas") > 0f, "the stone is not on and charged");
 
                 Play.Line("look 90 0");
-                Play.Line("spawn piece_chest_wood"); Play.Line("spawn Coal 2"); Play.Line("spawn CopperOre 2"); Play.Frames(20);
+                VanillaTests.Cheat("spawn piece_chest_wood"); VanillaTests.Cheat("spawn Coal 2"); VanillaTests.Cheat("spawn CopperOre 2"); Play.Frames(20);
                 var chest = one("piece_chest_wood").GetComponent<Container>().GetInventory();
                 Play.Line("press E");
                 Assert.True(InventoryGui.instance.IsContainerOpen(), "E did not open the chest");
@@ -133,7 +132,7 @@ namespace MagiaRuniczna.Tests
                 Play.Line("press Escape");
                 Assert.Equal(new[] { 2, 2 }, new[] { chest.CountItems(shown("Coal")), chest.CountItems(shown("CopperOre")) });
                 Play.Line("look 90 0");
-                Play.Line("spawn smelter"); Play.Frames(2);
+                VanillaTests.Cheat("spawn smelter"); Play.Frames(2);
                 var sm = one("smelter").GetComponent<Smelter>();
                 Host.Loader.RunFrames(40, 0.5f);   // 20 s: the stone's passes, one every 3 s
                 Assert.True(sm.GetFuel() > 0f && sm.GetQueueSize() > 0, "the smelter got fuel " + sm.GetFuel() + ", ore " + sm.GetQueueSize());
@@ -147,7 +146,6 @@ namespace MagiaRuniczna.Tests
                 foreach (var i in inv.GetAllItems().Where(i => i.m_equipped && (bool)Mod.Call("MagiaWardStone", "IsOurs", i)).ToList()) me.UnequipItem(i, false);
                 foreach (var kv in bag) if (inv.CountItems(shown(kv.Key)) > kv.Value) inv.RemoveItem(shown(kv.Key), inv.CountItems(shown(kv.Key)) - kv.Value);
                 foreach (var k in me.m_customData.Keys.Except(keys).ToList()) me.m_customData.Remove(k);
-                if (global::Console.instance.IsCheatsEnabled() != cheats) Play.Line("devcommands");
                 me.transform.rotation = turn; Play.Frames(2);
             }
         }
