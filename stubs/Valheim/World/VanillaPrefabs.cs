@@ -41,6 +41,8 @@ internal static class VanillaPrefabs
         new[] { "Fenring_claw", "OneHandedWeapon" }, new[] { "gd_king_stomp", "OneHandedWeapon" }, new[] { "Eikthyr_antler", "OneHandedWeapon" },
         new[] { "FrozenKing_attack", "OneHandedWeapon" }, new[] { "IronScrap", "Material" }, new[] { "BlackMetalScrap", "Material" },
         new[] { "Flax", "Material" }, new[] { "LinenThread", "Material" }, new[] { "Sap", "Material" },
+        new[] { "PickaxeAntler", "TwoHandedWeapon" }, new[] { "PickaxeBronze", "TwoHandedWeapon" }, new[] { "PickaxeIron", "TwoHandedWeapon" },
+        new[] { "PickaxeBlackMetal", "TwoHandedWeapon" },
     };
     // the food: name, health, stamina, eitr, burn time (s)
     private static readonly string[][] s_foods =
@@ -57,6 +59,11 @@ internal static class VanillaPrefabs
         new[] { "skeleton_mace", "Clubs", "Horizontal", "swing_axe", "2", "10", "blunt", "12" }, new[] { "SpearFlint", "Spears", "Horizontal", "spear_poke", "2.5", "10", "pierce", "20" },
         new[] { "CrossbowArbalest", "Crossbows", "Projectile", "crossbow_fire", "0", "0", "pierce", "110" },
         new[] { "AxeBlackMetal", "Axes", "Horizontal", "swing_axe", "2.4", "14", "slash", "70", "chop", "70", "toolTier", "4" },
+        // the pickaxes, their tiers as the mod's star chunk counts them (2 = bronze)
+        new[] { "PickaxeAntler", "Pickaxes", "Vertical", "swing_pickaxe", "2.4", "10", "pierce", "10", "pickaxe", "20", "toolTier", "1" },
+        new[] { "PickaxeBronze", "Pickaxes", "Vertical", "swing_pickaxe", "2.4", "12", "pierce", "15", "pickaxe", "33", "toolTier", "2" },
+        new[] { "PickaxeIron", "Pickaxes", "Vertical", "swing_pickaxe", "2.4", "12", "pierce", "20", "pickaxe", "35", "toolTier", "3" },
+        new[] { "PickaxeBlackMetal", "Pickaxes", "Vertical", "swing_pickaxe", "2.4", "14", "pierce", "25", "pickaxe", "40", "toolTier", "4" },
         // the hostile creatures' own attacks (no stamina)
         new[] { "troll_punch", "Unarmed", "Horizontal", "attack", "3", "0", "blunt", "60" }, new[] { "Greyling_attack", "Unarmed", "Horizontal", "attack", "1.5", "0", "slash", "5" },
         new[] { "Wolf_bite", "Unarmed", "Horizontal", "attack", "2", "0", "slash", "22" }, new[] { "Hatchling_attack", "Unarmed", "Horizontal", "attack", "2", "0", "pierce", "15", "frost", "15" },
