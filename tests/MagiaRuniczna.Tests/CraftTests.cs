@@ -53,10 +53,33 @@ namespace MagiaRuniczna.Tests
                 int x = inv.CountItems(resin) - had; if (x > 0) inv.RemoveItem(resin, x);
             }
         }
+        // A pickaxe on the bar, its key takes it in hand (the crosshair names the chunk: the Book no longer hides
+        // it), and Mouse0 is held (the host's clock in half seconds) for the seconds given or until the chunk
+        // breaks; then the pickaxe goes out of the bag.
+        private static void Swing(string pickaxe, GameObject chunk, float seconds)
+        {
+            var p = Play.Me; var inv = p.GetInventory();
+            var at = VanillaTests.Free(inv, true);
+            var pick = inv.AddItem(pickaxe, 1, 1, 0, 0L, "", at, false, false, false);
+            try
+            {
+                Play.Line("press Alpha" + (at.x + 1));
+                Assert.True(p.IsItemEquiped(pick), pickaxe + " is not in hand");
+                Assert.Equal(chunk, p.GetHoverObject());
+                Assert.Equal(Localization.instance.Localize("$mr_star_bryla"), Hud.instance.m_hoverName.text);
+                Play.Line("hold Mouse0");
+                for (int i = 0; i < seconds * 2 && chunk != null; i++) Host.Loader.RunFrames(1, 0.5f);
+            }
+            finally { Play.Line("release Mouse0"); Play.Frames(15); p.UnequipItem(pick, false); inv.RemoveItem(pick); }
+        }
+
         // The star ritual: a pentagram drawn (Left Alt + the left button, the Book in hand) and laid on the
         // ground, five ritual torches at its points, the player's flow charges it, and 100 Essence dropped in
         // the middle (clicked off the inventory screen) calls the star down: the circle takes the essence (none is
-        // left, on the ground or in the bag) and a star chunk lands 300-500 m away.
+        // left, on the ground or in the bag) and a star chunk lands 300-500 m away. The player walks there, the
+        // crosshair on the chunk: an antler pickaxe (tier 1) does not break it, a bronze one does, and its 10 star
+        // metal come into the bag; one of them put into a blast furnace with E on its ore switch, Coal with E on its
+        // fuel switch, comes out 1:1 as star steel at its output point, before the player's feet.
         [Fact]
         public void TheStarRitualCallsDownAStarChunk()
         {
@@ -64,8 +87,14 @@ namespace MagiaRuniczna.Tests
             var made = new List<GameObject>();
             var home = p.transform.position;
             string essence = Shared("MagiaRuniczna_Esencja");
+            string metal = Shared("MagiaRuniczna_GwiezdnyMetal"), steel = Shared("MagiaRuniczna_GwiezdnaStal"), coal = Shared("Coal");
             int had = inv.CountItems(essence);
+            var kept = new[] { metal, steel, coal }.ToDictionary(n => n, n => inv.CountItems(n));
             var before = new HashSet<MonoBehaviour>(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>());
+            // the world's objects by their ZDOs: those at home come back as new objects after the walk
+            Func<HashSet<ZDO>> objects = () => new HashSet<ZDO>(UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => v.IsValid()).Select(v => v.GetZDO()));
+            Action<HashSet<ZDO>> clear = had0 => { foreach (var nv in UnityEngine.Object.FindObjectsOfType<ZNetView>()) if (nv != null && nv.IsValid() && !had0.Contains(nv.GetZDO()) && nv.GetComponent<Player>() == null) WorldTests.Remove(nv.gameObject); };
+            var found = objects(); HashSet<ZDO> there = null;
             var chunksBefore = ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).ToList();
             var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
             bool added = book == null, held = book != null && p.IsItemEquiped(book);
@@ -104,54 +133,59 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(60);   // the paid stacks are gone: none lies on the ground, none came back to the bag
                 Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), i => !before.Contains(i) && i.m_itemData.m_shared.m_name == essence);
                 Assert.Equal(had, inv.CountItems(essence));
+
+                // the chunk lands 8 s after the call; the player walks to it (the zone around loads) and faces it
+                Host.Loader.RunFrames(16, 0.5f);
+                var at = chunk[0].GetPosition();
+                Vector3 way = at - home; way.y = 0f; way.Normalize();
+                var stand = at - way * 2f; stand.y = ZoneSystem.instance.GetGroundHeight(stand);
+                p.transform.position = stand; p.transform.rotation = Quaternion.LookRotation(way);
+                Play.Frames(30);
+                there = objects();
+                var rock = ZNetScene.instance.FindInstance(chunk[0].m_uid);
+                Assert.True(rock != null, "the chunk is not there");
+                AimTests.AimAt(at + Vector3.up * 0.5f);
+                Func<int> lying = () => UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(i => i.m_itemData.m_shared.m_name == metal).Sum(i => i.m_itemData.m_stack);
+                Swing("PickaxeAntler", rock, 5f);
+                Assert.True(rock != null, "the antler pickaxe (tier 1) broke the chunk");
+                Assert.Equal(0, lying()); Assert.Equal(kept[metal], inv.CountItems(metal));
+                Swing("PickaxeBronze", rock, 10f);
+                Assert.True(rock == null, "the bronze pickaxe did not break the chunk");
+                Play.Frames(20);
+                foreach (var m in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(i => i.m_itemData.m_shared.m_name == metal).ToList()) if (m != null) { p.transform.position = m.transform.position; Play.Frames(5); }   // the player walks over it
+                Assert.Equal(0, lying());
+                Assert.Equal(kept[metal] + 10, inv.CountItems(metal));
+
+                // into a blast furnace (the console's spawn), with Coal: star steel
+                VanillaTests.Cheat("spawn Coal 2");
+                Play.Frames(20);
+                VanillaTests.Cheat("spawn blastfurnace");
+                Play.Frames(2);
+                var furnace = UnityEngine.Object.FindObjectsOfType<Smelter>().Single(s => !there.Contains(s.GetComponent<ZNetView>().GetZDO()));
+                VanillaTests.UseSwitch(furnace, "add_ore");
+                VanillaTests.UseSwitch(furnace, "add_fuel"); Play.Line("press E");
+                Assert.Equal(kept[metal] + 9, inv.CountItems(metal));
+                Assert.Equal(kept[coal], inv.CountItems(coal));
+                Host.Loader.RunFrames(40, 1f);   // 30 s a bar
+                Play.Frames(20);
+                int bars = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(i => i.m_itemData.m_shared.m_name == steel).Sum(i => i.m_itemData.m_stack);
+                Assert.Equal(1, inv.CountItems(steel) - kept[steel] + bars);
             }
             finally
             {
-                p.transform.position = home;
-                if (p.InGodMode()) VanillaTests.Cheat("god");
                 Play.Line("release Mouse0"); Play.Line("release LeftAlt"); Mod.Call("MagiaGlyphPlace", "Cancel");
-                if (!held) p.UnequipItem(book, false);
+                if (there != null) clear(there);   // the furnace, the drops, creatures that came there
+                p.transform.position = home;
+                Play.Frames(30);
+                if (p.InGodMode()) VanillaTests.Cheat("god");
+                if (held != p.IsItemEquiped(book)) { if (held) p.EquipItem(book); else p.UnequipItem(book, false); }
                 if (added) inv.RemoveItem(book);
                 AimTests.Level();
                 foreach (var g in made) WorldTests.Remove(g);
-                foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()) if (mb != null && !before.Contains(mb) && mb.GetComponent<ZNetView>() != null && !(mb is Player)) WorldTests.Remove(mb.gameObject);
+                clear(found);
                 foreach (var c in ((List<ZDO>)Mod.Call("MagiaStarRitual", "Scan", "MagiaRuniczna_GwiezdnaBryla")).Except(chunksBefore).ToList()) ZDOMan.instance.DestroyZDO(c);
                 int x = inv.CountItems(essence) - had; if (x > 0) inv.RemoveItem(essence, x);
-            }
-        }
-
-        // The star ritual's last step: star metal (spawned with the console; the chunk drops it) put into a blast
-        // furnace with E on its ore switch, Coal with E on its fuel switch, comes out 1:1 as star steel at its
-        // output point, before the player's feet.
-        [Fact]
-        public void StarMetalIsSmeltedIntoStarSteelInTheBlastFurnace()
-        {
-            var p = Play.Me; var inv = p.GetInventory();
-            string metal = Shared("MagiaRuniczna_GwiezdnyMetal"), steel = Shared("MagiaRuniczna_GwiezdnaStal"), coal = Shared("Coal");
-            var had = new[] { metal, steel, coal }.ToDictionary(n => n, n => inv.CountItems(n));
-            var before = new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
-            try
-            {
-                VanillaTests.Cheat("spawn MagiaRuniczna_GwiezdnyMetal 1"); VanillaTests.Cheat("spawn Coal 2");
-                Play.Frames(20);
-                Assert.Equal(had[metal] + 1, inv.CountItems(metal));
-                VanillaTests.Cheat("spawn blastfurnace");
-                Play.Frames(2);
-                var furnace = UnityEngine.Object.FindObjectsOfType<Smelter>().Single(s => !before.Contains(s.GetComponent<ZNetView>()));
-                VanillaTests.UseSwitch(furnace, "add_ore");
-                VanillaTests.UseSwitch(furnace, "add_fuel"); Play.Line("press E");
-                Assert.Equal(had[metal], inv.CountItems(metal));
-                Assert.Equal(had[coal], inv.CountItems(coal));
-                Host.Loader.RunFrames(40, 1f);   // 30 s a bar
-                Play.Frames(20);
-                int lying = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(i => i.m_itemData.m_shared.m_name == steel).Sum(i => i.m_itemData.m_stack);
-                Assert.Equal(1, inv.CountItems(steel) - had[steel] + lying);
-            }
-            finally
-            {
-                foreach (var nv in UnityEngine.Object.FindObjectsOfType<ZNetView>()) if (!before.Contains(nv)) WorldTests.Remove(nv.gameObject);
-                foreach (var kv in had) { int x = inv.CountItems(kv.Key) - kv.Value; if (x > 0) inv.RemoveItem(kv.Key, x); }
-                AimTests.Level();
+                foreach (var kv in kept) { int y = inv.CountItems(kv.Key) - kv.Value; if (y > 0) inv.RemoveItem(kv.Key, y); }
             }
         }
     }

@@ -55,7 +55,7 @@ namespace MagiaRuniczna.Tests
             }
         }
         // A free place on the bar (row 1–8) or below it.
-        private static Vector2i Free(Inventory inv, bool bar) =>
+        internal static Vector2i Free(Inventory inv, bool bar) =>
             Enumerable.Range(0, inv.GetWidth() * inv.GetHeight()).Select(i => new Vector2i(i % inv.GetWidth(), i / inv.GetWidth()))
                 .First(v => (v.y == 0) == bar && inv.GetItemAt(v.x, v.y) == null);
 
