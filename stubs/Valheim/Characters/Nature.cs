@@ -209,7 +209,15 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         }
     }
     private int GetAreaIndex(Collider area) { for (int i = 0; i < m_hitAreas.Count; i++) if (m_hitAreas[i].m_collider == area) return i; return -1; }
-    private void RPC_SetAreaHealth(long sender, int index, float health) { if (index >= 0 && index < m_hitAreas.Count) m_hitAreas[index].m_health = health; }
+    // a broken area is gone (its part hidden): a swing no longer meets it, the next one in reach takes it
+    private void RPC_SetAreaHealth(long sender, int index, float health)
+    {
+        if (index < 0 || index >= m_hitAreas.Count) return;
+        m_hitAreas[index].m_health = health;
+        var c = m_hitAreas[index].m_collider;
+        if (health > 0f || c == null) return;
+        if (c.gameObject != gameObject) c.gameObject.SetActive(false); else c.enabled = false;
+    }
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => m_name;
@@ -225,6 +233,7 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         if (hit.m_toolTier < m_minToolTier) return;
         if (area >= 0 && area < m_hitAreas.Count)
         {
+            if (m_hitAreas[area].m_health <= 0f) return;
             if (!Rpc.Send(m_nview, "RPC_SetAreaHealth", area, m_hitAreas[area].m_health - hit.GetTotalDamage())) RPC_SetAreaHealth(0L, area, m_hitAreas[area].m_health - hit.GetTotalDamage());
             bool anyLeft = false;
             foreach (var a in m_hitAreas) if (a.m_health > 0f) anyLeft = true;
