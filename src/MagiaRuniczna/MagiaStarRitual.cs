@@ -206,7 +206,9 @@ namespace MagiaRuniczna
             rock.m_minToolTier = ToolTier;
             rock.m_dropItems = new DropTable();
             if (rock.m_dropItems.m_drops == null) rock.m_dropItems.m_drops = new List<DropTable.DropData>();
-            if (metal != null) rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = metal });
+            // One star metal a pick, Yield picks: the game drops a stack of m_stackMin..m_stackMax of the
+            // picked item, so a drop left at 0..0 gave nothing.
+            if (metal != null) rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = metal, m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
             rock.m_dropItems.m_dropMin = rock.m_dropItems.m_dropMax = Yield;
             go.AddComponent<MagiaStarOre>();
             PrefabManager.Instance.AddPrefab(go);
