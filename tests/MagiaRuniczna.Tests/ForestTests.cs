@@ -1,6 +1,8 @@
 // The world's trees and rocks that the zones place, as the mod's jobs meet them: the Jotun Tree's sapling
-// planted with the cultivator, grown and felled, and Isaz's beam on a rock of the meadows.
+// planted with the cultivator, grown and felled, and Isaz's beam on a rock of the meadows and on a star chunk
+// that the star ritual called down.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -93,6 +95,63 @@ namespace MagiaRuniczna.Tests
                 Assert.True(rock == null || rock.GetHealth() < health, "the rock was not hit");
             }
             finally { RuneTests.Restore(); me.transform.position = home; me.transform.rotation = turn; Play.Frames(2); }
+        }
+
+        // Isaz: the held beam breaks a landed star chunk, and its star metal (the ritual's yield) comes out. The
+        // pentagram is drawn and laid as a player does; the star is called down by the ritual's own last step
+        // (its charge and paid essence are the ritual test's); the chunk lands 300-500 m away, the player stands
+        // 3 m before it with the crosshair on it.
+        [Fact]
+        public void IsazBeamBreaksALandedStarChunkForItsStarMetal()
+        {
+            var me = Play.Me; var inv = me.GetInventory(); var home = me.transform.position; var turn = me.transform.rotation;
+            string metal = VanillaTests.Token("MagiaRuniczna_GwiezdnyMetal"); int had = inv.CountItems(metal);
+            var before = new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
+            ZDO circle = null, z = null;
+            var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
+            bool added = book == null, held = book != null && me.IsItemEquiped(book);
+            if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
+            try
+            {
+                if (!me.IsItemEquiped(book)) Assert.True(me.EquipItem(book));
+                Play.Frames(30);
+                CreatureTests.DrawPentagram();
+                AimTests.AimAt(home + me.transform.forward * 3f);
+                Play.Line("press Mouse0");
+                Play.Frames(3);
+                AimTests.Level();
+                circle = UnityEngine.Object.FindObjectsOfType<ZNetView>().First(v => !before.Contains(v) && v.GetComponent("MagiaStarCircle") != null).GetZDO();
+                Mod.Call("MagiaStarRitual", "Commit", circle);
+                z = ZDOMan.instance.GetZDO(circle.GetZDOID((string)Mod.Get("MagiaStarRitual", "ZChunk")));
+                Assert.NotNull(z);
+                me.transform.position = z.GetPosition() - Vector3.forward * 3f;
+                me.transform.rotation = Quaternion.identity;   // facing the chunk
+                Host.Loader.RunFrames(10, 1f);   // its 8 s of flight
+                var chunk = ZNetScene.instance.FindInstance(z).GetComponent<MineRock>();
+                RuneTests.Ready("RuneOfIsaz");
+                AimTests.AimAt(chunk.GetComponentInChildren<Collider>().bounds.center);
+                Play.Line("hold Mouse0");
+                for (int i = 0; i < 60 && chunk != null; i++) Play.Frames(10);
+                Play.Line("release Mouse0");
+                Assert.True(chunk == null, "the star chunk stands");
+                Play.Frames(30);
+                int drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => !before.Contains(d.GetComponent<ZNetView>()) && d.m_itemData.m_shared.m_name == metal)
+                    .Sum(d => d.m_itemData.m_stack);
+                Assert.Equal((int)Mod.Get("MagiaStarRitual", "Yield"), drops + inv.CountItems(metal) - had);
+            }
+            finally
+            {
+                Play.Line("release Mouse0"); Play.Line("release LeftAlt"); Mod.Call("MagiaGlyphPlace", "Cancel");
+                RuneTests.Restore(); AimTests.Level();
+                if (!held && me.IsItemEquiped(book)) me.UnequipItem(book, false);
+                if (added) inv.RemoveItem(book);
+                foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>()) if (d != null && !before.Contains(d.GetComponent<ZNetView>()) && d.m_itemData.m_shared.m_name == metal) WorldTests.Remove(d.gameObject);
+                // the pentagram at home (its object unloaded while the player is away) and a chunk left standing
+                foreach (var zdo in new[] { circle, z }) if (zdo != null && zdo.IsValid()) ZDOMan.instance.DestroyZDO(zdo);
+                int x = inv.CountItems(metal) - had; if (x > 0) inv.RemoveItem(metal, x);
+                me.transform.position = home; me.transform.rotation = turn;
+                Play.Frames(2);
+            }
         }
     }
 }
