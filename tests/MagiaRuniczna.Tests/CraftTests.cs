@@ -70,7 +70,7 @@ namespace MagiaRuniczna.Tests
             var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
             bool added = book == null, held = book != null && p.IsItemEquiped(book);
             if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
-            VanillaTests.Cheat("god");   // the admin's god mode: a wild creature that comes in the minutes of the charge doesn't kill the player
+            using var guard = Play.Guard();   // the admin's god mode: a wild creature that comes in the minutes of the charge doesn't kill the player
             try
             {
                 // the ground before the player (the stand-in's terrain has no collider); he draws, looks down at it and lays the star
@@ -108,7 +108,6 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 p.transform.position = home;
-                if (p.InGodMode()) VanillaTests.Cheat("god");
                 Play.Line("release Mouse0"); Play.Line("release LeftAlt"); Mod.Call("MagiaGlyphPlace", "Cancel");
                 if (!held) p.UnequipItem(book, false);
                 if (added) inv.RemoveItem(book);

@@ -57,10 +57,10 @@ namespace MagiaRuniczna.Tests
         {
             var me = Play.Me; var home = me.transform.position; var env = EnvMan.instance; Vector3 shore = WorldTests.Shore();
             env.m_debugTimeOfDay = true; env.m_debugTime = 0.02f;   // midnight
+            using var guard = Play.Guard();   // the admin's god mode: the hunt's waves don't kill the player
             try
             {
                 me.transform.position = shore;
-                VanillaTests.Cheat("god");   // the admin's god mode: the hunt's waves don't kill the player
                 Play.Frames(2);
                 CreatureTests.WorldButton("Upiorny Gon", "Wild Hunt", "Przywołaj (test)");
                 CreatureTests.CloseGrimoire();
@@ -76,7 +76,6 @@ namespace MagiaRuniczna.Tests
                 CreatureTests.CloseGrimoire();
                 Mod.Call("UpiornyGon", "Cancel");
                 Host.Loader.RunFrames(60, 1f);
-                if (me.InGodMode()) VanillaTests.Cheat("god");
                 me.transform.position = home; env.m_debugTimeOfDay = false;
                 Play.Frames(2);
             }

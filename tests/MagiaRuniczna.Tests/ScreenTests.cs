@@ -140,7 +140,7 @@ namespace MagiaRuniczna.Tests
             var inv = Play.Me.GetInventory();
             var had = mats.Select(m => inv.CountItems(Shared(m))).ToArray();
             string potion = Shared("MagiaRuniczna_MiksturaRaidho");
-            var creatures = new HashSet<Character>(Character.GetAllCharacters());
+            using var guard = Play.Guard();   // the admin's god mode over the 240 s of brewing; what comes out in the world goes with the test
             try
             {
                 Spawn("MagiaRuniczna_Kociolek944", "Wood 1", "Feathers 6", "Thistle 2", "MagiaRuniczna_Esencja 1");
@@ -160,12 +160,7 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(10);
                 Assert.True(inv.CountItems(potion) > 0, "E on the finished brew gave no potion");
             }
-            finally
-            {
-                undo.Run();
-                // what came out in the world in the 240 s of brewing
-                foreach (var c in Character.GetAllCharacters().Where(c => !creatures.Contains(c) && !(c is Player)).ToList()) WorldTests.Remove(c.gameObject);
-            }
+            finally { undo.Run(); }
         }
 
         // Job 21: E on the converter's body (beside its lever) opens its grid; 150 shards clicked from the

@@ -35,6 +35,21 @@ namespace MagiaRuniczna.Tests
         internal static int Mark() { lock (StartFixture.Log) return StartFixture.Log.Count; }
         internal static List<string> Since(int mark) { lock (StartFixture.Log) return StartFixture.Log.Skip(mark).ToList(); }
         internal static bool Logged(string part) { lock (StartFixture.Log) return StartFixture.Log.Any(l => l.Contains(part)); }
+        // A long wait in the admin's god mode (typed `god`), begun before a test's try (`using var guard = Play.Guard();`): it ends
+        // with the test, after the finally's waits, and takes out the creatures that came since it began (a wild elemental's roll,
+        // the game's spawns), then puts god mode off. With god false (the player must be hurt, or die) it only takes out what came.
+        internal static IDisposable Guard(bool god = true) => new Guarded(god);
+        private sealed class Guarded : IDisposable
+        {
+            private readonly HashSet<Character> m_before = new HashSet<Character>(Character.GetAllCharacters());
+            private readonly bool m_god;   // turned on here (a guard inside another leaves it to the outer one)
+            internal Guarded(bool god) { m_god = god && !Me.InGodMode(); if (m_god) VanillaTests.Cheat("god"); }
+            public void Dispose()
+            {
+                foreach (var c in Character.GetAllCharacters().Where(c => !m_before.Contains(c) && !(c is Player)).ToList()) WorldTests.Remove(c.gameObject);
+                if (m_god && Me != null && Me.InGodMode()) VanillaTests.Cheat("god");
+            }
+        }
         // A left click on a place of the screen given in IMGUI space (y from the top; the mouse counts from the bottom).
         internal static void ClickAt(UnityEngine.Rect r)
         {

@@ -80,7 +80,7 @@ namespace MagiaRuniczna.Tests
                 Click("Zatwierdź");
                 return shown[at + 1];
             }
-            VanillaTests.Cheat("god");   // the admin's god mode: a wild creature that comes while the crossing charges doesn't kill the player
+            using var guard = Play.Guard();   // the admin's god mode: a wild creature that comes while the crossing charges, or in its 60 s load after, doesn't kill the player
             try
             {
                 string first = Place();
@@ -106,7 +106,6 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 MagiaRuniczna.MagiaPortalPanel.Close();
-                if (p.InGodMode()) VanillaTests.Cheat("god");
                 Play.Line("press Delete");   // takes down the player's portals
                 RuneTests.Restore();
                 p.transform.position = home; p.transform.rotation = turn;

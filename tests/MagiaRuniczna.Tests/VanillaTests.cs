@@ -21,18 +21,18 @@ namespace MagiaRuniczna.Tests
         }
         // The player kills a creature as a player does: an iron sledge on the bar, its key takes it in hand, the
         // creature stands in front, Mouse0 is held until it dies (the host's clock runs in half seconds, and a hurt
-        // creature flees and comes back). The player is in god mode (`god`) for the fight: a hostile one hits back,
-        // and no swing waits on stamina. What it drops is counted and taken away.
+        // creature flees and comes back). The player is in god mode (`god`, Play.Guard) for the fight: a hostile one hits back,
+        // and no swing waits on stamina. What it drops is counted and taken away; the creature, and those the world spawned
+        // while they fought, go with the guard.
         internal static int Kill(string creature, Func<ItemDrop, bool> count = null)
         {
             var p = Play.Me; var inv = p.GetInventory();
             var before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
-            var around = Character.GetAllCharacters().ToList();
+            using var guard = Play.Guard();
             var at = Free(inv, true);
             var sledge = inv.AddItem("SledgeIron", 1, 1, 0, 0L, "", at, false, false, false);
             var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(creature), WorldTests.InFront(2f), Quaternion.identity);
             var ch = go.GetComponent<Character>();
-            Cheat("god");
             try
             {
                 Play.Line("press Alpha" + (at.x + 1));
@@ -47,10 +47,7 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 Play.Line("release Mouse0");
-                if (p.InGodMode()) Cheat("god");
                 p.UnequipItem(sledge); inv.RemoveItem(sledge);
-                // the creature, and those the world spawned while they fought
-                foreach (var c in Character.GetAllCharacters().Except(around).ToList()) ZNetScene.instance.Destroy(c.gameObject);
                 for (int i = 0; i < 40 && p.GetStamina() < p.GetMaxStamina(); i++) Host.Loader.RunFrames(1, 0.5f);
             }
         }

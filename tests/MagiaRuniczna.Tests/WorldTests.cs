@@ -123,10 +123,10 @@ namespace MagiaRuniczna.Tests
             var me = Play.Me; var home = me.transform.position;
             var env = EnvMan.instance; Vector3 shore = Shore();
             env.m_debugTimeOfDay = true; env.m_debugTime = 0.02f;   // the game's time-of-day setting: midnight
+            using var guard = Play.Guard();   // the admin's god mode: the hunt's waves don't end it by killing the player
             try
             {
                 me.transform.position = shore;
-                VanillaTests.Cheat("god");   // the admin's god mode: the hunt's waves don't end it by killing the player
                 Play.Frames(2);
                 Assert.True((bool)Mod.Call("UpiornyGon", "Night"));
                 Assert.Equal(0, Hunts);
@@ -144,7 +144,6 @@ namespace MagiaRuniczna.Tests
             {
                 Mod.Call("UpiornyGon", "Cancel");
                 Host.Loader.RunFrames(60, 1f);
-                if (me.InGodMode()) VanillaTests.Cheat("god");
                 me.transform.position = home;
                 env.m_debugTimeOfDay = false;
                 Play.Frames(2);
