@@ -129,6 +129,7 @@ namespace MagiaRuniczna.Tests
             string metal = Shared("MagiaRuniczna_GwiezdnyMetal"), steel = Shared("MagiaRuniczna_GwiezdnaStal"), coal = Shared("Coal");
             var had = new[] { metal, steel, coal }.ToDictionary(n => n, n => inv.CountItems(n));
             var before = new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
+            using var guard = Play.Guard();   // the admin's god mode over the furnace's 40 s
             try
             {
                 VanillaTests.Cheat("spawn MagiaRuniczna_GwiezdnyMetal 1"); VanillaTests.Cheat("spawn Coal 2");

@@ -72,6 +72,7 @@ namespace MagiaRuniczna.Tests
                 }
             Assert.True(found, "no dense forest in the world");
             GameObject bear = null; var chance = Cfg("MagiaNiedzwiedz", "ChanceCfg"); float was = chance.Value;
+            using var guard = Play.Guard();   // the admin's god mode: the bear hunts the player, and what the forest's minute wakes comes too
             try
             {
                 chance.Value = 0f;   // the card's day chance at 0: the game's own ask brings no bear of its own
@@ -120,6 +121,7 @@ namespace MagiaRuniczna.Tests
             var before = new HashSet<Character>(Character.GetAllCharacters());
             Func<Character> chaos = () => Character.GetAllCharacters().FirstOrDefault(c => !before.Contains(c) && c.gameObject.name.StartsWith("MagiaRuniczna_ZywiolakChaosu") && !c.IsDead());
             GameObject shrine = null; Character elemental = null;
+            using var guard = Play.Guard();   // the admin's god mode: the rolls' elementals, Chaos or not, come for the player while he waits
             try
             {
                 cfgs[0].Value = 100f; cfgs[1].Value = 1f; cfgs[2].Value = 100f;
@@ -163,6 +165,7 @@ namespace MagiaRuniczna.Tests
             var ghosts = (IList)Mod.Get("MagiaZjawaUlv", "All");
             Func<Character> boss = () => Character.GetAllCharacters().FirstOrDefault(c => c.gameObject.name.StartsWith("MagiaRuniczna_UlvNaGrani"));
             Character ulv = null;
+            using var guard = Play.Guard();   // the admin's god mode: the Ulv comes for the player
             try
             {
                 chance.Value = 100f;
@@ -248,6 +251,7 @@ namespace MagiaRuniczna.Tests
             bool added = book == null, held = book != null && me.IsItemEquiped(book);
             if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
             GameObject site = null; int mark = Play.Mark(); float looked = 0f;
+            using var guard = Play.Guard();   // the admin's god mode over the fight with Eikthyr and the link's wait
             try
             {
                 zs.RemoveGlobalKey("defeated_eikthyr");

@@ -25,6 +25,7 @@ namespace MagiaRuniczna.Tests
             bool added = book == null, held = book != null && p.IsItemEquiped(book);
             if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
             on.Value = true;
+            using var guard = Play.Guard();   // the admin's god mode over the 50 s of sitting
             try
             {
                 if (!held) Assert.True(p.EquipItem(book));

@@ -28,9 +28,10 @@ namespace MagiaRuniczna.Tests
             inv.AddItem("AxeBlackMetal", 1, 1, 0, 0L, "");
             var cultivator = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_cultivator");
             var axe = inv.GetAllItems().First(i => i.m_shared.m_name == "$item_axeblackmetal");
+            using var guard = Play.Guard();   // the admin's god mode: what the skipped hour wakes in the world (an elemental's roll) comes for the player, and goes with the test
             try
             {
-                // away from home: what the skipped time wakes in the world (an elemental's roll) stays there
+                // away from home: what the skipped time wakes in the world comes there
                 me.transform.position = field;
                 Play.Frames(2);
                 me.UseItem(inv, cultivator, true);   // a right click on it in the bag takes it in hand

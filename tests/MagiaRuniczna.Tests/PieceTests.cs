@@ -99,6 +99,7 @@ namespace MagiaRuniczna.Tests
             var bag = new[] { "Coal", "CopperOre", "MagiaRuniczna_WardStone" }.ToDictionary(n => n, n => inv.CountItems(shown(n)));
             var keys = me.m_customData.Keys.ToList();
             Func<string, GameObject> one = n => UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !had.Contains(v) && Utils.GetPrefabName(v.gameObject) == n && !Player.IsPlacementGhost(v.gameObject)).Select(v => v.gameObject).FirstOrDefault();
+            using var guard = Play.Guard();   // the admin's god mode over the engraving, the charge and the stone's 20 s
             try
             {
                 VanillaTests.Cheat("spawn MagiaRuniczna_WardStone"); VanillaTests.Cheat("spawn MagiaRuniczna_KragRuniczny"); Play.Frames(20);

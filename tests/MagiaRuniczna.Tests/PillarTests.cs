@@ -50,6 +50,7 @@ namespace MagiaRuniczna.Tests
             var piece = pillar.GetComponent<MagiaPillarPiece>();
             Func<GameObject> circle = () => UnityEngine.Object.FindObjectsOfType<Component>().FirstOrDefault(c => c.GetType().Name == "HealZone"
                 && Vector3.Distance(c.transform.position, pillar.transform.position) < 3f)?.gameObject;
+            using var guard = Play.Guard();   // the admin's god mode over the pour and the circle's 10 s
             try
             {
                 Play.Line("press E");

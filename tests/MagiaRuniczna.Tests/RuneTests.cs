@@ -95,6 +95,7 @@ namespace MagiaRuniczna.Tests
         {
             Ready("RuneOfDanceMacabre");
             var minions = Live("RuneOfDanceMacabre.DanceMinion");
+            using var guard = Play.Guard();   // the admin's god mode over the summon's 30 s charge
             try
             {
                 Play.Line("hold Mouse0"); Play.Frames(900); Play.Line("release Mouse0");

@@ -41,6 +41,7 @@ namespace MagiaRuniczna.Tests
             const string heart = "$item_magiaruniczna_serce";
             int hearts = inv.CountItems(heart);
             GameObject ship = null, altar = null;
+            using var guard = Play.Guard();   // the admin's god mode over the pour and the flight
             try
             {
                 Vector3 at = Sea(home);

@@ -128,6 +128,7 @@ namespace MagiaRuniczna.Tests
             int[] had = tokens.Select(t => inv.CountItems(t)).ToArray();
             inv.AddItem("MagiaRuniczna_RuniczneSerce", 2, 1, 0, 0L, "");
             inv.AddItem("MagiaRuniczna_Esencja", 10, 1, 0, 0L, "");
+            using var guard = Play.Guard();   // the admin's god mode over the link's and the passage's seconds, here and at the far ring
             try
             {
                 Vector3 far = home + new Vector3(400f, 0f, 0f), a = home + f * 6f, b = far + f * 6f;

@@ -78,6 +78,7 @@ namespace MagiaRuniczna.Tests
             var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().ToList();
             Smelter sm = null;
             if (coals > 0) inv.RemoveItem(coal, coals);   // what earlier tests left in the bag waits outside it
+            using var guard = Play.Guard();   // the admin's god mode over the smelter's 35 s
             try
             {
                 Cheat("spawn smelter");
@@ -208,6 +209,7 @@ namespace MagiaRuniczna.Tests
             var bag = inv.AddItem("Stone", 7, 1, 0, 0L, "", Free(inv, false), false, false, false);
             var graves = UnityEngine.Object.FindObjectsOfType<TombStone>().ToList();
             var around = Character.GetAllCharacters().ToList();
+            using var guard = Play.Guard(false);   // no god mode: the troll must kill the player; what came while he lay dead goes with the test
             TombStone grave = null;
             try
             {
