@@ -99,7 +99,7 @@ namespace MagiaRuniczna.Tests
             var book = inv.GetAllItems().FirstOrDefault(MagiaBookAccess.IsBookItem);
             bool added = book == null, held = book != null && p.IsItemEquiped(book);
             if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
-            VanillaTests.Cheat("god");   // the admin's god mode: a wild creature that comes in the minutes of the charge doesn't kill the player
+            using var guard = Play.Guard();   // the admin's god mode: a wild creature that comes in the minutes of the charge doesn't kill the player
             try
             {
                 // the ground before the player (the stand-in's terrain has no collider); he draws, looks down at it and lays the star
@@ -177,7 +177,6 @@ namespace MagiaRuniczna.Tests
                 if (there != null) clear(there);   // the furnace, the drops, creatures that came there
                 p.transform.position = home;
                 Play.Frames(30);
-                if (p.InGodMode()) VanillaTests.Cheat("god");
                 if (held != p.IsItemEquiped(book)) { if (held) p.EquipItem(book); else p.UnequipItem(book, false); }
                 if (added) inv.RemoveItem(book);
                 AimTests.Level();

@@ -80,7 +80,7 @@ namespace MagiaRuniczna.Tests
                 Click("Zatwierdź");
                 return shown[at + 1];
             }
-            VanillaTests.Cheat("god");   // the admin's god mode: a wild creature that comes while the crossing charges doesn't kill the player
+            using var guard = Play.Guard();   // the admin's god mode: a wild creature that comes while the crossing charges, or in its 60 s load after, doesn't kill the player
             try
             {
                 string first = Place();
@@ -106,7 +106,6 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 MagiaRuniczna.MagiaPortalPanel.Close();
-                if (p.InGodMode()) VanillaTests.Cheat("god");
                 Play.Line("press Delete");   // takes down the player's portals
                 RuneTests.Restore();
                 p.transform.position = home; p.transform.rotation = turn;
@@ -129,6 +128,7 @@ namespace MagiaRuniczna.Tests
             int[] had = tokens.Select(t => inv.CountItems(t)).ToArray();
             inv.AddItem("MagiaRuniczna_RuniczneSerce", 2, 1, 0, 0L, "");
             inv.AddItem("MagiaRuniczna_Esencja", 10, 1, 0, 0L, "");
+            using var guard = Play.Guard();   // the admin's god mode over the link's and the passage's seconds, here and at the far ring
             try
             {
                 Vector3 far = home + new Vector3(400f, 0f, 0f), a = home + f * 6f, b = far + f * 6f;
