@@ -26,6 +26,25 @@ namespace MagiaRuniczna.Tests
                 Play.Line(string.Format(System.Globalization.CultureInfo.InvariantCulture, "look {0} {1}", yaw, pitch));
             }
         }
+        // The player steps up to a thing, d m off it, on the first side where nothing of the world (a tree of the zones)
+        // stands between: the crosshair on it, its ray meets the thing's collider first and the player hovers it.
+        internal static void StepUpTo(Collider box, float d)
+        {
+            var me = Play.Me; Vector3 at = box.bounds.center;
+            for (int a = 0; a < 8; a++)
+            {
+                Vector3 side = Quaternion.Euler(0f, a * 45f, 0f) * Vector3.back, stand = at + side * d;
+                stand.y = ZoneSystem.instance.GetGroundHeight(stand);
+                me.transform.position = stand; me.transform.rotation = Quaternion.LookRotation(-side);
+                Play.Frames(2);
+                AimAt(at);
+                var cam = Camera.main.transform; var hover = me.GetHoverObject();
+                var first = Physics.RaycastAll(cam.position, cam.forward, 12f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+                    .Where(h => !h.collider.transform.IsChildOf(me.transform)).OrderBy(h => h.distance).FirstOrDefault().collider;
+                if (first == box && hover != null && box.transform.IsChildOf(hover.transform)) return;
+            }
+            Assert.Fail("no side of " + box.name + " is clear of the world's things");
+        }
         // The view level again, as the tests before it left it.
         internal static void Level() => Play.Line(string.Format(System.Globalization.CultureInfo.InvariantCulture, "look 0 {0}", Mathf.Asin(Play.Me.GetLookDir().y) * -Mathf.Rad2Deg));
 

@@ -144,7 +144,7 @@ namespace MagiaRuniczna.Tests
                 there = objects();
                 var rock = ZNetScene.instance.FindInstance(chunk[0].m_uid);
                 Assert.True(rock != null, "the chunk is not there");
-                AimTests.AimAt(at + Vector3.up * 0.5f);
+                AimTests.StepUpTo(rock.GetComponentInChildren<Collider>(), 2f);
                 Func<int> lying = () => UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(i => i.m_itemData.m_shared.m_name == metal).Sum(i => i.m_itemData.m_stack);
                 Swing("PickaxeAntler", rock, 5f);
                 Assert.True(rock != null, "the antler pickaxe (tier 1) broke the chunk");

@@ -130,7 +130,7 @@ namespace MagiaRuniczna.Tests
                 Host.Loader.RunFrames(10, 1f);   // its 8 s of flight
                 var chunk = ZNetScene.instance.FindInstance(z).GetComponent<MineRock>();
                 RuneTests.Ready("RuneOfIsaz");
-                AimTests.AimAt(chunk.GetComponentInChildren<Collider>().bounds.center);
+                AimTests.StepUpTo(chunk.GetComponentInChildren<Collider>(), 3f);
                 Play.Line("hold Mouse0");
                 for (int i = 0; i < 60 && chunk != null; i++) Play.Frames(10);
                 Play.Line("release Mouse0");
