@@ -73,6 +73,21 @@ namespace MagiaRuniczna.Tests
             finally { Play.Line("release Mouse0"); Play.Frames(15); p.UnequipItem(pick, false); inv.RemoveItem(pick); }
         }
 
+        // The Book in hand, a pentagram drawn (Left Alt + the left button) and laid with a click 3 m before the player:
+        // the star circle it makes.
+        internal static MonoBehaviour LayStar(ItemDrop.ItemData book)
+        {
+            var p = Play.Me;
+            var before = new HashSet<MonoBehaviour>(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>());
+            if (!p.IsItemEquiped(book)) Assert.True(p.EquipItem(book));
+            Play.Frames(30);
+            CreatureTests.DrawPentagram();
+            AimTests.AimAt(p.transform.position + p.transform.forward * 3f);
+            Play.Line("press Mouse0");
+            Play.Frames(3);
+            return UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => !before.Contains(c) && c.GetType().Name == "MagiaStarCircle");
+        }
+
         // The star ritual: a pentagram drawn (Left Alt + the left button, the Book in hand) and laid on the
         // ground, five ritual torches at its points, the player's flow charges it, and 100 Essence dropped in
         // the middle (clicked off the inventory screen) calls the star down: the circle takes the essence (none is
@@ -107,13 +122,7 @@ namespace MagiaRuniczna.Tests
                 ground.transform.position = home + Vector3.down * 0.5f;
                 ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
                 made.Add(ground);
-                if (!p.IsItemEquiped(book)) Assert.True(p.EquipItem(book));
-                Play.Frames(30);
-                CreatureTests.DrawPentagram();
-                AimTests.AimAt(home + p.transform.forward * 3f);
-                Play.Line("press Mouse0");
-                Play.Frames(3);
-                var circle = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => !before.Contains(c) && c.GetType().Name == "MagiaStarCircle");
+                var circle = LayStar(book);
                 var z = circle.GetComponent<ZNetView>().GetZDO();
                 foreach (var v in (Vector3[])Mod.Call("MagiaStarRitual", "Vertices", z)) made.Add(WorldTests.Build("MagiaRuniczna_PochodniaRytualna", v));
                 Host.Loader.RunFrames(320, 1f);   // a fresh player's free flow fills the 150 Y in about 300 s

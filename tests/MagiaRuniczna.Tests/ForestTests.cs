@@ -114,14 +114,8 @@ namespace MagiaRuniczna.Tests
             if (added) book = inv.AddItem("MagiaRuniczna_KsiegaRun", 1, 1, 0, 0L, "");
             try
             {
-                if (!me.IsItemEquiped(book)) Assert.True(me.EquipItem(book));
-                Play.Frames(30);
-                CreatureTests.DrawPentagram();
-                AimTests.AimAt(home + me.transform.forward * 3f);
-                Play.Line("press Mouse0");
-                Play.Frames(3);
+                circle = CraftTests.LayStar(book).GetComponent<ZNetView>().GetZDO();
                 AimTests.Level();
-                circle = UnityEngine.Object.FindObjectsOfType<ZNetView>().First(v => !before.Contains(v) && v.GetComponent("MagiaStarCircle") != null).GetZDO();
                 Mod.Call("MagiaStarRitual", "Commit", circle);
                 z = ZDOMan.instance.GetZDO(circle.GetZDOID((string)Mod.Get("MagiaStarRitual", "ZChunk")));
                 Assert.NotNull(z);
