@@ -114,12 +114,12 @@ namespace MagiaRuniczna
             try
             {
                 // Under the _OLD rule a creator id of 0 was allowed. The current rule refuses an
-                // unknown sender who is far away, but treats creator 0 as a free pillar once the
-                // sender is near.
+                // unknown sender who is far away and a stranger inside a foreign ward, but treats
+                // creator 0 as a free pillar once the sender is near.
                 bool old = MagiaPillarAccessRules.CanUse_OLD(5L, 0L); // OLD był fail-open dla twórcy 0
                 bool fix = !MagiaPillarAccessRules.CanUse(5L, 0L, false, 0f, 30f, false)   // nieznany/daleko → nie
                         && MagiaPillarAccessRules.CanUse(5L, 5L, true, 3f, 30f, true)     // twórca zawsze
-                        &&  MagiaPillarAccessRules.CanUse(5L, 7L, true, 3f, 30f, true)     // obcy blisko, strefa ochrony
+                        && !MagiaPillarAccessRules.CanUse(5L, 7L, true, 3f, 30f, true)     // obcy blisko, strefa ochrony
                         && MagiaPillarAccessRules.CanUse(5L, 7L, true, 3f, 30f, false)     // obcy blisko, bez strefy
                         && !MagiaPillarAccessRules.CanUse(5L, 5L, true, 500f, 30f, false)  // za daleko
                         && MagiaPillarAccessRules.CanUse(0L, 7L, true, 3f, 30f, false);    // brak twórcy = wolny Słup

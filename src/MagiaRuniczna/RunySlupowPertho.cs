@@ -422,15 +422,18 @@ namespace MagiaRuniczna
     {
         /// <summary>
         /// Czy postac moze skorzystac ze slupa: slup musi miec wlasciciela
-        /// (`pid==0` — brak dostepu), a przy znanej odleglosci nie dalej niz maxDist.
+        /// (`pid==0` — brak dostepu), a przy znanej odleglosci nie dalej niz maxDist;
+        /// w strefie cudzego kamienia strazniczego tylko tworca.
         /// </summary>
         internal static bool CanUse(long creator, long pid, bool nearKnown,
                                     float dist, float maxDist,
                                     bool inForeignWard)
         {
-            // Only pid is checked; with an unknown distance, any non-zero pid is accepted.
+            // With an unknown distance, any non-zero pid passes the range check; inside a foreign
+            // ward only the pillar's creator is accepted.
             return pid != 0L
-                && (!nearKnown || dist <= maxDist);
+                && (!nearKnown || dist <= maxDist)
+                && (!inForeignWard || pid == creator);
         }
 
         internal static bool CanUse_OLD(long creator, long pid)
