@@ -217,7 +217,7 @@ namespace MagiaRuniczna
                 // The config allows up to 2, but the AudioSource volume tops out at 1.
                 a.volume = Mathf.Clamp01(vol);
                 a.pitch = pitch * s.Pitch;
-                a.PlayOneShot(c, Mathf.Clamp01(vol));
+                a.PlayOneShot(c, 1f);
                 // The object lives for the clip length scaled by pitch plus 0.5 s: a 2 s clip at
                 // pitch 0.5 lasts 4.5 s. The 0.3 floor keeps a very low pitch from stretching that
                 // time without bound.
