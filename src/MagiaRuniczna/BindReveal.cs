@@ -181,7 +181,7 @@ namespace MagiaRuniczna
             if (float.IsNaN(current)) current = 0f;
             // A bad or non-positive dt leaves the value unchanged apart from clamping to 0..1.
             if (float.IsNaN(dt) || dt <= 0f) return current < 0f ? 0f : current > 1f ? 1f : current;
-            float next = target > current ? current + dt / FadeInSec : current - dt / FadeOutSec;
+            float next = target > current ? current + dt / FadeInSec : target < current ? current - dt / FadeOutSec : current;
             if (target > current && next > target) next = target;
             else if (target < current && next < target) next = target;
             return next < 0f ? 0f : next > 1f ? 1f : next;
