@@ -81,7 +81,7 @@ namespace MagiaRuniczna
                 ZNet net = ZNet.instance;
                 if (net == null) return false;
                 // A listen host (server but not dedicated) always counts as admin for itself.
-                if (!net.IsDedicated() && net.IsServer()) return true;
+                if (!net.IsDedicated() && net.IsServer() && sender == ZNet.GetUID()) return true;
 
                 ZNetPeer peer = net.GetPeer(sender);
                 if (peer == null || peer.m_socket == null) return false;
