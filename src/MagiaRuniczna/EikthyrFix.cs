@@ -18,6 +18,10 @@ namespace MagiaRuniczna
         /// </summary>
         private static int s_probeTries;
         private static bool s_probed;
+        /// <summary>
+        /// ZoneSystem of the world in which the death was noted; a death counts only for that world.
+        /// </summary>
+        private static ZoneSystem s_deathZone;
 
         internal static void Apply(Harmony h)
         {
@@ -72,6 +76,7 @@ namespace MagiaRuniczna
                 if (!string.IsNullOrEmpty(k)) MagiaKall4166Rules.RememberPrefabKey(k);
                 // The death is noted in memory before the key is set, so IsDefeated is true even
                 // if setting the global key fails.
+                s_deathZone = ZoneSystem.instance;
                 MagiaKall4166Rules.NoteDeath();
                 // A key is set only when the prefab has no key of its own, so the fallback never
                 // duplicates the game's key.
@@ -89,7 +94,7 @@ namespace MagiaRuniczna
             TickProbe();
             return MagiaKall4166Rules.IsDefeated(
                 k => zs != null && !string.IsNullOrEmpty(k) && zs.GetGlobalKey(k),
-                MagiaKall4166Rules.DeathRecorded);
+                MagiaKall4166Rules.DeathRecorded && ReferenceEquals(s_deathZone, zs));
         }
     }
 
