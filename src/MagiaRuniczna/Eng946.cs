@@ -284,10 +284,10 @@ namespace MagiaRuniczna
                         Character ch = cs[i] == null ? null : cs[i]
                             .GetComponentInParent<Character>();
                         if (ch == null || ch.IsDead()) continue;
-                        // Unlike the flight cast, this only skips the attacker. MayHarm is not
-                        // checked here, so splash damage also reaches characters that the flight
-                        // cast would ignore.
+                        // Like the flight cast, this skips the attacker and any character that
+                        // MayHarm rejects.
                         if (_atk != null && ch == _atk) continue;
+                        if (!MagiaEngineer946.MayHarm(ch, _atk)) continue;
                         if (!done.Add(ch.GetInstanceID())) continue;
                         float dist = Vector3.Distance(
                             at, ch.GetCenterPoint());
