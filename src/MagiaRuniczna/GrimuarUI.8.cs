@@ -329,7 +329,7 @@ public partial class GrimuarUI : MonoBehaviour
         var lp = Player.m_localPlayer;
         if (lp != null)
         {
-            var cnt = MagiaWildSigns.Nearby(lp.transform.position, TutGlyphLeftX, out var _, out var dist, true);
+            var cnt = MagiaWildSigns.Nearby(lp.transform.position, 150f, out var _, out var dist, true);
             var stat = cnt == 0
                 ? MagiaLang.L("W pobliżu (150 m): brak aktywnych znaków.", "Nearby (150 m): no active signs.")
                 : MagiaLang.L("W pobliżu (150 m): ", "Nearby (150 m): ") + cnt + MagiaLang.L(" aktywne, najbliższy ", " active, nearest ") + dist.ToString("0") + " m.";
