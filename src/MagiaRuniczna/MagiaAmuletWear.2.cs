@@ -267,7 +267,8 @@ namespace MagiaRuniczna
                         // finds first, so a newly equipped second piece of the same group is taken
                         // off instead of the one the player had on.
                         ItemDrop.ItemData prior2 = s_lastWorn != null && s_lastWorn.m_equipped
-                            && MagiaAmulet.IsAmulet(s_lastWorn) ? s_lastWorn : w;
+                            && MagiaAmulet.IsAmulet(s_lastWorn)
+                            && IsRingItem(s_lastWorn) == IsRingItem(w) ? s_lastWorn : w;
                         KeepOnly(lp, prior2);
                         w = prior2;
                     }
