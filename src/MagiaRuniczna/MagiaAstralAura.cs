@@ -466,6 +466,7 @@ namespace MagiaRuniczna {
                 s_blysk = Tex(false, true);
                 s_mgla = Mgla();
             }
+            var prev = GUI.color;
             try { RysujDrzewa(cam, Time.time); } catch (System.Exception e) { MagiaLog.Site("AstralAura.Drzewa", e); }
             // Ślady zniknionych istot wygasają na zwykłych zasadach.
             try {
@@ -476,8 +477,7 @@ namespace MagiaRuniczna {
                     else RysujPunkty(cam, sr.Slad, sr.Nat, Time.time);
                 }
             } catch (System.Exception e) { MagiaLog.Site("AstralAura.Sieroty", e); }
-            if (s_lista.Count == 0) return;
-            var prev = GUI.color;
+            if (s_lista.Count == 0) { GUI.color = prev; return; }
             try {
                 float t = Time.time;
                 for (int i = 0; i < s_lista.Count; i++) {
