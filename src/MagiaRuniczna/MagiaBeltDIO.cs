@@ -431,7 +431,7 @@ namespace MagiaRuniczna
                 var all = MagiaPasWntList818.All();
                 if (all == null) return;
                 long me = lp.GetPlayerID(); Vector3 lpp = lp.transform.position;
-                int done = 0;
+                int done = 0; bool paid = false;
                 foreach (var w in all)
                 {
                     if (w == null) continue;
@@ -447,6 +447,7 @@ namespace MagiaRuniczna
                     // A rebuild restores an element to full and counts it; regeneration adds 2% of
                     // max per 5 s pass, for example 20 on a 1000-health wall. Health is capped at
                     // max afterwards.
+                    if (rebuild && insh && !paid && !(paid = Spend("Ingwaz_10", 0.05f))) rebuild = false;
                     if (rebuild && insh) { add = max; done++; }
                     else if (regen && insh) add += max * IgRepair;
                     // 225 is 15 squared, so this heals pieces within 15 units that the local
@@ -458,10 +459,9 @@ namespace MagiaRuniczna
                     }
                     if (add > 0f) nv.GetZDO().Set(ZDOVars.s_health, Mathf.Min(max, hp + add));
                 }
-                // The rebuild cost is charged after the pass and only if some element was
-                // restored; when the spend fails, the pieces stay repaired but the cooldown does
-                // not start.
-                if (done > 0 && Spend("Ingwaz_10", 0.05f))
+                // The rebuild cost is charged once, on the first element to be restored; when the
+                // spend fails, no element is rebuilt and the cooldown does not start.
+                if (done > 0)
                 {
                     s_rebuildAt = now; Rebuilds++;
                     if (MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "Odbudowa: " + done + " elementów jak nowe", 0, null);
