@@ -718,7 +718,7 @@ namespace MagiaRuniczna {
                 if (BlockEnter || _waitLeave || s_travel || _travelActive || !OpenNow()) {
                     return;
                 }
-                if (MagiaBifrostTravelRules.MayTeleportOnEnterTrigger()) {
+                if (!MagiaBifrostTravelRules.MayTeleportOnEnterTrigger()) {
                     return;
                 }
                 _nonce = FreshNonce();
