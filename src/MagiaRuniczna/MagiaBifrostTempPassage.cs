@@ -562,6 +562,7 @@ namespace MagiaRuniczna
         {
             bool skipSettle = s_settled937;
             s_settled937 = false;
+            if (why != "reopen") s_spentEssence = 0;
             if (s_live && !s_remoteOnly && !skipSettle)
             {
                 try { MagiaPassageEssence936.SettleQ937(why == "used", -1, s_passId, why); }
