@@ -541,7 +541,7 @@ namespace MagiaRuniczna
             private void Build(Vector3 a, Vector3 b, int seed)
             {
                 System.Random rnd = new System.Random(seed);
-                _path = new Vector3[RootsId];
+                _path = new Vector3[24];
                 Vector3 axis = b - a;
                 // A vertical axis gives a near-zero cross product with up, so world right is used
                 // as the side direction.
@@ -551,7 +551,7 @@ namespace MagiaRuniczna
                 Vector3 up = Vector3.Cross(side, axis.normalized);
                 float ph = (float)rnd.NextDouble() * 6.28f;
                 float amp = 0.12f + (float)rnd.NextDouble() * 0.18f;
-                for (int i = 0; i < RootsId; i++)
+                for (int i = 0; i < _path.Length; i++)
                 {
                     float t = i / 23f;
                     // The sine envelope is zero at both ends, so the wobble leaves endpoint a and
@@ -560,7 +560,7 @@ namespace MagiaRuniczna
                     _path[i] = a + axis * t
                         + (side * Mathf.Sin(ph + t * 9f) + up * Mathf.Cos(ph * 0.7f + t * 7f)) * amp * env;
                 }
-                _main = Line(RootsId, 0.05f, 0.22f);
+                _main = Line(_path.Length, 0.05f, 0.22f);
                 Color wood = new Color(0.32f, 0.22f, 0.12f, 1f);
                 _main.startColor = new Color(0.55f, 0.85f, 0.35f, 1f);
                 _main.endColor = wood;
@@ -601,8 +601,8 @@ namespace MagiaRuniczna
                     Grow(age / 0.2f);
                     return;
                 }
-                // Runs only once: after growth finishes, the point count equals the path length.
-                if (_main.positionCount != _path.Length)       // raz: pokaż klatkę
+                // Runs only once: afterwards the point count equals the path length and the cage is shown.
+                if (_main.positionCount != _path.Length || !_cage[0].enabled)       // raz: pokaż klatkę
                 {
                     Grow(1f);
                     foreach (LineRenderer l in _cage) l.enabled = true;
