@@ -222,7 +222,7 @@ namespace MagiaRuniczna
             bool flash = Time.unscaledTime < s_flashUntil;
             // MAGIABOOK1: szybki skip gdy runa ani lvl ani flasha się nie zmienia.
             if (idx == s_lastVisual && MagiaBookState.GetUnlock(act) >= 1 && !flash) return;
-            s_lastVisual = idx;
+            s_lastVisual = flash ? -1 : idx;
             try
             {
                 var orbs = p.GetComponentsInChildren<RuneItemOrb>(true);
