@@ -319,7 +319,7 @@ namespace MagiaRuniczna
         {
             try
             {
-                Player p = s_boundPlayer != null ? s_boundPlayer : Player.m_localPlayer;
+                Player p = s_boundPlayer;
                 if (p == null || s_tally == null) { StashPending(); return; }
                 Save(p);
             }
@@ -351,7 +351,7 @@ namespace MagiaRuniczna
                 s_tmp.Clear();
                 foreach (KeyValuePair<Character, KeyValuePair<float, string>> h in s_hit) {
                     Character c = h.Key;
-                    if (c == null) { s_tmp.Add(c); continue; }
+                    if (c == null) { Kill(c, h.Value.Value); s_tmp.Add(c); continue; }
                     bool dd = false;
                     try { dd = c.IsDead() || c.GetHealth() <= 0f; } catch (Exception e) { MagiaLog.Site("MagiaChronicle.Dead", e); dd = false; }
                     if (dd) { Kill(c, h.Value.Value); s_tmp.Add(c); }
@@ -489,7 +489,7 @@ namespace MagiaRuniczna
             s_tallyDay = day;
             string s = null;
             string key = BindKey(p);
-            if (key != null && s_pendingByKey.TryGetValue(key, out string pend) && !string.IsNullOrEmpty(pend)) s = pend;
+            if (key != null && s_pendingByKey.TryGetValue(key, out string pend) && !string.IsNullOrEmpty(pend)) { s = pend; s_pendingByKey.Remove(key); s_dirty = true; s_saveAt = Time.time; }
             if (s == null) p.m_customData.TryGetValue(KTally, out s);
             if (string.IsNullOrEmpty(s)) return;
             int bar = s.IndexOf('|');
@@ -498,6 +498,8 @@ namespace MagiaRuniczna
         private static void Save(Player p)
         {
             s_dirty = false;
+            // Zapis bieżącego licznika zastępuje zaległy wpis tego klucza.
+            if (s_bindKey != null) s_pendingByKey.Remove(s_bindKey);
             try { p.m_customData[KTally] = s_tallyDay + "|" + MagiaJournalRules.FormatCounts(s_tally); }
             catch (Exception e) { MagiaLog.Site("MagiaChronicle.Save", e); }
         }
