@@ -491,13 +491,13 @@ namespace MagiaRuniczna
                 // duplicated seam vertex; the texture U therefore wraps from (sides-1)/sides back
                 // to 0 on that last quad.
                 int b0 = ((i + 1) % sides) * 2, b1 = ((i + 1) % sides) * 2 + 1;
-                t.Add(a0); t.Add(b0); t.Add(b1);
-                t.Add(a0); t.Add(b1); t.Add(a1);
+                t.Add(a0); t.Add(b1); t.Add(b0);
+                t.Add(a0); t.Add(a1); t.Add(b1);
                 if (caps)
                 {
                     // The two caps have opposite winding so that both face outward.
-                    t.Add(c0); t.Add(b0); t.Add(a0);
-                    t.Add(c1); t.Add(a1); t.Add(b1);
+                    t.Add(c0); t.Add(a0); t.Add(b0);
+                    t.Add(c1); t.Add(b1); t.Add(a1);
                 }
             }
             Mesh m = new Mesh { name = "cyl944" };

@@ -2759,8 +2759,8 @@ namespace MagiaRuniczna
                 int b0 = 2 + i, b1 = 2 + next, t0 = 2 + sides + i, t1 = 2 + sides + next;
                 tris.Add(b0); tris.Add(t0); tris.Add(b1);
                 tris.Add(b1); tris.Add(t0); tris.Add(t1);
-                tris.Add(0); tris.Add(b1); tris.Add(b0);
-                tris.Add(1); tris.Add(t0); tris.Add(t1);
+                tris.Add(0); tris.Add(b0); tris.Add(b1);
+                tris.Add(1); tris.Add(t1); tris.Add(t0);
             }
             mesh.vertices = verts;
             mesh.triangles = tris.ToArray();
