@@ -653,7 +653,7 @@ public class MagiaDrzwi4156Gate : MonoBehaviour, Interactable, Hoverable
     internal void EndPanelPour()
     {
         _holdUntil = -1f;
-        if (_pouring)
+        if (_pouring || _granted)
         {
             _pouring = false;
             try { MagiaEnergyDrzwi4156.End(); }
