@@ -192,13 +192,13 @@ namespace MagiaRuniczna
                 // Eitr needed to cover resumeSeconds of drain. After the supply has run dry, full
                 // payment resumes only once the store reaches this amount.
                 float resumeEitr = ratePerSec * resumeSeconds * rate;
-                // While recovering (wasFull false) and still below the resume amount, everything
-                // held is spent without switching back to full mode.
+                // While recovering (wasFull false) and still below the resume amount, at most one
+                // step's cost is spent without switching back to full mode.
                 if (!wasFull && haveEitr < resumeEitr - HaveMargin)
                 {
                     ret = Clamp01(haveEitr / System.Math.Max(0.0001f, eitrRate));
                     float cov0 = haveEitr / rate;  // ten sam skracany koszt co rzeczywiste zużycie
-                    if (cov0 > 0.0001f) { pay = cov0; }
+                    if (cov0 > 0.0001f) { pay = System.Math.Min(cov0, drainPerSec); }
                 }
                 else
                 {
@@ -259,7 +259,7 @@ namespace MagiaRuniczna
                 {
                     covUruz = Clamp01(have / System.Math.Max(0.0001f, total2));
                     float cov1 = have / eitrRate;
-                    if (cov1 > 0.0001f) { pay = cov1; }
+                    if (cov1 > 0.0001f) { pay = System.Math.Min(cov1, total); }
                 }
                 else
                 {
