@@ -15,6 +15,7 @@ namespace MagiaRuniczna
 
         private static string s_stepsText;
         private static float[] s_steps;
+        private static bool s_stepsV2;
 
         /// <summary>
         /// One-time lift of old default steps. The marker is set even when nothing changed, so
@@ -57,16 +58,18 @@ namespace MagiaRuniczna
 
         /// <summary>
         /// From scope 5 up, V2 text and its own parser are used. The parsed array is cached by
-        /// text.
+        /// text and parser.
         /// </summary>
         internal static float[] FlowSteps()
         {
-            string stepsText = Scope >= 5 && FlowStepsV2Cfg != null ? FlowStepsV2Cfg.Value
+            bool useV2 = Scope >= 5 && FlowStepsV2Cfg != null;
+            string stepsText = useV2 ? FlowStepsV2Cfg.Value
                 : FlowStepsCfg != null ? FlowStepsCfg.Value : "2,2,3,3,3,3,0";
-            if (s_steps == null || stepsText != s_stepsText)
+            if (s_steps == null || stepsText != s_stepsText || useV2 != s_stepsV2)
             {
                 s_stepsText = stepsText;
-                s_steps = Scope >= 5 && FlowStepsV2Cfg != null
+                s_stepsV2 = useV2;
+                s_steps = useV2
                     ? MagiaFlowProgressRules.Steps(stepsText)
                     : MagiaEnergyFlowRules.Steps(stepsText);
             }
