@@ -2571,7 +2571,7 @@ namespace MagiaRuniczna
         {
             try
             {
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Rpc, mode, a, b, v);
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, mode, a, b, v);
             }
             catch (Exception ex) { MagiaLog.Site("Eng411.Send", ex); }
         }
