@@ -97,6 +97,11 @@ namespace MagiaRuniczna
             s_on = inst;
             s_fullPlayed = false;
             Resolve();
+            if (s_clip == null && s_sfxFrom != null)
+            {
+                AudioClip c; string f;
+                if (TryClip(new[] { s_sfxFrom }, out c, out f)) s_clip = c;
+            }
             Vector3 mid = Mid(inst);
             if (s_clip != null)
             {
