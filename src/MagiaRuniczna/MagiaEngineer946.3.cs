@@ -102,7 +102,7 @@ namespace MagiaRuniczna
                 Name = look.NamePl,
                 Description = look.DescPl,
                 CraftingStation = "MR_KowadloRuniczne",
-                MinStationLevel = 1,
+                MinStationLevel = look.StationLevel,
                 Amount = 1,
                 Requirements = ReqsFor(look.Prefab),
             };
