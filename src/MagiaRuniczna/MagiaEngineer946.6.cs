@@ -134,14 +134,14 @@ internal static partial class MagiaEngineer946
 			tri.Add(base0); tri.Add(base0 + 1); tri.Add(base0 + 2);
 			tri.Add(base0); tri.Add(base0 + 2); tri.Add(base0 + 3);
 		}
-		Quad(new Vector3(-iw0, y0, id0), new Vector3(iw0, y0, id0), new Vector3(iw1, y1, id1), new Vector3(-iw1, y1, id1));
-		Quad(new Vector3(-ow0, y0, od0), new Vector3(-ow1, y1, od1), new Vector3(ow1, y1, od1), new Vector3(ow0, y0, od0));
-		Quad(new Vector3(-iw0, y0, id0), new Vector3(-ow0, y0, od0), new Vector3(ow0, y0, od0), new Vector3(iw0, y0, id0));
-		Quad(new Vector3(-iw1, y1, id1), new Vector3(iw1, y1, id1), new Vector3(ow1, y1, od1), new Vector3(-ow1, y1, od1));
+		Quad(new Vector3(-iw0, y0, id0), new Vector3(-iw1, y1, id1), new Vector3(iw1, y1, id1), new Vector3(iw0, y0, id0));
+		Quad(new Vector3(-ow0, y0, od0), new Vector3(ow0, y0, od0), new Vector3(ow1, y1, od1), new Vector3(-ow1, y1, od1));
+		Quad(new Vector3(-iw0, y0, id0), new Vector3(iw0, y0, id0), new Vector3(ow0, y0, od0), new Vector3(-ow0, y0, od0));
+		Quad(new Vector3(-iw1, y1, id1), new Vector3(-ow1, y1, od1), new Vector3(ow1, y1, od1), new Vector3(iw1, y1, id1));
 		Quad(new Vector3(iw0, y0, id0), new Vector3(ow0, y0, od0), new Vector3(ow1, y1, od1), new Vector3(iw1, y1, id1));
 		Quad(new Vector3(-iw0, y0, id0), new Vector3(-iw1, y1, id1), new Vector3(-ow1, y1, od1), new Vector3(-ow0, y0, od0));
-		Quad(new Vector3(iw0, y0, -id0), new Vector3(-iw0, y0, -id0), new Vector3(-iw1, y1, -id1), new Vector3(iw1, y1, -id1));
-		Quad(new Vector3(ow0, y0, -od0), new Vector3(ow1, y1, -od1), new Vector3(-ow1, y1, -od1), new Vector3(-ow0, y0, -od0));
+		Quad(new Vector3(iw0, y0, -id0), new Vector3(iw1, y1, -id1), new Vector3(-iw1, y1, -id1), new Vector3(-iw0, y0, -id0));
+		Quad(new Vector3(ow0, y0, -od0), new Vector3(-ow0, y0, -od0), new Vector3(-ow1, y1, -od1), new Vector3(ow1, y1, -od1));
 		Quad(new Vector3(iw0, y0, -id0), new Vector3(-iw0, y0, -id0), new Vector3(-ow0, y0, -od0), new Vector3(ow0, y0, -od0));
 		Quad(new Vector3(iw1, y1, -id1), new Vector3(ow1, y1, -od1), new Vector3(-ow1, y1, -od1), new Vector3(-iw1, y1, -id1));
 		Quad(new Vector3(-iw0, y0, -id0), new Vector3(-ow0, y0, -od0), new Vector3(-ow1, y1, -od1), new Vector3(-iw1, y1, -id1));
