@@ -186,18 +186,19 @@ namespace MagiaRuniczna
         }
 
         /// <summary>
-        /// Gives all four corners the normal (b-a)×(d-a). Face stores the raw cross product, so its
-        /// length is the product of the two edge lengths. Example: edges 0.1 and 0.2 give length
-        /// 0.02.
+        /// Gives all four corners the normal (b-a)×(d-a). Face rescales the cross product to unit
+        /// length, with +Y when it is zero. Example: edges 0.1 and 0.2 still give length 1.
         /// </summary>
         private static void Face(Part p, Vx a, Vx b, Vx c, Vx d)
         {
             float nx = (b.Y - a.Y) * (d.Z - a.Z) - (b.Z - a.Z) * (d.Y - a.Y);
             float ny = (b.Z - a.Z) * (d.X - a.X) - (b.X - a.X) * (d.Z - a.Z);
             float nz = (b.X - a.X) * (d.Y - a.Y) - (b.Y - a.Y) * (d.X - a.X);
-            a.Nx = b.Nx = c.Nx = d.Nx = nx;
-            a.Ny = b.Ny = c.Ny = d.Ny = ny;
-            a.Nz = b.Nz = c.Nz = d.Nz = nz;
+            float mag = (float)Math.Sqrt(nx * nx + ny * ny + nz * nz);
+            if (mag < 1e-8f) { nx = 0f; ny = 1f; nz = 0f; mag = 1f; }
+            a.Nx = b.Nx = c.Nx = d.Nx = nx / mag;
+            a.Ny = b.Ny = c.Ny = d.Ny = ny / mag;
+            a.Nz = b.Nz = c.Nz = d.Nz = nz / mag;
             p.Quad(a, b, c, d);
         }
 
