@@ -123,7 +123,7 @@ internal static class MagiaFlow549 {
                 foreach (int id in s_book.Ids()) {
                     // A hold dropped elsewhere is restored here for as long as the book still has
                     // time for the id.
-                    if (!MagiaEnergy.HasBurden(Flow549Rules.Id(id))) MagiaEnergy.Hold(Flow549Rules.Id(id), 2f, GraceMode.None);
+                    if (!MagiaEnergy.HasBurden(Flow549Rules.Id(id))) MagiaEnergy.Hold(Flow549Rules.Id(id), 2f * MagiaDrzewka.BindLoadMul, GraceMode.None);
                     string name = s_names.TryGetValue(id, out string n) ? n : "Bindruna";
                     MagiaSideStatus.Set("bind549:" + id, "<color=#B8A8E8>" + Flow549Rules.Label(name, s_book.Remaining(id, Time.time)) + "</color>", name);
                 }
