@@ -299,6 +299,7 @@ namespace MagiaRuniczna
                 Layer(s_glass, cxc, cyc, d, bodyA);
                 Layer(s_rim, cxc, cyc, orbD, MagiaFlowOrbRules.RimAlpha(s_st.Med, s_st.Breath, s_st.Vis) * alpha);
                 GUIUtility.RotateAroundPivot(s_st.Ring * Mathf.Rad2Deg, new Vector2(cxc, cyc));
+                Layer(s_ring, cxc, cyc, orbD, MagiaFlowOrbRules.RingAlpha(s_st.Med, s_st.Vis) * alpha);
                 GUI.matrix = mtx;
                 // The outline offset grows with diameter, about 1 pixel per 150, and never drops
                 // below 1. For d = 148 it rounds to 1.

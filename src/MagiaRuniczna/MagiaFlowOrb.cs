@@ -356,9 +356,9 @@ namespace MagiaRuniczna
                     GUI.DrawTextureWithTexCoords(new Rect(cx - s * 0.5f, cy - s * 0.5f, s, s), s_rim, s_flip, true);
                 }
                 GUIUtility.RotateAroundPivot(s_st.Ring * Mathf.Rad2Deg, new Vector2(cx, cy));
-                // The rotation above is applied to GUI.matrix and this line restores it straight
-                // away, so nothing drawn afterwards is rotated and the saved matrix is never left
-                // modified.
+                // The rune ring turns with s_st.Ring over the whole ring square s; the saved matrix
+                // is restored right after it, so nothing drawn afterwards is rotated.
+                Layer(s_ring, cx, cy, s, MagiaFlowOrbRules.RingAlpha(s_st.Med, s_st.Vis) * pAlpha);
                 GUI.matrix = saveM;
                 // The outline is one pixel or more and grows with the orb; for example, at a cv of
                 // 300 it becomes 2 pixels.
