@@ -369,7 +369,7 @@ namespace MagiaRuniczna
                 float dark = 0.45f * Sat(1f - Math.Abs(r - rr * 0.985f));
 
                 // Kropki co 30°, przesunięte o pół kroku, żeby leżały między glifami.
-                float swPos = (float)Math.Atan2(py, px2) / (float)(Math.PI / 6.0) - 0.5f;
+                float swPos = (float)Math.Atan2(py, px2) / (float)(Math.PI / 6.0);
                 // t is the angular position within the current 30° step, in -0.5..0.5, with 0
                 // halfway between two glyphs.
                 float t = swPos - (float)Math.Floor(swPos) - 0.5f;
