@@ -224,8 +224,8 @@ namespace MagiaRuniczna
                     string ad = a[0];
                     // The locative needs the adjective in "-ym", e.g. pustego→pustym in "w pustym
                     // zapasie". The instrumental gets the same ending: pusty→pustym.
-                    if (neu == "zapasie") ad = ad.EndsWith("ego") ? ad.Substring(0, ad.Length - 3) + "ym" : ad;
-                    if (neu == "zapasem") ad = ad.EndsWith("y") ? ad.Substring(0, ad.Length - 1) + "ym" : ad;
+                    if (neu == "zapasie") ad = ad == "jego" ? ad : ad.EndsWith("ojego") ? ad.Substring(0, ad.Length - 4) + "im" : ad.EndsWith("ego") ? ad.Substring(0, ad.Length - 3) + "ym" : ad;
+                    if (neu == "zapasem") ad = ad.EndsWith("ój") ? ad.Substring(0, ad.Length - 2) + "oim" : ad.EndsWith("y") ? ad.Substring(0, ad.Length - 1) + "ym" : ad;
                     before = before.Substring(0, pm.Index) + Cap(adjW, ad) + pm.Groups[2].Value;
                 }
                 sb.Append(before).Append(Cap(w, neu));
@@ -238,8 +238,8 @@ namespace MagiaRuniczna
                 if (am.Success && Adj.TryGetValue(am.Groups[2].Value, out po) && !IsPron(am.Groups[2].Value))
                 {
                     string q = po[0];
-                    if (neu == "zapasie") q = q.EndsWith("ego") ? q.Substring(0, q.Length - 3) + "ym" : q;
-                    if (neu == "zapasem") q = q.EndsWith("y") ? q.Substring(0, q.Length - 1) + "ym" : q;
+                    if (neu == "zapasie") q = q.EndsWith("ojego") ? q.Substring(0, q.Length - 4) + "im" : q.EndsWith("ego") ? q.Substring(0, q.Length - 3) + "ym" : q;
+                    if (neu == "zapasem") q = q.EndsWith("ój") ? q.Substring(0, q.Length - 2) + "oim" : q.EndsWith("y") ? q.Substring(0, q.Length - 1) + "ym" : q;
                     sb.Append(am.Groups[1].Value).Append(q);
                     pos += am.Length;
                 }
