@@ -139,6 +139,7 @@ namespace MagiaRuniczna
                 Matrix4x4 M = applyNode
                     ? Matrix4x4.TRS(pr.T, pr.R, pr.S)
                     : Matrix4x4.identity;
+                Matrix4x4 NM = applyNode ? M.inverse.transpose : Matrix4x4.identity;
                 for (int i = 0; i < n; i++)
                 {
                     Vector3 p = M.MultiplyPoint3x4(pr.Pos[i]);
@@ -146,7 +147,7 @@ namespace MagiaRuniczna
                     // Normals and UVs are used only when their count matches the positions.
                     // Otherwise every vertex gets up or zero.
                     N.Add(pr.Nrm != null && pr.Nrm.Length == n
-                        ? M.MultiplyVector(pr.Nrm[i]).normalized : Vector3.up);
+                        ? NM.MultiplyVector(pr.Nrm[i]).normalized : Vector3.up);
                     U.Add(pr.Uv != null && pr.Uv.Length == n ? pr.Uv[i] : Vector2.zero);
                 }
                 List<int> tri = new List<int>(pr.Tris.Length * (doubleSided ? 2 : 1));

@@ -639,6 +639,7 @@ namespace MagiaRuniczna
             {
                 int baseImg = p.Material >= 0 && p.Material < glb.Mats.Count ? glb.Mats[p.Material].BaseImg : -1;
                 int bv = pos.Count;
+                Matrix4x4 nm = Matrix4x4.TRS(p.T, p.R, p.S).inverse.transpose;
                 for (int i = 0; i < p.Pos.Length; i++)
                 {
                     Color32 c = p.Col != null && i < p.Col.Length ? p.Col[i] : new Color32(255, 255, 255, 255);
@@ -655,9 +656,9 @@ namespace MagiaRuniczna
                     }
                     map.Add(k);
                     pos.Add(MagiaPos(p, i));
-                    // Normals go through the same TRS as positions and are renormalised because a
-                    // non-uniform scale changes their length.
-                    nrm.Add(p.Nrm != null ? Matrix4x4.TRS(p.T, p.R, p.S).MultiplyVector(p.Nrm[i]).normalized : Vector3.up);
+                    // Normals go through the inverse-transpose of the positions' TRS, so a
+                    // non-uniform scale keeps them perpendicular, and are renormalised.
+                    nrm.Add(p.Nrm != null ? nm.MultiplyVector(p.Nrm[i]).normalized : Vector3.up);
                     uv.Add(p.Uv != null ? p.Uv[i] : new Vector2(0.5f, 0.5f));
                 }
                 foreach (int i in p.Tris)
