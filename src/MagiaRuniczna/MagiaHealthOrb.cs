@@ -313,6 +313,23 @@ namespace MagiaRuniczna
                 GUI.DrawTextureWithTexCoords(new Rect(cx - p * 0.78f, cy - p * 0.78f, p * 1.56f, p * 1.56f), s_halo, s_flip, true);
                 GUI.color = new Color(r, g, b, bodyAlpha);
                 GUI.DrawTextureWithTexCoords(new Rect(cx - p * 0.50f, cy - p * 0.50f, p, p), s_ball, s_flip, true);
+                // Obwódka zdrowienia / straty na kuli.
+                if (rimHealOn || rimLossOut > 0.001f)
+                {
+                    var rimRect = new Rect(rimX, rimY, footW, footH);
+                    float rimA = rimHealOn ? s_healGlow01 : rimLossOut;
+                    Color rimCol = rimHealOn ? new Color(0.45f, 1f, 0.55f, 1f) : new Color(1f, 0.15f, 0.1f, 1f);
+                    if (rimHealOn && rimLossOut > s_healGlow01) { rimA = rimLossOut; rimCol = new Color(1f, 0.15f, 0.1f, 1f); }
+                    GUI.color = new Color(rimCol.r, rimCol.g, rimCol.b, rimA * bodyAlpha);
+                    GUI.DrawTextureWithTexCoords(rimRect, s_softRim, s_flipRing, true);
+                    var prevMatrix = GUI.matrix;
+                    try
+                    {
+                        GUIUtility.RotateAroundPivot(s_ringAng * Mathf.Rad2Deg, rimRect.center);
+                        GUI.DrawTextureWithTexCoords(rimRect, s_ring, s_flipRing, true);
+                    }
+                    finally { GUI.matrix = prevMatrix; }
+                }
 
                 // Liczba HP na środku; przy niskim HP naprzemiennie z „!”.
                 int fs = Mathf.Max(12, Mathf.RoundToInt(0.28f * D));
