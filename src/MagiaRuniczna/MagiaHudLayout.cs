@@ -605,7 +605,7 @@ namespace MagiaRuniczna
                 if (rt == null) return;
                 var parent = hud.m_rootObject != null ? hud.m_rootObject.transform : hud.transform;
                 var cam = GetHudCamera(hud.m_rootObject != null ? hud.m_rootObject.GetComponentInParent<Canvas>() : null);
-                // The GP root is moved out of the health bar at most once per session, since
+                // The GP root is moved out of the health bar at most once per world entry, since
                 // health visuals are muted and would hide or rescale it.
                 if (!s_gpReparented && hud.m_healthBarRoot != null && rt.IsChildOf(hud.m_healthBarRoot))
                 {
@@ -1398,6 +1398,7 @@ namespace MagiaRuniczna
                     {
                         s_wasInGame = false;
                         s_layoutDirty = true;
+                        s_gpReparented = false;
                         try { MagiaHudVanillaMute.Restore(Hud.instance); }
                         catch (Exception e) { MagiaLog.Site("MagiaHudLayout.MuteRestore", e); }
                     }
