@@ -110,6 +110,27 @@ namespace MagiaRuniczna
                 // return at once until Apply sets s_muted again.
                 if (!s_muted || hud == null) return;
                 s_muted = false;
+                Transform gpTr = hud.m_gpRoot != null ? hud.m_gpRoot.transform : null;
+                Transform seTr = hud.m_statusEffectListRoot != null ? hud.m_statusEffectListRoot.transform : null;
+                EnableAll(s_panelGfx, gpTr, seTr);
+                EnableAll(s_panelTmp, gpTr, seTr);
+                EnableAll(s_khGfx, null, null);
+                EnableAll(s_khTmp, null, null);
+                if (hud.m_healthText != null) hud.m_healthText.enabled = true;
+                UnmuteGuiBar(hud.m_healthBarFast);
+                UnmuteGuiBar(hud.m_healthBarSlow);
+                if (hud.m_healthAnimator != null) hud.m_healthAnimator.enabled = true;
+                if (hud.m_foodIcon != null)
+                {
+                    if (!hud.m_foodIcon.gameObject.activeSelf) hud.m_foodIcon.gameObject.SetActive(true);
+                    hud.m_foodIcon.enabled = true;
+                }
+                if (hud.m_gpCooldown != null) hud.m_gpCooldown.enabled = true;
+                if (hud.m_gpName != null) hud.m_gpName.enabled = true;
+                CgOne(hud.m_healthBarRoot);
+                CgOne(hud.m_healthPanel);
+                CgOne(hud.m_foodBarRoot);
+                CgOne(KeyHints.instance);
                 // Resetting the throttle frame forces the next Apply to do a heavy pass straight
                 // away, not wait up to 30 frames.
                 s_lastHeavyFrame = -1;
@@ -141,11 +162,40 @@ namespace MagiaRuniczna
                         kf.SetValue(kh, true);
                 }
                 catch (Exception ex) { MagiaLog.Site("MagiaHudVanillaMute.Restore#kh", ex); }
-                // Restore re-enables only the key-hint flag; components disabled and CanvasGroup
-                // alphas set to 0 are not switched back on here.
+                // Restore re-enables the key-hint flag; the muted components and CanvasGroup
+                // alphas are switched back on above.
                 MagiaRunicznaPlugin.Log?.LogInfo("[781-hud] VanillaMute Restore (HUD2 off)");
             }
             catch (Exception ex) { MagiaLog.Site("MagiaHudVanillaMute.Restore", ex); }
+        }
+
+        private static void EnableAll(Behaviour[] arr, Transform skipA, Transform skipB)
+        {
+            if (arr == null) return;
+            for (int i = 0; i < arr.Length; i++)
+            {
+                Behaviour b = arr[i];
+                if (b == null) continue;
+                if (skipA != null && (b.transform == skipA || b.transform.IsChildOf(skipA))) continue;
+                if (skipB != null && (b.transform == skipB || b.transform.IsChildOf(skipB))) continue;
+                if (!b.enabled) b.enabled = true;
+            }
+        }
+
+        private static void UnmuteGuiBar(GuiBar bar)
+        {
+            if (bar == null) return;
+            EnableAll(bar.GetComponentsInChildren<UnityEngine.UI.Graphic>(true), null, null);
+            if (!bar.enabled) bar.enabled = true;
+        }
+
+        private static void CgOne(UnityEngine.Component c)
+        {
+            CanvasGroup cg = c != null ? c.GetComponent<CanvasGroup>() : null;
+            if (cg == null) return;
+            cg.alpha = 1f;
+            cg.blocksRaycasts = true;
+            cg.interactable = true;
         }
 
         internal static void MuteKeyHints()
