@@ -250,11 +250,11 @@ namespace MagiaRuniczna
                 int aDol = b.V(xa, ya, z - 0.04f, w, 0f), cDol = b.V(xb, yb, z - 0.04f, w, 1f);
                 if (prevA >= 0)
                 {
-                    b.Quad(1, prevA, a, c, prevB);
+                    b.Quad(1, prevA, prevB, c, a);
                     // prevA+2 and prevB+2 are the lower copies, because V returns consecutive
                     // indices in the order a, c, aDol, cDol.
-                    b.Quad(1, prevA + 2, aDol, a, prevA);
-                    b.Quad(1, prevB, c, cDol, prevB + 2);
+                    b.Quad(1, prevA + 2, prevA, a, aDol);
+                    b.Quad(1, prevB, prevB + 2, cDol, c);
                 }
                 prevA = a; prevB = c;
             }
@@ -350,7 +350,7 @@ namespace MagiaRuniczna
                     z + szk * sz / 2f * wargi * (1f - jit) };
             }
             // Six faces of four corner indices each, ordered so Quad winds every face outwards.
-            int[] order = { 0,1,3,2, 4,6,7,5, 0,4,5,1, 2,3,7,6, 0,2,6,4, 1,5,7,3 };
+            int[] order = { 0,2,3,1, 4,5,7,6, 0,1,5,4, 2,6,7,3, 0,4,6,2, 1,3,7,5 };
             for (int q = 0; q < 6; q++)
             {
                 var idx = new int[4];
