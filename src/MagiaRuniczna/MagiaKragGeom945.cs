@@ -677,7 +677,7 @@ namespace MagiaRuniczna
                     byte a = (byte)Mathf.Clamp(band[y, x] * 255f, 0f, 255f);
                     // Only alpha carries the rune. The rgb stays a constant warm colour, so
                     // bilinear filtering doesn't darken the edges.
-                    px[y * W + x] = new Color32(255, 210, 110, a);
+                    px[(H - 1 - y) * W + x] = new Color32(255, 210, 110, a);
                 }
             }
             tex.SetPixels32(px);
