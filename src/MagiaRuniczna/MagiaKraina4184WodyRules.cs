@@ -141,6 +141,7 @@ namespace MagiaRuniczna
                     // A node closer than 1 m would give the self-test its "too close" failure, so
                     // the last node is dropped and replaced by the end point.
                     if (DistLast(r, x, z) < 1) { r.X.RemoveAt(r.X.Count - 1); r.Y.RemoveAt(r.Y.Count - 1); r.Z.RemoveAt(r.Z.Count - 1); }
+                    for (int i = r.Y.Count - 1; i >= 0 && r.Y[i] < top; i--) r.Y[i] = top;
                     r.X.Add(x); r.Y.Add(top); r.Z.Add(z);
                     Recount(r);
                     // Recount rebuilds Falls and MaxDrop from the final nodes and overwrites what
