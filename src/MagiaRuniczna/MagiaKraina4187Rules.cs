@@ -307,18 +307,24 @@ namespace MagiaRuniczna
         {
             var ax = zx * 64.0;
             var az = zz * 64.0;
-            long ix = (long)Math.Floor(ax / ArchCell), iz = (long)Math.Floor(az / ArchCell);
-            var s = Cell(seed, ix, iz);
-            if (s == null) return;
-            // The zone is the half-open square [ax−32, ax+32). Each arch is therefore emitted by
-            // exactly one 64 m zone.
-            if (s.X < ax - 32 || s.X >= ax + 32 || s.Z < az - 32 || s.Z >= az + 32) return;
-            // A copy is added so that changes made through outList never alter the cached spot.
-            outList.Add(new MagiaKraina4179PlaceRules.Spot
-            {
-                Id = s.Id, X = s.X, Z = s.Z, Yaw = s.Yaw, Scale = s.Scale,
-                Wall = s.Wall, Len = s.Len, Cluster = s.Cluster
-            });
+            long ix0 = (long)Math.Floor(ax / ArchCell), iz0 = (long)Math.Floor(az / ArchCell);
+            // Neighbouring cells are checked too, since an arch centre may lie outside its own
+            // cell or the zone may straddle a cell boundary.
+            for (long ix = ix0 - 1; ix <= ix0 + 1; ix++)
+                for (long iz = iz0 - 1; iz <= iz0 + 1; iz++)
+                {
+                    var s = Cell(seed, ix, iz);
+                    if (s == null) continue;
+                    // The zone is the half-open square [ax−32, ax+32). Each arch is therefore emitted by
+                    // exactly one 64 m zone.
+                    if (s.X < ax - 32 || s.X >= ax + 32 || s.Z < az - 32 || s.Z >= az + 32) continue;
+                    // A copy is added so that changes made through outList never alter the cached spot.
+                    outList.Add(new MagiaKraina4179PlaceRules.Spot
+                    {
+                        Id = s.Id, X = s.X, Z = s.Z, Yaw = s.Yaw, Scale = s.Scale,
+                        Wall = s.Wall, Len = s.Len, Cluster = s.Cluster
+                    });
+                }
         }
 
         internal static double SpanOf(MagiaKraina4179PlaceRules.Spot s)
