@@ -211,7 +211,7 @@ namespace MagiaRuniczna
               // Scale is restored after a failed WallFit so the next lean attempt starts from the
               // same value.
               if (!MagiaKraina4179PlaceRules.WallFit(vertex, c, rx, ry, rz, n, ax[3], ax[4], ax[5], out px, out py, out pz)) { c.Scale = was; continue; }
-              if (c.Wall == 2 && !CrownFree(vertex, rx, ry, rz, n, px, py, pz)) continue;
+              if (c.Wall == 2 && !CrownFree(vertex, rx, ry, rz, n, px, py, pz)) { c.Scale = was; continue; }
               // rx/ry/rz keep the rotated, scaled vertices of the accepted placement, and px/py/pz
               // hold its position.
               axes = ax; used = c; return true; } }
