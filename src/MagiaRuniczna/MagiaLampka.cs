@@ -276,6 +276,11 @@ namespace MagiaRuniczna
             {
                 this._mount = storedMount;
                 this._wallDir = storedWall;
+                if (now >= this._mountAt)
+                {
+                    this._mountAt = now + 2f;
+                    this.RestoreGap();
+                }
             }
             else if (now >= this._mountAt)
             {
@@ -317,6 +322,14 @@ namespace MagiaRuniczna
             {
                 this._orbBase = new Vector3(0f, lift, 0f);
             }
+        }
+
+        private void RestoreGap()
+        {
+            Vector3 ax = this._mount == 1 ? Vector3.up : this._mount == 2 ? this._wallDir : Vector3.down;
+            float dst;
+            this._gap = this.Hit(this.transform.position - ax * MagiaNightLampMountRules.Back, ax, MagiaNightLampMountRules.Reach + MagiaNightLampMountRules.Back, out dst) ? ax * Mathf.Max(0f, dst - MagiaNightLampMountRules.Back) : Vector3.zero;
+            if (this._model != null) this._model.localPosition = this.transform.InverseTransformDirection(this._gap);
         }
 
         private bool GhostMount(out int mount, out Vector3 wallDir)
