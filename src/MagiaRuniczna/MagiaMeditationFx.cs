@@ -703,7 +703,7 @@ namespace MagiaRuniczna
                         {
                             Target = 0;
                         }
-                        else
+                        else if (Target > 0)
                         {
                             Target = q;
                         }
