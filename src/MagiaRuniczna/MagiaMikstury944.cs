@@ -167,7 +167,14 @@ namespace MagiaRuniczna
             if (kind == MagiaKociolek944Rules.EffectKind.HealCleanse)
             { se.m_healthOverTime = 40f; se.m_healthOverTimeDuration = rec.EffectSec; se.m_healthOverTimeInterval = 1f; }
             else if (kind == MagiaKociolek944Rules.EffectKind.Shield)
-                try { se.m_damageModifier = 0.75f; } catch (Exception ex) { MagiaLog.Site("MagiaMikstury944.catch", ex); }
+                try
+                {
+                    if (se.m_mods == null) se.m_mods = new List<HitData.DamageModPair>();
+                    se.m_mods.Add(new HitData.DamageModPair { m_type = HitData.DamageType.Blunt, m_modifier = HitData.DamageModifier.SlightlyResistant });
+                    se.m_mods.Add(new HitData.DamageModPair { m_type = HitData.DamageType.Slash, m_modifier = HitData.DamageModifier.SlightlyResistant });
+                    se.m_mods.Add(new HitData.DamageModPair { m_type = HitData.DamageType.Pierce, m_modifier = HitData.DamageModifier.SlightlyResistant });
+                }
+                catch (Exception ex) { MagiaLog.Site("MagiaMikstury944.catch", ex); }
             else if (kind == MagiaKociolek944Rules.EffectKind.LightStep)
             { se.m_fallDamageModifier = -0.5f; se.m_runStaminaDrainModifier = -0.25f; }
             else if (kind == MagiaKociolek944Rules.EffectKind.Sight)
