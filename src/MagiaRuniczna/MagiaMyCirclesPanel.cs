@@ -72,6 +72,7 @@ namespace MagiaRuniczna
             var p = Inst();
             var me = MePos();
             p._rows.Clear();
+            p._cachePts = null;
             if (rows != null)
             {
                 var seen = new HashSet<ZDOID>();
@@ -719,8 +720,8 @@ namespace MagiaRuniczna
 
             // klastrowanie tylko po zmianie widoku, skali albo liczby wierszy
             List<Vector2> pts; int[] grp;
-            // The cache is keyed on view, zoom, scale and row count only. Rows that change at the
-            // same count keep old screen points until the view moves.
+            // The cache is keyed on view, zoom, scale and row count. Show clears it whenever the
+            // rows are replaced.
             if (_cachePts != null && _cacheGrp != null && _cacheRows == _rows.Count
                 && _cacheViewC == _viewC && Math.Abs(_cacheViewHalf - _viewHalf) < 0.0001f && Math.Abs(_cacheK - k) < 0.0001f)
             { pts = _cachePts; grp = _cacheGrp; }
