@@ -143,7 +143,7 @@ namespace MagiaRuniczna
             bool cadence = DrainWriteDue(100f, 99f, 0f, 1f);
             bool stale = DrainWriteDue(100f, 99.8f, 0f, 4.1f);
             bool floodPass = DrainWriteDue(100f, 100.5f, 0f, 0.1f) && DrainWriteDue(0.4f, 0f, 0f, 0.1f);
-            bool fix = !normal && cadence && stale && floodPass;
+            bool fix = normal && cadence && stale && floodPass;
             return cap & emptyNotDue & pendingDue & fix & cleared;
         }
     }
