@@ -172,12 +172,16 @@ namespace MagiaRuniczna
             catch (Exception ex) { MagiaLog.Site("MagiaObjSign.LateUpdate", ex); _follow = false; }
         }
 
-        private void Start() { Init(); }
+        private void Start()
+        {
+            if (!s_all.Contains(this)) s_all.Add(this);
+            Init();
+        }
 
         internal void Init()
         {
             // Init is retried from Tick until the ZDO is valid and has a target. Until then the
-            // sign stays out of both registries.
+            // sign is only in the tick list and stays out of the target registry.
             if (_ready || _nv == null || !_nv.IsValid()) return;
             ZDO z = _nv.GetZDO();
             Target = z.GetZDOID("mr_zo_t");
