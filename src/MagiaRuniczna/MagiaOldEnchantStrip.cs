@@ -100,6 +100,9 @@ namespace MagiaRuniczna
         {
             try
             {
+                // Only the local player's own inventory is swept on load; chests are swept by their owner on open.
+                var lp = Player.m_localPlayer;
+                if (lp == null || __instance != lp.GetInventory()) return;
                 int n = Sweep(__instance);
                 if (n > 0) MagiaLog.Once("pas.oldench.strip.inv", "Pas: zdjęto stare zaklinanie z " + n + " przedmiot(ów) w ekwipunku.", LogLevel.Warning);
             }
