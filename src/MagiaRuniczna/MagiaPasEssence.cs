@@ -119,7 +119,7 @@ namespace MagiaRuniczna
                 Result cached;
                 if (ResultsByRequest.TryGetValue(r.RequestId, out cached)) { cached.IdempotentReplay = true; return cached; }
             }
-            if (Virgin && MagiaPasEssenceSessionRules.VirginTakesClientClaim_NEW && r.EssClaim >= 0f && r.CapClaim > 0f)
+            if (Virgin && r.Pid == OwnerPid && MagiaPasEssenceSessionRules.VirginTakesClientClaim_NEW && r.EssClaim >= 0f && r.CapClaim > 0f)
             { Ess = r.EssClaim; Cap = r.CapClaim; Virgin = false; }
             var res = new Result { Op = r.Op, Ess = Ess, Cap = Cap, SessionId = SessionId, RequestId = r.RequestId, SessionGrants = SessionGrants };
             if (r.Pid != OwnerPid) { res.Reject = "foreign-pid"; return Remember(r.RequestId, res); }
