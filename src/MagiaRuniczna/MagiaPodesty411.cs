@@ -223,13 +223,13 @@ namespace MagiaRuniczna
             {
                 int j = (i + 1) % n;
                 int a = start + i * 2, b = start + j * 2;
-                tris.Add(0); tris.Add(a); tris.Add(b);
+                tris.Add(0); tris.Add(b); tris.Add(a);
                 // The bottom fan is wound the other way from the top so its normals face down.
-                tris.Add(1); tris.Add(b + 1); tris.Add(a + 1);
+                tris.Add(1); tris.Add(a + 1); tris.Add(b + 1);
                 // Two triangles per segment form the side wall between rim pairs i and i+1; j
                 // wraps 23 back to 0.
-                tris.Add(a); tris.Add(a + 1); tris.Add(b);
-                tris.Add(b); tris.Add(a + 1); tris.Add(b + 1);
+                tris.Add(a); tris.Add(b); tris.Add(a + 1);
+                tris.Add(b); tris.Add(b + 1); tris.Add(a + 1);
             }
             Mesh mesh = new Mesh { name = "MR411_Podest" };
             mesh.SetVertices(v);
