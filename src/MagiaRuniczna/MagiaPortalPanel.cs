@@ -67,7 +67,7 @@ public class MagiaPortalPanel : MonoBehaviour
     /// <summary>Lista celów; onPick(indeks) gdy wybrany wiersz; onRename gdy popros o zmiane nazwy portalu w ktorym stoi gracz.</summary>
     public static void ShowList(string title, List<Entry> entries, Action<int> onPick, string renameLabel, Action onRename,
                                 System.Func<bool> stillValid)
-    { ShowList(title, entries, onPick, renameLabel, onRename, stillValid, null, null, "Usuń"); }
+    { ShowList(title, entries, onPick, renameLabel, onRename, stillValid, null, null, "Wybierz"); }
 
     /// <summary>Wariant menu portalu: wiersz „tu jesteś” bez przycisku, nagłówek listy i własny
     /// opis przycisku wiersza.</summary>
