@@ -406,6 +406,8 @@ public partial class MagiaRuneStationPanel : MonoBehaviour
         if (blk != null) return;
         // Materials are taken before the item is given; if giving fails because the inventory is
         // full, the materials are still gone.
+        // Only one belt is allowed; this check runs before materials are taken.
+        if (_craftMode == 3 && MagiaPasItem.HasInInventory(p)) { Hint(p, MagiaLang.En ? "You already have a Runic Belt" : "Masz już Pas runiczny"); return; }
         if (!MagiaBookInventory.TakeExactWithChests(p, req)) return;
         if (_craftMode == 1)
         {
@@ -419,8 +421,6 @@ public partial class MagiaRuneStationPanel : MonoBehaviour
         }
         else if (_craftMode == 3)
         {
-            // Only one belt is allowed; this check runs after materials are taken.
-            if (MagiaPasItem.HasInInventory(p)) { Hint(p, MagiaLang.En ? "You already have a Runic Belt" : "Masz już Pas runiczny"); return; }
             if (!MagiaPasItem.Give(p)) { Hint(p, "Brak miejsca w ekwipunku"); return; }
             Hint(p, "Pas runiczny – gotowe");
         }
