@@ -32,8 +32,8 @@ namespace MagiaRuniczna
         }
 
         /// <summary>
-        /// Each output pixel takes the per-channel maximum of its 2×2 source block, so one bright
-        /// texel survives downsampling.
+        /// Each output pixel takes the per-channel maximum of its 2×2 source block (3 wide or tall at
+        /// an odd edge), so one bright texel survives downsampling.
         /// </summary>
         internal static void MaxMip(int srcW, int srcH, Rgba[] src, out int dstW, out int dstH, out Rgba[] dst)
         {
@@ -52,16 +52,20 @@ namespace MagiaRuniczna
             for (int y = 0; y < dstH; y++)
             {
                 int y0 = y * 2;
-                int y1 = y0 + 1;
-                // For odd or 1-pixel sizes, the last row and column are reused instead of reading
-                // past the edge.
+                int y1 = y == dstH - 1 ? srcH - 1 : y0 + 1;
+                // The last output row and column reach to the source's last row and column, so an
+                // odd size loses no texel and a 1-pixel size reuses its only row and column.
                 if (y1 >= srcH) y1 = srcH - 1;
                 for (int x = 0; x < dstW; x++)
                 {
                     int x0 = x * 2;
-                    int x1 = x0 + 1;
+                    int x1 = x == dstW - 1 ? srcW - 1 : x0 + 1;
                     if (x1 >= srcW) x1 = srcW - 1;
-                    dst[y * dstW + x] = Max4(src[y0 * srcW + x0], src[y0 * srcW + x1], src[y1 * srcW + x0], src[y1 * srcW + x1]);
+                    Rgba m = src[y0 * srcW + x0];
+                    for (int sy = y0; sy <= y1; sy++)
+                        for (int sx = x0; sx <= x1; sx++)
+                            m = Max4(m, m, m, src[sy * srcW + sx]);
+                    dst[y * dstW + x] = m;
                 }
             }
         }
