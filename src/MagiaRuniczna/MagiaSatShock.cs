@@ -42,7 +42,7 @@ namespace MagiaRuniczna
                     d.y = 0.15f;
                     // When the target is on the blast point the direction is undefined, so fall
                     // back to the given direction, then to world forward.
-                    if (d.sqrMagnitude < 0.01f) d = fallbackDir;
+                    if (d.x * d.x + d.z * d.z < 0.01f) d = fallbackDir;
                     if (d.sqrMagnitude < 0.01f) d = Vector3.forward;
                     float strong = MagiaSatFxRules.ShockPushAt(over, dist,
                         RuneOfThurisaz.ThurisazEffects.MassFactor(c));

@@ -897,7 +897,7 @@ go.AddComponent<FireZone>();
                             // The fixed small upward part lifts the push off the ground. A target
                             // standing at the center is pushed forward.
                             dir.y = 0.15f;
-                            if (dir.sqrMagnitude < 0.01f) dir = Vector3.forward;
+                            if (dir.x * dir.x + dir.z * dir.z < 0.01f) dir = Vector3.forward;
                             ch.ApplyPushback(dir.normalized, knock);
                         }
                         catch (Exception ex) { MagiaLog.Site("FireZone.CombatPulse#5", ex); }
