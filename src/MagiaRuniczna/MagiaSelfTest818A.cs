@@ -110,7 +110,7 @@ namespace MagiaRuniczna
                     && !MagiaCircleBreakRules818.Accept(false, true, true)
                     && MagiaCircleBreakRules818.Accept(true, false, true)
                     && MagiaCircleBreakRules818.Accept(false, true, false);
-                f += Line(sb, circleOk && !CircleBreak_OLD(false, false, true),
+                f += Line(sb, circleOk && CircleBreak_OLD(false, false, true),
                     "krąg – zerwanie z cudzym playerId odrzucone u właściciela (ControlsCharacter)");
 
                 // 5) Napływ ładunku z RPC amuletów przycięty: pojedyncze wywołanie,
@@ -154,7 +154,7 @@ namespace MagiaRuniczna
                 // 8) Odblokowanie: znak bazowy zabrany dopiero po udanym usunięciu
                 //    materialnej runy.
                 bool migOk = !MagiaMigrateRules818.CreditAfterRemove(false) && MagiaMigrateRules818.CreditAfterRemove(true);
-                f += Line(sb, migOk && !MigrateCredit_OLD(false), "Księga – migracja: odblokowanie dopiero po udanym usunięciu runy");
+                f += Line(sb, migOk && MigrateCredit_OLD(false), "Księga – migracja: odblokowanie dopiero po udanym usunięciu runy");
 
                 // 9) Zwrot materiałów: tylko nie-przyjęta reszta, bez dubli.
                 int refund = MagiaRefundRules818.Missing(10, 6); // 4 zostaje na ziemi
