@@ -92,13 +92,13 @@ namespace MagiaRuniczna
                 // HelmAudit is part of the same condition, so a failure there is reported under
                 // the hint label.
                 req(hintRow != null && hintRow.Length == 4
-                    && hintRow[0] == "Insert|wznosi" && hintRow[1] == "End|schodzi"
+                    && hintRow[0] == "PageUp|wznosi" && hintRow[1] == "PageDown|schodzi"
                     && hintRow[2] == "W / S|prędkość" && hintRow[3] == "Shift|szybciej"
                     && landRow != null && landRow.Length == 1
-                    && landRow[0] == "przytrzymaj Insert|start lotu"
+                    && landRow[0] == "przytrzymaj PageUp|start lotu"
                     && MagiaShipFlightRules.HelmHintLines(0, "Insert", "End") == null
                     && MagiaKeyBar.HelmAudit(),
-                    "0.40.169: podpowiedź przy sterze: start (przytrzymaj Insert) i w locie (Insert wznosi, End schodzi, W / S prędkość, Shift szybciej), klawisze z ustawień, tylko gdy lot możliwy albo trwa");
+                    "0.40.169: podpowiedź przy sterze: start (przytrzymaj PageUp) i w locie (PageUp wznosi, PageDown schodzi, W / S prędkość, Shift szybciej), klawisze z ustawień, tylko gdy lot możliwy albo trwa");
 
                 // 0.40.165: wpis o odrzuconej próbie startu tylko przy wciśnięciu
                 // klawisza, z limitem na sesję.
