@@ -422,11 +422,12 @@ namespace MagiaRuniczna
                     MagiaRuneStationPanel.EnchBlockFor(100f, 1f), false);
                 var full = MagiaRuneStationPanel.EnchLayout(panel, 1f,
                     MagiaRuneStationPanel.EnchBlockFor(188f, 1f), false);
-                // A 100-unit block may shrink the block by at most 4 relative to empty. A 188-unit
-                // block grows it by more than 80 while the bottom edge stays fixed, and the button
-                // stays inside the block below the content and two 7-unit paddings.
+                // A 100-unit block (162 with its paddings) fits the default 166, so the block keeps
+                // the empty height (EnchLayout never makes it smaller). A 188-unit block grows it by
+                // more than 80 while the bottom edge stays fixed, and the button stays inside the
+                // block below the content and two 7-unit paddings.
                 return on.Block.height >= empty.Block.height - 0.01f
-                    && on.Block.height - empty.Block.height <= -3.99f
+                    && on.Block.height - empty.Block.height <= 0.01f
                     && on.Btn1.y >= on.Block.y + 2f * 7f + 100f
                     && full.Block.height > empty.Block.height + 80f
                     && full.Block.yMax == empty.Block.yMax
