@@ -168,6 +168,7 @@ internal sealed class MagiaStarCircle : MonoBehaviour, Hoverable, Interactable
                 if (dl.magnitude > 5f || !MagiaEnergy.HaveRaw(lp, 150f)) return;
                 MagiaEnergy.Pay(lp, 150f, EnergyUse.Cast);
                 _e = 150f;
+                goto charged;
             }
             Vector3 d2 = lp.transform.position - transform.position; d2.y = 0f;
             if (d2.magnitude > 5f) { Pause(); return; }
@@ -186,6 +187,7 @@ internal sealed class MagiaStarCircle : MonoBehaviour, Hoverable, Interactable
             Ring(_e / 150f, c);
             // Once full, the flow hold is released before ZCharged is set, so nothing stays
             // reserved after charging.
+            charged:
             if (_e >= 150f)
             {
                 StopCharge();
