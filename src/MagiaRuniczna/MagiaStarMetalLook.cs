@@ -279,8 +279,8 @@ namespace MagiaRuniczna
                 // and fades out by 0.13. The glow term is the softer ring from 0.055 to 0.10 minus
                 // the core, so the two do not stack.
                 float line = Mathf.Abs(v - 0.52f);
-                float core = Mathf.SmoothStep(0.13f, 0.04f, line);
-                float glow = Mathf.SmoothStep(0.10f, 0.055f, line) - core;
+                float core = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.13f, 0.04f, line));
+                float glow = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.10f, 0.055f, line)) - core;
                 Color hot = new Color(0.95f, 0.14f, 0.72f, 1f);
                 Color c = Color.Lerp(basec, hot, Mathf.Clamp01(core * 0.85f + glow * 0.25f));
                 // Alpha is 0.35 away from the band and rises to 1.0 at its core.
@@ -323,7 +323,7 @@ namespace MagiaRuniczna
                 // Only ridge values above 0.58 start a vein, and they reach full strength at 0.93.
                 // The power of 1.55 sharpens the edges, so a ridge of 0.75 gives about 0.5 before
                 // the power and about 0.34 after it.
-                float vein = Mathf.Pow(Mathf.SmoothStep(0.58f, 0.93f, micro), 1.55f);
+                float vein = Mathf.Pow(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.58f, 0.93f, micro)), 1.55f);
                 float grain = 0.72f + 0.28f * Fbm(u * 5.2f + 8f, v * 5.2f + 3f);
                 Color deep = new Color(0.22f * grain, 0.07f * grain, 0.38f * grain, 1f);
                 Color hot = new Color(0.92f, 0.14f, 0.16f, 1f);
