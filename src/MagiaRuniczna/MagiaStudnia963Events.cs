@@ -216,7 +216,9 @@ namespace MagiaRuniczna
             if (t.IndexOf("Neck", StringComparison.OrdinalIgnoreCase) >= 0)
             { prefabs = new[] { "Neck" }; count = 10; return; }
             if (t.IndexOf("Greydwarf_Elite", StringComparison.OrdinalIgnoreCase) >= 0
-                || t.IndexOf("Brute", StringComparison.OrdinalIgnoreCase) >= 0)
+                || (t.IndexOf("Brute", StringComparison.OrdinalIgnoreCase) >= 0
+                    && t.IndexOf("Goblin", StringComparison.OrdinalIgnoreCase) < 0
+                    && t.IndexOf("Seeker", StringComparison.OrdinalIgnoreCase) < 0))
             { prefabs = new[] { "Greydwarf", "Greydwarf_Elite", "Greydwarf_Shaman" }; return; }
             if (t.IndexOf("Greydwarf", StringComparison.OrdinalIgnoreCase) >= 0)
             { prefabs = new[] { "Greydwarf", "Greydwarf_Shaman" }; count = 9; return; }
