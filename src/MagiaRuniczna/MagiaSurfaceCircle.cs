@@ -94,6 +94,9 @@ namespace MagiaRuniczna
             // Only steep pillars were added to All.
             if (Steep) All.Remove(this);
             Steep = false;
+            foreach (Renderer r in _hide)
+                if (r != null) r.enabled = true;
+            _hide.Clear();
             LocalNormal = Vector3.up; Lift = 0f; Visual = 0f;
             // The old normal must not survive into the next use of the pillar.
             try
