@@ -72,7 +72,7 @@ namespace MagiaRuniczna
             RecipeCfg.SettingChanged += (_, __) => { ApplyRules(); };
             Recipe4x2Cfg.SettingChanged += (_, __) => { ApplyRules(); };
             Recipe8x8Cfg.SettingChanged += (_, __) => { ApplyRules(); };
-            OnCfg.SettingChanged += (_, __) => { ApplyRules(); };
+            OnCfg.SettingChanged += (_, __) => { ApplyRules(); ApplyEnabled(MagiaSzafaRules.Size4x2.Prefab); ApplyEnabled(MagiaSzafaRules.Size8x8.Prefab); ApplyEnabled("MagiaRuniczna_SzafaKolektor"); };
         }
 
         public static void Register()
@@ -199,8 +199,8 @@ namespace MagiaRuniczna
             {
                 piecePrefab.m_name = size.Token;
                 piecePrefab.m_description = size.Token + "_desc";
-                // The enabled flag is read once here; only the 4×4 prefab gets it again from
-                // ApplyRules when the setting changes.
+                // The enabled flag is read here; every size gets it again when the setting
+                // changes.
                 piecePrefab.m_enabled = Enabled;
             }
             MagiaPieceRules.PlaceAnywhere(piecePrefab, size.DisplayName);
@@ -242,6 +242,19 @@ namespace MagiaRuniczna
             foreach (var kv in MagiaConverterRules.Recipe(text))
                 list.Add(new Jotunn.Configs.RequirementConfig(kv.Key, kv.Value, 0, true));
             return list.ToArray();
+        }
+
+        // The enabled flag goes to a built prefab other than the 4×4 one (4×2, 8×8, the
+        // collector) when the setting changes; an unbuilt one is skipped.
+        private static void ApplyEnabled(string prefab)
+        {
+            try
+            {
+                var go = PrefabManager.Instance.GetPrefab(prefab);
+                var pc = go != null ? go.GetComponent<Piece>() : null;
+                if (pc != null) pc.m_enabled = Enabled;
+            }
+            catch (Exception ex) { MagiaLog.Site("MagiaSzafa.ApplyEnabled", ex); }
         }
 
         internal static void ApplyRules()

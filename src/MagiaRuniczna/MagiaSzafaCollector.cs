@@ -197,8 +197,8 @@ namespace MagiaRuniczna
             {
                 Pc.m_name = "$piece_magiaruniczna_szafakolektor";
                 Pc.m_description = "$piece_magiaruniczna_szafakolektor_desc";
-                // The piece is only offered in the hammer while MagiaSzafa.Enabled is true at
-                // build time.
+                // The piece is only offered in the hammer while MagiaSzafa.Enabled is true; the
+                // flag is set again when the setting changes (MagiaSzafa.Bind).
                 Pc.m_enabled = MagiaSzafa.Enabled;
             }
             MagiaPieceRules.PlaceAnywhere(Pc, "Kolektor szafy");
