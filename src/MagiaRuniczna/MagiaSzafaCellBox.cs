@@ -125,11 +125,12 @@ namespace MagiaRuniczna
                 if (!_open || (UnityEngine.Object)_piece == (UnityEngine.Object)null) return;
                 // Writing back comes before emptying the inventory, because the flush reads the
                 // items from it.
+                bool ownedH = _piece.ClaimOwnerPublic();
                 FlushInvToWardrobe();
                 try {
                     var ctH = _piece.GetComponent<Container>();
                     if (ctH != null) {
-                        try { ctH.GetInventory()?.RemoveAll(); } catch (Exception exTr) { MagiaLog.Site("MagiaSzafaCellBox.Hide#remove", exTr); }
+                        if (ownedH) try { ctH.GetInventory()?.RemoveAll(); } catch (Exception exTr) { MagiaLog.Site("MagiaSzafaCellBox.Hide#remove", exTr); }
                         // Only the owner clears in-use, matching where RequestOpen set it.
                         if (ctH.IsOwner()) ctH.SetInUse(false);
                     }
@@ -279,7 +280,7 @@ namespace MagiaRuniczna
                 if (cells == null) return;
                 // Nadmiarowe stacki w przegródce trafiają do pustych przegródek
                 // albo są wyrzucane do gracza / na ziemię.
-                if (MigrateOverflowIntoEmptyCells(cells) && piece.ClaimOwnerPublic()) piece.WriteCellsPublic(cells);
+                if (piece.ClaimOwnerPublic() && MigrateOverflowIntoEmptyCells(cells)) piece.WriteCellsPublic(cells);
                 int wardObjW = piece.Cols, wardObjH = piece.Rows;
                 int invW, invH; SlotGrid(wardObjW, wardObjH, out invW, out invH);
                 // The loop stops at the smaller of the cell count and the grid size. Example: 30
