@@ -145,7 +145,8 @@ namespace MagiaRuniczna
                     Cells = sp.ReadCellsPublic()
                 });
             }
-            int pendingJobs = 0;
+            // Starts at 1 so the ACKs of the first item cannot finish before every item is sent.
+            int pendingJobs = 1;
             foreach (ItemDrop.ItemData it in list)
             {
                 if (it == null || it.m_dropPrefab == null) continue;
@@ -248,6 +249,7 @@ namespace MagiaRuniczna
             // This covers the case where no request was sent at all: every item overflowed or was
             // skipped. It also covers every ACK having fired synchronously already. The flag stops
             // a second summary.
+            pendingJobs--;
             if (pendingJobs <= 0 && !finished[0])
             {
                 finished[0] = true;
@@ -494,7 +496,8 @@ namespace MagiaRuniczna
                 // first without recomputing distances.
                 views.Add(new MagiaSzafaRules.WardrobeView { Id = k, DistSq = k, Cells = c });
             }
-            int pending = 0; int placed = 0;
+            // Starts at 1 so the ACKs cannot finish before every request has been sent.
+            int pending = 1; int placed = 0;
             var finished = new bool[] { false };
             for (int slotIdx = 0; slotIdx < st.Length; slotIdx++)
             {
@@ -548,8 +551,9 @@ namespace MagiaRuniczna
                     });
                 }
             }
-            // When no request was sent, staging is written and onDone is reported right away.
-            // Count is 0 placed.
+            // When no request was sent, or every ACK already arrived, staging is written and
+            // onDone is reported right away.
+            pending--;
             if (pending == 0 && !finished[0]) { finished[0] = true; WriteStaging(st); onDone?.Invoke(placed, MagiaSzafaRules.StagingUsed(st)); }
         }
 
