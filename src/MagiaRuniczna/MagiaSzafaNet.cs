@@ -340,7 +340,7 @@ namespace MagiaRuniczna {
             if (nv == null || !nv.IsValid()) { onAck?.Invoke(0); return; }
             long reqId = NextRequestId();
             // Move-step entries carry no Nv, RpcName or ResendPkg. TickTimeouts therefore never
-            // resends them, and on timeout they complete with 0.
+            // resends them, and on timeout they complete with 0 (trim with -1).
             s_pending[reqId] = new Pending {
                 RequestId = reqId, Prefab = prefab, Asked = amount, SentAt = NowSec(),
                 OnAck = onAck, Kind = K_MOVE_RESERVE,
@@ -611,9 +611,8 @@ namespace MagiaRuniczna {
             // The entry is removed before the callback runs. A callback that starts a new request,
             // such as the restore loop, can then add entries safely.
             s_pending.Remove(requestId);
-            // Negative values are clamped to 0 here, so callbacks reached through Complete never
-            // see a negative count.
-            try { p.OnAck?.Invoke(Math.Max(0, accepted)); }
+            // Negative values are clamped to 0 here, except for trim, which reports failure as -1.
+            try { p.OnAck?.Invoke(p.Kind == K_MOVE_TRIM ? accepted : Math.Max(0, accepted)); }
             catch (Exception ex) { MagiaLog.Site("MagiaSzafaNet.Complete", ex); }
         }
 
@@ -692,8 +691,8 @@ namespace MagiaRuniczna {
                 }
             }
             if (expired == null) return;
-            // Expired entries are completed with 0, so every caller still gets its callback.
-            foreach (long id in expired) Complete(id, 0);
+            // Expired entries are completed with 0 (trim with -1), so every caller still gets its callback.
+            foreach (long id in expired) Complete(id, s_pending.TryGetValue(id, out Pending e) && e.Kind == K_MOVE_TRIM ? -1 : 0);
         }
 
         internal static bool HasPendingPrefab(string prefab) {
