@@ -875,7 +875,7 @@ namespace MagiaRuniczna
                 if (!string.IsNullOrEmpty(wall[index].Slots[i].Prefab) && wall[index].Slots[i].Count > 0)
                 {
                     prefab = wall[index].Slots[i].Prefab;
-                    return TryTake(wall, index, prefab, stackSize, playerId, reservedBy, out err);
+                    return TryTake(wall, index, prefab, wall[index].Slots[i].Payload, stackSize, playerId, reservedBy, out err);
                 }
             }
             err = "pusto";
