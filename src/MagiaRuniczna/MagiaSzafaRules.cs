@@ -99,11 +99,11 @@ namespace MagiaRuniczna
             custom = new Dictionary<string, string>();
             if (parts.Length >= 7 && !string.IsNullOrEmpty(parts[6]))
             {
-                // Pairs are cut at every ';' and each pair at its first '=', so a key holding an
-                // escaped '=' still splits at the first one.
-                foreach (var pair in parts[6].Split(';'))
+                // Pairs are cut at every unescaped ';' and each pair at its first unescaped '=',
+                // so escaped separators stay inside keys and values.
+                foreach (var pair in SplitUnescaped(parts[6], ';'))
                 {
-                    var eq = pair.IndexOf('=');
+                    var eq = IndexOfUnescaped(pair, '=');
                     // eq > 0 drops pairs with no '=' and pairs with an empty key, matching Encode,
                     // which never writes empty keys.
                     if (eq > 0)
@@ -422,6 +422,46 @@ namespace MagiaRuniczna
             }
             list.Add(cur.ToString());
             return list.ToArray();
+        }
+
+        private static List<string> SplitUnescaped(string s, char sep)
+        {
+            var list = new List<string>();
+            var cur = new StringBuilder();
+            for (var i = 0; i < s.Length; i++)
+            {
+                if (s[i] == '\\' && i + 1 < s.Length)
+                {
+                    cur.Append(s[i]);
+                    cur.Append(s[++i]);
+                    continue;
+                }
+                if (s[i] == sep)
+                {
+                    list.Add(cur.ToString());
+                    cur.Length = 0;
+                    continue;
+                }
+                cur.Append(s[i]);
+            }
+            list.Add(cur.ToString());
+            return list;
+        }
+
+        private static int IndexOfUnescaped(string s, char c)
+        {
+            for (var i = 0; i < s.Length; i++)
+            {
+                if (s[i] == '\\')
+                {
+                    i++;
+                }
+                else if (s[i] == c)
+                {
+                    return i;
+                }
+            }
+            return -1;
         }
     }
 
