@@ -640,7 +640,9 @@ internal static class MagiaTeczoweDeski962
         if (normals != null && normals.Length == verts.Length)
             m.normals = normals;
         m.uv = uv;
-        m.triangles = tris;
+        m.subMeshCount = src.subMeshCount;
+        for (int sm = 0; sm < src.subMeshCount; sm++)
+            m.SetTriangles(src.GetTriangles(sm), sm);
         if (src.tangents != null && src.tangents.Length == verts.Length)
             m.tangents = src.tangents;
         else
