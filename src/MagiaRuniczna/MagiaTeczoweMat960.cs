@@ -654,9 +654,9 @@ namespace MagiaRuniczna
         internal static void PaintWood(GameObject go, Material donor)
         {
             if (go == null || NoGfx()) return;
-            // Unlike PaintWoodTile, there is no null check here. A null wood material is assigned
-            // as it is.
+            // As in PaintWoodTile, a null wood material leaves the renderers untouched.
             Material m = Wood(donor);
+            if (m == null) return;
             Renderer[] rends = go.GetComponentsInChildren<Renderer>(true);
             for (int i = 0; i < rends.Length; i++)
             {
