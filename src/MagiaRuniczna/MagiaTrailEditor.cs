@@ -344,11 +344,11 @@ namespace MagiaRuniczna
             List<TrailPt> raw = Live;
             Live = null;
             LiveVersion++;
-            if (!commit || raw == null || raw.Count < 2 || Minimap.instance == null) return;
+            if (!commit || raw == null || raw.Count < 1 || Minimap.instance == null) return;
             float wpu = WorldPerUnit(Minimap.instance);
             // A stroke shorter than 3 screen units counts as a click: it selects the closed area
             // under its end point and draws nothing.
-            if (TrailRules.Length(raw) < 3f * wpu) { PickArea(raw[raw.Count - 1]); return; }
+            if (raw.Count < 2 || TrailRules.Length(raw) < 3f * wpu) { PickArea(raw[raw.Count - 1]); return; }
             List<TrailPt> pts = TrailRules.Prepare(raw, wpu);
             if (pts.Count < 2) return;
             long me = MagiaTrailNet.Me();
