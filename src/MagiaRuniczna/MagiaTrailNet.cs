@@ -464,7 +464,7 @@ namespace MagiaRuniczna
                 FilePathUsed = path ?? "";
                 if (path == null) return;
 
-                List<TrailData> list; long fileUid; bool okMain = TryDecode(path, out list, out fileUid, out bool hasMain);
+                List<TrailData> list; long fileUid; bool hasMain = TryDecode(path, out list, out fileUid, out bool okMain);
                 // Plik innego świata: nie wczytuję go, odkładam kopię jako .inny.
                 if (hasMain && fileUid != 0 && ZNet.World != null && fileUid != ZNet.World.m_uid)
                 {
@@ -474,7 +474,7 @@ namespace MagiaRuniczna
                     hasMain = false;
                 }
                 List<TrailData> bak; long bakUid;
-                bool okBak = TryDecode(path + ".bak", out bak, out bakUid, out bool haveBak);
+                bool haveBak = TryDecode(path + ".bak", out bak, out bakUid, out bool okBak);
                 if (haveBak && bakUid != 0 && ZNet.World != null && bakUid != ZNet.World.m_uid) haveBak = false;
                 var pick = MagiaTrailFile4165Rules.PickLoad(okMain && hasMain, hasMain, okBak && haveBak, haveBak);
                 if (pick == MagiaTrailFile4165Rules.LoadPick.None)
