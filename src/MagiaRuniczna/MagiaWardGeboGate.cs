@@ -277,7 +277,7 @@ namespace MagiaRuniczna
                     MagiaLog.Throttled("gebo.ops.nack",
                         "Gebo818: paczka odrzucona (" + acceptedSum + "/" + _pendingExpected + ") – cofam zmiany gracza",
                         3f, LogLevel.Warning);
-                    RevertOpsForPlayer(_pendingOps);
+                    RevertOpsForPlayer(_pendingOps, s_open == null);
                 }
                 _pendingReq.Clear();
                 _pendingOps = null;
@@ -285,7 +285,7 @@ namespace MagiaRuniczna
                 _pendingUiStacks = 0;
                 try
                 {
-                    if (s_inv != null)
+                    if (s_inv != null && s_open == null)
                         s_inv.RemoveAll();
                 }
                 catch (Exception ex) { MagiaLog.Site("MagiaWardGeboGate.ClearInv", ex); }
@@ -323,7 +323,7 @@ namespace MagiaRuniczna
                     return;
                 if (accepted == 0)
                 {
-                    RevertOpsForPlayer(_pendingOps);
+                    RevertOpsForPlayer(_pendingOps, s_open == null);
                     _pendingReq.Clear();
                     _pendingOps = null;
                 }
@@ -333,7 +333,7 @@ namespace MagiaRuniczna
                     if (_pendingReq.Count == 0)
                     {
                         _pendingUiStacks = 0;
-                        try { if (s_inv != null) s_inv.RemoveAll(); }
+                        try { if (s_inv != null && s_open == null) s_inv.RemoveAll(); }
                         catch (Exception ex) { MagiaLog.Site("MagiaWardGeboGate.ClearInv", ex); }
                     }
                 }
@@ -342,8 +342,9 @@ namespace MagiaRuniczna
         }
 
         /// <summary>Cofa u gracza zmiany z paczki ops (lub null): dodatnie saldo prefabu wraca do plecaka
-        /// (albo na ziemię), ujemne jest z plecaka zdejmowane. Payload/jakość/wariant z ostatniej operacji 'P' danego prefabu.</summary>
-        void RevertOpsForPlayer(List<MagiaGeboOpJournalRules.Op> ops)
+        /// (albo na ziemię), ujemne jest z plecaka zdejmowane. Payload/jakość/wariant z ostatniej operacji 'P' danego prefabu.
+        /// clearUi = false (spóźniony ack przy ponownie otwartej skrzyni) zostawia otwarte UI w spokoju.</summary>
+        void RevertOpsForPlayer(List<MagiaGeboOpJournalRules.Op> ops, bool clearUi = true)
         {
             try
             {
@@ -409,7 +410,7 @@ namespace MagiaRuniczna
                 }
             }
             catch (Exception ex) { MagiaLog.Site("MagiaWardGeboGate.RevertOps", ex); }
-            try { if (s_inv != null) s_inv.RemoveAll(); }
+            try { if (s_inv != null && clearUi) s_inv.RemoveAll(); }
             catch (Exception ex) { MagiaLog.Site("MagiaWardGeboGate.ClearInv", ex); }
             _pendingUiStacks = 0;
         }
@@ -476,6 +477,9 @@ namespace MagiaRuniczna
                     s_open = null;
                     return;
                 }
+                // Ack przychodzi na bramę hosta skrzyni – tam trzymamy pending.
+                MagiaWardGeboGate pg = chestHost.GetComponent<MagiaWardGeboGate>();
+                if (pg == null) pg = this;
                 // Skan skrzyni na momencie zamkniecia UI (autorytatywna kopia gracza).
                 MagiaGeboOpJournalRules.Slot[] newSlots = new MagiaGeboOpJournalRules.Slot[3];
                 for (int i = 0; i < 3; i++) newSlots[i] = MagiaGeboOpJournalRules.Slot.Empty;
@@ -567,11 +571,11 @@ namespace MagiaRuniczna
                 ZPackage op = new ZPackage();
                 op.Write(_openRev);
                 op.Write(ops.Count);
-                _pendingReq.Clear();
+                pg._pendingReq.Clear();
                 for (int i = 0; i < ops.Count; i++)
                 {
                     MagiaGeboOpJournalRules.Op o = ops[i];
-                    _pendingReq.Add(o.ReqId);
+                    pg._pendingReq.Add(o.ReqId);
                     op.Write(o.ReqId);
                     op.Write((int)o.Kind);
                     op.Write(o.Slot);
@@ -581,9 +585,9 @@ namespace MagiaRuniczna
                     op.Write(Math.Max(0, o.Variant));
                     op.Write(o.Payload ?? "");
                 }
-                _pendingUiStacks = totalStack;
-                _pendingOps = ops;
-                _pendingExpected = MagiaGeboOpJournalRules.ExpectedSum(ops);
+                pg._pendingUiStacks = totalStack;
+                pg._pendingOps = ops;
+                pg._pendingExpected = MagiaGeboOpJournalRules.ExpectedSum(ops);
                 try
                 {
                     nv.InvokeRPC("MR_GeboOps", op);
@@ -593,8 +597,8 @@ namespace MagiaRuniczna
                     MagiaLog.Site("MagiaWardGeboGate.FlushOpsRpc", ex);
                     // RPC odpadł – cofamy do plecaka to, co do skrzyni nie dotarło.
                     RevertOpsForPlayer(ops);
-                    _pendingReq.Clear();
-                    _pendingOps = null;
+                    pg._pendingReq.Clear();
+                    pg._pendingOps = null;
                 }
             }
             catch (Exception ex) { MagiaLog.Site("MagiaWardGeboGate.Flush", ex); }
