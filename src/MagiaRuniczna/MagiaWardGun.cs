@@ -68,6 +68,7 @@ namespace MagiaRuniczna
         private Vector3 _naudizEye;
         private MagiaWardGunRules.Gun _naudizGun;
         private double _naudizNow;
+        private long _naudizPeer;
 
         private float _buffer625, _pending625, _sendAt625, _pendingRate625;
         private long _seq625, _sentOwner625;
@@ -1085,6 +1086,7 @@ namespace MagiaRuniczna
             {
                 try
                 {
+                    _naudizPeer = vnv.GetZDO().GetOwner();
                     vnv.InvokeRPC(RpcNaudizStrike, 8f, wardZdo.m_uid.UserID, (long)wardZdo.m_uid.ID);
                 }
                 catch (Exception e) { MagiaLog.Site("MagiaWardGun.StealLife.rpc", e); }
@@ -1098,6 +1100,8 @@ namespace MagiaRuniczna
                 if (_nv == null || !_nv.IsOwner()) return;
                 if (GunRune != 17) return;
                 if (!MagiaTx.Finite(dealt) || dealt < 0f || dealt > 100f) return;
+                if (_naudizGun == null || _naudizPeer == 0L || uid != _naudizPeer) return;
+                _naudizPeer = 0L;
                 CompleteNaudiz(dealt);
             }
             catch (Exception e) { MagiaLog.Site("MagiaWardGun.RPC_NaudizDealt", e); }
