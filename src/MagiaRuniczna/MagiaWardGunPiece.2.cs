@@ -152,6 +152,10 @@ namespace MagiaRuniczna
                 // Updating s_pendingAt here also restarts the message throttle.
                 s_pendingRune = rune;
                 s_pendingAt = Time.time;
+                // Static handoff to the Awake of the piece spawned inside TryPlacePiece; the host
+                // accepts it only within 5 s.
+                MagiaWardGunPieceHost.PendingRune = rune;
+                MagiaWardGunPieceHost.PendingAt = Time.time;
                 return true;
             }
             catch (Exception ex) { MagiaLog.Site("MagiaWardGunPiece.TryPlacePre", ex); return true; }
@@ -163,11 +167,10 @@ namespace MagiaRuniczna
             {
                 // Cleared on failure too, so a rune from a refused attempt cannot reach a later
                 // placement.
-                if (!__result || s_pendingRune < 0) { s_pendingRune = -1; return; }
-                // Static handoff to the Awake of the piece that was just spawned; the host accepts
-                // it only within 5 s.
-                MagiaWardGunPieceHost.PendingRune = s_pendingRune;
-                MagiaWardGunPieceHost.PendingAt = Time.time;
+                if (!__result || s_pendingRune < 0) { s_pendingRune = -1; MagiaWardGunPieceHost.PendingRune = -1; return; }
+                // The handoff was set in TryPlacePre, before the spawn; whatever Awake did not
+                // consume is cleared so it cannot reach a later ward.
+                MagiaWardGunPieceHost.PendingRune = -1;
                 s_pendingRune = -1;
             }
             catch (Exception ex) { MagiaLog.Site("MagiaWardGunPiece.TryPlacePost", ex); }
