@@ -69,9 +69,10 @@ namespace MagiaRuniczna
             // While a placement is still being consumed, further uses are ignored until LateUpdate
             // clears the flag.
             if (router._consume) return false;
-            // Captures the original shared data only once per item, so a repeated use does not
-            // snapshot the Tool state it set itself.
-            if (!router._sharedSnap.Captured || router._sharedItem != item)
+            // Captures the original shared data only once per shared data, so a repeated use does
+            // not snapshot the Tool state it set itself.
+            if (router._sharedSnap.Captured && router._sharedItem.m_shared != item.m_shared) router.RestoreShared();
+            if (!router._sharedSnap.Captured)
             {
                 router._sharedSnap = MagiaWardStoneSharedRules.Capture((int)item.m_shared.m_itemType, item.m_shared.m_buildPieces);
                 router._sharedItem = item;
@@ -127,7 +128,8 @@ namespace MagiaRuniczna
             {
                 // Restores the shared data once the stone stops being the selected tool, for
                 // example after unequipping.
-                if (_sharedSnap.Captured && (_selected == null || !StillTool(_selected)))
+                if (_sharedSnap.Captured && (_selected == null || !StillTool(_selected)
+                    || (_player != null && !_player.IsItemEquiped(_selected))))
                     RestoreShared();
                 return;
             }
