@@ -149,6 +149,19 @@ namespace MagiaRuniczna
             MagiaWildSign934Rules.CooldownUntil(z.GetLong("mr_ws_cd934", 0L),
                 z.GetFloat("mr_ws_cd", 0f));
 
+        // promień nominalny prosto z ZDO (jak w BuildVisual)
+        private float NominalRadius(ZDO z) =>
+            Mathf.Clamp(z.GetFloat("mr_ws_r", 4f), 3f, Big ? 20f : 7f);
+
+        // bieżący promień: z widoku, a bez zbudowanego widoku (np. serwer dedykowany) z ZDO,
+        // dla dużego znaku zmniejszony wg żywych run
+        private float LiveRadius(ZDO z)
+        {
+            if (_built) return _radius;
+            float r = NominalRadius(z);
+            return Big ? MagiaWildSignRules.BigRadius(r, MagiaWildSignRules.Alive(z.GetInt("mr_ws_maska", 15))) : r;
+        }
+
         /// <summary>
         /// First this looks for a loaded Player whose view is owned by the sender. If none is
         /// found, it uses the peer's character ZDO position, which still works when that player's
@@ -189,18 +202,19 @@ namespace MagiaRuniczna
                 // another player finds the cooldown set and is ignored.
                 if (!MagiaWildSignRules.Armed(z.GetBool("mr_ws_dead", false), Now,
                         CooldownUntil(z))) return; // już zapłonął (ktoś inny był bliżej)
-                if (!SenderNear(sender, _radius + 6f)) return;
+                float r = LiveRadius(z);
+                if (!SenderNear(sender, r + 6f)) return;
                 // The cooldown end is written both as ms in a long and as seconds in a float.
                 // CooldownUntil reads either. For example, Now = 1000 s gives 1600 s, stored as
                 // 1600000 ms.
                 z.Set("mr_ws_cd934", MagiaWildSign934Rules.ToMs(Now + 600d));
                 z.Set("mr_ws_cd", (float)(Now + 600d)); // 600 s czasu świata
                 z.Set("mr_ws_last934", MagiaWildSign934Rules.ToMs(Now)); // czas ostatniego zapłonu (ms)
-                MagiaRunicznaPlugin.Log?.LogInfo("Dzikie znaki 934: znak „" + MagiaWildSignRules.KindName(_kind) + "” uruchomiony (właściciel ZDO), przygaszony do " + (Now + 600d).ToString("0") + " s czasu świata");
+                MagiaRunicznaPlugin.Log?.LogInfo("Dzikie znaki 934: znak „" + MagiaWildSignRules.KindName(Kind) + "” uruchomiony (właściciel ZDO), przygaszony do " + (Now + 600d).ToString("0") + " s czasu świata");
                 Player from = PlayerBySender(sender);
                 // The owner runs the effect with the authoritative flag true. Everyone else
                 // replays it through MR_WS_Play.
-                MagiaWildEffects.Fire(_kind, from, transform.position, _radius, true);
+                MagiaWildEffects.Fire(Kind, from, transform.position, r, true);
                 _nv.InvokeRPC(ZNetView.Everybody, "MR_WS_Play");
             }
             catch (Exception ex) { MagiaLog.Site("MagiaWildSign.RPC_Fire", ex); }
@@ -243,7 +257,7 @@ namespace MagiaRuniczna
                 if (!_nv.IsValid() || !_nv.IsOwner()) return;
                 ZDO z = _nv.GetZDO();
                 if (z.GetBool("mr_ws_dead", false)) return;
-                if (!SenderNear(sender, 16f + _radius)) return;
+                if (!SenderNear(sender, 16f + LiveRadius(z))) return;
                 // A stored reward count means a drop already happened. The sign is only marked
                 // dead here, so a repeat dispel never spawns a second drop.
                 if (z.GetInt(ZRewardN, 0) > 0)
@@ -266,7 +280,7 @@ namespace MagiaRuniczna
                 // Only the sender receives Granted. Other players see the dead flag through the
                 // ZDO but get no message.
                 _nv.InvokeRPC(sender, "MR_WS_Granted");
-                MagiaRunicznaPlugin.Log?.LogInfo("Dzikie znaki (0.40.856): znak „" + MagiaWildSignRules.KindName(_kind) + "” rozbrojony Redukcją, esencja " + n);
+                MagiaRunicznaPlugin.Log?.LogInfo("Dzikie znaki (0.40.856): znak „" + MagiaWildSignRules.KindName(Kind) + "” rozbrojony Redukcją, esencja " + n);
             }
             catch (Exception ex) { MagiaLog.Site("MagiaWildSign.RPC_Dispel", ex); }
         }
@@ -283,7 +297,7 @@ namespace MagiaRuniczna
                 if (z.GetBool("mr_ws_dead", false)) return;
                 // The range uses _baseR, not _radius. A big sign's radius shrinks as runes die,
                 // and this keeps the reach from tightening.
-                if (!SenderNear(sender, 16f + _baseR)) return;
+                if (!SenderNear(sender, 16f + (_built ? _baseR : NominalRadius(z)))) return;
                 // Bit k is rune k at k·90°. Starting from the default 15 (all four runes),
                 // breaking k = 2 leaves 15 & ~4 = 11.
                 int m = z.GetInt("mr_ws_maska", 15) & ~(1 << k);
@@ -300,7 +314,7 @@ namespace MagiaRuniczna
         private bool TryCommitReward(out int n)
         {
             n = 1 + Mathf.FloorToInt(UnityEngine.Random.value * 3f);
-            if (_big) n *= 4;
+            if (Big) n *= 4;
             GameObject prefab = ZNetScene.instance != null
                 ? ZNetScene.instance.GetPrefab("MagiaRuniczna_Esencja") : null;
             if (prefab == null) return false;
