@@ -495,8 +495,8 @@ namespace MagiaRuniczna
             float rin = (float)Math.Sqrt(1.93f * 1.93f - hw * hw);
             float rou = (float)Math.Sqrt(2.47f * 2.47f - hw * hw);
             Quad(verts, tris,
-                new float[] { -hw, 0f, rin }, new float[] { -hw, 0f, rou },
-                new float[] { -hw, dh, rou }, new float[] { -hw, dh, rin }, 1f, 0f, 0f, 2, 1);
+                new float[] { -hw, 0f, rin }, new float[] { -hw, dh, rin },
+                new float[] { -hw, dh, rou }, new float[] { -hw, 0f, rou }, 1f, 0f, 0f, 2, 1);
             Quad(verts, tris,
                 new float[] { hw, 0f, rin }, new float[] { hw, 0f, rou },
                 new float[] { hw, dh, rou }, new float[] { hw, dh, rin }, -1f, 0f, 0f, 2, 1);
