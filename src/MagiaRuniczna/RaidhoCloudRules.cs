@@ -58,12 +58,12 @@ namespace MagiaRuniczna
       if (!Finite(carried) || !Finite(limit) || !Finite(per100Under) || !Finite(underCap) || !Finite(per100Over))
         return 0f;
       carried = Math.Max(0f, carried);
+      float under = Math.Max(0f, Math.Min(Math.Max(0f, underCap), Math.Max(0f, per100Under) * (Math.Min(carried, limit) / 100f)));
       if (carried <= limit)
-        return Math.Max(0f, Math.Min(Math.Max(0f, underCap), Math.Max(0f, per100Under) * (carried / 100f)));
-      // Over the limit only the excess counts, at 20% per 100 kg with no cap, and the under-limit
-      // part is dropped; for example 600 kg with limit 300 gives 0.6. This value can be lower than
-      // the 0.15 at exactly 300 kg.
-      return Math.Max(0f, per100Over) * ((carried - limit) / 100f);
+        return under;
+      // Over the limit the excess adds 20% per 100 kg with no cap on top of the under-limit
+      // part at the limit; for example 600 kg with limit 300 gives 0.15 + 0.6 = 0.75.
+      return under + Math.Max(0f, per100Over) * ((carried - limit) / 100f);
     }
 
     /// <summary>Mnożnik prędkości: 1 − kara ciężaru (podłoga minFrac), × Shift.</summary>
@@ -82,7 +82,7 @@ namespace MagiaRuniczna
       float speedFrac = Math.Max(0f, 1f - penalty);
       float mul = wMul * speedFrac;
       // The minFrac floor is applied after the Shift multiplier; for example 3000 kg with limit
-      // 300 gives a penalty of 5.4 and speed clamps to 0.2 even with Shift.
+      // 300 gives a penalty of 5.55 and speed clamps to 0.2 even with Shift.
       return Math.Max(minFrac, mul);
     }
 
@@ -480,7 +480,7 @@ namespace MagiaRuniczna
       if (Math.Abs(WeightPenalty(200f, 400f, DefPer100Under, DefUnderCap, DefPer100Over) - 0.10f) > 1e-5f) { detail = "200 kg pod limitem = −10%"; return false; }
       if (Math.Abs(WeightPenalty(500f, 600f, DefPer100Under, DefUnderCap, DefPer100Over) - 0.25f) > 1e-5f) { detail = "500 kg pod limitem, cap −25%"; return false; }
       if (Math.Abs(WeightPenalty(300f, 300f, DefPer100Under, DefUnderCap, DefPer100Over) - 0.15f) > 1e-5f) { detail = "na limicie 300 kg = −15% (jeszcze pod/równe)"; return false; }
-      if (Math.Abs(WeightPenalty(600f, 300f, DefPer100Under, DefUnderCap, DefPer100Over) - 0.6f) > 1e-5f) { detail = "300 nad limitem = −60%"; return false; }
+      if (Math.Abs(WeightPenalty(600f, 300f, DefPer100Under, DefUnderCap, DefPer100Over) - 0.75f) > 1e-5f) { detail = "300 nad limitem = −15% −60%"; return false; }
       if (Math.Abs(SpeedMul(0f, 300, false, DefShiftMul, DefPer100Under, DefUnderCap, DefPer100Over, DefMinFrac) - 1f) > 1e-5f) { detail = "pusty = 100%"; return false; }
       if (Math.Abs(SpeedMul(0f, 300, true, DefShiftMul, DefPer100Under, DefUnderCap, DefPer100Over, DefMinFrac) - DefShiftMul) > 1e-5f) { detail = "Shift ×1,6"; return false; }
       if (Math.Abs(Speed(DefSpeed, 0.8f) - 16f) > 1e-5f) { detail = "20 m/s × 0,8"; return false; }
