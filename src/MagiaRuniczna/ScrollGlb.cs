@@ -314,7 +314,7 @@ namespace MagiaRuniczna
             for (int i = 0; i < t; i++) order[i] = i;
             Array.Sort(order, (a, b) => Lum(tcol, a).CompareTo(Lum(tcol, b)));
             var cent = new float[k * 3];
-            for (int i = 0; i < k; i++)
+            for (int i = 0; i < k && t > 0; i++)
             {
                 // Seeds sit at the middle of k equal slices of the brightness order, e.g. t=10,
                 // k=4 picks ranks 1, 3, 6, 8.
