@@ -639,6 +639,7 @@ namespace RuneOfAlgiz
 
             // Reset every frame, so SuppressBlock only holds while a minion is actually aimed at.
             s_aimedOwnedMinion = false;
+            if (s_swallowRmb && !ZInput.GetButton("Block") && !ZInput.GetButton("JoyBlock")) s_swallowRmb = false;
             // Uses the non-short-circuit & between the two bools; the result is the same as &&.
             if (hasMinions & playerOK && !_charging)
             {

@@ -589,6 +589,9 @@ namespace RuneOfDanceMacabre
                 TryCommandAttack(p, rune != null);
 
             s_aimedOwnedMinion = false;
+            // Released RMB clears the swallow here too, since TryDismiss no longer runs once the
+            // last summon is gone.
+            if (s_swallowRmb && !ZInput.GetButton("Block") && !ZInput.GetButton("JoyBlock")) s_swallowRmb = false;
             // Aiming at one's own summon and dismissing it are skipped while charging, so
             // right-click during a charge stays a cancel.
             if (holdsMinions && takesInput && !_charging)
