@@ -62,6 +62,7 @@ namespace RuneOfAlgiz
             if (s_clips.TryGetValue(k, out c) && c != null) return c;
             c = Synthesize(k);
             s_clips[k] = c;
+            s_source[k] = "syntezowany";
             return c;
         }
 

@@ -64,6 +64,7 @@ namespace RuneOfFehu
             if (s_clips.TryGetValue(k, out c) && c != null) return c;
             c = Synthesize(k);
             s_clips[k] = c;
+            s_source[k] = "syntezowany";
             return c;
         }
 

@@ -134,7 +134,9 @@ namespace RuneOfHealing
             Init();
             // Also covers a null clip or a Get before the world is up (Init returned early): a
             // fresh clip is synthesized and stored.
-            return s_clips.TryGetValue(k, out var c) && c != null ? c : (s_clips[k] = Synthesize(k));
+            if (s_clips.TryGetValue(k, out var c) && c != null) return c;
+            s_source[k] = "syntezowany";
+            return s_clips[k] = Synthesize(k);
         }
 
         /// <summary>

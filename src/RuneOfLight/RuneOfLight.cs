@@ -88,6 +88,7 @@ namespace RuneOfLight {
 
             value = Synthesize(k);
             s_clips[k] = value;
+            s_source[k] = "syntezowany";
             return value;
         }
 

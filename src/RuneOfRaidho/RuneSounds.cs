@@ -181,6 +181,7 @@ internal static class RuneSounds
         if (s_clips.TryGetValue(k, out var c) && c != null) return c;
         c = Synthesize(k);
         s_clips[k] = c;
+        s_source[k] = "syntezowany";
         return c;
     }
 
