@@ -125,7 +125,12 @@ namespace RuneOfAnsuz
                 if (sec > capS + 0.5f)
                 {
                     sec = capS;
-                    if (sec > 0.2f) Start(p, GuessLevel(p), sec); else Clear(p);
+                    if (sec > 0.2f)
+                    {
+                        p.m_customData[Key] = (NowUnix() + sec).ToString(CultureInfo.InvariantCulture);
+                        p.m_customData.Remove(LegacyKey);
+                    }
+                    else Clear(p);
                 }
                 return sec;
             }
