@@ -444,8 +444,8 @@ namespace RuneOfAnsuz
                 MagiaEnergy.BurdenRelease(BurdenId);
             }
             _eihwazTravelBond = false;
-            try { AnsuzMark.ClearAll(); } catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#1", ex); }
-            try { AnsuzStealth.ForceEnd(); } catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#2", ex); }
+            try { if (_player == Player.m_localPlayer) AnsuzMark.ClearAll(); } catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#1", ex); }
+            try { if (_player == Player.m_localPlayer) AnsuzStealth.ForceEnd(); } catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#2", ex); }
             _descending = false;
             try { RuneOfAnsuzPlugin.Log.LogInfo("Ansuz: revert reason=" + reason); }
             catch (Exception ex) { MagiaLog.Site("AnsuzFlight.ExitFlight#3", ex); }
