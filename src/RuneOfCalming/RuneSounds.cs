@@ -137,9 +137,9 @@ namespace RuneOfCalming
 
             // Every Kind ends up with a clip, so the s_source lookup below cannot miss.
             foreach (Kind k in Enum.GetValues(typeof(Kind)))
-                if (!s_clips.ContainsKey(k))
+                if (!s_source.ContainsKey(k))
                 {
-                    s_clips[k] = Synthesize(k);
+                    if (!s_clips.ContainsKey(k)) s_clips[k] = Synthesize(k);
                     s_source[k] = "syntezowany";
                 }
             foreach (Kind k in Enum.GetValues(typeof(Kind)))
