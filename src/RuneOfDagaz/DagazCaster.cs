@@ -385,7 +385,7 @@ namespace RuneOfDagaz
             // The cleanse costs a fixed 20 before the belt multiplier; the dome cost comes from
             // config.
             float c = dome ? (RuneOfDagazPlugin.PlaceEitr != null ? RuneOfDagazPlugin.PlaceEitr.Value : 40f) : 20f;
-            try { c *= MagiaBeltPas684.DagazCleanseCostMul(); } catch (Exception ex) { MagiaLog.Site("Dagaz.CostPas", ex); }
+            try { if (!dome) c *= MagiaBeltPas684.DagazCleanseCostMul(); } catch (Exception ex) { MagiaLog.Site("Dagaz.CostPas", ex); }
             return c;
         }
         internal static void Begin() { E = 0f; }
