@@ -59,8 +59,12 @@ namespace RuneOfDagaz
                 float baseDensity = Mathf.Approximately(density, _written) && _base >= 0f ? _base : density;
                 _base = baseDensity;
                 float next = DagazFogRules.Apply(baseDensity * _factor, _cap);
-                // Nic nie ogranicza mgły: brak zapisu.
-                if (next >= baseDensity * 0.999f) { _written = -1f; return; }
+                // Nic nie ogranicza mgły: po własnym zapisie przywracamy bazę, poza tym brak zapisu.
+                if (next >= baseDensity * 0.999f)
+                {
+                    if (_written >= 0f && Mathf.Approximately(density, _written)) RenderSettings.fogDensity = baseDensity;
+                    _written = -1f; return;
+                }
                 _written = next;
                 RenderSettings.fogDensity = _written;
             }
