@@ -115,7 +115,7 @@ internal static class MinionPackAI
         try
         {
             if (c.GetFaction() == Character.Faction.AnimalsVeg)
-                return true;
+                return IsAnimalHostileToPack(c, ownerPid);
         }
         catch (Exception ex) { MagiaRuniczna.MagiaLog.Site("MinionPackAI.IsValidHostile#2", ex); }
         return true;

@@ -121,7 +121,7 @@ namespace RuneOfDanceMacabre
             }
             try
             {
-                if (c.GetFaction() == Character.Faction.AnimalsVeg) { return true; }
+                if (c.GetFaction() == Character.Faction.AnimalsVeg) { return IsAnimalHostileToPack(c, ownerPid); }
             }
             catch (Exception e)
             {
