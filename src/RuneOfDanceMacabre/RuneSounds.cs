@@ -136,6 +136,7 @@ namespace RuneOfDanceMacabre
             foreach (Kind k in Enum.GetValues(typeof(Kind)))
             {
                 if (!s_clips.ContainsKey(k)) { s_clips[k] = Synthesize(k); s_source[k] = "syntezowany"; }
+                else if (!s_source.ContainsKey(k)) s_source[k] = "syntezowany";
                 RuneOfDanceMacabrePlugin.Log.LogInfo($"Dźwięk {k}: {s_source[k]}");
             }
         }
