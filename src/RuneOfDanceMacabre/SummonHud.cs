@@ -49,6 +49,7 @@ namespace RuneOfDanceMacabre
             _root.SetActive(true);
             _selectedText.text = "";
             _wheelText.text = "";
+            _lastKind = (SummonKind)(-1);
             RefreshReserveStrip();
             _alpha = Mathf.MoveTowards(_alpha, 1f, Time.unscaledDeltaTime * 6f);
             _cg.alpha = _alpha;
