@@ -97,7 +97,7 @@ namespace RuneOfEhwaz
             }
             // A channel can start on the same frame the previous one ended, as long as left mouse
             // is still held on a fresh target.
-            if (!_channel && lmb && look != null && look.GetComponent<EhwazBond>() == null)
+            if (!_channel && lmb && !rmb && look != null && look.GetComponent<EhwazBond>() == null)
                 TryStart(p, look);
             // Empty sky: a blast of raw eitr forward. Edge-detected press so a held mouse button
             // does not turn into continuous fire. `Drawing` suppresses it while a glyph stroke is
