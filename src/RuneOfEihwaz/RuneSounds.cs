@@ -128,6 +128,7 @@ namespace RuneOfEihwaz
             foreach (Kind k in Enum.GetValues(typeof(Kind)))
             {
                 if (!s_clips.ContainsKey(k)) { s_clips[k] = Synthesize(k); s_source[k] = "syntezowany"; }
+                else if (!s_source.ContainsKey(k)) s_source[k] = "syntezowany";
                 RuneOfEihwazPlugin.Log.LogInfo($"Dźwięk {k}: {s_source[k]}");
             }
         }
