@@ -266,7 +266,7 @@ namespace RuneOfFehu
                         SetFuelSafe(__instance, volume);
                         int idp = __instance.GetInstanceID();
                         s_virtualFuel.TryGetValue(idp, out float prev);
-                        s_virtualFuel[idp] = prev + volume;
+                        s_virtualFuel[idp] = volume;
                         // The baseline becomes the granted volume, so the postfix measures burn
                         // against fuel that includes the virtual coal.
                         s_fuelBefore[idp] = volume;
