@@ -190,10 +190,13 @@ namespace RuneOfIngwaz
             return false;
         }
 
+        private static Piece s_dungeonPiece;
+        private static bool s_dungeonWas;
+
         /// <summary>
         /// Runs before the game checks the ghost. It marks the ghost's Piece as allowed in dungeons
         /// so that the dungeon check passes inside a shielding zone. The flag is set on the ghost
-        /// instance and is not cleared here.
+        /// instance and GhostPostfix puts its old value back.
         /// </summary>
         private static void GhostPrefix(Player __instance)
         {
@@ -217,6 +220,11 @@ namespace RuneOfIngwaz
                 Piece piece = ghost.GetComponent<Piece>();
                 if (piece != null)
                 {
+                    if (s_dungeonPiece == null)
+                    {
+                        s_dungeonPiece = piece;
+                        s_dungeonWas = piece.m_allowedInDungeons;
+                    }
                     piece.m_allowedInDungeons = true;
                 }
             }
@@ -230,6 +238,12 @@ namespace RuneOfIngwaz
         {
             try
             {
+                Piece flagged = s_dungeonPiece;
+                s_dungeonPiece = null;
+                if (flagged != null)
+                {
+                    flagged.m_allowedInDungeons = s_dungeonWas;
+                }
                 if (__instance == null || __instance != Player.m_localPlayer || s_status == null || s_ghost == null)
                 {
                     return;
@@ -575,7 +589,10 @@ namespace RuneOfIngwaz
                         where = localPlayer.transform.position;
                     }
                 }
-                if (piece == null || !OnlyPlainWood(piece))
+                // The game pays from the selected prefab's requirements, the ghost holds copies of
+                // them; a crafting recipe's requirement is in neither and keeps its price.
+                if (piece == null || !OnlyPlainWood(piece)
+                    || !HasRequirement(piece, __instance) && !HasRequirement(localPlayer.GetSelectedPiece(), __instance))
                 {
                     return;
                 }
@@ -589,6 +606,11 @@ namespace RuneOfIngwaz
             {
                 MagiaRuniczna.MagiaLog.Site("RuneOfIngwaz/IngwazBuild.WoodPostfix#1", e);
             }
+        }
+
+        private static bool HasRequirement(Piece piece, Piece.Requirement req)
+        {
+            return piece != null && piece.m_resources != null && Array.IndexOf(piece.m_resources, req) >= 0;
         }
 
         private static Piece SelectedPiece(Player player)
