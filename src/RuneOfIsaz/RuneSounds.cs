@@ -110,6 +110,7 @@ internal static class RuneSounds
             // happens to every kind when UseGameSounds is off or the prefab cache could not be
             // read.
             if (!s_clips.ContainsKey(k)) { s_clips[k] = Synthesize(k); s_source[k] = "syntezowany"; }
+            else if (!s_source.ContainsKey(k)) s_source[k] = "syntezowany";
             RuneOfIsazPlugin.Log.LogInfo(string.Format("Dźwięk {0}: {1}", k, s_source[k]));
         }
     }
