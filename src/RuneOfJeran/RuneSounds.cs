@@ -115,6 +115,7 @@ internal static class RuneSounds
             // Every Kind ends up with both a clip and a source label, so the log line that follows
             // never looks up a missing key.
             if (!s_clips.ContainsKey(k)) { s_clips[k] = Synthesize(k); s_source[k] = "syntezowany"; }
+            else if (!s_source.ContainsKey(k)) s_source[k] = "syntezowany";
             RuneOfJeranPlugin.Log.LogInfo($"Dźwięk {k}: {s_source[k]}");
         }
     }
