@@ -133,6 +133,10 @@ namespace RuneOfKenaz
                 {
                     if (_nview != null && _nview.IsValid())
                     {
+                        // The world clock's birth (CircleLifetime) comes first: ZBorn is the
+                        // session's Time.unscaledTime, which starts again with every session.
+                        long ms = _nview.GetZDO().GetLong(CircleLifetime.ZBornMs, 0L);
+                        if (ms > 0L) return ms / 1000f;
                         float b = _nview.GetZDO().GetFloat(ZBorn, -1f);
                         if (b >= 0f) return b;
                     }
@@ -621,7 +625,7 @@ void Awake()
             zdo.Set(ZLevel, level);
             zdo.Set(ZPoured, Mathf.Max(0f, initialPool));
             zdo.Set(ZDispelled, false);
-            // ZBorn is read by BornStamp to order circles for the cap.
+            // ZBorn is BornStamp's fallback for ordering circles for the cap, after CircleLifetime's birth.
             zdo.Set(ZBorn, Time.unscaledTime);
             CircleLifetime.EnsureBorn(zdo, true);
             // The owner id is written only when a local player exists; otherwise it stays 0 in the

@@ -72,6 +72,10 @@ namespace RuneOfThurisaz
                 {
                     if (_nview != null && _nview.IsValid())
                     {
+                        // The world clock's birth (CircleLifetime) comes first: ZBorn is the
+                        // session's Time.unscaledTime, which starts again with every session.
+                        long ms = _nview.GetZDO().GetLong(MagiaRuniczna.CircleLifetime.ZBornMs, 0L);
+                        if (ms > 0L) return ms / 1000f;
                         float s = _nview.GetZDO().GetFloat(ZBorn, -1f);
                         if (s >= 0f) return s;
                     }
