@@ -129,8 +129,8 @@ namespace RuneOfDagaz
             else DagazWheelBlock.Consume = false;
 
             // Refilling an aimed dome takes priority over starting or continuing a cast this
-            // frame.
-            if (useHeld && aimed != null) { Pour(player, aimed); return; }
+            // frame, but not over ending a hold whose button was let go.
+            if (useHeld && aimed != null && !(_holding && !wheelHeld)) { Pour(player, aimed); return; }
 
             // Cleared on every frame without a pour, so a new E press can pulse the dome again.
             _pulsed = false;

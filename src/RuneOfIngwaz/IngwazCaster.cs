@@ -93,7 +93,7 @@ namespace RuneOfIngwaz
                 }
             }
             else IngwazWheelBlock.Consume = false;
-            if (usePressed && aimed != null) { Pour(p, aimed); HidePreview(); return; }
+            if (usePressed && aimed != null && !(_holding && !lmb)) { Pour(p, aimed); HidePreview(); return; }
             ShowPool(aimed);
             if (lmbDown)
             {

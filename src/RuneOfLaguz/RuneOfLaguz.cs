@@ -133,7 +133,7 @@ namespace RuneOfLaguz
                 }
             }
             LaguzZone pourZone;
-            if (useHeld && TryAimZone(player, out pourZone) && pourZone != null)
+            if (useHeld && !(_holding && !castHeld) && TryAimZone(player, out pourZone) && pourZone != null)
             {
                 Pour(player, pourZone);
                 return;
