@@ -143,7 +143,7 @@ namespace RuneOfLight
                 {
                     // A nearer non-character surface overrides an earlier victim. The point is
                     // lifted 0.4 m along the normal so the light sits off the surface.
-                    victim = null; wall = true; wallPoint = h.point + h.normal * 0.4f; best = h.distance;
+                    victim = null; wall = true; wallPoint = (h.distance <= 0f && h.point == Vector3.zero ? transform.position : h.point) + h.normal * 0.4f; best = h.distance;
                 }
             }
             if (victim != null)
