@@ -120,9 +120,9 @@ namespace RuneOfMannaz
             // this point.
             foreach (Kind k in (Kind[])Enum.GetValues(typeof(Kind)))
             {
-                if (!s_clips.ContainsKey(k))
+                if (!s_source.ContainsKey(k))
                 {
-                    s_clips[k] = Synthesize(k);
+                    if (!s_clips.ContainsKey(k)) s_clips[k] = Synthesize(k);
                     s_source[k] = "syntezowany";
                 }
                 RuneOfMannazPlugin.Log.LogInfo(string.Format("Dźwięk {0}: {1}", k, s_source[k]));
