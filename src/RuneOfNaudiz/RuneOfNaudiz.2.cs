@@ -225,7 +225,7 @@ namespace RuneOfNaudiz
                     s_source[k] = "syntezowany";
                 }
 
-                RuneOfNaudizPlugin.Log.LogInfo($"Dźwięk {k}: {s_source[k]}");
+                RuneOfNaudizPlugin.Log.LogInfo($"Dźwięk {k}: {(s_source.TryGetValue(k, out var src) ? src : "syntezowany")}");
             }
         }
 
