@@ -276,6 +276,7 @@ namespace RuneOfPertho
             // duration.
             if (_held + 0.02f < dur) return;
 
+            _flowRefused = true;    // button still held; one cast per press
             StopChannel();
             if (_modeAtStart == 1) FinishSign(p); else FinishReanim(p);
         }

@@ -241,6 +241,8 @@ public class PerthoCaster : MonoBehaviour
         // The 0.02 s slack lets a hold that lands a frame short of the prep time still complete,
         // instead of waiting one more frame.
         if (_held + 0.02f < needed) return;
+        // After completing, the held button must be released before another channel can start.
+        _flowRefused = true;
         StopChannel();
         if (_modeAtStart == 1) FinishSign(p);
         else FinishGrave(p);
