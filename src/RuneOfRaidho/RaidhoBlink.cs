@@ -101,7 +101,7 @@ namespace RuneOfRaidho
             _pressing = false;
             _cancelled = true;
             _prevHeld = false;
-            if (_flight != null) _flight.Stop();
+            if (_flight != null) { _flight.Stop(); _flight = null; }
             if (RaidhoCloudFlight.Flying && RaidhoCloudFlight.Local != null) RaidhoCloudFlight.Local.Release("cancel");
             _marker.Hide();
             try { MagiaHintHud.Clear("Raidho.blink"); }
@@ -360,9 +360,8 @@ namespace RuneOfRaidho
                     else
                     {
                         bool fire = _flowMode && cost > 0f;
-                        if (fire) _flow.Fire();
-                        if (DoBlink(p, fire)) ui.Cast();
-                        else ui.Cancel();
+                        if (DoBlink(p, fire)) { if (fire) _flow.Fire(); ui.Cast(); }
+                        else { _flow.Abort("brak celu mignięcia"); ui.Cancel(); }
                     }
                 }
             }
