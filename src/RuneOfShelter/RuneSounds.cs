@@ -134,7 +134,9 @@ namespace RuneOfShelter
                     s_clips[k] = Synthesize(k);
                     s_source[k] = "syntezowany";
                 }
-                RuneOfShelterPlugin.Log.LogInfo($"Dźwięk {k}: {s_source[k]}");
+                string label;
+                if (!s_source.TryGetValue(k, out label)) label = "syntezowany";
+                RuneOfShelterPlugin.Log.LogInfo($"Dźwięk {k}: {label}");
             }
         }
 
