@@ -49,8 +49,6 @@ internal class MagiaSurfaceRing
 
 	private readonly Vector3[] _pts = new Vector3[56];
 
-	private static readonly RaycastHit[] s_hits = new RaycastHit[1];
-
 	/// <summary>
 	/// A NaN x means no projected centre is cached. Every other display mode sets this, so that a
 	/// later Show re-projects.
@@ -535,8 +533,8 @@ internal class MagiaSurfaceRing
 
 	/// <summary>
 	/// Drapes the ring over whatever lies below it. The ring is cut into 56 points around the
-	/// centre, and one ray is cast straight down at each point. A result of 0 from RaycastNonAlloc
-	/// is read as a miss.
+	/// centre, and one ray is cast straight down at each point; the nearest surface it meets is
+	/// the one used.
 	/// </summary>
 	private void Project(Vector3 center, float radius)
 	{
@@ -563,9 +561,9 @@ internal class MagiaSurfaceRing
 			float num6 = center.x + Mathf.Cos(num5) * radius;
 			float num7 = center.z + Mathf.Sin(num5) * radius;
 			Vector3 vector;
-			if (Physics.RaycastNonAlloc(new Vector3(num6, num, num7), Vector3.down, s_hits, num2, s_mask, QueryTriggerInteraction.Ignore) > 0)
+			if (Physics.Raycast(new Vector3(num6, num, num7), Vector3.down, out var floor, num2, s_mask, QueryTriggerInteraction.Ignore))
 			{
-				vector = s_hits[0].point + s_hits[0].normal * 0.06f;
+				vector = floor.point + floor.normal * 0.06f;
 				num4 = vector.y;
 			}
 			else

@@ -15,11 +15,6 @@ namespace RuneOfShelter
         /// </summary>
         private const int Points = 56;
         private static readonly Color Gold = new Color(1f, 0.82f, 0.48f, 1f);
-        /// <summary>
-        /// One slot is enough because only the first floor hit is used; reused across all rings, so
-        /// calls must not overlap.
-        /// </summary>
-        private static readonly RaycastHit[] s_hits = new RaycastHit[1];   // bez alokacji na raycast podłogi
         private const float FadeSeconds = 0.28f;
         /// Lekko nad podłogą, żeby Z-fight nie mrugał.
         private const float Lift = 0.06f;
@@ -117,8 +112,8 @@ namespace RuneOfShelter
             else
             {
                 // 0.0025 is 0.05 squared: a 5 cm move or a 4 cm radius change counts as a change.
-                bool changed = float.IsNaN(_lastCenter.x)
-                    || (center - _lastCenter).sqrMagnitude > 0.0025f
+                bool changed = float.IsNaN(_projCenter.x)
+                    || (center - _projCenter).sqrMagnitude > 0.0025f
                     || Mathf.Abs(radius - _lastRadius) > 0.04f;
                 // Changes reproject at most every 0.12 s; an unsettled result is redone after 0.6
                 // s even when still, so a ring cast mid-motion gets one clean pass.
@@ -134,8 +129,8 @@ namespace RuneOfShelter
                 }
                 else
                 {
-                    // Tracking the centre without projecting keeps later change checks relative to
-                    // the latest position.
+                    // Tracking the centre without projecting keeps the latest position; change
+                    // checks stay relative to the last projection.
                     _lastCenter = center;
                 }
             }
@@ -301,9 +296,9 @@ namespace RuneOfShelter
                 float x = center.x + cos * radius;
                 float z = center.z + sin * radius;
                 Vector3 p;
-                if (Physics.RaycastNonAlloc(new Vector3(x, top, z), Vector3.down, s_hits, rayLength, s_mask, QueryTriggerInteraction.Ignore) > 0)
+                if (Physics.Raycast(new Vector3(x, top, z), Vector3.down, out RaycastHit floor, rayLength, s_mask, QueryTriggerInteraction.Ignore))
                 {
-                    p = s_hits[0].point + s_hits[0].normal * Lift;
+                    p = floor.point + floor.normal * Lift;
                     lastHitY = p.y;
                 }
                 else
