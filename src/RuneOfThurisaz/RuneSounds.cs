@@ -131,6 +131,7 @@ namespace RuneOfThurisaz
             foreach (Kind k in Enum.GetValues(typeof(Kind)))
             {
                 if (!s_clips.ContainsKey(k)) { s_clips[k] = Synthesize(k); s_source[k] = "syntezowany"; }
+                else if (!s_source.ContainsKey(k)) s_source[k] = "syntezowany";
                 RuneOfThurisazPlugin.Log.LogInfo($"Dźwięk {k}: {s_source[k]}");
             }
         }
