@@ -60,16 +60,17 @@ namespace RuneOfThurisaz
                 if (_tips[i] != null) _tips[i].gameObject.SetActive(want);
                 if (want)
                 {
-                    // Each slot has its own start angle, height, radius, spin direction and wobble
-                    // phase, so the spikes never move in lockstep.
-                    float az = (s_az0[i] + _time * s_spd[i]) * Mathf.Deg2Rad;
-                    float r = s_r[i] * (1f + 0.06f * Mathf.Sin(_time * 0.9f + s_ph[i]));
-                    float yOff = s_h[i] + 0.10f * Mathf.Sin(_time * 1.3f + s_ph[i]);
+                    // Each table slot has its own start angle, height, radius, spin direction and wobble
+                    // phase; slots past the table reuse its entries, shifted half a turn.
+                    int k = i % s_az0.Length;
+                    float az = (s_az0[k] + (i / s_az0.Length) * 180f + _time * s_spd[k]) * Mathf.Deg2Rad;
+                    float r = s_r[k] * (1f + 0.06f * Mathf.Sin(_time * 0.9f + s_ph[k]));
+                    float yOff = s_h[k] + 0.10f * Mathf.Sin(_time * 1.3f + s_ph[k]);
                     Vector3 pos = center + new Vector3(Mathf.Sin(az) * r, yOff, Mathf.Cos(az) * r);
                     _pos[i] = pos;
                     Vector3 dir = aimPoint - pos; if (dir.sqrMagnitude < 0.01f) dir = mage.transform.forward; dir.Normalize();
                     float gl = Mathf.SmoothStep(0f, 1f, _grow[i]);
-                    float spiralPh = _time * 220f + s_ph[i] * Mathf.Rad2Deg;
+                    float spiralPh = _time * 220f + s_ph[k] * Mathf.Rad2Deg;
                     _spikes[i].position = pos;
                     _spikes[i].rotation = ThurisazCone.AimSpin(dir, spiralPh);
                     _spikes[i].localScale = new Vector3(rad * 2.4f, len, rad * 2.4f) * gl;
