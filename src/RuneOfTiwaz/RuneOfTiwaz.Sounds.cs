@@ -68,6 +68,7 @@ namespace RuneOfTiwaz
             if (s_clips.TryGetValue(k, out var c) && c != null) return c;
             c = Synthesize(k);
             s_clips[k] = c;
+            s_source[k] = "syntezowany";
             return c;
         }
 
