@@ -171,6 +171,7 @@ namespace RuneOfTiwaz
             }
             // The pour lock lasts only while bleed time remains; once it runs out, the stacked
             // bleed value drives the rate again.
+            if (_bleedLeft > 0f) { _bleedLeft = Mathf.Max(0f, _bleedLeft - dt); _tick += dt; }
             if (_bleedLeft <= 0f) _poured = false;
             // While poured, the stack must not overwrite the boosted rate, so it is only read when
             // no pour is active.
