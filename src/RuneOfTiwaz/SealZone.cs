@@ -70,6 +70,10 @@ namespace RuneOfTiwaz
                 {
                     if (_nview != null && _nview.IsValid())
                     {
+                        // The world clock's birth (CircleLifetime) comes first: ZBorn is the
+                        // session's Time.unscaledTime, which starts again with every session.
+                        long ms = _nview.GetZDO().GetLong(CircleLifetime.ZBornMs, 0L);
+                        if (ms > 0L) return ms / 1000f;
                         // A negative value means no stamp is stored in the ZDO.
                         float b = _nview.GetZDO().GetFloat(ZBorn, -1f);
                         if (b >= 0f) return b;
