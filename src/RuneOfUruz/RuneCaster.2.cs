@@ -1244,7 +1244,7 @@ namespace RuneOfUruz
             {
                 // obiekt zniknął – kończymy bez kary
                 bool had = _tk != null || _tkThrowCharging || _tkBank > 0f;
-                EndTelekinesis();
+                if (had) EndTelekinesis();
                 return had;
             }
             var cam = Utils.GetMainCamera();
