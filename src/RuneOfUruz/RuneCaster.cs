@@ -1466,7 +1466,7 @@ namespace RuneOfUruz
             if (_tk == null || !_tk.Alive)
             {
                 bool wasActive = _tk != null || _tkThrowCharging || _tkBank > 0f;
-                EndTelekinesis();
+                if (wasActive) EndTelekinesis();
                 return wasActive;
             }
             Camera cam = Utils.GetMainCamera();
