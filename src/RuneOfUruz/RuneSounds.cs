@@ -110,7 +110,8 @@ namespace RuneOfUruz
             // matched, so Get after Init always finds one.
             foreach (Kind k in Enum.GetValues(typeof(Kind)))
             {
-                if (!s_clips.ContainsKey(k)) { s_clips[k] = Synthesize(k); s_source[k] = "syntezowany"; }
+                if (!s_clips.ContainsKey(k)) { s_clips[k] = Synthesize(k); }
+                if (!s_source.ContainsKey(k)) { s_source[k] = "syntezowany"; }
                 RuneOfUruzPlugin.Log.LogInfo(string.Format("Dźwięk {0}: {1}", k, s_source[k]));
             }
         }
