@@ -946,17 +946,18 @@ namespace RuneOfUruz
                 float nominalWant = drainPerSec * stockSeconds * rate;
                 // Hysteresis: after any shortfall, full payment resumes only once the reservoir
                 // holds about 2 s of drain. For example, drain 4/s at rate 1.5 needs a peek of at
-                // least 12. Below that, the whole reservoir is spent for partial coverage. This
+                // least 12. Below that, only this frame's drain is paid and full support is not yet
+                // restored, so the stock can rebuild. This
                 // keeps coverage from flickering between full and empty on a barely refilling
                 // pool.
                 bool transient = !s_wasFullySupporting && peek < nominalWant - 0.01f;
                 if (transient)
                 {
                     // Because this branch requires peek ≥ reservoirNeed, avail normally clamps to
-                    // 1 here. The transient path still spends the whole reservoir, so the stock is
-                    // not rebuilt by paying exactly one frame at a time.
+                    // 1 here. The transient path pays at most one frame of drain, so regeneration
+                    // above the drain rebuilds the stock.
                     avail = Mathf.Clamp01(peek / Mathf.Max(0.0001f, reservoirNeed));
-                    float covFlow = peek / rate;
+                    float covFlow = Mathf.Min(peek / rate, drainThisFrame);
                     if (covFlow > 0.0001f)
                     {
                         MagiaEnergy.Pay(p, covFlow, EnergyUse.Reserve);
