@@ -16,14 +16,15 @@ namespace MagiaRuniczna.Tests
 
         // A click where the panel shows the text, as a player reads it (IMGUI y from the top, input y from the bottom).
         // E on the circle opens its panel; Tworzenie → Amulet runiczny → Twórz takes the recipe from the
-        // player's bag and gives them a plain amulet.
+        // player's bag and gives them a plain amulet. Only one belt is allowed: with a Runic Belt already in the bag,
+        // Pas runiczny → Twórz refuses, and the belt's materials stay in the bag.
         [Fact]
         public void TheRuneCircleCraftsAnAmuletFromThePlayersMaterials()
         {
             var p = Play.Me;
             var inv = p.GetInventory();
             var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MagiaRuniczna_KragRuniczny"), p.transform.position + p.transform.forward * 2f, Quaternion.identity);
-            var mats = new[] { "Resin", "Amber", "GreydwarfEye" }.Select(n => ObjectDB.instance.GetItemPrefab(n).GetComponent<ItemDrop>().m_itemData.m_shared.m_name).ToArray();
+            var mats = new[] { "Resin", "Amber", "GreydwarfEye", "LeatherScraps", "Iron", "MagiaRuniczna_Esencja", "MagiaPas" }.Select(n => ObjectDB.instance.GetItemPrefab(n).GetComponent<ItemDrop>().m_itemData.m_shared.m_name).ToArray();
             var had = mats.Select(n => inv.CountItems(n)).ToArray();
             var before = inv.GetAllItems().ToList();
             try
@@ -41,6 +42,13 @@ namespace MagiaRuniczna.Tests
                 var made = inv.GetAllItems().Except(before).Where(i => !mats.Contains(i.m_shared.m_name)).ToList();
                 Assert.True(made.Count == 1 && (bool)Mod.Call("MagiaAmulet", "IsAmulet", made[0]), "no amulet in the bag: " + string.Join(", ", made.Select(i => i.m_shared.m_name)));
                 Assert.Equal(had, mats.Select(n => inv.CountItems(n)).ToArray());
+                inv.AddItem("LeatherScraps", 10, 1, 0, 0L, ""); inv.AddItem("Iron", 2, 1, 0, 0L, ""); inv.AddItem("MagiaRuniczna_Esencja", 10, 1, 0, 0L, "");
+                inv.AddItem("MagiaPas", 1, 1, 0, 0L, "");
+                var want = mats.Select(n => inv.CountItems(n)).ToArray();
+                Play.Click("Pas runiczny");
+                Play.Click("Twórz");
+                Play.Frames(60);
+                Assert.Equal(want, mats.Select(n => inv.CountItems(n)).ToArray());
             }
             finally
             {
