@@ -16,7 +16,8 @@ namespace MagiaRuniczna.Tests
         private static int Trails => ((ICollection)Mod.Get(Mod.Get(Mod.Get("MagiaTrailNet", "Store"), "All"), "Keys")).Count;
 
         // On the large map the "Szlaki" button opens the trails editor; a drag of the left button
-        // draws a trail, Ctrl+Z takes it back.
+        // draws a trail, Ctrl+Z takes it back. A loop back to its start closes an area, and a
+        // click inside an earlier area selects that one.
         [Fact]
         public void TrailsEditorOpensFromTheLargeMapAndDrawsATrail()
         {
@@ -38,6 +39,37 @@ namespace MagiaRuniczna.Tests
                 Play.Frames(2);
                 Assert.Equal(before + 1, Trails);
                 Play.Line("hold LeftControl");
+                Play.Line("press Z");
+                Play.Line("release LeftControl");
+                Play.Frames(2);
+                Assert.Equal(before, Trails);
+
+                object Square(float x0, float y0)
+                {
+                    MouseAt(x0, y0);
+                    Play.Line("hold Mouse0");
+                    for (int i = 1; i <= 48; i++)
+                    {
+                        int side = (i - 1) / 12, step = (i - 1) % 12 + 1;
+                        float dx = side == 0 ? step * 10f : side == 1 ? 120f : side == 2 ? 120f - step * 10f : 0f;
+                        float dy = side == 0 ? 0f : side == 1 ? step * 10f : side == 2 ? 120f : 120f - step * 10f;
+                        MouseAt(x0 + dx, y0 + dy); Play.Frames(1);
+                    }
+                    Play.Line("release Mouse0");
+                    Play.Frames(2);
+                    return Mod.Get("MagiaTrailEditor", "s_area");
+                }
+                var first = Square(sw * 0.2f, sh * 0.3f);
+                var second = Square(sw * 0.45f, sh * 0.3f);
+                Assert.Equal(before + 2, Trails);
+                Assert.NotEqual(first, second);
+                MouseAt(sw * 0.2f + 60f, sh * 0.3f + 60f);
+                Play.Line("press Mouse0");
+                Play.Frames(2);
+                Assert.Equal(before + 2, Trails);
+                Assert.Equal(first, Mod.Get("MagiaTrailEditor", "s_area"));
+                Play.Line("hold LeftControl");
+                Play.Line("press Z");
                 Play.Line("press Z");
                 Play.Line("release LeftControl");
                 Play.Frames(2);
