@@ -5,7 +5,7 @@ namespace MagiaRuniczna
 {
     // Grimuar: tutorial text, keycaps, mouse, icons and the four illustrations (eitr, select,
     // cast, circles). These members come from GrimuarUI.7.cs, which stays out of the build: its
-    // other members are built from GrimuarUI.7.2.cs, and this is the one copy of these here.
+    // other members are built from GrimuarUI.Tutorial.cs, and this is the one copy of these here.
     public partial class GrimuarUI
     {
         void TutText(float x, float y, float w, float h, string t, float size, Color c,
