@@ -13,7 +13,7 @@ namespace MagiaRuniczna.Tests
     {
         private const string Book = "MagiaRuniczna_KsiegaRun";
 
-        // Issue 8's "done when": the book and its recipe are in ObjectDB, the mod's pieces on the hammer.
+        // The book and its recipe are in ObjectDB, the mod's pieces on the hammer.
         [Fact]
         public void ContentIsRegistered()
         {
@@ -42,7 +42,7 @@ namespace MagiaRuniczna.Tests
             Assert.Equal(before + 5, (int)Static(pomiar, "s_frames"));
         }
 
-        // Issues 8/10/11's "done when": the light rule pass runs by itself once the world is up.
+        // The light rule pass runs by itself once the world is up.
         [Fact]
         public void StartUpRulePassLogsItsResult()
         {

@@ -85,7 +85,7 @@ namespace MagiaRuniczna.Tests
             }
         }
 
-        // Job 31, Fehu: a plain ward stone engraved with Fehu at the Rune Circle (Zaklinanie, the stone's row,
+        // Fehu: a plain ward stone engraved with Fehu at the Rune Circle (Zaklinanie, the stone's row,
         // Fehu on the ring, Wyryj), placed from the bag, switched on (E) and charged (E held); Coal and CopperOre
         // clicked from the bag into a chest beside it; every 3 s the stone feeds a smelter in its reach, fuel
         // first, then ore, from the chest.

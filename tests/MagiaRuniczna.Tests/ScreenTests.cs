@@ -64,7 +64,7 @@ namespace MagiaRuniczna.Tests
             }
         }
 
-        // Job 1: the Book's recipe clicked at a workbench and Craft: refused with one Resin short, made once
+        // The Book's recipe clicked at a workbench and Craft: refused with one Resin short, made once
         // the Resin is there.
         [Fact]
         public void TheBookIsCraftedAtAWorkbenchAndRefusedWithAMaterialShort()
@@ -92,7 +92,7 @@ namespace MagiaRuniczna.Tests
             finally { undo.Run(); }
         }
 
-        // Job 22: the Rune Anvil by a forge; the Sting is crafted from its screen, taken in hand and fired
+        // The Rune Anvil by a forge; the Sting is crafted from its screen, taken in hand and fired
         // at a training dummy, which the shot hits.
         [Fact]
         public void StingCraftedAtTheAnvilFiresAndHits()
@@ -130,7 +130,7 @@ namespace MagiaRuniczna.Tests
             finally { p.transform.position = home; foreach (var i in inv.GetAllItems().Where(i => i.m_equipped && i.m_shared.m_name == Shared("MR_Zadlo")).ToList()) p.UnequipItem(i); undo.Run(); }
         }
 
-        // Job 23: Shift+E feeds the cauldron's fire, E opens its recipes; Raidho Step clicked and Craft starts
+        // Shift+E feeds the cauldron's fire, E opens its recipes; Raidho Step clicked and Craft starts
         // the brew (ingredients and 1 Essence taken), and once it has brewed E gives the bottles.
         [Fact]
         public void TheCauldronBrewsAPotionOverItsFire()
@@ -163,7 +163,7 @@ namespace MagiaRuniczna.Tests
             finally { undo.Run(); }
         }
 
-        // Job 21: E on the converter's body (beside its lever) opens its grid; 150 shards clicked from the
+        // E on the converter's body (beside its lever) opens its grid; 150 shards clicked from the
         // bag into it; E on the lever makes 1 Essence of 100 and keeps the other 50 as its points.
         [Fact]
         public void ShardsMovedIntoTheConverterGiveEssenceAndTheRestIsKept()
@@ -195,7 +195,7 @@ namespace MagiaRuniczna.Tests
             finally { p.transform.position = home; undo.Run(); }
         }
 
-        // Job 26: the Resin clicked from the bag into a chest; at the workbench in front of it the Book is
+        // The Resin clicked from the bag into a chest; at the workbench in front of it the Book is
         // crafted, and the Resin is taken from the chest.
         [Fact]
         public void AnItemMovedIntoAChestIsUsedByACraftNearby()
@@ -224,7 +224,7 @@ namespace MagiaRuniczna.Tests
             finally { p.transform.position = home; undo.Run(); }
         }
 
-        // Job 15: with the hammer in hand the right mouse opens the build menu; the mod's tab and the Rune
+        // With the hammer in hand the right mouse opens the build menu; the mod's tab and the Rune
         // Circle clicked, the left mouse places it by the workbench.
         [Fact]
         public void TheHammersBuildMenuPlacesTheRuneCircle()
