@@ -3,7 +3,6 @@ namespace MagiaRuniczna;
 using System;
 
 /// <summary>
-/// Issue 801 reference <c>MagiaConverterHeartFxRules801</c>.
 /// Strong phased light + visible rays + dedicated-safe skip contract.
 /// </summary>
 internal static class MagiaConverterHeartFxRules801 {

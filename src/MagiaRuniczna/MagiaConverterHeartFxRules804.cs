@@ -3,7 +3,7 @@ namespace MagiaRuniczna;
 using System;
 
 /// <summary>
-/// Issue 804 pure rules (reference <c>MagiaConverterHeartFxRules804</c>).
+/// Pure rules.
 /// Dim relative strong 801 (~40%), fade-out when released, finale envelope at 100%.
 /// </summary>
 internal static class MagiaConverterHeartFxRules804 {

@@ -2,7 +2,7 @@ namespace MagiaRuniczna;
 
 
 /// <summary>
-/// Issue 805–806: held use-key / mouse must keep progress while active.
+/// Held use-key / mouse must keep progress while active.
 /// Re-press must resume, never BeginCycle (0%).
 /// </summary>
 internal static class MagiaConverterHoldChargeRules {

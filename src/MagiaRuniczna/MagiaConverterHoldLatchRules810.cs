@@ -2,7 +2,7 @@ namespace MagiaRuniczna;
 
 
 /// <summary>
-/// Issue 810: the pointer can drift off the button while the mouse is still held.
+/// The pointer can drift off the button while the mouse is still held.
 /// Mouse hold must not cancel on that alone. OLD required the pointer on the button every
 /// frame → ~0 charge. NEW accepts an existing hold while the mouse stays down → ~bank.
 /// </summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace MagiaRuniczna
 {
     /// <summary>
-    /// Geometria proceduralna narzedzi inzyniera (issue #946).
+    /// Geometria proceduralna narzedzi inzyniera.
     /// Kazde narzedzie to osobny model skladany z czesci w roznych materialach.
     /// Bryly skladane z Quad/Tri/Box/Cyl/Sphere/Ring.
     /// </summary>

@@ -1,6 +1,6 @@
-// MagiaHud2.0 (issue #674): Godło+Majątek + Przepływ. HUD-only.
+// MagiaHud2.0: Godło+Majątek + Przepływ. HUD-only.
 // Numer Godła z MagiaBeltState.Essence; cyfra rysowana w tym samym OnGUI.
-// Issue #694 PAS (B): widoczność ramek wg MagiaPasHudVisibilityRules.
+// PAS (B): widoczność ramek wg MagiaPasHudVisibilityRules.
 using System;
 using UnityEngine;
 
@@ -12,7 +12,7 @@ namespace MagiaRuniczna
         private static GUIStyle s_essNum;
         /// <summary>Jednorazowy log układu ramek.</summary>
         private static bool s_logged;
-        /// <summary>Issue #694: log stanu pasa przy pierwszym rysowaniu i przy każdej zmianie.
+        /// <summary>Log stanu pasa przy pierwszym rysowaniu i przy każdej zmianie.
         /// `s_lastPas` pamięta ostatnio zalogowany stan.</summary>
         private static bool s_logged694;
         private static bool s_lastPas;
