@@ -786,6 +786,7 @@ namespace MagiaRuniczna
                         nv.InvokeRPC(ZNetView.Everybody, RpcIngwazHeal, zdo.m_uid, need);
                         rpcSent++;
                         skipZap += ingwazCost;
+                        float asked; ward.IngwazAsked.TryGetValue(zdo.GetOwner(), out asked); ward.IngwazAsked[zdo.GetOwner()] = asked + need;
                     }
                     catch (Exception e) { MagiaLog.Site("MagiaWard736Fx.IngwazRpc", e); }
                 }

@@ -69,6 +69,7 @@ namespace MagiaRuniczna
         private MagiaWardGunRules.Gun _naudizGun;
         private double _naudizNow;
         private long _naudizPeer;
+        internal readonly Dictionary<long, float> IngwazAsked = new Dictionary<long, float>();
 
         private float _buffer625, _pending625, _sendAt625, _pendingRate625;
         private long _seq625, _sentOwner625;
@@ -1216,6 +1217,10 @@ namespace MagiaRuniczna
             try
             {
                 if (_nv == null || !_nv.IsValid() || !_nv.IsOwner() || !MagiaTx.Finite(healed) || healed <= 0f) return;
+                // Only repairs this ward asked of the sender are paid, up to what is still asked of it.
+                float asked;
+                if (!IngwazAsked.TryGetValue(sender, out asked) || asked <= 0f) return;
+                healed = Mathf.Min(healed, asked); IngwazAsked[sender] = asked - healed;
                 // Cost is based on at most 25 healed, whatever was reported.
                 float cost = MagiaWard736Rules.IngwazCost(Mathf.Min(healed, 25f));
                 _nv.GetZDO().Set(KZapas, Mathf.Max(0f, Zapas - cost));
