@@ -173,7 +173,7 @@ namespace MagiaRuniczna
         {
             void nack()
             {
-                try { OnEnergyNack(paid); }
+                try { if (sender == ZNet.GetUID()) OnEnergyNack(paid); else piece.Nview.InvokeRPC(sender, MagiaConverterProcessRules.RpcEnergyNack, paid); }
                 catch (Exception exception) { MagiaLog.Site("MagiaConverterProcess.EnergyNackSend", exception); }
             }
             try
