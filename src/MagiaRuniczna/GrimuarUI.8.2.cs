@@ -348,9 +348,9 @@ namespace MagiaRuniczna
                     case "gp":
                         return Num(1000f);
                     case "pl":
-                        return Num(TutGlyphLeftX);
+                        return Num(RuneOfPertho.PerthoState.Lock);
                     case "ps":
-                        return Num(IllH);
+                        return Num(RuneOfPertho.PerthoState.SignNeed);
                     // {eb}, {mr0} and {mr1} are fixed numbers, not read from the config.
                     case "eb":
                         return "6";
