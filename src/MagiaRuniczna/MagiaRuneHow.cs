@@ -89,8 +89,8 @@ namespace MagiaRuniczna
                 "• Przytrzymany LPM na stworzeniu – przejmujesz je na jakiś czas.\n• Przejęte idzie za tobą i walczy; E na wrogu to rozkaz ataku.\n• Kliknięcie LPM bez celu – odstraszasz stwory wokół.\n• Przejęcie trwa, póki starcza mocy; przytrzymany PPM uwalnia stworzenie.",
                 "• Hold LMB on a creature – take control of it for a while.\n• It follows you and fights; E on an enemy is an attack order.\n• A LMB click with no target – scare creatures around you away.\n• Control lasts while your power holds; holding RMB releases the creature."} },
             { "Pertho", new string[] {
-                "• Kółko wybiera: powrót do grobu z mapy (dzień i odległość) albo odrodzenie przy znaku.\n• LPM – przechodzisz do grobu albo stawiasz znak.\n• E na znaku dolewa mocy; krótkie E na pełnym ustawia powrót.\n• Po przejściu znacznik grobu znika (drugi raz tam nie wrócisz), potem 8 min odnowienia; przytrzymany PPM łamie znak.",
-                "• The wheel picks: return to a grave from your map (day and distance) or respawn at your sign.\n• LMB – go to the grave or place the sign.\n• E on the sign pours in power; a short E on a full sign sets the return.\n• After the jump the grave marker disappears (no second jump there), then an 8 min cooldown; holding RMB breaks the sign."} }
+                "• Kółko wybiera: powrót do grobu z mapy (dzień i odległość) albo odrodzenie przy znaku.\n• LPM – przechodzisz do grobu albo stawiasz znak.\n• E na znaku dolewa mocy; krótkie E na pełnym ustawia powrót.\n• Po przejściu znacznik grobu znika (drugi raz tam nie wrócisz), potem osiem minut odnowienia; przytrzymany PPM łamie znak.",
+                "• The wheel picks: return to a grave from your map (day and distance) or respawn at your sign.\n• LMB – go to the grave or place the sign.\n• E on the sign pours in power; a short E on a full sign sets the return.\n• After the jump the grave marker disappears (no second jump there), then an eight-minute cooldown; holding RMB breaks the sign."} }
         };
 
         /// <summary>The help block for a rune in the chosen language, or null when the name is unknown.</summary>
@@ -147,8 +147,8 @@ namespace MagiaRuniczna
                 }
                 // Both versions are joined and scanned at once, so a digit in either language
                 // fails the rune. \d in .NET matches any Unicode decimal digit, not only 0–9.
-                // Pertho's "8 min" in both versions matches this pattern, so the check reports
-                // "Pertho ma liczby".
+                // A number is written in words, as Ansuz's "eight animal shapes" and Pertho's
+                // "eight-minute cooldown" are.
                 if (Regex.IsMatch(kv.Value[0] + kv.Value[1], @"\d"))
                 {
                     d = kv.Key + " ma liczby";
