@@ -184,13 +184,13 @@ namespace MagiaRuniczna
                     int c = ns * pc + p + 1;
                     int d = ns * pc + p;
                     tris.Add(a);
-                    // Each quad is split into triangles a-d-c and a-c-b. This winding makes the
+                    // Each quad is split into triangles a-c-d and a-b-c. This winding makes the
                     // faces visible from above, inside the dish.
+                    tris.Add(c);
                     tris.Add(d);
-                    tris.Add(c);
                     tris.Add(a);
-                    tris.Add(c);
                     tris.Add(b);
+                    tris.Add(c);
                 }
             }
 
