@@ -529,10 +529,10 @@ namespace MagiaRuniczna
                                 {
                                     Color32 c = px[p];
                                     // Integer luminance with weights summing to 100, so white
-                                    // gives l = 255; the red and blue channels then scale to 96
-                                    // and 40, and alpha is kept.
+                                    // gives l = 255; the red, green and blue channels then scale
+                                    // to 96, 61 and 40, and alpha is kept.
                                     int l = (c.r * 30 + c.g * 59 + c.b * 11) / 100;
-                                    int cr = (l * 38) / 100, cg = (l * MaxBolts) / 100, cb = (l * 16) / 100;
+                                    int cr = (l * 38) / 100, cg = (l * 24) / 100, cb = (l * 16) / 100;
                                     px[p] = new Color32((byte)cr, (byte)cg, (byte)cb, c.a);
                                 }
                                 rt.SetPixels32(px); rt.Apply(false, false);
