@@ -727,6 +727,9 @@ namespace RuneOfIngwaz
                 if (w == null || _poured <= 0.05f) break;
                 var nv = w.GetComponent<ZNetView>();
                 if (nv == null || !nv.IsValid()) continue;
+                Vector3 d = w.transform.position - transform.position;
+                d.y = 0f;
+                if (d.sqrMagnitude > _radius * _radius) continue;
                 // Health is written only by the piece's ZDO owner, so ownership is claimed first.
                 // If the claim has not yet taken effect, the piece is skipped and tried again on
                 // the next pass.
@@ -736,9 +739,6 @@ namespace RuneOfIngwaz
                     MagiaRuniczna.MagiaLog.Site(nameof (IngwazZone) + "." + "RepairClaim", ex);
                 }
                 if (!nv.IsOwner()) continue;
-                Vector3 d = w.transform.position - transform.position;
-                d.y = 0f;
-                if (d.sqrMagnitude > _radius * _radius) continue;
                 var zdo = nv.GetZDO();
                 if (zdo == null) continue;
                 float h = zdo.GetFloat("health", w.m_health);
