@@ -144,9 +144,10 @@ namespace MagiaRuniczna
         // ====================================================================
         internal static float MannazChargeMul()
         {
-            // While the 5 min eye is ready, charging takes 0.05 of normal time. Otherwise Mannaz_3
-            // gives 0.6.
-            if (N("Mannaz_10") > 0 && MagiaBeltNMRules.Ready(Time.time, s_eyeAt, 300f))
+            // While the 5 min eye is ready and the essence can pay its proc, charging takes 0.05 of
+            // normal time. Otherwise Mannaz_3 gives 0.6.
+            if (N("Mannaz_10") > 0 && MagiaBeltNMRules.Ready(Time.time, s_eyeAt, 300f)
+                && MagiaPasEssenceRules.SpendOk(MagiaBeltState.Essence, 0.05f))
                 return 0.05f;
             return N("Mannaz_3") > 0 ? 0.6f : 1f;
         }
@@ -157,8 +158,8 @@ namespace MagiaRuniczna
             if (N("Mannaz_10") <= 0) return;
             if (!MagiaBeltNMRules.Ready(Time.time, s_eyeAt, 300f)) return;
             if (!Spend("Mannaz_10", 0.05f)) return;
-            // The cooldown starts only after a paid proc. A failed spend leaves the eye ready, and
-            // MannazChargeMul keeps offering 0.05.
+            // The cooldown starts only after a paid proc. A failed spend leaves the eye ready, but
+            // MannazChargeMul offers 0.05 only while the essence can pay it.
             s_eyeAt = Time.time;
             Eyes++;
         }

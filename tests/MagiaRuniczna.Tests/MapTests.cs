@@ -60,7 +60,8 @@ namespace MagiaRuniczna.Tests
         }
 
         // A Mannaz scan marks the boar in front; its mark is a pin on the game's map with the mark's own
-        // dot, and the large map (M) shows that dot on the pin.
+        // dot, and the large map (M) shows that dot on the pin. The belt's Mannaz eye (Mannaz_10) with too
+        // little Essence for its proc does not make the charge near instant.
         [Fact]
         public void MannazMarkIsAPinWithItsDotOnTheLargeMap()
         {
@@ -68,10 +69,17 @@ namespace MagiaRuniczna.Tests
             var pins = (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Minimap.instance);
             Minimap.PinData Mark() => pins.FirstOrDefault(p => p.m_icon != null && p.m_icon.texture.name.StartsWith("MR_Pin")
                 && Vector3.Distance(p.m_pos, boar.transform.position) < 20f);
+            var belt = Mod.Call("MagiaBeltState", "SnapshotSlots");
+            float ess = (float)Mod.Get("MagiaBeltState", "Essence"), cap = (float)Mod.Get("MagiaBeltState", "Cap");
             RuneTests.Ready("RuneOfMannaz");
             try
             {
+                Assert.True((bool)Mod.Call("MagiaBeltState", "PutOnlyForTest", (int)MagiaRuneId.Mannaz, "Mannaz_10", null));
+                Mod.Call("MagiaBeltState", "SetEssenceForTest", 0.01f, cap);
                 Play.Line("hold Mouse0");
+                var caster = UnityEngine.Object.FindObjectsOfType(System.Type.GetType("RuneOfMannaz.RuneCaster, MagiaRuniczna", true)).Single();
+                for (int i = 0; i < 30 && !(bool)Mod.Get(caster, "_charging"); i++) Play.Frames(1);
+                Assert.True((float)Mod.Get(caster, "_chargeNeed") >= 0.5f, "the unpaid eye charges in " + Mod.Get(caster, "_chargeNeed") + " s");
                 for (int i = 0; i < 600 && Mark() == null; i++) Play.Frames(1);
                 Play.Line("release Mouse0");
                 for (int i = 0; i < 300 && Mark() == null; i++) Play.Frames(1);
@@ -84,6 +92,8 @@ namespace MagiaRuniczna.Tests
             finally
             {
                 if (Minimap.IsOpen()) Play.Line("press M");
+                Mod.Call("MagiaBeltState", "RestoreSlots", belt);
+                Mod.Call("MagiaBeltState", "SetEssenceForTest", ess, cap);
                 RuneTests.Restore();
                 WorldTests.Remove(boar);
             }
