@@ -217,8 +217,7 @@ namespace MagiaRuniczna
                 data.m_equipped = false;
                 // Re-applied on the clone so it never carries the base belt's data.
                 ApplyShared(data.m_shared);
-                var inv = p.GetInventory();
-                return inv != null && inv.AddItem(data);
+                return MagiaWardStone.GiveOrDrop(p, prefab, data);
             }
             catch (Exception ex) { MagiaLog.Site("MagiaPasItem.Give", ex); return false; }
         }

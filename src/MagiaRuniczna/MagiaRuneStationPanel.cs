@@ -404,8 +404,8 @@ public partial class MagiaRuneStationPanel : MonoBehaviour
         // changed during the wait.
         var blk = CraftBlockNow(p, out var req);
         if (blk != null) return;
-        // Materials are taken before the item is given; if giving fails because the inventory is
-        // full, the materials are still gone.
+        // Materials are taken before the item is given; an item that does not fit in the full
+        // inventory is dropped at the player's feet.
         // Only one belt is allowed; this check runs before materials are taken.
         if (_craftMode == 3 && MagiaPasItem.HasInInventory(p)) { Hint(p, MagiaLang.En ? "You already have a Runic Belt" : "Masz już Pas runiczny"); return; }
         if (!MagiaBookInventory.TakeExactWithChests(p, req)) return;
